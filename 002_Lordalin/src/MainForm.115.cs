@@ -1,0 +1,725 @@
+using System.DirectoryServices;
+using Microsoft.Win32;
+using Lordalin.Helpers;
+using Lordalin.Models;
+using Lordalin.Services;
+
+namespace Lordalin;
+
+public partial class MainForm : Form
+{
+    private sealed partial class tj
+    {
+        internal List<(string Member, string AppPool, bool IsComputerAccount)> hbr()
+        {
+            List<(string Member, string AppPool, bool IsComputerAccount)> result = [];
+            // Passing null for the local machine targets the local computer rather than naming it
+            // as a remote server.
+            foreach (string member in NetEnumGroupMembers(
+                hbq.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : hbq.server,
+                "IIS_IUSRS"))
+            {
+                var shortName = member.Contains('\\') ? member[(member.LastIndexOf('\\') + 1)..] : member;
+                // Pool owners may be stored by bare name or by full DOMAIN\name, so both forms are
+                // tried, bare first.
+                if (poolUserMap.TryGetValue(shortName, out var pool) || poolUserMap.TryGetValue(member, out pool))
+                    result.Add((shortName, pool, shortName.EndsWith("$")));
+            }
+            return result;
+        }
+    }
+
+    private sealed class tk
+    {
+        public KeyValuePair<string, string> kv;
+
+        internal bool hbs(string m)
+        {
+            var shortM = m.Contains('\\') ? m[(m.LastIndexOf('\\') + 1)..] : m;
+            return shortM.Equals(kv.Key, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    private sealed class tm
+    {
+        public HashSet<string> compliant;
+
+        internal bool hbt(string p)
+        {
+            return !compliant.Contains(p);
+        }
+    }
+
+    private sealed class tq
+    {
+        public List<string> gpoRules;
+
+        internal bool hbu((int Port, string Service) rp)
+        {
+            return !gpoRules.Any(r => azv(r, rp.Port));
+        }
+
+        internal bool hbv((int Port, string Service) rp)
+        {
+            return gpoRules.Any(r => azv(r, rp.Port));
+        }
+    }
+
+    private sealed class tu
+    {
+        public string accountName;
+
+        internal bool hby()
+        {
+            using var root = new DirectoryEntry("LDAP://RootDSE");
+            var naming = root.Properties["defaultNamingContext"].Value?.ToString() ?? "";
+            using var de = new DirectoryEntry($"LDAP://{naming}");
+            // Escapes LDAP filter metacharacters before building the filter, so a name containing
+            // '*' or '(' cannot widen or break the search; backslash is replaced first so the
+            // later escapes are not escaped again.
+            var safeName = (accountName ?? "").Replace("\\", "\\5c").Replace("*", "\\2a")
+                .Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+            using var srch = new DirectorySearcher(de)
+            {
+                Filter = $"(&(objectClass=user)(sAMAccountName={safeName})(memberOf:1.2.840.113556.1.4.1941:=CN=Domain Admins,CN=Users,{naming}))",
+                SizeLimit = 1,
+                ServerTimeLimit = TimeSpan.FromSeconds(2),
+            };
+            // SizeLimit 1 is enough because only existence matters; the 2-second server limit
+            // keeps a slow directory from stalling the check.
+            return srch.FindOne() != null;
+        }
+    }
+
+    private sealed class ty
+    {
+        public string tn;
+        public te hbz;
+
+        internal (int Code, string[] Output) hca()
+        {
+            return ProcessHelper.RunProcess("schtasks", ["/Query", "/S", hbz.server, "/TN", tn, "/FO", "CSV", "/NH"], 8000);
+        }
+    }
+
+    private sealed class ua
+    {
+        public string renamedGuest;
+        public HashSet<string> approvedGroups;
+        public HashSet<string> approvedMembers;
+        public HashSet<string> alwaysOk;
+        public te hcb;
+
+        internal bool hcc()
+        {
+            using var de = new DirectoryEntry($"WinNT://{hcb.server}/{renamedGuest},user");
+            // Bit 2 of UserFlags is the account-disabled flag, so the result is true only when the
+            // renamed guest account is enabled; a non-int value gives false.
+            return de.Properties["UserFlags"].Value is int f && (f & 2) == 0;
+        }
+
+        internal bool hcd(string name)
+        {
+            // Direct match
+            if (approvedGroups.Contains(name)) return true;
+            // Domain prefix may be missing from one side — match by bare name after last '\'
+            return approvedGroups.Any(g =>
+                name.EndsWith("\\" + g, StringComparison.OrdinalIgnoreCase) ||
+                g.EndsWith("\\" + name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal bool hce(string name)
+        {
+            if (approvedMembers.Contains(name)) return true;
+            if (name.Contains('\\'))
+                return approvedMembers.Contains(name[(name.LastIndexOf('\\') + 1)..]);
+            return false;
+        }
+
+        internal (Dictionary<string, List<string>>, Dictionary<string, List<string>>, Dictionary<string, List<string>>, Dictionary<string, List<string>>) hcf()
+        {
+            Dictionary<string, List<string>> unknownFindings = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, List<string>> iisFindings = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, List<string>> membersFindings = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, List<string>> extraAdmins = new(StringComparer.OrdinalIgnoreCase);
+
+            // A null server means the local machine, which avoids calling the local host by name
+            // over the network.
+            var targetServer = hcb.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : hcb.server;
+            foreach (var group in NetEnumLocalGroups(targetServer))
+            {
+                try
+                {
+                    foreach (var member in NetEnumGroupMembers(targetServer, group))
+                    {
+                        var bare = member.Contains('\\') ? member[(member.LastIndexOf('\\') + 1)..] : member;
+                        // (a) skip the always-allowed list
+                        if (alwaysOk.Contains(member) || alwaysOk.Contains(bare)) continue;
+
+                        // (b) Windows Admin Center CredSSP — every member is recorded
+                        if (group.Equals("Windows Admin Center CredSSP", StringComparison.OrdinalIgnoreCase))
+                        {
+                            if (!extraAdmins.TryGetValue(group, out var wl)) extraAdmins[group] = wl = [];
+                            wl.Add(member);
+                            continue;
+                        }
+
+                        // (c) computer accounts ($) in IIS_IUSRS not covered by an approved group
+                        if (group.Equals("IIS_IUSRS", StringComparison.OrdinalIgnoreCase) && bare.EndsWith("$") && !hcd(member) && !hcd(bare))
+                        {
+                            if (!iisFindings.TryGetValue(group, out var il)) iisFindings[group] = il = [];
+                            il.Add(member);
+                            continue;
+                        }
+
+                        // (d) member matching an approved group
+                        if (hcd(member) || hcd(bare))
+                        {
+                            if (!iisFindings.TryGetValue(group, out var ml)) iisFindings[group] = ml = [];
+                            ml.Add(member);
+                            continue;
+                        }
+
+                        // (e) individually approved account
+                        if (hce(member) || hce(bare))
+                        {
+                            if (!membersFindings.TryGetValue(group, out var el)) membersFindings[group] = el = [];
+                            el.Add(member);
+                            continue;
+                        }
+
+                        // (f) anything else → unknown finding
+                        if (!unknownFindings.TryGetValue(group, out var ulist)) unknownFindings[group] = ulist = [];
+                        ulist.Add(member);
+                    }
+                }
+                catch { }
+            }
+            return (unknownFindings, iisFindings, membersFindings, extraAdmins);
+        }
+    }
+
+    private sealed class uc
+    {
+        public HashSet<string> poolAccounts;
+
+        internal bool hch(string m)
+        {
+            var lastSep = m.LastIndexOf('\\');
+            var bare = lastSep >= 0 ? m[(lastSep + 1)..] : m;
+            // Matches a pool account with or without its trailing '$', so "WEB01$" also matches
+            // "WEB01".
+            return poolAccounts.Contains(bare) || poolAccounts.Contains(bare.TrimEnd('$'));
+        }
+    }
+
+    private sealed class ud
+    {
+        public HashSet<string> adShortNames;
+
+        internal bool hci(string n)
+        {
+            // An empty name is never reported as missing from the directory.
+            return n.Length > 0 && !adShortNames.Contains(n);
+        }
+    }
+
+    private sealed class ui
+    {
+        public string capturedCertSrv;
+
+        internal bool hcn()
+        {
+            return System.IO.Directory.Exists(capturedCertSrv);
+        }
+    }
+
+    private sealed class uk
+    {
+        public bool fr;
+        public string role;
+        public Func<string, bool> hco;
+
+        internal string hcp(string en, string fr2)
+        {
+            return fr ? fr2 : en;
+        }
+
+        internal string hcq(KeyValuePair<string, List<string>> kv)
+        {
+            // The key is split on '|': field 1 is the app name and field 2 the pool name; with no
+            // '|' the whole key is the app name and the pool is empty.
+            var parts = kv.Key.Split('|');
+            var appName = parts.Length > 1 ? parts[1] : kv.Key;
+            var poolName = parts.Length > 2 ? parts[2] : "";
+            return hcp(
+                $"'{appName}' = '{poolName}' (in: {string.Join(", ", kv.Value)})",
+                $"'{appName}' = '{poolName}' (dans : {string.Join(", ", kv.Value)})");
+        }
+
+        internal bool hcr(string r)
+        {
+            return AppSettings.HasRole(role, r);
+        }
+    }
+
+    private sealed class um
+    {
+        public List<PkiRiskFinding> local;
+        public CaInfo ca;
+
+        internal void hcu(string cat, string sev, string chk, string find, string rec)
+        {
+            local.Add(new PkiRiskFinding(cat, sev, ca.ServerName, "Issuing CA", chk, find, rec, "certutil"));
+        }
+
+        internal (int Code, string[] Output) hcv()
+        {
+            return ProcessHelper.RunCertutil(["-config", ca.CAConfig, "-getreg", "CA\\CSP"]);
+        }
+
+        internal (int Code, string[] Output) hcw()
+        {
+            return ProcessHelper.RunCertutil(["-config", ca.CAConfig, "-view",
+                "-restrict", "Disposition=20,CertificateTemplate=OCSPResponseSigning",
+                "-out", "RequestID"]);
+        }
+
+        internal (int Code, string[] Output) hcx()
+        {
+            return ProcessHelper.RunCertutil(["-config", ca.CAConfig, "-view",
+                "-restrict", "Disposition=20,CertificateTemplate=EnrollmentAgent",
+                "-out", "RequestID"]);
+        }
+    }
+
+    private sealed class un
+    {
+        public HashSet<string> lowPrivSet;
+        public HashSet<string> authEkuOids;
+        public List<PkiRiskFinding> findings;
+        public Func<string, bool> hcy;
+        public Func<(string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln), bool> hcz;
+        public Func<(string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln), bool> hda;
+
+        internal bool hdb(string p)
+        {
+            // Suffix matching lets "Domain Users" also match a prefixed form such as
+            // "CONTOSO\Domain Users", but it also matches any name that merely ends with the same
+            // text.
+            return lowPrivSet.Contains(p) || lowPrivSet.Any(lp => p.EndsWith(lp, StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal bool hdc(string o)
+        {
+            return authEkuOids.Contains(o);
+        }
+
+        internal bool hdd((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
+        {
+            // A low-privilege enrollee is flagged when any of the name flag, the enrollment flag
+            // or client authentication applies.
+            return (a.NameF || a.EnrollVuln || a.Auth) && hdb(a.E);
+        }
+
+        internal bool hde((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
+        {
+            // The SAN flag or client authentication combined with a low-privilege enrollee.
+            return (a.SanF || a.Auth) && hdb(a.E);
+        }
+
+        internal bool hdf(string prefix)
+        {
+            return findings.Any(f => f.CheckName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    private sealed class us
+    {
+        public int[] parent;
+
+        internal int hdk(int x)
+        {
+            // Path halving: each step points x at its grandparent, flattening the chain so later
+            // lookups on the same set get shorter.
+            while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; }
+            return x;
+        }
+
+        internal void hdl(int x, int y)
+        {
+            // Links the root of x under the root of y; calling it with x and y already in one set
+            // is a harmless self-assignment.
+            parent[hdk(x)] = hdk(y);
+        }
+
+        internal (CertificateTemplate Template, int Rep) hdm(CertificateTemplate t, int idx)
+        {
+            // Pairs a template with its set representative so templates sharing a root can be
+            // grouped together.
+            return (t, hdk(idx));
+        }
+    }
+
+    private sealed class vh
+    {
+        public Panel activeRegBtn;
+        public MainForm hec;
+
+        internal void hed(Panel btn)
+        {
+            // The previously active button is restored to its normal colour before the new one is
+            // highlighted, so only one button stays highlighted.
+            if (activeRegBtn != null)
+            {
+                activeRegBtn.BackColor = hec._userSettings.DarkMode ? DkNav : ClrBtnBlue;
+                foreach (Control child in activeRegBtn.Controls)
+                    child.BackColor = Color.Transparent;
+            }
+            btn.BackColor = hec._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
+            foreach (Control child in btn.Controls)
+                child.BackColor = Color.Transparent;
+            activeRegBtn = btn;
+            // The button's Tag must hold a (role, server) tuple; any other Tag makes this cast
+            // throw.
+            var (role, server2) = ((string, string))btn.Tag;
+            // Not awaited: the registry load runs on while the UI stays responsive.
+            hec.LoadRegistryForServerAsync(role, server2);
+        }
+    }
+
+    private sealed class vi
+    {
+        public Panel btn;
+        public vh hee;
+
+        internal void hef(object? s, EventArgs e)
+        {
+            hee.hed(btn);
+        }
+
+        internal void heg(object? s, EventArgs e)
+        {
+            hee.hed(btn);
+        }
+
+        internal void heh(object? s, EventArgs e)
+        {
+            hee.hed(btn);
+        }
+    }
+
+    private sealed class vj
+    {
+        public Panel activeCfgBtn;
+        public MainForm hei;
+
+        internal void hej(Panel btn)
+        {
+            if (activeCfgBtn != null)
+            {
+                activeCfgBtn.BackColor = hei._userSettings.DarkMode ? DkNav : ClrBtnBlue;
+                foreach (Control child in activeCfgBtn.Controls) child.BackColor = Color.Transparent;
+            }
+            btn.BackColor = hei._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
+            foreach (Control child in btn.Controls) child.BackColor = Color.Transparent;
+            activeCfgBtn = btn;
+            // The Tag must be a (role, server) tuple, as in the registry navigation.
+            var (role, server2) = ((string, string))btn.Tag!;
+            hei.ShowServerConfigFiles(role, server2);
+        }
+    }
+
+    private sealed class vk
+    {
+        public Panel btn;
+        public vj hek;
+
+        internal void hel(object? s, EventArgs e)
+        {
+            hek.hej(btn);
+        }
+
+        internal void hem(object? s, EventArgs e)
+        {
+            hek.hej(btn);
+        }
+
+        internal void hen(object? s, EventArgs e)
+        {
+            hek.hej(btn);
+        }
+    }
+
+    private sealed class vm
+    {
+        public string server;
+        public List<(string Desc, string Path)> files;
+        public MainForm heo;
+        public string role;
+        public Panel activeRow;
+        public Label activeLbl;
+
+        internal string hep(string localPath)
+        {
+            // Maps a local path such as C:\inetpub\x to the admin share \\server\C$\inetpub\x;
+            // assumes a drive-letter path of at least three characters, so a shorter or UNC input
+            // would misplace or throw.
+            return $@"\\{server}\{localPath[0]}${localPath[2..]}";
+        }
+
+        internal void heq(string desc, string local)
+        {
+            string unc = hep(local);
+            if (File.Exists(unc)) files.Add((desc, unc));
+        }
+
+        internal void her(string local, string pattern)
+        {
+            string unc = hep(local);
+            if (!Directory.Exists(unc)) return;
+            try
+            {
+                // Files are sorted by full path so the listing is stable between runs.
+                foreach (string f in Directory.GetFiles(unc, pattern).OrderBy(f => f))
+                    files.Add((Path.GetFileName(f), f));
+            }
+            catch (Exception ex) when (IsAuthError(ex))
+            {
+                // Authentication failures prompt for credentials once; a second failure is
+                // silently ignored.
+                if (heo.PromptServerCredentials(server, role))
+                {
+                    // Retry with session-established credentials
+                    try { foreach (string f in Directory.GetFiles(unc, pattern).OrderBy(f => f)) files.Add((Path.GetFileName(f), f)); }
+                    catch { }
+                }
+            }
+            catch { }
+        }
+    }
+
+    private sealed class vn
+    {
+        public string path;
+        public Panel row;
+        public Label lblDesc;
+        public vm hes;
+
+        internal void het()
+        {
+            if (hes.activeRow != null)
+            {
+                hes.activeRow.BackColor = Color.Transparent;
+                hes.activeLbl.Font = new Font("Segoe UI", 9f);
+            }
+            row.BackColor = hes.heo._userSettings.DarkMode ? DkNavAct : Color.FromArgb(210, 225, 250);
+            lblDesc.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+            hes.activeRow = row;
+            hes.activeLbl = lblDesc;
+            hes.heo.ShowConfigFileContent(path);
+        }
+
+        internal void heu(object? s, EventArgs e) => het();
+
+        internal void hev(object? s, EventArgs e)
+        {
+            het();
+        }
+
+        internal void hew(object? s, EventArgs e)
+        {
+            het();
+        }
+    }
+
+    private sealed class vs
+    {
+        public string role;
+        public string server;
+        public string[] basePaths;
+
+        internal bool hez(string r)
+        {
+            return AppSettings.HasRole(role, r);
+        }
+
+        internal (List<TreeNode> Nodes, string Error, bool IsAuth) hfa()
+        {
+            try
+            {
+                var trees = new List<TreeNode>();
+                using var remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, server);
+                foreach (var basePath in basePaths)
+                {
+                    try
+                    {
+                        using var sub = remoteKey.OpenSubKey(basePath);
+                        if (sub == null) continue;
+                        // The last path segment becomes the tree root label, so "SOFTWARE\X\Y" is
+                        // shown as "Y".
+                        string label = basePath.Split('\\').Last();
+                        trees.Add(BuildRegistryTree(sub, label, server, basePath));
+                    }
+                    catch { }
+                }
+                return (trees, "", false);
+            }
+            catch (Exception ex) when (IsAuthError(ex))
+            {
+                return ([], ex.Message, true);
+            }
+            catch (Exception ex)
+            {
+                return ([], ex.Message, false);
+            }
+        }
+    }
+
+    private sealed class vv
+    {
+        public string server;
+        public string keyPath;
+
+        internal List<(string Name, string Type, string Value)> hff()
+        {
+            List<(string Name, string Type, string Value)> outRows = [];
+            using var root = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, server);
+            using var sub = root.OpenSubKey(keyPath);
+            if (sub == null) { return outRows; }
+
+            foreach (var vn in sub.GetValueNames().OrderBy(n => n))
+            {
+                var vRaw = sub.GetValue(vn);
+                var vType = sub.GetValueKind(vn);
+                // The unnamed default value is returned with an empty name and is shown as
+                // "(Default)".
+                outRows.Add((string.IsNullOrEmpty(vn) ? "(Default)" : vn, vType.ToString(), FormatRegistryValue(vRaw, vType)));
+            }
+            return outRows;
+        }
+    }
+
+    private sealed class vw
+    {
+        public Form dlg;
+        public int cy;
+        public DataGridViewRow row;
+        public MainForm hfg;
+        public string rawName;
+
+        internal void hfh(string lbl, string val, bool bold = false)
+        {
+            dlg.Controls.Add(new Label { Text = lbl, Location = new Point(16, cy), AutoSize = true, ForeColor = Color.FromArgb(90, 90, 120) });
+            dlg.Controls.Add(new Label { Text = val, Location = new Point(130, cy), Size = new Size(390, 18), Font = new Font("Segoe UI", 9f, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = Color.FromArgb(20, 20, 40) });
+            cy += 22;
+        }
+
+        internal void hfi(object? s, EventArgs e)
+        {
+            dlg.DialogResult = DialogResult.Cancel;
+        }
+
+        internal void hfj(object? s, EventArgs e)
+        {
+            dlg.DialogResult = DialogResult.OK;
+        }
+
+        internal void hfk(string newType, string newFormatted)
+        {
+            var apply = new vx { hfl = this, newType = newType, newFormatted = newFormatted };
+            // If the row has been detached from its grid, for example after a refresh, the form's
+            // registry grid is used instead.
+            apply.grid = row.DataGridView ?? hfg._lvRegistryValues;
+            if (apply.grid == null || apply.grid.IsDisposed) return;
+            // Grid updates must run on the UI thread, so calls from other threads are marshalled
+            // through BeginInvoke.
+            if (apply.grid.InvokeRequired)
+            {
+                apply.grid.BeginInvoke(new Action(apply.hfm));
+                return;
+            }
+            apply.hfm();
+        }
+    }
+
+    private sealed class vx
+    {
+        public DataGridView grid;
+        public string newType;
+        public string newFormatted;
+        public vw hfl;
+
+        internal void hfm()
+        {
+            try
+            {
+                // A detached row is found again by its exact, case-sensitive value name in the
+                // current grid.
+                var r = hfl.row.DataGridView == null ? grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(x => string.Equals(x.Cells["RegName"].Value?.ToString(), hfl.rawName, StringComparison.Ordinal)) : hfl.row;
+                if (r == null) return;
+                r.Cells["RegType"].Value = newType;
+                r.Cells["RegValue"].Value = newFormatted;
+                // Expand row height for multi-line MultiString values
+                if (newType == "MultiString")
+                {
+                    int lines = newFormatted.Count(c => c == '\n') + 1;
+                    // Row height is about 19 px per line plus 6 px padding; for example 3 lines
+                    // give 63 px. Single-line values keep their height.
+                    if (lines > 1) r.Height = lines * 19 + 6;
+                }
+                grid.InvalidateRow(r.Index);
+            }
+            catch (Exception ex) { AppLogger.Error("Registry row apply failed: " + ex.Message); }
+        }
+    }
+
+    private sealed class vy
+    {
+        public Form dlg;
+        public int cy;
+        public DataGridViewRow row;
+        public DataGridView capturedGrid;
+        public string rawName;
+
+        internal void hfn(string lbl, string val, bool bold = false)
+        {
+            dlg.Controls.Add(new Label { Text = lbl, Location = new Point(16, cy), AutoSize = true, ForeColor = Color.FromArgb(90, 90, 120) });
+            dlg.Controls.Add(new Label { Text = val, Location = new Point(130, cy), Size = new Size(390, 18), Font = new Font("Segoe UI", 9f, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = Color.FromArgb(20, 20, 40) });
+            cy += 22;
+        }
+
+        internal void hfo(object? s, EventArgs e)
+        {
+            dlg.DialogResult = DialogResult.Cancel;
+        }
+
+        internal void hfp(object? s, EventArgs e)
+        {
+            dlg.DialogResult = DialogResult.OK;
+        }
+
+        internal void hfq(string newType, string newFormatted)
+        {
+            var apply = new vz { hfr = this, newType = newType, newFormatted = newFormatted };
+            // Falls back to the grid captured when the dialog opened, for when the row has since
+            // been removed from it.
+            apply.grid = row.DataGridView ?? capturedGrid;
+            if (apply.grid == null || apply.grid.IsDisposed) return;
+            if (apply.grid.InvokeRequired)
+            {
+                apply.grid.BeginInvoke(new Action(apply.hfs));
+                return;
+            }
+            apply.hfs();
+        }
+    }
+
+    private sealed partial class vz
+    {
+        public DataGridView grid;
+        public string newType;
+        public string newFormatted;
+        public vy hfr;
+    }
+}

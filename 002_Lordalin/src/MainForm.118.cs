@@ -1,0 +1,485 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Linq;
+using Lordalin.Models;
+using Lordalin.Services;
+using Lordalin.Helpers;
+
+namespace Lordalin;
+
+public partial class MainForm : Form
+{
+    private sealed partial class yd
+    {
+        internal async void GenerateAllDocs_Click(object? sender, EventArgs e)
+        {
+            var d = new MainForm.ye();
+            d.hma = this;
+            // A blank or whitespace-only OrgName falls back to the default organisation name.
+            d.org = !string.IsNullOrWhiteSpace(AuditService.GetAppKv("OrgName", ""))
+                ? AuditService.GetAppKv("OrgName", "")
+                : "Your Organization";
+            // The date is taken once, when the button is clicked, so every document in one batch
+            // carries the same date.
+            d.date = DateTime.Now.ToString("yyyy-MM-dd");
+            d.fr = Lang.IsFrench;
+            var docs = new List<(string Group, string Name, string Key, Func<string> Build)>();
+            d.pkiSrvMap = AppSettings.LoadPkiServers();
+
+            // ── CA list: prefer health data, fall back to the scanned CA list ──
+            var cas = hkf._healthData
+                .Where(h => !string.IsNullOrEmpty(h.CAName))
+                .OrderBy(h => h.IsRootCA ? 0 : 1)
+                .ThenBy(h => h.CAName)
+                .ToList();
+            // Without health data, the scanned CA list is used and a root CA is recognised only by
+            // "Root" in its name, ignoring case. It is still sorted roots first, then by name.
+            if (cas.Count == 0)
+            {
+                cas = hkf._caList
+                    .OrderBy(c => c.CAName.Contains("Root", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                    .ThenBy(c => c.CAName)
+                    .Select(c => new CaHealthData
+                    {
+                        CAName     = c.CAName,
+                        ServerName = c.ServerName,
+                        CAConfig   = c.CAConfig,
+                        IsRootCA   = c.CAName.Contains("Root", StringComparison.OrdinalIgnoreCase)
+                    })
+                    .ToList();
+            }
+
+            foreach (var ca in cas)
+            {
+                // A new capture object per CA, so each Build delegate renders its own CA and not
+                // the last one in the loop.
+                var entry = new MainForm.zb { how = d, n = ca.CAName };
+                docs.Add(("Recovery Guides", "CA Deployment — " + entry.n,
+                    MainForm.baz("CA-Rebuild-" + entry.n), new Func<string>(entry.hox)));
+            }
+
+            // ── Role servers ───────────────────────────────────────────────────
+            if (d.hmd("CDP"))
+            {
+                // Server names are sorted so each role's entries appear in a stable order in the
+                // checklist.
+                foreach (var server in hkp("", "CDP").OrderBy(s => s))
+                {
+                    var entry = new MainForm.zd { hoz = d, s = server };
+                    docs.Add(("Recovery Guides", "CDP — " + entry.s,
+                        MainForm.baz("CDP-" + entry.s), new Func<string>(entry.hpa)));
+                }
+            }
+            if (d.hmd("CEWS"))
+            {
+                foreach (var server in hkp("CES_", "CEWS").OrderBy(s => s))
+                {
+                    var entry = new MainForm.ze { hpb = d, s = server };
+                    docs.Add(("Recovery Guides", "CEWS — " + entry.s,
+                        MainForm.baz("CEWS-" + entry.s), new Func<string>(entry.hpc)));
+                }
+            }
+            if (d.hmd("CEPS"))
+            {
+                foreach (var server in hkp("ADPolicyProvider_CEP_", "CEPS").OrderBy(s => s))
+                {
+                    var entry = new MainForm.zf { hpd = d, s = server };
+                    docs.Add(("Recovery Guides", "CEPS — " + entry.s,
+                        MainForm.baz("CEPS-" + entry.s), new Func<string>(entry.hpe)));
+                }
+            }
+            if (d.hmd("NDES"))
+            {
+                foreach (var server in hkp("mscep", "NDES").OrderBy(s => s))
+                {
+                    var entry = new MainForm.zg { hpf = d, s = server };
+                    docs.Add(("Recovery Guides", "NDES — " + entry.s,
+                        MainForm.baz("NDES-" + entry.s), new Func<string>(entry.hpg)));
+                }
+            }
+            if (d.hmd("OCSP"))
+            {
+                foreach (var server in hkp("", "OCSP").OrderBy(s => s))
+                {
+                    var entry = new MainForm.zh { hph = d, s = server };
+                    docs.Add(("Recovery Guides", "OCSP — " + entry.s,
+                        MainForm.baz("OCSP-" + entry.s), new Func<string>(entry.hpi)));
+                }
+            }
+
+            // ── Templates ──────────────────────────────────────────────────────
+            foreach (var tmpl in hkf._allTemplates
+                         .Where(x => x.IsCustomTemplate || !string.IsNullOrEmpty(x.PublishedOn))
+                         .OrderBy(x => x.DisplayName))
+            {
+                var entry = new MainForm.zi { hpj = d, n = tmpl.DisplayName };
+                docs.Add(("Recovery Guides", "Template Deployment — " + entry.n,
+                    MainForm.baz("Template-" + entry.n), new Func<string>(entry.hpk)));
+            }
+
+            // ── Fixed guides ───────────────────────────────────────────────────
+            docs.Add(("PKI Guides", "Maintenance Guide", "PKI-Maintenance", new Func<string>(d.hme)));
+            docs.Add(("PKI Guides", "Security Guide", "PKI-Security", new Func<string>(d.hmf)));
+            docs.Add(("PKI Guides", "Technical Reference", "PKI-Technical", new Func<string>(d.hmg)));
+            docs.Add(("PKI Guides", "Usage Guide", "PKI-Usage", new Func<string>(d.hmh)));
+            docs.Add(("PKI Guides", "Post-Quantum Roadmap", "PKI-PostQuantum", new Func<string>(d.hmi)));
+            docs.Add(("PKI Guides", "Cert Request Process", "PKI-CertRequest", new Func<string>(d.hmj)));
+            docs.Add(("Disaster Recovery", "DR Overview", "DR-Overview", new Func<string>(d.hmk)));
+            docs.Add(("Disaster Recovery", "DR Checklist", "DR-Checklist", new Func<string>(d.hml)));
+            docs.Add(("Disaster Recovery", "Communication Plan", "DR-Comms", new Func<string>(d.hmm)));
+            docs.Add(("Reference", "Offline CA Access", "Offline-CA-Access", new Func<string>(d.hmn)));
+            docs.Add(("Reference", "Certificate Policy", "Cert-Policy", new Func<string>(d.hmo)));
+            docs.Add(("Reference", "CPS Statement", "CPS-Statement", new Func<string>(d.hmp)));
+
+            if (docs.Count == 0)
+            {
+                AppDialog.Show(hkf, "No documents available. Run a CA scan first.", "No Documents",
+                    MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
+                    hkf._userSettings.DarkMode);
+                return;
+            }
+
+            d.dlgForm = new Form
+            {
+                Text            = "Generate Documents",
+                Size            = new Size(560, 560),
+                MinimumSize     = new Size(400, 420),
+                StartPosition   = FormStartPosition.CenterParent,
+                FormBorderStyle = FormBorderStyle.Sizable,
+                BackColor       = Color.FromArgb(245, 247, 252),
+                Font            = new Font("Segoe UI", 9f)
+            };
+            try
+            {
+                // ── Document checklist grouped by heading ──────────────────────
+                d.clb = new CheckedListBox
+                {
+                    Dock           = DockStyle.Fill,
+                    CheckOnClick   = true,
+                    Font           = new Font("Segoe UI", 9f),
+                    BorderStyle    = BorderStyle.FixedSingle,
+                    IntegralHeight = false
+                };
+                // clbMeta stays index-aligned with clb.Items. Group header rows get a null entry
+                // so list indexes map straight to metadata. Adding an item to one list without the
+                // other breaks that mapping.
+                d.clbMeta = new List<(string, string, Func<string>)?>();
+                string? lastGroup = null;
+                foreach (var (group, name, key, build) in docs)
+                {
+                    // A header row is added only when the group changes, so entries from one group
+                    // must stay together in docs or the heading repeats.
+                    if (group != lastGroup)
+                    {
+                        d.clb.Items.Add("── " + group + " ──");
+                        d.clbMeta.Add(null);
+                        lastGroup = group;
+                    }
+                    // Every document row starts checked, so by default the whole list is
+                    // generated.
+                    d.clb.Items.Add("  " + name, true);
+                    d.clbMeta.Add((name, key, build));
+                }
+                // Header indexes are worked out once, after the list is complete. Items added
+                // later would not be treated as headers.
+                d.headerIdxs = new HashSet<int>(Enumerable.Range(0, d.clbMeta.Count).Where(d.hmq));
+                d.clb.ItemCheck += d.hmr;
+
+                // ── Top bar: caption + All / None ──────────────────────────────
+                d.pnlCTop = new Panel { Dock = DockStyle.Top, Height = 42 };
+                var lblSelect = new Label
+                {
+                    Text     = "Select documents to generate:",
+                    AutoSize = true,
+                    Location = new Point(12, 13)
+                };
+                d.btnSelAll = new Button
+                {
+                    Text      = "All",
+                    Size      = new Size(46, 26),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(200, 215, 240),
+                    Cursor    = Cursors.Hand
+                };
+                d.btnSelNone = new Button
+                {
+                    Text      = "None",
+                    Size      = new Size(46, 26),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(200, 215, 240),
+                    Cursor    = Cursors.Hand
+                };
+                d.btnSelAll.FlatAppearance.BorderSize  = 0;
+                d.btnSelNone.FlatAppearance.BorderSize = 0;
+                d.pnlCTop.SizeChanged += d.hms;
+                d.pnlCTop.Controls.AddRange(new Control[] { lblSelect, d.btnSelAll, d.btnSelNone });
+
+                // ── Output folder row ──────────────────────────────────────────
+                d.pnlFolder = new Panel { Dock = DockStyle.Bottom, Height = 46 };
+                var lblFolder = new Label
+                {
+                    Text     = "Output folder:",
+                    AutoSize = true,
+                    Location = new Point(12, 4)
+                };
+                d.txtFold = new TextBox
+                {
+                    Height      = 24,
+                    Font        = new Font("Segoe UI", 9f),
+                    BorderStyle = BorderStyle.FixedSingle
+                };
+                d.btnBrowseF = new Button
+                {
+                    Text      = "Browse…",
+                    Size      = new Size(74, 26),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(200, 215, 240),
+                    Cursor    = Cursors.Hand
+                };
+                d.btnBrowseF.FlatAppearance.BorderSize = 0;
+                d.pnlFolder.SizeChanged += d.hmt;
+                d.pnlFolder.Controls.AddRange(new Control[] { lblFolder, d.txtFold, d.btnBrowseF });
+
+                // ── Bottom buttons ─────────────────────────────────────────────
+                d.pnlCBtns = new Panel { Dock = DockStyle.Bottom, Height = 44 };
+                d.lblStatus = new Label
+                {
+                    Text      = "",
+                    AutoSize  = true,
+                    Location  = new Point(12, 14),
+                    ForeColor = Color.FromArgb(60, 100, 60)
+                };
+                d.btnGen = new Button
+                {
+                    Text      = "Generate",
+                    Size      = new Size(160, 28),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(44, 100, 170),
+                    ForeColor = Color.White,
+                    Cursor    = Cursors.Hand
+                };
+                d.btnCnl = new Button
+                {
+                    Text      = "Cancel",
+                    Size      = new Size(80, 28),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(180, 180, 190),
+                    Cursor    = Cursors.Hand
+                };
+                d.btnGen.FlatAppearance.BorderSize = 0;
+                d.btnCnl.FlatAppearance.BorderSize = 0;
+                d.pnlCBtns.SizeChanged += d.hmu;
+                d.pnlCBtns.Controls.AddRange(new Control[] { d.lblStatus, d.btnGen, d.btnCnl });
+
+                // The fill panel is added before the docked edge panels so it takes only the space
+                // those panels leave.
+                var pnlListHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 12, 4) };
+                pnlListHost.Controls.Add(d.clb);
+                d.dlgForm.Controls.Add(pnlListHost);
+                d.dlgForm.Controls.Add(d.pnlCBtns);
+                d.dlgForm.Controls.Add(d.pnlFolder);
+                d.dlgForm.Controls.Add(d.pnlCTop);
+
+                d.clb.ItemCheck        += d.hmx;
+                d.txtFold.TextChanged  += d.hmy;
+                d.btnSelAll.Click      += d.hmz;
+                d.btnSelNone.Click     += d.hna;
+                d.btnBrowseF.Click     += d.hnb;
+                d.btnCnl.Click         += d.hnc;
+                // Escape triggers the Cancel button.
+                d.dlgForm.CancelButton = d.btnCnl;
+                d.hmv();
+                if (hkf._userSettings.DarkMode)
+                    MainForm.ApplyDarkModeWalk(d.dlgForm);
+                d.btnGen.Click += d.hnd;
+                d.dlgForm.ShowDialog(hkf);
+            }
+            finally
+            {
+                // The dialog is disposed even if building or showing it throws.
+                d.dlgForm?.Dispose();
+            }
+        }
+
+        internal void Split_Layout(object? sender, LayoutEventArgs e)
+        {
+            // The split is sized only once the control is at least 400 pixels wide, so the ratio
+            // is based on a real width and not on a size taken before layout.
+            if (split.Width < 400) return;
+            if (splitInitialized) return;
+            // The flag is set before the assignments, so a rejected assignment is not retried on
+            // every layout pass.
+            splitInitialized = true;
+            // If the splitter rejects a value that conflicts with its current sizes, the exception
+            // is swallowed and the split keeps whatever values it already had.
+            try
+            {
+                // The left panel takes a quarter of the width, for example 300 when the width is
+                // 1200.
+                split.SplitterDistance = split.Width * 25 / 100;
+                split.Panel1MinSize    = 150;
+                split.Panel2MinSize    = 200;
+            }
+            catch { }
+        }
+
+        // True while a deploy/maintenance doc is selected but its target is not chosen yet.
+        internal bool IsDocTargetMissing()
+        {
+            var key = hkf._currentDocKey;
+            return (key == "ca_deployment"   && string.IsNullOrEmpty(hkf._currentDocCaName))
+                || (key == "cews_deploy"     && string.IsNullOrEmpty(hkf._currentDocCewsServer))
+                || (key == "ceps_deploy"     && string.IsNullOrEmpty(hkf._currentDocCepsServer))
+                || (key == "ndes_deploy"     && string.IsNullOrEmpty(hkf._currentDocNdesServer))
+                || (key == "ocsp_deploy"     && string.IsNullOrEmpty(hkf._currentDocOcspServer))
+                || (key == "cdp_deploy"      && string.IsNullOrEmpty(hkf._currentDocCdpServer))
+                || (key == "template_deploy" && string.IsNullOrEmpty(hkf._currentDocTmplName))
+                || (key == "pki_maintenance" && string.IsNullOrEmpty(hkf._currentDocMaintTask));
+        }
+
+        internal void RefreshDocToolbar()
+        {
+            bool hasDoc = !string.IsNullOrEmpty(hkf._currentDocKey);
+            // While a deploy or maintenance document still needs a target, every toolbar button is
+            // hidden, including RFC validation.
+            if (IsDocTargetMissing())
+            {
+                btnWord.Visible        = false;
+                btnPdf.Visible         = false;
+                lblRepo.Visible        = false;
+                txtRepo.Visible        = false;
+                btnSaveRepo.Visible    = false;
+                btnClearRepo.Visible   = false;
+                btnDocRefresh.Visible  = false;
+                btnValidateRfc.Visible = false;
+                return;
+            }
+
+            btnWord.Visible = hasDoc;
+            // A repository URL that is only whitespace counts as no repository, so the Word button
+            // shows Generate.
+            bool hasRepo = !string.IsNullOrEmpty(hkf._currentDocRepoUrl.Trim());
+            if (hasRepo)
+            {
+                btnWord.Text   = Lang.T("⬇  Word");
+                // The Word button width changes with its caption, and LayoutDocToolbar reads that
+                // width. Refresh the visibility and width before laying the toolbar out.
+                btnWord.Width  = 80;
+                btnPdf.Visible = true;
+            }
+            else
+            {
+                btnWord.Text   = Lang.T("✦  Generate");
+                btnWord.Width  = 108;
+                btnPdf.Visible = false;
+            }
+            lblRepo.Visible        = hasDoc;
+            txtRepo.Visible        = hasDoc;
+            btnSaveRepo.Visible    = hasDoc;
+            // Clear is offered only when there is a repository URL to clear.
+            btnClearRepo.Visible   = hasDoc && hasRepo;
+            btnDocRefresh.Visible  = hasDoc && MainForm.bba(hkf._currentDocKey);
+            btnValidateRfc.Visible = hkf._currentDocKey == "cp_policy" || hkf._currentDocKey == "cps_statement";
+        }
+
+        // Lays the toolbar out right to left; the title takes the remaining width.
+        internal void LayoutDocToolbar()
+        {
+            int width = pnlDocToolbar.ClientSize.Width;
+            if (width <= 0) return;
+            // Toolbar controls are 26 pixels tall and centred vertically, so a client height of 40
+            // gives top = 7.
+            int top = (pnlDocToolbar.ClientSize.Height - 26) / 2;
+            // Controls are placed from the right edge inward with an 8 pixel margin. Each visible
+            // control moves x left by its width plus a gap, and hidden controls take no space.
+            int x = width - 8;
+
+            if (btnValidateRfc.Visible)
+            {
+                x -= btnValidateRfc.Width;
+                btnValidateRfc.Location = new Point(x, top);
+                x -= 6;
+            }
+            if (btnClearRepo.Visible)
+            {
+                x -= btnClearRepo.Width;
+                btnClearRepo.Location = new Point(x, top);
+                x -= 2;
+            }
+            if (btnSaveRepo.Visible)
+            {
+                x -= btnSaveRepo.Width;
+                btnSaveRepo.Location = new Point(x, top);
+                x -= 4;
+            }
+            if (txtRepo.Visible)
+            {
+                x -= txtRepo.Width;
+                // The offsets of 1 and 5 pixels line up the text box and label with the 26 pixel
+                // buttons.
+                txtRepo.Location = new Point(x, top + 1);
+                x -= 4;
+            }
+            if (lblRepo.Visible)
+            {
+                // The label width is measured from its text so the gap next to the text box fits
+                // the actual caption.
+                int labelWidth = TextRenderer.MeasureText(lblRepo.Text, lblRepo.Font).Width;
+                x -= labelWidth;
+                lblRepo.Location = new Point(x, top + 5);
+                x -= 8;
+            }
+            if (btnPdf.Visible)
+            {
+                x -= btnPdf.Width;
+                btnPdf.Location = new Point(x, top);
+                x -= 4;
+            }
+            if (btnWord.Visible)
+            {
+                x -= btnWord.Width;
+                btnWord.Location = new Point(x, top);
+                x -= 8;
+            }
+            if (btnDocRefresh.Visible)
+            {
+                x -= btnDocRefresh.Width;
+                btnDocRefresh.Location = new Point(x, top);
+                x -= 6;
+            }
+            lblDocTitle.Location = new Point(8, top + 3);
+            // The title keeps at least 60 pixels. On a very narrow toolbar it can overlap the
+            // buttons.
+            lblDocTitle.Width    = Math.Max(60, x - 8);
+        }
+
+        internal void DocToolbar_Resize(object? sender, EventArgs e)
+        {
+            LayoutDocToolbar();
+        }
+
+        internal void Wb_DocumentCompleted(object? sender, WebBrowserDocumentCompletedEventArgs es)
+        {
+            // Check if WebBrowser was redirected to an error page
+            // (res://ieframe.dll/navcancl.htm or similar) — means URL was unreachable
+            if (es.Url != null && es.Url.ToString().StartsWith("res://ieframe.dll/", StringComparison.OrdinalIgnoreCase))
+            {
+                // HTTP load failed at the browser level — fall back to embedded doc
+                bool isFrW = Lang.IsFrench;
+                string warnW = (isFrW
+                    ? "Document du référentiel non accessible : "
+                    : "Repository document not accessible: ") + hkf._currentDocRepoUrl;
+                // The built-in content is picked in the current UI language, matching the warning
+                // text.
+                string embW = isFrW ? hkf.GetDocContentFr(hkf._currentDocKey)
+                                    : hkf.GetDocContent(hkf._currentDocKey);
+                wb.DocumentText = MainForm.DocContentToHtml(embW, warnW);
+                // The browser is shown and the rich-text view hidden so only the fallback content
+                // is visible.
+                wb.Visible = true; rtfDoc.Visible = false;
+            }
+        }
+    }
+}

@@ -1,0 +1,568 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Lordalin.Helpers;
+using Lordalin.Models;
+using Lordalin.Services;
+
+namespace Lordalin
+{
+    public partial class MainForm : Form
+    {
+        /// <summary>
+        /// Shared state and handlers of the documentation page: nav sections, the
+        /// OCSP / CDP / template / maintenance flyouts and the repository controls.
+        /// </summary>
+        private sealed partial class yd
+        {
+            // ---------------------------------------------------------
+            #region Flyout buttons
+            // ---------------------------------------------------------
+
+            /// <summary>Creates a flat flyout button carrying <paramref name="tag"/>.</summary>
+            private static Button NewFlyoutButton(string label, string tag)
+            {
+                var b = new Button
+                {
+                    Text = label,
+                    Width = 170,
+                    Height = 28,
+                    FlatStyle = FlatStyle.Flat,
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    Font = new Font("Segoe UI", 8.5f),
+                    BackColor = Color.Transparent,
+                    ForeColor = Color.FromArgb(30, 60, 120),
+                    Cursor = Cursors.Hand,
+                    Margin = new Padding(0, 1, 0, 1),
+                    Tag = tag
+                };
+                // With no border, the hover and press colours are the only visual feedback on the
+                // flat button.
+                b.FlatAppearance.BorderSize = 0;
+                b.FlatAppearance.MouseOverBackColor = Color.FromArgb(185, 202, 235);
+                b.FlatAppearance.MouseDownBackColor = Color.FromArgb(160, 185, 225);
+                return b;
+            }
+
+            /// <summary>
+            /// Highlights the button in <paramref name="flow"/> whose tag matches and resets
+            /// the others. Returns the highlighted button, or null if none matched.
+            /// </summary>
+            private static Button? HighlightFlyoutButton(FlowLayoutPanel flow, string tag)
+            {
+                Button? active = null;
+                foreach (var b in flow.Controls.OfType<Button>())
+                {
+                    // The comparison is ordinal. A non-string Tag, such as the Label used for an
+                    // empty list, never matches and is reset with the others.
+                    if (b.Tag as string == tag)
+                    {
+                        b.BackColor = Color.FromArgb(44, 100, 170);
+                        b.ForeColor = Color.White;
+                        b.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                        // If several buttons share a tag, all of them are highlighted and the last
+                        // one is returned.
+                        active = b;
+                    }
+                    else
+                    {
+                        b.BackColor = Color.Transparent;
+                        b.ForeColor = Color.FromArgb(30, 60, 120);
+                        b.Font = new Font("Segoe UI", 8.5f);
+                    }
+                }
+                return active;
+            }
+
+            internal void SelectOcspServer(string srvName, string label)
+            {
+                activeOcspBtn = null;
+                hkf._currentDocOcspServer = srvName;
+                // HighlightFlyoutButton matches on the exact tag string, so srvName must be the
+                // same value that PopulateOcspFlyout used as the tag. If no button carries it,
+                // activeOcspBtn stays null and every button is drawn unselected.
+                activeOcspBtn = HighlightFlyoutButton(ocspBtnFlow, srvName);
+                lblDocTitle.Text = label;
+                hkk();
+                hkl();
+                hko("ocsp_deploy", false);
+            }
+
+            internal void PopulateOcspFlyout()
+            {
+                // Clearing first prevents duplicate buttons on repopulation. The active reference
+                // is reset because the button it pointed to has been removed.
+                ocspBtnFlow.Controls.Clear();
+                activeOcspBtn = null;
+                foreach (string name in hkp("", "OCSP"))
+                {
+                    AddOcspButton("  🔍  " + name, name);
+                }
+                SizeFlyoutToContent(pnlOcspFlyout, ocspBtnFlow);
+            }
+
+            internal void AddOcspButton(string label, string tag)
+            {
+                // Each button gets its own handler object holding its tag, so a click knows which
+                // server it stands for.
+                var handler = new yt { hoi = this, capturedTag = tag };
+                var b = NewFlyoutButton(label, tag);
+                b.Click += handler.hoj;
+                ocspBtnFlow.Controls.Add(b);
+            }
+
+            internal void SelectCdpServer(string srvName, string label)
+            {
+                activeCdpBtn = null;
+                hkf._currentDocCdpServer = srvName;
+                activeCdpBtn = HighlightFlyoutButton(cdpBtnFlow, srvName);
+                lblDocTitle.Text = label;
+                hkk();
+                hkl();
+                hko("cdp_deploy", false);
+            }
+
+            internal void PopulateCdpFlyout()
+            {
+                cdpBtnFlow.Controls.Clear();
+                activeCdpBtn = null;
+                foreach (string name in hkp("", "CDP"))
+                {
+                    AddCdpButton("  🔗  " + name, name);
+                }
+                SizeFlyoutToContent(pnlCdpFlyout, cdpBtnFlow);
+            }
+
+            internal void AddCdpButton(string label, string tag)
+            {
+                var handler = new yu { hok = this, capturedTag = tag };
+                var b = NewFlyoutButton(label, tag);
+                b.Click += handler.hol;
+                cdpBtnFlow.Controls.Add(b);
+            }
+
+            internal void SelectTemplate(string tmplName, string label)
+            {
+                activeTmplBtn = null;
+                hkf._currentDocTmplName = tmplName;
+                activeTmplBtn = HighlightFlyoutButton(tmplBtnFlow, tmplName);
+                lblDocTitle.Text = label;
+                hkk();
+                hkl();
+                hko("template_deploy", false);
+            }
+
+            internal void PopulateTmplFlyout()
+            {
+                tmplBtnFlow.Controls.Clear();
+                activeTmplBtn = null;
+                List<CertificateTemplate> custom = hkf._allTemplates
+                    .Where(t => t.IsCustomTemplate)
+                    .OrderBy(t => t.DisplayName)
+                    .ToList();
+                // A Label is used here so it is never picked up as a selectable flyout button.
+                if (custom.Count == 0)
+                {
+                    tmplBtnFlow.Controls.Add(new Label
+                    {
+                        Text = "  (no custom templates)",
+                        Width = 170,
+                        Height = 26,
+                        Font = new Font("Segoe UI", 8f, FontStyle.Italic),
+                        ForeColor = Color.FromArgb(100, 100, 130),
+                        TextAlign = ContentAlignment.MiddleLeft
+                    });
+                }
+                else
+                {
+                    foreach (var tmpl in custom)
+                    {
+                        // The display name is used as the tag, so two custom templates with the
+                        // same display name highlight together.
+                        AddTmplButton("  📄  " + tmpl.DisplayName, tmpl.DisplayName);
+                    }
+                }
+                SizeFlyoutToContent(pnlTmplFlyout, tmplBtnFlow);
+            }
+
+            internal void AddTmplButton(string label, string tag)
+            {
+                var handler = new yv { hom = this, capturedTag = tag };
+                var b = NewFlyoutButton(label, tag);
+                b.Click += handler.hon;
+                tmplBtnFlow.Controls.Add(b);
+            }
+
+            internal void SelectMaintTask(string taskName, string label)
+            {
+                activeMaintBtn = null;
+                hkf._currentDocMaintTask = taskName;
+                activeMaintBtn = HighlightFlyoutButton(maintBtnFlow, taskName);
+                lblDocTitle.Text = label;
+                hkk();
+                hkl();
+                hko("pki_maintenance", false);
+            }
+
+            internal void PopulateMaintFlyout()
+            {
+                maintBtnFlow.Controls.Clear();
+                activeMaintBtn = null;
+                var tasks = new (string Tag, string Display)[]
+                {
+                    ("Daily Tasks",   "  📋  Daily Tasks"),
+                    ("Weekly Tasks",  "  📅  Weekly Tasks"),
+                    ("Monthly Tasks", "  🗓  Monthly Tasks"),
+                    ("Other Tasks",   "  🔄  Periodic / Other Tasks"),
+                };
+                foreach (var (tag, display) in tasks)
+                {
+                    // The untranslated tag, not the display text with its icon, is captured as the
+                    // label.
+                    var handler = new yw { hoo = this, capturedTag = tag, capturedLabel = tag };
+                    var b = NewFlyoutButton(display, handler.capturedTag);
+                    b.Click += handler.hop;
+                    maintBtnFlow.Controls.Add(b);
+                }
+                SizeFlyoutToContent(pnlMaintFlyout, maintBtnFlow);
+            }
+
+            #endregion
+
+            // ---------------------------------------------------------
+            #region Navigation
+            // ---------------------------------------------------------
+
+            /// <summary>
+            /// Adds a collapsible section (header button + body) to the nav and returns
+            /// the body flow panel that receives the section's buttons.
+            /// </summary>
+            internal FlowLayoutPanel AddNavSection(string sectionTitle, bool expanded = true)
+            {
+                var body = new FlowLayoutPanel
+                {
+                    FlowDirection = FlowDirection.TopDown,
+                    WrapContents = false,
+                    AutoSize = true,
+                    AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                    Margin = new Padding(0),
+                    Padding = new Padding(0, 0, 0, 2)
+                };
+                var sectionPane = new Panel
+                {
+                    AutoSize = true,
+                    AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                    Margin = new Padding(0),
+                    Visible = expanded
+                };
+                sectionPane.Controls.Add(body);
+                // Docking fills the section pane, whose AutoSize then follows the body's size.
+                body.Dock = DockStyle.Fill;
+
+                // The arrow shows the starting state: ▼ when expanded, ▶ when collapsed.
+                string arrow = expanded ? "▼" : "▶";
+                var hdr = new Button
+                {
+                    Text = "  " + arrow + "  " + Lang.T(sectionTitle),
+                    Tag = "nav:  " + arrow + "  |" + sectionTitle,
+                    Height = 26,
+                    FlatStyle = FlatStyle.Flat,
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    Font = new Font("Segoe UI", 8.25f, FontStyle.Bold),
+                    BackColor = Color.FromArgb(185, 205, 238),
+                    ForeColor = Color.FromArgb(20, 50, 110),
+                    Cursor = Cursors.Hand,
+                    Margin = new Padding(0, 6, 0, 0)
+                };
+                hdr.FlatAppearance.BorderSize = 0;
+                hdr.FlatAppearance.MouseOverBackColor = Color.FromArgb(170, 195, 230);
+
+                // The untranslated title is kept so every toggle passes it through Lang.T again,
+                // rather than reusing the translated header text.
+                string capturedSectionTitle = sectionTitle;
+                hdr.Click += (_, _) =>
+                {
+                    sectionPane.Visible = !sectionPane.Visible;
+                    string glyph = sectionPane.Visible ? "▼" : "▶";
+                    hdr.Text = "  " + glyph + "  " + Lang.T(capturedSectionTitle);
+                    hdr.Tag = "nav:  " + glyph + "  |" + capturedSectionTitle;
+                };
+
+                allSectionPanels.Add(sectionPane);
+                navFlow.Controls.Add(hdr);
+                navFlow.Controls.Add(sectionPane);
+                return body;
+            }
+
+            /// <summary>
+            /// Adds a document nav button to <paramref name="target"/>, optionally followed
+            /// by one or more flyout panels.
+            /// </summary>
+            internal void AddDocNavButton(FlowLayoutPanel target, string key, string icon, string title,
+                bool deprecated = false,
+                bool insertCaFlyoutAfter = false,
+                bool insertCewsFlyoutAfter = false,
+                bool insertCepsFlyoutAfter = false,
+                bool insertNdesFlyoutAfter = false,
+                bool insertOcspFlyoutAfter = false,
+                bool insertCdpFlyoutAfter = false,
+                bool insertTmplFlyoutAfter = false,
+                bool insertMaintFlyoutAfter = false)
+            {
+                var handler = new yz { hor = this, capturedKey = key, capturedTitle = title };
+                handler.btn = new Button
+                {
+                    Text = icon + "  " + Lang.T(title),
+                    Width = 190,
+                    Height = 34,
+                    FlatStyle = FlatStyle.Flat,
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    Font = new Font("Segoe UI", 9f),
+                    BackColor = Color.Transparent,
+                    ForeColor = deprecated ? Color.FromArgb(140, 60, 10) : Color.FromArgb(30, 60, 120),
+                    Cursor = Cursors.Hand,
+                    Margin = new Padding(0, 1, 0, 1),
+                    Tag = "nav:" + icon + "|" + title
+                };
+                handler.btn.FlatAppearance.BorderSize = 0;
+                handler.btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(195, 210, 240);
+                handler.btn.FlatAppearance.MouseDownBackColor = Color.FromArgb(165, 190, 230);
+                handler.btn.Click += handler.hos;
+                target.Controls.Add(handler.btn);
+
+                // Each flyout panel is one shared instance. Adding it to a control collection
+                // takes it out of its previous parent, so a flyout appears only after the last nav
+                // button that asked for it.
+                if (insertCaFlyoutAfter) target.Controls.Add(pnlCaFlyout);
+                if (insertCewsFlyoutAfter) target.Controls.Add(pnlCewsFlyout);
+                if (insertCepsFlyoutAfter) target.Controls.Add(pnlCepsFlyout);
+                if (insertNdesFlyoutAfter) target.Controls.Add(pnlNdesFlyout);
+                if (insertOcspFlyoutAfter) target.Controls.Add(pnlOcspFlyout);
+                if (insertCdpFlyoutAfter) target.Controls.Add(pnlCdpFlyout);
+                if (insertTmplFlyoutAfter) target.Controls.Add(pnlTmplFlyout);
+                if (insertMaintFlyoutAfter) target.Controls.Add(pnlMaintFlyout);
+            }
+
+            /// <summary>Stretches nav buttons, sections and flyouts to the nav's client width.</summary>
+            internal void OnNavFlowResize(object? sender, EventArgs e)
+            {
+                // The 4 px margin keeps children inside the client area. Each width has a floor of
+                // 100, so a client width of 250 gives 246 for sections and 244 for buttons, while
+                // a width of 60 gives 100 for both.
+                int width = navFlow.ClientSize.Width - 4;
+                foreach (Control ctl in navFlow.Controls)
+                {
+                    ctl.Width = Math.Max(100, width);
+                    // Only panels, meaning section panes and flyouts, hold nested FlowLayoutPanels
+                    // that need resizing. Header buttons need just the width set above.
+                    if (ctl is not Panel pane) continue;
+
+                    foreach (Control child in pane.Controls)
+                    {
+                        if (child is not FlowLayoutPanel section) continue;
+
+                        section.Width = Math.Max(100, width);
+                        foreach (Control item in section.Controls)
+                        {
+                            if (item is Button)
+                            {
+                                item.Width = Math.Max(100, width - 2);
+                            }
+                            else if (item is Panel flyout)
+                            {
+                                // Flyouts and their inner flows only ever grow here; shrinking the
+                                // nav leaves them at their widest size. With a flyout at 300 and a
+                                // nav width of 246, the flyout stays 300.
+                                int flyoutWidth = Math.Max(flyout.Width, width);
+                                flyout.Width = flyoutWidth;
+                                foreach (Control inner in flyout.Controls)
+                                {
+                                    if (inner is not FlowLayoutPanel innerFlow) continue;
+
+                                    innerFlow.Width = Math.Max(innerFlow.Width, flyoutWidth);
+                                    // This is the usable width inside the flow's padding, less 2.
+                                    // For a 300-wide flow with 4 px padding on each side, it is
+                                    // 300 - 4 - 4 - 2 = 290.
+                                    int buttonWidth = innerFlow.Width - innerFlow.Padding.Left - innerFlow.Padding.Right - 2;
+                                    foreach (Control btn in innerFlow.Controls)
+                                    {
+                                        if (btn is Button)
+                                            btn.Width = Math.Max(btn.Width, buttonWidth);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            /// <summary>Clicks the first nav button when nothing is selected yet.</summary>
+            internal void OnNavFirstShow(object? sender, EventArgs e)
+            {
+                // The click is fired only when nothing is active and the first nav control is a
+                // Button.
+                if (activeBtn == null && navFlow.Controls.Count > 0 && navFlow.Controls[0] is Button first)
+                {
+                    first.PerformClick();
+                }
+            }
+
+            #endregion
+
+            // ---------------------------------------------------------
+            #region Repository & export
+            // ---------------------------------------------------------
+
+            /// <summary>Saves the repository field if it changed, then reloads the current document.</summary>
+            internal void ApplyRepoUrl()
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+
+                string url = txtRepo.Text.Trim();
+                string saved = bbc(hkf._currentDocKey) ?? "";
+                // The comparison ignores case, so a change of case alone is not persisted. The
+                // trimmed text is still used in memory below.
+                if (!string.Equals(url, saved, StringComparison.OrdinalIgnoreCase))
+                {
+                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, url);
+                }
+                // The in-memory URL is updated even when it was not saved, so the reload always
+                // reflects the field.
+                hkf._currentDocRepoUrl = url;
+                hkk();
+                hkl();
+                hko(hkf._currentDocKey, false);
+            }
+
+            internal void OnApplyRepoClick(object? sender, EventArgs e)
+            {
+                ApplyRepoUrl();
+            }
+
+            internal void OnRepoKeyDown(object? sender, KeyEventArgs e)
+            {
+                if (e.KeyCode == Keys.Enter)
+                {
+                    ApplyRepoUrl();
+                    // This stops the Enter key from reaching the text box after the URL has been
+                    // applied.
+                    e.SuppressKeyPress = true;
+                }
+            }
+
+            internal void OnSaveRepoClick(object? sender, EventArgs e)
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+
+                string url = txtRepo.Text.Trim();
+                bool ok = false;
+                string error = "";
+                // A failed save does not stop the update. The in-memory URL and the reload still
+                // use the new value, and the audit entry records the failure with ok set to false.
+                try
+                {
+                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, url);
+                    ok = true;
+                }
+                catch (Exception ex)
+                {
+                    error = ex.Message;
+                }
+                hkf._currentDocRepoUrl = url;
+                hkk();
+                hkl();
+                hko(hkf._currentDocKey, false);
+                AuditService.Log("SaveDocRepoUrl", "DocKey=" + hkf._currentDocKey,
+                    ok ? "Url=" + url : "Url=" + url + "; Failed=" + error, ok);
+            }
+
+            internal void OnClearRepoClick(object? sender, EventArgs e)
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+
+                bool ok = false;
+                string error = "";
+                try
+                {
+                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, "");
+                    ok = true;
+                }
+                catch (Exception ex)
+                {
+                    error = ex.Message;
+                }
+                // The field and the in-memory URL are cleared even if clearing the stored value
+                // failed.
+                txtRepo.Text = "";
+                hkf._currentDocRepoUrl = "";
+                hkk();
+                hkl();
+                hko(hkf._currentDocKey, false);
+                AuditService.Log("ClearDocRepoUrl", "DocKey=" + hkf._currentDocKey,
+                    ok ? "Cleared" : "Failed=" + error, ok);
+            }
+
+            internal void OnRefreshClick(object? sender, EventArgs e)
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                // This is the only reload here that passes true, while every other reload passes
+                // false.
+                hko(hkf._currentDocKey, true);
+            }
+
+            internal void OnExportWordClick(object? sender, EventArgs e)
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+
+                // With no repository URL set, a Word file is generated instead of exported. A
+                // value of only whitespace counts as empty.
+                if (string.IsNullOrEmpty(hkf._currentDocRepoUrl.Trim()))
+                {
+                    hkf.DocGenerateDocx(hkf._currentDocKey);
+                    return;
+                }
+                hkf.DocExportWord(hkf._currentDocKey);
+            }
+
+            internal void OnExportPdfClick(object? sender, EventArgs e)
+            {
+                if (!string.IsNullOrEmpty(hkf._currentDocKey))
+                {
+                    hkf.DocExportPdf(hkf._currentDocKey);
+                }
+            }
+
+            /// <summary>Validates the .docx named in the repository field against RFC 3647.</summary>
+            internal void OnValidateRfcClick(object? sender, EventArgs e)
+            {
+                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+
+                string path = txtRepo.Text.Trim();
+                // The field must name an existing local file ending in .docx, compared without
+                // regard to case. Anything else only shows the hint dialog.
+                if (!File.Exists(path) || !path.EndsWith(".docx", StringComparison.OrdinalIgnoreCase))
+                {
+                    AppDialog.Show(hkf,
+                        "Enter the local file path to a .docx document in the Repository field to validate it against RFC 3647.",
+                        "Validate RFC 3647",
+                        MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
+                        hkf._userSettings.DarkMode);
+                    return;
+                }
+
+                // The second argument is true only for the "cps_statement" document.
+                string result = DocValidateRfc3647(path, hkf._currentDocKey == "cps_statement");
+                AppDialog.Show(hkf, result, "RFC 3647 Validation",
+                    MessageBoxButtons.OK,
+                    result.StartsWith("✅") ? MessageBoxIcon.Information : MessageBoxIcon.Warning,
+                    MessageBoxDefaultButton.Button1,
+                    hkf._userSettings.DarkMode);
+            }
+
+            #endregion
+        }
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Lordalin.Models;
+using Lordalin.Services;
+
+namespace Lordalin
+{
+    public partial class MainForm
+    {
+        private sealed partial class qk
+        {
+            /// <summary>
+            /// Probes reachability and directory presence independently; a failure in one never
+            /// prevents the other, and each error string stays empty only when its check succeeded.
+            /// </summary>
+            internal (bool, string, bool, string) CheckServer()
+            {
+                bool pingOk = false; string pingErr = "";
+                bool adOk   = false; string adErr   = "";
+                try
+                {
+                    // Two-second ICMP timeout; a host that blocks ping reports a status name such
+                    // as TimedOut rather than throwing.
+                    var pr = new System.Net.NetworkInformation.Ping().Send(server, 2000);
+                    pingOk  = pr.Status == System.Net.NetworkInformation.IPStatus.Success;
+                    pingErr = pingOk ? "" : pr.Status.ToString();
+                }
+                catch (Exception e) { pingErr = e.Message; }
+                try
+                {
+                    using var root   = new System.DirectoryServices.DirectoryEntry("LDAP://RootDSE");
+                    var       dseVal = root.Properties["defaultNamingContext"].Value; string baseDn = (dseVal != null ? dseVal.ToString() : null) ?? "";
+                    using var dn     = new System.DirectoryServices.DirectoryEntry("LDAP://" + baseDn);
+                    // Directory computer objects are matched by short cn, so "srv01.corp.local" is
+                    // searched as "srv01".
+                    string    cn     = server.Contains('.') ? server.Substring(0, server.IndexOf('.')) : server;
+                    // Escapes LDAP filter metacharacters so a name like "a*b" cannot widen the
+                    // match; the backslash is replaced first so later escapes are not doubled.
+                    string    cnEsc  = cn.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+                    // SizeLimit 1 because only existence matters, not how many objects match.
+                    using var sr     = new System.DirectoryServices.DirectorySearcher(dn) { Filter = $"(&(objectClass=computer)(cn={cnEsc}))", SizeLimit = 1 };
+                    adOk  = sr.FindOne() != null;
+                    adErr = adOk ? "" : "Not found in AD";
+                }
+                catch (Exception e) { adErr = e.Message; }
+                return (pingOk, pingErr, adOk, adErr);
+            }
+
+            internal string DetectRole()
+            {
+                return LdapService.DetectServerRole(server);
+            }
+        }
+
+        private sealed class ql
+        {
+            public string ouPath;
+
+            public List<string> unresponsive;
+
+            public List<string> addedServers;
+
+            public MainForm.qk gul;
+
+            internal List<(string, string, string)> ScanForAdcsServers()
+            {
+                // An empty or null OU path is passed as null so the scan is not restricted to an
+                // OU.
+                var found = Services.LdapService.ScanForAdcsServers(
+                                       this.gul.gui.gjy.gcc.gbn,
+                                       unresponsive,
+                                       string.IsNullOrEmpty(ouPath) ? null : ouPath);
+                return found;
+            }
+
+            internal List<(string, string)> DetectAddedServerRoles()
+            {
+                var hits = new List<(string, string)>();
+                foreach (var s in addedServers)
+                    hits.Add((s, LdapService.DetectServerRole(s) ?? ""));
+                return hits;
+            }
+        }
+
+        private sealed class qm
+        {
+            public string msg;
+
+            public MainForm.lz guo;
+
+            internal void ShowStatus()
+            {
+                this.guo.fzg._statusLabel.Text = this.msg;
+            }
+        }
+
+        private sealed class qn
+        {
+            public string valCap;
+
+            public MainForm.nx guq;
+
+            internal void CopyValueToClipboard(object a, EventArgs b)
+            {
+                // Clipboard failures are swallowed so a busy clipboard does not surface an
+                // exception from the menu click.
+                try { this.guq.gjy.gcc.fzg.TryCopyToClipboard(this.valCap, false); } catch { }
+            }
+        }
+
+        private sealed class qo
+        {
+            public Regex rx;
+
+            /// <summary>
+            /// Matches the full name first, then the part before the first dot, so a pattern
+            /// written for "srv01" also matches "srv01.corp.local".
+            /// </summary>
+            internal bool MatchesComputerName((string ComputerName, string HighestCA, string HighestTarget) t)
+            {
+                if (this.rx.IsMatch(t.ComputerName))
+                    return true;
+                string shortName = t.ComputerName.Contains('.') ? t.ComputerName.Substring(0, t.ComputerName.IndexOf('.')) : t.ComputerName;
+                return this.rx.IsMatch(shortName);
+            }
+        }
+
+        private sealed class qp
+        {
+            public string cap;
+
+            internal List<AdDcCheckResult> CheckOnAllDcs()
+            {
+                return Lordalin.Services.LdapService.CheckComputerOnAllDCs(this.cap);
+            }
+        }
+
+        private sealed class qq
+        {
+            public string newDbType;
+
+            public string newConnStr;
+
+            internal string TestConnection()
+            {
+                return Services.AuditService.TestExternalConnection(this.newDbType, this.newConnStr);
+            }
+        }
+
+        private sealed class qs
+        {
+            public Progress<(int Copied, int Total)> prog;
+
+            public MainForm.qq guv;
+
+            internal (int Copied, string Error) MigrateDatabase()
+            {
+                return Services.AuditService.MigrateToExternalDb(this.guv.newDbType, this.guv.newConnStr, this.prog);
+            }
+        }
+    }
+}

@@ -1,0 +1,696 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Lordalin.Helpers;
+using Lordalin.Models;
+using Lordalin.Services;
+
+namespace Lordalin
+{
+    public partial class MainForm
+    {
+        // =====================================================================
+        // OVERVIEW TAB — Filter panel, results, controls
+        // =====================================================================
+
+        private void BuildOverviewTab()
+        {
+            // ---- RSAT status panel (top strip) ----
+            _pnlRsatStatus = new Panel
+            {
+                Dock = DockStyle.Top, Height = 36,
+                BackColor = Color.FromArgb(240, 245, 250), Visible = false,
+                BorderStyle = BorderStyle.None,
+                Padding = new Padding(10, 4, 10, 4)
+            };
+            // Draws a 2px blue rule along the top edge of the strip as the accent line; the panel
+            // itself has no border.
+            _pnlRsatStatus.Paint += (s, e) =>
+            {
+                e.Graphics.DrawLine(new Pen(Color.FromArgb(0, 120, 215), 2), 0, 0, _pnlRsatStatus.Width, 0);
+            };
+            var postLbl = new Label
+            {
+                Text = "Post‑Remediation Validation",
+                Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                ForeColor = Color.FromArgb(0, 90, 180),
+                AutoSize = false, Size = new Size(200, 28),
+                Location = new Point(10, 5),
+                TextAlign = ContentAlignment.MiddleLeft
+            };
+            var btnPost = new Button
+            {
+                Text = "Run Post‑Remediation Validation",
+                Size = new Size(220, 24),
+                Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+                BackColor = Color.FromArgb(0, 90, 180),
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat,
+                Cursor = Cursors.Hand,
+                Location = new Point(220, 6)
+            };
+            btnPost.FlatAppearance.BorderSize = 0;
+            btnPost.Click += BtnPostRemediationValidation_Click;
+            _pnlRsatStatus.Controls.Add(postLbl);
+            _pnlRsatStatus.Controls.Add(btnPost);
+
+            // The three buttons sit at fixed x positions (220, 450, 590) inside a 36px strip, and
+            // the inline spinner starts at 748, just past the export button's right edge (590 +
+            // 110 = 700) with a gap.
+            var btnRsat = new Button
+            {
+                Text = "Run RSAT Tools",
+                Size = new Size(130, 24),
+                Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+                BackColor = Color.FromArgb(0, 120, 215),
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat,
+                Cursor = Cursors.Hand,
+                Location = new Point(450, 6)
+            };
+            btnRsat.FlatAppearance.BorderSize = 0;
+            btnRsat.Click += BtnRsatTools_Click;
+            _pnlRsatStatus.Controls.Add(btnRsat);
+
+            var btnRsatExport = new Button
+            {
+                Text = "Export Results",
+                Size = new Size(110, 24),
+                Font = new Font("Segoe UI", 8f),
+                BackColor = Color.FromArgb(80, 80, 130),
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat,
+                Cursor = Cursors.Hand,
+                Location = new Point(590, 6)
+            };
+            btnRsatExport.FlatAppearance.BorderSize = 0;
+            // Wrapped in a lambda instead of being attached directly, so the handler is called
+            // with the button as sender.
+            btnRsatExport.Click += (s, e) => BtnExportRsat_Click(s, e);
+            _pnlRsatStatus.Controls.Add(btnRsatExport);
+
+            // Inline spinner shown immediately to the right of the RSAT button
+            _lblRsatSpinner = new Label
+            {
+                Text = "⏳  Running RSAT checks, please wait…",
+                Location = new Point(748, 6),
+                Size = new Size(430, 24),
+                Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
+                ForeColor = Color.FromArgb(0, 90, 160),
+                TextAlign = ContentAlignment.MiddleLeft,
+                Visible = false
+            };
+            _pnlRsatStatus.Controls.Add(_lblRsatSpinner);
+            // The timer is created stopped. The spinner label only animates while something else
+            // starts the timer; each 400ms tick advances the label's animation.
+            _rsatSpinnerTimer = new System.Windows.Forms.Timer { Interval = 400 };
+            _rsatSpinnerTimer.Tick += (_, __) => AnimateInlineSpinner(_lblRsatSpinner);
+
+            // Placed at y = -18, above the panel's client area, so the label is not visible inside
+            // the strip even though it is a child of it. Its text is still updated by the RSAT
+            // scan.
+            _lblRsatStatus = new Label
+            {
+                Text = "RSAT verification not yet run.",
+                Location = new Point(0, -18),
+                Size = new Size(1200, 18),
+                Font = new Font("Segoe UI", 8f),
+                ForeColor = Color.FromArgb(60, 70, 120),
+                TextAlign = ContentAlignment.MiddleLeft
+            };
+            _pnlRsatStatus.Controls.Add(_lblRsatStatus);
+
+            // ---- Environment charts strip ----
+            _chartEnvStrip = new Panel
+            {
+                Dock = DockStyle.Top,
+                Height = ChartStripHeight,
+                BackColor = Color.FromArgb(243, 246, 252),
+                Visible = false
+            };
+            // This handler is attached again further down, next to the card panel resize wiring,
+            // so every repaint of the chart strip runs ChartEnvStrip_Paint twice.
+            _chartEnvStrip.Paint += ChartEnvStrip_Paint;
+
+            // ---- OU filter context strip (below chart strip, above main panel) ----
+            _pnlOuContext = new Panel
+            {
+                Dock = DockStyle.Top,
+                Height = 34,
+                BackColor = Color.FromArgb(235, 245, 255),
+                Visible = false
+            };
+            _pnlOuContext.Paint += (s, e) =>
+            {
+                // A 4px solid bar down the left edge plus a 1px line along the bottom marks the OU
+                // filter context strip.
+                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(0, 110, 200)), 0, 0, 4, _pnlOuContext.Height);
+                e.Graphics.DrawLine(new Pen(Color.FromArgb(185, 210, 240)), 0, _pnlOuContext.Height - 1, _pnlOuContext.Width, _pnlOuContext.Height - 1);
+            };
+
+            // ------------------------------------------------------------------
+            // Severity summary strip — card style
+            // ------------------------------------------------------------------
+            _pnlOverviewSummary.Paint += (s, e) =>
+            {
+                // The summary strip is painted by hand rather than built from child controls. The
+                // counts come from the text of the hidden overview labels, so those labels must be
+                // updated before the strip is invalidated.
+                var g = e.Graphics;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                g.FillRectangle(new SolidBrush(Color.FromArgb(236, 240, 248)), 0, 0, _pnlOverviewSummary.Width, _pnlOverviewSummary.Height);
+                g.DrawLine(new Pen(Color.FromArgb(185, 195, 220)), 0, _pnlOverviewSummary.Height - 1, _pnlOverviewSummary.Width, _pnlOverviewSummary.Height - 1);
+                // x is the left margin. Legend swatches are laid out from it left to right, and
+                // each step is swatch (12) + text width + 14px spacing.
+                int x = 12;
+                var entries = TrustHealthChartRenderer.BuildEntriesFromSummary(
+                    _lblOverviewCritical.Text, _lblOverviewWarning.Text,
+                    _lblOverviewInfo.Text, _lblOverviewGood.Text,
+                    _lblOverviewNA.Text, _lblOverviewTotal.Text);
+                // Legend on the left
+                var thLabels = GetOverviewHealthLabels();
+                var legend = TrustHealthChartRenderer.GetLegendLabels(thLabels);
+                var fntSev2   = new Font("Segoe UI", 9f, FontStyle.Bold);
+                var fntLegend = new Font("Segoe UI", 8f);
+                var fntClear2 = new Font("Segoe UI", 8f, FontStyle.Underline);
+                int lx = x;
+                foreach (var (lbl, clr) in legend)
+                {
+                    // Example: a legend label 50px wide takes 12 + 50 + 14 = 76px before the next
+                    // swatch starts.
+                    int lw = 12 + (int)g.MeasureString(lbl, fntLegend).Width + 14;
+                    using var lbr = new SolidBrush(clr);
+                    g.FillRectangle(lbr, lx, 10, 12, 8);
+                    g.DrawString(lbl, fntLegend, new SolidBrush(Color.FromArgb(80, 80, 100)), lx + 14, 8);
+                    lx += lw;
+                }
+                // Clear filter on the right
+                if (lblClearSeverityFilter.Visible && !string.IsNullOrEmpty(lblClearSeverityFilter.Text))
+                {
+                    float cw = g.MeasureString(lblClearSeverityFilter.Text, fntClear2).Width;
+                    g.DrawString(lblClearSeverityFilter.Text, fntClear2, new SolidBrush(Color.FromArgb(0, 120, 215)),
+                        _pnlOverviewSummary.Width - cw - 12, 9);
+                }
+            };
+
+            var filterPanel = new Panel
+            {
+                Dock = DockStyle.Top, Height = 52,
+                BackColor = Color.FromArgb(248, 248, 252),
+                Padding = new Padding(10, 8, 10, 6)
+            };
+
+            // rx is the running x cursor for the filter row. After each control it advances by
+            // that control's width plus a 4–8px gap, so reordering controls means changing these
+            // increments.
+            int rx = 10, ry = 8;
+
+            filterPanel.Controls.Add(new Label { Text = "Server:", Location = new Point(rx, ry), Size = new Size(62, 22), Font = new Font("Segoe UI", 9f), TextAlign = ContentAlignment.MiddleLeft });
+            rx += 66;
+            _cboOverviewServer.Location = new Point(rx, ry); _cboOverviewServer.Size = new Size(150, 22);
+            _cboOverviewServer.SelectedIndexChanged += (s, e) => LoadOverviewEntries();
+            filterPanel.Controls.Add(_cboOverviewServer); rx += 158;
+
+            filterPanel.Controls.Add(new Label { Text = "Severity:", Location = new Point(rx, ry), Size = new Size(64, 22), Font = new Font("Segoe UI", 9f), TextAlign = ContentAlignment.MiddleLeft });
+            rx += 68;
+            _cboOverviewSeverity.Location = new Point(rx, ry); _cboOverviewSeverity.Size = new Size(120, 22);
+            _cboOverviewSeverity.DropDownStyle = ComboBoxStyle.DropDownList;
+            // The visible items are localised, but the filter value stored below is always the
+            // English severity key. Index 0 means "no filter" in both languages.
+            var sevItems = GetAppLang() == "fr"
+                ? new[] { "Tous", "Critique", "Avertissement", "Informationnel", "Bon", "Non vérifiable" }
+                : new[] { "All", "Critical", "Warning", "Informational", "Good", "NA" };
+            _cboOverviewSeverity.Items.AddRange(sevItems);
+            _cboOverviewSeverity.SelectedIndex = 0;
+            _cboOverviewSeverity.SelectedIndexChanged += (s, e) =>
+            {
+                int idx = _cboOverviewSeverity.SelectedIndex;
+                // An empty filter string means "show all". The dashboard tests for this with
+                // IsNullOrEmpty, not with the word "All".
+                if (idx == 0) _overviewSeverityFilter = "";
+                else
+                {
+                    // Maps French labels back to their English keys. English labels fall through
+                    // every comparison to "", so choosing an English severity other than "All"
+                    // clears the filter instead of applying it.
+                    string val = _cboOverviewSeverity.Items[idx]?.ToString() ?? "All";
+                    _overviewSeverityFilter =
+                        val == "Critique"          ? "Critical" :
+                        val == "Avertissement"     ? "Warning" :
+                        val == "Informationnel"    ? "Informational" :
+                        val == "Bon"               ? "Good" :
+                        val == "Non vérifiable"    ? "NA" : "";
+                }
+                // Repaint the summary strip before reloading, so the clear-filter text reflects
+                // the new selection.
+                _pnlOverviewSummary.Invalidate();
+                LoadOverviewEntries();
+            };
+            filterPanel.Controls.Add(_cboOverviewSeverity); rx += 128;
+
+            filterPanel.Controls.Add(new Label { Text = "Check:", Location = new Point(rx, ry), Size = new Size(52, 22), Font = new Font("Segoe UI", 9f), TextAlign = ContentAlignment.MiddleLeft });
+            rx += 56;
+            _cboOverviewCheck.Location = new Point(rx, ry); _cboOverviewCheck.Size = new Size(180, 22);
+            _cboOverviewCheck.SelectedIndexChanged += (s, e) => LoadOverviewEntries();
+            filterPanel.Controls.Add(_cboOverviewCheck); rx += 184;
+
+            var btnLoad = new Button { Text = Lang.T("Load"), Location = new Point(rx, ry), Size = new Size(72, 22), Font = new Font("Segoe UI", 8.5f), BackColor = Color.FromArgb(60, 100, 180), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnLoad.FlatAppearance.BorderSize = 0;
+            btnLoad.Click += (s, e) => LoadOverviewEntries();
+            filterPanel.Controls.Add(btnLoad); rx += 80;
+            _btnClearOverview = new Button { Text = Lang.T("Clear"), Location = new Point(rx, ry), Size = new Size(72, 22), Font = new Font("Segoe UI", 8.5f), BackColor = Color.FromArgb(150, 150, 150), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            _btnClearOverview.FlatAppearance.BorderSize = 0;
+            _btnClearOverview.Click += (s, e) => ClearOverviewFilters();
+            filterPanel.Controls.Add(_btnClearOverview); rx += 80;
+            var btnExport = new Button { Text = Lang.T("Export…"), Location = new Point(rx, ry), Size = new Size(80, 22), Font = new Font("Segoe UI", 8.5f), BackColor = Color.FromArgb(120, 80, 160), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnExport.FlatAppearance.BorderSize = 0;
+            btnExport.Click += (s, e) => ExportOverviewResults();
+            filterPanel.Controls.Add(btnExport);
+            rx += 88;
+            // Anchored bottom-right, but its final position is set by UpdateStatus on every
+            // resize, not by the initial rx.
+            _btnShowAccepted = new Button
+            {
+                Text = Lang.T("Show Accepted Risks"),
+                Location = new Point(rx, ry),
+                Size = new Size(160, 22),
+                Font = new Font("Segoe UI", 8.5f),
+                BackColor = Color.FromArgb(80, 40, 130),
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat,
+                Cursor = Cursors.Hand,
+                Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right,
+            };
+            _btnShowAccepted.FlatAppearance.BorderSize = 0;
+            _btnShowAccepted.Click += BtnShowAcceptedRisks_Click;
+            filterPanel.Controls.Add(_btnShowAccepted);
+
+            // The summary strip is a child of the filter panel, so it is hidden and shown together
+            // with it.
+            filterPanel.Controls.Add(_pnlOverviewSummary);
+            // Reposition on any resize — capture panel via lambda (UpdateStatus is static)
+            void RepositionRight()
+            {
+                // UpdateStatus is static and cannot see the locals, so this local function
+                // captures the panel and buttons and forwards them on each resize.
+                UpdateStatus(filterPanel, btnLoad, btnExport, _btnShowAccepted);
+            }
+            // Reposition whenever the panel or either right-side button changes size, so localised
+            // button text that changes width still lines up.
+            filterPanel.Resize       += (s, e) => RepositionRight();
+            btnExport.Resize         += (s, e) => RepositionRight();
+            _btnShowAccepted.Resize  += (s, e) => RepositionRight();
+
+            // The filter panel starts hidden; something else must show it when the overview tab
+            // becomes active.
+            filterPanel.Visible = false;
+
+            // ---- Server cards panel ----
+            pnlOverviewCards = new Panel
+            {
+                Dock = DockStyle.Fill,
+                AutoScroll = true,
+                BackColor = Color.FromArgb(245, 247, 252),
+                Padding = new Padding(8)
+            };
+
+            // ---- DataGridView (hidden — source data only) ----
+            var bs = new BindingSource();
+            // The grid is bound to the live entry list. It stays hidden and only serves as a data
+            // source; the visible view is the card panel.
+            bs.DataSource = _overviewEntries;
+            overviewGrid = new DataGridView
+            {
+                Dock = DockStyle.Fill,
+                AutoGenerateColumns = true,
+                DataSource = bs,
+                ReadOnly = true,
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                AllowUserToOrderColumns = true,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                MultiSelect = false,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None,
+                RowHeadersVisible = false,
+                BackgroundColor = Color.FromArgb(245, 247, 252),
+                GridColor = Color.FromArgb(210, 215, 230),
+                BorderStyle = BorderStyle.None,
+                CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal,
+                ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
+                ColumnHeadersHeight = 32,
+                RowTemplate = { Height = 26, Resizable = DataGridViewTriState.False },
+                ColumnHeadersDefaultCellStyle = { BackColor = Color.FromArgb(20, 30, 60), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Alignment = DataGridViewContentAlignment.MiddleLeft },
+                DefaultCellStyle = { Font = new Font("Segoe UI", 9f), SelectionBackColor = Color.FromArgb(100, 140, 220), SelectionForeColor = Color.White, Alignment = DataGridViewContentAlignment.MiddleLeft },
+                AllowUserToResizeColumns = false,
+                AllowUserToResizeRows = false,
+                Visible = false
+            };
+
+            // Update card panel width and group header stretch on resize
+            _chartEnvStrip.Paint += ChartEnvStrip_Paint;
+            // Every size change rebuilds all cards when there are entries. Widths and wrapped text
+            // heights are measured at build time, so a resize needs a full rebuild.
+            pnlOverviewCards.SizeChanged += (s, e) => { if (_overviewEntries.Count > 0) RefreshDashboard(); };
+            pnlOverviewCards.Resize += (s, e) =>
+            {
+                // Group headers are stretched to at least 400px even when the panel is narrower,
+                // so they never collapse on a small window.
+                int cw = Math.Max(400, pnlOverviewCards.ClientSize.Width);
+                // Stretch group header label to fill available width
+                foreach (Control c in pnlOverviewCards.Controls)
+                {
+                    // Only panels tagged with the string "groupheader" are stretched. Server
+                    // headers use the tag "server-card" and are not touched here.
+                    if (c is Panel p && p.Tag is string && (string)p.Tag == "groupheader")
+                        p.Width = cw;
+                }
+            };
+
+            // Filter panel SizeChanged wired in BuildUI callback or separately
+            this.Controls.Add(pnlOverviewCards);
+            // WinForms docks controls in reverse z-order, and the last one added is docked first.
+            // Adding the Top-docked filter panel last lets it claim the top edge before the Fill
+            // controls size themselves.
+            this.Controls.Add(overviewGrid); // add before fil so fil (Top) is processed first
+            this.Controls.Add(filterPanel);
+        }
+
+        // ------------------------------------------------------------------
+        // Helper: stack visible strips correctly.
+        // All strips are Dock=Top Control objects added to the form.
+        // The undock order matters: higher z-order = closer to top.
+        // Strips added later in BuildUI are higher in z-order (further down).
+        // We use this.Controls.SetChildIndex to control visual order explicitly.
+        // ------------------------------------------------------------------
+        private void RebuildOverviewDock()
+        {
+            // Visibility is captured first because only visible strips are removed and re-added. A
+            // hidden strip keeps its current place in the control list.
+            bool envVisible  = _chartEnvStrip.Visible;
+            bool ouVisible   = _pnlOuContext.Visible;
+            bool rsatVisible = _pnlRsatStatus.Visible;
+
+            // Undock all strips
+            if (envVisible) this.Controls.Remove(_chartEnvStrip);
+            // Removing the strips and adding them again resets their z-order, and that order
+            // decides the top-to-bottom stacking.
+            if (ouVisible)  this.Controls.Remove(_pnlOuContext);
+            if (rsatVisible) this.Controls.Remove(_pnlRsatStatus);
+
+            // Re-add in reverse visual order (last added is topmost)
+            // Visual top→bottom: RSAT (y=0), OU (y=36), Charts (y=36+34)
+            if (rsatVisible) this.Controls.Add(_pnlRsatStatus);
+            // Re-added RSAT first, then OU, then charts. Each Add puts the control at the end of
+            // the collection.
+            if (ouVisible)   this.Controls.Add(_pnlOuContext);
+            if (envVisible)  this.Controls.Add(_chartEnvStrip);
+
+            // Clear all Dock=Top modes so they restack cleanly
+            foreach (Control c in this.Controls)
+            {
+                // Every Top-docked control on the form is undocked, not only these three strips.
+                // RestoreFillDocks and the three assignments below must restore any other Top dock
+                // that is needed.
+                if (c.Dock == DockStyle.Top) c.Dock = DockStyle.None;
+            }
+
+            // Re-apply Dock=Top in reverse stacking order:
+            // Set the LAST strip processed first, so it gets the bottom position.
+            // In WinForms Dock.Top processing order: controls at the END of
+            // _controlList are undocked LAST, so they end up closest to the
+            // top of the form. We want RSAT at y=0, OU below, charts below OU.
+            // So we must set d on the bottom-most element FIRST, then ascend.
+            // The element with Dock=Top that is processed first goes to y=0.
+            // We process: match/tabControl first, then windows/overview, then
+            // env charts, then OU, then RSAT LAST (so it ends up at y=0).
+
+            // Step 1: match/tabControl + Windows/overview
+            RestoreFillDocks();
+
+            // Step 2: env charts
+            if (envVisible) _chartEnvStrip.Dock  = DockStyle.Top;
+            // Step 3: OU context
+            if (ouVisible)  _pnlOuContext.Dock   = DockStyle.Top;
+            // Step 4: RSAT LAST so it lands at y=0
+            if (rsatVisible) _pnlRsatStatus.Dock = DockStyle.Top;
+        }
+
+        // ------------------------------------------------------------------
+        // PopulateFilters
+        // ------------------------------------------------------------------
+        private void PopulateFilters()
+        {
+            // Server list comes from OverviewFetchController — no hardcoded servers
+            _cboOverviewServer.Items.Clear();
+            // "All" is always at index 0. ClearOverviewFilters and the loaders rely on index 0
+            // meaning "no server filter".
+            _cboOverviewServer.Items.Add("All");
+            var allServers = _overviewFetchController.GetAvailableServers();
+            _cboOverviewServer.Items.AddRange(allServers.ToArray());
+            // Setting SelectedIndex fires SelectedIndexChanged, which reloads the overview entries
+            // once.
+            _cboOverviewServer.SelectedIndex = 0;
+        }
+
+        // ------------------------------------------------------------------
+        // ClearOverviewFilters
+        // ------------------------------------------------------------------
+        private void ClearOverviewFilters()
+        {
+            // Each of these three assignments can fire its own SelectedIndexChanged reload, and
+            // the explicit call below adds one more, so a clear can reload up to four times.
+            _cboOverviewServer.SelectedIndex = 0;
+            _cboOverviewSeverity.SelectedIndex = 0;
+            // Index 0 assumes the check combo already holds at least one item; an empty combo
+            // would throw here.
+            _cboOverviewCheck.SelectedIndex = 0;
+            LoadOverviewEntries();
+        }
+
+        // ------------------------------------------------------------------
+        // ExportOverviewResults
+        // ------------------------------------------------------------------
+        private async void ExportOverviewResults()
+        {
+            // Stops before the folder dialog appears when there is nothing to export.
+            if (_overviewEntries.Count == 0)
+            {
+                MessageBox.Show("No entries to export.", "Export",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            // Ask user for a destination folder
+            using var folderBrowser = new FolderBrowserDialog
+            {
+                Description = string.Format(Lang.T("Select a folder (each server gets its own file): ")),
+                ShowNewFolderButton = true
+            };
+
+            if (folderBrowser.ShowDialog() != DialogResult.OK) return;
+
+            string folderPath = folderBrowser.SelectedPath;
+            string ts = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+
+            string label = "Overview";
+            // Strips any characters that are not allowed in file names from the label. "Overview"
+            // has none, so it passes through unchanged.
+            string safeLabel = string.Concat(label.Split(Path.GetInvalidFileNameChars()));
+            // Counts one field per detail entry, plus one more when a recommendation is present.
+            // Example: 3 details and a recommendation give 4.
+            int totalFields = _overviewEntries.Sum(e => (e.Details?.Count ?? 0) + (string.IsNullOrWhiteSpace(e.Recommendation) ? 0 : 1));
+            var findings = PkiRiskFinding.FromOverviewEntries(_overviewEntries);
+            int totalChecks = findings.Count;
+            int totalGood = findings.Count(e => e.Severity == "Good");
+            // NA findings are left out of the score denominator. Example: 8 Good out of 10 non-NA
+            // findings gives 800 / 10 = 80%.
+            int totalScore = findings.Count(e => e.Severity != "NA");
+            // Each Good finding is worth 100 points, so dividing by the count of scored findings
+            // gives a percentage directly.
+            int totalPoints = findings.Sum(e => e.Severity == "Good" ? 100 : 0);
+            int pct = totalScore > 0 ? (int)Math.Round((double)totalPoints / totalScore) : 0;
+
+            List<string> labelCount = new List<string>();
+
+            // Modal progress dialog + blocking work in one call — no race condition
+            try
+            {
+                // The progress dialog and the export run as one awaited call. A false result is
+                // treated as a timeout, and the export then stops without opening the folder or
+                // showing a summary.
+                bool ok = await MainForm.RunWithModalProgressAsync(
+                    $"Exporting {safeLabel}…", this.Icon, this,
+                    async reportProg =>
+                    {
+                    // labelCount is replaced inside the callback, so the summary below reads the
+                    // list that this export actually filled in.
+                    labelCount = new List<string> { "Overview" };
+                    var dataSets = new Dictionary<string, IEnumerable<object>>
+                    {
+                        ["Overview"] = _overviewEntries,
+                    };
+                    var filteredcount = new Dictionary<string, int> { ["Overview"] = _overviewEntries.Count };
+                        await ExportManager.ExportAllDataAsync(
+                            labelCount, filteredcount, dataSets, folderPath,
+                            progress: msg => reportProg(msg));
+                    });
+                if (!ok) return;  // timeout
+
+                // Opens the destination folder in the shell once the export has finished.
+                Process.Start(new ProcessStartInfo { FileName = folderPath, UseShellExecute = true });
+
+                // A "spare" entry stands for an empty sheet. The summary counts those entries
+                // separately from the exported checks.
+                var spareSheet = labelCount.Count(x => x == "spare");
+
+                MessageBox.Show(
+                    $"Overview exported.\n\n" +
+                    $"Checks exported: {labelCount.Count(x => x != "spare")}\n" +
+                    $"Empty sheets: {spareSheet} (no data collected)\n" +
+                    $"Total data fields: {totalFields:N0}\n" +
+                    $"Trust Score: {pct}% ({totalGood} Good / {totalChecks} Good+Critical+Warning)",
+                    "Export OK",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+            }
+            catch (Exception ex)
+            {
+                // The full exception goes to the log file, and the user only sees its message.
+                FileLogger.Log($"ExportOverview ERROR: {ex}");
+                MessageBox.Show($"Export error: {ex.Message}", "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        // ------------------------------------------------------------------
+        // LoadRsatToolsAsync — RSAT tool inventory for one server
+        // ------------------------------------------------------------------
+        private async Task LoadRsatToolsAsync(string serverName)
+        {
+            // The list stays inside BeginUpdate from here on; every return path below has to call
+            // EndUpdate.
+            _lblRsatStatus.Text = "Scanning " + serverName + " for RSAT tools…";
+            _lblRsatStatus.ForeColor = Color.FromArgb(100, 100, 120);
+            _lvRsat.BeginUpdate();
+            _lvRsat.Items.Clear();
+            _lvRsat.Groups.Clear();
+
+            // Offline collection data is used when available
+            var offline = GetOfflineCollectionData(serverName);
+            // Saved collection data takes priority over a live scan. If it exists, the share is
+            // never touched, even when that collection has no RSAT entries.
+            if (offline != null)
+            {
+                string collectedAt = string.IsNullOrEmpty(offline.CollectedAt) ? "unknown" : offline.CollectedAt;
+                if (offline.RsatToolEntries.Count == 0)
+                {
+                    _lvRsat.EndUpdate();
+                    _lblRsatStatus.Text = "No RSAT tool inventory in this offline collection (last collected: " + collectedAt + "). Re-run the collector to capture this data.";
+                    _lblRsatStatus.ForeColor = Color.FromArgb(140, 100, 20);
+                    // Yield keeps the method truly asynchronous on this path as well, so callers
+                    // always see an await take place.
+                    await Task.Yield();
+                    return;
+                }
+
+                // Sorting by category before grouping puts the groups in alphabetical order, with
+                // tools sorted by name inside each group.
+                var offlineGroups = offline.RsatToolEntries
+                    .OrderBy(e => e.Category).ThenBy(e => e.Name)
+                    .GroupBy(e => e.Category);
+                int installedCount = offline.RsatToolEntries.Count(e => e.Installed);
+                int totalCount = offline.RsatToolEntries.Count;
+                foreach (var grp in offlineGroups)
+                {
+                    var lvGroup = new ListViewGroup(grp.Key, grp.Key);
+                    _lvRsat.Groups.Add(lvGroup);
+                    foreach (var entry in grp)
+                    {
+                        var item = new ListViewItem(entry.Name) { Group = lvGroup };
+                        item.SubItems.Add(entry.Category);
+                        item.SubItems.Add(entry.Installed ? "Installed" : "Not found");
+                        // The path column is left blank for collected entries, because the saved
+                        // data carries no file path.
+                        item.SubItems.Add("");
+                        if (entry.Installed)
+                        {
+                            item.ForeColor = Color.FromArgb(10, 100, 10);
+                            item.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                        }
+                        else
+                        {
+                            item.ForeColor = Color.FromArgb(170, 175, 185);
+                        }
+                        _lvRsat.Items.Add(item);
+                    }
+                }
+                _lvRsat.EndUpdate();
+                _lblRsatStatus.Text = $"{installedCount} of {totalCount} RSAT tools installed on {serverName} " + $"(offline collection — last collected: {collectedAt}).";
+                // The status text is green when at least one tool is installed and amber when none
+                // are.
+                _lblRsatStatus.ForeColor = installedCount > 0 ? Color.FromArgb(10, 100, 10) : Color.FromArgb(140, 100, 20);
+                await Task.Yield();
+                return;
+            }
+
+            // Live scan — local Windows folder or the remote admin share
+            bool isLocal = serverName.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+                || serverName == "." || serverName == "localhost" || serverName == "127.0.0.1";
+            string sysRoot = isLocal
+                ? Environment.GetFolderPath(Environment.SpecialFolder.Windows)
+                : "\\\\" + serverName + "\\C$\\Windows";
+            var defs = GetRsatToolDefinitions();
+            var results = new List<(string Name, string Category, string Path, bool Found)>();
+            // The file probing runs on a worker thread so slow network shares do not freeze the
+            // UI. The list view is only touched again after the await, back on the UI thread.
+            await Task.Run(() => ScanRsatTools(sysRoot, defs, results));
+
+            var liveGroups = results
+                .OrderBy(r => r.Category).ThenBy(r => r.Name)
+                .GroupBy(r => r.Category);
+            int foundCount = results.Count(r => r.Found);
+            foreach (var grp in liveGroups)
+            {
+                var lvGroup = new ListViewGroup(grp.Key, grp.Key);
+                _lvRsat.Groups.Add(lvGroup);
+                foreach (var (name, category, path, found) in grp)
+                {
+                    var item = new ListViewItem(name) { Group = lvGroup };
+                    item.SubItems.Add(category);
+                    item.SubItems.Add(found ? "Installed" : "Not found");
+                    // Only the file name of the detected tool is shown, not its full path.
+                    item.SubItems.Add(found ? Path.GetFileName(path) : "");
+                    if (found)
+                    {
+                        item.ForeColor = Color.FromArgb(10, 100, 10);
+                        item.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                    }
+                    else
+                    {
+                        item.ForeColor = Color.FromArgb(170, 175, 185);
+                    }
+                    _lvRsat.Items.Add(item);
+                }
+            }
+            _lvRsat.EndUpdate();
+
+            // A scan that finds nothing cannot tell "not installed" apart from "share
+            // unreachable", so the message names the C$ requirement.
+            if (foundCount == 0)
+            {
+                _lblRsatStatus.Text = "No RSAT tools detected on " + serverName + ". Admin share access (C$) is required.";
+                _lblRsatStatus.ForeColor = Color.FromArgb(140, 100, 20);
+            }
+            else
+            {
+                _lblRsatStatus.Text = $"{foundCount} of {results.Count} RSAT tools found on {serverName}.";
+                _lblRsatStatus.ForeColor = Color.FromArgb(10, 100, 10);
+            }
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Lordalin.Helpers;
+using Lordalin.Services;
+using System;
+using System.Drawing.Text;
+using System.Windows.Forms;
+
+namespace Lordalin
+{
+    public partial class MainForm
+    {
+        private sealed class AcceptRiskScope
+        {
+            public PkiRiskFinding capturedFinding;
+            public jx owner;
+
+            public AcceptRiskScope() { }
+            /// <summary>
+            /// Accepts the finding captured when the button was made, not the current selection.
+            /// </summary>
+            internal void OnAcceptClick(System.Object sender, System.EventArgs e)
+            {
+                owner.fsl.foj.assessment.ffp.AcceptOverviewRisk(capturedFinding);
+            }
+        }
+    }
+}
