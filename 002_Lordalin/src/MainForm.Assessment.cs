@@ -14,6 +14,14 @@ namespace Lordalin
     {
         private sealed partial class hf
         {
+            public MainForm ffp = null!;
+            public Panel? activeNavBtn;
+            public Dictionary<string, Panel> detailPanels = new(StringComparer.Ordinal);
+            public bool _otherExpanded;
+            public List<Panel> _otherSubBtns = new();
+            public Label btnOtherLbl = null!;
+            public Action? fgp;
+
             internal System.Windows.Forms.Button MakeToolbarButton(string label, int w)
             {
                 var btn = new System.Windows.Forms.Button

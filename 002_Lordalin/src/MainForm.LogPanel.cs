@@ -25,7 +25,7 @@ namespace Lordalin
                 // Header-row and row-header clicks report negative indices and are ignored.
                 if (e.ColumnIndex < 0 || e.RowIndex < 0) return;
 
-                var clickedRow = foj.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
+                var clickedRow = outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
                 int findingRow = -1;
                 int detailRow  = -1;
 
@@ -35,33 +35,33 @@ namespace Lordalin
                 if (clickedRow.Tag is PkiRiskFinding)
                 {
                     findingRow = e.RowIndex;
-                    if (e.RowIndex + 1 < foj.fin.ffp._dgvOverviewFindings.Rows.Count &&
-                        foj.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex + 1].Tag is string)
+                    if (e.RowIndex + 1 < outer.fin.ffp._dgvOverviewFindings.Rows.Count &&
+                        outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex + 1].Tag is string)
                         detailRow = e.RowIndex + 1;
                 }
                 else if (clickedRow.Tag is string)
                 {
                     detailRow = e.RowIndex;
                     if (e.RowIndex - 1 >= 0 &&
-                        foj.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex - 1].Tag is PkiRiskFinding)
+                        outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex - 1].Tag is PkiRiskFinding)
                         findingRow = e.RowIndex - 1;
                 }
 
                 // Both rows of a pair are selected together so they highlight as one unit.
                 if (findingRow >= 0 || detailRow >= 0)
                 {
-                    foj.fin.ffp._dgvOverviewFindings.ClearSelection();
+                    outer.fin.ffp._dgvOverviewFindings.ClearSelection();
                     if (findingRow >= 0)
-                        foj.fin.ffp._dgvOverviewFindings.Rows[findingRow].Selected = true;
+                        outer.fin.ffp._dgvOverviewFindings.Rows[findingRow].Selected = true;
                     if (detailRow >= 0)
-                        foj.fin.ffp._dgvOverviewFindings.Rows[detailRow].Selected = true;
+                        outer.fin.ffp._dgvOverviewFindings.Rows[detailRow].Selected = true;
                 }
 
                 if (detailRow >= 0)
                 {
                     // A finding's detail row toggles between collapsed (28 px, first line only)
                     // and expanded to fit its full text.
-                    var dr = foj.fin.ffp._dgvOverviewFindings.Rows[detailRow];
+                    var dr = outer.fin.ffp._dgvOverviewFindings.Rows[detailRow];
                     if (dr.Height > 28)
                     {
                         dr.Height = 28;
@@ -72,7 +72,7 @@ namespace Lordalin
                         // Wraps at the grid's client width less 20 px, but never narrower than
                         // 300, so a very narrow grid still gives a finite height; e.g. a 900 px
                         // grid measures at 880.
-                        int desiredWidth = Math.Max(300, foj.fin.ffp._dgvOverviewFindings.ClientSize.Width - 20);
+                        int desiredWidth = Math.Max(300, outer.fin.ffp._dgvOverviewFindings.ClientSize.Width - 20);
                         Size measured = TextRenderer.MeasureText(detailTag, ovDetailFont,
                             new Size(desiredWidth, int.MaxValue),
                             TextFormatFlags.WordBreak);
@@ -85,7 +85,7 @@ namespace Lordalin
 
                 // Reference links open only when the click is on the finding row's own reference
                 // cell, not on its detail row.
-                if (clickedRow.Tag is PkiRiskFinding && foj.fin.ffp._dgvOverviewFindings.Columns[e.ColumnIndex].Name == "OvRef")
+                if (clickedRow.Tag is PkiRiskFinding && outer.fin.ffp._dgvOverviewFindings.Columns[e.ColumnIndex].Name == "OvRef")
                 {
                     string refText = clickedRow.Cells["OvRef"].Value?.ToString() ?? "";
                     if (string.IsNullOrEmpty(refText)) return;
@@ -94,7 +94,7 @@ namespace Lordalin
                     {
                         // Links not on the approved list are opened only after the user confirms.
                         // Declining skips that link and moves on to the next one.
-                        if (!foj.fin.ffp._settings.IsApprovedReference(url))
+                        if (!outer.fin.ffp._settings.IsApprovedReference(url))
                         {
                             if (MessageBox.Show(
                                 $"This reference is not in the approved references list.\n\n{url}\n\nThe information provided in this link needs verification prior to acceptance.\n\nOpen this link?",
@@ -112,14 +112,14 @@ namespace Lordalin
             internal void foy(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Right) return;
-                var hit = foj.fin.ffp._dgvOverviewFindings.HitTest(e.X, e.Y);
+                var hit = outer.fin.ffp._dgvOverviewFindings.HitTest(e.X, e.Y);
                 // The hit position is stored for the context menu that opens next; negative values
                 // mean the click landed outside any cell.
                 ctxOvRow = hit.RowIndex; ctxOvCol = hit.ColumnIndex;
                 if (ctxOvRow >= 0)
                 {
-                    foj.fin.ffp._dgvOverviewFindings.ClearSelection();
-                    foj.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow].Selected = true;
+                    outer.fin.ffp._dgvOverviewFindings.ClearSelection();
+                    outer.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow].Selected = true;
                 }
             }
 
@@ -128,26 +128,26 @@ namespace Lordalin
                 var rt = new MainForm.jx();
                 rt.fsl = this;
                 ctxOv.Items.Clear();
-                if (ctxOvRow < 0 || ctxOvRow >= foj.fin.ffp._dgvOverviewFindings.Rows.Count)
+                if (ctxOvRow < 0 || ctxOvRow >= outer.fin.ffp._dgvOverviewFindings.Rows.Count)
                 {
                     ctxOv.Items.Add("(no row selected)").Enabled = false;
                     return;
                 }
-                rt.row = foj.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow];
+                rt.row = outer.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow];
                 // A right-click on a detail row is redirected to its finding row above it, so the
                 // menu acts on the finding.
                 if (rt.row.Tag is string && ctxOvRow > 0 &&
-                    foj.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow - 1].Tag is PkiRiskFinding)
+                    outer.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow - 1].Tag is PkiRiskFinding)
                 {
                     ctxOvRow--;
-                    rt.row = foj.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow];
+                    rt.row = outer.fin.ffp._dgvOverviewFindings.Rows[ctxOvRow];
                 }
                 // A detail row with no finding above it gets no menu at all.
                 if (rt.row.Tag is string) { e.Cancel = true; return; }
 
-                if (ctxOvCol >= 0 && ctxOvCol < foj.fin.ffp._dgvOverviewFindings.Columns.Count)
+                if (ctxOvCol >= 0 && ctxOvCol < outer.fin.ffp._dgvOverviewFindings.Columns.Count)
                 {
-                    var col  = foj.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol];
+                    var col  = outer.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol];
                     bool isRef = col.Name == "OvRef";
                     var ki = new MainForm.ki();
                     ki.fwf = rt;
@@ -167,7 +167,7 @@ namespace Lordalin
                 miRow.Click += rt.fsm;
                 ctxOv.Items.Add(miRow);
 
-                if (ctxOvCol >= 0 && foj.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol].Name == "OvRef")
+                if (ctxOvCol >= 0 && outer.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol].Name == "OvRef")
                 {
                     var step = new MainForm.kt();
                     step.fxk = rt;
@@ -180,22 +180,22 @@ namespace Lordalin
                         // plus one that copies them all.
                         if (step.refUrls.Length == 1)
                         {
-                            var stn = new MainForm.lk();
-                            stn.fyc = step;
-                            stn.singleUrl = stn.fyc.refUrls[0];
-                            string provider = PkiRiskFinding.RefProvider(stn.singleUrl);
+                            var stn = new MainForm.CopyValueScope();
+                            stn.owner = step;
+                            stn.text = stn.owner.refUrls[0];
+                            string provider = PkiRiskFinding.RefProvider(stn.text);
                             var mi = new ToolStripMenuItem($"Copy reference link ({provider})");
-                            mi.Click += stn.fyd;
+                            mi.Click += stn.OnCopyClick;
                             ctxOv.Items.Add(mi);
                         }
                         else
                         {
                             foreach (var url in step.refUrls)
                             {
-                                var stn = new MainForm.hh(); stn.fip = step; stn.uu = url;
-                                string provider = PkiRiskFinding.RefProvider(stn.uu);
+                                var stn = new MainForm.CopyValueScope(); stn.owner = step; stn.text = url;
+                                string provider = PkiRiskFinding.RefProvider(stn.text);
                                 var mi = new ToolStripMenuItem($"Copy {provider} link");
-                                mi.Click += stn.fiq;
+                                mi.Click += stn.OnCopyClick;
                                 ctxOv.Items.Add(mi);
                             }
                             ctxOv.Items.Add(new ToolStripSeparator());
@@ -215,18 +215,18 @@ namespace Lordalin
                      finding.Severity == "Informational"))
                 {
                     var stn = new MainForm.hq();
-                    stn.fjh = rt;
+                    stn.owner = rt;
                     // The key is lower-cased so acceptance matches regardless of the casing of
                     // server or check names.
                     string riskKey = $"OV|{finding.Server.ToLowerInvariant()}|{finding.CheckName.ToLowerInvariant()}";
-                    bool alreadyAccepted = foj.fin.ffp._acceptedRisks.ContainsKey(riskKey);
+                    bool alreadyAccepted = outer.fin.ffp._acceptedRisks.ContainsKey(riskKey);
                     // The item is still shown but disabled when the risk is already accepted or
                     // the license has expired.
-                    bool canAccept = !alreadyAccepted && foj.fin.ffp._licenseStatus != AppSettings.LicenseStatus.Expired;
+                    bool canAccept = !alreadyAccepted && outer.fin.ffp._licenseStatus != AppSettings.LicenseStatus.Expired;
                     ctxOv.Items.Add(new ToolStripSeparator());
                     var acceptItem = new ToolStripMenuItem("🛡  Accept Risk…") { Enabled = canAccept };
                     stn.capturedFinding = finding;
-                    acceptItem.Click += stn.fji;
+                    acceptItem.Click += stn.OnAcceptClick;
                     ctxOv.Items.Add(acceptItem);
                 }
             }
@@ -234,7 +234,7 @@ namespace Lordalin
             internal void fpa(object? sender, DataGridViewCellPaintingEventArgs e)
             {
                 if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
-                var row = foj.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
+                var row = outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
                 // Only detail rows are custom painted. The cell background is filled here and the
                 // text is drawn once per row in post-paint.
                 if (row.Tag is not string) return;
@@ -246,12 +246,12 @@ namespace Lordalin
             internal void fpb(object? sender, DataGridViewRowPostPaintEventArgs e)
             {
                 if (e.RowIndex < 0) return;
-                var row = foj.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
+                var row = outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
                 if (row.Tag is not string tag) return;
 
                 // Selection is read from SelectedRows, the same state the cell painter gets from
                 // row.Selected, so text and background colours match.
-                bool isSelected = foj.fin.ffp._dgvOverviewFindings.SelectedRows.Cast<DataGridViewRow>()
+                bool isSelected = outer.fin.ffp._dgvOverviewFindings.SelectedRows.Cast<DataGridViewRow>()
                     .Any(r => r.Index == e.RowIndex);
                 var rb  = e.RowBounds;
                 var rx  = rb.X;
@@ -321,15 +321,70 @@ namespace Lordalin
             {
                 // Skipped while the overlay has no size, for example while minimized, to avoid
                 // placing controls at negative offsets.
-                if (foj.fin.ffp._pnlAssessOverlay.Width <= 0 || foj.fin.ffp._pnlAssessOverlay.Height <= 0) return;
-                int cx = foj.fin.ffp._pnlAssessOverlay.Width  / 2;
-                int cy = foj.fin.ffp._pnlAssessOverlay.Height / 2;
+                if (outer.fin.ffp._pnlAssessOverlay.Width <= 0 || outer.fin.ffp._pnlAssessOverlay.Height <= 0) return;
+                int cx = outer.fin.ffp._pnlAssessOverlay.Width  / 2;
+                int cy = outer.fin.ffp._pnlAssessOverlay.Height / 2;
                 ovLockLbl.Location = new System.Drawing.Point(
                     cx - ovLockLbl.Width  / 2,
                     cy - ovLockLbl.Height / 2 - 14);
-                foj.fin.ffp._lblAssessSpinner.Location = new System.Drawing.Point(
-                    cx - foj.fin.ffp._lblAssessSpinner.Width / 2,
+                outer.fin.ffp._lblAssessSpinner.Location = new System.Drawing.Point(
+                    cx - outer.fin.ffp._lblAssessSpinner.Width / 2,
                     ovLockLbl.Bottom + 12);
+            }
+        }
+
+        /// <summary>
+        /// Assessment-tab closure: the parent link from the findings grid closures to the
+        /// assessment page state.
+        /// </summary>
+        private sealed partial class hg
+        {
+            public hf fin = null!;
+        }
+
+        /// <summary>
+        /// Row captured when the findings-grid context menu opens.
+        /// </summary>
+        private sealed partial class jx
+        {
+            public jb fsl = null!;
+            public DataGridViewRow row = null!;
+
+            internal void fsm(object? sender, EventArgs e)
+            {
+                // Copies every visible cell of the row, tab-separated, as displayed.
+                var cells = row.Cells.Cast<DataGridViewCell>()
+                    .Where(c => c.Visible)
+                    .Select(c => c.FormattedValue?.ToString() ?? c.Value?.ToString() ?? "");
+                fsl.outer.fin.ffp.TryCopyToClipboard(string.Join("\t", cells), false);
+            }
+        }
+
+        /// <summary>
+        /// One cell's raw value offered by the "Copy column" menu item.
+        /// </summary>
+        private sealed partial class ki
+        {
+            public jx fwf = null!;
+            public string cellRaw = "";
+
+            internal void fwg(object? sender, EventArgs e)
+            {
+                fwf.fsl.outer.fin.ffp.TryCopyToClipboard(cellRaw, false);
+            }
+        }
+
+        /// <summary>
+        /// The reference links of the row the menu opened on.
+        /// </summary>
+        private sealed partial class kt
+        {
+            public jx fxk = null!;
+            public string[] refUrls = Array.Empty<string>();
+
+            internal void fxl(object? sender, EventArgs e)
+            {
+                fxk.fsl.outer.fin.ffp.TryCopyToClipboard(string.Join(Environment.NewLine, refUrls), false);
             }
         }
 
@@ -381,7 +436,7 @@ namespace Lordalin
                     ? lstSettings.SelectedItems.Cast<ListViewItem>()
                     : lstSettings.Items.Cast<ListViewItem>();
                 if (lstSettings.Items.Count > 0)
-                    fpd.fin.ffp.TryCopyToClipboard(MainForm.awu(items), notify: false);
+                    fpd.fin.ffp.TryCopyToClipboard(MainForm.BuildTsv(items), false);
             }
 
             internal void fpi(object? sender, EventArgs e)
@@ -400,7 +455,7 @@ namespace Lordalin
                     var sb = new System.Text.StringBuilder();
                     sb.AppendLine("Scope,Category,Setting,Value,Registry Key");
                     foreach (ListViewItem li in lstSettings.Items)
-                        sb.AppendLine(string.Join(",", li.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => MainForm.awv(s.Text))));
+                        sb.AppendLine(string.Join(",", li.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => MainForm.CsvEscape(s.Text))));
                     // The file is written as UTF-8.
                     File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                     lblGpoStatus.Text = $"Exported {lstSettings.Items.Count} row(s) → {Path.GetFileName(dlg.FileName)}";
@@ -446,7 +501,7 @@ namespace Lordalin
             internal void fpn(object? sender, EventArgs e)
             {
                 if (lstCertFields.SelectedItems.Count > 0)
-                    fpd.fin.ffp.TryCopyToClipboard(lstCertFields.SelectedItems[0].SubItems[1].Text, notify: false);
+                    fpd.fin.ffp.TryCopyToClipboard(lstCertFields.SelectedItems[0].SubItems[1].Text, false);
             }
 
             internal void fpo(object? sender, EventArgs e)
@@ -454,7 +509,7 @@ namespace Lordalin
                 if (lstCertFields.SelectedItems.Count > 0)
                 {
                     var li = lstCertFields.SelectedItems[0];
-                    fpd.fin.ffp.TryCopyToClipboard($"{li.Text}\t{li.SubItems[1].Text}", notify: false);
+                    fpd.fin.ffp.TryCopyToClipboard($"{li.Text}\t{li.SubItems[1].Text}", false);
                 }
             }
         }

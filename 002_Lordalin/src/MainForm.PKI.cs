@@ -20,7 +20,7 @@ namespace Lordalin
             /// </summary>
             internal void OnCopyClick(System.Object sender, System.EventArgs e)
             {
-                try { owner.fxk.fsl.foj.assessment.ffp.TryCopyToClipboard(text, false); } catch { }
+                try { owner.fxk.fsl.outer.fin.ffp.TryCopyToClipboard(text, false); } catch { }
             }
         }
     }

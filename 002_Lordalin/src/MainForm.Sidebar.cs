@@ -27,12 +27,12 @@ namespace Lordalin
         /// Click handlers for a nav panel and its label both activate the same panel, so a click
         /// anywhere on it counts.
         /// </summary>
-        private sealed class NavButtonScope
+        private sealed class AssessNavButtonScope
         {
             public Panel btn;
             public hf assessment;
 
-            public NavButtonScope() { }
+            public AssessNavButtonScope() { }
             internal void OnButtonClick(System.Object sender, System.EventArgs e)
             {
                 assessment.ActivateNavButton(btn);

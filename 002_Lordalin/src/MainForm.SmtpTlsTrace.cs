@@ -8,18 +8,18 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed class AcceptRiskScope
+        private sealed class hq
         {
             public PkiRiskFinding capturedFinding;
             public jx owner;
 
-            public AcceptRiskScope() { }
+            public hq() { }
             /// <summary>
             /// Accepts the finding captured when the button was made, not the current selection.
             /// </summary>
             internal void OnAcceptClick(System.Object sender, System.EventArgs e)
             {
-                owner.fsl.foj.assessment.ffp.AcceptOverviewRisk(capturedFinding);
+                owner.fsl.outer.fin.ffp.AcceptOverviewRisk(capturedFinding);
             }
         }
     }
