@@ -55,7 +55,7 @@ namespace Lordalin
         private Dictionary<string, PendingRowData> _pendingDetails = new();
 
         // Accepted risks: (key, acceptedDate, note) -- loaded from settings, persisted on change
-        private Dictionary<string, (string Accepted, string Note, string Owner, string Rationale)>
+        private Dictionary<string, (string AcceptedBy, string OtpApprover, string Reason, string AcceptedAt)>
             _acceptedRisks = AppSettings.LoadAcceptedRisks();
         // Who-tab registry selection tracking (set in detail panel builders)
         private string _currentRegRole   = "";

@@ -6,12 +6,6 @@ namespace Lordalin
     public partial class MainForm : Form
     {
         // ══════════════════════════════════════════════════════════════
-        // COLOURS
-        // ══════════════════════════════════════════════════════════════
-        #region Colours
-        static Color ClrBackground = Color.FromArgb(215, 228, 248);
-        #endregion
-        // ══════════════════════════════════════════════════════════════
         // DOCUMENTATION TAB  — beautiful RichTextBox renderer
         // ══════════════════════════════════════════════════════════════
         #region Documentation tab

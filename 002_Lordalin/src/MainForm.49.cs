@@ -18,7 +18,7 @@ using System.Net.Sockets;
 using System.Runtime.Versioning;
 
 namespace Lordalin {
-    public class MainForm : Form {
+    public partial class MainForm : Form {
         
         // French descriptions for CA registry settings
         private static Dictionary<string, string> CaRegistryDescFr() => new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {

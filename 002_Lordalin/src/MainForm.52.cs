@@ -276,32 +276,6 @@ public partial class MainForm : Form
         cell.Style.ForeColor = Color.FromArgb(130, 80, 0);
     }
 
-    /// <summary>Splits a CSV line on commas outside double quotes; quotes are dropped.</summary>
-    internal static List<string> SplitCsvLine(string line)
-    {
-        var fields = new List<string>();
-        bool inQuotes = false;
-        var sb = new StringBuilder();
-        foreach (char ch in line)
-        {
-            // Each quote only toggles the mode and is never copied, so a doubled quote ("")
-            // disappears. For example a""b yields ab.
-            if (ch == '"')
-                inQuotes = !inQuotes;
-            else if (ch == ',' && !inQuotes)
-            {
-                fields.Add(sb.ToString());
-                sb.Clear();
-            }
-            else
-                sb.Append(ch);
-        }
-        // The last field is always added. An empty line gives one empty field, and "a," gives "a"
-        // and "".
-        fields.Add(sb.ToString());
-        return fields;
-    }
-
     /// <summary>Turns a scheduled task's last result code (decimal or 0x-hex) into text,
     /// followed by the last run time when known.</summary>
     internal static string DescribeTaskResult(string rawResult, string lastRunTime)

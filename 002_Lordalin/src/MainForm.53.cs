@@ -127,14 +127,6 @@ namespace Lordalin
                     i.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text))));
         }
 
-        internal static string CsvEscape(string v)
-        {
-            // Quotes only when needed; embedded quotes are doubled, e.g. a"b becomes "a""b". A
-            // lone carriage return does not trigger quoting.
-            if (!v.Contains(',') && !v.Contains('"') && !v.Contains('\n')) return v;
-            return "\"" + v.Replace("\"", "\"\"") + "\"";
-        }
-
         internal static byte[] ExtractNdrPayload(byte[] data)
         {
             try

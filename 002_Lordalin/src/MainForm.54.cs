@@ -24,11 +24,12 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        /// <summary>
-        /// Lookups ignore case. Entries use the "OV|server|check" key format read by
-        /// GetEffectiveSeverity.
-        /// </summary>
-        private Dictionary<string, (string CheckName, string Tier, string PrevJustify, string Owner)> _acceptedRisks = new(StringComparer.OrdinalIgnoreCase);
+        // Shared-state structs the helpers below take by ref: each caller fills one and passes it on.
+        private partial struct na { internal Panel pnlUserLocInner; internal int ulY; }
+        private partial struct qw { internal Graphics g; internal Font boxFont, boxFontB, diamFont; }
+        internal partial struct pn { internal string[] orGroups; }
+        private partial struct ss { internal IDictionary<string, string> servers; }
+        private partial struct uj { internal int csAudit; }
 
         private static void AddUserLocationNote(string text, ref na a)
         {
@@ -200,7 +201,7 @@ namespace Lordalin
 
             // One handler is shared by the panel and all three labels, so a click anywhere on the
             // tile fires onClick.
-            EventHandler clickHandler = card.gvs;
+            EventHandler clickHandler = card.OnCardClick;
             card.card.Click += clickHandler;
             iconLbl.Click += clickHandler;
             nameLbl.Click += clickHandler;
@@ -210,18 +211,24 @@ namespace Lordalin
             // original background.
             card.baseBg = card.card.BackColor;
             card.hoverBg = Color.FromArgb(230, 240, 252);
-            card.card.MouseEnter += card.gvt;
-            card.card.MouseLeave += card.gvu;
-            iconLbl.MouseEnter += card.gvt;
-            iconLbl.MouseLeave += card.gvu;
-            nameLbl.MouseEnter += card.gvt;
-            nameLbl.MouseLeave += card.gvu;
-            hintLbl.MouseEnter += card.gvt;
-            hintLbl.MouseLeave += card.gvu;
+            card.card.MouseEnter += card.OnCardHover;
+            card.card.MouseLeave += card.OnCardLeave;
+            iconLbl.MouseEnter += card.OnCardHover;
+            iconLbl.MouseLeave += card.OnCardLeave;
+            nameLbl.MouseEnter += card.OnCardHover;
+            nameLbl.MouseLeave += card.OnCardLeave;
+            hintLbl.MouseEnter += card.OnCardHover;
+            hintLbl.MouseLeave += card.OnCardLeave;
 
             return card.card;
         }
 
+
+        /// <summary>Case-insensitive "contains" where * stands for any run of characters and ? for one.</summary>
+        internal static bool WildcardContains(string? text, string pattern)
+            => System.Text.RegularExpressions.Regex.IsMatch(text ?? "",
+                   System.Text.RegularExpressions.Regex.Escape(pattern ?? "").Replace(@"\*", ".*").Replace(@"\?", "."),
+                   System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
 
         /// <summary>Case-insensitive wildcard-aware match for full text search.</summary>
         internal static bool MatchesTopicTerm(string topicName, string groupName, string body, string term)

@@ -70,82 +70,82 @@ namespace Lordalin
                 // Each arrow joins the right edge of one box to the left edge of the next at half
                 // the box height. For example, the 36-high box at x 160..260 gives an arrow from
                 // (260, 48) to (280, 48).
-                MainForm.ayr(num5, num6, 100, 36, "Need a\ncertificate", Color.FromArgb(200, 225, 255), true, ref b);
-                MainForm.ayt(num5 + 100, num6 + 18, num5 + 120, num6 + 18, ref b);
-                MainForm.ayr(num5 + 120, num6, 120, 36, "Submit service\nrequest", Color.FromArgb(200, 225, 255), false, ref b);
-                MainForm.ayt(num5 + 240, num6 + 18, num5 + 260, num6 + 18, ref b);
+                DrawBox(num5, num6, 100, 36, "Need a\ncertificate", Color.FromArgb(200, 225, 255), true, ref b);
+                DrawArrow(num5 + 100, num6 + 18, num5 + 120, num6 + 18, ref b);
+                DrawBox(num5 + 120, num6, 120, 36, "Submit service\nrequest", Color.FromArgb(200, 225, 255), false, ref b);
+                DrawArrow(num5 + 240, num6 + 18, num5 + 260, num6 + 18, ref b);
                 // This box is 4 pixels higher and 8 pixels taller than its neighbours, so it has
                 // room for two long lines and still shares their vertical centre.
-                MainForm.ayr(num5 + 260, num6 - 4, 130, 44, "Template · system name\nDNS names · group email", Color.FromArgb(230, 240, 255), false, ref b);
+                DrawBox(num5 + 260, num6 - 4, 130, 44, "Template · system name\nDNS names · group email", Color.FromArgb(230, 240, 255), false, ref b);
                 int num7 = num6 + 60;
-                MainForm.ayr(num5 + 120, num7, 120, 36, "Create CSR\n(add ticket # to OU)", Color.FromArgb(200, 225, 255), false, ref b);
-                MainForm.ayt(num5 + 240, num7 + 18, num5 + 260, num7 + 18, ref b);
-                MainForm.ayr(num5 + 260, num7, 120, 36, "Submit CSR\nto CA", Color.FromArgb(200, 225, 255), false, ref b);
-                MainForm.ayr(num5 + 420, num7, 130, 36, "Notification\n(issued or rejected)", Color.FromArgb(180, 220, 255), false, ref b);
-                MainForm.ayt(num5 + 380, num7 + 18, num5 + 420, num7 + 18, ref b);
-                MainForm.ayr(num5 + 420, num6, 120, 30, "Correct &\nresubmit", Color.FromArgb(255, 230, 230), false, ref b);
+                DrawBox(num5 + 120, num7, 120, 36, "Create CSR\n(add ticket # to OU)", Color.FromArgb(200, 225, 255), false, ref b);
+                DrawArrow(num5 + 240, num7 + 18, num5 + 260, num7 + 18, ref b);
+                DrawBox(num5 + 260, num7, 120, 36, "Submit CSR\nto CA", Color.FromArgb(200, 225, 255), false, ref b);
+                DrawBox(num5 + 420, num7, 130, 36, "Notification\n(issued or rejected)", Color.FromArgb(180, 220, 255), false, ref b);
+                DrawArrow(num5 + 380, num7 + 18, num5 + 420, num7 + 18, ref b);
+                DrawBox(num5 + 420, num6, 120, 30, "Correct &\nresubmit", Color.FromArgb(255, 230, 230), false, ref b);
                 // The second lane's rows start 30 pixels below the lane's top edge of 180, and the
                 // third lane's rows below use 2 * 180 + 30. Changing the lane height moves all of
                 // these rows together.
                 int num8 = c + 30;
-                MainForm.ayr(num5, num8, 110, 36, "Receive service\nrequest", Color.FromArgb(255, 235, 200), false, ref b);
-                MainForm.ayt(num5 + 110, num8 + 18, num5 + 130, num8 + 18, ref b);
-                MainForm.ayr(num5 + 130, num8, 100, 36, "Review\nrequest", Color.FromArgb(255, 235, 200), false, ref b);
-                MainForm.ayt(num5 + 230, num8 + 18, num5 + 260, num8 + 18, ref b);
+                DrawBox(num5, num8, 110, 36, "Receive service\nrequest", Color.FromArgb(255, 235, 200), false, ref b);
+                DrawArrow(num5 + 110, num8 + 18, num5 + 130, num8 + 18, ref b);
+                DrawBox(num5 + 130, num8, 100, 36, "Review\nrequest", Color.FromArgb(255, 235, 200), false, ref b);
+                DrawArrow(num5 + 230, num8 + 18, num5 + 260, num8 + 18, ref b);
                 // The diamond is given its centre point, not a corner. Centre x is +300 and half
                 // the width is 25, so the incoming arrow ends at +275 and the outgoing arrow
                 // starts at +325.
-                MainForm.ays(num5 + 300, num8 + 18, 50, "OK?", ref b);
-                MainForm.ayt(num5 + 325, num8 + 18, num5 + 370, num8 + 18, ref b);
-                MainForm.ayr(num5 + 370, num8, 120, 36, "Approve &\nnotify consumer", Color.FromArgb(220, 245, 220), false, ref b);
+                DrawDiamond(num5 + 300, num8 + 18, 50, "OK?", ref b);
+                DrawArrow(num5 + 325, num8 + 18, num5 + 370, num8 + 18, ref b);
+                DrawBox(num5 + 370, num8, 120, 36, "Approve &\nnotify consumer", Color.FromArgb(220, 245, 220), false, ref b);
                 // This arrow drops from the diamond's lower half toward Decline, and line 95 does
                 // the same under "Pass?". Both start 43 below the row, past the 36-high boxes, and
                 // end on a box placed 60 below.
-                MainForm.ayt(num5 + 300, num8 + 43, num5 + 300, num8 + 60, ref b);
-                MainForm.ayr(num5 + 250, num8 + 60, 100, 30, "Decline", Color.FromArgb(255, 210, 210), false, ref b);
+                DrawArrow(num5 + 300, num8 + 43, num5 + 300, num8 + 60, ref b);
+                DrawBox(num5 + 250, num8 + 60, 100, 30, "Decline", Color.FromArgb(255, 210, 210), false, ref b);
                 int num9 = num8 + 100;
-                MainForm.ays(num5 + 150, num9 + 14, 48, "PKE?", ref b);
-                MainForm.ayr(num5 + 210, num9, 140, 28, "Require justification", Color.FromArgb(255, 245, 220), false, ref b);
+                DrawDiamond(num5 + 150, num9 + 14, 48, "PKE?", ref b);
+                DrawBox(num5 + 210, num9, 140, 28, "Require justification", Color.FromArgb(255, 245, 220), false, ref b);
                 int num10 = 2 * c + 30;
-                MainForm.ayr(num5, num10, 120, 36, "Receive approved\nrequest", Color.FromArgb(210, 245, 210), false, ref b);
-                MainForm.ayt(num5 + 120, num10 + 18, num5 + 140, num10 + 18, ref b);
-                MainForm.ayr(num5 + 140, num10, 100, 36, "CSR arrives\non CA", Color.FromArgb(210, 245, 210), false, ref b);
-                MainForm.ayt(num5 + 240, num10 + 18, num5 + 260, num10 + 18, ref b);
-                MainForm.ayr(num5 + 260, num10, 100, 36, "Validate\nCSR", Color.FromArgb(210, 245, 210), false, ref b);
-                MainForm.ayt(num5 + 360, num10 + 18, num5 + 380, num10 + 18, ref b);
-                MainForm.ays(num5 + 420, num10 + 18, 50, "Pass?", ref b);
-                MainForm.ayt(num5 + 445, num10 + 18, num5 + 490, num10 + 18, ref b);
-                MainForm.ayr(num5 + 490, num10, 120, 36, "Issue certificate\n& email group", Color.FromArgb(180, 230, 180), true, ref b);
-                MainForm.ayt(num5 + 420, num10 + 43, num5 + 420, num10 + 60, ref b);
-                MainForm.ayr(num5 + 370, num10 + 60, 100, 30, "Reject CSR", Color.FromArgb(255, 210, 210), false, ref b);
+                DrawBox(num5, num10, 120, 36, "Receive approved\nrequest", Color.FromArgb(210, 245, 210), false, ref b);
+                DrawArrow(num5 + 120, num10 + 18, num5 + 140, num10 + 18, ref b);
+                DrawBox(num5 + 140, num10, 100, 36, "CSR arrives\non CA", Color.FromArgb(210, 245, 210), false, ref b);
+                DrawArrow(num5 + 240, num10 + 18, num5 + 260, num10 + 18, ref b);
+                DrawBox(num5 + 260, num10, 100, 36, "Validate\nCSR", Color.FromArgb(210, 245, 210), false, ref b);
+                DrawArrow(num5 + 360, num10 + 18, num5 + 380, num10 + 18, ref b);
+                DrawDiamond(num5 + 420, num10 + 18, 50, "Pass?", ref b);
+                DrawArrow(num5 + 445, num10 + 18, num5 + 490, num10 + 18, ref b);
+                DrawBox(num5 + 490, num10, 120, 36, "Issue certificate\n& email group", Color.FromArgb(180, 230, 180), true, ref b);
+                DrawArrow(num5 + 420, num10 + 43, num5 + 420, num10 + 60, ref b);
+                DrawBox(num5 + 370, num10 + 60, 100, 30, "Reject CSR", Color.FromArgb(255, 210, 210), false, ref b);
                 int num11 = num10 + 100;
-                MainForm.ayr(num5 + 140, num11, 130, 28, "Fields match ticket?", Color.FromArgb(235, 250, 235), false, ref b);
-                MainForm.ayr(num5 + 290, num11, 130, 28, "Lordalin DNS resolves?", Color.FromArgb(235, 250, 235), false, ref b);
-                MainForm.ayr(num5 + 440, num11, 130, 28, "Ticket # in OU?", Color.FromArgb(235, 250, 235), false, ref b);
-                MainForm.ayt(num5 + 270, num11 + 14, num5 + 290, num11 + 14, ref b);
-                MainForm.ayt(num5 + 420, num11 + 14, num5 + 440, num11 + 14, ref b);
+                DrawBox(num5 + 140, num11, 130, 28, "Fields match ticket?", Color.FromArgb(235, 250, 235), false, ref b);
+                DrawBox(num5 + 290, num11, 130, 28, "Lordalin DNS resolves?", Color.FromArgb(235, 250, 235), false, ref b);
+                DrawBox(num5 + 440, num11, 130, 28, "Ticket # in OU?", Color.FromArgb(235, 250, 235), false, ref b);
+                DrawArrow(num5 + 270, num11 + 14, num5 + 290, num11 + 14, ref b);
+                DrawArrow(num5 + 420, num11 + 14, num5 + 440, num11 + 14, ref b);
                 // The arrows that cross lanes are drawn last and run diagonally between rows. They
                 // go from the consumer's request to the security review, and from the approval
                 // back to creating the CSR.
-                MainForm.ayt(num5 + 180, num6 + 36, num5 + 55, num8, ref b);
-                MainForm.ayt(num5 + 430, num8, num5 + 180, num7, ref b);
+                DrawArrow(num5 + 180, num6 + 36, num5 + 55, num8, ref b);
+                DrawArrow(num5 + 430, num8, num5 + 180, num7, ref b);
                 // CSR submission leads to the CA lane, and issuing loops back to the notification
                 // box, whose bottom edge is at +36.
-                MainForm.ayt(num5 + 320, num7 + 36, num5 + 60, num10, ref b);
-                MainForm.ayt(num5 + 550, num10, num5 + 485, num7 + 36, ref b);
+                DrawArrow(num5 + 320, num7 + 36, num5 + 60, num10, ref b);
+                DrawArrow(num5 + 550, num10, num5 + 485, num7 + 36, ref b);
                 // Decline leads back up to "Correct & resubmit" in the consumer lane. The arrow
                 // ends at num6 + 30, the bottom of that 30-high box.
-                MainForm.ayt(num5 + 300, num8 + 60, num5 + 480, num6 + 30, ref b);
+                DrawArrow(num5 + 300, num8 + 60, num5 + 480, num6 + 30, ref b);
                 // The legend goes 10 pixels below the third lane, at 3 * 180 + 10 = 550.
                 int num12 = 3 * c + 10;
                 b.g.DrawString("Legend:", font, Brushes.Black, (float)num2, (float)num12);
-                MainForm.ayr(num2 + 70, num12 - 2, 80, 20, "Process step", Color.FromArgb(220, 235, 255), false, ref b);
+                DrawBox(num2 + 70, num12 - 2, 80, 20, "Process step", Color.FromArgb(220, 235, 255), false, ref b);
                 // An empty label draws a bare 24-pixel diamond as the legend symbol. Its text is
                 // drawn separately just to the right.
-                MainForm.ays(num2 + 190, num12 + 8, 24, "", ref b);
+                DrawDiamond(num2 + 190, num12 + 8, 24, "", ref b);
                 b.g.DrawString("Decision", b.boxFont, Brushes.Black, (float)(num2 + 210), (float)num12);
-                MainForm.ayr(num2 + 280, num12 - 2, 60, 20, "Reject", Color.FromArgb(255, 210, 210), false, ref b);
-                MainForm.ayr(num2 + 360, num12 - 2, 60, 20, "Approve", Color.FromArgb(220, 245, 220), false, ref b);
+                DrawBox(num2 + 280, num12 - 2, 60, 20, "Reject", Color.FromArgb(255, 210, 210), false, ref b);
+                DrawBox(num2 + 360, num12 - 2, 60, 20, "Approve", Color.FromArgb(220, 245, 220), false, ref b);
             }
 
             /// <summary>
