@@ -8,12 +8,62 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
+        // GPO tab controls and state, created by BuildGpoTab and read by the GPO handlers.
+        private ListView lsvGpoList = new();
+        private ListView lstSettings = new();
+        private ListView lstLinkedTo = new();
+        private Label lblGpoStatus = new();
+        private Label lblLinkedStatus = new();
+        private string? linkedToLoadedGuid;
+        private Button? activeGpoTab;
+        private Panel pnlGpoOverview = new();
+        private Panel pnlGpoSettings = new();
+        private Panel pnlGpoLinkedTo = new();
+        private Panel pnlGpoConflicts = new();
+        private Panel pnlGpoHeader = new();
+        private Panel pnlCertDetail = new();
+        private TextBox txtGpoConflicts = new();
+        private TextBox txtGpoSearch = new();
+        private Button btnGpoTabOverview = new();
+        private Button btnGpoTabSettings = new();
+        private Button btnGpoTabLinkedTo = new();
+        private ComboBox cmbScopeFilter = new();
+        private ComboBox cmbCategoryFilter = new();
+        private ToolStripMenuItem mnuGpoViewCert = new();
+        private List<GpoService.GpoPkiSetting> allCurrentSettings = new();
+        private string currentGpoName = "";
+        private HashSet<string> gpoConflictKeys = new(StringComparer.OrdinalIgnoreCase);
+        private HashSet<string> gpoNotRequiredKeys = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>GPO sub-tab button, styled like the inactive state SelectGpoSubTab restores.</summary>
+        private Button MakeGpoTabButton(string label, int w)
+        {
+            var btn = new Button
+            {
+                Text      = label,
+                Size      = new Size(w, 28),
+                Margin    = new Padding(0, 0, 4, 0),
+                FlatStyle = FlatStyle.Flat,
+                Font      = new Font("Segoe UI", 8.5f),
+                ForeColor = _userSettings.DarkMode ? DkFgMuted : Color.FromArgb(40, 60, 120),
+                BackColor = _userSettings.DarkMode ? DkNav : Color.FromArgb(205, 215, 240),
+                Cursor    = Cursors.Hand,
+                Location  = new Point(8, 6)
+            };
+            btn.FlatAppearance.BorderSize = 0;
+            return btn;
+        }
+
+        /// <summary>Brings the GPO overview sub-tab to the front.</summary>
+        private void ShowGpoTab() => SelectGpoSubTab(btnGpoTabOverview, pnlGpoOverview);
+
         // ============================================================
         //  GPO Tab Build
         // ============================================================
 
         private void BuildGpoTab(TabPage tab)
         {
+            bool isDark = _userSettings.DarkMode;
             var btnManage = new Button
             {
                 Text      = "⚙ Manage GPOs",
@@ -35,7 +85,7 @@ namespace Lordalin
             };
             btnScanGpo.FlatAppearance.BorderColor = Color.FromArgb(80, 120, 200);
             // Switching to the GPO tab first makes sure the refreshed view is the one visible.
-            btnScanGpo.Click += (s2, e2) => { ShowGpoTab(); RefreshGpoViewWithDiff(); };
+            btnScanGpo.Click += async (s2, e2) => { ShowGpoTab(); await ScanGposAsync(); };
 
             // Right button strip — wraps to 2 rows when the window is narrow
             var toolbar = new FlowLayoutPanel
@@ -122,6 +172,8 @@ namespace Lordalin
             txtGpoSearch = txtSearch;
 
             pnlGpoTabBar.Controls.AddRange(new Control[] { btnGpoTabOverview, btnGpoTabSettings, btnGpoTabLinkedTo, txtSearch });
+            btnGpoTabSettings.Left = btnGpoTabOverview.Right + 4;
+            btnGpoTabLinkedTo.Left = btnGpoTabSettings.Right + 4;
             // The search box is positioned by hand on resize. Dock is None here, and the right
             // anchor alone would not place it correctly when the first layout happens.
             pnlGpoTabBar.Resize += (s2, e2) =>
@@ -254,7 +306,7 @@ namespace Lordalin
                 if (!e2.IsSelected || e2.Item == null)
                     return;
                 if (e2.Item.Tag is GpoService.GpoPkiSetting csel &&
-                    (csel.RawData != null || IsCertCategory(csel.Category)))
+                    (csel.RawData != null || IsPkiCategory(csel.Category)))
                 {
                     ShowCertDetailPanel(csel);
                     return;
@@ -275,7 +327,7 @@ namespace Lordalin
             {
                 if (lstSettings.SelectedItems.Count > 0 &&
                     lstSettings.SelectedItems[0].Tag is GpoService.GpoPkiSetting gs &&
-                    (gs.RawData != null || IsCertCategory(gs.Category)))
+                    (gs.RawData != null || IsPkiCategory(gs.Category)))
                     ShowCertDetailPanel(gs);
             });
             var ctxGpo = new ContextMenuStrip();
@@ -284,12 +336,12 @@ namespace Lordalin
             ctxGpo.Items.Add(new ToolStripMenuItem("📋 Copy Value", null, (s2, e2) =>
             {
                 if (lstSettings.SelectedItems.Count > 0)
-                    TryCopyToClipboard(lstSettings.SelectedItems[0].SubItems[4].Text, refreshLogView: false);
+                    TryCopyToClipboard(lstSettings.SelectedItems[0].SubItems[4].Text, false);
             }));
             ctxGpo.Items.Add(new ToolStripMenuItem("📋 Copy Registry Key", null, (s2, e2) =>
             {
                 if (lstSettings.SelectedItems.Count > 0)
-                    TryCopyToClipboard(lstSettings.SelectedItems[0].SubItems[5].Text, refreshLogView: false);
+                    TryCopyToClipboard(lstSettings.SelectedItems[0].SubItems[5].Text, false);
             }));
             // The separator is located as the second-to-last item, so this lookup breaks if menu
             // items are added or reordered.
@@ -297,7 +349,7 @@ namespace Lordalin
             {
                 bool isCert = lstSettings.SelectedItems.Count > 0 &&
                     lstSettings.SelectedItems[0].Tag is GpoService.GpoPkiSetting gs &&
-                    (gs.RawData != null || IsCertCategory(gs.Category));
+                    (gs.RawData != null || IsPkiCategory(gs.Category));
                 mnuGpoViewCert.Visible = isCert;
                 ((ToolStripSeparator)ctxGpo.Items[ctxGpo.Items.Count - 2]).Visible = isCert;
             };
@@ -309,7 +361,7 @@ namespace Lordalin
             {
                 if (lstSettings.SelectedItems.Count > 0 &&
                     lstSettings.SelectedItems[0].Tag is GpoService.GpoPkiSetting gs &&
-                    (gs.RawData != null || IsCertCategory(gs.Category)))
+                    (gs.RawData != null || IsPkiCategory(gs.Category)))
                     ShowCertDetailPanel(gs);
             };
 
@@ -353,7 +405,7 @@ namespace Lordalin
             ctxLinkedTo.Items.Add(new ToolStripMenuItem("📋 Copy OU Path", null, (s2, e2) =>
             {
                 if (lstLinkedTo.SelectedItems.Count > 0)
-                    TryCopyToClipboard(lstLinkedTo.SelectedItems[0].SubItems[1].Text, refreshLogView: false);
+                    TryCopyToClipboard(lstLinkedTo.SelectedItems[0].SubItems[1].Text, false);
             }));
             lstLinkedTo.ContextMenuStrip = ctxLinkedTo;
 

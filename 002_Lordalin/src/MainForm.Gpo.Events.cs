@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -17,7 +19,7 @@ namespace Lordalin
 
         private void BtnManageGpo_Click(object? sender, EventArgs e)
         {
-            if (!IsRunningAsAdministrator())
+            if (!AppSettings.IsRunningAsAdmin())
             {
                 var msg =
                     "Opening Group Policy Management requires elevated (Administrator) permissions.\n\n" +
@@ -36,6 +38,82 @@ namespace Lordalin
 
             // Otherwise show the picker list
             ManageGpoList();
+        }
+
+        /// <summary>
+        /// Relaunches Lordalin elevated ("runas") and closes this instance. The caller's code is
+        /// written to the log so the origin of the restart can be traced.
+        /// </summary>
+        private void RestartAsAdmin(int callerCode)
+        {
+            var exe = GetEntryExecutablePath();
+            AppLogger.Info($"RestartAsAdmin({callerCode}): relaunching elevated from '{exe}'");
+            try
+            {
+                Process.Start(new ProcessStartInfo(exe)
+                {
+                    UseShellExecute  = true,
+                    Verb             = "runas",
+                    WorkingDirectory = Path.GetDirectoryName(exe) ?? "",
+                });
+                Application.Exit();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Could not relaunch Lordalin as Administrator: " + ex.Message,
+                    "Relaunch Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Opens the Group Policy Management Editor on one GPO, addressed by its LDAP path
+        /// (cn={GUID},cn=policies,cn=system under the GPO's domain).
+        /// </summary>
+        private void ManageSelectedGpo(GpoService.GpoInfo gpo)
+        {
+            if (string.IsNullOrEmpty(gpo.Guid))
+            {
+                // A GPO known only by name (from a saved run) cannot be addressed; open GPMC.
+                LaunchMsc("gpmc.msc");
+                return;
+            }
+            string guid     = gpo.Guid.Trim('{', '}');
+            string domainDn = string.Join(",", (gpo.Domain ?? "").Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).Select(p => "DC=" + p));
+            string ldap     = $"LDAP://{gpo.Domain}/cn={{{guid}}},cn=policies,cn=system,{domainDn}";
+            try
+            {
+                Process.Start(new ProcessStartInfo("gpme.msc", $"/gpobject:\"{ldap}\"") { UseShellExecute = true });
+                _statusLabel.Text = $"Opened Group Policy editor for {gpo.Name}.";
+            }
+            catch (Exception ex) { _statusLabel.Text = $"Failed to open Group Policy editor: {ex.Message}"; }
+        }
+
+        /// <summary>
+        /// Lets the user pick one of the listed GPOs to edit; with no GPOs listed, opens GPMC.
+        /// </summary>
+        private void ManageGpoList()
+        {
+            var gpos = lsvGpoList.Items.Cast<ListViewItem>()
+                .Select(i => i.Tag).OfType<GpoService.GpoInfo>().ToList();
+            if (gpos.Count == 0) { LaunchMsc("gpmc.msc"); return; }
+
+            using var dlg = new Form
+            {
+                Text = "Manage GPOs", Size = new Size(460, 420), StartPosition = FormStartPosition.CenterParent,
+                FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false
+            };
+            var lst = new ListBox { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9f), DisplayMember = "Name" };
+            foreach (var g in gpos) lst.Items.Add(g);
+            var pnl = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            var btnOk = new Button { Text = "Edit", DialogResult = DialogResult.OK, Size = new Size(90, 26), Location = new Point(250, 7) };
+            var btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Size = new Size(90, 26), Location = new Point(346, 7) };
+            pnl.Controls.AddRange(new Control[] { btnOk, btnCancel });
+            dlg.Controls.Add(lst);
+            dlg.Controls.Add(pnl);
+            dlg.AcceptButton = btnOk; dlg.CancelButton = btnCancel;
+            lst.DoubleClick += (s2, e2) => { if (lst.SelectedItem != null) dlg.DialogResult = DialogResult.OK; };
+            if (dlg.ShowDialog(this) == DialogResult.OK && lst.SelectedItem is GpoService.GpoInfo picked)
+                ManageSelectedGpo(picked);
         }
 
         private async Task BuildAndShowGpoSettingsAsync(GpoService.GpoInfo info)

@@ -11,6 +11,78 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
+        /// <summary>
+        /// The GPO settings tab's certificate pane: the panel, its title and its field list.
+        /// </summary>
+        private sealed partial class CertDetailPane
+        {
+            public Panel pnlCertDetail = null!;
+            public Label lblCertDetailTitle = null!;
+            public ListView lstCertFields = null!;
+        }
+
+        private CertDetailPane? _gpoCertPane;
+
+        /// <summary>
+        /// Decodes a DER (or PEM/PKCS#7-wrapped) certificate blob; null when it is not one.
+        /// </summary>
+        private static System.Security.Cryptography.X509Certificates.X509Certificate2? TryParseBinaryCertificate(byte[]? der)
+        {
+            if (der == null || der.Length == 0) return null;
+            try { return new System.Security.Cryptography.X509Certificates.X509Certificate2(der); }
+            catch (System.Security.Cryptography.CryptographicException) { return null; }
+        }
+
+        /// <summary>
+        /// Shows the selected certificate or CRL setting in the pane on the right of the settings
+        /// list. The pane's title, field list, copy menu and close button are made on first use.
+        /// </summary>
+        private void ShowCertDetailPanel(GpoService.GpoPkiSetting setting)
+        {
+            if (_gpoCertPane == null)
+            {
+                var title = new Label
+                {
+                    Dock = DockStyle.Top, Height = 24, Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                    ForeColor = Color.FromArgb(30, 60, 130), TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true
+                };
+                var list = new ListView
+                {
+                    Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true,
+                    BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 8.5f), HideSelection = false
+                };
+                list.Columns.Add("Field", 110);
+                list.Columns.Add("Value", 170);
+                var mnuCopyVal = new ToolStripMenuItem("📋 Copy Value", null, (s2, e2) =>
+                {
+                    if (list.SelectedItems.Count > 0)
+                        TryCopyToClipboard(list.SelectedItems[0].SubItems[1].Text, false);
+                });
+                var mnuCopyRow = new ToolStripMenuItem("📋 Copy Row", null, (s2, e2) =>
+                {
+                    if (list.SelectedItems.Count > 0)
+                        TryCopyToClipboard($"{list.SelectedItems[0].Text}\t{list.SelectedItems[0].SubItems[1].Text}", false);
+                });
+                var ctx = new ContextMenuStrip();
+                ctx.Items.AddRange(new ToolStripItem[] { mnuCopyVal, mnuCopyRow });
+                ctx.Opening += (s2, e2) =>
+                {
+                    // Both items read SubItems[1], so they need a selected row with a value.
+                    bool hasItem = list.SelectedItems.Count > 0 && list.SelectedItems[0].SubItems.Count > 1;
+                    mnuCopyVal.Enabled = hasItem;
+                    mnuCopyRow.Enabled = hasItem;
+                };
+                list.ContextMenuStrip = ctx;
+                var btnClose = new Button { Text = "✕  Close", Dock = DockStyle.Bottom, Height = 24, FlatStyle = FlatStyle.Flat };
+                btnClose.Click += (s2, e2) => pnlCertDetail.Visible = false;
+                pnlCertDetail.Controls.Add(list);
+                pnlCertDetail.Controls.Add(title);
+                pnlCertDetail.Controls.Add(btnClose);
+                _gpoCertPane = new CertDetailPane { pnlCertDetail = pnlCertDetail, lblCertDetailTitle = title, lstCertFields = list };
+            }
+            _gpoCertPane.ShowCertDetail(setting);
+        }
+
         // -- GPO Settings List ------------------------------------------
 
         private void RebuildGpoList()
@@ -81,7 +153,7 @@ namespace Lordalin
                     item.ForeColor = Color.FromArgb(160, 30, 30);
                     item.BackColor = Color.FromArgb(255, 240, 240);
                 }
-                else if (IsCertCategory(record.Category))
+                else if (IsPkiCategory(record.Category))
                 {
                     // Expired cert: decode RawData, check expiry, highlight row
                     bool isExpired = false;
@@ -89,7 +161,7 @@ namespace Lordalin
                     {
                         try
                         {
-                            using var cert = CreateCertFromDer(record.RawData);
+                            using var cert = TryParseBinaryCertificate(record.RawData);
                             // A decoded certificate's NotAfter is used first. The date in the
                             // value text is read only when decoding returns null, and only when
                             // RawData is present.
@@ -153,7 +225,7 @@ namespace Lordalin
             // Hide the cert detail panel (it will re-show when user clicks a cert/CRL row).
             pnlCertDetail.Visible = false;
 
-            int certCount = filtered.Count(r => IsCertCategory(r.Category));
+            int certCount = filtered.Count(r => IsPkiCategory(r.Category));
             // The count of zero refers to the filtered list, so the message blames the filters
             // even when the GPO has settings hidden by them.
             if (filtered.Count == 0)

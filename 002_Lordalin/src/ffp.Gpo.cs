@@ -15,6 +15,14 @@ namespace Lordalin
 {
     public partial class MainForm
     {
+        // GPO navigator controls: the detail pane they sit in, the scan/reload buttons, the
+        // navigator panel and the last-scan label.
+        private Panel detail = new();
+        private Button btnScanGpos = new();
+        private Button btnReloadGpo = new();
+        private Panel pnlGpoNav = new();
+        private Label lblGpoScanTime = new();
+
         /// <summary>
         /// Loads the GPO navigator list: reuses the in-memory run, else the last saved scan,
         /// else the cached GPO list, else the GPOs found in collection data.
