@@ -27,7 +27,6 @@ using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
-using CA_Agent_Auto_Update;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;
@@ -40,7 +39,6 @@ using System.Numerics;
 using System.Security.AccessControl;
 using System.Runtime;
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using System.Threading.Channels;
 using System.Windows.Forms.Design;
 using System.Windows.Forms.VisualStyles;
@@ -244,7 +242,7 @@ namespace Lordalin
                                 // Each line of the Templates field becomes one single-quoted
                                 // PowerShell string with embedded quotes doubled, so "a'b" becomes
                                 // 'a''b' and the joined list binds as an array.
-                                string[] tmplList = tmplts.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(t => t.Length > 0).Select(t => "'" + t.Replace("'", "''") + "'").ToArray();
+                                string[] tmplList = tmplts.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0).Select(t => "'" + t.Replace("'", "''") + "'").ToArray();
                                 if (tmplList.Length > 0) ps.Append($" -Templates {string.Join(",", tmplList)}");
                             }
                         }
@@ -255,8 +253,8 @@ namespace Lordalin
         }
         static string BuildPsEmailArray(string semicolonList)
         {
-            string[] items = semicolonList.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Where(s => s.Length > 0).Select(s => "    \"" + s.Replace("\"", "`\"") + "\"").ToArray();
+            string[] items = semicolonList.Split(';', StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => s.Trim()).Where(s => s.Length > 0).Select(s => "    \"" + s.Replace("\"", "`\"") + "\"").ToArray();
             // An input with no addresses yields the empty array "@()" and not an empty string.
             return items.Length > 0 ? "@(\r\n" + string.Join(",\r\n", items) + "\r\n)" : "@()";
         }

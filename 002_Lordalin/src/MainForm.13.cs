@@ -379,7 +379,7 @@ public partial class MainForm : Form
         try { AuditService.SetAppKv("LicenseStatus", _licenseStatus.ToString()); } catch { }
 
         // Warn if close to expiry — BEFORE the domain dialog so it cannot be blocked.
-        if (_licenseStatus == AppSettings.LicenseStatus.ActivationValid ||
+        if (_licenseStatus == AppSettings.LicenseStatus.Licensed ||
             _licenseStatus == AppSettings.LicenseStatus.TrialActivated)
         {
             int daysLeft = AppSettings.GetActivationDaysRemaining(_installationId);

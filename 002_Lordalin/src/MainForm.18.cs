@@ -391,8 +391,8 @@ namespace Lordalin
                 string currCopy  = _currentAssessmentTime;
                 string prevCopy  = _previousAssessmentTime;
                 var servCopy     = BuildServerCollections();
-                // Both demo and trial licences count as demo mode for the export.
-                bool isDemoMode  = _licenseStatus is AppSettings.LicenseStatus.DemoActivated or AppSettings.LicenseStatus.TrialActivated;
+                // Both the unactivated trial and trial-key licences count as demo mode for the export.
+                bool isDemoMode  = _licenseStatus is AppSettings.LicenseStatus.Trial or AppSettings.LicenseStatus.TrialActivated;
                 string orgCity     = AuditService.GetAppKv("OrgCity",     "") ?? "";
                 string orgProvince = AuditService.GetAppKv("OrgProvince", "") ?? "";
                 string orgCountry  = AuditService.GetAppKv("OrgCountry",  "") ?? "";

@@ -1,6 +1,4 @@
 using System.Security.Principal;
-using Lordalin.ApiKeys;
-using Lordalin.Config;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
@@ -213,9 +211,9 @@ namespace Lordalin
             // Custom templates are never touched (only t.IsCustomTemplate == false).
             internal void eva()
             {
-                // Expired, Open and ControlCenter licences all stop here, before any prompt or
-                // change.
-                var li = eus._licenseStatus; if (li == AppSettings.LicenseStatus.Expired || li == AppSettings.LicenseStatus.Open || li == AppSettings.LicenseStatus.ControlCenter) { System.Windows.Forms.MessageBox.Show(eus, "Recreating default templates requires a full license.", "Not available", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+                // Expired, unactivated trial and trial-key licences all stop here, before any prompt
+                // or change.
+                var li = eus._licenseStatus; if (li == AppSettings.LicenseStatus.Expired || li == AppSettings.LicenseStatus.Trial || li == AppSettings.LicenseStatus.TrialActivated) { System.Windows.Forms.MessageBox.Show(eus, "Recreating default templates requires a full license.", "Not available", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
 
                 // Works on the list as last loaded, not on fresh directory data, so anything
                 // created since the last refresh is not included.

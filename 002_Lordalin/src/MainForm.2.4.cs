@@ -8,8 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.Services.Collectors;
-using Lordalin.UI;
 
 
 namespace Lordalin

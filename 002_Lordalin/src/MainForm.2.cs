@@ -3,7 +3,6 @@ using System.Text;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.UI.Sections;
 
 // ═══════════════════════════════════════════════════════════════════════════════
 //  MainForm.cs — Lordalin — PKI operations console

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.Theming;
 using SD = System.DirectoryServices;
 
 namespace Lordalin;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Lordalin.Assessment;
 using Lordalin.Helpers;
 using Lordalin.Services;
 

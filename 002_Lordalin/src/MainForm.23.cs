@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Helpers;
 using Lordalin.Services;
-using Lordalin.Reports;
 
 namespace Lordalin
 {

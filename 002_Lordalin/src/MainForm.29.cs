@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Packaging;
-using Lordalin.Applications;
 using Lordalin.Models;
 using Lordalin.Services;
 

@@ -19,6 +19,17 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
+    private static class NativeMethods
+    {
+        /// <summary>Hands a left-button press on the custom header to Windows as a caption drag,
+        /// so the window moves and Aero Snap applies.</summary>
+        internal static void StartDragAndSnap(IntPtr hwnd)
+        {
+            ReleaseCapture();
+            SendMessage(hwnd, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, IntPtr.Zero);
+        }
+    }
+
     // ── Layout ───────────────────────────────────────────────
     private void BuildLayout()
     {

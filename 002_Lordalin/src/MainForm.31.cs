@@ -320,7 +320,7 @@ public partial class MainForm
         // PublishedOn is a comma-separated list; trimming and dropping empty entries makes "CA1,
         // CA2," produce ["CA1", "CA2"] and an empty string produce none.
         var publishedCAs = tmpl.PublishedOn.Split(',',
-            StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+            StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
         if (publishedCAs.Count == 0)
         {

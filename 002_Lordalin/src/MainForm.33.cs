@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Lordalin.Forms;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;

@@ -24,11 +24,8 @@ using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using Lordalin.Data;
 using Lordalin.Helpers;
 using Lordalin.Services;
-using AreaType = Lordalin.Models.AreaType;
-using UpdateInfo = Lordalin.Models.UpdateInfo;
 
 namespace Lordalin;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Lordalin.Collectors;
 using Lordalin.Models;
 using Lordalin.Services;
 using Microsoft.Data.SqlClient;
@@ -13,7 +12,6 @@ using Microsoft.Win32;
 using System.Text.Json;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
-using Lordalin.Wizards;
 using ClosedXML.Excel;
 
 namespace Lordalin

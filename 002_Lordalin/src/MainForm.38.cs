@@ -17,7 +17,6 @@ using System.Windows.Forms;
 
 using System.Security.Cryptography;
 using System.Management;
-using System.Net.Http.Json;
 
 namespace Lordalin
 {

@@ -401,7 +401,7 @@ public partial class MainForm
                         while (i < lines.Length && lines[i].StartsWith("|")) i++;
                         // Drops separator rows made only of '|', '-', ':' and spaces, for example
                         // "|---|:--:|", so that only header and data rows remain.
-                        var tblLines = lines[new Range(ts, i)]
+                        var tblLines = lines.Skip(ts).Take(i - ts)
                             .Where(tl => !tl.All(c => c == '|' || c == '-' || c == ':' || c == ' '))
                             .ToArray();
                         // A run that held only separator rows produces no table.

@@ -26,8 +26,6 @@ using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
 
-using static Lordalin.Native.NativeMethods;
-using static Lordalin.Native.Constants;
 
 namespace Lordalin
 {

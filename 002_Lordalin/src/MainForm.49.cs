@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
-using Lordalin.Properties;
 using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using DocumentFormat.OpenXml.Presentation;

@@ -140,7 +140,7 @@ namespace Lordalin
                     int blobSize = (int)BitConverter.ToUInt32(data, offset + 8);
                     offset += 12;
                     if (blobType == 0x20 && offset + blobSize <= data.Length)
-                        return data[offset..(offset + blobSize)];
+                        return data.Skip(offset).Take(blobSize).ToArray();
                     // A zero or negative size (a size above int.MaxValue casts negative) would
                     // never advance, so the scan stops.
                     if (blobSize <= 0 || offset + blobSize > data.Length) break;
@@ -482,7 +482,7 @@ namespace Lordalin
                 pos += 12;
                 if (blobType == 2 && blobSize > 0 && pos + blobSize <= blob.Length)
                 {
-                    byte[] data = blob[pos..(pos + blobSize)];
+                    byte[] data = blob.Skip(pos).Take(blobSize).ToArray();
                     if (data.Length >= 8)
                     {
                         try

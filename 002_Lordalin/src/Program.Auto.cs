@@ -10,7 +10,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Lordalin.Controls;
 using Lordalin.Models;
 using Lordalin.Services;
 

@@ -23,6 +23,9 @@ internal static class Program
     internal static string? _startupExternalDbFallbackEngine;
     internal static string? _startupExternalDbFallbackReason;
 
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool SetProcessDPIAware();
+
     [STAThread]
     private static void Main(string[] args)
     {
@@ -95,8 +98,9 @@ internal static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // SystemAware: scales by the system DPI in effect at sign-in.
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // SystemAware: scales by the system DPI in effect at sign-in (net48 has no
+        // Application.SetHighDpiMode; user32's SetProcessDPIAware sets the same mode).
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetProcessDPIAware();
 
         // This handler covers exceptions on the UI thread. The AppDomain handler below only sees
         // exceptions from other threads, or ones that escape without a UI message loop.
@@ -275,7 +279,7 @@ internal static class Program
                     {
                         // The real connection string is passed here, not testCs, so the startup
                         // timeout added for the probe does not carry over into normal session use.
-                        AuditService.Configure(settings.AuditLiveDbType, realCs, dbPath: null);
+                        AuditService.Configure(settings.AuditLiveDbType, realCs, sqliteDir: null);
                     }
                 }
                 catch (Exception ex)
@@ -288,7 +292,7 @@ internal static class Program
                 {
                     // An empty AuditDbPath is passed as null so Configure picks its own default
                     // location, the same rule as the SQLite branch below.
-                    AuditService.Configure("SQLite", connStr: null, dbPath: (settings.AuditDbPath.Length > 0) ? settings.AuditDbPath : null);
+                    AuditService.Configure("SQLite", connStr: null, sqliteDir: (settings.AuditDbPath.Length > 0) ? settings.AuditDbPath : null);
                     AppLogger.Info($"Startup: configured live DB '{settings.AuditLiveDbType}' is unreachable " +
                                    $"({probeFailure}). Falling back to SQLite for this session — " +
                                    $"open Settings → App Settings → Database to fix the connection.");
@@ -308,7 +312,7 @@ internal static class Program
             else
             {
                 AppLogger.Info("Startup: AuditLiveDbType=SQLite — using local SQLite as primary");
-                AuditService.Configure("SQLite", connStr: null, dbPath: (settings.AuditDbPath.Length > 0) ? settings.AuditDbPath : null);
+                AuditService.Configure("SQLite", connStr: null, sqliteDir: (settings.AuditDbPath.Length > 0) ? settings.AuditDbPath : null);
             }
 
             AuditService.EnsureInitialized();
