@@ -69,45 +69,9 @@ public partial class MainForm
         // The delays are in milliseconds: the tooltip stays up for 12 s and appears after 0.4 s.
         var ttRestart = new ToolTip { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 300 };
 
-        btnRestartCa.Click += (_, _) =>
-        {
-            // RequireAdmin returns true when the action must stop.
-            if (RequireAdmin()) return;
-            var ca = _lastSelectedCaService;
-            // The restart needs a selected CA with a name; otherwise the click does nothing.
-            if (ca == null || string.IsNullOrEmpty(ca.CAName)) return;
-
-            // Picks the client to act through. One configured client is used directly. With
-            // several, batch mode takes the preferred client and otherwise the user is asked. With
-            // none, clientName stays null and goes to BuildExecutor as null.
-            var clientConfigs = App.CurrentDomain?.Clients ?? new();
-            string? clientName = null;
-            if (clientConfigs.Count == 1)
-                clientName = clientConfigs[0].ClientName;
-            else if (clientConfigs.Count > 1)
-            {
-                clientName = App.BatchProcessing
-                    ? App.PreferredClient
-                    : AskUserToPickClient(clientConfigs, Lang.T("restart the CA service on"));
-                // Treats a null choice, whether a cancelled prompt or no preferred client, as
-                // "abort the restart".
-                if (clientName == null) return;
-            }
-
-            var executor = BuildExecutor(clientName);
-            var pc = new ProgressControl();
-            // Shows the server in brackets only when it differs from the CA name, ignoring case.
-            // Server "ca01" with name "CA01" gives "CA: CA01". Server "srv1" gives "CA: CA01
-            // (srv1)".
-            var displayName = ca.CAServer.Equals(ca.CAName, StringComparison.OrdinalIgnoreCase)
-                ? $"CA: {ca.CAName}"
-                : $"CA: {ca.CAName} ({ca.CAServer})";
-            pc.Init(new[] { (executor.RootServer.ServerName, displayName) });
-            ShowAndTrack(pc, executor.RootServer.ServerName, BtnAll());
-            // Progress messages are mirrored into the Health log panel.
-            pc.ProgressChanged += (_, m) => LogToPanel("Health", m);
-            RunButtonRestartService(executor, pc, btnRestartCa, ca);
-        };
+        // The picker, confirmation, restart and audit live in the tab's closure handler.
+        var hv = new bj { enz = this, tab = tab, btnRefresh2 = btnRefresh2, btnRestartCa = btnRestartCa, lblHealthAutoRefresh = lblHealthAutoRefresh };
+        btnRestartCa.Click += hv.RestartCaService;
 
         // Keeps the restart button 8 px from the right edge and places the label and warning band
         // after the Publish button. The warning band's width is never below 50 px.
@@ -126,8 +90,8 @@ public partial class MainForm
         // explains whichever requirement is missing, and null clears it once both are met.
         void RefreshRestartEnabled()
         {
-            var cas = App.CurrentDomain?.CAs ?? [];
-            var canRestart = cas.Count > 0 && AppNamePipe.ProcessIsElevated();
+            var cas = _caList;
+            var canRestart = cas.Count > 0 && AppSettings.IsRunningAsAdmin();
             btnRestartCa.Enabled = canRestart;
             ttRestart.SetToolTip(btnRestartCa, canRestart ? null
                 : cas.Count == 0 ? Lang.T("Add a CA/server to the farm before restarting the CA service.")
@@ -136,6 +100,7 @@ public partial class MainForm
 
         // Re-evaluated when the handle is created and whenever the toolbar's visibility changes,
         // since elevation and the CA list are read at those moments rather than cached.
+        hv.restartEnabledRefresh = RefreshRestartEnabled;
         this.HandleCreated += (_, _) => RefreshRestartEnabled();
         toolbar.VisibleChanged += (_, _) => RefreshRestartEnabled();
 
@@ -188,11 +153,12 @@ public partial class MainForm
         // so the button can be visible but disabled.
         _grid2.SelectionChanged += (_, _) =>
         {
-            // Show restart button only when a CA row from a Restartable or CaOnly server is selected
+            // Show restart button only when a CA row whose config names a host is selected
             bool show = _grid2.SelectedRows.Count > 0
-                && _grid2.SelectedRows[0].Tag is CAHealthStatus cas
+                && _grid2.SelectedRows[0].Tag is int row && row >= 0 && row < _healthData.Count
+                && _healthData[row] is var cas
                 && !string.IsNullOrEmpty(cas.CAName)
-                && (cas.RoleType == ServerRoleType.Restartable || cas.RoleType == ServerRoleType.CaOnly);
+                && !string.IsNullOrWhiteSpace(CaServiceControl.HostFromConfig(cas.CAConfig));
             btnRestartCa.Visible = show;
         };
         _grid2.ReadOnly          = true;
@@ -504,33 +470,8 @@ public partial class MainForm
         _grid2.SelectionChanged += Grid2_SelectionChanged;
 
         // ── Button events ─────────────────────────────────
-        btnRefresh2.Click += (_, _) =>
-        {
-            if (App.CurrentClient == null) return;
-            btnRefresh2.Enabled = true;
-            btnRefresh2.Text = Lang.T("  ↻  Refreshing…");
-            // Clearing the dirty mark stops the Health tab from being treated as stale while this
-            // refresh runs.
-            _dirty.Remove(Tab.Health);
-            _gridUrls.Rows.Clear();
-            // Columns are removed along with rows, so the URL grid loses its column set on
-            // refresh.
-            _gridUrls.Columns.Clear();
-            _pnlUrlFlyout.Visible = false;
-            _ = RunHealthCheckAsync(App.CurrentClient);
-        };
-
-        btnPublish.Click += async (_, _) =>
-        {
-            // RequireAdminAsync returns false when the action must stop, which is the opposite
-            // sense to RequireAdmin above.
-            if (!await RequireAdminAsync()) return;
-            // A null client means none was active and none was picked, so nothing is published.
-            var client = ActiveClientOrPick(Lang.T("publish CRLs for"));
-            if (client == null) return;
-            LogToPanel("Health", Lang.T("── Publish CRLs: {0} ──", client.ClientName));
-            await PublishCrlsAsync(client);
-        };
+        btnRefresh2.Click += hv.RefreshHealth;
+        btnPublish.Click  += hv.eor;
 
         // Show/hide animated spinner over grid while health check is running
         (Panel hPnlSpin, System.Windows.Forms.Timer hSpinTimer) = MakeLockSpinner(Lang.T("Loading…"));
@@ -555,57 +496,108 @@ public partial class MainForm
         // The flyout covers all of Panel1 and is brought to the front after the spinner, so when
         // open it hides both the grid and the spinner.
         split.Panel1.Controls.Add(_pnlUrlFlyout);
-        split.Panel1.Resize += (_, _) =>
-            _pnlUrlFlyout.Bounds = new Rectangle(
-                0, 0, split.Panel1.ClientSize.Width, split.Panel1.ClientSize.Height);
+        hv.split = split;
+        split.Panel1.Resize += hv.eos;
         _pnlUrlFlyout.BringToFront();
 
         // ── Assemble ──────────────────────────────────────
         tab.Controls.Add(split);
         tab.Controls.Add(toolbar);   // toolbar last = docked first (top)
 
-        // Auto-refresh: 10s after tab shown, then every HealthAutoRefreshSeconds while visible (0 = off)
-        var _healthLastRefresh = DateTime.UtcNow;
-        // Ticks every second only to poll the conditions. The actual refresh interval comes from
-        // the client's HealthRefreshTimeSeconds, compared against _healthLastRefresh.
+        // Auto-refresh: the timer polls every second while the Health tab is visible; the
+        // closure refreshes once HealthAutoRefreshSeconds have passed (0 = off).
+        hv._healthLastRefresh = DateTime.UtcNow;
         var healthAutoRefreshTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-        healthAutoRefreshTimer.Tick += (_, _) =>
-        {
-            // Cheap checks first so the common case (check already in flight,
-            // tab hidden, or HealthRefreshOnStart=0 after the initial 10s tick)
-            // skips the (App.CurrentClient?.HealthRefreshTimeSeconds ?? 0) best-effort lookup each second.
-            if (healthAutoRefreshBusy || _running || !tabHealth.Visible || App.HealthRefreshOnStart <= 0) return;
-            // A missing client gives 0, so any non-negative elapsed time passes the comparison.
-            // The null check inside then stops the refresh.
-            var refreshSec = App.CurrentClient?.HealthRefreshTimeSeconds ?? 0;
-            if ((DateTime.UtcNow - _healthLastRefresh).TotalSeconds >= refreshSec)
-            {
-                if (App.CurrentClient == null) return;
-                btnRefresh2.Text = Lang.T("  ↻  Refreshing…");
-                _ = RunHealthCheckAsync(App.CurrentClient);
-            }
-        };
-
-        // This is a second Click handler on the same button. Both handlers run on every click, in
-        // the order they were subscribed.
-        btnRefresh2.Click += (_, _) =>
-        {
-            // Skips when a run is already in progress or no client is selected.
-            if (_running || App.CurrentClient == null) return;
-            _ = RunHealthCheckAsync(App.CurrentClient);
-        };
+        hv.healthAutoRefreshTimer = healthAutoRefreshTimer;
+        healthAutoRefreshTimer.Tick += hv.eot;
+        // A manual refresh restarts the interval.
+        btnRefresh2.Click += hv.eou;
 
         // Auto-refresh only while the Health tab is visible
-        tab.VisibleChanged += (_, _) =>
-        {
-            // Entering the tab moves the last-refresh mark by (client refresh seconds -
-            // HealthAutoRefreshSeconds). With 60 and 10, the mark lands 50 s in the future, so the
-            // once-a-second check measures elapsed time from that shifted point rather than from
-            // now.
-            if (tab.Visible && !_running)
-                _healthLastRefresh = DateTime.UtcNow.AddSeconds(
-                    (App.CurrentClient?.HealthRefreshTimeSeconds ?? 0) - HealthAutoRefreshSeconds);
-        };
+        tab.VisibleChanged += hv.eov;
         return tab;
+    }
+
+    /// <summary>
+    /// Health tab closure: the controls and refresh clock its handlers (MainForm.60.cs) use.
+    /// </summary>
+    private sealed partial class bj
+    {
+        public MainForm enz = null!;
+        public Panel tab = null!;
+        public SplitContainer split = null!;
+        public Button btnRefresh2 = null!;
+        public Button btnRestartCa = null!;
+        public Label lblHealthAutoRefresh = null!;
+        public System.Windows.Forms.Timer healthAutoRefreshTimer = null!;
+        public DateTime _healthLastRefresh;
+        public Action? restartEnabledRefresh;
+
+        /// <summary>Gathers the health data of every configured CA (runs on a worker thread).</summary>
+        internal List<CaHealthData> eop() => HealthService.GetCAHealthData(enz._caList);
+
+        /// <summary>Verifies CRL and CA certificate signatures against the rebuilt chain.</summary>
+        internal void eoq() => HealthService.VerifyWithChain(enz._healthData);
+
+        /// <summary>The configured CA of the selected health row, if any, to preselect in the picker.</summary>
+        internal CaInfo? eoc()
+        {
+            var grid = enz._grid2;
+            if (grid.SelectedRows.Count == 0 || grid.SelectedRows[0].Tag is not int idx
+                || idx < 0 || idx >= enz._healthData.Count) return null;
+            var h = enz._healthData[idx];
+            return enz._caList.FirstOrDefault(c => string.Equals(c.CAConfig, h.CAConfig, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Re-evaluates whether the restart button may be used after a restart.</summary>
+        internal void eod() => restartEnabledRefresh?.Invoke();
+    }
+
+    /// <summary>
+    /// Copy menu for a URL grid: the URL cell, the whole row (tab-separated) or opening the URL.
+    /// Double-clicking a row copies its URL.
+    /// </summary>
+    private void AttachUrlContextMenu(DataGridView grid, string urlColumn)
+    {
+        string CurrentUrl() =>
+            grid.CurrentRow?.Cells[urlColumn].Value?.ToString() ?? "";
+        var ctx = new ContextMenuStrip();
+        var miCopyUrl = new ToolStripMenuItem(Lang.T("Copy URL"), null, (_, _) =>
+        {
+            var url = CurrentUrl();
+            if (url.Length > 0) TryCopyToClipboard(url);
+        });
+        var miCopyRow = new ToolStripMenuItem(Lang.T("Copy row"), null, (_, _) =>
+        {
+            if (grid.CurrentRow == null) return;
+            TryCopyToClipboard(string.Join("\t", grid.CurrentRow.Cells.Cast<DataGridViewCell>()
+                .Select(c => c.FormattedValue?.ToString() ?? "")));
+        });
+        var miOpen = new ToolStripMenuItem(Lang.T("Open URL"), null, (_, _) =>
+        {
+            var url = CurrentUrl();
+            // Only web URLs are handed to the shell; LDAP and file paths are copied instead.
+            if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        });
+        ctx.Items.AddRange(new ToolStripItem[] { miCopyUrl, miCopyRow, new ToolStripSeparator(), miOpen });
+        ctx.Opening += (_, e) =>
+        {
+            bool has = CurrentUrl().Length > 0;
+            miCopyUrl.Enabled = has; miCopyRow.Enabled = grid.CurrentRow != null; miOpen.Enabled = has;
+        };
+        grid.ContextMenuStrip = ctx;
+        grid.CellMouseDown += (_, e) =>
+        {
+            // Right-clicking a cell makes its row current, so the menu acts on it.
+            if (e.Button == MouseButtons.Right && e.RowIndex >= 0 && e.ColumnIndex >= 0)
+                grid.CurrentCell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
+        };
+        grid.CellDoubleClick += (_, e) =>
+        {
+            if (e.RowIndex < 0) return;
+            var url = grid.Rows[e.RowIndex].Cells[urlColumn].Value?.ToString() ?? "";
+            if (url.Length > 0) TryCopyToClipboard(url);
+        };
     }
 }
