@@ -11,7 +11,7 @@ using static Lordalin.Services.AuditService;
 
 namespace Lordalin.Models;
 
-public class AppSettings
+public partial class AppSettings
 {
     private static readonly byte[] _siemTokenEntropy = Encoding.UTF8.GetBytes("Lordalin-SiemToken-v1");
     private static readonly byte[] _archivePwdEntropy = Encoding.UTF8.GetBytes("Lordalin-ArchiveDbPwd-v1");

@@ -10,7 +10,7 @@ namespace Lordalin.Models
     /// Application settings.
     /// Supports multiple database providers: SQLite (embedded), SQL Server, MySQL, PostgreSQL.
     /// </summary>
-    public class AppSettings
+    public partial class AppSettings
     {
         // ── Window / Database ────────────────────────────────────────────────
         public int WindowWidth { get; set; } = 1200;
@@ -50,7 +50,7 @@ namespace Lordalin.Models
         public string? FallbackPostgreSqlConnStr { get; set; } = "";
 
         // ── License ──────────────────────────────────────────────────────────
-        public LicenseStatus LicenseState { get; set; } = LicenseStatus.NotActivated;
+        public LicenseRecordStatus LicenseState { get; set; } = LicenseRecordStatus.NotActivated;
         /// <summary>
         /// Null when no expiry has been recorded; the value is kept in UTC.
         /// </summary>
@@ -64,7 +64,7 @@ namespace Lordalin.Models
         /// <summary>
         /// NotActivated comes first, so it is the value an unset status takes (0).
         /// </summary>
-        public enum LicenseStatus { NotActivated, Active, Suspended, Expired }
+        public enum LicenseRecordStatus { NotActivated, Active, Suspended, Expired }
 
         // ── Convenience derived props ────────────────────────────────────────
         public bool IsSqlite => DatabaseProvider is "SQLite";

@@ -347,6 +347,8 @@ namespace Lordalin.Models
         /// 1 = REG_SZ, 2 = REG_EXPAND_SZ, 3 = REG_BINARY, 4 = REG_DWORD, 7 = REG_MULTI_SZ.
         /// </summary>
         public int  Type        { get; set; }
+        /// <summary>"Computer" for a Machine Registry.pol, "User" for a User one.</summary>
+        public string Scope     { get; set; } = "Computer";
     }
 
     /// <summary>

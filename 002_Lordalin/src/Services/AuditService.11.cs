@@ -13,16 +13,6 @@ namespace Lordalin.Services;
 //   group_change_log          -- AD DS group membership change records per cycle
 public static partial class AuditService
 {
-    // -- LordalinInstall -------------------------------------------------------
-    
-    public partial record LordalinInstall(
-        string MachineName,
-        string UserDomain,
-        string UserName,
-        string LastSeenUtc,
-        string FirstSeenUtc,
-        string LordalinVersion);
-
     // -- CaSyncProgress -------------------------------------------------------
     
     public record CaSyncProgressRow(

@@ -52,20 +52,6 @@ public static partial class AuditService
         return (total, active, deleted, byCa);
     }
 
-    /// <summary>Per-CA progress row from the live DB.
-    /// Phase is "" when no sync state exists for the CA.</summary>
-    public record CaSyncProgressRow(
-        string SourceCa, long DbRows,
-        long HighWaterMark, long CaMaxRequestId,
-        string Phase, string LastRunUtc, string LastError, long CaActualRows);
-
-    /// <summary>Overall snapshot returned to the UI watcher.</summary>
-    public record CaSyncProgress(
-        List<CaSyncProgressRow> Rows,
-        double OverallPct,            // 0..100 progress %
-        long DbRowTotal,              // total rows in CaCertSync
-        long CaMaxRowTotal);          // sum of per-CA denominators
-
     /// <summary>Returns per-CA sync state + overall progress from the live DB.
     /// Swallows errors.</summary>
     public static CaSyncProgress GetCaSyncProgress()
@@ -102,8 +88,7 @@ public static partial class AuditService
                     // TryGetValue.
                     dbRows.TryGetValue(ca, out long dbCount);
                     // The argument order here is maxReqId, highWater, matching the record's
-                    // HighWaterMark, CaMaxRequestId parameter order. The SELECT column order
-                    // differs from the record, so keep both in step when editing.
+                    // CaMaxRequestId, HighWaterMark parameter order (AuditService.11.cs).
                     rows.Add(new CaSyncProgressRow(ca, dbCount, maxReqId, highWater, phase, runUtc, lastErr, caActual));
                     dbTotal += dbCount;
                     // Prefer CA count for denominator; fall back to HighWaterMark

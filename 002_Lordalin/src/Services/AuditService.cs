@@ -47,7 +47,7 @@ public static partial class AuditService
 
     // ── SQLite connection string (used when _liveDbType == "SQLite") ───────
 
-    private static string SqliteConnStr => $"Data Source={DbPath};Password={DeriveDbKey()}";
+    internal static string SqliteConnStr => $"Data Source={DbPath};Password={DeriveDbKey()}";
 
     // ── Diagnostic ──────────────────────────────────────────────────────────
 

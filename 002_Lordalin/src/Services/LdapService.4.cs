@@ -315,8 +315,6 @@ public static partial class LdapService
         return (dnsName, defaultNc);
     }
 
-    public sealed record OuNode(string Name, string Dn, bool HasChildren);
-
     /// <summary>
     /// Returns the direct OU children of <paramref name="parentDn"/> using a one-level LDAP search.
     /// Each child's <see cref="OuNode.HasChildren"/> is determined by a quick existence check.
