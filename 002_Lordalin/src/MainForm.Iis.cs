@@ -11,6 +11,13 @@ namespace Lordalin;
 
 public partial class MainForm
 {
+  // The IIS view lives in the server detail pane, which owns the tree, its status label and the
+  // sub-navigation buttons.
+  private sealed partial class ActiveServerPane
+  {
+    public Label lblIisStatus = new();
+    public string? activeIisServer;
+
     /// <summary>
     /// Loads the IIS tree for one server. Every failure path falls back to the certificate panel
     /// and the roles tree and returns before the tree is touched, so a failed load leaves the tree
@@ -21,6 +28,7 @@ public partial class MainForm
         // Recorded before any await so later handlers can tell which server this tree belongs to,
         // even while the load is still running.
         activeIisServer = serverName;
+        var iisScope = new IisServerScope { serverName = serverName };
         treeIis.Nodes.Clear();
         lblIisStatus.Text      = "Connecting to " + serverName + " via WMI…";
         lblIisStatus.ForeColor = Color.FromArgb(100, 100, 120);
@@ -32,7 +40,7 @@ public partial class MainForm
             // Load runs on the thread pool so the remote WMI and config reads do not block the UI
             // thread. The await resumes on the UI thread, so the controls below can be updated
             // directly.
-            info = await Task.Run(() => Lordalin.Services.IisService.Load(serverName));
+            info = await Task.Run(iisScope.LoadIisInfo);
         }
         catch (Exception ex)
         {
@@ -40,7 +48,7 @@ public partial class MainForm
             // the config sub-panel has nothing to show, so it is hidden and the certificate panel
             // is shown instead.
             btnSubConfig.Visible = false;
-            ShowSubPanel(btnSubCerts, pnlCertContent);
+            ShowSubNav(btnSubCerts, pnlCertContent);
             lblIisStatus.Text      = "IIS not available on " + serverName + ": " + ex.Message;
             lblIisStatus.ForeColor = Color.FromArgb(160, 30, 30);
             LoadRolesTree(serverName);
@@ -51,7 +59,7 @@ public partial class MainForm
         if (info.Error is not null)
         {
             btnSubConfig.Visible = false;
-            ShowSubPanel(btnSubCerts, pnlCertContent);
+            ShowSubNav(btnSubCerts, pnlCertContent);
             lblIisStatus.Text      = "IIS not available on " + serverName + ": " + info.Error;
             lblIisStatus.ForeColor = Color.FromArgb(160, 30, 30);
             LoadRolesTree(serverName);
@@ -63,7 +71,7 @@ public partial class MainForm
         // stays null, the whole enrollment section is skipped and the tree starts with the
         // application pools.
         if (AppSettings.HasRole(role, "NDES"))
-            ndes = await Task.Run(() => LoadNdesRegistryData(serverName));
+            ndes = await Task.Run(iisScope.ReadNdesRegistry);
 
         // Suspends repainting while several hundred nodes may be added. It is paired with
         // EndUpdate at the end. The failure paths return before this point, so they never leave
@@ -72,6 +80,7 @@ public partial class MainForm
         // One bold font is shared by all section headers. Per-item bold fonts are created
         // separately in the loops below.
         var boldFont = new Font(treeIis.Font, FontStyle.Bold);
+        iisScope.boldFont = boldFont;
 
         // ── NDES / MSCEP configuration ────────────────────────────────────────
         if (ndes is not null)
@@ -306,7 +315,7 @@ public partial class MainForm
             pNode.Nodes.Add(MakeLeaf("Pipeline Mode",      pool.PipelineMode,                 null, "String"));
             // The boolean leaves pass "0" where the string leaves pass "String", matching the
             // MakeLeafBool signature.
-            pNode.Nodes.Add(MakeLeafBool("32-bit enabled", pool.Enable32Bit,                  null, "0"));
+            pNode.Nodes.Add(MakeBoolLeaf("32-bit enabled", pool.Enable32Bit,                  null, "0"));
             pNode.Nodes.Add(MakeLeaf("Auto Start",         pool.AutoStart ? "Yes" : "No",     null, "String"));
             pNode.Nodes.Add(MakeLeaf("Start Mode",         pool.StartMode,                    null, "String"));
             // Numeric values are shown as they stand, so a queue length of 1000 shows "1000".
@@ -320,9 +329,9 @@ public partial class MainForm
                 if (!string.IsNullOrEmpty(pm.UserName))
                     pmNode.Nodes.Add(MakeLeaf("User Name",          pm.UserName,                        null, "String"));
                 pmNode.Nodes.Add(MakeLeaf("Max Worker Processes",   pm.MaxProcesses.ToString(),         null, "String"));
-                pmNode.Nodes.Add(MakeLeafBool("Load User Profile",  pm.LoadUserProfile,                 null, "0"));
-                pmNode.Nodes.Add(MakeLeafBool("Set Profile Env",    pm.SetProfileEnvironment,           null, "0"));
-                pmNode.Nodes.Add(MakeLeafBool("Pinging Enabled",    pm.PingingEnabled,                  null, "0"));
+                pmNode.Nodes.Add(MakeBoolLeaf("Load User Profile",  pm.LoadUserProfile,                 null, "0"));
+                pmNode.Nodes.Add(MakeBoolLeaf("Set Profile Env",    pm.SetProfileEnvironment,           null, "0"));
+                pmNode.Nodes.Add(MakeBoolLeaf("Pinging Enabled",    pm.PingingEnabled,                  null, "0"));
                 if (!string.IsNullOrEmpty(pm.PingInterval))
                     pmNode.Nodes.Add(MakeLeaf("Ping Interval",      pm.PingInterval,                    null, "String"));
                 if (!string.IsNullOrEmpty(pm.PingResponseTime))
@@ -358,8 +367,8 @@ public partial class MainForm
                 // 15:00:00".
                 if (rc.Schedule.Count > 0)
                     rcNode.Nodes.Add(MakeLeaf("Schedule",              string.Join(", ", rc.Schedule), null, "String"));
-                rcNode.Nodes.Add(MakeLeafBool("Disallow Overlapping",      rc.DisallowOverlapping,      null, "0"));
-                rcNode.Nodes.Add(MakeLeafBool("Disallow On Config Change", rc.DisallowOnConfigChange,   null, "0"));
+                rcNode.Nodes.Add(MakeBoolLeaf("Disallow Overlapping",      rc.DisallowOverlapping,      null, "0"));
+                rcNode.Nodes.Add(MakeBoolLeaf("Disallow On Config Change", rc.DisallowOnConfigChange,   null, "0"));
                 if (!string.IsNullOrEmpty(rc.LogEventsOn))
                     rcNode.Nodes.Add(MakeLeaf("Log Events On",  rc.LogEventsOn,  null, "String"));
                 pNode.Nodes.Add(rcNode);
@@ -369,11 +378,11 @@ public partial class MainForm
             if (pool.Failure is { } fail)
             {
                 var failNode = new TreeNode("Failure") { NodeFont = boldFont };
-                failNode.Nodes.Add(MakeLeafBool("Rapid Fail Protection",      fail.RapidFailProtection, null, "0"));
+                failNode.Nodes.Add(MakeBoolLeaf("Rapid Fail Protection",      fail.RapidFailProtection, null, "0"));
                 if (!string.IsNullOrEmpty(fail.RapidFailInterval))
                     failNode.Nodes.Add(MakeLeaf("Rapid Fail Interval",        fail.RapidFailInterval,   null, "String"));
                 failNode.Nodes.Add(MakeLeaf("Max Crashes",                    fail.RapidFailMaxCrashes.ToString(), null, "String"));
-                failNode.Nodes.Add(MakeLeafBool("Orphan Worker Process",      fail.OrphanWorkerProcess, null, "0"));
+                failNode.Nodes.Add(MakeBoolLeaf("Orphan Worker Process",      fail.OrphanWorkerProcess, null, "0"));
                 if (!string.IsNullOrEmpty(fail.OrphanActionExe))
                     failNode.Nodes.Add(MakeLeaf("Orphan Action Exe",          fail.OrphanActionExe,     null, "String"));
                 if (!string.IsNullOrEmpty(fail.AutoShutdownExe))
@@ -390,7 +399,7 @@ public partial class MainForm
                 cpuNode.Nodes.Add(MakeLeaf("Action",           cpu.Action,          null, "String"));
                 if (!string.IsNullOrEmpty(cpu.ResetInterval) && cpu.ResetInterval != "0")
                     cpuNode.Nodes.Add(MakeLeaf("Reset Interval", cpu.ResetInterval, null, "String"));
-                cpuNode.Nodes.Add(MakeLeafBool("SMP Affinitized", cpu.SmpAffinitized, null, "0"));
+                cpuNode.Nodes.Add(MakeBoolLeaf("SMP Affinitized", cpu.SmpAffinitized, null, "0"));
                 // The affinity mask is listed only when affinitization is on, because otherwise
                 // the mask is not shown.
                 if (cpu.SmpAffinitized)
@@ -450,7 +459,7 @@ public partial class MainForm
             if (site.LogFile is { } lf)
             {
                 var lfNode = new TreeNode("Log File") { NodeFont = boldFont };
-                lfNode.Nodes.Add(MakeLeafBool("Enabled",   lf.Enabled,        null, "0"));
+                lfNode.Nodes.Add(MakeBoolLeaf("Enabled",   lf.Enabled,        null, "0"));
                 lfNode.Nodes.Add(MakeLeaf("Directory",     lf.Directory,      null, "String"));
                 lfNode.Nodes.Add(MakeLeaf("Format",        lf.LogFormat,      null, "String"));
                 lfNode.Nodes.Add(MakeLeaf("Period",        lf.Period,         null, "String"));
@@ -477,7 +486,7 @@ public partial class MainForm
             // Site-level Auth
             if (site.Auth is { } sAuth)
                 sNode.Nodes.Add(MakeAuthNode(sAuth, "Authentication (site-level)", boldFont,
-                    (k, v) => MakeLeafBool(k, v, null, "0"),
+                    (k, v) => MakeBoolLeaf(k, v, null, "0"),
                     (k, v) => MakeLeaf(k, v, null, "String")));
 
             // Applications
@@ -501,7 +510,7 @@ public partial class MainForm
                         vdNode.Nodes.Add(MakeLeaf("Logon Method",    vd.LogonMethod,     null, "String"));
                         if (!string.IsNullOrEmpty(vd.UserName))
                             vdNode.Nodes.Add(MakeLeaf("User Name",   vd.UserName,        null, "String"));
-                        vdNode.Nodes.Add(MakeLeafBool("Allow Sub-Dir Config", vd.AllowSubDirConfig, null, "0"));
+                        vdNode.Nodes.Add(MakeBoolLeaf("Allow Sub-Dir Config", vd.AllowSubDirConfig, null, "0"));
                         // The Tag holds the physical path so that later handlers on this node can
                         // open or inspect that folder.
                         vdNode.Tag = vd.PhysicalPath;
@@ -515,7 +524,7 @@ public partial class MainForm
                 // Application authentication
                 if (app.Auth is { } appAuth)
                     aNode.Nodes.Add(MakeAuthNode(appAuth, "Authentication", boldFont,
-                        (k, v) => MakeLeafBool(k, v, null, "0"),
+                        (k, v) => MakeBoolLeaf(k, v, null, "0"),
                         (k, v) => MakeLeaf(k, v, null, "String")));
 
                 // Set node Tag to the site physical root
@@ -524,7 +533,7 @@ public partial class MainForm
                 {
                     aNode.Tag = rootVdir.PhysicalPath;
                     // Returns null when there is nothing to show, and then no node is added.
-                    var certs = BuildSiteCertRequirementsNode(rootVdir.PhysicalPath);
+                    var certs = iisScope.BuildWebConfigTree(rootVdir.PhysicalPath);
                     if (certs is not null) aNode.Nodes.Add(certs);
                 }
 
@@ -567,5 +576,65 @@ public partial class MainForm
         // enrollment section is also shown.
         lblIisStatus.Text      = info.AppPools.Count + " app pool(s)  ·  " + info.Sites.Count + " site(s)  —  config from applicationHost.config";
         lblIisStatus.ForeColor = Color.FromArgb(100, 100, 120);
+    }
+
+    /// <summary>
+    /// Fallback when IIS cannot be read: the tree lists the PKI roles configured for the server,
+    /// so the pane still shows what the server is monitored for.
+    /// </summary>
+    internal void LoadRolesTree(string serverName)
+    {
+        treeIis.BeginUpdate();
+        treeIis.Nodes.Clear();
+        var servers = AppSettings.LoadPkiServers();
+        var entry = servers.FirstOrDefault(kv => kv.Key.Equals(serverName, StringComparison.OrdinalIgnoreCase));
+        var rolesNode = new TreeNode("Configured PKI roles  —  " + serverName)
+        {
+            NodeFont  = new Font(treeIis.Font, FontStyle.Bold),
+            ForeColor = Color.FromArgb(20, 60, 130)
+        };
+        var roles = (entry.Value ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(r => r.Trim()).Where(r => r.Length > 0).ToList();
+        if (roles.Count == 0)
+            rolesNode.Nodes.Add(new TreeNode("(no role configured)") { ForeColor = Color.Gray });
+        foreach (var r in roles)
+            rolesNode.Nodes.Add(new TreeNode(r));
+        treeIis.Nodes.Add(rolesNode);
+        rolesNode.Expand();
+        treeIis.EndUpdate();
+    }
+  }
+
+    /// <summary>
+    /// One authentication section: a bool leaf per method's enabled flag, and text leaves for the
+    /// details that are set.
+    /// </summary>
+    private static TreeNode MakeAuthNode(IisService.AuthInfo auth, string title, Font boldFont,
+        Func<string, bool, TreeNode> boolLeaf, Func<string, string, TreeNode> textLeaf)
+    {
+        var node = new TreeNode(title) { NodeFont = boldFont };
+        node.Nodes.Add(boolLeaf("Anonymous", auth.AnonymousEnabled));
+        if (auth.AnonymousEnabled && !string.IsNullOrEmpty(auth.AnonymousUser))
+            node.Nodes.Add(textLeaf("Anonymous User", auth.AnonymousUser));
+        node.Nodes.Add(boolLeaf("Basic", auth.BasicEnabled));
+        if (auth.BasicEnabled)
+        {
+            if (!string.IsNullOrEmpty(auth.BasicDefaultDomain)) node.Nodes.Add(textLeaf("Basic Default Domain", auth.BasicDefaultDomain));
+            if (!string.IsNullOrEmpty(auth.BasicLogonMethod))   node.Nodes.Add(textLeaf("Basic Logon Method", auth.BasicLogonMethod));
+        }
+        node.Nodes.Add(boolLeaf("Windows", auth.WindowsEnabled));
+        if (auth.WindowsEnabled)
+        {
+            if (!string.IsNullOrEmpty(auth.WindowsAuthProviders)) node.Nodes.Add(textLeaf("Windows Providers", auth.WindowsAuthProviders));
+            if (!string.IsNullOrEmpty(auth.WindowsKernelMode))    node.Nodes.Add(textLeaf("Kernel Mode", auth.WindowsKernelMode));
+        }
+        node.Nodes.Add(boolLeaf("Digest", auth.DigestEnabled));
+        node.Nodes.Add(boolLeaf("Client Cert Mapping", auth.ClientCertMappingEnabled));
+        node.Nodes.Add(boolLeaf("IIS Client Cert Mapping", auth.IisClientCertMappingEnabled));
+        node.Nodes.Add(boolLeaf("Forms", auth.FormsEnabled));
+        if (auth.FormsEnabled && !string.IsNullOrEmpty(auth.FormsLoginUrl))
+            node.Nodes.Add(textLeaf("Forms Login URL", auth.FormsLoginUrl));
+        node.Expand();
+        return node;
     }
 }

@@ -223,17 +223,17 @@ public partial class MainForm
                     // Sizes of 1 GiB or more show one decimal; smaller sizes show whole MB or KB.
                     // For example, 2147483648 bytes gives "2.0 GB", 5242880 gives "5 MB", and 0 or
                     // negative gives "".
-                    var gb = kv.Value.TotalBytes > 0
-                        ? kv.Value.TotalBytes >= (long)1073741824
-                            ? $"{kv.Value.TotalBytes / 1073741824.0:F1} GB"
-                            : kv.Value.TotalBytes >= (long)1048576
-                                ? $"{kv.Value.TotalBytes / 1048576.0:F0} MB"
-                                : $"{kv.Value.TotalBytes / 1024.0:F0} KB"
+                    var gb = kv.Value.Bytes > 0
+                        ? kv.Value.Bytes >= (long)1073741824
+                            ? $"{kv.Value.Bytes / 1073741824.0:F1} GB"
+                            : kv.Value.Bytes >= (long)1048576
+                                ? $"{kv.Value.Bytes / 1048576.0:F0} MB"
+                                : $"{kv.Value.Bytes / 1024.0:F0} KB"
                         : "";
                     // Uses the same drive-letter rule as the log drives, applied to the database
                     // path.
-                    var drive = kv.Value.DatabasePath.Length >= 2 && kv.Value.DatabasePath[1] == ':'
-                        ? kv.Value.DatabasePath[..2].ToUpperInvariant() : "";
+                    var drive = kv.Value.Dir.Length >= 2 && kv.Value.Dir[1] == ':'
+                        ? kv.Value.Dir[..2].ToUpperInvariant() : "";
                     return (gb, drive);
                 }, StringComparer.OrdinalIgnoreCase);
             try { PopulateDiskGrid(); }
