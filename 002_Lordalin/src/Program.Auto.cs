@@ -17,6 +17,62 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
+        /// <summary>A file-list row whose child labels can forward their clicks to it.</summary>
+        private sealed class ClickPanel : Panel { public void PerformClick() => OnClick(EventArgs.Empty); }
+
+        private sealed partial class InventoryViewState
+        {
+        // Row colours of the Configs file list: name text, selected row, name text of the selected row.
+        static readonly Color _CfgFilenameNormal    = Color.FromArgb(30, 70, 150);
+        static readonly Color _CfgFilenameSelected  = Color.FromArgb(220, 232, 250);
+        static readonly Color _CfgFilenameLinkColor = Color.FromArgb(20, 80, 180);
+        // Offline-collection files viewed in this session, newest first.
+        internal readonly List<(string name, string server)> recentCollectionFiles = new();
+
+        void AddCollectionToRecent(string name, string server)
+        {
+            recentCollectionFiles.RemoveAll(x => x.name == name && x.server == server);
+            recentCollectionFiles.Insert(0, (name, server));
+            if (recentCollectionFiles.Count > 10) recentCollectionFiles.RemoveAt(10);
+        }
+
+        /// <summary>Shows a config or log file in the content box; files over 512 KB show their first 512 KB.</summary>
+        async Task LoadFileContentAsync(string path)
+        {
+            lblCfgTitle.Text = "  " + Path.GetFileName(path);
+            owner._statusLabel.Text = $"Loading {Path.GetFileName(path)}…";
+            try
+            {
+                const int maxBytes = 512 * 1024;
+                var (text, total) = await Task.Run(() =>
+                {
+                    using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    var buf = new byte[(int)Math.Min(fs.Length, maxBytes)];
+                    int n = 0, r;
+                    while (n < buf.Length && (r = fs.Read(buf, n, buf.Length - n)) > 0) n += r;
+                    return (System.Text.Encoding.UTF8.GetString(buf, 0, n), fs.Length);
+                });
+                if (total > maxBytes) text = $"[Showing first 512 KB of {total / 1024:N0} KB total]\r\n\r\n" + text;
+                rtfCfgContent.Text = text;
+                rtfCfgContent.SelectionStart = 0;
+                rtfCfgContent.ScrollToCaret();
+                if (owner._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(rtfCfgContent);
+                owner._statusLabel.Text = $"Loaded {Path.GetFileName(path)}  ({total / 1024.0:F1} KB)";
+            }
+            catch (Exception ex)
+            {
+                rtfCfgContent.Text = $"Cannot read file:\r\n{path}\r\n\r\n{ex.Message}";
+                owner._statusLabel.Text = "Error: " + ex.Message;
+            }
+        }
+
+        /// <summary>Authentication named by a CEP/CES application folder, e.g. "CES_Kerberos" → Kerberos.</summary>
+        static string IisAuthDescription(string app)
+            => app.IndexOf("UsernamePassword", StringComparison.OrdinalIgnoreCase) >= 0 ? "Username/Password"
+             : app.IndexOf("Certificate",      StringComparison.OrdinalIgnoreCase) >= 0 ? "Client Certificate"
+             : app.IndexOf("Kerberos",         StringComparison.OrdinalIgnoreCase) >= 0 ? "Kerberos (Windows Integrated)"
+             : "Unknown";
+
         void _CollectionPanel_PopulateCfgFilesTab(string server)
         {
             // Layout is suspended while controls are added and resumed on both exit paths.
@@ -27,7 +83,7 @@ namespace Lordalin
 
             // A stored snapshot wins over a live scan. When one exists, only the snapshot's
             // contents are listed and the method returns before touching the server.
-            ServerCollectionData? offlineCollection = _CONFIG.GetOfflineCollectionData(server);
+            ServerCollectionData? offlineCollection = owner.GetOfflineCollectionData(server);
             if (offlineCollection != null)
             {
                 string collectedAt = string.IsNullOrEmpty(offlineCollection.CollectedAt) ? "unknown" : offlineCollection.CollectedAt;
@@ -103,7 +159,7 @@ namespace Lordalin
                     Label? activeLblOff = null;
                     foreach (var (label, friendlyName, rawContent) in entries)
                     {
-                        var row = new Panel
+                        var row = new ClickPanel
                         {
                             Location = new Point(4, y), Size = new Size(innerW, 40), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                             Cursor = Cursors.Hand,
@@ -152,7 +208,7 @@ namespace Lordalin
                             rtfCfgContent.Text = capContent;
                             // Replacing the text can reset the box's look, so dark mode is applied
                             // again after each load.
-                            DarkModeHelper.ApplyDarkMode(rtfCfgContent, _CONFIG._userSettings.DarkMode);
+                            if (owner._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(rtfCfgContent);
                             lblCfgTitle.Text = $"  {capName}  —  from Offline Collection";
                             AddCollectionToRecent(capName, server);
                         };
@@ -170,7 +226,7 @@ namespace Lordalin
                 // The new controls are created with default colours, so dark mode is walked over
                 // them after layout resumes.
                 pnlCfgFiles.ResumeLayout();
-                if (_CONFIG._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlCfgFiles);
+                if (owner._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlCfgFiles);
                 return;
             }
 
@@ -367,7 +423,7 @@ namespace Lordalin
                         {
                             // The URI captured for this row is copied, and only when it is not
                             // empty.
-                            if (!string.IsNullOrEmpty(capturedUri)) { Clipboard.SetText(capturedUri); StatusLabel.Text = "URL copied to clipboard."; }
+                            if (!string.IsNullOrEmpty(capturedUri)) { Clipboard.SetText(capturedUri); owner._statusLabel.Text = "URL copied to clipboard."; }
                         };
                         ctx.Items.Add(copyItem);
                         ctx.Opening += (_, _e) => { };
@@ -418,7 +474,7 @@ namespace Lordalin
 
                     int iw = ss.Width - 8;
 
-                    var row = new Panel
+                    var row = new ClickPanel
                     {
                         Location = new Point(4, scanY), Size = new Size(iw, 40), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                         Cursor = Cursors.Hand,
@@ -470,7 +526,53 @@ namespace Lordalin
             }
 
             pnlCfgFiles.ResumeLayout();
-            if (_CONFIG._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlCfgFiles);
+            if (owner._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlCfgFiles);
+
+            // Local path (C:\...) to the server's administrative share (\\server\C$\...); the
+            // local machine reads the path as it is.
+            string ToUnc(string localPath)
+                => !isLocal && localPath.Length >= 2 && localPath[1] == ':'
+                    ? $@"\\{server}\{localPath[0]}$" + localPath.Substring(2)
+                    : localPath;
+
+            // IIS physical paths may hold %SystemDrive%-style variables; on a remote server only
+            // the stock locations are known.
+            string ResolvePhysicalPath(string p)
+                => isLocal ? Environment.ExpandEnvironmentVariables(p)
+                           : Regex.Replace(Regex.Replace(p, "%SystemDrive%", "C:", RegexOptions.IgnoreCase),
+                                           "%SystemRoot%|%windir%", @"C:\Windows", RegexOptions.IgnoreCase);
+
+            void AddIfExists(string label, string localPath)
+            {
+                string unc = ToUnc(localPath);
+                try { if (File.Exists(unc)) files.Add((label, unc)); } catch { }
+            }
+
+            void AddGlob(string localDir, string pattern)
+            {
+                string uncDir = ToUnc(localDir);
+                try
+                {
+                    if (!Directory.Exists(uncDir)) return;
+                    foreach (var f in Directory.GetFiles(uncDir, pattern).OrderBy(x => x))
+                        files.Add((Path.GetFileName(f), f));
+                }
+                catch { }
+            }
+        }
+
+        // Administrative share path back to the server's own drive path for display:
+        // "\\srv\C$\Windows" becomes "C:\Windows"; other paths stay as they are.
+        static string ToFriendlyPath(string path)
+        {
+            if (!path.StartsWith(@"\\")) return path;
+            int shareStart = path.IndexOf('\\', 2);
+            if (shareStart < 0) return path;
+            int shareEnd = path.IndexOf('\\', shareStart + 1);
+            string share = shareEnd < 0 ? path.Substring(shareStart + 1) : path.Substring(shareStart + 1, shareEnd - shareStart - 1);
+            if (share.Length != 2 || share[1] != '$') return path;
+            return $"{share[0]}:" + (shareEnd < 0 ? "" : path.Substring(shareEnd));
+        }
         }
     }
 }
