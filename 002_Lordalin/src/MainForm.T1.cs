@@ -212,5 +212,44 @@ namespace Lordalin
             panel.Controls.Add(pnl);
             return panel;
         }
+
+        /// <summary>
+        /// Deletes the ticked failed/denied requests from their CA databases (certutil -deleterow
+        /// through AdcsService, which writes the audit entries), then reloads the list.
+        /// </summary>
+        private async void BtnDelete_Click(object? sender, EventArgs e)
+        {
+            var selected = _grid1.Rows.Cast<DataGridViewRow>()
+                .Where(r => r.Cells["Selected"].Value is bool b && b)
+                .Select(r => r.Tag).OfType<FailedRequest>().ToList();
+            if (selected.Count == 0)
+            { MessageBox.Show("No rows selected.", "Delete", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+
+            if (MessageBox.Show(
+                    Lang.T("Delete {0} failed/denied request(s) from the CA database?\n\nThis cannot be undone.", selected.Count),
+                    Lang.T("Confirm Delete"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+
+            _btnFailedDelete.Enabled = false;
+            _statusLabel.Text = Lang.T("Deleting {0} request(s)…", selected.Count);
+            try
+            {
+                var errors = await System.Threading.Tasks.Task.Run(() => Services.AdcsService.DeleteRequests(selected));
+                if (errors.Count == 0)
+                    _statusLabel.Text = Lang.T("Deleted {0} request(s).", selected.Count);
+                else
+                {
+                    _statusLabel.Text = Lang.T("Delete finished with {0} error(s).", errors.Count);
+                    MessageBox.Show(string.Join("\n", errors), Lang.T("Delete Errors"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
+            }
+            catch (Exception ex)
+            {
+                _statusLabel.Text = Lang.T("Delete failed.");
+                MessageBox.Show("Delete failed:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally { _btnFailedDelete.Enabled = true; }
+            await LoadFailedAsync();
+        }
     }
 }
