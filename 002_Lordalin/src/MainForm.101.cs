@@ -330,7 +330,7 @@ namespace Lordalin
                     // RestartRequired and Updated both count as success; any other status is
                     // reported as a warning rather than thrown.
                     UpdateResult result = await Task.Run(() => UpdateService.CheckAndApplyAsync(manifestUrl, progress, false, true));
-                    if (result.Status == UpdateStatus.RestartRequired || result.Status == UpdateStatus.Updated)
+                    if (result.Status == Services.UpdateStatus.RestartRequired || result.Status == Services.UpdateStatus.Updated)
                     {
                         Version running = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                         string fromVer = running != null ? $"v{running.Major}.{running.Minor}.{running.Build}" : "unknown";
@@ -340,7 +340,7 @@ namespace Lordalin
                         MessageBox.Show(result.Message, "Version Install", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         // Only RestartRequired exits the application; Updated shows the message
                         // and leaves the app running.
-                        if (result.Status == UpdateStatus.RestartRequired)
+                        if (result.Status == Services.UpdateStatus.RestartRequired)
                         {
                             Application.Exit();
                             // Returns straight after Exit, but the finally block below still runs

@@ -245,13 +245,6 @@ public partial class MainForm : Form
             }
         }
 
-        internal Control FindSecurityControl(string n) {
-            // Searches only direct children of scSecurity, not nested containers. Returns null
-            // when there is no match.
-            Control[] found = scSecurity.Controls.Find(n, false);
-            return (found.Length > 0) ? found[0] : (Control)null;
-        }
-
         internal void SetAppNav(string sectionName) {
             // Matches by the panel's Tag string. An unknown section name does nothing.
             Panel btn = pnlAppNav.Controls.OfType<Panel>().FirstOrDefault(p => (string)p.Tag == sectionName);

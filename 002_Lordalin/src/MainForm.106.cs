@@ -391,3 +391,42 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private Button btnAddOuServers;
+    private Button btnReloadApp;
+    private CheckBox chkArcWinAuth;
+    private CheckBox chkAutoUpdate;
+    private CheckBox chkDebugMode;
+    private CheckBox chkLiveWinAuth;
+    private CheckBox chkVerboseLogging;
+    private ComboBox cmbArchiveType;
+    private ComboBox cmbLiveDbType;
+    private ComboBox cmbRetentionUnit;
+    private NumericUpDown numArchiveDays;
+    private NumericUpDown numCaLogWarn;
+    private NumericUpDown numRetentionValue;
+    private string orgLogoStaged;
+    private System.Windows.Forms.Timer ouSpinTimer;
+    private Panel pnlLocked;
+    private Panel pnlOuSpin;
+    private Panel pnlUnlocked;
+    private System.Windows.Forms.Timer settingsIdleTimer;
+    private TextBox txtArcDb;
+    private TextBox txtArcPort;
+    private TextBox txtArcPwd;
+    private TextBox txtArcServer;
+    private TextBox txtArcUser;
+    private TextBox txtLiveDb;
+    private TextBox txtLivePort;
+    private TextBox txtLivePwd;
+    private TextBox txtLiveServer;
+    private TextBox txtLiveUser;
+    private TextBox txtOrgCity;
+    private TextBox txtOrgCountry;
+    private TextBox txtOrgName;
+    private TextBox txtOrgProvince;
+    private TextBox txtScanOu;
+    private TextBox txtUpdateUrl;
+}

@@ -447,4 +447,12 @@ namespace Lordalin
         }
 
     }
+
+    public partial class MainForm
+    {
+        private Button btnAddServer;
+        private CheckBox chkScanOu;
+        private ComboBox cmbNewRole;
+        private TextBox txtNewServer;
+    }
 }

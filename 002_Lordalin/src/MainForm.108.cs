@@ -6,7 +6,6 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using System.Linq;
 using System.ServiceProcess;
-using Lordalin.Properties;
 using Lordalin.Services;
 using Color = System.Drawing.Color;
 using Label = System.Windows.Forms.Label;
@@ -429,4 +428,25 @@ public partial class MainForm : Form
         btnDeleteStatsRun.Enabled = false;
         await LoadStatsRunsListAsync();
     }
+}
+
+public partial class MainForm
+{
+    private Button btnDeleteGpoRun;
+    private Button btnDeleteRun;
+    private Button btnDeleteStatsRun;
+    private Button btnProtectRun;
+    private Button btnSetBaseline;
+    private Button btnSetGpoBaseline;
+    private Button btnSetStatsBaseline;
+    private Label lblBaselineInfo;
+    private Label lblGpoBaselineInfo;
+    private Label lblLegendBaseline;
+    private Label lblLegendLatest;
+    private Label lblLegendOlder;
+    private Label lblLegendProtected;
+    private Label lblStatsBaselineInfo;
+    private ListView lvGpoRuns;
+    private ListView lvRuns;
+    private ListView lvStatsRuns;
 }

@@ -607,4 +607,16 @@ namespace Lordalin
             public Action<(int, int)> progressCallback;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class EventTrackingPage
+        {
+            public CheckBox chkShowLordalinEvents;
+            public Label lblEventsSaved;
+            public Panel pnlLogonTypes;
+            public TabPage tabEvt;
+            public TabPage tabLogon;
+        }
+    }
 }

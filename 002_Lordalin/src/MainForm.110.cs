@@ -571,3 +571,8 @@ public partial class MainForm : Form
         return roles;
     }
 }
+
+public partial class MainForm
+{
+    private Label lblArcTestResult;
+}

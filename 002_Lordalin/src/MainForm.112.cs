@@ -478,3 +478,11 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class rc
+    {
+        public Action gwc;
+    }
+}

@@ -483,3 +483,22 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class yd
+    {
+        public Button btnClearRepo;
+        public Button btnDocRefresh;
+        public Button btnPdf;
+        public Button btnSaveRepo;
+        public Button btnValidateRfc;
+        public Button btnWord;
+        public Label lblDocTitle;
+        public Label lblRepo;
+        public Panel pnlDocToolbar;
+        public RichTextBox rtfDoc;
+        public bool splitInitialized;
+        public TextBox txtRepo;
+    }
+}

@@ -2,11 +2,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ClosedXML.Excel;
 using Microsoft.VisualBasic;
-using Lordalin.Collectors;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.UI;
 
 namespace Lordalin
 {
@@ -527,5 +525,22 @@ namespace Lordalin
             };
             ndesBtnFlow.Controls.Add(btn);
         }
+    }
+
+    public partial class MainForm
+    {
+        private Button activeCaBtn;
+        private Button activeCepsBtn;
+        private Button activeCewsBtn;
+        private Button activeNdesBtn;
+        private FlowLayoutPanel caBtnFlow;
+        private FlowLayoutPanel cepsBtnFlow;
+        private FlowLayoutPanel cewsBtnFlow;
+        private Label lblDocTitle;
+        private FlowLayoutPanel ndesBtnFlow;
+        private Panel pnlCaFlyout;
+        private Panel pnlCepsFlyout;
+        private Panel pnlCewsFlyout;
+        private Panel pnlNdesFlyout;
     }
 }

@@ -565,4 +565,28 @@ namespace Lordalin
             #endregion
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class yd
+        {
+            public Button activeCdpBtn;
+            public Button activeMaintBtn;
+            public Button activeOcspBtn;
+            public Button activeTmplBtn;
+            public FlowLayoutPanel cdpBtnFlow;
+            public FlowLayoutPanel maintBtnFlow;
+            public FlowLayoutPanel navFlow;
+            public FlowLayoutPanel ocspBtnFlow;
+            public Panel pnlCaFlyout;
+            public Panel pnlCdpFlyout;
+            public Panel pnlCepsFlyout;
+            public Panel pnlCewsFlyout;
+            public Panel pnlMaintFlyout;
+            public Panel pnlNdesFlyout;
+            public Panel pnlOcspFlyout;
+            public Panel pnlTmplFlyout;
+            public FlowLayoutPanel tmplBtnFlow;
+        }
+    }
 }

@@ -552,3 +552,17 @@ public partial class MainForm : Form
         k => k.Replace('\\', '/').Split('/', StringSplitOptions.None)
               .Any(seg => seg.StartsWith(appPrefix, StringComparison.OrdinalIgnoreCase));
 }
+
+public partial class MainForm
+{
+    private string _pkiCdp;
+    private string _pkiIssCA;
+    private string _pkiNdes;
+    private string _pkiOcsp;
+    private string _pkiPol;
+    private string _pkiRootCA;
+    private string _pkiWeb;
+    private System.Windows.Forms.Timer docSpinTimer;
+    private Panel pnlPdfView;
+    private RichTextBox rtfDoc;
+}

@@ -1,5 +1,3 @@
-using Lordalin.Forms;
-using Lordalin.Handlers;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
@@ -152,4 +150,21 @@ public partial class MainForm : Form
             _pnlCertFullDetailSep.Visible = false;
         }
     }
+}
+
+public partial class MainForm
+{
+    private string _detailCN;
+    private string _detailCaConfig;
+    private string _detailCaName;
+    private Lordalin.Services.CertSearchResult _detailCert;
+    private CancellationTokenSource _detailCts;
+    private string _detailRequester;
+    private string _detailSerial;
+    private Button btnRevoke;
+    private Label lblDetailTitle;
+    private ListView lstDetailFields;
+    private ListView lstResults;
+    private Panel pnlDetail;
+    private Panel pnlResults;
 }

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
-using DGVBorderStyle     = System.Windows.Forms.DataGridViewBorderStyle;
 using DGVAdvancedBorders = System.Windows.Forms.DataGridViewAdvancedBorderStyle;
 using BorderSty          = System.Windows.Forms.ButtonBorderStyle;
 

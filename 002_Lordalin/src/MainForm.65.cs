@@ -545,4 +545,9 @@ namespace Lordalin
             dlg.ShowDialog(this);
         }
     }
+
+    public partial class MainForm
+    {
+        private Label lblEolStatus;
+    }
 }

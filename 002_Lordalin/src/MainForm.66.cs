@@ -1,4 +1,3 @@
-using Lordalin.Config;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
@@ -132,6 +131,21 @@ namespace Lordalin
             /// and its value is not blank.
             /// </summary>
             internal bool eug((string Key, string Val) p) => !shownSet.Contains(p.Key) && !MainForm.aux(p.Key) && !string.IsNullOrWhiteSpace(p.Val);
+        }
+    }
+
+    public partial class MainForm
+    {
+        private sealed partial class di
+        {
+            public Color clrArrow;
+            public Color clrBg;
+            public Color clrHdrBg;
+            public Color clrHdrText;
+            public Color clrLbl;
+            public Color clrSep;
+            public Color clrVal;
+            public int secY;
         }
     }
 }

@@ -493,4 +493,11 @@ namespace Lordalin
 
         private void _btnRefreshCrlList_Click(object sender, EventArgs e) => _ = LoadReviewCrlsAsync();
     }
+
+    public partial class MainForm
+    {
+        private Button _btnRemoveAcmeClient;
+        private Button _btnRevokeAcmeClient;
+        private Label _lblAcmeStatus;
+    }
 }

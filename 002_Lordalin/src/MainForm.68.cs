@@ -151,108 +151,6 @@ namespace Lordalin
             tab.VisibleChanged += (s, e) => { if (tab.Visible) RefreshGrid(); };
         }
 
-        /// <summary>
-        /// Modal one-time view of a new credential: key ID, secret with a Copy button, and
-        /// metadata. The current Windows identity is shown as the audited user.
-        /// </summary>
-        private void ShowAcmeSecret(AcmeClientCredential cred)
-        {
-            var dlg = new Form
-            {
-                Text = "ACME client HMAC (one-time copy)",
-                Width = 720, Height = 440,
-                StartPosition = FormStartPosition.CenterParent,
-                FormBorderStyle = FormBorderStyle.Sizable, MaximizeBox = false,
-                Font = fontSub
-            };
-
-            Label lblTitle = new Label
-            {
-                Text = "ACME client credentials",
-                Location = new Point(30, 20), AutoSize = true, Font = fontTitle
-            };
-
-            Panel warnCard = new Panel
-            {
-                Location = new Point(30, 60), Width = 640, Height = 36,
-                BackColor = ClrCardBg, BorderStyle = BorderStyle.FixedSingle
-            };
-            Label lblId = new Label { Location = new Point(10, 8), Width = 315, Height = 24, Font = new Font("Consolas", 9F), Text = "Key ID:  " + cred.KeyId, TextAlign = ContentAlignment.MiddleLeft };
-            warnCard.Controls.Add(lblId);
-
-            Panel secretCard = new Panel
-            {
-                Location = new Point(30, 106), Width = 640, Height = 36,
-                BackColor = Color.FromArgb(255, 255, 245), BorderStyle = BorderStyle.FixedSingle
-            };
-            Label lblSecret = new Label { Location = new Point(10, 8), Width = 500, Height = 24, Font = new Font("Consolas", 9F), Text = cred.HmacKey, TextAlign = ContentAlignment.MiddleLeft };
-            Button btnCopySecret = MakeButton("Copy", 525, 4, 70, 28);
-            // The clipboard gets cred.HmacKey directly, so the copy does not depend on the label's
-            // text.
-            btnCopySecret.Click += (s, e) => TryCopyToClipboard(cred.HmacKey);
-            secretCard.Controls.Add(lblSecret); secretCard.Controls.Add(btnCopySecret);
-
-            Label lblWarn = new Label
-            {
-                Text = "THIS KEY WILL NEVER BE DISPLAYED AGAIN!  Save it now in a secure location.",
-                Location = new Point(30, 152), Width = 630, Height = 20,
-                AutoSize = false, Font = fontBold, ForeColor = Color.DarkRed
-            };
-
-            Panel infoCard = new Panel
-            {
-                Location = new Point(30, 182), Width = 640, Height = 100,
-                BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle
-            };
-            Label lblInfoTitle = new Label { Text = "Metadata:", Location = new Point(10, 8), AutoSize = true, Font = fontBold, ForeColor = ClrBtnBlue };
-            // A blank or whitespace owner is shown as "n/a". Ticket and IP are shown as stored.
-            string owner = string.IsNullOrWhiteSpace(cred.ServerOwner) ? "n/a" : cred.ServerOwner;
-            Label lblInfoLines = new Label
-            {
-                Text = $"Ticket: {cred.ChangeTicket}     Source IP: {cred.SourceIp}\n" +
-                       $"Server Owner: {owner}     Created: {cred.CreatedAt}\n" +
-                       $"Audited: {System.Security.Principal.WindowsIdentity.GetCurrent().Name}",
-                Location = new Point(10, 32), Width = 625, Height = 60,
-                Font = fontSub, ForeColor = Color.FromArgb(70, 70, 100)
-            };
-            infoCard.Controls.Add(lblInfoTitle);
-            infoCard.Controls.Add(lblInfoLines);
-
-            Panel pnlBtn = new Panel
-            {
-                Location = new Point(0, 294), Width = 704, Height = 56,
-                BackColor = ClrBtnBlue, Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
-            };
-            Button btnClose = MakeButton("Close", 614, 8, 90, 34);
-            btnClose.DialogResult = System.Windows.Forms.DialogResult.OK;
-            // Keeps Close and Copy pinned to the right edge of the bottom bar. With the initial
-            // bar width of 704, Close sits at x=594 and Copy at x=480.
-            void PositionButtons()
-            {
-                btnClose.Location = new Point(pnlBtn.Width - 110, 8);
-                btnCopySecret.Location = new Point(pnlBtn.Width - 224, 8);
-            }
-            // The dialog is sizable and the bar is anchored left and right, so its width changes
-            // on resize and the buttons must be placed again.
-            dlg.Resize += (s, e) => PositionButtons();
-            pnlBtn.Controls.Add(btnClose);
-            // Adding Copy here moves it out of secretCard, because a control has only one parent.
-            // The later Add wins, so Copy ends up in the bottom bar and not beside the secret.
-            pnlBtn.Controls.Add(btnCopySecret);
-            // Runs once before the first resize so the buttons start in the right place.
-            PositionButtons();
-
-            dlg.Controls.Add(lblTitle);
-            dlg.Controls.Add(warnCard);
-            dlg.Controls.Add(secretCard);
-            dlg.Controls.Add(lblWarn);
-            dlg.Controls.Add(infoCard);
-            dlg.Controls.Add(pnlBtn);
-
-            if (_userSettings.DarkMode) ApplyDarkModeWalk(dlg);
-            dlg.ShowDialog(this);
-        }
-
         #endregion
 
         #region Group Members
@@ -742,5 +640,12 @@ namespace Lordalin
         }
 
         #endregion
+    }
+
+    public partial class MainForm
+    {
+        private static Color ClrGridBg = Color.White;
+        private static readonly Font fontBold = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+        private static readonly Font fontSub = new Font("Segoe UI", 8.5f);
     }
 }

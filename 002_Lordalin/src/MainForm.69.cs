@@ -419,3 +419,9 @@ public partial class MainForm : Form
 
     #endregion
 }
+
+public partial class MainForm
+{
+    private string _selectedGroupOnRefresh;
+    private Color clrText;
+}

@@ -463,3 +463,12 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class TasksTabContext
+    {
+        public Button btnRefresh;
+        public bool refreshRunning;
+    }
+}

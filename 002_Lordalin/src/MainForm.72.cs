@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Security.Principal;
 using System.Windows.Forms;
-using Lordalin.Core;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
@@ -512,4 +511,10 @@ public partial class MainForm : Form
             BeginInvoke(() => XtraOutputForm.ShowText(this, DarkMode, Lang.T("Task Manager — Status: %1", def.TaskName()), string.Join(sep, blocks), UpdateXtraBadge));
         });
     }
+}
+
+public partial class MainForm
+{
+    private Button btnRefresh;
+    private bool refreshRunning;
 }

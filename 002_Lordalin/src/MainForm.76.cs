@@ -457,3 +457,8 @@ public partial class MainForm : Form
         };
     }
 }
+
+public partial class MainForm
+{
+    private Button btnCommit;
+}

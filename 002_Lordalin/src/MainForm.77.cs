@@ -7,9 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Lordalin.Core;
 using Lordalin.Models;
-using Lordalin.ff;
 
 namespace Lordalin;
 
@@ -957,5 +955,14 @@ public partial class MainForm : Form
             detail.Controls.Add(pnlNavSep);
             detail.Controls.Add(pnlServerNav);
         }
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class ServerDetailView
+    {
+        public int _flyDragX0;
+        public bool _flyDragging;
     }
 }

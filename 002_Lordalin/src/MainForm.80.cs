@@ -24,24 +24,24 @@ public partial class MainForm
         evtDtpTo     = new DateTimePicker { Left = 243, Top = 10, Width = 155, Format = DateTimePickerFormat.Short };
 
         var lblTf    = Lbl(Lang.T("Timeframe"), 415, 12, 72);
-        evtCmbTimeframe = new ComboBox
+        _evtCmbTimeframe = new ComboBox
         {
             Left = 492, Top = 9, Width = 150,
             DropDownStyle = ComboBoxStyle.DropDownList
         };
         // Right-clicking resets the timeframe to "All" and leaves custom date mode.
-        evtCmbTimeframe.MouseDown += (_, e) =>
+        _evtCmbTimeframe.MouseDown += (_, e) =>
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Right)
             {
-                evtCmbTimeframe.SelectedIndex = 0; // All
+                _evtCmbTimeframe.SelectedIndex = 0; // All
                 SetTimeframeCustomMode(false);
             }
         };
 
         // Populate timeframe options — add a new label here to add an option
         void AddTf(string label, int hours) =>
-            evtCmbTimeframe.Items.Add(new { Text = label, Hours = hours });
+            _evtCmbTimeframe.Items.Add(new { Text = label, Hours = hours });
 
         // An hours value of 0 means no time limit, and -1 marks the custom-range entry.
         AddTf(Lang.T("All"),      0);
@@ -56,39 +56,39 @@ public partial class MainForm
         AddTf(Lang.T("Last 30d"), 720);
         AddTf(Lang.T("Custom…"),  -1);
 
-        evtCmbTimeframe.DisplayMember = "Text";
+        _evtCmbTimeframe.DisplayMember = "Text";
         // Index 4 depends on the order of the AddTf calls above. Inserting an option before it
         // changes which timeframe is the default.
-        evtCmbTimeframe.SelectedIndex = 4; // default: Last 8h
-        evtCmbTimeframe.SelectedIndexChanged += (_, _) =>
-            SetTimeframeCustomMode(evtCmbTimeframe.SelectedItem?.ToString() == "Custom…");
+        _evtCmbTimeframe.SelectedIndex = 4; // default: Last 8h
+        _evtCmbTimeframe.SelectedIndexChanged += (_, _) =>
+            SetTimeframeCustomMode(_evtCmbTimeframe.SelectedItem?.ToString() == "Custom…");
 
         var lblLevel  = Lbl(Lang.T("Level:"),    670, 12, 46);
-        evtCmbLevel = new ComboBox
+        _evtCmbLevel = new ComboBox
         {
             Left = 720, Top = 9, Width = 130,
             DropDownStyle = ComboBoxStyle.DropDownList
         };
-        evtCmbLevel.Items.AddRange([Lang.T("All"), Lang.T("Error + Critical"),
+        _evtCmbLevel.Items.AddRange([Lang.T("All"), Lang.T("Error + Critical"),
                                       Lang.T("Warning+"), Lang.T("Info"),
                                       Lang.T("Logon"), Lang.T("Logon Fail"), Lang.T("Logoff")]);
-        evtCmbLevel.SelectedIndex = 0;
+        _evtCmbLevel.SelectedIndex = 0;
 
         var lblId    = Lbl(Lang.T("Event ID:"),  862, 12, 58);
-        evtTxtId     = new TextBox { Left = 920, Top = 9, Width = 80 };
+        _evtTxtId     = new TextBox { Left = 920, Top = 9, Width = 80 };
 
         var lblMsg   = Lbl(Lang.T("Message:"),    1012, 12, 58);
         evtTxtMsg    = new TextBox { Left = 1069, Top = 9, Width = 280 };
 
-        evtBtnFetch  = new Button { Text = Lang.T("Fetch Logs"), Left = 1357, Top = 7, Width = 96, Height = 28 };
+        _evtBtnFetch  = new Button { Text = Lang.T("Fetch Logs"), Left = 1357, Top = 7, Width = 96, Height = 28 };
         evtBtnExport = new Button { Text = Lang.T("Export"),     Left = 1461, Top = 7, Width = 80, Height = 28 };
 
         // Pressing Enter in the message box runs the same fetch as the button.
-        evtTxtMsg.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) evtBtnFetch.PerformClick(); };
+        evtTxtMsg.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) _evtBtnFetch.PerformClick(); };
 
-        panel.Controls.AddRange([lblFrom, evtDtpFrom, evtLblTo2, evtDtpTo, lblTf, evtCmbTimeframe,
-                                  lblLevel, evtCmbLevel, lblId, evtTxtId, lblMsg, evtTxtMsg,
-                                  evtBtnFetch, evtBtnExport]);
+        panel.Controls.AddRange([lblFrom, evtDtpFrom, evtLblTo2, evtDtpTo, lblTf, _evtCmbTimeframe,
+                                  lblLevel, _evtCmbLevel, lblId, _evtTxtId, lblMsg, evtTxtMsg,
+                                  _evtBtnFetch, evtBtnExport]);
 
         // Hide custom date fields by default
         evtDtpFrom.Visible = false;
@@ -254,7 +254,7 @@ public partial class MainForm
             ForeColor = Color.FromArgb(20, 50, 110),
             Font      = new Font("Segoe UI", 9, FontStyle.Bold)
         };
-        evtCmbServer = new ComboBox
+        _evtCmbServer = new ComboBox
         {
             Dock          = DockStyle.Top,
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -277,11 +277,11 @@ public partial class MainForm
         // Add in reverse visual order (Dock=Top stacks last-added at top)
         panel.Controls.Add(evtFilterRow);
         panel.Controls.Add(evtLblServer);
-        panel.Controls.Add(evtCmbServer);
+        panel.Controls.Add(_evtCmbServer);
 
         // The handler is attached after the controls are built, so the initial layout does not
         // trigger a remote log lookup.
-        evtCmbServer.SelectedIndexChanged += EndpointFilterChanged;
+        _evtCmbServer.SelectedIndexChanged += EndpointFilterChanged;
 
         // Status bar with animated progress indicator (shown while fetching)
         evtLblStatus = new Label
@@ -350,7 +350,7 @@ public partial class MainForm
         };
 
         // The query is awaited inside the handler so the UI stays responsive while events load.
-        evtBtnFetch.Click  += async (_, _) => await RunEventLogQuery();
+        _evtBtnFetch.Click  += async (_, _) => await RunEventLogQuery();
         evtBtnExport.Click += (_, _) => ExportEventLogs();
 
         eventLogTab.Controls.Add(panel);
@@ -364,12 +364,12 @@ public partial class MainForm
         evtDtpFrom.Visible      = custom;
         evtLblTo2.Visible       = custom;
         evtDtpTo.Visible        = custom;
-        evtCmbTimeframe.Visible = !custom;
+        _evtCmbTimeframe.Visible = !custom;
         // The custom layout shifts each filter control 173 px to the right to make room for the
         // two date pickers.
-        evtCmbLevel.Left  = custom ? 510 : 337;
-        evtTxtId.Left     = custom ? 652 : 479;
-        evtBtnFetch.Left  = custom ? 764 : 591;
+        _evtCmbLevel.Left  = custom ? 510 : 337;
+        _evtTxtId.Left     = custom ? 652 : 479;
+        _evtBtnFetch.Left  = custom ? 764 : 591;
         evtBtnExport.Left = custom ? 876 : 703;
     }
 
@@ -554,16 +554,16 @@ public partial class MainForm
     private void RefreshEvtCmbServer()
     {
         // Recompute list from AppSettings + reselect current selection if still present
-        var sel = evtCmbServer.SelectedItem?.ToString() ?? "";
-        evtCmbServer.Items.Clear();
-        evtCmbServer.Items.Add("All Servers");
+        var sel = _evtCmbServer.SelectedItem?.ToString() ?? "";
+        _evtCmbServer.Items.Clear();
+        _evtCmbServer.Items.Add("All Servers");
         // Hosts are listed in sorted order after the fixed "All Servers" entry at index 0.
         foreach (var srv in AppSettings.LoadPkiServers().Keys.OrderBy(x => x))
-            evtCmbServer.Items.Add(srv);
+            _evtCmbServer.Items.Add(srv);
         // Setting SelectedIndex raises SelectedIndexChanged, which reruns EndpointFilterChanged
         // and reloads the log list. A host that is gone falls back to "All Servers" at index 0.
-        int idx = evtCmbServer.FindStringExact(sel);
-        evtCmbServer.SelectedIndex = idx >= 0 ? idx : 0;
+        int idx = _evtCmbServer.FindStringExact(sel);
+        _evtCmbServer.SelectedIndex = idx >= 0 ? idx : 0;
     }
 
     /// <summary>
@@ -573,7 +573,7 @@ public partial class MainForm
     private async void EndpointFilterChanged(object? s, EventArgs e)
     {
         // A null selection is treated as "All Servers".
-        string sel        = evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
+        string sel        = _evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
         bool isSingle     = sel != "All Servers";
         evtLblHint.Visible   = !isSingle;
         evtLblLog.Visible    = isSingle;
@@ -621,7 +621,7 @@ public partial class MainForm
     private async void LogSelectionChanged(object? s, EventArgs e)
     {
         string logSel = evtCmbLog.SelectedItem?.ToString() ?? "— All Logs —";
-        string srvSel = evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
+        string srvSel = _evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
 
         evtCmbSource.Items.Clear();
         evtCmbSource.Items.Add("— All Sources —");
@@ -722,4 +722,28 @@ public partial class MainForm
             ? Lang.T("No events match the filter \"{0}\".", expr)
             : Lang.T("{0} of {1} event(s) match filter \"{2}\".", filtered.Count, evtAllRows.Count, expr);
     }
+}
+
+public partial class MainForm
+{
+    private Button btnEvtDetailClose;
+    private TabPage eventLogTab;
+    private Button evtBtnExport;
+    private ComboBox evtCmbLog;
+    private ComboBox evtCmbSource;
+    private Panel evtDetailHeader;
+    private RichTextBox evtDetailRtf;
+    private DateTimePicker evtDtpFrom;
+    private DateTimePicker evtDtpTo;
+    private Panel evtFilterRow;
+    private Label evtLblHint;
+    private Label evtLblLog;
+    private Label evtLblSource;
+    private Label evtLblStatus;
+    private bool evtPopulating;
+    private Panel evtSpinPanel;
+    private System.Windows.Forms.Timer evtSpinTimer;
+    private SplitContainer evtSplit;
+    private TextBox evtTxtMsg;
+    private Label lblEvtDetailTitle;
 }

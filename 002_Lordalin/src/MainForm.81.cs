@@ -312,3 +312,11 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class EventsTabScope
+    {
+        public System.Windows.Forms.Timer evtSpinTimer;
+    }
+}

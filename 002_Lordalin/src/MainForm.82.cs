@@ -797,4 +797,8 @@ namespace Lordalin
             };
         }
     }
+
+    public partial class MainForm
+    {
+    }
 }

@@ -626,4 +626,21 @@ namespace Lordalin
             }
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class iw
+        {
+            public bool addsScanDone;
+            public Button btnScanAdds;
+            public Label lblAddsDetailTitle;
+            public Label lblAddsStatus;
+            public ListView lsvContainers;
+            public ListView lsvObjects;
+            public Panel pnlAddsContent;
+            public Panel pnlAddsDetail;
+            public Panel pnlAddsTemplates;
+            public RichTextBox rtbAddsDetail;
+        }
+    }
 }

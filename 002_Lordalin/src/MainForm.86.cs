@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Net.Http.Json;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -330,4 +329,10 @@ private async void OnExportGposToExcelClick(object? sender, EventArgs e) {
             btnScanGpos.Enabled = true;
         }
     }
+}
+
+public partial class MainForm
+{
+    private Button btnGpoExcel;
+    private Panel pnlGpoSubNav;
 }

@@ -13,13 +13,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using DrawingImage = System.Drawing.Image;
-using Lordalin.Assessment;
-using Lordalin.Core;
-using Lordalin.Forms;
-using Lordalin.Runbooks;
 using Lordalin.Services;
-using Lordalin.Services.Collectors;
-using Lordalin.UI;
 using Lordalin.Models;
 
 namespace Lordalin
@@ -159,5 +153,10 @@ namespace Lordalin
                 btnImport.Enabled = true;
             }
         }
+    }
+
+    public partial class MainForm
+    {
+        private Button btnImport;
     }
 }

@@ -381,3 +381,22 @@ pnlRegFlyout.Visible = false;
 	}
 	#endregion
 }
+
+public partial class MainForm
+{
+    private sealed partial class kd
+    {
+        public Button btnRegFlyClose;
+        public Label lblCollectionStatus;
+        public Label lblMultiRole;
+        public Label lblOverviewCounts;
+        public Label lblOverviewScore;
+        public Label lblRegFlyTitle;
+        public Panel pnlOverviewCards;
+        public Panel pnlOverviewSummary;
+        public Panel pnlRegFlySep;
+        public Panel pnlRegFlyout;
+        public SplitContainer regSplit;
+        public bool regSplitReady;
+    }
+}

@@ -358,3 +358,20 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class kd
+    {
+        public SplitContainer cfgSplit;
+        public bool cfgSplitReady;
+        public DataGridView dgvRegValues;
+        public ToolStripMenuItem miRegCopyName;
+        public ToolStripMenuItem miRegCopyValue;
+        public ToolStripMenuItem miRegEdit;
+        public ToolStripMenuItem miRegEditSep;
+        public Panel pnlRegFlyBody;
+        public RichTextBox rtbRegPath;
+        public TreeView tvRegKeys;
+    }
+}

@@ -661,4 +661,39 @@ namespace Lordalin
             #endregion
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class ActiveServerPane
+        {
+            public Button activeSubNavBtn;
+            public Button btnSubCerts;
+            public Button btnSubCfg;
+            public Button btnSubConfig;
+            public Button btnSubGpo;
+            public Button btnSubOverview;
+            public Button btnSubReg;
+            public Button btnSubRsat;
+            public string certsLoadedFor;
+            public string cfgLoadedFor;
+            public string gpoLoadedFor;
+            public string iisLoadedFor;
+            public Label lblFlyoutHdr;
+            public Label lblFlyoutPath;
+            public ListView lvFiles;
+            public string overviewLoadedFor;
+            public Panel pnlCertContent;
+            public Panel pnlFileFlyout;
+            public Panel pnlFileSep;
+            public Panel pnlInlineCfg;
+            public Panel pnlInlineReg;
+            public Panel pnlRsatContent;
+            public Panel pnlServerGpo;
+            public Panel pnlServerOverview;
+            public string regLoadedFor;
+            public string rsatLoadedFor;
+            public Panel scrollGpo;
+            public TreeView treeIis;
+        }
+    }
 }

@@ -387,4 +387,40 @@ namespace Lordalin
 
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class kd
+        {
+            public string activeServer;
+            public Panel activeServerBtn;
+            public Button btnSubCerts;
+            public Button btnSubCfg;
+            public Button btnSubConfig;
+            public Button btnSubGpo;
+            public Button btnSubOverview;
+            public Button btnSubReg;
+            public Button btnSubRsat;
+            public string certsLoadedFor;
+            public string cfgLoadedFor;
+            public string gpoLoadedFor;
+            public string iisLoadedFor;
+            public Label lblIisStatus;
+            public string overviewLoadedFor;
+            public Panel pnlCertContent;
+            public Panel pnlFileFlyout;
+            public Panel pnlFileSep;
+            public Panel pnlInlineCfg;
+            public Panel pnlInlineReg;
+            public Panel pnlRsatContent;
+            public Panel pnlServerGpo;
+            public Panel pnlServerNav;
+            public Panel pnlServerOverview;
+            public Panel pnlSubNavBar;
+            public Panel pnlSubNavSep;
+            public string regLoadedFor;
+            public string rsatLoadedFor;
+            public TreeView treeIis;
+        }
+    }
 }

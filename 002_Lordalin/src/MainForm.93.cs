@@ -556,4 +556,19 @@ namespace Lordalin
             }
         }
     }
+
+    public partial class MainForm
+    {
+        private bool _certsBuilt;
+        private bool _certsNavBuilt;
+        private ComboBox cmbServer;
+        private Label lblCertDetailTitle;
+        private Label lblCertsStatus;
+        private ListView lstCertDetailFields;
+        private ListView lvCerts;
+        private ToolStripMenuItem miDeleteCert;
+        private Panel pnlCertContent;
+        private Panel pnlCertDetailFlyout;
+        private TabPage tabCerts;
+    }
 }

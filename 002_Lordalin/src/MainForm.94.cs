@@ -298,4 +298,14 @@ namespace Lordalin
         }
     }
     #endregion
+
+    public partial class MainForm
+    {
+        private sealed partial class RegistryViewer
+        {
+            public DataGridView dgvRegValues;
+            public string inlineRegRole;
+            public TreeView tvRegKeys;
+        }
+    }
 }

@@ -11,23 +11,15 @@ using Npgsql;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using Lordalin.Connectors;
-using Lordalin.Controls;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.Collectors;
 using Lordalin.Analyzers;
-using Lordalin.Reports;
 using SecScore = Lordalin.Analyzers.SecurityScoreService;
-using SecFinding = Lordalin.Analyzers.SecurityFinding;
 using SecScoreResult = Lordalin.Analyzers.SecurityScoreResult;
-using Lordalin.Protocols;
-using Tls13Analyzers = Lordalin.Analyzers.Tls13AnalysisService;
 using System.Text.Json.Serialization;
 using static System.Math;
 using Microsoft.Win32;
-using RCollector = Lordalin.Collectors.RemoteCollector;
 
 namespace Lordalin;
 

@@ -31,7 +31,7 @@ public partial class MainForm : Form
     private sealed class AppliedGpoScope
     {
         public AppliedGpoEntry gpo;
-        public GpoServerScope serverScope;
+        public GpoDetailBuilder serverScope;
     }
 
     private sealed class GpoSettingScope
@@ -76,8 +76,8 @@ public partial class MainForm : Form
 
         internal void OnRemoveRiskClick(object? sender, EventArgs e)
         {
-            var form   = gpoScope.serverScope.serverListScope.rootScope.form;
-            var server = gpoScope.serverScope.server;
+            var form   = gpoScope.serverScope.Owner;
+            var server = gpoScope.serverScope.Server;
 
             // A null result means verification failed or was cancelled. A non-null but empty user
             // still lets the removal go ahead; it is only left out of the audit details.
@@ -118,7 +118,7 @@ public partial class MainForm : Form
             // The cache is reloaded from storage rather than edited in place, so it matches what
             // was persisted before the GPO view is rebuilt.
             form._acceptedRisks = AppSettings.LoadAcceptedRisks();
-            gpoScope.serverScope.serverListScope.OpenGpoView(server);
+            gpoScope.serverScope.RenderServer(server);
         }
     }
 
@@ -260,16 +260,16 @@ public partial class MainForm : Form
         internal void OpenRole() => rowScope.serverListScope.OpenRoleDetails(rowScope.capSrv, capRole2);
     }
 
-    private sealed partial class MainLayoutScope
+    private sealed partial class lz
     {
-        public MainForm form;
+        public MainForm fzg;
         public Dictionary<string, Panel> detailPanels;
         public Panel pnlNav;
 
-        internal void AddUserLocationRow(string desc, string value, ref UserLocationLayout layout)
+        internal void AddUserLocationRow(string desc, string value, ref na layout)
         {
-            var rowScope = new UserLocationRowScope();
-            rowScope.layoutScope = this;
+            var rowScope = new LogValueActions();
+            rowScope.context = this;
 
             var lblDesc = new Label
             {
@@ -302,7 +302,7 @@ public partial class MainForm : Form
             btnCopy.FlatAppearance.BorderSize  = 1;
             btnCopy.FlatAppearance.BorderColor = Color.FromArgb(170, 182, 210);
             rowScope.valCap = value;
-            btnCopy.Click += rowScope.OnCopyClick;
+            btnCopy.Click += rowScope.OnCopyValueClick;
 
             var btnOpen = new Button
             {
@@ -329,12 +329,12 @@ public partial class MainForm : Form
         // Commit the Role / Source combo edits immediately so CellValueChanged fires.
         internal void OnPkiServersCurrentCellDirtyStateChanged(object? sender, EventArgs e)
         {
-            if (form._lstPkiServers.IsCurrentCellDirty)
+            if (fzg._lstPkiServers.IsCurrentCellDirty)
             {
                 // Only the Role (column 1) and Source (column 2) combo columns are committed on
                 // every change. Other columns keep the normal commit-on-leave behaviour.
-                if (form._lstPkiServers.CurrentCell?.ColumnIndex == 1 || form._lstPkiServers.CurrentCell?.ColumnIndex == 2)
-                    form._lstPkiServers.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                if (fzg._lstPkiServers.CurrentCell?.ColumnIndex == 1 || fzg._lstPkiServers.CurrentCell?.ColumnIndex == 2)
+                    fzg._lstPkiServers.CommitEdit(DataGridViewDataErrorContexts.Commit);
             }
         }
 
@@ -344,7 +344,7 @@ public partial class MainForm : Form
             // Source edits are persisted.
             if (e.RowIndex < 0 || e.ColumnIndex < 1) return;
 
-            var row = form._lstPkiServers.Rows[e.RowIndex];
+            var row = fzg._lstPkiServers.Rows[e.RowIndex];
             string server = row.Cells["Server"].Value?.ToString() ?? "";
             // Rows with no server name are skipped, because every setting below is keyed by
             // server.
@@ -363,7 +363,7 @@ public partial class MainForm : Form
                         // If the engine prompt returns null, the stored engine is kept. If both
                         // are empty, nothing is saved, but the audit entry is still written with
                         // an empty DbEngine.
-                        string engine = AskDbEngine(form, form._userSettings.DarkMode) ?? currentEngine;
+                        string engine = AskDbEngine(fzg, fzg._userSettings.DarkMode) ?? currentEngine;
                         if (!string.IsNullOrEmpty(engine))
                             AppSettings.SavePkiServerDbType(server, engine);
                         AuditService.Log("UpdatePkiServerRole", "Server=" + server, "Role=" + role + "; DbEngine=" + engine, true);
@@ -399,71 +399,71 @@ public partial class MainForm : Form
             {
                 Description            = "Select the folder where lordalin.db will be stored",
                 UseDescriptionForTitle = true,
-                SelectedPath           = string.IsNullOrEmpty(form._txtAuditDbSettings.Text)
+                SelectedPath           = string.IsNullOrEmpty(fzg._txtAuditDbSettings.Text)
                     ? Path.GetDirectoryName(AuditService.DbPath) ?? string.Empty
-                    : form._txtAuditDbSettings.Text
+                    : fzg._txtAuditDbSettings.Text
             };
-            if (dialog.ShowDialog(form) == DialogResult.OK)
-                form._txtAuditDbSettings.Text = dialog.SelectedPath;
+            if (dialog.ShowDialog(fzg) == DialogResult.OK)
+                fzg._txtAuditDbSettings.Text = dialog.SelectedPath;
         }
 
         internal void OnIssuanceHelpLinkClicked(object? sender, LinkLabelLinkClickedEventArgs e)
         {
             // Tab index 5 is only selected when it exists, so fewer tabs leave the current tab as
             // it is. The Help panel is shown either way.
-            if (form._tabs.TabCount > 5)
-                form._tabs.SelectedIndex = 5;
+            if (fzg._tabs.TabCount > 5)
+                fzg._tabs.SelectedIndex = 5;
             foreach (var panel in detailPanels)
                 panel.Value.Visible = panel.Key == "Help";
-            form._navigateToHelpTopic?.Invoke("Certificate Issuance & Governance");
+            fzg._navigateToHelpTopic?.Invoke("Certificate Issuance & Governance");
         }
 
         internal void OnAcmeSettingsClick(object? sender, EventArgs e)
         {
             // The ACME settings dialog is only opened with a full license; trial and expired
             // states stop here.
-            if (form._licenseStatus != LicenseStatus.Licensed)
+            if (fzg._licenseStatus != LicenseStatus.Licensed)
             {
-                MessageBox.Show(form,
+                MessageBox.Show(fzg,
                     "The ACME connector is available only with a full Lordalin license.\n\nIt is not enabled in trial or expired mode.",
                     "Full license required", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
-            using var dialog = new AcmeSettingsDialog(form._userSettings, form._caList.Select(c => c.CAName),
-                form._userSettings.DarkMode, (action, target) => form.VerifyTotp(action, target));
-            dialog.ShowDialog(form);
+            using var dialog = new AcmeSettingsDialog(fzg._userSettings, fzg._caList.Select(c => c.CAName),
+                fzg._userSettings.DarkMode, (action, target) => fzg.VerifyTotp(action, target));
+            dialog.ShowDialog(fzg);
         }
 
         internal void OnAcmeRemoveClick(object? sender, EventArgs e)
         {
-            if (form._licenseStatus != LicenseStatus.Licensed)
+            if (fzg._licenseStatus != LicenseStatus.Licensed)
             {
-                MessageBox.Show(form, "The ACME connector is available only with a full Lordalin license.",
+                MessageBox.Show(fzg, "The ACME connector is available only with a full Lordalin license.",
                     "Full license required", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
-            AcmeRemoveDialog.Show(form, form._userSettings, form._caList.Select(c => c.CAName),
-                form._userSettings.DarkMode, (action, target) => form.VerifyTotp(action, target));
+            AcmeRemoveDialog.Show(fzg, fzg._userSettings, fzg._caList.Select(c => c.CAName),
+                fzg._userSettings.DarkMode, (action, target) => fzg.VerifyTotp(action, target));
         }
 
         internal void OnRemovePkiGroupsClick(object? sender, EventArgs e)
         {
-            var groups = form._lstPkiGroups.CheckedItems
+            var groups = fzg._lstPkiGroups.CheckedItems
                 .Cast<ListViewItem>()
                 .Select(i => i.SubItems[1].Text)
                 .ToList();
             if (groups.Count == 0)
             {
-                MessageBox.Show(form, "Check one or more groups to remove.", "Nothing Checked",
+                MessageBox.Show(fzg, "Check one or more groups to remove.", "Nothing Checked",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
             // A cancel at confirmation is still audited, with success=false, so declined removals
             // are visible in the log.
-            if (MessageBox.Show(form, $"Remove {groups.Count} group(s) from the PKI Groups list?", "Confirm Removal",
+            if (MessageBox.Show(fzg, $"Remove {groups.Count} group(s) from the PKI Groups list?", "Confirm Removal",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 AuditService.Log("RemovePkiGroup", $"Count={groups.Count}",
@@ -503,16 +503,16 @@ public partial class MainForm : Form
             }
             // The list is refreshed once after all groups are processed, even when some deletes
             // failed.
-            form.RefreshPkiGroupsList();
+            fzg.RefreshPkiGroupsList();
         }
 
         internal void OnTogglePkiGroupsClick(object? sender, EventArgs e)
         {
             // An empty list counts as not all checked, so the toggle checks everything. Otherwise
             // it unchecks only when every item is already checked.
-            bool allChecked = form._lstPkiGroups.Items.Count > 0
-                && form._lstPkiGroups.CheckedItems.Count == form._lstPkiGroups.Items.Count;
-            foreach (ListViewItem item in form._lstPkiGroups.Items)
+            bool allChecked = fzg._lstPkiGroups.Items.Count > 0
+                && fzg._lstPkiGroups.CheckedItems.Count == fzg._lstPkiGroups.Items.Count;
+            foreach (ListViewItem item in fzg._lstPkiGroups.Items)
                 item.Checked = !allChecked;
         }
 
@@ -520,7 +520,7 @@ public partial class MainForm : Form
         {
             // ItemCheck fires before the item's Checked state changes, so NewValue is used rather
             // than the item's current state.
-            string group = form._lstPkiGroups.Items[e.Index].SubItems[1].Text;
+            string group = fzg._lstPkiGroups.Items[e.Index].SubItems[1].Text;
             AppSettings.SetPkiGroupMarked(group, e.NewValue == CheckState.Checked);
         }
 
@@ -528,11 +528,11 @@ public partial class MainForm : Form
         {
             try
             {
-                form.TryCopyToClipboard("https://www.product-site.example/purchase.html", false);
-                AppDialog.Show(form,
+                fzg.TryCopyToClipboard("https://www.product-site.example/purchase.html", false);
+                AppDialog.Show(fzg,
                     "The Lordalin purchase page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
                     "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    form._userSettings.DarkMode);
+                    fzg._userSettings.DarkMode);
             }
             catch { }
         }
@@ -541,11 +541,11 @@ public partial class MainForm : Form
         {
             try
             {
-                form.TryCopyToClipboard("https://www.product-site.example/migrate.html", false);
-                AppDialog.Show(form,
+                fzg.TryCopyToClipboard("https://www.product-site.example/migrate.html", false);
+                AppDialog.Show(fzg,
                     "The Lordalin license migration page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
                     "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    form._userSettings.DarkMode);
+                    fzg._userSettings.DarkMode);
             }
             catch { }
         }
@@ -595,12 +595,12 @@ public partial class MainForm : Form
             {
                 // The logs prompt is shown only when log files exist, and logs are added to the
                 // delete list only on Yes.
-                includeLogs = AppDialog.Show(form,
+                includeLogs = AppDialog.Show(fzg,
                     $"There are {logFiles.Count} application log file(s) using {FormatSize(logBytes)}.\n\n" +
                     $"Location: {logDir}\n\n" +
                     "Would you like to include application logs in the cleanup?",
                     "Delete Application Logs?", MessageBoxButtons.YesNo, MessageBoxIcon.Question,
-                    MessageBoxDefaultButton.Button1, form._userSettings.DarkMode) == DialogResult.Yes;
+                    MessageBoxDefaultButton.Button1, fzg._userSettings.DarkMode) == DialogResult.Yes;
             }
             if (includeLogs)
                 files.AddRange(logFiles);
@@ -609,7 +609,7 @@ public partial class MainForm : Form
             // still ends here.
             if (files.Count == 0 && folders.Count == 0)
             {
-                MessageBox.Show(form, "No temporary files found — nothing to clean up.", "Nothing to Delete",
+                MessageBox.Show(fzg, "No temporary files found — nothing to clean up.", "Nothing to Delete",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
@@ -642,7 +642,7 @@ public partial class MainForm : Form
             summary.AppendLine("\nContinue?");
 
             // The default button is No, so pressing Enter does not delete anything.
-            if (MessageBox.Show(form, summary.ToString(), "Confirm Delete", MessageBoxButtons.YesNo,
+            if (MessageBox.Show(fzg, summary.ToString(), "Confirm Delete", MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;
 
@@ -682,8 +682,17 @@ public partial class MainForm : Form
             string result = errors.Length > 0
                 ? $"Deleted {deleted} item(s) ({reclaimed} reclaimed).\n\nSome could not be removed:\n{errors}"
                 : $"Done. {deleted} item(s) removed ({reclaimed} reclaimed).";
-            MessageBox.Show(form, result, "Cleanup Complete", MessageBoxButtons.OK,
+            MessageBox.Show(fzg, result, "Cleanup Complete", MessageBoxButtons.OK,
                 errors.Length > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
         }
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class AcceptRiskDialogScope
+    {
+        public Label lblErr;
+        public TextBox txtReason;
     }
 }

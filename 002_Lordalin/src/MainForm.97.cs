@@ -690,3 +690,13 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class lz
+    {
+        public MouseEventHandler gam;
+        public MouseEventHandler gan;
+        public ControlEventHandler gao;
+    }
+}

@@ -549,3 +549,16 @@ public partial class MainForm : Form
         }
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class SmtpControls
+    {
+        public Button btnTestEmail;
+        public CheckBox chkCustomSubject;
+        public Label lblNoEmailWarn;
+        public Label lblSubject;
+        public Label lblTestEmailStatus;
+        public TextBox txtSubject;
+    }
+}

@@ -246,4 +246,18 @@ namespace Lordalin
             public Panel pnlBottom;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class mv
+        {
+            public Button btnBrowseGrpOu;
+            public Button btnFindGroups;
+            public ComboBox cmbMemberType;
+            public Label lblConfigStatus;
+            public Label lblGrpStatus;
+            public TextBox txtGrpFilter;
+            public TextBox txtGrpOu;
+        }
+    }
 }
