@@ -159,36 +159,7 @@ public partial class MainForm
         catch { return null; }
     }
 
-    /// <summary>
-    /// The snapshot of a managed service account shown to the user. A lookup that fails still
-    /// produces an instance: the message is in QueryError, the lists are empty and
-    /// ManagedPasswordIntervalDays is -1.
-    /// </summary>
-    private record GmsaInfo(
-        string Name,
-        string DN,
-        string Description,
-        int    ManagedPasswordIntervalDays,
-        List<string> ServicePrincipalNames,
-        List<string> AllowedPrincipals,
-        List<string> MemberOf,
-        List<string> AllowedDelegations,
-        bool   IsSmsa,
-        string? ManagedBy = null,
-        bool   IsGmsa     = true,
-        string QueryError = "",
-        // Extended properties from the AD object (for gMSA previews and audit support).
-        string PasswordLastSet      = "",
-        bool   PasswordNeverExpires = true,
-        string AccountExpires       = "",
-        string UserPrincipalName    = "",
-        string ObjectSid            = "",
-        string HomeDirectory        = "",
-        string ScriptPath           = "",
-        string LastLogon            = "",
-        int    BadPwdCount          = 0,
-        bool   LockedOut            = false,
-        int    UserAccountControl   = 0);
+    // The account snapshot returned below is the GmsaInfo record declared in MainForm.57.cs.
 
     /// <summary>
     /// Escapes the characters that have meaning in an LDAP search filter, writing each as a
@@ -275,8 +246,8 @@ public partial class MainForm
                 // show which account was requested.
                 return new GmsaInfo(samAccountName, "", "", -1, [], [],
                     [], [],
-                    false, IsGmsa: isGmsa, QueryError: "Account not found in Active Directory.",
-                    PasswordNeverExpires: false);
+                    false, "", isGmsa, "Account not found in Active Directory.",
+                    "", false, "", "", "", "", "", "", 0, false, 0);
             }
 
             string dn = result.Properties["distinguishedName"].Count > 0
@@ -439,16 +410,16 @@ public partial class MainForm
             }
 
             return new GmsaInfo(
-                Name:                        samAccountName,
-                DN:                          dn,
+                SamAccountName:              samAccountName,
+                DistinguishedName:           dn,
                 Description:                 description,
-                ManagedPasswordIntervalDays: pwdInterval,
+                ManagedPasswordInterval:     pwdInterval,
                 ServicePrincipalNames:       spns,
-                AllowedPrincipals:           allowed,
+                PrincipalsAllowed:           allowed,
                 MemberOf:                    memberOf,
-                AllowedDelegations:          allowedDelegations,
-                IsSmsa:                      isSmsa,
-                ManagedBy:                   managedBy,
+                AllowedToDelegateTo:         allowedDelegations,
+                IsDisabled:                  isSmsa,
+                ManagedBy:                   managedBy ?? "",
                 IsGmsa:                      isGmsa,
                 QueryError:                  "",
                 PasswordLastSet:             passwordLastSet,
@@ -457,10 +428,10 @@ public partial class MainForm
                 UserPrincipalName:           userPrincipalName,
                 ObjectSid:                   objectSid,
                 HomeDirectory:               homeDirectory,
-                ScriptPath:                  scriptPath,
+                LogonScript:                 scriptPath,
                 LastLogon:                   lastLogon,
                 BadPwdCount:                 badPwdCount,
-                LockedOut:                   lockedOut,
+                IsLockedOut:                 lockedOut,
                 UserAccountControl:          uac);
         }
         catch (Exception ex)
@@ -469,7 +440,8 @@ public partial class MainForm
             // PasswordNeverExpires is false instead of the record default of true.
             return new GmsaInfo(samAccountName, "", "", -1, [], [],
                 [], [],
-                false, null, isGmsa, ex.Message, PasswordNeverExpires: false);
+                false, "", isGmsa, ex.Message,
+                "", false, "", "", "", "", "", "", 0, false, 0);
         }
     }
 }

@@ -299,7 +299,7 @@ public partial class MainForm
                         // The CA list is split on commas, with blank entries removed and trimmed,
                         // so "CA1, ,CA2" counts as 2. A single name without a comma counts as 1.
                         int publishedCount = t.PublishedOn
-                            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                            .Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                             .Length;
                         if (publishedCount < 2)
                         {
@@ -659,7 +659,7 @@ public partial class MainForm
                     // The CA names from every published built-in are split, trimmed and
                     // de-duplicated case-insensitively to form the location column.
                     string publishedOn = string.Join(", ",
-                        published.SelectMany(t => t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                        published.SelectMany(t => t.PublishedOn.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
                              .Distinct(StringComparer.OrdinalIgnoreCase));
 
                     findings.Add(new PkiRiskFinding(

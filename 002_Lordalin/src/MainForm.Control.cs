@@ -10,6 +10,9 @@ namespace Lordalin
     {
         private sealed partial class qk
         {
+            public string server = "";
+            public MainForm.nx gui = null!;
+
             /// <summary>
             /// Probes reachability and directory presence independently; a failure in one never
             /// prevents the other, and each error string stays empty only when its check succeeded.

@@ -87,7 +87,7 @@ public partial class MainForm
             sb.AppendLine(hra("## 2 — Published on Certificate Authorities", "## 2 — Publié sur les autorités de certification"));
             // PublishedOn is a comma-separated list of CA names. Blank entries and surrounding
             // spaces are removed, so "CA1, ,CA2" gives two CAs.
-            var publishedCAs = tmpl.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            var publishedCAs = tmpl.PublishedOn.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
             if (publishedCAs.Count > 0)
             {
                 foreach (var ca in publishedCAs)

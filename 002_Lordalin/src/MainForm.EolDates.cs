@@ -21,7 +21,7 @@ namespace Lordalin
             if (_licenseStatus == AppSettings.LicenseStatus.Trial && !ConsumeTrialRefresh(btnFetch)) return;
 
             var templateNames = Services.AuditService.GetAppKv("CertExpiryTemplates", "")
-                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split(';').Select(x => x.Trim()).Where(x => x.Length > 0)
                 .ToList();
             // With no templates there would be no filters, so the fetch stops before any busy
             // markers are set.

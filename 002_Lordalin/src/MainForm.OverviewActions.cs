@@ -4,6 +4,15 @@ namespace Lordalin;
 
 public partial class MainForm :Form
     {
+        // Certificate-expiry template picker of the settings page.
+        private Panel           scCertExpiry = new();
+        private Panel           pnlCe        = new();
+        private CheckedListBox  clbCe        = new() { CheckOnClick = true };
+        private Label           lblCeHint    = new() { AutoSize = true };
+        private Label           lblCeChanged = new() { AutoSize = true };
+        // Top of the template list inside pnlCe, below the hint label.
+        private int             clbTop       = 40;
+
         /// <summary>
         /// ItemCheck fires before CheckedItems reflects the change, so the save is deferred until
         /// after the check state updates.
@@ -45,7 +54,7 @@ public partial class MainForm :Form
                 .ToList();
 
             var saved = AuditService.GetAppKv( "CertExpiryTemplates", "" )
-                .Split( ';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries )
+                .Split( ';' ).Select(x => x.Trim()).Where(x => x.Length > 0)
                 .ToHashSet( StringComparer.OrdinalIgnoreCase );
 
             clbCe.Items.Clear();

@@ -32,6 +32,6 @@ public partial class MainForm :Form
                 _previousAssessmentTime = "";
                 ApplyOverviewFilter();
             }
-            await LoadRuns();
+            await LoadAuditRunsListAsync();
         }
     }

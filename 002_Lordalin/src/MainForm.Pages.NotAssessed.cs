@@ -4,6 +4,12 @@ namespace Lordalin;
 
 public partial class MainForm :Form
     {
+        // Timing spinners of the settings page and their save-status label.
+        private NumericUpDown numHealthRefresh = new() { Minimum = 0, Maximum = 3600 };
+        private NumericUpDown numLockout       = new() { Minimum = 0, Maximum = 1440 };
+        private NumericUpDown numEvtDays       = new() { Minimum = 1, Maximum = 365 };
+        private Label         lblTimStatus     = new() { AutoSize = true };
+
         /// <summary>
         /// Every change to any of the three spinners saves all three values together and logs old
         /// and new values.

@@ -42,7 +42,7 @@ public partial class MainForm :Form
             // With no stored value the default approves microsoft.com alone.
             var approved = new HashSet<string>(
                 AuditService.GetAppKv( "ApprovedReferenceDomains", "microsoft.com" )
-                    .Split( ';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries ),
+                    .Split( ';' ).Select(x => x.Trim()).Where(x => x.Length > 0),
                 StringComparer.OrdinalIgnoreCase );
 
             clbRef.Items.Clear();
