@@ -50,7 +50,7 @@ public sealed class CertViewReader : IDisposable
     {
         try
         {
-            var t = Type.GetTypeFromProgID("CertificateAuthority.View");
+            var t = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.View");
             if (t is null)
             {
                 _log.LogError("ProgID 'CertificateAuthority.View' not registered — install certadm.dll / CertSrv client.");
@@ -531,6 +531,15 @@ public sealed class CertViewReader : IDisposable
                             else if (t.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
                             {
                                 san.Add("uri:" + t[4..].Trim());
+                            }
+                            // Mono prints URI and otherName entries as "Unknown (<tag>)=<hex of the value>".
+                            else if (t.StartsWith("Unknown (134)=", StringComparison.Ordinal))
+                                san.Add("uri:" + System.Text.Encoding.ASCII.GetString(Convert.FromHexString(t[14..])));
+                            else if (t.StartsWith("Unknown (160)=", StringComparison.Ordinal))
+                            {
+                                var on = new System.Formats.Asn1.AsnReader(Convert.FromHexString(t[14..]), System.Formats.Asn1.AsnEncodingRules.DER);
+                                if (on.ReadObjectIdentifier() == "1.3.6.1.4.1.311.20.2.3")
+                                    san.Add("upn:" + on.ReadSequence(new System.Formats.Asn1.Asn1Tag(System.Formats.Asn1.TagClass.ContextSpecific, 0)).ReadCharacterString(System.Formats.Asn1.UniversalTagNumber.UTF8String));
                             }
                         }
                     }
