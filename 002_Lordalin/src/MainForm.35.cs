@@ -9,7 +9,23 @@ namespace Lordalin
         // DOCUMENTATION TAB  — beautiful RichTextBox renderer
         // ══════════════════════════════════════════════════════════════
         #region Documentation tab
-        TabPage BuildTabDocumentation()
+        TabPage BuildTabDocumentation() => new yd { hkf = this }.BuildTabDocumentation();
+
+        // The Documentation tab's state: its controls, flyouts and handlers live in this closure.
+        private sealed partial class yd
+        {
+        internal MainForm hkf = null!;
+        public Panel pnlHeader, pnlPdfView, docSpinPanel;
+        public Button btnBulkGen;
+        public SplitContainer split;
+        public WebBrowser wb;
+        public System.Windows.Forms.Timer docSpinTimer;
+        public Dictionary<string, string> docSurveyMap;
+        public Button? activeBtn, activeCaBtn, activeCewsBtn, activeCepsBtn, activeNdesBtn;
+        public FlowLayoutPanel caBtnFlow, cewsBtnFlow, cepsBtnFlow, ndesBtnFlow;
+        public List<Panel> allSectionPanels;
+
+        internal TabPage BuildTabDocumentation()
         {
             // Zero padding lets the header and split reach the tab edges.
             var page = new TabPage("  📖  Documentation  ") { BackColor = ClrBackground, Padding = new Padding(0) };
@@ -37,7 +53,7 @@ namespace Lordalin
             pnlHeader.SizeChanged += (s, _) => btnBulkGen.Location = new Point(((Panel)s!).Width - btnBulkGen.Width - 12, 9);
             pnlHeader.Controls.Add(btnBulkGen);
             pnlHeader.Controls.Add(new Label { Text = Lang.T("  PKI Documentation"), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 80, 140) });
-            btnBulkGen.Click += async (_, _) => await GenerateAllDocumentsAsync();
+            btnBulkGen.Click += GenerateAllDocs_Click;
 
             // ── Split: left nav tree | right viewer ────────────────────────
             split = new SplitContainer
@@ -242,7 +258,7 @@ namespace Lordalin
             pnlPdfView.Controls.Add(wb);
             // This runs after every completed navigation in the browser, including each page load
             // the PDF view triggers.
-            wb.DocumentCompleted += async (_, _) => await NavigateToPendingAnchorAsync();
+            wb.DocumentCompleted += Wb_DocumentCompleted;
 
             // Spinner panel — shown below the header while fresh data is being generated
             var (docSpinPanel_, docSpinTimer_) = MakeLockSpinner("Generating Fresh Migration Data…");
@@ -429,62 +445,62 @@ namespace Lordalin
             recoveryDocs = recoveryDocs.Where(d =>
                 d.key == "cdp_deploy"    || d.key == "ocsp_deploy"   ||
                 d.key == "template_deploy"||
-                _pkiServers.Any(r => r.Role.Equals(Lordalin.Constants.Roles.CA,   StringComparison.OrdinalIgnoreCase))   ||
-                _pkiServers.Any(r => r.Role.Equals(Lordalin.Constants.Roles.WEB,  StringComparison.OrdinalIgnoreCase))   ||
-                _pkiServers.Any(r => r.Role.Equals(Lordalin.Constants.Roles.PO,   StringComparison.OrdinalIgnoreCase))   ||
-                _pkiServers.Any(r => r.Role.Equals(Lordalin.Constants.Roles.DEPLOY, StringComparison.OrdinalIgnoreCase))
+                _pkiServers.Any(r => AppSettings.HasRole(r.Value, Lordalin.Constants.Roles.CA))   ||
+                _pkiServers.Any(r => AppSettings.HasRole(r.Value, Lordalin.Constants.Roles.WEB))   ||
+                _pkiServers.Any(r => AppSettings.HasRole(r.Value, Lordalin.Constants.Roles.PO))   ||
+                _pkiServers.Any(r => AppSettings.HasRole(r.Value, Lordalin.Constants.Roles.DEPLOY))
             ).ToArray();
 
-            var navRecovery = AddNavSection("Recovery Guides", bold: true);
+            var navRecovery = AddNavSection("Recovery Guides");
             foreach (var (key, icon, label, bold) in recoveryDocs)
-                AddNavLeaf(navRecovery, key, icon, label, bold,
-                    isCaParent: key == "ca_deployment",
-                    isCewsParent: key == "cews_deploy",
-                    isCepsParent: key == "ceps_deploy",
-                    isNdesParent: key == "ndes_deploy",
-                    isOcspParent: key == "ocsp_deploy",
-                    isCdpParent: key == "cdp_deploy",
-                    isTmplParent: key == "template_deploy",
-                    isMaintParent: false);
+                AddDocNavButton(navRecovery, key, icon, label,
+                    insertCaFlyoutAfter: key == "ca_deployment",
+                    insertCewsFlyoutAfter: key == "cews_deploy",
+                    insertCepsFlyoutAfter: key == "ceps_deploy",
+                    insertNdesFlyoutAfter: key == "ndes_deploy",
+                    insertOcspFlyoutAfter: key == "ocsp_deploy",
+                    insertCdpFlyoutAfter: key == "cdp_deploy",
+                    insertTmplFlyoutAfter: key == "template_deploy",
+                    insertMaintFlyoutAfter: false);
 
-            var navPki = AddNavSection("PKI Guides", bold: true);
+            var navPki = AddNavSection("PKI Guides");
             foreach (var (key, icon, label, bold) in pkiGuides)
-                AddNavLeaf(navPki, key, icon, label, bold, false, false, false, false, false, false, false,
-                    isMaintParent: key == "pki_maintenance");
+                AddDocNavButton(navPki, key, icon, label,
+                    insertMaintFlyoutAfter: key == "pki_maintenance");
 
-            var navDr = AddNavSection("Disaster Recovery", bold: true);
+            var navDr = AddNavSection("Disaster Recovery");
             foreach (var (key, icon, label, bold) in drDocs)
-                AddNavLeaf(navDr, key, icon, label, bold, false, false, false, false, false, false, false, false);
+                AddDocNavButton(navDr, key, icon, label);
 
-            var navRef = AddNavSection("Reference", bold: true);
+            var navRef = AddNavSection("Reference");
             foreach (var (key, icon, label, bold) in refDocs)
-                AddNavLeaf(navRef, key, icon, label, bold, false, false, false, false, false, false, false, false);
+                AddDocNavButton(navRef, key, icon, label);
 
-            var navPolicy = AddNavSection("Policy Documents", bold: true);
+            var navPolicy = AddNavSection("Policy Documents");
             foreach (var (key, icon, label, bold) in policyDocs)
-                AddNavLeaf(navPolicy, key, icon, label, bold, false, false, false, false, false, false, false, false);
+                AddDocNavButton(navPolicy, key, icon, label);
 
             // ── Repository link wiring ──────────────────────────────────────
-            txtRepo.Leave   += (_, _) => SaveRepoLink();
+            txtRepo.Leave   += (_, _) => ApplyRepoUrl();
             // Enter saves immediately. Leaving the box later saves again, so SaveRepoLink may run
             // twice for one edit.
-            txtRepo.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) SaveRepoLink(); };
+            txtRepo.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) ApplyRepoUrl(); };
 
             // The green flash lasts 1200 ms. The one-shot timer stops and disposes itself, then
             // restores the colour set in the button's initialiser, so keep the two colours the
             // same.
-            btnSaveRepo.Click  += (_, _) => { SaveRepoLink(); btnSaveRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnSaveRepo.BackColor = Color.FromArgb(44, 100, 170); }; t2.Start(); };
+            btnSaveRepo.Click  += (_, _) => { ApplyRepoUrl(); btnSaveRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnSaveRepo.BackColor = Color.FromArgb(44, 100, 170); }; t2.Start(); };
             // The box is cleared before saving so that the empty link is what gets stored.
-            btnClearRepo.Click += (_, _) => { txtRepo.Text = ""; SaveRepoLink(); btnClearRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnClearRepo.BackColor = Color.FromArgb(160, 60, 60); }; t2.Start(); };
+            btnClearRepo.Click += (_, _) => { txtRepo.Text = ""; ApplyRepoUrl(); btnClearRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnClearRepo.BackColor = Color.FromArgb(160, 60, 60); }; t2.Start(); };
 
             // Refresh acts on whichever recovery guide is currently selected.
-            btnDocRefresh.Click += (_, _) => RefreshCurrentRecoveryGuide();
+            btnDocRefresh.Click += OnRefreshClick;
 
-            btnWord.Click += (_, _) => SaveAsFormat("Word");
-            btnPdf.Click  += (_, _) => SaveAsFormat("PDF");
+            btnWord.Click += OnExportWordClick;
+            btnPdf.Click  += OnExportPdfClick;
 
             // ── Validate RFC 3647 survey links ──────────────────────────────
-            btnValidateRfc.Click += async (_, _) => await ValidateRfc3647LinksAsync();
+            btnValidateRfc.Click += OnValidateRfcClick;
 
             // ── Keep nav section widths in step with the nav panel ─────────
             navFlow.SizeChanged += (s, _) => {
@@ -502,8 +518,18 @@ namespace Lordalin
             // Add pnlHeader last so WinForms DockStyle.Fill positioning works correctly
             page.Controls.Add(pnlHeader);
             // The layout is recalculated each time the tab is entered.
-            page.Enter += (_, _) => RefreshDocumentTabLayout();
+            page.Enter += (_, _) => { OnNavFlowResize(navFlow, EventArgs.Empty); LayoutDocToolbar(); OnNavFirstShow(page, EventArgs.Empty); };
             return page;
+        }
+        }
+    }
+
+    /// <summary>Server role names as stored in the PKI server list (see AppSettings.HasRole).</summary>
+    internal static class Constants
+    {
+        internal static class Roles
+        {
+            internal const string CA = "CA", WEB = "WEB", PO = "PO", DEPLOY = "DEPLOY";
         }
     }
 }
