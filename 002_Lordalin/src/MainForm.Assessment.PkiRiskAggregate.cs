@@ -300,7 +300,7 @@ public partial class MainForm
                         // so "CA1, ,CA2" counts as 2. A single name without a comma counts as 1.
                         int publishedCount = t.PublishedOn
                             .Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
-                            .Length;
+                            .Count();
                         if (publishedCount < 2)
                         {
                             findings.Add(new PkiRiskFinding(

@@ -34,7 +34,7 @@ namespace Lordalin
                     var children = await Task.Run(() => LdapService.GetOuChildren(rootDn));
                     var rootNode = new TreeNode(domainName) { Tag = rootDn, ForeColor = Color.FromArgb(30, 60, 120) };
                     rootNode.NodeFont = new Font(tvOu.Font, FontStyle.Bold);
-                    foreach (var child in children) rootNode.Nodes.Add(MainForm.axu(child));
+                    foreach (var child in children) rootNode.Nodes.Add(MainForm.BuildOuTreeNode(child));
                     tvOu.Nodes.Add(rootNode);
                     rootNode.Expand();
                     lblOuStatus.Text = $"{children.Count} top-level OU(s) in {domainName}.";

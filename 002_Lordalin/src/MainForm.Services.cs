@@ -77,7 +77,7 @@ namespace Lordalin
                     this.gvw._lblAssessSpinner.Text = "Complete ✔";
                     return;
                 }
-                int count = Volatile.Read(in this.workDone);
+                int count = Volatile.Read(ref this.workDone);
                 int num = Math.Min(count, this.totalWork);
                 int now = (int)(DateTime.Now - this.scanStartTime).TotalSeconds;
                 string label = this.lastCheckName;
@@ -147,7 +147,7 @@ namespace Lordalin
             internal void UpdateProgressMaximum()
             {
                 // Volatile read because totalWork is updated from other threads.
-                this.gvw._assessmentProgressBar.Maximum = Volatile.Read(in this.totalWork);
+                this.gvw._assessmentProgressBar.Maximum = Volatile.Read(ref this.totalWork);
             }
         }
     }

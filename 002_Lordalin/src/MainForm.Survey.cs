@@ -39,7 +39,7 @@ namespace Lordalin
             /// </summary>
             internal void UpdateSurveyProgress()
             {
-                var req = MainForm.SurveyQuestions.Where(q => q.Rest.Item3 == null).ToArray();
+                var req = MainForm.SurveyQuestions.Where(q => q.Item8.naWhen == null).ToArray();
                 int done = req.Count(q => surveyAnswers.TryGetValue(q.Item1, out var av) && !string.IsNullOrEmpty(av));
                 int total2 = req.Length;
                 // When there are no required questions, 0 / 0 counts as complete.
