@@ -169,7 +169,7 @@ namespace Lordalin.Helpers
             for (int g = 0; g < numG; g++)
             {
                 int bLen = shortLen + (g >= numG - longBlocks ? 1 : 0);
-                var bl   = cw[off..(off + bLen)];
+                var bl   = cw.AsSpan(off, bLen).ToArray();
                 off += bLen;
                 dBlocks.Add(bl);
                 eBlocks.Add(RsRemainder(bl, div));

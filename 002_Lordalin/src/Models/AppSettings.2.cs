@@ -168,7 +168,7 @@ public partial class AppSettings
     public void SetPin(string pin)
     {
         byte[] salt = RandomNumberGenerator.GetBytes(16);
-        byte[] key = Rfc2898DeriveBytes.Pbkdf2(pin, salt, 600000, HashAlgorithmName.SHA256, 32);
+        byte[] key = new Rfc2898DeriveBytes(pin, salt, 600000, HashAlgorithmName.SHA256).GetBytes(32);
         PinHash = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(key);
     }
 
@@ -181,7 +181,7 @@ public partial class AppSettings
         {
             byte[] salt = Convert.FromBase64String(p[0]);
             byte[] stored = Convert.FromBase64String(p[1]);
-            byte[] computed = Rfc2898DeriveBytes.Pbkdf2(pin, salt, 600000, HashAlgorithmName.SHA256, 32);
+            byte[] computed = new Rfc2898DeriveBytes(pin, salt, 600000, HashAlgorithmName.SHA256).GetBytes(32);
             return CryptographicOperations.FixedTimeEquals(computed, stored);
         }
         catch { return false; }
@@ -522,7 +522,7 @@ public partial class AppSettings
         if (string.IsNullOrWhiteSpace(url)) return false;
         // ApprovedReferenceDomains can hold multiple domains separated by semicolons
         // Example: "microsoft.com;cisa.gov;nist.gov"
-        foreach (var domain in ApprovedReferenceDomains.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var domain in ApprovedReferenceDomains.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
         {
             if (!string.IsNullOrEmpty(domain) && url.Contains(domain, StringComparison.OrdinalIgnoreCase))
                 return true;
@@ -1422,7 +1422,7 @@ public partial class AppSettings
                 byte[] input = Encoding.UTF8.GetBytes(machineGuid.Trim().ToUpperInvariant());
                 using var hmac = new HMACSHA256(_sharedSalt);
                 byte[] hash = hmac.ComputeHash(input);
-                return new Guid(hash[..16]).ToString("D").ToUpperInvariant();
+                return new Guid(hash.AsSpan(0, 16).ToArray()).ToString("D").ToUpperInvariant();
             }
         }
         catch { }

@@ -34,7 +34,7 @@ namespace Lordalin.Models
                 string candidate = rule.Field == FilterField.DisplayName ? displayName : sam;
                 if (rule.Matches(candidate))
                 {
-                    if (rule.Action == FilterAction.Allow)
+                    if (rule.Action == FilterAction.Accept)
                     {
                         return (false, "");
                     }

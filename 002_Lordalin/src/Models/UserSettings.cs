@@ -127,7 +127,7 @@ namespace Lordalin.Models
             var authDom       = AuditService.GetAppKv(KvAuthorizedDomains, "");
             AuthorizedDomains = string.IsNullOrWhiteSpace(authDom)
                 ? new List<string>()
-                : authDom.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                : authDom.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray().ToList();
 
             SmtpMode     = AuditService.GetAppKv(KvSmtpMode, "Relay");
             SmtpFrom     = AuditService.GetAppKv(KvSmtpFrom, "");

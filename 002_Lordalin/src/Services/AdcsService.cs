@@ -101,7 +101,7 @@ public static class AdcsService
                 ["-config", caConfig, "-view",
                  "-restrict",  "Disposition>=30,Disposition<=31",
                  "-out",       "RequestID,StatusCode,DispositionMessage,SubmittedWhen,RequesterName,CertificateTemplate,Disposition",
-                 "csv"]).lines
+                 "csv"]).Output
             .Where(IsCsvDataLine).ToArray();
 
         // The first surviving line is the header. One line or none means there are no data rows,

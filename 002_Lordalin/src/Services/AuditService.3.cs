@@ -156,7 +156,7 @@ public static partial class AuditService
             // The archive connection block has already closed, so the .db file is complete on disk
             // before it is zipped and then removed.
             using (var zip = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create))
-                zip.CreateEntryFromFile(tmpDb, Path.GetFileName(tmpDb), System.IO.Compression.CompressionLevel.Optimal);
+                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, tmpDb, Path.GetFileName(tmpDb), System.IO.Compression.CompressionLevel.Optimal);
             File.Delete(tmpDb);
             dest = zipPath;
         }

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using MySqlConnector;
 using Npgsql;
-using Lordalin.Logic;
 
 namespace Lordalin.Services;
 

@@ -378,7 +378,7 @@ public static partial class AuditService
                 SiemForwarderService.Send(new SiemForwarderService.SiemEvent(
                     entry.Id, entry.Action, entry.Category, entry.Description,
                     Actor: _actor, Machine: _machine, Target: target ?? "",
-                    Details: details ?? "", Success: success, StampUtc: stampUtc));
+                    Details: details ?? "", Success: success, TimestampUtc: stampUtc));
             }
         }
         catch (Exception ex)

@@ -26,7 +26,7 @@ namespace Lordalin.Services
             try
             {
                 if (AuditService.GetAppKv("CaDbSyncEnabled", "0") != "1") return false;
-                var (rows, _) = AuditService.GetCaSyncRowCounts();
+                var (rows, _, _, _) = AuditService.GetCaSyncRowCounts();
                 return rows > 0;
             }
             catch { return false; }
@@ -228,18 +228,18 @@ namespace Lordalin.Services
                             string ou = ExtractRdn(subject, "OU");
 
                             var crt = new CertSearchResult(
-                                CaConfigUid:             sourceCa,
-                                Source:                  sourceCa,
+                                CaConfig:                sourceCa,
+                                CaName:                  sourceCa,
                                 RequestId:               reqId.ToString(CultureInfo.InvariantCulture),
-                                Requester:               dr.IsDBNull(9) ? "" : dr.GetString(9),
-                                Template:                dr.IsDBNull(8) ? "" : dr.GetString(8),
+                                RequesterName:           dr.IsDBNull(9) ? "" : dr.GetString(9),
+                                TemplateName:            dr.IsDBNull(8) ? "" : dr.GetString(8),
                                 CommonName:              dr.IsDBNull(3) ? "" : dr.GetString(3),
-                                OrganizationUnit:        ou,
-                                SanDisplay:              san,
-                                IssuanceDataUTC:         dr.IsDBNull(6) ? "" : dr.GetString(6),
+                                SubjectOU:               ou,
+                                SubjectAltName:          san,
+                                NotAfter:                dr.IsDBNull(6) ? "" : dr.GetString(6),
                                 Disposition:             dr.IsDBNull(7) ? "" : dr.GetString(7),
-                                SerialNumberDisplay:     dr.IsDBNull(2) ? "" : dr.GetString(2),
-                                ThumbPrintSha1:          "",
+                                SerialNumber:            dr.IsDBNull(2) ? "" : dr.GetString(2),
+                                Thumbprint:              "",
                                 ExistsOnCa:              exists);
                             results.Add(crt);
                         }

@@ -308,7 +308,7 @@ WHERE SessionId=$sid;";
             int encOffset = Magic.Length + 36;
             // The range copy keeps every byte after the header as ciphertext, with nothing
             // trailing it.
-            var encData   = rawBytes[encOffset..];
+            var encData   = rawBytes.AsSpan(encOffset).ToArray();
             // The stored key is DPAPI-wrapped with LocalMachine scope, so it unwraps only on the
             // machine that generated the session; elsewhere this throws and the catch turns it
             // into a failed import.
@@ -542,7 +542,7 @@ WHERE SessionId=$sid;";
                 {
                     // Privilege lists are comma separated, so "*S-1-5-32-546,Guest" gives two
                     // entries with empty parts removed.
-                    var users = val.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var users = val.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                     if (users.Length > 0)
                     {
                         if (key.Equals("SeDenyInteractiveLogonRight", StringComparison.OrdinalIgnoreCase))

@@ -216,7 +216,7 @@ public static class ControlTextService
             // Values are substituted in dictionary order, so a value that itself contains a
             // "{{token}}" may be expanded again by a later entry.
             if (!string.IsNullOrEmpty(val))
-                text = text.Replace("{{" + token + "}}", val, StringComparison.Ordinal);
+                text = text.Replace("{{" + token + "}}", val);
         }
         return text;
     }

@@ -54,11 +54,7 @@ public static class CsrInspector
             var der = ToDer(File.ReadAllBytes(filePath));
             // We're inspecting, not CA-side-verifying, so skip signature validation.
             // The operator's CA still authenticates the request on submit.
-            var req = CertificateRequest.LoadSigningRequest(
-                der,
-                HashAlgorithmName.SHA256,
-                CertificateRequestLoadOptions.SkipSignatureValidation | CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions,
-                signerSignaturePadding: null);
+            var req = Pkcs10Request.Load(der);
 
             info.SubjectDn = req.SubjectName.Name;
             // Only the first CN is used; an empty string means the subject has no CN.
@@ -153,13 +149,12 @@ public static class CsrInspector
             // ASCII decoding cannot fail, so binary DER input ends up at the raw-bytes return
             // unless a BEGIN marker is found.
             string text = Encoding.ASCII.GetString(raw);
-            if (text.Contains("-----BEGIN", StringComparison.Ordinal)
-                && PemEncoding.TryFind(text.AsSpan(), out PemFields fields))
+            var pem = System.Text.RegularExpressions.Regex.Match(text, "-----BEGIN [^-]+-----(?<b64>[A-Za-z0-9+/=\\s]*)-----END [^-]+-----");
+            if (text.Contains("-----BEGIN", StringComparison.Ordinal) && pem.Success)
             {
-                var span = text.AsSpan();
                 // Only the first PEM block is decoded; bad base64 throws, is caught and the raw
                 // bytes are returned.
-                return Convert.FromBase64String(new string(span[fields.Base64Data]));
+                return Convert.FromBase64String(pem.Groups["b64"].Value);
             }
         }
         catch { /* fall through to raw bytes */ }
@@ -276,5 +271,96 @@ public static class CsrInspector
             : $"    {i.EmbeddedTemplate}{(i.EmbeddedTemplateIsOid ? "  (OID)" : "")}");
         // TrimEnd drops the newline after the last section.
         return sb.ToString().TrimEnd();
+    }
+}
+
+/// <summary>
+/// The parts of a PKCS#10 request the inspector reads (subject, public key, requested extensions),
+/// decoded without signature validation. Stands in for CertificateRequest.LoadSigningRequest,
+/// which .NET Framework does not have.
+/// </summary>
+internal sealed class Pkcs10Request
+{
+    private const string OidExtensionRequest = "1.2.840.113549.1.9.14";
+
+    public X500DistinguishedName SubjectName { get; private set; } = new X500DistinguishedName("");
+    public Pkcs10PublicKey PublicKey { get; private set; } = null!;
+    public List<X509Extension> CertificateExtensions { get; } = new();
+
+    public static Pkcs10Request Load(byte[] der)
+    {
+        var req = new Pkcs10Request();
+        var top = new AsnReader(der, AsnEncodingRules.DER).ReadSequence();
+        var info = top.ReadSequence();                       // CertificationRequestInfo
+        info.ReadInteger();                                  // version
+        req.SubjectName = new X500DistinguishedName(info.ReadEncodedValue().ToArray());
+        var spki = info.ReadSequence();                      // SubjectPublicKeyInfo
+        var alg = spki.ReadSequence();
+        string keyOid = alg.ReadObjectIdentifier();
+        byte[]? keyParams = alg.HasData ? alg.ReadEncodedValue().ToArray() : null;
+        byte[] keyBits = spki.ReadBitString(out _);
+        req.PublicKey = new Pkcs10PublicKey(keyOid, keyParams, keyBits);
+        if (info.HasData)
+        {
+            var attrs = info.ReadSetOf(new Asn1Tag(TagClass.ContextSpecific, 0));
+            while (attrs.HasData)
+            {
+                var attr = attrs.ReadSequence();
+                string attrOid = attr.ReadObjectIdentifier();
+                var values = attr.ReadSetOf();
+                if (attrOid != OidExtensionRequest) continue;
+                var exts = values.ReadSequence();
+                while (exts.HasData)
+                {
+                    var ext = exts.ReadSequence();
+                    string extOid = ext.ReadObjectIdentifier();
+                    bool critical = ext.PeekTag().HasSameClassAndValue(Asn1Tag.Boolean) && ext.ReadBoolean();
+                    byte[] value = ext.ReadOctetString();
+                    req.CertificateExtensions.Add(new X509Extension(new Oid(extOid), value, critical));
+                }
+            }
+        }
+        return req;
+    }
+}
+
+/// <summary>Subject public key of a <see cref="Pkcs10Request"/>.</summary>
+internal sealed class Pkcs10PublicKey
+{
+    private readonly byte[]? _params;
+    private readonly byte[] _key;
+
+    public Pkcs10PublicKey(string oid, byte[]? parameters, byte[] key)
+    {
+        Oid = new Oid(oid); _params = parameters; _key = key;
+    }
+
+    public Oid Oid { get; }
+
+    public RSA? GetRSAPublicKey()
+    {
+        if (Oid.Value != "1.2.840.113549.1.1.1") return null;
+        var seq = new AsnReader(_key, AsnEncodingRules.DER).ReadSequence();
+        var p = new RSAParameters
+        {
+            Modulus = seq.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).ToArray(),
+            Exponent = seq.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).ToArray(),
+        };
+        var rsa = RSA.Create();
+        rsa.ImportParameters(p);
+        return rsa;
+    }
+
+    public ECDsa? GetECDsaPublicKey()
+    {
+        if (Oid.Value != "1.2.840.10045.2.1" || _params == null) return null;
+        string curve = new AsnReader(_params, AsnEncodingRules.DER).ReadObjectIdentifier();
+        int len = (_key.Length - 1) / 2;
+        var ec = ECDsa.Create(new ECParameters
+        {
+            Curve = ECCurve.CreateFromValue(curve),
+            Q = new ECPoint { X = _key.Skip(1).Take(len).ToArray(), Y = _key.Skip(1 + len).Take(len).ToArray() },
+        });
+        return ec;
     }
 }

@@ -165,7 +165,7 @@ public static partial class ExportService
             {
                 // PublishedOn is a comma-separated CA list; blank entries are removed and names
                 // trimmed, e.g. "CA1, ,CA2" gives "✓ CA1, ✓ CA2".
-                string[] lines = t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                string[] lines = t.PublishedOn.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                 ExportService.AddParagraph(tbody, string.Join(", ", lines.Select<string, string>((string ca) => {
                     return "✓ " + ca;
                 })), false, false, 18, "227722", false);

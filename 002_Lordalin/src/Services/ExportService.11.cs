@@ -4,11 +4,10 @@ using System.Text;
 using ClosedXML.Excel;
 using System.Linq;
 using Lordalin.Models;
-using Lordalin.Utilities;
 
 namespace Lordalin.Services;
 
-public static class ExportService
+public static partial class ExportService
 {
     public static string ExportHtml(string content, string? filePath = null)
     {

@@ -10,7 +10,6 @@ using System.IO.Compression;
 using System.Linq;
 using Lordalin.Helpers;
 using Lordalin.Models;
-using Lordalin.Scanners;
 using static Lordalin.Helpers.Lang;
 
 namespace Lordalin.Services

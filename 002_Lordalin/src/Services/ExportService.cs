@@ -150,7 +150,7 @@ namespace Lordalin.Services
             // If PublishedOn contains only commas or spaces, it still takes this branch and yields
             // no bullets. In that case the "(Not published)" line is not shown either.
             if (!string.IsNullOrEmpty(t.PublishedOn))
-                foreach (var ca in t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (var ca in t.PublishedOn.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
                 { PdfBullet(ca, clrGood); }
             else
                 PdfBullet(Lang.T("(Not published on any CA)"), clrGray);
@@ -436,7 +436,7 @@ namespace Lordalin.Services
 
             SheetHeader(Lang.T("Publication"));
             if (!string.IsNullOrEmpty(t.PublishedOn))
-                foreach (var ca in t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (var ca in t.PublishedOn.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
                 {
                     ws.Range(row, 1, row, 5).Merge();
                     var c = ws.Cell(row, 1); c.Value = "? " + ca;

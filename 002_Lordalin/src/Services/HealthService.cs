@@ -670,7 +670,7 @@ public static class HealthService
                             // seconds. The abandoned task keeps running, and its result is simply
                             // ignored.
                             var raTask = Task.Run(() => GetNdesRaCertEarliestExpiry(w.Item1));
-                            if (raTask.Wait(TimeSpan.FromSeconds(10)) && raTask.IsCompletedSuccessfully)
+                            if (raTask.Wait(TimeSpan.FromSeconds(10)) && raTask.Status == TaskStatus.RanToCompletion)
                             {
                                 result.NdesRaCertNotBefore     = raTask.Result.NotBefore;
                                 result.NdesRaCertEarliestExpiry = raTask.Result.EarliestExpiry;
@@ -737,7 +737,7 @@ public static class HealthService
         foreach (var t in tasks)
         {
             // Only successfully finished tasks are read, so .Result never blocks or rethrows here.
-            if (t.IsCompletedSuccessfully)
+            if (t.Status == TaskStatus.RanToCompletion)
                 rows.Add(t.Result);
         }
         return rows;
@@ -938,7 +938,7 @@ public static class HealthService
                         {
                             // The range copies only the certificate bytes. If the property occurs
                             // more than once, the last parsable one wins.
-                            try { cert = new X509Certificate2(blob[pos..(pos + propLen)]); }
+                            try { cert = new X509Certificate2(blob.AsSpan(pos, propLen).ToArray()); }
                             catch { /* skip malformed */ }
                         }
                         pos += propLen;

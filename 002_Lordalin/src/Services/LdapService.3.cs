@@ -594,20 +594,19 @@ public static partial class LdapService
         // back to registry sentinels.
         var featKnown = data.InstalledFeatureNames.Count > 0;
 
-        // PowerShell collect emits a flat InstalledFeatureNames array with both `Installed`
-        // and `Install` reported states; honor either as evidence the feature is
-        // installed. Returns null when no feature list was collected.
+        // InstalledFeatureNames holds the names of the installed features only, so a listed
+        // name is evidence the feature is installed. Returns null when no feature list was
+        // collected.
         bool? rsatFeatureInstalled(string name)
         {
             // null means unknown, so callers can fall back to sentinels only in that case; false
             // means collected but not installed.
             if (!featKnown) return null;
             var match = data.InstalledFeatureNames
-                .Where(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase))
+                .Where(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            return match.Any(f =>
-                string.Equals(f.Status, "Installed", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(f.Status, "Install",   StringComparison.OrdinalIgnoreCase));
+            // The collector stores only installed features, so a listed name is installed.
+            return match.Any();
         }
 
         var roles = new List<string>();

@@ -72,8 +72,8 @@ public static partial class LdapService
             raw.Acl = aclTuples
                 .Select(a => new AclEntry
                 {
-                    Principal = a.Principal, FullControl = a.FullControl, Read = a.Read,
-                    Write = a.Write, Enroll = a.Enroll, AutoEnroll = a.AutoEnroll
+                    Principal = a.Principal, FullControl = a.FullControl, Read = a.CanRead,
+                    Write = a.CanModify, Enroll = a.Enroll, AutoEnroll = a.AutoEnroll
                 })
                 .Where(a => !IsCurrentOperator(a.Principal)) // session's own synthetic ACE is not template config
                 .ToList();

@@ -614,7 +614,7 @@ public static class ServerScanService
                 + $"certs={data.CertificateEntries.Count} iis={data.IisDefaultSiteBindings.Count} "
                 + $"fwGpo={data.FirewallGpoRuleValues.Count} fwLocal={data.FirewallLocalRuleValues.Count} "
                 +  "gpos=" + data.AppliedGpos.Count);
-            AppLogger.VerboseEnd(sw, "CollectFromServer " + serverAnon);
+            AppLogger.VerboseEnd(sw, "CollectFromServer " + serverAnon, true);
             return data;
         }
         catch (Exception ex)
@@ -978,7 +978,7 @@ public static class ServerScanService
             // is never returned.
             if (pos + (int)cbData > blob.Length) break;
             if (objectType == 32)
-                return blob[pos..(pos + (int)cbData)];
+                return blob.AsSpan(pos, (int)cbData).ToArray();
             pos += (int)cbData; // skip this object to find the next
         }
         return null;
@@ -1027,12 +1027,12 @@ public static class ServerScanService
             {
                 // Keys that are neither RSA nor ECDSA leave keySize at 0. The algorithm string is
                 // still recorded.
-                using var rsa = cert.PublicKey.GetRSAPublicKey();
+                using var rsa = cert.GetRSAPublicKey();
                 if (rsa != null)
                     keySize = rsa.KeySize;
                 else
                 {
-                    using var ec = cert.PublicKey.GetECDsaPublicKey();
+                    using var ec = cert.GetECDsaPublicKey();
                     if (ec != null) keySize = ec.KeySize;
                 }
             }
