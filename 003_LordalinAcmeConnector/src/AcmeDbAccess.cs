@@ -103,6 +103,9 @@ public static class AcmeDbAccess
 
     private static LiveDbConfig Read()
     {
+        // Off Windows there is no HKLM or DPAPI: the same values come from environment variables
+        // named after the registry values, the password in plain text as AuditLiveDbPassword.
+        if (!OperatingSystem.IsWindows()) return ReadFromEnvironment();
         try
         {
             using var k = Registry.LocalMachine.OpenSubKey(RegPath);
@@ -126,6 +129,16 @@ public static class AcmeDbAccess
             return new LiveDbConfig(type, server, port, dbName, user, password, winAuth, sqlitePath, requireTls);
         }
         catch (Exception ex) { AcmeFileLog.Error($"Failed to read live-DB config from registry: {ex.Message}"); return new LiveDbConfig("SQLite", "", 0, "", "", "", false, "", true); }
+    }
+
+    private static LiveDbConfig ReadFromEnvironment()
+    {
+        static string E(string name, string def = "") => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : def;
+        string type = E("AuditLiveDbType", "SQLite");
+        string tlsValueName = type switch { "SqlServer" => "AuditLiveSqlServerTls", "MySQL" => "AuditLiveMySqlTls", "PostgreSQL" => "AuditLivePostgresTls", _ => "" };
+        return new LiveDbConfig(type, E("AuditLiveDbServer"), int.TryParse(E("AuditLiveDbPort"), out var port) ? port : 0, E("AuditLiveDbName"),
+            E("AuditLiveDbUser"), E("AuditLiveDbPassword"), E("AuditLiveDbWinAuth", "0") != "0", E("AuditDbPath"),
+            string.IsNullOrEmpty(tlsValueName) || E(tlsValueName, "1") != "0");
     }
 
     private static string ReadLiveDbPassword(RegistryKey key)
@@ -167,7 +180,9 @@ public static class AcmeDbAccess
         }
         // Creates the parent folder so SQLite can create audit.db on first use.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        return new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Cache=Shared;");
+        // The console's own file is encrypted (Password=); its key, where set, comes from AuditDbKey.
+        string key = Environment.GetEnvironmentVariable("AuditDbKey") ?? "";
+        return new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Cache=Shared;" + (key.Length > 0 ? "Password=" + key + ";" : ""));
     }
 
     private static string DetectType(DbConnection c) => c switch { SqlConnection => "SqlServer", MySqlConnection => "MySQL", NpgsqlConnection => "PostgreSQL", _ => "SQLite" };

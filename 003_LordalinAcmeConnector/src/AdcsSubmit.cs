@@ -69,7 +69,7 @@ public static class AdcsSubmit
         try
         {
             // ICertRequest COM activation, called through late-bound dynamic dispatch.
-            var progId = Type.GetTypeFromProgID("CertificateAuthority.Request", false)
+            var progId = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.Request", false)
                          ?? throw new InvalidOperationException(
                              "ICertRequest COM (CertificateAuthority.Request) unavailable — certcli.dll not registered.");
             // req keeps an untyped handle so the finally block can release the object even when a
@@ -214,7 +214,7 @@ public static class AdcsSubmit
         try
         {
             // ICertAdmin COM (CertificateAuthority.Admin / certadm.dll — the interface certutil -revoke uses).
-            var progId = Type.GetTypeFromProgID("CertificateAuthority.Admin", false)
+            var progId = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.Admin", false)
                          ?? throw new InvalidOperationException(
                              "ICertAdmin COM (CertificateAuthority.Admin) unavailable — certadm.dll not registered.");
             dynamic a = admin = Activator.CreateInstance(progId)!;

@@ -27,7 +27,7 @@ public static class Program
 
         var builder = WebApplication.CreateBuilder(args);
         builder.Host.UseWindowsService(o => o.ServiceName = ServiceName);
-        builder.Logging.AddEventLog(s => s.SourceName = ServiceName);
+        if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog(s => s.SourceName = ServiceName);
 
         builder.WebHost.ConfigureKestrel(k =>
         {
