@@ -5,6 +5,13 @@ namespace Lordalin;
 
 public partial class MainForm :Form
         {
+        // Foreign-forest list and its entry fields (settings page).
+        private ListView lvForeignForests = new() { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
+        private TextBox  txtFfDns  = new();
+        private TextBox  txtFfUser = new();
+        private TextBox  txtFfPwd  = new() { UseSystemPasswordChar = true };
+        private Label    lblFfStatus = new() { AutoSize = true };
+
         /// <summary>
         /// Each row's Tag holds the entry so selection and removal can read it back without
         /// re-parsing the columns.

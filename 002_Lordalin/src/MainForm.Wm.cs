@@ -10,6 +10,16 @@ namespace Lordalin
     {
         private sealed partial class GroupSearchPicker
         {
+            public bool isOuMode;
+            public string value = "";
+            public System.Collections.Generic.List<(string sam, string distinguishedName, string displayName)> found = new();
+            public ListView lvSel = null!;
+            public Label lblSelCount = null!;
+            public Button btnSelAdd = null!;
+            public Button btnSelAll = null!;
+            public Button btnSelCancel = null!;
+            public Panel pnlBottom = null!;
+
             /// <summary>
             /// The same text box value is read as an OU distinguished name in OU mode and as a name
             /// filter otherwise, so the caller must set isOuMode to match what was typed.
