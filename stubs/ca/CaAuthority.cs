@@ -88,8 +88,18 @@ public static class CaAuthority
             Folder = folder,
         };
         File.WriteAllBytes(db.CertPath, der);
+        CopyToCertEnroll(db.CertPath, name + ".cer");
         CaStore.Save(db);
         return db;
+    }
+
+    /// <summary>Where AD CS keeps %windir%\System32\CertSrv\CertEnroll: every CA's certificate (&lt;CA&gt;.cer) and CRL (&lt;CA&gt;.crl) side by side.</summary>
+    public static string CertEnrollFolder => Path.Combine(CaStore.Root, "CertEnroll");
+
+    private static void CopyToCertEnroll(string source, string fileName)
+    {
+        Directory.CreateDirectory(CertEnrollFolder);
+        File.Copy(source, Path.Combine(CertEnrollFolder, fileName), true);
     }
 
     public static byte[] NewSerial(int requestId)
@@ -150,6 +160,8 @@ public static class CaAuthority
                 ? "Error Verifying Request Signature or Signing Certificate " + ex.Message
                 : "Error Parsing Request  ASN1 bad tag value met. 0x8009310b (ASN: 267 CRYPT_E_ASN1_BADTAG)";
             r.ResolvedWhenUtc = DateTime.UtcNow;
+            if (ParseAttributes(attributes).TryGetValue("CertificateTemplate", out var ft))
+                r.Template = FindTemplate(db, ft) is CaTemplate ftpl ? TemplateColumn(ftpl) : ft;
             return r;
         }
         r.RequestSubject = csr.Subject;
@@ -157,7 +169,9 @@ public static class CaAuthority
         r.CommonName = CaCrypto.CommonNameOf(csr.SubjectRaw);
 
         var attrs = ParseAttributes(attributes);
-        string templateRef = attrs.TryGetValue("CertificateTemplate", out var t) ? t : CaCrypto.TemplateFromExtensions(csr.Extensions);
+        string templateRef = attrs.TryGetValue("CertificateTemplate", out var t) ? t
+            : csr.NameValuePairs.TryGetValue("CertificateTemplate", out var nv) ? nv
+            : CaCrypto.TemplateFromExtensions(csr.Extensions);
         if (string.IsNullOrWhiteSpace(templateRef))
         {
             Deny(r, CERTSRV_E_NO_CERT_TYPE,
@@ -395,6 +409,7 @@ public static class CaAuthority
         File.WriteAllBytes(tmp, crl);
         if (File.Exists(db.CrlPath)) File.Delete(db.CrlPath);
         File.Move(tmp, db.CrlPath);
+        CopyToCertEnroll(db.CrlPath, db.Name + ".crl");
         db.CrlThisUpdateUtc = now;
         db.CrlNextUpdateUtc = next;
         return db.CrlPath;

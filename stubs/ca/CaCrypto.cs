@@ -19,6 +19,8 @@ public sealed class ParsedCsr
     public List<(string Oid, bool Critical, byte[] Value)> Extensions = new();
     public string Subject = "";
     public string KeyAlgorithmOid = "";
+    /// <summary>Enrollment name-value pairs (szOID_ENROLLMENT_NAME_VALUE_PAIR), e.g. CertificateTemplate from certreq's [RequestAttributes].</summary>
+    public Dictionary<string, string> NameValuePairs = new(StringComparer.OrdinalIgnoreCase);
 }
 
 public static class CaCrypto
@@ -32,6 +34,7 @@ public static class CaCrypto
     public const string OidTemplateName = "1.3.6.1.4.1.311.20.2";
     public const string OidTemplateInfo = "1.3.6.1.4.1.311.21.7";
     public const string OidUpn = "1.3.6.1.4.1.311.20.2.3";
+    public const string OidNameValuePair = "1.3.6.1.4.1.311.13.2.1";
 
     // ─── names ────────────────────────────────────────────────────────────
 
@@ -199,6 +202,17 @@ public static class CaCrypto
                 var attr = attrs.ReadSequence();
                 string oid = attr.ReadObjectIdentifier();
                 var values = attr.ReadSetOf();
+                if (oid == OidNameValuePair)
+                {
+                    while (values.HasData)
+                    {
+                        var pair = values.ReadSequence();
+                        var n = ReadAnyString(pair);
+                        var v = ReadAnyString(pair);
+                        if (n.Length > 0) csr.NameValuePairs[n] = v;
+                    }
+                    continue;
+                }
                 if (oid != OidExtensionRequest && oid != OidMsExtensionRequest)
                     continue;
                 while (values.HasData)
@@ -536,7 +550,8 @@ public static class CaCrypto
 
     // ─── PKCS#10 creation (seed requests, certreq -new) ──────────────────────
 
-    public static byte[] CreateCsr(RSA key, byte[] subjectRaw, IEnumerable<(string Oid, bool Critical, byte[] Value)> exts)
+    public static byte[] CreateCsr(RSA key, byte[] subjectRaw, IEnumerable<(string Oid, bool Critical, byte[] Value)> exts,
+                                   IDictionary<string, string>? nameValuePairs = null)
     {
         var info = new AsnWriter(AsnEncodingRules.DER);
         using (info.PushSequence())
@@ -546,6 +561,19 @@ public static class CaCrypto
             info.WriteEncodedValue(RsaSpki(key.ExportParameters(false)));
             using (info.PushSetOf(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
             {
+                foreach (var kv in nameValuePairs ?? new Dictionary<string, string>())
+                {
+                    using (info.PushSequence())
+                    {
+                        info.WriteObjectIdentifier(OidNameValuePair);
+                        using (info.PushSetOf())
+                        using (info.PushSequence())
+                        {
+                            info.WriteCharacterString(UniversalTagNumber.BMPString, kv.Key);
+                            info.WriteCharacterString(UniversalTagNumber.BMPString, kv.Value);
+                        }
+                    }
+                }
                 var list = exts.ToList();
                 if (list.Count > 0)
                 {

@@ -86,6 +86,8 @@ public static class CaSchema
             if (string.Equals(Columns[i].Name, n, StringComparison.OrdinalIgnoreCase)) return i;
         for (int i = 0; i < Columns.Length; i++)
             if (string.Equals(Columns[i].DisplayName, n, StringComparison.OrdinalIgnoreCase)) return i;
+        // Request columns answer to their short names too (certutil -restrict "Disposition=20").
+        if (!n.Contains('.')) { int r = IndexOf("Request." + n); if (r >= 0) return r; }
         // Certificate columns also answer to their "Certificate." prefixed names.
         if (n.StartsWith("Certificate.", StringComparison.OrdinalIgnoreCase)) return IndexOf(n.Substring(12));
         return -1;

@@ -12,6 +12,7 @@ namespace Lordalin.Stubs.Ca;
 public sealed class CaTemplate
 {
     public string Name { get; set; } = "";
+    public string DisplayName { get; set; } = "";
     /// <summary>msPKI-Cert-Template-OID for version 2+ templates; empty for version 1 templates.</summary>
     public string Oid { get; set; } = "";
     /// <summary>CT_FLAG_PEND_ALL_REQUESTS: requests wait for a CA manager.</summary>
