@@ -4,6 +4,31 @@ namespace Lordalin;
 
 public partial class MainForm :Form
     {
+        // Approved-reference-domain list of the settings page.
+        private Panel          scReferences = new();
+        private Panel          pnlRef       = new();
+        private CheckedListBox clbRef       = new() { CheckOnClick = true };
+        private TextBox        txtRefDomain = new();
+        private Button         btnRefAdd    = new() { Text = "Add" };
+        // Top of the domain list inside pnlRef, below its hint text.
+        private int            clbRefTop    = 40;
+
+        /// <summary>
+        /// Host of a URL without a leading "www.", lower-cased: "https://www.cisa.gov/x" gives
+        /// "cisa.gov". Text that is not an absolute URL gives "".
+        /// </summary>
+        private static string ExtractDomain( string url )
+        {
+            if ( !Uri.TryCreate( url, UriKind.Absolute, out var uri ) || string.IsNullOrEmpty( uri.Host ) ) return "";
+            string host = uri.Host.ToLowerInvariant();
+            return host.StartsWith( "www.", StringComparison.Ordinal ) ? host.Substring( 4 ) : host;
+        }
+
+        /// <summary>microsoft.com itself or any of its subdomains.</summary>
+        private static bool IsMicrosoftDomain( string domain ) =>
+            domain.Equals( "microsoft.com", StringComparison.OrdinalIgnoreCase )
+            || domain.EndsWith( ".microsoft.com", StringComparison.OrdinalIgnoreCase );
+
         /// <summary>
         /// Shows the built-in reference domains plus any saved extras, checking those already
         /// approved.
