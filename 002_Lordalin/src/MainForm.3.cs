@@ -30,6 +30,21 @@ public partial class MainForm : Form
         }
     }
 
+    /// <summary>Clips the borderless window to a rounded rectangle (8 px corner radius);
+    /// maximised, the window keeps square corners.</summary>
+    private void UpdateWindowRegion()
+    {
+        if (WindowState == FormWindowState.Maximized || Width <= 0 || Height <= 0) { Region = null; return; }
+        const int d = 16;
+        using var path = new GraphicsPath();
+        path.AddArc(0, 0, d, d, 180, 90);
+        path.AddArc(Width - d, 0, d, d, 270, 90);
+        path.AddArc(Width - d, Height - d, d, d, 0, 90);
+        path.AddArc(0, Height - d, d, d, 90, 90);
+        path.CloseFigure();
+        Region = new Region(path);
+    }
+
     // ── Layout ───────────────────────────────────────────────
     private void BuildLayout()
     {
@@ -53,7 +68,7 @@ public partial class MainForm : Form
         btnWinClose = MakeWinBtn("✕", Color.FromArgb(196, 43, 28));
 
         btnWinMin.Click   += (_, _) => WindowState = FormWindowState.Minimized;
-        btnWinMax.Click   += (_, _) => ToggleMaximize();
+        btnWinMax.Click   += (_, _) => ToggleMaximizeWindow();
         btnWinClose.Click += (_, _) => Close();
 
         // Flat, borderless caption button for the custom title bar
@@ -340,12 +355,9 @@ public partial class MainForm : Form
         btnActivate.FlatAppearance.BorderSize = 0;
         btnActivate.Click += (_, _) =>
         {
-            // A valid, unexpired licence opens the activation form directly so it can be renewed.
-            // Otherwise the request goes through EnsureLicensed.
-            if (IsLicensed && !AuditService.IsLicenseExpired())
-                ShowActivationForm(); // renew — opens regardless of license state
-            else
-                EnsureLicensed();     // activate — only shows when not already valid
+            // One activation form serves both cases: a valid, unexpired licence is renewed there,
+            // and any other state is activated there.
+            ShowActivationDialog();
         };
 
         _pnlLicenseBanner.Controls.Add(_lblLicenseBanner);
