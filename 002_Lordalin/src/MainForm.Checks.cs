@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
 using Lordalin.Helpers;
-using Lordalin.Dialogs;
 
 namespace Lordalin;
 

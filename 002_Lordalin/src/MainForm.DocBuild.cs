@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ClosedXML.Excel;
-using Lordalin.Data;
 using Lordalin.Models;
 
 namespace Lordalin;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
-using Lordalin.Data;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;

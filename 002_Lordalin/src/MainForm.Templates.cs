@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Lordalin.Models;
 using Lordalin.Services;
-using Lordalin.Utilities;
 
 namespace Lordalin;
 

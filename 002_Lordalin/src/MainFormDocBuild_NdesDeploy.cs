@@ -283,14 +283,14 @@ public partial class MainForm
             var caCert = ndesCerts.FirstOrDefault()?.Subject ?? "";
 
             // Fall back to cert parsing only when registry value is absent
-            if (string.IsNullOrEmpty(raCompany))    raCompany    = ParseDnField(caCert, "O");
+            if (string.IsNullOrEmpty(raCompany))    raCompany    = ExtractDnField(caCert, "O").FirstOrDefault();
             // Each RA field is taken from the registry first: the RAInfo subkey, then the root
             // MSCEP key, and only then from the DN of the newest service cert. If neither source
             // has a value, the field stays null and prints as "(not collected)".
-            if (string.IsNullOrEmpty(raDepartment)) raDepartment = ParseDnField(caCert, "OU");
+            if (string.IsNullOrEmpty(raDepartment)) raDepartment = ExtractDnField(caCert, "OU").FirstOrDefault();
             if (string.IsNullOrEmpty(raEmail))
-                raEmail = ParseDnField(caCert, "E") ?? ParseDnField(caCert, "EMAILADDRESS");
-            if (string.IsNullOrEmpty(raName))       raName       = ParseDnField(caCert, "CN");
+                raEmail = ExtractDnField(caCert, "E").FirstOrDefault() ?? ExtractDnField(caCert, "EMAILADDRESS").FirstOrDefault();
+            if (string.IsNullOrEmpty(raName))       raName       = ExtractDnField(caCert, "CN").FirstOrDefault();
 
             // ── Section 1: Server Identity ────────────────────────────────────
             doc.AppendLine($"═══════════════════════════════════════════════════════════════════");
