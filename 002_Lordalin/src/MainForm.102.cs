@@ -538,4 +538,12 @@ namespace Lordalin
             }
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class nx
+        {
+            public SettingsDetailScope gjy;
+        }
+    }
 }

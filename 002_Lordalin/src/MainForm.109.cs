@@ -619,4 +619,16 @@ namespace Lordalin
             public TabPage tabLogon;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class EventTrackingPage
+        {
+            public nx gqo;
+            public int ey;
+            public HashSet<string> selected = EventTrackingCatalog.LoadSelection();
+            public List<(EventTrackingCatalog.EventDef, CheckBox)> checkboxes = new();
+            public List<(int, CheckBox)> lgnCheckboxes = new();
+        }
+    }
 }

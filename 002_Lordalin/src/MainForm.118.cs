@@ -15,8 +15,8 @@ public partial class MainForm : Form
     {
         internal async void GenerateAllDocs_Click(object? sender, EventArgs e)
         {
-            var d = new MainForm.ye();
-            d.hma = this;
+            var d = new MainForm.DocIdxEntry();
+            d.page = this;
             // A blank or whitespace-only OrgName falls back to the default organisation name.
             d.org = !string.IsNullOrWhiteSpace(AuditService.GetAppKv("OrgName", ""))
                 ? AuditService.GetAppKv("OrgName", "")
@@ -55,9 +55,9 @@ public partial class MainForm : Form
             {
                 // A new capture object per CA, so each Build delegate renders its own CA and not
                 // the last one in the loop.
-                var entry = new MainForm.zb { how = d, n = ca.CAName };
+                var entry = new MainForm.CaDocJob { entry = d, n = ca.CAName };
                 docs.Add(("Recovery Guides", "CA Deployment — " + entry.n,
-                    MainForm.baz("CA-Rebuild-" + entry.n), new Func<string>(entry.hox)));
+                    MainForm.baz("CA-Rebuild-" + entry.n), new Func<string>(entry.Build)));
             }
 
             // ── Role servers ───────────────────────────────────────────────────
@@ -67,45 +67,45 @@ public partial class MainForm : Form
                 // checklist.
                 foreach (var server in hkp("", "CDP").OrderBy(s => s))
                 {
-                    var entry = new MainForm.zd { hoz = d, s = server };
+                    var entry = new MainForm.CdpDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CDP — " + entry.s,
-                        MainForm.baz("CDP-" + entry.s), new Func<string>(entry.hpa)));
+                        MainForm.baz("CDP-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
             if (d.hmd("CEWS"))
             {
                 foreach (var server in hkp("CES_", "CEWS").OrderBy(s => s))
                 {
-                    var entry = new MainForm.ze { hpb = d, s = server };
+                    var entry = new MainForm.CewsDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CEWS — " + entry.s,
-                        MainForm.baz("CEWS-" + entry.s), new Func<string>(entry.hpc)));
+                        MainForm.baz("CEWS-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
             if (d.hmd("CEPS"))
             {
                 foreach (var server in hkp("ADPolicyProvider_CEP_", "CEPS").OrderBy(s => s))
                 {
-                    var entry = new MainForm.zf { hpd = d, s = server };
+                    var entry = new MainForm.CepsDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CEPS — " + entry.s,
-                        MainForm.baz("CEPS-" + entry.s), new Func<string>(entry.hpe)));
+                        MainForm.baz("CEPS-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
             if (d.hmd("NDES"))
             {
                 foreach (var server in hkp("mscep", "NDES").OrderBy(s => s))
                 {
-                    var entry = new MainForm.zg { hpf = d, s = server };
+                    var entry = new MainForm.NdesDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "NDES — " + entry.s,
-                        MainForm.baz("NDES-" + entry.s), new Func<string>(entry.hpg)));
+                        MainForm.baz("NDES-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
             if (d.hmd("OCSP"))
             {
                 foreach (var server in hkp("", "OCSP").OrderBy(s => s))
                 {
-                    var entry = new MainForm.zh { hph = d, s = server };
+                    var entry = new MainForm.OcspDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "OCSP — " + entry.s,
-                        MainForm.baz("OCSP-" + entry.s), new Func<string>(entry.hpi)));
+                        MainForm.baz("OCSP-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
 
@@ -114,9 +114,9 @@ public partial class MainForm : Form
                          .Where(x => x.IsCustomTemplate || !string.IsNullOrEmpty(x.PublishedOn))
                          .OrderBy(x => x.DisplayName))
             {
-                var entry = new MainForm.zi { hpj = d, n = tmpl.DisplayName };
+                var entry = new MainForm.TemplateDocJob { entry = d, n = tmpl.DisplayName };
                 docs.Add(("Recovery Guides", "Template Deployment — " + entry.n,
-                    MainForm.baz("Template-" + entry.n), new Func<string>(entry.hpk)));
+                    MainForm.baz("Template-" + entry.n), new Func<string>(entry.Build)));
             }
 
             // ── Fixed guides ───────────────────────────────────────────────────
@@ -500,5 +500,17 @@ public partial class MainForm
         public RichTextBox rtfDoc;
         public bool splitInitialized;
         public TextBox txtRepo;
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class yd
+    {
+        public MainForm hkf;
+        public SplitContainer split;
+        public WebBrowser wb;
+        public Button activeBtn;
+        public List<Panel> allSectionPanels = new();
     }
 }

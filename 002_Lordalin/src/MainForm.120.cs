@@ -312,7 +312,7 @@ namespace Lordalin
                 bool insertTmplFlyoutAfter = false,
                 bool insertMaintFlyoutAfter = false)
             {
-                var handler = new yz { hor = this, capturedKey = key, capturedTitle = title };
+                var handler = new DocButtonHandler { hor = this, capturedKey = key, capturedTitle = title };
                 handler.btn = new Button
                 {
                     Text = icon + "  " + Lang.T(title),

@@ -37,7 +37,7 @@ public partial class MainForm : Form
             btn.BackColor = Color.FromArgb(44, 100, 170);
             btn.ForeColor = Color.White;
             btn.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-            hor.form._currentDocKey = capturedKey;
+            hor.hkf._currentDocKey = capturedKey;
             hor.lblDocTitle.Text = Lang.T(capturedTitle);
             // Every flyout branch clears its selection in both arms. Each document therefore
             // always opens on its overview until the user picks an entry in the flyout.
@@ -45,98 +45,98 @@ public partial class MainForm : Form
             {
                 // The name is cleared before RefreshCaFlyout runs, so the refresh sees no CA
                 // selected.
-                hor.form._currentDocCaName = "";
+                hor.hkf._currentDocCaName = "";
                 hor.RefreshCaFlyout();
                 hor.pnlCaFlyout.Visible = true;
             }
             else
             {
                 hor.pnlCaFlyout.Visible = false;
-                hor.form._currentDocCaName = "";
+                hor.hkf._currentDocCaName = "";
                 hor.activeCaBtn = null;
             }
             if (capturedKey == "cews_deploy")
             {
-                hor.form._currentDocCewsServer = "";
+                hor.hkf._currentDocCewsServer = "";
                 hor.RefreshCewsFlyout();
                 hor.pnlCewsFlyout.Visible = true;
             }
             else
             {
                 hor.pnlCewsFlyout.Visible = false;
-                hor.form._currentDocCewsServer = "";
+                hor.hkf._currentDocCewsServer = "";
                 hor.activeCewsBtn = null;
             }
             if (capturedKey == "ceps_deploy")
             {
-                hor.form._currentDocCepsServer = "";
+                hor.hkf._currentDocCepsServer = "";
                 hor.RefreshCepsFlyout();
                 hor.pnlCepsFlyout.Visible = true;
             }
             else
             {
                 hor.pnlCepsFlyout.Visible = false;
-                hor.form._currentDocCepsServer = "";
+                hor.hkf._currentDocCepsServer = "";
                 hor.activeCepsBtn = null;
             }
             if (capturedKey == "ndes_deploy")
             {
-                hor.form._currentDocNdesServer = "";
+                hor.hkf._currentDocNdesServer = "";
                 hor.RefreshNdesFlyout();
                 hor.pnlNdesFlyout.Visible = true;
             }
             else
             {
                 hor.pnlNdesFlyout.Visible = false;
-                hor.form._currentDocNdesServer = "";
+                hor.hkf._currentDocNdesServer = "";
                 hor.activeNdesBtn = null;
             }
             if (capturedKey == "ocsp_deploy")
             {
-                hor.form._currentDocOcspServer = "";
+                hor.hkf._currentDocOcspServer = "";
                 hor.RefreshOcspFlyout();
                 hor.pnlOcspFlyout.Visible = true;
             }
             else
             {
                 hor.pnlOcspFlyout.Visible = false;
-                hor.form._currentDocOcspServer = "";
+                hor.hkf._currentDocOcspServer = "";
                 hor.activeOcspBtn = null;
             }
             if (capturedKey == "cdp_deploy")
             {
-                hor.form._currentDocCdpServer = "";
+                hor.hkf._currentDocCdpServer = "";
                 hor.RefreshCdpFlyout();
                 hor.pnlCdpFlyout.Visible = true;
             }
             else
             {
                 hor.pnlCdpFlyout.Visible = false;
-                hor.form._currentDocCdpServer = "";
+                hor.hkf._currentDocCdpServer = "";
                 hor.activeCdpBtn = null;
             }
             if (capturedKey == "template_deploy")
             {
-                hor.form._currentDocTmplName = "";
+                hor.hkf._currentDocTmplName = "";
                 hor.RefreshTmplFlyout();
                 hor.pnlTmplFlyout.Visible = true;
             }
             else
             {
                 hor.pnlTmplFlyout.Visible = false;
-                hor.form._currentDocTmplName = "";
+                hor.hkf._currentDocTmplName = "";
                 hor.activeTmplBtn = null;
             }
             if (capturedKey == "pki_maintenance")
             {
-                hor.form._currentDocMaintTask = "";
+                hor.hkf._currentDocMaintTask = "";
                 hor.RefreshMaintFlyout();
                 hor.pnlMaintFlyout.Visible = true;
             }
             else
             {
                 hor.pnlMaintFlyout.Visible = false;
-                hor.form._currentDocMaintTask = "";
+                hor.hkf._currentDocMaintTask = "";
                 hor.activeMaintBtn = null;
             }
             // The repository URL is resolved in order: the saved per-document URL, then the
@@ -157,7 +157,7 @@ public partial class MainForm : Form
             // refreshes below read a consistent URL. ShowDocPage runs last so the page builds
             // after the flyouts and repo state are settled.
             hor.txtRepo.Text = savedUrl;
-            hor.form._currentDocRepoUrl = savedUrl;
+            hor.hkf._currentDocRepoUrl = savedUrl;
             hor.RefreshRepoLink();
             hor.RefreshRepoState();
             hor.ShowDocPage(capturedKey, false);
@@ -170,7 +170,7 @@ public partial class MainForm : Form
     /// </summary>
     private sealed class DocApplicability
     {
-        public Dictionary<string, string> _pkiServers; public DocPageScope page;
+        public Dictionary<string, string> _pkiServers; public yd page;
         internal bool HasServerWithRole(string role)
         {
             // True when any server's role value satisfies AppSettings.HasRole for the given role.
@@ -183,7 +183,7 @@ public partial class MainForm : Form
             // server is tagged with a CA role.
             return t.Key switch
             {
-                "ca_deployment" => HasServerWithRole("Issuing CA") || HasServerWithRole("Root CA") || HasServerWithRole("Policy CA") || HasServerWithRole("Enterprise Root CA") || page.form._caList.Count > 0 || page.form._healthData.Count > 0,
+                "ca_deployment" => HasServerWithRole("Issuing CA") || HasServerWithRole("Root CA") || HasServerWithRole("Policy CA") || HasServerWithRole("Enterprise Root CA") || page.hkf._caList.Count > 0 || page.hkf._healthData.Count > 0,
                 "cdp_deploy" => HasServerWithRole("CDP"),
                 "cews_deploy" => HasServerWithRole("CEWS"),
                 "ceps_deploy" => HasServerWithRole("CEPS"),
@@ -204,43 +204,43 @@ public partial class MainForm : Form
     private sealed class CaDocJob
     {
         public string n; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_CaDeployment(entry.org, entry.date, entry.fr, n);
+        internal string Build() => entry.page.hkf.DocBuild_CaDeployment(entry.org, entry.date, entry.fr, n);
     }
 
     private sealed class CdpDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_CdpDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.hkf.DocBuild_CdpDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class CewsDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_CewsDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.hkf.DocBuild_CewsDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class CepsDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_CepsDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.hkf.DocBuild_CepsDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class NdesDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_NdesDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.hkf.DocBuild_NdesDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class OcspDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_OcspDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.hkf.DocBuild_OcspDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class TemplateDocJob
     {
         public string n; public DocIdxEntry entry;
-        internal string Build() => entry.page.form.DocBuild_TemplateDeploy(entry.org, entry.date, entry.fr, n);
+        internal string Build() => entry.page.hkf.DocBuild_TemplateDeploy(entry.org, entry.date, entry.fr, n);
     }
 
     // ── Loading overlay ────────────────────────────────────────────────────
@@ -702,5 +702,16 @@ public partial class MainForm : Form
         {
             SetTileColor(press);
         }
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class DocButtonHandler
+    {
+        public yd hor;
+        public string capturedKey;
+        public string capturedTitle;
+        public Button btn;
     }
 }

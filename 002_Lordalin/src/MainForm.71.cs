@@ -472,3 +472,11 @@ public partial class MainForm
         public bool refreshRunning;
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class TasksTabContext
+    {
+        public MainForm ezo;
+    }
+}

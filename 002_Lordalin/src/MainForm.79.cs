@@ -549,4 +549,12 @@ namespace Lordalin
             }
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class ht
+        {
+            public hg fjl;
+        }
+    }
 }

@@ -643,4 +643,14 @@ namespace Lordalin
             public RichTextBox rtbAddsDetail;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class iw
+        {
+            public hg fne;
+            public string[] pkiContainers;
+            public Dictionary<string, List<LdapService.PkiAddsObject>> addsScanCache = new(StringComparer.OrdinalIgnoreCase);
+        }
+    }
 }

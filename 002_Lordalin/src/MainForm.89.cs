@@ -166,10 +166,10 @@ if (Models.AppSettings.LoadPkiServerSource(server) == "OfflineCollector")
 // Findings with severity "NA" are left out of the score but still count as findings for the
 // allGood check and the loading test below.
 var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
-			int ifp = scoredFindings.Count(f => ftc.fhy(f) == "Good");
+			int ifp = scoredFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Good");
 			int irr = scoredFindings.Count(f =>
 			{
-			    var dv = ftc.fhy(f);
+			    var dv = ftc.GetEffectiveSeverity(f);
 			    return dv == "Good" || dv == "Informational";
 			});
 			// The score is the share of scored findings that show as Good or Informational. For
@@ -205,12 +205,12 @@ var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
 				                           : iqr >= 50 ? Color.FromArgb(160, 100, 0)
 				                           : Color.FromArgb(160, 20, 20);
 			}
-			int mex = serverFindings.Count(f => ftc.fhy(f) == "Critical");
-			int miy = serverFindings.Count(f => ftc.fhy(f) == "High");
-			int mqy = serverFindings.Count(f => ftc.fhy(f) == "Moderate");
-			int ica = serverFindings.Count(f => ftc.fhy(f) == "Low");
-			int icv = serverFindings.Count(f => ftc.fhy(f) == "Informational");
-			var mct = serverFindings.Count(f => ftc.fhy(f) == "Risk Accepted");
+			int mex = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Critical");
+			int miy = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "High");
+			int mqy = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Moderate");
+			int ica = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Low");
+			int icv = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Informational");
+			var mct = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Risk Accepted");
 			var msl = new List<string>();
 			if (mex > 0) msl.Add($"🔴 {Helpers.Lang.T("Critical")}: {mex}");
 			if (miy > 0) msl.Add($"🟠 {Helpers.Lang.T("High")}: {miy}");
@@ -398,5 +398,16 @@ public partial class MainForm
         public Panel pnlRegFlyout;
         public SplitContainer regSplit;
         public bool regSplitReady;
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class kd
+    {
+        public hf ftc;
+        public string role;
+        public Dictionary<string, Panel> overviewCardsCache = new();
+        public Dictionary<string, (string, Color, string, bool, string, Color, Color, (bool, string))> overviewLabelCache = new();
     }
 }

@@ -375,3 +375,11 @@ public partial class MainForm
         public TreeView tvRegKeys;
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class kd
+    {
+        public string inlineRegRole;
+    }
+}

@@ -26,7 +26,7 @@ namespace Lordalin
                 // ResumeLayout first.
                 scrollGpo.SuspendLayout();
                 scrollGpo.Controls.Clear();
-                if (ftc.form._userSettings.DarkMode)
+                if (ftc.ffp._userSettings.DarkMode)
                     scrollGpo.BackColor = DkBg;
 
                 var fntNote = new Font("Segoe UI", 8.5f, FontStyle.Italic);
@@ -42,7 +42,7 @@ namespace Lordalin
                 // Collect applied GPOs: offline collection first, then live collections.
                 var gpos = new List<AppliedGpoEntry>();
                 string collectedAt = null;
-                var offlineData = ftc.form.GetOfflineCollectionData(server);
+                var offlineData = ftc.ffp.GetOfflineCollectionData(server);
                 if (offlineData != null)
                 {
                     gpos = offlineData.AppliedGpos;
@@ -52,11 +52,11 @@ namespace Lordalin
                 {
                     // Freshly built collections are used first. The cached _liveServerCollections
                     // are the fallback and may hold data backfilled by an earlier AD fetch.
-                    var liveCollections = ftc.form.BuildServerCollections();
+                    var liveCollections = ftc.ffp.BuildServerCollections();
                     if (liveCollections != null && liveCollections.TryGetValue(server, out var ld)
                         && ld.AppliedGpos.Count > 0)
                         gpos = ld.AppliedGpos;
-                    else if (ftc.form._liveServerCollections.TryGetValue(server, out var cached)
+                    else if (ftc.ffp._liveServerCollections.TryGetValue(server, out var cached)
                         && cached.AppliedGpos.Count > 0)
                         gpos = cached.AppliedGpos;
                 }
@@ -112,8 +112,8 @@ namespace Lordalin
                         {
                             // This runs off the UI thread. Only the fetch happens here; every
                             // collection and control is touched inside BeginInvoke.
-                            var fetched = ftc.form.GetServerAppliedGpos(capturedServer); // may be null
-                            ftc.form.BeginInvoke(() =>
+                            var fetched = ftc.ffp.GetServerAppliedGpos(capturedServer); // may be null
+                            ftc.ffp.BeginInvoke(() =>
                             {
                                 // The server is cleared from pending before the re-render, so the
                                 // re-render finds the data in the cache or takes the no-result
@@ -130,13 +130,13 @@ namespace Lordalin
                                 }
 
                                 // Backfill the live cache for any other consumer that reads AppliedGpos.
-                                if (ftc.form._liveServerCollections.TryGetValue(capturedServer, out var lc))
+                                if (ftc.ffp._liveServerCollections.TryGetValue(capturedServer, out var lc))
                                     lc.AppliedGpos = fetched;
                                 else
                                     lc = new ServerCollectionData { AppliedGpos = fetched };
                                 // The entry is written back unconditionally so that a newly
                                 // created entry is stored too.
-                                ftc.form._liveServerCollections[capturedServer] = lc;
+                                ftc.ffp._liveServerCollections[capturedServer] = lc;
 
                                 // The cache now holds data, so this pass takes the card-rendering
                                 // path.
@@ -301,7 +301,7 @@ namespace Lordalin
                     // An acceptance only counts while the GPO still has an issue. Once it is
                     // clean, the card renders green as clean and no Remove button appears,
                     // although the stored entry is kept.
-                    bool isAccepted = hasAnyIssue && ftc.form._acceptedRisks.ContainsKey(riskKey);
+                    bool isAccepted = hasAnyIssue && ftc.ffp._acceptedRisks.ContainsKey(riskKey);
 
                     Color borderColor, headerBg;
                     // Colour precedence is accepted, then conflict (red), then OS or role issues
@@ -318,7 +318,7 @@ namespace Lordalin
                         string issueBlock;
                         if (isAccepted)
                         {
-                            if (ftc.form._acceptedRisks.TryGetValue(riskKey, out var ar))
+                            if (ftc.ffp._acceptedRisks.TryGetValue(riskKey, out var ar))
                                 issueBlock = $"Risk accepted by {ar.acceptedBy} on {ar.acceptedAt}\r\nReason: {ar.justification}";
                             else
                                 issueBlock = "";
@@ -381,16 +381,16 @@ namespace Lordalin
                             btnAccept.FlatAppearance.BorderSize = 0;
                             btnAccept.Click += (_, __) =>
                             {
-                                ftc.form.ShowRiskAcceptanceDialog(
+                                ftc.ffp.ShowRiskAcceptanceDialog(
                                     $"GPO: {capturedGpoName}",
                                     (acceptedBy, justification) =>
                                     {
                                         // The category is always recorded as "GPO-Conflict", even
                                         // when the issues are only OS or role ones, because one
                                         // acceptance covers every issue type.
-                                        ftc.form._acceptedRisks[capturedRiskKeyGpo] =
+                                        ftc.ffp._acceptedRisks[capturedRiskKeyGpo] =
                                             (acceptedBy, justification, "GPO-Conflict", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
-                                        ftc.form.SaveAcceptedRisks();
+                                        ftc.ffp.SaveAcceptedRisks();
                                         // The tab is rebuilt so the card switches to its accepted
                                         // colour and button. Removing an acceptance does the same.
                                         PopulateServerGpoTab(server);
@@ -415,8 +415,8 @@ namespace Lordalin
                             var capturedRiskKeyGpoR = riskKey;
                             btnRemove.Click += (_, __) =>
                             {
-                                ftc.form._acceptedRisks.Remove(capturedRiskKeyGpoR);
-                                ftc.form.SaveAcceptedRisks();
+                                ftc.ffp._acceptedRisks.Remove(capturedRiskKeyGpoR);
+                                ftc.ffp.SaveAcceptedRisks();
                                 PopulateServerGpoTab(server);
                             };
                             card.Controls.Add(btnRemove);
@@ -441,7 +441,7 @@ namespace Lordalin
                 }
 
                 scrollGpo.ResumeLayout();
-                if (ftc.form._userSettings.DarkMode) ApplyDarkModeWalk(scrollGpo);
+                if (ftc.ffp._userSettings.DarkMode) ApplyDarkModeWalk(scrollGpo);
             }
 
             /// <summary>Highlights the chosen sub-nav button and shows only its content panel.</summary>
@@ -451,10 +451,10 @@ namespace Lordalin
                 // one button appears active.
                 foreach (var btn in new[] { btnSubOverview, btnSubConfig, btnSubCerts, btnSubRsat, btnSubReg, btnSubCfg, btnSubGpo })
                 {
-                    btn.BackColor = ftc.form._userSettings.DarkMode ? DkNav : Color.FromArgb(205, 215, 240);
-                    btn.ForeColor = ftc.form._userSettings.DarkMode ? DkFgMuted : Color.FromArgb(40, 60, 120);
+                    btn.BackColor = ftc.ffp._userSettings.DarkMode ? DkNav : Color.FromArgb(205, 215, 240);
+                    btn.ForeColor = ftc.ffp._userSettings.DarkMode ? DkFgMuted : Color.FromArgb(40, 60, 120);
                 }
-                subBtn.BackColor = ftc.form._userSettings.DarkMode ? DkNavAct : Color.FromArgb(30, 80, 140);
+                subBtn.BackColor = ftc.ffp._userSettings.DarkMode ? DkNavAct : Color.FromArgb(30, 80, 140);
                 subBtn.ForeColor = Color.White;
                 activeSubNavBtn = subBtn;
 
@@ -479,7 +479,7 @@ namespace Lordalin
                     // The refresh hook captures the server now, so a later refresh reloads this
                     // server even if activeServer changes. Overview always reloads, unlike the
                     // other views.
-                    ftc.form._refreshActiveServerDetail = () => LoadOverview(cap, true);
+                    ftc.ffp._refreshActiveServerDetail = () => LoadOverview(cap, true);
                     overviewLoadedFor = cap;
                     LoadOverview(cap, true);
                 }
@@ -491,7 +491,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.form._refreshActiveServerDetail = () => _ = LoadIisAsync(cap);
+                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadIisAsync(cap);
                     // Each view reloads only when the server has changed. The loaded-for marker is
                     // set before the await so that a second click during the load does not start a
                     // duplicate.
@@ -509,7 +509,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.form._refreshActiveServerDetail = () => _ = LoadCertsAsync(cap);
+                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadCertsAsync(cap);
                     if (certsLoadedFor != cap)
                     {
                         certsLoadedFor = cap;
@@ -524,7 +524,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.form._refreshActiveServerDetail = () => _ = LoadRsatAsync(cap);
+                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadRsatAsync(cap);
                     if (rsatLoadedFor != cap)
                     {
                         rsatLoadedFor = cap;
@@ -542,7 +542,7 @@ namespace Lordalin
                     // The role is captured alongside the server so that a later refresh uses the
                     // role that was current when the view opened.
                     var capRole = role;
-                    ftc.form._refreshActiveServerDetail = () => _ = LoadRegistryAsync(cap, capRole);
+                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadRegistryAsync(cap, capRole);
                     if (regLoadedFor != cap)
                     {
                         regLoadedFor = cap;
@@ -557,7 +557,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.form._refreshActiveServerDetail = () => LoadConfig(cap);
+                    ftc.ffp._refreshActiveServerDetail = () => LoadConfig(cap);
                     if (cfgLoadedFor != cap)
                     {
                         cfgLoadedFor = cap;
@@ -572,7 +572,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.form._refreshActiveServerDetail = () => PopulateServerGpoTab(cap);
+                    ftc.ffp._refreshActiveServerDetail = () => PopulateServerGpoTab(cap);
                     if (gpoLoadedFor != cap)
                     {
                         gpoLoadedFor = cap;
@@ -694,6 +694,18 @@ namespace Lordalin
             public string rsatLoadedFor;
             public Panel scrollGpo;
             public TreeView treeIis;
+        }
+    }
+
+    public partial class MainForm
+    {
+        private sealed partial class ActiveServerPane
+        {
+            public hf ftc;
+            public string activeServer;
+            public string role;
+            public HashSet<string> gpoFetchPending = new(StringComparer.OrdinalIgnoreCase);
+            public HashSet<string> gpoFetchNoResult = new(StringComparer.OrdinalIgnoreCase);
         }
     }
 }

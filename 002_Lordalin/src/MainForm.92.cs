@@ -423,4 +423,14 @@ namespace Lordalin
             public TreeView treeIis;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class kd
+        {
+            public Button activeSubNavBtn;
+            public bool isIisRole;
+            public Dictionary<string, Button> serverLastSubBtn = new();
+        }
+    }
 }

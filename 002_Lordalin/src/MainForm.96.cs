@@ -696,3 +696,11 @@ public partial class MainForm
         public TextBox txtReason;
     }
 }
+
+public partial class MainForm
+{
+    private sealed partial class AcceptRiskDialogScope
+    {
+        public Form dlg;
+    }
+}

@@ -383,11 +383,11 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class SettingsDetailScope
+    private sealed partial class SettingsDetailScope
     {
         public Panel detail;
 
-        public lz Root;
+        public lz gcc;
     }
 
     private sealed class StationCaptionScope
@@ -428,7 +428,7 @@ public partial class MainForm : Form
         {
             try
             {
-                Parent.gjy.Root.fzg.TryCopyToClipboard(tVal.Text, hideStatus: false);
+                Parent.gjy.gcc.fzg.TryCopyToClipboard(tVal.Text, hideStatus: false);
             }
             catch
             {
@@ -459,7 +459,7 @@ public partial class MainForm : Form
             folderBrowserDialog.ShowNewFolderButton = true;
             folderBrowserDialog.SelectedPath = str;
             using FolderBrowserDialog folderBrowserDialog2 = folderBrowserDialog;
-            if (folderBrowserDialog2.ShowDialog(Parent.gjy.Root.fzg) == DialogResult.OK)
+            if (folderBrowserDialog2.ShowDialog(Parent.gjy.gcc.fzg) == DialogResult.OK)
             {
                 // Moving is left to the onMove callback, which receives the chosen folder and the
                 // row's text box.
@@ -639,9 +639,9 @@ public partial class MainForm : Form
             {
                 // Without a handle there is nothing to invoke on, and the visibility update is
                 // skipped.
-                if (Parent.gjy.Root.fzg.IsHandleCreated)
+                if (Parent.gjy.gcc.fzg.IsHandleCreated)
                 {
-                    Parent.gjy.Root.fzg.BeginInvoke(() =>
+                    Parent.gjy.gcc.fzg.BeginInvoke(() =>
                     {
                         btnRemoveAcme.Visible = present;
                     });

@@ -260,4 +260,14 @@ namespace Lordalin
             public TextBox txtGrpOu;
         }
     }
+
+    public partial class MainForm
+    {
+        private sealed partial class mv
+        {
+            public nx geh;
+            public RadioButton radOu;
+            public List<Panel> ruleRows = new();
+        }
+    }
 }
