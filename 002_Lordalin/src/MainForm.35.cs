@@ -14,16 +14,12 @@ namespace Lordalin
         // The Documentation tab's state: its controls, flyouts and handlers live in this closure.
         private sealed partial class yd
         {
-        internal MainForm hkf = null!;
         public Panel pnlHeader, pnlPdfView, docSpinPanel;
         public Button btnBulkGen;
-        public SplitContainer split;
-        public WebBrowser wb;
         public System.Windows.Forms.Timer docSpinTimer;
         public Dictionary<string, string> docSurveyMap;
-        public Button? activeBtn, activeCaBtn, activeCewsBtn, activeCepsBtn, activeNdesBtn;
+        public Button? activeCaBtn, activeCewsBtn, activeCepsBtn, activeNdesBtn;
         public FlowLayoutPanel caBtnFlow, cewsBtnFlow, cepsBtnFlow, ndesBtnFlow;
-        public List<Panel> allSectionPanels;
 
         internal TabPage BuildTabDocumentation()
         {
