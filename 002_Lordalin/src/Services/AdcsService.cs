@@ -541,7 +541,7 @@ public static class AdcsService
         if (!int.TryParse(requestId, out var pid))
             throw new ArgumentException($"Invalid request ID: '{requestId}'");
 
-        Type adminType = Type.GetTypeFromProgID("CertificateAuthority.Admin")
+        Type adminType = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.Admin")
             ?? throw new InvalidOperationException("CertificateAuthority.Admin ProgID not found — certadm.dll may not be registered.");
         dynamic admin = Activator.CreateInstance(adminType)!;
         try
@@ -563,7 +563,7 @@ public static class AdcsService
         if (!int.TryParse(requestId, out var pid))
             throw new ArgumentException($"Invalid request ID: '{requestId}'");
 
-        Type adminType = Type.GetTypeFromProgID("CertificateAuthority.Admin")
+        Type adminType = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.Admin")
             ?? throw new InvalidOperationException("CertificateAuthority.Admin ProgID not found — certadm.dll may not be registered.");
         dynamic admin = Activator.CreateInstance(adminType)!;
         try

@@ -179,7 +179,7 @@ public static class CaManageRoleService
 
     private static string GetCaSecuritySddl(string caConfig)
     {
-        var admType = Type.GetTypeFromProgID("CertificateAuthority.Admin")
+        var admType = Lordalin.Stubs.Ca.ComStandIn.GetTypeFromProgID("CertificateAuthority.Admin")
                       ?? throw new InvalidOperationException("ProgID 'CertificateAuthority.Admin' is not registered (install the RSAT AD CS Tools).");
 
         dynamic admin = Activator.CreateInstance(admType)

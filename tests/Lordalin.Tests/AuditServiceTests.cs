@@ -1,0 +1,85 @@
+using Lordalin.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Lordalin.Tests;
+
+/// <summary>The audit database on each back-end the console supports here (SQL Server cannot run on Mono).</summary>
+public class AuditServiceTests
+{
+    private static void RunAuditJob()
+    {
+        AuditService.EnsureInitialized();
+        Assert.True(AuditService.IsInitialized, AuditService.InitError);
+
+        string target = "t-" + Guid.NewGuid().ToString("N");
+        AuditService.Log("TestAction", target, "details", true);
+        var rows = AuditService.LoadRecent(50, "TestAction");
+        Assert.Contains(rows, r => r.Target == target);
+
+        // Retention: an entry older than the cutoff goes, a newer one stays.
+        string oldTarget = "old-" + Guid.NewGuid().ToString("N");
+        AuditService.Log("TestAction", oldTarget, "old entry", true);
+        using (var conn = AuditService.OpenLiveConnectionPublic())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "UPDATE AuditLog SET Timestamp = @ts WHERE Target = @t";
+            var ts = cmd.CreateParameter(); ts.ParameterName = "@ts"; ts.Value = "2001-01-01 00:00:00 UTC"; cmd.Parameters.Add(ts);
+            var t = cmd.CreateParameter(); t.ParameterName = "@t"; t.Value = oldTarget; cmd.Parameters.Add(t);
+            Assert.Equal(1, cmd.ExecuteNonQuery());
+        }
+        Assert.True(AuditService.PurgeOlderThan(new DateTime(2005, 1, 1)) >= 1);
+        var left = AuditService.LoadRecent(1000, "TestAction");
+        Assert.DoesNotContain(left, r => r.Target == oldTarget);
+        Assert.Contains(left, r => r.Target == target);
+
+        string key = "TestKey-" + Guid.NewGuid().ToString("N");
+        Assert.Equal("dflt", AuditService.GetAppKv(key, "dflt"));
+        AuditService.SetAppKv(key, "one");
+        AuditService.SetAppKv(key, "two");
+        Assert.Equal("two", AuditService.GetAppKv(key, "dflt"));
+    }
+
+    [Fact]
+    public void Sqlite_encrypted_file_logs_queries_purges_and_keeps_app_kv()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lordalin-audit-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            AuditService.Configure("SQLite", null, dir);
+            RunAuditJob();
+            AuditService.CloseConnections();
+
+            // The file is encrypted: opening it without the derived key fails.
+            using var plain = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(dir, "lordalin.db"));
+            plain.Open();
+            using var cmd = plain.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM AuditLog";
+            Assert.ThrowsAny<Exception>(() => cmd.ExecuteScalar());
+        }
+        finally
+        {
+            AuditService.CloseConnections();
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public void PostgreSql_logs_queries_purges_and_keeps_app_kv()
+    {
+        var cs = Environment.GetEnvironmentVariable("LORDALIN_TEST_PG");
+        if (string.IsNullOrEmpty(cs)) return;
+        AuditService.Configure("PostgreSQL", cs);
+        try { RunAuditJob(); } finally { AuditService.CloseConnections(); }
+    }
+
+    [Fact]
+    public void MariaDb_logs_queries_purges_and_keeps_app_kv()
+    {
+        var cs = Environment.GetEnvironmentVariable("LORDALIN_TEST_MYSQL");
+        if (string.IsNullOrEmpty(cs)) return;
+        AuditService.Configure("MySQL", cs);
+        try { RunAuditJob(); } finally { AuditService.CloseConnections(); }
+    }
+}
