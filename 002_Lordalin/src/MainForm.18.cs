@@ -120,9 +120,9 @@ namespace Lordalin
             // SRV001 — HSM Key Protection risk acceptor
             if (_acceptedRisks.TryGetValue("Survey — HSM Key Protection", out var srv001Acc))
             {
-                map["SRV001_RISK_ACCEPTOR"]    = srv001Acc.Actor;
-                map["SRV001_RISK_ACCEPT_DATE"] = srv001Acc.Date;
-                map["SRV001_MITIGATION_NOTE"]  = srv001Acc.CompensatingMeasures;
+                map["SRV001_RISK_ACCEPTOR"]    = srv001Acc.AcceptedBy;
+                map["SRV001_RISK_ACCEPT_DATE"] = srv001Acc.AcceptedAt;
+                map["SRV001_MITIGATION_NOTE"]  = srv001Acc.Reason;
             }
 
             // IIS AppPool Identity — extract domain\account from finding text

@@ -66,7 +66,7 @@ namespace Lordalin
                         filtered = filtered.Where(t => !string.IsNullOrWhiteSpace(t.PublishedOn));
                     // `_allTemplates` keeps the full unfiltered list. The row lookups by Cn search
                     // it, so a template hidden by the filter can still be resolved.
-                    global::Lordalin.MainForm.ave(grid, filtered.Where(global::Lordalin.MainForm.avf));
+                    global::Lordalin.MainForm.FillTemplatesGrid(grid, filtered.Where(global::Lordalin.MainForm.IsOpsTemplate));
                     tpAll.Text = $"Templates ({grid.Rows.Count})";
                 }
                 catch (System.Exception ex)
@@ -171,7 +171,7 @@ namespace Lordalin
                     // PublishedOn is a comma list of CAs. An empty value yields no CAs, and the
                     // template is just removed without any unpublish step.
                     var cas = (t.PublishedOn ?? "")
-                        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                        .Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                     LdapService.DeleteCertificateTemplate(t.ShortName, cas);
                     System.Windows.Forms.MessageBox.Show(eus,
                         $"Template '{t.DisplayName}' deleted from AD.",
@@ -261,7 +261,7 @@ namespace Lordalin
                 {
                     try
                     {
-                        var cas = (t.PublishedOn ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+                        var cas = (t.PublishedOn ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                         LdapService.DeleteCertificateTemplate(t.ShortName, cas);
                     }
                     catch (System.Exception dEx) { errs.Add($"{t.ShortName}: {dEx.Message}"); AppLogger.Error($"RecreateDefaults: delete {t.ShortName} failed: {dEx.Message}"); }
@@ -413,7 +413,7 @@ namespace Lordalin
                     if (approver == null) return;
                     // Each CA is unpublished and audited on its own. A failure on one shows an
                     // error and the loop moves on to the next CA.
-                    foreach (var caFqdn in (t.PublishedOn ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+                    foreach (var caFqdn in (t.PublishedOn ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
                     {
                         try
                         {

@@ -14,6 +14,19 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
+        /// <summary>
+        /// Text copied from an IIS/config tree node: leaf nodes read "name:  value" or
+        /// name = "value" and give the value; any other node gives its whole text.
+        /// </summary>
+        internal static string GetNodeCopyText(string text)
+        {
+            int i = text.IndexOf(":  ", StringComparison.Ordinal);
+            if (i >= 0) return text.Substring(i + 3).Trim();
+            i = text.IndexOf(" = ", StringComparison.Ordinal);
+            if (i >= 0) return text.Substring(i + 3).Trim().Trim('"');
+            return text;
+        }
+
         // ================================================================
         // CERTIFICATE DETAIL FLYOUT  — right-side slide-in panel
         // ================================================================

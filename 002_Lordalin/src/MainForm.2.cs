@@ -17,7 +17,7 @@ namespace Lordalin
         private List<IisServerHealth> _iisData = [];
         private Dictionary<string, int> _caLogCounts = new(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, string> _caLogDrives = new(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, (string Data, string Logs)> _caDbSizes = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, (string dbSize, string dbDrive)> _caDbSizes = new(StringComparer.OrdinalIgnoreCase);
         private List<CaEventRecord> _caRecentEvents = [];
         private DateTime[] _lordalinAuditUtc = Array.Empty<DateTime>();
         private Action _applySmtpModeUi = () => { };
@@ -458,6 +458,19 @@ namespace Lordalin
         private static void LvDarkDrawSubItem(object? sender, DrawListViewSubItemEventArgs e)
         {
             e.DrawDefault = true;
+        }
+
+        /// <summary>
+        /// Form-wide keys (KeyPreview is on): F11 maximises or restores the borderless window,
+        /// which has no system caption to double-click.
+        /// </summary>
+        private void MainForm_KeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.F11 && !e.Control && !e.Alt && !e.Shift)
+            {
+                ToggleMaximizeWindow();
+                e.Handled = true;
+            }
         }
 
     }

@@ -494,7 +494,7 @@ namespace Lordalin
                     // The first entry of type 0x20 whose payload fits inside the buffer is
                     // returned as the certificate bytes.
                     if (etype == 0x20 && off + elen <= data.Length)
-                        return data[off..(off + elen)];
+                        return data.Skip(off).Take(elen).ToArray();
                     // A zero length, a length read as negative (values at or above 0x80000000
                     // become negative after the cast to int), or a length that overruns the buffer
                     // ends the walk. This stops both endless loops and out-of-range slicing.
@@ -555,7 +555,7 @@ namespace Lordalin
                     // Accepts payload types 0x05 or 0x20, but only when the payload starts with a
                     // SEQUENCE tag.
                     if ((etype == 0x05 || etype == 0x20) && blob[off] == 0x30)
-                        return blob[off..(off + elen)];
+                        return blob.Skip(off).Take(elen).ToArray();
                     off += elen;
                 }
             }
@@ -596,7 +596,7 @@ namespace Lordalin
                 // Any malformed length that pushes a slice out of range is caught and returns null
                 // instead of a partial name.
                 return new System.Security.Cryptography.X509Certificates.X500DistinguishedName(
-                    der[issuerStart..off]).Name;
+                    der.Skip(issuerStart).Take(off - issuerStart).ToArray()).Name;
             }
             catch { return null; }
         }

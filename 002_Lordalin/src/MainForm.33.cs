@@ -137,10 +137,10 @@ public partial class MainForm : Form
                 var acceptedColor = Color.FromArgb(0, 110, 60);
                 rtf.SelectionFont  = acceptedFont;
                 rtf.SelectionColor = acceptedColor;
-                rtf.AppendText($"  ✔ Risk Accepted by {accepted.Admin}  [{accepted.Date}]\n");
+                rtf.AppendText($"  ✔ Risk Accepted by {accepted.AcceptedBy}  [{accepted.AcceptedAt}]\n");
                 rtf.SelectionFont  = bodyFont;
                 rtf.SelectionColor = Color.FromArgb(60, 100, 60);
-                rtf.AppendText($"     Reason: {accepted.ScopeSub}\n");
+                rtf.AppendText($"     Reason: {accepted.Reason}\n");
             }
             else
             {
@@ -222,7 +222,7 @@ public partial class MainForm : Form
         {
             // PublishedOn is read as a comma-separated CA list; empty pieces and surrounding
             // spaces are dropped, so "CA1, ,CA2" shows two CAs.
-            foreach (var ca in t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var ca in t.PublishedOn.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
             {
                 rtf.SelectionFont  = bodyFont;
                 rtf.SelectionColor = trueColor;

@@ -331,7 +331,7 @@ public partial class MainForm : Form
         var invalidRecipients = new List<string>();
         // Several recipients can be given, separated by semicolons. Addresses that fail to parse
         // are collected, and the send only aborts when no address parses.
-        foreach (var addr in to.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var addr in to.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
         {
             if (string.IsNullOrEmpty(addr)) continue;
             try { msg.To.Add(addr); }
@@ -348,7 +348,7 @@ public partial class MainForm : Form
         foreach (var ccList in new[] { _userSettings.CcCertActions, extraCc })
         {
             if (string.IsNullOrWhiteSpace(ccList)) continue;
-            foreach (var addr in ccList.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var addr in ccList.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray())
                 if (!string.IsNullOrEmpty(addr))
                     try { msg.CC.Add(addr); } catch { /* skip unparseable address */ }
         }
@@ -397,14 +397,14 @@ public partial class MainForm : Form
     private static List<string> NetEnumLocalGroups(string server)
     {
         var names = new List<string>();
-        nint resumeHandle = nint.Zero;
+        nint resumeHandle = IntPtr.Zero;
         int res;
         do
         {
             res = NetLocalGroupEnum(server, 0, out nint buf, MAX_PREFERRED_LEN, out int entriesRead, out _, ref resumeHandle);
             // A null buffer means nothing was returned (including on an error code), so the loop
             // stops rather than reading entriesRead from an unallocated block.
-            if (buf == nint.Zero) break;
+            if (buf == IntPtr.Zero) break;
             try
             {
                 int sz = Marshal.SizeOf<LOCALGROUP_INFO_0>();
@@ -412,7 +412,7 @@ public partial class MainForm : Form
                 {
                     // Entries are laid out back to back, so entry i sits at buf + i * sz; with an
                     // 8-byte struct, entry 3 is at offset 24.
-                    var info = Marshal.PtrToStructure<LOCALGROUP_INFO_0>(nint.Add(buf, i * sz));
+                    var info = Marshal.PtrToStructure<LOCALGROUP_INFO_0>(IntPtr.Add(buf, i * sz));
                     if (!string.IsNullOrEmpty(info.lgrpi0_name)) names.Add(info.lgrpi0_name!);
                 }
             }
@@ -425,22 +425,22 @@ public partial class MainForm : Form
     private static List<string> NetEnumGroupMembers(string server, string groupName)
     {
         var names = new List<string>();
-        nint resumeHandle = nint.Zero;
+        nint resumeHandle = IntPtr.Zero;
         int res;
         do
         {
             res = NetLocalGroupGetMembers(server, groupName, 0,
                 out nint buf, MAX_PREFERRED_LEN, out int entriesRead, out _, ref resumeHandle);
-            if (buf == nint.Zero) break;
+            if (buf == IntPtr.Zero) break;
             try
             {
                 int sz = Marshal.SizeOf<LOCALGROUP_MEMBERS_INFO_0>();
                 for (int i = 0; i < entriesRead; i++)
                 {
-                    var info = Marshal.PtrToStructure<LOCALGROUP_MEMBERS_INFO_0>(nint.Add(buf, i * sz));
+                    var info = Marshal.PtrToStructure<LOCALGROUP_MEMBERS_INFO_0>(IntPtr.Add(buf, i * sz));
                     // Members with a null SID are skipped, and so are SIDs that fail to resolve,
                     // so the result can have fewer names than the group has members.
-                    if (info.lgrmi0_sid != nint.Zero)
+                    if (info.lgrmi0_sid != IntPtr.Zero)
                     {
                         string name = ResolveSidToName(info.lgrmi0_sid);
                         if (!string.IsNullOrEmpty(name)) names.Add(name);

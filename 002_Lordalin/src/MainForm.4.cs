@@ -131,8 +131,8 @@ public partial class MainForm : Form
             Cursor = Cursors.Hand
         };
         btnTasks.Controls.Add(lblTasks);
-        btnTasks.Click += (s, e) => OpenOperationalTasks();
-        lblTasks.Click += (s, e) => OpenOperationalTasks();
+        btnTasks.Click += (s, e) => OpenOpsHelp();
+        lblTasks.Click += (s, e) => OpenOpsHelp();
         pnlNav.Controls.Add(btnTasks);
 
         if (firstButton != null)

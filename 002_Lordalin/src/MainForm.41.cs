@@ -459,7 +459,7 @@ public partial class MainForm : Form
 
         // ── 6. Certificates with expiry notifications (manual renewal required) ──
         var expiryTmpls = AuditService.GetAppKv("CertExpiryTemplates", "")
-            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(';', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray()
             .ToList();
         if (expiryTmpls.Count > 0)
         {

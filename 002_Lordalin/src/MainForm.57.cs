@@ -147,7 +147,7 @@ namespace Lordalin
                     using var g = Graphics.FromHdc(m.WParam);
                     using var brush = new SolidBrush(BackColor);
                     g.FillRectangle(brush, ClientRectangle);
-                    m.Result = 1;
+                    m.Result = (IntPtr)1;
                     return;
                 }
 
