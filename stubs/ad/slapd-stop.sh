@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stops the stand-in AD directory (the slapd started by slapd-start.sh, found by its pid file).
-# The data folder (LORDALIN_LDAP_DIR, default /tmp/lordalin-ldap) stays; remove it to seed anew.
+# The data folder (LORDALIN_LDAP_DIR, default /tmp/lordalin-ldap) stays; the next start seeds it anew.
 set -uo pipefail
 DIR="${LORDALIN_LDAP_DIR:-/tmp/lordalin-ldap}"
 PIDFILE="$DIR/slapd.pid"

@@ -67,6 +67,8 @@ namespace Lordalin.Stubs.DirectoryServices
     internal static class AdStandIn
     {
         public const string StandInDomain = "lordalin.test";
+        const string DefaultUser = "CN=Administrator,CN=Users,DC=lordalin,DC=test";
+        const string DefaultPassword = "Lordalin-Test1";
 
         /// <summary>The stand-in server, "host:port", from LORDALIN_LDAP_SERVER.</summary>
         public static (string Host, int Port) StandInServer()
@@ -119,8 +121,12 @@ namespace Lordalin.Stubs.DirectoryServices
             var pw = cred?.Password;
             if (string.IsNullOrEmpty(user))
             {
+                // No credentials from the code means "the logged-on Windows user": here the account that
+                // LORDALIN_LDAP_USER / LORDALIN_LDAP_PASSWORD name, by default the stand-in domain's
+                // Administrator (seed.py), as an administrator runs the console on a domain machine.
                 user = Environment.GetEnvironmentVariable("LORDALIN_LDAP_USER");
                 pw = Environment.GetEnvironmentVariable("LORDALIN_LDAP_PASSWORD");
+                if (string.IsNullOrEmpty(user)) { user = DefaultUser; pw ??= DefaultPassword; }
             }
             try
             {
@@ -297,7 +303,13 @@ namespace Lordalin.Stubs.DirectoryServices
                 if (!Want(adName)) continue;
                 var vals = new List<object>();
                 foreach (var sv in a.ByteValueArray)
-                    vals.Add(ToValue(adName, (byte[])(Array)sv));
+                {
+                    // Novell hands out sbyte[]; a real byte[] copy (not a reinterpreting cast) is what
+                    // callers and the framework's own parsers (Array.Copy into byte[]) need.
+                    var bytes = new byte[sv.Length];
+                    Buffer.BlockCopy(sv, 0, bytes, 0, sv.Length);
+                    vals.Add(ToValue(adName, bytes));
+                }
                 d.Attrs[adName] = vals;
             }
             if (Want("distinguishedName")) d.Attrs["distinguishedName"] = new List<object> { d.Dn };
@@ -353,7 +365,13 @@ namespace Lordalin.Stubs.DirectoryServices
         {
             var a = new LdapAttribute(name);
             foreach (var v in values)
-                if (v is not null) a.addValue((sbyte[])(Array)ToBytes(name, v));
+                if (v is not null)
+                {
+                    var b = ToBytes(name, v);
+                    var sb = new sbyte[b.Length];
+                    Buffer.BlockCopy(b, 0, sb, 0, b.Length);
+                    a.addValue(sb);
+                }
             return a;
         }
 

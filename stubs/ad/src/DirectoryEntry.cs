@@ -127,7 +127,7 @@ namespace System.DirectoryServices
                 var dn = _path.Dn.Length > 0 ? _path.Dn : AdStandIn.DefaultNamingContext(c);
                 return AdStandIn.Read(c, dn, names);
             });
-            if (_data is null || names is null) { _data = fresh; _props = null; }
+            if (_data is null || names is null) { _data = fresh; _props?.ForgetAll(); }
             else foreach (var kv in fresh.Attrs) { _data.Attrs[kv.Key] = kv.Value; _props?.Forget(kv.Key); }
         }
 
@@ -192,7 +192,7 @@ namespace System.DirectoryServices
             set { _security = value; value.Modified = true; }
         }
 
-        public void RefreshCache() { if (!IsNew) { _data = null; _props = null; Load(null); } }
+        public void RefreshCache() { if (!IsNew) { _data = null; Load(null); } }
 
         public void RefreshCache(string[] propertyNames)
         {
@@ -416,6 +416,7 @@ namespace System.DirectoryServices
 
         internal IEnumerable<PropertyValueCollection> Changed => _cols.Values.Where(c => c.IsChanged);
         internal void Forget(string name) => _cols.Remove(name);
+        internal void ForgetAll() => _cols.Clear();
 
         public PropertyValueCollection this[string propertyName]
         {
