@@ -528,7 +528,7 @@ public partial class MainForm : Form
                 AuditService.RefreshAllGroupSnapshotsAsync(
                     AppSettings.LoadPkiGroupsFull().Select(kv => (kv.Key, kv.Value.Item1)).ToList(), // (groupName, dn) — dn is Item1
                     dn => LdapService.GetGroupMembers(dn)
-                            .Select(m => (m.sAMAccountName, m.distinguishedName, m.objectClass, m.lastLogon)),
+                            .Select(m => (m.SamAccountName, m.DisplayName, m.ObjectType, m.Dn)),
                     Environment.MachineName); // auto-resolves local builtins on this machine
             }
             catch (Exception ex) { AppLogger.Verbose("Startup group snapshot dispatch failed: " + ex.Message); }

@@ -377,6 +377,16 @@ public partial class MainForm : Form
             "Activation Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         return false;
     }
+    /// <summary>Shows the warning bar above the status bar naming the CAs that did not answer;
+    /// with none, the bar is hidden.</summary>
+    private void ShowOfflineWarning(List<string> offlineCAs)
+    {
+        bool any = offlineCAs != null && offlineCAs.Count > 0;
+        _lblWarn.Text     = any ? "⚠  " + Lang.T("Offline or unreachable CA(s): {0}", string.Join(", ", offlineCAs!)) : "";
+        _pnlWarn.Height   = any ? 30 : 0;
+        _pnlWarn.Visible  = any;
+    }
+
     private void ShowActivationDialog()
     {
         // Uses the cached installation ID when there is one. Otherwise it gets or creates a
@@ -535,7 +545,7 @@ public partial class MainForm : Form
             AuditService.Log("Activated", "License",
                 "Application activated successfully — expires " + expDateStr +
                 (_licenseStatus == LicenseStatus.TrialActivated ? " (trial activation)" : ""),
-                isSuccess: true);
+                success: true);
             dlg.DialogResult = DialogResult.OK;
             dlg.Close();
         };

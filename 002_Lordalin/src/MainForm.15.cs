@@ -12,6 +12,13 @@ namespace Lordalin
     {
         // ================================================================== Grid 1 helpers
 
+        /// <summary>Fills a status cell with its colour and white text.</summary>
+        private static void SetCellColor(DataGridViewRow row, string column, Color back)
+        {
+            row.Cells[column].Style.BackColor = back;
+            row.Cells[column].Style.ForeColor = Color.White;
+        }
+
         private void PopulateGrid1()
         {
             _grid1.Rows.Clear();
@@ -136,12 +143,12 @@ namespace Lordalin
                 {
                     SetCellColor(r, "CertDaysLeft", ColorHelper.GetExpiryColor(certDaysVal));
                     SetCellColor(r, "CertExpiry",   ColorHelper.GetExpiryColor(certDaysVal));
-                    // A root found by the chain walk gets the CRL colouring (isCrl: true). An
+                    // A root found by the chain walk gets the CRL colouring (isRootCrl: true). An
                     // issuing CA is flagged only when its CRL has one day or less left.
                     if (ca.IsRootCA && ca.DiscoveredViaChain && ca.CRLExpiry.HasValue)
                     {
-                        SetCellColor(r, "CRLDaysLeft", ColorHelper.GetExpiryColor(crlDaysLeft, isCrl: true));
-                        SetCellColor(r, "CRLExpiry",   ColorHelper.GetExpiryColor(crlDaysLeft, isCrl: true));
+                        SetCellColor(r, "CRLDaysLeft", ColorHelper.GetExpiryColor(crlDaysLeft, isRootCrl: true));
+                        SetCellColor(r, "CRLExpiry",   ColorHelper.GetExpiryColor(crlDaysLeft, isRootCrl: true));
                     }
                     else if (!ca.IsRootCA && ca.CRLExpiry.HasValue && crlDaysLeft <= 1)
                     {

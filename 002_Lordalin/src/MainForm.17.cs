@@ -31,7 +31,7 @@ namespace Lordalin
             // The severity filter compares against EffectiveSeverity, not the raw Severity, so a
             // finding with an accepted risk matches only the "Risk Accepted" entry.
             if (!_overviewFilterSevSet.Contains("All"))
-                filtered = filtered.Where(f => _overviewFilterSevSet.Contains(EffectiveSeverity(f)));
+                filtered = filtered.Where(f => _overviewFilterSevSet.Contains(GetEffectiveSeverity(f)));
             if (_overviewFilterServer != "All")
                 filtered = filtered.Where(f => f.Server.Equals(_overviewFilterServer, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrEmpty(_overviewSearchText))
@@ -44,7 +44,7 @@ namespace Lordalin
                 var orGroups = _overviewSearchText.Split('+', StringSplitOptions.RemoveEmptyEntries);
                 filtered = filtered.Where(f =>
                     orGroups.Any(grp => grp.Split('&', StringSplitOptions.RemoveEmptyEntries)
-                                          .All(term => MatchesOverviewSearch(f, term))));
+                                          .All(term => MatchesFindingTerm(f, term))));
             }
             return filtered;
         }
@@ -172,9 +172,9 @@ namespace Lordalin
                     ? ControlTextService.GetText(f.ControlId, isInfoRow, _ctrlTextVarMap)
                     : "";
 
-                string detailCell = TranslateFindingText(f.Finding, f.FindingArgs);
+                string detailCell = ResolveFindingText(f.Finding, f.FindingArgs);
                 if (!string.IsNullOrEmpty(f.Recommendation))
-                    detailCell += "\n\n" + Lang.T("Recommendation") + ": " + TranslateFindingText(f.Recommendation, f.RecommendationArgs);
+                    detailCell += "\n\n" + Lang.T("Recommendation") + ": " + ResolveFindingText(f.Recommendation, f.RecommendationArgs);
                 if (!string.IsNullOrEmpty(controlText))
                     detailCell += "\n\n" + Lang.T("Executive Summary") + ":\n" + controlText;
                 // Each finding is followed by one detail row. The detail row starts at 28 px high,

@@ -105,6 +105,25 @@ public partial class MainForm : Form
     //  TEMPLATE DETAIL POPULATION
     // ══════════════════════════════════════════════════════════════════════
     #region Template Detail
+    /// <summary>One permissions row of the template detail: the principal, then each right as
+    /// ✔ (granted) or ✘ (not granted), closed by a thin rule.</summary>
+    private static void AppendAclRow(string identity, bool fullControl, bool read, bool write, bool enroll, bool autoEnroll,
+        RichTextBox rtf, Font boldFont, Font bodyFont, Font monoFont, Color trueColor, Color falseColor, Color lineColor)
+    {
+        rtf.SelectionFont  = boldFont;
+        rtf.SelectionColor = Color.FromArgb(30, 50, 90);
+        rtf.AppendText($"        {identity}\n          ");
+        rtf.SelectionFont  = monoFont;
+        foreach (var (name, on) in new[] { ("Full Control", fullControl), ("Read", read), ("Write", write), ("Enroll", enroll), ("AutoEnroll", autoEnroll) })
+        {
+            rtf.SelectionColor = on ? trueColor : falseColor;
+            rtf.AppendText((on ? "✔ " : "✘ ") + name + "   ");
+        }
+        rtf.SelectionColor = lineColor;
+        rtf.AppendText("\n        " + new string('─', 48) + "\n");
+        rtf.SelectionFont  = bodyFont;
+    }
+
     private void PopulateTemplateDetail(
         CertificateTemplate t,
         List<(string Identity, bool FullControl, bool Read, bool Write, bool Enroll, bool AutoEnroll)> acl)

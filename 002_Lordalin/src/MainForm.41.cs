@@ -625,9 +625,9 @@ public partial class MainForm : Form
 
                     // Several header spellings are accepted because the column titles vary. A
                     // missing column gives -1, which Get turns into an empty string.
-                    int cnIdx      = FindHeaderEx(headers, new[] { "Common Name", "CommonName", "Issued Common Name", "SubjectCommonName" });
-                    int dnIdx      = includeRitm ? FindHeaderEx(headers, new[] { "Issued Distinguished Name", "DistinguishedName", "Distinguished Name", "Subject" }) : -1;
-                    int templateIdx= FindHeaderEx(headers, new[] { "Certificate Template", "CertificateTemplate", "Cert Template" });
+                    int cnIdx      = FindHeader(new[] { "Common Name", "CommonName", "Issued Common Name", "SubjectCommonName" }, headers);
+                    int dnIdx      = includeRitm ? FindHeader(new[] { "Issued Distinguished Name", "DistinguishedName", "Distinguished Name", "Subject" }, headers) : -1;
+                    int templateIdx= FindHeader(new[] { "Certificate Template", "CertificateTemplate", "Cert Template" }, headers);
 
                     foreach (var line in dataLines.Skip(1))
                     {

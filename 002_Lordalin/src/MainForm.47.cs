@@ -44,6 +44,9 @@ namespace Lordalin
             string[] lines = content.Split('\n');
             var tableBuffer = new List<string>();
 
+            // A Markdown separator row holds only '|', '-', ':' and spaces, e.g. "|---|:--:|".
+            static bool IsSeparatorRow(string r) => r.All(c => c == '|' || c == '-' || c == ':' || c == ' ');
+
             void RenderTable(List<string> rows)
             {
                 if (rows.Count == 0) return;
