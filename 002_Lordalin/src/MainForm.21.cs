@@ -60,7 +60,7 @@ public partial class MainForm : Form
                             strength == 2
                                 ? Lang.T("StrongCertificateBindingEnforcement is explicitly set to Full Enforcement (2) on DC {0}.", dc)
                                 : Lang.T("StrongCertificateBindingEnforcement registry value is absent on DC {0} — DCs with the November 2023 or later Windows update are in Full Enforcement mode by default (KB5032196).", dc),
-                            reference: "Registry"));
+                            Source: "Registry"));
                     }
                     else if (strength == 0)
                         list.Add(new PkiRiskFinding("Security", "Critical",
@@ -110,7 +110,7 @@ public partial class MainForm : Form
                                 ca.ServerName, "Issuing CA",
                                 Lang.T("ESC11 — CA RPC Interface Accepts NTLM-Relayed Certificate Requests") + " — " + subName,
                                 Lang.T("IF_LOCKICERTREQUEST flag is set on CA '{0}' — RPC interface rejects NTLM-relayed certificate requests.", subName),
-                                reference: "Registry"));
+                                Source: "Registry"));
                         }
                         else
                         {
@@ -169,7 +169,7 @@ public partial class MainForm : Form
                     domainFqdn, "Domain",
                     Lang.T("LDAPS Availability"),
                     Lang.T("LDAPS (TCP 636) is available on domain '{0}'. Active Directory queries can be made over an encrypted channel.", domainFqdn),
-                    reference: "Network Probe"));
+                    Source: "Network Probe"));
             }
             else
             {
@@ -217,7 +217,7 @@ public partial class MainForm : Form
                                 ca.ServerName, "Issuing CA",
                                 Lang.T("CA RPC Encryption") + " — " + subName,
                                 "CA '{0}' has IF_ENFORCEENCRYPTICERTREQUEST set — all RPC/DCOM connections to this CA are encrypted.",
-                                reference: "Registry") { FindingArgs = [subName] });
+                                Source: "Registry") { FindingArgs = [subName] });
                         }
                         else
                         {
@@ -231,7 +231,7 @@ public partial class MainForm : Form
                                 "CertSvc (net stop certsvc && net start certsvc). This forces all DCOM/RPC connections " +
                                 "to this CA to use packet-level encryption. Note: remote certutil and MMC management " +
                                 "require the same flag to be set before they will negotiate encrypted connections.",
-                                reference: "Registry") { FindingArgs = [subName] });
+                                Source: "Registry") { FindingArgs = [subName] });
                         }
                     }
                 }
@@ -280,7 +280,7 @@ public partial class MainForm : Form
                     "Certificate Templates", "Template Design",
                     Lang.T("ESC9 — Certificate Template SID Security Extension"),
                     Lang.T("No certificate templates have CT_FLAG_NO_SECURITY_EXTENSION set — SID binding enforcement is not bypassed."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
         }
         catch { /* LDAP query failed */ }
 
@@ -334,7 +334,7 @@ public partial class MainForm : Form
                     list.Add(new PkiRiskFinding("Security", "Informational",
                         "Active Directory", "PKI Configuration",
                         Lang.T("ESC13 — OID Group Link") + " — " + oidName,
-                        Lang.T("OID object '{0}' has msDS-OIDToGroupLink set to '{1}' (non-privileged group). Verify this group link is intentional and the linked group has appropriate membership controls.", oidName, groupName), reference: "LDAP / AD"));
+                        Lang.T("OID object '{0}' has msDS-OIDToGroupLink set to '{1}' (non-privileged group). Verify this group link is intentional and the linked group has appropriate membership controls.", oidName, groupName), Source: "LDAP / AD"));
                 }
             }
 
@@ -346,7 +346,7 @@ public partial class MainForm : Form
                     "Active Directory", "PKI Configuration",
                     Lang.T("ESC13 — OID Group Link"),
                     Lang.T("No OID objects with msDS-OIDToGroupLink were found — OID group link attack surface is not present."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
         }
         catch { /* LDAP query failed */ }
 
@@ -419,7 +419,7 @@ public partial class MainForm : Form
                     "Active Directory", "Privileged Accounts",
                     Lang.T("ESC14 — Certificate-to-Account Mapping on Privileged Accounts"),
                     Lang.T("No privileged accounts (Domain Admins / Enterprise Admins) have weak UPN or email certificate mappings in altSecurityIdentities."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
         }
         catch { /* LDAP query failed */ }
 
@@ -484,7 +484,7 @@ public partial class MainForm : Form
                     "Active Directory", "Privileged Accounts",
                     Lang.T("ESC15 — Shadow Credentials"),
                     Lang.T("No privileged accounts (Domain Admins / Enterprise Admins) have msDS-KeyCredentialLink entries."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
         }
         catch { /* LDAP query failed */ }
 
@@ -652,7 +652,7 @@ public partial class MainForm : Form
                     "Active Directory", "PKI Configuration",
                     Lang.T("ESC16 — Unauthorized CA in NTAuthCertificates"),
                     Lang.T("All certificates in NTAuthCertificates correspond to known CA enrollment services and their thumbprints match — no unauthorized or tampered CA certificates detected."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
         }
         catch { /* LDAP query failed */ }
 
@@ -750,7 +750,7 @@ public partial class MainForm : Form
                 list.Add(new PkiRiskFinding("Security", "Good", friendlyDomainName, "Domain Controller",
                     Lang.T("DC Registry Object Access Audit"),
                     Lang.T("Registry Object Access auditing is configured via Advanced Audit Policy in the Default Domain Controllers Policy (Audit Registry: {0}). Registry modifications on DCs — including CA configuration keys — will generate audit events.", registAudit),
-                    reference: "GPO / SYSVOL"));
+                    Source: "GPO / SYSVOL"));
             }
             else if (classicAudit >= 1)
             {
@@ -847,7 +847,7 @@ public partial class MainForm : Form
                 list.Add(new PkiRiskFinding("Security", "Good", friendlyDomainName, "Domain Controller",
                     Lang.T("Audit Policy Conflict"),
                     Lang.T("No Classic/Advanced Audit Policy conflicts detected across {0} GPO(s) linked to the Domain Controllers OU and parent containers.", linkedGpos.Count),
-                    reference: "GPO / SYSVOL"));
+                    Source: "GPO / SYSVOL"));
             }
         }
         catch { }
@@ -933,7 +933,7 @@ public partial class MainForm : Form
                     dnsName2, "Active Directory",
                     Lang.T("Orphaned OID Objects in AD"),
                     Lang.T("No orphaned OID objects detected. All OID entries in the AD OID container are referenced by an existing certificate template."),
-                    reference: "LDAP / AD"));
+                    Source: "LDAP / AD"));
             }
         }
         catch { }
@@ -1022,7 +1022,7 @@ public partial class MainForm : Form
                         checkDnsName, "Certificate Authority",
                         Lang.T("CA Computer Account in Cert Publishers"),
                         Lang.T("All {0} Enterprise CA computer account(s) are members of the Cert Publishers group. Issued certificates can be published to recipient AD user objects to support smartcard logon and S/MIME.", caServerEntries.Count),
-                        reference: "LDAP / AD"));
+                        Source: "LDAP / AD"));
                 }
             }
         }

@@ -165,7 +165,7 @@ public partial class MainForm : Form
                 Name:     t.DisplayName,
                 KeySize:  t.MinimumKeySize > 0 ? $"{t.MinimumKeySize}+ bits" : "—",
                 Hash:     string.IsNullOrEmpty(t.HashAlgorithm) ? "—" : t.HashAlgorithm,
-                EKUs:     string.IsNullOrEmpty(t.EKUs) ? Tr("(any)", "(tout)") : t.EKUs!,
+                EKUs:     t.ExtendedKeyUsages.Count == 0 ? Tr("(any)", "(tout)") : TemplateEkuSummary(t),
                 Active:   inv1Queried
                             ? (activeCounts1.TryGetValue(t.DisplayName, out int n1) ? n1 : 0).ToString()
                             : "—"
@@ -492,7 +492,7 @@ public partial class MainForm : Form
                         Key:      t.MinimumKeySize > 0 ? $"{t.MinimumKeySize} bits" : "—",
                         Hash:     string.IsNullOrEmpty(t.HashAlgorithm) ? "—" : t.HashAlgorithm,
                         Validity: string.IsNullOrEmpty(t.ValidityPeriod) ? "—" : t.ValidityPeriod,
-                        EKUs:     string.IsNullOrEmpty(t.EKUs) ? Tr("(any)", "(tout)") : t.EKUs!
+                        EKUs:     t.ExtendedKeyUsages.Count == 0 ? Tr("(any)", "(tout)") : TemplateEkuSummary(t)
                     );
                 }).ToList();
 

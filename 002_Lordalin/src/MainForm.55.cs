@@ -41,7 +41,7 @@ public partial class MainForm : Form
 
     private sealed partial record PkiRiskFinding(
         string Category, string Severity, string Server, string Role,
-        string CheckName, string Finding, string Recommendation, string Source);
+        string CheckName, string Finding, string Recommendation = "", string Source = "");
 
     private sealed class PdfMeta
     {
