@@ -193,8 +193,6 @@ namespace System.DirectoryServices
             if (_dacl.RemoveAll(a => !a.IsInherited && a.Sid == sid) > 0) Modified = true;
         }
 
-        public bool AreAccessRulesProtected => _protected;
-
         public void SetAccessRuleProtection(bool isProtected, bool preserveInheritance)
         {
             _protected = isProtected;
@@ -205,8 +203,6 @@ namespace System.DirectoryServices
             }
             Modified = true;
         }
-
-        public IdentityReference? GetOwner(Type targetType) => _owner is null ? null : Name(_owner, targetType);
 
         public byte[] GetSecurityDescriptorBinaryForm()
         {

@@ -74,7 +74,6 @@ namespace System.DirectoryServices
         public string? Username { get; set; }
         public string? Password { get; set; }
         public AuthenticationTypes AuthenticationType { get; set; }
-        public bool UsePropertyCache { get; set; } = true;
         public DirectoryEntryConfiguration Options { get; } = new DirectoryEntryConfiguration();
 
         public string Path
@@ -142,32 +141,6 @@ namespace System.DirectoryServices
                 return AdStandIn.SplitDn(dn).FirstOrDefault() ?? "";
             }
         }
-
-        public string SchemaClassName
-        {
-            get
-            {
-                if (IsNew) return NewClass ?? "";
-                if (_path.IsRootDse) return "";
-                return Data.Attrs.TryGetValue("objectClass", out var oc) && oc.Count > 0 ? oc[oc.Count - 1]?.ToString() ?? "" : "";
-            }
-        }
-
-        public Guid Guid
-        {
-            get
-            {
-                if (Data.Attrs.TryGetValue("objectGUID", out var g) && g.Count > 0 && g[0] is byte[] b && b.Length == 16) return new Guid(b);
-                Load(new[] { "objectGUID" });
-                return Data.Attrs.TryGetValue("objectGUID", out g) && g.Count > 0 && g[0] is byte[] b2 && b2.Length == 16 ? new Guid(b2) : Guid.Empty;
-            }
-        }
-
-        public string NativeGuid => Guid.ToString("N");
-
-        public object NativeObject { get { _ = Data; return this; } }
-
-        public DirectoryEntry Parent => new DirectoryEntry(_path.Format(AdStandIn.ParentDn(Data.Dn)), Username, Password, AuthenticationType);
 
         public DirectoryEntries Children => new DirectoryEntries(this);
 
@@ -249,55 +222,10 @@ namespace System.DirectoryServices
         {
             if (_path.Provider == "WINNT")
                 throw new COMException("The network path was not found.", unchecked((int)0x80070035));
-            args ??= Array.Empty<object>();
-            string DnOf(object? a)
-            {
-                var s = a is DirectoryEntry de ? de.Path : a?.ToString() ?? "";
-                var p = AdPath.Parse(s);
-                return p.Dn;
-            }
-            switch (methodName.ToLowerInvariant())
-            {
-                case "add":
-                {
-                    var dn = Dn; var m = DnOf(args.FirstOrDefault());
-                    Run(c => { c.Modify(dn, new LdapModification(LdapModification.ADD, new LdapAttribute("member", m))); return 0; });
-                    _data = null; _props = null;
-                    return null;
-                }
-                case "remove":
-                {
-                    var dn = Dn; var m = DnOf(args.FirstOrDefault());
-                    Run(c => { c.Modify(dn, new LdapModification(LdapModification.DELETE, new LdapAttribute("member", m))); return 0; });
-                    _data = null; _props = null;
-                    return null;
-                }
-                case "ismember":
-                {
-                    var m = DnOf(args.FirstOrDefault());
-                    return Properties["member"].Cast<object>().Any(v => string.Equals(v?.ToString(), m, StringComparison.OrdinalIgnoreCase));
-                }
-                case "members":
-                    return Properties["member"].Cast<object>().Select(v => Sibling(v?.ToString() ?? "")).ToList();
-                case "groups":
-                    return Properties["memberOf"].Cast<object>().Select(v => Sibling(v?.ToString() ?? "")).ToList();
-                case "get":
-                    return Properties[args.FirstOrDefault()?.ToString() ?? ""].Value;
-                case "put":
-                    Properties[args[0]?.ToString() ?? ""].Value = args.Length > 1 ? args[1] : null;
-                    return null;
-                case "setinfo":
-                    CommitChanges();
-                    return null;
-                default:
-                    throw new COMException("Unknown name. (" + methodName + ")", unchecked((int)0x80020006));
-            }
+            if (methodName.Equals("Members", StringComparison.OrdinalIgnoreCase))
+                return Properties["member"].Cast<object>().Select(v => Sibling(v?.ToString() ?? "")).ToList();
+            throw new COMException("Unknown name. (" + methodName + ")", unchecked((int)0x80020006));
         }
-
-        public object? InvokeGet(string propertyName) => Properties[propertyName].Value;
-
-        public void InvokeSet(string propertyName, params object?[] args)
-            => Properties[propertyName].Value = args.Length == 1 ? args[0] : args;
 
         public void DeleteTree()
         {
@@ -309,31 +237,6 @@ namespace System.DirectoryServices
                 foreach (var d in all) c.Delete(d);
                 return 0;
             });
-        }
-
-        public void Rename(string newName)
-        {
-            var dn = Dn;
-            Run(c => { c.Rename(dn, newName, true); return 0; });
-            Path = _path.Format(newName + "," + AdStandIn.ParentDn(dn));
-        }
-
-        public void MoveTo(DirectoryEntry newParent) => MoveTo(newParent, null);
-
-        public void MoveTo(DirectoryEntry newParent, string? newName)
-        {
-            var dn = Dn;
-            var rdn = newName ?? AdStandIn.SplitDn(dn)[0];
-            var parentDn = newParent.Dn;
-            Run(c => { c.Rename(dn, rdn, parentDn, true); return 0; });
-            Path = _path.Format(rdn + "," + parentDn);
-        }
-
-        public static bool Exists(string path)
-        {
-            using var e = new DirectoryEntry(path);
-            try { _ = e.Data; return true; }
-            catch (COMException ex) when (ex.ErrorCode == unchecked((int)0x80072030)) { return false; }
         }
 
         public void Close() { }

@@ -9,16 +9,6 @@ using Lordalin.Stubs.DirectoryServices;
 
 namespace System.DirectoryServices
 {
-    public enum SortDirection { Ascending = 0, Descending = 1 }
-
-    public class SortOption
-    {
-        public SortOption() { }
-        public SortOption(string propertyName, SortDirection direction) { PropertyName = propertyName; Direction = direction; }
-        public string? PropertyName { get; set; }
-        public SortDirection Direction { get; set; }
-    }
-
     public class DirectorySearcher : Component
     {
         public DirectorySearcher() : this(null, null, null, SearchScope.Subtree) { }
@@ -43,13 +33,7 @@ namespace System.DirectoryServices
         public int PageSize { get; set; }
         public int SizeLimit { get; set; }
         public TimeSpan ServerTimeLimit { get; set; } = TimeSpan.FromSeconds(-1);
-        public TimeSpan ClientTimeout { get; set; } = TimeSpan.FromSeconds(-1);
-        public TimeSpan ServerPageTimeLimit { get; set; } = TimeSpan.FromSeconds(-1);
         public ReferralChasingOption ReferralChasing { get; set; } = ReferralChasingOption.External;
-        public SortOption Sort { get; set; } = new SortOption();
-        public bool CacheResults { get; set; } = true;
-        public bool Asynchronous { get; set; }
-        public bool Tombstone { get; set; }
         public SecurityMasks SecurityMasks { get; set; }
 
         public SearchResult? FindOne()
@@ -58,7 +42,7 @@ namespace System.DirectoryServices
             return all.Count > 0 ? all[0] : null;
         }
 
-        public SearchResultCollection FindAll() => new SearchResultCollection(Run(SizeLimit), PropertiesToLoad.Cast<string>().ToArray());
+        public SearchResultCollection FindAll() => new SearchResultCollection(Run(SizeLimit));
 
         private List<SearchResult> Run(int sizeLimit)
         {
@@ -72,13 +56,6 @@ namespace System.DirectoryServices
                 var baseDn = root.Dn;
                 return AdStandIn.Search(c, baseDn, scope, filter, wanted, sizeLimit, time);
             });
-            if (!string.IsNullOrEmpty(Sort.PropertyName))
-            {
-                string Key(AdEntryData d) => d.Attrs.TryGetValue(Sort.PropertyName!, out var v) && v.Count > 0 ? v[0]?.ToString() ?? "" : "";
-                found = (Sort.Direction == SortDirection.Ascending
-                    ? found.OrderBy(Key, StringComparer.OrdinalIgnoreCase)
-                    : found.OrderByDescending(Key, StringComparer.OrdinalIgnoreCase)).ToList();
-            }
             return found.Select(d => new SearchResult(root, d)).ToList();
         }
     }
@@ -86,10 +63,9 @@ namespace System.DirectoryServices
     public class SearchResultCollection : MarshalByRefObject, ICollection, IDisposable
     {
         private readonly List<SearchResult> _results;
-        internal SearchResultCollection(List<SearchResult> results, string[] loaded) { _results = results; PropertiesLoaded = loaded; }
+        internal SearchResultCollection(List<SearchResult> results) { _results = results; }
         public SearchResult this[int index] => _results[index];
         public int Count => _results.Count;
-        public string[] PropertiesLoaded { get; }
         public bool Contains(SearchResult result) => _results.Contains(result);
         public int IndexOf(SearchResult result) => _results.IndexOf(result);
         public void CopyTo(SearchResult[] results, int index) => _results.CopyTo(results, index);
@@ -131,7 +107,6 @@ namespace System.DirectoryServices
             => Dictionary[name.ToLowerInvariant()] as ResultPropertyValueCollection ?? new ResultPropertyValueCollection(new List<object>());
 
         public bool Contains(string propertyName) => Dictionary.Contains(propertyName.ToLowerInvariant());
-        public ICollection PropertyNames => Dictionary.Keys;
         public ICollection Values => Dictionary.Values;
         public void CopyTo(ResultPropertyValueCollection[] array, int index) => Dictionary.Values.CopyTo(array, index);
     }

@@ -1,14 +1,11 @@
 // Stand-in for System.DirectoryServices.Protocols (LdapConnection, LdapDirectoryIdentifier,
 // LdapSessionOptions) off Windows: only the members the console calls (the LDAPS probe: a bind over SSL).
 // Stand-in host names go to LORDALIN_LDAP_SERVER; the connection is made by Novell.Directory.Ldap.
-using System.Net;
 using Lordalin.Stubs.DirectoryServices;
 
 namespace System.DirectoryServices.Protocols
 {
     public enum ReferralChasingOptions { None = 0, Subordinate = 32, External = 64, All = 96 }
-
-    public enum AuthType { Anonymous = 0, Basic = 1, Negotiate = 2, Ntlm = 3, Digest = 4, Sicily = 5, Dpa = 6, Msn = 7, External = 8, Kerberos = 9 }
 
     public class LdapException : Exception
     {
@@ -28,7 +25,6 @@ namespace System.DirectoryServices.Protocols
     {
         public bool SecureSocketLayer { get; set; }
         public ReferralChasingOptions ReferralChasing { get; set; } = ReferralChasingOptions.All;
-        public int ProtocolVersion { get; set; } = 3;
     }
 
     public class LdapConnection : IDisposable
@@ -41,12 +37,7 @@ namespace System.DirectoryServices.Protocols
 
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
         public LdapSessionOptions SessionOptions { get; } = new LdapSessionOptions();
-        public NetworkCredential? Credential { get; set; }
-        public AuthType AuthType { get; set; } = AuthType.Negotiate;
-
-        public void Bind() => Bind(Credential);
-
-        public void Bind(NetworkCredential? credential)
+        public void Bind()
         {
             var server = _id.Servers.FirstOrDefault() ?? "";
             var (host, port) = AdStandIn.IsStandInHost(server) ? AdStandIn.StandInServer() : (server, _id.PortNumber);
@@ -54,9 +45,6 @@ namespace System.DirectoryServices.Protocols
             var task = Task.Run(() =>
             {
                 conn.Connect(host, port);
-                var user = credential?.UserName;
-                if (!string.IsNullOrEmpty(user))
-                    conn.Bind(3, user!.IndexOf('=') > 0 ? user : user, credential!.Password ?? "");
             });
             try
             {
