@@ -11,6 +11,22 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
+    /// <summary>Restarts IIS (the W3SVC service) on a server through sc.exe; the local machine
+    /// gets no \\server argument.</summary>
+    private static class IisManager
+    {
+        internal static (bool Ok, string Error) Restart(string server)
+        {
+            var host = string.Equals(server, Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : @"\\" + server;
+            string[] Args(string verb) => host == null ? new[] { verb, "W3SVC" } : new[] { host, verb, "W3SVC" };
+            // The stop result is not checked; a short pause lets the service reach Stopped.
+            Lordalin.Helpers.ProcessHelper.RunProcess("sc.exe", Args("stop"), timeoutMs: 15000);
+            Thread.Sleep(2000);
+            var (code, output) = Lordalin.Helpers.ProcessHelper.RunProcess("sc.exe", Args("start"), timeoutMs: 20000);
+            return code == 0 ? (true, "") : (false, string.Join(Environment.NewLine, output));
+        }
+    }
+
     // -----------------------------------------------------------------------
     // Load registry values for a tree node
     // -----------------------------------------------------------------------
@@ -554,7 +570,7 @@ public partial class MainForm : Form
 
         // The remote write runs off the UI thread. writeErr is captured by the lambda and can be
         // read after the await.
-        bool ok = await Task.Run(() => WriteAllValue(server, regKey, regName, newVal!, kind, out writeErr));
+        bool ok = await Task.Run(() => TryWriteRegValue(server, regKey, regName, kind, newVal!, out writeErr));
         if (!ok)
         {
             MessageBox.Show($"Registry write failed on {server}:\n{writeErr}",

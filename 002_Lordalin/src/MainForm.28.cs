@@ -258,6 +258,13 @@ namespace Lordalin
             }
             catch (Exception ex) { error = ex.Message; return false; }
         }
+        /// <summary>Runs certutil with a command line and returns its exit code and output text.</summary>
+        private static (int Code, string Output) RunCertutil(string commandLine)
+        {
+            var (code, lines) = RunCertutilLines(commandLine);
+            return (code, string.Join(Environment.NewLine, lines));
+        }
+
         private static (bool Ok, string Error) RestartCertSvc(string server)
         {
             try
@@ -340,7 +347,7 @@ namespace Lordalin
                     string.Join(",", dgv.Columns.Cast<DataGridViewColumn>().Select(c => CsvEscape(c.HeaderText)))
                 };
                 foreach (DataGridViewRow row in dgv.Rows)
-                    lines.Add(string.Join(",", row.Cells.Cast<DataGridViewCell>().Select(c => CsvEscape(c.Value))));
+                    lines.Add(string.Join(",", row.Cells.Cast<DataGridViewCell>().Select(c => CsvEscape(c.Value?.ToString() ?? ""))));
                 // Encoding.UTF8 writes a byte-order mark at the start of the file.
                 File.WriteAllLines(sfd.FileName, lines, Encoding.UTF8);
                 _statusLabel.Text = $"Exported {dgv.Rows.Count} row(s) → {sfd.FileName}";
@@ -398,10 +405,9 @@ namespace Lordalin
             _lblVersionLabel.ForeColor = Color.FromArgb(30, 60, 120);
             try
             {
-                // With force true and autoApply false, this only checks for an update and installs
-                // nothing.
+                // As a dry run this only checks for an update and installs nothing.
                 var result = await UpdateService.CheckAndApplyAsync(
-                    _settings.UpdateSourceUrl, null, force: true, autoApply: false);
+                    _settings.UpdateSourceUrl, null, dryRun: true, forceRefresh: false);
 
                 if (result.Status == UpdateStatus.UpdateAvailable)
                 {

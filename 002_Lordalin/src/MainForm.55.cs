@@ -39,6 +39,23 @@ public partial class MainForm : Form
         public bool NetworkTestsDone { get; set; }
     }
 
+    /// <summary>certutil -view restrictions for issued certificates of the key-sensitive templates
+    /// that the HSM checks look for.</summary>
+    private static class CaHealthService
+    {
+        internal const string ParamOcsp            = "Disposition=20,CertificateTemplate=OCSPResponseSigning";
+        internal const string ParamEnrollmentAgent = "Disposition=20,CertificateTemplate=EnrollmentAgent";
+    }
+
+    /// <summary>Runs certutil with a command line (double quotes group an argument) and returns its
+    /// exit code and output lines.</summary>
+    private static (int ExitCode, string[] Lines) RunCertutilLines(string commandLine)
+    {
+        var args = Regex.Matches(commandLine, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+        return ProcessHelper.RunCertutil(args);
+    }
+
     private sealed partial record PkiRiskFinding(
         string Category, string Severity, string Server, string Role,
         string CheckName, string Finding, string Recommendation = "", string Source = "");
