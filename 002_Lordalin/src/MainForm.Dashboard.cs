@@ -230,7 +230,7 @@ namespace Lordalin
                     // is the left inset after the accent bar.
                     int lW = Math.Max(40, cardW - 13 - 110 - 18); // name label width
                     int rW = Math.Max(40, cardW - 13 - 6);                 // full body width
-                    int nameH = Math.Max(16, MeasureHeight(f.CheckName, fntName, lW));
+                    int nameH = Math.Max(16, MeasureWrappedHeight(f.CheckName, fntName, lW));
                     // The header height follows the wrapped name. Example: a 16px name gives a
                     // header of 8 + 16 + 8 = 32px.
                     int headerH = 8 + nameH + 8;          // compact single-row header
@@ -239,16 +239,16 @@ namespace Lordalin
                     if (hasCtrlText)
                     {
                         execLabelH = 18;
-                        execH      = MeasureHeight(rawCtrlTxt, fntExec, rW);
+                        execH      = MeasureWrappedHeight(rawCtrlTxt, fntExec, rW);
                         // 14px gap + 18px heading + 2px + wrapped text + 6px, matching the dy
                         // steps used below when the controls are placed.
                         execBlockH = 14 + execLabelH + 2 + execH + 6;
                     }
 
                     // Pre-compute Finding/Recommendation label heights
-                    int fH = MeasureHeight(findingDisp, fntBody, rW);
+                    int fH = MeasureWrappedHeight(findingDisp, fntBody, rW);
                     bool hasRec = !string.IsNullOrWhiteSpace(recDisp);
-                    int recH = hasRec ? MeasureHeight(Lang.T("Recommendation: ") + recDisp, fntRec, rW - 4) : 0;
+                    int recH = hasRec ? MeasureWrappedHeight(Lang.T("Recommendation: ") + recDisp, fntRec, rW - 4) : 0;
 
                     bool showFixBtns = !(isNA || f.Severity == "Good");
                     // These terms must stay in step with the dy increments in the detail panel
@@ -591,13 +591,13 @@ namespace Lordalin
             {
                 // Collect all accepted risks for this server
                 var acceptedForServer = _acceptedRisks
-                    .Where(kv => kv.Key.Equals(server, StringComparison.OrdinalIgnoreCase))
+                    .Where(kv => kv.Key.StartsWith("OV|" + server.ToLowerInvariant() + "|", StringComparison.Ordinal))
                     .ToList();
                 foreach (var f in serverFindings)
                 {
                     // Match this finding to its accepted-risk key by checkname
                     var matched = acceptedForServer.FirstOrDefault(a =>
-                        a.Value.Equals(f.CheckName, StringComparison.OrdinalIgnoreCase));
+                        a.Key.EndsWith("|" + f.CheckName.ToLowerInvariant(), StringComparison.Ordinal));
                     bool isAccepted = !string.IsNullOrEmpty(matched.Key);
                     if (isAccepted)
                     {
@@ -724,6 +724,17 @@ namespace Lordalin
             // 16px of extra space between one server's block and the next.
             y += 16;
             }
+        }
+
+        private sealed partial record PkiRiskFinding
+        {
+            /// <summary>Overview entries back as findings (the cards, trust score and export use these).</summary>
+            public static List<PkiRiskFinding> FromOverviewEntries(IEnumerable<OverviewEntry> entries) =>
+                entries.Select(e => new PkiRiskFinding(e.Category, e.Severity, e.ServerName, e.Role, e.CheckName,
+                                                       e.Finding, e.Recommendation, e.Source)
+                {
+                    FindingArgs = e.FindingArgs, RecommendationArgs = e.RecommendationArgs
+                }).ToList();
         }
     }
 }

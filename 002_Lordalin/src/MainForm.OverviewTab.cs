@@ -272,7 +272,7 @@ namespace Lordalin
             btnExport.Click += (s, e) => ExportOverviewResults();
             filterPanel.Controls.Add(btnExport);
             rx += 88;
-            // Anchored bottom-right, but its final position is set by UpdateStatus on every
+            // Anchored bottom-right, but its final position is set by PositionOverviewRightButtons on every
             // resize, not by the initial rx.
             _btnShowAccepted = new Button
             {
@@ -293,12 +293,12 @@ namespace Lordalin
             // The summary strip is a child of the filter panel, so it is hidden and shown together
             // with it.
             filterPanel.Controls.Add(_pnlOverviewSummary);
-            // Reposition on any resize — capture panel via lambda (UpdateStatus is static)
+            // Reposition on any resize — capture panel via lambda (PositionOverviewRightButtons is static)
             void RepositionRight()
             {
-                // UpdateStatus is static and cannot see the locals, so this local function
+                // PositionOverviewRightButtons is static and cannot see the locals, so this local function
                 // captures the panel and buttons and forwards them on each resize.
-                UpdateStatus(filterPanel, btnLoad, btnExport, _btnShowAccepted);
+                PositionOverviewRightButtons(filterPanel, btnLoad, btnExport, _btnShowAccepted);
             }
             // Reposition whenever the panel or either right-side button changes size, so localised
             // button text that changes width still lines up.
@@ -309,6 +309,7 @@ namespace Lordalin
             // The filter panel starts hidden; something else must show it when the overview tab
             // becomes active.
             filterPanel.Visible = false;
+            _overviewFilterPanel = filterPanel;
 
             // ---- Server cards panel ----
             pnlOverviewCards = new Panel
@@ -561,7 +562,7 @@ namespace Lordalin
             catch (Exception ex)
             {
                 // The full exception goes to the log file, and the user only sees its message.
-                FileLogger.Log($"ExportOverview ERROR: {ex}");
+                AppLogger.Error($"ExportOverview ERROR: {ex}");
                 MessageBox.Show($"Export error: {ex.Message}", "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -690,6 +691,513 @@ namespace Lordalin
             {
                 _lblRsatStatus.Text = $"{foundCount} of {results.Count} RSAT tools found on {serverName}.";
                 _lblRsatStatus.ForeColor = Color.FromArgb(10, 100, 10);
+            }
+        }
+
+        // ------------------------------------------------------------------
+        // Overview state: entries, filters, hidden summary labels, strips
+        // ------------------------------------------------------------------
+        private const int ChartStripHeight = 64;
+
+        private Panel _pnlRsatStatus = null!;
+        private Label _lblRsatSpinner = null!;
+        private Label _lblRsatStatus = new Label();
+        private System.Windows.Forms.Timer _rsatSpinnerTimer = null!;
+        private int _rsatSpinIdx;
+        private Panel _chartEnvStrip = null!;
+        private Panel _pnlOuContext = null!;
+        private Panel _overviewFilterPanel = null!;
+
+        // Hidden count labels: the summary strip and the chart strip read their Text.
+        private readonly Label _lblOverviewCritical = new Label { Text = "0" };
+        private readonly Label _lblOverviewWarning  = new Label { Text = "0" };
+        private readonly Label _lblOverviewInfo     = new Label { Text = "0" };
+        private readonly Label _lblOverviewGood     = new Label { Text = "0" };
+        private readonly Label _lblOverviewNA       = new Label { Text = "0" };
+        private readonly Label _lblOverviewTotal    = new Label { Text = "0" };
+        private readonly Label lblClearSeverityFilter = new Label { Visible = false };
+
+        private readonly ComboBox _cboOverviewServer   = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly ComboBox _cboOverviewSeverity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly ComboBox _cboOverviewCheck    = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private Button _btnClearOverview = null!;
+        private Button _btnShowAccepted = null!;
+        private Panel pnlOverviewCards = null!;
+        private DataGridView overviewGrid = null!;
+
+        private readonly List<OverviewEntry> _overviewEntries = new List<OverviewEntry>();
+        private OverviewFetchController _overviewFetchController = null!;
+        private string _overviewSeverityFilter = "";
+        private bool _showAcceptedRisks;
+        private bool _overviewLoading;
+
+        private readonly ListView _lvRsat = CreateRsatListView();
+
+        /// <summary>One check result of one server as the Overview cards and export show it.</summary>
+        private sealed class OverviewEntry
+        {
+            public string ServerName     { get; set; } = "";
+            public string Role           { get; set; } = "";
+            public string Category       { get; set; } = "";
+            public string CheckName      { get; set; } = "";
+            public string Severity       { get; set; } = "";
+            public string Finding        { get; set; } = "";
+            public string Recommendation { get; set; } = "";
+            public string Source         { get; set; } = "";
+            public List<string> Details  { get; set; } = new List<string>();
+            internal string[] FindingArgs        = Array.Empty<string>();
+            internal string[] RecommendationArgs = Array.Empty<string>();
+
+            internal static OverviewEntry FromFinding(PkiRiskFinding f)
+            {
+                var e = new OverviewEntry
+                {
+                    ServerName = f.Server, Role = f.Role, Category = f.Category, CheckName = f.CheckName,
+                    Severity = f.Severity, Finding = ResolveFindingText(f.Finding, f.FindingArgs),
+                    Recommendation = ResolveFindingText(f.Recommendation, f.RecommendationArgs),
+                    Source = f.Source, FindingArgs = f.FindingArgs, RecommendationArgs = f.RecommendationArgs
+                };
+                if (!string.IsNullOrWhiteSpace(e.Finding)) e.Details.Add(e.Finding);
+                e.Details.AddRange(f.ReferenceUrls);
+                return e;
+            }
+        }
+
+        /// <summary>
+        /// Source of the Overview entries: the servers configured for assessment plus the servers of
+        /// the current assessment run, and that run's findings.
+        /// </summary>
+        private sealed class OverviewFetchController
+        {
+            private readonly MainForm _owner;
+            public OverviewFetchController(MainForm owner) { _owner = owner; }
+
+            public List<string> GetAvailableServers()
+            {
+                var servers = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+                try { foreach (var s in AppSettings.LoadPkiServers().Keys) if (!string.IsNullOrWhiteSpace(s)) servers.Add(s); }
+                catch (Exception ex) { AppLogger.Warn("Overview: PKI server list unavailable: " + ex.Message); }
+                foreach (var f in _owner._overviewFindings)
+                    if (!string.IsNullOrWhiteSpace(f.Server)) servers.Add(f.Server);
+                return servers.ToList();
+            }
+
+            public List<OverviewEntry> GetEntries(string? server, string? checkName) =>
+                _owner._overviewFindings
+                    .Where(f => string.IsNullOrEmpty(server) || f.Server.Equals(server, StringComparison.OrdinalIgnoreCase))
+                    .Where(f => string.IsNullOrEmpty(checkName) || f.CheckName.Equals(checkName, StringComparison.OrdinalIgnoreCase))
+                    .Select(OverviewEntry.FromFinding)
+                    .ToList();
+
+            public List<string> GetCheckNames() =>
+                _owner._overviewFindings.Select(f => f.CheckName).Where(c => !string.IsNullOrEmpty(c))
+                    .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        private static string GetAppLang() => Lang.Current;
+
+        /// <summary>Severity names in the order of the summary legend, in the app language.</summary>
+        private static string[] GetOverviewHealthLabels() => new[]
+        {
+            Lang.T("Critical"), Lang.T("Warning"), Lang.T("Informational"), Lang.T("Good"), Lang.T("NA")
+        };
+
+        /// <summary>Colour of a severity (or "Risk Accepted") on the Overview cards and charts.</summary>
+        private static Color GetSeverityColor(string severity) => severity switch
+        {
+            "Critical"      => Color.FromArgb(190, 30, 30),
+            "Warning"       => Color.FromArgb(180, 90, 10),
+            "Informational" => Color.FromArgb(30, 100, 180),
+            "Good"          => Color.FromArgb(20, 130, 20),
+            "Risk Accepted" => Color.FromArgb(90, 50, 160),
+            _               => Color.FromArgb(110, 110, 120)
+        };
+
+        /// <summary>Summary counts and legend of the Overview severity strip and chart strip.</summary>
+        private static class TrustHealthChartRenderer
+        {
+            private static readonly string[] Keys = { "Critical", "Warning", "Informational", "Good", "NA" };
+
+            public static List<(string Severity, int Count, Color Color)> BuildEntriesFromSummary(
+                string critical, string warning, string info, string good, string na, string total)
+            {
+                static int N(string t) => int.TryParse((t ?? "").Trim(), out int v) ? v : 0;
+                var counts = new[] { N(critical), N(warning), N(info), N(good), N(na) };
+                var list = new List<(string, int, Color)>();
+                for (int i = 0; i < Keys.Length; i++)
+                    list.Add((Keys[i], counts[i], GetSeverityColor(Keys[i])));
+                // The total label may count more than the five buckets (other severities); the rest
+                // is shown as its own grey segment.
+                int rest = N(total) - counts.Sum();
+                if (rest > 0) list.Add(("Other", rest, Color.FromArgb(170, 170, 180)));
+                return list;
+            }
+
+            public static List<(string Label, Color Color)> GetLegendLabels(string[] labels)
+            {
+                var list = new List<(string, Color)>();
+                for (int i = 0; i < Keys.Length && i < labels.Length; i++)
+                    list.Add((labels[i], GetSeverityColor(Keys[i])));
+                return list;
+            }
+        }
+
+        // ------------------------------------------------------------------
+        // LoadOverviewEntries — server/check filters applied; severity in the cards
+        // ------------------------------------------------------------------
+        private void LoadOverviewEntries()
+        {
+            if (_overviewLoading) return;
+            _overviewLoading = true;
+            try
+            {
+                _overviewFetchController ??= new OverviewFetchController(this);
+                if (_cboOverviewCheck.Items.Count == 0)
+                {
+                    _cboOverviewCheck.Items.Add("All");
+                    _cboOverviewCheck.Items.AddRange(_overviewFetchController.GetCheckNames().ToArray<object>());
+                    _cboOverviewCheck.SelectedIndex = 0;
+                }
+                string? server = _cboOverviewServer.SelectedIndex > 0 ? _cboOverviewServer.SelectedItem?.ToString() : null;
+                string? check  = _cboOverviewCheck.SelectedIndex > 0 ? _cboOverviewCheck.SelectedItem?.ToString() : null;
+
+                _overviewEntries.Clear();
+                _overviewEntries.AddRange(_overviewFetchController.GetEntries(server, check));
+                (overviewGrid?.DataSource as BindingSource)?.ResetBindings(false);
+
+                _lblOverviewCritical.Text = _overviewEntries.Count(e => e.Severity == "Critical").ToString();
+                _lblOverviewWarning.Text  = _overviewEntries.Count(e => e.Severity == "Warning").ToString();
+                _lblOverviewInfo.Text     = _overviewEntries.Count(e => e.Severity == "Informational").ToString();
+                _lblOverviewGood.Text     = _overviewEntries.Count(e => e.Severity == "Good").ToString();
+                _lblOverviewNA.Text       = _overviewEntries.Count(e => e.Severity == "NA").ToString();
+                _lblOverviewTotal.Text    = _overviewEntries.Count.ToString();
+
+                lblClearSeverityFilter.Visible = !string.IsNullOrEmpty(_overviewSeverityFilter);
+                lblClearSeverityFilter.Text = lblClearSeverityFilter.Visible
+                    ? string.Format(Lang.T("✕ Clear filter ({0})"), Lang.T(_overviewSeverityFilter)) : "";
+
+                _pnlOverviewSummary?.Invalidate();
+                _chartEnvStrip?.Invalidate();
+                if (pnlOverviewCards != null) RefreshDashboard();
+            }
+            finally { _overviewLoading = false; }
+        }
+
+        // Places Export and Show Accepted Risks at the right edge of the filter row, Load stays
+        // where the row layout put it.
+        private static void PositionOverviewRightButtons(Panel filterPanel, Button btnLoad, Button btnExport, Button btnShowAccepted)
+        {
+            int right = filterPanel.ClientSize.Width - filterPanel.Padding.Right;
+            btnShowAccepted.Location = new Point(Math.Max(btnLoad.Right + 8, right - btnShowAccepted.Width), btnShowAccepted.Top);
+            btnExport.Location = new Point(Math.Max(btnLoad.Right + 8, btnShowAccepted.Left - 8 - btnExport.Width), btnExport.Top);
+        }
+
+        private void BtnShowAcceptedRisks_Click(object? sender, EventArgs e)
+        {
+            _showAcceptedRisks = !_showAcceptedRisks;
+            _btnShowAccepted.Text = _showAcceptedRisks ? Lang.T("Hide Accepted Risks") : Lang.T("Show Accepted Risks");
+            RefreshDashboard();
+        }
+
+        // Stacked severity bar of the entries shown, one segment per severity with its count.
+        private void ChartEnvStrip_Paint(object? sender, PaintEventArgs e)
+        {
+            var g = e.Graphics;
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            var parts = TrustHealthChartRenderer.BuildEntriesFromSummary(
+                _lblOverviewCritical.Text, _lblOverviewWarning.Text, _lblOverviewInfo.Text,
+                _lblOverviewGood.Text, _lblOverviewNA.Text, _lblOverviewTotal.Text);
+            int total = parts.Sum(p => p.Count);
+            using var fnt = new Font("Segoe UI", 8f);
+            var rc = new Rectangle(12, 12, Math.Max(10, _chartEnvStrip.Width - 24), 18);
+            if (total == 0)
+            {
+                g.DrawString(Lang.T("No assessment results to chart."), fnt, Brushes.Gray, 12, 12);
+                return;
+            }
+            float x = rc.Left;
+            foreach (var (sev, count, color) in parts)
+            {
+                if (count == 0) continue;
+                float w = rc.Width * (float)count / total;
+                using (var br = new SolidBrush(color)) g.FillRectangle(br, x, rc.Top, w, rc.Height);
+                string txt = $"{Lang.T(sev)} {count}";
+                var sz = g.MeasureString(txt, fnt);
+                if (sz.Width < w) g.DrawString(txt, fnt, Brushes.White, x + (w - sz.Width) / 2, rc.Top + 2);
+                x += w;
+            }
+            g.DrawString(string.Format(Lang.T("{0} checks"), total), fnt, Brushes.DimGray, rc.Left, rc.Bottom + 6);
+        }
+
+        // Fill docks of the card panel and hidden grid, and the filter row's Top dock, that
+        // RebuildOverviewDock cleared.
+        private void RestoreFillDocks()
+        {
+            if (overviewGrid != null) overviewGrid.Dock = DockStyle.Fill;
+            if (pnlOverviewCards != null) pnlOverviewCards.Dock = DockStyle.Fill;
+            if (_overviewFilterPanel != null) _overviewFilterPanel.Dock = DockStyle.Top;
+        }
+
+        private void AnimateInlineSpinner(Label lbl)
+        {
+            _rsatSpinIdx = (_rsatSpinIdx + 1) % _spinFrames.Length;
+            string baseText = lbl.Text.TrimEnd(' ', '|', '/', '—', '\\');
+            lbl.Text = baseText + _spinFrames[_rsatSpinIdx];
+        }
+
+        /// <summary>Removes an accepted Overview risk (key "OV|server|check") after TOTP verification.</summary>
+        private void UnacceptOverviewRisk(string riskKey)
+        {
+            if (!_acceptedRisks.TryGetValue(riskKey, out var existing)) return;
+            string? authUser = VerifyTotp($"Remove accepted risk {riskKey}", "RemoveAcceptedRisk");
+            if (authUser == null)
+            {
+                MessageBox.Show(Lang.T("Verification failed — action cancelled."), Lang.T("Access Denied"),
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            string details = $"PriorApprover={existing.Item1}; PriorReason={existing.Item3}; AcceptedOn={existing.Item4}";
+            if (!string.IsNullOrEmpty(authUser)) details += "; AuthUser=" + authUser;
+            try
+            {
+                AppSettings.DeleteAcceptedRisk(riskKey);
+                AuditService.Log("RemoveAcceptedRisk", "Assessment=" + riskKey, details, true);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not remove from registry:\n" + ex.Message, "Registry Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                AuditService.Log("RemoveAcceptedRisk", "Assessment=" + riskKey, ex.Message, false);
+                return;
+            }
+            _acceptedRisks = AppSettings.LoadAcceptedRisks();
+            ApplyOverviewFilter();
+            RefreshDashboard();
+        }
+
+        // ------------------------------------------------------------------
+        // RSAT strip handlers
+        // ------------------------------------------------------------------
+        private static ListView CreateRsatListView()
+        {
+            var lv = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, Font = new Font("Segoe UI", 8.5f) };
+            lv.Columns.Add("Tool", 260);
+            lv.Columns.Add("Category", 140);
+            lv.Columns.Add("Status", 90);
+            lv.Columns.Add("File", 160);
+            return lv;
+        }
+
+        // Re-runs the assessment so remediated findings are checked again.
+        private void BtnPostRemediationValidation_Click(object? sender, EventArgs e)
+        {
+            if (_btnRunAssessment == null || !_btnRunAssessment.Enabled)
+            {
+                MessageBox.Show(Lang.T("An assessment cannot be started right now."), Lang.T("Post-Remediation Validation"),
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            _btnRunAssessment.PerformClick();
+        }
+
+        // Scans the selected server (this machine when "All" is selected) and shows the inventory.
+        private async void BtnRsatTools_Click(object? sender, EventArgs e)
+        {
+            string server = _cboOverviewServer.SelectedIndex > 0
+                ? _cboOverviewServer.SelectedItem?.ToString() ?? Environment.MachineName
+                : Environment.MachineName;
+            var btn = sender as Button;
+            if (btn != null) btn.Enabled = false;
+            _lblRsatSpinner.Visible = true;
+            _rsatSpinnerTimer.Start();
+            try { await LoadRsatToolsAsync(server); }
+            finally
+            {
+                _rsatSpinnerTimer.Stop();
+                _lblRsatSpinner.Visible = false;
+                if (btn != null) btn.Enabled = true;
+            }
+            var dlg = new Form
+            {
+                Text = "RSAT Tools — " + server, Size = new Size(720, 520), StartPosition = FormStartPosition.CenterParent,
+                ShowInTaskbar = false, Font = new Font("Segoe UI", 9f)
+            };
+            var status = new Label { Dock = DockStyle.Bottom, Height = 24, Text = _lblRsatStatus.Text, ForeColor = _lblRsatStatus.ForeColor, TextAlign = ContentAlignment.MiddleLeft };
+            dlg.Controls.Add(_lvRsat);
+            dlg.Controls.Add(status);
+            // The list view is reused by the next scan, so it is detached before the dialog goes.
+            dlg.FormClosing += (_, __) => dlg.Controls.Remove(_lvRsat);
+            if (_userSettings.DarkMode) ApplyDarkModeWalk(dlg);
+            dlg.Show(this);
+        }
+
+        // Saves the last RSAT scan as CSV (tool, category, status, file).
+        private void BtnExportRsat_Click(object? sender, EventArgs e)
+        {
+            if (_lvRsat.Items.Count == 0)
+            {
+                MessageBox.Show(Lang.T("Run the RSAT tools check first."), "Export", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (IsEvaluationMode) { NotifyEgressBlocked(Lang.T("Export")); return; }
+            using var dlg = new SaveFileDialog { Filter = "CSV files|*.csv", FileName = "RSAT_Tools_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".csv" };
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            static string Q(string v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine("Tool,Category,Status,File");
+            foreach (ListViewItem it in _lvRsat.Items)
+                sb.AppendLine(string.Join(",", it.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(si => Q(si.Text))));
+            File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+        }
+
+        // The RSAT consoles the collector checks for (same list as CollectorMode), path relative to
+        // the Windows folder.
+        private static List<(string Name, string Category, string RelPath)> GetRsatToolDefinitions() => new()
+        {
+            ("Active Directory Users & Computers", "Active Directory", @"System32\dsa.msc"),
+            ("Active Directory Domains & Trusts",  "Active Directory", @"System32\domain.msc"),
+            ("Active Directory Sites & Services",  "Active Directory", @"System32\dssite.msc"),
+            ("Active Directory Admin Center",       "Active Directory", @"System32\dsac.exe"),
+            ("ADSI Edit",                           "Active Directory", @"System32\adsiedit.msc"),
+            ("Schema Master",                       "Active Directory", @"System32\schmmgmt.dll"),
+            ("Certification Authority",             "PKI",              @"System32\certsrv.msc"),
+            ("Certificate Templates",               "PKI",              @"System32\certtmpl.msc"),
+            ("Enterprise PKI (pkiview)",            "PKI",              @"System32\pkiview.msc"),
+            ("Online Responder",                    "PKI",              @"System32\ocsp.msc"),
+            ("DNS Manager",                         "DNS & DHCP",       @"System32\dnsmgmt.msc"),
+            ("DHCP Manager",                        "DNS & DHCP",       @"System32\dhcpmgmt.msc"),
+            ("Group Policy Management",             "Group Policy",     @"System32\gpmc.msc"),
+            ("Group Policy Object Editor",          "Group Policy",     @"System32\gpedit.msc"),
+            ("Network Policy Server",               "Network",          @"System32\nps.msc"),
+            ("Routing & Remote Access",             "Network",          @"System32\rrasmgmt.msc"),
+            ("Remote Desktop Gateway",              "Remote Desktop",   @"System32\tsgateway.msc"),
+            ("Remote Desktop Licensing",            "Remote Desktop",   @"System32\licmgr.exe"),
+            ("DFS Management",                      "File Services",    @"System32\dfsmgmt.msc"),
+            ("Share & Storage Mgmt",                "File Services",    @"System32\storagemanager.msc"),
+            ("iSCSI Initiator",                     "Storage",          @"System32\iscsicpl.exe"),
+            ("Hyper-V Manager",                     "Virtualization",   @"System32\virtmgmt.msc"),
+            ("Failover Cluster Manager",            "Clustering",       @"System32\clcfgmgr.dll"),
+            ("Windows Server Backup",               "Backup",           @"System32\wbadmin.msc"),
+            ("BitLocker Management",                "Security",         @"System32\bde.msc"),
+            ("Performance Monitor",                 "Monitoring",       @"System32\perfmon.msc"),
+            ("Event Viewer",                        "Monitoring",       @"System32\eventvwr.msc"),
+            ("Task Scheduler",                      "Monitoring",       @"System32\taskschd.msc"),
+        };
+
+        // Probes each tool file under sysRoot; an unreachable share or access error counts as not
+        // found.
+        private static void ScanRsatTools(string sysRoot, List<(string Name, string Category, string RelPath)> defs,
+            List<(string Name, string Category, string Path, bool Found)> results)
+        {
+            foreach (var (name, category, rel) in defs)
+            {
+                string full = Path.Combine(sysRoot, rel);
+                bool found = false;
+                try { found = File.Exists(full); } catch { }
+                results.Add((name, category, full, found));
+            }
+        }
+
+        /// <summary>
+        /// Runs work behind a modal progress window owned by owner; the work reports its steps
+        /// through the callback. Returns false when the work did not finish within the timeout.
+        /// </summary>
+        internal static async Task<bool> RunWithModalProgressAsync(string title, Icon? icon, Form owner,
+            Func<Action<string>, Task> work, int timeoutMinutes = 30)
+        {
+            var dlg = new Form
+            {
+                Text = title, Icon = icon, ShowIcon = icon != null, FormBorderStyle = FormBorderStyle.FixedDialog,
+                StartPosition = FormStartPosition.CenterParent, ControlBox = false, MinimizeBox = false, MaximizeBox = false,
+                ShowInTaskbar = false, ClientSize = new Size(420, 90), Font = new Font("Segoe UI", 9f)
+            };
+            var lbl = new Label { Text = title, Location = new Point(14, 12), Size = new Size(392, 36) };
+            var bar = new ProgressBar { Style = ProgressBarStyle.Marquee, Location = new Point(14, 54), Size = new Size(392, 18) };
+            dlg.Controls.Add(lbl);
+            dlg.Controls.Add(bar);
+
+            bool finished = false;
+            Exception? failure = null;
+            void Report(string msg)
+            {
+                if (dlg.IsDisposed) return;
+                if (dlg.InvokeRequired) dlg.BeginInvoke(new Action(() => lbl.Text = msg));
+                else lbl.Text = msg;
+            }
+            dlg.Shown += async (_, __) =>
+            {
+                var task = Task.Run(() => work(Report));
+                var done = await Task.WhenAny(task, Task.Delay(TimeSpan.FromMinutes(timeoutMinutes)));
+                if (done == task)
+                {
+                    finished = true;
+                    if (task.IsFaulted) failure = task.Exception?.GetBaseException();
+                }
+                dlg.Close();
+            };
+            using (dlg) dlg.ShowDialog(owner);
+            await Task.Yield();
+            if (failure != null) throw failure;
+            return finished;
+        }
+
+        /// <summary>
+        /// Writes data sets to a folder as Excel workbooks, one workbook per server (items with a
+        /// ServerName property) and one sheet per data set label. A label whose set is empty adds a
+        /// "spare" entry to labels, which the caller counts as an empty sheet.
+        /// </summary>
+        private static class ExportManager
+        {
+            public static Task ExportAllDataAsync(List<string> labels, Dictionary<string, int> filteredCounts,
+                Dictionary<string, IEnumerable<object>> dataSets, string folderPath, Action<string>? progress = null)
+            {
+                return Task.Run(() =>
+                {
+                    string ts = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                    var perServer = new Dictionary<string, List<(string Label, List<object> Items)>>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var label in labels.ToList())
+                    {
+                        var items = dataSets.TryGetValue(label, out var set) ? set.ToList() : new List<object>();
+                        if (items.Count == 0 || (filteredCounts.TryGetValue(label, out int n) && n == 0))
+                        {
+                            labels.Add("spare");
+                            continue;
+                        }
+                        foreach (var grp in items.GroupBy(o => o.GetType().GetProperty("ServerName")?.GetValue(o)?.ToString() ?? "All"))
+                        {
+                            if (!perServer.TryGetValue(grp.Key, out var sheets)) perServer[grp.Key] = sheets = new();
+                            sheets.Add((label, grp.ToList()));
+                        }
+                    }
+                    foreach (var kv in perServer)
+                    {
+                        string safeServer = string.Concat(kv.Key.Split(Path.GetInvalidFileNameChars()));
+                        progress?.Invoke($"Writing {safeServer}…");
+                        using var wb = new ClosedXML.Excel.XLWorkbook();
+                        foreach (var (label, items) in kv.Value)
+                        {
+                            string sheetName = string.Concat(label.Split(Path.GetInvalidFileNameChars(), StringSplitOptions.RemoveEmptyEntries));
+                            if (sheetName.Length > 31) sheetName = sheetName.Substring(0, 31);
+                            var ws = wb.Worksheets.Add(sheetName.Length == 0 ? "Sheet" : sheetName);
+                            var props = items[0].GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                                .Where(pi => pi.CanRead && pi.GetIndexParameters().Length == 0).ToArray();
+                            for (int c = 0; c < props.Length; c++) ws.Cell(1, c + 1).Value = props[c].Name;
+                            ws.Row(1).Style.Font.Bold = true;
+                            for (int r = 0; r < items.Count; r++)
+                                for (int c = 0; c < props.Length; c++)
+                                {
+                                    object? v = props[c].GetValue(items[r]);
+                                    string text = v is string str ? str
+                                        : v is System.Collections.IEnumerable seq ? string.Join("; ", seq.Cast<object>())
+                                        : v?.ToString() ?? "";
+                                    ws.Cell(r + 2, c + 1).Value = text;
+                                }
+                            ws.Columns().AdjustToContents(1, Math.Min(items.Count + 1, 200));
+                        }
+                        wb.SaveAs(Path.Combine(folderPath, $"{safeServer}_{ts}.xlsx"));
+                    }
+                    progress?.Invoke("Export complete.");
+                });
             }
         }
     }
