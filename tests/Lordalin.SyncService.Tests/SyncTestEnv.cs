@@ -196,6 +196,6 @@ internal sealed class LogCapture : ILoggerProvider
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
         public bool IsEnabled(LogLevel logLevel) => true;
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-            => _p.Lines.Enqueue($"{logLevel}: {formatter(state, exception)}");
+            => _p.Lines.Enqueue($"{logLevel}: {formatter(state, exception)} {exception?.Message}");
     }
 }
