@@ -26,7 +26,6 @@ using Panel              = System.Windows.Forms.Panel;
 using ProgressBar        = System.Windows.Forms.ProgressBar;
 using RadioButton        = System.Windows.Forms.RadioButton;
 using RichTextBox        = System.Windows.Forms.RichTextBox;
-using Theme              = Lordalin.Services.ThemeService.Theme;
 using TreeNode           = System.Windows.Forms.TreeNode;
 using TreeView           = System.Windows.Forms.TreeView;
 

@@ -30,7 +30,7 @@ public static partial class Lang {
     private static readonly ConditionalWeakTable<ColumnHeader, StrongBox<string>> _lvCol = new();
 
     // French dictionary: English key -> French text.
-    private static readonly Dictionary<string, string> _fr;
+    private static readonly Dictionary<string, string> _fr = new();
 
     /// <summary>Sets the active UI language. Accepts "fr"; anything else = English.</summary>
     public static void Set(string? lang) {

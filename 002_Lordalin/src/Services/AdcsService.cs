@@ -554,7 +554,8 @@ public static class AdcsService
         finally
         {
             // Released in finally so the COM object is freed even when the call throws.
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(admin);
+            if (System.Runtime.InteropServices.Marshal.IsComObject((object)admin))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(admin);
         }
     }
 
@@ -574,7 +575,8 @@ public static class AdcsService
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(admin);
+            if (System.Runtime.InteropServices.Marshal.IsComObject((object)admin))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(admin);
         }
     }
 
