@@ -226,7 +226,7 @@ namespace Lordalin
                             var accepted = risks.TryGetValue(q.Id, out var ar);
                             var naLevel = accepted ? "Risk Accepted" : "Critical";
                             var naDesc = accepted
-                                ? Lang.T("Risk accepted by {0} on {1}. {2}N/A selected — no Root CA in this environment.", ar.AcceptedBy, ar.AcceptedAt, string.IsNullOrWhiteSpace(ar.MitigationNote) ? "" : Lang.T("Mitigation: {0} — ", ar.MitigationNote))
+                                ? Lang.T("Risk accepted by {0} on {1}. {2}N/A selected — no Root CA in this environment.", ar.Approver, ar.DateIso, string.IsNullOrWhiteSpace(ar.Reason) ? "" : Lang.T("Mitigation: {0} — ", ar.Reason))
                                 : Lang.T("N/A selected — if no Root CA exists this must be formally accepted. {0}", Lang.T(q.RiskDescription));
                             findings.Add(new PkiRiskFinding("Security", naLevel, "Operational", "Survey", category,
                                 naDesc,
@@ -273,7 +273,7 @@ namespace Lordalin
                     var accepted = risks.TryGetValue(q.Id, out var riskEntry);
                     var level = accepted ? "Risk Accepted" : q.RiskLevel;
                     var description = accepted
-                        ? Lang.T("Risk accepted by {0} on {1}. {2}{3}", riskEntry.AcceptedBy, riskEntry.AcceptedAt, string.IsNullOrWhiteSpace(riskEntry.MitigationNote) ? "" : Lang.T("Mitigation: {0} — ", riskEntry.MitigationNote), Lang.T(q.RiskDescription))
+                        ? Lang.T("Risk accepted by {0} on {1}. {2}{3}", riskEntry.Approver, riskEntry.DateIso, string.IsNullOrWhiteSpace(riskEntry.Reason) ? "" : Lang.T("Mitigation: {0} — ", riskEntry.Reason), Lang.T(q.RiskDescription))
                         : Lang.T(q.RiskDescription);
                     findings.Add(new PkiRiskFinding("Security", level, "Operational", "Survey", category,
                         description, Lang.T(q.Remediation), "Survey"));
@@ -288,7 +288,7 @@ namespace Lordalin
                     bool accepted = risks.TryGetValue(q.Id, out var riskEntry);
                     var level = accepted ? "Risk Accepted" : "Informational";
                     var unknownDesc = accepted
-                        ? Lang.T("Risk accepted by {0} on {1}. {2}{3}", riskEntry.AcceptedBy, riskEntry.AcceptedAt, string.IsNullOrWhiteSpace(riskEntry.MitigationNote) ? "" : Lang.T("Mitigation: {0} — ", riskEntry.MitigationNote), Lang.T("Status unknown — {0}", Lang.T(q.RiskDescription)))
+                        ? Lang.T("Risk accepted by {0} on {1}. {2}{3}", riskEntry.Approver, riskEntry.DateIso, string.IsNullOrWhiteSpace(riskEntry.Reason) ? "" : Lang.T("Mitigation: {0} — ", riskEntry.Reason), Lang.T("Status unknown — {0}", Lang.T(q.RiskDescription)))
                         : Lang.T("Status unknown — {0}", Lang.T(q.RiskDescription));
                     findings.Add(new PkiRiskFinding("Security", level, "Operational", "Survey", category,
                         unknownDesc,
