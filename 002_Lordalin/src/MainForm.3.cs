@@ -355,9 +355,12 @@ public partial class MainForm : Form
         btnActivate.FlatAppearance.BorderSize = 0;
         btnActivate.Click += (_, _) =>
         {
-            // One activation form serves both cases: a valid, unexpired licence is renewed there,
-            // and any other state is activated there.
-            ShowActivationDialog();
+            // A valid, unexpired licence opens the activation form directly so it can be renewed.
+            // Otherwise the request goes through EnsureLicensed.
+            if (IsLicensed && !AuditService.IsLicenseExpired())
+                ShowActivationForm(); // renew — opens regardless of license state
+            else
+                EnsureLicensed();     // activate — only shows when not already valid
         };
 
         _pnlLicenseBanner.Controls.Add(_lblLicenseBanner);
