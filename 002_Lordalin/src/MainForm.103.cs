@@ -48,53 +48,53 @@ namespace Lordalin
                     // The HEC URL shares SiemEndpoint with the other providers' endpoint or
                     // workspace fields, so switching provider shows the same stored value under a
                     // new label.
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("HEC URL:", num));
-                    this.txtSiemEndpoint = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("HEC URL:", num));
+                    this.txtSiemEndpoint = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemEndpoint);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Full HEC URL, e.g. https://splunk.example.com:8088/services/collector", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Full HEC URL, e.g. https://splunk.example.com:8088/services/collector", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("HEC Token:", num));
-                    this.txtSiemToken = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemToken, num, 320, true);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("HEC Token:", num));
+                    this.txtSiemToken = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemToken, num, 320, true);
                     this.pnlSiemForm.Controls.Add(this.txtSiemToken);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("The HEC token issued by Splunk. Stored DPAPI-encrypted under HKLM.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("The HEC token issued by Splunk. Stored DPAPI-encrypted under HKLM.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Sourcetype:", num));
-                    this.txtSiemLogType = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Sourcetype:", num));
+                    this.txtSiemLogType = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemLogType);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Splunk sourcetype tag (default 'Lordalin' — common: 'lordalin:audit').", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Splunk sourcetype tag (default 'Lordalin' — common: 'lordalin:audit').", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Index:", num));
-                    this.txtSiemIndex = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemIndex, num, 240, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Index:", num));
+                    this.txtSiemIndex = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemIndex, num, 240, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemIndex);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Target index. Leave blank to use the HEC token's default index.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Target index. Leave blank to use the HEC token's default index.", num));
                     return;
 
                 case "Sentinel":
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Workspace ID:", num));
-                    this.txtSiemEndpoint = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 380, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Workspace ID:", num));
+                    this.txtSiemEndpoint = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 380, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemEndpoint);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("The Log Analytics workspace ID (GUID) — found on the workspace's Agents page.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("The Log Analytics workspace ID (GUID) — found on the workspace's Agents page.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Shared Key:", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Shared Key:", num));
                     // Sentinel keeps its shared key in SiemSecondaryEndpoint, not SiemToken, so
                     // SaveSiemToken does not receive it.
-                    this.txtSiemSecondary = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemSecondaryEndpoint, num, 380, true);
+                    this.txtSiemSecondary = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemSecondaryEndpoint, num, 380, true);
                     this.pnlSiemForm.Controls.Add(this.txtSiemSecondary);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Primary or secondary key (base64). DPAPI-encrypted at rest.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Primary or secondary key (base64). DPAPI-encrypted at rest.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Log Type:", num));
-                    this.txtSiemLogType = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Log Type:", num));
+                    this.txtSiemLogType = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemLogType);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Log Analytics table name — appears as <LogType>_CL in Sentinel queries.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Log Analytics table name — appears as <LogType>_CL in Sentinel queries.", num));
                     return;
 
                 case "QRadar":
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Syslog Host:", num));
-                    this.txtSiemEndpoint = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 320, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Syslog Host:", num));
+                    this.txtSiemEndpoint = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 320, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemEndpoint);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Hostname or IP of the QRadar event collector / event processor.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Hostname or IP of the QRadar event collector / event processor.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Port:", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Port:", num));
                     this.nudSiemPort = new NumericUpDown
                     {
                         Minimum = 1m,
@@ -105,9 +105,9 @@ namespace Lordalin
                         Font = new Font("Segoe UI", 9f)
                     };
                     this.pnlSiemForm.Controls.Add(this.nudSiemPort);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Default 514 (UDP); 6514 for TLS-secured TCP.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Default 514 (UDP); 6514 for TLS-secured TCP.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Protocol:", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Protocol:", num));
                     this.cmbSiemProto = new ComboBox
                     {
                         DropDownStyle = ComboBoxStyle.DropDownList,
@@ -126,7 +126,7 @@ namespace Lordalin
                     this.pnlSiemForm.Controls.Add(this.cmbSiemProto);
                     // Format sits 30 pixels under Protocol on the same 60-pixel row, as Protocol
                     // has no hint line.
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Format:", num + 30));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Format:", num + 30));
                     this.cmbSiemFormat = new ComboBox
                     {
                         DropDownStyle = ComboBoxStyle.DropDownList,
@@ -146,32 +146,32 @@ namespace Lordalin
                     return;
 
                 case "Elastic":
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Ingest URL:", num));
-                    this.txtSiemEndpoint = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Ingest URL:", num));
+                    this.txtSiemEndpoint = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemEndpoint);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Full URL — '/_bulk' triggers NDJSON bulk; otherwise treated as a /<index>/_doc URL.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Full URL — '/_bulk' triggers NDJSON bulk; otherwise treated as a /<index>/_doc URL.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("API Key:", num));
-                    this.txtSiemToken = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemToken, num, 380, true);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("API Key:", num));
+                    this.txtSiemToken = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemToken, num, 380, true);
                     this.pnlSiemForm.Controls.Add(this.txtSiemToken);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Base64-encoded API key (the same form Kibana shows after key creation).", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Base64-encoded API key (the same form Kibana shows after key creation).", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Index name:", num));
-                    this.txtSiemLogType = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Index name:", num));
+                    this.txtSiemLogType = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemLogType, num, 240, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemLogType);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Used for /_bulk requests as the index header (default 'lordalin-audit').", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Used for /_bulk requests as the index header (default 'lordalin-audit').", num));
                     return;
 
                 case "Securonix":
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("Ingest URL:", num));
-                    this.txtSiemEndpoint = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("Ingest URL:", num));
+                    this.txtSiemEndpoint = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemEndpoint, num, 460, false);
                     this.pnlSiemForm.Controls.Add(this.txtSiemEndpoint);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Securonix REST API endpoint that accepts JSON event payloads.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Securonix REST API endpoint that accepts JSON event payloads.", num));
                     num += 60;
-                    this.pnlSiemForm.Controls.Add(MainForm.ayc("API Key:", num));
-                    this.txtSiemToken = MainForm.ayd(this.gjy.gcc.fzg._settings.SiemToken, num, 380, true);
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeFieldLabel("API Key:", num));
+                    this.txtSiemToken = MainForm.MakeFieldTextBox(this.gjy.gcc.fzg._settings.SiemToken, num, 380, true);
                     this.pnlSiemForm.Controls.Add(this.txtSiemToken);
-                    this.pnlSiemForm.Controls.Add(MainForm.aye("Sent as the X-API-Key header. DPAPI-encrypted at rest.", num));
+                    this.pnlSiemForm.Controls.Add(MainForm.MakeHintLabel("Sent as the X-API-Key header. DPAPI-encrypted at rest.", num));
                     return;
 
                 // Unknown providers leave the panel empty, and all field references stay null, so
@@ -255,7 +255,7 @@ namespace Lordalin
 
         internal void OnTemplateSettingsLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            this.glv("Template Settings", false);
+            this.NavigateToSection("Template Settings", false);
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ namespace Lordalin
 
         /// <summary>
         /// Filters the settings tiles by the search box. The box text is split on '+' into
-        /// alternative groups held in the pn matcher, which MainForm.ayi tests against. An empty or
+        /// alternative groups held in the pn matcher, which MainForm.MatchesOrGroups tests against. An empty or
         /// whitespace-only query clears all search tiles and shows every top-level card again.
         /// </summary>
         internal void OnBetaSearchChanged(object sender, EventArgs e)
@@ -330,7 +330,7 @@ namespace Lordalin
                         searchText = searchText + " " + child;
                     }
                 }
-                item.Visible = MainForm.ayi(searchText, ref matcher);
+                item.Visible = MainForm.MatchesOrGroups(searchText, ref matcher);
             }
             (string, string, Panel)[] array = this.innerSections;
             for (int j = 0; j < array.Length; j++)
@@ -338,11 +338,11 @@ namespace Lordalin
                 var (key, emoji, _) = array[j];
                 // A fresh closure object per section, so each tile's click and hover handlers
                 // capture their own childName, card and colours.
-                MainForm.pr pr = new MainForm.pr();
-                pr.gst = this;
+                MainForm.ChildCard pr = new MainForm.ChildCard();
+                pr.scope = this;
                 // Only sections that have a parent get a shortcut tile; top-level sections are
                 // already shown as cards above.
-                if (this.sectionParent.ContainsKey(key) && MainForm.ayi(key, ref matcher))
+                if (this.sectionParent.ContainsKey(key) && MainForm.MatchesOrGroups(key, ref matcher))
                 {
                     string parent = this.sectionParent[key];
                     pr.childName = key;
@@ -393,7 +393,7 @@ namespace Lordalin
                         label2,
                         label3
                     });
-                    EventHandler value2 = new EventHandler(pr.gsu);
+                    EventHandler value2 = new EventHandler(pr.OnClick);
                     pr.card.Click += value2;
                     label.Click += value2;
                     label2.Click += value2;
@@ -402,17 +402,17 @@ namespace Lordalin
                     // restores the search-tile colour, not a default one.
                     pr.baseBg2 = pr.card.BackColor;
                     pr.hoverBg2 = Color.FromArgb(225, 235, 252);
-                    pr.card.MouseEnter += new EventHandler(pr.gsv);
-                    pr.card.MouseLeave += new EventHandler(pr.gsw);
+                    pr.card.MouseEnter += new EventHandler(pr.OnMouseEnter);
+                    pr.card.MouseLeave += new EventHandler(pr.OnMouseLeave);
                     // Hover is wired on every label as well as the panel, because the labels cover
                     // most of the card and the panel alone gets MouseLeave as soon as the pointer
                     // enters a label.
-                    label.MouseEnter += new EventHandler(pr.gsv);
-                    label.MouseLeave += new EventHandler(pr.gsw);
-                    label2.MouseEnter += new EventHandler(pr.gsv);
-                    label2.MouseLeave += new EventHandler(pr.gsw);
-                    label3.MouseEnter += new EventHandler(pr.gsv);
-                    label3.MouseLeave += new EventHandler(pr.gsw);
+                    label.MouseEnter += new EventHandler(pr.OnMouseEnter);
+                    label.MouseLeave += new EventHandler(pr.OnMouseLeave);
+                    label2.MouseEnter += new EventHandler(pr.OnMouseEnter);
+                    label2.MouseLeave += new EventHandler(pr.OnMouseLeave);
+                    label3.MouseEnter += new EventHandler(pr.OnMouseEnter);
+                    label3.MouseLeave += new EventHandler(pr.OnMouseLeave);
                     this.betaFlow.Controls.Add(pr.card);
                 }
             }
@@ -425,8 +425,8 @@ namespace Lordalin
         /// </summary>
         internal void BuildHubCards(Panel hubPanel, string hubName, bool suppressHeader = false)
         {
-            MainForm.ps ps = new MainForm.ps();
-            ps.gsx = this;
+            MainForm.HubLayout ps = new MainForm.HubLayout();
+            ps.scope = this;
             ps.hubPanel = hubPanel;
             if (!suppressHeader)
             {
@@ -449,13 +449,13 @@ namespace Lordalin
             flowLayoutPanel.BackColor = MainForm.ClrBackground;
             ps.hubFlow = flowLayoutPanel;
             ps.hubPanel.Controls.Add(ps.hubFlow);
-            ps.hubPanel.SizeChanged += new EventHandler(ps.gsy);
+            ps.hubPanel.SizeChanged += new EventHandler(ps.OnHubPanelResize);
             (string, string, Panel)[] array = this.innerSections;
             for (int i = 0; i < array.Length; i++)
             {
                 var (key, emoji, _) = array[i];
-                MainForm.pt pt = new MainForm.pt();
-                pt.gsz = ps;
+                MainForm.HubChildCard pt = new MainForm.HubChildCard();
+                pt.hub = ps;
                 string text;
                 // TryGetValue makes sections without a parent skip silently instead of throwing.
                 if (this.sectionParent.TryGetValue(key, out text) && !(text != hubName))
@@ -505,29 +505,29 @@ namespace Lordalin
                         label2,
                         label3
                     });
-                    EventHandler value = new EventHandler(pt.gta);
+                    EventHandler value = new EventHandler(pt.OnClick);
                     pt.card.Click += value;
                     label.Click += value;
                     label2.Click += value;
                     label3.Click += value;
                     pt.baseBg = pt.card.BackColor;
                     pt.hoverBg = Color.FromArgb(230, 240, 252);
-                    pt.card.MouseEnter += new EventHandler(pt.gtb);
-                    pt.card.MouseLeave += new EventHandler(pt.gtc);
-                    label.MouseEnter += new EventHandler(pt.gtb);
-                    label.MouseLeave += new EventHandler(pt.gtc);
-                    label2.MouseEnter += new EventHandler(pt.gtb);
-                    label2.MouseLeave += new EventHandler(pt.gtc);
-                    label3.MouseEnter += new EventHandler(pt.gtb);
-                    label3.MouseLeave += new EventHandler(pt.gtc);
-                    pt.gsz.hubFlow.Controls.Add(pt.card);
+                    pt.card.MouseEnter += new EventHandler(pt.OnMouseEnter);
+                    pt.card.MouseLeave += new EventHandler(pt.OnMouseLeave);
+                    label.MouseEnter += new EventHandler(pt.OnMouseEnter);
+                    label.MouseLeave += new EventHandler(pt.OnMouseLeave);
+                    label2.MouseEnter += new EventHandler(pt.OnMouseEnter);
+                    label2.MouseLeave += new EventHandler(pt.OnMouseLeave);
+                    label3.MouseEnter += new EventHandler(pt.OnMouseEnter);
+                    label3.MouseLeave += new EventHandler(pt.OnMouseLeave);
+                    pt.hub.hubFlow.Controls.Add(pt.card);
                 }
             }
         }
 
         /// <summary>
         /// Ticks exactly one primary-database checkbox to match the saved live type, then shows the
-        /// migrate buttons only when MainForm.ayk() returns false. A null or empty AuditLiveDbType
+        /// migrate buttons only when MainForm.AreMigrationsCompleted() returns false. A null or empty AuditLiveDbType
         /// is treated as "SQLite", so an unset value still marks one box.
         /// </summary>
         internal void RefreshPrimaryDbSelection()
@@ -559,7 +559,7 @@ namespace Lordalin
                 this._suppressDbPrimaryChanged = suppressDbPrimaryChanged;
             }
             // Evaluated after the checkboxes are settled and outside the suppressed block.
-            result = MainForm.ayk();
+            result = MainForm.AreMigrationsCompleted();
             foreach (Button button in this.migrateButtons)
             {
                 button.Visible = !result;

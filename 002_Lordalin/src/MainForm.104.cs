@@ -248,7 +248,7 @@ public partial class MainForm : Form
         internal void SetAppNav(string sectionName) {
             // Matches by the panel's Tag string. An unknown section name does nothing.
             Panel btn = pnlAppNav.Controls.OfType<Panel>().FirstOrDefault(p => (string)p.Tag == sectionName);
-            if (btn != null) AppNavClick(btn);
+            if (btn != null) SelectNavTile(btn);
         }
 
         // Autosave timer fired: run the regular Save path.

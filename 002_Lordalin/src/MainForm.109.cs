@@ -177,7 +177,7 @@ namespace Lordalin
 
             internal void Navigate()
             {
-                scope.glv(parentHub, false);
+                scope.NavigateToSection(parentHub, false);
             }
         }
 
@@ -446,12 +446,12 @@ namespace Lordalin
 
             internal void OnClick(object sender, EventArgs e)
             {
-                scope.glv(snCaptured, false);
+                scope.NavigateToSection(snCaptured, false);
             }
 
             internal void OnActivate(object sender, EventArgs e)
             {
-                scope.glv(snCaptured, false);
+                scope.NavigateToSection(snCaptured, false);
             }
         }
 
@@ -465,7 +465,7 @@ namespace Lordalin
 
             internal void OnClick(object sender, EventArgs e)
             {
-                scope.glv(sectionName, true);
+                scope.NavigateToSection(sectionName, true);
             }
 
             internal void OnMouseEnter(object sender, EventArgs e)
@@ -511,7 +511,7 @@ namespace Lordalin
 
             internal void OnClick(object sender, EventArgs e)
             {
-                scope.glv(childName, true);
+                scope.NavigateToSection(childName, true);
             }
 
             internal void OnMouseEnter(object sender, EventArgs e)
@@ -549,7 +549,7 @@ namespace Lordalin
 
             internal void OnClick(object sender, EventArgs e)
             {
-                hub.scope.glv(childName, true);
+                hub.scope.NavigateToSection(childName, true);
             }
 
             internal void OnMouseEnter(object sender, EventArgs e)

@@ -434,7 +434,7 @@ public partial class MainForm : Form
                     // Existing files with the same name in the folder are written over. The safe
                     // name is fixed per catalogue entry, so it gives a stable file name.
                     string filePath = Path.Combine(folder, safeName + ".docx");
-                    await Task.Run(() => ExportDocumentationToDocx(
+                    await Task.Run(() => ExportService.ExportDocumentationToDocx(
                         filePath, label, content, org,
                         GetOrgLogoTempPath() ?? "",
                         AuditService.GetAppKv("OrgCity", "") ?? "",

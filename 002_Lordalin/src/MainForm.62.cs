@@ -79,8 +79,8 @@ public partial class MainForm : Form
                 var body = lines.Where(l => l.StartsWith('"')).ToArray();
                 if (body.Length >= 2)
                 {
-                    var headers = SplitCsv(body[0]);
-                    var vals = SplitCsv(body[1]);
+                    var headers = SplitCsvLine(body[0]);
+                    var vals = SplitCsvLine(body[1]);
 
                     // Each column is tried under several header spellings, first match wins; -1
                     // means none was found and ColValue turns it into an empty string.
@@ -140,11 +140,11 @@ public partial class MainForm : Form
         lblDetailTitle.Text = string.IsNullOrEmpty(r.CommonName) ? "Request " + r.RequestId : r.CommonName;
     }
 
-    void Tab_VisibleChanged(object? sender, EventArgs e)
+    void CfTab_VisibleChanged(object? sender, EventArgs e)
     {
         // The full-detail panel and its separator are hidden together when the tab stops being
         // visible.
-        if (!tab.Visible && _pnlCertFullDetail != null && _pnlCertFullDetail.Visible)
+        if (sender is Control tab && !tab.Visible && _pnlCertFullDetail != null && _pnlCertFullDetail.Visible)
         {
             _pnlCertFullDetail.Visible = false;
             _pnlCertFullDetailSep.Visible = false;

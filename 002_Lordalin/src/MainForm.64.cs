@@ -93,13 +93,13 @@ using BorderSty          = System.Windows.Forms.ButtonBorderStyle;
                 if (ok && _detailCert != null)
                 {
                     // The revoked certificate is stored only on success and only when the full
-                    // certificate record is loaded; the thumbprint is passed empty.
+                    // certificate record is loaded; the search result has no start date, so it is passed empty.
                     AuditService.LogRevokedCert(
                         _detailCert.RequestId, caName, cn, requester,
-                        _detailCert.TemplateName, serial, thumbprint:"",
+                        _detailCert.TemplateName, serial, notBefore:"",
                         _detailCert.NotAfter,
-                        oorspronkelijkStatus: _detailCert.Disposition,
-                        revocatieReden: selectedReason);
+                        disposition: _detailCert.Disposition,
+                        revocationReason: selectedReason);
                 }
 
                 if (ok)

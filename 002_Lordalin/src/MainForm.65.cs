@@ -549,5 +549,33 @@ namespace Lordalin
     public partial class MainForm
     {
         private Label lblEolStatus;
+        private DataGridView grid;
+        // The EOL sender was lifted from a closure over the form; esl is that form.
+        private MainForm esl => this;
+
+        /// <summary>Position of the first '=' of a certutil "Name = Value" line, or -1.</summary>
+        private static int IndexOfFirstEquals(string line) => line.IndexOf('=');
+
+        /// <summary>True for a key that is really a quoted value ("..." or '...') wrapped onto its own line.</summary>
+        private static bool RowHasQuotedScalar(string key) =>
+            key.Length >= 2 && ((key[0] == '"' && key[key.Length - 1] == '"') || (key[0] == '\'' && key[key.Length - 1] == '\''));
+
+        /// <summary>A stored date shown as yyyy-MM-dd HH:mm; text that is not a date is shown as it is.</summary>
+        private static string FmtExp(string value) =>
+            DateTime.TryParse(value, out var d) ? d.ToString("yyyy-MM-dd HH:mm") : (value ?? "");
+
+        /// <summary>A flat button for a dialog's bottom bar; the primary one is blue, the others grey.</summary>
+        private static Button BtnBottom(string text, int x, int y, EventHandler onClick, bool primary, int width)
+        {
+            var b = new Button
+            {
+                Text = text, Location = new Point(x, y - 6), Size = new Size(width, 30), FlatStyle = FlatStyle.Flat,
+                BackColor = primary ? ClrBtnBlue : Color.FromArgb(120, 130, 150), ForeColor = Color.White,
+                Font = new Font("Segoe UI", 9f), Cursor = Cursors.Hand
+            };
+            b.FlatAppearance.BorderSize = 0;
+            b.Click += onClick;
+            return b;
+        }
     }
 }

@@ -60,7 +60,7 @@ namespace Lordalin
         {
             CertificateTemplate? template = GetSelectedTemplate();
             if (template != null)
-                ShowTemplateDetails(template);
+                ShowTemplateDetail(template);
         }
 
         // ── ACME clients ──────────────────────────────────────────────────────────────

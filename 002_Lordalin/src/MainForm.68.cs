@@ -82,7 +82,7 @@ namespace Lordalin
             // Callers must return at once when it is false.
             bool RequireLicensed()
             {
-                if (_licenseStatus == LicenseStatus.Licensed) return true;
+                if (_licenseStatus == AppSettings.LicenseStatus.Licensed) return true;
                 MessageBox.Show(this, "ACME client credentials require a full Lordalin license.", "Full license required",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return false;

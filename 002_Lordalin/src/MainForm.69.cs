@@ -423,5 +423,8 @@ public partial class MainForm : Form
 public partial class MainForm
 {
     private string _selectedGroupOnRefresh;
-    private Color clrText;
+    // Group tile colours: orange for a group with recorded changes, green for an unchanged one.
+    private static readonly Color clrOrange = Color.FromArgb(255, 232, 200);
+    private static readonly Color clrGreen  = Color.FromArgb(218, 242, 222);
+    private static readonly Color clrText   = Color.FromArgb(30, 50, 90);
 }

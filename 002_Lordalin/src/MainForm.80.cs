@@ -546,7 +546,7 @@ public partial class MainForm
     private void EndpointRefreshNoReselect(object? s, EventArgs e)
     {
         // The list is rebuilt only while the detail view is visible.
-        if (!detail.Visible) return;
+        if (!eventLogTab.Visible) return;
 
         RefreshEvtCmbServer();
     }
@@ -746,4 +746,45 @@ public partial class MainForm
     private SplitContainer evtSplit;
     private TextBox evtTxtMsg;
     private Label lblEvtDetailTitle;
+}
+
+public partial class MainForm
+{
+    private Label evtLblTo2;
+    private Panel evtHeaderPanel = new Panel { Dock = DockStyle.Top, Height = 4, BackColor = ClrGridHeader };
+    private DataGridView evtDgv = NewEventGrid();
+    private bool evtDark => _userSettings?.DarkMode == true;
+    private readonly List<(DateTime time, string server, string role, string log, string source, int id, string level,
+        string msg, string observed, List<(string key, string val)> rawData)> evtAllRows = new();
+
+    /// <summary>The event grid: one row per event, columns named as ShowEventDetail reads them.</summary>
+    private static DataGridView NewEventGrid()
+    {
+        var dgv = new DataGridView
+        {
+            Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
+            RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+            BackgroundColor = Color.White, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 8.5f)
+        };
+        foreach (var (name, header, width) in new[] { ("EvtTime", "Time", 130), ("EvtServer", "Server", 130), ("EvtRole", "Role", 100),
+                     ("EvtLog", "Log", 110), ("EvtSource", "Source", 150), ("EvtId", "Event ID", 70), ("EvtLevel", "Level", 80) })
+            dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = header, Width = width });
+        dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "EvtMsg", HeaderText = "Message", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        return dgv;
+    }
+
+    /// <summary>A plain label at (x, y) of the given width, for the filter row.</summary>
+    private static Label Lbl(string text, int x, int y, int w) =>
+        new Label { Text = text, Left = x, Top = y, Width = w, Height = 18, Font = new Font("Segoe UI", 9f) };
+
+    /// <summary>The message filter: '+' separates alternatives, '&amp;' joins terms, * and ? are wildcards.</summary>
+    internal static bool MatchesSearch(string text, string expr) =>
+        expr.Split('+', StringSplitOptions.RemoveEmptyEntries).Any(alt => MessageMatchesTerm(text, alt));
+
+    /// <summary>Fetch Logs: runs the tab's fetch closure against this form's controls.</summary>
+    private Task RunEventLogQuery() =>
+        new EventsTabScope { flh = new hg { fin = new hf { ffp = this } } }.FetchEventsAsync();
+
+    /// <summary>Export: writes the grid as it is shown (the export helper asks for the file).</summary>
+    private void ExportEventLogs() => ExportEventLogGrid(evtDgv);
 }

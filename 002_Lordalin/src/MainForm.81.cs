@@ -61,7 +61,7 @@ public partial class MainForm : Form
                     // With a chosen log, only the chosen source is used. With "All Logs", logs and
                     // sources come from the server's role.
                     if (useCustomLog) { logsToQuery = [selLog]; sources = useCustomSource ? [selSource] : []; }
-                    else { var l = RoleEventLogSources(roleLabel); logsToQuery = l.Logs; sources = l.Sources; }
+                    else { var l = RoleEventLogSources(roleLabel); logsToQuery = l.Logs; sources = l.Services; }
                     foreach (string logName in logsToQuery) {
                         try {
                             // Provider names are skipped when an event ID is given, so the ID
@@ -315,8 +315,56 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
+    /// <summary>
+    /// The fetch closure of the Event Logs tab works on the form's own controls and rows, so each
+    /// name here reads the form's field of the same name.
+    /// </summary>
     private sealed partial class EventsTabScope
     {
-        public System.Windows.Forms.Timer evtSpinTimer;
+        public hg flh;
+        private MainForm Form => flh.fin.ffp;
+        private Button evtBtnFetch => Form._evtBtnFetch;
+        private Button evtBtnExport => Form.evtBtnExport;
+        private DataGridView evtDgv => Form.evtDgv;
+        private Panel evtSpinPanel => Form.evtSpinPanel;
+        private System.Windows.Forms.Timer evtSpinTimer => Form.evtSpinTimer;
+        private ComboBox evtCmbServer => Form._evtCmbServer;
+        private ComboBox evtCmbTimeframe => Form._evtCmbTimeframe;
+        private ComboBox evtCmbLevel => Form._evtCmbLevel;
+        private ComboBox evtCmbLog => Form.evtCmbLog;
+        private ComboBox evtCmbSource => Form.evtCmbSource;
+        private TextBox evtTxtId => Form._evtTxtId;
+        private DateTimePicker evtDtpFrom => Form.evtDtpFrom;
+        private DateTimePicker evtDtpTo => Form.evtDtpTo;
+        private Label evtLblStatus => Form.evtLblStatus;
+        private bool evtDark => Form.evtDark;
+        private List<(DateTime time, string server, string role, string log, string source, int id, string level,
+            string msg, string observed, List<(string key, string val)> rawData)> evtAllRows => Form.evtAllRows;
+
+        private void evtApplyFilter() => Form.ApplyMsgFilter();
+
+        /// <summary>The named Data fields of the event's EventData / UserData, in document order.</summary>
+        private static List<(string, string)> GetEventXmlFields(EventRecord ev)
+        {
+            var fields = new List<(string, string)>();
+            try
+            {
+                var doc = System.Xml.Linq.XDocument.Parse(ev.ToXml());
+                foreach (var el in doc.Descendants().Where(e => e.Name.LocalName == "Data"))
+                {
+                    string name = (string?)el.Attribute("Name") ?? "Data";
+                    fields.Add((name, el.Value));
+                }
+            }
+            catch { }
+            return fields;
+        }
     }
-}
+
+    /// <summary>One '+' alternative: all of its '&amp;' parts must be found (wildcards allowed).</summary>
+    private static bool MessageMatchesTerm(string message, string term) =>
+        term.Split('&', StringSplitOptions.RemoveEmptyEntries).All(t => WildcardContains(message, t.Trim()));
+
+    /// <summary>The text a message filter searches: the full message and every Event XML field.</summary>
+    private static string BuildMessageCorpus(string fullMsg, List<(string Name, string Value)> xmlFields) =>
+        (fullMsg ?? "") + "\n" + string.Join("\n", (xmlFields ?? new List<(string Name, string Value)>()).Select(f => f.Name + "=" + f.Value));

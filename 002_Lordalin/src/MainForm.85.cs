@@ -377,3 +377,119 @@ namespace Lordalin
         }
     }
 }
+
+namespace Lordalin
+{
+    public partial class MainForm
+    {
+        /// <summary>Finds a control of this form by its Name or, failing that, by a string Tag.</summary>
+        private static Control GetFormTag(MainForm form, string tag)
+        {
+            Control hit = form.Controls.Find(tag, true).FirstOrDefault();
+            if (hit != null) return hit;
+            var stack = new Stack<Control>(form.Controls.Cast<Control>());
+            while (stack.Count > 0)
+            {
+                var c = stack.Pop();
+                if (c.Tag is string t && t == tag) return c;
+                foreach (Control child in c.Controls) stack.Push(child);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Adds one finding card (coloured strip, bold title, wrapped body) at y and moves y past it
+        /// with a 10 px gap.
+        /// </summary>
+        private static void AddGpoCard(Panel host, ref int y, Font fntH, Font fntSub, int cardW,
+            string title, string body, Color titleColor, Color bgColor)
+        {
+            var flags = TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl;
+            int titleH = TextRenderer.MeasureText(title, fntH, new Size(cardW - 22, 0), flags).Height;
+            int bodyH  = body.Length > 0 ? TextRenderer.MeasureText(body, fntSub, new Size(cardW - 22, 0), flags).Height : 0;
+            int height = 10 + titleH + (bodyH > 0 ? 6 + bodyH : 0) + 10;
+            var card = new Panel { Location = new Point(14, y), Size = new Size(cardW, height), BackColor = bgColor };
+            card.Controls.Add(new Panel { Location = new Point(0, 0), Size = new Size(5, height), BackColor = titleColor });
+            card.Controls.Add(new Label { Text = title, Location = new Point(13, 10), Size = new Size(cardW - 22, titleH),
+                Font = fntH, ForeColor = titleColor, AutoSize = false });
+            if (bodyH > 0)
+                card.Controls.Add(new Label { Text = body, Location = new Point(13, 10 + titleH + 6), Size = new Size(cardW - 22, bodyH),
+                    Font = fntSub, ForeColor = Color.FromArgb(40, 40, 60), AutoSize = false });
+            host.Controls.Add(card);
+            y += height + 10;
+        }
+
+        /// <summary>Short form of a distinguished name: the value of its first CN, or the name as given.</summary>
+        private static string FormatDn(string dn)
+        {
+            if (string.IsNullOrEmpty(dn)) return dn;
+            foreach (var part in dn.Split(','))
+            {
+                var p = part.Trim();
+                if (p.StartsWith("CN=", StringComparison.OrdinalIgnoreCase)) return p.Substring(3);
+            }
+            return dn;
+        }
+
+        /// <summary>
+        /// Certificate blobs of a GPO sit under SystemCertificates, which GpoService files as
+        /// "Security" (NTAuth as "AD").
+        /// </summary>
+        private static bool IsCertDistCategory(string category) => category is "Security" or "AD";
+
+        /// <summary>
+        /// The DER certificate inside a SystemCertificates "Blob" value: a list of properties
+        /// (id, reserved, length, data), where property 32 holds the encoded certificate. A value
+        /// that already is a DER SEQUENCE is returned as it is; anything else gives null.
+        /// </summary>
+        private static byte[] ExtractCertBytes(byte[] raw)
+        {
+            if (raw == null || raw.Length < 12) return null;
+            if (raw[0] == 0x30) return raw;
+            int i = 0;
+            while (i + 12 <= raw.Length)
+            {
+                int propId = BitConverter.ToInt32(raw, i);
+                int len    = BitConverter.ToInt32(raw, i + 8);
+                if (len < 0 || i + 12 + len > raw.Length) return null;
+                if (propId == 32)
+                {
+                    var der = new byte[len];
+                    Buffer.BlockCopy(raw, i + 12, der, 0, len);
+                    return der;
+                }
+                i += 12 + len;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Compares the PKI settings of every scanned GPO: a KeyPath\Setting set by several GPOs
+        /// with different values is a conflict, the same value set more than once is not required.
+        /// </summary>
+        private static Task<(HashSet<string> conflictKeys, HashSet<string> notReqdKeys)> RefreshGpoDuplicatesAsync(GpoService.GpoScanResult scan) =>
+            Task.Run(() =>
+            {
+                var conflict = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var notReqd  = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var seen = new Dictionary<string, List<(string Gpo, string Value)>>(StringComparer.OrdinalIgnoreCase);
+                foreach (var gpo in scan?.Gpos ?? new List<GpoService.GpoInfo>())
+                {
+                    List<GpoService.GpoPkiSetting> settings;
+                    try { settings = GpoService.GetPkiSettings(gpo); } catch { continue; }
+                    foreach (var s in settings.Where(s => s.Category != "Error"))
+                    {
+                        string key = s.KeyPath + "\\" + s.Setting;
+                        if (!seen.TryGetValue(key, out var list)) seen[key] = list = new List<(string, string)>();
+                        list.Add((gpo.Name, s.Value));
+                    }
+                }
+                foreach (var kv in seen.Where(kv => kv.Value.Select(v => v.Gpo).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1))
+                {
+                    if (kv.Value.Select(v => v.Value).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1) conflict.Add(kv.Key);
+                    else notReqd.Add(kv.Key);
+                }
+                return (conflict, notReqd);
+            });
+    }
+}

@@ -228,13 +228,19 @@ public partial class MainForm
             if (IsLocal) return Environment.ExpandEnvironmentVariables(p);
             // On a remote server the local environment doesn't apply, so only these variables are
             // replaced, using fixed default locations; any other %VAR% is left as it is.
-            return p.Replace("%SystemRoot%",   @"C:\Windows", StringComparison.OrdinalIgnoreCase)
-                    .Replace("%windir%",       @"C:\Windows", StringComparison.OrdinalIgnoreCase)
-                    .Replace("%SystemDrive%",  "C:", StringComparison.OrdinalIgnoreCase)
-                    .Replace("%IIS_BIN%",      @"C:\Windows\System32\inetsrv", StringComparison.OrdinalIgnoreCase)
-                    .Replace("%IIS_WWW_ROOT%", @"C:\inetpub\wwwroot", StringComparison.OrdinalIgnoreCase)
-                    .Replace("%HOMEDRIVE%",    "C:", StringComparison.OrdinalIgnoreCase);
+            return ReplaceCi(ReplaceCi(ReplaceCi(ReplaceCi(ReplaceCi(ReplaceCi(p,
+                    "%SystemRoot%",   @"C:\Windows"),
+                    "%windir%",       @"C:\Windows"),
+                    "%SystemDrive%",  "C:"),
+                    "%IIS_BIN%",      @"C:\Windows\System32\inetsrv"),
+                    "%IIS_WWW_ROOT%", @"C:\inetpub\wwwroot"),
+                    "%HOMEDRIVE%",    "C:");
         }
+
+        // string.Replace with a StringComparison is .NET Core only; this is its case-insensitive form.
+        private static string ReplaceCi(string s, string find, string with) =>
+            System.Text.RegularExpressions.Regex.Replace(s, System.Text.RegularExpressions.Regex.Escape(find),
+                with.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         public void AddFile(string desc, string local)
         {

@@ -422,7 +422,7 @@ public partial class MainForm : Form
         {
             // The ACME settings dialog is only opened with a full license; trial and expired
             // states stop here.
-            if (fzg._licenseStatus != LicenseStatus.Licensed)
+            if (fzg._licenseStatus != AppSettings.LicenseStatus.Licensed)
             {
                 MessageBox.Show(fzg,
                     "The ACME connector is available only with a full Lordalin license.\n\nIt is not enabled in trial or expired mode.",
@@ -437,7 +437,7 @@ public partial class MainForm : Form
 
         internal void OnAcmeRemoveClick(object? sender, EventArgs e)
         {
-            if (fzg._licenseStatus != LicenseStatus.Licensed)
+            if (fzg._licenseStatus != AppSettings.LicenseStatus.Licensed)
             {
                 MessageBox.Show(fzg, "The ACME connector is available only with a full Lordalin license.",
                     "Full license required", MessageBoxButtons.OK, MessageBoxIcon.Information);

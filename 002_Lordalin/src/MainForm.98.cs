@@ -560,5 +560,25 @@ public partial class MainForm
         public Label lblSubject;
         public Label lblTestEmailStatus;
         public TextBox txtSubject;
+        public SmtpLabelScope gdy;
+    }
+
+    /// <summary>The captions of the SMTP settings rows and the preferences scope they sit in.</summary>
+    private sealed partial class SmtpLabelScope
+    {
+        public Label lblMode;
+        public Label lblServer;
+        public Label lblPort;
+        public Label lblUser;
+        public Label lblFrom;
+        public Label lblPkiTeam;
+        public Label lblCcCert;
+        public PreferencesScope outerScope;
+    }
+
+    /// <summary>The preferences section of the Settings tab; formScope is the tab's own closure.</summary>
+    private sealed partial class PreferencesScope
+    {
+        public lz formScope;
     }
 }
