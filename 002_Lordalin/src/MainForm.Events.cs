@@ -526,4 +526,76 @@ public partial class MainForm
             form.HideTemplateDetail();
         }
     }
+
+    // Fields of the create/update form that BuildSchedTaskCreateForm builds.
+    private sealed partial class ScriptTaskFormState
+    {
+        public MainForm fdn = null!;
+        public Panel pnlOuter = null!;
+        public Label lblFrmStatus = null!;
+        public Button btnCreate = null!;
+        public TextBox txtScriptPath = null!;
+        public bool isModify;
+        public string scriptFile = "";
+        public string taskKey = "";
+        public bool isEventTriggered;
+        public bool isPendingEvt;
+        public ComboBox? cmbFreq;
+        public ComboBox? cmbDay;
+        public TextBox? txtDayOfMonth;
+        public TextBox? txtTime;
+        public CheckBox? chkRepeat;
+        public TextBox? txtRepeatHours;
+        public Dictionary<string, Control> taskSpecificControls = new();
+        public Func<string, Dictionary<string, string>, Task<bool>> onCreate = null!;
+    }
+
+    private sealed partial class TemplatesPageState
+    {
+        // Reloads the templates through the tab's loader (set by the Templates tab builder).
+        internal void LoadTemplates() => form._loadTemplates();
+    }
+
+    // ── Copy one cell value of the right-clicked template row ──
+    private sealed class TemplateCellCopyState
+    {
+        public TemplatesPageState page = null!;
+        public string cellVal = "";
+        internal void OnCopyClick(object? sender, EventArgs e) => page.form.TryCopyToClipboard(cellVal);
+    }
+
+    // ── Copy a named template value (display name, short name, OID) ──
+    private sealed class TemplateValueCopyState
+    {
+        public TemplatesPageState page = null!;
+        public string val = "";
+        internal void OnCopyClick(object? sender, EventArgs e) => page.form.TryCopyToClipboard(val);
+    }
+
+    // ── Delete one template object from AD by its DN ──
+    private sealed class TemplateDeleteState
+    {
+        public string dn = "";
+
+        internal void DeleteTemplate()
+        {
+            // The DN starts with the template's CN; only the AD object is removed (no CA is
+            // unpublished here).
+            string first = dn.Split(',')[0];
+            string cn = first.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? first.Substring(3) : first;
+            LdapService.DeleteCertificateTemplate(cn, Array.Empty<string>());
+        }
+    }
+
+    // ── PDF export of the template shown in the detail view ──
+    private sealed class TemplateExportState
+    {
+        public CertificateTemplate t = null!;
+        public List<(string, bool, bool, bool, bool, bool)> acl = new();
+        public SaveFileDialog dlg = null!;
+
+        internal void ExportPdf() =>
+            ExportService.ExportToPdf(dlg.FileName,
+                new List<(CertificateTemplate, List<(string, bool, bool, bool, bool, bool)>)> { (t, acl) });
+    }
 }

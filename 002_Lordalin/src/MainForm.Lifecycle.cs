@@ -2,6 +2,55 @@ namespace Lordalin;
 
 public partial class MainForm :Form
     {
+    // Document-template page of the settings (closure nx holds scDocTemplate and docTemplateStaged).
+    private sealed partial class nx
+    {
+        // Mock cover page beside the template picker: logo, customer name, sample sections.
+        public PictureBox picMockLogo   = new PictureBox { Size = new Size(140, 60), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
+        public Label      lblMockCustomer = new Label { AutoSize = true, Text = "Customer Organisation", Font = new Font("Segoe UI", 12f, FontStyle.Bold) };
+        public Panel      pnlMockBody   = new Panel { AutoScroll = true };
+        public Panel      pnlDtMock     = new Panel { BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+        public Label      lblDtFile     = new Label { AutoSize = true };
+        // Running y offset of the next row added to pnlMockBody.
+        public int        my;
+
+        /// <summary>
+        /// Logo (first image in word/media) and customer name (Company, else Title, of the document
+        /// properties) of a .docx template; nulls where the package has none or cannot be read.
+        /// </summary>
+        internal static (Image? logo, string? name) LoadPreview(string path)
+        {
+            Image? logo = null; string? name = null;
+            try
+            {
+                using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+                var media = zip.Entries.FirstOrDefault(en => en.FullName.StartsWith("word/media/", StringComparison.OrdinalIgnoreCase)
+                    && (en.Name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || en.Name.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
+                        || en.Name.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) || en.Name.EndsWith(".gif", StringComparison.OrdinalIgnoreCase)
+                        || en.Name.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase)));
+                if (media != null)
+                {
+                    using var ms = new MemoryStream();
+                    using (var es = media.Open()) es.CopyTo(ms);
+                    ms.Position = 0;
+                    using var img = Image.FromStream(ms);
+                    logo = new Bitmap(img);
+                }
+                string? Prop(string entry, string local)
+                {
+                    var e = zip.GetEntry(entry);
+                    if (e == null) return null;
+                    using var st = e.Open();
+                    var doc = System.Xml.Linq.XDocument.Load(st);
+                    return doc.Descendants().FirstOrDefault(x => x.Name.LocalName == local)?.Value;
+                }
+                name = Prop("docProps/app.xml", "Company");
+                if (string.IsNullOrWhiteSpace(name)) name = Prop("docProps/core.xml", "title");
+            }
+            catch (Exception ex) { Services.AppLogger.Warn("Document template preview: " + ex.Message); }
+            return (logo, name);
+        }
+
         /// <summary>
         /// Draws a centred placeholder only while no logo image is set; once a template supplies a
         /// logo the image is shown and nothing is drawn here.
@@ -97,7 +146,7 @@ public partial class MainForm :Form
             // Start browsing beside the current template only if it still exists.
             if ( !string.IsNullOrEmpty( docTemplateStaged ) && File.Exists( docTemplateStaged ) )
                 ofd.InitialDirectory = Path.GetDirectoryName( docTemplateStaged );
-            if ( ofd.ShowDialog(this) == DialogResult.OK )
+            if ( ofd.ShowDialog(gjy.gcc.fzg) == DialogResult.OK )
             {
                 docTemplateStaged = ofd.FileName;
                 RefreshDtPreview();
@@ -110,4 +159,5 @@ public partial class MainForm :Form
             docTemplateStaged = "";
             RefreshDtPreview();
         }
+    }
     }

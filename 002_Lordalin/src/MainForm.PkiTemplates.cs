@@ -152,7 +152,7 @@ namespace Lordalin
                     {
                         string key   = (string)add.Attribute("key")   ?? "";
                         string value = (string)add.Attribute("value") ?? "";
-                        asNode.Nodes.Add(axp(key, value, null, "String"));
+                        asNode.Nodes.Add(MakeLeaf(key, value, null, "String"));
                     }
                     // A section is added only when it has entries, so empty sections stay hidden.
                     if (asNode.Nodes.Count > 0) { asNode.Expand(); rootNode.Nodes.Add(asNode); }
@@ -168,7 +168,7 @@ namespace Lordalin
                         // The connection string is taken from connectionString, or from value when
                         // that attribute is absent.
                         string cs   = (string)add.Attribute("connectionString") ?? (string)add.Attribute("value") ?? "";
-                        csNode.Nodes.Add(axp(name, cs, null, "String"));
+                        csNode.Nodes.Add(MakeLeaf(name, cs, null, "String"));
                     }
                     if (csNode.Nodes.Count > 0) rootNode.Nodes.Add(csNode);
                 }
@@ -189,7 +189,7 @@ namespace Lordalin
                                 string address  = (string)ep.Attribute("address")   ?? "";
                                 string binding  = (string)ep.Attribute("binding")   ?? "";
                                 string contract = (string)ep.Attribute("contract")  ?? "";
-                                svcNode.Nodes.Add(axp($"endpoint [{binding}]", string.IsNullOrEmpty(address) ? contract : $"{address} → {contract}", null, "String"));
+                                svcNode.Nodes.Add(MakeLeaf($"endpoint [{binding}]", string.IsNullOrEmpty(address) ? contract : $"{address} → {contract}", null, "String"));
                             }
                             svcNode.Expand();
                             smNode.Nodes.Add(svcNode);
@@ -211,7 +211,7 @@ namespace Lordalin
                                 // repeated as a child.
                                 foreach (var attr in b.Attributes())
                                     if (attr.Name.LocalName != "name")
-                                        gNode.Nodes.Add(axp(attr.Name.LocalName, attr.Value, null, "String"));
+                                        gNode.Nodes.Add(MakeLeaf(attr.Name.LocalName, attr.Value, null, "String"));
                                 bNode.Nodes.Add(gNode);
                             }
                         }
@@ -228,7 +228,7 @@ namespace Lordalin
                     if (access != null)
                     {
                         string ssl = (string)access.Attribute("sslFlags") ?? "";
-                        if (!string.IsNullOrEmpty(ssl)) wsNode.Nodes.Add(axp("security/access sslFlags", ssl, null, "String"));
+                        if (!string.IsNullOrEmpty(ssl)) wsNode.Nodes.Add(MakeLeaf("security/access sslFlags", ssl, null, "String"));
                     }
                     var auth = webSrv.Element("security")?.Element("authentication");
                     if (auth != null)
@@ -236,14 +236,14 @@ namespace Lordalin
                         foreach (var el in auth.Elements())
                         {
                             string en = (string)el.Attribute("enabled") ?? "";
-                            if (!string.IsNullOrEmpty(en)) wsNode.Nodes.Add(axp("auth/" + el.Name.LocalName, en, null, "String"));
+                            if (!string.IsNullOrEmpty(en)) wsNode.Nodes.Add(MakeLeaf("auth/" + el.Name.LocalName, en, null, "String"));
                         }
                     }
                     var handlers = webSrv.Element("handlers");
                     if (handlers != null)
                     {
                         int count = handlers.Elements("add").Count();
-                        if (count > 0) wsNode.Nodes.Add(axp("handlers", $"{count} registered", null, "String"));
+                        if (count > 0) wsNode.Nodes.Add(MakeLeaf("handlers", $"{count} registered", null, "String"));
                     }
                     if (wsNode.Nodes.Count > 0) { wsNode.Expand(); rootNode.Nodes.Add(wsNode); }
                 }

@@ -27,6 +27,7 @@ public partial class MainForm
             PlaceholderText = "Search display name or short name…"
         };
         var btnRefresh = MakeButton("  ↺  Refresh", 322, ClrRefreshGreen, 110);
+        _tmplPage = new TemplatesPageState { form = this, txtFilter = txtFilter, btnRefresh = btnRefresh };
         _trialRefreshButtons.Add(btnRefresh);
         UpdateTrialRefreshButtons();
 
@@ -132,7 +133,7 @@ public partial class MainForm
                 && (_rtfTemplateDetail.Tag is CertificateTemplate || GetSelectedTemplate() != null);
             // Deletion is offered only under the Evaluation licence status; in every other status
             // the menu is hidden and the opening is cancelled, so an empty strip never appears.
-            mnuTmplDelete.Visible = _licenseStatus == AppSettings.LicenseStatus.Evaluation && canDelete;
+            mnuTmplDelete.Visible = _licenseStatus == AppSettings.LicenseStatus.Trial && canDelete;
             if (!mnuTmplDelete.Visible) e.Cancel = true;
         };
         _gridTemplates.MouseDown += (_, e) =>
@@ -191,15 +192,15 @@ public partial class MainForm
         _chkTmplPublished.CheckedChanged  += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
         _chkTmplCustomOnly.CheckedChanged += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
         _chkTmplDefaultOnly.CheckedChanged += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
-        _btnTmplExportPdf.Click       += (_, _) => ExportGridPdf(_gridTemplates, "Templates");
-        _btnTmplExportExcel.Click     += (_, _) => ExportGridExcel(_gridTemplates, "Templates");
+        _btnTmplExportPdf.Click       += _tmplPage.OnExportPdfClick;
+        _btnTmplExportExcel.Click     += _tmplPage.OnExportExcelClick;
 
         // Sort header click
         _gridTemplates.ColumnHeaderMouseClick += (_, e) =>
         {
             // Column 0 is the "Sel" checkbox column, so its header toggles all checks instead of
             // sorting; the column is also marked NotSortable.
-            if (e.ColumnIndex == 0) { ToggleHeaderCheck(_gridTemplates); return; }
+            if (e.ColumnIndex == 0) { _tmplPage.OnGridColumnHeaderMouseClick(_gridTemplates, e); return; }
             // The sort column and direction are passed in and written back through setters, so the
             // next click on the same header can reverse the order.
             SortGrid(_gridTemplates, e.ColumnIndex, _tmplSortCol, _tmplSortAsc, v => _tmplSortCol = v, v => _tmplSortAsc = v);
@@ -213,7 +214,7 @@ public partial class MainForm
         _gridTemplates.CellMouseLeave += (_, e) => { if (e.RowIndex >= 0) HoverRow(_gridTemplates, e.RowIndex, false); };
 
         // Click row → detail view
-        _gridTemplates.CellClick += (_, e) => { if (e.RowIndex >= 0) ShowTemplateDetail(_gridTemplates, e.RowIndex); };
+        _gridTemplates.CellClick += (_, e) => { if (e.RowIndex >= 0 && _rowToTemplate.TryGetValue(e.RowIndex, out var clicked)) ShowTemplateDetail(clicked); };
 
         // ---- Detail view panel ----
         _pnlTemplateDetail = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
@@ -247,7 +248,7 @@ public partial class MainForm
         _readOnlyGuards.Add(_btnPublishTemplate);
         // Publish, Unpublish and Accept Risk are disabled under Evaluation or Expired licences,
         // and are also listed in _readOnlyGuards for read-only handling elsewhere.
-        if (_licenseStatus is AppSettings.LicenseStatus.Evaluation
+        if (_licenseStatus is AppSettings.LicenseStatus.Trial
                            or AppSettings.LicenseStatus.Expired)
             _btnPublishTemplate.Enabled = false;
 
@@ -265,7 +266,7 @@ public partial class MainForm
         _btnUnpublishTemplate.FlatAppearance.BorderSize = 0;
         _btnUnpublishTemplate.Click += UnpublishTemplate_Click;
         _readOnlyGuards.Add(_btnUnpublishTemplate);
-        if (_licenseStatus is AppSettings.LicenseStatus.Evaluation
+        if (_licenseStatus is AppSettings.LicenseStatus.Trial
                            or AppSettings.LicenseStatus.Expired)
             _btnUnpublishTemplate.Enabled = false;
 
@@ -312,7 +313,7 @@ public partial class MainForm
         _btnAcceptRisk.FlatAppearance.BorderSize = 0;
         _btnAcceptRisk.Click += AcceptRisk_Click;
         _readOnlyGuards.Add(_btnAcceptRisk);
-        if (_licenseStatus is AppSettings.LicenseStatus.Evaluation
+        if (_licenseStatus is AppSettings.LicenseStatus.Trial
                            or AppSettings.LicenseStatus.Expired)
             _btnAcceptRisk.Enabled = false;
         _pnlRiskFooter.Controls.Add(_btnAcceptRisk);
@@ -364,5 +365,95 @@ public partial class MainForm
         // Index 0 is the "All CAs" entry added above, so the box always starts unfiltered, even
         // when _caList is empty.
         _cmbCAs.SelectedIndex = 0;
+    }
+
+    // ================================================================
+    // Templates tab helpers
+    // ================================================================
+    // Handlers of the Templates tab page (filter, delete, export, header); set by BuildTabTemplates.
+    private TemplatesPageState _tmplPage = null!;
+    private int  _tmplSortCol = -1;
+    private bool _tmplSortAsc = true;
+
+    /// <summary>The template of the grid's current row, or null.</summary>
+    private CertificateTemplate? GetSelectedTemplate()
+    {
+        var row = _gridTemplates?.CurrentRow;
+        return row != null && row.Index >= 0 && _rowToTemplate.TryGetValue(row.Index, out var t) ? t : null;
+    }
+
+    // The filter text box is the page's own, so the text argument and the box always agree.
+    private void ApplyTmplFilter(string query) => _tmplPage.ApplyTemplateFilter();
+
+    private void SaveTemplateFilters()
+    {
+        _userSettings.TmplPublishedOnly = _chkTmplPublished.Checked;
+        _userSettings.TmplCustomOnly    = _chkTmplCustomOnly.Checked;
+        _userSettings.TmplDefaultOnly   = _chkTmplDefaultOnly.Checked;
+        _userSettings.Save();
+    }
+
+    private void DeleteTemplateFromRightClick()
+    {
+        // The pinned template wins over the grid row, as in the menu's Opening check.
+        int row = _gridTemplates.CurrentCell?.RowIndex ?? -1;
+        if (_rtfTemplateDetail.Tag is CertificateTemplate pinned && _tmplToGridRow.TryGetValue(pinned, out int pinnedRow))
+            row = pinnedRow;
+        _tmplPage.tmplRightClickRow = row;
+        _tmplPage.OnDeleteTemplateClick(_gridTemplates, EventArgs.Empty);
+    }
+
+    private void LayoutTemplateToolbarButtons(Button btnPdf, Button btnExcel)
+    {
+        int width = _pnlTmplToolbar.ClientSize.Width;
+        btnPdf.Location   = new Point(width - 128, 6);
+        btnExcel.Location = new Point(width - 266, 6);
+    }
+
+    /// <summary>Reads the templates from AD and rebuilds the grid with the current filters.</summary>
+    private async void LoadTemplatesTab(Panel panel)
+    {
+        _lblTmplStatus.Text = "Loading templates…";
+        panel.UseWaitCursor = true;
+        try
+        {
+            _allTemplates = await Task.Run(() => LdapService.GetTemplateList());
+            _tmplPage.ApplyTemplateFilter();
+        }
+        catch (Exception ex)
+        {
+            _lblTmplStatus.Text = "Could not load templates: " + ex.Message;
+        }
+        finally { panel.UseWaitCursor = false; }
+    }
+
+    /// <summary>No template is pinned in the detail view: its actions go and the title clears.</summary>
+    private void SetTemplateUnpinnedState()
+    {
+        _currentTemplate = null;
+        _btnPublishTemplate.Visible   = false;
+        _btnUnpublishTemplate.Visible = false;
+        _pnlRiskFooter.Visible        = false;
+        _lblTemplateDetailTitle.Text  = "";
+    }
+
+    /// <summary>
+    /// Sorts the grid by a column; a click on the sorted column reverses the order. The new
+    /// column and direction are handed back through the setters.
+    /// </summary>
+    private static void SortGrid(DataGridView grid, int col, int curCol, bool curAsc, Action<int> setCol, Action<bool> setAsc)
+    {
+        if (col < 0 || col >= grid.Columns.Count) return;
+        bool asc = col == curCol ? !curAsc : true;
+        grid.Sort(grid.Columns[col], asc ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending);
+        setCol(col);
+        setAsc(asc);
+    }
+
+    private static void HoverRow(DataGridView grid, int row, bool enter)
+    {
+        if (row < 0 || row >= grid.Rows.Count) return;
+        var style = grid.Rows[row].DefaultCellStyle;
+        style.BackColor = enter ? Color.FromArgb(232, 240, 252) : Color.Empty;
     }
 }

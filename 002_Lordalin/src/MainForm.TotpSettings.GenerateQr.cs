@@ -7,13 +7,13 @@ namespace Lordalin;
 
 public partial class MainForm
 {
-    private sealed partial class nj
+    private sealed partial class SecuritySettingsContext
     {
         /// <summary>
         /// The form is reached through a chain of parent references and is never stored on this
         /// object.
         /// </summary>
-        private MainForm HostForm => ggj.gfo.gjy.gcc.fzg;
+        private MainForm HostForm => owner.pageContext.gjy.gcc.fzg;
 
         /// <summary>
         /// The list is rebuilt from the store in store order. RemoveTOTPUser maps the selected
@@ -156,7 +156,7 @@ public partial class MainForm
         internal void ScSecurity_VisibleChanged(object? sender, EventArgs e)
         {
             // Clear pending TOTP registration when navigating away from Security panel
-            if (!ggj.gfo.scSecurity!.Visible && pendingTotpUser != null)
+            if (!owner.pageContext.scSecurity!.Visible && pendingTotpUser != null)
             {
                 pendingTotpUser   = null;
                 pendingTotpSecret = null;
