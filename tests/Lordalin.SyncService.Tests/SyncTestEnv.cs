@@ -18,7 +18,7 @@ namespace Lordalin.SyncService.Tests;
 /// </summary>
 internal sealed class SyncTestEnv : IDisposable
 {
-    public const string CaHost = "ca1.lordalin.test", CaName = "LORDALIN-CA1";
+    public const string CaHost = "ca1.lordalin.test", CaName = "LORDALIN-CA1", TestDb = "lordalin_sync_test";
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "lordalin-sync-" + Guid.NewGuid().ToString("N"));
     public readonly string Engine;
     public readonly LogCapture Log = new();
@@ -52,19 +52,29 @@ internal sealed class SyncTestEnv : IDisposable
             string V(params string[] names) => names.Where(b.ContainsKey).Select(n => b[n]?.ToString() ?? "").FirstOrDefault() ?? "";
             k.SetValue("AuditLiveDbServer", V("Host", "Server"));
             k.SetValue("AuditLiveDbPort", int.TryParse(V("Port"), out var port) ? port : 0, RegistryValueKind.DWord);
-            k.SetValue("AuditLiveDbName", V("Database"));
+            // A database of their own, so the console's tests (whose migrations drop and rebuild
+            // CaCertSync) cannot race these on the shared server.
+            _extConnStr = cs;
+            using (var c = Open())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = engine == "MySQL" ? "CREATE DATABASE IF NOT EXISTS " + TestDb : $"SELECT 1 FROM pg_database WHERE datname = '{TestDb}'";
+                if (cmd.ExecuteScalar() is null && engine != "MySQL") { cmd.CommandText = "CREATE DATABASE " + TestDb; cmd.ExecuteNonQuery(); }
+            }
+            b["Database"] = TestDb;
+            k.SetValue("AuditLiveDbName", TestDb);
             k.SetValue("AuditLiveDbUser", V("Username", "User ID"));
             k.SetValue(engine == "MySQL" ? "AuditLiveMySqlTls" : "AuditLivePostgresTls", 0, RegistryValueKind.DWord);
             // As the console's AppSettings.SaveLiveDbPassword stores it.
             var enc = ProtectedData.Protect(Encoding.UTF8.GetBytes(V("Password")), Encoding.UTF8.GetBytes("Lordalin-LiveDbPwd-v1"), DataProtectionScope.LocalMachine);
             k.SetValue("AuditLiveDbPasswordEnc", Convert.ToBase64String(enc));
-            _extConnStr = cs;
+            _extConnStr = b.ConnectionString;
         }
         k.Flush();
         if (withTables)
         {
             foreach (var sql in ConsoleDdl.For(engine)) Exec(sql, ignoreErrors: sql.StartsWith("ALTER"));
-            // Rows of a previous run on the shared server databases.
+            // Rows of a previous run on the server databases.
             Exec("DELETE FROM CaCertSync WHERE SourceCa = @ca", "@ca", CaHost);
             Exec("DELETE FROM CaSyncState WHERE SourceCa = @ca", "@ca", CaHost);
             Exec("DELETE FROM PkiServers WHERE Name = @ca", "@ca", CaHost);
