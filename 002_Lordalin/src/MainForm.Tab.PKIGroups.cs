@@ -91,4 +91,97 @@ public partial class MainForm
         detail.Controls.Add(panelHdr);       // Top — added last so it docks first
     }
 
+
+    /// <summary>
+    /// Reads each configured PKI group from AD, saves it as the new membership snapshot (changes
+    /// since the last one are logged), and lists the groups as tiles: green without logged
+    /// changes, orange with. A tile shows the group's members and change history on the right.
+    /// </summary>
+    private async Task PopulateGroupsPanel(Panel detail, Panel pnlList, Panel pnlRight)
+    {
+        var clrGreen  = Color.FromArgb(210, 245, 210);
+        var clrOrange = Color.FromArgb(255, 235, 190);
+        var clrText   = Color.FromArgb(30, 60, 120);
+        string detectedBy = Environment.UserName;
+
+        pnlList.Controls.Clear();
+        pnlList.Controls.Add(new Label { Text = Lang.T("Reading groups…"), Dock = DockStyle.Top, Height = 30, Padding = new Padding(8, 6, 0, 0) });
+
+        var groups = await Task.Run(() =>
+        {
+            var list = new List<(string Name, string Dn, List<(string DisplayName, string SamAccountName, string ObjectType, string Dn)> Members)>();
+            foreach (var kv in Models.AppSettings.LoadPkiGroups().OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
+            {
+                var members = string.IsNullOrEmpty(kv.Value) ? new() : LdapService.GetGroupMembers(kv.Value);
+                AuditService.SaveGroupSnapshot(kv.Key, kv.Value,
+                    members.Select(m => (m.SamAccountName, m.DisplayName, m.ObjectType, m.Dn)), detectedBy);
+                list.Add((kv.Key, kv.Value, members));
+            }
+            return list;
+        });
+        var status = await Task.Run(AuditService.GetGroupChangeStatus);
+
+        pnlList.SuspendLayout();
+        pnlList.Controls.Clear();
+        if (groups.Count == 0)
+            pnlList.Controls.Add(new Label { Text = Lang.T("No PKI groups configured."), Dock = DockStyle.Top, Height = 30, Padding = new Padding(8, 6, 0, 0) });
+        Panel? activeTile = null;
+        // Docked Top tiles stack in reverse order of adding.
+        foreach (var g in Enumerable.Reverse(groups))
+        {
+            bool changed = status.TryGetValue(g.Name, out var st) && st.HasChanges;
+            var tile = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = changed ? clrOrange : clrGreen, Cursor = Cursors.Hand, Padding = new Padding(10, 4, 4, 4) };
+            var lbl = new Label
+            {
+                Text = g.Name + "\n" + string.Format(Lang.T("{0} member(s)"), g.Members.Count) + (changed ? "  ·  " + Lang.T("changes logged") : ""),
+                Dock = DockStyle.Fill, ForeColor = clrText, Font = new Font("Segoe UI", 8.5f), Cursor = Cursors.Hand
+            };
+            tile.Controls.Add(lbl);
+            void Select()
+            {
+                if (activeTile != null) activeTile.BorderStyle = BorderStyle.None;
+                activeTile = tile;
+                tile.BorderStyle = BorderStyle.FixedSingle;
+                ShowGroupDetail(pnlRight, g.Name, g.Dn, g.Members);
+            }
+            tile.Click += (_, _) => Select();
+            lbl.Click  += (_, _) => Select();
+            pnlList.Controls.Add(tile);
+        }
+        pnlList.ResumeLayout();
+    }
+
+    private static void ShowGroupDetail(Panel pnlRight, string name, string dn,
+        List<(string DisplayName, string SamAccountName, string ObjectType, string Dn)> members)
+    {
+        pnlRight.SuspendLayout();
+        pnlRight.Controls.Clear();
+        var history = AuditService.LoadGroupChanges(name);
+        var lvChanges = new ListView { Dock = DockStyle.Top, Height = 220, View = View.Details, FullRowSelect = true, GridLines = true, Font = new Font("Segoe UI", 8.5f) };
+        lvChanges.Columns.Add("Detected", 140); lvChanges.Columns.Add("Change", 80); lvChanges.Columns.Add("Member", 200);
+        lvChanges.Columns.Add("Type", 70); lvChanges.Columns.Add("Detected by", 120);
+        foreach (var c in history)
+        {
+            var it = new ListViewItem(c.DetectedAt);
+            it.SubItems.Add(c.ChangeType); it.SubItems.Add(string.IsNullOrEmpty(c.MemberDisplay) ? c.MemberSam : c.MemberDisplay);
+            it.SubItems.Add(c.MemberType); it.SubItems.Add(c.DetectedBy);
+            lvChanges.Items.Add(it);
+        }
+        var lvMembers = new ListView { Dock = DockStyle.Top, Height = 260, View = View.Details, FullRowSelect = true, GridLines = true, Font = new Font("Segoe UI", 8.5f) };
+        lvMembers.Columns.Add("Display Name", 200); lvMembers.Columns.Add("Account", 150); lvMembers.Columns.Add("Type", 70); lvMembers.Columns.Add("Distinguished Name", 360);
+        foreach (var m in members)
+        {
+            var it = new ListViewItem(m.DisplayName);
+            it.SubItems.Add(m.SamAccountName); it.SubItems.Add(m.ObjectType); it.SubItems.Add(m.Dn);
+            lvMembers.Items.Add(it);
+        }
+        Label Head(string t) => new Label { Text = t, Dock = DockStyle.Top, Height = 28, Font = new Font("Segoe UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120), TextAlign = ContentAlignment.BottomLeft };
+        // Docked Top: added bottom-up.
+        pnlRight.Controls.Add(lvChanges);
+        pnlRight.Controls.Add(Head(string.Format(Lang.T("Change history ({0})"), history.Count)));
+        pnlRight.Controls.Add(lvMembers);
+        pnlRight.Controls.Add(Head(string.Format(Lang.T("Members ({0})"), members.Count)));
+        pnlRight.Controls.Add(new Label { Text = name + "   " + dn, Dock = DockStyle.Top, Height = 24, ForeColor = Color.FromArgb(90, 100, 120) });
+        pnlRight.ResumeLayout();
+    }
 }
