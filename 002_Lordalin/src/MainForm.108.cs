@@ -136,13 +136,13 @@ public partial class MainForm : Form
             return;
         }
 
-        long latestId   = rows[0].id;
+        long latestId   = rows[0].Item1;
         // When no baseline has been picked (id 0 or less), the second-newest run serves as the
         // baseline. With a single run this gives -1, which matches no id and leads to the "only
         // one run" message below.
         long baselineId = _deltaBaselineRunId > 0
             ? _deltaBaselineRunId
-            : (rows.Count > 1 ? rows[1].id : -1);
+            : (rows.Count > 1 ? rows[1].Item1 : -1);
 
         foreach (var (idVal, timeStr, critVal, warnVal, dur) in rows)
         {
@@ -200,8 +200,8 @@ public partial class MainForm : Form
         {
             // If the stored baseline id no longer matches any loaded row, FirstOrDefault returns a
             // default tuple whose timestamp is null, so "(unknown)" is shown.
-            var baseRow = rows.FirstOrDefault(r => r.id == baselineId);
-            lblBaselineInfo.Text = $"Current delta baseline:  {baseRow.timestamp ?? "(unknown)"}";
+            var baseRow = rows.FirstOrDefault(r => r.Item1 == baselineId);
+            lblBaselineInfo.Text = $"Current delta baseline:  {baseRow.Item2 ?? "(unknown)"}";
         }
         else
         {
@@ -231,12 +231,12 @@ public partial class MainForm : Form
             return;
         }
 
-        long latestId   = rows[0].id;
+        long latestId   = rows[0].Item1;
         // This follows the same fallback as the assessment list: an explicit GPO baseline if one
         // is set, otherwise the second-newest scan, or -1 when there is only one.
         long baselineId = _gpoDeltaBaselineRunId > 0
             ? _gpoDeltaBaselineRunId
-            : (rows.Count > 1 ? rows[1].id : -1);
+            : (rows.Count > 1 ? rows[1].Item1 : -1);
 
         foreach (var (idVal, timeStr, gpoCount, linkCount) in rows)
         {
@@ -261,8 +261,8 @@ public partial class MainForm : Form
 
         if (baselineId > 0)
         {
-            var baseRow = rows.FirstOrDefault(r => r.id == baselineId);
-            lblGpoBaselineInfo.Text = $"Current GPO delta baseline:  {baseRow.timestamp ?? "(unknown)"}";
+            var baseRow = rows.FirstOrDefault(r => r.Item1 == baselineId);
+            lblGpoBaselineInfo.Text = $"Current GPO delta baseline:  {baseRow.Item2 ?? "(unknown)"}";
         }
         else
         {
@@ -341,11 +341,11 @@ public partial class MainForm : Form
             return;
         }
 
-        long latestId   = rows[0].id;
+        long latestId   = rows[0].Item1;
         // The statistics list uses the same baseline fallback as the assessment and GPO lists.
         long baselineId = _statsDeltaBaselineRunId > 0
             ? _statsDeltaBaselineRunId
-            : (rows.Count > 1 ? rows[1].id : -1);
+            : (rows.Count > 1 ? rows[1].Item1 : -1);
 
         foreach (var (idVal, timeStr, cats, count) in rows)
         {
@@ -370,8 +370,8 @@ public partial class MainForm : Form
 
         if (baselineId > 0)
         {
-            var baseRow = rows.FirstOrDefault(r => r.id == baselineId);
-            lblStatsBaselineInfo.Text = $"Current statistics delta baseline:  {baseRow.timestamp ?? "(unknown)"}";
+            var baseRow = rows.FirstOrDefault(r => r.Item1 == baselineId);
+            lblStatsBaselineInfo.Text = $"Current statistics delta baseline:  {baseRow.Item2 ?? "(unknown)"}";
         }
         else
         {

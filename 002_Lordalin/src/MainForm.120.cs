@@ -86,9 +86,9 @@ namespace Lordalin
                 // activeOcspBtn stays null and every button is drawn unselected.
                 activeOcspBtn = HighlightFlyoutButton(ocspBtnFlow, srvName);
                 lblDocTitle.Text = label;
-                hkk();
-                hkl();
-                hko("ocsp_deploy", false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage("ocsp_deploy", false);
             }
 
             internal void PopulateOcspFlyout()
@@ -120,9 +120,9 @@ namespace Lordalin
                 hkf._currentDocCdpServer = srvName;
                 activeCdpBtn = HighlightFlyoutButton(cdpBtnFlow, srvName);
                 lblDocTitle.Text = label;
-                hkk();
-                hkl();
-                hko("cdp_deploy", false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage("cdp_deploy", false);
             }
 
             internal void PopulateCdpFlyout()
@@ -150,9 +150,9 @@ namespace Lordalin
                 hkf._currentDocTmplName = tmplName;
                 activeTmplBtn = HighlightFlyoutButton(tmplBtnFlow, tmplName);
                 lblDocTitle.Text = label;
-                hkk();
-                hkl();
-                hko("template_deploy", false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage("template_deploy", false);
             }
 
             internal void PopulateTmplFlyout()
@@ -202,9 +202,9 @@ namespace Lordalin
                 hkf._currentDocMaintTask = taskName;
                 activeMaintBtn = HighlightFlyoutButton(maintBtnFlow, taskName);
                 lblDocTitle.Text = label;
-                hkk();
-                hkl();
-                hko("pki_maintenance", false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage("pki_maintenance", false);
             }
 
             internal void PopulateMaintFlyout()
@@ -330,7 +330,7 @@ namespace Lordalin
                 handler.btn.FlatAppearance.BorderSize = 0;
                 handler.btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(195, 210, 240);
                 handler.btn.FlatAppearance.MouseDownBackColor = Color.FromArgb(165, 190, 230);
-                handler.btn.Click += handler.hos;
+                handler.btn.Click += handler.OnDocButtonClick;
                 target.Controls.Add(handler.btn);
 
                 // Each flyout panel is one shared instance. Adding it to a control collection
@@ -432,9 +432,9 @@ namespace Lordalin
                 // The in-memory URL is updated even when it was not saved, so the reload always
                 // reflects the field.
                 hkf._currentDocRepoUrl = url;
-                hkk();
-                hkl();
-                hko(hkf._currentDocKey, false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage(hkf._currentDocKey, false);
             }
 
             internal void OnApplyRepoClick(object? sender, EventArgs e)
@@ -472,9 +472,9 @@ namespace Lordalin
                     error = ex.Message;
                 }
                 hkf._currentDocRepoUrl = url;
-                hkk();
-                hkl();
-                hko(hkf._currentDocKey, false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage(hkf._currentDocKey, false);
                 AuditService.Log("SaveDocRepoUrl", "DocKey=" + hkf._currentDocKey,
                     ok ? "Url=" + url : "Url=" + url + "; Failed=" + error, ok);
             }
@@ -498,9 +498,9 @@ namespace Lordalin
                 // failed.
                 txtRepo.Text = "";
                 hkf._currentDocRepoUrl = "";
-                hkk();
-                hkl();
-                hko(hkf._currentDocKey, false);
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage(hkf._currentDocKey, false);
                 AuditService.Log("ClearDocRepoUrl", "DocKey=" + hkf._currentDocKey,
                     ok ? "Cleared" : "Failed=" + error, ok);
             }
@@ -510,7 +510,7 @@ namespace Lordalin
                 if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
                 // This is the only reload here that passes true, while every other reload passes
                 // false.
-                hko(hkf._currentDocKey, true);
+                ShowDocPage(hkf._currentDocKey, true);
             }
 
             internal void OnExportWordClick(object? sender, EventArgs e)

@@ -384,7 +384,7 @@ public partial class MainForm : Form
 
         btnBrowseF.Click += delegate (object a, EventArgs b)
         {
-            using var fbd = new FolderBrowserDialog { Description = "Select output folder", UseDescriptionForTitle = true };
+            using var fbd = new FolderBrowserDialog { Description = "Select output folder" };
             if (!string.IsNullOrEmpty(txtFold.Text) && Directory.Exists(txtFold.Text))
                 fbd.SelectedPath = txtFold.Text;
             if (fbd.ShowDialog(dlgForm) == DialogResult.OK) { txtFold.Text = fbd.SelectedPath; UpdateCount(); }

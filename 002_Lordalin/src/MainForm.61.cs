@@ -123,7 +123,7 @@ namespace Lordalin
                             Font      = new Font("Segoe UI", 9f, FontStyle.Bold)
                         };
                         var capturedCert = clickedCert;
-                        miRevoke.Click += (_, _) => epu.RevokeCert(capturedCert);
+                        miRevoke.Click += (_, _) => _ = epu.RevokeCertFromFinderAsync(capturedCert);
                         ctxResults.Items.Add(miRevoke);
                     }
                     // Delete is offered whether or not the certificate is revocable.
@@ -143,7 +143,7 @@ namespace Lordalin
                     ctxResults.Items.Add(new ToolStripSeparator());
                     var miFullDetail = new ToolStripMenuItem("View Full Certificate Details…");
                     var capturedDetail = detailTag.Item1;
-                    miFullDetail.Click += (_, _) => epu.ShowCertFullDetail(capturedDetail);
+                    miFullDetail.Click += (_, _) => epu.ShowCertDetailDialog(capturedDetail);
                     ctxResults.Items.Add(miFullDetail);
                 }
             }
@@ -615,6 +615,44 @@ namespace Lordalin
                 {
                 }
             }
+        }
+    }
+    public partial class MainForm
+    {
+        /// <summary>Only an issued certificate (disposition "Issued", code 20) can be revoked.</summary>
+        private static bool IsRevocableDisposition(string disposition) =>
+            string.Equals(disposition?.Trim(), "Issued", StringComparison.OrdinalIgnoreCase) || disposition?.Trim() == "20";
+
+        /// <summary>Revokes the selected certificates one after another, each through the usual revoke dialog.</summary>
+        private async void BulkRevokeCerts(List<CertSearchResult> certs)
+        {
+            if (certs == null || certs.Count == 0) return;
+            if (MessageBox.Show(this, $"Revoke {certs.Count} certificate(s)? Each one asks for its revocation reason.",
+                    "Revoke Certificates", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+            foreach (var cert in certs)
+                await RevokeCertFromFinderAsync(cert);
+        }
+
+        /// <summary>
+        /// Deletes the certificate's row from the CA database (certutil -deleterow) after a
+        /// confirmation and the PIN check, and audits the outcome.
+        /// </summary>
+        private async void DeleteCert(CertSearchResult cert)
+        {
+            if (cert == null) return;
+            if (MessageBox.Show(this, $"Delete request {cert.RequestId} ({cert.CommonName}) from the database of {cert.CaName}?\n\nThis cannot be undone.",
+                    "Delete from CA DB", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+            string? authUser = VerifyTotp("Delete certificate row " + cert.RequestId + " on " + cert.CaName, "DeleteCertRow");
+            if (authUser == null) return;
+            var (code, output) = await Task.Run(() => ProcessHelper.RunCertutil("-config", cert.CaConfig, "-deleterow", cert.RequestId));
+            bool ok = code == 0;
+            AuditService.Log("DeleteCertRow", $"CA={cert.CaName}; RequestID={cert.RequestId}",
+                ok ? $"Deleted; AuthUser={authUser}" : "Failed: " + string.Join(" ", output.TakeLast(2)), ok);
+            if (ok) RemoveCertFinderRowIfActiveOnly(cert.CaName, cert.RequestId);
+            else MessageBox.Show(this, "certutil -deleterow failed:\n\n" + string.Join("\n", output), "Delete from CA DB",
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -146,6 +146,21 @@ namespace Lordalin
             public Color clrSep;
             public Color clrVal;
             public int secY;
+            public CertDetailDialogScope euc;
+            public HashSet<string> shownSet = new(StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The certificate detail dialog the sections are added to: the form (for the copy
+        /// buffer) and the scrolling container the sections stack in.
+        /// </summary>
+        private sealed partial class CertDetailDialogScope
+        {
+            public MainForm etx;
+            public Panel secContainer;
+
+            /// <summary>Usable section width: room is kept for the scroll bar and it never drops below 240.</summary>
+            internal int etz() => Math.Max(240, secContainer.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
         }
     }
 }

@@ -69,11 +69,11 @@ namespace Lordalin
             void RefreshGrid()
             {
                 grid.Rows.Clear();
-                foreach (var c in AcmeClientStore.GetAll())
+                foreach (var c in AcmeClientStore.Load())
                 {
-                    // A null RevokedAt is shown as an empty cell, so credentials that are not
-                    // revoked show a blank Revoked column.
-                    int r = grid.Rows.Add(c.KeyId, c.CreatedAt, c.Status, c.ChangeTicket, c.SourceIp, c.ServerOwner, c.RevokedAt ?? "");
+                    // The store keeps no revocation time, so the Revoked column stays empty; the
+                    // Status column tells an active credential from a revoked one.
+                    int r = grid.Rows.Add(c.KeyId, c.Created, c.Enabled ? "Active" : "Revoked", c.ChangeTicket, c.SourceIp, c.ServerOwner, "");
                     ApplyGridRowColor(grid.Rows[r]);
                 }
             }
@@ -402,8 +402,8 @@ namespace Lordalin
                 foreach (var kvp in groups.OrderBy(k => k.Key))
                 {
                     string gName = kvp.Key;
-                    string gDn = kvp.Value.Dn;
-                    string gRemark = kvp.Value.Remark;
+                    string gDn = kvp.Value.DN;
+                    string gRemark = kvp.Value.Description;
 
                     Panel gp = new Panel
                     {
@@ -647,5 +647,34 @@ namespace Lordalin
         private static Color ClrGridBg = Color.White;
         private static readonly Font fontBold = new Font("Segoe UI", 8.5f, FontStyle.Bold);
         private static readonly Font fontSub = new Font("Segoe UI", 8.5f);
+
+        /// <summary>A flat blue toolbar button at (x, y) of the given size.</summary>
+        private static Button MakeButton(string text, int x, int y, int width, int height)
+        {
+            var b = new Button
+            {
+                Text = text, Location = new Point(x, y), Size = new Size(width, height), BackColor = ClrBtnBlue,
+                ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Cursor = Cursors.Hand
+            };
+            b.FlatAppearance.BorderSize = 0;
+            return b;
+        }
+
+        /// <summary>Grid colours of the current theme: the dark palette when dark mode is on.</summary>
+        private void ApplyGridDarkTheme(DataGridView grid)
+        {
+            if (_userSettings.DarkMode) ApplyDgvDarkMode(grid);
+        }
+
+        /// <summary>A revoked credential's row is shaded red; an active one keeps the grid colours.</summary>
+        private static void ApplyGridRowColor(DataGridViewRow row)
+        {
+            bool revoked = string.Equals(row.Cells["Status"].Value?.ToString(), "Revoked", StringComparison.OrdinalIgnoreCase);
+            if (revoked)
+            {
+                row.DefaultCellStyle.BackColor = ClrDenied;
+                row.DefaultCellStyle.ForeColor = Color.FromArgb(120, 20, 20);
+            }
+        }
     }
 }

@@ -433,12 +433,11 @@ public partial class MainForm : Form
             using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog
             {
                 Description = "Select backup destination folder",
-                UseDescriptionForTitle = true
             })
             {
                 if (!string.IsNullOrEmpty(txtBkDest.Text) && Directory.Exists(txtBkDest.Text))
                 {
-                    folderBrowserDialog.InitialDirectory = txtBkDest.Text;
+                    folderBrowserDialog.SelectedPath = txtBkDest.Text;
                 }
                 if (folderBrowserDialog.ShowDialog(owner.ezo) == DialogResult.OK)
                 {

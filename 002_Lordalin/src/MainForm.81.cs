@@ -134,7 +134,7 @@ public partial class MainForm : Form
                 // recorded inside the task; only a still-running task gets the "did not respond"
                 // note.
                 foreach (var t in tasks) {
-                    if (t.IsCompletedSuccessfully) allRows.AddRange(t.Result);
+                    if (t.Status == TaskStatus.RanToCompletion) allRows.AddRange(t.Result);
                     else if (!t.IsCompleted) fetchErrors.Add(Lang.T("One server did not respond within 45 s — check the Windows Event Log service and firewall rules (port 135 + dynamic RPC)."));
                 }
                 // Adds a generic timeout note only when nothing else explains the gap, so the
@@ -257,7 +257,7 @@ public partial class MainForm : Form
                     // The entry details are read before deletion so the audit record can show who
                     // approved it and why.
                     if (form._acceptedRisks.TryGetValue(templateId, out var prevEntry))
-                        priorDetail = $"PriorApprover={prevEntry.approvedBy}; PriorReason={prevEntry.reason}; AcceptedOn={prevEntry.acceptedDate}";
+                        priorDetail = $"PriorApprover={prevEntry.Item1}; PriorReason={prevEntry.Item3}; AcceptedOn={prevEntry.Item4}";
                     string removeDetail = string.IsNullOrEmpty(priorDetail) ? "Risk acceptance removed" : priorDetail;
                     if (!string.IsNullOrEmpty(authUser))         removeDetail += $"; AuthUser={authUser}";
                     // Each entry is deleted and logged on its own, so one failure does not stop
@@ -368,3 +368,4 @@ public partial class MainForm
     /// <summary>The text a message filter searches: the full message and every Event XML field.</summary>
     private static string BuildMessageCorpus(string fullMsg, List<(string Name, string Value)> xmlFields) =>
         (fullMsg ?? "") + "\n" + string.Join("\n", (xmlFields ?? new List<(string Name, string Value)>()).Select(f => f.Name + "=" + f.Value));
+}

@@ -398,7 +398,6 @@ public partial class MainForm : Form
             using var dialog = new FolderBrowserDialog
             {
                 Description            = "Select the folder where lordalin.db will be stored",
-                UseDescriptionForTitle = true,
                 SelectedPath           = string.IsNullOrEmpty(fzg._txtAuditDbSettings.Text)
                     ? Path.GetDirectoryName(AuditService.DbPath) ?? string.Empty
                     : fzg._txtAuditDbSettings.Text

@@ -159,7 +159,7 @@ public partial class MainForm : Form
             // creating one.
             if (fzg._settings.HasPin)
             {
-                using PinDialog pinDialog = new PinDialog(PinDialogMode.Verify, fzg._userSettings.DarkMode, bypassOptions: false);
+                using PinDialog pinDialog = new PinDialog(PinDialogMode.Verify, fzg._userSettings.DarkMode);
                 if (pinDialog.ShowDialog(fzg) != DialogResult.OK)
                 {
                     AuditService.Log("ChangePIN", "ApplicationPIN", "PIN dialog cancelled — PIN change denied", success: false);
@@ -179,7 +179,7 @@ public partial class MainForm : Form
                     AuditService.Log("ChangePIN", "ApplicationPIN", "Current PIN verified via OTP" + arg, success: true);
                 }
             }
-            using PinDialog pinDialog2 = new PinDialog(PinDialogMode.Create, fzg._userSettings.DarkMode, bypassOptions: false);
+            using PinDialog pinDialog2 = new PinDialog(PinDialogMode.Create, fzg._userSettings.DarkMode);
             if (pinDialog2.ShowDialog(fzg) != DialogResult.OK)
             {
                 AuditService.Log("ChangePIN", "ApplicationPIN", "New-PIN dialog cancelled — PIN reset aborted", success: false);
@@ -428,7 +428,7 @@ public partial class MainForm : Form
         {
             try
             {
-                Parent.gjy.gcc.fzg.TryCopyToClipboard(tVal.Text, hideStatus: false);
+                Parent.gjy.gcc.fzg.TryCopyToClipboard(tVal.Text, false);
             }
             catch
             {
@@ -455,7 +455,6 @@ public partial class MainForm : Form
             string str = (File.Exists(tVal.Text) ? Path.GetDirectoryName(tVal.Text) : (Directory.Exists(tVal.Text) ? tVal.Text : ""));
             FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
             folderBrowserDialog.Description = "Select new location for " + desc;
-            folderBrowserDialog.UseDescriptionForTitle = true;
             folderBrowserDialog.ShowNewFolderButton = true;
             folderBrowserDialog.SelectedPath = str;
             using FolderBrowserDialog folderBrowserDialog2 = folderBrowserDialog;
@@ -523,7 +522,7 @@ public partial class MainForm : Form
                 string s = ((num < listViewItem.SubItems.Count) ? listViewItem.SubItems[num].Text : "");
                 if (!string.IsNullOrEmpty(s))
                 {
-                    Section.Root.fzg.TryCopyToClipboard(s, hideStatus: false);
+                    Section.gcc.fzg.TryCopyToClipboard(s, false);
                 }
             }
         }
@@ -539,7 +538,7 @@ public partial class MainForm : Form
                     list.Add(subItem.Text);
                 }
                 // The whole row is copied tab-separated, which pastes into spreadsheet columns.
-                Section.Root.fzg.TryCopyToClipboard(string.Join("\t", list), hideStatus: false);
+                Section.gcc.fzg.TryCopyToClipboard(string.Join("\t", list), false);
             }
         }
 
