@@ -12,6 +12,19 @@ namespace Lordalin
         /// Holds the template grid, its tab and action controls, and the handlers that list, edit,
         /// unpublish, delete and reinstall certificate templates.
         /// </summary>
+        // Audit targets of one-time-code prompts that no literal names at the call.
+        internal static class TotpReportCategories
+        {
+            public const string UnpublishCertificateTemplate = "UnpublishCertificateTemplate";
+        }
+
+        // The CAs a template is published on (comma-separated), as shown in prompts.
+        private static string acb(string? publishedOn)
+        {
+            var cas = (publishedOn ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            return cas.Count == 0 ? "no CAs" : string.Join(", ", cas);
+        }
+
         private sealed class dq
         {
             public bool tabsDark;
@@ -405,7 +418,7 @@ namespace Lordalin
                 {
                     var t = clicked(); if (t == null) return;
                     if (System.Windows.Forms.MessageBox.Show(eus,
-                        $"Unpublish template '{t.DisplayName}' from {global::Lordalin.MainForm.acb(t.PublishedOn)}?\n\nUsers will no longer be able to enroll until it is republished.",
+                        $"Unpublish template '{t.DisplayName}' from {(global::Lordalin.MainForm.acb(t.PublishedOn))}?\n\nUsers will no longer be able to enroll until it is republished.",
                         "Unpublish Template", System.Windows.Forms.MessageBoxButtons.YesNo,
                         System.Windows.Forms.MessageBoxIcon.Warning,
                         System.Windows.Forms.MessageBoxDefaultButton.Button2) != System.Windows.Forms.DialogResult.Yes) return;
@@ -417,7 +430,7 @@ namespace Lordalin
                     {
                         try
                         {
-                            LdapService.UnpublishTemplate(t.ShortName, caFqdn);
+                            LdapService.UnpublishTemplateFromCA(caFqdn, t.ShortName);
                             global::Lordalin.Services.AuditService.Log("Template Manager", $"{caFqdn}\\{t.ShortName}", $"Approver={approver}", true);
                         }
                         catch (System.Exception uex)

@@ -9,6 +9,13 @@ namespace Lordalin
     // Generic control-language wiring helpers and settings-errors panel.
     public partial class MainForm : Form
     {
+        // (control, property, language key) of every control whose text is translated.
+        private readonly List<(Control Control, string Property, string Key)> _controlLangKeys = new();
+        // Fields marked by MarkError/MarkWarn, restored by ResetValidation.
+        private readonly List<Control> _errorFields = new();
+        // The settings page's error list; null until a page creates it.
+        private FlowLayoutPanel? _lstSettingsErrors;
+
         #region Language Wiring
 
         /// <summary>

@@ -482,17 +482,17 @@ public partial class MainForm : Form
         string        message,
         Color?        foreColor = null,
         Color?        backColor = null,
-        Size?         logoSize  = null)
+        Size?         size      = null)
     {
         foreColor ??= Color.FromArgb(180, 180, 200);
         backColor ??= ClrBackground;
-        logoSize  ??= new Size(80, 80);
+        size      ??= new Size(80, 80);
 
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = backColor.Value };
             var pic = new PictureBox
             {
                 SizeMode  = PictureBoxSizeMode.Zoom,
-                Size      = logoSize.Value,
+                Size      = size.Value,
                 BackColor = Color.Transparent
             };
             try
@@ -518,7 +518,7 @@ public partial class MainForm : Form
             {
                 var p = pnl;
                 int gap    = 14;
-                int blockH = logoSize.Value.Height + gap + 42;
+                int blockH = size.Value.Height + gap + 42;
                 // The logo and label block is centred vertically but never placed higher than 16
                 // px from the top. For example, with an 80 px logo, blockH = 80 + 14 + 42 = 136. A
                 // 400 px panel gives topY = 132, while a 100 px panel gives (100 − 136) / 2 = −18,
@@ -528,7 +528,7 @@ public partial class MainForm : Form
                 pic.Top   = topY;
                 lbl.Left  = 0;
                 lbl.Width = p.ClientSize.Width;
-                lbl.Top   = topY + logoSize.Value.Height + gap;
+                lbl.Top   = topY + size.Value.Height + gap;
             }
             pnl.Resize         += (_, _) => CenterBlock();
             // Re-centring on VisibleChanged covers a panel whose size was set while it was hidden

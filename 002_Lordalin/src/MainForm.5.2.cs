@@ -20,13 +20,17 @@ namespace Lordalin
     public partial class MainForm : Form
     {
         #region Find Certificate tab
-        async void BtnSearch_Click(object? sender, EventArgs e)
+        // The search handler is a member of the tab builder's closure bs, whose fields are the
+        // controls the builder creates.
+        private sealed partial class bs
+        {
+        internal async void BtnSearch_Click(object? sender, EventArgs e)
         {
             // Collapse any open cert detail panel so the results list is fully visible
-            if (_pnlCertFullDetail?.Visible == true)
+            if (epu._pnlCertFullDetail?.Visible == true)
             {
-                _pnlCertFullDetail.Visible    = false;
-                _pnlCertFullDetailSep.Visible = false;
+                epu._pnlCertFullDetail.Visible    = false;
+                epu._pnlCertFullDetailSep.Visible = false;
             }
 
             // Collect filters from the dynamic rows
@@ -107,7 +111,7 @@ namespace Lordalin
                     5 => SearchField.SerialNumber,
                     7 => SearchField.IssuedAfterHours,
                     8 => SearchField.TemplateOid,
-                    _ => (_cmFilterOptIndex >= 0 && fieldCombo.SelectedIndex == _cmFilterOptIndex)
+                    _ => (cmFilterIdx >= 0 && fieldCombo.SelectedIndex == cmFilterIdx)
                         ? SearchField.OrgUnit
                         : SearchField.CommonName,
                 };
@@ -115,7 +119,7 @@ namespace Lordalin
                 // Org-unit filters carry the configured subject field and the
                 // value, separated by a NUL character.
                 var actual = field == SearchField.OrgUnit
-                    ? _userSettings.RitmSubjectField + "\0" + value
+                    ? epu._userSettings.RitmSubjectField + "\0" + value
                     : value;
 
                 filters.Add(new SearchFilter(field, actual, joinCond));
@@ -125,17 +129,17 @@ namespace Lordalin
             // No filters: every row was left empty.
             if (filters.Count == 0 && caNameFilters.Count == 0)
             {
-                _lblStatus.Text      = Lang.T("Enter at least one filter value before searching.");
-                _lblStatus.ForeColor = Color.FromArgb(160, 80, 0);
+                lblStatus.Text      = Lang.T("Enter at least one filter value before searching.");
+                lblStatus.ForeColor = Color.FromArgb(160, 80, 0);
                 return;
             }
 
             // Status index maps to a disposition restriction; index 3 gives an empty string,
             // meaning none.
-            var minDisposition = _cmbStatus.SelectedIndex switch { 0 => "Disposition>=20,Disposition<=21", 1 => "Disposition=20", 2 => "Disposition=21", 3 => "", _ => "Disposition>=20,Disposition<=21" };
+            var minDisposition = cmbStatus.SelectedIndex switch { 0 => "Disposition>=20,Disposition<=21", 1 => "Disposition=20", 2 => "Disposition=21", 3 => "", _ => "Disposition>=20,Disposition<=21" };
 
             // Only CAs with a config string are searched; CA filter rows narrow the list further.
-            var caList = _caList.Where(ca => !string.IsNullOrWhiteSpace(ca.CAConfig)).ToList();
+            var caList = epu._caList.Where(ca => !string.IsNullOrWhiteSpace(ca.CAConfig)).ToList();
             // A CA matches when any filter name is a case-insensitive substring of its config,
             // name, host or display name.
             if (caNameFilters.Count > 0)
@@ -148,8 +152,8 @@ namespace Lordalin
 
             if (caList.Count == 0) // caller filtered to nothing
             {
-                _lblStatus.Text      = Lang.T("No CAs found. Ensure CAs are discovered in the Health View.");
-                _lblStatus.ForeColor = Color.FromArgb(160, 80, 0);
+                lblStatus.Text      = Lang.T("No CAs found. Ensure CAs are discovered in the Health View.");
+                lblStatus.ForeColor = Color.FromArgb(160, 80, 0);
                 return;
             }
 
@@ -159,15 +163,15 @@ namespace Lordalin
                 filters.Any(f => f.Field == SearchField.DnsName);
 
             lstResults.Items.Clear();
-            _pnlResultsPlaceholder.Visible = false;
-            _lblDnsWarnGrid.Visible        = _isDnsNameSearch;
-            _pnlGoneFishing.Visible        = _isDnsNameSearch;
+            pnlResultsPlaceholder.Visible = false;
+            lblDnsWarnGrid.Visible        = _isDnsNameSearch;
+            pnlGoneFishing.Visible        = _isDnsNameSearch;
             lstResults.Visible             = !_isDnsNameSearch;
-            _lblResultCount.Text           = "";
-            _btnExportCsv.Enabled          = false;
-            _lblStatus.ForeColor           = Color.FromArgb(80, 80, 110);
-            _btnSearch.Enabled             = false;
-            _btnCancel.Enabled             = true;
+            lblResultCount.Text           = "";
+            btnExportCsv.Enabled          = false;
+            lblStatus.ForeColor           = Color.FromArgb(80, 80, 110);
+            btnSearch.Enabled             = false;
+            btnCancel.Enabled             = true;
             cfSpinPanel.Visible            = true;
             cfSpinTimer.Start();
 
@@ -193,15 +197,15 @@ namespace Lordalin
                 long dbRowsScanned = 0;
                 // Non-standard records are included for status option 3 or when the Lordalin DB
                 // checkbox is shown and checked.
-                bool includeNonStandard = (_cmbStatus.SelectedIndex == 3) || (_chkShowLordalinDb.Visible && _chkShowLordalinDb.Checked);
+                bool includeNonStandard = (cmbStatus.SelectedIndex == 3) || (chkShowLordalinDb.Visible && chkShowLordalinDb.Checked);
 
                 if (CaSyncQueryService.IsDbSearchAvailable())
                 {
-                    // BeginInvoke queues the status update so it does not block the handler.
-                    _ = BeginInvoke(() =>
+                    // epu.BeginInvoke queues the status update so it does not block the handler.
+                    _ = epu.BeginInvoke(() =>
                     {
-                        _lblStatus.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-                        _lblStatus.Text = Lang.T("Searching Lordalin DB (synced CA records)…");
+                        lblStatus.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                        lblStatus.Text = Lang.T("Searching Lordalin DB (synced CA records)…");
                     });
                     var dbResult = await CaSyncQueryService.SearchAsync(filters, minDisposition, includeNonStandard, ct);
                     dbResults    = dbResult.Results;
@@ -221,13 +225,13 @@ namespace Lordalin
                     : null;
 
                 var (dcomResults, caErrors) = await CertSearchService.SearchAsync(
-                    liveCAs           : caList,
+                    caList            : caList,
                     filters           : filters,
-                    minDisposition    : minDisposition,
-                    allTemplates      : _allTemplates,
-                    onStatus          : msg => _ = BeginInvoke(() => _lblStatus.Text = msg),
+                    dispositionClause : minDisposition,
+                    templates         : epu._allTemplates,
+                    progress          : msg => _ = epu.BeginInvoke(() => lblStatus.Text = msg),
                     ct                : ct,
-                    skipAtOrBelowHwm  : liveSkipWatermark);
+                    afterRequestIdPerCa : liveSkipWatermark);
 
                 // 3. Merge: DB results come first.
                 //    A live result is added only when its CA Name + Request ID
@@ -255,7 +259,7 @@ namespace Lordalin
                 }
 
                 // Drop expired certificates for status option 1 (DCOM can't filter NotAfter natively)
-                if (_cmbStatus.SelectedIndex == 1)
+                if (cmbStatus.SelectedIndex == 1)
                 {
                     // A NotAfter that does not parse keeps the row, and parsing uses the current
                     // culture.
@@ -266,29 +270,29 @@ namespace Lordalin
                 }
 
                 // Build lookups  -  Short Name → template,  Display Name → template,  OID → template
-                var templateByShortName = _allTemplates
+                var templateByShortName = epu._allTemplates
                     .Where(t => !string.IsNullOrEmpty(t.ShortName))
                     .GroupBy(t => t.ShortName, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
                 // Grouping before ToDictionary makes duplicate names keep the first template
                 // instead of throwing.
-                var templateByDisplayName = _allTemplates
+                var templateByDisplayName = epu._allTemplates
                     .Where(t => !string.IsNullOrEmpty(t.DisplayName))
                     .GroupBy(t => t.DisplayName, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-                var templateByOid = _allTemplates
+                var templateByOid = epu._allTemplates
                     .Where(t => !string.IsNullOrEmpty(t.OID))
                     .GroupBy(t => t.OID, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
                 // Subject field used for the Issuing CA Request ID column.
-                string issuingReqField = _userSettings.RitmSubjectField.ToUpperInvariant();
+                string issuingReqField = epu._userSettings.RitmSubjectField.ToUpperInvariant();
 
                 // Use the configured pending OU pattern as the column header.
                 // Wildcard characters (* or ?) are stripped for a cleaner label.
                 {
                     var pattern = System.Text.RegularExpressions.Regex.Replace(
-                        _userSettings.PendingOuPattern.Trim(), @"[\*\?]", "").Trim();
+                        epu._userSettings.PendingOuPattern.Trim(), @"[\*\?]", "").Trim();
                     // A pattern made only of wildcards falls back to the "RITM" header.
                     if (string.IsNullOrEmpty(pattern)) pattern = "RITM";
                     lstResults.Columns[5].Text = pattern;
@@ -335,7 +339,7 @@ namespace Lordalin
                         shortCode   = matchedT.ShortName;
                         templateOid = matchedT.OID;
                     }
-                    else if (_oidMap.TryGetValue(templateKey, out var mappedName)) // Template is standard OID
+                    else if (epu._oidMap.TryGetValue(templateKey, out var mappedName)) // Template is standard OID
                     {
                         displayName = mappedName;
                         templateOid = templateKey;
@@ -392,51 +396,51 @@ namespace Lordalin
                 var msg = dcomResults.Count == 0
                     ? Lang.T("No certificates matched the search criteria.")
                     : Lang.T("{0} certificate(s) found across {1} CA(s).", dcomResults.Count, caList.Count);
-                _lblStatus.Font      = new Font("Segoe UI", 8.5f, FontStyle.Italic);
-                _lblStatus.Text      = caErrors.Count > 0
+                lblStatus.Font      = new Font("Segoe UI", 8.5f, FontStyle.Italic);
+                lblStatus.Text      = caErrors.Count > 0
                     ? Lang.T("{0}  ({1} CA error(s) — see status bar)", msg, caErrors.Count)
                     : msg;
                 // Empty results show amber; CA errors alone do not change the colour.
-                _lblStatus.ForeColor = dcomResults.Count > 0 ? Color.FromArgb(20, 100, 20) : Color.FromArgb(140, 80, 0);
+                lblStatus.ForeColor = dcomResults.Count > 0 ? Color.FromArgb(20, 100, 20) : Color.FromArgb(140, 80, 0);
 
                 var resultCountMsg = dcomResults.Count == 0
                     ? Lang.T("0 certificates returned  ·  searched {0} CA(s)", caList.Count)
                     : Lang.T("{0} certificate(s) returned  ·  searched {1} CA(s)", dcomResults.Count, caList.Count);
-                _lblResultCount.Text = caErrors.Count > 0
+                lblResultCount.Text = caErrors.Count > 0
                     ? Lang.T("{0}  ·  Errors: {1}", resultCountMsg, string.Join("  |  ", caErrors))
                     : resultCountMsg;
 
-                _btnExportCsv.Enabled = dcomResults.Count > 0;
+                btnExportCsv.Enabled = dcomResults.Count > 0;
                 if (dcomResults.Count == 0)
                 {
                     lstResults.Visible = false;
-                    _lblResultsPlaceholder.Text = caErrors.Count > 0
+                    lblResultsPlaceholder.Text = caErrors.Count > 0
                         ? Lang.T("No results.  CA errors:\n{0}", string.Join("\n", caErrors))
                         : Lang.T("No certificates matched the search criteria.");
-                    _pnlResultsPlaceholder.Visible = true;
+                    pnlResultsPlaceholder.Visible = true;
                 }
             }
             catch (OperationCanceledException)
             {
-                _lblStatus.Text = Lang.T("Search cancelled.");
-                _lblStatus.ForeColor = Color.FromArgb(100, 80, 0);
+                lblStatus.Text = Lang.T("Search cancelled.");
+                lblStatus.ForeColor = Color.FromArgb(100, 80, 0);
             }
             catch (Exception ex)
             {
-                _lblStatus.Text      = Lang.T("Search error: {0}", ex.Message);
-                _lblStatus.ForeColor = Color.FromArgb(160, 30, 30);
+                lblStatus.Text      = Lang.T("Search error: {0}", ex.Message);
+                lblStatus.ForeColor = Color.FromArgb(160, 30, 30);
             }
             finally
             {
-                _btnSearch.Enabled = true;
-                _btnCancel.Enabled = false;
+                btnSearch.Enabled = true;
+                btnCancel.Enabled = false;
                 cfSpinTimer.Stop();
                 cfSpinPanel.Visible = false;
                 // Restore the normal results view.
-                if (_pnlGoneFishing.Visible)
+                if (pnlGoneFishing.Visible)
                 {
-                    _lblDnsWarnGrid.Visible = false;
-                    _pnlGoneFishing.Visible = false;
+                    lblDnsWarnGrid.Visible = false;
+                    pnlGoneFishing.Visible = false;
                     lstResults.Visible      = true;
                 }
                 // Clear Busy markers set above.
@@ -447,83 +451,8 @@ namespace Lordalin
                 }
             }
         }
-
-        private static async Task FillCertAttrsAndTemplateFromLiveCaAsync(int caId, string caLdapName, string requestId)
-        {
-            caLdapName ??= "";
-            try
-            {
-                var udp = Database.Services.CaDb.QueryUdpSearchOrder(caId, caLdapName);
-                // Without UDP search entries the live lookup is skipped entirely.
-                if (udp.Count == 0) return;
-                Db.EnsureLiveCaContextMenu();
-                var (r, _, _, _) = await CaLiveUdp.SearchCertificatesUdpAsync(udp, requestId, null);
-                if (r.Count == 0) return;
-                // Only the first live match is used.
-                var rec = r[0];
-                if (!string.IsNullOrEmpty(rec.CertificateAttributes))
-                    Database.UpdateCertificateAttributesByCaAndRequestId(caId, requestId, rec.CertificateAttributes);
-                // Tables are created before the template update if absent.
-                if (!Database.TablesExist(Database.TABLE_CERTIFICATES))
-                    Database.CreateTables();
-                Database.UpdateCertificateTemplateOsidFromLiveSearch(
-                    caId, caLdapName, requestId, rec.OSID, rec.TemplateDn);
-            }
-            catch { /* offline / no UDP */ }
         }
 
-        void BtnExportCsv_Click(object? sender, EventArgs e)
-        {
-            if (lstResults.Items.Count == 0)
-            {
-                MessageBox.Show(Lang.T("No results to export."), Lang.T("Export CSV"), MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-
-            using var sfd = new SaveFileDialog
-            {
-                Title      = Lang.T("Export Search Results"),
-                Filter     = Lang.T("CSV files|*.csv|All files|*.*"),
-                FileName   = $"CertSearch_{DateTime.Now:yyyyMMdd_HHmmss}.csv",
-                DefaultExt = "csv"
-            };
-            if (sfd.ShowDialog() != DialogResult.OK) return;
-
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                // Header
-                sb.AppendLine("CA Name,Request ID,Requester,Template,Common Name," + _userSettings.PendingColName + ",Expires,Serial Number,Thumbprint,Dispo");
-
-                // Data rows
-                foreach (System.Windows.Forms.ListViewItem item in lstResults.Items)
-                {
-                    // Cell count follows the item's subitems, so rows must have the same columns
-                    // as the header.
-                    var cells = new string[item.SubItems.Count];
-                    for (int i = 0; i < item.SubItems.Count; i++)
-                    {
-                        // Strips the expired marker prefix so exported dates are plain values.
-                        var text = item.SubItems[i].Text.Trim('✕').Trim();
-                        // Wrap in quotes if the cell contains a comma or quote
-                        if (text.Contains(',') || text.Contains('"'))
-                            text = "\"" + text.Replace("\"", "\"\"") + "\"";
-                        cells[i] = text;
-                    }
-                    sb.AppendLine(string.Join(",", cells));
-                }
-
-                // Written with the default UTF-8 encoding, replacing any existing file.
-                System.IO.File.WriteAllText(sfd.FileName, sb.ToString());
-                _lblResultCount.Text = Lang.T("Exported {0} row(s) to {1}", lstResults.Items.Count, Path.GetFileName(sfd.FileName));
-                _lblStatus.Text      = Lang.T("Export complete.");
-                _lblStatus.ForeColor = Color.FromArgb(20, 100, 20);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(Lang.T("Export failed: {0}", ex.Message), Lang.T("Export CSV"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
         #endregion
     }
 }

@@ -7,6 +7,24 @@ public partial class MainForm
 {
     // ── EoL tab ──────────────────────────────────────────────────────────────
 
+    // Controls of the EoL tab that its fetch handler (BtnFetchEol_Click) uses.
+    private Button btnFetch = null!;
+    private bool fetching;
+    private Panel lblEolWatermark = null!;
+    private Panel pnlLegend = null!;
+    private Panel eolSpinPanel = null!;
+    private System.Windows.Forms.Timer eolSpinTimer = null!;
+
+    // A colour square with its caption at x in a legend bar.
+    private static void MakeLegendSwatch(Panel bar, int x, Color color, string text)
+    {
+        var sw = new Panel { Location = new Point(x, 7), Size = new Size(12, 12), BackColor = color, BorderStyle = BorderStyle.FixedSingle };
+        var lbl = new Label { Text = text, Location = new Point(x + 16, 5), AutoSize = true,
+                              Font = new Font("Segoe UI", 8f), ForeColor = Color.FromArgb(60, 70, 100) };
+        bar.Controls.Add(sw);
+        bar.Controls.Add(lbl);
+    }
+
     private Panel BuildTabEolCerts()
     {
         var outer = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
@@ -19,7 +37,7 @@ public partial class MainForm
             BackColor = Color.FromArgb(230, 236, 252),
             Padding   = new Padding(8, 0, 8, 0)
         };
-        var btnFetch = new Button
+        btnFetch = new Button
         {
             Text      = "  ↻  Fetch Expiring Certs",
             Location  = new Point(8, 9),
@@ -34,7 +52,7 @@ public partial class MainForm
         _trialRefreshButtons.Add(btnFetch);
         UpdateTrialRefreshButtons();
 
-        var lblEolStatus = new Label
+        lblEolStatus = new Label
         {
             Text      = "Select templates for expiry notifications in App Settings → Cert Expiry, then click Fetch.",
             AutoSize  = false,
@@ -47,7 +65,7 @@ public partial class MainForm
         bar.Controls.AddRange([btnFetch, lblEolStatus]);
 
         // Grid
-        var grid = MakeGrid();
+        grid = MakeGrid();
         grid.Dock = DockStyle.Fill;
         grid.MultiSelect = false;
         grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
@@ -68,7 +86,7 @@ public partial class MainForm
         grid.ContextMenuStrip = eolCtx;
 
         // Color legend bar
-        var pnlLegend = new Panel
+        pnlLegend = new Panel
         {
             Dock      = DockStyle.Bottom,
             Height    = 26,
@@ -80,9 +98,9 @@ public partial class MainForm
         MakeLegendSwatch(pnlLegend, 258, Color.White, "31–60 days");
 
         // Watermark + spinner
-        var lblEolWatermark = MakeEmptyState("No EoL certificates found.", size: new Size(480, 120));
+        lblEolWatermark = MakeEmptyState("No EoL certificates found.", size: new Size(480, 120));
         lblEolWatermark.Visible = false;
-        var (eolSpinPanel, eolSpinTimer) = MakeLockSpinner("Fetching expiring certs…");
+        (eolSpinPanel, eolSpinTimer) = MakeLockSpinner("Fetching expiring certs…");
         eolSpinPanel.Dock = DockStyle.Fill;
 
         // Docked controls are laid out from the highest index down. Adding bar and legend last
@@ -93,77 +111,51 @@ public partial class MainForm
         outer.Controls.Add(pnlLegend);
         outer.Controls.Add(bar);
 
-        var fetching = false;
+        fetching = false;
 
-        btnFetch.Click += async (_, _) =>
-        {
-            // The handler awaits, so a second click could start while a fetch is running. The
-            // flag, reset in finally, allows only one fetch at a time.
-            if (fetching) return;
-            fetching = true;
-            grid.Visible = false;
-            lblEolWatermark.Visible = false;
-            eolSpinPanel.Visible = true;
-            eolSpinTimer.Start();
-            btnFetch.Enabled = false;
-            lblEolStatus.Text = Lang.T("Processing...");
-            Cursor = Cursors.WaitCursor;
-            try
-            {
-                var (rows, err) = await Task.Run(() => FetchEol());
-                // On error the early return still runs finally, so the spinner is hidden and the
-                // grid and button are restored.
-                if (err != null) { lblEolStatus.Text = "Error."; ShowError("CA fetch failed", err); return; }
-                PopulateEol(rows);
-                lblEolStatus.Text =
-                    $"{rows.Length} cert(s) in eol_certificates. " +
-                    $"Last run: {DateTime.Now:HH:mm:ss}.";
-                ((Panel)grid.Parent!).Controls.SetChildIndex(grid, 0);
-                RemoveDarkGridMask(grid.Parent as Panel);
-                // The watermark shows only after a successful fetch that returned zero rows.
-                lblEolWatermark.Visible = rows.Length == 0;
-            }
-            catch (Exception ex) { ShowError("Fetch failed", ex); }
-            finally
-            {
-                eolSpinTimer.Stop();
-                eolSpinPanel.Visible = false;
-                grid.Visible = true;
-                // Re-enabled only while the trial is still valid, so an expired trial leaves Fetch
-                // disabled after the run.
-                btnFetch.Enabled = !TrialExpired;
-                fetching = false;
-                Cursor = Cursors.Default;
-            }
-        };
+        // The fetch handler (BtnFetchEol_Click) reads these controls from the form's fields.
+        btnFetch.Click += BtnFetchEol_Click;
+        // Both open the email dialog for the selected row (a double-click selects its row).
         miSendEmail.Click += async (_, _) =>
         {
             // MultiSelect is off, so at most one row is selected and the first is the only one.
             if (grid.SelectedRows.Count == 0) return;
-            var row = grid.SelectedRows[0];
-            await OpenEolSendEmailDialog(
-                row.Cells["RequestId"   ].Value?.ToString() ?? "",
-                row.Cells["CommonName"  ].Value?.ToString() ?? "",
-                row.Cells["Requester"   ].Value?.ToString() ?? "",
-                row.Cells["TemplateName"].Value?.ToString() ?? "",
-                row.Cells["NotAfter"    ].Value?.ToString() ?? "",
-                row.Cells["CaConfig"    ].Value?.ToString() ?? "");
+            await SendEolEmail();
         };
         grid.CellDoubleClick += async (_, e) =>
         {
             // Header double-clicks have RowIndex −1 and are ignored.
             if (e.RowIndex < 0) return;
-            var row = grid.Rows[e.RowIndex];
-            await OpenEolSendEmailDialog(
-                row.Cells["RequestId"   ].Value?.ToString() ?? "",
-                row.Cells["CommonName"  ].Value?.ToString() ?? "",
-                row.Cells["Requester"   ].Value?.ToString() ?? "",
-                row.Cells["TemplateName"].Value?.ToString() ?? "",
-                row.Cells["NotAfter"    ].Value?.ToString() ?? "",
-                row.Cells["CaConfig"    ].Value?.ToString() ?? "");
+            await SendEolEmail();
         };
 
         return outer;
+    }
+
+    // The CA calls of the Cert Finder's revoke, through certutil -config.
+    private static class CertservClient
+    {
+        // Serial number of a request, read from the CA database; "" when not found.
+        public static string GetCertSerial(string caConfig, string requestId)
+        {
+            var (_, lines) = ProcessHelper.RunCertutil("-config", caConfig, "-view", "-restrict",
+                $"RequestID={requestId}", "-out", "RequestID,SerialNumber", "csv");
+            foreach (var line in lines)
+            {
+                // csv output: RequestID first, serial second; the header row names the column.
+                var parts = line.Split(',');
+                if (parts.Length < 2) continue;
+                var val = parts[1].Trim().Trim('"');
+                if (val.Length > 0 && !val.Equals("SerialNumber", StringComparison.OrdinalIgnoreCase)
+                                   && !val.Equals("Serial Number", StringComparison.OrdinalIgnoreCase))
+                    return val;
+            }
+            return "";
+        }
+
+        // certutil -revoke; exit code 0 is success, the output lines explain a failure.
+        public static (int Code, string[] Output) RevokeCertificate(string caConfig, string serial, int reasonCode) =>
+            ProcessHelper.RunCertutil("-config", caConfig, "-revoke", serial, reasonCode.ToString());
     }
 
     private void RemoveCertFinderRowIfActiveOnly(string caName, string requestId)
@@ -212,6 +204,20 @@ public partial class MainForm
             (1, "Key Compromise"),
             (0, "Unspecified")
         ];
+
+        // Notification body for the chosen reason; the serial line is added after the revoke when
+        // the search result had none.
+        string BuildRevokeBody(string reason) =>
+            $"Hello,\r\n\r\nThe following certificate has been revoked:\r\n\r\n" +
+            $"  Common Name          : {cert.CommonName}\r\n" +
+            $"  Issuing CA           : {cert.CaName}\r\n" +
+            $"  Template             : {cert.TemplateName}\r\n" +
+            $"  Requester            : {cert.RequesterName}\r\n" +
+            $"  Request ID           : {cert.RequestId}\r\n" +
+            (string.IsNullOrWhiteSpace(cert.SerialNumber) ? "" : $"  Serial Number        : {cert.SerialNumber.Trim()}\r\n") +
+            $"  Revocation reason    : {reason}\r\n\r\n" +
+            "If the certificate is still needed, please request a new one.\r\n\r\n" +
+            "Regards,\r\nPKI Management";
 
         // Requester email from SAN (RFC822/Email fields)
         var requesterEmails = cert.SubjectAltName

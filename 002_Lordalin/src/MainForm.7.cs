@@ -203,6 +203,7 @@ public partial class MainForm : Form
             return g;
         }
 
+        var dq = new dq { eus = this };
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
 
         var headerPanel = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = ClrBackground };
@@ -240,7 +241,7 @@ public partial class MainForm : Form
             new Label { Text="Certificate Templates", Location=new Point(20,14), AutoSize=true,
                         Font=new Font("Segoe UI",13f,FontStyle.Bold), ForeColor=Color.FromArgb(25,70,155) },
 
-            chkPublishedOnly = new CheckBox
+            dq.chkPublishedOnly = new CheckBox
             {
                 Text     = "Show only published",
                 Location = new Point(280, 16),
@@ -256,7 +257,7 @@ public partial class MainForm : Form
 
         // The dark-mode flag is captured before the tabs are created so the owner-drawn TabsDraw
         // handler paints with the current theme.
-        tabsDark = _userSettings.DarkMode;
+        dq.tabsDark = _userSettings.DarkMode;
         var tabs = new TabControl
         {
             Dock     = DockStyle.Fill,
@@ -267,19 +268,19 @@ public partial class MainForm : Form
             Padding  = new Point(14, 5),
             DrawMode = TabDrawMode.OwnerDrawFixed,
         };
-        tabs.DrawItem += TabsDraw;
+        tabs.DrawItem += dq.eut;
 
-        tpAll = new TabPage("Templates") { BackColor = Color.White, UseVisualStyleBackColor = true };
-        tabs.TabPages.Add(tpAll);
+        dq.tpAll = new TabPage("Templates") { BackColor = Color.White, UseVisualStyleBackColor = true };
+        tabs.TabPages.Add(dq.tpAll);
 
-        grid = BuildTemplateGrid();
-        tpAll.Controls.Add(grid);
+        var grid = dq.grid = BuildTemplateGrid();
+        dq.tpAll.Controls.Add(grid);
 
         // Tooltips are initialised after the grid is assigned, because they attach to the grid
         // field.
         InitTemplateGridTooltips();
 
-        btnOpsOpen = new Button
+        var btnOpsOpen = dq.btnOpsOpen = new Button
         {
             Text      = "  📂  Open",
             Width     = 130,
@@ -293,7 +294,7 @@ public partial class MainForm : Form
         };
         btnOpsOpen.FlatAppearance.BorderSize = 0;
 
-        pnlActions = new Panel
+        var pnlActions = dq.pnlActions = new Panel
         {
             Dock      = DockStyle.Bottom,
             Height    = 46,
@@ -302,7 +303,7 @@ public partial class MainForm : Form
 
         btnOpsOpen.Location = new Point(20, 8);
 
-        btnRecreate = new Button
+        var btnRecreate = dq.btnRecreate = new Button
         {
             Text      = "  ⟲  Recreate Defaults",
             Width     = 190,
@@ -318,14 +319,14 @@ public partial class MainForm : Form
 
         // Buttons are placed once now and again on every resize, since the Recreate button is
         // anchored to the right edge of the action panel.
-        UpdateOpsButtonsPosition();
-        pnlActions.Resize += (_, _) => UpdateOpsButtonsPosition();
-        btnRecreate.Click += (_, _) => OpsRecreateDefaults();
+        dq.evb();
+        pnlActions.Resize += dq.evc;
+        btnRecreate.Click += dq.evd;
 
         pnlActions.Controls.Add(btnOpsOpen);
         pnlActions.Controls.Add(btnRecreate);
-        grid.SelectionChanged += GridOps_SelectionChanged;
-        btnOpsOpen.Click += (_, _) => OpsOpenSelected();
+        grid.SelectionChanged += dq.evf;
+        btnOpsOpen.Click += dq.evg;
 
         // Docked controls are laid out in reverse order of addition, so the header and action bar
         // claim their edges first and the tab control fills the rest.
@@ -335,14 +336,29 @@ public partial class MainForm : Form
 
         // Templates are loaded only after the grid, tooltips and selection handler exist, so the
         // first load populates a fully wired grid.
-        LoadCertTemplates();
-        SetupGridToolTip(grid);
-        InitCtxMenu(grid);
-        btnRefresh.Click += (_, _) => LoadCertTemplates();
-        // Toggling the published-only box changes column visibility without reloading templates;
-        // Refresh is what reloads.
-        chkPublishedOnly.CheckedChanged += (_, _) => EnforceTemplateColumnVisibility();
-        btnCreate.Click += (_, _) => OpsCreateTemplate();
+        dq.euu();
+        dq.evh(grid);
+        dq.evi(grid);
+        btnRefresh.Click += dq.evj;
+        // Toggling the published-only box reloads the grid with the filter applied.
+        dq.chkPublishedOnly.CheckedChanged += dq.evk;
+        btnCreate.Click += dq.evl;
+
+        // Header tooltips of the Templates grid: what each column shows.
+        void InitTemplateGridTooltips()
+        {
+            grid.ShowCellToolTips = true;
+            foreach (DataGridViewColumn c in grid.Columns)
+                c.ToolTipText = c.Name switch
+                {
+                    "Cn"          => Lang.T("Template name (CN) in Active Directory"),
+                    "Schema"      => Lang.T("Template schema version"),
+                    "Minor"       => Lang.T("Template minor revision"),
+                    "PublishedOn" => Lang.T("CAs that publish this template"),
+                    "Open"        => Lang.T("Open the template"),
+                    _             => c.HeaderText,
+                };
+        }
         return panel;
     }
 

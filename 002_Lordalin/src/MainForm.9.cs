@@ -93,6 +93,16 @@ namespace Lordalin
                 Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
                 ForeColor = Color.FromArgb(30,60,120), BackColor = Color.FromArgb(220,230,248),
                 TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8,0,0,0) };
+            // Field rows: caption at the left, input in the column at x = 230.
+            Label AddLabel(string text, int y) => new Label {
+                Text = text, Location = new Point(16, y + 4), AutoSize = true,
+                Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(40,50,70) };
+            TextBox AddText(string placeholder, int y, int width) => new TextBox {
+                Location = new Point(230, y), Size = new Size(width, 24),
+                Font = new Font("Segoe UI", 9f), PlaceholderText = placeholder };
+            ComboBox AddCombo(int y, int width) => new ComboBox {
+                Location = new Point(230, y), Size = new Size(width, 24),
+                DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
             AddCtrl(MkSect("⚙  Task Parameters", cy));
             cy += 34;
 
