@@ -330,7 +330,7 @@ public static partial class AuditService
             AddDbParam(cmd, "@action",  action);
             AddDbParam(cmd, "@target",  target  ?? "");
             AddDbParam(cmd, "@details", details ?? "");
-            AddDbParam(cmd, "@success", (long)(success ? 1 : 0));
+            AddDbParam(cmd, "@success", success);
             int rows = cmd.ExecuteNonQuery();
             AppLogger.Verbose($"AuditLog: {action} written ({rows} row) to liveDb={_liveDbType} db={conn.Database ?? "(n/a)"}");
         }
@@ -411,7 +411,7 @@ public static partial class AuditService
                 AddDbParam(cmd, "@action",  action);
                 AddDbParam(cmd, "@target",  target  ?? "");
                 AddDbParam(cmd, "@details", details ?? "");
-                AddDbParam(cmd, "@success", (long)(success ? 1 : 0));
+                AddDbParam(cmd, "@success", success);
                 cmd.ExecuteNonQuery();
             }
             tx.Commit();
