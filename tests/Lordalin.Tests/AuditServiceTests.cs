@@ -65,12 +65,36 @@ public class AuditServiceTests
         }
     }
 
+    /// <summary>
+    /// The core tests' own database (<see cref="Db"/>) on the server of the given connection, created
+    /// when missing, so they never share tables with the sync service's tests that may run alongside.
+    /// </summary>
+    private const string Db = "lordalin_core_test";
+
+    private static string OwnDatabase(System.Data.Common.DbConnection conn, System.Data.Common.DbConnectionStringBuilder csb)
+    {
+        using (conn)
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            bool pg = conn is Npgsql.NpgsqlConnection;
+            cmd.CommandText = pg ? "SELECT 1 FROM pg_database WHERE datname = '" + Db + "'" : "SELECT 1";
+            if (!pg || cmd.ExecuteScalar() == null)
+            {
+                cmd.CommandText = pg ? "CREATE DATABASE " + Db : "CREATE DATABASE IF NOT EXISTS " + Db;
+                cmd.ExecuteNonQuery();
+            }
+        }
+        csb["Database"] = Db;
+        return csb.ConnectionString;
+    }
+
     [Fact]
     public void PostgreSql_logs_queries_purges_and_keeps_app_kv()
     {
         var cs = Environment.GetEnvironmentVariable("LORDALIN_TEST_PG");
         if (string.IsNullOrEmpty(cs)) return;
-        AuditService.Configure("PostgreSQL", cs);
+        AuditService.Configure("PostgreSQL", OwnDatabase(new Npgsql.NpgsqlConnection(cs), new Npgsql.NpgsqlConnectionStringBuilder(cs)));
         try { RunAuditJob(); } finally { AuditService.CloseConnections(); }
     }
 
@@ -79,7 +103,7 @@ public class AuditServiceTests
     {
         var cs = Environment.GetEnvironmentVariable("LORDALIN_TEST_MYSQL");
         if (string.IsNullOrEmpty(cs)) return;
-        AuditService.Configure("MySQL", cs);
+        AuditService.Configure("MySQL", OwnDatabase(new MySqlConnector.MySqlConnection(cs), new MySqlConnector.MySqlConnectionStringBuilder(cs)));
         try { RunAuditJob(); } finally { AuditService.CloseConnections(); }
     }
 }

@@ -91,4 +91,16 @@ public class RulesAndHelpersTests
         Assert.Equal("Found 5 CA(s)", Lang.T("Found {0} CA(s)", 5));
         Assert.Equal("{literal}", Lang.T("{literal}", new object[0]));
     }
+
+    [Fact]
+    public void Lang_in_french_falls_back_to_the_english_key()
+    {
+        Lang.Set("FR");
+        try
+        {
+            Assert.True(Lang.IsFrench);
+            Assert.Equal("Refresh", Lang.T("Refresh"));
+        }
+        finally { Lang.Set("en"); }
+    }
 }

@@ -51,5 +51,13 @@ namespace Lordalin.Models
         internal byte[]? CACertRaw { get; set; }
 
         public bool DiscoveredViaChain { get; set; }
+
+        /// <summary>Server role(s) of this entry as in the PKI server list ("Issuing CA", "NDES, CDP", ...).</summary>
+        public string Role { get; set; } = "";
+
+        /// <summary>OK when the health check of this CA ended without an error.</summary>
+        public CaStatus Status => string.IsNullOrEmpty(Error) ? CaStatus.OK : CaStatus.Error;
     }
+
+    public enum CaStatus { OK, Error }
 }

@@ -32,18 +32,18 @@ public static partial class ExportService
         /// </summary>
         internal void AddRoleSection(string role, string displayName, string description, [Optional][DefaultParameterValue(null)] string noDataMessage, ref SecurityRowsScope scope)
         {
-            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId))> roleRows = scope.allSecRows.Where<ValueTuple<string, string, string, string, string, string, string, ValueTuple<string, string, string, string, string>>>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)> roleRows = scope.allSecRows.Where<ValueTuple<string, string, string, string, string, string, string, ValueTuple<string, string, string, string, string>>>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 return AppSettings.HasRole(f.Role, role);
             }).ToList();
             // Setting holds the server name here, so the count is distinct servers,
             // case-insensitive, not findings; e.g. three findings on two hosts give "(2 servers)".
-            int serverCount = roleRows.Select<ValueTuple<string, string, string, string, string, string, string, ValueTuple<string, string, string, string, string>>, string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            int serverCount = roleRows.Select<ValueTuple<string, string, string, string, string, string, string, ValueTuple<string, string, string, string, string>>, string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 return f.Setting;
             }).Distinct<string>(StringComparer.OrdinalIgnoreCase).Count<string>();
             // The server count is left out of the heading when the role has no rows.
-            AddHeading(body, serverCount > 0 ? displayName + " " + Lang.T("({0} server{1})", serverCount, serverCount == 1 ? "" : "s") : displayName, 2);
-            ExportService.AddParagraph(body, description, false, false, 18, "555555", false);
-            ExportService.AddParagraph(body, "", false, false, 20, null, false);
+            AddWordHeading(body, serverCount > 0 ? displayName + " " + Lang.T("({0} server{1})", serverCount, serverCount == 1 ? "" : "s") : displayName, 2);
+            ExportService.AddWordParagraph(body, description, false, false, 18, "555555", false);
+            ExportService.AddWordParagraph(body, "", false, false, 20, null, false);
             if (roleRows.Count > 0)
             {
                 AddSecurityResultsTable(roleRows, displayName + " — " + Lang.T("Security Results"));
@@ -54,7 +54,7 @@ public static partial class ExportService
             // the generic note.
             if (noDataMessage != null)
             {
-                ExportService.AddParagraph(body, noDataMessage, false, true, 18, "888888", false);
+                ExportService.AddWordParagraph(body, noDataMessage, false, true, 18, "888888", false);
                 return;
             }
             AddNoServersNote(displayName + " " + Lang.T("servers"));
@@ -74,7 +74,7 @@ public static partial class ExportService
 
         internal void AddTemplateDetails(Body tbody, CertificateTemplate t)
         {
-            ExportService.AddSubHeading(tbody, t.DisplayName + "  (" + t.ShortName + ")", 4);
+            ExportService.AddWordHeading(tbody, t.DisplayName + "  (" + t.ShortName + ")", 4);
             if (t.SecurityIssues.Count > 0)
             {
                 foreach (string issue in t.SecurityIssues)
@@ -82,11 +82,11 @@ public static partial class ExportService
                     // Issues mentioning "Critical" or starting with the warning sign are red; all
                     // others orange.
                     bool isCritical = issue.Contains("Critical") || issue.StartsWith("⚠");
-                    ExportService.AddParagraph(tbody, issue, true, false, 18, isCritical ? "CC2200" : "AA6600", false);
+                    ExportService.AddWordParagraph(tbody, issue, true, false, 18, isCritical ? "CC2200" : "AA6600", false);
                 }
-                ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+                ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
             }
-            ExportService.AddParagraph(tbody, Lang.T("Identity"), true, false, 19, null, false);
+            ExportService.AddWordParagraph(tbody, Lang.T("Identity"), true, false, 19, null, false);
             List<string[]> identityRows = [];
             if (!string.IsNullOrEmpty(t.DisplayName))
             {
@@ -154,27 +154,27 @@ public static partial class ExportService
             // heading is always written.
             if (identityRows.Count > 0)
             {
-                ExportService.AddTable(tbody, new string[]
+                ExportService.WordTable(tbody, new string[]
                 {
                     Lang.T("Field"),
                     Lang.T("Value")
                 }, identityRows.ToArray<string[]>(), "2264AA");
             }
-            ExportService.AddParagraph(tbody, Lang.T("Publication"), true, false, 19, null, false);
+            ExportService.AddWordParagraph(tbody, Lang.T("Publication"), true, false, 19, null, false);
             if (!string.IsNullOrEmpty(t.PublishedOn))
             {
                 // PublishedOn is a comma-separated CA list; blank entries are removed and names
                 // trimmed, e.g. "CA1, ,CA2" gives "✓ CA1, ✓ CA2".
                 string[] lines = t.PublishedOn.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-                ExportService.AddParagraph(tbody, string.Join(", ", lines.Select<string, string>((string ca) => {
+                ExportService.AddWordParagraph(tbody, string.Join(", ", lines.Select<string, string>((string ca) => {
                     return "✓ " + ca;
                 })), false, false, 18, "227722", false);
             }
             else
             {
-                ExportService.AddParagraph(tbody, Lang.T("(Not published on any CA)"), false, false, 18, "888888", false);
+                ExportService.AddWordParagraph(tbody, Lang.T("(Not published on any CA)"), false, false, 18, "888888", false);
             }
-            ExportService.AddParagraph(tbody, Lang.T("Validity & Renewal"), true, false, 19, null, false);
+            ExportService.AddWordParagraph(tbody, Lang.T("Validity & Renewal"), true, false, 19, null, false);
             List<string[]> pubRows = [];
             if (!string.IsNullOrEmpty(t.ValidityPeriod))
             {
@@ -194,13 +194,13 @@ public static partial class ExportService
             }
             if (pubRows.Count > 0)
             {
-                ExportService.AddTable(tbody, new string[]
+                ExportService.WordTable(tbody, new string[]
                 {
                     Lang.T("Field"),
                     Lang.T("Value")
                 }, pubRows.ToArray<string[]>(), "2264AA");
             }
-            ExportService.AddParagraph(tbody, Lang.T("Cryptography"), true, false, 19, null, false);
+            ExportService.AddWordParagraph(tbody, Lang.T("Cryptography"), true, false, 19, null, false);
             List<string[]> cryptoRows = [];
             if (t.MinimumKeySize > 0)
             {
@@ -228,7 +228,7 @@ public static partial class ExportService
             }
             if (cryptoRows.Count > 0)
             {
-                ExportService.AddTable(tbody, new string[]
+                ExportService.WordTable(tbody, new string[]
                 {
                     Lang.T("Field"),
                     Lang.T("Value")
@@ -236,25 +236,25 @@ public static partial class ExportService
             }
             if (t.ExtendedKeyUsages.Count > 0)
             {
-                ExportService.AddParagraph(tbody, Lang.T("Extended Key Usages:"), true, false, 18, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Extended Key Usages:"), true, false, 18, null, false);
                 foreach (string oid in t.ExtendedKeyUsages)
                 {
                     string name = LdapService.EkuOidName(oid);
                     // When the OID has no known name the lookup returns the OID itself, which is
                     // then shown once instead of as "oid (oid)".
                     string display = name.Equals(oid, StringComparison.Ordinal) ? oid : name + "  (" + oid + ")";
-                    ExportService.AddParagraph(tbody, "  • " + display, false, false, 18, null, false);
+                    ExportService.AddWordParagraph(tbody, "  • " + display, false, false, 18, null, false);
                 }
             }
             if (t.DefaultCSPs.Count > 0)
             {
-                ExportService.AddParagraph(tbody, Lang.T("Default CSPs:"), true, false, 18, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Default CSPs:"), true, false, 18, null, false);
                 foreach (string csp in t.DefaultCSPs)
                 {
-                    ExportService.AddParagraph(tbody, "  • " + csp, false, false, 18, null, false);
+                    ExportService.AddWordParagraph(tbody, "  • " + csp, false, false, 18, null, false);
                 }
             }
-            ExportService.AddParagraph(tbody, Lang.T("Flags"), true, false, 19, null, false);
+            ExportService.AddWordParagraph(tbody, Lang.T("Flags"), true, false, 19, null, false);
             List<string[]> flagRows = [];
             // Zero flag values are left out; enrollment and name flags are decoded to text,
             // private key and general flags shown as 8-digit hex, e.g. 16 becomes 0x00000010.
@@ -300,7 +300,7 @@ public static partial class ExportService
             }
             if (flagRows.Count > 0)
             {
-                ExportService.AddTable(tbody, new string[]
+                ExportService.WordTable(tbody, new string[]
                 {
                     Lang.T("Flag"),
                     Lang.T("Value")
@@ -308,15 +308,15 @@ public static partial class ExportService
             }
             if (t.SupersededTemplates.Count > 0)
             {
-                ExportService.AddParagraph(tbody, Lang.T("Supersedes"), true, false, 19, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Supersedes"), true, false, 19, null, false);
                 foreach (string sup in t.SupersededTemplates)
                 {
-                    ExportService.AddParagraph(tbody, "  • " + sup, false, false, 18, null, false);
+                    ExportService.AddWordParagraph(tbody, "  • " + sup, false, false, 18, null, false);
                 }
             }
             if (!string.IsNullOrEmpty(t.LdapPath))
             {
-                ExportService.AddParagraph(tbody, Lang.T("Enrollment Permissions"), true, false, 19, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Enrollment Permissions"), true, false, 19, null, false);
                 // Any failure reading the ACL, such as an unreachable directory, becomes a grey
                 // note so one template cannot stop the whole report.
                 try
@@ -326,7 +326,7 @@ public static partial class ExportService
                     // cases are not told apart.
                     if (aclEntries.Count == 0)
                     {
-                        ExportService.AddParagraph(tbody, Lang.T("(No ACEs found or insufficient rights to read ACL)"), false, false, 18, "888888", false);
+                        ExportService.AddWordParagraph(tbody, Lang.T("(No ACEs found or insufficient rights to read ACL)"), false, false, 18, "888888", false);
                     }
                     else
                     {
@@ -345,14 +345,14 @@ public static partial class ExportService
                             return new string[]
                             {
                                 e.Principal,
-                                ExportService.FlagMark(e.FullControl, Lang.T("Full Ctrl")),
-                                ExportService.FlagMark(e.Read, Lang.T("Read")),
-                                ExportService.FlagMark(e.Write, Lang.T("Write")),
-                                ExportService.FlagMark(e.Enroll, Lang.T("Enroll")),
-                                ExportService.FlagMark(e.AutoEnroll, Lang.T("AutoEnroll"))
+                                ExportService.Ck(e.FullControl, Lang.T("Full Ctrl")),
+                                ExportService.Ck(e.Read, Lang.T("Read")),
+                                ExportService.Ck(e.Write, Lang.T("Write")),
+                                ExportService.Ck(e.Enroll, Lang.T("Enroll")),
+                                ExportService.Ck(e.AutoEnroll, Lang.T("AutoEnroll"))
                             };
                         }));
-                        ExportService.AddTable(tbody, new string[]
+                        ExportService.WordTable(tbody, new string[]
                         {
                             Lang.T("Principal"),
                             Lang.T("Full Ctrl"),
@@ -365,7 +365,7 @@ public static partial class ExportService
                 }
                 catch
                 {
-                    ExportService.AddParagraph(tbody, Lang.T("(ACL unavailable — template may not be reachable from this host)"), false, false, 18, "888888", false);
+                    ExportService.AddWordParagraph(tbody, Lang.T("(ACL unavailable — template may not be reachable from this host)"), false, false, 18, "888888", false);
                 }
             }
             // Health checks differ by template kind: built-in templates use TPL-014, custom ones
@@ -376,16 +376,16 @@ public static partial class ExportService
                 "TPL-011",
                 "TPL-013"
             });
-            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId))> healthFindings = findings.Where<(string, string, string, string, string, string, string, (string, string, string, string, string))>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)> healthFindings = findings.Where<(string, string, string, string, string, string, string, string, string, string, string, string)>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 // Findings are tied to a template by matching Setting against its display name,
                 // case-insensitively; two templates sharing a display name would show each other's
                 // findings.
                 return f.Item3.Equals(t.DisplayName, StringComparison.OrdinalIgnoreCase) && tHealthIds.Contains(f.Item7);
-            }).OrderBy<(string, string, string, string, string, string, string, (string, string, string, string, string)), int>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            }).OrderBy<(string, string, string, string, string, string, string, string, string, string, string, string), int>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 // Ordered by severity rank of Id, then by Expected text, so the order is stable
                 // for the same input.
-                return ExportService.SeverityRank(f.Item1);
-            }).ThenBy<(string, string, string, string, string, string, string, (string, string, string, string, string)), string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+                return ExportService.SevOrder(f.Item1);
+            }).ThenBy<(string, string, string, string, string, string, string, string, string, string, string, string), string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 return f.Item6;
             }).ToList();
             // Without activation only the first, most severe finding of each list is shown.
@@ -395,19 +395,19 @@ public static partial class ExportService
             }
             if (healthFindings.Count > 0)
             {
-                ExportService.AddParagraph(tbody, Lang.T("Health"), true, false, 19, null, false);
-                ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Health"), true, false, 19, null, false);
+                ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
                 foreach (var finding in healthFindings)
                 {
-                    AddFindingBlock(tbody, finding);
+                    AppendFindingBlock(tbody, finding);
                 }
-                ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+                ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
             }
-            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId))> securityFindings = findings.Where<(string, string, string, string, string, string, string, (string, string, string, string, string))>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            List<(string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)> securityFindings = findings.Where<(string, string, string, string, string, string, string, string, string, string, string, string)>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 return f.Item3.Equals(t.DisplayName, StringComparison.OrdinalIgnoreCase) && !tHealthIds.Contains(f.Item7);
-            }).OrderBy<(string, string, string, string, string, string, string, (string, string, string, string, string)), int>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
-                return ExportService.SeverityRank(f.Item1);
-            }).ThenBy<(string, string, string, string, string, string, string, (string, string, string, string, string)), string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f) => {
+            }).OrderBy<(string, string, string, string, string, string, string, string, string, string, string, string), int>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
+                return ExportService.SevOrder(f.Item1);
+            }).ThenBy<(string, string, string, string, string, string, string, string, string, string, string, string), string>(((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f) => {
                 return f.Item6;
             }).ToList();
             if (!isActivated)
@@ -416,15 +416,15 @@ public static partial class ExportService
             }
             if (securityFindings.Count > 0)
             {
-                ExportService.AddParagraph(tbody, Lang.T("Security"), true, false, 19, null, false);
-                ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+                ExportService.AddWordParagraph(tbody, Lang.T("Security"), true, false, 19, null, false);
+                ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
                 foreach (var finding in securityFindings)
                 {
-                    AddFindingBlock(tbody, finding);
+                    AppendFindingBlock(tbody, finding);
                 }
-                ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+                ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
             }
-            ExportService.AddParagraph(tbody, "", false, false, 20, null, false);
+            ExportService.AddWordParagraph(tbody, "", false, false, 20, null, false);
         }
     }
 
@@ -445,7 +445,7 @@ public static partial class ExportService
     {
         public string caType;
 
-        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f)
+        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f)
         {
             return AppSettings.HasRole(f.Role, this.caType);
         }
@@ -459,7 +459,7 @@ public static partial class ExportService
         /// Unlike the CA type filters, this needs an exact case-insensitive match with one of the
         /// roles rather than HasRole.
         /// </summary>
-        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f)
+        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f)
         {
             return addsSecRoles.Any<string>(((string r) => {
                 return f.Role.Equals(r, StringComparison.OrdinalIgnoreCase);
@@ -471,7 +471,7 @@ public static partial class ExportService
     {
         public string caType;
 
-        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f)
+        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f)
         {
             return AppSettings.HasRole(f.Role, this.caType);
         }
@@ -484,7 +484,7 @@ public static partial class ExportService
         /// <summary>
         /// Findings with a blank Setting are excluded, since they cannot be tied to a server.
         /// </summary>
-        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, (string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId)) f)
+        internal bool Matches((string Id, string Sev, string Setting, string Role, string Current, string Expected, string CheckId, string KvmCurrent, string KvmExpected, string Source, string NistControl, string AttackId) f)
         {
             return AppSettings.HasAnyRole(f.Role, this._satRoleArr) && !string.IsNullOrWhiteSpace(f.Setting);
         }

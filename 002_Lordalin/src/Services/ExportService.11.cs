@@ -117,14 +117,97 @@ public static partial class ExportService
                                                   || h.Role.Contains("AIA", StringComparison.OrdinalIgnoreCase))).ToList();
 
         // Parents are the OK issuing nodes, one per server, with the first entry winning.
-        // ResolveParentIndex returns indexes into this list.
+        // ResolveSatelliteParentIndex returns indexes into this list.
         var satParents = issuingNodes.Where(x => x.Status == CaStatus.OK)
                                      .GroupBy(x => x.ServerName, StringComparer.OrdinalIgnoreCase)
                                      .Select(g => g.First())
                                      .ToList();
 
-        // In-Memory Membership Resolution using Pre-computed Maps
-        int ResolveParentIndex(string server, string role)
+        var parentToSatellitesMap = new System.Collections.Concurrent.ConcurrentDictionary<CaHealthData, List<CaHealthData>>();
+        var unplaced = new List<CaHealthData>();
+
+        foreach (var h in satellites)
+        {
+            // A satellite hangs directly under a root whose subject or CA name equals its issuer.
+            // Role-based resolution is only used when no root matches.
+            var bestParent = roots.FirstOrDefault(r => (!string.IsNullOrEmpty(r.CACertSubject) && r.CACertSubject.Equals(h.CACertIssuer, StringComparison.OrdinalIgnoreCase))
+                                                       || r.CAName.Equals(h.CACertIssuer, StringComparison.OrdinalIgnoreCase));
+
+            if (bestParent == null)
+            {
+                int parentIdx = ResolveSatelliteParentIndex(h.ServerName, h.Role, satParents, caConfigMap, cesIisPathsMap);
+                if (parentIdx >= 0 && parentIdx < satParents.Count)
+                {
+                    bestParent = satParents[parentIdx];
+                }
+            }
+
+            // With no resolved parent, the satellite falls back to the first root. It is unplaced
+            // only when that is also missing.
+            var targetRoot = bestParent ?? roots.FirstOrDefault();
+            if (targetRoot != null)
+            {
+                var siblings = parentToSatellitesMap.GetOrAdd(targetRoot, _ => new List<CaHealthData>());
+                siblings.Add(h);
+            }
+            else
+            {
+                unplaced.Add(h);
+            }
+        }
+
+        // The base height is 680, plus 230 per row of four unplaced items. For example, 5 unplaced
+        // gives (5+3)/4 = 2 rows, so 1140.
+        int pageHeight = 680 + ((unplaced.Count + 3) / 4) * 230;
+
+        using var bmp = new System.Drawing.Bitmap(pageWidth, pageHeight);
+        using var g = System.Drawing.Graphics.FromImage(bmp);
+        g.Clear(System.Drawing.Color.White);
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+
+        using var boldFont = new System.Drawing.Font("Segoe UI", 10, System.Drawing.FontStyle.Bold);
+        using var sf = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
+        using var midFont = new System.Drawing.Font("Segoe UI", 9.5f);
+        using var subFont = new System.Drawing.Font("Segoe UI", 8.5f);
+        using var linePen = new System.Drawing.Pen(System.Drawing.Color.PaleVioletRed, 2.5f) { EndCap = System.Drawing.Drawing2D.LineCap.ArrowAnchor };
+
+
+
+        // Root/Intermediates Disjoint Topology (Side-by-Side)
+        float rootX0, rootY, issuX0, issuY;
+
+        // Boxes are 210 wide on a 224 stride, which leaves a 14-pixel gap between neighbours.
+        System.Drawing.RectangleF RootRect(int i) => new System.Drawing.RectangleF(rootX0 + i * 224, rootY, 210f, 90f);
+
+        System.Drawing.RectangleF IssuingRect(int i) => new System.Drawing.RectangleF(issuX0 + i * 224, issuY, 210f, 90f);
+
+        using var ms = new MemoryStream();
+        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        // The stream is rewound so XImage reads the PNG from its start.
+        ms.Position = 0;
+
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        var page = doc.AddPage();
+        // The page is sized in points equal to the bitmap's pixel size, so the image maps one
+        // pixel to one point.
+        page.Width = PdfSharp.Drawing.XUnit.FromPoint(pageWidth);
+        page.Height = PdfSharp.Drawing.XUnit.FromPoint(pageHeight);
+        using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page))
+        using (var img = PdfSharp.Drawing.XImage.FromStream(ms))
+        {
+            gfx.DrawImage(img, 0, 0, pageWidth, pageHeight);
+        }
+        // The document is saved before the using declarations dispose the stream and the bitmap.
+        doc.Save(filePath);
+        return filePath;
+    }
+
+    // In-Memory Membership Resolution using Pre-computed Maps (shared by the health PDF and the Word
+    // infrastructure diagram): the index into satParents of the CA a satellite server hangs under.
+    private static int ResolveSatelliteParentIndex(string server, string role, List<CaHealthData> satParents,
+        System.Collections.Concurrent.ConcurrentDictionary<string, string> caConfigMap,
+        System.Collections.Concurrent.ConcurrentDictionary<string, System.Collections.Generic.List<string>> cesIisPathsMap)
         {
             // Only the first comma-separated role decides the NDES/CAWE branch. For example,
             // "ndes, CDP" gives "NDES".
@@ -255,56 +338,8 @@ public static partial class ExportService
             return satParents.Count > 0 ? 0 : -1;
         }
 
-        var parentToSatellitesMap = new System.Collections.Concurrent.ConcurrentDictionary<CaHealthData, List<CaHealthData>>();
-        var unplaced = new List<CaHealthData>();
-
-        foreach (var h in satellites)
-        {
-            // A satellite hangs directly under a root whose subject or CA name equals its issuer.
-            // Role-based resolution is only used when no root matches.
-            var bestParent = roots.FirstOrDefault(r => (!string.IsNullOrEmpty(r.CACertSubject) && r.CACertSubject.Equals(h.CACertIssuer, StringComparison.OrdinalIgnoreCase))
-                                                       || r.CAName.Equals(h.CACertIssuer, StringComparison.OrdinalIgnoreCase));
-
-            if (bestParent == null)
-            {
-                int parentIdx = ResolveParentIndex(h.ServerName, h.Role);
-                if (parentIdx >= 0 && parentIdx < satParents.Count)
-                {
-                    bestParent = satParents[parentIdx];
-                }
-            }
-
-            // With no resolved parent, the satellite falls back to the first root. It is unplaced
-            // only when that is also missing.
-            var targetRoot = bestParent ?? roots.FirstOrDefault();
-            if (targetRoot != null)
-            {
-                var siblings = parentToSatellitesMap.GetOrAdd(targetRoot, _ => new List<CaHealthData>());
-                siblings.Add(h);
-            }
-            else
-            {
-                unplaced.Add(h);
-            }
-        }
-
-        // The base height is 680, plus 230 per row of four unplaced items. For example, 5 unplaced
-        // gives (5+3)/4 = 2 rows, so 1140.
-        int pageHeight = 680 + ((unplaced.Count + 3) / 4) * 230;
-
-        using var bmp = new System.Drawing.Bitmap(pageWidth, pageHeight);
-        using var g = System.Drawing.Graphics.FromImage(bmp);
-        g.Clear(System.Drawing.Color.White);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-
-        using var boldFont = new System.Drawing.Font("Segoe UI", 10, System.Drawing.FontStyle.Bold);
-        using var sf = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center };
-        using var midFont = new System.Drawing.Font("Segoe UI", 9.5f);
-        using var subFont = new System.Drawing.Font("Segoe UI", 8.5f);
-        using var linePen = new System.Drawing.Pen(System.Drawing.Color.PaleVioletRed, 2.5f) { EndCap = System.Drawing.Drawing2D.LineCap.ArrowAnchor };
-
-        void DrawBox(System.Drawing.RectangleF r, System.Drawing.Color fill, string row1, string row2, string row3, string row4)
+    private static void DrawModelNode(System.Drawing.Graphics g, System.Drawing.RectangleF r, System.Drawing.Color fill, string row1, string row2, string row3, string row4,
+        System.Drawing.Font boldFont, System.Drawing.Font midFont, System.Drawing.Font subFont, System.Drawing.StringFormat sf)
         {
             var radius = 12f;
             using (var b = new System.Drawing.SolidBrush(fill))
@@ -340,38 +375,9 @@ public static partial class ExportService
             }
         }
 
-        void DrawArrow(System.Drawing.RectangleF from, System.Drawing.RectangleF to)
+    private static void DrawParentChildLine(System.Drawing.Graphics g, System.Drawing.Pen linePen, System.Drawing.RectangleF from, System.Drawing.RectangleF to)
         {
             // Straight arrow from Parent (Bottom) to Child (Top)
             g.DrawLine(linePen, from.X + from.Width / 2, from.Y + from.Height, to.X + to.Width / 2, to.Y);
         }
-
-        // Root/Intermediates Disjoint Topology (Side-by-Side)
-        float rootX0, rootY, issuX0, issuY;
-
-        // Boxes are 210 wide on a 224 stride, which leaves a 14-pixel gap between neighbours.
-        System.Drawing.RectangleF RootRect(int i) => new System.Drawing.RectangleF(rootX0 + i * 224, rootY, 210f, 90f);
-
-        System.Drawing.RectangleF IssuingRect(int i) => new System.Drawing.RectangleF(issuX0 + i * 224, issuY, 210f, 90f);
-
-        using var ms = new MemoryStream();
-        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-        // The stream is rewound so XImage reads the PNG from its start.
-        ms.Position = 0;
-
-        using var doc = new PdfSharp.Pdf.PdfDocument();
-        var page = doc.AddPage();
-        // The page is sized in points equal to the bitmap's pixel size, so the image maps one
-        // pixel to one point.
-        page.Width = PdfSharp.Drawing.XUnit.FromPoint(pageWidth);
-        page.Height = PdfSharp.Drawing.XUnit.FromPoint(pageHeight);
-        using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page))
-        using (var img = PdfSharp.Drawing.XImage.FromStream(ms))
-        {
-            gfx.DrawImage(img, 0, 0, pageWidth, pageHeight);
-        }
-        // The document is saved before the using declarations dispose the stream and the bitmap.
-        doc.Save(filePath);
-        return filePath;
-    }
 }

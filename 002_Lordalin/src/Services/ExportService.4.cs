@@ -39,11 +39,11 @@ public static partial class ExportService
             // ----- Tier classification -----
             // Root CAs = standalone roots (no discoveredViaChain, OR self-signed). Issuing = non-self-signed.
             var rootTier = healthData.Where(h => !h.DiscoveredViaChain ||
-                new X509Certificate2(h.CACertificateDer).Subject == new X509Certificate2(h.CACertificateDer).Issuer).ToList();
+                new X509Certificate2(h.CACertRaw).Subject == new X509Certificate2(h.CACertRaw).Issuer).ToList();
             // A CA counts as issuing only if it was found through a chain and is not self-signed;
             // everything else is treated as a root.
             var issuTier = healthData.Where(h => h.DiscoveredViaChain &&
-                new X509Certificate2(h.CACertificateDer).Subject != new X509Certificate2(h.CACertificateDer).Issuer).ToList();
+                new X509Certificate2(h.CACertRaw).Subject != new X509Certificate2(h.CACertRaw).Issuer).ToList();
             // If no root can be identified, every CA is drawn as a root in a single flat row, so
             // the diagram still renders.
             if (rootTier.Count == 0) { rootTier = healthData.ToList(); issuTier.Clear(); }
@@ -180,7 +180,7 @@ public static partial class ExportService
             {
                 var iss = issuTier[i];
                 int parentIdx = rootTier.FindIndex(r =>
-                    new X509Certificate2(r.CACertificateDer).Subject == new X509Certificate2(iss.CACertificateDer).Issuer);
+                    new X509Certificate2(r.CACertRaw).Subject == new X509Certificate2(iss.CACertRaw).Issuer);
                 // An issuing CA whose issuer matches no root is linked to the first root box.
                 if (parentIdx < 0) parentIdx = 0;
                 DrawModelNode(g, issuRects[i], issuBg, iss.CAName, "Issuing CA",

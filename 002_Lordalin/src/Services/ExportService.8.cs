@@ -11,7 +11,7 @@ using PdfSharpFont = PdfSharp.Drawing.XFont;
 using PdfSharpBrush = PdfSharp.Drawing.XSolidBrush;
 using PdfSharpPen = PdfSharp.Drawing.XPen;
 using PdfSharpColor = PdfSharp.Drawing.XColor;
-using PdfSharpHAlign = PdfSharp.Drawing.XParagraphAlignment;
+using PdfSharpHAlign = PdfSharp.Drawing.Layout.XParagraphAlignment;
 using PdfSharpFontStyleBit = PdfSharp.Drawing.XFontStyleEx;
 using PdfSharpStringFormat = PdfSharp.Drawing.XStringFormats;
 using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
@@ -22,16 +22,16 @@ namespace Lordalin.Services
 {
     public static partial class ExportService
     {
-        private static void DrawPermissionHeaderRow(ref PdfPageState state)
+        private static void DrawPermissionHeaderRow(ref _Ctx state)
         {
             // The header row needs the same 13 points as a data row, so it is never split from the
             // page it starts on.
-            EnsurePageSpace(13, ref state);
+            _check(13, ref state);
             var headerFont = new PdfSharpFont("Arial", 7, PdfSharpFontStyleBit.Bold);
             var x = 66.0;
             // Zip stops at the shorter of the two sequences, so a label without a width is
             // silently dropped.
-            foreach (var (label, width) in GetPermissionColumnLabels().Zip(GetPermissionColumnWidths()))
+            foreach (var (label, width) in BarLabels().Zip(BarValues(), (label, width) => (label, width)))
             {
                 state.gfx.DrawString(label, headerFont, new PdfSharpBrush(state.clrLabel), new PdfSharp.Drawing.XRect(x, state.y, width, 13), PdfSharpStringFormat.TopLeft);
                 x += width;
@@ -39,18 +39,18 @@ namespace Lordalin.Services
             state.y += 13;
         }
 
-        private static void DrawPermissionRow(string principal, bool fc, bool rd, bool wr, bool en, bool ae, ref PdfPageState state)
+        private static void DrawPermissionRow(string principal, bool fc, bool rd, bool wr, bool en, bool ae, ref _Ctx state)
         {
             // Reserve one 13-point row before drawing. state is passed by ref, so a page break can
             // swap in a new gfx and reset y.
-            EnsurePageSpace(13, ref state);
+            _check(13, ref state);
             var flags = new[] { fc, rd, wr, en, ae };
-            var colors = GetPermissionColumnColors();
-            var widths = GetPermissionColumnWidths();
+            var colors = BarColors();
+            var widths = BarValues();
             // The start at 66 matches the header row so marks sit under their labels.
             var x = 66.0;
             // Exactly five columns are drawn. The flags order fc, rd, wr, en, ae must match the
-            // order of GetPermissionColumnColors and GetPermissionColumnWidths, and both must hold
+            // order of BarColors and BarValues, and both must hold
             // at least five entries.
             for (var i = 0; i < 5; i++)
             {

@@ -16,7 +16,7 @@ namespace Lordalin.Services
 {
     public static partial class ExportService
     {
-        private sealed partial class FindingRenderer
+        private sealed partial class DocxReportScope
         {
             /// <summary>
             /// Renders one finding as a run of shaded paragraphs sharing a left border. Item1 is
@@ -33,7 +33,7 @@ namespace Lordalin.Services
                 // and the recommendation.
                 bool isGood = finding.Item1.Contains("Good");
                 bool isNotApplicable = finding.Item1.Contains("N/A");
-                string accentColor = ExportService.GetResultColor(finding.Item1);
+                string accentColor = ExportService.SevHex(finding.Item1);
 
                 var headerParagraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
                 // Every block paragraph repeats the same left border in the result colour and a
@@ -50,8 +50,8 @@ namespace Lordalin.Services
                 titleRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text(title + "  ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve });
                 headerParagraph.AppendChild(titleRun);
                 var badgeRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
-                badgeRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.RunProperties(new DocumentFormat.OpenXml.OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Bold(), new DocumentFormat.OpenXml.Wordprocessing.FontSize { Val = "16" }, new DocumentFormat.OpenXml.Wordprocessing.Color { Val = ExportService.GetResultTextColor(finding.Item1) }, new DocumentFormat.OpenXml.Wordprocessing.Shading { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Color = "auto", Fill = accentColor } }));
-                badgeRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text("[" + ExportService.GetResultLabel(finding.Item1) + "]") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve });
+                badgeRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.RunProperties(new DocumentFormat.OpenXml.OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Bold(), new DocumentFormat.OpenXml.Wordprocessing.FontSize { Val = "16" }, new DocumentFormat.OpenXml.Wordprocessing.Color { Val = ExportService.SevTextHex(finding.Item1) }, new DocumentFormat.OpenXml.Wordprocessing.Shading { Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear, Color = "auto", Fill = accentColor } }));
+                badgeRun.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text("[" + ExportService.SevLabel(finding.Item1) + "]") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve });
                 headerParagraph.AppendChild(badgeRun);
                 // The lookup key must be built the same way as the keys in prevFindingsSeverity:
                 // lower-cased server, Item4 as it stands, and lower-cased title, joined by "|".
@@ -61,7 +61,7 @@ namespace Lordalin.Services
                 // entry, or no previous scan at all, gets no marker.
                 if (prevFindingsSeverity != null && prevFindingsSeverity.TryGetValue(finding.Item3.ToLowerInvariant() + "|" + finding.Item4 + "|" + finding.Item6.ToLowerInvariant(), out int previousRank))
                 {
-                    int currentRank = ExportService.GetResultRank(finding.Item1);
+                    int currentRank = ExportService.SevOrder(finding.Item1);
                     if (currentRank != previousRank)
                     {
                         // A higher rank counts as better here, so going from 1 to 3 shows
