@@ -1,0 +1,671 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Lordalin.Helpers;
+using Lordalin.Models;
+using Lordalin.Services;
+
+namespace Lordalin
+{
+    public partial class MainForm
+    {
+        // The Settings tab: a left nav (App Settings, Help, About), a divider and a content panel
+        // holding one detail panel per section. lz is the page's closure: it keeps the detail
+        // panels by name and switches them in SelectSection, which also applies the App Settings
+        // PIN grace period and remembers the last section.
+        private TabPage BuildTabSettings()
+        {
+            var page = new TabPage("  ⚙  Settings  ")
+            {
+                BackColor = ClrBackground,
+                Padding = new Padding(0)
+            };
+            var pnlNav = new Panel
+            {
+                Width = 210,
+                Dock = DockStyle.Left,
+                BackColor = ClrBtnBlue
+            };
+            var divider = new Panel
+            {
+                Width = 2,
+                Dock = DockStyle.Left,
+                BackColor = Color.FromArgb(200, 210, 230)
+            };
+            var content = new Panel
+            {
+                Dock = DockStyle.Fill,
+                BackColor = ClrBackground
+            };
+
+            var nav = new lz
+            {
+                fzg = this,
+                detailPanels = new Dictionary<string, Panel>(StringComparer.Ordinal),
+                pnlNav = pnlNav
+            };
+
+            var sections = new (string Name, string Icon, Action<SettingsDetailScope> Build)[]
+            {
+                ("App Settings", "🔧", BuildAppSettingsSection),
+                ("Help",         "❓", BuildHelpSection),
+                ("About",        "ℹ", BuildAboutSection),
+            };
+
+            int y = 16;
+            Panel? firstButton = null;
+            foreach (var (name, icon, build) in sections)
+            {
+                var scope = new SettingsDetailScope
+                {
+                    gcc = nav,
+                    detail = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false }
+                };
+                build(scope);
+                nav.detailPanels[name] = scope.detail;
+                content.Controls.Add(scope.detail);
+
+                var btn = new Panel
+                {
+                    Tag = name,
+                    Location = new Point(0, y),
+                    Width = 210,
+                    Height = 54,
+                    BackColor = ClrBtnBlue,
+                    Cursor = Cursors.Hand
+                };
+                var lbl = new Label
+                {
+                    Text = icon + "  " + Lang.T(name),
+                    Tag = $"nav:{icon}  |{name}",
+                    Dock = DockStyle.Fill,
+                    Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
+                    ForeColor = Color.White,
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    Padding = new Padding(14, 0, 0, 0),
+                    Cursor = Cursors.Hand
+                };
+                btn.Controls.Add(lbl);
+                var click = new NavButtonScope { btn = btn, Nav = nav };
+                btn.Click += click.ButtonClick;
+                lbl.Click += click.LabelClick;
+                pnlNav.Controls.Add(btn);
+                y += 56;
+                firstButton ??= btn;
+            }
+
+            _navigateToSettingsSection = nav.SelectSectionByName;
+
+            // The last section is restored after start-up (MainForm.13.cs); until then the first
+            // section shows.
+            if (firstButton != null)
+                nav.SelectSection(firstButton);
+
+            page.Controls.Add(content);
+            page.Controls.Add(divider);
+            page.Controls.Add(pnlNav);
+            return page;
+        }
+
+        // ── App Settings: PIN lock, then a hub of section cards with a breadcrumb ─────────────────
+        private void BuildAppSettingsSection(SettingsDetailScope scope)
+        {
+            var detail = scope.detail;
+            var app = new nx { gjy = scope };
+
+            // Locked view: the PIN (or TOTP) prompt opens from the Unlock button.
+            pnlLocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            var lblLocked = new Label
+            {
+                Text = Lang.T("🔒  App Settings are locked.\n\nEnter the settings PIN (or an authenticator code) to continue."),
+                AutoSize = false,
+                Size = new Size(520, 80),
+                TextAlign = ContentAlignment.MiddleCenter,
+                Font = new Font("Segoe UI", 11f),
+                ForeColor = Color.FromArgb(40, 60, 110)
+            };
+            var btnUnlock = new Button
+            {
+                Text = Lang.T("🔓  Unlock"),
+                Size = new Size(160, 36),
+                FlatStyle = FlatStyle.Flat,
+                BackColor = Color.FromArgb(25, 55, 130),
+                ForeColor = Color.White,
+                Font = new Font("Segoe UI", 10f, FontStyle.Bold),
+                Cursor = Cursors.Hand
+            };
+            btnUnlock.FlatAppearance.BorderSize = 0;
+            btnUnlock.Click += BtnUnlockSettings_Click;
+            pnlLocked.Controls.Add(lblLocked);
+            pnlLocked.Controls.Add(btnUnlock);
+            app.pnlLocked = pnlLocked;
+            app.lblLocked = lblLocked;
+            app.btnUnlock = btnUnlock;
+            pnlLocked.Resize += app.PnlLocked_Resize;
+
+            // Unlocked view: breadcrumb on top, the section pages below it.
+            pnlUnlocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            app.pnlUnlocked = pnlUnlocked;
+            app.pnlBreadcrumb = new Panel { Dock = DockStyle.Top, Height = 30, BackColor = Color.FromArgb(235, 240, 250), Padding = new Padding(12, 0, 0, 0) };
+            var pages = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            // The nav tiles are the lookup for NavigateToSection and SelectNavTile; the hub cards
+            // and the breadcrumb are what the user clicks, so the tiles stay hidden.
+            app.pnlAppNav = new Panel { Visible = false };
+
+            Panel Page() => new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
+
+            var scheduled = BuildScheduledTasksSettingsPanel();
+            scheduled.Visible = false;
+            _backupTabPanel = Page();
+            BuildBackupTab();
+            var logs = BuildLogsContentPanel();
+            logs.Visible = false;
+            var application = BuildAppSettingsApplicationPage(app);
+            var eventLogging = BuildAppSettingsEventLoggingPage(app);
+            app.scBeta = Page();
+            var hubSystem = Page();
+            var hubData = Page();
+
+            app.innerSections = new (string, string, Panel)[]
+            {
+                ("Beta",            "⚙",  app.scBeta),
+                ("System",          "🖥",  hubSystem),
+                ("Application",     "🧩", application),
+                ("Scheduled Tasks", "🗓",  scheduled),
+                ("Event Logging",   "📣", eventLogging),
+                ("Backup",          "💾", _backupTabPanel),
+                ("Data",            "🗃",  hubData),
+                ("Logs",            "📜", logs),
+            };
+            app.sectionParent = new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["Application"]     = "System",
+                ["Scheduled Tasks"] = "System",
+                ["Event Logging"]   = "System",
+                ["Logs"]            = "Data",
+            };
+
+            foreach (var (name, _, panel) in app.innerSections)
+            {
+                pages.Controls.Add(panel);
+                app.pnlAppNav.Controls.Add(new Panel { Tag = name });
+            }
+
+            // The root page: a search box and one card per top-level section.
+            app.txtBetaSearch = new TextBox
+            {
+                Location = new Point(20, 14),
+                Width = 360,
+                Font = new Font("Segoe UI", 10f),
+                PlaceholderText = Lang.T("Search settings — * wildcard, & AND, + OR")
+            };
+            app.betaFlow = new FlowLayoutPanel
+            {
+                Location = new Point(20, 50),
+                Size = new Size(900, 600),
+                AutoScroll = true,
+                FlowDirection = FlowDirection.LeftToRight,
+                WrapContents = true,
+                BackColor = ClrBackground
+            };
+            app.betaCards = new List<(string, Panel)>();
+            foreach (var (name, emoji, _) in app.innerSections)
+            {
+                if (name == "Beta" || app.sectionParent.ContainsKey(name)) continue;
+                var card = new Panel
+                {
+                    Width = 220,
+                    Height = 140,
+                    Margin = new Padding(10),
+                    BackColor = Color.FromArgb(245, 248, 254),
+                    BorderStyle = BorderStyle.FixedSingle,
+                    Cursor = Cursors.Hand
+                };
+                var lblIcon = new Label { Text = emoji, Location = new Point(0, 14), Size = new Size(220, 56), Font = new Font("Segoe UI Emoji", 28f), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(40, 80, 150), Cursor = Cursors.Hand };
+                var lblName = new Label { Text = Lang.T(name), Location = new Point(0, 80), Size = new Size(220, 24), Font = new Font("Segoe UI", 11f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(30, 60, 120), Cursor = Cursors.Hand };
+                var lblOpen = new Label { Text = Lang.T("Open →"), Location = new Point(0, 108), Size = new Size(220, 20), Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(120, 140, 170), Cursor = Cursors.Hand };
+                card.Controls.AddRange(new Control[] { lblIcon, lblName, lblOpen });
+                string target = name;
+                EventHandler open = (_, _) => app.NavigateToSection(target, true);
+                card.Click += open;
+                lblIcon.Click += open;
+                lblName.Click += open;
+                lblOpen.Click += open;
+                app.betaFlow.Controls.Add(card);
+                app.betaCards.Add((name, card));
+            }
+            app.scBeta.Controls.Add(app.txtBetaSearch);
+            app.scBeta.Controls.Add(app.betaFlow);
+            app.txtBetaSearch.TextChanged += app.OnBetaSearchChanged;
+            app.scBeta.Resize += app.OnBetaResized;
+
+            // Hub pages list their child sections as cards.
+            app.BuildHubCards(hubSystem, "System");
+            app.BuildHubCards(hubData, "Data");
+
+            pnlUnlocked.Controls.Add(pages);
+            pnlUnlocked.Controls.Add(app.pnlBreadcrumb);
+            pnlUnlocked.Controls.Add(app.pnlAppNav);
+            app.NavigateToSection("Beta", false);
+
+            _navigateToAppInnerSection = section =>
+            {
+                // A section asked for while locked opens once the PIN is entered.
+                _navigateToSettingsSection?.Invoke("App Settings");
+                if (_settingsUnlocked) app.NavigateToSection(section, false);
+                else _pendingAppInnerSection = section;
+            };
+
+            // Idle auto-lock: the timer ticks while the unlocked page is shown.
+            settingsIdleTimer?.Stop();
+            settingsIdleTimer = new System.Windows.Forms.Timer { Interval = 15000 };
+            settingsIdleTimer.Tick += SettingsIdleTimer_Tick;
+            app.settingsIdleTimer = settingsIdleTimer;
+            detail.VisibleChanged += (_, _) => ApplyAppSettingsLockState(detail);
+            scope.gcc.HookActivity(pnlUnlocked);
+
+            detail.Controls.Add(pnlUnlocked);
+            detail.Controls.Add(pnlLocked);
+        }
+
+        // Shows the locked or unlocked App Settings view as the unlock state and its grace period
+        // say, each time the section is shown; with the PIN bypass on, showing it unlocks.
+        private void ApplyAppSettingsLockState(Panel detail)
+        {
+            if (!detail.Visible) { settingsIdleTimer.Stop(); return; }
+            if (_settingsUnlocked && !_settings.BypassPinRequirement &&
+                DateTime.Now - _settingsUnlockedAt >= SettingsGracePeriod)
+                _settingsUnlocked = false;
+            if (!_settingsUnlocked && _settings.BypassPinRequirement)
+            {
+                _settingsUnlocked = true;
+                _settingsUnlockedAt = DateTime.Now;
+                AuditService.Log("PINBypassed", "AppSettings", "PIN bypass — settings auto-unlocked on navigation", true);
+            }
+            pnlLocked.Visible = !_settingsUnlocked;
+            pnlUnlocked.Visible = _settingsUnlocked;
+            if (_settingsUnlocked && !_settings.BypassPinRequirement) settingsIdleTimer.Start();
+            else settingsIdleTimer.Stop();
+        }
+
+        // App Settings › System › Application: version, log folder, installation ID, activation,
+        // and backup / restore / migration of this installation. Its handlers are in
+        // AppSettingsPageContext (MainForm.Am.cs).
+        private Panel BuildAppSettingsApplicationPage(nx app)
+        {
+            var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
+            app.scApp = pnl;
+            var ctx = new AppSettingsPageContext
+            {
+                pageContext = app,
+                installationId = AppSettings.GetOrCreateInstallationId(),
+                appVerBase = "Lordalin " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "")
+            };
+            int y = 20;
+            void Caption(string text) =>
+                pnl.Controls.Add(new Label { Text = text, Location = new Point(20, y + 3), Size = new Size(150, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
+            Button ActionButton(string text, int x, int width)
+            {
+                var b = new Button
+                {
+                    Text = text,
+                    Location = new Point(x, y),
+                    Size = new Size(width, 30),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = Color.FromArgb(25, 55, 130),
+                    ForeColor = Color.White,
+                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                b.FlatAppearance.BorderSize = 0;
+                pnl.Controls.Add(b);
+                return b;
+            }
+
+            Caption(Lang.T("Version"));
+            app.lblAppVersion = new Label { Text = ctx.appVerBase, Location = new Point(176, y + 3), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            pnl.Controls.Add(app.lblAppVersion);
+            y += 34;
+
+            Caption(Lang.T("Log folder"));
+            ctx.txtLogFolderVal = new TextBox { Location = new Point(176, y), Width = 420, ReadOnly = true, Font = new Font("Segoe UI", 9f) };
+            pnl.Controls.Add(ctx.txtLogFolderVal);
+            ctx.RefreshLogFolder();
+            y += 34;
+
+            Caption(Lang.T("Installation ID"));
+            var txtInstallId = new TextBox { Text = ctx.installationId, Location = new Point(176, y), Width = 360, ReadOnly = true, Font = new Font("Segoe UI", 9f) };
+            var btnCopyId = new Button { Text = "📋", Location = new Point(542, y - 1), Size = new Size(30, 25), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnCopyId.Click += ctx.OnCopyInstallationId;
+            pnl.Controls.Add(txtInstallId);
+            pnl.Controls.Add(btnCopyId);
+            y += 34;
+
+            // The status text is written by the licence refresh (MainForm.14.cs) and after an
+            // activation; the button opens the activation form, which checks the code.
+            Caption(Lang.T("Activation"));
+            _lblAppSettingsActStatus = new Label { Location = new Point(176, y + 3), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
+            pnl.Controls.Add(_lblAppSettingsActStatus);
+            y += 28;
+            _btnAppSettingsActivate = ActionButton(Lang.T("Activate"), 176, 130);
+            _btnAppSettingsActivate.Click += ctx.OnActivate;
+            ctx.lblActStatus = _lblAppSettingsActStatus;
+            ctx.btnActivate = _btnAppSettingsActivate;
+            y += 50;
+
+            Caption(Lang.T("Backup & Migration"));
+            ctx.btnMigBackup = ActionButton(Lang.T("Backup Now"), 176, 120);
+            ctx.btnMigRestore = ActionButton(Lang.T("Restore"), 302, 100);
+            ctx.btnMigMigrate = ActionButton(Lang.T("Migrate…"), 408, 100);
+            // Migration deactivates this installation, so it is offered only after a backup.
+            ctx.btnMigMigrate.Enabled = false;
+            ctx.btnMigBackup.Click += ctx.OnBackup;
+            ctx.btnMigRestore.Click += ctx.OnRestore;
+            ctx.btnMigMigrate.Click += ctx.OnMigrate;
+            y += 36;
+            ctx.lblMigStatus = new Label { Location = new Point(176, y), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            pnl.Controls.Add(ctx.lblMigStatus);
+
+            pnl.VisibleChanged += ctx.OnVisibleChanged;
+            _refreshAppLogFolder = ctx.RefreshLogFolder;
+            _refreshAppVersion = ctx.CheckForUpdatesAsync;
+            return pnl;
+        }
+
+        // App Settings › System › Event Logging: Windows event log and SIEM forwarding.
+        private Panel BuildAppSettingsEventLoggingPage(nx app)
+        {
+            var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
+            app.chkWinEvtLog = new CheckBox
+            {
+                Text = Lang.T("Write audit events to the Windows Event Log (Application log, source Lordalin)"),
+                Location = new Point(20, 20),
+                AutoSize = true,
+                Font = new Font("Segoe UI", 9f),
+                Checked = _settings.LogToWindowsEventLog
+            };
+            app.chkWinEvtLog.CheckedChanged += app.OnWinEvtLogChanged;
+            pnl.Controls.Add(new Label { Text = Lang.T("SIEM forwarding:"), Location = new Point(20, 60), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+            app.cmbSiem = new ComboBox
+            {
+                Location = new Point(150, 56),
+                Width = 180,
+                DropDownStyle = ComboBoxStyle.DropDownList,
+                Font = new Font("Segoe UI", 9f)
+            };
+            app.cmbSiem.Items.AddRange(new object[] { "None", "Splunk", "Sentinel", "QRadar", "Elastic", "Securonix" });
+            app.pnlSiemForm = new Panel { Location = new Point(20, 96), Size = new Size(900, 380), BackColor = ClrBackground };
+            int idx = app.cmbSiem.Items.IndexOf(_settings.SiemType ?? "None");
+            app.cmbSiem.SelectedIndex = idx < 0 ? 0 : idx;
+            app.BuildSiemForm(app.cmbSiem.SelectedItem?.ToString() ?? "None");
+            app.cmbSiem.SelectedIndexChanged += app.OnSiemProviderChanged;
+            var btnSave = new Button
+            {
+                Text = Lang.T("💾  Save"),
+                Location = new Point(20, 486),
+                Size = new Size(120, 32),
+                FlatStyle = FlatStyle.Flat,
+                BackColor = Color.FromArgb(25, 55, 130),
+                ForeColor = Color.White,
+                Font = new Font("Segoe UI", 9f, FontStyle.Bold)
+            };
+            btnSave.FlatAppearance.BorderSize = 0;
+            btnSave.Click += app.OnSaveEventLogging;
+            app.lblEvtSaveStatus = new Label { Location = new Point(150, 494), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            pnl.Controls.AddRange(new Control[] { app.chkWinEvtLog, app.cmbSiem, app.pnlSiemForm, btnSave, app.lblEvtSaveStatus });
+            return pnl;
+        }
+
+        // ── Help: hub of topic groups → a group's topics → a topic, with a breadcrumb ─────────────
+        private static readonly (string Group, string Desc, (string Topic, string Short)[] Topics)[] HelpGroups =
+        {
+            ("Getting Started", "First steps, service accounts and databases", new[]
+            {
+                ("Getting Started", "Set up Lordalin for your PKI"),
+                ("Role Groups", "AD groups for PKI role separation"),
+                ("gMSA Service Account", "Run the sync service under a gMSA"),
+                ("SQL Server Setup", "Use SQL Server for the audit data"),
+                ("MySQL Setup", "Use MySQL for the audit data"),
+                ("PostgreSQL Setup", "Use PostgreSQL for the audit data"),
+                ("Air-Gapped Environments", "Working without internet access"),
+                ("App Migration", "Move Lordalin to another machine"),
+                ("Database Migration", "Move the audit data between engines"),
+            }),
+            ("Operations", "Day-to-day certificate operations", new[]
+            {
+                ("Certificate Finder", "Search issued certificates"),
+                ("Certificate Issuance & Governance", "Request, approval and ACME flows"),
+                ("Pending Requests", "Issue or decline pending requests"),
+                ("Health Monitor", "CA, CRL and service health"),
+                ("Health Probes", "What each health probe checks"),
+                ("Operational Tasks", "Daily, weekly and monthly ADCS tasks"),
+                ("Event IDs", "Event IDs written by Lordalin"),
+            }),
+            ("Assessment", "Security assessment of the PKI", new[]
+            {
+                ("Assessment", "Overview, accepted risks, survey"),
+                ("Certificate Templates", "Template analysis and publishing"),
+                ("PKI Groups", "Groups with delegated PKI authority"),
+                ("Foreign Forest Scanning", "Assess CAs in other forests"),
+                ("Offline Collector", "Assess air-gapped servers"),
+                ("Orphaned Keys", "Private keys without certificates"),
+                ("Controls", "The assessment controls by area"),
+                ("Server Role Detection", "How server roles are detected"),
+                ("Post-Quantum Roadmap Document", "The post-quantum readiness document"),
+            }),
+            ("Administration", "Settings, audit and access", new[]
+            {
+                ("App Settings", "Reference of every App Settings page"),
+                ("Audit Logs", "What is logged and where"),
+                ("Permissions & Access", "Rights Lordalin needs"),
+                ("Administrator Badge", "Running elevated"),
+                ("Troubleshooting", "Common problems and fixes"),
+            }),
+            ("Licensing", "Trial, activation and licence terms", new[]
+            {
+                ("Licensing", "Licence states and activation"),
+                ("Trial Mode", "What trial mode allows"),
+                ("EULA", "End-User License Agreement"),
+            }),
+        };
+
+        private void BuildHelpSection(SettingsDetailScope scope)
+        {
+            var help = new qt
+            {
+                gux = scope,
+                activeTopic = new string[1],
+                helpGroups = HelpGroups,
+                navLabels = new List<Label>()
+            };
+            help.showHubRef = help.ShowHubPanel;
+            help.showCategoryRef = help.ShowCategoryPanel;
+            help.showTopicRef = help.ShowTopicPanel;
+
+            help.pnlHelpCrumb = new Panel { Dock = DockStyle.Top, Height = 30, BackColor = Color.FromArgb(235, 240, 250), Padding = new Padding(12, 0, 0, 0) };
+            var body = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+
+            // Hub: search and one card per group.
+            help.pnlHelpHub = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            help.txtHelpSearch = new TextBox { Location = new Point(20, 14), Width = 360, Font = new Font("Segoe UI", 10f), PlaceholderText = Lang.T("Search help — * wildcard, & AND, + OR") };
+            var btnSearch = new Button { Text = Lang.T("🔍  Search"), Location = new Point(388, 12), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnSearch.Click += help.OnHelpSearchClick;
+            help.txtHelpSearch.KeyDown += (_, e) =>
+            {
+                if (e.KeyCode != Keys.Enter) return;
+                e.SuppressKeyPress = true;
+                help.RunHelpSearch(help.txtHelpSearch.Text);
+            };
+            help.hubFlow = HelpFlow();
+            help.pnlHelpHub.Controls.AddRange(new Control[] { help.txtHelpSearch, btnSearch, help.hubFlow });
+
+            // Group page: its topics as cards.
+            help.pnlHelpCategory = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            help.categoryFlow = HelpFlow();
+            help.categoryFlow.Location = new Point(20, 14);
+            help.pnlHelpCategory.Controls.Add(help.categoryFlow);
+
+            // Topic page: the rich text, or one of the special views.
+            help.pnlHelpCont = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
+            var topicBar = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Color.FromArgb(245, 247, 252) };
+            var btnPrint = new Button { Text = Lang.T("🖨  Print"), Location = new Point(8, 3), Size = new Size(90, 28), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnPrint.Click += help.PrintActiveTopic;
+            topicBar.Controls.Add(btnPrint);
+            help.rtfHelp = HelpRichText();
+
+            help.pnlCmSwim = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White, Visible = false };
+            help.pnlSwimCanvas = new Panel { Size = new Size(1000, 10), BackColor = Color.White };
+
+            // Operational Tasks: a hub of its sub-pages; Daily Tasks is its own panel.
+            help.pnlOpTasks = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            help.pnlOpSubHub = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            var opFlow = HelpFlow();
+            opFlow.Location = new Point(20, 14);
+            foreach (var (sub, desc) in new[]
+            {
+                ("Daily Tasks", "Service health, CRL freshness, event log, pending requests"),
+                ("Weekly Tasks", "Expiring certificates, templates, backups"),
+                ("Monthly Tasks", "Reviews, audits and housekeeping"),
+                ("Other Tasks", "Periodic ADCS maintenance"),
+            })
+            {
+                string target = sub;
+                opFlow.Controls.Add(ayu(sub, desc, null, () => help.ShowOpSub(target)));
+            }
+            help.pnlOpSubHub.Controls.Add(opFlow);
+            help.pnlOpSubContent = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
+            help.pnlDailyTasksHelp = BuildTabDailyTasks();
+            help.rtfOpHelp = HelpRichText();
+            help.pnlOpSubContent.Controls.Add(help.pnlDailyTasksHelp);
+            help.pnlOpSubContent.Controls.Add(help.rtfOpHelp);
+            help.pnlOpTasks.Controls.Add(help.pnlOpSubContent);
+            help.pnlOpTasks.Controls.Add(help.pnlOpSubHub);
+
+            // Controls: a hub of the control areas, each shown as rich text.
+            help.pnlControls = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            help.pnlCtrlSubHub = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            var ctrlFlow = HelpFlow();
+            ctrlFlow.Location = new Point(20, 14);
+            foreach (var area in new[] { "CA", "OCSP", "NDES", "Templates", "CDP", "Active Directory", "OS Hardening",
+                                         "Group Policy", "Security & ESC", "Survey", "Management", "Foreign Forest" })
+            {
+                string target = "Controls — " + area;
+                ctrlFlow.Controls.Add(ayu(target, area, null, () => help.ShowCtrlSub(target)));
+            }
+            help.pnlCtrlSubHub.Controls.Add(ctrlFlow);
+            help.pnlCtrlSubContent = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
+            help.rtfCtrlHelp = HelpRichText();
+            help.pnlCtrlSubContent.Controls.Add(help.rtfCtrlHelp);
+            help.pnlControls.Controls.Add(help.pnlCtrlSubContent);
+            help.pnlControls.Controls.Add(help.pnlCtrlSubHub);
+
+            // Event IDs: the event IDs Lordalin writes, from its catalog.
+            help.pnlEventIds = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
+            help.lblEvtTitle = new Label { Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 13f, FontStyle.Bold), ForeColor = Color.FromArgb(25, 70, 155), Padding = new Padding(10, 6, 0, 0) };
+            help.lblEvtDesc = new Label { Dock = DockStyle.Top, Height = 40, Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(60, 70, 100), Padding = new Padding(10, 4, 10, 0) };
+            var evtNav = new Panel { Dock = DockStyle.Left, Width = 200, BackColor = Color.FromArgb(245, 248, 254) };
+            var navLbl = new Label
+            {
+                Text = "    " + Lang.T("Lordalin audit log"),
+                Tag = "Lordalin audit log",
+                Location = new Point(0, 8),
+                Size = new Size(200, 30),
+                TextAlign = ContentAlignment.MiddleLeft,
+                Cursor = Cursors.Hand
+            };
+            navLbl.Click += help.OnEventTab0Click;
+            evtNav.Controls.Add(navLbl);
+            help.navLabels.Add(navLbl);
+            var grid = new DataGridView
+            {
+                Dock = DockStyle.Fill,
+                ReadOnly = true,
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                RowHeadersVisible = false,
+                BackgroundColor = Color.White,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
+            };
+            grid.Columns.Add("EvtID", Lang.T("Event ID"));
+            grid.Columns.Add("Log", Lang.T("Log"));
+            grid.Columns.Add("Target", Lang.T("Target"));
+            grid.Columns.Add("ReportsOn", Lang.T("Reports On"));
+            grid.Columns.Add("Ref", Lang.T("Reference"));
+            foreach (var e in LordalinEventIds.All)
+                grid.Rows.Add(e.Id, "Application (Lordalin)", e.Category, e.Description, e.Action);
+            _eventIdGrids = new List<DataGridView> { grid };
+            _eventIdNavLabels = new List<Label> { navLbl };
+            help.pnlEventIds.Controls.Add(grid);
+            help.pnlEventIds.Controls.Add(evtNav);
+            help.pnlEventIds.Controls.Add(help.lblEvtDesc);
+            help.pnlEventIds.Controls.Add(help.lblEvtTitle);
+            help.ShowOperationsSubTab(0);
+
+            help.pnlHelpCont.Controls.Add(help.rtfHelp);
+            help.pnlHelpCont.Controls.Add(help.pnlCmSwim);
+            help.pnlHelpCont.Controls.Add(help.pnlOpTasks);
+            help.pnlHelpCont.Controls.Add(help.pnlControls);
+            help.pnlHelpCont.Controls.Add(help.pnlEventIds);
+            help.pnlHelpCont.Controls.Add(topicBar);
+
+            body.Controls.Add(help.pnlHelpHub);
+            body.Controls.Add(help.pnlHelpCategory);
+            body.Controls.Add(help.pnlHelpCont);
+            scope.detail.Controls.Add(body);
+            scope.detail.Controls.Add(help.pnlHelpCrumb);
+
+            help.RunHelpSearch("");
+            help.ShowHubPanel();
+            _navigateToHelpTopic = help.HandleClick;
+
+            FlowLayoutPanel HelpFlow() => new FlowLayoutPanel
+            {
+                Location = new Point(20, 50),
+                Size = new Size(900, 600),
+                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom,
+                AutoScroll = true,
+                FlowDirection = FlowDirection.LeftToRight,
+                WrapContents = true,
+                BackColor = ClrBackground
+            };
+            RichTextBox HelpRichText() => new RichTextBox
+            {
+                Dock = DockStyle.Fill,
+                ReadOnly = true,
+                BorderStyle = BorderStyle.None,
+                BackColor = Color.White,
+                Font = new Font("Segoe UI", 9.5f)
+            };
+        }
+
+        // ── About: the logo and the product line, centred ─────────────────────────────────────────
+        private void BuildAboutSection(SettingsDetailScope scope)
+        {
+            var pnl = scope.detail;
+            var pic = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(320, 120), BackColor = Color.Transparent };
+            try
+            {
+                using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Lordalin.Resources.Lordalin_logo.png");
+                if (stream != null) pic.Image = Image.FromStream(stream);
+            }
+            catch { }
+            var lbl = new Label
+            {
+                Text = "Lordalin " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "") + "  ·  © 2025 BrivaRia",
+                AutoSize = false,
+                TextAlign = ContentAlignment.TopCenter,
+                Font = new Font("Segoe UI", 11f),
+                ForeColor = Color.FromArgb(40, 60, 110)
+            };
+            pnl.Controls.Add(pic);
+            pnl.Controls.Add(lbl);
+            pnl.Resize += (_, _) => CenterAboutContentIfVisible(pnl, pic, lbl);
+            pnl.VisibleChanged += (_, _) => CenterAboutContentIfVisible(pnl, pic, lbl);
+        }
+    }
+}
