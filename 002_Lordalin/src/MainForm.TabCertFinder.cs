@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using static Lordalin.AppPalette;
 
 namespace Lordalin;
 
@@ -13,6 +12,9 @@ public partial class MainForm
         // These fonts are shared by many controls on this tab, not created per control.
         var fontSub  = new System.Drawing.Font("Segoe UI", 8.5f);
         var fontSmBd = new System.Drawing.Font("Segoe UI", 8.5f, FontStyle.Bold);
+        // The tab's handlers are members of the closure bs; its fields are set below as the
+        // controls they refer to are created.
+        var cf = new bs { epu = this, tab = tab, fontSub = fontSub };
 
         // ── Top filter ribbon ─────────────────────────────────────────────────
         var pnlTop = new Panel {
@@ -212,12 +214,12 @@ public partial class MainForm
         pnlLeft.Controls.Add(pnlCfBottom);
 
         // Reposition checkbox each time pnlCfBottom becomes visible — by then it has its real width
-        pnlCfBottom.VisibleChanged += (_, _) => PositionLordalinChk();
+        pnlCfBottom.VisibleChanged += (_, _) => cf.PositionLordalinChk();
         // Also on HandleCreated for when the controls are first wired up
-        pnlCfBottom.HandleCreated += (_, _) => PositionLordalinChk();
+        pnlCfBottom.HandleCreated += (_, _) => cf.PositionLordalinChk();
         // The first placement happens before any handle exists. The VisibleChanged, HandleCreated
         // and Layout hooks correct it once sizes are real.
-        PositionLordalinChk();
+        cf.PositionLordalinChk();
 
         // ── Spinner overlay inside the left panel ─────────────────────────────
         var (cfSpinPanel, cfSpinTimer) = MakeLockSpinner("Searching certificates…");
@@ -235,7 +237,7 @@ public partial class MainForm
         pnlLeft.Resize += (_, _) => { cfSpinPanel.Width = pnlLeft.Width; };
         // Every layout pass re-places the checkbox, because pnlCfBottom's real width is only known
         // after docking.
-        pnlLeft.Layout += (_, _) => { PositionLordalinChk(); };
+        pnlLeft.Layout += (_, _) => { cf.PositionLordalinChk(); };
 
         // ── Results panel (right side, fills remaining space) ─────────────────
         var pnlResults = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
@@ -284,7 +286,8 @@ public partial class MainForm
             // A null SubItem makes the lifted comparison false, so a click that hits no subitem
             // stores -1 instead of calling GetClickedColumn.
             ctxClickCol = hit.SubItem?.Bounds.X >= 0
-                ? GetClickedColumn() : -1;
+                ? hit.Item!.SubItems.IndexOf(hit.SubItem) : -1;
+            cf.ctxClickPoint = ctxClickPoint; cf.ctxClickCol = ctxClickCol;
             // If the right-clicked row is not already selected, select only that row.
             // If it is already part of an existing selection, keep the full selection.
             if (hit.Item is not null && !hit.Item.Selected)
@@ -297,16 +300,16 @@ public partial class MainForm
         };
 
         // ── Right-click ListView context menu ────────────────────────────────
-        ctxResults.Opening += CfResults_ContextMenuOpening;
+        ctxResults.Opening += cf.ctxResults_Opening;
         // The menu strip is created once and reused. Both Opening handlers run in the order they
         // were subscribed.
         lstResults.ContextMenuStrip = ctxResults;
-        lstResults.MouseDoubleClick += CfResults_MouseDoubleClick;
-        lstResults.SelectedIndexChanged += CfResults_SelectedIndexChanged;
-        lstResults.KeyDown += CfResults_KeyDown;
-        // This Opening handler is subscribed after CfResults_ContextMenuOpening, so it runs after
+        lstResults.MouseDoubleClick += cf.LstResults_MouseMoveAsync;
+        lstResults.SelectedIndexChanged += cf.LstResults_SelectionChanged;
+        lstResults.KeyDown += cf.LstResults_KeyDown;
+        // This Opening handler is subscribed after ctxResults_Opening, so it runs after
         // it.
-        ctxResults.Opening += CfResults_ContextMenuPrepare;
+        ctxResults.Opening += cf.CtxResults_Opening_ExtendedSelectAll;
 
         // ── Empty / placeholder state in the results area ─────────────────────
         var pnlResultsPlaceholder = MakeEmptyState(
@@ -361,23 +364,30 @@ public partial class MainForm
         // Declared with a no-op body so the variable is definitely assigned before it is
         // reassigned to the real handler on the next line.
         Action checkDnsWarning = () => { }; // stub; replaced below before any event fires
-        checkDnsWarning = Cf_CheckDnsWarning;
+        checkDnsWarning = cf.UpdateDnsWarning;
 
         // The canvas starts with one filter row already present; the flag is passed only for this
         // first row.
-        pnlRows.Controls.Add(Cf_AddFilterRow(true));
+        cf.pnlLeft = pnlLeft; cf.pnlCfBottom = pnlCfBottom; cf.cfSpinPanel = cfSpinPanel; cf.cfSpinTimer = cfSpinTimer;
+        cf.chkShowLordalinDb = chkShowLordalinDb; cf.lstResults = lstResults; cf.ctxResults = ctxResults; cf.pnlRows = pnlRows;
+        cf.rowY = rowY; cf.hasCmFilter = hasCmFilter; cf.cmDropLabel = cmDropLabel; cf.cmFilterIdx = cmFilterIdx;
+        cf.checkDnsWarning = checkDnsWarning; cf.lblDnsWarn = lblDnsWarn; cf.pnlFilterScroll = pnlFilterScroll;
+        cf.cmbStatus = cmbStatus; cf.btnExportCsv = btnExportCsv; cf.lblStatus = lblStatus; cf.lblResultCount = lblResultCount;
+        cf.pnlResultsPlaceholder = pnlResultsPlaceholder; cf.lblResultsPlaceholder = lblResultsPlaceholder; cf.lblDnsWarnGrid = lblDnsWarnGrid;
+        cf.pnlGoneFishing = pnlGoneFishing; cf.btnSearch = btnSearch; cf.btnCancel = btnCancel; cf.pnlResults = pnlResults;
+        pnlRows.Controls.Add(cf.CreateFilterRow(true));
 
-        btnAddFilter.Click           += (_, _) => Cf_AddFilterRow();
+        btnAddFilter.Click           += cf.BtnAddFilter_Click;
         // Reset runs before the layout pass so the canvas is measured against the rows that
         // remain.
-        btnResetFilters.Click        += (_, _) => { ResetAllFilters(); Cf_UpdateFilterCanvasLayout(false); };
+        btnResetFilters.Click        += cf.BtnClearFilters_Click;
 
         // ── Search button ─────────────────────────────────────────────────────
         CancellationTokenSource? _cts = null; // active cancellation token source — set during search
 
-        btnSearch.Click    += CfSearch_Click;
-        btnExportCsv.Click += CfExportCsv_Click;
-        btnCancel.Click    += CfCancel_Click;
+        btnSearch.Click    += cf.BtnSearch_Click;
+        btnExportCsv.Click += cf.BtnExportCsv_Click;
+        btnCancel.Click    += cf.BtnCancel_Click;
 
         // ── Detail panel (inside the results area) ────────────────────────────
         var pnlDetail = new Panel {
@@ -398,8 +408,8 @@ public partial class MainForm
         int _detailGripW0 = 0;
         // Dragging the grip resizes pnlDetail, which is not docked, so its width can be set
         // freely.
-        pnlDetailGrip.MouseDown += CfDetailGrip_MouseDown;
-        pnlDetailGrip.MouseMove += CfDetailGrip_MouseMove;
+        pnlDetailGrip.MouseDown += cf.DetailGrip_MouseDown;
+        pnlDetailGrip.MouseMove += cf.DetailGrip_MouseMove;
 
         var pnlDetailHeader = new Panel {
             Dock      = DockStyle.Top,
@@ -416,7 +426,7 @@ public partial class MainForm
             Location  = new System.Drawing.Point(8, 6), Cursor = Cursors.Hand,
         };
         btnDetailClose.FlatAppearance.BorderSize = 0;
-        btnDetailClose.Click += CfDetailClose_Click;
+        btnDetailClose.Click += cf.BtnCloseDetail_Click;
 
         var lblDetailTitle = new Label {
             AutoSize  = false,
@@ -465,9 +475,9 @@ public partial class MainForm
         var mnuDCopyVal = new ToolStripMenuItem("Copy value");
         var mnuDCopyRow = new ToolStripMenuItem("Copy field + value");
         ctxDetail.Items.AddRange(new ToolStripItem[] { mnuDCopyVal, mnuDCopyRow });
-        ctxDetail.Opening += CfDetailMenu_Opening;
-        mnuDCopyVal.Click += CfDetailCopyValue_Click;
-        mnuDCopyRow.Click += CfDetailCopyRow_Click;
+        ctxDetail.Opening += cf.CtxDetail_Opening;
+        mnuDCopyVal.Click += cf.MnuDCopyVal_Click;
+        mnuDCopyRow.Click += cf.MnuDCopyRow_Click;
         lstDetailFields.ContextMenuStrip = ctxDetail;
 
         // Fill is added first and the Left grip last, so the grip and header claim their edges
@@ -478,7 +488,7 @@ public partial class MainForm
         pnlResults.Controls.Add(pnlDetail);
         // pnlDetail is not docked, so its position and size are recomputed whenever the results
         // area changes size.
-        pnlResults.SizeChanged += CfResultsPanel_SizeChanged;
+        pnlResults.SizeChanged += cf.PnlResults_Resize;
 
         // ── Full certificate detail panel (right side of the results area) ────
         _pnlCertFullDetailSep = new Panel {
@@ -517,7 +527,7 @@ public partial class MainForm
         };
         btnCertFullClose.FlatAppearance.BorderSize = 0;
         btnCertFullClose.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(80, 130, 200);
-        btnCertFullClose.Click += CfCertFullClose_Click;
+        btnCertFullClose.Click += cf.BtnCloseFullDetail_Click;
         pnlCertFullHeader.Controls.Add(_lblCertFullHeader);
         pnlCertFullHeader.Controls.Add(btnCertFullClose);
 
@@ -541,7 +551,7 @@ public partial class MainForm
             Font      = new System.Drawing.Font("Segoe UI", 8.5f),
         };
         btnCertFullCopyAll.FlatAppearance.BorderSize = 0;
-        btnCertFullCopyAll.Click += CfCertFullCopyAll_Click;
+        btnCertFullCopyAll.Click += cf.BtnCopyFullDetail_Click;
         pnlCertFullFooter.Controls.Add(_lblCertFullStatus);
         pnlCertFullFooter.Controls.Add(btnCertFullCopyAll);
 
@@ -561,7 +571,7 @@ public partial class MainForm
         pnlResults.Controls.Add(_pnlCertFullDetail);
         pnlResults.Controls.Add(_pnlCertFullDetailSep);
 
-        btnRevoke.Click += CfRevoke_Click;
+        btnRevoke.Click += cf.BtnRevoke_Click;
 
         // The detail token source is captured by the selection handler below, so cancelling it
         // stops the previous detail load.
@@ -577,7 +587,7 @@ public partial class MainForm
             if (nudgeSel == this.lastNudgeKey) return;
 
             // Close any secondary window that was opened from the previous detail view.
-            _detailCts?.Cancel();
+            cf._detailCts?.Cancel();
             // The full-detail pane belongs to the previous selection, so it is hidden before the
             // new item is shown or the panel is cleared.
             HideCertFullDetail();
@@ -587,10 +597,13 @@ public partial class MainForm
             this.lastNudgeKey = nudgeSel;
             // An empty or null Text hides the detail panel, even if a row is selected.
             if (!string.IsNullOrEmpty(nudgeSel) && lstResults.SelectedItems[0] is { } selectedItem)
-                PopulateDetailPanel(selectedItem);
+                cf.PopulateDetailPanel(selectedItem);
             else
-                HideDetailPanel();
+                cf.HideDetailPanel();
         };
+
+        cf.pnlDetail = pnlDetail; cf.lstDetailFields = lstDetailFields; cf.mnuDCopyVal = mnuDCopyVal; cf.mnuDCopyRow = mnuDCopyRow;
+        cf.btnRevoke = btnRevoke; cf.lblDetailTitle = lblDetailTitle;
 
         // ── Assemble tab ──────────────────────────────────────────────────────
         tab.Controls.Add(pnlResults);
@@ -601,8 +614,94 @@ public partial class MainForm
 
         // The handler reacts to this tab being shown or hidden, while a search keeps running
         // either way.
-        tab.VisibleChanged += CfTab_VisibleChanged;
+        tab.VisibleChanged += cf.epz;
 
         return tab;
+    }
+
+    // Key (first column text) of the result row the detail pane shows; a repeat selection of the
+    // same row leaves the pane as it is.
+    private string? lastNudgeKey;
+
+    private void HideCertFullDetail()
+    {
+        if (_pnlCertFullDetail != null) _pnlCertFullDetail.Visible = false;
+        if (_pnlCertFullDetailSep != null) _pnlCertFullDetailSep.Visible = false;
+    }
+
+    // Cert Finder detail pane and footer members of the tab's closure.
+    private sealed partial class bs
+    {
+        // The "Show Results from Lordalin DB" box sits centred above the filter buttons.
+        internal void PositionLordalinChk()
+        {
+            int w = pnlCfBottom.ClientSize.Width;
+            if (w <= 0) return;
+            chkShowLordalinDb.Location = new Point(Math.Max(12, (w - chkShowLordalinDb.Width) / 2), 12);
+        }
+
+        /// <summary>Fills the detail pane with the fields of one result row and shows it at the right.</summary>
+        internal void PopulateDetailPanel(ListViewItem item)
+        {
+            if (item.Tag is not ValueTuple<Services.CertSearchResult, string, string, string> tag) { HideDetailPanel(); return; }
+            var (r, templateName, shortCode, templateOid) = tag;
+            _detailCert      = r;
+            _detailSerial    = r.SerialNumber;
+            _detailCaConfig  = r.CaConfig;
+            _detailCaName    = r.CaName;
+            _detailRequester = r.RequesterName;
+            _detailCN        = r.CommonName;
+            lblDetailTitle.Text = string.IsNullOrEmpty(r.CommonName) ? "Certificate Details" : r.CommonName;
+
+            lstDetailFields.BeginUpdate();
+            lstDetailFields.Items.Clear();
+            void F(string field, string? value)
+            {
+                if (string.IsNullOrEmpty(value)) return;
+                var li = new ListViewItem(field);
+                li.SubItems.Add(value);
+                lstDetailFields.Items.Add(li);
+            }
+            F("CA", r.CaName);
+            F("CA Config", r.CaConfig);
+            F("Request ID", r.RequestId);
+            F("Requester", r.RequesterName);
+            F("Template", templateName);
+            F("Template Short Name", shortCode);
+            F("Template OID", templateOid);
+            F("Common Name", r.CommonName);
+            F("Subject", r.SubjectOU);
+            F("Subject Alternative Name", r.SubjectAltName);
+            F("Expires", r.NotAfter);
+            F("Serial Number", r.SerialNumber);
+            F("Thumbprint", r.Thumbprint);
+            F("Status", r.ExistsOnCa ? r.Disposition : "Missing from CA · " + r.Disposition);
+            lstDetailFields.EndUpdate();
+
+            bool revocable = r.ExistsOnCa && IsRevocableDisposition(r.Disposition);
+            btnRevoke.Visible = revocable;
+            btnRevoke.Enabled = revocable && epu._licenseStatus != Models.AppSettings.LicenseStatus.Expired;
+
+            pnlDetail.SetBounds(pnlResults.ClientSize.Width - pnlDetail.Width, 0, pnlDetail.Width, pnlResults.ClientSize.Height);
+            pnlDetail.Visible = true;
+            pnlDetail.BringToFront();
+        }
+
+        internal void HideDetailPanel()
+        {
+            pnlDetail.Visible = false;
+            lstDetailFields.Items.Clear();
+            _detailCert = null!;
+            _detailSerial = _detailCaConfig = _detailCaName = _detailRequester = _detailCN = null!;
+        }
+
+        // Revokes the certificate the detail pane shows, through the usual revoke dialog.
+        internal async void BtnRevoke_Click(object? sender, EventArgs e)
+        {
+            if (_detailCert == null) return;
+            btnRevoke.Enabled = false;
+            try { await epu.RevokeCertFromFinderAsync(_detailCert); }
+            finally { btnRevoke.Enabled = true; }
+        }
     }
 }
