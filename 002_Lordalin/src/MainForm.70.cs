@@ -343,12 +343,12 @@ public partial class MainForm : Form
                     var btnRem = MakeButton("  🗑  Remove", bx, Color.FromArgb(185, 55, 55), 100);
                     btnRem.Location = new Point(bx, 5); btnRem.Height = 30;
                     pnlActions.Controls.Add(btnRem); bx += 108;
-                    btnRem.Click += (_, _) => DoRemoveTask(def, taskGrid, caStatus);
+                    btnRem.Click += (_, _) => DeleteSelectedTask(def.Key);
 
                     var btnRun2 = MakeButton("  ▶  Run", bx, Color.FromArgb(30, 120, 60), 90);
                     btnRun2.Location = new Point(bx, 5); btnRun2.Height = 30;
                     pnlActions.Controls.Add(btnRun2);
-                    btnRun2.Click += (_, _) => DoRunTask(def);
+                    btnRun2.Click += (_, _) => RunTask(def.Key);
                 }
             }
             else if (needsSmtp)
@@ -395,5 +395,64 @@ public partial class MainForm : Form
         detailPanel.Controls.Add(detTop);
 
         ShowDetailInPage(detailPanel);
+    }
+}
+
+public partial class MainForm
+{
+    // ── Task detail form helpers: caption column at x 20, inputs at x 178 ──────────────────
+    private static Label MkLbl(string text, int y) =>
+        new Label { Text = text, Location = new Point(20, y + 3), Size = new Size(154, 20),
+            Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(40, 60, 100) };
+
+    /// <summary>An input at (178, y); a width of -1 takes the standard long width of 420.</summary>
+    private static TextBox MkTxt(string text, int y, int width) =>
+        new TextBox { Text = text, Location = new Point(178, y), Width = width < 0 ? 420 : width, Font = new Font("Segoe UI", 9f) };
+
+    private static ComboBox MkCmb(int y, int width) =>
+        new ComboBox { Location = new Point(178, y), Width = width, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
+
+    private static Label MkSection(string title, int y) =>
+        new Label { Text = title, Location = new Point(10, y), AutoSize = true,
+            Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) };
+
+    /// <summary>Match All CAs: copies every field the two tabs share from the first tab to another.</summary>
+    private static void CopyFieldValues(Dictionary<string, Control> src, Dictionary<string, Control> dest)
+    {
+        foreach (var kv in src)
+        {
+            if (!dest.TryGetValue(kv.Key, out var target)) continue;
+            switch (kv.Value)
+            {
+                case CheckBox c when target is CheckBox t: t.Checked = c.Checked; break;
+                case ComboBox c when target is ComboBox t: if (c.SelectedIndex < t.Items.Count) t.SelectedIndex = c.SelectedIndex; break;
+                case NumericUpDown c when target is NumericUpDown t: t.Value = Math.Max(t.Minimum, Math.Min(t.Maximum, c.Value)); break;
+                default: target.Text = kv.Value.Text; break;
+            }
+        }
+    }
+
+    // The task page: the list is shown in _taskPageHost; a detail view replaces it until Back.
+    private Panel _taskPageHost;
+    private Control _taskDetailPage;
+
+    private void ShowDetailInPage(Panel detail)
+    {
+        if (_taskPageHost == null) return;
+        GoBack();
+        _taskDetailPage = detail;
+        detail.Dock = DockStyle.Fill;
+        foreach (Control c in _taskPageHost.Controls) c.Visible = false;
+        _taskPageHost.Controls.Add(detail);
+        detail.BringToFront();
+    }
+
+    private void GoBack()
+    {
+        if (_taskPageHost == null || _taskDetailPage == null) return;
+        _taskPageHost.Controls.Remove(_taskDetailPage);
+        _taskDetailPage.Dispose();
+        _taskDetailPage = null;
+        foreach (Control c in _taskPageHost.Controls) c.Visible = true;
     }
 }

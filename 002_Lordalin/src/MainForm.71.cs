@@ -328,7 +328,7 @@ public partial class MainForm : Form
             }
             foreach (CaInfo ca in scan.cas)
             {
-                string columnName = MainForm.avk(ca.CAName);
+                string columnName = MainForm.MakeHeader(ca.CAName);
                 // The Contains check keeps two CAs that map to the same column name from adding a
                 // duplicate column. The first CA's column is the one kept.
                 if (!taskGrid.Columns.Contains(columnName))
@@ -477,5 +477,223 @@ public partial class MainForm
     private sealed partial class TasksTabContext
     {
         public MainForm ezo;
+        public DataGridView taskGrid;
+        public Label lblStatus;
+        public Button btnSelectTask;
+        /// <summary>The page that holds the task list; a detail view replaces it until Back.</summary>
+        public Panel pnlHost;
+        public Panel pnlList;
+        public Panel detailPage;
+        public (string Key, string Name, Func<string> TaskName, string Script, string AppKey, string KV_Trigger, string Description)[] defs = MainForm.defs;
+
+        /// <summary>Shows a detail view in place of the task list.</summary>
+        internal void ezp(Panel page)
+        {
+            if (detailPage != null) { pnlHost.Controls.Remove(detailPage); detailPage.Dispose(); }
+            detailPage = page;
+            page.Dock = DockStyle.Fill;
+            pnlList.Visible = false;
+            pnlHost.Controls.Add(page);
+            page.BringToFront();
+        }
+
+        /// <summary>Back: drops the detail view and shows the task list again.</summary>
+        internal void ezq()
+        {
+            if (detailPage != null) { pnlHost.Controls.Remove(detailPage); detailPage.Dispose(); detailPage = null; }
+            pnlList.Visible = true;
+        }
+    }
+
+    /// <summary>One refresh pass over the CA servers: the scheduled tasks each server reports.</summary>
+    private sealed partial class fe
+    {
+        public TasksTabContext fan;
+        public List<CaInfo> cas;
+        public HashSet<string> knownNames;
+        public ConcurrentBag<(string DefKey, string CAName, string Server, bool Exists, string ExtraTasks, string TaskTime)> bag;
+
+        /// <summary>Queries every CA server in parallel (schtasks /Query /V) and fills the bag.</summary>
+        internal void fap()
+        {
+            Parallel.ForEach(cas, ca =>
+            {
+                try
+                {
+                    var (c, query) = ProcessHelper.RunProcess("schtasks", ["/Query", "/S", ca.ServerName, "/FO", "CSV", "/NH", "/V"], 20000);
+                    if (c != 0) return;
+                    var onThisCa = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var line in query)
+                    {
+                        if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("\"")) continue;
+                        var p = ParseCsvLine(line);
+                        if (p.Count < 2) continue;
+                        string taskName = p[1];
+                        string time = FormatTaskTime(p.Count > 6 ? p[6].Trim() : "", p.Count > 5 ? p[5].Trim() : "");
+                        if (taskName.StartsWith(@"\Microsoft\", StringComparison.OrdinalIgnoreCase)) continue;
+                        string baseName = taskName.TrimStart('\\').ToLowerInvariant();
+                        bool found = false;
+                        foreach (var def in fan.defs)
+                        {
+                            string expected = def.TaskName().TrimStart('\\').ToLowerInvariant();
+                            if (baseName == expected || baseName.EndsWith("\\" + expected, StringComparison.OrdinalIgnoreCase))
+                            {
+                                bag.Add((def.Key, ca.CAName, ca.ServerName, true, "", time));
+                                onThisCa.Add(def.Key);
+                                found = true;
+                            }
+                        }
+                        if (!found && !knownNames.Any(k => baseName == k || baseName.EndsWith("\\" + k, StringComparison.OrdinalIgnoreCase)))
+                            bag.Add((null, ca.CAName, ca.ServerName, true, taskName.TrimStart('\\'), time));
+                    }
+                    foreach (var def in fan.defs)
+                        if (!onThisCa.Contains(def.Key)) bag.Add((def.Key, ca.CAName, ca.ServerName, false, "", ""));
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>Writes the scan into the grid (runs on the UI thread) and ends the refresh.</summary>
+        internal void far()
+        {
+            var grid = fan.taskGrid;
+            foreach (var def in fan.defs)
+            {
+                DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r.Tag?.ToString() == def.Key);
+                if (row == null) continue;
+                foreach (var ca in cas)
+                {
+                    string header = MakeHeader(ca.CAName);
+                    if (!grid.Columns.Contains(header)) continue;
+                    var entry = bag.FirstOrDefault(x => x.DefKey == def.Key && x.CAName == ca.CAName);
+                    string txt = entry == default ? "?" : !entry.Exists ? "✗ Add"
+                        : string.IsNullOrEmpty(entry.TaskTime) ? "✔ Modify" : "✔ Modify\r\n" + entry.TaskTime;
+                    row.Cells[header].Value = txt;
+                    ColorTaskCell(row.Cells[header], txt);
+                }
+            }
+            var extras = bag.Where(x => x.DefKey == null && !string.IsNullOrEmpty(x.ExtraTasks))
+                .GroupBy(x => x.ExtraTasks, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key).ToList();
+            foreach (var grp in extras)
+            {
+                var row = grid.Rows[grid.Rows.Add(grp.Key, "OTHER")];
+                row.Tag = null;
+                row.Cells["Source"].Style.BackColor = Color.FromArgb(245, 235, 220);
+                row.Cells["Source"].Style.ForeColor = Color.FromArgb(100, 60, 20);
+                row.Cells["Source"].Style.Font = new Font("Segoe UI", 8, FontStyle.Bold);
+                foreach (var entry in grp)
+                {
+                    string header = MakeHeader(entry.CAName);
+                    if (!grid.Columns.Contains(header)) continue;
+                    var cell = row.Cells[header];
+                    cell.Value = string.IsNullOrEmpty(entry.TaskTime) ? "✔" : "✔\r\n" + entry.TaskTime;
+                    cell.Style.BackColor = Color.FromArgb(218, 245, 218);
+                    cell.Style.ForeColor = Color.FromArgb(30, 110, 50);
+                }
+            }
+            int missing = bag.Count(x => x.DefKey != null && !x.Exists);
+            int existing = bag.Count(x => x.DefKey != null && x.Exists);
+            fan.lblStatus.ForeColor = Color.FromArgb(60, 80, 120);
+            fan.lblStatus.Text = Lang.T("{0} Lordalin task(s) present · {1} missing · {2} other task(s) discovered", existing, missing, extras.Count);
+            fan.btnRefresh.Enabled = true;
+            fan.btnSelectTask.Enabled = true;
+            fan.refreshRunning = false;
+        }
+    }
+
+    /// <summary>The local backup task's row: looked up on this machine after the CA scan starts.</summary>
+    private sealed partial class fg
+    {
+        public fe fas;
+        public string tn;
+        public int bkIdx;
+
+        internal (int, string[]) fau() =>
+            ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", @"\BrkrOps\" + tn, "/FO", "CSV", "/NH", "/V"], 8000);
+
+        /// <summary>Marks the backup row present (with its times) or missing, on the UI thread.</summary>
+        internal void fav(Task<(int, string[])> t)
+        {
+            var ctx = fas.fan;
+            if (t.IsFaulted || ctx.taskGrid.IsDisposed) return;
+            var (c, lines) = t.Result;
+            bool exists = c == 0 && lines.Any(l => l.IndexOf(tn, StringComparison.OrdinalIgnoreCase) >= 0);
+            string time = "";
+            var csv = exists ? lines.FirstOrDefault(l => l.StartsWith("\"")) : null;
+            if (csv != null)
+            {
+                var p = ParseCsvLine(csv);
+                time = FormatTaskTime(p.Count > 6 ? p[6].Trim() : "", p.Count > 5 ? p[5].Trim() : "");
+            }
+            string text = exists ? (string.IsNullOrEmpty(time) ? "💾  Backup Lordalin  ✔" : "💾  Backup Lordalin  ✔\r\n         " + time) : "💾  Backup Lordalin  ✗";
+            Color color = exists ? Color.FromArgb(30, 110, 50) : Color.FromArgb(160, 40, 30);
+            ctx.ezo.BeginInvoke(new Action(() =>
+            {
+                if (ctx.taskGrid.IsDisposed || bkIdx >= ctx.taskGrid.Rows.Count) return;
+                var cell = ctx.taskGrid.Rows[bkIdx].Cells["TaskName"];
+                cell.Value = text;
+                cell.Style.ForeColor = color;
+                cell.Style.WrapMode = DataGridViewTriState.True;
+            }));
+        }
+    }
+
+    /// <summary>The view of a task Lordalin does not manage: one tab per server that has it.</summary>
+    private sealed partial class fz
+    {
+        public TasksTabContext fcj;
+        public string displayName;
+        public string oTn;
+        public TabControl tabCtrlO;
+    }
+
+    /// <summary>One server's tab of an external task: its details and Run / Delete buttons.</summary>
+    private sealed partial class ga
+    {
+        public fz fck;
+        public TabPage tabPage;
+        public Panel pnlDetails;
+        public bool canWrite;
+        public Button btnRun;
+        public Button btnDel;
+        public CaInfo capturedCa;
+        public Panel capturedPnlDet;
+        public List<CaInfo> capturedPresentOn;
+        public bool fetched;
+
+        /// <summary>Run Now: starts the task on this server (schtasks /Run) and shows the outcome.</summary>
+        internal async void fcl(object sender, EventArgs e)
+        {
+            var ctx = fck.fcj;
+            if (MessageBox.Show(ctx.ezo, Lang.T("Run \"{0}\" now on {1}?", fck.displayName, capturedCa.ServerName), Lang.T("Run Task"),
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            btnRun.Enabled = false;
+            try
+            {
+                var (code, output) = await Task.Run(() => ProcessHelper.RunProcess("schtasks", ["/Run", "/S", capturedCa.ServerName, "/TN", fck.oTn], 20000));
+                AuditService.Log("RunExternalTask", capturedCa.ServerName + fck.oTn, code == 0 ? "Triggered" : "Failed", code == 0);
+                ctx.ShowRunResultDialog(capturedCa.ServerName, fck.displayName, code, code == 0 ? null : string.Join("\n", output.Where(l => !string.IsNullOrWhiteSpace(l))));
+            }
+            finally { btnRun.Enabled = canWrite; }
+        }
+
+        /// <summary>Delete: removes the task from this server or from every server that has it.</summary>
+        internal void fcm(object sender, EventArgs e)
+        {
+            var ctx = fck.fcj;
+            ctx.ezo.DeleteExternalTask(capturedCa, capturedPresentOn, fck.oTn, fck.displayName, btnDel, canWrite, ctx.lblStatus,
+                () => ctx.ezq(), () => _ = ctx.RefreshTasksAsync());
+        }
+
+        /// <summary>Loads this server's details of the task into the tab.</summary>
+        internal void fcn() => _ = fck.fcj.ezo.LoadExternalTaskDetailsAsync(capturedCa, fck.oTn, pnlDetails, capturedPnlDet);
+
+        /// <summary>Tab switch: the first time this tab is selected its details are loaded.</summary>
+        internal void fcp(object sender, EventArgs e)
+        {
+            if (fetched || fck.tabCtrlO.SelectedTab != tabPage) return;
+            fetched = true;
+            fcn();
+        }
     }
 }

@@ -27,15 +27,15 @@ public partial class MainForm : Form
         var gbTask = new GroupBox { Text = Lang.T("Task Definition"), Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), Location = new Point(10, 42), Size = new Size(980, 294) };
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Task Name  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 28), AutoSize = true });
-        var txtBkName = new TextBox { Text = _settings.Get("TaskNameLordalinBackup"), Font = new Font("Segoe UI", 9F), Location = new Point(140, 25), Size = new Size(420, 24) };
+        var txtBkName = new TextBox { Text = _settings.TaskNameLordalinBackup, Font = new Font("Segoe UI", 9F), Location = new Point(140, 25), Size = new Size(420, 24) };
         gbTask.Controls.Add(txtBkName);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Script Path  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 60), AutoSize = true });
-        var txtBkScript = new TextBox { Text = _settings.Get("LordalinBackupScriptPath"), Font = new Font("Segoe UI", 9F), Location = new Point(140, 57), Size = new Size(785, 24) };
+        var txtBkScript = new TextBox { Text = _settings.LordalinBackupScriptPath, Font = new Font("Segoe UI", 9F), Location = new Point(140, 57), Size = new Size(785, 24) };
         gbTask.Controls.Add(txtBkScript);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Destination Path  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 90), AutoSize = true });
-        var txtBkDest = new TextBox { Text = _settings.Get("LordalinBackupDestPath"), Font = new Font("Segoe UI", 9F), Location = new Point(140, 87), Size = new Size(785, 24) };
+        var txtBkDest = new TextBox { Text = _settings.LordalinBackupDestPath, Font = new Font("Segoe UI", 9F), Location = new Point(140, 87), Size = new Size(785, 24) };
         gbTask.Controls.Add(txtBkDest);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Frequency"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 125), AutoSize = true });
@@ -256,7 +256,7 @@ public partial class MainForm : Form
         if (refreshRunning) { return; }
         refreshRunning = true;
         btnRefresh.Enabled = false;
-        var cas = DbHelper.FetchCAs();
+        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
         // shared across parallel CA queries
         var allFoundTasks = new ConcurrentBag<(string DefKey, string CAName, string Server, bool Exists, string ExtraTasks, string TaskTime)>();
         // These are the expected task names without their leading backslash. A task matching one
@@ -264,7 +264,7 @@ public partial class MainForm : Form
         var knownNames = defs.Select(d => d.TaskName().TrimStart('\\').ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Local backup task row
-        var tn = _settings.Get("TaskNameLordalinBackup");
+        var tn = _settings.TaskNameLordalinBackup;
         var bkIdx = -1;
         for (var r = 0; r < taskGrid.Rows.Count; r++)
         {
@@ -441,7 +441,7 @@ public partial class MainForm : Form
     {
         var def = defs.FirstOrDefault(d => d.Key == defKey);
         if (def == default) { return; }
-        var cas = DbHelper.FetchCAs();
+        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
         // taskPath is stored in the audit log and in TOTP metadata.
         var taskPath = def.TaskName();
         // The one-time code prompt lists every target server. Nothing is deleted if it is
@@ -462,7 +462,7 @@ public partial class MainForm : Form
         {
             // The result window appears only when at least one server failed. Full success shows
             // nothing beyond the refresh.
-            XtraOutputForm.ShowText(this, DarkMode, Lang.T("Task Manager Delete Result"),
+            XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager Delete Result"),
                 Lang.T("Deleted from %1/%2 CA server(s)", deleted, cas.Count) + Environment.NewLine + firstError, UpdateXtraBadge);
         }
         RefreshTasks();
@@ -471,7 +471,7 @@ public partial class MainForm : Form
     {
         var def = defs.FirstOrDefault(d => d.Key == defKey);
         if (def == default) { return; }
-        var cas = DbHelper.FetchCAs();
+        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
         Task.Run(() =>
         {
             var results = new List<string>();
@@ -488,7 +488,7 @@ public partial class MainForm : Form
             BeginInvoke(() =>
             {
                 AuditService.Log("BulkRunTask", $@"\BrkrOps\{def.TaskName()}", string.Join("; ", results), allOk);
-                XtraOutputForm.ShowText(this, DarkMode, Lang.T("Task Manager — Run"), string.Join(Environment.NewLine, results), UpdateXtraBadge);
+                XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager — Run"), string.Join(Environment.NewLine, results), UpdateXtraBadge);
             });
         });
     }
@@ -496,7 +496,7 @@ public partial class MainForm : Form
     {
         var def = defs.FirstOrDefault(d => d.Key == defKey);
         if (def == default) { return; }
-        var cas = DbHelper.FetchCAs();
+        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
         // This 52-character rule separates the status blocks for each CA.
         var sep = new string('═', 52) + Environment.NewLine;
         Task.Run(() =>
@@ -508,7 +508,7 @@ public partial class MainForm : Form
                // means it did not.
                return $"{(c == 0 ? "●" : "○")} {ca.CAName} ({ca.ServerName}):{Environment.NewLine}{string.Join(Environment.NewLine, l)}";
            });
-            BeginInvoke(() => XtraOutputForm.ShowText(this, DarkMode, Lang.T("Task Manager — Status: %1", def.TaskName()), string.Join(sep, blocks), UpdateXtraBadge));
+            BeginInvoke(() => XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager — Status: %1", def.TaskName()), string.Join(sep, blocks), UpdateXtraBadge));
         });
     }
 }
@@ -517,4 +517,53 @@ public partial class MainForm
 {
     private Button btnRefresh;
     private bool refreshRunning;
+}
+
+public partial class MainForm
+{
+    /// <summary>
+    /// The scheduled tasks Lordalin installs on each CA server: key, display name, the task name
+    /// configured in app settings, the script it runs, its kind and trigger, and a description.
+    /// </summary>
+    private static readonly (string Key, string Name, Func<string> TaskName, string Script, string AppKey, string KV_Trigger, string Description)[] defs =
+    {
+        ("Backup", "Backup CA", () => AuditService.GetAppKv("TaskNameBackupCa", "") ?? "", "Backup-CA.ps1", "Backup", "Scheduled",
+         "Backs up all CA artifacts required for disaster recovery, including the database, registry, CertEnroll folder, and configuration files. The private key must be backed up separately per documented procedures."),
+        ("Cleanup", "Clean CA", () => AuditService.GetAppKv("TaskNameCleanCa", "") ?? "", "Clean-CA.ps1", "Cleanup", "Scheduled",
+         "Removes expired certificate records, failed requests, and pending requests older than the configured threshold from the CA database."),
+        ("Defrag", "Defrag CA", () => AuditService.GetAppKv("TaskNameDefragCa", "") ?? "", "Defrag-CA.ps1", "Defrag", "Scheduled",
+         "Defragments the ADCS certificate database using ESENTUTL. The CertSvc service will be stopped temporarily during the operation."),
+        ("AlertExpiry", "Certificate Expiry Alert", () => AuditService.GetAppKv("TaskNameCertExpiryAlert", "") ?? "", "SendMail-CertExpiry.ps1", "Alert", "Query Based",
+         "Sends certificate expiry digest emails to the PKI admins group and CC list. Alerts are issued at 30, 15, and 7 days before expiry for configured templates."),
+        ("AlertFailed", "Failed Request Alert", () => AuditService.GetAppKv("TaskNameFailedRequestAlert", "") ?? "", "SendMail-FailedDeniedRequests.ps1", "Alert", "Event Triggered",
+         "Sends an email to the PKI admins group and CC list when a new failed certificate request is detected."),
+        ("AlertPending", "Pending Request Alert", () => AuditService.GetAppKv("TaskNamePendingAlert", "") ?? "", "SendMail-PendingRequests.ps1", "Alert", "Event Triggered",
+         "Sends an email to the PKI admins group and CC list when a new pending certificate request is awaiting approval."),
+    };
+
+    /// <summary>Grid column name of a CA's task column.</summary>
+    private static string MakeHeader(string caName) => "CA_" + caName;
+
+    /// <summary>A schtasks CSV line split into its fields (quotes removed).</summary>
+    private static List<string> ParseCsvLine(string line) => SplitCsvLine(line).ToList();
+
+    /// <summary>
+    /// The time shown under a task: its next run, or its last run when no next run is scheduled.
+    /// schtasks writes "N/A" for a time that does not apply.
+    /// </summary>
+    private static string FormatTaskTime(string nextRun, string lastRun)
+    {
+        static bool Has(string v) => !string.IsNullOrWhiteSpace(v) && !v.Equals("N/A", StringComparison.OrdinalIgnoreCase);
+        if (Has(nextRun)) return Lang.T("Next: {0}", nextRun);
+        if (Has(lastRun)) return Lang.T("Last: {0}", lastRun);
+        return "";
+    }
+
+    /// <summary>Colours a CA cell of the task grid: green when installed, red when missing, grey when unknown.</summary>
+    private static void ColorTaskCell(DataGridViewCell cell, string text)
+    {
+        if (text.StartsWith("✔")) { cell.Style.BackColor = Color.FromArgb(218, 245, 218); cell.Style.ForeColor = Color.FromArgb(30, 110, 50); }
+        else if (text.StartsWith("✗")) { cell.Style.BackColor = Color.FromArgb(255, 228, 225); cell.Style.ForeColor = Color.FromArgb(160, 40, 30); }
+        else { cell.Style.BackColor = Color.FromArgb(240, 240, 244); cell.Style.ForeColor = Color.FromArgb(120, 120, 140); }
+    }
 }
