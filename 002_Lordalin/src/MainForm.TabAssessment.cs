@@ -49,6 +49,7 @@ namespace Lordalin
             {
                 ("Overview",              "📊", BuildAssessmentOverviewSection),
                 ("Accepted Risks",        "🛡", BuildAcceptedRisksSection),
+                ("Survey",                "📝", BuildSurveySection),
                 ("Certificate Templates", "📐", s => s.detail.Controls.Add(BuildTabTemplates())),
                 ("ADDS",                  "🗂", BuildAssessmentAddsSection),
                 ("GPO",                   "📜", s => { var tp = new TabPage("GPO"); BuildGpoTab(tp); HostAssessmentTabPage(s.detail, tp); }),
@@ -134,6 +135,7 @@ namespace Lordalin
                 y += 50;
                 firstButton ??= btn;
                 if (name == "ADDS") _asmntAddsBtn = btn;
+                if (name == "Survey") { var survey = btn; _navigateToSurvey = () => assessment.ActivateNavButton(survey); }
             }
 
             // The "Other" group header folds its sub-buttons in and out (hf.ToggleOther). The
@@ -671,6 +673,253 @@ namespace Lordalin
 
             scope.detail.Controls.Add(pg.split);
             scope.detail.Controls.Add(header);
+        }
+
+        // ── Survey: the operational readiness questions, read-only until Conduct Survey ─────────
+        private void BuildSurveySection(hg scope)
+        {
+            var sv = new ht
+            {
+                fjl = scope,
+                surveyAnswers = AppSettings.LoadAllSurveyAnswers(),
+                surveyRows = new List<(Control[] Controls, int[] BaseHeights, int BRow, Func<bool> Visible)>(),
+                surveyClearing = new bool[1],
+                parentChangeCallbacks = new Dictionary<string, List<Action<string>>>(StringComparer.Ordinal),
+                surveyInteractive = new List<Control>(),
+                surveyResetActions = new List<Action>(),
+                detailScope = new AssessDetailScope { name = scope.name, detail = scope.detail, assessment = scope.fin }
+            };
+
+            sv.surveyHeader = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.FromArgb(230, 236, 248) };
+            sv.surveyHeader.Controls.Add(new Label
+            {
+                Text = Lang.T("Operational Readiness Survey"),
+                Location = new Point(14, 8),
+                AutoSize = true,
+                Font = new Font("Segoe UI", 11f, FontStyle.Bold),
+                ForeColor = Color.FromArgb(30, 60, 120)
+            });
+            sv.lblSurveySub = new Label
+            {
+                Text = Lang.T("Survey is read-only. Click Conduct Survey to make changes."),
+                Location = new Point(16, 36),
+                AutoSize = true,
+                Font = new Font("Segoe UI", 8.5f),
+                ForeColor = Color.FromArgb(80, 90, 130)
+            };
+            sv.lblSurveyProgress = new Label { AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
+            Button HeaderButton(string text, int x, Color back)
+            {
+                var b = new Button
+                {
+                    Text = text,
+                    Location = new Point(x, 16),
+                    Size = new Size(150, 30),
+                    FlatStyle = FlatStyle.Flat,
+                    BackColor = back,
+                    ForeColor = Color.White,
+                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                b.FlatAppearance.BorderSize = 0;
+                sv.surveyHeader.Controls.Add(b);
+                return b;
+            }
+            sv.btnConductSurvey = HeaderButton(Lang.T("✏  Conduct Survey"), 420, Color.FromArgb(25, 55, 130));
+            sv.btnConductSurvey.Click += sv.OnConductSurveyClick;
+            sv.btnCommitSurvey = HeaderButton(Lang.T("💾  Commit Survey"), 420, Color.FromArgb(30, 110, 60));
+            sv.btnCommitSurvey.Visible = false;
+            btnCommit = sv.btnCommitSurvey;
+            WireSurveyToolbarButtons();
+            var btnClear = HeaderButton(Lang.T("🗑  Clear Survey"), 576, Color.FromArgb(160, 40, 40));
+            btnClear.Click += sv.OnClearSurveyClick;
+            sv.surveyHeader.Controls.Add(sv.lblSurveySub);
+            sv.surveyHeader.Controls.Add(sv.lblSurveyProgress);
+            sv.surveyHeader.Resize += sv.OnHeaderResize;
+
+            sv.surveyScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
+
+            var byId = SurveyQuestions.ToDictionary(q => q.Item1, StringComparer.Ordinal);
+            string? Answer(string key) => sv.surveyAnswers.TryGetValue(key, out var v) ? v : null;
+            // A dependent question shows while its parent holds the answer that reveals it.
+            bool ParentReveals(string parentId) =>
+                byId.TryGetValue(parentId, out var p) && Answer(parentId) == (p.Item8.showNA ? "No" : "Yes");
+            T Interactive<T>(T c) where T : Control { c.Enabled = false; sv.surveyInteractive.Add(c); sv.surveyScroll.Controls.Add(c); return c; }
+
+            // Initial values are set with the clearing flag raised, so loading stored answers neither
+            // marks the survey as changed nor asks to accept a risk.
+            sv.surveyClearing[0] = true;
+            string lastCategory = "";
+            foreach (var q in SurveyQuestions)
+            {
+                var qs = new SurveyQuestionScope
+                {
+                    owner = sv,
+                    q = new ValueTuple<string, string, string, string, string, string, string, ValueTuple<bool, bool, string, string[]>>(
+                        q.Item1, q.Item2, q.Item3, q.Item4, q.Item5, q.Item6, q.Item7,
+                        (q.Item8.isNA, q.Item8.showNA, q.Item8.naWhen!, q.Item8.naOptions!))
+                };
+                string id = q.Item1;
+                string? dependsOn = q.Item8.naWhen;
+                var st = new SurveyQuestionState
+                {
+                    scope = qs,
+                    capturedId = id,
+                    commentKey = id + "_comment",
+                    badOnYes = q.Item8.showNA,
+                    qVisible = new[] { dependsOn == null || ParentReveals(dependsOn) },
+                    qGood = new bool[1],
+                    qPoor = new bool[1],
+                    qHasDoc = new bool[1]
+                };
+
+                if (q.Item2 != lastCategory)
+                {
+                    lastCategory = q.Item2;
+                    var lblCat = new Label { Text = Lang.T(q.Item2), Left = 16, AutoSize = true, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(25, 70, 155) };
+                    sv.surveyScroll.Controls.Add(lblCat);
+                    sv.AddSurveyRow(34, () => true, (lblCat, 6));
+                }
+
+                st.lblQ = new Label
+                {
+                    Text = Lang.T(q.Item3) + (dependsOn != null ? "   ↳" : ""),
+                    Left = dependsOn != null ? 44 : 24,
+                    Size = new Size(900, 22),
+                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                    ForeColor = Color.FromArgb(30, 40, 70)
+                };
+                sv.surveyScroll.Controls.Add(st.lblQ);
+                sv.AddSurveyRow(24, st.IsVisible1, (st.lblQ, 0));
+                int x0 = st.lblQ.Left + 16;
+
+                if (q.Item8.naOptions != null)
+                {
+                    // Multi-choice question: one box per option, stored as id_option = "true".
+                    var custom = new CustomOptionScope { question = st, customTxtKey = id + "_custom_text" };
+                    var boxes = new List<CheckBox>();
+                    var items = new List<ValueTuple<Control, int>>();
+                    int x = x0;
+                    foreach (var opt in q.Item8.naOptions)
+                    {
+                        string optKey = id + "_" + opt.ToLowerInvariant().Replace(' ', '_');
+                        var cb = Interactive(new CheckBox { Text = Lang.T(opt), Left = x, AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = Answer(optKey) == "true" });
+                        var oc = new OptionCheckScope { capturedOptKey = optKey, cb = cb, custom = custom };
+                        cb.CheckedChanged += oc.OnOptionCheckedChanged;
+                        if (opt.Equals("Custom", StringComparison.OrdinalIgnoreCase)) custom.customCb = cb;
+                        boxes.Add(cb);
+                        items.Add((cb, 0));
+                        x += 170;
+                    }
+                    sv.AddSurveyRow(30, st.IsVisible2, items.ToArray());
+                    if (custom.customCb != null)
+                    {
+                        custom.customTxt = Interactive(new TextBox { Left = x0, Width = 500, Text = Answer(custom.customTxtKey) ?? "" });
+                        custom.customTxt.TextChanged += custom.OnCustomTextChanged;
+                        var customCb = custom.customCb;
+                        sv.AddSurveyRow(30, () => st.qVisible[0] && customCb.Checked, (custom.customTxt, 0));
+                    }
+                    var reset = new MultiResetScope { capturedCbs = boxes, capturedTxt = custom.customTxt!, capturedTxtKey = custom.customTxtKey, capturedDependsOn = dependsOn != null, custom = custom };
+                    sv.surveyResetActions.Add(reset.Reset);
+                    if (dependsOn != null && byId.TryGetValue(dependsOn, out var parentQ))
+                    {
+                        var watch = new MultiParentWatcher { custom = custom };
+                        watch.parentQ = new ValueTuple<string, string, string, string, string, string, string, ValueTuple<bool, bool, string, string[]>>(
+                            parentQ.Item1, parentQ.Item2, parentQ.Item3, parentQ.Item4, parentQ.Item5, parentQ.Item6, parentQ.Item7,
+                            (parentQ.Item8.isNA, parentQ.Item8.showNA, parentQ.Item8.naWhen!, parentQ.Item8.naOptions!));
+                        AddParentCallback(dependsOn, watch.OnParentAnswerChanged);
+                    }
+                }
+                else
+                {
+                    // Yes / No / Unknown question; a poor answer asks for mitigation and offers risk
+                    // acceptance, a good answer asks whether it is documented.
+                    string? ans = Answer(id);
+                    st.rbYes = Interactive(new RadioButton { Text = Lang.T("Yes"), Left = x0, Width = 70, Checked = ans == "Yes" });
+                    st.rbNo = Interactive(new RadioButton { Text = Lang.T("No"), Left = x0 + 80, Width = 70, Checked = ans == "No" });
+                    st.rbUnknown = Interactive(new RadioButton { Text = Lang.T("Unknown"), Left = x0 + 160, Width = 100, Checked = ans == "Unknown" });
+                    // Each question's buttons form their own group inside the shared scroll panel.
+                    foreach (var rb in new[] { st.rbYes, st.rbNo, st.rbUnknown })
+                    {
+                        rb.AutoCheck = false;
+                        var self = rb;
+                        rb.Click += (_, _) =>
+                        {
+                            if (!self.Enabled) return;
+                            st.rbYes.Checked = self == st.rbYes;
+                            st.rbNo.Checked = self == st.rbNo;
+                            st.rbUnknown.Checked = self == st.rbUnknown;
+                            st.OnAnswerChanged(self, EventArgs.Empty);
+                        };
+                    }
+                    st.qGood[0] = !string.IsNullOrEmpty(ans) && (st.badOnYes ? ans == "No" : ans == "Yes");
+                    st.qPoor[0] = ans == "Unknown" || (st.badOnYes ? ans == "Yes" : ans == "No");
+                    sv.AddSurveyRow(28, st.IsVisible2, (st.rbYes, 0), (st.rbNo, 0), (st.rbUnknown, 0));
+
+                    st.lblMit = new Label { Text = Lang.T("Mitigation / reason:"), Left = x0, Width = 150, Font = new Font("Segoe UI", 8.5f) };
+                    sv.surveyScroll.Controls.Add(st.lblMit);
+                    st.txtMit = Interactive(new TextBox { Left = x0 + 156, Width = 520, Text = Answer(st.commentKey) ?? "" });
+                    st.txtMit.TextChanged += st.OnMitigationChanged;
+                    sv.AddSurveyRow(30, st.IsPoorVisible1, (st.lblMit, 3), (st.txtMit, 0));
+
+                    bool accepted = _acceptedRisks.TryGetValue(id, out var acc);
+                    st.chkAccept = Interactive(new CheckBox
+                    {
+                        Left = x0 + 156,
+                        AutoSize = true,
+                        Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
+                        ForeColor = Color.FromArgb(100, 40, 140),
+                        Text = accepted ? Lang.T("✅ Risk Accepted — {0}, {1}", acc.Item1, acc.Item4) : Lang.T("Accept Risk (PIN required)")
+                    });
+                    st.suppressAcceptChange = true;
+                    st.chkAccept.Checked = accepted;
+                    st.suppressAcceptChange = false;
+                    st.chkAccept.CheckedChanged += st.OnAcceptRiskChanged;
+                    sv.AddSurveyRow(28, st.IsPoorVisible2, (st.chkAccept, 0));
+
+                    var doc = new DocLinkScope { question = st, hasDocKey = id + "_has_doc", linkKey = id + "_doc_link" };
+                    st.qHasDoc[0] = Answer(doc.hasDocKey) == "true";
+                    st.chkHasDoc = Interactive(new CheckBox { Text = Lang.T("Documented — add a link to the procedure"), Left = x0, AutoSize = true, Font = new Font("Segoe UI", 8.5f), Checked = st.qHasDoc[0] });
+                    st.chkHasDoc.CheckedChanged += doc.OnHasDocChanged;
+                    sv.AddSurveyRow(26, st.IsGoodVisible, (st.chkHasDoc, 0));
+                    st.txtLink = Interactive(new TextBox { Left = x0 + 20, Width = 520, Text = Answer(doc.linkKey) ?? "" });
+                    st.txtLink.TextChanged += doc.OnLinkChanged;
+                    sv.AddSurveyRow(30, st.IsDocLinkVisible, (st.txtLink, 0));
+
+                    var reset = new YesNoResetScope { capturedHasDocLink = true, capturedDependsOn = dependsOn != null, question = st };
+                    sv.surveyResetActions.Add(reset.Reset);
+                    if (dependsOn != null && byId.TryGetValue(dependsOn, out var parentQ))
+                    {
+                        var watch = new ParentWatcher { question = st };
+                        watch.parentQ = new ValueTuple<string, string, string, string, string, string, string, ValueTuple<bool, bool, string, string[]>>(
+                            parentQ.Item1, parentQ.Item2, parentQ.Item3, parentQ.Item4, parentQ.Item5, parentQ.Item6, parentQ.Item7,
+                            (parentQ.Item8.isNA, parentQ.Item8.showNA, parentQ.Item8.naWhen!, parentQ.Item8.naOptions!));
+                        AddParentCallback(dependsOn, watch.OnParentAnswerChanged);
+                    }
+                }
+
+                var sep = new Panel { Left = 20, Size = new Size(900, 1), BackColor = Color.FromArgb(225, 230, 240) };
+                sv.surveyScroll.Controls.Add(sep);
+                sv.AddSurveyRow(12, st.IsVisible5, (sep, 5));
+            }
+            sv.surveyClearing[0] = false;
+
+            void AddParentCallback(string parentId, Action<string> cb)
+            {
+                if (!sv.parentChangeCallbacks.TryGetValue(parentId, out var list))
+                    sv.parentChangeCallbacks[parentId] = list = new List<Action<string>>();
+                list.Add(cb);
+            }
+
+            _surveyLock = sv.LockSurvey;
+            _surveyCommit = sv.CommitSurvey;
+            _surveyUnlocked = false;
+
+            scope.detail.Controls.Add(sv.surveyScroll);
+            scope.detail.Controls.Add(sv.surveyHeader);
+            sv.surveyScroll.Resize += (_, _) => sv.RelayoutSurvey();
+            sv.RelayoutSurvey();
+            sv.UpdateSurveyProgress();
         }
 
         // Per-section state of the Assessment tab: the section's name and its detail panel.
