@@ -164,7 +164,14 @@ namespace Lordalin
             BuildBackupTab();
             var logs = BuildLogsContentPanel();
             logs.Visible = false;
-            var application = BuildAppSettingsApplicationPage(app);
+            var ctx = new AppSettingsPageContext
+            {
+                pageContext = app,
+                installationId = AppSettings.GetOrCreateInstallationId(),
+                appVerBase = "Lordalin " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "")
+            };
+            var application = BuildAppSettingsApplicationPage(app, ctx);
+            var security = BuildAppSettingsSecurityPage(app, ctx);
             var eventLogging = BuildAppSettingsEventLoggingPage(app);
             app.scBeta = Page();
             var hubSystem = Page();
@@ -178,6 +185,7 @@ namespace Lordalin
                 ("Scheduled Tasks", "🗓",  scheduled),
                 ("Event Logging",   "📣", eventLogging),
                 ("Backup",          "💾", _backupTabPanel),
+                ("Security",        "🔐", security),
                 ("Data",            "🗃",  hubData),
                 ("Logs",            "📜", logs),
             };
@@ -295,16 +303,10 @@ namespace Lordalin
         // App Settings › System › Application: version, log folder, installation ID, activation,
         // and backup / restore / migration of this installation. Its handlers are in
         // AppSettingsPageContext (MainForm.Am.cs).
-        private Panel BuildAppSettingsApplicationPage(nx app)
+        private Panel BuildAppSettingsApplicationPage(nx app, AppSettingsPageContext ctx)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scApp = pnl;
-            var ctx = new AppSettingsPageContext
-            {
-                pageContext = app,
-                installationId = AppSettings.GetOrCreateInstallationId(),
-                appVerBase = "Lordalin " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "")
-            };
             int y = 20;
             void Caption(string text) =>
                 pnl.Controls.Add(new Label { Text = text, Location = new Point(20, y + 3), Size = new Size(150, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
@@ -369,10 +371,88 @@ namespace Lordalin
             y += 36;
             ctx.lblMigStatus = new Label { Location = new Point(176, y), AutoSize = true, Font = new Font("Segoe UI", 9f) };
             pnl.Controls.Add(ctx.lblMigStatus);
+            y += 40;
+
+            // Returns the application to its out-of-box state (activation is kept); it asks for
+            // verification and confirmation first.
+            Caption(Lang.T("Reset"));
+            var btnReset = ActionButton(Lang.T("Reset Application Settings…"), 176, 220);
+            btnReset.BackColor = Color.FromArgb(160, 40, 40);
+            btnReset.Click += app.gjy.gcc.ResetSettingsClick;
 
             pnl.VisibleChanged += ctx.OnVisibleChanged;
             _refreshAppLogFolder = ctx.RefreshLogFolder;
             _refreshAppVersion = ctx.CheckForUpdatesAsync;
+            return pnl;
+        }
+
+        // App Settings › Security: the PIN bypass, the CA-restart switch and the authenticator
+        // (TOTP) users. Its handlers are in SecuritySettingsContext (MainForm.Ak.cs,
+        // MainForm.TotpSettings.GenerateQr.cs).
+        private Panel BuildAppSettingsSecurityPage(nx app, AppSettingsPageContext ctx)
+        {
+            var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
+            app.scSecurity = pnl;
+            var sec = new SecuritySettingsContext { owner = ctx };
+            Label Heading(string text, int top)
+            {
+                var l = new Label { Text = text, Location = new Point(20, top), AutoSize = true, Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) };
+                pnl.Controls.Add(l);
+                return l;
+            }
+            Button SmallButton(string text, int x, int top, int width)
+            {
+                var b = new Button { Text = text, Location = new Point(x, top), Size = new Size(width, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(25, 55, 130), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Cursor = Cursors.Hand };
+                b.FlatAppearance.BorderSize = 0;
+                pnl.Controls.Add(b);
+                return b;
+            }
+
+            Heading(Lang.T("PIN"), 16);
+            sec.chkBypassPin = new CheckBox { Text = Lang.T("Remove PIN requirements"), Location = new Point(24, 44), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.BypassPinRequirement };
+            sec.chkBypassPin.CheckedChanged += sec.OnBypassPinChanged;
+            sec.chkAllowCaRestart = new CheckBox { Text = Lang.T("Allow CA service restart from Health View"), Location = new Point(24, 70), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = AuditService.GetAppKv("AllowCaServiceRestart", "0") == "1" };
+            sec.chkAllowCaRestart.CheckedChanged += sec.OnAllowCaRestartChanged;
+            pnl.Controls.Add(sec.chkBypassPin);
+            pnl.Controls.Add(sec.chkAllowCaRestart);
+
+            Heading(Lang.T("Authenticator App (TOTP)"), 110);
+            pnl.Controls.Add(new Label { Text = Lang.T("User name:"), Location = new Point(24, 143), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+            sec.txtTotpUser = new TextBox { Location = new Point(110, 140), Width = 220, Font = new Font("Segoe UI", 9f) };
+            pnl.Controls.Add(sec.txtTotpUser);
+            var btnGenerate = SmallButton(Lang.T("Generate QR"), 340, 138, 120);
+            btnGenerate.Click += sec.BtnGenerateQr_Click;
+
+            sec.picQr = new PictureBox { Location = new Point(24, 176), Size = new Size(180, 180), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+            sec.picQr.Paint += sec.OnQrPaint;
+            pnl.Controls.Add(sec.picQr);
+
+            // Manual entry (issuer and secret) for devices that cannot scan, then the test code
+            // that registers the user once it matches.
+            sec.pnlManual = new Panel { Location = new Point(220, 176), Size = new Size(480, 180), Visible = false };
+            sec.pnlManual.Controls.Add(new Label { Text = Lang.T("Account name:"), Location = new Point(0, 4), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+            sec.lblManualIssuerVal = new Label { Location = new Point(120, 4), AutoSize = true, Font = new Font("Consolas", 9f) };
+            sec.pnlManual.Controls.Add(new Label { Text = Lang.T("Secret key:"), Location = new Point(0, 30), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) });
+            sec.lblManualKeyVal = new Label { Location = new Point(120, 30), AutoSize = true, Font = new Font("Consolas", 9f) };
+            var btnCopyKey = new Button { Text = "📋", Location = new Point(430, 24), Size = new Size(30, 25), FlatStyle = FlatStyle.Flat };
+            btnCopyKey.Click += sec.OnCopyManualKey;
+            sec.pnlManual.Controls.Add(new Label { Text = Lang.T("Code from the app:"), Location = new Point(0, 70), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+            sec.txtTestCode = new TextBox { Location = new Point(120, 67), Width = 100, Font = new Font("Consolas", 10f) };
+            var btnTest = new Button { Text = Lang.T("Verify & Register"), Location = new Point(230, 65), Size = new Size(140, 28), FlatStyle = FlatStyle.Flat };
+            btnTest.Click += sec.BtnTestCode_Click;
+            sec.pnlManual.Controls.AddRange(new Control[] { sec.lblManualIssuerVal, sec.lblManualKeyVal, btnCopyKey, sec.txtTestCode, btnTest });
+            pnl.Controls.Add(sec.pnlManual);
+
+            Heading(Lang.T("Registered users"), 372);
+            sec.lstTotpUsers = new ListBox { Location = new Point(24, 400), Size = new Size(420, 120), Font = new Font("Segoe UI", 9f) };
+            sec.lstTotpUsers.SelectedIndexChanged += sec.LstTotpUsers_SelectedIndexChanged;
+            pnl.Controls.Add(sec.lstTotpUsers);
+            sec.btnRemoveTotp = SmallButton(Lang.T("Remove"), 454, 400, 100);
+            sec.btnRemoveTotp.BackColor = Color.FromArgb(160, 40, 40);
+            sec.btnRemoveTotp.Click += sec.RemoveTOTPUser;
+            sec.RefreshTotpUsersList();
+
+            pnl.VisibleChanged += sec.ScSecurity_VisibleChanged;
             return pnl;
         }
 
