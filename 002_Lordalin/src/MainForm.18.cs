@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Lordalin.Models;
 using Lordalin.Services;
 using Lordalin.Helpers;
+using Lordalin.Views;
 
 namespace Lordalin
 {
@@ -450,6 +451,19 @@ namespace Lordalin
 
             // Returns null rather than an empty dictionary when no source has any data.
             return merged.Count > 0 ? merged : null;
+        }
+
+        // A server's collection from one source: under its exact name, else under a key whose
+        // short host name (before the first dot) is the same.
+        private static ServerCollectionData? TryGetCollectionData(Dictionary<string, ServerCollectionData>? source, string server)
+        {
+            if (source is null || string.IsNullOrEmpty(server)) return null;
+            if (source.TryGetValue(server, out var exact)) return exact;
+            string Short(string s) => s.Contains('.') ? s[..s.IndexOf('.')] : s;
+            var srvShort = Short(server);
+            foreach (var kv in source)
+                if (Short(kv.Key).Equals(srvShort, StringComparison.OrdinalIgnoreCase)) return kv.Value;
+            return null;
         }
 
         private ServerCollectionData? GetOfflineCollectionData(string server)

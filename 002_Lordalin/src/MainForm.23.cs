@@ -184,7 +184,13 @@ namespace Lordalin
             var answers = AppSettings.LoadAllSurveyAnswers();
             var risks = AppSettings.LoadAcceptedRisks();
 
-            foreach (var q in SurveyQuestions)
+            // The question table's elements under the names this method reads: naWhen is the
+            // prerequisite question, showNA marks a question whose "Yes" is the risky answer.
+            var surveyQuestions = SurveyQuestions.Select(s => (Id: s.col, Question: s.q, RiskLevel: s.pri, RiskTitle: s.title,
+                RiskDescription: s.finding, Remediation: s.recommend, ShowOnNo: s.Item8.showNA,
+                DependsOn: s.Item8.naWhen, Options: s.Item8.naOptions)).ToList();
+
+            foreach (var q in surveyQuestions)
             {
                 var category = "Survey — " + q.RiskTitle;
 
@@ -192,8 +198,8 @@ namespace Lordalin
                 if (q.DependsOn is not null)
                 {
                     // This assumes DependsOn names an existing question. If no question matches,
-                    // dep is null and reading ShowOnNo throws.
-                    var dep = SurveyQuestions.FirstOrDefault(d => d.Id == q.DependsOn);
+                    // dep is the empty entry (ShowOnNo false, blank title).
+                    var dep = surveyQuestions.FirstOrDefault(d => d.Id == q.DependsOn);
                     var depAnswer = answers.GetValueOrDefault(q.DependsOn, "");
                     // A prerequisite counts as positive when it gave its good answer, "Yes"
                     // normally and "No" for ShowOnNo questions. Any other value, including blank,

@@ -10,6 +10,9 @@ public partial class MainForm
     //  Left panel helpers — PKI server buttons                            //
     // ------------------------------------------------------------------ //
 
+    // Back colour of the selected server button in the server lists (unselected: ClrBtnBlue).
+    static Color ClrSelected = Color.FromArgb(52, 110, 190);
+
     private void RefreshAssessmentPkiServersList()
     {
         // The panel is cleared and rebuilt on every call, so the selection highlight resets and no
@@ -95,7 +98,7 @@ public partial class MainForm
                 // server.
                 _tvRegistryKeys.Nodes.Clear();
                 _lvRegistryValues.Rows.Clear();
-                PopulateRegistryTree(clickName, clickRole);
+                _ = LoadRegistryForServerAsync(clickName, clickRole);
                 _pnlRegFlyout.Visible = false;
             }
             // The child labels cover the panel, so all three controls need click handlers for the
@@ -477,7 +480,7 @@ public partial class MainForm
     private void ShowRegFlyout(string valueName)
     {
         var isNdes = AppSettings.HasRole(_currentRegRole, "NDES");
-        var reference = isNdes ? NdesRegistryReference() : CaRegistryReference();
+        Dictionary<string, (string Description, string CertUtilCmd)> reference = isNdes ? NdesRegistryReference() : CaRegistryReference();
         var links = isNdes ? NdesRegistryLinks() : CaRegistryLinks();
         // Names shown in parentheses, for example "(Default)", are looked up without the
         // parentheses.

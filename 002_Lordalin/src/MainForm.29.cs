@@ -18,6 +18,16 @@ public partial class MainForm : Form
 {
     // ── Pending load ──────────────────────────────────────────────────────────
 
+    // True when a value of the change-number subject field matches the configured pattern
+    // (* and ? wildcards, case-insensitive); a pattern written as "FIELD=..." is read without its
+    // field prefix, e.g. "OU=RITM*" for field OU.
+    private static bool IsMatch(string value, string pattern, string field)
+    {
+        var p = pattern.Trim();
+        if (p.StartsWith(field + "=", StringComparison.OrdinalIgnoreCase)) p = p[(field.Length + 1)..].Trim();
+        return WildcardMatch(p, value.Trim());
+    }
+
     private async Task LoadPendingAsync()
     {
         _pnlPendingDetail!.Visible = false;
@@ -120,7 +130,7 @@ public partial class MainForm : Form
 
                 // SAN DNS names must be in the authorized list
                 var dcEntries = hasConfig ? sanEntries : [];
-                foreach (var dc in dcEntries.Where(d => !IsAuthorizedDomain(d, authorized)))
+                foreach (var dc in dcEntries.Where(d => !authorized.Any(a => IsAuthorizedDomain(a, d))))
                     errors.Add($"Unauthorized domain: {dc}");
 
                 // If cert is for a computer account, compare cert domains against AD Hostname.

@@ -202,6 +202,81 @@ namespace Lordalin
             return pnl;
         }
 
+        // Trial licence states (the evaluation trial and a trial activation key).
+        private bool IsTrialLicense =>
+            _licenseStatus is AppSettings.LicenseStatus.Trial or AppSettings.LicenseStatus.TrialActivated;
+
+        // Most rows one query shows in the log grid; Export All reads every row.
+        private const int LogsQueryLimit = 5000;
+
+        // Loads the audit log rows for the date range, keeps those of the chosen action group that
+        // contain the search text, and fills the grid, the count label and the status bar.
+        private void RefreshLogs(DataGridView grid, Label statusBar, ComboBox cmbFilter, TextBox txtSearch,
+                                 DateTimePicker dtpFrom, DateTimePicker dtpTo, Label lblLogCount)
+        {
+            string? fromStr = dtpFrom.Checked ? dtpFrom.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") : null;
+            string? toStr   = dtpTo.Checked   ? dtpTo.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss")   : null;
+            var result = AuditService.GetLogs(LogsQueryLimit, 0, fromStr, toStr);
+            grid.Rows.Clear();
+            if (!result.ValidationPassed)
+            {
+                statusBar.Text = Lang.T("Query failed: {0}", result.ErrorMessage);
+                lblLogCount.Text = "";
+                return;
+            }
+            int group = cmbFilter.SelectedIndex;
+            string search = txtSearch.Text.Trim();
+            int shown = 0;
+            grid.SuspendLayout();
+            foreach (DataRow dr in result.Events.Rows)
+            {
+                string Col(string name) => dr[name]?.ToString() ?? "";
+                var action = Col("Action");
+                if (group > 0 && LogActionGroup(action) != group) continue;
+                if (search.Length > 0 && !new[] { Col("Actor"), Col("Machine"), action, Col("Target"), Col("Details") }
+                        .Any(v => v.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+                bool ok = dr["Success"] is bool b ? b : Col("Success") is "1" or "True" or "true";
+                int idx = grid.Rows.Add(Col("Timestamp"), Col("Actor"), Col("Machine"), action, Col("Target"), Col("Details"),
+                                        ok ? "OK" : "Failed");
+                if (!ok) grid.Rows[idx].DefaultCellStyle.ForeColor = Color.FromArgb(170, 30, 30);
+                shown++;
+            }
+            grid.ResumeLayout();
+            lblLogCount.Text = Lang.T("{0} event(s)", shown);
+            statusBar.Text = shown == 0
+                ? Lang.T("No events match the filter.")
+                : Lang.T("Showing {0} of {1} event(s) in the range.", shown, result.Events.Rows.Count);
+        }
+
+        // Index in the Action filter list (1-8) of the group an audit action belongs to: by its
+        // catalogue category where it has one, else by words in the action name.
+        private static int LogActionGroup(string action)
+        {
+            bool Has(params string[] words) => words.Any(w => action.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (Has("Archive", "Retention", "Purge")) return 7;
+            if (Has("Template")) return 2;
+            var id = LordalinEventIds.GetIdFor(action);
+            var cat = id is null ? null : LordalinEventIds.All.FirstOrDefault(e => e.Id == id.Value)?.Category;
+            switch (cat)
+            {
+                case LordalinEventIds.CatCertOps:    return 1;
+                case LordalinEventIds.CatRisk:       return 3;
+                case LordalinEventIds.CatPkiAssets:
+                case LordalinEventIds.CatSettings:
+                case LordalinEventIds.CatTasks:      return 4;
+                case LordalinEventIds.CatAuth:       return 5;
+                case LordalinEventIds.CatLifecycle:  return 6;
+                case LordalinEventIds.CatCollector:
+                case LordalinEventIds.CatForest:     return 8;
+            }
+            if (Has("Risk")) return 3;
+            if (Has("PIN", "TOTP", "OTP", "Survey")) return 5;
+            if (Has("Scan", "Collect", "Sync")) return 8;
+            if (Has("Cert", "Revoke", "Request", "Crl")) return 1;
+            if (Has("Server", "Group", "Config", "Setting", "Task", "Backup", "Maintenance")) return 4;
+            return 6;
+        }
+
         private Panel BuildLogsContentPanel()
         {
             var tab  = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(245, 247, 252), Padding = new Padding(0) };
@@ -353,8 +428,8 @@ namespace Lordalin
                 if (grid.SelectedRows.Count == 0) { e.Cancel = true; return; }
                 // Export is blocked in trial mode, and also while an archive runs on license tier
                 // 5. Copy Row and Export use the same tier-5 archiving check.
-                bool trialOrExclusiveBlock = _userSettings.TrialMode
-                    || (_settings.LicenseTier == 5 && AuditService.IsArchiving);
+                bool trialOrExclusiveBlock = IsTrialLicense
+                    || (_licenseStatus == AppSettings.LicenseStatus.Licensed && AuditService.IsArchiving);
                 string first = grid.SelectedRows[0].Cells["Details"].Value?.ToString() ?? "";
                 // An empty first Details cell, or one starting with "No events", is treated as the
                 // no-results placeholder, so exporting visible rows is disabled.
@@ -364,10 +439,10 @@ namespace Lordalin
             mnuCopy.Click  += (s, e) => {
                 // Trial mode returns silently here. The tier-5 archiving case below explains
                 // itself in a message instead.
-                if (_userSettings.TrialMode) return;
+                if (IsTrialLicense) return;
                 if (grid.SelectedRows.Count == 0) return;
                 // Enterprise: block copy when archive is actively running
-                if (_settings.LicenseTier == 5 && AuditService.IsArchiving)
+                if (_licenseStatus == AppSettings.LicenseStatus.Licensed && AuditService.IsArchiving)
                 {
                     MessageBox.Show("Log operations are paused while an archive is in progress.\n\n" +
                         "Please wait for archiving to complete before copying log entries.",
@@ -379,10 +454,10 @@ namespace Lordalin
                 // Each cell goes on its own line, in column collection order. Null cells become
                 // empty lines so positions stay fixed.
                 var text = string.Join(Environment.NewLine, row.Cells.OfType<DataGridViewCell>().Select(c => c.Value?.ToString() ?? ""));
-                _ClipboardSetText(text);
+                TryCopyToClipboard(text);
             };
             mnuExportVisible.Click += (s, e) => {
-                if (_userSettings.TrialMode) return;
+                if (IsTrialLicense) return;
                 // Exports only the rows currently shown in the grid (respects filters + date range)
                 if (grid.Rows.Count == 0) return;
                 using var dlg = new GUI.LogExportDialog();
@@ -422,7 +497,7 @@ namespace Lordalin
                 catch (System.Exception ex) { statusBar.Text = "Export failed: " + ex.Message; }
             };
             btnExport.Click += (s, e) => {
-                if (_userSettings.TrialMode) return;
+                if (IsTrialLicense) return;
                 // Export All — fetches full DB result set regardless of search/filter, ignores current grid
                 using var dlg = new GUI.LogExportDialog();
                 dlg.StartPosition = FormStartPosition.CenterParent;
@@ -526,6 +601,22 @@ namespace Lordalin
             // remaining height.
             for (int i = 0; i < 6; i++) detailContent.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
             detailContent.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+
+            // Read-only value cells and bold captions of the detail table, in the pane's colours.
+            TextBox MakeDetailValue(bool multiline) => new TextBox
+            {
+                ReadOnly = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill,
+                BackColor = detBg, ForeColor = detFore, Font = new Font("Segoe UI", 9f),
+                Multiline = multiline, WordWrap = multiline,
+                ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None,
+                Margin = new Padding(0, 4, 0, 0)
+            };
+            Label MakeDetailKey(string text) => new Label
+            {
+                Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
+                ForeColor = detLblF, Font = new Font("Segoe UI", 9f, FontStyle.Bold),
+                Margin = new Padding(0, 0, 8, 0)
+            };
 
             var detTimestamp = MakeDetailValue(false);
             var detActor     = MakeDetailValue(false);
