@@ -50,7 +50,7 @@ namespace Lordalin
             /// <summary>
             /// An empty key label is not copied, so the clipboard is left as it was.
             /// </summary>
-            internal void OnCopyManualKey(object? sender, EventArgs e) { if (lblManualKeyVal.Text.Length > 0) owner.pageContext.gjy.gcc.fzg.TryCopyToClipboard(lblManualKeyVal.Text, notify: false); }
+            internal void OnCopyManualKey(object? sender, EventArgs e) { if (lblManualKeyVal.Text.Length > 0) owner.pageContext.gjy.gcc.fzg.TryCopyToClipboard(lblManualKeyVal.Text, false); }
         }
     }
 }

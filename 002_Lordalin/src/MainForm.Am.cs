@@ -31,7 +31,7 @@ namespace Lordalin
                 // Days remaining are read after the dialog closes so the colour reflects any
                 // activation just done.
                 int days = AppSettings.GetActivationDaysRemaining(installationId);
-                if (pageContext.gjy.gcc.fzg._licenseStatus == AppSettings.LicenseStatus.Activated)
+                if (pageContext.gjy.gcc.fzg._licenseStatus == AppSettings.LicenseStatus.Licensed)
                 {
                     var exp = AppSettings.GetActivationExpiryDate(installationId);
                     if (exp.HasValue)
@@ -87,7 +87,7 @@ namespace Lordalin
                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1,
                         pageContext.gjy.gcc.fzg._userSettings.DarkMode) != DialogResult.Yes) return;
                 }
-                using var dlg = new FolderBrowserDialog { Description = "Select destination folder for the Lordalin backup", UseDescriptionForTitle = true };
+                using var dlg = new FolderBrowserDialog { Description = "Select destination folder for the Lordalin backup" };
                 if (dlg.ShowDialog(pageContext.gjy.gcc.fzg) != DialogResult.OK) return;
                 // The timestamped subfolder keeps each backup separate, for example
                 // LordalinBackup_20240105_093012.
@@ -160,7 +160,7 @@ namespace Lordalin
             internal void OnRestore(object? sender, EventArgs e)
             {
                 bool capturedIsSqlite = string.Equals(pageContext.gjy.gcc.fzg._settings.AuditLiveDbType, "SQLite", StringComparison.OrdinalIgnoreCase);
-                using var dlg = new FolderBrowserDialog { Description = "Select the LordalinBackup_* folder to restore from", UseDescriptionForTitle = true };
+                using var dlg = new FolderBrowserDialog { Description = "Select the LordalinBackup_* folder to restore from" };
                 if (dlg.ShowDialog(pageContext.gjy.gcc.fzg) != DialogResult.OK) return;
                 string src = dlg.SelectedPath;
                 string regFile = Path.Combine(src, "LordalinSettings.reg");
@@ -280,7 +280,7 @@ namespace Lordalin
                 lblMigStatus.Text = "Deactivated — use the migration portal to reactivate on the new machine.";
                 try
                 {
-                    pageContext.gjy.gcc.fzg.TryCopyToClipboard("https://www.licensing-portal.example/migrate.html", notify: false);
+                    pageContext.gjy.gcc.fzg.TryCopyToClipboard("https://www.licensing-portal.example/migrate.html", false);
                     AppDialog.Show(pageContext.gjy.gcc.fzg, "Lordalin has been deactivated on this machine.\n\n" +
                         "The migration portal link has been copied to your clipboard:\n" +
                         "https://www.licensing-portal.example/migrate.html\n\n" +

@@ -99,7 +99,7 @@ public partial class MainForm
                 bool hasCraEku = t.ExtendedKeyUsages.Contains("1.3.6.1.4.1.311.20.2.1");
 
                 // ESC4: enumerate custom templates where low-privilege principals hold write/full-control rights
-                List<(string Identity, bool IsAllow, bool FullControl, bool WriteProperty, bool WriteDacl, bool WriteOwner)> acl;
+                List<(string Principal, bool FullControl, bool CanRead, bool CanModify, bool Enroll, bool AutoEnroll)> acl;
                 // An ACL that cannot be read is treated as empty. That silently clears both
                 // hasEnrollAccess and the ESC4 write check for this template, rather than aborting
                 // the whole run.
@@ -109,14 +109,14 @@ public partial class MainForm
                 // Only Allow entries are counted. Deny entries are not subtracted, so a principal
                 // that is both allowed and denied still appears.
                 var enrollPrincipals = acl
-                    .Where(a => a.IsAllow && IsEnrollAclRight(a.FullControl))
-                    .Select(a => a.Identity)
+                    .Where(a => a.Enroll || a.FullControl)
+                    .Select(a => a.Principal)
                     .Distinct()
                     .ToList();
 
                 var writePrincipals = acl
-                    .Where(a => a.IsAllow && IsWriteAclRight(a.FullControl, a.WriteProperty, a.WriteDacl, a.WriteOwner))
-                    .Select(a => a.Identity)
+                    .Where(a => a.FullControl || a.CanModify)
+                    .Select(a => a.Principal)
                     .Distinct()
                     .ToList();
 
@@ -820,7 +820,7 @@ public partial class MainForm
         // Checks whether a finding for the given check key was added during this invocation.
         bool HasTplEsc(string escKey) =>
             findings.Any(f => f.Source == "LDAP / AD" &&
-                              f.FindingType.Contains(escKey + " —", StringComparison.Ordinal));
+                              f.CheckName.Contains(escKey + " —", StringComparison.Ordinal));
 
         // The catch-all above means a failure part-way still returns the partial list. A failed
         // template lookup in particular yields an empty list, because the early return fires

@@ -251,7 +251,7 @@ public partial class MainForm
                 "No action taken.",
                 "Already Missing from CA",
                 MessageBoxButtons.OK, MessageBoxIcon.Information,
-                dark: _userSettings.DarkMode);
+                darkMode: _userSettings.DarkMode);
             return;
         }
 
@@ -269,7 +269,7 @@ public partial class MainForm
             "Delete from CA DB",
             MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
             MessageBoxDefaultButton.Button1,
-            dark: _userSettings.DarkMode);
+            darkMode: _userSettings.DarkMode);
 
         // Anything but Yes, including closing the dialog, aborts before the one-time-code prompt.
         if (confirm != DialogResult.Yes) return;
@@ -305,7 +305,7 @@ public partial class MainForm
                     $"The Lordalin DB row is retained — it will show as 'Missing from CA' " +
                     $"after the next CA Sync confirmation cycle.",
                     "Deleted", MessageBoxButtons.OK, MessageBoxIcon.Information,
-                    dark: _userSettings.DarkMode);
+                    darkMode: _userSettings.DarkMode);
             }
             else
             {
@@ -313,7 +313,7 @@ public partial class MainForm
                 AppDialog.Show(this,
                     $"certutil -deleterow failed for Request ID {cert.RequestId} on CA '{cert.CaName}'.\n\n{outText}",
                     "Delete Failed", MessageBoxButtons.OK, MessageBoxIcon.Error,
-                    dark: _userSettings.DarkMode);
+                    darkMode: _userSettings.DarkMode);
             }
         }
         catch (Exception ex)
@@ -596,6 +596,8 @@ public partial class MainForm
                     Tag = "sepline"
                 };
 
+                // RepositionSections restacks the sections from these parts.
+                hdrBar.Tag = new CertDetailSection(arrow, hdrLabel, sep, contentRows, contentH);
                 secContainer.Controls.Add(hdrBar);
                 secContainer.Controls.Add(arrow);
                 secContainer.Controls.Add(hdrLabel);
@@ -798,7 +800,7 @@ public partial class MainForm
                         Text = label,
                         Location = new Point(innerPad, wY + 3), Size = new Size(148, 16),
                         Font = new Font("Segoe UI", 8.5f),
-                        ForeColor = ProperColors.Theme.LabelText, AutoEllipsis = true
+                        ForeColor = Color.FromArgb(60, 100, 170), AutoEllipsis = true
                     });
                     secContainer.Controls.Add(new Label
                     {
@@ -806,7 +808,7 @@ public partial class MainForm
                         Location = new Point(160, wY + 3),
                         Size = new Size(Math.Min(valMaxW, wW - 172), 16),
                         Font = new Font("Segoe UI", 8.5f),
-                        ForeColor = ProperColors.Theme.CardPrimaryText, AutoEllipsis = true
+                        ForeColor = Color.FromArgb(20, 20, 40), AutoEllipsis = true
                     });
                     wY += 22;
                 }
@@ -848,6 +850,107 @@ public partial class MainForm
                 secContainer.Controls.Add(lblErr);
                 lblStatus.Text = $"Error";
             }
+        }
+    }
+
+    // Parts of one collapsible section of the certificate detail pane.
+    private sealed record CertDetailSection(Label Arrow, Label Header, Panel Sep, List<(Control lbl, Control val)> Rows, int ContentHeight);
+
+    /// <summary>
+    /// Stacks the detail sections from the top: each header, then its rows when expanded. Rows
+    /// keep their place relative to their header.
+    /// </summary>
+    private static void RepositionSections(Panel secContainer, Color clrSep)
+    {
+        const int hdrH = 26;
+        int y = 4 + secContainer.AutoScrollPosition.Y;
+        secContainer.SuspendLayout();
+        foreach (var hdr in secContainer.Controls.OfType<Panel>().Where(p => p.Tag is CertDetailSection).OrderBy(p => p.Top).ToList())
+        {
+            var sec = (CertDetailSection)hdr.Tag!;
+            int dy = y - hdr.Top;
+            bool expanded = sec.Rows.Count > 0 && sec.Rows[0].lbl.Visible;
+            hdr.Top += dy; sec.Arrow.Top += dy; sec.Header.Top += dy;
+            foreach (var (lbl, val) in sec.Rows) { lbl.Top += dy; val.Top += dy; }
+            sec.Sep.BackColor = clrSep;
+            sec.Sep.Top = y + hdrH - 1;
+            sec.Sep.Height = expanded ? sec.ContentHeight : 0;
+            y += hdrH + (expanded ? sec.ContentHeight : 0);
+        }
+        secContainer.ResumeLayout();
+    }
+
+    /// <summary>certutil key spec / issued key flags as text, e.g. "1" → "AT_KEYEXCHANGE (1)".</summary>
+    private static string DescribeKeyFlags(string raw)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(raw, @"0x[0-9a-fA-F]+|\d+");
+        if (!m.Success) return raw.Trim();
+        int v = m.Value.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+            ? Convert.ToInt32(m.Value.Substring(2), 16) : int.Parse(m.Value);
+        return v switch
+        {
+            0 => "None (CNG key, 0)",
+            1 => "AT_KEYEXCHANGE (1)",
+            2 => "AT_SIGNATURE (2)",
+            _ => $"0x{v:X} ({v})"
+        };
+    }
+
+    /// <summary>CryptoAPI provider type number as its PROV_* name; 0 means a CNG key storage provider.</summary>
+    private static string DescribeCryptoProvider(string raw)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(raw, @"\d+");
+        if (!m.Success) return raw.Trim();
+        int v = int.Parse(m.Value);
+        string name = v switch
+        {
+            0  => "CNG Key Storage Provider",
+            1  => "PROV_RSA_FULL",
+            2  => "PROV_RSA_SIG",
+            3  => "PROV_DSS",
+            4  => "PROV_FORTEZZA",
+            5  => "PROV_MS_EXCHANGE",
+            6  => "PROV_SSL",
+            12 => "PROV_RSA_SCHANNEL",
+            13 => "PROV_DSS_DH",
+            18 => "PROV_DH_SCHANNEL",
+            24 => "PROV_RSA_AES",
+            _  => "Unknown provider type"
+        };
+        return $"{name} ({v})";
+    }
+
+    /// <summary>Validity banner of a raw certificate dump (base64 or hex).</summary>
+    private static class CertInfoHelper
+    {
+        public static (string Text, Color Color, System.Security.Cryptography.X509Certificates.X509Certificate2? Cert) GetCertStatus(string raw)
+        {
+            var cert = TryLoad(raw);
+            if (cert == null) return ("", Color.Empty, null);
+            var now = DateTime.Now;
+            if (now < cert.NotBefore)
+                return ($"⏳  Not yet valid — valid from {cert.NotBefore:yyyy-MM-dd HH:mm}", Color.FromArgb(150, 100, 0), cert);
+            if (now > cert.NotAfter)
+                return ($"✘  Expired on {cert.NotAfter:yyyy-MM-dd HH:mm}", Color.FromArgb(170, 30, 30), cert);
+            int days = (int)(cert.NotAfter - now).TotalDays;
+            return days <= 30
+                ? ($"⚠  Expires in {days} day(s) — {cert.NotAfter:yyyy-MM-dd HH:mm}", Color.FromArgb(180, 90, 0), cert)
+                : ($"✔  Valid until {cert.NotAfter:yyyy-MM-dd HH:mm}", Color.FromArgb(20, 120, 40), cert);
+        }
+
+        private static System.Security.Cryptography.X509Certificates.X509Certificate2? TryLoad(string raw)
+        {
+            var lines = raw.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("-----", StringComparison.Ordinal));
+            string body = string.Concat(lines).Replace(" ", "").Replace("\t", "").Replace("\r", "");
+            byte[]? der = null;
+            try { der = Convert.FromBase64String(body); } catch (FormatException) { }
+            if (der == null && body.Length % 2 == 0 && body.All(Uri.IsHexDigit))
+            {
+                der = new byte[body.Length / 2];
+                for (int i = 0; i < der.Length; i++) der[i] = Convert.ToByte(body.Substring(i * 2, 2), 16);
+            }
+            if (der == null || der.Length == 0) return null;
+            try { return new System.Security.Cryptography.X509Certificates.X509Certificate2(der); } catch { return null; }
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Lordalin.Models;
 using Lordalin.Services;
-using static Lordalin.Theme;
 
 namespace Lordalin
 {
