@@ -52,6 +52,7 @@ namespace Lordalin
             var sections = new (string Name, string Icon, Action<SettingsDetailScope> Build)[]
             {
                 ("App Settings", "🔧", BuildAppSettingsSection),
+                ("Archive",      "🗄", BuildCertArchiveSection),
                 ("Help",         "❓", BuildHelpSection),
                 ("About",        "ℹ", BuildAboutSection),
             };
@@ -172,6 +173,8 @@ namespace Lordalin
             };
             var application = BuildAppSettingsApplicationPage(app, ctx);
             var security = BuildAppSettingsSecurityPage(app, ctx);
+            var servers = BuildAppSettingsServersPage(app);
+            var hubObjects = Page();
             var eventLogging = BuildAppSettingsEventLoggingPage(app);
             app.scBeta = Page();
             var hubSystem = Page();
@@ -186,6 +189,8 @@ namespace Lordalin
                 ("Event Logging",   "📣", eventLogging),
                 ("Backup",          "💾", _backupTabPanel),
                 ("Security",        "🔐", security),
+                ("Objects",         "🧱", hubObjects),
+                ("PKI Servers",     "🖧",  servers),
                 ("Data",            "🗃",  hubData),
                 ("Logs",            "📜", logs),
             };
@@ -195,6 +200,7 @@ namespace Lordalin
                 ["Scheduled Tasks"] = "System",
                 ["Event Logging"]   = "System",
                 ["Logs"]            = "Data",
+                ["PKI Servers"]     = "Objects",
             };
 
             foreach (var (name, _, panel) in app.innerSections)
@@ -254,6 +260,7 @@ namespace Lordalin
             // Hub pages list their child sections as cards.
             app.BuildHubCards(hubSystem, "System");
             app.BuildHubCards(hubData, "Data");
+            app.BuildHubCards(hubObjects, "Objects");
 
             pnlUnlocked.Controls.Add(pages);
             pnlUnlocked.Controls.Add(app.pnlBreadcrumb);
@@ -373,6 +380,22 @@ namespace Lordalin
             pnl.Controls.Add(ctx.lblMigStatus);
             y += 40;
 
+            Caption(Lang.T("Language"));
+            _cmbLanguage = new ComboBox { Location = new Point(176, y), Width = 160, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
+            _cmbLanguage.Items.AddRange(new object[] { "English", "Français" });
+            _cmbLanguage.SelectedIndex = _userSettings.Language == "fr" ? 1 : 0;
+            _cmbLanguage.SelectedIndexChanged += app.gjy.gcc.LanguageChanged;
+            _chkDarkMode = new CheckBox { Text = Lang.T("Dark mode"), Location = new Point(352, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _userSettings.DarkMode };
+            _chkDarkMode.CheckedChanged += app.gjy.gcc.DarkModeChanged;
+            pnl.Controls.Add(_cmbLanguage);
+            pnl.Controls.Add(_chkDarkMode);
+            y += 40;
+
+            Caption(Lang.T("Temporary files"));
+            var btnTemp = ActionButton(Lang.T("Delete Temporary Files…"), 176, 200);
+            btnTemp.Click += app.gjy.gcc.OnDeleteTempFilesClick;
+            y += 40;
+
             // Returns the application to its out-of-box state (activation is kept); it asks for
             // verification and confirmation first.
             Caption(Lang.T("Reset"));
@@ -415,6 +438,8 @@ namespace Lordalin
             sec.chkAllowCaRestart.CheckedChanged += sec.OnAllowCaRestartChanged;
             pnl.Controls.Add(sec.chkBypassPin);
             pnl.Controls.Add(sec.chkAllowCaRestart);
+            var btnChangePin = SmallButton(Lang.T("Reset Settings PIN…"), 420, 40, 170);
+            btnChangePin.Click += app.gjy.gcc.ChangePinClick;
 
             Heading(Lang.T("Authenticator App (TOTP)"), 110);
             pnl.Controls.Add(new Label { Text = Lang.T("User name:"), Location = new Point(24, 143), AutoSize = true, Font = new Font("Segoe UI", 9f) });
@@ -454,6 +479,116 @@ namespace Lordalin
 
             pnl.VisibleChanged += sec.ScSecurity_VisibleChanged;
             return pnl;
+        }
+
+        // App Settings › Objects › PKI Servers: the servers the console works with and their roles.
+        // Adding runs through btnAddServer_Click / BtnAddOuServers_Click, role and source edits
+        // save at once (lz), Remove asks first.
+        private Panel BuildAppSettingsServersPage(nx app)
+        {
+            var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            app.scServers = pnl;
+            var roles = new[] { "CA", "Root CA", "Issuing CA", "OCSP", "CDP", "CEPS", "CEWS", "NDES", "MGMT", "DB", "OTHER" };
+
+            txtNewServer = new TextBox { Location = new Point(20, 16), Width = 260, Font = new Font("Segoe UI", 9f), PlaceholderText = Lang.T("server.domain — or * to scan AD") };
+            cmbNewRole = new ComboBox { Location = new Point(288, 16), Width = 130, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
+            cmbNewRole.Items.Add(Lang.T("— Role —"));
+            cmbNewRole.Items.AddRange(roles);
+            cmbNewRole.SelectedIndex = 0;
+            btnAddServer = new Button { Text = Lang.T("+ Add"), Location = new Point(426, 14), Size = new Size(90, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(25, 55, 130), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Enabled = false };
+            btnAddServer.FlatAppearance.BorderSize = 0;
+            chkScanOu = new CheckBox { Text = Lang.T("Restrict scan to OU"), Location = new Point(20, 50), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            txtScanOu = new TextBox { Location = new Point(170, 48), Width = 346, Font = new Font("Segoe UI", 9f), Enabled = false, Text = AppSettings.LoadAdScanOuPath() };
+            btnAddOuServers = new Button { Text = Lang.T("Add from OU…"), Location = new Point(526, 46), Size = new Size(120, 28), FlatStyle = FlatStyle.Flat };
+            var btnRemove = new Button { Text = Lang.T("Remove Selected"), Location = new Point(526, 14), Size = new Size(120, 28), FlatStyle = FlatStyle.Flat };
+            var btnImport = new Button { Text = Lang.T("Import Collection…"), Location = new Point(654, 14), Size = new Size(140, 28), FlatStyle = FlatStyle.Flat };
+            (pnlOuSpin, ouSpinTimer) = MakeLockSpinner("Loading OU computers…");
+            pnlOuSpin.Visible = false;
+            pnlOuSpin.Dock = DockStyle.Fill;
+
+            app.txtNewServer = txtNewServer;
+            app.cmbNewRole = cmbNewRole;
+            app.btnAddServer = btnAddServer;
+            app.chkScanOu = chkScanOu;
+            app.txtScanOu = txtScanOu;
+            app.btnAddOuServers = btnAddOuServers;
+            app.pnlOuSpin = pnlOuSpin;
+            app.ouSpinTimer = ouSpinTimer;
+            txtNewServer.TextChanged += app.OnNewServerTextChanged;
+            cmbNewRole.SelectedIndexChanged += app.OnNewRoleChanged;
+            chkScanOu.CheckedChanged += app.ChkScanOu_CheckedChanged;
+            chkScanOu.CheckedChanged += app.OnScanOuCheckedChanged;
+            txtScanOu.TextChanged += app.OnScanOuTextChanged;
+            btnAddServer.Click += btnAddServer_Click;
+            btnAddOuServers.Click += BtnAddOuServers_Click;
+            btnRemove.Click += app.gjy.gcc.RemovePkiServersClick;
+            btnImport.Click += app.gjy.gcc.ImportServerCollectionClick;
+
+            _lstPkiServers = new DataGridView
+            {
+                Location = new Point(20, 86),
+                Size = new Size(900, 400),
+                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                RowHeadersVisible = false,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                MultiSelect = true,
+                BackgroundColor = Color.White,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
+                EditMode = DataGridViewEditMode.EditOnEnter
+            };
+            _lstPkiServers.Columns.Add(new DataGridViewTextBoxColumn { Name = "Server", HeaderText = Lang.T("Server"), ReadOnly = true, FillWeight = 50 });
+            var roleCol = new DataGridViewComboBoxColumn { Name = "Role", HeaderText = Lang.T("Role"), FillWeight = 25, FlatStyle = FlatStyle.Flat };
+            roleCol.Items.AddRange(roles);
+            _lstPkiServers.Columns.Add(roleCol);
+            var srcCol = new DataGridViewComboBoxColumn { Name = "Source", HeaderText = Lang.T("Source"), FillWeight = 25, FlatStyle = FlatStyle.Flat };
+            srcCol.Items.AddRange("Direct Scan", "Offline Collector");
+            _lstPkiServers.Columns.Add(srcCol);
+            _lstPkiServers.CurrentCellDirtyStateChanged += app.gjy.gcc.OnPkiServersCurrentCellDirtyStateChanged;
+            _lstPkiServers.CellValueChanged += app.gjy.gcc.OnPkiServersCellValueChanged;
+            pnl.Resize += app.OnServersResize;
+            pnl.Layout += (_, _) => app.OnServersLayoutChanged(pnl, EventArgs.Empty);
+
+            pnl.Controls.AddRange(new Control[] { pnlOuSpin, txtNewServer, cmbNewRole, btnAddServer, btnRemove, btnImport, chkScanOu, txtScanOu, btnAddOuServers, _lstPkiServers });
+            return pnl;
+        }
+
+        // ── Archive: the certificate archive (deleted / archived certificate rows), searched by
+        // actor and date range the first time it is shown.
+        private void BuildCertArchiveSection(SettingsDetailScope scope)
+        {
+            var arch = new CertArchiveScope { Section = scope };
+            var bar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.FromArgb(230, 236, 248) };
+            bar.Controls.Add(new Label { Text = Lang.T("Archived by:"), Location = new Point(12, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+            arch.txtActor = new TextBox { Location = new Point(100, 12), Width = 180, Font = new Font("Segoe UI", 9f) };
+            bar.Controls.Add(new Label { Text = Lang.T("From:"), Location = new Point(292, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+            arch.dtpFrom = new DateTimePicker { Location = new Point(336, 12), Width = 130, Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
+            bar.Controls.Add(new Label { Text = Lang.T("To:"), Location = new Point(476, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+            arch.dtpTo = new DateTimePicker { Location = new Point(504, 12), Width = 130, Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false };
+            var btnSearch = new Button { Text = Lang.T("🔍  Search"), Location = new Point(646, 10), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat };
+            var btnClear = new Button { Text = Lang.T("Clear"), Location = new Point(752, 10), Size = new Size(70, 28), FlatStyle = FlatStyle.Flat };
+            arch.lblArchStatus = new Label { Location = new Point(834, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            btnSearch.Click += arch.SearchClick;
+            btnClear.Click += arch.ClearClick;
+            bar.Controls.AddRange(new Control[] { arch.txtActor, arch.dtpFrom, arch.dtpTo, btnSearch, btnClear, arch.lblArchStatus });
+
+            arch.lvArch = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, HideSelection = false, Font = new Font("Segoe UI", 9f) };
+            foreach (var (text, width) in new[] { ("Archived At", 140), ("Archived By", 140), ("Common Name", 200), ("Serial Number", 180), ("Change Ref", 110),
+                                                  ("CA", 160), ("Template", 150), ("Requester", 150), ("Revocation Reason", 140), ("Request ID", 80) })
+                arch.lvArch.Columns.Add(Lang.T(text), width);
+            var menu = new ContextMenuStrip();
+            arch.mnuArchCopy = new ToolStripMenuItem(Lang.T("Copy value"));
+            arch.mnuArchCopyRow = new ToolStripMenuItem(Lang.T("Copy row"));
+            arch.mnuArchCopy.Click += arch.CopyCellClick;
+            arch.mnuArchCopyRow.Click += arch.CopyRowClick;
+            menu.Items.AddRange(new ToolStripItem[] { arch.mnuArchCopy, arch.mnuArchCopyRow });
+            menu.Opening += arch.ArchiveMenuOpening;
+            arch.lvArch.ContextMenuStrip = menu;
+            scope.detail.VisibleChanged += arch.DetailVisibleChanged;
+
+            scope.detail.Controls.Add(arch.lvArch);
+            scope.detail.Controls.Add(bar);
         }
 
         // App Settings › System › Event Logging: Windows event log and SIEM forwarding.
