@@ -2,6 +2,7 @@ using System.Drawing;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
+using Lordalin.Stubs.Ca;
 using Xunit;
 
 namespace Lordalin.Tests;
@@ -53,6 +54,103 @@ public class InspectorTests
         var file = Path.GetTempFileName();
         File.WriteAllBytes(file, new byte[] { 1, 2, 3, 4 });
         try { Assert.False(CsrInspector.Inspect(file).Ok); } finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void Csr_inspector_reads_subject_key_sans_ekus_and_template_of_a_pem_request()
+    {
+        using var key = new System.Security.Cryptography.RSACryptoServiceProvider(2048);
+        var der = CaCrypto.CreateCsr(key, CaCrypto.EncodeName("CN=www.lordalin.test, O=Lordalin"), new[]
+        {
+            ("2.5.29.17", false, CaCrypto.BuildSan(new[] { "dns:www.lordalin.test" })),
+            ("2.5.29.37", false, CaCrypto.ExtendedKeyUsage(new[] { "1.3.6.1.5.5.7.3.1" })),
+            ("1.3.6.1.4.1.311.20.2", false, CaCrypto.TemplateName("WebServer")),
+        });
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, CaCrypto.Pem("CERTIFICATE REQUEST", der));
+        try
+        {
+            var info = CsrInspector.Inspect(file);
+            Assert.True(info.Ok, info.ParseError);
+            Assert.Equal("www.lordalin.test", info.CommonName);
+            Assert.Equal(("RSA", 2048), (info.KeyAlgorithm, info.KeySizeBits));
+            Assert.Contains(info.SubjectAltNames, s => s.Contains("www.lordalin.test"));
+            Assert.Contains(info.Ekus, e => e.Oid == "1.3.6.1.5.5.7.3.1");
+            Assert.Equal(("WebServer", false), (info.EmbeddedTemplate, info.EmbeddedTemplateIsOid));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void Crl_inspector_reads_a_signed_crl_with_its_revocations()
+    {
+        using var key = new System.Security.Cryptography.RSACryptoServiceProvider(2048);
+        var when = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var der = CaCrypto.SignCrl(CaCrypto.EncodeName("CN=LORDALIN-CA1, DC=lordalin, DC=test"), new byte[] { 0xAB, 0xCD }, 42,
+            when, when.AddDays(7), new[] { (new byte[] { 0x9F, 0x2E }, when, 1), (new byte[] { 0x7A }, when, 6) }, key);
+        var crl = CrlInspector.Parse(der);
+        Assert.True(crl.Ok, crl.ParseError);
+        Assert.Contains("LORDALIN-CA1", crl.Issuer);
+        Assert.Equal(when, crl.ThisUpdate.ToUniversalTime());
+        Assert.Equal(when.AddDays(7), crl.NextUpdate?.ToUniversalTime());
+        Assert.Equal(42, (int)crl.CrlNumber!.Value);
+        Assert.False(crl.IsDelta);
+        Assert.Equal("ABCD", crl.AkiHex.ToUpperInvariant());
+        Assert.Equal(new[] { ("9F2E", (int?)1), ("7A", (int?)6) }, crl.Entries.Select(e => (e.SerialHex, e.ReasonCode)).ToArray());
+    }
+
+    [Fact]
+    public void Crl_inspector_reports_bytes_that_are_no_crl() =>
+        Assert.False(CrlInspector.Parse(new byte[] { 0x30, 0x03, 0x02, 0x01 }).Ok);
+}
+
+public class CollectorServiceTests
+{
+    [Fact]
+    public void Collector_package_made_for_a_session_imports_once()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lordalin-collector-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        AuditService.Configure("SQLite", null, dir);
+        try
+        {
+            // The console hands out the kit; its session.dat carries the key the collector encrypts with.
+            var kit = Path.Combine(dir, "kit.zip");
+            var session = CollectorService.GenerateDownload(kit);
+            string header;
+            using (var z = System.IO.Compression.ZipFile.OpenRead(kit))
+            using (var r = new StreamReader(z.GetEntry("session.dat")!.Open()))
+                header = r.ReadToEnd();
+            var h = System.Text.Json.Nodes.JsonNode.Parse(header)!;
+            Assert.Equal(session.SessionId, (string)h["sessionId"]!);
+
+            byte[] zip;
+            using (var ms = new MemoryStream())
+            {
+                using (var a = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+                using (var w = new StreamWriter(a.CreateEntry("manifest.json").Open()))
+                    w.Write("{\"hostname\":\"ca1.lordalin.test\",\"roles\":\"Issuing CA, IIS\",\"osVersion\":\"Windows Server 2022\"}");
+                zip = ms.ToArray();
+            }
+            var pkg = Path.Combine(dir, "ca1.lordalinpkg");
+            File.WriteAllBytes(pkg, CollectorService.BuildPackage(session.SessionId, zip,
+                Convert.FromBase64String((string)h["aesKey"]!), Convert.FromBase64String((string)h["aesIv"]!)));
+
+            var result = CollectorService.Import(pkg);
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(("ca1.lordalin.test", "Issuing CA", "Windows Server 2022"), (result.Hostname, result.NormalizedRole, result.OsVersion));
+            Assert.NotNull(CollectorService.LoadSessions().Single(s => s.SessionId == session.SessionId).ImportedAt);
+
+            var again = CollectorService.Import(pkg);
+            Assert.False(again.Success);
+            Assert.Contains("single-use", again.Error);
+        }
+        finally
+        {
+            AuditService.CloseConnections();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(dir, true); } catch { }
+        }
     }
 }
 

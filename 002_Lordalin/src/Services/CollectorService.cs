@@ -12,13 +12,12 @@ namespace Lordalin.Services;
 public static class CollectorService
 {
     // Session database
-    private static string DbPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "BrivaRia", "Lordalin", "database", "lordalin.db");
+    // The console's own SQLite file (encrypted), wherever AuditService keeps it.
+    private static string DbPath => AuditService.DbPath;
 
     private static Microsoft.Data.Sqlite.SqliteConnection OpenDb()
     {
-        var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={DbPath};");
+        var conn = new Microsoft.Data.Sqlite.SqliteConnection(AuditService.SqliteConnStr);
         conn.Open();
         return conn;
     }
