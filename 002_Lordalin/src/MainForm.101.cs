@@ -161,7 +161,7 @@ namespace Lordalin
             public Button btnReloadApp;
             public Panel pnlUnlocked;
             public System.Windows.Forms.Timer settingsIdleTimer;
-            public MainForm.ma parentScope;
+            public MainForm.SettingsDetailScope parentScope;
 
             private MainForm OwnerForm => parentScope.gcc.fzg;
 
@@ -471,8 +471,8 @@ namespace Lordalin
 
             internal void BtnArcTest_Click(object sender, EventArgs e)
             {
-                var testScope = new MainForm.po();
-                testScope.gso = this;
+                var testScope = new MainForm.ConnectionTest();
+                testScope.scope = this;
                 // Must use the same index-to-engine mapping as UpdateArchiveControls, or the test
                 // would build a string for a different engine than the one displayed.
                 testScope.selType = cmbArchiveType.SelectedIndex switch
@@ -493,7 +493,7 @@ namespace Lordalin
                 lblArcTestResult.ForeColor = Color.Gray;
                 // The test is started without awaiting so a slow or unreachable server does not
                 // freeze the form; the status label shows "Testing…" until the result is written.
-                Task.Run(new Action(testScope.gsp));
+                Task.Run(new Action(testScope.Run));
             }
 
             /// <summary>
@@ -599,8 +599,8 @@ namespace Lordalin
 
             internal void AddDataLocMoveRow(string desc, string initialPath, Action<string, TextBox> onMove)
             {
-                var rowScope = new MainForm.mm();
-                rowScope.gda = this;
+                var rowScope = new MainForm.PathRowScope();
+                rowScope.Parent = this;
                 rowScope.desc = desc;
                 rowScope.onMove = onMove;
                 var lbl = new Label
@@ -635,7 +635,7 @@ namespace Lordalin
                 };
                 btnCopy.FlatAppearance.BorderSize = 1;
                 btnCopy.FlatAppearance.BorderColor = Color.FromArgb(170, 182, 210);
-                btnCopy.Click += rowScope.gdb;
+                btnCopy.Click += rowScope.CopyPathClick;
                 var btnOpen = new Button
                 {
                     Text = "📂",
@@ -649,7 +649,7 @@ namespace Lordalin
                 btnOpen.FlatAppearance.BorderSize = 1;
                 btnOpen.FlatAppearance.BorderColor = Color.FromArgb(170, 182, 210);
                 new ToolTip().SetToolTip(btnOpen, Lang.T("Open in Explorer"));
-                btnOpen.Click += rowScope.gdc;
+                btnOpen.Click += rowScope.OpenPathClick;
                 var btnMove = new Button
                 {
                     Text = "Move…",
@@ -662,7 +662,7 @@ namespace Lordalin
                 };
                 btnMove.FlatAppearance.BorderSize = 1;
                 btnMove.FlatAppearance.BorderColor = Color.FromArgb(150, 168, 205);
-                btnMove.Click += rowScope.gdd;
+                btnMove.Click += rowScope.MovePathClick;
                 pnlDataLocInner.Controls.AddRange(new Control[] { lbl, rowScope.tVal, btnCopy, btnOpen, btnMove });
                 dlY += 38;
             }

@@ -456,16 +456,16 @@ namespace Lordalin
                 AddCrumb(Lang.T("App Settings"), current == "Beta", NavigateToBeta, ref layout);
                 if (current != "Beta")
                 {
-                    pd hub = new pd();
-                    hub.grk = this;
+                    ParentHubLink hub = new ParentHubLink();
+                    hub.scope = this;
                     // A parent crumb is shown only for sections that have one in sectionParent.
                     if (sectionParent.TryGetValue(current, out hub.parentHub))
                     {
                         AddCrumbSeparator(ref layout);
-                        AddCrumb(Lang.T(hub.parentHub), false, hub.grl, ref layout);
+                        AddCrumb(Lang.T(hub.parentHub), false, hub.Navigate, ref layout);
                     }
                     AddCrumbSeparator(ref layout);
-                    AddCrumb(Lang.T(current), isActive: true, aw.ccj ?? (aw.ccj = aw.boq.doj), ref layout);
+                    AddCrumb(Lang.T(current), isActive: true, () => { }, ref layout);
                 }
                 pnlBreadcrumb.ResumeLayout(true);
                 pnlBreadcrumb.BringToFront();
@@ -544,6 +544,42 @@ namespace Lordalin
         private sealed partial class nx
         {
             public SettingsDetailScope gjy;
+        }
+    }
+    public partial class MainForm
+    {
+        /// <summary>Breadcrumb layout state passed by ref from crumb to crumb.</summary>
+        private partial struct pa
+        {
+            internal Color linkColor;
+            internal Color activeColor;
+            internal Color sepColor;
+            internal Font crumbFont;
+            internal int x;
+        }
+
+        /// <summary>Test of the live (primary) database connection typed into App Settings.</summary>
+        private sealed partial class ob
+        {
+            public nx goa;
+            public string selType;
+            public string cs;
+
+            /// <summary>
+            /// Runs the test off the UI thread; on success the Apply button is offered, otherwise the
+            /// error is shown.
+            /// </summary>
+            internal void gob()
+            {
+                string err = AuditService.TestExternalConnection(selType, cs);
+                goa.gjy.gcc.fzg.Invoke(new Action(() =>
+                {
+                    bool ok = string.IsNullOrEmpty(err);
+                    goa.lblLiveTestResult.Text = ok ? "✔ Connected successfully" : "✘ " + err;
+                    goa.lblLiveTestResult.ForeColor = ok ? Color.FromArgb(20, 100, 20) : Color.FromArgb(160, 30, 30);
+                    goa.btnLiveApply.Visible = ok;
+                }));
+            }
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Lordalin
 
             public TextBox txtHelpSearch;
 
-            public MainForm.ma gux;
+            public MainForm.SettingsDetailScope gux;
 
             internal void PrintActiveTopic(object a, EventArgs b)
             {

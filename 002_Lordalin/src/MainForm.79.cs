@@ -103,7 +103,7 @@ namespace Lordalin
                 surveyAnswers.Clear();
                 fjl.fin.ffp._surveyHasPending = false;
                 RelayoutSurvey();
-                fjn();
+                UpdateSurveyProgress();
                 // The scroll is set to the top after relayout, because RelayoutSurvey restores the
                 // previous scroll offset.
                 surveyScroll.AutoScrollPosition = Point.Empty;
@@ -326,7 +326,7 @@ namespace Lordalin
                 // Relayout runs first, so the mitigation or doc controls are already visible and
                 // positioned before they are scrolled into view.
                 scope.owner.RelayoutSurvey();
-                scope.owner.fjn();
+                scope.owner.UpdateSurveyProgress();
                 if (qPoor[0]) scope.owner.surveyScroll.ScrollControlIntoView(lblMit);
                 else if (qGood[0] && chkHasDoc != null) scope.owner.surveyScroll.ScrollControlIntoView(chkHasDoc);
                 // Dependent questions are notified with the raw answer, and each decides its own
@@ -381,7 +381,7 @@ namespace Lordalin
                 // text is kept when it is hidden.
                 if (custom.customTxt != null && custom.customCb != null) { custom.customTxt.Visible = custom.customCb.Checked; }
                 custom.question.scope.owner.fjl.fin.ffp._surveyHasPending = true;
-                custom.question.scope.owner.fjn();
+                custom.question.scope.owner.UpdateSurveyProgress();
             }
         }
 

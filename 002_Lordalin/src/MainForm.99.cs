@@ -43,8 +43,8 @@ namespace Lordalin
                     // A row with an empty value is not saved as a rule, so a half-filled row is
                     // ignored rather than matching everything.
                     if (string.IsNullOrWhiteSpace(txtValue.Text)) continue;
-                    var action = cmbAction.SelectedIndex == 0 ? Models.FilterAction.Include : Models.FilterAction.Exclude;
-                    var field  = cmbField.SelectedIndex == 1 ? Models.FilterField.Email : Models.FilterField.Name;
+                    var action = cmbAction.SelectedIndex == 0 ? Models.FilterAction.Accept : Models.FilterAction.Flag;
+                    var field  = cmbField.SelectedIndex == 1 ? Models.FilterField.DisplayName : Models.FilterField.Username;
                     // This switch depends on the operator combo's item order; index 0 and any
                     // unknown index both map to StartsWith. Reordering the combo items changes
                     // which operator gets saved.
@@ -111,7 +111,7 @@ namespace Lordalin
 
             internal async void gfc(object sender, EventArgs e)
             {
-                var state = new mw();
+                var state = new GroupSearchPicker();
                 state.isOuMode = radOu.Checked;
                 state.value = state.isOuMode ? txtGrpOu.Text.Trim() : txtGrpFilter.Text.Trim();
                 // An empty value stops here before anything is stored or any search starts.
@@ -127,7 +127,7 @@ namespace Lordalin
                 {
                     // The directory query runs on a worker thread; code after the await resumes on
                     // the UI thread, so it can touch controls directly.
-                    found = await Task.Run(state.gfb);
+                    found = await Task.Run(state.FindGroups);
                     state.found = found;
                 }
                 catch (Exception ex) { lblGrpStatus.Text = "Search failed: " + ex.Message; lblGrpStatus.ForeColor = Color.FromArgb(160, 30, 30); btnFindGroups.Enabled = true; btnFindGroups.Text = "  🔍  Find Groups"; return; }
@@ -152,12 +152,12 @@ namespace Lordalin
                 state.btnSelAdd = new Button { Text = "  ✚  Add Selected", Width = 130, Height = 28, Anchor = AnchorStyles.Top | AnchorStyles.Right, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(30, 110, 40), ForeColor = Color.White, Font = new Font("Segoe UI", 9f), DialogResult = DialogResult.OK }; state.btnSelAdd.FlatAppearance.BorderSize = 0;
                 state.btnSelCancel = new Button { Text = "Cancel", Width = 90, Height = 28, Anchor = AnchorStyles.Top | AnchorStyles.Right, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(160, 30, 30), ForeColor = Color.White, Font = new Font("Segoe UI", 9f), DialogResult = DialogResult.Cancel }; state.btnSelCancel.FlatAppearance.BorderSize = 0;
                 
-                state.lvSel.ItemChecked += state.gfd;
-                state.btnSelAll.Click += state.gfe;
+                state.lvSel.ItemChecked += state.OnItemChecked;
+                state.btnSelAll.Click += state.OnToggleAll;
                 state.pnlBottom.Controls.AddRange(new Control[] { state.lblSelCount, state.btnSelAll, state.btnSelAdd, state.btnSelCancel });
                 // The bottom panel's Layout handler runs whenever the panel lays out, which keeps
                 // the right-anchored buttons placed as the dialog is resized.
-                state.pnlBottom.Layout += state.gff;
+                state.pnlBottom.Layout += state.OnBottomLayout;
                 // Enter accepts and Esc cancels. The buttons' DialogResult values close the dialog
                 // without any extra click handlers.
                 dlg.AcceptButton = state.btnSelAdd; dlg.CancelButton = state.btnSelCancel;
@@ -189,7 +189,7 @@ namespace Lordalin
             // ---------------- Group Search --------
             internal async void gfe(object sender, EventArgs args)
             {
-                var picker = new mx();
+                var picker = new OuBrowserPicker();
                 var dlg = new Form { Text = "Add Groups from OU", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, Width = 520, Height = 470, BackColor = Color.FromArgb(240, 244, 252), Font = new Font("Segoe UI", 9f) };
                 var lbl = new Label { Text = "Select an OU. All AD groups directly in that OU will be added to the PKI Groups list.", Location = new Point(12, 10), Size = new Size(480, 32), ForeColor = Color.FromArgb(60, 60, 100), Font = new Font("Segoe UI", 8.5f, FontStyle.Italic) };
                 picker.tvOu = new TreeView { Location = new Point(12, 48), Size = new Size(480, 310), HideSelection = false, Font = new Font("Segoe UI", 9f), BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle };
@@ -205,8 +205,8 @@ namespace Lordalin
                 // second expand does not reload. A failed fetch leaves an "Error:" node in its
                 // place, so that node is never retried.
                 picker.tvOu.BeforeExpand += (_, e) => { var n = e.Node; if (n.Nodes.Count == 1 && n.Nodes[0].Text == "__loading__") { n.Nodes.Clear(); var p = n.Tag as string ?? ""; try { foreach (var c in LdapService.GetOuChildren(p)) n.Nodes.Add(axu(c)); } catch (Exception ex) { n.Nodes.Add(new TreeNode("Error: " + ex.Message)); } } };
-                picker.tvOu.AfterSelect += picker.gfg;
-                dlg.Load += picker.gfh;
+                picker.tvOu.AfterSelect += picker.OnOuAfterSelect;
+                dlg.Load += picker.OnOuPickerLoad;
                 if (geh.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
                 if (dlg.ShowDialog(geh.gjy.gcc.fzg) != DialogResult.OK) return;
                 // The DN is read from the selected node's Tag after the dialog closes. A node with
@@ -218,7 +218,7 @@ namespace Lordalin
                 lblGrpStatus.Text = "Searching groups in OU…"; lblGrpStatus.ForeColor = Color.Gray;
                 try
                 {
-                    var found = await Task.Run(picker.gfi);
+                    var found = await Task.Run(picker.FindGroupsInOu);
                     if (found.Count == 0) { lblGrpStatus.Text = "No groups found in that OU."; lblGrpStatus.ForeColor = Color.FromArgb(160, 80, 0); return; }
                     // Every group found in the OU is saved without a selection step. One failed
                     // save is logged and does not stop the others, and the status count reports
