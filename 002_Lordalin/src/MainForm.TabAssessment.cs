@@ -917,7 +917,6 @@ namespace Lordalin
 
             scope.detail.Controls.Add(sv.surveyScroll);
             scope.detail.Controls.Add(sv.surveyHeader);
-            sv.surveyScroll.Resize += (_, _) => sv.RelayoutSurvey();
             sv.RelayoutSurvey();
             sv.UpdateSurveyProgress();
         }

@@ -58,7 +58,6 @@ namespace Lordalin
             };
 
             int y = 16;
-            Panel? firstButton = null;
             foreach (var (name, icon, build) in sections)
             {
                 var scope = new SettingsDetailScope
@@ -96,15 +95,13 @@ namespace Lordalin
                 lbl.Click += click.LabelClick;
                 pnlNav.Controls.Add(btn);
                 y += 56;
-                firstButton ??= btn;
             }
 
             _navigateToSettingsSection = nav.SelectSectionByName;
 
-            // The last section is restored after start-up (MainForm.13.cs); until then the first
-            // section shows.
-            if (firstButton != null)
-                nav.SelectSection(firstButton);
+            // The last section is restored after start-up (MainForm.13.cs). Until then Help shows:
+            // selecting App Settings counts as a visit and starts its update check.
+            nav.SelectSectionByName("Help");
 
             page.Controls.Add(content);
             page.Controls.Add(divider);
@@ -287,11 +284,13 @@ namespace Lordalin
             detail.Controls.Add(pnlLocked);
         }
 
-        // Shows the locked or unlocked App Settings view as the unlock state and its grace period
-        // say, each time the section is shown; with the PIN bypass on, showing it unlocks.
-        private void ApplyAppSettingsLockState(Panel detail)
+        // Shows the locked or unlocked App Settings view each time the section is shown, as
+        // Detail_VisibleChanged (MainForm.106.cs) does for its `detail`: an unlock past its grace
+        // period ends, the PIN bypass unlocks, a return within the grace period stays unlocked,
+        // and the idle timer runs only while the unlocked view is shown.
+        private void ApplyAppSettingsLockState(Panel appDetail)
         {
-            if (!detail.Visible) { settingsIdleTimer.Stop(); return; }
+            if (!appDetail.Visible) { settingsIdleTimer.Stop(); return; }
             if (_settingsUnlocked && !_settings.BypassPinRequirement &&
                 DateTime.Now - _settingsUnlockedAt >= SettingsGracePeriod)
                 _settingsUnlocked = false;
@@ -300,11 +299,24 @@ namespace Lordalin
                 _settingsUnlocked = true;
                 _settingsUnlockedAt = DateTime.Now;
                 AuditService.Log("PINBypassed", "AppSettings", "PIN bypass — settings auto-unlocked on navigation", true);
+                RefreshAcceptedRisksList();
+                RefreshPkiServersList();
+                RefreshPkiGroupsList();
             }
-            pnlLocked.Visible = !_settingsUnlocked;
-            pnlUnlocked.Visible = _settingsUnlocked;
-            if (_settingsUnlocked && !_settings.BypassPinRequirement) settingsIdleTimer.Start();
-            else settingsIdleTimer.Stop();
+            if (!_settingsUnlocked && DateTime.Now - _settingsUnlockedAt < SettingsGracePeriod)
+                _settingsUnlocked = true;
+            if (_settingsUnlocked)
+            {
+                pnlLocked.Visible = false;
+                pnlUnlocked.Visible = true;
+                if (!_settings.BypassPinRequirement) settingsIdleTimer.Start();
+            }
+            else
+            {
+                pnlUnlocked.Visible = false;
+                pnlLocked.Visible = true;
+                settingsIdleTimer.Stop();
+            }
         }
 
         // App Settings › System › Application: version, log folder, installation ID, activation,
