@@ -246,7 +246,7 @@ internal sealed class TemplateEditorDialog : Form
         int y = 8;
 
         AddSectionHeader(p, "Governance (stored in the AD 'description' attribute)", ref y);
-        AddMultilineTextRow(p, "Business purpose:", () => TemplateModel.ParseDescription(_working.Description).BusinessPurpose,
+        AddMultilineTextRow(p, "Business purpose:", () => TemplateModel.ParseDescription(_working.Description).Purpose,
             v =>
             {
                 // Each of the three governance fields rewrites the whole description. The other
@@ -254,14 +254,14 @@ internal sealed class TemplateEditorDialog : Form
                 var (_, cr, up) = TemplateModel.ParseDescription(_working.Description);
                 _working.Description = TemplateModel.ComposeDescription(v, cr, up);
             }, ref y, 84);
-        AddTextRow(p, "Change # (CM ticket):", () => TemplateModel.ParseDescription(_working.Description).ChangeRequest,
+        AddTextRow(p, "Change # (CM ticket):", () => TemplateModel.ParseDescription(_working.Description).Change,
             v =>
             {
                 var (bp, _, up) = TemplateModel.ParseDescription(_working.Description);
                 _working.Description = TemplateModel.ComposeDescription(bp, v, up);
             }, ref y);
         AddComboRow(p, "CP/CPS updated:", new[] { "na", "yes", "no" },
-            () => TemplateModel.ParseDescription(_working.Description).CpCpsUpdated is var u && !string.IsNullOrWhiteSpace(u) ? u : "na",
+            () => TemplateModel.ParseDescription(_working.Description).Cps is var u && !string.IsNullOrWhiteSpace(u) ? u : "na",
             v =>
             {
                 var (bp, cr, _) = TemplateModel.ParseDescription(_working.Description);
