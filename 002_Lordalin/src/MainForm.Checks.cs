@@ -280,7 +280,7 @@ public partial class MainForm
                     // names is enough. When the role is held, the break skips the remaining
                     // prefixes so that setting is never counted against another role.
                     if (!s.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
-                    bool roleOk = allowedRoles.Any(a => HasRole(a));
+                    bool roleOk = allowedRoles.Any(a => AppSettings.HasRole(role, a));
                     if (roleOk) break;
                     if (!roleMismatchByKey.TryGetValue(prefix, out var bucket))
                         roleMismatchByKey[prefix] = bucket = (roleName, []);
@@ -324,9 +324,33 @@ public partial class MainForm
     {
         // All authorities are queried concurrently; if any one task throws, the awaited WhenAll
         // rethrows and no findings are returned.
-        var tasks = caList.Select(ca => GatherHsmIssuedCertFindingsForCaAsync(ca));
+        var tasks = caList.Select(ca => RunLocalCaHealthChecksAsync(ca));
         var results = await Task.WhenAll(tasks);
         // Results are flattened in the order of caList, whatever order the tasks finish in.
         return results.SelectMany(f => f).ToList();
+    }
+
+    /// <summary>
+    /// Registry data as text by its type (RegistryValueKind numbers): DWORD/QWORD as decimal and
+    /// hex, MULTI_SZ entries joined with "; ", an empty value as "(empty)".
+    /// </summary>
+    private static string RenderRegValue(string data, int type)
+    {
+        if (string.IsNullOrEmpty(data)) return "(empty)";
+        switch (type)
+        {
+            case 4:
+            case 11:
+                string d = data.Trim();
+                bool hex = d.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+                if (ulong.TryParse(hex ? d.Substring(2) : d, hex ? System.Globalization.NumberStyles.HexNumber : System.Globalization.NumberStyles.Integer,
+                        System.Globalization.CultureInfo.InvariantCulture, out ulong n))
+                    return $"{n} (0x{n:X})";
+                return d;
+            case 7:
+                return string.Join("; ", data.Split(new[] { '\0', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()));
+            default:
+                return data;
+        }
     }
 }

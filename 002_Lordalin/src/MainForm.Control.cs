@@ -162,5 +162,14 @@ namespace Lordalin
                 return Services.AuditService.MigrateToExternalDb(this.guv.newDbType, this.guv.newConnStr, this.prog);
             }
         }
+
+        private sealed partial class lz
+        {
+            // Progress of the AD server scan, shown in the status bar on the UI thread (closure qm).
+            internal void gbn(string msg)
+            {
+                if (fzg.IsHandleCreated) fzg.BeginInvoke(new Action(new qm { msg = msg, guo = this }.ShowStatus));
+            }
+        }
     }
 }

@@ -44,10 +44,10 @@ public partial class MainForm
         // order from run to run.
         ocspSrv.Sort(StringComparer.OrdinalIgnoreCase);
 
-        // An empty or whitespace filter keeps every server; otherwise only servers accepted by
-        // MatchesServerFilter get a section.
+        // An empty or whitespace filter keeps every server; otherwise only the server named by the
+        // filter (any case) gets a section.
         if (!string.IsNullOrWhiteSpace(serverFilter))
-            ocspSrv = ocspSrv.Where(f => MatchesServerFilter(f, serverFilter)).ToList();
+            ocspSrv = ocspSrv.Where(f => f.Equals(serverFilter, StringComparison.OrdinalIgnoreCase)).ToList();
 
         sb.AppendLine(hrf("# Online Responder (OCSP) Disaster Recovery Rebuild Guide",
                           "# Guide de reconstruction du Répondeur en ligne (OCSP) après sinistre"));

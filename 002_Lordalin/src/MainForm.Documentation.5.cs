@@ -76,7 +76,7 @@ public partial class MainForm
         var headerRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
         // The header row has one cell per header. Data rows are not padded or trimmed to match its
         // length.
-        foreach (var h in headers) headerRow.AppendChild(MakeWordTableCell(h, header: true));
+        foreach (var h in headers) headerRow.AppendChild(XwpfCell(h, isHeader: true));
         tbl.AppendChild(headerRow);
         bool zebra = false;
         foreach (var row in rows)
@@ -84,9 +84,9 @@ public partial class MainForm
             var dataRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
             foreach (var cell in row)
             {
-                var tc = MakeWordTableCell(cell);
+                var tc = XwpfCell(cell, isHeader: false);
                 // Shading is added only when the cell came back without its own properties, so any
-                // formatting set by MakeWordTableCell is left alone. The new properties go in at
+                // formatting set by XwpfCell is left alone. The new properties go in at
                 // index 0 because a cell's properties element must come before its paragraphs.
                 if (zebra && tc.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.TableCellProperties>() is null)
                     tc.InsertAt(new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(

@@ -338,7 +338,7 @@ public partial class MainForm
                 CloseUl(); ClosePre();
                 int ts = li;
                 while (li < rawLines.Length && rawLines[li].StartsWith("|")) li++;
-                var tblLines = rawLines[ts..li];
+                var tblLines = rawLines.Skip(ts).Take(li - ts).ToArray();
                 bool firstDataRow = true;
 
                 sb.Append("<table>");

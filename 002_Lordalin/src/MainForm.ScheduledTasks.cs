@@ -222,7 +222,7 @@ public partial class MainForm
                     var quoted = System.Text.RegularExpressions.Regex.Matches(
                         tplMatch.Groups[1].Value, @"'([^']*)'");
                     result["Templates"] = string.Join("\n",
-                        quoted.Select(m => m.Groups[1].Value).Where(v => v.Length > 0));
+                        quoted.Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).Where(v => v.Length > 0));
                 }
             }
         }

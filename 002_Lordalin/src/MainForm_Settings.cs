@@ -9,6 +9,16 @@ public partial class MainForm
 {
     private sealed partial class nl
     {
+        // Cached delegates of the background remove and purge work.
+        public Action? ghc;
+        public Action? ghd;
+
+        // Refreshes the CA sync service panel (status, account, logon right).
+        internal void ghq() => UpdateCaSyncServiceStatus();
+
+        // Refreshes the sync progress section once the form can take UI work.
+        internal void ghr() => UpdateProgressSection();
+
         internal void OnRemoveServiceClick(object? sender, EventArgs e)
         {
             if (AppDialog.Show(ggx.gjy.gcc.fzg,
