@@ -86,5 +86,119 @@ namespace Lordalin
             // case-insensitively by the set.
             return [.. set.OrderBy(s => s)];
         }
+
+        /// <summary>
+        /// CA rebuild guide for one CA (caName; blank = every known CA): identity, CA certificate,
+        /// the CertSvc configuration collected from its server, publication URLs, published
+        /// templates and the restore steps with the collected values filled in.
+        /// </summary>
+        private string DocBuild_CaDeployment(string org, string date, bool fr, string caName = "")
+        {
+            string T(string en, string frText) => fr ? frText : en;
+            var sb = new System.Text.StringBuilder();
+            var sc = BuildServerCollections() ?? new Dictionary<string, ServerCollectionData>(StringComparer.OrdinalIgnoreCase);
+            string na = T("(not collected)", "(non collecté)");
+
+            sb.AppendLine(T("# Certificate Authority (CA) Disaster Recovery Rebuild Guide", "# Guide de reconstruction de l'autorité de certification (AC) après sinistre"));
+            sb.AppendLine($"{T("Organization", "Organisation")}: {org}   |   {T("Generated", "Généré le")}: {date}");
+            sb.AppendLine();
+            sb.AppendLine(T("⚠ This document is generated from live environment data. Every value shown was read from the CA, its health check or its server's collected registry. Values marked \"(not collected)\" must be verified before use.",
+                            "⚠ Ce document est généré à partir des données réelles lues sur l'AC, sa vérification de santé ou le registre collecté sur son serveur. Les valeurs marquées « (non collecté) » doivent être vérifiées avant utilisation."));
+            sb.AppendLine();
+
+            // CAs from the CA list and the health results, one entry per CA name.
+            var names = _caList.Select(c => c.CAName).Concat(_healthData.Select(h => h.CAName))
+                .Where(n => !string.IsNullOrWhiteSpace(n))
+                .Where(n => string.IsNullOrWhiteSpace(caName) || string.Equals(n, caName, StringComparison.OrdinalIgnoreCase))
+                .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+            if (names.Count == 0)
+            {
+                sb.AppendLine(T("ℹ No CA data is available. Discover the CAs in the Health View, then generate this guide again.",
+                                "ℹ Aucune donnée d'AC disponible. Découvrez les AC dans la vue Santé, puis générez à nouveau ce guide."));
+                return sb.ToString();
+            }
+
+            foreach (var name in names)
+            {
+                var ca = _caList.FirstOrDefault(c => string.Equals(c.CAName, name, StringComparison.OrdinalIgnoreCase));
+                var h  = _healthData.FirstOrDefault(x => string.Equals(x.CAName, name, StringComparison.OrdinalIgnoreCase));
+                string server = ca?.ServerName is { Length: > 0 } s1 ? s1 : h?.ServerName ?? "";
+                string config = ca?.CAConfig is { Length: > 0 } c1 ? c1 : h?.CAConfig ?? (server + "\\" + name);
+                var data = TryGetCollectionData(sc, server);
+                string cfgKey = @"SYSTEM\CurrentControlSet\Services\CertSvc\Configuration\" + name;
+                string Reg(string val) => data?.RegStr(cfgKey, val) ?? na;
+
+                sb.AppendLine($"## {name}");
+                sb.AppendLine($"  {T("Configuration string", "Chaîne de configuration")} : {config}");
+                sb.AppendLine($"  {T("Server", "Serveur")}               : {(server.Length > 0 ? server : na)}");
+                if (data != null && !string.IsNullOrEmpty(data.OsProductName))
+                    sb.AppendLine($"  {T("Operating system", "Système d'exploitation")}     : {data.OsProductName} {data.OsDisplayVersion} (build {data.OsBuildNumber})".TrimEnd());
+                if (h != null)
+                {
+                    sb.AppendLine($"  {T("CA certificate subject", "Sujet du certificat AC")} : {(h.CACertSubject.Length > 0 ? h.CACertSubject : na)}");
+                    sb.AppendLine($"  {T("Issued by", "Émis par")}            : {(h.CACertIssuer.Length > 0 ? h.CACertIssuer : na)}");
+                    sb.AppendLine($"  {T("Valid", "Validité")}                : {h.CACertNotBefore?.ToString("yyyy-MM-dd") ?? "?"} → {h.CACertNotAfter?.ToString("yyyy-MM-dd") ?? "?"}");
+                    sb.AppendLine($"  {T("Service status", "État du service")}       : {h.ServiceStatus}");
+                }
+                sb.AppendLine();
+
+                // CAType: 0 Enterprise Root, 1 Enterprise Subordinate, 3 Standalone Root, 4 Standalone Subordinate.
+                string caTypeRaw = Reg("CAType");
+                string caType = caTypeRaw switch
+                {
+                    "0" => "EnterpriseRootCa", "1" => "EnterpriseSubordinateCa",
+                    "3" => "StandaloneRootCa", "4" => "StandaloneSubordinateCa",
+                    _   => h?.IsRootCA == true ? "EnterpriseRootCa" : "EnterpriseSubordinateCa",
+                };
+                string[] settings = { "ValidityPeriod", "ValidityPeriodUnits", "CRLPeriod", "CRLPeriodUnits", "CRLDeltaPeriod",
+                                      "CRLDeltaPeriodUnits", "CRLOverlapPeriod", "CRLOverlapUnits", "AuditFilter", "DSConfigDN" };
+                sb.AppendLine(T("### Collected CA configuration", "### Configuration de l'AC collectée"));
+                sb.AppendLine($"  CAType = {caTypeRaw}  ({caType})");
+                foreach (var v in settings) sb.AppendLine($"  {v} = {Reg(v)}");
+                var crlUrls = data?.RegMultiStr(cfgKey, "CRLPublicationURLs") ?? Array.Empty<string>();
+                var aiaUrls = data?.RegMultiStr(cfgKey, "CACertPublicationURLs") ?? Array.Empty<string>();
+                sb.AppendLine("  CRLPublicationURLs:");
+                foreach (var u in crlUrls) sb.AppendLine("    " + u);
+                if (crlUrls.Count == 0) sb.AppendLine("    " + na);
+                sb.AppendLine("  CACertPublicationURLs:");
+                foreach (var u in aiaUrls) sb.AppendLine("    " + u);
+                if (aiaUrls.Count == 0) sb.AppendLine("    " + na);
+                if (h != null && (h.CDPUrls.Count > 0 || h.AIAUrls.Count > 0))
+                {
+                    sb.AppendLine(T("  URLs stamped in issued certificates:", "  URL inscrites dans les certificats émis :"));
+                    foreach (var u in h.CDPUrls) sb.AppendLine("    CDP  " + u.Url);
+                    foreach (var u in h.AIAUrls) sb.AppendLine("    AIA  " + u.Url);
+                }
+                var templates = ca?.PublishedTemplates.OrderBy(t => t, StringComparer.OrdinalIgnoreCase).ToList() ?? new List<string>();
+                sb.AppendLine(T("  Published templates:", "  Modèles publiés :") + " " + (templates.Count > 0 ? string.Join(", ", templates) : na));
+                sb.AppendLine();
+
+                sb.AppendLine(T("### Rebuild procedure", "### Procédure de reconstruction"));
+                sb.AppendLine(T("1. Install the role on a server with the same name:", "1. Installer le rôle sur un serveur portant le même nom :"));
+                sb.AppendLine("    Install-WindowsFeature ADCS-Cert-Authority -IncludeManagementTools");
+                sb.AppendLine(T("2. Reinstall the CA with its backed-up key and certificate:", "2. Réinstaller l'AC avec la clé et le certificat sauvegardés :"));
+                sb.AppendLine($"    Install-AdcsCertificationAuthority -CAType {caType} -CertFile \"C:\\CABackup\\{name}.p12\" -CertFilePassword (Read-Host -AsSecureString)");
+                sb.AppendLine(T("3. Restore the CA database:", "3. Restaurer la base de l'AC :"));
+                sb.AppendLine("    net stop certsvc");
+                sb.AppendLine("    certutil -f -restoreDB C:\\CABackup");
+                sb.AppendLine(T("4. Re-apply the collected configuration:", "4. Réappliquer la configuration collectée :"));
+                foreach (var v in settings.Where(v => Reg(v) != na))
+                    sb.AppendLine($"    certutil -setreg CA\\{v} \"{Reg(v)}\"");
+                if (crlUrls.Count > 0) sb.AppendLine($"    certutil -setreg CA\\CRLPublicationURLs \"{string.Join("\\n", crlUrls)}\"");
+                if (aiaUrls.Count > 0) sb.AppendLine($"    certutil -setreg CA\\CACertPublicationURLs \"{string.Join("\\n", aiaUrls)}\"");
+                sb.AppendLine("    net start certsvc");
+                sb.AppendLine("    certutil -CRL");
+                if (templates.Count > 0)
+                {
+                    sb.AppendLine(T("5. Publish the templates again:", "5. Republier les modèles :"));
+                    sb.AppendLine($"    certutil -config \"{config}\" -SetCATemplates {string.Join(",", templates.Select(t => "+" + t))}");
+                }
+                sb.AppendLine(T("6. Verify:", "6. Vérifier :"));
+                sb.AppendLine($"    certutil -config \"{config}\" -ping");
+                sb.AppendLine($"    certutil -config \"{config}\" -CAInfo");
+                sb.AppendLine();
+            }
+            return sb.ToString();
+        }
     }
 }
