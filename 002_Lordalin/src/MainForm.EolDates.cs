@@ -11,6 +11,10 @@ namespace Lordalin
 {
     public partial class MainForm
     {
+        // Names reported by the live CA search of the last EoL fetch (its progress callback).
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _liveSourceCaNames =
+            new(StringComparer.OrdinalIgnoreCase);
+
         private async void BtnFetchEol_Click(object? sender, EventArgs e)
         {
             // Guards against re-entry while a fetch is still running, because an async void
@@ -128,7 +132,7 @@ namespace Lordalin
                     var dbResult = await CaSyncQueryService.SearchAsync(
                         eolFilters,
                         "Disposition=20",
-                        useAnd: false,
+                        includeMissingFromCa: false,
                         ct: ct);
                     dbRows    = dbResult.Results;
                     dbLastRun = dbResult.HwmPerCa;
@@ -162,7 +166,7 @@ namespace Lordalin
                     _allTemplates,
                     caName => _liveSourceCaNames.TryAdd(caName, 0),
                     ct,
-                    lastRunByCa: hwm);
+                    afterRequestIdPerCa: hwm);
 
                 // Merge DB + live, deduping by (CaName, RequestId). DB rows are added first;
                 // live rows only contribute keys we don't already have.

@@ -278,3 +278,102 @@ public partial class MainForm
         dlg.ShowDialog(this);
     }
 }
+
+// ── ACME Clients tab: state and actions ──
+public partial class MainForm
+{
+    private DataGridView _acmeGrid       = null!;
+    private Button       _acmeBtnRevoke  = null!;
+    private Button       _acmeBtnRemove  = null!;
+    private Label        _acmeLblStatus  = null!;
+
+    // Revoke needs an enabled credential; Remove works on any selected one.
+    private void AcmeGrid_SelectionChanged(object? sender, EventArgs e)
+    {
+        var row = _acmeGrid.CurrentRow;
+        bool has = row != null && row.Index >= 0 && row.Tag is string;
+        bool enabled = has && (row!.Cells["Status"].Value?.ToString() ?? "") == "Active";
+        bool writable = _licenseStatus != AppSettings.LicenseStatus.Expired;
+        _acmeBtnRevoke.Enabled = writable && enabled;
+        _acmeBtnRemove.Enabled = writable && has;
+    }
+
+    /// <summary>Lists the stored EAB credentials (the HMAC key is never shown here).</summary>
+    private async Task LoadAcmeClientsAsync()
+    {
+        _acmeLblStatus.Text = "Loading…";
+        var list = await Task.Run(Services.AcmeClientStore.Load);
+        _acmeGrid.Rows.Clear();
+        foreach (var c in list.OrderByDescending(c => c.Created, StringComparer.Ordinal))
+        {
+            int i = _acmeGrid.Rows.Add(c.KeyId, c.ChangeTicket, c.SourceIp, c.ServerOwner, c.Created, c.Enabled ? "Active" : "Revoked");
+            _acmeGrid.Rows[i].Tag = c.KeyId;
+            if (!c.Enabled) _acmeGrid.Rows[i].DefaultCellStyle.ForeColor = Color.Gray;
+        }
+        _acmeGrid.ClearSelection();
+        _acmeLblStatus.Text = list.Count == 0 ? "No ACME client credentials." : $"{list.Count} credential(s).";
+        AcmeGrid_SelectionChanged(_acmeGrid, EventArgs.Empty);
+    }
+
+    /// <summary>Asks for the ticket fields, verifies the operator, stores a new credential and shows its key once.</summary>
+    private async Task CreateAcmeClientAsync()
+    {
+        if (_licenseStatus == AppSettings.LicenseStatus.Expired) return;
+        if (!PromptAcmeClient(out string cmt, out string ip, out string owner)) return;
+        string? authUser = VerifyTotp($"Generate ACME client credential (CMT {cmt}, IP {ip})", "AcmeClientCreate");
+        if (authUser == null)
+        {
+            MessageBox.Show(Lang.T("Verification failed — action cancelled."), Lang.T("Access Denied"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            Services.AuditService.Log("AcmeClientCreate", "CMT=" + cmt, "TOTP verification failed or cancelled", false);
+            return;
+        }
+        string auth = string.IsNullOrEmpty(authUser) ? "" : "; AuthUser=" + authUser;
+        AcmeClientCredential cred;
+        try
+        {
+            cred = await Task.Run(() => Services.AcmeClientStore.Add(cmt, ip, owner));
+        }
+        catch (Exception ex)
+        {
+            Services.AuditService.Log("AcmeClientCreate", "CMT=" + cmt, ex.Message + auth, false);
+            _acmeLblStatus.Text = "Could not save the credential: " + ex.Message;
+            return;
+        }
+        Services.AuditService.Log("AcmeClientCreate", "KeyId=" + cred.KeyId, $"CMT={cmt}; SourceIp={ip}; Owner={owner}{auth}", true);
+        ShowAcmeSecret(cred);
+        await LoadAcmeClientsAsync();
+        _acmeLblStatus.Text = "Generated " + cred.KeyId;
+    }
+
+    /// <summary>Revokes (disables) or removes the selected credential; action is "revoke" or "remove".</summary>
+    private async Task MutateAcmeClientAsync(string action, string doneWord)
+    {
+        if (_acmeGrid.CurrentRow?.Tag is not string keyId) return;
+        string verb = action == "remove" ? "Remove" : "Revoke";
+        if (MessageBox.Show($"{verb} ACME client credential\n\n  {keyId}\n\nClients using it can no longer register.",
+                verb + " ACME Client", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+            return;
+        string? authUser = VerifyTotp($"{verb} ACME client credential {keyId}", "AcmeClient" + verb);
+        if (authUser == null)
+        {
+            MessageBox.Show(Lang.T("Verification failed — action cancelled."), Lang.T("Access Denied"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            Services.AuditService.Log("AcmeClient" + verb, "KeyId=" + keyId, "TOTP verification failed or cancelled", false);
+            return;
+        }
+        string auth = string.IsNullOrEmpty(authUser) ? "" : "AuthUser=" + authUser;
+        bool ok;
+        try
+        {
+            ok = await Task.Run(() => action == "remove" ? Services.AcmeClientStore.Remove(keyId) : Services.AcmeClientStore.Revoke(keyId));
+        }
+        catch (Exception ex)
+        {
+            Services.AuditService.Log("AcmeClient" + verb, "KeyId=" + keyId, ex.Message, false);
+            _acmeLblStatus.Text = verb + " failed: " + ex.Message;
+            return;
+        }
+        Services.AuditService.Log("AcmeClient" + verb, "KeyId=" + keyId, auth, ok);
+        await LoadAcmeClientsAsync();
+        _acmeLblStatus.Text = ok ? $"{doneWord} {keyId}" : $"{keyId} was not changed (not found or already revoked).";
+    }
+}
