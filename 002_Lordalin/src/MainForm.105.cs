@@ -615,7 +615,7 @@ This action cannot be undone without rejoining the nodes.",
             var cmbEmailFrom = new ComboBox { Location = new Point(15, 66), Size = new Size(430, 22), Font = new Font("Segoe UI", 8.5F) };
             cmbEmailFrom.Items.AddRange(_userSettings.RecentNotificationList.Cast<string>().ToArray());
             // From and To are both filled from the same recent list and both preselect its first
-            // entry. Neither starts from the saved EmailFrom or EmailTo values.
+            // entry. Neither starts from the saved SmtpFrom or PkiTeamEmail values.
             if (cmbEmailFrom.Items.Count > 0) cmbEmailFrom.SelectedIndex = 0;
 
             var lblEmailTo = new Label { Text = Lang.T("To address(es):"), Location = new Point(15, 96), Size = new Size(160, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
@@ -624,13 +624,13 @@ This action cannot be undone without rejoining the nodes.",
             if (cmbEmailTo.Items.Count > 0) cmbEmailTo.SelectedIndex = 0;
 
             var lblEmailGateway = new Label { Text = Lang.T("Mail gateway:"), Location = new Point(15, 142), Size = new Size(180, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
-            var txtEmailGateway = new TextBox { Location = new Point(15, 158), Size = new Size(250, 22), Font = new Font("Segoe UI", 8.5F), Text = _userSettings.EmailGateway };
+            var txtEmailGateway = new TextBox { Location = new Point(15, 158), Size = new Size(250, 22), Font = new Font("Segoe UI", 8.5F), Text = _userSettings.SmtpServer };
             var lblEmailPort = new Label { Text = Lang.T("Port:"), Location = new Point(305, 142), Size = new Size(50, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
             // This throws if the stored port lies outside 1–65535, since NumericUpDown rejects a
             // Value out of range.
-            var nudEmailPort = new NumericUpDown { Location = new Point(305, 158), Size = new Size(55, 22), Font = new Font("Segoe UI", 8.5F), Minimum = 1, Maximum = 65535, Value = _userSettings.EmailGatewayPort };
+            var nudEmailPort = new NumericUpDown { Location = new Point(305, 158), Size = new Size(55, 22), Font = new Font("Segoe UI", 8.5F), Minimum = 1, Maximum = 65535, Value = _userSettings.SmtpPort };
             var lblSsl = new Label { Text = Lang.T("SSL:"), Location = new Point(370, 142), Size = new Size(50, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
-            var chkSsl = new CheckBox { Location = new Point(373, 160), Size = new Size(20, 20), Font = new Font("Segoe UI", 8.5F), Checked = _userSettings.EmailUseSsl, CheckAlign = ContentAlignment.MiddleCenter };
+            var chkSsl = new CheckBox { Location = new Point(373, 160), Size = new Size(20, 20), Font = new Font("Segoe UI", 8.5F), Checked = _userSettings.SmtpUseTls, CheckAlign = ContentAlignment.MiddleCenter };
 
             var lblAutoRenew = new Label { Text = Lang.T("Auto-renew alerts:"), Location = new Point(15, 182), Size = new Size(150, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
             var cmbAutoRenewAlerts = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(15, 198), Size = new Size(430, 22), Font = new Font("Segoe UI", 8.5F) };
@@ -1321,11 +1321,11 @@ This action cannot be undone without rejoining the nodes.",
             _userSettings = _userSettings with
             {
                 SaveOnExit = chkSaveConfig.Checked,
-                EmailFrom = cmbEmailFrom.Text.Trim(),
-                EmailTo = cmbEmailTo.Text.Trim(),
-                EmailGateway = txtEmailGateway.Text,
-                EmailGatewayPort = (int)nudEmailPort.Value,
-                EmailUseSsl = chkSsl.Checked,
+                SmtpFrom = cmbEmailFrom.Text.Trim(),
+                PkiTeamEmail = cmbEmailTo.Text.Trim(),
+                SmtpServer = txtEmailGateway.Text,
+                SmtpPort = (int)nudEmailPort.Value,
+                SmtpUseTls = chkSsl.Checked,
                 AutoRenewAlerts = cmbAutoRenewAlerts.SelectedIndex,
                 AutoRenewWaitSetting = cmbAutoRenewWait.SelectedIndex,
                 BackupMode = cmbBackupMode.SelectedIndex,

@@ -23,7 +23,7 @@ public partial class MainForm : Form
             var r = await UpdateService.CheckAndApplyAsync(_settings.UpdateSourceUrl, null, true, false);
             string extra = r.Status == UpdateStatus.UpdateAvailable
                 ? "\r\n\r\n⬆  Version " + r.NewVersion + " is available — use \"Update Now\" to install it first."
-                : r.Status == UpdateStatus.AlreadyCurrent
+                : r.Status == UpdateStatus.UpToDate
                     ? "\r\n\r\nThe application is up to date."
                     : "";
             // The icon switches to Information when a newer version exists, to draw attention to

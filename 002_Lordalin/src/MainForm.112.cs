@@ -26,6 +26,10 @@ public partial class MainForm : Form
 {
     private sealed partial class sj
     {
+        // The run's form and per-server progress maps, as the per-server scan reads them.
+        private MainForm _ui => gyj.gvw;
+        private ConcurrentDictionary<string, DateTime> serverLastSeen => gyj.serverLastSeen;
+        private ConcurrentDictionary<string, string> serverLastPhase => gyj.serverLastPhase;
         public SemaphoreSlim serverScanSem;
         public Dictionary<string, ServerCollectionData> offlineScanData;
         public int _rolesUpdatedFlag;
@@ -52,7 +56,7 @@ public partial class MainForm : Form
         public Func<List<PkiRiskFinding>> gyl;
         internal Task<List<PkiRiskFinding>> gym(KeyValuePair<string, string> kv)
         {
-            var scan = new sk { gza = this, kv = kv };
+            var scan = new sk { scope = this, kv = kv };
             scan.srv = scan.kv.Key;
             // Stamps the server as seen before its scan starts, so the time records when the
             // attempt began, not when it ended.
@@ -151,8 +155,8 @@ public partial class MainForm : Form
         {
             // Progress updates can be switched off; when off, the phase is not written to the
             // status label.
-            if (!gwq.gza.gyj.progressUpdateEnabled) return;
-            gwq.gza.gyj.gvw._lblOvStatus.Text = $"{gwq.srv} — {phase}";
+            if (!gwq.scope.gyj.progressUpdateEnabled) return;
+            gwq.scope.gyj.gvw._lblOvStatus.Text = $"{gwq.srv} — {phase}";
         }
     }
     private sealed class rh
@@ -204,7 +208,7 @@ public partial class MainForm : Form
                 gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
                 gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gwu.gyj.gvw._pbGpoProgress.Maximum);
             }));
-            gwu.gyj.gwf(1);
+            gwu.gyj.AdvanceProgress(1);
         }
         internal bool gxa(GpoService.GpoInfo g)
         {
@@ -292,7 +296,7 @@ public partial class MainForm : Form
             // exactly one worker whatever the worker count.
             while (gxj.workQueue.TryDequeue(out var gpo))
             {
-                var path1 = primaryDc.Length > 0 ? gpo with { SysvolPath = MainForm.ayx(gpo.SysvolPath, primaryDc) } : gpo;
+                var path1 = primaryDc.Length > 0 ? gpo with { SysvolPath = MainForm.RewriteUncHost(gpo.SysvolPath, primaryDc) } : gpo;
                 Task<List<GpoService.GpoPkiSetting>> task = Task.Run(() => GpoService.GetPkiSettings(path1));
                 List<GpoService.GpoPkiSetting> gs;
                 // A share that does not answer within 10 seconds is retried once on a different
@@ -306,7 +310,7 @@ public partial class MainForm : Form
                     // With only one domain controller the retry goes back to the same one; with
                     // several it takes the first name that differs from this worker's primary.
                     string alt = gxj.dcNames.Count > 1 ? gxj.dcNames.First(gxk ??= gxm) : primaryDc;
-                    var path2 = alt.Length > 0 ? gpo with { SysvolPath = MainForm.ayx(gpo.SysvolPath, alt) } : gpo;
+                    var path2 = alt.Length > 0 ? gpo with { SysvolPath = MainForm.RewriteUncHost(gpo.SysvolPath, alt) } : gpo;
                     Task<List<GpoService.GpoPkiSetting>> task2 = Task.Run(() => GpoService.GetPkiSettings(path2));
                     gs = task2.Wait(TimeSpan.FromSeconds(8))
                         ? task2.Result
@@ -326,7 +330,7 @@ public partial class MainForm : Form
                     // setting Value above Maximum throws.
                     gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Maximum);
                 }));
-                gxj.gxh.gxd.gwu.gyj.gwf(1);
+                gxj.gxh.gxd.gwu.gyj.AdvanceProgress(1);
             }
         }
         internal bool gxm(string d) { return d != primaryDc; }
@@ -484,5 +488,14 @@ public partial class MainForm
     private sealed partial class rc
     {
         public Action gwc;
+    }
+}
+
+public partial class MainForm
+{
+    /// <summary>GUIDs of the GPOs already listed, carried by ref while the GPO list is filled.</summary>
+    private partial struct sc
+    {
+        internal HashSet<string> knownGuidsForList;
     }
 }

@@ -200,7 +200,7 @@ public partial class MainForm : Form
                     pt8._assessmentProgressBar.Maximum = Volatile.Read(ref gyj.totalWork);
                 }));
             }
-            gyj.gwf(2);  // SYSVOL × AD file version progress bar → phase 2
+            gyj.AdvanceProgress(2);  // SYSVOL × AD file version progress bar → phase 2
             gyj.gvw.BeginInvoke(new Action(gm.gwy));
 
             gm.freshBag = new ConcurrentBag<(Services.GpoService.GpoInfo, List<Services.GpoService.GpoPkiSetting>)>();
@@ -364,6 +364,9 @@ public partial class MainForm : Form
                 scope.gyj.gvw._lblOvStatus.Text = $"{srv} — {phase}";
             }));
         }
+
+        /// <summary>Scans this server for the run; the progress callbacks report into the run's UI.</summary>
+        internal Task<List<PkiRiskFinding>> gzf() => scope.ProcessServerForOverviewAsync(srv, kv, OnCheck, OnPhase, OnAppliedGpos);
 
         internal void OnAppliedGpos(IReadOnlyList<AppliedGpoEntry> gpos)
         {

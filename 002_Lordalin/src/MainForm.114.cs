@@ -16,7 +16,10 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private async Task<List<PkiRiskFinding>> ProcessServerForOverviewAsync(
+        // The per-server scan of an assessment run; it reads the run's state (sj), so it lives there.
+        private sealed partial class sj
+        {
+        internal async Task<List<PkiRiskFinding>> ProcessServerForOverviewAsync(
             string srv, KeyValuePair<string, string> kv,
             Action<string> onCheckProgress, Action<string> onPhase,
             Action<IReadOnlyList<AppliedGpoEntry>> onAppliedGpos)
@@ -164,11 +167,12 @@ namespace Lordalin
                 serverScanSem.Release();
             }
         }
+        }
 
         private static List<PkiRiskFinding> GatherServerRiskFindings(
             string server, string role, IReadOnlyList<string> markedGroups, ServerCollectionData? collection,
             Action<string>? onCheckProgress = null, Action<string>? onPhase = null,
-            Action<IReadOnlyList<AppliedGpoEntry>>? onAppliedGpos = null, AppDataState? healthData = null)
+            Action<IReadOnlyList<AppliedGpoEntry>>? onAppliedGpos = null, List<CaHealthData>? healthData = null)
         {
             Action<string>? reportProgress = onCheckProgress;
             List<PkiRiskFinding> findings = new();
@@ -198,10 +202,10 @@ namespace Lordalin
             {
                 // A failed open leaves hklm null. Each registry wrapper then catches the resulting
                 // exception and returns an empty result, so live checks degrade to "not found".
-                hklm = RemoteRegistry.OpenBaseKey(server);
+                hklm = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, server);
             }
             catch (Exception ex)
-            { AppLogger.Warn($"RemoteRegistry.OpenBaseKey failed for {server}: {ex.Message}"); }
+            { AppLogger.Warn($"OpenRemoteBaseKey failed for {server}: {ex.Message}"); }
 
             try
             {
@@ -333,10 +337,10 @@ namespace Lordalin
 
                 // isMarked and isIgnored are true for paths that match none of the marked groups;
                 // isMonitored and isListed are true for paths that match at least one.
-                bool isMarked(string p) => !markedGroups.Any(g => MatchesMarkedGroup(p, g));
-                bool isMonitored(string p) => markedGroups.Any(g => MatchesMarkedGroup(p, g));
-                bool isIgnored(string p) => !markedGroups.Any(g => MatchesMarkedGroup(p, g));
-                bool isListed(string p) => markedGroups.Any(g => MatchesMarkedGroup(p, g));
+                bool isMarked(string p) => !markedGroups.Any(g => PrincipalMatchesGroup(p, g));
+                bool isMonitored(string p) => markedGroups.Any(g => PrincipalMatchesGroup(p, g));
+                bool isIgnored(string p) => !markedGroups.Any(g => PrincipalMatchesGroup(p, g));
+                bool isListed(string p) => markedGroups.Any(g => PrincipalMatchesGroup(p, g));
 
                 (int errCnt, int warnCnt, List<string> lastEvents) GetCaAppEventsExcel()
                 {
@@ -585,6 +589,14 @@ namespace Lordalin
             }
 
             return findings;
+        }
+    }
+    public partial class MainForm
+    {
+        /// <summary>Roles other than CA found on a scanned server (name, risk), collected by ref.</summary>
+        private partial struct ScanTelemetry
+        {
+            internal List<(string Name, string Risk)> detectedNonCaRoles;
         }
     }
 }

@@ -56,12 +56,12 @@ public partial class MainForm : Form
 
         internal bool hbu((int Port, string Service) rp)
         {
-            return !gpoRules.Any(r => azv(r, rp.Port));
+            return !gpoRules.Any(r => FirewallRuleAllowsPort(r, rp.Port));
         }
 
         internal bool hbv((int Port, string Service) rp)
         {
-            return gpoRules.Any(r => azv(r, rp.Port));
+            return gpoRules.Any(r => FirewallRuleAllowsPort(r, rp.Port));
         }
     }
 
@@ -559,7 +559,7 @@ public partial class MainForm : Form
                         // The last path segment becomes the tree root label, so "SOFTWARE\X\Y" is
                         // shown as "Y".
                         string label = basePath.Split('\\').Last();
-                        trees.Add(BuildRegistryTree(sub, label, server, basePath));
+                        trees.Add(BuildRegistryTree(sub, label, server, basePath, 0));
                     }
                     catch { }
                 }
@@ -708,10 +708,10 @@ public partial class MainForm : Form
             if (apply.grid == null || apply.grid.IsDisposed) return;
             if (apply.grid.InvokeRequired)
             {
-                apply.grid.BeginInvoke(new Action(apply.hfs));
+                apply.grid.BeginInvoke(new Action(apply.ApplyRowUpdate));
                 return;
             }
-            apply.hfs();
+            apply.ApplyRowUpdate();
         }
     }
 
@@ -721,5 +721,21 @@ public partial class MainForm : Form
         public string newType;
         public string newFormatted;
         public vy hfr;
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class tj
+    {
+        public te hbq;
+        /// <summary>App pool identity (bare or DOMAIN\name) to its pool name.</summary>
+        public Dictionary<string, string> poolUserMap = new(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>The server a group of security checks runs against.</summary>
+    private sealed partial class te
+    {
+        public string server;
     }
 }

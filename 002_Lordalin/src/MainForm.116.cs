@@ -692,4 +692,35 @@ namespace Lordalin
             }
         }
     }
+    public partial class MainForm
+    {
+        /// <summary>Closes the Add Columns menu: the checked metrics become the statistics selection.</summary>
+        private sealed partial class xz
+        {
+            public xy hju;
+            public ContextMenuStrip cms;
+
+            internal void hjv(object sender, ToolStripDropDownClosedEventArgs e) => hju.owner.StatsMetricsMenu_Closed(cms);
+        }
+
+        /// <summary>The Add CAs menu: "All CAs" toggles every CA; closing it stores the checked CAs.</summary>
+        private sealed partial class ya
+        {
+            public xy hjw;
+            public ContextMenuStrip cms;
+            public ToolStripMenuItem allItem;
+
+            internal void hjx(object sender, EventArgs e) => StatsCaMenuAll_Click(cms, allItem);
+
+            internal void hjy(object sender, ToolStripDropDownClosedEventArgs e) => hjw.owner.StatsCaMenu_Closed(cms);
+        }
+
+        /// <summary>The TOTAL row of the statistics grid: bold on a light blue band.</summary>
+        private static void ApplyTotalRowStyle(DataGridViewRow row)
+        {
+            row.DefaultCellStyle.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+            row.DefaultCellStyle.BackColor = Color.FromArgb(220, 232, 248);
+            row.DefaultCellStyle.ForeColor = Color.FromArgb(20, 40, 90);
+        }
+    }
 }

@@ -57,7 +57,7 @@ public partial class MainForm
                 .SelectMany(d => d.AppliedGpos.Where(g => g.GpoName == gpo.Name))
                 .SelectMany(g => g.Settings)
                 .Select(gs => new GpoService.GpoPkiSetting {
-                    Scope = gs.Scope, Category = AuditService.CategoriseKey(gs.Key),
+                    Scope = gs.Scope, Category = GpoService.CategoriseKey(gs.Key),
                     KeyPath = gs.Key, Setting = gs.ValueName ?? "(default)",
                     Value = gs.Data, HumanReadable = ""
                 }))
@@ -95,7 +95,7 @@ public partial class MainForm
                 localLookup.TryAdd($"{ls.KeyPath.ToLowerInvariant()}\0{ls.Setting.ToLowerInvariant()}", ls.Value);
             // ② Local settings from the last scan (fills gaps for keys not in the Settings tab)
             foreach (var rr in _lastGpoRun.Where(r =>
-                r.Scope == "HKLM" && r.KeyPath.StartsWith(AuditService.PkiKeyPrefix, StringComparison.OrdinalIgnoreCase)))
+                r.Scope == "HKLM" && GpoService.IsPkiKey(r.KeyPath)))
                 localLookup.TryAdd($"{rr.KeyPath.ToLowerInvariant()}\0{rr.SettingName.ToLowerInvariant()}", rr.Value);
             // ③ Agent-collected GPO per-server data — covers other DCs not in the local scan
             var gpoServerColls = BuildServerCollections();
