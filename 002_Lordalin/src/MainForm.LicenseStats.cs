@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Lordalin.Helpers;
 using Lordalin.Models;
+using Lordalin.Services;
 
 namespace Lordalin
 {
@@ -603,6 +604,140 @@ namespace Lordalin
             tab3.Controls.Add(pnl3);
 
             return tab3;
+        }
+            // ─── Statistics tab: state and helpers ──────────────────────────────
+        private static readonly Color ClrRowEven    = Color.White;
+        private static readonly Color ClrRowOdd     = Color.FromArgb(235, 242, 252);   // MakeGrid's alternating rows
+        private static readonly Color ClrStatsShade = Color.FromArgb(255, 170, 90);
+
+        // Key of the cached statistics counts; cleared when the zero-issuance filter changes.
+        private string _statsCacheKey = "";
+        private bool _statsLoadedOnce;
+        // Column header → grid total, and row index → sum of the row's counts (rebuilt after sorts).
+        private Dictionary<string, int>? _statTotalsGlobal;
+        private Dictionary<int, int> _statRowTotalsLocal = new();
+
+        private async Task RefreshGrid3Async()
+        {
+            // Each fetch, including the first automatic one, uses a trial refresh.
+            if (_licenseStatus == AppSettings.LicenseStatus.Trial && !ConsumeTrialRefresh(_btnFetchStats)) return;
+            _statsLoadedOnce = true;
+            await FetchStatisticsAsync();
+            UpdateColCountHeader();
+            _grid3.Invalidate();
+        }
+
+        /// <summary>
+        /// Recomputes the per-row totals (sum of the numeric cells after the name column) for the
+        /// current row order, and the column totals, which the shading and header painting read.
+        /// </summary>
+        private void UpdateColCountHeader()
+        {
+            var rows = new Dictionary<int, int>();
+            var cols = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (DataGridViewRow row in _grid3.Rows)
+            {
+                int sum = 0;
+                for (int c = 1; c < _grid3.Columns.Count; c++)
+                {
+                    if (!int.TryParse(row.Cells[c].Value?.ToString(), out int v)) continue;
+                    sum += v;
+                    string h = _grid3.Columns[c].HeaderText;
+                    cols[h] = cols.TryGetValue(h, out int t) ? t + v : v;
+                }
+                rows[row.Index] = sum;
+            }
+            _statRowTotalsLocal = rows;
+            _statTotalsGlobal = cols;
+        }
+
+        private string GetSortGlyph(int colIdx) =>
+            _grid3.Columns[colIdx].HeaderCell.SortGlyphDirection == SortOrder.Descending ? "▼" : "▲";
+
+        // Checkable list of metrics under the Columns button; the choice applies when it closes.
+        private void ShowStatColumnMenu()
+        {
+            var cms = new ContextMenuStrip();
+            foreach (var m in new[] { "Active Issuance", "Expired", "Revoked", "Denied", "Failed Requests" })
+            {
+                var it = new ToolStripMenuItem(Lang.T(m)) { Tag = m, CheckOnClick = true, Checked = _statsSelectedMetrics.Contains(m) };
+                cms.Items.Add(it);
+            }
+            // Keeps the menu open while items are ticked.
+            cms.Closing += (_, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked) e.Cancel = true; };
+            cms.Closed += (_, _) => { StatsMetricsMenu_Closed(cms); cms.Dispose(); };
+            cms.Show(_btnAddColumns, new Point(0, _btnAddColumns.Height));
+        }
+
+        // "All CAs", a separator, then one checkable item per CA; the choice applies when it closes.
+        private void ShowCasMenu()
+        {
+            var cms = new ContextMenuStrip();
+            bool all = _statsSelectedCAs.Count == 0;
+            var allItem = new ToolStripMenuItem(Lang.T("All CAs")) { Checked = all };
+            cms.Items.Add(allItem);
+            cms.Items.Add(new ToolStripSeparator());
+            foreach (var ca in _caList.Where(c => !string.IsNullOrEmpty(c.CAName)).OrderBy(c => c.CAName, StringComparer.OrdinalIgnoreCase))
+                cms.Items.Add(new ToolStripMenuItem(ca.CAName) { CheckOnClick = true, Checked = all || _statsSelectedCAs.Contains(ca.CAName) });
+            allItem.Click += (_, _) => StatsCaMenuAll_Click(cms, allItem);
+            cms.Closing += (_, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked) e.Cancel = true; };
+            cms.Closed += (_, _) => { StatsCaMenu_Closed(cms); cms.Dispose(); };
+            cms.Show(_btnAddCAs, new Point(0, _btnAddCAs.Height));
+        }
+
+        // Copies a picture of the statistics grid to the clipboard.
+        private void CaptureScreenshot3()
+        {
+            if (!_grid3.Visible || _grid3.Width <= 0 || _grid3.Height <= 0) return;
+            using var bmp = new Bitmap(_grid3.Width, _grid3.Height);
+            _grid3.DrawToBitmap(bmp, new Rectangle(Point.Empty, _grid3.Size));
+            TryCopyImageToClipboard(bmp);
+            if (!IsEvaluationMode) _statusLabel.Text = Lang.T("Statistics grid copied to the clipboard.");
+        }
+
+        // Right-click Copy of the selected cells (tab-separated, one line per row).
+        private void AttachStatsContextMenu(DataGridView grid)
+        {
+            var cms = new ContextMenuStrip();
+            var copy = new ToolStripMenuItem(Lang.T("Copy"));
+            copy.Click += (_, _) =>
+            {
+                var cells = grid.SelectedCells.Cast<DataGridViewCell>().OrderBy(c => c.RowIndex).ThenBy(c => c.ColumnIndex);
+                string text = string.Join(Environment.NewLine, cells.GroupBy(c => c.RowIndex)
+                    .Select(g => string.Join("\t", g.Select(c => c.FormattedValue?.ToString() ?? ""))));
+                TryCopyToClipboard(text);
+            };
+            cms.Items.Add(copy);
+            cms.Opening += (_, e) => copy.Enabled = grid.SelectedCells.Count > 0;
+            grid.ContextMenuStrip = cms;
+        }
+
+        // Saves the statistics grid as CSV (all columns, rows in their shown order).
+        private void BtnExport3_Click(object? sender, EventArgs e)
+        {
+            if (IsEvaluationMode) { NotifyEgressBlocked(Lang.T("Export")); return; }
+            if (_grid3.Rows.Count == 0)
+            {
+                MessageBox.Show(Lang.T("No statistics to export. Fetch data first."), "Export", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            using var dlg = new SaveFileDialog { Filter = "CSV files|*.csv", FileName = $"Statistics_{DateTime.Now:yyyyMMdd_HHmmss}.csv" };
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            static string Q(string v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
+            var sb = new System.Text.StringBuilder();
+            var cols = _grid3.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
+            sb.AppendLine(string.Join(",", cols.Select(c => Q(c.HeaderText))));
+            foreach (DataGridViewRow row in _grid3.Rows)
+                sb.AppendLine(string.Join(",", cols.Select(c => Q(row.Cells[c.Index].Value?.ToString() ?? ""))));
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
+                _statusLabel.Text = Lang.T("Exported {0} row(s) → {1}", new object[] { _grid3.Rows.Count, System.IO.Path.GetFileName(dlg.FileName) });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Export failed:\n" + ex.Message, "Export Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
     }
 }
