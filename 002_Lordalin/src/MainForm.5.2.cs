@@ -46,7 +46,7 @@ namespace Lordalin
                 // The first contributing row has no join; later rows use OR only when the combo
                 // says exactly "OR", otherwise AND.
                 var joinCond = isFirstRow
-                    ? SearchConditional.Unconditional
+                    ? SearchConditional.None
                     : ((ComboBox)row.Controls[0]).SelectedItem?.ToString() == "OR"
                         ? SearchConditional.Or : SearchConditional.And;
 
@@ -141,14 +141,13 @@ namespace Lordalin
             // Only CAs with a config string are searched; CA filter rows narrow the list further.
             var caList = epu._caList.Where(ca => !string.IsNullOrWhiteSpace(ca.CAConfig)).ToList();
             // A CA matches when any filter name is a case-insensitive substring of its config,
-            // name, host or display name.
+            // name (the CA display name) or host.
             if (caNameFilters.Count > 0)
                 caList = caList.Where(ca =>
                     caNameFilters.Any(f =>
                         ca.CAConfig.Contains(f, StringComparison.OrdinalIgnoreCase)   ||
                         ca.CAName.Contains(f,   StringComparison.OrdinalIgnoreCase)   ||
-                        ca.HostName.Contains(f, StringComparison.OrdinalIgnoreCase)   ||
-                        ca.DisplayName.Contains(f, StringComparison.OrdinalIgnoreCase))).ToList();
+                        ca.ServerName.Contains(f, StringComparison.OrdinalIgnoreCase))).ToList();
 
             if (caList.Count == 0) // caller filtered to nothing
             {

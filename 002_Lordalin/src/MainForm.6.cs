@@ -532,8 +532,8 @@ public partial class MainForm
                                 $"  Request ID           : {cert.RequestId}\r\n  Serial Number        : {serial}");
                         await Task.Run(() => EmailService.Send(
                             _userSettings.SmtpServer, _userSettings.SmtpPort,
-                            _userSettings.SmtpUseSsl, _userSettings.SmtpFrom,
-                            _userSettings.SmtpUsername, _userSettings.SmtpPassword,
+                            _userSettings.SmtpUseTls, _userSettings.SmtpFrom,
+                            _userSettings.SmtpUser, _userSettings.SmtpPassword,
                             emailTo, emailCc, emailSubj, finalBody, null,
                             _userSettings.SmtpMode));
                         _statusLabel.Text = $"Certificate {serial} revoked. Notification sent to {emailTo}.";

@@ -75,6 +75,8 @@ public partial class AppSettings
 
     // Logging
     public bool VerboseLogging { get; set; } = false;
+    /// <summary>Audit log on (the Logs tab refreshes itself only then).</summary>
+    public bool AuditLogging { get; set; } = true;
     public bool DebugMode { get; set; } = false;
     public string LogPath { get; set; } = "";
 
@@ -253,6 +255,7 @@ public partial class AppSettings
             s.AuditLivePostgresTls = Dword(key, "AuditLivePostgresTls", 1) != 0;
 
             s.LogToWindowsEventLog = Dword(key, "LogToWindowsEventLog", 0) != 0;
+            s.AuditLogging = Dword(key, "AuditLogging", 1) != 0;
             s.SiemType = Str(key, "SiemType", "None");
             s.SiemEndpoint = Str(key, "SiemEndpoint", "");
             s.SiemSecondaryEndpoint = Str(key, "SiemSecondaryEndpoint", "");
@@ -316,6 +319,7 @@ public partial class AppSettings
             key.SetValue("AuditLivePostgresTls", AuditLivePostgresTls ? 1 : 0, RegistryValueKind.DWord);
 
             key.SetValue("LogToWindowsEventLog", LogToWindowsEventLog ? 1 : 0, RegistryValueKind.DWord);
+            key.SetValue("AuditLogging", AuditLogging ? 1 : 0, RegistryValueKind.DWord);
             key.SetValue("SiemType", SiemType ?? "None");
             key.SetValue("SiemEndpoint", SiemEndpoint ?? "");
             key.SetValue("SiemSecondaryEndpoint", SiemSecondaryEndpoint ?? "");

@@ -20,5 +20,13 @@ namespace Lordalin.Models
         /// </summary>
         public HashSet<string> PublishedTemplates { get; set; } =
             new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Remote calls to this CA's server use these credentials instead of the logged-on user's
+        /// when UseCredentials is set; the password is kept protected (CredPasswordEnc).
+        /// </summary>
+        public bool UseCredentials { get; set; }
+        public string CredUsername { get; set; } = "";
+        public string CredPasswordEnc { get; set; } = "";
     }
 }

@@ -81,6 +81,26 @@ namespace Lordalin.Models
                         // file without this key behaves like a fresh install.
                         s.StatsSelectedMetrics= legacyJson.StatsSelectedMetrics ?? new() { "Active Issuance" };
                         s.StatsSelectedCAs    = legacyJson.StatsSelectedCAs ?? new();
+                        s.StatsHighlight = legacyJson.StatsHighlight;
+                        s.StatsIgnoreZeroIssuance = legacyJson.StatsIgnoreZeroIssuance;
+                        s.CompactWindow = legacyJson.CompactWindow;
+                        s.SaveOnExit = legacyJson.SaveOnExit;
+                        s.AutoRenewAlerts = legacyJson.AutoRenewAlerts;
+                        s.AutoRenewWaitSetting = legacyJson.AutoRenewWaitSetting;
+                        s.BackupMode = legacyJson.BackupMode;
+                        s.BackupLocIndex = legacyJson.BackupLocIndex;
+                        s.BackupDayDateFormat = legacyJson.BackupDayDateFormat;
+                        s.BackupRetentionDays = legacyJson.BackupRetentionDays;
+                        s.AppUpdateUrl = legacyJson.AppUpdateUrl ?? "";
+                        s.ScanOuEnabled = legacyJson.ScanOuEnabled;
+                        s.ScanOuBase = legacyJson.ScanOuBase ?? "";
+                        s.PluginProPacket = legacyJson.PluginProPacket;
+                        s.PluginProVersion = legacyJson.PluginProVersion;
+                        s.PluginAdRepair = legacyJson.PluginAdRepair;
+                        s.RecentCaPaths = legacyJson.RecentCaPaths ?? new();
+                        s.RecentReportNames = legacyJson.RecentReportNames ?? new();
+                        s.RecentNotificationList = legacyJson.RecentNotificationList ?? new();
+                        s.RecentBackupLocs = legacyJson.RecentBackupLocs ?? new();
                     }
                 }
             }
@@ -291,6 +311,26 @@ namespace Lordalin.Models
             public string? SmtpPasswordEncrypted { get; set; }
             public string? PkiTeamEmail { get; set; }
             public string? CcCertActions { get; set; }
+            public bool StatsHighlight { get; set; } = true;
+            public bool StatsIgnoreZeroIssuance { get; set; }
+            public bool CompactWindow { get; set; }
+            public bool SaveOnExit { get; set; }
+            public int AutoRenewAlerts { get; set; }
+            public int AutoRenewWaitSetting { get; set; }
+            public int BackupMode { get; set; }
+            public int BackupLocIndex { get; set; }
+            public int BackupDayDateFormat { get; set; }
+            public int BackupRetentionDays { get; set; } = 30;
+            public string? AppUpdateUrl { get; set; }
+            public bool ScanOuEnabled { get; set; }
+            public string? ScanOuBase { get; set; }
+            public bool PluginProPacket { get; set; }
+            public bool PluginProVersion { get; set; }
+            public bool PluginAdRepair { get; set; }
+            public List<string>? RecentCaPaths { get; set; }
+            public List<string>? RecentReportNames { get; set; }
+            public List<string>? RecentNotificationList { get; set; }
+            public List<string>? RecentBackupLocs { get; set; }
         }
 
         // ── UI preferences ─────────────────────────────────────────────
@@ -304,5 +344,27 @@ namespace Lordalin.Models
         public string LastSettingsSection { get; set; } = "";
         public List<string> StatsSelectedMetrics { get; set; } = new() { "Active Issuance" };
         public List<string> StatsSelectedCAs { get; set; } = new();
+        public bool StatsHighlight { get; set; } = true;
+        public bool StatsIgnoreZeroIssuance { get; set; }
+        public bool CompactWindow { get; set; }
+        public bool SaveOnExit { get; set; }
+        public int AutoRenewAlerts { get; set; }
+        public int AutoRenewWaitSetting { get; set; }
+        public int BackupMode { get; set; }
+        public int BackupLocIndex { get; set; }
+        public int BackupDayDateFormat { get; set; }
+        public int BackupRetentionDays { get; set; } = 30;
+        public string AppUpdateUrl { get; set; } = "";
+        public bool ScanOuEnabled { get; set; }
+        public string ScanOuBase { get; set; } = "";
+        public bool PluginProPacket { get; set; }
+        public bool PluginProVersion { get; set; }
+        public bool PluginAdRepair { get; set; }
+        public List<string> RecentCaPaths { get; set; } = new();
+        public List<string> RecentReportNames { get; set; } = new();
+        public List<string> RecentNotificationList { get; set; } = new();
+        public List<string> RecentBackupLocs { get; set; } = new();
+        /// <summary>Run-time request for the readme check; not stored.</summary>
+        [JsonIgnore] public bool ReadmeCheckNow { get; set; }
     }
 }

@@ -23,6 +23,8 @@ public enum SearchConditional
 {
     And,
     Or,
+    /// <summary>The first filter of a search: joined to nothing.</summary>
+    None,
 }
 
 public enum UpdateStatus

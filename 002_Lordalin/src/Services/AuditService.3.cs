@@ -78,7 +78,7 @@ public static partial class AuditService
         }
     }
 
-    public static (int Count, string Path) Archive(
+    private static (int Count, string Path) ArchiveCore(
         int    olderThanDays,
         string? externalDbType   = null,
         string? externalConnStr  = null)

@@ -24,6 +24,11 @@ namespace Lordalin.Services
         string Disposition,
         string SerialNumber = "",
         string Thumbprint = "",
-        bool ExistsOnCa = true);
+        bool ExistsOnCa = true,
+        string NotBefore = "")
+    {
+        /// <summary>Host part of CaConfig ("ca1.lordalin.test\LORDALIN-CA1" gives "ca1.lordalin.test").</summary>
+        public string CaHost => (CaConfig ?? "").Split('\\')[0];
+    }
 
 }

@@ -198,7 +198,7 @@ public static class CertSearchService
                         // Pass 1 — parse and apply client-side filters (no additional certutil calls)
                         var candidates = new List<(string ReqId, string Name, string Tmpl, string Cn,
                                                    string Exp, string Disp, string Serial,
-                                                   string DN, string Hash)>();
+                                                   string DN, string Hash, string NotBef)>();
                         // Pass 1 only filters on columns already in the CSV, so no rows trigger
                         // extra certutil calls.
                         foreach (var line in dataLines.Skip(1))
@@ -240,7 +240,7 @@ public static class CertSearchService
 
                             candidates.Add((reqId, Get(nameIdx), Get(tmplIdx), Get(cnIdx),
                                            Get(expIdx), Get(dispIdx), Get(serialIdx),
-                                           Get(dnIdx), Get(hashIdx)));
+                                           Get(dnIdx), Get(hashIdx), Get(notBefIdx)));
                         }
 
                         // Pass 2 — with DNS filters, process in batches of 50 and emit progress after
@@ -301,7 +301,7 @@ public static class CertSearchService
                                             ca.CAName, ca.CAConfig, cand.ReqId,
                                             cand.Name, cand.Tmpl, cand.Cn,
                                             cand.DN, san, cand.Exp,
-                                            cand.Disp, cand.Serial, cand.Hash, true));
+                                            cand.Disp, cand.Serial, cand.Hash, true, cand.NotBef));
                                 }
 
                                 sanSem.Dispose();
@@ -316,7 +316,7 @@ public static class CertSearchService
                                         ca.CAName, ca.CAConfig, cand.ReqId,
                                         cand.Name, cand.Tmpl, cand.Cn,
                                         cand.DN, "", cand.Exp,
-                                        cand.Disp, cand.Serial, cand.Hash, true));
+                                        cand.Disp, cand.Serial, cand.Hash, true, cand.NotBef));
                             }
                         }
                     }
@@ -331,6 +331,19 @@ public static class CertSearchService
             });
 
         return (resultsBag.ToList(), errorsBag.ToList());
+    }
+
+    /// <summary>The Requester Name of a certutil -view -restrict (no -out) block; "" when absent.</summary>
+    public static string ParseRequesterNameFromCertView(string[] lines)
+    {
+        // certutil -view prints the column as:  Requester Name: "LORDALIN\alice"
+        foreach (var line in lines)
+        {
+            var t = line.Trim();
+            if (t.StartsWith("Requester Name:", StringComparison.OrdinalIgnoreCase))
+                return t.Substring("Requester Name:".Length).Trim().Trim('"');
+        }
+        return "";
     }
 
     /// <summary>
