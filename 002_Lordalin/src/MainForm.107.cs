@@ -52,7 +52,7 @@ namespace Lordalin
                     {
                         // The directory query runs off the UI thread. The unresponsive list is
                         // filled by that call and is only read after the await returns.
-                        adComputers = await Task.Run(() => LdapService.GetWindowsServerWithAdcs(showProgress: false, ouPath: ouPath, unresponsive: unresponsive));
+                        adComputers = await Task.Run(() => LdapService.ScanForAdcsServers(null, unresponsive, ouPath));
                     }
                     catch (Exception scanEx)
                     {
@@ -118,7 +118,7 @@ namespace Lordalin
                                 // Any detection failure becomes an empty role. The loop below
                                 // counts an empty role as unreachable, and the initial role stays
                                 // in place.
-                                try { detectedRole = LdapService.DetectCaRole(svr); } catch { }
+                                try { detectedRole = LdapService.DetectServerRole(svr) ?? ""; } catch { }
                                 results.Add((svr, detectedRole));
                             }
                             return results;
@@ -414,7 +414,7 @@ namespace Lordalin
                 {
                     try
                     {
-                        var detectedRole = await Task.Run(() => LdapService.DetectCaRole(server));
+                        var detectedRole = await Task.Run(() => LdapService.DetectServerRole(server));
                         if (!string.IsNullOrEmpty(detectedRole) && detectedRole != role)
                         {
                             // Never flip an enrollment, NDES or OCSP server to CDP via auto-detect

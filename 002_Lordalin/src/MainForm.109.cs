@@ -325,13 +325,13 @@ namespace Lordalin
 
             /// <summary>
             /// The label goes at x 20 and a 180-wide text box at x 220 on the same row. The box
-            /// starts with ayh(key, defaultVal). The field is also recorded so that SetField and
+            /// starts with GetTemplateSetting(key, defaultVal). The field is also recorded so that SetField and
             /// OnSave can find it by key.
             /// </summary>
             internal void AddField(string key, string label, int rowY, string defaultVal)
             {
-                scope.scTemplateSettings.Controls.Add(MainForm.ayf(label, 20, rowY));
-                TextBox box = MainForm.ayg(220, rowY, 180, MainForm.ayh(key, defaultVal));
+                scope.scTemplateSettings.Controls.Add(MainForm.MakeLabelAt(label, 20, rowY));
+                TextBox box = MainForm.MakeTextBoxAt(220, rowY, 180, MainForm.GetTemplateSetting(key, defaultVal));
                 scope.scTemplateSettings.Controls.Add(box);
                 fields.Add((key, label, box));
             }
@@ -615,7 +615,7 @@ namespace Lordalin
             public CheckBox chkShowLordalinEvents;
             public Label lblEventsSaved;
             public Panel pnlLogonTypes;
-            public TabPage tabEvt;
+            public TabControl tabEvt;
             public TabPage tabLogon;
         }
     }

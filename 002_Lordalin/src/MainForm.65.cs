@@ -277,8 +277,8 @@ namespace Lordalin
             string requesterEmail = "";
             if (!string.IsNullOrEmpty(cert.RequesterName))
             {
-                var ldap = Services.LdapService.LookupUserByUpn(cert.RequesterName);
-                if (ldap != null && !string.IsNullOrEmpty(ldap.Email)) requesterEmail = ldap.Email;
+                var ldapEmail = Services.LdapService.GetUserEmail(cert.RequesterName);
+                if (!string.IsNullOrEmpty(ldapEmail)) requesterEmail = ldapEmail;
             }
             if (string.IsNullOrEmpty(requesterEmail) && !string.IsNullOrEmpty(cert.SubjectAltName))
             {

@@ -267,6 +267,23 @@ namespace Lordalin
             pnlAdds.Controls.Add(pnlAddsLeft, 0, 0);
             pnlAdds.Controls.Add(pnlAddsRight, 1, 0);
 
+            // Double-click: the detail pane shows the selected object's status, DN and explanation.
+            void OpenAddsDetailPanel()
+            {
+                if (lsvObjects.SelectedItems.Count == 0 || lsvObjects.SelectedItems[0].Tag is not LdapService.PkiAddsObject o) return;
+                lblAddsDetailTitle.Text = o.Name;
+                rtbAddsDetail.Clear();
+                rtbAddsDetail.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                rtbAddsDetail.AppendText("Status: " + o.Status + (string.IsNullOrEmpty(o.RiskLevel) ? "" : "  (" + o.RiskLevel + ")") + "\n");
+                rtbAddsDetail.SelectionFont = new Font("Segoe UI", 8.5f);
+                if (!string.IsNullOrEmpty(o.ObjectClass)) rtbAddsDetail.AppendText("Object class: " + o.ObjectClass + "\n");
+                if (!string.IsNullOrEmpty(o.DistinguishedName)) rtbAddsDetail.AppendText("DN: " + o.DistinguishedName + "\n");
+                if (!string.IsNullOrEmpty(o.Detail)) rtbAddsDetail.AppendText("\n" + o.Detail + "\n");
+                if (!string.IsNullOrEmpty(o.Explanation)) rtbAddsDetail.AppendText("\n" + o.Explanation + "\n");
+                pnlAddsDetail.Visible = true;
+                pnlAddsDetail.BringToFront();
+            }
+
             void AddsShowPanel(string containerName)
             {
                 // The object list is cleared and the detail panel hidden before any early return,
@@ -613,9 +630,6 @@ namespace Lordalin
 
             async void BtnScanAdds_Click(object? sender, EventArgs e)
             {
-                // No scan runs without an LDAP connection and credential, and the button stays
-                // enabled in that case.
-                if (_ldap == null || _cred == null) return;
                 btnScanAdds.Enabled = false;
                 lblAddsStatus.Text = "Scanning ADDS...";
                 lblAddsStatus.ForeColor = Color.FromArgb(80, 80, 80);
@@ -624,32 +638,10 @@ namespace Lordalin
                 Application.DoEvents();
                 try
                 {
+                    // The containers are scanned by the ADDS page's own scan (LdapService.ScanPkiContainer
+                    // for each container name), which marks each object's status and risk.
                     addsScanCache = await Task.Run(() =>
-                    {
-                        var result = new Dictionary<string, List<LdapService.PkiAddsObject>>(StringComparer.OrdinalIgnoreCase);
-                        foreach (string entry in pkiContainers)
-                        {
-                            string cn = entry.Split('|')[0];
-                            // A failure in one container becomes a single "Error" row for that
-                            // container and the remaining containers are still scanned. The row's
-                            // empty ObjectClass and "Error" name keep it out of delete and the
-                            // risk counts.
-                            try
-                            {
-                                // The OID container is listed against the current issuing CA
-                                // certificate. Every other container is listed by name.
-                                result[cn] = cn.Equals("OID", StringComparison.OrdinalIgnoreCase)
-                                    ? _ldap.ListOidContainer(CurrentIssuingCaCert())
-                                    : _ldap.ListPkiContainer(cn);
-                            }
-                            catch (Exception ex)
-                            {
-                                result[cn] = new System.Collections.Generic.List<LdapService.PkiAddsObject>
-                                { new LdapService.PkiAddsObject { Name = "Error", ObjectClass = "", Status = "Error", Detail = ex.Message } };
-                            }
-                        }
-                        return result;
-                    });
+                        new iw { pkiContainers = pkiContainers.Select(e => e.Split('|')[0]).ToArray() }.ScanAllContainers());
 
                     // addsScanDone is only set once the background task returns a result.
                     addsScanDone = true;
@@ -800,5 +792,19 @@ namespace Lordalin
 
     public partial class MainForm
     {
+    }
+    public partial class MainForm
+    {
+        private TabPage addsTab;
+
+        /// <summary>Accepted-risk key of an ADDS object: its DN, or class and name when it has none.</summary>
+        private static string AddsObjectKey(LdapService.PkiAddsObject o) =>
+            string.IsNullOrEmpty(o.DistinguishedName) ? o.ObjectClass + "|" + o.Name : o.DistinguishedName;
+
+        /// <summary>Clicking a column header fits that column to its content.</summary>
+        private void Lv_AutoSize(object? sender, ColumnClickEventArgs e)
+        {
+            if (sender is ListView lv) lv.AutoResizeColumn(e.Column, ColumnHeaderAutoResizeStyle.ColumnContent);
+        }
     }
 }

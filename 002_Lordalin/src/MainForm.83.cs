@@ -651,6 +651,61 @@ namespace Lordalin
             public hg fne;
             public string[] pkiContainers;
             public Dictionary<string, List<LdapService.PkiAddsObject>> addsScanCache = new(StringComparer.OrdinalIgnoreCase);
+
+            /// <summary>
+            /// Lists the scanned objects of one container, coloured by risk, and sums up the risks
+            /// in the status line; before a scan, or for a container without data, says so.
+            /// </summary>
+            internal void fnr(string containerName)
+            {
+                lsvObjects.Items.Clear();
+                pnlAddsDetail.Visible = false;
+                if (!addsScanDone || !addsScanCache.TryGetValue(containerName, out var cached) || cached == null)
+                {
+                    lblAddsStatus.Text = addsScanDone ? "No scan data for '" + containerName + "'." : "Run  🔍 Scan ADDS  first.";
+                    lblAddsStatus.ForeColor = Color.FromArgb(160, 100, 0);
+                    return;
+                }
+                lsvObjects.BeginUpdate();
+                foreach (var o in cached)
+                {
+                    var item = new ListViewItem(o.Status) { Tag = o };
+                    item.SubItems.Add(o.Name);
+                    item.SubItems.Add(o.ObjectClass);
+                    item.SubItems.Add(o.Detail);
+                    switch (o.RiskLevel)
+                    {
+                        case "High":     item.ForeColor = Color.FromArgb(160, 30, 30); item.BackColor = Color.FromArgb(255, 236, 236); break;
+                        case "Moderate": item.ForeColor = Color.FromArgb(160, 90, 0);  item.BackColor = Color.FromArgb(255, 245, 210); break;
+                        case "Low":      item.ForeColor = Color.FromArgb(120, 90, 0);  item.BackColor = Color.FromArgb(255, 248, 220); break;
+                    }
+                    lsvObjects.Items.Add(item);
+                }
+                lsvObjects.EndUpdate();
+                int high = cached.Count(o => o.RiskLevel == "High");
+                int mod  = cached.Count(o => o.RiskLevel == "Moderate");
+                int low  = cached.Count(o => o.RiskLevel == "Low");
+                var parts = new List<string>();
+                if (high > 0) parts.Add($"{high} high-risk");
+                if (mod  > 0) parts.Add($"{mod} moderate");
+                if (low  > 0) parts.Add($"{low} low-risk");
+                lblAddsStatus.Text = parts.Count > 0 ? $"{cached.Count} object(s) — {string.Join(", ", parts)}" : $"{cached.Count} object(s) — all OK";
+                lblAddsStatus.ForeColor = high > 0 ? Color.FromArgb(160, 30, 30) : mod > 0 ? Color.FromArgb(160, 90, 0)
+                    : low > 0 ? Color.FromArgb(120, 90, 0) : Color.FromArgb(0, 120, 60);
+            }
+        }
+    }
+    public partial class MainForm
+    {
+        /// <summary>Marks the chosen category chip: dark blue with white text; the others go back to their idle colours.</summary>
+        private static void awm(Button active, Button[] buttons)
+        {
+            foreach (Button b in buttons)
+            {
+                bool on = b == active;
+                b.BackColor = on ? ClrBtnBlue : Color.FromArgb(205, 215, 240);
+                b.ForeColor = on ? Color.White : Color.FromArgb(30, 60, 120);
+            }
         }
     }
 }
