@@ -194,7 +194,7 @@ public partial class MainForm
         var caNames = new List<string>();
         // Enumerating CAs runs off the UI thread. Any failure leaves the list empty and the grid
         // still loads.
-        try { caNames = await Task.Run(AdcsService.EnumerateAllCaWithFallback); }
+        try { caNames = await Task.Run(() => LdapService.GetEnterpriseCAList().Select(c => c.CAName).ToList()); }
         catch { /* ADCS not available */ }
 
         // Query all tasks in BrivaRia folder from Task Scheduler
@@ -251,7 +251,7 @@ public partial class MainForm
                 row.Cells["LastRun"].Value = "—";
                 row.Cells["NextRun"].Value = "—";
                 row.Cells["Result"].Value = statusText;
-                for (int i = 2; i < taskGrid.Columns.Count; i++) row.Cells[i].Value = "—";
+                for (int i = 2; i < taskGrid.Columns.Count; i++) if (taskGrid.Columns[i].Tag is CaInfo) row.Cells[i].Value = "—";
                 continue;
             }
 
@@ -278,7 +278,7 @@ public partial class MainForm
             normalRow.Cells["LastRun"].Value = scheduled.TryGetValue(mode, out var sched2) ? sched2.LastRun?.ToString("yyyy-MM-dd HH:mm") ?? "—" : "—";
             normalRow.Cells["NextRun"].Value = scheduled.TryGetValue(mode, out var sched3) ? sched3.NextRun?.ToString("yyyy-MM-dd HH:mm") ?? "—" : "—";
             normalRow.Cells["Result"].Value = statusDisp;
-            for (int i = 2; i < taskGrid.Columns.Count; i++) normalRow.Cells[i].Value = "—";
+            for (int i = 2; i < taskGrid.Columns.Count; i++) if (taskGrid.Columns[i].Tag is CaInfo) normalRow.Cells[i].Value = "—";
         }
         // After a reload nothing is selected, so the select button stays off until
         // SelectionChanged fires again.
@@ -372,5 +372,294 @@ public partial class MainForm
         // case.
         if (key == "LocalBackup") ShowBackupPanel();
         else ShowRunEditor(key);
+    }
+
+    // ── Management window (Operations › Scheduled Tasks › Manage Task) ───────────
+    // One window; its host shows the task list ("menu") or one task's panel at a time.
+    private Form? _taskMgmtWindow;
+    private Panel _taskMgmtHost = null!;
+    private Panel _taskMgmtMenu = null!;
+    private Button btnBkCreate = null!;
+    private Label lblBkResult = null!;
+
+    // The CA task definitions of the Scheduled Tasks tab: key → (task-name setting, script file).
+    private static readonly Dictionary<string, (string NameKey, string Script)> _schedTaskDefs = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["Backup"]       = ("TaskNameBackupCa",           "Backup-CA.ps1"),
+        ["Cleanup"]      = ("TaskNameCleanCa",            "Clean-CA.ps1"),
+        ["Defrag"]       = ("TaskNameDefragCa",           "Defrag-CA.ps1"),
+        ["AlertExpiry"]  = ("TaskNameCertExpiryAlert",    "SendMail-CertExpiry.ps1"),
+        ["AlertFailed"]  = ("TaskNameFailedRequestAlert", "SendMail-FailedDeniedRequests.ps1"),
+        ["AlertPending"] = ("TaskNamePendingAlert",       "SendMail-PendingRequests.ps1"),
+    };
+
+    /// <summary>Opens the management window next to the chosen row, on one task.</summary>
+    private void OpenManagementWindow(bool isOther, string nameOrKey, Rectangle anchor)
+    {
+        if (_taskMgmtWindow == null || _taskMgmtWindow.IsDisposed)
+        {
+            _taskMgmtWindow = new Form
+            {
+                Text = "Scheduled Task Management", Size = new Size(920, 660), MinimumSize = new Size(640, 420),
+                StartPosition = FormStartPosition.Manual, ShowInTaskbar = false, BackColor = ClrBackground,
+                Font = new Font("Segoe UI", 9f)
+            };
+            _taskMgmtHost = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            _taskMgmtWindow.Controls.Add(_taskMgmtHost);
+            _taskMgmtMenu = BuildTaskMgmtMenu();
+            if (_userSettings.DarkMode) ApplyDarkModeWalk(_taskMgmtWindow);
+        }
+        var screen = Screen.FromRectangle(anchor).WorkingArea;
+        _taskMgmtWindow.Location = new Point(
+            Math.Max(screen.Left, Math.Min(anchor.Left, screen.Right - _taskMgmtWindow.Width)),
+            Math.Max(screen.Top, Math.Min(anchor.Bottom + 4, screen.Bottom - _taskMgmtWindow.Height)));
+        if (isOther) OpenOtherTask(nameOrKey, new List<CaInfo>());
+        else ShowRunEditor(nameOrKey);
+        if (!_taskMgmtWindow.Visible) _taskMgmtWindow.Show(this);
+        _taskMgmtWindow.Activate();
+    }
+
+    // The task list: managed scan tasks and the other tasks of the \BrivaRia\ folder.
+    private Panel BuildTaskMgmtMenu()
+    {
+        var menu = new Panel { BackColor = ClrBackground };
+        taskGrid = MakeGrid();
+        taskGrid.Dock = DockStyle.Fill;
+        taskGrid.ReadOnly = true;
+        taskGrid.MultiSelect = false;
+        AddCol(taskGrid, "Task",     "Task",      30);
+        AddCol(taskGrid, "Source",   "Source",    10);
+        AddCol(taskGrid, "Status",   "Status",    14);
+        AddCol(taskGrid, "LastRun",  "Last Run",  14);
+        AddCol(taskGrid, "NextRun",  "Next Run",  14);
+        AddCol(taskGrid, "Result",   "Result",    14);
+        AddCol(taskGrid, "TaskName", "Task Name",  1);
+        taskGrid.Columns["TaskName"].Visible = false;
+        taskGrid.SelectionChanged += Grid_SelectionChanged;
+        taskGrid.CellDoubleClick  += Grid_CellDoubleClick;
+
+        var bar = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Color.FromArgb(230, 236, 252) };
+        var btnRefresh = MakeButton("  ↻  Refresh", 8, ClrBtnBlue, 110);
+        btnSelectTask  = MakeButton("  ⚙  Open", 126, Color.FromArgb(70, 100, 160), 100);
+        var btnBackup  = MakeButton("  💾  Backup Lordalin", 234, Color.FromArgb(50, 120, 70), 170);
+        lblStatus = new Label { Location = new Point(414, 15), AutoSize = true, ForeColor = Color.FromArgb(80, 100, 130) };
+        btnSelectTask.Enabled = false;
+        btnRefresh.Click    += Refresh_Click;
+        btnSelectTask.Click += SelectTask_Click;
+        btnBackup.Click     += (_, _) => ShowBackupPanel();
+        bar.Controls.AddRange(new Control[] { btnRefresh, btnSelectTask, btnBackup, lblStatus });
+        menu.Controls.Add(taskGrid);
+        menu.Controls.Add(bar);
+        return menu;
+    }
+
+    private void ShowPanel(Control panel)
+    {
+        _taskMgmtHost.SuspendLayout();
+        _taskMgmtHost.Controls.Clear();
+        panel.Dock = DockStyle.Fill;
+        _taskMgmtHost.Controls.Add(panel);
+        _taskMgmtHost.ResumeLayout();
+    }
+
+    private void BackToMenu() => ShowPanel(_taskMgmtMenu);
+
+    // Positioned form parts of the task panels: section band, field label (x 10), text box (x 190).
+    private static Label MakeSectionLabel(string text, int y) => new()
+    {
+        Text = text, Location = new Point(0, y), Size = new Size(500, 24), TextAlign = ContentAlignment.MiddleLeft,
+        Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120), BackColor = Color.FromArgb(220, 230, 248)
+    };
+
+    private static Label MakeLabel(string text, int y) => new()
+    {
+        Text = text, Location = new Point(10, y + 3), Size = new Size(176, 20), Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(40, 50, 80)
+    };
+
+    private static TextBox MakeTextBox(string value, int y, int width) => new()
+    {
+        Text = value, Location = new Point(190, y), Width = width, Font = new Font("Segoe UI", 8.5f)
+    };
+
+    /// <summary>
+    /// Creates (or replaces) the local backup task under \BrivaRia\: PowerShell runs the script
+    /// with -BackupPath, as SYSTEM, on the chosen schedule. The fields are saved once it exists.
+    /// </summary>
+    private void CreateOrUpdateBackupTask(string name, string script, string dest, string freq, string day, int dom, string time)
+    {
+        void Fail(string msg) { lblBkResult.ForeColor = Color.Red; lblBkResult.Text = msg; }
+        if (string.IsNullOrEmpty(name))   { Fail("Task name is required."); return; }
+        if (string.IsNullOrEmpty(script)) { Fail("Script path is required."); return; }
+        if (string.IsNullOrEmpty(dest))   { Fail("Backup destination is required."); return; }
+        if (script.Contains('"') || dest.Contains('"') || name.Contains('"')) { Fail("Names and paths must not contain quote characters."); return; }
+        if (!System.Text.RegularExpressions.Regex.IsMatch(time, @"^\d{1,2}:\d{2}$")) { Fail("Start time must be HH:MM."); return; }
+        string taskPath = ScheduledTasksService.TaskFolder + name;
+        if (VerifyTotp("Create local task " + taskPath, name) == null) return;
+
+        var args = new List<string>
+        {
+            "/Create", "/F", "/TN", taskPath,
+            "/TR", $"powershell.exe -NonInteractive -ExecutionPolicy Bypass -File \"{script}\" -BackupPath \"{dest}\"",
+            "/SC", freq.ToUpperInvariant(), "/ST", time, "/RU", "SYSTEM"
+        };
+        if (freq == "Weekly")  { args.Add("/D"); args.Add(day); }
+        if (freq == "Monthly") { args.Add("/D"); args.Add(dom.ToString()); }
+        lblBkResult.ForeColor = Color.FromArgb(60, 80, 120);
+        lblBkResult.Text = "Creating task…";
+        btnBkCreate.Enabled = false;
+        var btn = btnBkCreate; var lbl = lblBkResult;
+        Task.Run(() => ProcessHelper.RunProcess("schtasks", args.ToArray(), 20000)).ContinueWith(t =>
+        {
+            if (!IsHandleCreated) return;
+            if (t.IsFaulted)
+            {
+                string err = t.Exception?.GetBaseException().Message ?? "Unknown error";
+                BeginInvoke(new Action(() => OnBackupTaskCreateFaulted(err, taskPath, btn, lbl)));
+                return;
+            }
+            var (code, lines) = t.Result;
+            bool ok = code == 0 && !lines.Any(l => l.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase));
+            BeginInvoke(new Action(() => OnBackupTaskCreated(ok, lines, name, script, dest, taskPath, freq, time, btn, lbl)));
+        });
+    }
+
+    private void DeleteBackupTask()
+    {
+        string name = AuditService.GetAppKv("TaskNameLordalinBackup", "");
+        if (string.IsNullOrWhiteSpace(name)) { lblBkResult.ForeColor = Color.Red; lblBkResult.Text = "No backup task has been created."; return; }
+        string taskPath = ScheduledTasksService.TaskFolder + name;
+        if (MessageBox.Show(this, $"Delete the scheduled task {taskPath}?", "Delete Backup Task",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+        if (VerifyTotp("Delete local task " + taskPath, name) == null) return;
+        DeleteLocalTask(taskPath, lblBkResult);
+    }
+
+    private void RunBackupNow()
+    {
+        string name = AuditService.GetAppKv("TaskNameLordalinBackup", "");
+        if (string.IsNullOrWhiteSpace(name)) { lblBkResult.ForeColor = Color.Red; lblBkResult.Text = "No backup task has been created."; return; }
+        RunLocalTask(ScheduledTasksService.TaskFolder + name, lblBkResult);
+    }
+
+    /// <summary>
+    /// Editor of one task: the local backup ("LocalBackup"), a CA task of the Scheduled Tasks tab
+    /// ("category--key" or "key") through the shared create-task form, or else the task's status page.
+    /// </summary>
+    private void ShowRunEditor(string key)
+    {
+        if (key == "LocalBackup") { ShowBackupPanel(); return; }
+        string defKey = key.Contains("--") ? key.Substring(key.IndexOf("--", StringComparison.Ordinal) + 2) : key;
+        if (!_schedTaskDefs.TryGetValue(defKey, out var def))
+        {
+            string taskName = Enum.TryParse<ScheduledTasksService.ScanMode>(key, out var mode) ? ScheduledTasksService.GetTaskName(mode) : key;
+            OpenOtherTask(taskName, new List<CaInfo>());
+            return;
+        }
+
+        string name = TaskNameFromDef(defKey);
+        if (string.IsNullOrWhiteSpace(name)) name = "Lordalin_" + defKey;
+        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
+        var editorStatus = new Label { Dock = DockStyle.Bottom, Height = 24, ForeColor = Color.FromArgb(80, 100, 130), Padding = new Padding(8, 4, 0, 0) };
+        Panel form = BuildSchedTaskCreateForm(name, def.Script, defKey, BackToMenu,
+            async (server, parameters) =>
+            {
+                bool ok = await SchedTaskDeployAndCreateAsync(server, name, def.Script, defKey, parameters, editorStatus);
+                if (ok)
+                {
+                    AuditService.SetAppKv(def.NameKey, name);
+                    editorStatus.ForeColor = Color.FromArgb(30, 110, 50);
+                    editorStatus.Text = $"✔ {name} created on {server}.";
+                    await _scanOtherTasks();
+                }
+                return ok;
+            },
+            isModify: ScheduledTasksService.TaskExists(name));
+
+        // The target CA picks the server the form deploys to.
+        var pick = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = Color.FromArgb(235, 240, 250) };
+        var cmbCa = new ComboBox { Location = new Point(110, 6), Width = 320, DropDownStyle = ComboBoxStyle.DropDownList };
+        pick.Controls.Add(new Label { Text = "Target CA:", Location = new Point(10, 9), AutoSize = true });
+        pick.Controls.Add(cmbCa);
+        foreach (var ca in cas) cmbCa.Items.Add($"{ca.CAName}  ({ca.ServerName})");
+        cmbCa.SelectedIndexChanged += (_, _) =>
+        {
+            if (cmbCa.SelectedIndex >= 0) SchedTaskFormSetTarget(form, cas[cmbCa.SelectedIndex].ServerName, cas[cmbCa.SelectedIndex].CAName);
+        };
+        if (cas.Count > 0) cmbCa.SelectedIndex = 0;
+        else editorStatus.Text = "No CA with a server name is configured; the task cannot be deployed.";
+
+        var host = new Panel();
+        form.Dock = DockStyle.Fill;
+        host.Controls.Add(form);
+        host.Controls.Add(editorStatus);
+        host.Controls.Add(pick);
+        ShowPanel(host);
+    }
+
+    /// <summary>
+    /// Status page of a task that is not one of the tab's definitions: its schtasks details on each
+    /// selected CA (this machine when none), with Run Now and Delete.
+    /// </summary>
+    private void OpenOtherTask(string taskName, List<CaInfo> selectedCas)
+    {
+        var panel = new Panel { BackColor = ClrBackground };
+        var header = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Color.FromArgb(220, 230, 248) };
+        var btnBack = MakeButton("  ←  Back", 8, Color.FromArgb(100, 115, 140), 100);
+        btnBack.Location = new Point(8, 10);
+        btnBack.Click += (_, _) => { BackToMenu(); _ = LoadTasksAsync(); };
+        header.Controls.Add(btnBack);
+        header.Controls.Add(new Label { Text = taskName, Location = new Point(120, 15), AutoSize = true, Font = new Font("Segoe UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
+
+        var details = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ClrBackground, Padding = new Padding(10) };
+        var footer = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Color.FromArgb(230, 236, 252) };
+        var result = new Label { Location = new Point(250, 15), AutoSize = true, ForeColor = Color.FromArgb(60, 80, 120) };
+        var btnRun = MakeButton("  ▶  Run Now", 8, Color.FromArgb(50, 120, 70), 110);
+        var btnDel = MakeButton("  🗑  Delete", 126, Color.FromArgb(185, 55, 55), 110);
+        bool canWrite = _licenseStatus != AppSettings.LicenseStatus.Expired;
+        btnRun.Enabled = btnDel.Enabled = canWrite;
+        footer.Controls.AddRange(new Control[] { btnRun, btnDel, result });
+        panel.Controls.Add(details);
+        panel.Controls.Add(footer);
+        panel.Controls.Add(header);
+
+        string fullName = taskName.StartsWith("\\", StringComparison.Ordinal) ? taskName : ScheduledTasksService.TaskFolder + taskName;
+        if (selectedCas.Count == 0)
+        {
+            var txt = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 8.5f), Text = "Reading task…" };
+            details.Controls.Add(txt);
+            _ = Task.Run(() => ProcessHelper.RunProcess("schtasks", new[] { "/Query", "/TN", fullName, "/FO", "LIST", "/V" }, 15000))
+                .ContinueWith(t => { if (IsHandleCreated) BeginInvoke(new Action(() =>
+                    txt.Text = t.IsFaulted ? "Could not query the task: " + t.Exception?.GetBaseException().Message
+                                           : string.Join(Environment.NewLine, t.Result.Item2))); });
+            btnRun.Click += (_, _) => RunLocalTask(fullName, result);
+            btnDel.Click += (_, _) =>
+            {
+                if (MessageBox.Show(this, $"Delete the scheduled task {fullName}?", "Delete Task", MessageBoxButtons.YesNo,
+                        MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+                if (VerifyTotp("Delete local task " + fullName, taskName) == null) return;
+                DeleteLocalTask(fullName, result);
+            };
+        }
+        else
+        {
+            foreach (var ca in selectedCas)
+            {
+                var pnlDet = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White };
+                details.Controls.Add(pnlDet);
+                _ = LoadExternalTaskDetailsAsync(ca, taskName, details, pnlDet);
+            }
+            btnRun.Click += async (_, _) =>
+            {
+                foreach (var ca in selectedCas)
+                {
+                    var (code, _) = await Task.Run(() => RunRemoteTask(ca, taskName));
+                    AuditService.Log("RunRemoteTask", ca.ServerName + ":" + taskName, code == 0 ? "Started" : "Failed", code == 0);
+                    result.Text = (code == 0 ? "✔ Started on " : "✗ Run failed on ") + ca.CAName;
+                }
+            };
+            btnDel.Click += (_, _) => DeleteExternalTask(selectedCas[0], selectedCas, taskName, taskName, btnDel, canWrite, result,
+                () => { BackToMenu(); _ = LoadTasksAsync(); }, () => _ = LoadTasksAsync());
+        }
+        ShowPanel(panel);
     }
 }

@@ -73,7 +73,15 @@ public partial class MainForm
         taskGrid.RowTemplate.Height   = 36;
         taskGrid.DefaultCellStyle.WrapMode = DataGridViewTriState.False;
         AddCol(taskGrid, "TaskName", "Task Name", 240);
+        // Column order follows the refresh's Rows.Add: name, script, source, category, schedule,
+        // next run, last run, status.
+        AddCol(taskGrid, "Script",   "Script",     120);
         AddCol(taskGrid, "Source",   "Source",      80);
+        AddCol(taskGrid, "Category", "Category",    90);
+        AddCol(taskGrid, "Schedule", "Schedule",   110);
+        AddCol(taskGrid, "NextRun",  "Next Run",   130);
+        AddCol(taskGrid, "LastRun",  "Last Run",   130);
+        AddCol(taskGrid, "Status",   "Status",     110);
 
         string selDefKey   = "";
         int    selOtherRowIdx = -1;
@@ -271,5 +279,68 @@ public partial class MainForm
         panel.Controls.Add(pnlFlyout);
         panel.Controls.Add(panelTop);
         return panel;
+    }
+
+    // ── Scheduled Tasks tab helpers ─────────────────────────────────────────────
+    /// <summary>Configured Task Scheduler name of a CA task definition ("" when not set).</summary>
+    private static string TaskNameFromDef(string defKey)
+    {
+        string key = defKey.Contains("--") ? defKey.Substring(defKey.IndexOf("--", StringComparison.Ordinal) + 2) : defKey;
+        return _schedTaskDefs.TryGetValue(key, out var d) ? AuditService.GetAppKv(d.NameKey, "") : "";
+    }
+
+    // Next-run column of a disabled task: it has no next run, so its last run is shown.
+    private static string LastRunToNextRun(string lastRun)
+    {
+        string f = FormatSchedTime(lastRun);
+        return f == "—" ? "—" : "disabled · last " + f;
+    }
+
+    private static string NextRunToNextRun(string nextRun) => FormatSchedTime(nextRun);
+
+    // schtasks prints "N/A" or a 1999 date for a task that never ran / has no next run.
+    private static string FormatSchedTime(string value) =>
+        DateTime.TryParse(value, out var d) && d.Year > 1999 ? d.ToString("yyyy-MM-dd HH:mm") : "—";
+
+    // "Backup-CA.ps1" → "Backup-CA"
+    private static string scriptAbbreviation(string script) => Path.GetFileNameWithoutExtension(script);
+
+    // Category column text: the category, capped at 8 characters.
+    private static string categoryAbbreviation(string category) =>
+        category.Length <= 8 ? category : category.Substring(0, 8);
+
+    /// <summary>Task Scheduler folder of the console's tasks.</summary>
+    private static class TskMgmtUtil
+    {
+        public static string TaskCategory => ScheduledTasksService.TaskFolder;
+    }
+
+    /// <summary>State of the tasks in the console's Task Scheduler folder on this machine (schtasks).</summary>
+    private static class TaskSchedulerService
+    {
+        public sealed record TaskStatus(string Name, string Ready, string LastRun, string NextRun, string LastResult);
+
+        public static Task<List<TaskStatus>> GetCaTasksStatusAsync() => Task.Run(() =>
+        {
+            try
+            {
+                var (code, lines) = ProcessHelper.RunProcess("schtasks",
+                    new[] { "/Query", "/TN", TskMgmtUtil.TaskCategory, "/FO", "CSV", "/V" }, 15000);
+                if (code != 0) return new List<TaskStatus>();
+                string V(Dictionary<string, string> r, string c) => r.TryGetValue(c, out var v) ? v.Trim() : "";
+                return ScheduledTasksService.ParseCsv(lines.Where(l => l.Length > 0))
+                    .Select(r => new TaskStatus(
+                        V(r, "TaskName").Replace(TskMgmtUtil.TaskCategory, "").TrimStart('\\'),
+                        V(r, "Status"), V(r, "Last Run Time"), V(r, "Next Run Time"), V(r, "Last Result")))
+                    .Where(t => t.Name.Length > 0)
+                    .GroupBy(t => t.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+                    .ToList();
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Verbose("Scheduled tasks query failed: " + ex.Message);
+                return new List<TaskStatus>();
+            }
+        });
     }
 }
