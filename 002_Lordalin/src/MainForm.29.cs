@@ -88,7 +88,7 @@ public partial class MainForm : Form
                     // needed because several threads write results at once. A null value is stored
                     // when the account has no host record.
                     Parallel.ForEach(computerAccounts, name =>
-                        dict[name] = LdapService.GetComputerDnsHost(name));
+                        dict[name] = LdapService.GetComputerDnsName(name));
                     return dict;
                 });
                 foreach (var kvp in resolved) adDnsCache[kvp.Key] = kvp.Value;
