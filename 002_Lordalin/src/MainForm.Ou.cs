@@ -49,13 +49,13 @@ namespace Lordalin
         }
         private sealed class FilterRuleCopier
         {
-            public FilterRule capturedRule = null!; public MainForm.mv owner = null!;
+            public FilterRule capturedRule = null!; public MainForm.GroupPermControls owner = null!;
             /// <summary>
             /// A new FilterRule is built field by field so the copy does not share the captured
             /// instance; any field added to FilterRule has to be added here too or it is dropped
             /// from copies.
             /// </summary>
-            internal void OnClick(object? sender, EventArgs e) { owner.geu(new FilterRule { Action = capturedRule.Action, Field = capturedRule.Field, Operator = capturedRule.Operator, Value = capturedRule.Value, Label = capturedRule.Label }); }
+            internal void OnClick(object? sender, EventArgs e) { owner.BuildRuleRow_FromStored(new FilterRule { Action = capturedRule.Action, Field = capturedRule.Field, Operator = capturedRule.Operator, Value = capturedRule.Value, Label = capturedRule.Label }); }
         }
     }
 }
