@@ -142,7 +142,7 @@ public partial class MainForm
             }
         }
 
-        FilterGpoSettings();
+        RebuildGpoList();
         // This message replaces the status only when the selected GPO has no settings at all,
         // neither from the scan, the cache nor the agents.
         if (settings.Count == 0) { lblGpoStatus.Text = $"{gpo.Name} — no cached settings. Use  ↩ Reload  or  🔍 Scan GPOs."; lblGpoStatus.ForeColor = Color.FromArgb(140, 80, 0); }
@@ -162,13 +162,13 @@ public partial class MainForm
         // BeginInvoke queues the overview build after this handler returns, so the list and
         // filters are updated first and the overview sees the captured values, not later field
         // state.
-        BeginInvoke(new Action(() => PopulateGpoOverview(capName, capDomain, capGuid, capSettings, capConflict, capNotReqd)));
+        BeginInvoke(new Action(() => RenderGpoOverview(pnlGpoOverview, capName, capDomain, capGuid, capSettings, capConflict, capNotReqd)));
 
         // If Linked To tab is active, reload it for the new GPO
-        if (activeGpoTab == btnGpoTabLinkedTo) LoadLinkedTo(gpo);
+        if (activeGpoTab == btnGpoTabLinkedTo) _ = BuildAndShowLinkedToAsync(gpo);
         // Default to Overview when no tab is active
         if (activeGpoTab == null)
-            SetActiveGpoTab(btnGpoTabOverview, pnlGpoOverview);
+            SelectGpoSubTab(btnGpoTabOverview, pnlGpoOverview);
 
     }
 private async Task ScanGposAsync() {
@@ -314,7 +314,7 @@ private async void OnExportGposToExcelClick(object? sender, EventArgs e) {
         btnGpoExcel.Enabled = false; btnGpoExcel.Text = "  …  Exporting…";
         btnScanGpos.Enabled = false;
         try {
-            await Task.Run(() => ExportGposToExcel(gpoList, dlg.FileName));
+            await Task.Run(() => ExportGposToExcel(gpoList, dlg.FileName, lblGpoStatus));
             lblGpoStatus.Text      = $"Exported {gpoList.Count} GPO(s) → {Path.GetFileName(dlg.FileName)}";
             lblGpoStatus.ForeColor = Color.FromArgb(20, 100, 20);
         } catch (Exception ex) {

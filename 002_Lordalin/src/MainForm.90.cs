@@ -369,7 +369,7 @@ public partial class MainForm
         public ToolStripMenuItem miRegCopyName;
         public ToolStripMenuItem miRegCopyValue;
         public ToolStripMenuItem miRegEdit;
-        public ToolStripMenuItem miRegEditSep;
+        public ToolStripSeparator miRegEditSep;
         public Panel pnlRegFlyBody;
         public RichTextBox rtbRegPath;
         public TreeView tvRegKeys;
@@ -382,4 +382,18 @@ public partial class MainForm
     {
         public string inlineRegRole;
     }
+}
+
+public partial class MainForm
+{
+    /// <summary>A subkey of the server's HKLM opened read-only over remote registry; null when the key is absent.</summary>
+    private static Microsoft.Win32.RegistryKey FromHKLM(string keyPath, string server)
+    {
+        using var root = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, server);
+        return root.OpenSubKey(keyPath);
+    }
+
+    /// <summary>The value's kind name (String, DWord, MultiString, …) and its display text.</summary>
+    private static (string rType, string display) FormatRegValue(Microsoft.Win32.RegistryValueKind kind, object val) =>
+        (kind.ToString(), FormatRegistryValue(val, kind));
 }

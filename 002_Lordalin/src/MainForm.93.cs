@@ -60,7 +60,8 @@ namespace Lordalin
                 Font = new Font("Segoe UI", 8f),
             };
 
-            toolbar.Controls.AddRange(new Control[] { btnRefresh, lblHint, lblCertsStatus });
+            toolbar.Controls.AddRange(new Control[] { btnRefresh, lblHint, lblCertsStatus, cmbServer });
+            cmbServer.SelectedIndexChanged += (_, _) => _activeServer = cmbServer.SelectedItem as string;
 
             lvCerts = new ListView
             {
@@ -338,9 +339,8 @@ namespace Lordalin
             if (lvCerts.SelectedItems[0].Tag is not (string filePath, string keyType, FileInfo fi))
                 return false;
 
-            // The dialog and the audit entry use activeServer, while Refresh uses _activeServer.
-            // Both are taken as they are given.
-            var server = activeServer ?? "";
+            // The dialog, the audit entry and the rescan use the server chosen for the page.
+            var server = _activeServer ?? "";
             var ageDays = (int)(DateTime.UtcNow - fi.LastWriteTimeUtc).TotalDays;
 
             var result = MessageBox.Show(this,
@@ -380,15 +380,15 @@ namespace Lordalin
             // Every attempt that gets past the confirmation and the code check is logged, whether
             // it succeeded or failed, together with the user the code was checked for.
             Lordalin.Services.AuditService.Log(
-                ActionType:  "DeleteOrphanedKey",
-                Target:      $"Server={server}; File={fi.Name}; KeyType={keyType}; AuthUser={code}",
-                Details:     $"Path={filePath}; " +
+                action:      "DeleteOrphanedKey",
+                target:      $"Server={server}; File={fi.Name}; KeyType={keyType}; AuthUser={code}",
+                details:     $"Path={filePath}; " +
                              $"AgeDays={ageDays}; " +
                              $"Created={fi.CreationTime:yyyy-MM-dd}; " +
                              $"LastModified={fi.LastWriteTime:yyyy-MM-dd HH:mm}; " +
                              $"Size={sizeStr}; " +
                              $"Result={(deleted ? "Deleted" : $"Failed: {err}")}",
-                Success: deleted);
+                success: deleted);
             Lordalin.Services.AppLogger.Info(
                 $"DeleteOrphanedKey: Server={server} File={fi.Name} KeyType={keyType} " +
                 $"Path={filePath} AgeDays={ageDays} AuthUser={code} " +
@@ -561,7 +561,60 @@ namespace Lordalin
     {
         private bool _certsBuilt;
         private bool _certsNavBuilt;
-        private ComboBox cmbServer;
+        /// <summary>
+        /// The key file a stored certificate points at, from its registry "Blob": the serialized
+        /// property list holds the key provider info (property 2), whose first field is the offset
+        /// of the key container name. A CryptoAPI key (provider type other than 0) lives in a
+        /// MachineKeys file named after the MD5 of the lower-case container name plus a null byte,
+        /// written as four little-endian DWORDs in hex; that hash is returned. A CNG key (type 0)
+        /// returns the container name. Null when the certificate has no key provider info.
+        /// </summary>
+        private static string ExtractKeyNameFromCertBlob(byte[] blob)
+        {
+            int i = 0;
+            while (i + 12 <= blob.Length)
+            {
+                int propId = BitConverter.ToInt32(blob, i);
+                int len    = BitConverter.ToInt32(blob, i + 8);
+                if (len < 0 || i + 12 + len > blob.Length) return null;
+                if (propId == 2 && len >= 28)
+                {
+                    int start = i + 12;
+                    int nameOff = BitConverter.ToInt32(blob, start);
+                    int provType = BitConverter.ToInt32(blob, start + 8);
+                    if (nameOff <= 0 || nameOff >= len) return null;
+                    int p = start + nameOff, end = p;
+                    while (end + 1 < start + len && (blob[end] != 0 || blob[end + 1] != 0)) end += 2;
+                    string container = System.Text.Encoding.Unicode.GetString(blob, p, end - p);
+                    if (string.IsNullOrEmpty(container) || provType == 0) return container;
+                    byte[] ascii = System.Text.Encoding.ASCII.GetBytes(container.ToLowerInvariant() + "\0");
+                    using var md5 = System.Security.Cryptography.MD5.Create();
+                    byte[] h = md5.ComputeHash(ascii);
+                    var sb = new System.Text.StringBuilder(32);
+                    for (int d = 0; d < 16; d += 4) sb.Append(BitConverter.ToUInt32(h, d).ToString("x8"));
+                    return sb.ToString();
+                }
+                i += 12 + len;
+            }
+            return null;
+        }
+
+        // The server whose key folders the page scans, chosen in the toolbar.
+        private ComboBox cmbServer = new ComboBox { Dock = DockStyle.Right, Width = 240, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
+        private string _activeServer;
+
+        /// <summary>Lists the configured PKI servers in the toolbar, keeping the current choice when it is still there.</summary>
+        private void RefreshServerNavIcons()
+        {
+            string keep = _activeServer;
+            cmbServer.BeginUpdate();
+            cmbServer.Items.Clear();
+            foreach (var srv in AppSettings.LoadPkiServers().Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase))
+                cmbServer.Items.Add(srv);
+            cmbServer.EndUpdate();
+            int idx = keep == null ? -1 : cmbServer.Items.IndexOf(keep);
+            if (idx >= 0) cmbServer.SelectedIndex = idx;
+        }
         private Label lblCertDetailTitle;
         private Label lblCertsStatus;
         private ListView lstCertDetailFields;

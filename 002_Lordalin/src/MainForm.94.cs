@@ -306,6 +306,32 @@ namespace Lordalin
             public DataGridView dgvRegValues;
             public string inlineRegRole;
             public TreeView tvRegKeys;
+            public RichTextBox rtbRegPath;
+            public RegistryViewerContext _context;
+
+            /// <summary>
+            /// The status line above the tree: an italic prefix, then the key in bold when one is
+            /// given.
+            /// </summary>
+            internal void SetRegViewerStatus(string prefix, string boldKey)
+            {
+                rtbRegPath.Clear();
+                rtbRegPath.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Italic);
+                rtbRegPath.SelectionColor = Color.FromArgb(90, 90, 120);
+                rtbRegPath.AppendText(prefix);
+                if (!string.IsNullOrEmpty(boldKey))
+                {
+                    rtbRegPath.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                    rtbRegPath.SelectionColor = Color.FromArgb(20, 50, 110);
+                    rtbRegPath.AppendText(boldKey);
+                }
+            }
+        }
+
+        /// <summary>What the registry viewer is shown in: the form that owns it.</summary>
+        private sealed partial class RegistryViewerContext
+        {
+            public MainForm Owner;
         }
     }
 }

@@ -202,7 +202,7 @@ public partial class MainForm : Form
                 // CC entries are semicolon-separated; blanks are dropped and entries that fail to
                 // parse as addresses are silently skipped so one bad entry does not block the
                 // test.
-                foreach (string raw in ccList.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                foreach (string raw in ccList.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).Where(c => c.Length > 0))
                 {
                     try { msg.CC.Add(raw); } catch { }
                 }
@@ -560,11 +560,14 @@ public partial class MainForm
         public Label lblSubject;
         public Label lblTestEmailStatus;
         public TextBox txtSubject;
-        public SmtpLabelScope gdy;
+        public PreferencesScope gdy;
     }
 
-    /// <summary>The captions of the SMTP settings rows and the preferences scope they sit in.</summary>
-    private sealed partial class SmtpLabelScope
+    /// <summary>
+    /// The preferences section of App Settings: the SMTP row captions, the PKI groups panel, and
+    /// the section scope that leads back to the Settings tab.
+    /// </summary>
+    private sealed partial class PreferencesScope
     {
         public Label lblMode;
         public Label lblServer;
@@ -573,11 +576,12 @@ public partial class MainForm
         public Label lblFrom;
         public Label lblPkiTeam;
         public Label lblCcCert;
-        public PreferencesScope outerScope;
+        public Panel scGroups;
+        public SettingsSectionScope outerScope;
     }
 
-    /// <summary>The preferences section of the Settings tab; formScope is the tab's own closure.</summary>
-    private sealed partial class PreferencesScope
+    /// <summary>A section of the Settings tab; formScope is the tab's own closure.</summary>
+    private sealed partial class SettingsSectionScope
     {
         public lz formScope;
     }
