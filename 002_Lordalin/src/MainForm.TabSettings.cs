@@ -648,55 +648,56 @@ namespace Lordalin
         }
 
         // ── Help: hub of topic groups → a group's topics → a topic, with a breadcrumb ─────────────
+        // Help topic groups for the hub: each group and topic with the icon its card shows.
         private static readonly (string Group, string Desc, (string Topic, string Short)[] Topics)[] HelpGroups =
         {
-            ("Getting Started", "First steps, service accounts and databases", new[]
+            ("Getting Started", "🚀", new[]
             {
-                ("Getting Started", "Set up Lordalin for your PKI"),
-                ("Role Groups", "AD groups for PKI role separation"),
-                ("gMSA Service Account", "Run the sync service under a gMSA"),
-                ("SQL Server Setup", "Use SQL Server for the audit data"),
-                ("MySQL Setup", "Use MySQL for the audit data"),
-                ("PostgreSQL Setup", "Use PostgreSQL for the audit data"),
-                ("Air-Gapped Environments", "Working without internet access"),
-                ("App Migration", "Move Lordalin to another machine"),
-                ("Database Migration", "Move the audit data between engines"),
+                ("Getting Started", "🚀"),
+                ("Role Groups", "👥"),
+                ("gMSA Service Account", "🔐"),
+                ("SQL Server Setup", "🗄"),
+                ("MySQL Setup", "🗄"),
+                ("PostgreSQL Setup", "🗄"),
+                ("Air-Gapped Environments", "🛰"),
+                ("App Migration", "🚚"),
+                ("Database Migration", "🔀"),
             }),
-            ("Operations", "Day-to-day certificate operations", new[]
+            ("Operations", "⚡", new[]
             {
-                ("Certificate Finder", "Search issued certificates"),
-                ("Certificate Issuance & Governance", "Request, approval and ACME flows"),
-                ("Pending Requests", "Issue or decline pending requests"),
-                ("Health Monitor", "CA, CRL and service health"),
-                ("Health Probes", "What each health probe checks"),
-                ("Operational Tasks", "Daily, weekly and monthly ADCS tasks"),
-                ("Event IDs", "Event IDs written by Lordalin"),
+                ("Certificate Finder", "🔍"),
+                ("Certificate Issuance & Governance", "📝"),
+                ("Pending Requests", "⏳"),
+                ("Health Monitor", "🏥"),
+                ("Health Probes", "🩺"),
+                ("Operational Tasks", "📋"),
+                ("Event IDs", "🆔"),
             }),
-            ("Assessment", "Security assessment of the PKI", new[]
+            ("Assessment", "🛡", new[]
             {
-                ("Assessment", "Overview, accepted risks, survey"),
-                ("Certificate Templates", "Template analysis and publishing"),
-                ("PKI Groups", "Groups with delegated PKI authority"),
-                ("Foreign Forest Scanning", "Assess CAs in other forests"),
-                ("Offline Collector", "Assess air-gapped servers"),
-                ("Orphaned Keys", "Private keys without certificates"),
-                ("Controls", "The assessment controls by area"),
-                ("Server Role Detection", "How server roles are detected"),
-                ("Post-Quantum Roadmap Document", "The post-quantum readiness document"),
+                ("Assessment", "🛡"),
+                ("Certificate Templates", "📐"),
+                ("PKI Groups", "👥"),
+                ("Foreign Forest Scanning", "🌲"),
+                ("Offline Collector", "📦"),
+                ("Orphaned Keys", "🔑"),
+                ("Controls", "✅"),
+                ("Server Role Detection", "🖥"),
+                ("Post-Quantum Roadmap Document", "⚛"),
             }),
-            ("Administration", "Settings, audit and access", new[]
+            ("Administration", "⚙", new[]
             {
-                ("App Settings", "Reference of every App Settings page"),
-                ("Audit Logs", "What is logged and where"),
-                ("Permissions & Access", "Rights Lordalin needs"),
-                ("Administrator Badge", "Running elevated"),
-                ("Troubleshooting", "Common problems and fixes"),
+                ("App Settings", "🔧"),
+                ("Audit Logs", "📜"),
+                ("Permissions & Access", "🔏"),
+                ("Administrator Badge", "🛡"),
+                ("Troubleshooting", "🧰"),
             }),
-            ("Licensing", "Trial, activation and licence terms", new[]
+            ("Licensing", "🔑", new[]
             {
-                ("Licensing", "Licence states and activation"),
-                ("Trial Mode", "What trial mode allows"),
-                ("EULA", "End-User License Agreement"),
+                ("Licensing", "🔑"),
+                ("Trial Mode", "⏱"),
+                ("EULA", "📄"),
             }),
         };
 
@@ -752,16 +753,10 @@ namespace Lordalin
             help.pnlOpSubHub = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
             var opFlow = HelpFlow();
             opFlow.Location = new Point(20, 14);
-            foreach (var (sub, desc) in new[]
-            {
-                ("Daily Tasks", "Service health, CRL freshness, event log, pending requests"),
-                ("Weekly Tasks", "Expiring certificates, templates, backups"),
-                ("Monthly Tasks", "Reviews, audits and housekeeping"),
-                ("Other Tasks", "Periodic ADCS maintenance"),
-            })
+            foreach (var (sub, icon) in new[] { ("Daily Tasks", "📋"), ("Weekly Tasks", "🗓"), ("Monthly Tasks", "📆"), ("Other Tasks", "🧰") })
             {
                 string target = sub;
-                opFlow.Controls.Add(ayu(sub, desc, null, () => help.ShowOpSub(target)));
+                opFlow.Controls.Add(CreateTileCard(sub, icon, null, () => help.ShowOpSub(target)));
             }
             help.pnlOpSubHub.Controls.Add(opFlow);
             help.pnlOpSubContent = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
@@ -781,7 +776,7 @@ namespace Lordalin
                                          "Group Policy", "Security & ESC", "Survey", "Management", "Foreign Forest" })
             {
                 string target = "Controls — " + area;
-                ctrlFlow.Controls.Add(ayu(target, area, null, () => help.ShowCtrlSub(target)));
+                ctrlFlow.Controls.Add(CreateTileCard(target, "✅", null, () => help.ShowCtrlSub(target)));
             }
             help.pnlCtrlSubHub.Controls.Add(ctrlFlow);
             help.pnlCtrlSubContent = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
@@ -869,6 +864,9 @@ namespace Lordalin
                 Font = new Font("Segoe UI", 9.5f)
             };
         }
+
+        // The App Settings › Backup page; BuildBackupTab (MainForm.72.cs) fills it.
+        private Panel _backupTabPanel = null!;
 
         // ── About: the logo and the product line, centred ─────────────────────────────────────────
         private void BuildAboutSection(SettingsDetailScope scope)
