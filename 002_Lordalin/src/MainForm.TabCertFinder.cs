@@ -213,6 +213,7 @@ public partial class MainForm
         pnlCfBottom.Controls.Add(lblDnsWarn);
         pnlLeft.Controls.Add(pnlCfBottom);
 
+        cf.chkShowLordalinDb = chkShowLordalinDb; cf.pnlCfBottom = pnlCfBottom; cf.pnlLeft = pnlLeft;
         // Reposition checkbox each time pnlCfBottom becomes visible — by then it has its real width
         pnlCfBottom.VisibleChanged += (_, _) => cf.PositionLordalinChk();
         // Also on HandleCreated for when the controls are first wired up
