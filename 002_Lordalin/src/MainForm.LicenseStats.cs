@@ -345,6 +345,8 @@ namespace Lordalin
             var tab3 = new TabPage("  📊  Statistics  ");
             tab3.BackColor = ClrBackground;
             tab3.Padding = new Padding(0);
+            // Menu, screenshot and grid handlers of the tab are members of its closure xy.
+            var st = new xy { owner = this, tab = tab3 };
 
             // Toolbar
             var pnl3 = new Panel
@@ -366,9 +368,9 @@ namespace Lordalin
             _cmbCAs = new ComboBox { Visible = false };
 
             _btnAddColumns = MakeButton("  ☰  Columns  ▾", 8, Color.FromArgb(55, 85, 135), 138);
-            _btnAddColumns.Click += (_, _) => ShowStatColumnMenu();
+            _btnAddColumns.Click += st.OnAddColumnsClick;
             _btnAddCAs = MakeButton("  ☰  CAs  ▾", 154, Color.FromArgb(55, 85, 135), 120);
-            _btnAddCAs.Click += (_, _) => ShowCasMenu();
+            _btnAddCAs.Click += st.OnAddCAsClick;
 
             _chkAllTemplates = new CheckBox
             {
@@ -408,6 +410,7 @@ namespace Lordalin
             };
 
             var btnFetch3 = MakeButton("  ▶  Fetch Data", 608, ClrRefreshGreen, 130);
+            st.btnFetch3 = btnFetch3;
 
             var btnExport3 = MakeButton("  ⬇  Export CSV", 746, ClrBtnGreen, 120);
             _exportGuards.Add(btnExport3);
@@ -420,7 +423,7 @@ namespace Lordalin
             UpdateTrialRefreshButtons();
 
             var btnScreenshot3 = MakeButton("  📷  ScreenShot", 874, Color.FromArgb(80, 100, 140), 145);
-            btnScreenshot3.Click += (_, _) => CaptureScreenshot3();
+            btnScreenshot3.Click += st.OnScreenshotClick;
 
             pnl3.Controls.AddRange(new Control[]
             {
@@ -653,47 +656,6 @@ namespace Lordalin
 
         private string GetSortGlyph(int colIdx) =>
             _grid3.Columns[colIdx].HeaderCell.SortGlyphDirection == SortOrder.Descending ? "▼" : "▲";
-
-        // Checkable list of metrics under the Columns button; the choice applies when it closes.
-        private void ShowStatColumnMenu()
-        {
-            var cms = new ContextMenuStrip();
-            foreach (var m in new[] { "Active Issuance", "Expired", "Revoked", "Denied", "Failed Requests" })
-            {
-                var it = new ToolStripMenuItem(Lang.T(m)) { Tag = m, CheckOnClick = true, Checked = _statsSelectedMetrics.Contains(m) };
-                cms.Items.Add(it);
-            }
-            // Keeps the menu open while items are ticked.
-            cms.Closing += (_, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked) e.Cancel = true; };
-            cms.Closed += (_, _) => { StatsMetricsMenu_Closed(cms); cms.Dispose(); };
-            cms.Show(_btnAddColumns, new Point(0, _btnAddColumns.Height));
-        }
-
-        // "All CAs", a separator, then one checkable item per CA; the choice applies when it closes.
-        private void ShowCasMenu()
-        {
-            var cms = new ContextMenuStrip();
-            bool all = _statsSelectedCAs.Count == 0;
-            var allItem = new ToolStripMenuItem(Lang.T("All CAs")) { Checked = all };
-            cms.Items.Add(allItem);
-            cms.Items.Add(new ToolStripSeparator());
-            foreach (var ca in _caList.Where(c => !string.IsNullOrEmpty(c.CAName)).OrderBy(c => c.CAName, StringComparer.OrdinalIgnoreCase))
-                cms.Items.Add(new ToolStripMenuItem(ca.CAName) { CheckOnClick = true, Checked = all || _statsSelectedCAs.Contains(ca.CAName) });
-            allItem.Click += (_, _) => StatsCaMenuAll_Click(cms, allItem);
-            cms.Closing += (_, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked) e.Cancel = true; };
-            cms.Closed += (_, _) => { StatsCaMenu_Closed(cms); cms.Dispose(); };
-            cms.Show(_btnAddCAs, new Point(0, _btnAddCAs.Height));
-        }
-
-        // Copies a picture of the statistics grid to the clipboard.
-        private void CaptureScreenshot3()
-        {
-            if (!_grid3.Visible || _grid3.Width <= 0 || _grid3.Height <= 0) return;
-            using var bmp = new Bitmap(_grid3.Width, _grid3.Height);
-            _grid3.DrawToBitmap(bmp, new Rectangle(Point.Empty, _grid3.Size));
-            TryCopyImageToClipboard(bmp);
-            if (!IsEvaluationMode) _statusLabel.Text = Lang.T("Statistics grid copied to the clipboard.");
-        }
 
         // Right-click Copy of the selected cells (tab-separated, one line per row).
         private void AttachStatsContextMenu(DataGridView grid)

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
-using static Lordalin.Helpers.UiHelpers;
 
 namespace Lordalin;
 
