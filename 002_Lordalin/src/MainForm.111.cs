@@ -205,7 +205,7 @@ namespace Lordalin
                     // straight to the topic content panel, no intermediate stop.
                     string topicCopy = t.Topic;
                     categoryFlow.Controls.Add(
-                        MainForm.ayu(t.Topic, t.Short, null,
+                        MainForm.CreateTileCard(t.Topic, t.Short, null,
                             () => showTopicRef(topicCopy)));
                 }
 
@@ -423,7 +423,7 @@ namespace Lordalin
                     {
                         string groupCopy = g.Group;
                         this.hubFlow.Controls.Add(
-                            MainForm.ayu(groupCopy, g.Desc, null,
+                            MainForm.CreateTileCard(groupCopy, g.Desc, null,
                                 () => showCategoryRef(groupCopy)));
                     }
                     return;
@@ -444,11 +444,11 @@ namespace Lordalin
                         }
                         catch { content = ""; }
 
-                        if (MainForm.ayw(t.Topic, groupName, content ?? "", searchText))
+                        if (MainForm.MatchesTopicExpression(t.Topic, groupName, content ?? "", searchText))
                         {
                             string topicCopy = t.Topic;
                             this.hubFlow.Controls.Add(
-                                MainForm.ayu(topicCopy, t.Short, "in " + groupName + "  ·  Open →",
+                                MainForm.CreateTileCard(topicCopy, t.Short, "in " + groupName + "  ·  Open →",
                                     () => showTopicRef(topicCopy)));
                             matches++;
                         }

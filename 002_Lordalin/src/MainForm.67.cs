@@ -52,8 +52,8 @@ namespace Lordalin
             CertificateTemplate? template = GetSelectedTemplate();
             if (template == null) return;
 
-            if ((await _templateService.UnpublishTemplateInteractive(template)).Count > 0)
-                ReloadTemplates();
+            if ((await UnpublishTemplateInteractive(template)).Count > 0)
+                _loadTemplates();
         }
 
         private void _btnTemplateDetails_Click(object sender, EventArgs e)
@@ -67,21 +67,21 @@ namespace Lordalin
 
         private void LoadAcmeClients()
         {
-            _acmeClients.Rows.Clear();
+            _acmeGrid.Rows.Clear();
             foreach (var cred in AcmeClientStore.Load())
             {
-                _acmeClients.Rows.Add(cred.KeyId, cred.ChangeTicket, cred.SourceIp, cred.ServerOwner, cred.Created, cred.Enabled ? "Active" : "Revoked");
+                _acmeGrid.Rows.Add(cred.KeyId, cred.ChangeTicket, cred.SourceIp, cred.ServerOwner, cred.Created, cred.Enabled ? "Active" : "Revoked");
             }
-            _lblAcmeStatus.Text = _userSettings.AcmeRestrictedMode
+            _acmeLblStatus.Text = _userSettings.AcmeRestrictedMode
                 ? "" : "Restricted mode is OFF — these credentials take effect once it is enabled in Settings.";
             UpdateAcmeClientButtons();
         }
 
         private void UpdateAcmeClientButtons()
         {
-            var keyId = _acmeClients.CurrentRow?.Cells["KeyId"].Value as string;
+            var keyId = _acmeGrid.CurrentRow?.Cells["KeyId"].Value as string;
             bool selected = !string.IsNullOrEmpty(keyId);
-            _btnRevokeAcmeClient.Enabled = _btnRemoveAcmeClient.Enabled = selected;
+            _acmeBtnRevoke.Enabled = _acmeBtnRemove.Enabled = selected;
         }
 
         private void _acmeClients_SelectionChanged(object sender, EventArgs e) => UpdateAcmeClientButtons();
@@ -494,10 +494,4 @@ namespace Lordalin
         private void _btnRefreshCrlList_Click(object sender, EventArgs e) => _ = LoadReviewCrlsAsync();
     }
 
-    public partial class MainForm
-    {
-        private Button _btnRemoveAcmeClient;
-        private Button _btnRevokeAcmeClient;
-        private Label _lblAcmeStatus;
-    }
 }

@@ -462,3 +462,9 @@ public partial class MainForm
 {
     private Button btnCommit;
 }
+
+public partial class MainForm
+{
+    // The permissions grid of the selected template (one row per principal, column ColPrincipal).
+    private DataGridView _strtmplGrid;
+}

@@ -344,9 +344,9 @@ public partial class MainForm : Form
 
             if (cert.Extensions["2.5.29.14"] is X509SubjectKeyIdentifierExtension sky)
                 FieldRow("Subject Key Identifier", sky.SubjectKeyIdentifier ?? "");
-            if (cert.Extensions["2.5.29.35"] is X509AuthorityKeyIdentifierExtension aky)
+            if (cert.Extensions["2.5.29.35"] is X509Extension aky)
             {
-                var ki = aky.KeyIdentifier;
+                var ki = AuthorityKeyIdentifierOf(aky.RawData);
                 // The identifier is optional inside the extension, so the row appears only when
                 // key bytes are present.
                 string akiStr = ki.HasValue ? Convert.ToHexString(ki.Value.Span) : "";
@@ -442,5 +442,58 @@ public partial class MainForm : Form
         item.BackColor = System.Drawing.Color.FromArgb(235, 240, 252);
         lstCertFields.Items.Add(item);
         }
+    }
+}
+
+public partial class MainForm
+{
+    /// <summary>The keyIdentifier [0] of an Authority Key Identifier extension; null when absent or unreadable.</summary>
+    private static ReadOnlyMemory<byte>? AuthorityKeyIdentifierOf(byte[] raw)
+    {
+        try
+        {
+            var seq = new System.Formats.Asn1.AsnReader(raw, System.Formats.Asn1.AsnEncodingRules.DER).ReadSequence();
+            var tag0 = new System.Formats.Asn1.Asn1Tag(System.Formats.Asn1.TagClass.ContextSpecific, 0);
+            if (seq.HasData && seq.PeekTag().HasSameClassAndValue(tag0))
+                return seq.ReadOctetString(tag0);
+        }
+        catch (System.Formats.Asn1.AsnContentException) { }
+        return null;
+    }
+
+    /// <summary>Signature algorithm OIDs of a CRL by name; an unlisted one is shown as its OID.</summary>
+    private static string CrlSigAlgFriendly(string oid) => oid switch
+    {
+        "1.2.840.113549.1.1.5"  => "SHA1 with RSA",
+        "1.2.840.113549.1.1.11" => "SHA-256 with RSA",
+        "1.2.840.113549.1.1.12" => "SHA-384 with RSA",
+        "1.2.840.113549.1.1.13" => "SHA-512 with RSA",
+        "1.2.840.10045.4.3.2"   => "SHA-256 with ECDSA",
+        "1.2.840.10045.4.3.3"   => "SHA-384 with ECDSA",
+        _ => oid
+    };
+
+    /// <summary>Reads an encoded Name (the CRL issuer) as its distinguished-name text.</summary>
+    private static string CrlReadDn(System.Formats.Asn1.AsnReader reader) =>
+        new X500DistinguishedName(reader.ReadEncodedValue().ToArray()).Name;
+
+    /// <summary>
+    /// Reads a UtcTime or GeneralizedTime and returns it as local "yyyy-MM-dd HH:mm:ss"; any other
+    /// value is skipped, giving "" and DateTimeOffset.MinValue.
+    /// </summary>
+    private static string CrlReadTime(System.Formats.Asn1.AsnReader reader, out DateTimeOffset value)
+    {
+        var tag = reader.PeekTag();
+        if (tag.HasSameClassAndValue(new System.Formats.Asn1.Asn1Tag(System.Formats.Asn1.UniversalTagNumber.UtcTime)))
+            value = reader.ReadUtcTime();
+        else if (tag.HasSameClassAndValue(new System.Formats.Asn1.Asn1Tag(System.Formats.Asn1.UniversalTagNumber.GeneralizedTime)))
+            value = reader.ReadGeneralizedTime();
+        else
+        {
+            reader.ReadEncodedValue();
+            value = DateTimeOffset.MinValue;
+            return "";
+        }
+        return value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
     }
 }
