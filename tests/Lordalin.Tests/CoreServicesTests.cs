@@ -44,6 +44,34 @@ public class ExportServiceTests
         Assert.Throws<InvalidOperationException>(() => ExportService.ExportToPdf(path, new()));
         Assert.False(File.Exists(path));
     }
+
+    [Fact]
+    public void Assessment_report_without_a_licence_is_a_watermarked_sample_with_the_worst_finding_per_role()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
+        var rows = new List<(string, string, string, string, string, string, string, string, string, string, string, string)>
+        {
+            ("High", "OS", "ca1.lordalin.test", "Issuing CA", "OS", "SMBv1 enabled", "OS-002", "Registry", "SMB1=1", "Disable SMBv1", "", ""),
+            ("Critical", "ESC", "ca1.lordalin.test", "Issuing CA", "Templates", "ESC1 template", "ESC1-001", "LDAP", "Enrollee supplies subject", "Remove the flag", "https://learn.microsoft.com/ad-cs", ""),
+            ("Good", "OCS", "ocsp1.lordalin.test", "OCSP", "OCSP", "Responder reachable", "OCS-001", "HTTP", "", "", "", ""),
+        };
+        try
+        {
+            ExportService.ExportAssessmentOverviewToDocx(path, rows, null, null, "Lordalin Test", null, null, null,
+                "2026-12-13 10:00:00 UTC", "", null, true, null, null, "", "", "");
+            using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, false);
+            var main = doc.MainDocumentPart!;
+            string text = main.Document.Body!.InnerText;
+            Assert.Contains("3 finding(s) on 2 server(s).", text);
+            Assert.Contains("Enterprise Issuing Certificate Authority", text);
+            Assert.Contains("Online Certificate Status Protocol Responder", text);
+            Assert.Contains("Recommendation: Remove the flag", text);
+            Assert.DoesNotContain("SMBv1", text);                                  // only the worst finding of the role
+            Assert.Single(main.ChartParts);                                        // findings by result
+            Assert.Contains(main.HeaderParts, h => h.Header!.OuterXml.Contains("BrivaRia Sample"));
+        }
+        finally { File.Delete(path); }
+    }
 }
 
 public class InspectorTests

@@ -118,11 +118,13 @@ public static partial class ExportService
         public string[] supportRoles;
         public bool isActivated;
 
-        /// <summary>Title line, then one table row per finding, most severe first.</summary>
+        /// <summary>Title line, then one table row per finding, most severe first; without
+        /// activation only the first (most severe) one, as in the template details.</summary>
         internal void AddSecurityResultsTable(List<SecRow> rows, string title)
         {
             ExportService.AddWordParagraph(body, title, true, false, 19, null, false);
             var tableRows = rows.OrderBy(f => ExportService.SevOrder(f.Item1)).ThenBy(f => f.Item6)
+                .Take(isActivated ? int.MaxValue : 1)
                 .Select(f => new[] { ExportService.SevLabel(f.Item1), f.Item7 ?? "", f.Item6 ?? "", f.Item3 ?? "" })
                 .ToArray();
             ExportService.WordTable(body, new[] { Lang.T("Result"), Lang.T("Check"), Lang.T("Finding"), Lang.T("Server") }, tableRows, "2264AA");
