@@ -589,4 +589,187 @@ namespace Lordalin
             public FlowLayoutPanel tmplBtnFlow;
         }
     }
+    public partial class MainForm
+    {
+        private sealed partial class yd
+        {
+            // ── Document page ───────────────────────────────────────────
+
+            /// <summary>
+            /// Shows a document: the toolbar follows the document and the form's content router
+            /// (LoadDocContent) fills this page's viewer. While a deploy or maintenance document
+            /// still needs its server, CA, template or task, the viewer asks for it instead.
+            /// </summary>
+            internal void ShowDocPage(string key, bool forceRefresh)
+            {
+                hkf._docTab = this;
+                hkf._currentDocKey = key;
+                RefreshDocToolbar();
+                LayoutDocToolbar();
+                if (IsDocTargetMissing())
+                {
+                    pnlPdfView.Visible = false;
+                    docSpinPanel.Visible = false;
+                    rtfDoc.Visible = true;
+                    rtfDoc.Clear();
+                    rtfDoc.AppendText(Lang.T("Select an entry in the list on the left to open its guide."));
+                    return;
+                }
+                hkf.LoadDocContent(key, forceRefresh);
+            }
+
+            /// <summary>The repository box shows the link of the current document.</summary>
+            internal void RefreshRepoLink() => txtRepo.Text = hkf._currentDocRepoUrl ?? "";
+
+            /// <summary>The toolbar buttons follow the current document and its link.</summary>
+            internal void RefreshRepoState()
+            {
+                RefreshDocToolbar();
+                LayoutDocToolbar();
+            }
+
+            /// <summary>
+            /// Servers a recovery guide covers: those tagged with the role, plus those whose
+            /// collected IIS applications show the role's application prefix (for example
+            /// "CES_" for CEWS), sorted and without doubles.
+            /// </summary>
+            internal List<string> hkp(string appPrefix, string role)
+            {
+                var servers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var kv in AppSettings.LoadPkiServers())
+                    if (AppSettings.HasRole(kv.Value, role)) servers.Add(kv.Key);
+                if (!string.IsNullOrEmpty(appPrefix))
+                {
+                    var hasPrefix = HasAppPrefixSegment(appPrefix);
+                    foreach (var coll in hkf._importedCollections.Concat(hkf._liveServerCollections))
+                        if (coll.Value?.IisAppToPool != null && coll.Value.IisAppToPool.Keys.Any(hasPrefix))
+                            servers.Add(coll.Key);
+                }
+                return servers.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
+            }
+
+            // ── CA / CEWS / CEPS / NDES flyouts ──────────────────────────
+
+            private Button AddFlyoutEntry(FlowLayoutPanel flow, string label, string tag, Action<string> select)
+            {
+                var b = NewFlyoutButton(label, tag);
+                b.Click += (_, _) => select(tag);
+                flow.Controls.Add(b);
+                return b;
+            }
+
+            /// <summary>One entry per CA: roots first, then by name, from health data, the CA list or the server list.</summary>
+            internal void PopulateCaFlyout()
+            {
+                caBtnFlow.Controls.Clear();
+                activeCaBtn = null;
+                var allCas = hkf._healthData.Where(h => !string.IsNullOrEmpty(h.CAName)).ToList();
+                if (allCas.Count == 0)
+                    allCas = hkf._caList.Select(c => new CaHealthData
+                    {
+                        CAName = c.CAName, ServerName = c.ServerName, CAConfig = c.CAConfig,
+                        IsRootCA = c.CAName.Contains("Root", StringComparison.OrdinalIgnoreCase)
+                    }).ToList();
+                if (allCas.Count == 0)
+                    allCas = AppSettings.LoadPkiServers()
+                        .Where(kv => AppSettings.HasAnyRole(kv.Value, "Issuing CA", "Root CA", "Policy CA", "Enterprise Root CA"))
+                        .Select(kv => new CaHealthData { CAName = kv.Key, ServerName = kv.Key,
+                            IsRootCA = AppSettings.HasAnyRole(kv.Value, "Root CA", "Enterprise Root CA") })
+                        .ToList();
+                foreach (var ca in allCas.OrderBy(h => h.IsRootCA ? 0 : 1).ThenBy(h => h.CAName))
+                {
+                    string label = $"  {(ca.IsRootCA ? "🏛" : "🔏")}  {(ca.IsRootCA ? "Root" : "Issuing")} — {ca.CAName}";
+                    AddFlyoutEntry(caBtnFlow, label, ca.CAName, name => SelectDeployTarget(caBtnFlow, name, "CA Deploy — " + name, "ca_deployment"));
+                }
+                SizeFlyoutToContent(pnlCaFlyout, caBtnFlow);
+            }
+
+            internal void PopulateCewsFlyout() => PopulateServerFlyout(cewsBtnFlow, pnlCewsFlyout, hkp("CES_", "CEWS"), "  🌐  ", "CEWS Deploy — ", "cews_deploy");
+
+            internal void PopulateCepsFlyout() => PopulateServerFlyout(cepsBtnFlow, pnlCepsFlyout, hkp("ADPolicyProvider_CEP_", "CEPS"), "  📋  ", "CEPS Deploy — ", "ceps_deploy");
+
+            internal void PopulateNdesFlyout() => PopulateServerFlyout(ndesBtnFlow, pnlNdesFlyout, hkp("mscep", "NDES"), "  📱  ", "NDES Deploy — ", "ndes_deploy");
+
+            private void PopulateServerFlyout(FlowLayoutPanel flow, Panel flyout, List<string> servers, string icon, string titlePrefix, string docKey)
+            {
+                flow.Controls.Clear();
+                foreach (string name in servers)
+                    AddFlyoutEntry(flow, icon + name, name, srv => SelectDeployTarget(flow, srv, titlePrefix + srv, docKey));
+                SizeFlyoutToContent(flyout, flow);
+            }
+
+            /// <summary>Picks the CA or server of a deploy guide, highlights it and opens the guide for it.</summary>
+            private void SelectDeployTarget(FlowLayoutPanel flow, string target, string label, string docKey)
+            {
+                var active = HighlightFlyoutButton(flow, target);
+                switch (docKey)
+                {
+                    case "ca_deployment": hkf._currentDocCaName = target; activeCaBtn = active; break;
+                    case "cews_deploy":   hkf._currentDocCewsServer = target; activeCewsBtn = active; break;
+                    case "ceps_deploy":   hkf._currentDocCepsServer = target; activeCepsBtn = active; break;
+                    case "ndes_deploy":   hkf._currentDocNdesServer = target; activeNdesBtn = active; break;
+                }
+                lblDocTitle.Text = label;
+                RefreshRepoLink();
+                RefreshRepoState();
+                ShowDocPage(docKey, false);
+            }
+        }
+
+        // Flyout button handlers: each keeps its entry's tag and opens that entry's guide.
+        private sealed partial class yt
+        {
+            public yd hoi;
+            public string capturedTag;
+            internal void hoj(object? sender, EventArgs e) =>
+                hoi.SelectOcspServer(capturedTag, capturedTag == "" ? "OCSP Deployment Guide" : "OCSP Deploy — " + capturedTag);
+        }
+
+        private sealed partial class yu
+        {
+            public yd hok;
+            public string capturedTag;
+            internal void hol(object? sender, EventArgs e) =>
+                hok.SelectCdpServer(capturedTag, capturedTag == "" ? "CDP Deployment Guide" : "CDP — " + capturedTag);
+        }
+
+        private sealed partial class yv
+        {
+            public yd hom;
+            public string capturedTag;
+            internal void hon(object? sender, EventArgs e) => hom.SelectTemplate(capturedTag, "Template — " + capturedTag);
+        }
+
+        private sealed partial class yw
+        {
+            public yd hoo;
+            public string capturedTag;
+            public string capturedLabel;
+            internal void hop(object? sender, EventArgs e) => hoo.SelectMaintTask(capturedTag, "Maintenance — " + capturedLabel);
+        }
+
+        // The documentation tab whose viewer the content router fills.
+        private yd _docTab;
+        private RichTextBox rtfDoc => _docTab?.rtfDoc;
+        private WebBrowser wb => _docTab?.wb;
+        private Panel pnlPdfView => _docTab?.pnlPdfView;
+        private Panel docSpinPanel => _docTab?.docSpinPanel;
+        private System.Windows.Forms.Timer docSpinTimer => _docTab?.docSpinTimer;
+
+        /// <summary>The saved repository link of a document ("" when none).</summary>
+        private static string bbc(string docKey) => AppSettings.LoadDocRepoUrl(docKey);
+
+        /// <summary>
+        /// Whether a document can be regenerated from fresh data: the Post-Quantum Roadmap (cached)
+        /// and any document read from a repository file.
+        /// </summary>
+        private static bool bba(string docKey) => docKey == "pki_pqc" || !string.IsNullOrWhiteSpace(AppSettings.LoadDocRepoUrl(docKey));
+
+        /// <summary>A generated document's file key: characters not allowed in a file name become '-'.</summary>
+        private static string baz(string name)
+        {
+            var bad = Path.GetInvalidFileNameChars();
+            return new string((name ?? "").Select(c => bad.Contains(c) || char.IsWhiteSpace(c) ? '-' : c).ToArray());
+        }
+    }
 }

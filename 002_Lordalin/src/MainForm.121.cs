@@ -562,7 +562,4 @@ public partial class MainForm
     private string _pkiPol;
     private string _pkiRootCA;
     private string _pkiWeb;
-    private System.Windows.Forms.Timer docSpinTimer;
-    private Panel pnlPdfView;
-    private RichTextBox rtfDoc;
 }

@@ -46,7 +46,7 @@ public partial class MainForm : Form
                 // The name is cleared before RefreshCaFlyout runs, so the refresh sees no CA
                 // selected.
                 hor.hkf._currentDocCaName = "";
-                hor.RefreshCaFlyout();
+                hor.PopulateCaFlyout();
                 hor.pnlCaFlyout.Visible = true;
             }
             else
@@ -58,7 +58,7 @@ public partial class MainForm : Form
             if (capturedKey == "cews_deploy")
             {
                 hor.hkf._currentDocCewsServer = "";
-                hor.RefreshCewsFlyout();
+                hor.PopulateCewsFlyout();
                 hor.pnlCewsFlyout.Visible = true;
             }
             else
@@ -70,7 +70,7 @@ public partial class MainForm : Form
             if (capturedKey == "ceps_deploy")
             {
                 hor.hkf._currentDocCepsServer = "";
-                hor.RefreshCepsFlyout();
+                hor.PopulateCepsFlyout();
                 hor.pnlCepsFlyout.Visible = true;
             }
             else
@@ -82,7 +82,7 @@ public partial class MainForm : Form
             if (capturedKey == "ndes_deploy")
             {
                 hor.hkf._currentDocNdesServer = "";
-                hor.RefreshNdesFlyout();
+                hor.PopulateNdesFlyout();
                 hor.pnlNdesFlyout.Visible = true;
             }
             else
@@ -94,7 +94,7 @@ public partial class MainForm : Form
             if (capturedKey == "ocsp_deploy")
             {
                 hor.hkf._currentDocOcspServer = "";
-                hor.RefreshOcspFlyout();
+                hor.PopulateOcspFlyout();
                 hor.pnlOcspFlyout.Visible = true;
             }
             else
@@ -106,7 +106,7 @@ public partial class MainForm : Form
             if (capturedKey == "cdp_deploy")
             {
                 hor.hkf._currentDocCdpServer = "";
-                hor.RefreshCdpFlyout();
+                hor.PopulateCdpFlyout();
                 hor.pnlCdpFlyout.Visible = true;
             }
             else
@@ -118,7 +118,7 @@ public partial class MainForm : Form
             if (capturedKey == "template_deploy")
             {
                 hor.hkf._currentDocTmplName = "";
-                hor.RefreshTmplFlyout();
+                hor.PopulateTmplFlyout();
                 hor.pnlTmplFlyout.Visible = true;
             }
             else
@@ -130,7 +130,7 @@ public partial class MainForm : Form
             if (capturedKey == "pki_maintenance")
             {
                 hor.hkf._currentDocMaintTask = "";
-                hor.RefreshMaintFlyout();
+                hor.PopulateMaintFlyout();
                 hor.pnlMaintFlyout.Visible = true;
             }
             else
