@@ -29,6 +29,13 @@ public class AuditServiceTests
             var t = cmd.CreateParameter(); t.ParameterName = "@t"; t.Value = oldTarget; cmd.Parameters.Add(t);
             Assert.Equal(1, cmd.ExecuteNonQuery());
         }
+        // The Logs tab's query: a UTC date range, newest first, and a bad bound is refused.
+        var range = AuditService.GetLogs(0, 0, "2000-12-31 00:00:00", "2001-01-02 00:00:00");
+        Assert.True(range.ValidationPassed, range.ErrorMessage);
+        Assert.Equal(new[] { oldTarget }, range.Events.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["Target"]).ToArray());
+        Assert.Equal(target, (string)AuditService.GetLogs(2, 1, null, null).Events.Rows[0]["Target"]);
+        Assert.False(AuditService.GetLogs(10, 0, "yesterday", null).ValidationPassed);
+
         Assert.True(AuditService.PurgeOlderThan(new DateTime(2005, 1, 1)) >= 1);
         var left = AuditService.LoadRecent(1000, "TestAction");
         Assert.DoesNotContain(left, r => r.Target == oldTarget);
