@@ -514,3 +514,163 @@ public partial class MainForm
         public List<Panel> allSectionPanels = new();
     }
 }
+
+public partial class MainForm
+{
+    /// <summary>
+    /// The Generate Documents dialog of the documentation tab: the organisation, date and language
+    /// every document of one batch shares, the server map the recovery guides are chosen from, the
+    /// checklist (header rows carry a null entry in clbMeta) and the output folder.
+    /// </summary>
+    private sealed partial class DocIdxEntry
+    {
+        public yd page;
+        public string org;
+        public string date;
+        public bool fr;
+        public Dictionary<string, string> pkiSrvMap;
+        public Form dlgForm;
+        public CheckedListBox clb;
+        public List<(string, string, Func<string>)?> clbMeta;
+        public HashSet<int> headerIdxs;
+        public Panel pnlCTop;
+        public Button btnSelAll;
+        public Button btnSelNone;
+        public Panel pnlFolder;
+        public TextBox txtFold;
+        public Button btnBrowseF;
+        public Panel pnlCBtns;
+        public Label lblStatus;
+        public Button btnGen;
+        public Button btnCnl;
+
+        private MainForm Form => page.hkf;
+
+        /// <summary>True when any configured server carries the role.</summary>
+        internal bool hmd(string role) => pkiSrvMap.Any(kv => AppSettings.HasRole(kv.Value, role));
+
+        // The fixed guides, built for this batch's organisation, date and language.
+        internal string hme() => Form.DocBuild_PkiMaintenance(org, date, fr);
+        internal string hmf() => Form.DocBuild_PkiSecurity(org, date, fr);
+        internal string hmg() => Form.DocBuild_PkiTechnical(org, date, fr);
+        internal string hmh() => Form.DocBuild_PkiUsage(org, date, fr);
+        internal string hmi() => Form.DocBuild_PqcRoadmap(org, date, fr);
+        internal string hmj() => Form.DocBuild_CertRequest(org, date, fr);
+        internal string hmk() => Form.DocBuild_DrOverview(org, date, fr);
+        internal string hml() => Form.DocBuild_DrChecklist(org, date, fr);
+        internal string hmm() => Form.DocBuild_DrComms(org, date, fr);
+        internal string hmn() => Form.DocBuild_OfflineAccess(org, date, fr);
+        internal string hmo() => Form.DocBuild_CpPolicy(org, date, fr);
+        internal string hmp() => Form.DocBuild_CpsStatement(org, date, fr);
+
+        /// <summary>A list index is a group header when it has no document entry.</summary>
+        internal bool hmq(int i) => clbMeta[i] == null;
+
+        /// <summary>Header rows cannot be ticked.</summary>
+        internal void hmr(object? sender, ItemCheckEventArgs e)
+        {
+            if (headerIdxs.Contains(e.Index)) e.NewValue = e.CurrentValue;
+        }
+
+        internal void hms(object? sender, EventArgs e)
+        {
+            btnSelNone.Location = new Point(pnlCTop.Width - btnSelNone.Width - 12, 8);
+            btnSelAll.Location  = new Point(btnSelNone.Left - btnSelAll.Width - 4, 8);
+        }
+
+        internal void hmt(object? sender, EventArgs e)
+        {
+            btnBrowseF.Location = new Point(pnlFolder.Width - btnBrowseF.Width - 12, 18);
+            txtFold.Location    = new Point(12, 19);
+            txtFold.Width       = Math.Max(60, btnBrowseF.Left - 12 - 6);
+        }
+
+        internal void hmu(object? sender, EventArgs e)
+        {
+            btnCnl.Location = new Point(pnlCBtns.Width - btnCnl.Width - 12, 8);
+            btnGen.Location = new Point(btnCnl.Left - btnGen.Width - 8, 8);
+        }
+
+        /// <summary>The Generate button counts the ticked documents and needs an output folder.</summary>
+        internal void hmv()
+        {
+            int n = Enumerable.Range(0, clbMeta.Count).Count(i => clbMeta[i] != null && clb.GetItemChecked(i));
+            btnGen.Text    = n == 0 ? "Generate" : $"Generate ({n} selected)";
+            btnGen.Enabled = n > 0 && !string.IsNullOrWhiteSpace(txtFold.Text);
+        }
+
+        /// <summary>ItemCheck fires before the tick changes, so the count is taken afterwards.</summary>
+        internal void hmx(object? sender, ItemCheckEventArgs e) => dlgForm.BeginInvoke(new Action(hmv));
+
+        internal void hmy(object? sender, EventArgs e) => hmv();
+
+        internal void hmz(object? sender, EventArgs e) => SetAll(true);
+
+        internal void hna(object? sender, EventArgs e) => SetAll(false);
+
+        private void SetAll(bool check)
+        {
+            for (int i = 0; i < clbMeta.Count; i++)
+                if (!headerIdxs.Contains(i)) clb.SetItemChecked(i, check);
+        }
+
+        internal void hnb(object? sender, EventArgs e)
+        {
+            using var fbd = new FolderBrowserDialog { Description = "Select output folder" };
+            if (!string.IsNullOrEmpty(txtFold.Text) && Directory.Exists(txtFold.Text))
+                fbd.SelectedPath = txtFold.Text;
+            if (fbd.ShowDialog(dlgForm) == DialogResult.OK) { txtFold.Text = fbd.SelectedPath; hmv(); }
+        }
+
+        internal void hnc(object? sender, EventArgs e) => dlgForm.Close();
+
+        /// <summary>
+        /// Generate: each ticked document is built and written as a Word file (key + ".docx") into
+        /// the output folder; one failure is reported and the rest go on.
+        /// </summary>
+        internal async void hnd(object? sender, EventArgs e)
+        {
+            string folder = txtFold.Text.Trim();
+            if (string.IsNullOrEmpty(folder)) return;
+            var selected = Enumerable.Range(0, clbMeta.Count)
+                .Where(i => clbMeta[i] != null && clb.GetItemChecked(i))
+                .Select(i => clbMeta[i]!.Value)
+                .ToList();
+            if (selected.Count == 0) return;
+            try { Directory.CreateDirectory(folder); }
+            catch (Exception ex)
+            {
+                AppDialog.Show(dlgForm, "Cannot create output folder:\n" + ex.Message, "Folder Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, Form._userSettings.DarkMode);
+                return;
+            }
+            btnGen.Enabled = false; btnCnl.Enabled = false;
+            int done = 0, failed = 0;
+            var errors = new List<string>();
+            foreach (var (name, key, build) in selected)
+            {
+                lblStatus.Text = $"Generating {done + failed + 1}/{selected.Count}: {name}…";
+                dlgForm.Refresh();
+                try
+                {
+                    string content = await Task.Run(build);
+                    string filePath = Path.Combine(folder, key + ".docx");
+                    await Task.Run(() => ExportService.ExportDocumentationToDocx(
+                        filePath, name, content, org,
+                        GetOrgLogoTempPath() ?? "",
+                        AuditService.GetAppKv("OrgCity", "") ?? "",
+                        AuditService.GetAppKv("OrgProvince", "") ?? "",
+                        AuditService.GetAppKv("OrgCountry", "") ?? ""));
+                    done++;
+                }
+                catch (Exception ex) { failed++; errors.Add($"• {name}: {ex.Message}"); }
+            }
+            string msg = failed == 0
+                ? $"✅ {done} document{(done == 1 ? "" : "s")} generated in:\n{folder}"
+                : $"✅ {done} generated, ⚠ {failed} failed:\n" + string.Join("\n", errors) + $"\n\nOutput: {folder}";
+            AppDialog.Show(dlgForm, msg, "Generate Complete", MessageBoxButtons.OK, MessageBoxIcon.Information,
+                MessageBoxDefaultButton.Button1, Form._userSettings.DarkMode);
+            dlgForm.Close();
+        }
+    }
+}

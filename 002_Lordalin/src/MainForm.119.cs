@@ -543,4 +543,33 @@ namespace Lordalin
         private Panel pnlCewsFlyout;
         private Panel pnlNdesFlyout;
     }
+    public partial class MainForm
+    {
+        /// <summary>The English or the French text, as the current guide's language flag says.</summary>
+        private static string Bi(string en, string fr2, ref bool fr) => fr ? fr2 : en;
+
+        /// <summary>Shows a document in the documentation tab's viewer (or through the content router before the tab exists).</summary>
+        private void ShowDocTopic(string key, bool forceRefresh)
+        {
+            if (_docTab != null) _docTab.ShowDocPage(key, forceRefresh);
+            else { _currentDocKey = key; LoadDocContent(key, forceRefresh); }
+        }
+
+        /// <summary>A CA entry of the CA flyout; clicking it opens that CA's deployment guide.</summary>
+        private void AddCaNavBtn(string label, string tag)
+        {
+            var btn = new Button
+            {
+                Text = label, Width = 170, Height = 28, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft,
+                Font = new Font("Segoe UI", 8.5f), BackColor = Color.Transparent, ForeColor = Color.FromArgb(30, 60, 120),
+                Cursor = Cursors.Hand, Margin = new Padding(0, 1, 0, 1), Tag = tag
+            };
+            btn.FlatAppearance.BorderSize = 0;
+            btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(185, 202, 235);
+            btn.FlatAppearance.MouseDownBackColor = Color.FromArgb(160, 185, 225);
+            string capturedTag = tag;
+            btn.Click += (_, _) => ShowCaFlyout(capturedTag, label.Trim());
+            caBtnFlow.Controls.Add(btn);
+        }
+    }
 }

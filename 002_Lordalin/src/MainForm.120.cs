@@ -629,24 +629,10 @@ namespace Lordalin
             }
 
             /// <summary>
-            /// Servers a recovery guide covers: those tagged with the role, plus those whose
-            /// collected IIS applications show the role's application prefix (for example
-            /// "CES_" for CEWS), sorted and without doubles.
+            /// Servers a recovery guide covers: the registered servers with the role plus those
+            /// found running it (the form's GetDeploymentDocServers).
             /// </summary>
-            internal List<string> hkp(string appPrefix, string role)
-            {
-                var servers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var kv in AppSettings.LoadPkiServers())
-                    if (AppSettings.HasRole(kv.Value, role)) servers.Add(kv.Key);
-                if (!string.IsNullOrEmpty(appPrefix))
-                {
-                    var hasPrefix = HasAppPrefixSegment(appPrefix);
-                    foreach (var coll in hkf._importedCollections.Concat(hkf._liveServerCollections))
-                        if (coll.Value?.IisAppToPool != null && coll.Value.IisAppToPool.Keys.Any(hasPrefix))
-                            servers.Add(coll.Key);
-                }
-                return servers.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
-            }
+            internal List<string> hkp(string appPrefix, string role) => hkf.GetDeploymentDocServers(appPrefix, role);
 
             // ── CA / CEWS / CEPS / NDES flyouts ──────────────────────────
 

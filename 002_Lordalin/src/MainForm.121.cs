@@ -26,7 +26,7 @@ public partial class MainForm : Form
             rtfDoc.Visible = true;
             pnlPdfView.Visible = false;
             docSpinPanel.Visible = false;
-            LoadRtfDoc(rtfDoc, key);
+            PopulateDocTopic(rtfDoc, key);
             return;
         }
 
@@ -218,7 +218,7 @@ public partial class MainForm : Form
             return;
         }
 
-        string org  = OrgName.Text.Trim();
+        string org  = (AuditService.GetAppKv("OrgName", "") ?? "").Trim();
         // The date includes the time of generation and is shared by every document built in this
         // dialog session.
         string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
@@ -562,4 +562,33 @@ public partial class MainForm
     private string _pkiPol;
     private string _pkiRootCA;
     private string _pkiWeb;
+}
+
+public partial class MainForm
+{
+    /// <summary>
+    /// The rich-text viewer is used where the HTML viewer (the Internet Explorer based WebBrowser)
+    /// does not exist, that is off Windows.
+    /// </summary>
+    private static bool IsRtfDocMode() => Environment.OSVersion.Platform != PlatformID.Win32NT;
+}
+
+public partial class MainForm
+{
+    // Deployment and maintenance guides opened from the guide buttons: the target (CA, server,
+    // template or task) is set for the document, then the document is shown.
+    private void OpenCaDeployGuide(string tag, string title)   { _currentDocCaName = tag;       OpenGuide("ca_deployment", title); }
+    private void OpenCewsDeployGuide(string tag, string title) { _currentDocCewsServer = tag;   OpenGuide("cews_deploy", title); }
+    private void OpenCepsDeployGuide(string tag, string title) { _currentDocCepsServer = tag;   OpenGuide("ceps_deploy", title); }
+    private void OpenNdesDeployGuide(string tag, string title) { _currentDocNdesServer = tag;   OpenGuide("ndes_deploy", title); }
+    private void OpenOcspDeployGuide(string tag, string title) { _currentDocOcspServer = tag;   OpenGuide("ocsp_deploy", title); }
+    private void OpenCdpDeployGuide(string tag, string title)  { _currentDocCdpServer = tag;    OpenGuide("cdp_deploy", title); }
+    private void OpenTemplateGuide(string tag, string title)   { _currentDocTmplName = tag;     OpenGuide("template_deploy", title); }
+    private void OpenMaintenanceGuide(string tag, string title){ _currentDocMaintTask = tag;    OpenGuide("pki_maintenance", title); }
+
+    private void OpenGuide(string key, string title)
+    {
+        if (_docTab != null) _docTab.lblDocTitle.Text = title;
+        ShowDocTopic(key, false);
+    }
 }

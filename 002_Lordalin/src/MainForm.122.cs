@@ -715,3 +715,23 @@ public partial class MainForm
         public Button btn;
     }
 }
+
+public partial class MainForm
+{
+    /// <summary>Column widths of a template ACL table; colP fits the longest principal.</summary>
+    private partial struct TemplateAclColumns
+    {
+        internal int colP;
+    }
+
+    /// <summary>A table cell padded to the width; longer text is cut and ends in "…".</summary>
+    private static string PadCol(string text, int width)
+    {
+        text ??= "";
+        if (width <= 0) return text;
+        return text.Length > width ? text.Substring(0, Math.Max(0, width - 1)) + "…" : text.PadRight(width);
+    }
+
+    /// <summary>A permission cell: a check mark when granted, blank otherwise, padded to the width.</summary>
+    private static string FlagCol(bool granted, int width) => (granted ? "✔" : "").PadRight(width);
+}
