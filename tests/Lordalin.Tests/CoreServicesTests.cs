@@ -132,6 +132,43 @@ public class InspectorTests
         Assert.False(CrlInspector.Parse(new byte[] { 0x30, 0x03, 0x02, 0x01 }).Ok);
 }
 
+public class AdcsServiceTests
+{
+    [Fact]
+    public void Pending_requests_are_issued_on_resubmit_and_denied_on_deny()
+    {
+        var store = Path.Combine(Path.GetTempPath(), "lordalin-ca-" + Guid.NewGuid().ToString("N"));
+        var before = Environment.GetEnvironmentVariable(CaStore.EnvStore);
+        Environment.SetEnvironmentVariable(CaStore.EnvStore, store);
+        try
+        {
+            var dc = CaSeed.AllTemplates().Single(t => t.Name == "DomainController");   // waits for a CA manager
+            var db = CaAuthority.CreateCa("ca1.lordalin.test", "LORDALIN-CA1", new[] { dc }, CaSeed.DefaultSecuritySddl);
+            int Pending(string cn)
+            {
+                using var key = new System.Security.Cryptography.RSACryptoServiceProvider(2048);
+                var csr = CaCrypto.CreateCsr(key, CaCrypto.EncodeName("CN=" + cn), Array.Empty<(string, bool, byte[])>());
+                return CaAuthority.Submit(db, Convert.ToBase64String(csr), "CertificateTemplate:DomainController").RequestId;
+            }
+            int first = Pending("dc1.lordalin.test"), second = Pending("dc2.lordalin.test");
+            CaStore.Save(db);
+
+            const string config = @"ca1.lordalin.test\LORDALIN-CA1";
+            Assert.Equal((3, "Issued"), AdcsService.ResubmitRequest(config, first.ToString()));
+            AdcsService.DenyRequest(config, second.ToString());
+            var after = CaStore.Read("LORDALIN-CA1").Requests;
+            Assert.Equal(CaAuthority.DB_DISP_ISSUED, after.Single(r => r.RequestId == first).Disposition);
+            Assert.Equal(CaAuthority.DB_DISP_DENIED, after.Single(r => r.RequestId == second).Disposition);
+            Assert.Throws<ArgumentException>(() => AdcsService.DenyRequest(config, "x"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CaStore.EnvStore, before);
+            try { Directory.Delete(store, true); } catch { }
+        }
+    }
+}
+
 public class CollectorServiceTests
 {
     [Fact]
