@@ -132,7 +132,7 @@ public partial class MainForm : Form
             try
             {
                 // Clipboard errors are swallowed so a failed copy does not interrupt the UI.
-                urlScope.outerScope.outerScope.outerScope.rootScope.form.TryCopyToClipboard(singleUrl, false);
+                urlScope.outerScope.outerScope.outerScope.rootScope.fzg.TryCopyToClipboard(singleUrl, false);
             }
             catch { }
         }
@@ -230,7 +230,7 @@ public partial class MainForm : Form
         // RSAT tools cannot be installed on Server Core, so the button is hidden there.
         internal void UpdateRsatButtonVisibility()
         {
-            var form = serverListScope.rootScope.form;
+            var form = serverListScope.rootScope.fzg;
             string installationType = "";
             if (form._importedCollections.TryGetValue(capRsatSrv, out var imported))
                 installationType = imported.OsInstallationType;
@@ -701,5 +701,24 @@ public partial class MainForm
     private sealed partial class AcceptRiskDialogScope
     {
         public Form dlg;
+    }
+}
+
+public partial class MainForm
+{
+    /// <summary>The list of PKI servers in Settings; rootScope is the Settings tab's scope.</summary>
+    private sealed partial class ServerListScope
+    {
+        public lz rootScope;
+    }
+
+    /// <summary>
+    /// A list of URLs shown for a server; lists nest (server, role, section, list) and the
+    /// outermost one holds the Settings tab's scope.
+    /// </summary>
+    private sealed partial class UrlListScope
+    {
+        public UrlListScope outerScope;
+        public lz rootScope;
     }
 }
