@@ -81,7 +81,7 @@ namespace Lordalin
                     Directory.CreateDirectory(newDir);
                     if (Directory.Exists(_currentGpoCacheDir))
                     {
-                        (int, string) tuple = ProcessHelper.RunProcess("robocopy", new string[] { _currentGpoCacheDir, newDir, "/E", "/MOVE", "/R:1", "/W:0", "/NP", "/NJH", "/NJS" }, 300000);
+                        (int, string[]) tuple = ProcessHelper.RunProcess("robocopy", new string[] { _currentGpoCacheDir, newDir, "/E", "/MOVE", "/R:1", "/W:0", "/NP", "/NJH", "/NJS" }, 300000);
                         int item = tuple.Item1;
                         if (item >= 8)
                         {

@@ -288,7 +288,7 @@ public partial class MainForm : Form
             try
             {
                 // AD enumeration runs on a worker thread so the spinner keeps animating.
-                computers = await Task.Run(() => EnumerateOuComputers(ouPath));
+                computers = await Task.Run(() => LdapService.GetComputersInOu(ouPath));
             }
             catch (Exception ex)
             {

@@ -49,7 +49,7 @@ namespace Lordalin
                 {
                     var r  = Helpers.ProcessHelper.RunProcess("certutil", new[]
                         { "-config", cert.CaConfig, "-view", "-restrict", $"RequestID={cert.RequestId}" }, 15000);
-                    var lines = r.FullOut;
+                    var lines = r.Output;
                     var sanVal   = Services.CertSearchService.ParseSanFromFullView(lines);
                     var dnVal    = "";
                     foreach (var l in lines)
@@ -203,9 +203,9 @@ namespace Lordalin
                     // No timeout is passed here, unlike the other certutil calls, and this call
                     // runs on the UI thread.
                     var r  = Helpers.ProcessHelper.RunProcess("certutil", new[] { "-config", cert.CaConfig, "-view", "-restrict", $"RequestID={cert.RequestId}" });
-                    var lines = r.FullOut;
-                    if (string.IsNullOrEmpty(cert.RequesterName)) cert.RequesterName = Services.CertSearchService.ParseRequesterNameFromCertView(lines);
-                    if (string.IsNullOrEmpty(cert.SubjectAltName)) cert.SubjectAltName = Services.CertSearchService.ParseSanFromFullView(lines);
+                    var lines = r.Output;
+                    if (string.IsNullOrEmpty(cert.RequesterName)) cert = cert with { RequesterName = Services.CertSearchService.ParseRequesterNameFromCertView(lines) };
+                    if (string.IsNullOrEmpty(cert.SubjectAltName)) cert = cert with { SubjectAltName = Services.CertSearchService.ParseSanFromFullView(lines) };
                 }
                 catch {}
             }
@@ -370,7 +370,7 @@ namespace Lordalin
                 // second column. The header row is skipped by rejecting a value equal to the
                 // column title.
                 var r = Helpers.ProcessHelper.RunProcess("certutil", new[] { "-config", cert.CaConfig, "-view", "-restrict", $"RequestID={cert.RequestId}", "-out", "RequestID,SerialNumber", "csv" }, 30000);
-                foreach (var line in r.FullOut)
+                foreach (var line in r.Output)
                 {
                     var parts = line.Split(',');
                     if (parts.Length >= 2)
@@ -441,7 +441,7 @@ namespace Lordalin
             var (parsed, san) = await System.Threading.Tasks.Task.Run(() =>
             {
                 var rawOut = Helpers.ProcessHelper.RunProcess("certutil", 
-                    new[]{ "-config", cert.CaConfig, "-view", "-restrict", $"RequestID={cert.RequestId}" }, 30000).FullOut;
+                    new[]{ "-config", cert.CaConfig, "-view", "-restrict", $"RequestID={cert.RequestId}" }, 30000).Output;
                 var list = new List<(string K, string V)>();
                 foreach (var raw in rawOut)
                 {
@@ -552,6 +552,16 @@ namespace Lordalin
         private DataGridView grid;
         // The EOL sender was lifted from a closure over the form; esl is that form.
         private MainForm esl => this;
+
+        /// <summary>
+        /// Re-reads the expiring-certificate list after a change (for example a revocation); it is
+        /// the list's own Fetch, so the trial refresh rule applies to it as well.
+        /// </summary>
+        private Task RefreshCertExpiryStatus()
+        {
+            BtnFetchEol_Click(null, EventArgs.Empty);
+            return Task.CompletedTask;
+        }
 
         /// <summary>Position of the first '=' of a certutil "Name = Value" line, or -1.</summary>
         private static int IndexOfFirstEquals(string line) => line.IndexOf('=');

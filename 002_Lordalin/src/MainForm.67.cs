@@ -324,7 +324,7 @@ namespace Lordalin
                         if (string.IsNullOrWhiteSpace(line)) continue;
 
                         List<string> fields = Regex.Matches(line, "\"((?:[^\"]|\"\")*)\"")
-                            .Select(m => m.Groups[1].Value.Replace("\"\"", "\""))
+                            .Cast<Match>().Select(m => m.Groups[1].Value.Replace("\"\"", "\""))
                             .ToList();
                         if (fields.Count < 2) continue;
 

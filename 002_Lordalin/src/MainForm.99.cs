@@ -204,7 +204,7 @@ namespace Lordalin
                 // from the directory only on first expand; clearing it before adding means a
                 // second expand does not reload. A failed fetch leaves an "Error:" node in its
                 // place, so that node is never retried.
-                picker.tvOu.BeforeExpand += (_, e) => { var n = e.Node; if (n.Nodes.Count == 1 && n.Nodes[0].Text == "__loading__") { n.Nodes.Clear(); var p = n.Tag as string ?? ""; try { foreach (var c in LdapService.GetOuChildren(p)) n.Nodes.Add(axu(c)); } catch (Exception ex) { n.Nodes.Add(new TreeNode("Error: " + ex.Message)); } } };
+                picker.tvOu.BeforeExpand += (_, e) => { var n = e.Node; if (n.Nodes.Count == 1 && n.Nodes[0].Text == "__loading__") { n.Nodes.Clear(); var p = n.Tag as string ?? ""; try { foreach (var c in LdapService.GetOuChildren(p)) n.Nodes.Add(CreateOuTreeNode(c)); } catch (Exception ex) { n.Nodes.Add(new TreeNode("Error: " + ex.Message)); } } };
                 picker.tvOu.AfterSelect += picker.OnOuAfterSelect;
                 dlg.Load += picker.OnOuPickerLoad;
                 if (geh.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
