@@ -107,7 +107,7 @@ public partial class MainForm : Form
                     // This runs off the UI thread, so the "granted" result is posted to the form's
                     // thread with BeginInvoke. The already-present case reports the same outcome
                     // as a fresh grant.
-                    gji.ggx.gjy.gcc.fzg.BeginInvoke(new Action(gji.ghh));
+                    gji.ggx.gjy.gcc.fzg.BeginInvoke(new Action(ShowGranted));
                     return;
                 }
                 var idx = cfg.IndexOf(key, StringComparison.OrdinalIgnoreCase);

@@ -554,7 +554,7 @@ namespace Lordalin
                 // The copy handler gets the value as captured when the row was built, not the text
                 // box's later text.
                 copyScope.valCap = value;
-                btnCopy.Click += copyScope.gur;
+                btnCopy.Click += copyScope.CopyValueToClipboard;
                 pnlDataLocInner.Controls.AddRange(new Control[] { lbl, txt, btnCopy });
                 if (isPath)
                 {

@@ -259,7 +259,7 @@ namespace Lordalin
                     return;
                 }
                 pnlSyncCreds.Enabled = chkCaDbSync.Checked;
-                MainForm.axv();
+                MainForm.NoOp();
             }
 
             internal void OnLiveTestClick(object sender, EventArgs e)

@@ -163,4 +163,14 @@ namespace Lordalin
             internal int etz() => Math.Max(240, secContainer.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
         }
     }
+    public partial class MainForm
+    {
+        /// <summary>
+        /// Keys left out of the leftover fields because certutil emits them as numbered variants
+        /// that are shown in their own section.
+        /// </summary>
+        private static bool aux(string key) =>
+            key.StartsWith("Issued Subject Alternative Name", StringComparison.OrdinalIgnoreCase) ||
+            key.StartsWith("Issued RDN Value", StringComparison.OrdinalIgnoreCase);
+    }
 }

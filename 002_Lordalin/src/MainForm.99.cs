@@ -10,7 +10,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class mv
+        private sealed partial class GroupPermControls
         {
             internal void gez(object sender, EventArgs e)
             {
@@ -93,10 +93,10 @@ namespace Lordalin
 
                 try
                 {
-                    // The stored configuration is deleted before gex reloads the editor for this
+                    // The stored configuration is deleted before LoadGroupConfig reloads the editor for this
                     // group, so the editor shows the cleared state.
                     AppSettings.DeleteGroupConfig(groupName);
-                    gex(groupName);
+                    LoadGroupConfig(groupName);
                     lblConfigStatus.Text = "Configuration cleared.";
                     lblConfigStatus.ForeColor = Color.Gray;
                     AuditService.Log("ClearPkiGroupConfig", "Group=" + groupName, "Configuration cleared", true);
@@ -249,25 +249,11 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class mv
-        {
-            public Button btnBrowseGrpOu;
-            public Button btnFindGroups;
-            public ComboBox cmbMemberType;
-            public Label lblConfigStatus;
-            public Label lblGrpStatus;
-            public TextBox txtGrpFilter;
-            public TextBox txtGrpOu;
-        }
-    }
-
-    public partial class MainForm
-    {
-        private sealed partial class mv
+        // The group editor's closure (decompiled mv) is the same class as GroupPermControls; geh is
+        // its link to the App Settings closure.
+        private sealed partial class GroupPermControls
         {
             public nx geh;
-            public RadioButton radOu;
-            public List<Panel> ruleRows = new();
         }
     }
 }
