@@ -408,6 +408,22 @@ public partial class MainForm
     private NumericUpDown numCaLogWarn;
     private NumericUpDown numRetentionValue;
     private string orgLogoStaged;
+    // Redraws the organisation logo preview; set by the page that shows the preview (as _loadTemplates is).
+    private Action refreshOrgLogo = () => { };
+
+    /// <summary>
+    /// The archive database fields follow the engine: SQLite needs no server, port or
+    /// credentials; Windows authentication (SQL Server only) needs no user name or password.
+    /// </summary>
+    private void UpdateArchiveDbFieldState()
+    {
+        bool sqlite = cmbArchiveType.SelectedIndex <= 0;
+        bool sqlServer = cmbArchiveType.SelectedIndex == 1;
+        chkArcWinAuth.Enabled = sqlServer;
+        bool winAuth = sqlServer && chkArcWinAuth.Checked;
+        txtArcServer.Enabled = txtArcPort.Enabled = txtArcDb.Enabled = !sqlite;
+        txtArcUser.Enabled = txtArcPwd.Enabled = !sqlite && !winAuth;
+    }
     private System.Windows.Forms.Timer ouSpinTimer;
     private Panel pnlLocked;
     private Panel pnlOuSpin;

@@ -454,5 +454,18 @@ namespace Lordalin
         private CheckBox chkScanOu;
         private ComboBox cmbNewRole;
         private TextBox txtNewServer;
+
+        /// <summary>
+        /// After an add, the Add button follows the inputs again (the same rule as the App Settings
+        /// page's UpdateAddServerEnabled): a valid server name with a role, or any input at all.
+        /// </summary>
+        private void RefreshAdContext()
+        {
+            string name = txtNewServer.Text.Trim();
+            bool validServer = name.Contains('.') && !name.Contains(' ') && name.Length > 3
+                && cmbNewRole.SelectedIndex > 0 && !name.Contains('*') && !name.Contains('?');
+            bool hasInput = (chkScanOu.Checked && !string.IsNullOrEmpty(txtScanOu.Text.Trim())) || !string.IsNullOrEmpty(name);
+            btnAddServer.Enabled = validServer | hasInput;
+        }
     }
 }

@@ -53,7 +53,7 @@ namespace Lordalin
                 }
 
                 // Refresh PKI inventory tab
-                PreparePkiServersList();
+                RefreshAssessmentPkiServersList();
                 // The inventory is refreshed before the assessment, so the server appears even if
                 // assessment later throws.
                 RefreshPkiServersList();

@@ -409,5 +409,53 @@ public partial class MainForm
         public string role;
         public Dictionary<string, Panel> overviewCardsCache = new();
         public Dictionary<string, (string, Color, string, bool, string, Color, Color, (bool, string))> overviewLabelCache = new();
+
+        /// <summary>
+        /// One finding as a card in the server overview at y: a strip in the colour of its
+        /// effective severity, the control name with its severity, the finding text (grey when the
+        /// risk is accepted) and the recommendation under its own heading; y moves past the card.
+        /// </summary>
+        internal void RenderFindingCard(PkiRiskFinding f, int cardW, ref int y, Font fntName, Font fntSev, Font fntBody,
+            Font fntRec, Font fntExcused, Font fntExecHdr, Font fntExec)
+        {
+            string sev = ftc.GetEffectiveSeverity(f);
+            bool accepted = sev == "Risk Accepted";
+            int textW = cardW - 24;
+            string finding = ResolveFindingText(f.Finding, f.FindingArgs);
+            string rec = ResolveFindingText(f.Recommendation, f.RecommendationArgs);
+            var card = new Panel { Location = new Point(8, y), Width = cardW, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+            int cy = 8;
+            var lblName = new Label { Text = f.CheckName, Location = new Point(14, cy), AutoSize = false, Size = new Size(textW - 130, 20), Font = fntName, ForeColor = Color.FromArgb(30, 50, 90) };
+            var lblSev = new Label { Text = sev, Location = new Point(textW - 110, cy), AutoSize = false, Size = new Size(120, 20), Font = fntSev,
+                ForeColor = SeverityBackColor(sev), TextAlign = ContentAlignment.TopRight };
+            card.Controls.Add(lblName);
+            card.Controls.Add(lblSev);
+            cy += 22;
+            if (!string.IsNullOrEmpty(finding))
+            {
+                var body = accepted ? fntExcused : fntBody;
+                int h = MeasureWrappedHeight(finding, body, textW);
+                card.Controls.Add(new Label { Text = finding, Location = new Point(14, cy), Size = new Size(textW, h), Font = body,
+                    ForeColor = accepted ? Color.FromArgb(120, 120, 130) : Color.FromArgb(40, 40, 60) });
+                cy += h + 4;
+            }
+            if (!string.IsNullOrEmpty(rec))
+            {
+                card.Controls.Add(new Label { Text = Lordalin.Helpers.Lang.T("Recommendation"), Location = new Point(14, cy), AutoSize = true, Font = fntExecHdr, ForeColor = Color.FromArgb(30, 60, 120) });
+                cy += 18;
+                int h = MeasureWrappedHeight(rec, fntRec, textW);
+                card.Controls.Add(new Label { Text = rec, Location = new Point(14, cy), Size = new Size(textW, h), Font = fntRec, ForeColor = Color.FromArgb(60, 70, 100) });
+                cy += h + 4;
+            }
+            if (!string.IsNullOrEmpty(f.Source))
+            {
+                card.Controls.Add(new Label { Text = Lordalin.Helpers.Lang.T("Source: {0}", f.Source), Location = new Point(14, cy), AutoSize = true, Font = fntExec, ForeColor = Color.FromArgb(120, 120, 140) });
+                cy += 18;
+            }
+            card.Height = cy + 6;
+            card.Controls.Add(new Panel { Location = new Point(0, 0), Size = new Size(5, card.Height), BackColor = SeverityBackColor(sev) });
+            pnlOverviewCards.Controls.Add(card);
+            y += card.Height + 8;
+        }
     }
 }
