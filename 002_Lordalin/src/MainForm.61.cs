@@ -626,7 +626,8 @@ namespace Lordalin
         /// <summary>Revokes the selected certificates one after another, each through the usual revoke dialog.</summary>
         private async void BulkRevokeCerts(List<CertSearchResult> certs)
         {
-            if (certs == null || certs.Count == 0) return;
+            // Write operations are locked once the evaluation has expired (read-only mode).
+            if (certs == null || certs.Count == 0 || _licenseStatus == AppSettings.LicenseStatus.Expired) return;
             if (MessageBox.Show(this, $"Revoke {certs.Count} certificate(s)? Each one asks for its revocation reason.",
                     "Revoke Certificates", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;
@@ -640,7 +641,8 @@ namespace Lordalin
         /// </summary>
         private async void DeleteCert(CertSearchResult cert)
         {
-            if (cert == null) return;
+            // Write operations are locked once the evaluation has expired (read-only mode).
+            if (cert == null || _licenseStatus == AppSettings.LicenseStatus.Expired) return;
             if (MessageBox.Show(this, $"Delete request {cert.RequestId} ({cert.CommonName}) from the database of {cert.CaName}?\n\nThis cannot be undone.",
                     "Delete from CA DB", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;

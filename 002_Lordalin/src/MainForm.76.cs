@@ -468,3 +468,135 @@ public partial class MainForm
     // The permissions grid of the selected template (one row per principal, column ColPrincipal).
     private DataGridView _strtmplGrid;
 }
+
+public partial class MainForm
+{
+    private bool _assessmentRunning;
+
+    /// <summary>
+    /// Run Assessment: scans every configured PKI server (its per-server scan in the run scope sj,
+    /// four at a time), the GPOs once, and the directory-wide controls (template and forest ESC,
+    /// GPO checks, CA health, survey), then stores the run and shows it. The overlay and progress
+    /// bar follow the run (rc); a second click while a run is going does nothing. Expired installs
+    /// run nothing; in trial each run counts against the trial scan cap (5).
+    /// </summary>
+    private async Task RefreshAssessmentOverviewAsync()
+    {
+        if (_assessmentRunning) return;
+        // Read-only (expired) installs run no assessment; a trial install has a capped number of
+        // runs, and each run that starts uses one.
+        if (_licenseStatus == AppSettings.LicenseStatus.Expired) return;
+        if (_licenseStatus == AppSettings.LicenseStatus.Trial && AppSettings.GetTrialScanCount() >= 5)
+        {
+            UpdateTrialScanButton();
+            return;
+        }
+        var servers = AppSettings.LoadPkiServers();
+        if (servers.Count == 0)
+        {
+            _lblOvStatus.Text = Lang.T("No PKI servers configured. Add servers in Settings → App Settings → PKI Servers.");
+            return;
+        }
+        _assessmentRunning = true;
+        _btnRunAssessment.Enabled = false;
+        if (_licenseStatus == AppSettings.LicenseStatus.Trial) AppSettings.IncrementTrialScanCount();
+        var run = new rc
+        {
+            gvw = this,
+            surveyAnswersSnap = AppSettings.LoadAllSurveyAnswers(),
+            totalWork = servers.Count,
+            progressUpdateEnabled = true,
+            scanStartTime = DateTime.Now,
+            _hbLastAdvance = DateTime.Now,
+            serverLastSeen = new System.Collections.Concurrent.ConcurrentDictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase),
+            serverLastPhase = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase),
+            heartbeatTimer = new System.Windows.Forms.Timer { Interval = 1000 }
+        };
+        var sources = AppSettings.LoadPkiServerSources();
+        var scope = new sj
+        {
+            gyj = run,
+            serverScanSem = new SemaphoreSlim(4),
+            offlineScanData = new Dictionary<string, ServerCollectionData>(_importedCollections, StringComparer.OrdinalIgnoreCase),
+            markedGroupsForReg = AppSettings.LoadMarkedPkiGroups(),
+            liveGposByServer = new System.Collections.Concurrent.ConcurrentDictionary<string, List<AppliedGpoEntry>>(StringComparer.OrdinalIgnoreCase),
+            scanCollectionDict = new System.Collections.Concurrent.ConcurrentDictionary<string, ServerCollectionData>(StringComparer.OrdinalIgnoreCase),
+            caCountSnap = _caList.Count,
+            monitoredCaNames = new HashSet<string>(_caList.Select(c => c.CAName), StringComparer.OrdinalIgnoreCase),
+            assessedCaNames = _caList.Select(c => c.CAName).ToList(),
+            serverSourceMap = servers.Keys.ToDictionary(k => k, k => sources.TryGetValue(k, out var src) ? src : "Direct", StringComparer.OrdinalIgnoreCase),
+            unassignedServers = servers.Where(kv => string.IsNullOrWhiteSpace(kv.Value)).Select(kv => kv.Key).ToList(),
+            scanBatchTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss") + "Z"
+        };
+        _assessmentProgressBar.Maximum = Math.Max(1, run.totalWork);
+        _assessmentProgressBar.Value = 0;
+        _pnlAssessOverlay.Visible = true;
+        _pnlAssessOverlay.BringToFront();
+        _spinTimer.Start();
+        run.heartbeatTimer.Tick += run.OnHeartbeatTick;
+        run.heartbeatTimer.Start();
+        try
+        {
+            _lblOvStatus.Text = Lang.T("Scanning Group Policy…");
+            var gpo = await Task.Run(scope.ScanGposForAssessment);
+            scope.gposForAssessment = gpo.gpos;
+            scope.gpoSettingsMap = gpo.gpoSettings;
+            scope.gpoUnreachableSnap = gpo.unreachable;
+
+            var perServer = await Task.WhenAll(servers.Select(kv => scope.gym(kv)));
+            var findings = perServer.SelectMany(x => x).ToList();
+            findings.AddRange(await Task.Run(scope.gyn));
+            findings.AddRange(await Task.Run(scope.gyp));
+            findings.AddRange(scope.GatherEfsFindings());
+            findings.AddRange(scope.GatherAutoEnrollFindings());
+            findings.AddRange(scope.GatherCertQualityFindings());
+            findings.AddRange(scope.GatherCrossDomainFindings());
+            findings.AddRange(scope.GatherCrlCertPublicationFindings());
+            findings.AddRange(GatherHealthDataFindings());
+            findings.AddRange(GatherSurveyFindings());
+
+            _overviewFindings = findings.Where(scope.IsAssignedServer)
+                .OrderBy(f => f.SeverityOrder).ThenBy(f => f.Category).ThenBy(f => f.Server)
+                .ToList();
+            scope.dbSnapshot = _overviewFindings.Select(f => new AssessmentFindingRecord(
+                f.Severity, f.Category, f.Server, f.Role, f.CheckName,
+                ResolveTemplateForPersist(f.Finding, f.FindingArgs),
+                ResolveTemplateForPersist(f.Recommendation, f.RecommendationArgs),
+                f.Source, "", "")).ToList();
+            await Task.Run(scope.SaveAssessmentRun);
+
+            _ctrlTextVarMap = BuildControlTextVarMap();
+            _overviewFilterServer = "All";
+            ApplyOverviewFilter();
+            _dgvOverviewFindings.Invalidate();
+            UpdateOverviewSummary(_overviewFindings);
+            _txtOverviewSearch.Enabled = _overviewFindings.Count > 0;
+            _btnOvSearch.Enabled = _overviewFindings.Count > 0;
+            AuditService.Log("RunAssessment", $"Servers={servers.Count}", $"Findings={_overviewFindings.Count}", true);
+        }
+        catch (Exception ex)
+        {
+            AuditService.Log("RunAssessment", $"Servers={servers.Count}", ex.Message, false);
+            AppDialog.Show(this, "Assessment failed:\n\n" + ex.Message, "Assessment", MessageBoxButtons.OK, MessageBoxIcon.Error,
+                MessageBoxDefaultButton.Button1, _userSettings.DarkMode);
+        }
+        finally
+        {
+            run.progressUpdateEnabled = false;
+            run.heartbeatTimer.Stop();
+            run.heartbeatTimer.Dispose();
+            run.gwo();
+            _btnRunAssessment.Enabled = _licenseStatus != AppSettings.LicenseStatus.Expired;
+            UpdateTrialScanButton();
+            _assessmentRunning = false;
+        }
+    }
+
+    /// <summary>Refresh: re-reads the last stored assessment run and shows it again.</summary>
+    private async Task RefreshOverviewFreshAsync()
+    {
+        await LoadAssessmentFromDbAsync();
+        ApplyOverviewFilter();
+        UpdateOverviewSummary(_overviewFindings);
+    }
+}
