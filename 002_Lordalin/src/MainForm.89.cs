@@ -8,7 +8,7 @@ namespace Lordalin;
 public partial class MainForm : Form
 {
 	#region nested: kd
-	private sealed partial class kd
+	private sealed partial class ActiveServerPane
 	{
 		/// <summary>
 		/// Renders the overview for one server, restoring its cached cards and labels unless force
@@ -384,7 +384,7 @@ pnlRegFlyout.Visible = false;
 
 public partial class MainForm
 {
-    private sealed partial class kd
+    private sealed partial class ActiveServerPane
     {
         public Button btnRegFlyClose;
         public Label lblCollectionStatus;
@@ -403,10 +403,8 @@ public partial class MainForm
 
 public partial class MainForm
 {
-    private sealed partial class kd
+    private sealed partial class ActiveServerPane
     {
-        public hf ftc;
-        public string role;
         public Dictionary<string, Panel> overviewCardsCache = new();
         public Dictionary<string, (string, Color, string, bool, string, Color, Color, (bool, string))> overviewLabelCache = new();
 

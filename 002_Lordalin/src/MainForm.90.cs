@@ -5,7 +5,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class kd
+    private sealed partial class ActiveServerPane
     {
         /// <summary>
         /// Rebuilds the side panel for one registry value. Any role other than "NDES" uses the CA
@@ -361,7 +361,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class kd
+    private sealed partial class ActiveServerPane
     {
         public SplitContainer cfgSplit;
         public bool cfgSplitReady;
@@ -378,7 +378,7 @@ public partial class MainForm
 
 public partial class MainForm
 {
-    private sealed partial class kd
+    private sealed partial class ActiveServerPane
     {
         public string inlineRegRole;
     }

@@ -112,7 +112,7 @@ namespace Lordalin
                         {
                             // This runs off the UI thread. Only the fetch happens here; every
                             // collection and control is touched inside BeginInvoke.
-                            var fetched = ftc.ffp.GetServerAppliedGpos(capturedServer); // may be null
+                            var fetched = Services.GpoService.GetAppliedGposViaLdap(capturedServer);
                             ftc.ffp.BeginInvoke(() =>
                             {
                                 // The server is cleared from pending before the re-render, so the
@@ -319,7 +319,7 @@ namespace Lordalin
                         if (isAccepted)
                         {
                             if (ftc.ffp._acceptedRisks.TryGetValue(riskKey, out var ar))
-                                issueBlock = $"Risk accepted by {ar.acceptedBy} on {ar.acceptedAt}\r\nReason: {ar.justification}";
+                                issueBlock = $"Risk accepted by {ar.Item1} on {ar.Item4}\r\nReason: {ar.Item3}";
                             else
                                 issueBlock = "";
                         }
@@ -381,20 +381,11 @@ namespace Lordalin
                             btnAccept.FlatAppearance.BorderSize = 0;
                             btnAccept.Click += (_, __) =>
                             {
-                                ftc.ffp.ShowRiskAcceptanceDialog(
-                                    $"GPO: {capturedGpoName}",
-                                    (acceptedBy, justification) =>
-                                    {
-                                        // The category is always recorded as "GPO-Conflict", even
-                                        // when the issues are only OS or role ones, because one
-                                        // acceptance covers every issue type.
-                                        ftc.ffp._acceptedRisks[capturedRiskKeyGpo] =
-                                            (acceptedBy, justification, "GPO-Conflict", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
-                                        ftc.ffp.SaveAcceptedRisks();
-                                        // The tab is rebuilt so the card switches to its accepted
-                                        // colour and button. Removing an acceptance does the same.
-                                        PopulateServerGpoTab(server);
-                                    });
+                                // The GPO page's own acceptance flow: approver, reason and the PIN/TOTP check,
+                                // then the stored entry and the audit line; the tab is rebuilt afterwards so the
+                                // card switches to its accepted colour and button.
+                                new GpoDetailBuilder { Owner = ftc.ffp, Server = server, RenderServer = PopulateServerGpoTab }
+                                    .AcceptGpoRisk(capturedRiskKeyGpo, capturedGpoName);
                             };
                             card.Controls.Add(btnAccept);
                         }
@@ -415,8 +406,8 @@ namespace Lordalin
                             var capturedRiskKeyGpoR = riskKey;
                             btnRemove.Click += (_, __) =>
                             {
-                                ftc.ffp._acceptedRisks.Remove(capturedRiskKeyGpoR);
-                                ftc.ffp.SaveAcceptedRisks();
+                                AppSettings.DeleteAcceptedRisk(capturedRiskKeyGpoR);
+                                ftc.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
                                 PopulateServerGpoTab(server);
                             };
                             card.Controls.Add(btnRemove);
@@ -479,9 +470,9 @@ namespace Lordalin
                     // The refresh hook captures the server now, so a later refresh reloads this
                     // server even if activeServer changes. Overview always reloads, unlike the
                     // other views.
-                    ftc.ffp._refreshActiveServerDetail = () => LoadOverview(cap, true);
+                    ftc.ffp._refreshActiveServerDetail = () => ftt(cap, true);
                     overviewLoadedFor = cap;
-                    LoadOverview(cap, true);
+                    ftt(cap, true);
                 }
             }
 
@@ -598,9 +589,9 @@ namespace Lordalin
                 {
                     // Remote environment variables cannot be read, so only these two are
                     // substituted, and the system drive is assumed to be C:.
-                    string expanded = physPath
-                        .Replace("%SystemDrive%", "C:", StringComparison.OrdinalIgnoreCase)
-                        .Replace("%SystemRoot%", @"C:\Windows", StringComparison.OrdinalIgnoreCase);
+                    string expanded = ReplaceCi(ReplaceCi(physPath,
+                        "%SystemDrive%", "C:"),
+                        "%SystemRoot%", @"C:\Windows");
                     // A drive-letter path maps to the admin share, for example D:\sites\a on web1
                     // becomes \\web1\D$\sites\a. Paths without a drive letter pass through
                     // unchanged.
@@ -706,6 +697,47 @@ namespace Lordalin
             public string role;
             public HashSet<string> gpoFetchPending = new(StringComparer.OrdinalIgnoreCase);
             public HashSet<string> gpoFetchNoResult = new(StringComparer.OrdinalIgnoreCase);
+        }
+    }
+    public partial class MainForm
+    {
+        private sealed partial class ActiveServerPane
+        {
+            // Sub-page loaders of the server pane: each shows the form's own page for the server.
+            internal Task LoadCertsAsync(string server) => ftc.ffp.PopulateCertsForServerAsync(server);
+
+            internal Task LoadRsatAsync(string server) => ftc.ffp.LoadRsatToolsAsync(server);
+
+            internal Task LoadRegistryAsync(string server, string serverRole) => LoadOfflinePreviewAsync(server, serverRole);
+
+            internal void LoadConfig(string server) => ftc.ffp.ShowServerConfigFiles(server, role);
+
+            private static string FormatGpoValue(string data, int type) => FormatRegistryValue(data, type);
+
+            private static string FormatFileSize(long bytes) => FormatBytes(bytes);
+
+            /// <summary>
+            /// A GPO card as wide as the GPO page allows: a coloured strip, the title on the header
+            /// colour and the wrapped body; extraH is kept free at the bottom for buttons.
+            /// </summary>
+            private Panel MakeGpoCard(string title, string body, Color strip, Color headerBg, int extraH)
+            {
+                int cardW = Math.Max(300, scrollGpo.ClientSize.Width - 28);
+                var fntH = new Font("Segoe UI", 9.5f, FontStyle.Bold);
+                var fntB = new Font("Segoe UI", 8.5f);
+                var flags = TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl;
+                int titleH = TextRenderer.MeasureText(title, fntH, new Size(cardW - 22, 0), flags).Height;
+                int bodyH = string.IsNullOrEmpty(body) ? 0 : TextRenderer.MeasureText(body, fntB, new Size(cardW - 22, 0), flags).Height;
+                int height = 10 + titleH + (bodyH > 0 ? 6 + bodyH : 0) + 10 + extraH;
+                var card = new Panel { Size = new Size(cardW, height), BackColor = Color.White };
+                card.Controls.Add(new Panel { Location = new Point(0, 0), Size = new Size(5, height), BackColor = strip });
+                card.Controls.Add(new Label { Text = title, Location = new Point(5, 0), Size = new Size(cardW - 5, titleH + 14),
+                    Padding = new Padding(8, 7, 0, 0), Font = fntH, ForeColor = strip, BackColor = headerBg, AutoSize = false });
+                if (bodyH > 0)
+                    card.Controls.Add(new Label { Text = body, Location = new Point(13, 10 + titleH + 6), Size = new Size(cardW - 22, bodyH),
+                        Font = fntB, ForeColor = Color.FromArgb(40, 40, 60), AutoSize = false });
+                return card;
+            }
         }
     }
 }

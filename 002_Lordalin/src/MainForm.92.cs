@@ -10,14 +10,14 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class kd
+        private sealed partial class ActiveServerPane
         {
             internal void fuy(object sender, TreeViewEventArgs e)
             {
                 string nodePath = e.Node?.Tag as string;
                 if (nodePath != null && !string.IsNullOrEmpty(nodePath))
                 {
-                    fux(nodePath, e.Node.Text);
+                    ShowFileFlyout(nodePath, e.Node.Text);
                     return;
                 }
                 pnlFileFlyout.Visible = false;
@@ -115,13 +115,13 @@ namespace Lordalin
                 }
                 if (targetBtn == btnSubOverview)
                 {
-                    fuo(btnSubOverview, pnlServerOverview);
+                    ShowSubNav(btnSubOverview, pnlServerOverview);
                     // Each branch replaces the refresh delegate, so a refresh always reloads the
                     // page currently shown for capSrv. Overview refreshes with reloadData, while
                     // the first show uses cached data.
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        ftt(capSrv, reloadData: true);
+                        ftt(capSrv, true);
                     };
                     // The *LoadedFor fields stop a page from reloading when the user goes back to
                     // the same server; the delegate above still allows a forced reload.
@@ -139,91 +139,91 @@ namespace Lordalin
                 }
                 else if (targetBtn == btnSubConfig)
                 {
-                    fuo(btnSubConfig, treeIis);
+                    ShowSubNav(btnSubConfig, treeIis);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fvc(capSrv);
+                        LoadIisAsync(capSrv);
                     };
                     if (iisLoadedFor != serverName)
                     {
                         iisLoadedFor = serverName;
-                        fvc(capSrv);
+                        LoadIisAsync(capSrv);
                     }
                 }
                 else if (targetBtn == btnSubCerts)
                 {
-                    fuo(btnSubCerts, pnlCertContent);
+                    ShowSubNav(btnSubCerts, pnlCertContent);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fvl(capSrv);
+                        LoadCertsAsync(capSrv);
                     };
                     if (certsLoadedFor != serverName)
                     {
                         certsLoadedFor = serverName;
-                        fvl(capSrv);
+                        LoadCertsAsync(capSrv);
                     }
                 }
                 else if (targetBtn == btnSubRsat)
                 {
-                    fuo(btnSubRsat, pnlRsatContent);
+                    ShowSubNav(btnSubRsat, pnlRsatContent);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fuw(capSrv);
+                        LoadRsatAsync(capSrv);
                     };
                     if (rsatLoadedFor != serverName)
                     {
                         rsatLoadedFor = serverName;
-                        fuw(capSrv);
+                        LoadRsatAsync(capSrv);
                     }
                 }
                 else if (targetBtn == btnSubReg)
                 {
-                    fuo(btnSubReg, pnlInlineReg);
+                    ShowSubNav(btnSubReg, pnlInlineReg);
                     // Captures the role now so that a later role change does not alter what a
                     // refresh of this registry page loads.
                     string capRole2 = role;
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fuk(capSrv, capRole2);
+                        LoadRegistryAsync(capSrv, capRole2);
                     };
                     if (regLoadedFor != serverName)
                     {
                         regLoadedFor = serverName;
-                        fuk(capSrv, capRole2);
+                        LoadRegistryAsync(capSrv, capRole2);
                     }
                 }
                 else if (targetBtn == btnSubCfg)
                 {
-                    fuo(btnSubCfg, pnlInlineCfg);
+                    ShowSubNav(btnSubCfg, pnlInlineCfg);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fum(capSrv);
+                        LoadConfig(capSrv);
                     };
                     if (cfgLoadedFor != serverName)
                     {
                         cfgLoadedFor = serverName;
-                        fum(capSrv);
+                        LoadConfig(capSrv);
                     }
                 }
                 else if (targetBtn == btnSubGpo)
                 {
-                    fuo(btnSubGpo, pnlServerGpo);
+                    ShowSubNav(btnSubGpo, pnlServerGpo);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        fun(capSrv);
+                        PopulateServerGpoTab(capSrv);
                     };
                     if (gpoLoadedFor != serverName)
                     {
                         gpoLoadedFor = serverName;
-                        fun(capSrv);
+                        PopulateServerGpoTab(capSrv);
                     }
                 }
                 else
                 {
-                    fuo(btnSubOverview, pnlServerOverview);
+                    ShowSubNav(btnSubOverview, pnlServerOverview);
                     ftc.ffp._refreshActiveServerDetail = delegate
                     {
-                        ftt(capSrv, reloadData: true);
+                        ftt(capSrv, true);
                     };
                     if (overviewLoadedFor != serverName)
                     {
@@ -390,45 +390,19 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class kd
+        private sealed partial class ActiveServerPane
         {
-            public string activeServer;
             public Panel activeServerBtn;
-            public Button btnSubCerts;
-            public Button btnSubCfg;
-            public Button btnSubConfig;
-            public Button btnSubGpo;
-            public Button btnSubOverview;
-            public Button btnSubReg;
-            public Button btnSubRsat;
-            public string certsLoadedFor;
-            public string cfgLoadedFor;
-            public string gpoLoadedFor;
-            public string iisLoadedFor;
-            public Label lblIisStatus;
-            public string overviewLoadedFor;
-            public Panel pnlCertContent;
-            public Panel pnlFileFlyout;
-            public Panel pnlFileSep;
-            public Panel pnlInlineCfg;
-            public Panel pnlInlineReg;
-            public Panel pnlRsatContent;
-            public Panel pnlServerGpo;
             public Panel pnlServerNav;
-            public Panel pnlServerOverview;
             public Panel pnlSubNavBar;
             public Panel pnlSubNavSep;
-            public string regLoadedFor;
-            public string rsatLoadedFor;
-            public TreeView treeIis;
         }
     }
 
     public partial class MainForm
     {
-        private sealed partial class kd
+        private sealed partial class ActiveServerPane
         {
-            public Button activeSubNavBtn;
             public bool isIisRole;
             public Dictionary<string, Button> serverLastSubBtn = new();
         }

@@ -8,7 +8,7 @@ namespace Lordalin
 
     public partial class MainForm : Form
     {
-        private sealed partial class RegistryViewer
+        private sealed partial class ActiveServerPane
         {
             /// <summary>
             /// Shows registry keys for one server. It uses the offline collection when one exists;
@@ -23,12 +23,12 @@ namespace Lordalin
                 tvRegKeys.Nodes.Clear();
                 dgvRegValues.Rows.Clear();
 
-                var offlineData = _context.Owner.GetOfflineCollectionData(server);
+                var offlineData = ftc.ffp.GetOfflineCollectionData(server);
                 if (offlineData != null)
                 {
                     string ts = string.IsNullOrEmpty(offlineData.CollectedAt)
                         ? "unknown" : offlineData.CollectedAt;
-                    SetRegViewerStatus(
+                    fuh(
                         $"  \\\\{server} — Offline Collection (last collected: {ts})", null);
 
                     // Load from offline collection file
@@ -233,11 +233,11 @@ namespace Lordalin
                     string roleMsg = role == "DB"
                         ? $"  \\\\{server}  —  DB engine not set. Edit the server in App Settings → PKI Servers."
                         : $"  \\\\{server}  —  No registry paths defined for role '{role}'.";
-                    SetRegViewerStatus(roleMsg, null);
+                    fuh(roleMsg, null);
                     return;
                 }
 
-                SetRegViewerStatus($"  Connecting to \\\\{server}…", null);
+                fuh($"  Connecting to \\\\{server}…", null);
 
                 try
                 {
@@ -260,9 +260,9 @@ namespace Lordalin
                         // The prompt runs on the UI thread. Cancelling stops loading with a status
                         // message; a successful prompt is followed by exactly one retry, so a
                         // second authentication failure is reported as an ordinary error.
-                        if (!_context.Owner.PromptServerCredentials(server, role))
+                        if (!ftc.ffp.PromptServerCredentials(server, role))
                         {
-                            SetRegViewerStatus($"  \\\\{server} — Authentication cancelled.", null);
+                            fuh($"  \\\\{server} — Authentication cancelled.", null);
                             return;
                         }
                         (nodes, error) = await Task.Run(() =>
@@ -273,7 +273,7 @@ namespace Lordalin
                     // "not found" message.
                     if (nodes.Count == 0)
                     {
-                        SetRegViewerStatus(string.IsNullOrEmpty(error)
+                        fuh(string.IsNullOrEmpty(error)
                             ? $"  \\\\{server} — No matching registry keys found."
                             : $"  \\\\{server} — {error}", null);
                         return;
@@ -286,52 +286,17 @@ namespace Lordalin
                     // Only the first top-level node is expanded, so large multi-path results stay
                     // collapsed.
                     if (tvRegKeys.Nodes.Count > 0) tvRegKeys.Nodes[0].Expand();
-                    SetRegViewerStatus($"  \\\\{server}\\HKLM  —  select a key to view values", null);
+                    fuh($"  \\\\{server}\\HKLM  —  select a key to view values", null);
                 }
                 catch (Exception ex)
                 {
                     // Exceptions from the remote read, the prompt or tree population end up in the
                     // status line instead of propagating out of this async method.
-                    SetRegViewerStatus($"  \\\\{server} — Error: {ex.Message}", null);
+                    fuh($"  \\\\{server} — Error: {ex.Message}", null);
                 }
             }
         }
     }
     #endregion
 
-    public partial class MainForm
-    {
-        private sealed partial class RegistryViewer
-        {
-            public DataGridView dgvRegValues;
-            public string inlineRegRole;
-            public TreeView tvRegKeys;
-            public RichTextBox rtbRegPath;
-            public RegistryViewerContext _context;
-
-            /// <summary>
-            /// The status line above the tree: an italic prefix, then the key in bold when one is
-            /// given.
-            /// </summary>
-            internal void SetRegViewerStatus(string prefix, string boldKey)
-            {
-                rtbRegPath.Clear();
-                rtbRegPath.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Italic);
-                rtbRegPath.SelectionColor = Color.FromArgb(90, 90, 120);
-                rtbRegPath.AppendText(prefix);
-                if (!string.IsNullOrEmpty(boldKey))
-                {
-                    rtbRegPath.SelectionFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-                    rtbRegPath.SelectionColor = Color.FromArgb(20, 50, 110);
-                    rtbRegPath.AppendText(boldKey);
-                }
-            }
-        }
-
-        /// <summary>What the registry viewer is shown in: the form that owns it.</summary>
-        private sealed partial class RegistryViewerContext
-        {
-            public MainForm Owner;
-        }
-    }
 }

@@ -237,11 +237,6 @@ public partial class MainForm
                     "%HOMEDRIVE%",    "C:");
         }
 
-        // string.Replace with a StringComparison is .NET Core only; this is its case-insensitive form.
-        private static string ReplaceCi(string s, string find, string with) =>
-            System.Text.RegularExpressions.Regex.Replace(s, System.Text.RegularExpressions.Regex.Escape(find),
-                with.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-
         public void AddFile(string desc, string local)
         {
             string expanded = ExpandPath(local);
@@ -523,4 +518,12 @@ public partial class MainForm
             });
         }
     }
+}
+
+public partial class MainForm
+{
+    // string.Replace with a StringComparison is .NET Core only; this is its case-insensitive form.
+    private static string ReplaceCi(string s, string find, string with) =>
+        System.Text.RegularExpressions.Regex.Replace(s, System.Text.RegularExpressions.Regex.Escape(find),
+            with.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 }
