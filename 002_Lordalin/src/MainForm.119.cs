@@ -572,4 +572,44 @@ namespace Lordalin
             caBtnFlow.Controls.Add(btn);
         }
     }
+    public partial class MainForm
+    {
+        private readonly ToolTip _docFlyoutTips = new ToolTip();
+
+        /// <summary>
+        /// The CA entries of the CA flyout show their CA certificate's remaining life: red under 30
+        /// days, amber under 90, with the expiry date in the tooltip.
+        /// </summary>
+        private void UpdateAllCasCertExpiry()
+        {
+            if (caBtnFlow == null) return;
+            foreach (Button b in caBtnFlow.Controls.OfType<Button>())
+            {
+                var ca = _healthData.FirstOrDefault(h => h.CAName == b.Tag as string);
+                if (ca?.CACertNotAfter == null) { _docFlyoutTips.SetToolTip(b, ""); continue; }
+                int days = (int)Math.Floor(ca.CACertDaysLeft);
+                if (b != activeCaBtn)
+                    b.ForeColor = days < 30 ? Color.FromArgb(170, 30, 30) : days < 90 ? Color.FromArgb(170, 110, 0) : Color.FromArgb(30, 60, 120);
+                _docFlyoutTips.SetToolTip(b, $"CA certificate expires {ca.CACertNotAfter:yyyy-MM-dd} ({days} days)");
+            }
+        }
+
+        /// <summary>
+        /// The server entries of the CEWS, CEPS and NDES flyouts say in their tooltip whether
+        /// collected data exists for the server (imported or live) or only its registration.
+        /// </summary>
+        private void UpdateAllFlyoutIndicators()
+        {
+            foreach (var flow in new[] { cewsBtnFlow, cepsBtnFlow, ndesBtnFlow })
+            {
+                if (flow == null) continue;
+                foreach (Button b in flow.Controls.OfType<Button>())
+                {
+                    string srv = b.Tag as string ?? "";
+                    bool collected = _importedCollections.ContainsKey(srv) || _liveServerCollections.ContainsKey(srv);
+                    _docFlyoutTips.SetToolTip(b, collected ? $"{srv}: collected data available" : $"{srv}: registered, no collected data yet");
+                }
+            }
+        }
+    }
 }
