@@ -616,7 +616,7 @@ public partial class MainForm : Form
                 DefaultCellStyle = { WrapMode = DataGridViewTriState.True } });
             // Dark mode is read only when the grid is built; toggling it later does not restyle
             // this grid.
-            if (Program._userSettings.DarkMode) ApplyDgvDarkMode(dgvRegValues);
+            if (UserSettings.Load().DarkMode) ApplyDgvDarkMode(dgvRegValues);
 
             // Panel1 of regSplit: tree
             regSplit.Panel1.Controls.Add(tvRegKeys);
@@ -964,5 +964,35 @@ public partial class MainForm
     {
         public int _flyDragX0;
         public bool _flyDragging;
+
+        /// <summary>A flat sub-tab button for the 38 px sub-nav bar (idle colours; the selected one is recoloured).</summary>
+        private static Button CreateSubNavButton(string text, int width)
+        {
+            var b = new Button
+            {
+                Text = text, Width = width, Height = 28, Margin = new Padding(0, 0, 4, 0), FlatStyle = FlatStyle.Flat,
+                TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 8.5f),
+                BackColor = Color.FromArgb(225, 232, 248), ForeColor = Color.FromArgb(30, 60, 120), Cursor = Cursors.Hand
+            };
+            b.FlatAppearance.BorderSize = 0;
+            return b;
+        }
+
+        /// <summary>
+        /// Sizes a two-pane split once it is wide enough (300 px): the left pane gets the width
+        /// minus 204, kept within 140..240, and both panes get their minimum sizes.
+        /// </summary>
+        private static void ApplySplitterSafe(SplitContainer split, ref bool ready)
+        {
+            if (ready || split.Width < 300) return;
+            ready = true;
+            try
+            {
+                split.SplitterDistance = Math.Max(140, Math.Min(240, split.Width - 204));
+                split.Panel1MinSize = 140;
+                split.Panel2MinSize = 180;
+            }
+            catch (InvalidOperationException) { }
+        }
     }
 }
