@@ -324,6 +324,17 @@ public partial class MainForm : Form
             // server. When both conditions fail, the SMTP message is the one shown.
             if (licOk && !needsSmtp)
             {
+                // Add and Modify go through the per-CA task state: scope prompt, one-time code,
+                // then the script deploy and schtasks create on each target server.
+                var caTask = new CaTaskTabState
+                {
+                    Owner = this, FieldControls = fields, Ca = ca, Exists = exists,
+                    TaskName = def.TaskName, ScriptFile = def.Script, NotifyType = def.AppKey,
+                    IsEventTrigger = isEvtTrig, IsPendingEvent = isPendEvt, CaStatus = caStatus,
+                    PnlTabStatus = tabStatus, LblTabStatus = lblTabStatus, LblStatus = lblTabStatus,
+                    RefreshStatus = RefreshTasks, RefreshView = GoBack,
+                    RemoveTaskOnServer = target => DeleteSchedTaskOn(target, def.TaskName)
+                };
                 if (!exists)
                 {
                     var btnAdd = MakeButton("  ✚  Add Task", bx, Color.FromArgb(50, 140, 70), 110);
@@ -331,14 +342,14 @@ public partial class MainForm : Form
                     pnlActions.Controls.Add(btnAdd); bx += 118;
                     // Add always targets the first CA in caStatus, whichever tab the button sits
                     // on.
-                    btnAdd.Click += (_, _) => DoAddTask(def, caStatus.First().Ca, fields, tabInner, taskGrid);
+                    btnAdd.Click += async (_, _) => await caTask.RunTaskActionAsync("Add", caStatus.First().Ca, false);
                 }
                 else
                 {
                     var btnMod = MakeButton("  ✎  Modify", bx, Color.FromArgb(80, 110, 170), 100);
                     btnMod.Location = new Point(bx, 5); btnMod.Height = 30;
                     pnlActions.Controls.Add(btnMod); bx += 108;
-                    btnMod.Click += (_, _) => DoModifyTask(def, taskGrid, caStatus);
+                    btnMod.Click += caTask.OnModifyClick;
 
                     var btnRem = MakeButton("  🗑  Remove", bx, Color.FromArgb(185, 55, 55), 100);
                     btnRem.Location = new Point(bx, 5); btnRem.Height = 30;

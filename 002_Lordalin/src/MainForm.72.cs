@@ -517,6 +517,65 @@ public partial class MainForm
 {
     private Button btnRefresh;
     private bool refreshRunning;
+
+    /// <summary>
+    /// Badge of the Task Manager output windows: the task window's caption counts the result
+    /// windows still open, so one left behind another window can be found.
+    /// </summary>
+    private void UpdateXtraBadge()
+    {
+        if (_taskMgmtWindow == null || _taskMgmtWindow.IsDisposed) return;
+        int open = XtraOutputForm.OpenCount;
+        _taskMgmtWindow.Text = "Scheduled Task Management"
+            + (open > 0 ? "  ·  " + Lang.T("{0} output window(s) open", open) : "");
+    }
+
+    /// <summary>
+    /// Non-modal result window of the Task Manager actions (run, status, delete): the text read-only
+    /// in a fixed-width box, with Copy and Close. onOpenCountChanged runs when it opens and closes.
+    /// </summary>
+    private sealed class XtraOutputForm : Form
+    {
+        private static readonly List<XtraOutputForm> _open = new();
+        public static int OpenCount => _open.Count;
+
+        public static void ShowText(IWin32Window owner, bool darkMode, string title, string text, Action onOpenCountChanged)
+        {
+            var form = new XtraOutputForm(title, text);
+            if (darkMode) ApplyDarkModeWalk(form);
+            _open.Add(form);
+            form.FormClosed += (_, _) => { _open.Remove(form); onOpenCountChanged?.Invoke(); };
+            form.Show(owner);
+            onOpenCountChanged?.Invoke();
+        }
+
+        private XtraOutputForm(string title, string text)
+        {
+            Text = title;
+            Size = new Size(720, 460);
+            MinimumSize = new Size(420, 260);
+            StartPosition = FormStartPosition.CenterParent;
+            ShowInTaskbar = false;
+            BackColor = ClrBackground;
+            Font = new Font("Segoe UI", 9f);
+            var txt = new TextBox
+            {
+                Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false,
+                ScrollBars = ScrollBars.Both, Font = new Font("Consolas", 9f), Text = text ?? ""
+            };
+            var bar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Color.FromArgb(230, 236, 252) };
+            var btnCopy = new Button { Text = Lang.T("Copy"), Location = new Point(8, 7), Size = new Size(100, 30),
+                FlatStyle = FlatStyle.Flat, BackColor = ClrBtnBlue, ForeColor = Color.White };
+            var btnClose = new Button { Text = Lang.T("Close"), Location = new Point(116, 7), Size = new Size(90, 30),
+                FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(100, 115, 140), ForeColor = Color.White };
+            btnCopy.Click += (_, _) => { if (txt.Text.Length > 0) Clipboard.SetText(txt.Text); };
+            btnClose.Click += (_, _) => Close();
+            bar.Controls.AddRange(new Control[] { btnCopy, btnClose });
+            Controls.Add(txt);
+            Controls.Add(bar);
+            CancelButton = btnClose;
+        }
+    }
 }
 
 public partial class MainForm

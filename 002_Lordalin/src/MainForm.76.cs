@@ -28,7 +28,7 @@ public partial class MainForm : Form
             // thread, so the grid can be filled directly.
             var list = await Task.Run(() => LdapService.GetTemplateList());
             _allTemplates = list;
-            PopulateTemplateGrid();
+            _tmplPage.ApplyTemplateFilter();
             // The security scan is started and not awaited. The button comes back on before the
             // scan ends, and errors in the scan are not caught by this try.
             _ = ScanTemplateSecurityAsync();

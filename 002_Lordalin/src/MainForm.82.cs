@@ -578,7 +578,7 @@ namespace Lordalin
                     // Second-factor verification happens only after the confirmation dialog, and
                     // the directory delete only after both succeed. A failed delete is audited
                     // with success=false and leaves the list untouched.
-                    LdapService.DeleteAdsObject(obj.DistinguishedName);
+                    LdapService.DeleteAdObject(obj.DistinguishedName);
                 }
                 catch (Exception ex)
                 {

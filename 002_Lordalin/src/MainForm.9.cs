@@ -30,7 +30,7 @@ namespace Lordalin
         // Builds a full-height create-task panel for any task type.
         // Avoids code duplication between CA Servers and Other Servers panes.
         // onBack:   called when the user clicks ← Back
-        // onCreate: async (taskName, parameters) → bool   (true = success)
+        // onCreate: async (targetServer, parameters) → bool   (true = success)
         // ================================================================
         private Panel BuildSchedTaskCreateForm(
             string taskName, string scriptFile, string taskKey,
@@ -345,30 +345,17 @@ namespace Lordalin
             pnlContent.Height = cy + 16;
             foreach (var c in controls) pnlContent.Controls.Add(c);
 
-            btnCreate.Click += async (_, __) =>
+            // The form's own state object sends the parameters: the target server (the panel's
+            // Tag) first, then the fields, as onCreate takes them.
+            btnCreate.Click += new ScriptTaskFormState
             {
-                btnCreate.Enabled = false;
-                lblFrmStatus.ForeColor = Color.FromArgb(80, 100, 130); lblFrmStatus.Text = "Creating…";
-                var form = new Dictionary<string, string>
-                {
-                    ["ScriptFolder"] = txtScriptPath.Text,
-                    ["Frequency"]    = cmbFreq?.SelectedItem?.ToString() ?? "Daily",
-                    ["DayOfWeek"]    = cmbDay?.SelectedItem?.ToString() ?? "MON",
-                    ["DayOfMonth"]   = txtDayOfMonth?.Text ?? "1",
-                    ["StartTime"]    = txtTime?.Text ?? "02:00"
-                };
-                foreach (var kv in taskSpecificControls)
-                    form[kv.Key] = kv.Value is CheckBox cb ? cb.Checked.ToString().ToLower()
-                                 : kv.Value is TextBox  tb ? tb.Text : "";
-                // The repeat interval exists only for tasks other than Alert.
-                if (chkRepeat is not null)
-                {
-                    form["RepeatEnabled"] = chkRepeat.Checked ? "true" : "false";
-                    form["RepeatHours"] = txtRepeatHours?.Text ?? "";
-                }
-                bool ok = await onCreate(taskName, form);
-                btnCreate.Enabled = true;
-            };
+                fdn = this, pnlOuter = pnlOuter, lblFrmStatus = lblFrmStatus, btnCreate = btnCreate,
+                txtScriptPath = txtScriptPath, isModify = isModify, scriptFile = scriptFile, taskKey = taskKey,
+                isEventTriggered = isEventTriggered, isPendingEvt = cbIsPendingEvt,
+                cmbFreq = cmbFreq, cmbDay = cmbDay, txtDayOfMonth = txtDayOfMonth, txtTime = txtTime,
+                chkRepeat = chkRepeat, txtRepeatHours = txtRepeatHours,
+                taskSpecificControls = taskSpecificControls, onCreate = onCreate
+            }.OnCreateClick;
 
             pnlOuter.Controls.Add(scrollPane);
             pnlOuter.Controls.Add(pnlHdr);

@@ -398,7 +398,7 @@ public partial class MainForm : Form
 
         internal void Apply()
         {
-            Owner.gve(stnCapt);
+            Owner.ShowOpSub(stnCapt);
         }
     }
 
@@ -410,7 +410,7 @@ public partial class MainForm : Form
 
         internal void Apply()
         {
-            Owner.gvf(ctnCapt);
+            Owner.ShowCtrlSub(ctnCapt);
         }
     }
 
