@@ -140,7 +140,7 @@ public partial class MainForm : Form
                 hor.activeMaintBtn = null;
             }
             // The repository URL is resolved in order: the saved per-document URL, then the
-            // survey-map entry, then the built-in default, then "". A value that is blank or only
+            // survey-map entry, then the document shipped in the docs folder, then "". A value that is blank or only
             // whitespace counts as missing at each step.
             string savedUrl = AppSettings.LoadDocRepoUrl(capturedKey);
             if (string.IsNullOrWhiteSpace(savedUrl) && hor.docSurveyMap.TryGetValue(capturedKey, out string? surveyRoleKey))
@@ -150,7 +150,7 @@ public partial class MainForm : Form
 
             if (string.IsNullOrWhiteSpace(savedUrl))
             {
-                savedUrl = GetDefaultDocRepoUrl(capturedKey) ?? "";
+                savedUrl = FindDocByKeywords(capturedKey) ?? "";
             }
 
             // The text box and _currentDocRepoUrl are given the same value so the link and state
