@@ -13,25 +13,28 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class ServerDetailView
+    private sealed partial class InventoryViewState
     {
         /// <summary>
         /// Builds the whole server-detail area for one role: sidebar nav, sub-nav buttons and one
         /// content panel per sub-tab, all stacked in a single fill panel and switched by
-        /// visibility. Controls are created once here and captured by the lambdas below, so later
-        /// handlers reach them through closures, not fields.
+        /// visibility. Controls are created once here and kept in this pane's fields, so the
+        /// lambdas below and the sub-page loaders reach the same controls.
         /// </summary>
         internal void BuildServerDetail(Panel detail, string role)
         {
+            this.detail = detail;
+            this.role   = role;
+            owner._serverDetailViews[role] = this;
             // Server detail left sidebar nav
-            var pnlServerNav = new Panel { Dock = DockStyle.Left, Width = 200, BackColor = ClrBtnBlue };
+            pnlServerNav = new Panel { Dock = DockStyle.Left, Width = 200, BackColor = ClrBtnBlue };
             // Docked Left like the nav panel; since docked controls are laid out in reverse add
             // order, this separator sits to the right of the nav only because it is added to
             // detail before pnlServerNav at the end of this method.
             var pnlNavSep = new Panel { Dock = DockStyle.Left, Width = 2, BackColor = Color.FromArgb(200, 210, 230) };
 
             // IIS config status strip
-            var lblIisStatus = new Label
+            lblIisStatus = new Label
             {
                 Dock      = DockStyle.Bottom,
                 Height    = 26,
@@ -44,7 +47,7 @@ public partial class MainForm : Form
             };
             // Filler panel hosting the sub-tab content
             var pnlIisFill = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
-            var treeIis = new TreeView
+            treeIis = new TreeView
             {
                 Dock           = DockStyle.Fill,
                 BackColor      = ClrBackground,
@@ -59,14 +62,14 @@ public partial class MainForm : Form
                 ItemHeight     = 20,
             };
             // Empty string means no server is shown yet in the IIS tree.
-            var activeIisServer = "";
+            activeIisServer = "";
 
             // The tree's context menu; items are enabled or hidden per selected node in the
             // Opening handler, not when they are built.
             var iisCtx = new ContextMenuStrip();
             var miCopyValue = new ToolStripMenuItem("Copy value");
             var miCopyPath  = new ToolStripMenuItem("Copy full path");
-            var miEditValue = new ToolStripMenuItem("✎  Edit Value…");
+            miEditValue = new ToolStripMenuItem("✎  Edit Value…");
             miEditValue.Font = new Font(miEditValue.Font, FontStyle.Bold);
             miCopyValue.Click += (_, _) =>
             {
@@ -123,7 +126,7 @@ public partial class MainForm : Form
             };
 
             // Files flyout panel (right side of IIS Config tab)
-            var lvFiles = new ListView
+            lvFiles = new ListView
             {
                 Dock        = DockStyle.Fill,
                 View        = View.Details,
@@ -137,7 +140,7 @@ public partial class MainForm : Form
             lvFiles.Columns.Add("Name",     190);
             lvFiles.Columns.Add("Size",      72, HorizontalAlignment.Right);
             lvFiles.Columns.Add("Modified", 130);
-            var lblFlyoutPath = new Label
+            lblFlyoutPath = new Label
             {
                 Dock      = DockStyle.Top,
                 Height    = 40,
@@ -148,7 +151,7 @@ public partial class MainForm : Form
                 Padding   = new Padding(10, 0, 4, 0),
                 AutoEllipsis = true,
             };
-            var lblFlyoutHdr = new Label
+            lblFlyoutHdr = new Label
             {
                 Dock      = DockStyle.Top,
                 Height    = 28,
@@ -158,7 +161,7 @@ public partial class MainForm : Form
                 BackColor = Color.FromArgb(220, 228, 245),
                 TextAlign = ContentAlignment.MiddleLeft,
             };
-            var pnlFileFlyout = new Panel
+            pnlFileFlyout = new Panel
             {
                 Dock    = DockStyle.Right,
                 Width   = 400,
@@ -170,7 +173,7 @@ public partial class MainForm : Form
             pnlFileFlyout.Controls.Add(lvFiles);
             pnlFileFlyout.Controls.Add(lblFlyoutPath);
             pnlFileFlyout.Controls.Add(lblFlyoutHdr);
-            var pnlFileSep = new Panel
+            pnlFileSep = new Panel
             {
                 Dock    = DockStyle.Right,
                 Width   = 1,
@@ -179,10 +182,10 @@ public partial class MainForm : Form
             };
 
             // ── Certs tab content panel ──────────────────────────────────────────
-            ListView lvCerts = null!;
+            lvCerts = null!;
             // Declared before assignment because the grip drag and resize lambdas below capture
             // it; both are assigned before any of those events can fire.
-            Panel pnlCertContent = null!;
+            pnlCertContent = null!;
             // Cert detail flyout (right sidebar)
             var pnlCertFlyBtnPanel = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.FromArgb(220, 228, 245) };
             var btnCertFlyClose    = new Button
@@ -214,7 +217,7 @@ public partial class MainForm : Form
             btnCertDelete.FlatAppearance.BorderSize         = 0;
             btnCertDelete.FlatAppearance.MouseOverBackColor = Color.FromArgb(210, 50,  50);
             btnCertDelete.FlatAppearance.MouseDownBackColor = Color.FromArgb(150, 25,  25);
-            var lblCertDetailTitle = new Label
+            lblCertDetailTitle = new Label
             {
                 AutoSize  = false,
                 Location  = new Point(42, 0),
@@ -226,7 +229,7 @@ public partial class MainForm : Form
             };
             pnlCertFlyBtnPanel.Controls.AddRange(new Control[] { btnCertFlyClose, lblCertDetailTitle, btnCertDelete });
 
-            var lstCertDetailFields = new ListView
+            lstCertDetailFields = new ListView
             {
                 Dock        = DockStyle.Fill,
                 View        = View.Details,
@@ -241,8 +244,8 @@ public partial class MainForm : Form
             lstCertDetailFields.Columns.Add("Field", 150);
             lstCertDetailFields.Columns.Add("Value", 500);
             var certDetailCtx   = new ContextMenuStrip();
-            var mnuCertDetailCopyVal = new ToolStripMenuItem("Copy value");
-            var mnuCertDetailCopyRow = new ToolStripMenuItem("Copy row");
+            mnuCertDetailCopyVal = new ToolStripMenuItem("Copy value");
+            mnuCertDetailCopyRow = new ToolStripMenuItem("Copy row");
             certDetailCtx.Items.AddRange(new ToolStripItem[] { mnuCertDetailCopyVal, mnuCertDetailCopyRow });
             certDetailCtx.Opening += (_, _) =>
             {
@@ -268,7 +271,7 @@ public partial class MainForm : Form
 
             // Not docked: it is positioned by hand over the right side of pnlCertContent so its
             // width can be dragged and its left edge moved.
-            var pnlCertDetailFlyout = new Panel
+            pnlCertDetailFlyout = new Panel
             {
                 Width     = 530,
                 BackColor = Color.White,
@@ -284,7 +287,7 @@ public partial class MainForm : Form
             };
             // Width and left edge at drag start; every mouse move recomputes from these, not from
             // the previous move, so rounding never accumulates.
-            int _flyGripX0 = 0; int _flyGripW0 = 0;
+            _flyGripX0 = 0; _flyGripW0 = 0;
             pnlCertGrip.MouseDown += (s, e) =>
             {
                 // The drag flag and start X are members, not locals, so they are shared with any
@@ -337,7 +340,7 @@ public partial class MainForm : Form
             lvCerts.Columns.Add("Last Write", 90);
             lvCerts.Columns.Add("Age (days)", 80);
 
-            var lblCertsStatus = new Label
+            lblCertsStatus = new Label
             {
                 Dock      = DockStyle.Bottom,
                 Height    = 26,
@@ -372,7 +375,7 @@ public partial class MainForm : Form
                 }
             };
 
-            var pnlSubNavBar = new FlowLayoutPanel
+            pnlSubNavBar = new FlowLayoutPanel
             {
                 Dock          = DockStyle.Top,
                 Height        = 38,
@@ -382,7 +385,7 @@ public partial class MainForm : Form
                 WrapContents  = false,
                 Padding       = new Padding(6, 5, 0, 0),
             };
-            var pnlSubNavSep = new Panel
+            pnlSubNavSep = new Panel
             {
                 Dock      = DockStyle.Top,
                 Height    = 1,
@@ -390,42 +393,42 @@ public partial class MainForm : Form
                 Visible   = false,
             };
 
-            Button? activeSubNavBtn = null;
+            activeSubNavBtn = null;
             // Remembers the last sub-tab button per server, keyed case-insensitively by server
             // name.
-            var serverLastSubBtn    = new Dictionary<string, Button>(StringComparer.OrdinalIgnoreCase);
+            serverLastSubBtn    = new Dictionary<string, Button>(StringComparer.OrdinalIgnoreCase);
             // Each *LoadedFor string holds the server whose data the matching panel currently
             // shows, so a sub-tab is reloaded only when the server changes; empty means not
             // loaded.
-            var overviewLoadedFor   = "";
-            var iisLoadedFor        = "";
-            var certsLoadedFor      = "";
-            var regLoadedFor        = "";
-            var cfgLoadedFor        = "";
-            var gpoLoadedFor        = "";
-            var rsatLoadedFor       = "";
+            overviewLoadedFor   = "";
+            iisLoadedFor        = "";
+            certsLoadedFor      = "";
+            regLoadedFor        = "";
+            cfgLoadedFor        = "";
+            gpoLoadedFor        = "";
+            rsatLoadedFor       = "";
             // Per-server snapshot of the overview summary labels, so switching back to a server
             // restores its score line without rerunning the assessment.
-            var overviewLabelCache  = new Dictionary<string, (string score, Color scoreClr, string counts, bool timedOut, string multiText, Color multiFore, Color multiBack, (bool, string) badge)>(StringComparer.OrdinalIgnoreCase);
-            var overviewCardsCache  = new Dictionary<string, Panel>(StringComparer.OrdinalIgnoreCase);
+            overviewLabelCache  = new Dictionary<string, (string score, Color scoreClr, string counts, bool timedOut, string multiText, Color multiFore, Color multiBack, (bool, string) badge)>(StringComparer.OrdinalIgnoreCase);
+            overviewCardsCache  = new Dictionary<string, Panel>(StringComparer.OrdinalIgnoreCase);
             // Roles that use the IIS view; a server with any of these roles is treated as an IIS
             // host.
-            bool isIisRole          = AppSettings.HasAnyRole(role, new[] { "NDES", "CEWS", "CEPS" });
+            isIisRole          = AppSettings.HasAnyRole(role, new[] { "NDES", "CEWS", "CEPS" });
 
             // ── Sub-nav button row ───────────────────────────────────────────
             var cfgLabel = role switch { "CAs" or "CA" or "Issuing CA" or "Root CA" or "Policy CA" or "Enterprise Root CA" => "  CA Config", "OCSP" => "  OCSP Config", "CDP" => "  CDP Info", "DB" => "  DB Config", "HV" => "  Hyper-V Config", _ => "  IIS Config" };
             // Widths are fixed pixel widths per label; the bar does not wrap, so extra buttons
             // overflow past its right edge.
-            var btnSubOverview = CreateSubNavButton("  Overview",     94);
-            var btnSubConfig   = CreateSubNavButton(cfgLabel,        110);
-            var btnSubCerts = CreateSubNavButton("  Orphaned Keys", 110);
-            var btnSubRsat  = CreateSubNavButton("  RSAT Tools",    100);
-            var btnSubReg   = CreateSubNavButton("  Registry",       90);
+            btnSubOverview = CreateSubNavButton("  Overview",     94);
+            btnSubConfig   = CreateSubNavButton(cfgLabel,        110);
+            btnSubCerts = CreateSubNavButton("  Orphaned Keys", 110);
+            btnSubRsat  = CreateSubNavButton("  RSAT Tools",    100);
+            btnSubReg   = CreateSubNavButton("  Registry",       90);
             // Hidden, not removed, so SelectServerSubTab can still reference it for roles without
             // registry paths.
             btnSubReg.Visible = RoleHasRegistryPaths(role);
-            var btnSubCfg   = CreateSubNavButton("  Configs",        86);
-            var btnSubGpo   = CreateSubNavButton("  GPO",            68);
+            btnSubCfg   = CreateSubNavButton("  Configs",        86);
+            btnSubGpo   = CreateSubNavButton("  GPO",            68);
             pnlSubNavBar.Controls.Add(btnSubOverview);
             pnlSubNavBar.Controls.Add(btnSubConfig);
             pnlSubNavBar.Controls.Add(btnSubCerts);
@@ -435,11 +438,11 @@ public partial class MainForm : Form
             pnlSubNavBar.Controls.Add(btnSubGpo);
 
             // ── Overview panel (scored findings + info cards) ──
-            var pnlServerOverview = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
+            pnlServerOverview = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
 
             // Prominent result-score line pinned to the top.
-            var pnlOverviewSummary = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = Color.FromArgb(235, 240, 252), Padding = new Padding(14, 0, 14, 0) };
-            var lblOverviewScore = new Label
+            pnlOverviewSummary = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = Color.FromArgb(235, 240, 252), Padding = new Padding(14, 0, 14, 0) };
+            lblOverviewScore = new Label
             {
                 AutoSize  = false,
                 Location  = new Point(14, 8),
@@ -449,7 +452,7 @@ public partial class MainForm : Form
                 TextAlign = ContentAlignment.MiddleLeft,
                 Text      = "—",
             };
-            var lblOverviewCounts = new Label
+            lblOverviewCounts = new Label
             {
                 AutoSize  = false,
                 Location  = new Point(148, 8),
@@ -459,7 +462,7 @@ public partial class MainForm : Form
                 TextAlign = ContentAlignment.MiddleLeft,
                 Text      = "Run the assessment (Overview → Run) to populate findings.",
             };
-            var lblMultiRole = new Label
+            lblMultiRole = new Label
             {
                 AutoSize  = false,
                 Anchor    = AnchorStyles.Top | AnchorStyles.Right,
@@ -486,7 +489,7 @@ public partial class MainForm : Form
             // 1px hairline separating the score line from the cards area.
             var pnlOverviewTopDivider = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Color.FromArgb(200, 210, 235) };
 
-            var pnlOverviewCards = new Panel
+            pnlOverviewCards = new Panel
             {
                 Dock       = DockStyle.Fill,
                 AutoScroll = true,
@@ -494,7 +497,7 @@ public partial class MainForm : Form
                 Padding    = new Padding(12, 10, 12, 10),
             };
 
-            var lblCollectionStatus = new Label
+            lblCollectionStatus = new Label
             {
                 Dock      = DockStyle.Top,
                 AutoSize  = false,
@@ -513,7 +516,7 @@ public partial class MainForm : Form
             pnlServerOverview.Controls.Add(lblCollectionStatus);
 
             // ── RSAT Tools panel ──────────────────────────────────────────────
-            var lvRsat = new ListView
+            lvRsat = new ListView
             {
                 Dock          = DockStyle.Fill,
                 View          = View.Details,
@@ -531,7 +534,7 @@ public partial class MainForm : Form
             lvRsat.Columns.Add("Status",    80);
             lvRsat.Columns.Add("Path",     230);
 
-            var lblRsatStatus = new Label
+            lblRsatStatus = new Label
             {
                 Dock      = DockStyle.Bottom,
                 Height    = 26,
@@ -543,15 +546,15 @@ public partial class MainForm : Form
                 Text      = "Click 'RSAT Tools' to scan for installed Remote Server Administration Tools.",
             };
 
-            var pnlRsatContent = new Panel { Dock = DockStyle.Fill, Visible = false };
+            pnlRsatContent = new Panel { Dock = DockStyle.Fill, Visible = false };
             pnlRsatContent.Controls.Add(lvRsat);
             pnlRsatContent.Controls.Add(lblRsatStatus);
 
             // ── Registry inline panel ─────────────────────────────────────────
-            var pnlInlineReg = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
+            pnlInlineReg = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
 
             // 1-row path bar pinned at top.
-            var rtbRegPath = new RichTextBox
+            rtbRegPath = new RichTextBox
             {
                 Dock        = DockStyle.Top,
                 Height      = 26,
@@ -566,7 +569,7 @@ public partial class MainForm : Form
             };
 
             // Panel1 = key tree, Panel2 = pnlRegFlyout (flyout, Right) + dgvRegValues (Fill) inside it.
-            var regSplit = new SplitContainer
+            regSplit = new SplitContainer
             {
                 Dock        = DockStyle.Fill,
                 Orientation = Orientation.Vertical,
@@ -574,10 +577,10 @@ public partial class MainForm : Form
 
             // Splitter distance can only be set once the container has a real size, so
             // ApplySplitterSafe runs on layout and uses this flag to act only once.
-            bool regSplitReady = false;
+            regSplitReady = false;
             regSplit.Layout += (_, _) => ApplySplitterSafe(regSplit, ref regSplitReady);
 
-            var tvRegKeys = new TreeView
+            tvRegKeys = new TreeView
             {
                 Dock        = DockStyle.Fill,
                 BorderStyle = BorderStyle.None,
@@ -587,7 +590,7 @@ public partial class MainForm : Form
             };
 
             // DataGridView fills Panel2 alongside the flyout (Right).
-            var dgvRegValues = new DataGridView
+            dgvRegValues = new DataGridView
             {
                 Dock                         = DockStyle.Fill,
                 ReadOnly                     = true,
@@ -622,7 +625,7 @@ public partial class MainForm : Form
             regSplit.Panel1.Controls.Add(tvRegKeys);
 
             // Registry value flyout: Dock=Right with a title label on top.
-            var pnlRegFlyout = new Panel
+            pnlRegFlyout = new Panel
             {
                 Dock        = DockStyle.Right,
                 Width       = 340,
@@ -632,7 +635,7 @@ public partial class MainForm : Form
             };
 
             // Separator
-            var pnlRegFlySep = new Panel
+            pnlRegFlySep = new Panel
             {
                 Dock      = DockStyle.Right,
                 Width     = 1,
@@ -641,7 +644,7 @@ public partial class MainForm : Form
             };
 
             // Header label
-            var lblRegFlyTitle = new Label
+            lblRegFlyTitle = new Label
             {
                 Dock      = DockStyle.Top,
                 Height    = 28,
@@ -653,7 +656,7 @@ public partial class MainForm : Form
             };
 
             // ✕ close button overlaid on title bar
-            var btnRegFlyClose = new Button
+            btnRegFlyClose = new Button
             {
                 Text      = "✕",
                 Size      = new Size(22, 22),
@@ -679,7 +682,7 @@ public partial class MainForm : Form
             lblRegFlyTitle.Controls.Add(btnRegFlyClose);
 
             // Body panel — Fill inside pnlRegFlyout.
-            var pnlRegFlyBody = new FlowLayoutPanel
+            pnlRegFlyBody = new FlowLayoutPanel
             {
                 Dock          = DockStyle.Fill,
                 FlowDirection = FlowDirection.TopDown,
@@ -700,7 +703,7 @@ public partial class MainForm : Form
             regSplit.Panel2.Controls.Add(dgvRegValues);
 
             // current inline registry role
-            var inlineRegRole = "";
+            inlineRegRole = "";
 
             dgvRegValues.CellClick += (_, e) =>
             {
@@ -712,14 +715,14 @@ public partial class MainForm : Form
 
             // Server shown in the detail view, or null when none; the registry handlers match
             // profiles against it.
-            string? activeServer = null;
+            activeServer = null;
 
             // Context menu for registry values
             var regValueContextMenu = new ContextMenuStrip();
-            var miRegCopyName  = new ToolStripMenuItem("Copy Name");
-            var miRegCopyValue = new ToolStripMenuItem("Copy Value");
-            var miRegEditSep   = new ToolStripSeparator();
-            var miRegEdit      = new ToolStripMenuItem("Edit Value…");
+            miRegCopyName  = new ToolStripMenuItem("Copy Name");
+            miRegCopyValue = new ToolStripMenuItem("Copy Value");
+            miRegEditSep   = new ToolStripSeparator();
+            miRegEdit      = new ToolStripMenuItem("Edit Value…");
             regValueContextMenu.Items.AddRange(new ToolStripItem[] { miRegCopyName, miRegCopyValue, miRegEditSep, miRegEdit });
             miRegCopyName.Click  += (_, _) =>
             {
@@ -754,7 +757,7 @@ public partial class MainForm : Form
                 var parts = _selectedRegPath.Split('\\', StringSplitOptions.RemoveEmptyEntries);
                 // Drops the last path segment, e.g. "HKLM\\A\\B" gives "HKLM\\A"; a single-segment
                 // path is kept as is. An empty path is rejected by the check above.
-                string parentPath = parts.Length > 1 ? string.Join('\\', parts[..^1]) : parts[0];
+                string parentPath = parts.Length > 1 ? string.Join('\\', parts.Take(parts.Length - 1).ToArray()) : parts[0];
                 EditRegistryValue(pc, inlineRegRole, parentPath, regValue);
             };
             regValueContextMenu.Opening += (_, _) =>
@@ -797,19 +800,19 @@ public partial class MainForm : Form
             };
 
             // ── Configs content panel (split: file list left, content right) ─────
-            var pnlInlineCfg = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
+            pnlInlineCfg = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
             // Panel1 = file tree, Panel2 = header label + content box.
-            var cfgSplit = new SplitContainer
+            cfgSplit = new SplitContainer
             {
                 Dock        = DockStyle.Fill,
                 Orientation = Orientation.Vertical,
             };
 
             // Same one-time splitter setup as the registry split.
-            bool cfgSplitReady = false;
+            cfgSplitReady = false;
             cfgSplit.Layout += (_, _) => ApplySplitterSafe(cfgSplit, ref cfgSplitReady);
 
-            var pnlCfgFiles = new Panel
+            pnlCfgFiles = new Panel
             {
                 Dock       = DockStyle.Fill,
                 BackColor  = ClrBackground,
@@ -818,7 +821,7 @@ public partial class MainForm : Form
             };
             cfgSplit.Panel1.Controls.Add(pnlCfgFiles);
 
-            var lblCfgTitle = new Label
+            lblCfgTitle = new Label
             {
                 Dock      = DockStyle.Top,
                 Height    = 26,
@@ -830,7 +833,7 @@ public partial class MainForm : Form
                 Text      = "  Select a file",
             };
 
-            var rtfCfgContent = new RichTextBox
+            rtfCfgContent = new RichTextBox
             {
                 Dock        = DockStyle.Fill,
                 ReadOnly    = true,
@@ -847,8 +850,8 @@ public partial class MainForm : Form
             pnlInlineCfg.Controls.Add(cfgSplit);
 
             // ── Server GPO content panel ──────────────────────────────────────
-            var pnlServerGpo  = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
-            var scrollGpo = new Panel
+            pnlServerGpo  = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = ClrBackground };
+            scrollGpo = new Panel
             {
                 Dock       = DockStyle.Fill,
                 AutoScroll = true,
@@ -858,10 +861,10 @@ public partial class MainForm : Form
 
             // Servers whose GPO fetch is in flight, and servers whose fetch returned nothing, so
             // neither is fetched again needlessly.
-            var gpoFetchPending  = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var gpoFetchNoResult = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            gpoFetchPending  = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            gpoFetchNoResult = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            Button? activeServerBtn = null;
+            activeServerBtn = null;
             // Reassigned here although already null; the registry menu lambdas above already
             // capture this variable.
             activeServer     = null;
@@ -933,7 +936,7 @@ public partial class MainForm : Form
 
             // Context menu for orphaned key rows
             var certCtx = new ContextMenuStrip();
-            var miDeleteCert = new ToolStripMenuItem("Delete Orphaned Key…");
+            miDeleteCert = new ToolStripMenuItem("Delete Orphaned Key…");
             miDeleteCert.Image = null;
             certCtx.Items.Add(miDeleteCert);
             lvCerts.ContextMenuStrip = certCtx;
@@ -943,7 +946,7 @@ public partial class MainForm : Form
 
             // The sidebar nav is built lazily on first show; the flag stops it from being built
             // twice.
-            bool navBuilt = false;
+            navBuilt = false;
             detail.VisibleChanged += OnDetailVisibleChanged;
             // If the panel is already visible, VisibleChanged will not fire for the first show, so
             // the nav is built now.
@@ -960,7 +963,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class ServerDetailView
+    private sealed partial class InventoryViewState
     {
         public int _flyDragX0;
         public bool _flyDragging;

@@ -8,7 +8,7 @@ namespace Lordalin;
 public partial class MainForm : Form
 {
 	#region nested: kd
-	private sealed partial class ActiveServerPane
+	private sealed partial class InventoryViewState
 	{
 		/// <summary>
 		/// Renders the overview for one server, restoring its cached cards and labels unless force
@@ -382,31 +382,11 @@ pnlRegFlyout.Visible = false;
 	#endregion
 }
 
-public partial class MainForm
-{
-    private sealed partial class ActiveServerPane
-    {
-        public Button btnRegFlyClose;
-        public Label lblCollectionStatus;
-        public Label lblMultiRole;
-        public Label lblOverviewCounts;
-        public Label lblOverviewScore;
-        public Label lblRegFlyTitle;
-        public Panel pnlOverviewCards;
-        public Panel pnlOverviewSummary;
-        public Panel pnlRegFlySep;
-        public Panel pnlRegFlyout;
-        public SplitContainer regSplit;
-        public bool regSplitReady;
-    }
-}
 
 public partial class MainForm
 {
-    private sealed partial class ActiveServerPane
+    private sealed partial class InventoryViewState
     {
-        public Dictionary<string, Panel> overviewCardsCache = new();
-        public Dictionary<string, (string, Color, string, bool, string, Color, Color, (bool, string))> overviewLabelCache = new();
 
         /// <summary>
         /// One finding as a card in the server overview at y: a strip in the colour of its

@@ -5,7 +5,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class ActiveServerPane
+    private sealed partial class InventoryViewState
     {
         /// <summary>
         /// Rebuilds the side panel for one registry value. Any role other than "NDES" uses the CA
@@ -359,30 +359,7 @@ public partial class MainForm : Form
     }
 }
 
-public partial class MainForm
-{
-    private sealed partial class ActiveServerPane
-    {
-        public SplitContainer cfgSplit;
-        public bool cfgSplitReady;
-        public DataGridView dgvRegValues;
-        public ToolStripMenuItem miRegCopyName;
-        public ToolStripMenuItem miRegCopyValue;
-        public ToolStripMenuItem miRegEdit;
-        public ToolStripSeparator miRegEditSep;
-        public Panel pnlRegFlyBody;
-        public RichTextBox rtbRegPath;
-        public TreeView tvRegKeys;
-    }
-}
 
-public partial class MainForm
-{
-    private sealed partial class ActiveServerPane
-    {
-        public string inlineRegRole;
-    }
-}
 
 public partial class MainForm
 {

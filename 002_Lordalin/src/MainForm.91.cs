@@ -13,7 +13,7 @@ namespace Lordalin
 {
     public partial class MainForm : System.Windows.Forms.Form
     {
-        private sealed partial class ActiveServerPane
+        private sealed partial class InventoryViewState
         {
             #region Active Server Detail — Sub-Nav, GPO Panel, File Flyout
 
@@ -653,65 +653,18 @@ namespace Lordalin
         }
     }
 
-    public partial class MainForm
-    {
-        private sealed partial class ActiveServerPane
-        {
-            public Button activeSubNavBtn;
-            public Button btnSubCerts;
-            public Button btnSubCfg;
-            public Button btnSubConfig;
-            public Button btnSubGpo;
-            public Button btnSubOverview;
-            public Button btnSubReg;
-            public Button btnSubRsat;
-            public string certsLoadedFor;
-            public string cfgLoadedFor;
-            public string gpoLoadedFor;
-            public string iisLoadedFor;
-            public Label lblFlyoutHdr;
-            public Label lblFlyoutPath;
-            public ListView lvFiles;
-            public string overviewLoadedFor;
-            public Panel pnlCertContent;
-            public Panel pnlFileFlyout;
-            public Panel pnlFileSep;
-            public Panel pnlInlineCfg;
-            public Panel pnlInlineReg;
-            public Panel pnlRsatContent;
-            public Panel pnlServerGpo;
-            public Panel pnlServerOverview;
-            public string regLoadedFor;
-            public string rsatLoadedFor;
-            public Panel scrollGpo;
-            public TreeView treeIis;
-        }
-    }
 
     public partial class MainForm
     {
-        private sealed partial class ActiveServerPane
+        private sealed partial class InventoryViewState
         {
             public hf ftc;
-            public string activeServer;
-            public string role;
-            public HashSet<string> gpoFetchPending = new(StringComparer.OrdinalIgnoreCase);
-            public HashSet<string> gpoFetchNoResult = new(StringComparer.OrdinalIgnoreCase);
         }
     }
     public partial class MainForm
     {
-        private sealed partial class ActiveServerPane
+        private sealed partial class InventoryViewState
         {
-            // Sub-page loaders of the server pane: each shows the form's own page for the server.
-            internal Task LoadCertsAsync(string server) => ftc.ffp.PopulateCertsForServerAsync(server);
-
-            internal Task LoadRsatAsync(string server) => ftc.ffp.LoadRsatToolsAsync(server);
-
-            internal Task LoadRegistryAsync(string server, string serverRole) => LoadOfflinePreviewAsync(server, serverRole);
-
-            internal void LoadConfig(string server) => ftc.ffp.ShowServerConfigFiles(server, role);
-
             private static string FormatGpoValue(string data, int type) => FormatRegistryValue(data, type);
 
             private static string FormatFileSize(long bytes) => FormatBytes(bytes);

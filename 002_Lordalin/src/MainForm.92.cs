@@ -10,7 +10,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class ActiveServerPane
+        private sealed partial class InventoryViewState
         {
             internal void fuy(object sender, TreeViewEventArgs e)
             {
@@ -388,23 +388,5 @@ namespace Lordalin
         }
     }
 
-    public partial class MainForm
-    {
-        private sealed partial class ActiveServerPane
-        {
-            public Panel activeServerBtn;
-            public Panel pnlServerNav;
-            public Panel pnlSubNavBar;
-            public Panel pnlSubNavSep;
-        }
-    }
 
-    public partial class MainForm
-    {
-        private sealed partial class ActiveServerPane
-        {
-            public bool isIisRole;
-            public Dictionary<string, Button> serverLastSubBtn = new();
-        }
-    }
 }

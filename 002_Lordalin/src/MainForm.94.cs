@@ -8,7 +8,7 @@ namespace Lordalin
 
     public partial class MainForm : Form
     {
-        private sealed partial class ActiveServerPane
+        private sealed partial class InventoryViewState
         {
             /// <summary>
             /// Shows registry keys for one server. It uses the offline collection when one exists;

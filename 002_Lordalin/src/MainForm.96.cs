@@ -710,6 +710,17 @@ public partial class MainForm
     private sealed partial class ServerListScope
     {
         public lz rootScope;
+
+        // The server navigation is the server detail view of the Assessment tab's role sections:
+        // each opener selects the server there and shows one of its sub-pages.
+        internal void OpenServer(string server, bool fullView) => rootScope.fzg.OpenServerDetail(server, null, fullView ? "overview" : null);
+        internal void OpenCertificates(string server) => rootScope.fzg.OpenServerDetail(server, null, "certs");
+        // The role's service keys (CertSvc, OCSPSvc, W3SVC, …) are listed on the Registry sub-page.
+        internal void OpenServices(string server) => rootScope.fzg.OpenServerDetail(server, null, "registry");
+        internal void OpenEventLogs(string server) => rootScope.fzg._navigateToEventLogs?.Invoke(server, "", "");
+        internal void OpenRoleDetails(string server, string role) => rootScope.fzg.OpenServerDetail(server, role, "overview");
+        internal void OpenConfiguration(string server) => rootScope.fzg.OpenServerDetail(server, null, "configs");
+        internal void OpenGpoView(string server) => rootScope.fzg.OpenServerDetail(server, null, "gpo");
     }
 
     /// <summary>

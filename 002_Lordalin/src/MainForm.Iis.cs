@@ -13,10 +13,8 @@ public partial class MainForm
 {
   // The IIS view lives in the server detail pane, which owns the tree, its status label and the
   // sub-navigation buttons.
-  private sealed partial class ActiveServerPane
+  private sealed partial class InventoryViewState
   {
-    public Label lblIisStatus = new();
-    public string? activeIisServer;
 
     /// <summary>
     /// Loads the IIS tree for one server. Every failure path falls back to the certificate panel
@@ -289,6 +287,7 @@ public partial class MainForm
             intuneNode.Expand();
             ndesRoot.Nodes.Add(intuneNode);
 
+            TagMscepNodes(ndesRoot, serverName, ndes);
             ndesRoot.Expand();
             treeIis.Nodes.Add(ndesRoot);
         }

@@ -10,7 +10,7 @@ namespace Lordalin
         {
             public string srv;
             public Panel tile;
-            public kd map;
+            public InventoryViewState map;
 
             public MapTileScope() { }
             /// <summary>
