@@ -387,7 +387,6 @@ public partial class MainForm
 {
     private sealed partial class InventoryViewState
     {
-
         /// <summary>
         /// One finding as a card in the server overview at y: a strip in the colour of its
         /// effective severity, the control name with its severity, the finding text (grey when the

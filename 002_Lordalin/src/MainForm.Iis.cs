@@ -15,7 +15,6 @@ public partial class MainForm
   // sub-navigation buttons.
   private sealed partial class InventoryViewState
   {
-
     /// <summary>
     /// Loads the IIS tree for one server. Every failure path falls back to the certificate panel
     /// and the roles tree and returns before the tree is touched, so a failed load leaves the tree

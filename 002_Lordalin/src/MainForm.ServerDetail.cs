@@ -54,9 +54,13 @@ namespace Lordalin
             if (section == null || sectionBtn == null || _asmntActivate == null) return;
             _tabs.SelectedIndex = 1;
             _asmntActivate(sectionBtn);
-            // Activating the section shows its detail panel, which builds the view the first time.
-            if (_serverDetailViews.TryGetValue(section, out var view))
-                view.OpenServer(server, subTab);
+            // Activating the section shows its detail panel, which posts the view's build the first
+            // time; the server is opened after that build has run.
+            BeginInvoke(new Action(() =>
+            {
+                if (_serverDetailViews.TryGetValue(section, out var view))
+                    view.OpenServer(server, subTab);
+            }));
         }
 
         /// <summary>Whether the running process holds administrator rights.</summary>
