@@ -556,14 +556,16 @@ public partial class MainForm
             return;
         }
 
+        // The create form and the deploy step take the task's category ("Alert", "Backup", ...).
+        string category = key.Contains("--") ? key.Substring(0, key.IndexOf("--", StringComparison.Ordinal)) : defKey;
         string name = TaskNameFromDef(defKey);
         if (string.IsNullOrWhiteSpace(name)) name = "Lordalin_" + defKey;
         var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
         var editorStatus = new Label { Dock = DockStyle.Bottom, Height = 24, ForeColor = Color.FromArgb(80, 100, 130), Padding = new Padding(8, 4, 0, 0) };
-        Panel form = BuildSchedTaskCreateForm(name, def.Script, defKey, BackToMenu,
+        Panel form = BuildSchedTaskCreateForm(name, def.Script, category, BackToMenu,
             async (server, parameters) =>
             {
-                bool ok = await SchedTaskDeployAndCreateAsync(server, name, def.Script, defKey, parameters, editorStatus);
+                bool ok = await SchedTaskDeployAndCreateAsync(server, name, def.Script, category, parameters, editorStatus);
                 if (ok)
                 {
                     AuditService.SetAppKv(def.NameKey, name);
