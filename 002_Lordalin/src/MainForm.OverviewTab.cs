@@ -1050,39 +1050,10 @@ namespace Lordalin
             File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
         }
 
-        // The RSAT consoles the collector checks for (same list as CollectorMode), path relative to
+        // The RSAT consoles the collector checks for (the console inventory list), path relative to
         // the Windows folder.
-        private static List<(string Name, string Category, string RelPath)> GetRsatToolDefinitions() => new()
-        {
-            ("Active Directory Users & Computers", "Active Directory", @"System32\dsa.msc"),
-            ("Active Directory Domains & Trusts",  "Active Directory", @"System32\domain.msc"),
-            ("Active Directory Sites & Services",  "Active Directory", @"System32\dssite.msc"),
-            ("Active Directory Admin Center",       "Active Directory", @"System32\dsac.exe"),
-            ("ADSI Edit",                           "Active Directory", @"System32\adsiedit.msc"),
-            ("Schema Master",                       "Active Directory", @"System32\schmmgmt.dll"),
-            ("Certification Authority",             "PKI",              @"System32\certsrv.msc"),
-            ("Certificate Templates",               "PKI",              @"System32\certtmpl.msc"),
-            ("Enterprise PKI (pkiview)",            "PKI",              @"System32\pkiview.msc"),
-            ("Online Responder",                    "PKI",              @"System32\ocsp.msc"),
-            ("DNS Manager",                         "DNS & DHCP",       @"System32\dnsmgmt.msc"),
-            ("DHCP Manager",                        "DNS & DHCP",       @"System32\dhcpmgmt.msc"),
-            ("Group Policy Management",             "Group Policy",     @"System32\gpmc.msc"),
-            ("Group Policy Object Editor",          "Group Policy",     @"System32\gpedit.msc"),
-            ("Network Policy Server",               "Network",          @"System32\nps.msc"),
-            ("Routing & Remote Access",             "Network",          @"System32\rrasmgmt.msc"),
-            ("Remote Desktop Gateway",              "Remote Desktop",   @"System32\tsgateway.msc"),
-            ("Remote Desktop Licensing",            "Remote Desktop",   @"System32\licmgr.exe"),
-            ("DFS Management",                      "File Services",    @"System32\dfsmgmt.msc"),
-            ("Share & Storage Mgmt",                "File Services",    @"System32\storagemanager.msc"),
-            ("iSCSI Initiator",                     "Storage",          @"System32\iscsicpl.exe"),
-            ("Hyper-V Manager",                     "Virtualization",   @"System32\virtmgmt.msc"),
-            ("Failover Cluster Manager",            "Clustering",       @"System32\clcfgmgr.dll"),
-            ("Windows Server Backup",               "Backup",           @"System32\wbadmin.msc"),
-            ("BitLocker Management",                "Security",         @"System32\bde.msc"),
-            ("Performance Monitor",                 "Monitoring",       @"System32\perfmon.msc"),
-            ("Event Viewer",                        "Monitoring",       @"System32\eventvwr.msc"),
-            ("Task Scheduler",                      "Monitoring",       @"System32\taskschd.msc"),
-        };
+        private static List<(string Name, string Category, string RelPath)> GetRsatToolDefinitions() =>
+            BuildConsoleInventory().Select(t => (t.Name, t.Category, t.Path)).ToList();
 
         // Probes each tool file under sysRoot; an unreachable share or access error counts as not
         // found.
