@@ -88,12 +88,13 @@ namespace Lordalin
 
             Panel MakeNavButton(string name, string icon, int y, bool sub)
             {
+                // Buttons leave room for the nav's vertical scrollbar, so it never scrolls sideways.
                 var btn = new Panel
                 {
                     Tag = name,
                     Location = new Point(0, y),
-                    Width = 210,
-                    Height = sub ? 40 : 48,
+                    Width = 210 - SystemInformation.VerticalScrollBarWidth,
+                    Height = sub ? 38 : 44,
                     BackColor = ClrBtnBlue,
                     Cursor = Cursors.Hand
                 };
@@ -132,7 +133,7 @@ namespace Lordalin
             {
                 AddDetail(name, build);
                 var btn = MakeNavButton(name, icon, y, false);
-                y += 50;
+                y += 46;
                 firstButton ??= btn;
                 if (name == "ADDS") _asmntAddsBtn = btn;
                 if (name == "Survey") { var survey = btn; _navigateToSurvey = () => assessment.ActivateNavButton(survey); }
@@ -143,8 +144,8 @@ namespace Lordalin
             var pnlOther = new Panel
             {
                 Location = new Point(0, y),
-                Width = 210,
-                Height = 44,
+                Width = 210 - SystemInformation.VerticalScrollBarWidth,
+                Height = 40,
                 BackColor = ClrBtnBlue,
                 Cursor = Cursors.Hand
             };
@@ -161,7 +162,7 @@ namespace Lordalin
             pnlOther.Click += assessment.OnOtherPanelClick;
             assessment.btnOtherLbl.Click += assessment.OnOtherLabelClick;
             pnlNav.Controls.Add(pnlOther);
-            y += 46;
+            y += 42;
 
             foreach (var (name, icon, build) in otherSections)
             {
@@ -169,7 +170,7 @@ namespace Lordalin
                 var sub = MakeNavButton(name, icon, y, true);
                 sub.Visible = false;
                 assessment._otherSubBtns.Add(sub);
-                y += 42;
+                y += 40;
                 if (name == "Event Logs") _asmntEvtSubBtn = sub;
             }
 

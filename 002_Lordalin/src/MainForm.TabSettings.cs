@@ -119,9 +119,9 @@ namespace Lordalin
             pnlLocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
             var lblLocked = new Label
             {
-                Text = Lang.T("🔒  App Settings are locked.\n\nEnter the settings PIN (or an authenticator code) to continue."),
+                Text = Lang.T("🔒  App Settings are locked.\nEnter the settings PIN (or an authenticator code) to continue."),
                 AutoSize = false,
-                Size = new Size(520, 80),
+                Size = new Size(560, 50),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Segoe UI", 11f),
                 ForeColor = Color.FromArgb(40, 60, 110)
@@ -146,9 +146,11 @@ namespace Lordalin
             pnlLocked.Resize += app.PnlLocked_Resize;
 
             // Unlocked view: breadcrumb on top, the section pages below it.
-            pnlUnlocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
+            // The breadcrumb is not docked: BuildBreadcrumb brings it to the front, which would
+            // change the dock order, so it sits in the band the panel's top padding leaves free.
+            pnlUnlocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false, Padding = new Padding(0, 30, 0, 0) };
             app.pnlUnlocked = pnlUnlocked;
-            app.pnlBreadcrumb = new Panel { Dock = DockStyle.Top, Height = 30, BackColor = Color.FromArgb(235, 240, 250), Padding = new Padding(12, 0, 0, 0) };
+            app.pnlBreadcrumb = new Panel { Location = new Point(0, 0), Size = new Size(2000, 30), BackColor = Color.FromArgb(235, 240, 250), Padding = new Padding(12, 0, 0, 0) };
             var pages = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
             // The nav tiles are the lookup for NavigateToSection and SelectNavTile; the hub cards
             // and the breadcrumb are what the user clicks, so the tiles stay hidden.
@@ -378,7 +380,7 @@ namespace Lordalin
             ctx.btnActivate = _btnAppSettingsActivate;
             y += 50;
 
-            Caption(Lang.T("Backup & Migration"));
+            Caption(Lang.T("Backup && Migration"));
             ctx.btnMigBackup = ActionButton(Lang.T("Backup Now"), 176, 120);
             ctx.btnMigRestore = ActionButton(Lang.T("Restore"), 302, 100);
             ctx.btnMigMigrate = ActionButton(Lang.T("Migrate…"), 408, 100);
@@ -538,9 +540,7 @@ namespace Lordalin
 
             _lstPkiServers = new DataGridView
             {
-                Location = new Point(20, 86),
-                Size = new Size(900, 400),
-                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+                Dock = DockStyle.Fill,
                 AllowUserToAddRows = false,
                 AllowUserToDeleteRows = false,
                 RowHeadersVisible = false,
@@ -559,10 +559,14 @@ namespace Lordalin
             _lstPkiServers.Columns.Add(srcCol);
             _lstPkiServers.CurrentCellDirtyStateChanged += app.gjy.gcc.OnPkiServersCurrentCellDirtyStateChanged;
             _lstPkiServers.CellValueChanged += app.gjy.gcc.OnPkiServersCellValueChanged;
-            pnl.Resize += app.OnServersResize;
-            pnl.Layout += (_, _) => app.OnServersLayoutChanged(pnl, EventArgs.Empty);
-
-            pnl.Controls.AddRange(new Control[] { pnlOuSpin, txtNewServer, cmbNewRole, btnAddServer, btnRemove, btnImport, chkScanOu, txtScanOu, btnAddOuServers, _lstPkiServers });
+            // The add controls sit in a top band; the list fills the rest of the page.
+            var top = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = ClrBackground };
+            top.Controls.AddRange(new Control[] { txtNewServer, cmbNewRole, btnAddServer, btnRemove, btnImport, chkScanOu, txtScanOu, btnAddOuServers });
+            var listHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 20, 20), BackColor = ClrBackground };
+            listHost.Controls.Add(_lstPkiServers);
+            pnl.Controls.Add(pnlOuSpin);
+            pnl.Controls.Add(listHost);
+            pnl.Controls.Add(top);
             return pnl;
         }
 
