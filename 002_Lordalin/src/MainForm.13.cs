@@ -236,8 +236,8 @@ public partial class MainForm : Form
                 // restored.
                 if (_restoreTabIndex > 0 && _restoreTabIndex < _tabs.TabPages.Count)
                     _tabs.SelectedIndex = _restoreTabIndex;
-                // A settings section is reopened only when the restored tab is index 4.
-                if (_tabs.SelectedIndex == 4 && !string.IsNullOrEmpty(_restoreSettingsSection))
+                // A settings section is reopened only when the restored tab is Settings (index 5).
+                if (_tabs.SelectedIndex == 5 && !string.IsNullOrEmpty(_restoreSettingsSection))
                     _navigateToSettingsSection?.Invoke(_restoreSettingsSection);
             }
         }
