@@ -471,7 +471,7 @@ public partial class MainForm : Form
     {
         Name          = name,
         HeaderText    = header,
-        Width         = width,
+        Width         = Math.Max(width, 5),   // Windows raises a width under the column's MinimumWidth (5) to it; Mono throws
         SortMode      = DataGridViewColumnSortMode.Automatic,
         Resizable     = DataGridViewTriState.True,
         DefaultCellStyle = { WrapMode = wrap ? DataGridViewTriState.True : DataGridViewTriState.False },

@@ -126,7 +126,7 @@ namespace Lordalin
                 base.OnHandleCreated(e);
                 // Empty theme names remove the visual style from this control so the native themed
                 // tab chrome does not paint over the dark colours.
-                SetWindowTheme(Handle, "", "");
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetWindowTheme(Handle, "", "");
             }
 
             // On some Windows themes, TabControl won't invoke OnDrawItem

@@ -190,12 +190,14 @@ public partial class MainForm : Form
                 new DataGridViewTextBoxColumn { Name="ChangeNo",          HeaderText=Lang.T("Change #"),        FillWeight= 8, ReadOnly=true, SortMode=DataGridViewColumnSortMode.Automatic },
                 new DataGridViewTextBoxColumn { Name="CpCps",             HeaderText=Lang.T("CP/CPS"),          FillWeight= 6, ReadOnly=true, SortMode=DataGridViewColumnSortMode.Automatic },
                 new DataGridViewTextBoxColumn { Name="PublishedOn",       HeaderText=Lang.T("Published on"),    FillWeight=12, ReadOnly=true, SortMode=DataGridViewColumnSortMode.Automatic },
-                new DataGridViewLinkColumn     { Name="Open",             HeaderText="",                        FillWeight= 6,
-                                                 Text = "🔗 Open", UseColumnTextForLinkValue = true,
-                                                 TrackVisitedState = false, LinkBehavior = LinkBehavior.HoverUnderline,
-                                                 ActiveLinkColor = Color.FromArgb(20, 110, 60),
-                                                 LinkColor       = Color.FromArgb(25,  70, 155) }
+                new DataGridViewLinkColumn     { Name="Open",             HeaderText="",                        FillWeight= 6 }
             );
+            // Set once the column is in the grid: Mono's link-column setters refresh the owning grid's rows.
+            if (g.Columns["Open"] is DataGridViewLinkColumn open)
+            {   open.Text = "🔗 Open"; open.UseColumnTextForLinkValue = true;
+                open.TrackVisitedState = false; open.LinkBehavior = LinkBehavior.HoverUnderline;
+                open.ActiveLinkColor = Color.FromArgb(20, 110, 60);
+                open.LinkColor       = Color.FromArgb(25,  70, 155); }
             // Wrapping the purposes column together with AllCells row sizing lets rows grow to
             // show multi-line purpose lists.
             g.Columns["IntendedPurposes"].DefaultCellStyle.WrapMode = DataGridViewTriState.True;

@@ -163,7 +163,7 @@ internal static class Program
         }
     }
 
-    private static void ApplyRetentionPolicy()
+    internal static void ApplyRetentionPolicy()
     {
         try
         {
@@ -190,7 +190,7 @@ internal static class Program
         catch { /* Don't block startup on a purge failure */ }
     }
 
-    private static void EnsureAuditDatabase()
+    internal static void EnsureAuditDatabase()
     {
         try
         {
@@ -350,7 +350,7 @@ internal static class Program
     /// (eventvwr.msc → Windows Logs → Application, source: Lordalin).
     /// If the source already exists but points to a wrong log, it is re-created.
     /// </summary>
-    private static void EnsureEventSource()
+    internal static void EnsureEventSource()
     {
         try
         {

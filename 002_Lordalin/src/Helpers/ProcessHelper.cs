@@ -31,7 +31,8 @@ namespace Lordalin.Helpers
             };
             // ArgumentList quotes each entry separately, so arguments with spaces need no manual
             // quoting.
-            foreach (var a in args) psi.ArgumentList.Add(a);
+            // Mono splits the command line by shell rules, where a lone backslash escapes the next character.
+            foreach (var a in args) psi.ArgumentList.Add(Environment.OSVersion.Platform == PlatformID.Win32NT ? a : a.Replace("\\", "\\\\"));
 
             using var proc = new Process { StartInfo = psi };
             proc.Start();

@@ -44,7 +44,7 @@ public static class CollectorMode
         Log($"Lordalin Offline Collector — started {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
         // Attach to the parent console; allocate a new one if there is none.
-        if (!AttachConsole(-1))
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT && !AttachConsole(-1))
             AllocConsole();
 
         // Re-bind stdout/stdin to the console buffer using explicit handle
