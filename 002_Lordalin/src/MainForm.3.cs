@@ -447,6 +447,9 @@ public partial class MainForm : Form
 
         PositionStatusGripTransparent();
         pnlStatus.Resize += (_, _) => PositionStatusGripTransparent();
+        // The side grips run down the form's left and right edges between the title and status bars.
+        LayoutSideGrips(pnlTitle, pnlStatus, gripLeft, gripRight);
+        Resize += (_, _) => LayoutSideGrips(pnlTitle, pnlStatus, gripLeft, gripRight);
 
         ResumeLayout();
     }
