@@ -14,6 +14,7 @@ public class ConsoleStartTests
         var dir = Path.Combine(Path.GetTempPath(), "lordalin-start-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Exception? failure = null;
+        var before = AppSettings.Load();
         var ui = new Thread(() =>
         {
             try
@@ -60,6 +61,7 @@ public class ConsoleStartTests
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         ui.Join();
+        before.Save();
         AuditService.CloseConnections();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(dir, true); } catch { }
