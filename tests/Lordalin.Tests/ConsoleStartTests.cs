@@ -15,6 +15,8 @@ public class ConsoleStartTests
         Directory.CreateDirectory(dir);
         Exception? failure = null;
         var before = AppSettings.Load();
+        // The installation id and its trial date exist before the form's threads read them.
+        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
         var ui = new Thread(() =>
         {
             try
