@@ -82,8 +82,8 @@ public partial class MainForm : Form
     /// </summary>
     private void Detail_VisibleChanged(object? sender, EventArgs e)
     {
-        // Only monitor while the Settings section is visible
-        if (!detail.Visible) { settingsIdleTimer.Stop(); return; }
+        // Only monitor while the Settings section (the sender) is visible
+        if (!((Control)sender!).Visible) { settingsIdleTimer.Stop(); return; }
         // Expire a stale unlock first, so that returning after the grace period has run out always
         // ends up locked unless bypass is on.
         if (_settingsUnlocked && !_settings.BypassPinRequirement &&

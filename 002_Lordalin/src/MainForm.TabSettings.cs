@@ -279,46 +279,11 @@ namespace Lordalin
             settingsIdleTimer = new System.Windows.Forms.Timer { Interval = 15000 };
             settingsIdleTimer.Tick += SettingsIdleTimer_Tick;
             app.settingsIdleTimer = settingsIdleTimer;
-            detail.VisibleChanged += (_, _) => ApplyAppSettingsLockState(detail);
+            detail.VisibleChanged += Detail_VisibleChanged;
             scope.gcc.HookActivity(pnlUnlocked);
 
             detail.Controls.Add(pnlUnlocked);
             detail.Controls.Add(pnlLocked);
-        }
-
-        // Shows the locked or unlocked App Settings view each time the section is shown, as
-        // Detail_VisibleChanged (MainForm.106.cs) does for its `detail`: an unlock past its grace
-        // period ends, the PIN bypass unlocks, a return within the grace period stays unlocked,
-        // and the idle timer runs only while the unlocked view is shown.
-        private void ApplyAppSettingsLockState(Panel appDetail)
-        {
-            if (!appDetail.Visible) { settingsIdleTimer.Stop(); return; }
-            if (_settingsUnlocked && !_settings.BypassPinRequirement &&
-                DateTime.Now - _settingsUnlockedAt >= SettingsGracePeriod)
-                _settingsUnlocked = false;
-            if (!_settingsUnlocked && _settings.BypassPinRequirement)
-            {
-                _settingsUnlocked = true;
-                _settingsUnlockedAt = DateTime.Now;
-                AuditService.Log("PINBypassed", "AppSettings", "PIN bypass — settings auto-unlocked on navigation", true);
-                RefreshAcceptedRisksList();
-                RefreshPkiServersList();
-                RefreshPkiGroupsList();
-            }
-            if (!_settingsUnlocked && DateTime.Now - _settingsUnlockedAt < SettingsGracePeriod)
-                _settingsUnlocked = true;
-            if (_settingsUnlocked)
-            {
-                pnlLocked.Visible = false;
-                pnlUnlocked.Visible = true;
-                if (!_settings.BypassPinRequirement) settingsIdleTimer.Start();
-            }
-            else
-            {
-                pnlUnlocked.Visible = false;
-                pnlLocked.Visible = true;
-                settingsIdleTimer.Stop();
-            }
         }
 
         // App Settings › System › Application: version, log folder, installation ID, activation,
