@@ -645,29 +645,7 @@ public partial class MainForm
                 return;
             }
             btnGen.Enabled = false; btnCnl.Enabled = false;
-            int done = 0, failed = 0;
-            var errors = new List<string>();
-            foreach (var (name, key, build) in selected)
-            {
-                lblStatus.Text = $"Generating {done + failed + 1}/{selected.Count}: {name}…";
-                dlgForm.Refresh();
-                try
-                {
-                    string content = await Task.Run(build);
-                    string filePath = Path.Combine(folder, key + ".docx");
-                    await Task.Run(() => ExportService.ExportDocumentationToDocx(
-                        filePath, name, content, org,
-                        GetOrgLogoTempPath() ?? "",
-                        AuditService.GetAppKv("OrgCity", "") ?? "",
-                        AuditService.GetAppKv("OrgProvince", "") ?? "",
-                        AuditService.GetAppKv("OrgCountry", "") ?? ""));
-                    done++;
-                }
-                catch (Exception ex) { failed++; errors.Add($"• {name}: {ex.Message}"); }
-            }
-            string msg = failed == 0
-                ? $"✅ {done} document{(done == 1 ? "" : "s")} generated in:\n{folder}"
-                : $"✅ {done} generated, ⚠ {failed} failed:\n" + string.Join("\n", errors) + $"\n\nOutput: {folder}";
+            var (_, msg) = await Form.GenerateDocxDocumentsAsync(dlgForm, lblStatus, selected, folder, org);
             AppDialog.Show(dlgForm, msg, "Generate Complete", MessageBoxButtons.OK, MessageBoxIcon.Information,
                 MessageBoxDefaultButton.Button1, Form._userSettings.DarkMode);
             dlgForm.Close();

@@ -417,39 +417,7 @@ public partial class MainForm : Form
             // Both buttons are disabled so the dialog cannot be closed or generation started twice
             // while the awaits are running.
             btnGen.Enabled = false; btnCnl.Enabled = false;
-            int done = 0, failed = 0;
-            var errors = new List<string>();
-
-            // Documents are generated one at a time. A failure is recorded and the loop goes on,
-            // so one bad document does not stop the others.
-            foreach (var (label, safeName, build) in selected)
-            {
-                lblStatus.Text = $"Generating {done + 1}/{selected.Count}: {label}…";
-                // Refresh repaints the status label at once, before the first await yields to the
-                // UI thread.
-                dlgForm.Refresh();
-                try
-                {
-                    string content  = await Task.Run(build);
-                    // Existing files with the same name in the folder are written over. The safe
-                    // name is fixed per catalogue entry, so it gives a stable file name.
-                    string filePath = Path.Combine(folder, safeName + ".docx");
-                    await Task.Run(() => ExportService.ExportDocumentationToDocx(
-                        filePath, label, content, org,
-                        GetOrgLogoTempPath() ?? "",
-                        AuditService.GetAppKv("OrgCity", "") ?? "",
-                        AuditService.GetAppKv("OrgProvince", "") ?? "",
-                        AuditService.GetAppKv("OrgCountry", "") ?? ""));
-                    done++;
-                }
-                catch (Exception ex) { failed++; errors.Add($"• {label}: {ex.Message}"); }
-            }
-
-            // With one success the message reads "1 document"; with three it reads "3 documents".
-            string msg = failed == 0
-                ? $"✅ {done} document{(done == 1 ? "" : "s")} generated in:\n{folder}"
-                : $"✅ {done} generated, ⚠ {failed} failed:\n" + string.Join("\n", errors) + $"\n\nOutput: {folder}";
-
+            var (done, msg) = await GenerateDocxDocumentsAsync(dlgForm, lblStatus, selected, folder, org);
             AppDialog.Show(dlgForm, msg, "Generate Complete",
                 MessageBoxButtons.OK, MessageBoxIcon.Information,
                 MessageBoxDefaultButton.Button1, _userSettings.DarkMode);
@@ -464,6 +432,48 @@ public partial class MainForm : Form
         clb.BringToFront();
         UpdateCount();
         dlgForm.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Builds each selected document and writes it as a Word file into folder, reporting progress
+    /// on lblStatus; returns how many were written and the summary message.
+    /// </summary>
+    private async Task<(int Done, string Message)> GenerateDocxDocumentsAsync(Form dlgForm, Label lblStatus,
+        List<(string label, string safeName, Func<string> build)> selected, string folder, string org)
+    {
+        int done = 0, failed = 0;
+        var errors = new List<string>();
+
+        // Documents are generated one at a time. A failure is recorded and the loop goes on,
+        // so one bad document does not stop the others.
+        foreach (var (label, safeName, build) in selected)
+        {
+            lblStatus.Text = $"Generating {done + 1}/{selected.Count}: {label}…";
+            // Refresh repaints the status label at once, before the first await yields to the
+            // UI thread.
+            dlgForm.Refresh();
+            try
+            {
+                string content  = await Task.Run(build);
+                // Existing files with the same name in the folder are written over. The safe
+                // name is fixed per catalogue entry, so it gives a stable file name.
+                string filePath = Path.Combine(folder, safeName + ".docx");
+                await Task.Run(() => ExportService.ExportDocumentationToDocx(
+                    filePath, label, content, org,
+                    GetOrgLogoTempPath() ?? "",
+                    AuditService.GetAppKv("OrgCity", "") ?? "",
+                    AuditService.GetAppKv("OrgProvince", "") ?? "",
+                    AuditService.GetAppKv("OrgCountry", "") ?? ""));
+                done++;
+            }
+            catch (Exception ex) { failed++; errors.Add($"• {label}: {ex.Message}"); }
+        }
+
+        // With one success the message reads "1 document"; with three it reads "3 documents".
+        string msg = failed == 0
+            ? $"✅ {done} document{(done == 1 ? "" : "s")} generated in:\n{folder}"
+            : $"✅ {done} generated, ⚠ {failed} failed:\n" + string.Join("\n", errors) + $"\n\nOutput: {folder}";
+        return (done, msg);
     }
 
     // ══════════════════════════════════════════════════════════════════════════
