@@ -5,6 +5,7 @@
 // the types ADSI gives them by AD syntax (int, long, bool, DateTime, byte[], string).
 using System.Collections;
 using System.Globalization;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Novell.Directory.Ldap;
@@ -140,10 +141,34 @@ namespace Lordalin.Stubs.DirectoryServices
             }
             catch (LdapException ex)
             {
-                try { conn.Disconnect(); } catch { }
+                Close(conn);
                 throw ToCom(ex);
             }
             return conn;
+        }
+
+        /// <summary>
+        /// Ends a connection. Novell's Disconnect aborts its reader thread (Thread.Abort on a thread blocked in a
+        /// socket read), which Mono can fail on and abort the process ("mono_exception_new_by_name_domain ...
+        /// ThreadAbortException"). So the socket is closed first: the reader thread ends on its own and shuts the
+        /// connection down itself; Disconnect is only the fallback.
+        /// </summary>
+        public static void Close(LdapConnection conn)
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            try
+            {
+                var c = typeof(LdapConnection).GetField("conn", Private)?.GetValue(conn);
+                var reader = c?.GetType().GetField("reader", Private)?.GetValue(c) as Thread;
+                var socket = c?.GetType().GetField("socket", Private)?.GetValue(c) as System.Net.Sockets.TcpClient;
+                if (reader != null && socket != null)
+                {
+                    socket.Close();
+                    if (reader.Join(10000)) return;
+                }
+            }
+            catch { }
+            try { conn.Disconnect(); } catch { }
         }
 
         /// <summary>Maps DOMAIN\sam, sam@upn or plain sam to the account's DN, as AD's bind does.</summary>
@@ -191,7 +216,7 @@ namespace Lordalin.Stubs.DirectoryServices
             var conn = Connect(host, cred, gc);
             try { return op(conn); }
             catch (LdapException ex) { throw ToCom(ex); }
-            finally { try { conn.Disconnect(); } catch { } }
+            finally { Close(conn); }
         }
 
         public static Exception ToCom(LdapException ex)

@@ -50,13 +50,13 @@ namespace System.DirectoryServices.Protocols
             {
                 if (!task.Wait(Timeout))
                 {
-                    try { conn.Disconnect(); } catch { }
+                    AdStandIn.Close(conn);
                     throw new LdapException(85, "The operation has timed out.");
                 }
             }
             catch (AggregateException ex)
             {
-                try { conn.Disconnect(); } catch { }
+                AdStandIn.Close(conn);
                 var inner = ex.InnerException ?? ex;
                 int code = inner is Novell.Directory.Ldap.LdapException le ? le.ResultCode : 81;
                 throw new LdapException(code, code == 81 ? "The LDAP server is unavailable." : inner.Message);
@@ -66,7 +66,7 @@ namespace System.DirectoryServices.Protocols
 
         public void Dispose()
         {
-            try { _conn?.Disconnect(); } catch { }
+            if (_conn != null) AdStandIn.Close(_conn);
             _conn = null;
         }
     }
