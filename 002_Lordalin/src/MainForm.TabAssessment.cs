@@ -292,17 +292,8 @@ namespace Lordalin
 
             Button ToolButton(string text, int width, Color back)
             {
-                var b = new Button
-                {
-                    Text = text,
-                    Size = new Size(width, 30),
-                    FlatStyle = FlatStyle.Flat,
-                    BackColor = back,
-                    ForeColor = Color.White,
-                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
-                    Cursor = Cursors.Hand
-                };
-                b.FlatAppearance.BorderSize = 0;
+                var b = MakeButton(text, 0, back, width);
+                b.Height = 30;
                 ov.toolbar.Controls.Add(b);
                 return b;
             }
@@ -541,18 +532,8 @@ namespace Lordalin
                 Font = new Font("Segoe UI", 11f, FontStyle.Bold),
                 ForeColor = Color.FromArgb(30, 60, 120)
             });
-            var btnRemove = new Button
-            {
-                Text = Lang.T("🗑  Remove Selected"),
-                Size = new Size(160, 30),
-                Location = new Point(220, 8),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(160, 40, 40),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 9f, FontStyle.Bold),
-                Cursor = Cursors.Hand
-            };
-            btnRemove.FlatAppearance.BorderSize = 0;
+            var btnRemove = MakeButton(Lang.T("🗑  Remove Selected"), 220, Color.FromArgb(160, 40, 40), 160);
+            btnRemove.Height = 30;
             btnRemove.Click += ar.OnRemoveClick;
             ar.lblArStatus = new Label
             {
@@ -601,18 +582,8 @@ namespace Lordalin
             });
             Button HeaderButton(string text, int x, Color back)
             {
-                var b = new Button
-                {
-                    Text = text,
-                    Size = new Size(190, 30),
-                    Location = new Point(x, 8),
-                    FlatStyle = FlatStyle.Flat,
-                    BackColor = back,
-                    ForeColor = Color.White,
-                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
-                    Cursor = Cursors.Hand
-                };
-                b.FlatAppearance.BorderSize = 0;
+                var b = MakeButton(text, x, back, 190);
+                b.Height = 30;
                 header.Controls.Add(b);
                 return b;
             }
@@ -711,18 +682,9 @@ namespace Lordalin
             sv.lblSurveyProgress = new Label { AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
             Button HeaderButton(string text, int x, Color back)
             {
-                var b = new Button
-                {
-                    Text = text,
-                    Location = new Point(x, 16),
-                    Size = new Size(150, 30),
-                    FlatStyle = FlatStyle.Flat,
-                    BackColor = back,
-                    ForeColor = Color.White,
-                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
-                    Cursor = Cursors.Hand
-                };
-                b.FlatAppearance.BorderSize = 0;
+                var b = MakeButton(text, x, back, 150);
+                b.Top = 16;
+                b.Height = 30;
                 sv.surveyHeader.Controls.Add(b);
                 return b;
             }

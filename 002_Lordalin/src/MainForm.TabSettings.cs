@@ -298,18 +298,9 @@ namespace Lordalin
                 pnl.Controls.Add(new Label { Text = text, Location = new Point(20, y + 3), Size = new Size(150, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
             Button ActionButton(string text, int x, int width)
             {
-                var b = new Button
-                {
-                    Text = text,
-                    Location = new Point(x, y),
-                    Size = new Size(width, 30),
-                    FlatStyle = FlatStyle.Flat,
-                    BackColor = Color.FromArgb(25, 55, 130),
-                    ForeColor = Color.White,
-                    Font = new Font("Segoe UI", 9f, FontStyle.Bold),
-                    Cursor = Cursors.Hand
-                };
-                b.FlatAppearance.BorderSize = 0;
+                var b = MakeButton(text, x, Color.FromArgb(25, 55, 130), width);
+                b.Top = y;
+                b.Height = 30;
                 pnl.Controls.Add(b);
                 return b;
             }
@@ -404,8 +395,9 @@ namespace Lordalin
             }
             Button SmallButton(string text, int x, int top, int width)
             {
-                var b = new Button { Text = text, Location = new Point(x, top), Size = new Size(width, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(25, 55, 130), ForeColor = Color.White, Font = new Font("Segoe UI", 9f, FontStyle.Bold), Cursor = Cursors.Hand };
-                b.FlatAppearance.BorderSize = 0;
+                var b = MakeButton(text, x, Color.FromArgb(25, 55, 130), width);
+                b.Top = top;
+                b.Height = 28;
                 pnl.Controls.Add(b);
                 return b;
             }

@@ -147,7 +147,7 @@ namespace Lordalin.Models
             var authDom       = AuditService.GetAppKv(KvAuthorizedDomains, "");
             AuthorizedDomains = string.IsNullOrWhiteSpace(authDom)
                 ? new List<string>()
-                : authDom.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray().ToList();
+                : authDom.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
             SmtpMode     = AuditService.GetAppKv(KvSmtpMode, "Relay");
             SmtpFrom     = AuditService.GetAppKv(KvSmtpFrom, "");
