@@ -113,7 +113,7 @@ namespace Lordalin
         private void BuildAppSettingsSection(SettingsDetailScope scope)
         {
             var detail = scope.detail;
-            var app = new nx { gjy = scope };
+            var app = new nx { gjy = scope, parentScope = scope };
 
             // Locked view: the PIN (or TOTP) prompt opens from the Unlock button.
             pnlLocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
@@ -178,28 +178,57 @@ namespace Lordalin
             app.scBeta = Page();
             var hubSystem = Page();
             var hubData = Page();
+            var hubConfigs = Page();
+            // The common save reads every page's inputs; an edit restarts the autosave timer.
+            app._autoSaveTimer = new System.Windows.Forms.Timer { Interval = 1500 };
+            app._autoSaveTimer.Tick += app.AutoSaveTimer_Tick;
 
+            // Hub order and places follow the Help topic "App Settings".
             app.innerSections = new (string, string, Panel)[]
             {
-                ("Beta",            "⚙",  app.scBeta),
-                ("System",          "🖥",  hubSystem),
-                ("Application",     "🧩", application),
-                ("Scheduled Tasks", "🗓",  scheduled),
-                ("Event Logging",   "📣", eventLogging),
-                ("Backup",          "💾", _backupTabPanel),
-                ("Security",        "🔐", security),
-                ("Objects",         "🧱", hubObjects),
-                ("PKI Servers",     "🖧",  servers),
-                ("Data",            "🗃",  hubData),
-                ("Logs",            "📜", logs),
+                ("Beta",              "⚙",  app.scBeta),
+                ("System",            "🖥",  hubSystem),
+                ("Application",       "🧩", application),
+                ("Scheduled Tasks",   "🗓",  scheduled),
+                ("Event Logging",     "📣", eventLogging),
+                ("Events to Track",   "🎯", BuildAppSettingsEventsToTrackPage(app)),
+                ("Backup",            "💾", _backupTabPanel),
+                ("Security",          "🔐", security),
+                ("Organisation",      "🏢", BuildAppSettingsOrganisationPage(app)),
+                ("Doc Template",      "📄", BuildAppSettingsDocTemplatePage(app)),
+                ("Objects",           "🧱", hubObjects),
+                ("PKI Servers",       "🖧",  servers),
+                ("PKI Groups",        "👥", BuildAppSettingsPkiGroupsPage(app)),
+                ("Database",          "🛢",  BuildAppSettingsDatabasePage(app)),
+                ("Data",              "🗃",  hubData),
+                ("Logs",              "📜", logs),
+                ("Data Locations",    "📁", BuildAppSettingsDataLocationsPage(app)),
+                ("Configs",           "🧰", hubConfigs),
+                ("Foreign Forests",   "🌲", BuildAppSettingsForeignForestsPage(app)),
+                ("Template Settings", "📋", BuildAppSettingsTemplateSettingsPage(app)),
+                ("Cert Expiry",       "⏳", BuildAppSettingsCertExpiryPage(app)),
+                ("References",        "🔗", BuildAppSettingsReferencesPage(app)),
+                ("ACME Connector",    "🔑", BuildAppSettingsAcmePage(app)),
+                ("Email / SMTP",      "✉",  BuildAppSettingsEmailPage(app)),
+                ("Pending Requests",  "⏱",  BuildAppSettingsPendingRequestsPage(app)),
+                ("Assessments",       "📊", BuildAppSettingsAssessmentsPage(app)),
             };
             app.sectionParent = new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["Application"]     = "System",
-                ["Scheduled Tasks"] = "System",
-                ["Event Logging"]   = "System",
-                ["Logs"]            = "Data",
-                ["PKI Servers"]     = "Objects",
+                ["Application"]       = "System",
+                ["Scheduled Tasks"]   = "System",
+                ["Event Logging"]     = "System",
+                ["Events to Track"]   = "System",
+                ["Doc Template"]      = "Organisation",
+                ["Logs"]              = "Data",
+                ["Data Locations"]    = "Data",
+                ["PKI Servers"]       = "Objects",
+                ["PKI Groups"]        = "Objects",
+                ["Foreign Forests"]   = "Configs",
+                ["Template Settings"] = "Configs",
+                ["Cert Expiry"]       = "Configs",
+                ["References"]        = "Configs",
+                ["ACME Connector"]    = "Configs",
             };
 
             foreach (var (name, _, panel) in app.innerSections)
@@ -260,8 +289,23 @@ namespace Lordalin
             app.BuildHubCards(hubSystem, "System");
             app.BuildHubCards(hubData, "Data");
             app.BuildHubCards(hubObjects, "Objects");
+            app.BuildHubCards(hubConfigs, "Configs");
+
+            // Save & Apply and Discard for the inputs of every page.
+            var saveBar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Color.FromArgb(235, 240, 250) };
+            app.btnAppSave = MakeButton(Lang.T("💾  Save && Apply"), 20, Color.FromArgb(25, 55, 130), 150);
+            app.btnAppSave.Top = 7;
+            app.btnAppSave.Height = 30;
+            app.btnAppSave.Click += app.BtnAppSave_Click;
+            var btnDiscard = MakeButton(Lang.T("Discard"), 180, Color.FromArgb(110, 120, 140), 100);
+            btnDiscard.Top = 7;
+            btnDiscard.Height = 30;
+            btnDiscard.Click += BtnSettingsDiscard_Click;
+            saveBar.Controls.Add(app.btnAppSave);
+            saveBar.Controls.Add(btnDiscard);
 
             pnlUnlocked.Controls.Add(pages);
+            pnlUnlocked.Controls.Add(saveBar);
             pnlUnlocked.Controls.Add(app.pnlBreadcrumb);
             pnlUnlocked.Controls.Add(app.pnlAppNav);
             app.NavigateToSection("Beta", false);
