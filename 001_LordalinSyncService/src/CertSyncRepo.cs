@@ -99,34 +99,33 @@ namespace Lordalin.SyncService
             switch (dialect)
             {
                 case "SqlServer":
-                    // Each save writes the same time to LastRunUtc and LastOkUtc. LastOkUtc
-                    // therefore moves forward even when lastError is filled in.
+                    // LastRunUtc takes every save's time; LastOkUtc only that of a save without an error.
                     up = "MERGE CaSyncState AS t USING (SELECT @ca AS SourceCa) AS s ON t.SourceCa=s.SourceCa " +
                          "WHEN MATCHED THEN UPDATE SET Phase=@p, CursorRequestId=@c, HighWaterMark=@h, " +
-                         "RowsImported=@ri, RowsVerifiedGone=@rv, LastRunUtc=@t, LastOkUtc=@t, LastError=@e, " +
+                         "RowsImported=@ri, RowsVerifiedGone=@rv, LastRunUtc=@t, LastOkUtc=CASE WHEN @e='' THEN @t ELSE t.LastOkUtc END, LastError=@e, " +
                          "CaMaxRequestId=@cm, CaActualRows=@ar " +
                          "WHEN NOT MATCHED THEN INSERT (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,@t,@e,@ri,@rv,@cm,@ar);";
+                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar);";
                     break;
                 case "MySQL":
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,@t,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
                          "ON DUPLICATE KEY UPDATE Phase=VALUES(Phase),CursorRequestId=VALUES(CursorRequestId),HighWaterMark=VALUES(HighWaterMark)," +
-                         "LastRunUtc=VALUES(LastRunUtc),LastOkUtc=VALUES(LastOkUtc),LastError=VALUES(LastError),RowsImported=VALUES(RowsImported)," +
+                         "LastRunUtc=VALUES(LastRunUtc),LastOkUtc=IF(VALUES(LastError)='',VALUES(LastRunUtc),LastOkUtc),LastError=VALUES(LastError),RowsImported=VALUES(RowsImported)," +
                          "RowsVerifiedGone=VALUES(RowsVerifiedGone),CaMaxRequestId=VALUES(CaMaxRequestId),CaActualRows=VALUES(CaActualRows)";
                     break;
                 case "PostgreSQL":
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,@t,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
                          "ON CONFLICT (SourceCa) DO UPDATE SET Phase=EXCLUDED.Phase,CursorRequestId=EXCLUDED.CursorRequestId,HighWaterMark=EXCLUDED.HighWaterMark," +
-                         "LastRunUtc=EXCLUDED.LastRunUtc,LastOkUtc=EXCLUDED.LastOkUtc,LastError=EXCLUDED.LastError,RowsImported=EXCLUDED.RowsImported," +
+                         "LastRunUtc=EXCLUDED.LastRunUtc,LastOkUtc=CASE WHEN EXCLUDED.LastError='' THEN EXCLUDED.LastRunUtc ELSE CaSyncState.LastOkUtc END,LastError=EXCLUDED.LastError,RowsImported=EXCLUDED.RowsImported," +
                          "RowsVerifiedGone=EXCLUDED.RowsVerifiedGone,CaMaxRequestId=EXCLUDED.CaMaxRequestId,CaActualRows=EXCLUDED.CaActualRows";
                     break;
                 default:
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,@t,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
                          "ON CONFLICT (SourceCa) DO UPDATE SET Phase=excluded.Phase,CursorRequestId=excluded.CursorRequestId,HighWaterMark=excluded.HighWaterMark," +
-                         "LastRunUtc=excluded.LastRunUtc,LastOkUtc=excluded.LastOkUtc,LastError=excluded.LastError,RowsImported=excluded.RowsImported," +
+                         "LastRunUtc=excluded.LastRunUtc,LastOkUtc=CASE WHEN excluded.LastError='' THEN excluded.LastRunUtc ELSE LastOkUtc END,LastError=excluded.LastError,RowsImported=excluded.RowsImported," +
                          "RowsVerifiedGone=excluded.RowsVerifiedGone,CaMaxRequestId=excluded.CaMaxRequestId,CaActualRows=excluded.CaActualRows";
                     break;
             }
@@ -309,28 +308,28 @@ ON CONFLICT (SourceCa, RequestId) DO UPDATE SET
             return ids;
         }
 
-        /// <summary>Mark a row as gone-from-CA. ExistsOnCa=0.</summary>
-        public void MarkMissing(string sourceCa, long requestId)
+        /// <summary>Mark a row as gone-from-CA. ExistsOnCa=0. True when the row was still marked present.</summary>
+        public bool MarkMissing(string sourceCa, long requestId)
         {
             try
             {
                 using (var conn = _db.Open()) {
                 var nowStr = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
                 // PostgreSQL gets FALSE because the column is boolean there. Other engines store 0
-                // and 1. If the row does not exist, the update matches nothing and no error is
-                // raised.
+                // and 1. A row already marked missing (or absent) matches nothing.
                 string upSql = Dialect(conn) == "PostgreSQL"
-                    ? "UPDATE CaCertSync SET ExistsOnCa=FALSE, LastVerifiedUtc=@ts WHERE SourceCa=@ca AND RequestId=@rid"
-                    : "UPDATE CaCertSync SET ExistsOnCa=0, LastVerifiedUtc=@ts WHERE SourceCa=@ca AND RequestId=@rid";
+                    ? "UPDATE CaCertSync SET ExistsOnCa=FALSE, LastVerifiedUtc=@ts WHERE SourceCa=@ca AND RequestId=@rid AND ExistsOnCa=TRUE"
+                    : "UPDATE CaCertSync SET ExistsOnCa=0, LastVerifiedUtc=@ts WHERE SourceCa=@ca AND RequestId=@rid AND ExistsOnCa=1";
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = upSql;
                 AddParam(cmd, "@ca",  sourceCa);
                 AddParam(cmd, "@rid", requestId);
                 AddParam(cmd, "@ts",  nowStr);
-                cmd.ExecuteNonQuery();
+                return cmd.ExecuteNonQuery() > 0;
                 }
             }
             catch (Exception ex) { _log.LogWarning(ex, "MarkMissing({Ca},{Rid}) failed.", sourceCa, requestId); }
+            return false;
         }
 
         public void TouchVerified(string sourceCa, long requestId)

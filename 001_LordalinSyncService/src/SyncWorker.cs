@@ -507,11 +507,10 @@ public sealed class SyncWorker : BackgroundService
             }
             else
             {
-                // Rows are re-checked on every pass, so a row found missing again counts toward
-                // the gone total again.
-                repo.MarkMissing(sourceCa, id);
-                newlyGone++;
-                gone++;
+                // Only a row still marked present counts toward the gone total; one already
+                // marked missing just gets its verification time.
+                if (repo.MarkMissing(sourceCa, id)) { newlyGone++; gone++; }
+                else repo.TouchVerified(sourceCa, id);
             }
             cursor = id;
         }

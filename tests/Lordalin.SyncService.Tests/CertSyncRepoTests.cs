@@ -27,7 +27,8 @@ public class CertSyncRepoTests
 
         Assert.True(repo.UpsertRow(SyncTestEnv.CaHost, row));
         var first = env.Rows()[7];
-        repo.MarkMissing(SyncTestEnv.CaHost, 7);
+        Assert.True(repo.MarkMissing(SyncTestEnv.CaHost, 7));
+        Assert.False(repo.MarkMissing(SyncTestEnv.CaHost, 7));     // already gone: not newly gone
         Assert.False(env.Rows()[7].Exists);
         Thread.Sleep(1100);
         row.Disposition = 21;
@@ -37,7 +38,11 @@ public class CertSyncRepoTests
         Assert.Equal(("Revoked", true, first.FirstSeen), (again[7].Status, again[7].Exists, again[7].FirstSeen));
 
         repo.SaveState(SyncTestEnv.CaHost, "Initial", 7, 7, 1, 0, null, 9, 0);
+        string LastOk() { using var c = env.Open(); using var q = c.CreateCommand(); q.CommandText = "SELECT LastOkUtc FROM CaSyncState"; return (string)q.ExecuteScalar()!; }
+        var ok = LastOk();
+        Thread.Sleep(1100);
         repo.SaveState(SyncTestEnv.CaHost, "Verify", 3, 7, 1, 2, "x", 9, 8);
+        Assert.Equal(ok, LastOk());                                 // a run that saved an error leaves it
         Assert.Equal(new CertSyncRepo.SyncState(SyncTestEnv.CaHost, "Verify", 3, 7, 1, 2, 9, 8), repo.LoadState(SyncTestEnv.CaHost));
         Assert.Equal(new long[] { 7 }, repo.ListVerifyBatch(SyncTestEnv.CaHost, 3, 50));
     }

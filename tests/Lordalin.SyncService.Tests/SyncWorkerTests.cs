@@ -67,6 +67,11 @@ public class SyncWorkerTests
         var late = env.Submit("late.lordalin.test");
         Assert.True(ProcessCa(host, SyncTestEnv.CaHost));
         Assert.True(env.Rows()[late].Exists);
+
+        // The next Verify pass finds the same row still gone: not counted again, so the pass is quiet.
+        ProcessCa(host, SyncTestEnv.CaHost);                       // caught up: switches to Verify
+        Assert.False(ProcessCa(host, SyncTestEnv.CaHost));
+        Assert.Equal(1, State(host).RowsVerifiedGone);
     }
 
     [Theory]
