@@ -82,7 +82,7 @@ namespace Lordalin.SyncService
             long cursor, long highWaterMark,
             long rowsImported, long rowsVerifiedGone,
             string? lastError,
-            long caMaxRequestId, long caActualRows)
+            long caMaxRequestId, long caActualRows, bool ok = true)
         {
             try
             {
@@ -99,33 +99,33 @@ namespace Lordalin.SyncService
             switch (dialect)
             {
                 case "SqlServer":
-                    // LastRunUtc takes every save's time; LastOkUtc only that of a save without an error.
+                    // LastRunUtc takes every save's time; LastOkUtc only that of a run that did not fail.
                     up = "MERGE CaSyncState AS t USING (SELECT @ca AS SourceCa) AS s ON t.SourceCa=s.SourceCa " +
                          "WHEN MATCHED THEN UPDATE SET Phase=@p, CursorRequestId=@c, HighWaterMark=@h, " +
-                         "RowsImported=@ri, RowsVerifiedGone=@rv, LastRunUtc=@t, LastOkUtc=CASE WHEN @e='' THEN @t ELSE t.LastOkUtc END, LastError=@e, " +
+                         "RowsImported=@ri, RowsVerifiedGone=@rv, LastRunUtc=@t, LastOkUtc=COALESCE(@lok, t.LastOkUtc), LastError=@e, " +
                          "CaMaxRequestId=@cm, CaActualRows=@ar " +
                          "WHEN NOT MATCHED THEN INSERT (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar);";
+                         "VALUES (@ca,@p,@c,@h,@t,COALESCE(@lok,''),@e,@ri,@rv,@cm,@ar);";
                     break;
                 case "MySQL":
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,COALESCE(@lok,''),@e,@ri,@rv,@cm,@ar) " +
                          "ON DUPLICATE KEY UPDATE Phase=VALUES(Phase),CursorRequestId=VALUES(CursorRequestId),HighWaterMark=VALUES(HighWaterMark)," +
-                         "LastRunUtc=VALUES(LastRunUtc),LastOkUtc=IF(VALUES(LastError)='',VALUES(LastRunUtc),LastOkUtc),LastError=VALUES(LastError),RowsImported=VALUES(RowsImported)," +
+                         "LastRunUtc=VALUES(LastRunUtc),LastOkUtc=COALESCE(@lok, LastOkUtc),LastError=VALUES(LastError),RowsImported=VALUES(RowsImported)," +
                          "RowsVerifiedGone=VALUES(RowsVerifiedGone),CaMaxRequestId=VALUES(CaMaxRequestId),CaActualRows=VALUES(CaActualRows)";
                     break;
                 case "PostgreSQL":
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,COALESCE(@lok,''),@e,@ri,@rv,@cm,@ar) " +
                          "ON CONFLICT (SourceCa) DO UPDATE SET Phase=EXCLUDED.Phase,CursorRequestId=EXCLUDED.CursorRequestId,HighWaterMark=EXCLUDED.HighWaterMark," +
-                         "LastRunUtc=EXCLUDED.LastRunUtc,LastOkUtc=CASE WHEN EXCLUDED.LastError='' THEN EXCLUDED.LastRunUtc ELSE CaSyncState.LastOkUtc END,LastError=EXCLUDED.LastError,RowsImported=EXCLUDED.RowsImported," +
+                         "LastRunUtc=EXCLUDED.LastRunUtc,LastOkUtc=COALESCE(@lok, CaSyncState.LastOkUtc),LastError=EXCLUDED.LastError,RowsImported=EXCLUDED.RowsImported," +
                          "RowsVerifiedGone=EXCLUDED.RowsVerifiedGone,CaMaxRequestId=EXCLUDED.CaMaxRequestId,CaActualRows=EXCLUDED.CaActualRows";
                     break;
                 default:
                     up = "INSERT INTO CaSyncState (SourceCa,Phase,CursorRequestId,HighWaterMark,LastRunUtc,LastOkUtc,LastError,RowsImported,RowsVerifiedGone,CaMaxRequestId,CaActualRows) " +
-                         "VALUES (@ca,@p,@c,@h,@t,CASE WHEN @e='' THEN @t ELSE '' END,@e,@ri,@rv,@cm,@ar) " +
+                         "VALUES (@ca,@p,@c,@h,@t,COALESCE(@lok,''),@e,@ri,@rv,@cm,@ar) " +
                          "ON CONFLICT (SourceCa) DO UPDATE SET Phase=excluded.Phase,CursorRequestId=excluded.CursorRequestId,HighWaterMark=excluded.HighWaterMark," +
-                         "LastRunUtc=excluded.LastRunUtc,LastOkUtc=CASE WHEN excluded.LastError='' THEN excluded.LastRunUtc ELSE LastOkUtc END,LastError=excluded.LastError,RowsImported=excluded.RowsImported," +
+                         "LastRunUtc=excluded.LastRunUtc,LastOkUtc=COALESCE(@lok, LastOkUtc),LastError=excluded.LastError,RowsImported=excluded.RowsImported," +
                          "RowsVerifiedGone=excluded.RowsVerifiedGone,CaMaxRequestId=excluded.CaMaxRequestId,CaActualRows=excluded.CaActualRows";
                     break;
             }
@@ -136,6 +136,7 @@ namespace Lordalin.SyncService
             AddParam(cmd, "@c",   cursor);
             AddParam(cmd, "@h",   highWaterMark);
             AddParam(cmd, "@t",   nowStr);
+            AddParam(cmd, "@lok", ok ? nowStr : null);
             // A null lastError is stored as an empty string, so an empty LastError means the last
             // save had no error.
             AddParam(cmd, "@e",   lastError ?? "");

@@ -323,7 +323,7 @@ public sealed class SyncWorker : BackgroundService
             // Saving here resets phase and cursor to zero and wipes the saved counters for this
             // CA.
             repo.SaveState(sourceCa, "Initial", 0, 0, 0, 0,
-                "No AD Enrollment Services entry found.", 0, 0);
+                "No AD Enrollment Services entry found.", 0, 0, ok: false);
             return false;
         }
 
@@ -358,7 +358,7 @@ public sealed class SyncWorker : BackgroundService
         {
             repo.SaveState(sourceCa, state.Phase, state.CursorRequestId, state.HighWaterMark,
                 state.RowsImported, state.RowsVerifiedGone,
-                "CertViewReader.Open failed — see prior log entry.", caMax, state.CaActualRows);
+                "CertViewReader.Open failed — see prior log entry.", caMax, state.CaActualRows, ok: false);
             return false;
         }
 

@@ -41,8 +41,8 @@ public class CertSyncRepoTests
         string LastOk() { using var c = env.Open(); using var q = c.CreateCommand(); q.CommandText = "SELECT LastOkUtc FROM CaSyncState"; return (string)q.ExecuteScalar()!; }
         var ok = LastOk();
         Thread.Sleep(1100);
-        repo.SaveState(SyncTestEnv.CaHost, "Verify", 3, 7, 1, 2, "x", 9, 8);
-        Assert.Equal(ok, LastOk());                                 // a run that saved an error leaves it
+        repo.SaveState(SyncTestEnv.CaHost, "Verify", 3, 7, 1, 2, "x", 9, 8, ok: false);
+        Assert.Equal(ok, LastOk());                                 // a failed run leaves it
         Assert.Equal(new CertSyncRepo.SyncState(SyncTestEnv.CaHost, "Verify", 3, 7, 1, 2, 9, 8), repo.LoadState(SyncTestEnv.CaHost));
         Assert.Equal(new long[] { 7 }, repo.ListVerifyBatch(SyncTestEnv.CaHost, 3, 50));
     }
