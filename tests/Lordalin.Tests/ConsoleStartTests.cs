@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Diagnostics;
-using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
 using Xunit;
@@ -18,12 +17,6 @@ public class ConsoleStartTests
         var before = AppSettings.Load();
         // The installation id and its trial date exist before the form's threads read them.
         AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
-        // Mono's file registry can hand one thread an empty key while another closes the same key, and the
-        // console then stores a new installation id: the installation's values are put back afterwards.
-        const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
-        Dictionary<string, object> saved;
-        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
-            saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
         var ui = new Thread(() =>
         {
             try
@@ -71,8 +64,6 @@ public class ConsoleStartTests
         ui.Start();
         ui.Join();
         before.Save();
-        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
-            foreach (var v in saved) k.SetValue(v.Key, v.Value);
         AuditService.CloseConnections();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(dir, true); } catch { }
@@ -107,6 +98,11 @@ public class CommandLineModeTests : IDisposable
             "<values>\n<value name=\"_SetupPwd\" type=\"string\">s3cret</value>\n</values>\n");
         Directory.CreateDirectory(AppData);
         File.WriteAllText(Path.Combine(AppData, "usersettings.json"), "{}");
+        // Windows' HKLM\SOFTWARE\Microsoft\Cryptography\MachineGuid, from this machine's systemd machine id.
+        var crypto = Path.Combine(Reg, "LocalMachine", "software", "microsoft", "cryptography");
+        Directory.CreateDirectory(crypto);
+        File.WriteAllText(Path.Combine(crypto, "values.xml"), "<values>\n<value name=\"MachineGuid\" type=\"string\">"
+            + new Guid(File.ReadAllText("/etc/machine-id").Trim()) + "</value>\n</values>\n");
     }
 
     public void Dispose() { try { Directory.Delete(_root, true); } catch { } }

@@ -151,8 +151,9 @@ namespace Lordalin.Stubs.DirectoryServices
         /// Ends a connection. Novell's Disconnect aborts its reader thread (Thread.Abort on a thread blocked in a
         /// socket read), which Mono can fail on and abort the process ("mono_exception_new_by_name_domain ...
         /// ThreadAbortException"). Closing the socket under the reader throws ObjectDisposedException there, which
-        /// Novell does not catch. So the socket is only shut down: the reader reads end of stream (an IOException it
-        /// catches), shuts the connection down and closes the socket itself; Disconnect is only the fallback.
+        /// Novell does not catch. So the socket is only shut down: the reader's read ends (end of stream or interrupted,
+        /// an IOException it catches), and it shuts the connection down and closes the socket itself; Disconnect is only
+        /// the fallback.
         /// </summary>
         public static void Close(LdapConnection conn)
         {
