@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using Lordalin.Models;
 using Lordalin.Services;
 
 namespace Lordalin
@@ -75,17 +76,42 @@ namespace Lordalin
             btnManage.FlatAppearance.BorderColor = Color.FromArgb(90, 90, 140);
             btnManage.Click += BtnManageGpo_Click;
 
-            var btnScanGpo = new Button
+            // The scan relabels and counts its Trial refresh on btnScanGpos (and read-only mode
+            // locks _btnScanGpos), so the visible Scan button is that field.
+            _btnScanGpos = btnScanGpos = new Button
             {
                 Text      = "🔍 Scan GPOs",
-                Size      = new Size(100, 22),
+                Size      = new Size(150, 28),
                 BackColor = Color.FromArgb(60, 100, 180), ForeColor = Color.White,
                 Cursor    = Cursors.Hand, FlatStyle = FlatStyle.Flat,
                 Font      = new Font("Segoe UI", 8.5f, FontStyle.Bold)
             };
-            btnScanGpo.FlatAppearance.BorderColor = Color.FromArgb(80, 120, 200);
+            btnScanGpos.FlatAppearance.BorderColor = Color.FromArgb(80, 120, 200);
             // Switching to the GPO tab first makes sure the refreshed view is the one visible.
-            btnScanGpo.Click += async (s2, e2) => { ShowGpoTab(); await ScanGposAsync(); };
+            btnScanGpos.Click += async (s2, e2) => { ShowGpoTab(); await ScanGposAsync(); };
+
+            var btnGpoRefresh = new Button
+            {
+                Text      = "🔄 Refresh",
+                Size      = new Size(100, 28),
+                BackColor = Color.FromArgb(60, 100, 180), ForeColor = Color.White,
+                Cursor    = Cursors.Hand, FlatStyle = FlatStyle.Flat,
+                Font      = new Font("Segoe UI", 8.5f, FontStyle.Bold)
+            };
+            btnGpoRefresh.Click += GpoRefreshButton_Click;
+
+            // Export stays off in Trial and Expired, as the export handler leaves it.
+            btnGpoExcel = new Button
+            {
+                Text      = "  📊  Export All to Excel",
+                Size      = new Size(180, 28),
+                BackColor = Color.FromArgb(21, 114, 71), ForeColor = Color.White,
+                Cursor    = Cursors.Hand, FlatStyle = FlatStyle.Flat,
+                Font      = new Font("Segoe UI", 8.5f, FontStyle.Bold),
+                Enabled   = _licenseStatus != AppSettings.LicenseStatus.Trial
+                         && _licenseStatus != AppSettings.LicenseStatus.Expired
+            };
+            btnGpoExcel.Click += OnExportGposToExcelClick;
 
             // Right button strip — wraps to 2 rows when the window is narrow
             var toolbar = new FlowLayoutPanel
@@ -100,17 +126,19 @@ namespace Lordalin
                 Margin            = new Padding(0, 0, 2, 0)
             };
             toolbar.Controls.Add(btnManage);
-            toolbar.Controls.Add(btnScanGpo);
+            toolbar.Controls.Add(btnScanGpos);
+            toolbar.Controls.Add(btnGpoRefresh);
+            toolbar.Controls.Add(btnGpoExcel);
 
             // Single header panel with page title and buttons on the same row
-            var gpoHeader = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(243, 246, 255) };
+            var gpoHeader = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = Color.FromArgb(243, 246, 255) };
             var pnlGpoTitle = new Panel { Dock = DockStyle.Top, Height = 26, BackColor = Color.FromArgb(243, 246, 255), Padding = new Padding(8, 4, 8, 4) };
             pnlGpoTitle.Controls.Add(new Label
             {
                 Text = "PKI / ADCS Group Policy Objects", Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(80, 80, 120)
             });
-            var pnlGpoActions = new Panel { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(243, 246, 255) };
+            var pnlGpoActions = new Panel { Dock = DockStyle.Bottom, Height = 32, BackColor = Color.FromArgb(243, 246, 255) };
             pnlGpoActions.Controls.Add(new Label { Dock = DockStyle.Left, Width = 8, BackColor = Color.FromArgb(243, 246, 255) });
             pnlGpoActions.Controls.Add(toolbar);
             // pnlGpoHeader now points at the actions row only, so toggling its visibility hides
@@ -121,9 +149,10 @@ namespace Lordalin
             gpoHeader.Controls.Add(pnlGpoActions);
             gpoHeader.Controls.Add(pnlGpoTitle);
 
+            // Named so that GpoRefreshButton_Click finds it and the overview panel on the form.
             lblGpoStatus = new Label
             {
-                Dock = DockStyle.Bottom, Height = 24, Text = "  Click 🔍 Scan GPOs to discover PKI/ADCS GPO settings.",
+                Name = "lblGpoStatus", Dock = DockStyle.Bottom, Height = 24, Text = "  Click 🔍 Scan GPOs to discover PKI/ADCS GPO settings.",
                 BackColor = Color.FromArgb(243, 246, 255), ForeColor = Color.FromArgb(80, 80, 120),
                 Font = new Font("Segoe UI", 8.5f), TextAlign = ContentAlignment.MiddleLeft
             };
@@ -180,25 +209,21 @@ namespace Lordalin
                 txtSearch.Left = pnlGpoTabBar.Width - txtSearch.Width - 12;
 
             // ---- Overview panel (Dock=Fill, visible by default) -------------
-            pnlGpoOverview = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = true };
+            // RenderGpoOverview redraws this panel whole for the selected GPO, so the GPO list sits
+            // beside it in the left navigator.
+            pnlGpoOverview = new Panel { Name = "pnlGpoOverview", Dock = DockStyle.Fill, BackColor = Color.White, Visible = true, AutoScroll = true };
+            pnlGpoNav = new Panel { Dock = DockStyle.Left, Width = 260 };
             lsvGpoList = new ListView
             {
-                Dock = DockStyle.Top, Height = 160, View = View.Details, FullRowSelect = true,
+                Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,
                 BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 8.5f),
                 GridLines = true, MultiSelect = false, HideSelection = false
             };
-            // Column order fixes the SubItems indices used when rows are filled; insert new
-            // columns only at the end.
-            lsvGpoList.Columns.Add("", 22);              // state icon
-            lsvGpoList.Columns.Add("GPO Name", 260);
-            lsvGpoList.Columns.Add("Scope", 80);
-            lsvGpoList.Columns.Add("Roles", 230);
-            lsvGpoList.Columns.Add("PKI Relevant", 100);
-            lsvGpoList.Columns.Add("Applied", 90);
-            lsvGpoList.Columns.Add("Last Saved", 135);
-            lsvGpoList.Columns.Add("Cert(s)", 54);
-            lsvGpoList.Columns.Add("Link Location", 280);
-            lsvGpoList.Columns.Add("Also In (Linked URI)", 280);
+            // Rows carry the GPO name as their text and the domain as their one sub-item; the
+            // loaders size the first column to the longest name.
+            lsvGpoList.Columns.Add("GPO Name", 236);
+            lsvGpoList.Columns.Add("Domain", 160);
+            pnlGpoNav.Controls.Add(lsvGpoList);
             // Hidden until conflicts are found; it docks below the GPO list inside the overview.
             pnlGpoConflicts = new Panel
             {
@@ -226,7 +251,6 @@ namespace Lordalin
             // The conflicts panel is added before the list so the bottom dock is reserved before
             // the list takes the top.
             pnlGpoOverview.Controls.Add(pnlGpoConflicts);
-            pnlGpoOverview.Controls.Add(lsvGpoList);
 
             // ---- Settings panel (Dock=Fill, hidden by default) --------------
             pnlGpoSettings = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(248, 248, 255), Visible = false };
@@ -420,24 +444,26 @@ namespace Lordalin
             pnlGpoLinkedTo.Controls.Add(lstLinkedTo);
             pnlGpoLinkedTo.Controls.Add(pnlLinkedHeader);
 
-            // Only the open sub-tab is reloaded; Overview needs no per-GPO load, so it is skipped.
+            // OnGpoListSelectedIndexChanged draws the Overview and reloads an open Linked To; the
+            // open Settings sub-tab is reloaded here.
+            lsvGpoList.SelectedIndexChanged += OnGpoListSelectedIndexChanged;
             lsvGpoList.SelectedIndexChanged += (s2, e2) =>
             {
                 if (lsvGpoList.SelectedItems.Count == 0 || lsvGpoList.SelectedItems[0].Tag is not GpoService.GpoInfo info)
                     return;
                 if (ReferenceEquals(activeGpoTab, btnGpoTabSettings))
                     _ = BuildAndShowGpoSettingsAsync(info);
-                if (ReferenceEquals(activeGpoTab, btnGpoTabLinkedTo))
-                    _ = BuildAndShowLinkedToAsync(info);
             };
+            pnlGpoSubNav = pnlGpoTabBar;
 
             // The fill panels are added first and the top and bottom bars last, so the bars dock
             // on the edges before the panels fill the middle. Only one panel is visible at a time.
             tab.Controls.Add(pnlGpoOverview);
             tab.Controls.Add(pnlGpoSettings);
             tab.Controls.Add(pnlGpoLinkedTo);
-            tab.Controls.Add(lblGpoStatus);
             tab.Controls.Add(pnlGpoTabBar);
+            tab.Controls.Add(pnlGpoNav);
+            tab.Controls.Add(lblGpoStatus);
             tab.Controls.Add(gpoHeader);
         }
     }
