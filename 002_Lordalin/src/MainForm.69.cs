@@ -15,11 +15,12 @@ public partial class MainForm : Form
     /// </summary>
     private Panel BuildAdGroupsPanel()
     {
-        // The sub-panels below are placed from root's Width and Height before root has been docked
-        // or sized, so their starting positions rest on the default control size.
+        // The sub-panels below are placed from root's Width and Height before root is docked, so
+        // root starts at a page size and their anchors keep them in place when it is resized.
         Panel root = new()
         {
             BackColor = Color.FromArgb(245, 247, 250),
+            Size      = new Size(1000, 570),
             Dock      = DockStyle.Fill,
             Name      = "___"
         };
@@ -31,7 +32,7 @@ public partial class MainForm : Form
             BorderStyle = BorderStyle.FixedSingle,
             Location  = new Point(10, 10),
             Size      = new Size(218, 500),
-            Anchor    = AnchorStyles.Top
+            Anchor    = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left
         };
 
         // ── Right: detail area ──────────────────────────────────────────
@@ -41,7 +42,7 @@ public partial class MainForm : Form
             BorderStyle = BorderStyle.FixedSingle,
             Location   = new Point(236, 10),
             Size       = new Size(root.Width - 250, 500),
-            Anchor     = AnchorStyles.Left | AnchorStyles.Right
+            Anchor     = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
         };
 
         // ── Button: Refresh ──────────────────────────────────────────────
@@ -54,7 +55,7 @@ public partial class MainForm : Form
             ForeColor  = Color.White,
             FlatStyle  = FlatStyle.Flat,
             Font       = new Font("Segoe UI", 10, FontStyle.Bold),
-            Anchor     = AnchorStyles.Bottom,
+            Anchor     = AnchorStyles.Bottom | AnchorStyles.Left,
             Cursor     = Cursors.Hand
         };
         // A zero border keeps the flat button one solid colour with no outline.

@@ -349,9 +349,11 @@ public partial class MainForm
             evtDetailRtf.Clear();
         };
 
-        // The query is awaited inside the handler so the UI stays responsive while events load.
-        _evtBtnFetch.Click  += async (_, _) => await RunEventLogQuery();
-        evtBtnExport.Click += (_, _) => ExportEventLogs();
+        // The page's fetch closure: Fetch counts the Trial refresh before it queries.
+        var evtScope = new EventsTabScope { flh = new hg { fin = new hf { ffp = this } } };
+        _evtBtnFetch.Click  += evtScope.OnFetchClick;
+        evtBtnExport.Click += evtScope.OnExportClick;
+        _evtCmbLevel.SelectedIndexChanged += evtScope.OnLevelChanged;
 
         eventLogTab.Controls.Add(panel);
     }

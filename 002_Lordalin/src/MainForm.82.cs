@@ -114,7 +114,9 @@ namespace Lordalin
             mnuAddsDeleteSep = new ToolStripSeparator();
             mnuAddsDelete = new ToolStripMenuItem("🗑  Delete Object…");
             mnuAddsAcceptRisk.Click += MnuAddsAcceptRisk_Click;
-            mnuAddsDelete.Click += MnuAddsDelete_Click;
+            // The ADDS closure's delete removes one NTAuth certificate value instead of the object.
+            mnuAddsDelete.Click += (s2, e2) => new iw { fne = new hg { fin = new hf { ffp = this } },
+                lsvObjects = lsvObjects, lsvContainers = lsvContainers, addsScanCache = addsScanCache }.OnDeleteObjectClick(s2!, e2);
             mnuAddsUndoAccept.Click += MnuAddsUndoAccept_Click;
             mnuAdds.Items.AddRange(new ToolStripItem[] { mnuAddsAcceptRisk, mnuAddsUndoAccept, mnuAddsDeleteSep, mnuAddsDelete });
             mnuAdds.Opening += MnuAdds_Opening;

@@ -34,6 +34,8 @@ namespace Lordalin
             // runs.
             if (dlg.ShowDialog() != DialogResult.OK) return;
 
+            // The import reports on the Offline Collector page's own status line and list.
+            var lblStatus = collectorPage.lblStatus;
             lblStatus.Text = "  Importing…";
             // Disabled for the duration of the import so a second click cannot start an
             // overlapping run; the finally block always re-enables it.
@@ -51,10 +53,11 @@ namespace Lordalin
                         MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, _userSettings.DarkMode);
                     return;
                 }
+                collectorPage.RefreshSessions();
 
-                // Refresh PKI inventory tab
-                RefreshAssessmentPkiServersList();
-                // The inventory is refreshed before the assessment, so the server appears even if
+                // Refresh the PKI inventory (Settings → PKI Servers; the Assessment role sections
+                // rebuild from it). RefreshAssessmentPkiServersList fills _pnlRegistryServers, a
+                // Registry tab list that no builder makes, so it is not called here. The inventory is refreshed before the assessment, so the server appears even if
                 // assessment later throws.
                 RefreshPkiServersList();
 
@@ -158,5 +161,6 @@ namespace Lordalin
     public partial class MainForm
     {
         private Button btnImport;
+        private CollectorSessionsPage collectorPage;
     }
 }

@@ -15,9 +15,9 @@ public partial class MainForm : Form
 		/// is set. The labels and the card panel are always cached together, so both lookups must
 		/// hit for a cache restore.
 		/// </summary>
-		internal void ftt(string server, bool force = false)
+		internal void ftt(string server, bool force = false, bool dbLoaded = false)
 		{
-			if (ftc.ffp._overviewFindings.Count == 0 && Services.AuditService.IsInitialized)
+			if (ftc.ffp._overviewFindings.Count == 0 && Services.AuditService.IsInitialized && !dbLoaded)
 		{
     // Cold start with startup disabled: findings aren't in memory yet.
     // Show a neutral placeholder rather than an empty score + blank cards.
@@ -35,9 +35,9 @@ public partial class MainForm : Form
             // Apply the binding GC config now that findings are loaded
             try { ftc.SetFindingBindingConfig(Models.AppSettings.Load()); } catch { }
             // BeginInvoke marshals the re-render back to the UI thread, since the continuation may
-            // run on a pool thread. If findings are still empty after the load, this branch runs
-            // again and schedules another load.
-            return ftc.ffp.BeginInvoke(() => ftt(server, force));
+            // run on a pool thread. The re-render skips this branch, so with no stored run it
+            // shows the no-findings state below instead of loading again.
+            return ftc.ffp.BeginInvoke(() => ftt(server, force, true));
         });
     return;
 }

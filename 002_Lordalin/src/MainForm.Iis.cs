@@ -42,10 +42,10 @@ public partial class MainForm
         catch (Exception ex)
         {
             // A thrown exception and a returned Error are handled the same way. Without IIS data
-            // the config sub-panel has nothing to show, so it is hidden and the certificate panel
-            // is shown instead.
+            // the config sub-panel has nothing to show, so it is hidden and the Orphaned Keys
+            // sub-page is opened (and loaded, as its button does) instead.
             btnSubConfig.Visible = false;
-            ShowSubNav(btnSubCerts, pnlCertContent);
+            OnCertsClick(null, EventArgs.Empty);
             lblIisStatus.Text      = "IIS not available on " + serverName + ": " + ex.Message;
             lblIisStatus.ForeColor = Color.FromArgb(160, 30, 30);
             LoadRolesTree(serverName);
@@ -56,7 +56,7 @@ public partial class MainForm
         if (info.Error is not null)
         {
             btnSubConfig.Visible = false;
-            ShowSubNav(btnSubCerts, pnlCertContent);
+            OnCertsClick(null, EventArgs.Empty);
             lblIisStatus.Text      = "IIS not available on " + serverName + ": " + info.Error;
             lblIisStatus.ForeColor = Color.FromArgb(160, 30, 30);
             LoadRolesTree(serverName);

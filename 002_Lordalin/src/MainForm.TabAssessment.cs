@@ -592,6 +592,7 @@ namespace Lordalin
             pg.btnImport = HeaderButton(Lang.T("⬆  Import…"), 396, Color.FromArgb(30, 110, 60));
             pg.btnImport.Click += BtnImport_Click;
             btnImport = pg.btnImport;
+            collectorPage = pg;
             pg.btnDelete = HeaderButton(Lang.T("🗑  Delete Session"), 592, Color.FromArgb(160, 40, 40));
             pg.btnDelete.Enabled = false;
             pg.btnDelete.Click += pg.OnDeleteClick;
