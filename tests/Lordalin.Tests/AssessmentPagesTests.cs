@@ -1,0 +1,218 @@
+using System.Diagnostics;
+using System.DirectoryServices;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Lordalin.Models;
+using Lordalin.Services;
+using Xunit;
+
+namespace Lordalin.Tests;
+
+/// <summary>
+/// The Assessment pages' joins (issue 23): each test starts the console form as Program does, builds the
+/// page through its own builder and drives the handler the page wires.
+/// </summary>
+public class AssessmentPagesTests
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    [Fact]
+    public void Gpo_scan_counts_the_trial_refresh_on_its_visible_button_and_a_selected_gpo_draws_its_overview() =>
+        WithForm(form =>
+        {
+            var page = new TabPage("GPO");
+            Call(form, "BuildGpoTab", page);
+            form.Controls.Add(page);
+            var scan = Field<Button>(form, "btnScanGpos");
+            var excel = Field<Button>(form, "btnGpoExcel");
+            Assert.Contains(scan, All(page));
+            Assert.Contains(excel, All(page));
+            Assert.False(excel.Enabled);                               // Trial: export stays off
+
+            int used = AppSettings.GetTrialRefreshCount();
+            scan.PerformClick();
+            Pump(() => scan.Enabled && scan.Text.Contains("Scan GPOs"), 30);
+            Assert.Equal(used + 1, AppSettings.GetTrialRefreshCount());
+
+            var list = Field<ListView>(form, "lsvGpoList");
+            list.Items.Add(new ListViewItem("PKI Test Policy") { Tag = new GpoService.GpoInfo("PKI Test Policy", "{0F0F0F0F-1111-2222-3333-444455556666}", "", "lordalin.test") });
+            list.Items[list.Items.Count - 1].Selected = true;
+            var overview = Field<Panel>(form, "pnlGpoOverview");
+            Pump(() => All(overview).Any(c => c.Text == "PKI Test Policy"), 10);
+            Assert.Contains(All(overview), c => c.Text == "PKI Test Policy");
+        });
+
+    [Fact]
+    public void Event_logs_fetch_counts_the_trial_refresh() =>
+        WithForm(form =>
+        {
+            Call(form, "BuildEventLogTab");
+            var page = Field<TabPage>(form, "eventLogTab");
+            form.Controls.Add(page);
+            int used = AppSettings.GetTrialRefreshCount();
+            Field<Button>(form, "_evtBtnFetch").PerformClick();
+            var status = Field<Label>(form, "evtLblStatus");
+            Pump(() => status.Text == "No servers configured.", 10);
+            Assert.Equal(used + 1, AppSettings.GetTrialRefreshCount());
+            Assert.Equal("No servers configured.", status.Text);
+        });
+
+    [Fact]
+    public void Offline_collector_import_of_a_file_that_is_no_package_is_refused_on_the_collector_page() =>
+        WithForm(form =>
+        {
+            var scope = Activator.CreateInstance(typeof(MainForm).GetNestedType("hg", Any)!)!;
+            var detail = new Panel { Dock = DockStyle.Fill };
+            scope.GetType().GetField("detail", Any)!.SetValue(scope, detail);
+            Call(form, "BuildCollectorSessionsSection", scope);
+            form.Controls.Add(detail);
+            var import = Field<Button>(form, "btnImport");
+            var bogus = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lordalinpkg");
+            File.WriteAllText(bogus, "not a package");
+            // The open-file dialog and the refusal get their answers as a user gives them.
+            var answer = new Thread(() =>
+            {
+                Xdo("Import Lordalin Collection Package", "type --delay 20 " + bogus, "key Return");
+                Xdo("Import Error", "key Return");
+            }) { IsBackground = true };
+            answer.Start();
+            import.PerformClick();
+            var page = Field<object>(form, "collectorPage");
+            var status = (Label)page.GetType().GetField("lblStatus", Any)!.GetValue(page)!;
+            Pump(() => status.Text.Contains("Import failed"), 30);
+            File.Delete(bogus);
+            Assert.Equal("  Import failed: File is not a valid Lordalin collection package.", status.Text);
+        });
+
+    [Fact]
+    public void Ad_groups_panels_sit_side_by_side_above_the_refresh_button() =>
+        WithForm(form =>
+        {
+            var root = (Panel)Call(form, "BuildAdGroupsPanel")!;
+            var host = new Panel { Size = new Size(1400, 800) };
+            host.Controls.Add(root);
+            var panels = root.Controls.OfType<Panel>().ToList();
+            var button = root.Controls.OfType<Button>().Single();
+            Assert.Equal(2, panels.Count);
+            Assert.False(panels[0].Bounds.IntersectsWith(panels[1].Bounds));
+            Assert.All(panels, p => Assert.True(p.Bottom < button.Top && p.Width > 100, p.Bounds.ToString()));
+            Assert.True(panels[1].Right <= root.ClientSize.Width);
+        });
+
+    [Fact]
+    public void Removing_one_ntauth_certificate_keeps_the_object_and_its_other_certificates()
+    {
+        const string Dn = "CN=NTAuthCertificates,CN=Public Key Services,CN=Services,CN=Configuration,DC=lordalin,DC=test";
+        List<byte[]> Certs()
+        {
+            using var e = new DirectoryEntry("LDAP://" + Dn);
+            return e.Properties["cACertificate"].Cast<object>().OfType<byte[]>().ToList();
+        }
+        var before = Certs();
+        Assert.True(before.Count >= 2);
+        LdapService.RemoveCertFromNTAuth(Dn, before[0]);
+        try
+        {
+            var after = Certs();
+            Assert.Equal(before.Count - 1, after.Count);
+            Assert.DoesNotContain(after, c => c.SequenceEqual(before[0]));
+        }
+        finally
+        {
+            // The shared stand-in directory gets its seed value back.
+            using var e = new DirectoryEntry("LDAP://" + Dn);
+            e.Properties["cACertificate"].Add(before[0]);
+            e.CommitChanges();
+        }
+        Assert.Equal(before.Count, Certs().Count);
+    }
+
+    // ── The console form, started as Program does, on its own STA thread ─────────────────────
+
+    private static void WithForm(Action<MainForm> body)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lordalin-i23-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Exception? failure = null;
+        var before = AppSettings.Load();
+        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
+        const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
+        Dictionary<string, object> saved;
+        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
+            saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                var s = AppSettings.Load();
+                s.AuditDbPath = dir;
+                s.SetPin("24681357");
+                s.Save();
+                Program.EnsureAuditDatabase();
+                using var form = new MainForm();
+                form.Show();
+                Pump(() => form.Text.Contains("lordalin.test"), 60);
+                // Leaving Operations stops Health View's auto-refresh, which counts Trial refreshes too.
+                All(form).OfType<TabControl>().First().SelectedIndex = 1;
+                Pump(() => false, 1);
+                body(form);
+                form.Close();
+            }
+            catch (Exception ex) { failure = ex; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+        before.Save();
+        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
+            foreach (var v in saved) k.SetValue(v.Key, v.Value);
+        AuditService.CloseConnections();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(dir, true); } catch { }
+        if (failure is not null) throw new Exception("Console page failed", failure);
+    }
+
+    private static void Pump(Func<bool> done, int seconds)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(25); }
+    }
+
+    private static object? Call(object o, string name, params object[] args) =>
+        o.GetType().GetMethod(name, Any)!.Invoke(o, args);
+
+    private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any)!.GetValue(o)!;
+
+    /// <summary>Waits for a window of this name, then sends it the xdotool commands.</summary>
+    private static void Xdo(string window, params string[] commands)
+    {
+        string id = "";
+        for (int i = 0; i < 200 && id.Length == 0; i++)
+        {
+            id = Run("search --name \"" + window + "\"").Split('\n')[0].Trim();
+            if (id.Length == 0) Thread.Sleep(100);
+        }
+        Thread.Sleep(500);
+        foreach (var c in commands)
+            Run(c.StartsWith("type") ? c.Replace("type ", "type --window " + id + " ") : c.Replace("key ", "key --window " + id + " "));
+    }
+
+    private static string Run(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true, UseShellExecute = false })!;
+        string o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o;
+    }
+
+    private static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var d in All(c)) yield return d;
+        }
+    }
+}
