@@ -57,8 +57,9 @@ namespace Lordalin
 
                 // Refresh the PKI inventory (Settings → PKI Servers; the Assessment role sections
                 // rebuild from it). RefreshAssessmentPkiServersList fills _pnlRegistryServers, a
-                // Registry tab list that no builder makes, so it is not called here. The inventory is refreshed before the assessment, so the server appears even if
-                // assessment later throws.
+                // Registry tab list that no builder makes, so it is not called here. The inventory
+                // is refreshed before the assessment, so the server appears even if assessment
+                // later throws.
                 RefreshPkiServersList();
 
                 // ---- Run assessment on this server's collected data ----
