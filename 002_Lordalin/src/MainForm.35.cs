@@ -477,17 +477,17 @@ namespace Lordalin
                 AddDocNavButton(navPolicy, key, icon, label);
 
             // ── Repository link wiring ──────────────────────────────────────
-            txtRepo.Leave   += (_, _) => ApplyRepoUrl();
+            txtRepo.Leave   += OnApplyRepoClick;
             // Enter saves immediately. Leaving the box later saves again, so SaveRepoLink may run
             // twice for one edit.
-            txtRepo.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) ApplyRepoUrl(); };
+            txtRepo.KeyDown += OnRepoKeyDown;
 
-            // The green flash lasts 1200 ms. The one-shot timer stops and disposes itself, then
+            // Save and Clear write their audit entry (OnSaveRepoClick / OnClearRepoClick). The
+            // green flash lasts 1200 ms. The one-shot timer stops and disposes itself, then
             // restores the colour set in the button's initialiser, so keep the two colours the
             // same.
-            btnSaveRepo.Click  += (_, _) => { ApplyRepoUrl(); btnSaveRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnSaveRepo.BackColor = Color.FromArgb(44, 100, 170); }; t2.Start(); };
-            // The box is cleared before saving so that the empty link is what gets stored.
-            btnClearRepo.Click += (_, _) => { txtRepo.Text = ""; ApplyRepoUrl(); btnClearRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnClearRepo.BackColor = Color.FromArgb(160, 60, 60); }; t2.Start(); };
+            btnSaveRepo.Click  += (_, _) => { OnSaveRepoClick(btnSaveRepo, EventArgs.Empty); btnSaveRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnSaveRepo.BackColor = Color.FromArgb(44, 100, 170); }; t2.Start(); };
+            btnClearRepo.Click += (_, _) => { OnClearRepoClick(btnClearRepo, EventArgs.Empty); btnClearRepo.BackColor = Color.DarkGreen; System.Windows.Forms.Timer t2 = new() { Interval = 1200 }; t2.Tick += (_, _) => { t2.Stop(); t2.Dispose(); btnClearRepo.BackColor = Color.FromArgb(160, 60, 60); }; t2.Start(); };
 
             // Refresh acts on whichever recovery guide is currently selected.
             btnDocRefresh.Click += OnRefreshClick;

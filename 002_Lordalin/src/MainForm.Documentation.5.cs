@@ -148,6 +148,8 @@ public partial class MainForm
         if (sfd.ShowDialog(this) != DialogResult.OK) return;
         try
         {
+            // Off Windows PDFsharp finds no fonts of its own; the fallback resolver supplies them.
+            PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver ??= new PdfFontResolver();
             var pdfDoc = new PdfSharp.Pdf.PdfDocument();
             pdfDoc.Info.Title  = title;
             pdfDoc.Info.Author = org;

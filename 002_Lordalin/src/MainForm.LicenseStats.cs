@@ -295,20 +295,9 @@ namespace Lordalin
             };
 
             dlg.CancelButton = btnCancel;
-            btnConnect.Click += (_, _) =>
-            {
-                var parts = txtUser.Text.Trim().Split('\\');
-                // When the username has no "DOMAIN\" prefix, the domain typed in the box is used
-                // instead. An explicit prefix wins over the box, even if the two differ.
-                var domain = parts.Length == 2 ? parts[0] : txtDomain.Text.Trim();
-                var user = parts.Length == 2 ? parts[1] : txtUser.Text.Trim();
-                // The store key is always the typed domain DNS name, even when the username
-                // carries another domain. Neither the domain nor the user is required before the
-                // entry is saved.
-                ServerCredStore.Set(txtDomain.Text.Trim(), domain, user, txtPass.Text);
-                dlg.DialogResult = DialogResult.OK;
-                dlg.Close();
-            };
+            // Connect tests the bind and sets the LDAP override (LdapService) before it closes.
+            var cd = new DomainCredentialDialog { txtDomain = txtDomain, txtUser = txtUser, txtPass = txtPass, lblError = lblError, dlg = dlg, btnConnect = btnConnect };
+            btnConnect.Click += cd.OnConnectClick;
 
             dlg.Controls.AddRange(new Control[]
             {
@@ -378,7 +367,7 @@ namespace Lordalin
                 Location = new Point(282, 13),
                 Size = new Size(148, 22),
                 Font = new Font("Segoe UI", 9f),
-                Checked = false
+                Checked = _userSettings.StatsIgnoreZeroIssuance
             };
 
             _chkRemoveShading = new CheckBox
@@ -387,7 +376,7 @@ namespace Lordalin
                 Location = new Point(438, 13),
                 Size = new Size(160, 22),
                 Font = new Font("Segoe UI", 9f),
-                Checked = false
+                Checked = !_userSettings.StatsHighlight
             };
             _chkRemoveShading.CheckedChanged += (_, _) =>
             {
@@ -408,6 +397,7 @@ namespace Lordalin
                 _userSettings.StatsIgnoreZeroIssuance = _chkAllTemplates.Checked;
                 _userSettings.Save();
             };
+            _chkAllTemplates.CheckedChanged += st.OnZeroFilterChanged;
 
             var btnFetch3 = MakeButton("  ▶  Fetch Data", 608, ClrRefreshGreen, 130);
             st.btnFetch3 = btnFetch3;
@@ -516,7 +506,10 @@ namespace Lordalin
                 }
             };
 
+            _grid3.Sorted += st.OnReorderSummaryRows;
             _grid3.Sorted += (_, _) => { UpdateColCountHeader(); _grid3.Invalidate(); };
+            _grid3.CellPainting += st.OnGridCellPainting;
+            _grid3.CellFormatting += st.OnGridCellFormatting;
             _grid3.CellPainting += (_, e) =>
             {
                 // Only the header cell of the "Templates (not 0 issued)" column is custom painted;
@@ -592,6 +585,7 @@ namespace Lordalin
             btnFetch3.Click += async (_, _) => await RefreshGrid3Async();
             btnExport3.Click += BtnExport3_Click;
 
+            tab3.VisibleChanged += (_, _) => BuildStatisticsFromDbAsync(tab3);
             tab3.VisibleChanged += async (_, _) =>
             {
                 // The first time the tab becomes visible, a fetch starts on its own. Later visits

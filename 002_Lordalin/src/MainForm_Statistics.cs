@@ -55,6 +55,20 @@ public partial class MainForm
                 .SelectMany(ca => ca.PublishedTemplates)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
+            // View type of the primary metric, under which the snapshot is saved
+            string primaryDb = _statsSelectedMetrics[0] switch
+            {
+                "Expired"         => "Expired",
+                "Revoked"         => "Revoked",
+                "Denied"          => "Denied",
+                "Failed Requests" => "Failed",
+                _                 => "Active",
+            };
+            // The previous run becomes the comparison baseline only when the last run used the
+            // same view type and had entries; otherwise the old baseline is kept, so colouring
+            // never compares counts of different view types.
+            if (_lastStatsViewType == primaryDb && _lastStatsRun.Count > 0)
+                _prevStatsRun = _lastStatsRun;
             var prevGrid = _prevStatsRun
                 .GroupBy(e => e.CaName, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
@@ -78,14 +92,6 @@ public partial class MainForm
             ApplyStatsZeroFilter();
 
             // Save snapshot (primary metric only)
-            string primaryDb = _statsSelectedMetrics[0] switch
-            {
-                "Expired"         => "Expired",
-                "Revoked"         => "Revoked",
-                "Denied"          => "Denied",
-                "Failed Requests" => "Failed",
-                _                 => "Active",
-            };
             var entries = new List<StatisticsEntryRecord>();
             if (allCountsByMetric.TryGetValue(_statsSelectedMetrics[0], out var primaryCounts))
             {
@@ -95,11 +101,6 @@ public partial class MainForm
                             entries.Add(new StatisticsEntryRecord(ca.CAName, template, count));
             }
 
-            // The previous run becomes the comparison baseline only when the last run used the
-            // same view type and had entries; otherwise the old baseline is kept, so colouring
-            // never compares counts of different view types.
-            if (_lastStatsViewType == primaryDb && _lastStatsRun.Count > 0)
-                _prevStatsRun = _lastStatsRun;
             _lastStatsRun      = entries;
             _lastStatsViewType = primaryDb;
             _lastStatsRunTime  = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm") + " UTC";

@@ -71,19 +71,17 @@ public static class AdcsService
     }
 
     // ─── Template OID resolution ──────────────────────────────────────────
-    // certutil -view returns template as "OID TemplateName" — resolve to
-    // friendly name via Active Directory lookup (oidMap).
+    // certutil -view returns a version 2+ template as "OID TemplateName" and a version 1
+    // template by its name alone — resolve either to the friendly name via Active Directory
+    // lookup (oidMap holds both the OID and the name of each template).
     private static string ResolveTemplate(string raw, Dictionary<string, string> oidMap)
     {
         // Only values starting with digits or dots are treated as OIDs. The OID is the text before
-        // the first space. If it is not in oidMap, the whole raw string is returned unchanged,
-        // name part included.
-        if (Regex.IsMatch(raw, @"^[\d\.]+"))
-        {
-            string oid = raw.Split(' ')[0].Trim();
-            if (oidMap.TryGetValue(oid, out string? friendly))
-                return friendly;
-        }
+        // the first space; any other value is looked up as it is. If it is not in oidMap, the
+        // whole raw string is returned unchanged, name part included.
+        string key = Regex.IsMatch(raw, @"^[\d\.]+") ? raw.Split(' ')[0].Trim() : raw;
+        if (oidMap.TryGetValue(key, out string? friendly))
+            return friendly;
         return raw;
     }
 

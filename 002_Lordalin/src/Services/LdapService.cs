@@ -416,7 +416,7 @@ namespace Lordalin.Services
         }
 
         /// <summary>
-        /// Returns a lookup of OID → DisplayName for all templates.
+        /// Returns a lookup of OID → DisplayName for all templates, and of name (cn) → DisplayName.
         /// </summary>
         public static Dictionary<string, string> GetTemplateOIDMap()
         {
@@ -437,7 +437,7 @@ namespace Lordalin.Services
                     SearchScope = SearchScope.OneLevel,
                     PageSize = 500
                 };
-                searcher.PropertiesToLoad.AddRange(new[] { "displayName", "msPKI-Cert-Template-OID" });
+                searcher.PropertiesToLoad.AddRange(new[] { "cn", "displayName", "msPKI-Cert-Template-OID" });
                 using var results = searcher.FindAll();
                 foreach (SearchResult r in results)
                 {
@@ -447,6 +447,11 @@ namespace Lordalin.Services
                     // share an OID, the one seen later wins.
                     if (!string.IsNullOrEmpty(oid) && !string.IsNullOrEmpty(disp))
                         map[oid] = disp;
+                    // A version 1 template is stored on the CA by its name (cn), so the name
+                    // maps to the display name too.
+                    var cn = r.Properties["cn"][0]?.ToString();
+                    if (!string.IsNullOrEmpty(cn) && !string.IsNullOrEmpty(disp))
+                        map[cn] = disp;
                 }
             }
             catch (Exception ex)
