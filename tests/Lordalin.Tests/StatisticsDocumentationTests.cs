@@ -1,0 +1,315 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Lordalin.Models;
+using Lordalin.Services;
+using Lordalin.Stubs.Ca;
+using Xunit;
+
+namespace Lordalin.Tests;
+
+/// <summary>
+/// The console's Statistics and Documentation tabs on the stand-in CAs (a seeded store in a temp folder,
+/// its certutil first on PATH) and the stand-in directory. The form tests start MainForm as Program does
+/// (audit database in a temp folder, PIN set beforehand) with the per-user settings moved aside.
+/// </summary>
+public class StatisticsDocumentationTests
+{
+    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+    private const string Ca1 = "LORDALIN-CA1";
+    private static readonly Color Increased = Color.FromArgb(224, 248, 224), Decreased = Color.FromArgb(255, 230, 230);
+
+    [Fact]
+    public void Issued_counts_are_keyed_by_display_name_for_version_1_names_and_version_2_oids() => WithCa(() =>
+    {
+        var ca = new CaInfo { CAName = Ca1, CAConfig = @"ca1.lordalin.test\" + Ca1 };
+        var counts = AdcsService.GetCertCountsByTemplate(ca, "Active", LdapService.GetTemplateOIDMap());
+        // certutil -view: "Machine", "WebServer", "User" (version 1, by name) and "<OID> LordalinWebServer".
+        Assert.Equal(new[] { "Computer", "Lordalin Web Server", "User", "Web Server" }, counts.Keys.OrderBy(k => k));
+        Assert.All(counts.Values, c => Assert.Equal(1, c));
+    });
+
+    [Fact]
+    public void Statistics_tab_shows_the_stored_run_and_the_fetch_colours_its_changes_against_it() => WithCa(() =>
+        OnForm(() => AuditService.SaveStatisticsRun("Active", new[] { new StatisticsEntryRecord(Ca1, "Computer", 3) }), form =>
+        {
+            var grid = ShowStatistics(form);
+            Assert.Equal(Decreased, Cell(grid, "Computer", Ca1).Style.BackColor);     // 3 stored, 1 now
+            Assert.Equal(Increased, Cell(grid, "User", Ca1).Style.BackColor);         // absent, 1 now
+        }));
+
+    [Fact]
+    public void Ignore_zero_issuance_refilters_the_grid_at_once() => WithCa(() => OnForm(null, form =>
+    {
+        var grid = ShowStatistics(form);
+        Assert.NotNull(Row(grid, "Domain Controller"));                               // pending only: 0 issued
+        Field<CheckBox>(form, "_chkAllTemplates").Checked = true;
+        Assert.Null(Row(grid, "Domain Controller"));
+        Assert.NotNull(Row(grid, "Computer"));
+    }));
+
+    [Fact]
+    public void Two_metrics_get_their_group_headers_and_a_sort_keeps_TOTAL_first_and_the_legend_last() => WithCa(() => OnForm(null, form =>
+    {
+        var grid = ShowStatistics(form);
+        var menu = new ContextMenuStrip();
+        foreach (var m in new[] { "Active Issuance", "Revoked" })
+            menu.Items.Add(new ToolStripMenuItem(m) { Tag = m, Checked = true });
+        Call(form, "StatsMetricsMenu_Closed", menu);
+        var groups = Field<List<(string Label, int StartCol, int EndCol)>>(form, "_statsHeaderGroups");
+        Wait(() => groups.Count > 0);
+        Assert.Equal(new[] { "TOTAL", "LORDALIN-CA1", "LORDALIN-CA2" }, groups.Select(g => g.Label));
+        Assert.Contains(grid.Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "Revoked");
+
+        grid.Sort(grid.Columns["CA_" + Ca1 + "_Active Issuance"], System.ComponentModel.ListSortDirection.Descending);
+        Assert.Equal("TOTAL", grid.Rows[0].Cells[0].Value);
+        Assert.All(grid.Rows.Cast<DataGridViewRow>().Skip(grid.Rows.Count - 4), r => Assert.Equal("LEGEND", r.Tag));
+    }));
+
+    [Fact]
+    public void Connect_binds_with_the_typed_account_and_only_then_sets_the_directory_override() => OnUiThread(() =>
+    {
+        var type = typeof(MainForm).GetNestedType("DomainCredentialDialog", Members)!;
+        var dialog = Activator.CreateInstance(type)!;
+        TextBox Box(string name, string text) { var t = new TextBox { Text = text }; type.GetField(name)!.SetValue(dialog, t); return t; }
+        Box("txtDomain", "lordalin.test");
+        Box("txtUser", @"LORDALIN\alice");
+        var pass = Box("txtPass", "wrong-password");
+        var error = new Label();
+        using var dlg = new Form();
+        type.GetField("lblError")!.SetValue(dialog, error);
+        type.GetField("dlg")!.SetValue(dialog, dlg);
+        type.GetField("btnConnect")!.SetValue(dialog, new Button());
+        var connect = (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), dialog, type.GetMethod("OnConnectClick", Members)!);
+        try
+        {
+            connect(null!, EventArgs.Empty);
+            Assert.StartsWith("Connection failed", error.Text);
+            Assert.Null(LdapService.OverrideCredential);
+
+            pass.Text = "Lordalin-Test1";
+            connect(null!, EventArgs.Empty);
+            Assert.Equal(DialogResult.OK, dlg.DialogResult);
+            Assert.Equal("lordalin.test", LdapService.OverrideDomain);
+            Assert.Equal(@"LORDALIN\alice", LdapService.OverrideCredential!.UserName);
+        }
+        finally
+        {
+            LdapService.OverrideDomain = null;
+            LdapService.OverrideCredential = null;
+        }
+    });
+
+    [Fact]
+    public void A_guide_exported_to_PDF_holds_the_page_text()
+    {
+        var pdf = Path.Combine(Path.GetTempPath(), "lordalin-guide-" + Guid.NewGuid().ToString("N") + ".pdf");
+        try
+        {
+            OnForm(null, form =>
+            {
+                // The Save dialog is answered with xdotool (file name, Enter). The export then opens the file
+                // with the desktop's viewer; where none is, its error box is closed too.
+                var answer = new Thread(() =>
+                {
+                    for (int i = 0; i < 200 && Xdotool("search --name \"Save as PDF\"").Length == 0; i++) Thread.Sleep(100);
+                    Thread.Sleep(500);
+                    Xdotool("type --delay 10 \"" + pdf + "\"");
+                    Xdotool("key Return");
+                    for (int i = 0; i < 50 && !File.Exists(pdf); i++) Thread.Sleep(100);
+                    for (int i = 0; i < 30; i++, Thread.Sleep(100))
+                        if (Xdotool("search --name \"Export Error\"").Length > 0) { Thread.Sleep(300); Xdotool("key Return"); break; }
+                });
+                answer.Start();
+                Call(form, "DocExportPdf", "pki_security");
+                answer.Join();
+            });
+            var text = Run("pdftotext", "\"" + pdf + "\" -");
+            Assert.Contains("PKI Security Guide", text);
+            Assert.Contains("Section 1 — Current Security State and Rebuild Procedures", text);
+        }
+        finally { File.Delete(pdf); }
+    }
+
+    [Fact]
+    public void Saving_and_clearing_a_repository_link_each_write_an_audit_row() => OnForm(null, form =>
+    {
+        var tabs = All(form).OfType<TabControl>().First();
+        tabs.SelectedIndex = 3;
+        Pump(20);
+        var page = tabs.SelectedTab!;
+        All(page).OfType<Button>().First(b => b.Text.Contains("Security Guide")).PerformClick();
+        Pump(20);
+        var repo = All(page).OfType<TextBox>().First(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"));
+        repo.Text = "https://docs.lordalin.test/security-guide.pdf";
+        All(page).OfType<Button>().First(b => b.Text == "💾").PerformClick();
+        Pump(5);
+        All(page).OfType<Button>().First(b => b.Text == "✕").PerformClick();
+        Pump(5);
+        var actions = AuditService.GetLogs(50, 0, null, null).Events.Rows.Cast<System.Data.DataRow>()
+            .Select(r => r["Action"]?.ToString()).ToList();
+        Assert.Contains("SaveDocRepoUrl", actions);
+        Assert.Contains("ClearDocRepoUrl", actions);
+        Assert.Equal("", repo.Text);
+    });
+
+    // ── helpers ─────────────────────────────────────────────────────────────
+
+    private static DataGridView ShowStatistics(MainForm form)
+    {
+        var tabs = All(form).OfType<TabControl>().First();
+        tabs.SelectedIndex = 2;
+        // The first visit fetches on its own and stores the run (both CAs) after building the grid.
+        Wait(() => AuditService.LoadLastTwoStatisticsRuns("Active").Item1.Any(e => e.CaName == "LORDALIN-CA2"));
+        return Field<DataGridView>(form, "_grid3");
+    }
+
+    private static DataGridViewRow? Row(DataGridView grid, string template) =>
+        grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Equals(r.Cells[0].Value, template));
+
+    private static DataGridViewCell Cell(DataGridView grid, string template, string ca) =>
+        Row(grid, template)!.Cells["CA_" + ca + "_Active Issuance"];
+
+    private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Members)!.GetValue(o)!;
+
+    private static object? Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, Members)!.Invoke(o, args);
+
+    private static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var d in All(c)) yield return d;
+        }
+    }
+
+    private static void Pump(int times)
+    {
+        for (int i = 0; i < times; i++) { Application.DoEvents(); Thread.Sleep(25); }
+    }
+
+    private static void Wait(Func<bool> done, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("The console did not get there in time.");
+            Pump(1);
+        }
+    }
+
+    private static string Run(string exe, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
+    private static string Xdotool(string args) => Run("xdotool", args).Trim();
+
+    /// <summary>Runs <paramref name="test"/> on an STA thread of its own, as the console's forms run.</summary>
+    private static void OnUiThread(Action test)
+    {
+        Exception? failure = null;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                // Mono posts every form's awaits to the thread that first touched WinForms (the static
+                // invoke control of WindowsFormsSynchronizationContext); this thread takes it over.
+                var invoke = new Control();
+                invoke.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Members)?.SetValue(null, invoke);
+                test();
+            }
+            catch (Exception ex) { failure = ex is TargetInvocationException t ? t.InnerException! : ex; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+        if (failure is not null) throw new Exception("Console test failed", failure);
+    }
+
+    private static string RepoRoot()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(d.FullName, "stubs", "ca", "bin"))) d = d.Parent!;
+        return d.FullName;
+    }
+
+    /// <summary>Runs <paramref name="test"/> with a freshly seeded stand-in CA store and the stand-in certutil first on PATH.</summary>
+    private static void WithCa(Action test)
+    {
+        var store = Path.Combine(Path.GetTempPath(), "lordalin-ca-" + Guid.NewGuid().ToString("N"));
+        var before = Environment.GetEnvironmentVariable(CaStore.EnvStore);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable(CaStore.EnvStore, store);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot(), "stubs", "ca", "bin") + ":" + path);
+        try
+        {
+            CaSeed.Run(true);
+            test();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CaStore.EnvStore, before);
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { Directory.Delete(store, true); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Starts MainForm after Program's startup steps (database in a temp folder, PIN set beforehand,
+    /// <paramref name="seed"/> run on the new database) on an STA thread, runs <paramref name="test"/> on it,
+    /// then puts back the settings, the per-user settings file and the installation's registry values.
+    /// </summary>
+    private static void OnForm(Action? seed, Action<MainForm> test)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lordalin-form-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var userFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrivaRia", "Lordalin", "usersettings.json");
+        var userBackup = File.Exists(userFile) ? File.ReadAllBytes(userFile) : null;
+        if (userBackup is not null) File.Delete(userFile);
+        var before = AppSettings.Load();
+        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
+        const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
+        Dictionary<string, object> saved;
+        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
+            saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
+        Exception? failure = null;
+        try
+        {
+            OnUiThread(() =>
+            {
+                var s = AppSettings.Load();
+                s.AuditDbPath = dir;
+                s.SetPin("24681357");
+                s.Save();
+                Program.EnsureEventSource();
+                Program.EnsureAuditDatabase();
+                Program.ApplyRetentionPolicy();
+                AuditService.RegisterInstallation(typeof(Program).Assembly.GetName().Version?.ToString() ?? "");
+                seed?.Invoke();
+                using var form = new MainForm();
+                form.Show();
+                Wait(() => form.Text.Contains("lordalin.test"));
+                test(form);
+                form.Close();
+            });
+        }
+        catch (Exception ex) { failure = ex; }
+        before.Save();
+        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
+            foreach (var v in saved) k.SetValue(v.Key, v.Value);
+        if (userBackup is not null) File.WriteAllBytes(userFile, userBackup);
+        else if (File.Exists(userFile)) File.Delete(userFile);
+        AuditService.CloseConnections();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(dir, true); } catch { }
+        if (failure is not null) throw failure;
+    }
+}
