@@ -149,7 +149,9 @@ public class StatisticsDocumentationTests
         Pump(5);
         All(page).OfType<Button>().First(b => b.Text == "✕").PerformClick();
         Pump(5);
-        var actions = AuditService.GetLogs(50, 0, null, null).Events.Rows.Cast<System.Data.DataRow>()
+        var logs = AuditService.GetLogs(50, 0, null, null);
+        Assert.True(logs.ValidationPassed, logs.ErrorMessage);
+        var actions = logs.Events.Rows.Cast<System.Data.DataRow>()
             .Select(r => r["Action"]?.ToString()).ToList();
         Assert.Contains("SaveDocRepoUrl", actions);
         Assert.Contains("ClearDocRepoUrl", actions);
@@ -219,11 +221,7 @@ public class StatisticsDocumentationTests
         {
             try
             {
-                // Mono posts every form's awaits to the thread that first touched WinForms (the static
-                // invoke control of WindowsFormsSynchronizationContext); this thread takes it over.
-                var invoke = new Control();
-                invoke.CreateControl();
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Members)?.SetValue(null, invoke);
+                TakeOverWinForms();
                 test();
             }
             catch (Exception ex) { failure = ex is TargetInvocationException t ? t.InnerException! : ex; }
@@ -232,6 +230,17 @@ public class StatisticsDocumentationTests
         ui.Start();
         ui.Join();
         if (failure is not null) throw new Exception("Console test failed", failure);
+    }
+
+    /// <summary>
+    /// Mono posts every form's awaits to the thread that first touched WinForms (the static invoke control of
+    /// WindowsFormsSynchronizationContext), so a test thread that starts forms takes that control over first.
+    /// </summary>
+    internal static void TakeOverWinForms()
+    {
+        var invoke = new Control();
+        invoke.CreateControl();
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Members)?.SetValue(null, invoke);
     }
 
     private static string RepoRoot()
