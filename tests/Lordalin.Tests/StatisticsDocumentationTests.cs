@@ -115,12 +115,12 @@ public class StatisticsDocumentationTests
                 // with the desktop's viewer; where none is, its error box is closed too.
                 var answer = new Thread(() =>
                 {
-                    for (int i = 0; i < 200 && Xdotool("search --name \"Save as PDF\"").Length == 0; i++) Thread.Sleep(100);
+                    for (int i = 0; i < 600 && Xdotool("search --name \"Save as PDF\"").Length == 0; i++) Thread.Sleep(100);
                     Thread.Sleep(500);
                     Xdotool("type --delay 10 \"" + pdf + "\"");
                     Xdotool("key Return");
-                    for (int i = 0; i < 50 && !File.Exists(pdf); i++) Thread.Sleep(100);
-                    for (int i = 0; i < 30; i++, Thread.Sleep(100))
+                    for (int i = 0; i < 600 && !File.Exists(pdf); i++) Thread.Sleep(100);
+                    for (int i = 0; i < 100; i++, Thread.Sleep(100))
                         if (Xdotool("search --name \"Export Error\"").Length > 0) { Thread.Sleep(300); Xdotool("key Return"); break; }
                 });
                 answer.Start();
@@ -139,29 +139,33 @@ public class StatisticsDocumentationTests
     {
         var tabs = All(form).OfType<TabControl>().First();
         tabs.SelectedIndex = 3;
-        Pump(20);
         var page = tabs.SelectedTab!;
-        All(page).OfType<Button>().First(b => b.Text.Contains("Security Guide")).PerformClick();
-        Pump(20);
-        var repo = All(page).OfType<TextBox>().First(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"));
-        repo.Text = "https://docs.lordalin.test/security-guide.pdf";
+        Button? guide = null;
+        Wait(() => (guide = All(page).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Security Guide"))) != null);
+        guide!.PerformClick();
+        TextBox? repo = null;
+        Wait(() => (repo = All(page).OfType<TextBox>().FirstOrDefault(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"))) != null);
+        repo!.Text = "https://docs.lordalin.test/security-guide.pdf";
         All(page).OfType<Button>().First(b => b.Text == "💾").PerformClick();
-        Pump(5);
-        All(page).OfType<Button>().First(b => b.Text == "✕").PerformClick();
-        Pump(5);
-        var logs = AuditService.GetLogs(50, 0, null, null);
-        Assert.True(logs.ValidationPassed, logs.ErrorMessage);
-        var actions = logs.Events.Rows.Cast<System.Data.DataRow>()
-            .Select(r => r["Action"]?.ToString()).ToList();
-        Assert.Contains("SaveDocRepoUrl", actions);
-        Assert.Contains("ClearDocRepoUrl", actions);
+        Wait(() => Actions().Contains("SaveDocRepoUrl"));
+        All(page).OfType<Button>().First(b => b.Text == "✕" && b.Visible).PerformClick();
+        Wait(() => Actions().Contains("ClearDocRepoUrl"));
         Assert.Equal("", repo.Text);
+
+        static List<string?> Actions()
+        {
+            var logs = AuditService.GetLogs(50, 0, null, null);
+            Assert.True(logs.ValidationPassed, logs.ErrorMessage);
+            return logs.Events.Rows.Cast<System.Data.DataRow>().Select(r => r["Action"]?.ToString()).ToList();
+        }
     });
 
     // ── helpers ─────────────────────────────────────────────────────────────
 
     private static DataGridView ShowStatistics(MainForm form)
     {
+        // The tab fetches with the CA list and template map the form loads after its title.
+        Wait(() => Field<Dictionary<string, string>>(form, "_oidMap").Count > 0);
         var tabs = All(form).OfType<TabControl>().First();
         tabs.SelectedIndex = 2;
         // The first visit fetches on its own and stores the run (both CAs) after building the grid.
