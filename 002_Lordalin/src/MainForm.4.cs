@@ -51,15 +51,9 @@ public partial class MainForm : Form
             ("Scheduled Tasks", "🗓", BuildTabScheduledTasks())
         };
 
-        void SelectSection(Panel btn)
-        {
-            // The Tag holds the untranslated section name, which is the key compared against
-            // `sections` and saved to settings. Only the displayed Text is translated.
-            string name = (string)btn.Tag;
-            foreach (var section in sections)
-                section.Panel.Visible = section.Name == name;
-            _userSettings.LastOpsSection = name;
-        }
+        // The Tag holds the untranslated section name, which is the key compared against
+        // `sections` and saved to settings. Only the displayed Text is translated.
+        void SelectSection(Panel btn) => SelectOpsSection(btn, sections, pnlNav);
 
         // Every section panel is built and added once, all hidden. Switching sections only toggles
         // Visible.

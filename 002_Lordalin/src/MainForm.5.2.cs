@@ -409,7 +409,7 @@ namespace Lordalin
                     ? Lang.T("{0}  ·  Errors: {1}", resultCountMsg, string.Join("  |  ", caErrors))
                     : resultCountMsg;
 
-                btnExportCsv.Enabled = dcomResults.Count > 0;
+                btnExportCsv.Enabled = dcomResults.Count > 0 && !epu.IsEvaluationMode;
                 if (dcomResults.Count == 0)
                 {
                     lstResults.Visible = false;

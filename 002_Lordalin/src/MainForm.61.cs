@@ -109,7 +109,7 @@ namespace Lordalin
                     // The list is copied into its own local so the click handler keeps the set
                     // that was shown when the menu opened.
                     var capturedBulk = selectedCerts;
-                    miBulkRevoke.Click += (_, _) => epu.BulkRevokeCerts(capturedBulk);
+                    miBulkRevoke.Click += (_, _) => _ = epu.RevokeSelectedCertsFromFinderAsync(capturedBulk);
                     ctxResults.Items.Add(miBulkRevoke);
                 }
                 else if (clickedCert != null)
@@ -133,7 +133,7 @@ namespace Lordalin
                         Font      = new Font("Segoe UI", 9f, FontStyle.Bold)
                     };
                     var capturedDel = clickedCert;
-                    miDelete.Click += (_, _) => epu.DeleteCert(capturedDel);
+                    miDelete.Click += (_, _) => _ = epu.DeleteFromCaDbFromFinderAsync(capturedDel);
                     ctxResults.Items.Add(miDelete);
                 }
 
@@ -622,39 +622,5 @@ namespace Lordalin
         /// <summary>Only an issued certificate (disposition "Issued", code 20) can be revoked.</summary>
         private static bool IsRevocableDisposition(string disposition) =>
             string.Equals(disposition?.Trim(), "Issued", StringComparison.OrdinalIgnoreCase) || disposition?.Trim() == "20";
-
-        /// <summary>Revokes the selected certificates one after another, each through the usual revoke dialog.</summary>
-        private async void BulkRevokeCerts(List<CertSearchResult> certs)
-        {
-            // Write operations are locked once the evaluation has expired (read-only mode).
-            if (certs == null || certs.Count == 0 || _licenseStatus == AppSettings.LicenseStatus.Expired) return;
-            if (MessageBox.Show(this, $"Revoke {certs.Count} certificate(s)? Each one asks for its revocation reason.",
-                    "Revoke Certificates", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-                return;
-            foreach (var cert in certs)
-                await RevokeCertFromFinderAsync(cert);
-        }
-
-        /// <summary>
-        /// Deletes the certificate's row from the CA database (certutil -deleterow) after a
-        /// confirmation and the PIN check, and audits the outcome.
-        /// </summary>
-        private async void DeleteCert(CertSearchResult cert)
-        {
-            // Write operations are locked once the evaluation has expired (read-only mode).
-            if (cert == null || _licenseStatus == AppSettings.LicenseStatus.Expired) return;
-            if (MessageBox.Show(this, $"Delete request {cert.RequestId} ({cert.CommonName}) from the database of {cert.CaName}?\n\nThis cannot be undone.",
-                    "Delete from CA DB", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-                return;
-            string? authUser = VerifyTotp("Delete certificate row " + cert.RequestId + " on " + cert.CaName, "DeleteCertRow");
-            if (authUser == null) return;
-            var (code, output) = await Task.Run(() => ProcessHelper.RunCertutil("-config", cert.CaConfig, "-deleterow", cert.RequestId));
-            bool ok = code == 0;
-            AuditService.Log("DeleteCertRow", $"CA={cert.CaName}; RequestID={cert.RequestId}",
-                ok ? $"Deleted; AuthUser={authUser}" : "Failed: " + string.Join(" ", output.TakeLast(2)), ok);
-            if (ok) RemoveCertFinderRowIfActiveOnly(cert.CaName, cert.RequestId);
-            else MessageBox.Show(this, "certutil -deleterow failed:\n\n" + string.Join("\n", output), "Delete from CA DB",
-                MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
     }
 }

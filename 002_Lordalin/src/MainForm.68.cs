@@ -78,16 +78,6 @@ namespace Lordalin
                 }
             }
 
-            // Shows the license message and returns false for any status other than Licensed.
-            // Callers must return at once when it is false.
-            bool RequireLicensed()
-            {
-                if (_licenseStatus == AppSettings.LicenseStatus.Licensed) return true;
-                MessageBox.Show(this, "ACME client credentials require a full Lordalin license.", "Full license required",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return false;
-            }
-
             btnGenerate.Click += (s, e) =>
             {
                 // The license check runs before the prompt, so an unlicensed user sees the license
@@ -149,6 +139,16 @@ namespace Lordalin
             // The grid reloads each time the tab becomes visible, so changes made elsewhere show
             // up without pressing Refresh.
             tab.VisibleChanged += (s, e) => { if (tab.Visible) RefreshGrid(); };
+        }
+
+        // Shows the license message and returns false for any status other than Licensed.
+        // Callers must return at once when it is false.
+        private bool RequireLicensed()
+        {
+            if (_licenseStatus == AppSettings.LicenseStatus.Licensed) return true;
+            MessageBox.Show(this, "ACME client credentials require a full Lordalin license.", "Full license required",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return false;
         }
 
         #endregion

@@ -99,10 +99,11 @@ public partial class MainForm
         }
 
         // Re-evaluated when the handle is created and whenever the toolbar's visibility changes,
-        // since elevation and the CA list are read at those moments rather than cached.
-        hv.restartEnabledRefresh = RefreshRestartEnabled;
-        this.HandleCreated += (_, _) => RefreshRestartEnabled();
-        toolbar.VisibleChanged += (_, _) => RefreshRestartEnabled();
+        // since the opt-in, the Manage CA role and the CA list are read at those moments rather
+        // than cached.
+        hv.restartEnabledRefresh = () => UpdateRestartCaButton(btnRestartCa, ttRestart);
+        this.HandleCreated += (_, _) => QueueRestartCaButtonUpdate(btnRestartCa, ttRestart);
+        toolbar.VisibleChanged += (_, _) => UpdateRestartCaButtonIfVisible(toolbar, btnRestartCa, ttRestart);
 
         toolbar.Controls.Add(btnRefresh2);
         toolbar.Controls.Add(btnPublish);

@@ -318,7 +318,7 @@ public partial class MainForm
     /// <summary>Asks for the ticket fields, verifies the operator, stores a new credential and shows its key once.</summary>
     private async Task CreateAcmeClientAsync()
     {
-        if (_licenseStatus == AppSettings.LicenseStatus.Expired) return;
+        if (!RequireLicensed()) return;
         if (!PromptAcmeClient(out string cmt, out string ip, out string owner)) return;
         string? authUser = VerifyTotp($"Generate ACME client credential (CMT {cmt}, IP {ip})", "AcmeClientCreate");
         if (authUser == null)
@@ -348,6 +348,7 @@ public partial class MainForm
     /// <summary>Revokes (disables) or removes the selected credential; action is "revoke" or "remove".</summary>
     private async Task MutateAcmeClientAsync(string action, string doneWord)
     {
+        if (!RequireLicensed()) return;
         if (_acmeGrid.CurrentRow?.Tag is not string keyId) return;
         string verb = action == "remove" ? "Remove" : "Revoke";
         if (MessageBox.Show($"{verb} ACME client credential\n\n  {keyId}\n\nClients using it can no longer register.",

@@ -65,7 +65,7 @@ public partial class MainForm
         // ── Task desc table ───────────────────────────────────────────────────
         var taskGrid = MakeGrid();
         taskGrid.Dock                 = DockStyle.Fill;
-        taskGrid.SelectionMode        = DataGridViewSelectionMode.CellSelect;
+        taskGrid.SelectionMode        = DataGridViewSelectionMode.FullRowSelect;
         taskGrid.MultiSelect          = false;
         taskGrid.ReadOnly             = true;
         taskGrid.RowHeadersVisible    = false;

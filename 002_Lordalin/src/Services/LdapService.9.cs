@@ -9,13 +9,17 @@ public static partial class LdapService
     private static string TemplatesDn() =>
         "CN=Certificate Templates,CN=Public Key Services,CN=Services," + GetConfigNC();
 
-    /// <summary>Creates the template object from the model, then writes its attributes and enrollment ACL.</summary>
+    /// <summary>Creates the template object from the model with a new template OID registered under
+    /// CN=OID, its schema version and flags, then writes its attributes and enrollment ACL.</summary>
     public static void CreateCertificateTemplate(TemplateModel model)
     {
         using var container = MakeEntry("LDAP://" + TemplatesDn());
         using var entry = container.Children.Add("CN=" + model.Name, "pKICertificateTemplate");
         entry.Properties["displayName"].Value = string.IsNullOrEmpty(model.DisplayName) ? model.Name : model.DisplayName;
         entry.Properties["revision"].Value = 100;
+        entry.Properties["msPKI-Cert-Template-OID"].Value = GenerateAndRegisterTemplateOid(GetConfigNC(), model.DisplayName, model.Name);
+        entry.Properties["msPKI-Template-Schema-Version"].Value = model.SchemaVersionOverride ?? 2;
+        entry.Properties["flags"].Value = 0x00020000; // CT_FLAG_IS_MODIFIED: a custom template, not a default one
         entry.CommitChanges();
         WriteModelToTemplate("LDAP://CN=" + model.Name + "," + TemplatesDn(), model);
     }
