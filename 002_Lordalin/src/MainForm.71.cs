@@ -609,7 +609,7 @@ public partial class MainForm
         public int bkIdx;
 
         internal (int, string[]) fau() =>
-            ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", @"\BrkrOps\" + tn, "/FO", "CSV", "/NH", "/V"], 8000);
+            ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", ScheduledTasksService.TaskFolder + tn, "/FO", "CSV", "/NH", "/V"], 8000);
 
         /// <summary>Marks the backup row present (with its times) or missing, on the UI thread.</summary>
         internal void fav(Task<(int, string[])> t)

@@ -27,15 +27,15 @@ public partial class MainForm : Form
         var gbTask = new GroupBox { Text = Lang.T("Task Definition"), Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), Location = new Point(10, 42), Size = new Size(980, 294) };
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Task Name  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 28), AutoSize = true });
-        var txtBkName = new TextBox { Text = _settings.TaskNameLordalinBackup, Font = new Font("Segoe UI", 9F), Location = new Point(140, 25), Size = new Size(420, 24) };
+        var txtBkName = new TextBox { Text = AuditService.GetAppKv("TaskNameLordalinBackup", ""), Font = new Font("Segoe UI", 9F), Location = new Point(140, 25), Size = new Size(420, 24) };
         gbTask.Controls.Add(txtBkName);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Script Path  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 60), AutoSize = true });
-        var txtBkScript = new TextBox { Text = _settings.LordalinBackupScriptPath, Font = new Font("Segoe UI", 9F), Location = new Point(140, 57), Size = new Size(785, 24) };
+        var txtBkScript = new TextBox { Text = AuditService.GetAppKv("LordalinBackupScriptPath", ""), Font = new Font("Segoe UI", 9F), Location = new Point(140, 57), Size = new Size(785, 24) };
         gbTask.Controls.Add(txtBkScript);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Destination Path  *"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 90), AutoSize = true });
-        var txtBkDest = new TextBox { Text = _settings.LordalinBackupDestPath, Font = new Font("Segoe UI", 9F), Location = new Point(140, 87), Size = new Size(785, 24) };
+        var txtBkDest = new TextBox { Text = AuditService.GetAppKv("LordalinBackupDestPath", ""), Font = new Font("Segoe UI", 9F), Location = new Point(140, 87), Size = new Size(785, 24) };
         gbTask.Controls.Add(txtBkDest);
 
         gbTask.Controls.Add(new Label { Text = Lang.T("Frequency"), Font = new Font("Segoe UI", 9F), Location = new Point(10, 125), AutoSize = true });
@@ -89,10 +89,10 @@ public partial class MainForm : Form
                 if (!System.Text.RegularExpressions.Regex.IsMatch(time, @"^\d{1,2}:\d{2}$")) { lblBkResult.ForeColor = Color.Red; lblBkResult.Text = "Start time must be HH:MM."; return; }
                 // A null result cancels the create before anything runs. The description and task
                 // name passed here tie the one-time code to this specific task.
-                if (VerifyTotp($@"Create local task \BrkrOps\{tn}", tn) == null) { return; }
+                if (VerifyTotp($"Create local task {ScheduledTasksService.TaskFolder}{tn}", tn) == null) { return; }
                 var freq = cmbBkFreq.SelectedItem?.ToString() ?? "Daily";
                 var action = $"powershell.exe -NonInteractive -ExecutionPolicy Bypass -File \"{script}\" -BackupPath \"{dest}\"";
-                var taskPath = $@"\BrkrOps\{tn}";
+                var taskPath = ScheduledTasksService.TaskFolder + tn;
                 var args = new List<string>
                 {
                     "/Create", "/F", "/TN", taskPath, "/TR", action,
@@ -175,7 +175,7 @@ public partial class MainForm : Form
                 // An empty name does nothing and gives no message. Otherwise the path would be
                 // just the folder.
                 if (string.IsNullOrEmpty(tn)) { return; }
-                var taskPath = $@"\BrkrOps\{tn}";
+                var taskPath = ScheduledTasksService.TaskFolder + tn;
                 if (AppDialog.Show(this, $"Delete the \"{tn}\" scheduled task from this machine?\n\nThis cannot be undone.", "Delete Task",
                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, _userSettings.DarkMode) !=
                    DialogResult.Yes)
@@ -218,7 +218,7 @@ public partial class MainForm : Form
                 // Running a task asks for no confirmation and no one-time code, unlike create and
                 // delete.
                 if (string.IsNullOrEmpty(tn)) { return; }
-                var taskPath = $@"\BrkrOps\{tn}";
+                var taskPath = ScheduledTasksService.TaskFolder + tn;
                 lblBkResult.ForeColor = Color.FromArgb(60, 80, 120);
                 lblBkResult.Text = "Starting task…";
                 Task.Run(() => ProcessHelper.RunProcess("schtasks", ["/Run", "/TN", taskPath], 15000))
@@ -264,7 +264,7 @@ public partial class MainForm : Form
         var knownNames = defs.Select(d => d.TaskName().TrimStart('\\').ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Local backup task row
-        var tn = _settings.TaskNameLordalinBackup;
+        var tn = AuditService.GetAppKv("TaskNameLordalinBackup", "");
         var bkIdx = -1;
         for (var r = 0; r < taskGrid.Rows.Count; r++)
         {
@@ -274,7 +274,7 @@ public partial class MainForm : Form
         }
         if (bkIdx >= 0)
         {
-            Task.Run(() => ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", @"\BrkrOps\" + tn, "/FO", "CSV", "/NH", "/V"], 8000))
+            Task.Run(() => ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", ScheduledTasksService.TaskFolder + tn, "/FO", "CSV", "/NH", "/V"], 8000))
             .ContinueWith(t =>
             {
                 // The grid can be disposed while schtasks runs, for example when the form closes.
@@ -487,7 +487,7 @@ public partial class MainForm : Form
             }
             BeginInvoke(() =>
             {
-                AuditService.Log("BulkRunTask", $@"\BrkrOps\{def.TaskName()}", string.Join("; ", results), allOk);
+                AuditService.Log("BulkRunTask", ScheduledTasksService.TaskFolder + def.TaskName(), string.Join("; ", results), allOk);
                 XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager — Run"), string.Join(Environment.NewLine, results), UpdateXtraBadge);
             });
         });
