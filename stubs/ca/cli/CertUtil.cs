@@ -1,6 +1,7 @@
 // Stand-in for certutil.exe against the stand-in CA (CaStore): -view (with -restrict, -out, -maxcount,
 // csv), -resubmit, -deny, -revoke, -deleterow, -crl, -ca.cert, -CAInfo, -CATemplates, -getreg, -ping,
-// -dump and -verify (CRL against its issuer), with certutil's own output shapes.
+// -dump, -verify (CRL against its issuer), -getcrls and -InstallDefaultTemplates (DefaultTemplates.cs),
+// with certutil's own output shapes.
 using System.Formats.Asn1;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -61,6 +62,8 @@ public static class CertUtil
                 "-ping" => Ping(config),
                 "-dump" => Dump(pos),
                 "-verify" => Verify(pos),
+                "-getcrls" => GetCrls(config),
+                "-installdefaulttemplates" => DefaultTemplates.Install(),
                 _ => Unknown(verb),
             };
             if (rc == 0 && !(verb.Equals("-view", StringComparison.OrdinalIgnoreCase) && pos.Any(p => p.Equals("csv", StringComparison.OrdinalIgnoreCase))))
@@ -454,6 +457,19 @@ public static class CertUtil
     private static int Crl(string? config)
     {
         CaStore.Update(CaStore.ResolveName(config), db => CaAuthority.PublishCrl(db));
+        return 0;
+    }
+
+    // The CA's published CRL, with the dates the console reads.
+    private static int GetCrls(string? config)
+    {
+        var db = Open(config);
+        if (!File.Exists(db.CrlPath) || !TryCrl(File.ReadAllBytes(db.CrlPath), out var crl))
+            throw new CaException(unchecked((int)0x80092004), "Cannot find object or property. 0x80092004 (-2146885628 CRYPT_E_NOT_FOUND)");
+        Console.WriteLine("CRL[0]:");
+        Console.WriteLine("  ThisUpdate: " + FormatDate(crl.ThisUpdate));
+        Console.WriteLine("  NextUpdate: " + FormatDate(crl.NextUpdate));
+        Console.WriteLine($"  CRL Entries: {crl.Entries.Count}");
         return 0;
     }
 
