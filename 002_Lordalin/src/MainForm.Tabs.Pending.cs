@@ -43,7 +43,10 @@ public partial class MainForm
         foreach (string col in new[] { "CN", "OU" })
         {
             _gridPending.Columns[col]!.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            _gridPending.Columns[col]!.DefaultCellStyle.Padding = new Padding(4, 3, 4, 3);
+            // Mono sizes AllCells rows without the cell padding, so a padded wrapped cell's text no
+            // longer fits and is not drawn (the Common Name stayed empty): padding on Windows only.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                _gridPending.Columns[col]!.DefaultCellStyle.Padding = new Padding(4, 3, 4, 3);
         }
 
         // Watermark: shows when grid is empty / not loaded
