@@ -150,7 +150,7 @@ public partial class MainForm
 
         // ── Top panel: Monitored Servers grid ─────────────
         _grid2 = MakeGrid();
-        // This handler controls only Visible. Enabled is set separately by RefreshRestartEnabled,
+        // This handler controls only Visible. Enabled is set separately by UpdateRestartCaButton,
         // so the button can be visible but disabled.
         _grid2.SelectionChanged += (_, _) =>
         {
