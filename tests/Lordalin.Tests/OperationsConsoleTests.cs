@@ -1,0 +1,299 @@
+using System.ComponentModel;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Lordalin.Models;
+using Lordalin.Services;
+using Lordalin.Stubs.Ca;
+using Xunit;
+
+namespace Lordalin.Tests;
+
+/// <summary>
+/// The console started as Program does (trial, PIN set, audit database and stand-in CA store in a temp
+/// folder, the stand-in certutil first on PATH), kept on its own UI thread for the Operations tests.
+/// Dialogs the console opens are read and closed (answered Yes) as they appear.
+/// </summary>
+public sealed class OperationsConsole : IDisposable
+{
+    public const string BackupTaskName = "Backup Lordalin renamed";
+    const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "lordalin-ops-" + Guid.NewGuid().ToString("N"));
+    readonly AppSettings _before = AppSettings.Load();
+    readonly Dictionary<string, object> _installation;
+    readonly string? _storeBefore = Environment.GetEnvironmentVariable(CaStore.EnvStore);
+    readonly string? _pathBefore = Environment.GetEnvironmentVariable("PATH");
+    readonly Thread _ui;
+    public MainForm Form = null!;
+    public readonly List<string> Dialogs = new();
+
+    public OperationsConsole()
+    {
+        Directory.CreateDirectory(_dir);
+        Environment.SetEnvironmentVariable(CaStore.EnvStore, Path.Combine(_dir, "ca"));
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(bin.FullName, "stubs", "ca", "bin"))) bin = bin.Parent!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(bin.FullName, "stubs", "ca", "bin") + ":" + _pathBefore);
+        CaSeed.Run(true);
+        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
+        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
+            _installation = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
+
+        var ready = new ManualResetEventSlim();
+        Exception? failure = null;
+        _ui = new Thread(() =>
+        {
+            try
+            {
+                var s = AppSettings.Load();
+                s.AuditDbPath = _dir;
+                s.SetPin("24681357");
+                s.BypassPinRequirement = true;   // the writes' authenticator code is recorded as DevBypass
+                s.Save();
+                Program.EnsureEventSource();
+                Program.EnsureAuditDatabase();
+                AuditService.SetAppKv("TaskNameLordalinBackup", BackupTaskName);
+                Form = new MainForm();
+                var closer = new System.Windows.Forms.Timer { Interval = 200 };
+                closer.Tick += (_, _) =>
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Modal).ToList())
+                    {
+                        // Mono's message box draws its text itself: it is read from the form's fields.
+                        var texts = All(f).Select(c => c.Text).Concat(f.GetType()
+                            .GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(x => x.FieldType == typeof(string))
+                            .Select(x => (string?)x.GetValue(f) ?? ""));
+                        lock (Dialogs) Dialogs.Add(string.Join(" ", texts));
+                        f.DialogResult = DialogResult.Yes;
+                    }
+                };
+                closer.Start();
+                Form.Shown += (_, _) => ready.Set();
+                Application.Run(Form);
+            }
+            catch (Exception ex) { failure = ex; ready.Set(); }
+        });
+        _ui.SetApartmentState(ApartmentState.STA);
+        _ui.Start();
+        ready.Wait(TimeSpan.FromSeconds(60));
+        if (failure != null) throw new Exception("Console start failed", failure);
+        Until(() => Form.Text.Contains("lordalin.test"));
+    }
+
+    public T Run<T>(Func<T> f) => (T)Form.Invoke(f);
+    public void Run(Action a) => Form.Invoke(a);
+
+    /// <summary>Waits (up to 60 s) until the condition, read on the UI thread, holds.</summary>
+    public void Until(Func<bool> cond)
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (!Run(cond) && DateTime.UtcNow < until) Thread.Sleep(100);
+        Assert.True(Run(cond));
+    }
+
+    public object? Member(string name, params object[] args)
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        var t = typeof(MainForm);
+        if (t.GetField(name, Any) is { } fi) return fi.GetValue(Form);
+        return t.GetMethod(name, Any)!.Invoke(Form, args);
+    }
+
+    public static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var d in All(c)) yield return d;
+        }
+    }
+
+    /// <summary>Clicks an Operations section button as the user does.</summary>
+    public void OpenSection(string name) => Run(() =>
+    {
+        var btn = All(Form).OfType<Panel>().First(p => p.Tag as string == name);
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(btn, new object[] { EventArgs.Empty });
+    });
+
+    public void Dispose()
+    {
+        try { Run(() => Form.Close()); } catch { }
+        _ui.Join(TimeSpan.FromSeconds(30));
+        _before.Save();
+        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
+            foreach (var v in _installation) k.SetValue(v.Key, v.Value);
+        AuditService.CloseConnections();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable(CaStore.EnvStore, _storeBefore);
+        Environment.SetEnvironmentVariable("PATH", _pathBefore);
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+}
+
+public class OperationsConsoleTests : IClassFixture<OperationsConsole>
+{
+    readonly OperationsConsole _c;
+    public OperationsConsoleTests(OperationsConsole c) => _c = c;
+
+    DataGridView TaskGrid() => OperationsConsole.All(_c.Form).OfType<DataGridView>()
+        .First(g => g.Columns.Contains("Script") && g.Columns.Contains("Category"));
+
+    Button ButtonNamed(string text) => OperationsConsole.All(_c.Form).OfType<Button>().First(b => b.Text.Contains(text));
+
+    [Fact]
+    public void Opening_Scheduled_Tasks_loads_its_tasks()
+    {
+        _c.OpenSection("Scheduled Tasks");
+        _c.Until(() => TaskGrid().Rows.Count == 6);
+    }
+
+    [Fact]
+    public void Selecting_a_scheduled_task_enables_Manage_Task()
+    {
+        _c.OpenSection("Scheduled Tasks");
+        _c.Until(() => TaskGrid().Rows.Count == 6);
+        _c.Run(() => { var g = TaskGrid(); g.ClearSelection(); g.CurrentCell = g.Rows[2].Cells[0]; });
+        Assert.True(_c.Run(() => ButtonNamed("Manage Task").Enabled));
+    }
+
+    [Fact]
+    public void Acme_client_generate_is_refused_in_trial_with_the_full_licence_message()
+    {
+        int before = AcmeClientStore.Load().Count;
+        _c.Run(() => { _c.Member("CreateAcmeClientAsync"); });
+        lock (_c.Dialogs) Assert.Contains(_c.Dialogs, d => d.Contains("ACME client credentials require a full Lordalin license."));
+        Assert.Equal(before, AcmeClientStore.Load().Count);
+    }
+
+    [Fact]
+    public void Restart_CA_Service_stays_disabled_while_the_opt_in_is_off()
+    {
+        AuditService.SetAppKv("AllowCaServiceRestart", "0");
+        _c.OpenSection("Scheduled Tasks");
+        _c.OpenSection("Health View");
+        Assert.False(_c.Run(() => ButtonNamed("Restart CA Service").Enabled));
+    }
+
+    ListView Results() => OperationsConsole.All(_c.Form).OfType<ListView>().First(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "Serial Number"));
+
+    void SearchAllCertificates()
+    {
+        _c.OpenSection("Cert Finder");
+        _c.Run(() =>
+        {
+            var search = (Button)_c.Member("_btnCertSearch")!;
+            var section = search.Parent!;
+            while (section.Parent != null && !OperationsConsole.All(section).OfType<ListView>().Any()) section = section.Parent;
+            OperationsConsole.All(section).OfType<TextBox>().First(t => t.Parent!.Controls.OfType<ComboBox>().Any(c => c.Text == "Common Name")).Text = "*";
+            search.PerformClick();
+        });
+        _c.Until(() => Results().Items.Count > 0);
+    }
+
+    [Fact]
+    public void Cert_finder_export_stays_disabled_in_trial_after_a_search()
+    {
+        SearchAllCertificates();
+        Assert.False(_c.Run(() => ButtonNamed("Export CSV").Enabled));
+    }
+
+    [Fact]
+    public void Cert_finder_delete_goes_through_DeleteFromCaDb()
+    {
+        SearchAllCertificates();
+        string target = _c.Run(() =>
+        {
+            var list = Results();
+            var item = list.Items.Cast<ListViewItem>().First(i => i.Text == "LORDALIN-CA1");
+            item.Selected = true;
+            typeof(ContextMenuStrip).GetMethod("OnOpening", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(list.ContextMenuStrip, new object[] { new CancelEventArgs() });
+            list.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Delete from CA DB…").PerformClick();
+            return $"RequestID={item.SubItems[1].Text}; CA=LORDALIN-CA1";
+        });
+        _c.Until(() => AuditService.LoadRecent(50, "DeleteFromCaDb").Any(r => r.Target == target && r.Success));
+        Assert.DoesNotContain(AuditService.LoadRecent(50, "DeleteCertRow"), r => r.Target.Contains("LORDALIN-CA1"));
+    }
+
+    [Fact]
+    public void Backup_page_shows_the_saved_task_name_and_registers_it_in_the_task_folder()
+    {
+        var panel = (Panel)_c.Member("_backupTabPanel")!;
+        _c.Run(() =>
+        {
+            var boxes = OperationsConsole.All(panel).OfType<TextBox>().ToList();
+            Assert.Equal(OperationsConsole.BackupTaskName, boxes[0].Text);
+            boxes[1].Text = "/tmp/backup.ps1";
+            boxes[2].Text = "/tmp/backup";
+            // The page is not on screen, so the click is raised as the button's own OnClick.
+            var create = OperationsConsole.All(panel).OfType<Button>().First(b => b.Text == "Create Task");
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(create, new object[] { EventArgs.Empty });
+        });
+        // schtasks does not exist here: the create is audited as faulted, on the task's full path.
+        _c.Until(() => AuditService.LoadRecent(50, "CreateLocalTask")
+            .Any(r => r.Target == ScheduledTasksService.TaskFolder + OperationsConsole.BackupTaskName));
+    }
+}
+
+public class OperationsServicesTests
+{
+    [Fact]
+    public void Health_data_carries_each_CA_s_CRL_expiry_after_publish()
+    {
+        var store = Path.Combine(Path.GetTempPath(), "lordalin-ca-" + Guid.NewGuid().ToString("N"));
+        var before = Environment.GetEnvironmentVariable(CaStore.EnvStore);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable(CaStore.EnvStore, store);
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(bin.FullName, "stubs", "ca", "bin"))) bin = bin.Parent!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(bin.FullName, "stubs", "ca", "bin") + ":" + path);
+        try
+        {
+            CaSeed.Run(true);   // publishes each CA's CRL (certutil -crl)
+            var cas = new List<CaInfo>
+            {
+                new() { CAName = "LORDALIN-CA1", CAConfig = @"ca1.lordalin.test\LORDALIN-CA1", ServerName = "ca1.lordalin.test" },
+                new() { CAName = "LORDALIN-CA2", CAConfig = @"ca2.lordalin.test\LORDALIN-CA2", ServerName = "ca2.lordalin.test" },
+            };
+            foreach (var h in HealthService.GetCAHealthData(cas))
+            {
+                var next = CaStore.Read(h.CAName).CrlNextUpdateUtc!.Value.ToLocalTime();
+                Assert.True(h.CRLExpiry.HasValue, h.CAName);
+                Assert.InRange((h.CRLExpiry!.Value - next).TotalMinutes, -1, 1);
+                Assert.InRange(h.CRLDaysLeft, 6, 8);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CaStore.EnvStore, before);
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { Directory.Delete(store, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public void A_created_template_gets_a_registered_OID_and_is_listed()
+    {
+        var name = "OpsTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var model = new TemplateModel { Name = name, DisplayName = name };
+        string configNC = LdapService.GetConfigNC();
+        try
+        {
+            LdapService.CreateCertificateTemplate(model);
+            var listed = LdapService.GetTemplateList().Single(t => t.ShortName == name);
+            Assert.StartsWith("1.3.6.1.4.1.311.21.8.", listed.OID);
+            Assert.Equal(2, listed.SchemaVersion);
+            Assert.Equal(0x00020000, listed.GeneralFlags);
+            Assert.Contains(listed.OID, LdapService.GetTemplateOids(configNC));
+        }
+        finally
+        {
+            // The shared stand-in directory is left as seeded: the template and its CN=OID object go.
+            LdapService.DeleteCertificateTemplate(name, Array.Empty<string>());
+            using var oids = new System.DirectoryServices.DirectoryEntry("LDAP://CN=OID,CN=Public Key Services,CN=Services," + configNC);
+            using var s = new System.DirectoryServices.DirectorySearcher(oids, "(displayName=" + name + ")");
+            foreach (System.DirectoryServices.SearchResult r in s.FindAll())
+                using (var e = r.GetDirectoryEntry()) e.DeleteTree();
+        }
+    }
+}
