@@ -28,6 +28,7 @@ public class ConsoleStartTests
         {
             try
             {
+                OperationsConsole.OwnWinFormsContext();
                 // The first-run PIN dialog is answered beforehand through the program's own settings.
                 var s = AppSettings.Load();
                 s.AuditDbPath = dir;

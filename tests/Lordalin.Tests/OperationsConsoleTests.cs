@@ -24,6 +24,7 @@ public sealed class OperationsConsole : IDisposable
     readonly string? _storeBefore = Environment.GetEnvironmentVariable(CaStore.EnvStore);
     readonly string? _pathBefore = Environment.GetEnvironmentVariable("PATH");
     readonly Thread _ui;
+    volatile bool _stop;
     public MainForm Form = null!;
     public readonly List<string> Dialogs = new();
 
@@ -45,6 +46,7 @@ public sealed class OperationsConsole : IDisposable
         {
             try
             {
+                OwnWinFormsContext();
                 var s = AppSettings.Load();
                 s.AuditDbPath = _dir;
                 s.SetPin("24681357");
@@ -68,8 +70,14 @@ public sealed class OperationsConsole : IDisposable
                     }
                 };
                 closer.Start();
-                Form.Shown += (_, _) => ready.Set();
-                Application.Run(Form);
+                // Pumped as the start test does (Application.Run returns at once once an earlier form
+                // has ended the application on Mono).
+                Form.Show();
+                ready.Set();
+                while (!_stop) { Application.DoEvents(); Thread.Sleep(20); }
+                closer.Stop();
+                Form.Close();
+                Form.Dispose();
             }
             catch (Exception ex) { failure = ex; ready.Set(); }
         });
@@ -79,6 +87,14 @@ public sealed class OperationsConsole : IDisposable
         if (failure != null) throw new Exception("Console start failed", failure);
         Until(() => Form.Text.Contains("lordalin.test"));
     }
+
+    /// <summary>
+    /// Mono's WinForms context posts every await continuation through one control that its type
+    /// initializer makes on the first thread creating a control; once that UI thread ends, a later
+    /// form's awaits never resume. A UI thread of a test runs the initializer again to own it.
+    /// </summary>
+    public static void OwnWinFormsContext() =>
+        typeof(WindowsFormsSynchronizationContext).TypeInitializer?.Invoke(null, null);
 
     public T Run<T>(Func<T> f) => (T)Form.Invoke(f);
     public void Run(Action a) => Form.Invoke(a);
@@ -117,7 +133,7 @@ public sealed class OperationsConsole : IDisposable
 
     public void Dispose()
     {
-        try { Run(() => Form.Close()); } catch { }
+        _stop = true;
         _ui.Join(TimeSpan.FromSeconds(30));
         _before.Save();
         using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
