@@ -360,9 +360,9 @@ namespace Lordalin
             {
                 Location = new Point(264, 50), Size = new Size(160, 26),
                 Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm",
-                Value = DateTime.Now.AddMinutes(1),  // +1 min to capture events right at "now"
+                Value = DateTime.Now.AddMinutes(1),
                 Font = new Font("Segoe UI", 9f),
-                ShowCheckBox = true, Checked = true  // checked = date filter active
+                ShowCheckBox = true, Checked = false  // unchecked = no upper bound, so a later Query shows events up to now
             };
 
             topBar.Controls.AddRange([cmbFilter, txtSearch, dtpFrom, dtpTo,

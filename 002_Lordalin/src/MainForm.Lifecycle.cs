@@ -55,7 +55,7 @@ public partial class MainForm :Form
         /// Draws a centred placeholder only while no logo image is set; once a template supplies a
         /// logo the image is shown and nothing is drawn here.
         /// </summary>
-        private void PicMockLogo_Paint( object? a, PaintEventArgs e )
+        internal void PicMockLogo_Paint( object? a, PaintEventArgs e )
         {
             if ( picMockLogo.Image != null ) return;
             e.Graphics.Clear( Color.White );
@@ -70,7 +70,7 @@ public partial class MainForm :Form
         /// advancing the shared running offset my (22 per row, 6 after the rule, 10 after the
         /// section).
         /// </summary>
-        private void Add( string heading, string[] bullets )
+        internal void Add( string heading, string[] bullets )
         {
             pnlMockBody.Controls.Add( new Label { Text = heading, Location = new Point( 0, my ), AutoSize = true, Font = new Font( "Segoe UI", 10.5f, FontStyle.Bold ), ForeColor = Color.FromArgb( 25, 70, 155 ) } ); my += 22;
             pnlMockBody.Controls.Add( new Panel { Location = new Point( 0, my ), Size = new Size( 360, 1 ), BackColor = Color.FromArgb( 200, 215, 240 ) } ); my += 6;
@@ -95,13 +95,13 @@ public partial class MainForm :Form
         }
 
         private void OnFormMainResizeForDocTemplate( object? a, EventArgs e ) => PositionMock();
-        private void OnScDocTemplateResize( object? a, EventArgs e ) => PositionMock();
+        internal void OnScDocTemplateResize( object? a, EventArgs e ) => PositionMock();
 
         /// <summary>
         /// Rebuilds the file label and mock header from docTemplateStaged; an empty value means the
         /// default layout.
         /// </summary>
-        private void RefreshDtPreview()
+        internal void RefreshDtPreview()
         {
             if ( string.IsNullOrEmpty( docTemplateStaged ) )
             {
@@ -135,7 +135,7 @@ public partial class MainForm :Form
             picMockLogo.Invalidate();
         }
 
-        private void BtnDtBrowse_Click( object? a, EventArgs e )
+        internal void BtnDtBrowse_Click( object? a, EventArgs e )
         {
             using var ofd = new OpenFileDialog
             {
@@ -153,7 +153,7 @@ public partial class MainForm :Form
             }
         }
 
-        private void BtnDtClear_Click( object? a, EventArgs e )
+        internal void BtnDtClear_Click( object? a, EventArgs e )
         {
             // Empty string, not null, marks "no template"; RefreshDtPreview treats both alike.
             docTemplateStaged = "";

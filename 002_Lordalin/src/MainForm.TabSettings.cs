@@ -416,6 +416,48 @@ namespace Lordalin
             var btnReset = ActionButton(Lang.T("Reset Application Settings…"), 176, 220);
             btnReset.BackColor = Color.FromArgb(160, 40, 40);
             btnReset.Click += app.gjy.gcc.ResetSettingsClick;
+            y += 50;
+
+            // Update source (saved by Save & Apply), the versions it offers, logging and reload;
+            // the handlers are nx's (MainForm.101.cs) and BtnReloadApp_Click.
+            Caption(Lang.T("Updates"));
+            app.chkAutoUpdate = chkAutoUpdate = new CheckBox { Text = Lang.T("Check for updates on startup"), Location = new Point(176, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.AutoUpdate };
+            app.WireAutoSaveCheck(chkAutoUpdate);
+            pnl.Controls.Add(chkAutoUpdate);
+            y += 30;
+            Caption(Lang.T("Update source"));
+            app.txtUpdateUrl = txtUpdateUrl = new TextBox { Text = _settings.UpdateSourceUrl, Location = new Point(176, y), Width = 420, Font = new Font("Segoe UI", 9f) };
+            app.WireAutoSaveTextLeave(txtUpdateUrl);
+            var btnCopyUrl = new Button { Text = "📋", Location = new Point(602, y - 1), Size = new Size(30, 25), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand };
+            btnCopyUrl.Click += app.TxtUpdateUrl_CopyClick;
+            pnl.Controls.Add(txtUpdateUrl);
+            pnl.Controls.Add(btnCopyUrl);
+            y += 34;
+            Caption(Lang.T("Versions"));
+            app._versionManifestUrls = new List<string>();
+            app._runningVer = Assembly.GetExecutingAssembly().GetName().Version;
+            app.cmbVersionSelect = new ComboBox { Location = new Point(176, y + 3), Width = 240, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9f) };
+            app.cmbVersionSelect.SelectedIndexChanged += app.CmbVersionSelect_SelectedIndexChanged;
+            pnl.Controls.Add(app.cmbVersionSelect);
+            app.btnLoadVersions = ActionButton("  ⟳ Load", 424, 100);
+            app.btnLoadVersions.Click += app.BtnLoadVersions_Click;
+            app.btnInstallVersion = ActionButton(Lang.T("Install"), 530, 100);
+            app.btnInstallVersion.Enabled = false;
+            app.btnInstallVersion.Click += app.BtnInstallVersion_Click;
+            y += 40;
+            Caption(Lang.T("Logging"));
+            app.chkVerboseLogging = chkVerboseLogging = new CheckBox { Text = Lang.T("Verbose logging"), Location = new Point(176, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.VerboseLogging };
+            chkVerboseLogging.CheckedChanged += app.ChkVerboseLogging_CheckedChanged;
+            app.chkDebugMode = chkDebugMode = new CheckBox { Text = Lang.T("Debug mode"), Location = new Point(352, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.DebugMode };
+            chkDebugMode.CheckedChanged += app.ChkDebugMode_CheckedChanged;
+            app.WireAutoSaveCheck(chkVerboseLogging);
+            app.WireAutoSaveCheck(chkDebugMode);
+            pnl.Controls.Add(chkVerboseLogging);
+            pnl.Controls.Add(chkDebugMode);
+            y += 36;
+            Caption(Lang.T("Reload"));
+            app.btnReloadApp = btnReloadApp = ActionButton(Lang.T("  ↺  Reload Application"), 176, 200);
+            btnReloadApp.Click += BtnReloadApp_Click;
 
             pnl.VisibleChanged += ctx.OnVisibleChanged;
             _refreshAppLogFolder = ctx.RefreshLogFolder;

@@ -462,8 +462,9 @@ namespace Lordalin
             else if (ctrl is TabControl tc)
             {
                 // Empty theme strings remove the visual style from the tab control, so the colours
-                // set below take effect. Reading Handle forces the handle to be created.
-                SetWindowTheme(tc.Handle, "", "");
+                // set below take effect. Windows only (uxtheme), as in DarkTabControl: reading
+                // Handle forces the handle to be created.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetWindowTheme(tc.Handle, "", "");
                 tc.ForeColor = DkFg;
                 var bg = tc.BackColor;
                 if (bg != Color.Transparent && bg.A > 0)
