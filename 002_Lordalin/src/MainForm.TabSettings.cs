@@ -371,7 +371,7 @@ namespace Lordalin
             // The status text is written by the licence refresh (MainForm.14.cs) and after an
             // activation; the button opens the activation form, which checks the code.
             Caption(Lang.T("Activation"));
-            _lblAppSettingsActStatus = new Label { Location = new Point(176, y + 3), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
+            _lblAppSettingsActStatus = new Label { Location = new Point(176, y + 3), Size = new Size(480, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
             pnl.Controls.Add(_lblAppSettingsActStatus);
             y += 28;
             _btnAppSettingsActivate = ActionButton(Lang.T("Activate"), 176, 130);
