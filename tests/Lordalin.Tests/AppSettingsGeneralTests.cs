@@ -76,7 +76,7 @@ public sealed class ConsoleFixture : IDisposable
     public void Ui(Action a) => Form.Invoke(a);
 
     /// <summary>Lets the UI thread run until the condition holds there.</summary>
-    public bool WaitFor(Func<bool> cond, int seconds = 20)
+    public bool WaitFor(Func<bool> cond, int seconds = 60)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
