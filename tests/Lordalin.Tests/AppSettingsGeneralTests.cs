@@ -28,6 +28,8 @@ public sealed class ConsoleFixture : IDisposable
     private readonly Dictionary<string, object> _saved;
     private readonly Thread _ui;
     private Exception? _failure;
+    private readonly ManualResetEventSlim _ready = new();
+    private readonly ManualResetEventSlim _closed = new();
     public MainForm Form = null!;
     public object App = null!;
 
@@ -41,11 +43,18 @@ public sealed class ConsoleFixture : IDisposable
         AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
         using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
             _saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-        var ready = new ManualResetEventSlim();
+        var ready = _ready;
         _ui = new Thread(() =>
         {
             try
             {
+                // Mono's WindowsFormsSynchronizationContext posts every await continuation to the
+                // first UI thread of the process, which may be another test's ended thread: this
+                // thread gets a context of its own that posts to a control made here.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                var pump = new Control();
+                _ = pump.Handle;
+                SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
                 var s = AppSettings.Load();
                 s.AuditDbPath = _dir;
                 s.SetPin("24681357");
@@ -64,7 +73,11 @@ public sealed class ConsoleFixture : IDisposable
             }
             catch (Exception ex) { _failure = ex; }
             ready.Set();
-        });
+            _closed.Set();
+            // This thread may be the one Mono's shared context posts to: it keeps pumping.
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+            Application.Run();
+        }) { IsBackground = true };
         _ui.SetApartmentState(ApartmentState.STA);
         _ui.Start();
         ready.Wait(TimeSpan.FromSeconds(90));
@@ -93,6 +106,15 @@ public sealed class ConsoleFixture : IDisposable
     public static object? Call(object o, string name, params object?[] args) =>
         o.GetType().GetMethods(BF).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
     public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
+
+    private sealed class ControlContext : SynchronizationContext
+    {
+        private readonly Control _c;
+        public ControlContext(Control c) => _c = c;
+        public override void Post(SendOrPostCallback d, object? state) => _c.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => _c.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
+    }
     public static IEnumerable<Control> All(Control root)
     {
         foreach (Control c in root.Controls)
@@ -105,7 +127,7 @@ public sealed class ConsoleFixture : IDisposable
     public void Dispose()
     {
         try { Ui(() => Form.Close()); } catch { }
-        _ui.Join(TimeSpan.FromSeconds(30));
+        _closed.Wait(TimeSpan.FromSeconds(30));
         _before.Save();
         var us = UserSettings.Load();
         us.DarkMode = _darkBefore;
