@@ -210,7 +210,7 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
             FillDatabasePageInputs();
             ConsoleFixture.Call(_c.App, "BtnAppSave_Click", null, EventArgs.Empty);
         });
-        var saved = UserSettings.Load();
+        var saved = _c.Ui(UserSettings.Load);
         Assert.Equal(("Relay", "127.0.0.1", smtp.Port, "pki@lordalin.test"), (saved.SmtpMode, saved.SmtpServer, saved.SmtpPort, saved.SmtpFrom));
 
         var send = _c.Ui(() => ConsoleFixture.All(form).OfType<Button>().First(b => b.Text == "Send Test"));
@@ -235,8 +235,8 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
             FillDatabasePageInputs();
             ConsoleFixture.Call(_c.App, "BtnAppSave_Click", null, EventArgs.Empty);
         });
-        Assert.Equal("Lordalin Test Org", AuditService.GetAppKv("OrgName", ""));
-        Assert.Equal(File.ReadAllBytes(logo), AuditService.GetAppBlob("OrgLogo").Data);
+        Assert.Equal("Lordalin Test Org", _c.Ui(() => AuditService.GetAppKv("OrgName", "")));
+        Assert.Equal(File.ReadAllBytes(logo), _c.Ui(() => AuditService.GetAppBlob("OrgLogo").Data));
         Assert.Equal(Path.GetFileName(logo), _c.Ui(() => ((Label)Get(_c.App, "lblOrgLogoFile")!).Text));
         File.Delete(logo);
     }
@@ -273,7 +273,7 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
         // The page was built at start: an event logged later lies after its "To" time.
         _c.Ui(() => dtpTo.Value = DateTime.Now.AddMinutes(-5));
         string target = "logs-probe-" + Guid.NewGuid().ToString("N");
-        AuditService.Log("LogsProbe", target, "made after the page was built");
+        _c.Ui(() => AuditService.Log("LogsProbe", target, "made after the page was built"));
         _c.Ui(query);
         Assert.True(_c.Ui(() => grid.Rows.Cast<DataGridViewRow>().Any(r => r.Cells.Cast<DataGridViewCell>().Any(c => (c.Value?.ToString() ?? "") == target))));
     }
