@@ -96,8 +96,8 @@ namespace Lordalin
             // When the server belongs to a forest that has its own credentials
             // configured, the server-level reads run under that account —
             // otherwise remote registry access fails for hosts the current
-            // credentials can't reach.
-            var foreignForestDns = AppSettings.LoadPkiServerForest(srv);
+            // credentials can't reach. Only when "Scan Foreign Forests" is ticked.
+            var foreignForestDns = _ui._chkScanForeignForests.Checked ? AppSettings.LoadPkiServerForest(srv) : "";
             var remoteAccessFindings = new List<PkiRiskFinding>();
             // When a foreign forest is configured, record whether its remote
             // registry is reachable under that forest's credentials.

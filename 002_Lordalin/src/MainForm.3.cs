@@ -285,6 +285,16 @@ public partial class MainForm : Form
                 Style   = ProgressBarStyle.Marquee,
                 Visible = false
             };
+        _lblGpoStatus = new Label
+        {
+            Dock      = DockStyle.Right,
+            AutoSize  = false,
+            Width     = 320,
+            TextAlign = ContentAlignment.MiddleRight,
+            Font      = new Font("Segoe UI", 8.5f),
+            ForeColor = Color.FromArgb(60, 100, 160),
+            Visible   = false
+        };
         var lblBranding = new Label
         {
             Text      = "© 2025 BrivaRia",

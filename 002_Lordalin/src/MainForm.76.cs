@@ -542,6 +542,12 @@ public partial class MainForm
             scope.gposForAssessment = gpo.gpos;
             scope.gpoSettingsMap = gpo.gpoSettings;
             scope.gpoUnreachableSnap = gpo.unreachable;
+            // Scan Foreign Forests: the enterprise CAs of each saved forest (re) are mapped to it,
+            // so the per-server scan reads their hosts under that forest's credentials.
+            if (_chkScanForeignForests.Checked)
+                foreach (var ff in AppSettings.LoadForeignForests())
+                    foreach (var ca in await Task.Run(new re { ff = ff }.gwp))
+                        AppSettings.SavePkiServerForest(ca.ServerName, ff.ForestRootDns);
 
             var perServer = await Task.WhenAll(servers.Select(kv => scope.gym(kv)));
             var findings = perServer.SelectMany(x => x).ToList();

@@ -18,7 +18,8 @@ namespace Lordalin
         // OVERVIEW TAB — Filter panel, results, controls
         // =====================================================================
 
-        private void BuildOverviewTab()
+        // Builds the server-card overview into host (the Assessment Overview section's card strip).
+        private void BuildOverviewTab(Control host)
         {
             // ---- RSAT status panel (top strip) ----
             _pnlRsatStatus = new Panel
@@ -225,6 +226,7 @@ namespace Lordalin
             var sevItems = GetAppLang() == "fr"
                 ? new[] { "Tous", "Critique", "Avertissement", "Informationnel", "Bon", "Non vérifiable" }
                 : new[] { "All", "Critical", "Warning", "Informational", "Good", "NA" };
+            _cboOverviewSeverity.Items.Clear(); // the combo outlives a rebuilt Assessment tab
             _cboOverviewSeverity.Items.AddRange(sevItems);
             _cboOverviewSeverity.SelectedIndex = 0;
             _cboOverviewSeverity.SelectedIndexChanged += (s, e) =>
@@ -373,12 +375,13 @@ namespace Lordalin
             };
 
             // Filter panel SizeChanged wired in BuildUI callback or separately
-            this.Controls.Add(pnlOverviewCards);
+            host.Controls.Add(pnlOverviewCards);
             // WinForms docks controls in reverse z-order, and the last one added is docked first.
-            // Adding the Top-docked filter panel last lets it claim the top edge before the Fill
-            // controls size themselves.
-            this.Controls.Add(overviewGrid); // add before fil so fil (Top) is processed first
-            this.Controls.Add(filterPanel);
+            // Adding the Top-docked filter panel and the RSAT strip last lets them claim the top
+            // edge before the Fill controls size themselves.
+            host.Controls.Add(overviewGrid); // add before fil so fil (Top) is processed first
+            host.Controls.Add(filterPanel);
+            host.Controls.Add(_pnlRsatStatus);
         }
 
         // ------------------------------------------------------------------

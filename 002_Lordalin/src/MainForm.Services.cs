@@ -37,7 +37,7 @@ namespace Lordalin
 
             public ConcurrentDictionary<string, string> serverLastPhase;
 
-            public string currentAnalysisPhase;
+            public string currentAnalysisPhase = "";
 
             internal List<CaHealthData> LoadCaHealth()
             {

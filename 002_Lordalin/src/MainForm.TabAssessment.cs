@@ -512,6 +512,13 @@ namespace Lordalin
             // Docking runs from the last-added control: toolbar on top, then filter bar, then the
             // summary strip; the grid fills the rest and the overlay floats above it.
             detail.Controls.Add(_dgvOverviewFindings);
+            // The server-card overview (BuildOverviewTab: Show Accepted Risks in its filter row,
+            // Post-Remediation Validation and RSAT Tools in its strip, the server cards) sits
+            // below the grid.
+            var cardsHost = new Panel { Dock = DockStyle.Bottom, Height = 300 };
+            BuildOverviewTab(cardsHost);
+            _overviewFilterPanel.Visible = _pnlRsatStatus.Visible = true;
+            detail.Controls.Add(cardsHost);
             detail.Controls.Add(_pnlOverviewSummary);
             detail.Controls.Add(ov.filterBar);
             detail.Controls.Add(ov.toolbar);

@@ -180,6 +180,8 @@ public partial class MainForm
         // Capturing the panel lets later reloads, such as Refresh, rebuild this tab without
         // rerunning the builder.
         _loadTemplates = () => LoadTemplatesTab(panel);
+        // The list loads the first time the page is shown.
+        panel.VisibleChanged += CreateLazySectionBuilder(panel, "Certificate Templates", (_, _) => _loadTemplates());
 
         btnRefresh.Click   += (_, _) => { UpdateTrialRefreshButtons();
             // Refresh drops the pinned template (Tag) and clears its text before reloading, so the
@@ -213,8 +215,8 @@ public partial class MainForm
         _gridTemplates.CellMouseEnter += (_, e) => { if (e.RowIndex >= 0) HoverRow(_gridTemplates, e.RowIndex, true); };
         _gridTemplates.CellMouseLeave += (_, e) => { if (e.RowIndex >= 0) HoverRow(_gridTemplates, e.RowIndex, false); };
 
-        // Click row → detail view
-        _gridTemplates.CellClick += (_, e) => { if (e.RowIndex >= 0 && _rowToTemplate.TryGetValue(e.RowIndex, out var clicked)) ShowTemplateDetail(clicked); };
+        // Left-click row → detail view (a right-click opens the row's menu)
+        _gridTemplates.CellMouseClick += (_, e) => { if (e.Button == MouseButtons.Left && e.RowIndex >= 0 && _rowToTemplate.TryGetValue(e.RowIndex, out var clicked)) ShowTemplateDetail(clicked); };
 
         // ---- Detail view panel ----
         _pnlTemplateDetail = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
@@ -325,15 +327,14 @@ public partial class MainForm
         _pnlTemplateDetail.Controls.Add(pnlDetailBg);
         _pnlTemplateDetail.Controls.Add(pnlTmplHeader);
 
-        // Back clears the pinned template the same way Refresh does, then swaps the grid back in
-        // for the detail panel.
+        // Back clears the pinned template the same way Refresh does, then swaps the grid and its
+        // toolbar back in for the detail panel.
         btnBackTmpl.Click += (_, _) =>
         {
             _rtfTemplateDetail.Tag = null;
             _rtfTemplateDetail.Clear();
             SetTemplateUnpinnedState();
-            _pnlTemplateDetail.Visible = false;
-            _gridTemplates.Visible = true;
+            HideTemplateDetail();
         };
 
         // ---- Status label strip ----

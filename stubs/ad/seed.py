@@ -237,16 +237,17 @@ def tmpl_sd(*extra):
 
 templates = [
     # cn, display, schema, minor, flags, enroll, pkflag, nameflag, ekus, days, keyusage, sd, oid suffix, extra
+    # (built-in templates sit under the forest root's .1 arc, custom ones under two random numbers, as AD makes them)
     ("User", "User", 1, 0, 66106, 41, 16, -1509949440, [EKU_EFS, EKU_EMAIL, EKU_CLIENT], 365, b"\xa0\x00",
-     tmpl_sd(ace(DU, CONTROL_ACCESS, ENROLL)), "1", []),
+     tmpl_sd(ace(DU, CONTROL_ACCESS, ENROLL)), "1.1", []),
     ("Machine", "Computer", 1, 0, 131680, 0, 0, 402653184, [EKU_CLIENT, EKU_SERVER], 365, b"\xa0\x00",
-     tmpl_sd(ace(DCOMP, CONTROL_ACCESS, ENROLL)), "14", []),
+     tmpl_sd(ace(DCOMP, CONTROL_ACCESS, ENROLL)), "1.14", []),
     ("WebServer", "Web Server", 1, 1, 66113, 0, 0, 1, [EKU_SERVER], 730, b"\xa0\x00",
-     tmpl_sd(ace(dsid(1114), CONTROL_ACCESS, ENROLL)), "28", []),
+     tmpl_sd(ace(dsid(1114), CONTROL_ACCESS, ENROLL)), "1.28", []),
     ("DomainController", "Domain Controller", 2, 0, 164461, 38, 0, 419430400, [EKU_CLIENT, EKU_SERVER], 365, b"\xa0\x00",
-     tmpl_sd(ace(DC_, CONTROL_ACCESS, ENROLL), ace(DC_, CONTROL_ACCESS, AUTOENROLL)), "15", []),
+     tmpl_sd(ace(DC_, CONTROL_ACCESS, ENROLL), ace(DC_, CONTROL_ACCESS, AUTOENROLL)), "1.15", []),
     ("SubCA", "Subordinate Certification Authority", 1, 0, 66257, 0, 16, 1, [], 1825, b"\x86\x00",
-     tmpl_sd(), "18", [("pKIMaxIssuingDepth", -1)]),
+     tmpl_sd(), "1.18", [("pKIMaxIssuingDepth", -1)]),
     ("LordalinWebServer", "Lordalin Web Server", 2, 3, 131649, 8, 16842768, 1, [EKU_SERVER], 365, b"\xa0\x00",
      tmpl_sd(ace(dsid(1114), CONTROL_ACCESS, ENROLL), ace(dsid(1114), CONTROL_ACCESS, AUTOENROLL)),
      "13579246.2468013", [("msPKI-Supersede-Templates", "WebServer")]),

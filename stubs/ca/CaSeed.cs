@@ -23,7 +23,7 @@ public static class CaSeed
         new() { Name = "Machine", DisplayName = "Computer", Eku = { EkuClient, EkuServer }, ValidityDays = 365 },
         new() { Name = "WebServer", DisplayName = "Web Server", Eku = { EkuServer }, ValidityDays = 730 },
         // msPKI-Enrollment-Flag 38 carries CT_FLAG_PEND_ALL_REQUESTS: requests wait for a CA manager.
-        new() { Name = "DomainController", DisplayName = "Domain Controller", Oid = ForestOid + ".15", Eku = { EkuClient, EkuServer }, ValidityDays = 365, PendAllRequests = true },
+        new() { Name = "DomainController", DisplayName = "Domain Controller", Oid = ForestOid + ".1.15", Eku = { EkuClient, EkuServer }, ValidityDays = 365, PendAllRequests = true },
         new() { Name = "SubCA", DisplayName = "Subordinate Certification Authority", ValidityDays = 1825, IsCa = true },
         new() { Name = "LordalinWebServer", DisplayName = "Lordalin Web Server", Oid = ForestOid + ".13579246.2468013", Eku = { EkuServer }, ValidityDays = 365 },
         new() { Name = "LordalinUserAuth", DisplayName = "Lordalin User Authentication", Oid = ForestOid + ".13579246.2468014", Eku = { EkuClient }, ValidityDays = 365 },
