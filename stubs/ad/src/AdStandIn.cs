@@ -150,7 +150,9 @@ namespace Lordalin.Stubs.DirectoryServices
         /// <summary>
         /// Ends a connection. Novell's Disconnect aborts its reader thread (Thread.Abort on a thread blocked in a
         /// socket read), which Mono can fail on and abort the process ("mono_exception_new_by_name_domain ...
-        /// ThreadAbortException"). So the socket is closed first: the reader thread ends on its own and shuts the
+        /// ThreadAbortException"). So the socket is shut down first (not closed: a stream disposed under the
+        /// blocked read throws ObjectDisposedException, which the reader thread does not catch and Mono ends the
+        /// process on): the reader thread reads the end of the stream, ends on its own and shuts the
         /// connection down itself; Disconnect is only the fallback.
         /// </summary>
         public static void Close(LdapConnection conn)
@@ -163,7 +165,7 @@ namespace Lordalin.Stubs.DirectoryServices
                 var socket = c?.GetType().GetField("socket", Private)?.GetValue(c) as System.Net.Sockets.TcpClient;
                 if (reader != null && socket != null)
                 {
-                    socket.Close();
+                    socket.Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                     if (reader.Join(10000)) return;
                 }
             }
