@@ -44,6 +44,8 @@ public partial class MainForm : Form
             _tabs.TabPages.RemoveAt(1);
             _tabs.TabPages.Insert(1, freshTab);
             _tabs.SelectedIndex = 1;
+            // Where index 1 stayed selected through the swap (Mono), the new page is still hidden.
+            freshTab.Show();
             // The rebuilt page is new, so its text has to be translated again here.
             Lang.ApplyTo(freshTab);
             PopulateStatsCAList();
