@@ -134,8 +134,9 @@ public partial class MainForm
             // Deletion is offered only under the Evaluation licence status; in every other status
             // the menu is hidden and the opening is cancelled, so an empty strip never appears.
             mnuTmplDelete.Visible = _licenseStatus == AppSettings.LicenseStatus.Trial && canDelete;
-            if (!mnuTmplDelete.Visible) e.Cancel = true;
+            if (!mnuTmplDelete.Available) e.Cancel = true;
         };
+        ctxTmplRow.Items.Add(mnuTmplDelete);
         _gridTemplates.MouseDown += (_, e) =>
         {
             if (e.Button != MouseButtons.Right) return;
