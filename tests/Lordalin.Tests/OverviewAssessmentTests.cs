@@ -8,7 +8,7 @@ using Xunit;
 namespace Lordalin.Tests;
 
 /// <summary>The Assessment Overview's Run Assessment, clicked as a user does, in a trial install.</summary>
-public class AssessmentOverviewTests
+public class OverviewAssessmentTests
 {
     private const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
 
@@ -28,6 +28,9 @@ public class AssessmentOverviewTests
         {
             try
             {
+                // Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the
+                // process; this thread's awaits resume here instead, drained by Pump.
+                SynchronizationContext.SetSynchronizationContext(Queue);
                 var s = AppSettings.Load();
                 s.AuditDbPath = dir;
                 s.SetPin("24681357");
@@ -50,10 +53,10 @@ public class AssessmentOverviewTests
                 for (int n = start + 1; n <= 6; n++)
                 {
                     run.PerformClick();
-                    until = DateTime.UtcNow.AddSeconds(120);
+                    until = DateTime.UtcNow.AddSeconds(40);
                     while (Field<bool>(form, "_assessmentRunning") && DateTime.UtcNow < until) Pump(1);
                     Pump(5);
-                    Assert.False(Field<bool>(form, "_assessmentRunning"), $"run {n} still running");
+                    Assert.False(Field<bool>(form, "_assessmentRunning"), $"run {n} still running: {Field<Label>(form, "_lblOvStatus").Text} / {Field<Label>(form, "_statusLabel").Text}");
                     Assert.False(overlay.Visible, $"overlay after run {n}");
                     Assert.NotEmpty(Field<System.Collections.IList>(form, "_overviewFindings"));
                     // Runs 1-4 leave Run enabled; the fifth uses the last trial scan and the sixth is refused.
@@ -92,9 +95,23 @@ public class AssessmentOverviewTests
     private static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
+    private static readonly QueueContext Queue = new();
+
     private static void Pump(int ticks)
     {
-        for (int i = 0; i < ticks; i++) { Application.DoEvents(); Thread.Sleep(25); }
+        for (int i = 0; i < ticks; i++)
+        {
+            Application.DoEvents();
+            if (SynchronizationContext.Current != Queue) SynchronizationContext.SetSynchronizationContext(Queue);
+            while (Queue.Work.TryDequeue(out var w)) w.Item1(w.Item2);
+            Thread.Sleep(25);
+        }
+    }
+
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Work = new();
+        public override void Post(SendOrPostCallback d, object? state) => Work.Enqueue((d, state));
     }
 
     private static IEnumerable<Control> All(Control root)
