@@ -497,7 +497,7 @@ namespace Lordalin
         }
 
         // App Settings › Objects › PKI Servers: the servers the console works with and their roles.
-        // Adding runs through btnAddServer_Click / BtnAddOuServers_Click, role and source edits
+        // Adding runs through btnAddServer_Click / BtnAddOuServers_Click (its OU picked with Browse…), role and source edits
         // save at once (lz), Remove asks first.
         private Panel BuildAppSettingsServersPage(nx app)
         {
@@ -517,6 +517,7 @@ namespace Lordalin
             btnAddOuServers = new Button { Text = Lang.T("Add from OU…"), Location = new Point(526, 46), Size = new Size(120, 28), FlatStyle = FlatStyle.Flat };
             var btnRemove = new Button { Text = Lang.T("Remove Selected"), Location = new Point(526, 14), Size = new Size(120, 28), FlatStyle = FlatStyle.Flat };
             var btnImport = new Button { Text = Lang.T("Import Collection…"), Location = new Point(654, 14), Size = new Size(140, 28), FlatStyle = FlatStyle.Flat };
+            var btnBrowseOu = new Button { Text = Lang.T("Browse…"), Location = new Point(654, 46), Size = new Size(140, 28), FlatStyle = FlatStyle.Flat };
             (pnlOuSpin, ouSpinTimer) = MakeLockSpinner("Loading OU computers…");
             pnlOuSpin.Visible = false;
             pnlOuSpin.Dock = DockStyle.Fill;
@@ -536,6 +537,7 @@ namespace Lordalin
             txtScanOu.TextChanged += app.OnScanOuTextChanged;
             btnAddServer.Click += btnAddServer_Click;
             btnAddOuServers.Click += BtnAddOuServers_Click;
+            btnBrowseOu.Click += BtnBrowseScanOu_Click;
             btnRemove.Click += app.gjy.gcc.RemovePkiServersClick;
             btnImport.Click += app.gjy.gcc.ImportServerCollectionClick;
 
@@ -562,7 +564,7 @@ namespace Lordalin
             _lstPkiServers.CellValueChanged += app.gjy.gcc.OnPkiServersCellValueChanged;
             // The add controls sit in a top band; the list fills the rest of the page.
             var top = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = ClrBackground };
-            top.Controls.AddRange(new Control[] { txtNewServer, cmbNewRole, btnAddServer, btnRemove, btnImport, chkScanOu, txtScanOu, btnAddOuServers });
+            top.Controls.AddRange(new Control[] { txtNewServer, cmbNewRole, btnAddServer, btnRemove, btnImport, chkScanOu, txtScanOu, btnAddOuServers, btnBrowseOu });
             var listHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 20, 20), BackColor = ClrBackground };
             listHost.Controls.Add(_lstPkiServers);
             pnl.Controls.Add(pnlOuSpin);
