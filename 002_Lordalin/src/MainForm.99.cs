@@ -208,11 +208,11 @@ namespace Lordalin
                 picker.tvOu.AfterSelect += picker.OnOuAfterSelect;
                 dlg.Load += picker.OnOuPickerLoad;
                 if (geh.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
+                // The DN is read from the selected node's Tag as the dialog closes (Mono's TreeView
+                // has no selected node once it has closed). A node with no string Tag, such as an
+                // error node, gives an empty DN and the method returns without searching.
+                dlg.FormClosing += (_, _) => picker.selectedDn = picker.tvOu.SelectedNode?.Tag as string ?? "";
                 if (dlg.ShowDialog(geh.gjy.gcc.fzg) != DialogResult.OK) return;
-                // The DN is read from the selected node's Tag after the dialog closes. A node with
-                // no string Tag, such as an error node, gives an empty DN and the method returns
-                // without searching.
-                picker.selectedDn = picker.tvOu.SelectedNode?.Tag as string ?? "";
                 if (string.IsNullOrEmpty(picker.selectedDn)) return;
                 btnBrowseGrpOu.Enabled = false; btnBrowseGrpOu.Text = "  Loading…";
                 lblGrpStatus.Text = "Searching groups in OU…"; lblGrpStatus.ForeColor = Color.Gray;

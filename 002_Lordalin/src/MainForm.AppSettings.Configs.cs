@@ -388,8 +388,9 @@ namespace Lordalin
             };
             picker.tvOu.AfterSelect += picker.OnOuAfterSelect;
             dlg.Load += picker.OnOuPickerLoad;
+            // Read as the dialog closes: Mono's TreeView has no selected node once it has closed.
+            dlg.FormClosing += (_, _) => picker.selectedDn = picker.tvOu.SelectedNode?.Tag as string ?? "";
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            picker.selectedDn = picker.tvOu.SelectedNode?.Tag as string ?? "";
             if (string.IsNullOrEmpty(picker.selectedDn)) return;
             chkScanOu.Checked = true;
             txtScanOu.Text = picker.selectedDn;
