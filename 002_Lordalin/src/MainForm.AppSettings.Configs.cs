@@ -285,7 +285,7 @@ namespace Lordalin
             btnConfigure.Height = btnRemove.Height = 30;
             btnConfigure.Click += app.gjy.gcc.OnAcmeSettingsClick;
             btnRemove.Click += app.gjy.gcc.OnAcmeRemoveClick;
-            var lnkHelp = new LinkLabel { Text = Lang.T("Help: Certificate Issuance & Governance"), Location = new Point(20, 128), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            var lnkHelp = new LinkLabel { Text = Lang.T("Help: Certificate Issuance & Governance"), Location = new Point(20, 128), AutoSize = true, UseMnemonic = false, Font = new Font("Segoe UI", 9f) };
             lnkHelp.LinkClicked += app.gjy.gcc.OnIssuanceHelpLinkClicked;
             pnl.Controls.AddRange(new Control[] { btnConfigure, btnRemove, lnkHelp });
             return pnl;
