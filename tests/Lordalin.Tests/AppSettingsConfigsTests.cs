@@ -1,0 +1,263 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Lordalin.Models;
+using Lordalin.Services;
+using Xunit;
+
+namespace Lordalin.Tests;
+
+/// <summary>
+/// The console started once on its own UI thread (audit database in a temp folder, PIN bypass on
+/// through its own setting), the Settings tab open and App Settings unlocked through its Unlock
+/// button; each test opens its page through the console's navigation and works its controls.
+/// </summary>
+public sealed class AppSettingsConsoleHost : IDisposable
+{
+    private const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "lordalin-cfg-" + Guid.NewGuid().ToString("N"));
+    private readonly AppSettings _before = AppSettings.Load();
+    private readonly Dictionary<string, object> _installation;
+    private readonly Thread _ui;
+    public MainForm Form = null!;
+
+    public AppSettingsConsoleHost()
+    {
+        Directory.CreateDirectory(_dir);
+        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
+        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
+            _installation = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
+        var ready = new ManualResetEventSlim();
+        Exception? failure = null;
+        _ui = new Thread(() =>
+        {
+            try
+            {
+                var s = AppSettings.Load();
+                s.AuditDbPath = _dir;
+                s.SetPin("24681357");
+                s.BypassPinRequirement = true;
+                s.Save();
+                Program.EnsureAuditDatabase();
+                Form = new MainForm();
+                Form.Show();
+                var tabs = All(Form).OfType<TabControl>().First();
+                tabs.SelectedIndex = tabs.TabCount - 1;
+                Application.DoEvents();
+                Click(All(Form).First(c => c is Button && c.Text.Contains("Unlock")));
+                Application.DoEvents();
+            }
+            catch (Exception ex) { failure = ex; }
+            ready.Set();
+            if (failure is null) Application.Run(Form);
+        });
+        _ui.SetApartmentState(ApartmentState.STA);
+        _ui.Start();
+        ready.Wait();
+        if (failure is not null) throw new Exception("Console start failed", failure);
+    }
+
+    public T On<T>(Func<T> f) => (T)Form.Invoke(f);
+    public void On(Action a) => Form.Invoke(a);
+
+    public void Until(Func<bool> condition, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (!On(condition))
+        {
+            if (DateTime.UtcNow > until) Assert.Fail("Timed out: " + what + " unlocked=" + Field<bool>("_settingsUnlocked") + " tab=" + On(() => All(Form).OfType<TabControl>().First().SelectedIndex));
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Opens an App Settings section as the hub cards do.</summary>
+    public void Open(string section) =>
+        On(() => Field<Action<string>>("_navigateToAppInnerSection")(section));
+
+    public T Field<T>(string name) =>
+        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Form)!;
+
+    public Control Shown(Func<Control, bool> match) => All(Form).First(c => c.Visible && match(c));
+
+    public static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var d in All(c)) yield return d;
+        }
+    }
+
+    /// <summary>Raises the control's Click as a mouse click does.</summary>
+    public static void Click(Control c) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, new object[] { EventArgs.Empty });
+
+    public void Dispose()
+    {
+        try { On(() => Form.Close()); } catch { }
+        _ui.Join(10000);
+        _before.Save();
+        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
+            foreach (var v in _installation) k.SetValue(v.Key, v.Value);
+        AuditService.CloseConnections();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+}
+
+public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
+{
+    private readonly AppSettingsConsoleHost _c;
+    public AppSettingsConfigsTests(AppSettingsConsoleHost host) => _c = host;
+
+    private Control Button(string text) => _c.Shown(c => c is Button && c.Text == text);
+
+    [Fact]
+    public void Pki_groups_tick_marks_a_group_for_the_assessment_and_a_filter_rule_is_saved()
+    {
+        AppSettings.SavePkiGroup("PKI Admins", "CN=PKI Admins,OU=Groups,DC=lordalin,DC=test", "", false);
+        var list = _c.Field<ListView>("_lstPkiGroups");
+        // The page reads the groups each time it opens.
+        _c.Until(() =>
+        {
+            _c.Field<Action<string>>("_navigateToAppInnerSection")("PKI Groups");
+            return list.Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == "PKI Admins");
+        }, "group listed");
+        _c.On(() =>
+        {
+            var item = list.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == "PKI Admins");
+            item.Checked = true;
+            item.Selected = true;
+        });
+        Assert.Contains("PKI Admins", AppSettings.LoadMarkedPkiGroups());
+
+        _c.On(() => AppSettingsConsoleHost.Click(Button("+ Add Rule")));
+        _c.On(() =>
+        {
+            var row = AppSettingsConsoleHost.All(_c.Form).OfType<Panel>().First(p => p.Visible && p.Tag is System.Runtime.CompilerServices.ITuple);
+            ((TextBox)((System.Runtime.CompilerServices.ITuple)row.Tag!)[3]!).Text = "svc-";
+            AppSettingsConsoleHost.Click(Button("Save Configuration"));
+        });
+        var rule = Assert.Single(AppSettings.LoadGroupConfig("PKI Admins")!.Rules);
+        Assert.Equal("svc-", rule.Value);
+        Assert.Equal(FilterAction.Flag, rule.Action);
+    }
+
+    [Fact]
+    public void Cert_expiry_ticks_are_saved_for_EoL_certs_without_the_unpublished_marker()
+    {
+        _c.On(() => typeof(MainForm).GetField("_allTemplates", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(_c.Form,
+            new List<CertificateTemplate>
+            {
+                new() { DisplayName = "Web Server", PublishedOn = "LORDALIN-CA1" },
+                new() { DisplayName = "Old Template" },
+            }));
+        _c.Open("Cert Expiry");
+        var clb = _c.Field<CheckedListBox>("clbCe");
+        _c.Until(() => clb.Items.Count == 2, "templates listed");
+        Assert.Equal("Old Template   [unpublished]", _c.On(() => clb.Items[0].ToString()));
+        _c.On(() => { clb.SetItemChecked(0, true); clb.SetItemChecked(1, true); });
+        _c.On(() => { });   // the deferred saves ran
+        Assert.Equal("Old Template;Web Server", AuditService.GetAppKv("CertExpiryTemplates", ""));
+    }
+
+    [Fact]
+    public void References_add_saves_the_domain_and_untick_removes_it_but_keeps_microsoft()
+    {
+        _c.Open("References");
+        var clb = _c.Field<CheckedListBox>("clbRef");
+        _c.Until(() => clb.Items.Count > 0, "domains listed");
+        _c.On(() =>
+        {
+            _c.Field<TextBox>("txtRefDomain").Text = "PKI.Example.org";
+            AppSettingsConsoleHost.Click(_c.Field<Button>("btnRefAdd"));
+        });
+        Assert.Contains("pki.example.org", AuditService.GetAppKv("ApprovedReferenceDomains", "").Split(';'));
+        _c.On(() =>
+        {
+            clb.SetItemChecked(clb.Items.IndexOf("pki.example.org"), false);
+            clb.SetItemChecked(clb.Items.IndexOf("microsoft.com"), false);
+        });
+        _c.On(() => { });
+        Assert.Equal("microsoft.com", AuditService.GetAppKv("ApprovedReferenceDomains", ""));
+    }
+
+    [Fact]
+    public void Events_to_track_saves_the_event_and_logon_type_selection()
+    {
+        _c.Open("Events to Track");
+        bool before = EventTrackingCatalog.LoadSelection().Contains("Security|4871");
+        _c.On(() =>
+        {
+            var box = (CheckBox)AppSettingsConsoleHost.All(_c.Form).First(c => c is CheckBox && c.Text.Contains(" 4871 "));
+            box.Checked = !box.Checked;
+            ((CheckBox)AppSettingsConsoleHost.All(_c.Form).First(c => c is CheckBox && c.Text == "10  RemoteInteractive")).Checked = true;
+        });
+        Assert.Equal(!before, EventTrackingCatalog.LoadSelection().Contains("Security|4871"));
+        Assert.Equal("10", AuditService.GetAppKv("TrackedLogonTypes", ""));
+    }
+
+    [Fact]
+    public void Template_setting_is_saved_under_its_key()
+    {
+        _c.Open("Template Settings");
+        _c.On(() =>
+        {
+            var label = _c.Shown(c => c is Label && c.Text == "Body font");
+            ((TextBox)label.Parent!.Controls[label.Parent.Controls.IndexOf(label) + 1]).Text = " Calibri ";
+            AppSettingsConsoleHost.Click(label.Parent.Controls.OfType<Button>().First(b => b.Text.Contains("Save")));
+        });
+        Assert.Equal("Calibri", AuditService.GetAppKv("TplSet_BodyFont", ""));
+    }
+
+    [Fact]
+    public void Assessments_lists_the_stored_runs_sets_a_baseline_and_protects_a_run()
+    {
+        for (int i = 0; i < 3; i++)
+            AuditService.SaveAssessmentRun(new[] { new AssessmentFindingRecord("High", "Security", "ca1.lordalin.test", "Root CA", "Check " + i, "f", "r", "LDAP", "", "") });
+        _c.Open("Assessments");
+        var runs = _c.Field<ListView>("lvRuns");
+        _c.Until(() => runs.Items.Count == 3, "runs listed");
+        // Each row is selected and its button clicked in one step, as a reload clears the selection.
+        var (oldest, oldestTime) = _c.On(() =>
+        {
+            runs.Items[2].Selected = true;
+            AppSettingsConsoleHost.Click(_c.Field<Button>("btnSetBaseline"));
+            return ((long)runs.Items[2].Tag!, runs.Items[2].SubItems[1].Text);
+        });
+        _c.Until(() => _c.Field<long>("_deltaBaselineRunId") == oldest
+                       && _c.Field<Label>("lblBaselineInfo").Text == "Current delta baseline:  " + oldestTime, "baseline set and listed");
+
+        long latest = _c.On(() =>
+        {
+            runs.Items[0].Selected = true;
+            AppSettingsConsoleHost.Click(_c.Field<Button>("btnProtectRun"));
+            return (long)runs.Items[0].Tag!;
+        });
+        _c.Until(() => AuditService.GetProtectedAssessmentRunIds().Contains(latest), "run protected");
+    }
+
+    [Fact]
+    public void Foreign_forest_test_fails_with_a_wrong_password_passes_with_the_right_one_and_saves()
+    {
+        _c.Open("Foreign Forests");
+        string Test(string password) => _c.On(() =>
+        {
+            _c.Field<TextBox>("txtFfDns").Text = "lordalin.test";
+            _c.Field<TextBox>("txtFfUser").Text = "pkiadmin";
+            _c.Field<TextBox>("txtFfPwd").Text = password;
+            AppSettingsConsoleHost.Click(Button("Test Connection"));
+            return _c.Field<Label>("lblFfStatus").Text;
+        });
+        Assert.StartsWith("✗", Test("wrong-password"));
+        Assert.StartsWith("✔", Test("Lordalin-Test1"));
+        try
+        {
+            _c.On(() => AppSettingsConsoleHost.Click(Button("Add / Update")));
+            var ff = Assert.Single(AppSettings.LoadForeignForests(), f => f.ForestRootDns == "lordalin.test");
+            Assert.Equal("pkiadmin", ff.Username);
+            Assert.Equal(1, _c.On(() => _c.Field<ListView>("lvForeignForests").Items.Count));
+        }
+        finally { AppSettings.DeleteForeignForest("lordalin.test"); }
+    }
+}
