@@ -327,8 +327,14 @@ namespace Lordalin
             lblLegendProtected = PageLabel("🛡 " + Lang.T("Protected"), 300, 106);
             lvRuns = Runs(130, 220, ("", 40), ("Time", 200), ("Critical", 90), ("Warnings", 90), ("Duration", 100));
             pnl.Controls.AddRange(new Control[] { lblBaselineInfo, lblLegendLatest, lblLegendBaseline, lblLegendOlder, lblLegendProtected });
+            // Fixed widths: Mono measures the coloured-circle emoji as nothing, which left AutoSize labels empty.
             foreach (var l in new[] { lblLegendLatest, lblLegendBaseline, lblLegendOlder, lblLegendProtected })
+            {
+                l.AutoSize = false;
+                l.Size = new Size(l == lblLegendBaseline ? 130 : 100, 20);
                 l.SizeChanged += UpdateLegendPositions;
+            }
+            UpdateLegendPositions(null, EventArgs.Empty);
             lvRuns.SelectedIndexChanged += lvRuns_SelectedIndexChanged;
             btnSetBaseline.Click += btnSetBaseline_Click;
             btnProtectRun.Click += btnProtectRun_Click;
