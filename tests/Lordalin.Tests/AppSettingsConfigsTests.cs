@@ -41,6 +41,11 @@ public sealed class AppSettingsConsoleHost : IDisposable
                 Program.EnsureAuditDatabase();
                 Form = new MainForm();
                 Form.Show();
+                // The start-up load ends before the tests (and the form's close) run.
+                var until = DateTime.UtcNow.AddSeconds(60);
+                while (!Form.Text.Contains("lordalin.test") && DateTime.UtcNow < until)
+                { Application.DoEvents(); Thread.Sleep(50); }
+                File.WriteAllText("/tmp/i21/stall.txt", Form.Text + " | " + string.Join(" / ", All(Form).OfType<StatusStrip>().SelectMany(x => x.Items.Cast<ToolStripItem>()).Select(i => i.Text)) + " | " + string.Join(" / ", All(Form).Where(c => c.Visible && c.Text.Contains("oading")).Select(c => c.Text)));
                 var tabs = All(Form).OfType<TabControl>().First();
                 tabs.SelectedIndex = tabs.TabCount - 1;
                 Application.DoEvents();
@@ -129,7 +134,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             item.Checked = true;
             item.Selected = true;
         });
-        Assert.Contains("PKI Admins", AppSettings.LoadMarkedPkiGroups());
+        _c.Until(() => AppSettings.LoadMarkedPkiGroups().Contains("PKI Admins"), "group marked");
 
         _c.On(() => AppSettingsConsoleHost.Click(Button("+ Add Rule")));
         _c.On(() =>
@@ -138,6 +143,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             ((TextBox)((System.Runtime.CompilerServices.ITuple)row.Tag!)[3]!).Text = "svc-";
             AppSettingsConsoleHost.Click(Button("Save Configuration"));
         });
+        _c.Until(() => AppSettings.LoadGroupConfig("PKI Admins") != null, "rules saved");
         var rule = Assert.Single(AppSettings.LoadGroupConfig("PKI Admins")!.Rules);
         Assert.Equal("svc-", rule.Value);
         Assert.Equal(FilterAction.Flag, rule.Action);
@@ -157,8 +163,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
         _c.Until(() => clb.Items.Count == 2, "templates listed");
         Assert.Equal("Old Template   [unpublished]", _c.On(() => clb.Items[0].ToString()));
         _c.On(() => { clb.SetItemChecked(0, true); clb.SetItemChecked(1, true); });
-        _c.On(() => { });   // the deferred saves ran
-        Assert.Equal("Old Template;Web Server", AuditService.GetAppKv("CertExpiryTemplates", ""));
+        _c.Until(() => AuditService.GetAppKv("CertExpiryTemplates", "") == "Old Template;Web Server", "templates saved");
     }
 
     [Fact]
@@ -172,29 +177,28 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             _c.Field<TextBox>("txtRefDomain").Text = "PKI.Example.org";
             AppSettingsConsoleHost.Click(_c.Field<Button>("btnRefAdd"));
         });
-        Assert.Contains("pki.example.org", AuditService.GetAppKv("ApprovedReferenceDomains", "").Split(';'));
+        _c.Until(() => AuditService.GetAppKv("ApprovedReferenceDomains", "").Split(';').Contains("pki.example.org"), "domain added");
         _c.On(() =>
         {
             clb.SetItemChecked(clb.Items.IndexOf("pki.example.org"), false);
             clb.SetItemChecked(clb.Items.IndexOf("microsoft.com"), false);
         });
-        _c.On(() => { });
-        Assert.Equal("microsoft.com", AuditService.GetAppKv("ApprovedReferenceDomains", ""));
+        _c.Until(() => AuditService.GetAppKv("ApprovedReferenceDomains", "") == "microsoft.com", "only microsoft.com kept");
     }
 
     [Fact]
     public void Events_to_track_saves_the_event_and_logon_type_selection()
     {
         _c.Open("Events to Track");
-        bool before = EventTrackingCatalog.LoadSelection().Contains("Security|4871");
-        _c.On(() =>
+        bool before = _c.On(() =>
         {
             var box = (CheckBox)AppSettingsConsoleHost.All(_c.Form).First(c => c is CheckBox && c.Text.Contains(" 4871 "));
             box.Checked = !box.Checked;
             ((CheckBox)AppSettingsConsoleHost.All(_c.Form).First(c => c is CheckBox && c.Text == "10  RemoteInteractive")).Checked = true;
+            return !box.Checked;
         });
-        Assert.Equal(!before, EventTrackingCatalog.LoadSelection().Contains("Security|4871"));
-        Assert.Equal("10", AuditService.GetAppKv("TrackedLogonTypes", ""));
+        _c.Until(() => EventTrackingCatalog.LoadSelection().Contains("Security|4871") != before
+                       && AuditService.GetAppKv("TrackedLogonTypes", "") == "10", "selection saved");
     }
 
     [Fact]
@@ -207,7 +211,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             ((TextBox)label.Parent!.Controls[label.Parent.Controls.IndexOf(label) + 1]).Text = " Calibri ";
             AppSettingsConsoleHost.Click(label.Parent.Controls.OfType<Button>().First(b => b.Text.Contains("Save")));
         });
-        Assert.Equal("Calibri", AuditService.GetAppKv("TplSet_BodyFont", ""));
+        _c.Until(() => AuditService.GetAppKv("TplSet_BodyFont", "") == "Calibri", "setting saved");
     }
 
     [Fact]
@@ -215,9 +219,15 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     {
         for (int i = 0; i < 3; i++)
             AuditService.SaveAssessmentRun(new[] { new AssessmentFindingRecord("High", "Security", "ca1.lordalin.test", "Root CA", "Check " + i, "f", "r", "LDAP", "", "") });
-        _c.Open("Assessments");
+        int stored = AuditService.LoadAllAssessmentRuns().Count;
+        Assert.Equal(3, stored);
         var runs = _c.Field<ListView>("lvRuns");
-        _c.Until(() => runs.Items.Count == 3, "runs listed");
+        // The page reads the runs each time it opens.
+        _c.Until(() =>
+        {
+            _c.Field<Action<string>>("_navigateToAppInnerSection")("Assessments");
+            return runs.Items.Count == 3;
+        }, "runs listed");
         // Each row is selected and its button clicked in one step, as a reload clears the selection.
         var (oldest, oldestTime) = _c.On(() =>
         {
