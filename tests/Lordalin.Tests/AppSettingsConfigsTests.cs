@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
 using Xunit;
@@ -14,10 +13,8 @@ namespace Lordalin.Tests;
 /// </summary>
 public sealed class AppSettingsConsoleHost : IDisposable
 {
-    private const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "lordalin-cfg-" + Guid.NewGuid().ToString("N"));
     private readonly AppSettings _before = AppSettings.Load();
-    private readonly Dictionary<string, object> _installation;
     private readonly Thread _ui;
     public MainForm Form = null!;
 
@@ -25,14 +22,13 @@ public sealed class AppSettingsConsoleHost : IDisposable
     {
         Directory.CreateDirectory(_dir);
         AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
-        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
-            _installation = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
         var ready = new ManualResetEventSlim();
         Exception? failure = null;
         _ui = new Thread(() =>
         {
             try
             {
+                StatisticsDocumentationTests.TakeOverWinForms();
                 var s = AppSettings.Load();
                 s.AuditDbPath = _dir;
                 s.SetPin("24681357");
@@ -45,7 +41,6 @@ public sealed class AppSettingsConsoleHost : IDisposable
                 var until = DateTime.UtcNow.AddSeconds(60);
                 while (!Form.Text.Contains("lordalin.test") && DateTime.UtcNow < until)
                 { Application.DoEvents(); Thread.Sleep(50); }
-                File.WriteAllText("/tmp/i21/stall.txt", Form.Text + " | " + string.Join(" / ", All(Form).OfType<StatusStrip>().SelectMany(x => x.Items.Cast<ToolStripItem>()).Select(i => i.Text)) + " | " + string.Join(" / ", All(Form).Where(c => c.Visible && c.Text.Contains("oading")).Select(c => c.Text)));
                 var tabs = All(Form).OfType<TabControl>().First();
                 tabs.SelectedIndex = tabs.TabCount - 1;
                 Application.DoEvents();
@@ -102,8 +97,6 @@ public sealed class AppSettingsConsoleHost : IDisposable
         try { On(() => Form.Close()); } catch { }
         _ui.Join(10000);
         _before.Save();
-        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
-            foreach (var v in _installation) k.SetValue(v.Key, v.Value);
         AuditService.CloseConnections();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, true); } catch { }
