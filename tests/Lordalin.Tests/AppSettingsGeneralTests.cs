@@ -48,6 +48,7 @@ public sealed class ConsoleFixture : IDisposable
         {
             try
             {
+                StatisticsDocumentationTests.TakeOverWinForms();
                 // Mono's WindowsFormsSynchronizationContext posts every await continuation to the
                 // first UI thread of the process, which may be another test's ended thread: this
                 // thread gets a context of its own that posts to a control made here.

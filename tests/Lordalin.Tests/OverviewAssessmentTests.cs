@@ -28,6 +28,7 @@ public class OverviewAssessmentTests
         {
             try
             {
+                StatisticsDocumentationTests.TakeOverWinForms();
                 // Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the
                 // process; this thread's awaits resume here instead, drained by Pump.
                 SynchronizationContext.SetSynchronizationContext(Queue);
