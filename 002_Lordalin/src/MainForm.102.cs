@@ -51,6 +51,7 @@ namespace Lordalin
                             i++;
                         }
                     }
+                    _currentLogDir = newDir;
                     AuditService.SetAppKv("LogPath", newDir);
                     // The logger is pointed at the new folder only after the files are moved and
                     // the path is saved, so no log is written to the old folder partway through

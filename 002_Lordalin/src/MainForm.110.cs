@@ -17,7 +17,9 @@ public partial class MainForm : Form
     /// </summary>
     private sealed class LiveDbTileContext
     {
-        public bool _suppressDbPrimaryChanged;
+        // The flag is the page's own, which RefreshPrimaryDbSelection sets while it ticks the tiles.
+        public nx scope;
+        public bool _suppressDbPrimaryChanged => scope._suppressDbPrimaryChanged;
         public ComboBox cmbLiveDbType;
         public ComboBox cmbLiveAuthMode;
         public TextBox txtLiveServer;
