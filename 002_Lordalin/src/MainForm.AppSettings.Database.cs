@@ -118,12 +118,12 @@ namespace Lordalin
             app.scDbPostgres.VisibleChanged += app.PostgresHost_VisibleChanged;
 
             // SQLite tile: the folder of the audit database file.
-            db.lblSqlitePath = Caption(sqliteHost, Lang.T("Database folder:"), 20, 240);
-            _txtAuditDbSettings = Box(sqliteHost, 150, 240, 460);
+            db.lblSqlitePath = Caption(sqliteHost, Lang.T("Database folder:"), 20, 290);
+            _txtAuditDbSettings = Box(sqliteHost, 150, 290, 460);
             _txtAuditDbSettings.Text = Path.GetDirectoryName(AuditService.DbPath) ?? AuditService.DbPath;
-            app.btnSqliteBrowse = Btn(sqliteHost, Lang.T("Browse…"), 620, 236, 100);
+            app.btnSqliteBrowse = Btn(sqliteHost, Lang.T("Browse…"), 620, 286, 100);
             app.btnSqliteBrowse.Click += app.gjy.gcc.OnBrowseAuditDbFolderClick;
-            db.lblSqlitePathHint = Add(sqliteHost, new Label { Text = Lang.T("lordalin.db is kept in this folder; Save && Apply stores it, the next start opens it."), Location = new Point(150, 270), AutoSize = true, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), ForeColor = Color.FromArgb(80, 100, 130) });
+            db.lblSqlitePathHint = Add(sqliteHost, new Label { Text = Lang.T("lordalin.db is kept in this folder; Save && Apply stores it, the next start opens it."), Location = new Point(150, 320), AutoSize = true, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), ForeColor = Color.FromArgb(80, 100, 130) });
 
             btnLiveTest.Click += app.OnLiveTestClick;
             app.btnLiveApply.Click += (_, _) => app.primaryCheckboxes[app.cmbLiveDbType.SelectedIndex].Item2.Checked = true;
@@ -141,7 +141,7 @@ namespace Lordalin
             app.scDbSync = new Panel { Location = new Point(20, y), Size = new Size(880, 250), BackColor = ClrBackground };
             var sync = app.scDbSync;
             sync.Controls.Add(new Label { Text = Lang.T("CA DB sync service"), Location = new Point(0, 0), AutoSize = true, Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
-            app.chkCaDbSync = Check(sync, Lang.T("Copy the CAs' databases into the Lordalin database (Cert Finder reads the copy)"), 0, 40);
+            app.chkCaDbSync = Check(sync, Lang.T("Sync the CA databases into Lordalin"), 0, 40);
             app.chkCaDbSync.Name = "dbsy_chk";
             app.chkCaDbSync.Checked = AuditService.GetAppKv("CaDbSyncEnabled", "0") == "1";
             app.pnlSyncCreds = Add(sync, new Panel { Location = new Point(0, 70), Size = new Size(860, 96), BackColor = ClrBackground, Enabled = app.chkCaDbSync.Checked });
@@ -281,15 +281,22 @@ namespace Lordalin
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.pnlDataLocInner = new Panel { Location = new Point(20, 20), Size = new Size(560, 420), BackColor = ClrBackground };
             pnl.Controls.Add(app.pnlDataLocInner);
-            app.dlY = 0;
-            app._currentLogDir = AppLogger.EffectiveLogDir;
-            app._currentGpoCacheDir = AuditService.GetAppKv("GpoCacheDir", "");
-            app.AddDataLocHeader(Lang.T("Movable"));
-            app.AddDataLocMoveRow(Lang.T("Diagnostic logs"), app._currentLogDir, app.MoveLogDirectory);
-            app.AddDataLocMoveRow(Lang.T("GPO SYSVOL cache"), app._currentGpoCacheDir, app.MoveGpoCacheDirectory);
-            app.AddDataLocHeader(Lang.T("Read-only"));
-            app.AddDataLocRow(Lang.T("Audit database"), AuditService.DbPath, true);
-            app.AddDataLocRow(Lang.T("User settings"), UserSettings.FilePath, true);
+            // The rows are laid out each time the page shows, so they give the folders in use
+            // then (the logger takes its folder from the database after the form is built).
+            pnl.VisibleChanged += (_, _) =>
+            {
+                if (!pnl.Visible) return;
+                app.pnlDataLocInner.Controls.Clear();
+                app.dlY = 0;
+                app._currentLogDir = AppLogger.EffectiveLogDir;
+                app._currentGpoCacheDir = AuditService.GetAppKv("GpoCacheDir", "");
+                app.AddDataLocHeader(Lang.T("Movable"));
+                app.AddDataLocMoveRow(Lang.T("Diagnostic logs"), app._currentLogDir, app.MoveLogDirectory);
+                app.AddDataLocMoveRow(Lang.T("GPO SYSVOL cache"), app._currentGpoCacheDir, app.MoveGpoCacheDirectory);
+                app.AddDataLocHeader(Lang.T("Read-only"));
+                app.AddDataLocRow(Lang.T("Audit database (SQLite)"), AuditService.DbPath, true);
+                app.AddDataLocRow(Lang.T("User settings"), UserSettings.FilePath, true);
+            };
             return pnl;
         }
     }
