@@ -32,8 +32,8 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
 
     /// <summary>
     /// One console for the class: MainForm started after Program's startup steps (PIN set
-    /// beforehand, audit database and log folder in a temp folder) on its own UI thread, which runs
-    /// each test's job with the App Settings scope (nx) the section builder made. The
+    /// beforehand, audit database and log folder in a temp folder) on the tests' UI thread, which
+    /// runs each test's job with the App Settings scope (nx) the section builder made. The
     /// installation's registry values are put back at the end.
     /// </summary>
     public sealed class ConsoleFixture : IDisposable
@@ -42,9 +42,8 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "lordalin-dbpage-" + Guid.NewGuid().ToString("N"));
         private readonly AppSettings _before = AppSettings.Load();
         private readonly Dictionary<string, object> _saved;
-        private readonly System.Collections.Concurrent.BlockingCollection<Action?> _jobs = new();
-        private readonly Thread _ui;
-        private Exception? _startFailure;
+        private MainForm? _form;
+        private object? _app;
 
         public ConsoleFixture()
         {
@@ -52,58 +51,32 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
             AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
             using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
                 _saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-            var up = new ManualResetEventSlim();
-            _ui = new Thread(() =>
+            ConsoleUiThread.Run(() =>
             {
-                MainForm? form = null;
-                try
-                {
-                    // The context Application.Run gives the UI thread, so awaits in handlers come back to it.
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    var s = AppSettings.Load();
-                    s.AuditDbPath = _dir;
-                    s.AuditLiveDbType = "SQLite";
-                    s.SetPin("24681357");
-                    s.Save();
-                    Program.EnsureAuditDatabase();
-                    AuditService.SetAppKv("LogPath", Path.Combine(_dir, "logs"));
-                    form = new MainForm();
-                    form.Show();
-                    Until(() => form.Text.Contains("lordalin.test"), 60);
-                    Form = form;
-                    App = F(F<Delegate>(form, "_navigateToAppInnerSection").Target!, "app")!;
-                }
-                catch (Exception ex) { _startFailure = ex; }
-                up.Set();
-                while (true)
-                {
-                    if (_jobs.TryTake(out var job, 20)) { if (job == null) break; job(); }
-                    Application.DoEvents();
-                }
-                form?.Close();
+                var s = AppSettings.Load();
+                s.AuditDbPath = _dir;
+                s.AuditLiveDbType = "SQLite";
+                s.SetPin("24681357");
+                s.Save();
+                Program.EnsureAuditDatabase();
+                AuditService.SetAppKv("LogPath", Path.Combine(_dir, "logs"));
+                var form = new MainForm();
+                form.Show();
+                Until(() => form.Text.Contains("lordalin.test"), 60);
+                _app = F(F<Delegate>(form, "_navigateToAppInnerSection").Target!, "app")!;
+                _form = form;
             });
-            _ui.SetApartmentState(ApartmentState.STA);
-            _ui.Start();
-            up.Wait();
         }
-
-        public MainForm Form { get; private set; } = null!;
-        public object App { get; private set; } = null!;
 
         public void Run(Action<MainForm, object, string> job)
         {
-            if (_startFailure is not null) throw new Exception("Console start failed", _startFailure);
-            Exception? failure = null;
-            var done = new ManualResetEventSlim();
-            _jobs.Add(() => { try { job(Form, App, _dir); } catch (Exception ex) { failure = ex; } done.Set(); });
-            done.Wait();
-            if (failure is not null) throw new Exception("Console job failed", failure);
+            if (_form is null) throw new InvalidOperationException("The console did not start.");
+            ConsoleUiThread.Run(() => job(_form, _app!, _dir));
         }
 
         public void Dispose()
         {
-            _jobs.Add(null);
-            _ui.Join();
+            if (_form is not null) ConsoleUiThread.Run(() => _form.Close());
             _before.Save();
             using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
                 foreach (var v in _saved) k.SetValue(v.Key, v.Value);
@@ -289,5 +262,39 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
             yield return c;
             foreach (var d in All(c)) yield return d;
         }
+    }
+}
+
+/// <summary>
+/// The test process's one UI thread. Mono's WindowsFormsSynchronizationContext posts every await's
+/// continuation to a control made on the first thread that uses it, so a console form on any later
+/// thread never finishes loading: every console form of the tests runs here.
+/// </summary>
+internal static class ConsoleUiThread
+{
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Jobs = new();
+
+    static ConsoleUiThread()
+    {
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            while (true)
+            {
+                if (Jobs.TryTake(out var job, 20)) job();
+                Application.DoEvents();
+            }
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+    }
+
+    public static void Run(Action job)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        Jobs.Add(() => { try { job(); } catch (Exception ex) { failure = ex; } done.Set(); });
+        done.Wait();
+        if (failure is not null) throw new Exception("Console job failed", failure);
     }
 }

@@ -24,7 +24,7 @@ public class ConsoleStartTests
         Dictionary<string, object> saved;
         using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
             saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-        var ui = new Thread(() =>
+        ConsoleUiThread.Run(() =>
         {
             try
             {
@@ -67,9 +67,6 @@ public class ConsoleStartTests
             }
             catch (Exception ex) { failure = ex; }
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ui.Join();
         before.Save();
         using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
             foreach (var v in saved) k.SetValue(v.Key, v.Value);
