@@ -32,7 +32,7 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
 
     /// <summary>
     /// One console for the class: MainForm started after Program's startup steps (PIN set
-    /// beforehand, audit database and log folder in a temp folder) on the tests' UI thread, which
+    /// beforehand, audit database and log folder in a temp folder) on its own UI thread, which
     /// runs each test's job with the App Settings scope (nx) the section builder made. The
     /// installation's registry values are put back at the end.
     /// </summary>
@@ -45,13 +45,27 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
         private MainForm? _form;
         private object? _app;
 
+        private readonly System.Collections.Concurrent.BlockingCollection<Action?> _jobs = new();
+        private readonly Thread _ui;
+
         public ConsoleFixture()
         {
             Directory.CreateDirectory(_dir);
             AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
             using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
                 _saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-            ConsoleUiThread.Run(() =>
+            _ui = new Thread(() =>
+            {
+                StatisticsDocumentationTests.TakeOverWinForms();
+                while (true)
+                {
+                    if (_jobs.TryTake(out var job, 20)) { if (job is null) break; job(); }
+                    Application.DoEvents();
+                }
+            });
+            _ui.SetApartmentState(ApartmentState.STA);
+            _ui.Start();
+            OnUi(() =>
             {
                 var s = AppSettings.Load();
                 s.AuditDbPath = _dir;
@@ -68,15 +82,26 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
             });
         }
 
+        private void OnUi(Action job)
+        {
+            Exception? failure = null;
+            using var done = new ManualResetEventSlim();
+            _jobs.Add(() => { try { job(); } catch (Exception ex) { failure = ex; } done.Set(); });
+            done.Wait();
+            if (failure is not null) throw new Exception("Console job failed", failure);
+        }
+
         public void Run(Action<MainForm, object, string> job)
         {
             if (_form is null) throw new InvalidOperationException("The console did not start.");
-            ConsoleUiThread.Run(() => job(_form, _app!, _dir));
+            OnUi(() => job(_form, _app!, _dir));
         }
 
         public void Dispose()
         {
-            if (_form is not null) ConsoleUiThread.Run(() => _form.Close());
+            if (_form is not null) OnUi(() => _form.Close());
+            _jobs.Add(null);
+            _ui.Join();
             _before.Save();
             using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
                 foreach (var v in _saved) k.SetValue(v.Key, v.Value);
@@ -265,36 +290,3 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
     }
 }
 
-/// <summary>
-/// The test process's one UI thread. Mono's WindowsFormsSynchronizationContext posts every await's
-/// continuation to a control made on the first thread that uses it, so a console form on any later
-/// thread never finishes loading: every console form of the tests runs here.
-/// </summary>
-internal static class ConsoleUiThread
-{
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Jobs = new();
-
-    static ConsoleUiThread()
-    {
-        var ui = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            while (true)
-            {
-                if (Jobs.TryTake(out var job, 20)) job();
-                Application.DoEvents();
-            }
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-    }
-
-    public static void Run(Action job)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Jobs.Add(() => { try { job(); } catch (Exception ex) { failure = ex; } done.Set(); });
-        done.Wait();
-        if (failure is not null) throw new Exception("Console job failed", failure);
-    }
-}
