@@ -146,6 +146,7 @@ public class AssessmentPagesTests
         {
             try
             {
+                StatisticsDocumentationTests.TakeOverWinForms();
                 var s = AppSettings.Load();
                 s.AuditDbPath = dir;
                 s.SetPin("24681357");
