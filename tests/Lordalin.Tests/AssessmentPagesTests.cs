@@ -72,12 +72,7 @@ public class AssessmentPagesTests
             var bogus = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lordalinpkg");
             File.WriteAllText(bogus, "not a package");
             // The open-file dialog and the refusal get their answers as a user gives them.
-            var answer = new Thread(() =>
-            {
-                Xdo("Import Lordalin Collection Package", "type --delay 20 " + bogus, "key Return");
-                Xdo("Import Error", "key Return");
-            }) { IsBackground = true };
-            answer.Start();
+            using var answer = StatisticsDocumentationTests.AnswerDialogs("Import Lordalin Collection Package", bogus, "Import Error");
             import.PerformClick();
             var page = Field<object>(form, "collectorPage");
             var status = (Label)page.GetType().GetField("lblStatus", Any)!.GetValue(page)!;
@@ -185,28 +180,6 @@ public class AssessmentPagesTests
         o.GetType().GetMethod(name, Any)!.Invoke(o, args);
 
     private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any)!.GetValue(o)!;
-
-    /// <summary>Waits for a window of this name, then sends it the xdotool commands.</summary>
-    private static void Xdo(string window, params string[] commands)
-    {
-        string id = "";
-        for (int i = 0; i < 200 && id.Length == 0; i++)
-        {
-            id = Run("search --name \"" + window + "\"").Split('\n')[0].Trim();
-            if (id.Length == 0) Thread.Sleep(100);
-        }
-        Thread.Sleep(500);
-        foreach (var c in commands)
-            Run(c.StartsWith("type") ? c.Replace("type ", "type --window " + id + " ") : c.Replace("key ", "key --window " + id + " "));
-    }
-
-    private static string Run(string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true, UseShellExecute = false })!;
-        string o = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return o;
-    }
 
     private static IEnumerable<Control> All(Control root)
     {

@@ -111,21 +111,9 @@ public class StatisticsDocumentationTests
         {
             OnForm(null, form =>
             {
-                // The Save dialog is answered with xdotool (file name, Enter). The export then opens the file
-                // with the desktop's viewer; where none is, its error box is closed too.
-                var answer = new Thread(() =>
-                {
-                    for (int i = 0; i < 600 && Xdotool("search --name \"Save as PDF\"").Length == 0; i++) Thread.Sleep(100);
-                    Thread.Sleep(500);
-                    Xdotool("type --delay 10 \"" + pdf + "\"");
-                    Xdotool("key Return");
-                    for (int i = 0; i < 600 && !File.Exists(pdf); i++) Thread.Sleep(100);
-                    for (int i = 0; i < 100; i++, Thread.Sleep(100))
-                        if (Xdotool("search --name \"Export Error\"").Length > 0) { Thread.Sleep(300); Xdotool("key Return"); break; }
-                });
-                answer.Start();
+                // The Save dialog is answered as a user does; where the desktop has no viewer, its error box is closed.
+                using var answer = AnswerDialogs("Save as PDF", pdf, "Export Error");
                 Call(form, "DocExportPdf", "pki_security");
-                answer.Join();
             });
             var text = Run("pdftotext", "\"" + pdf + "\" -");
             Assert.Contains("PKI Security Guide", text);
@@ -215,8 +203,6 @@ public class StatisticsDocumentationTests
         return output;
     }
 
-    private static string Xdotool(string args) => Run("xdotool", args).Trim();
-
     /// <summary>Runs <paramref name="test"/> on an STA thread of its own, as the console's forms run.</summary>
     private static void OnUiThread(Action test)
     {
@@ -240,6 +226,30 @@ public class StatisticsDocumentationTests
     /// Mono posts every form's awaits to the thread that first touched WinForms (the static invoke control of
     /// WindowsFormsSynchronizationContext), so a test thread that starts forms takes that control over first.
     /// </summary>
+    /// <summary>
+    /// Answers, from a timer on the calling UI thread (it ticks inside the dialogs' modal loops), the file dialog
+    /// titled <paramref name="title"/> with <paramref name="file"/> (typed into its file name box, then Open/Save)
+    /// and closes the dialogs titled <paramref name="close"/>, as a user would.
+    /// </summary>
+    internal static System.Windows.Forms.Timer AnswerDialogs(string title, string file, params string[] close)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 300 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (f.Text == title && All(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown) is { } name)
+                {
+                    name.Text = file;
+                    All(f).OfType<Button>().First(b => b.Text.Replace("&", "") is "Open" or "Save").PerformClick();
+                }
+                else if (f.Modal && (close.Contains(f.Text) || All(f).Any(c => close.Contains(c.Text)))) f.DialogResult = DialogResult.OK;
+            }
+        };
+        timer.Start();
+        return timer;
+    }
+
     internal static void TakeOverWinForms()
     {
         var invoke = new Control();
