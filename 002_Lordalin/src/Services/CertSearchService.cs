@@ -491,7 +491,8 @@ public static class CertSearchService
                 ?? byDisplay.GetValueOrDefault(noSpaces)
                 ?? byOid.GetValueOrDefault(input);   // OIDs use dots, no spaces
 
-        if (tmpl != null && !string.IsNullOrEmpty(tmpl.OID))
+        // The CA stores a version 1 template by its name and a version 2+ one by its OID.
+        if (tmpl != null && !string.IsNullOrEmpty(tmpl.OID) && tmpl.SchemaVersion != 1)
             return ($"CertificateTemplate={tmpl.OID}", false);
 
         // Fallback: short name lookup
@@ -522,7 +523,7 @@ public static class CertSearchService
         // Cross-reference: get display name / short name and try each
         var tmpl = byShort.GetValueOrDefault(cvNoSpaces)
                 ?? byDisplay.GetValueOrDefault(cvNoSpaces)
-                ?? byOid.GetValueOrDefault(certutilValue.Trim());
+                ?? byOid.GetValueOrDefault(certutilValue.Trim().Split(' ')[0]);   // "OID Name" of a v2+ template
 
         // Values unknown to the loaded templates can only match directly.
         if (tmpl == null) return false;
