@@ -33,6 +33,17 @@ public class StatisticsDocumentationTests
     });
 
     [Fact]
+    public void Template_name_search_finds_version_1_and_version_2_templates_on_the_CA() => WithCa(() =>
+    {
+        // The search the EoL fetch and Cert Finder run: a v1 template is kept by name, a v2+ one as "<OID> Name".
+        var cas = new List<CaInfo> { new() { CAName = Ca1, CAConfig = @"ca1.lordalin.test\" + Ca1, ServerName = "ca1.lordalin.test" } };
+        var templates = LdapService.GetTemplateList();
+        int Found(string name) => CertSearchService.SearchAsync(cas, new List<SearchFilter> { new(SearchField.TemplateName, name, SearchConditional.And) },
+            "Disposition=20", templates, null, CancellationToken.None).GetAwaiter().GetResult().Results.Count;
+        Assert.Equal((1, 1), (Found("Computer"), Found("Lordalin Web Server")));
+    });
+
+    [Fact]
     public void Statistics_tab_shows_the_stored_run_and_the_fetch_colours_its_changes_against_it() => WithCa(() =>
         OnForm(() => AuditService.SaveStatisticsRun("Active", new[] { new StatisticsEntryRecord(Ca1, "Computer", 3) }), form =>
         {
