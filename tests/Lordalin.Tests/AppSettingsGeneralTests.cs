@@ -49,13 +49,6 @@ public sealed class ConsoleFixture : IDisposable
             try
             {
                 StatisticsDocumentationTests.TakeOverWinForms();
-                // Mono's WindowsFormsSynchronizationContext posts every await continuation to the
-                // first UI thread of the process, which may be another test's ended thread: this
-                // thread gets a context of its own that posts to a control made here.
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                var pump = new Control();
-                _ = pump.Handle;
-                SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
                 var s = AppSettings.Load();
                 s.AuditDbPath = _dir;
                 s.SetPin("24681357");
@@ -75,9 +68,6 @@ public sealed class ConsoleFixture : IDisposable
             catch (Exception ex) { _failure = ex; }
             ready.Set();
             _closed.Set();
-            // This thread may be the one Mono's shared context posts to: it keeps pumping.
-            WindowsFormsSynchronizationContext.AutoInstall = true;
-            Application.Run();
         }) { IsBackground = true };
         _ui.SetApartmentState(ApartmentState.STA);
         _ui.Start();
@@ -108,14 +98,6 @@ public sealed class ConsoleFixture : IDisposable
         o.GetType().GetMethods(BF).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
     public static void Click(Control c) => Call(c, "OnClick", EventArgs.Empty);
 
-    private sealed class ControlContext : SynchronizationContext
-    {
-        private readonly Control _c;
-        public ControlContext(Control c) => _c = c;
-        public override void Post(SendOrPostCallback d, object? state) => _c.BeginInvoke(d, state);
-        public override void Send(SendOrPostCallback d, object? state) => _c.Invoke(d, state);
-        public override SynchronizationContext CreateCopy() => this;
-    }
     public static IEnumerable<Control> All(Control root)
     {
         foreach (Control c in root.Controls)
