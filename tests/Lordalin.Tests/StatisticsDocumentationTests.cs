@@ -244,6 +244,8 @@ public class StatisticsDocumentationTests
     /// </summary>
     internal static System.Windows.Forms.Timer AnswerDialogs(string title, string file, params string[] close)
     {
+        // Mono's file dialog starts in the desktop folder when its last folder is gone, as a user's desktop it exists.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
         var timer = new System.Windows.Forms.Timer { Interval = 300 };
         timer.Tick += (_, _) =>
         {
@@ -254,7 +256,9 @@ public class StatisticsDocumentationTests
                     name.Text = file;
                     All(f).OfType<Button>().First(b => b.Text.Replace("&", "") is "Open" or "Save").PerformClick();
                 }
-                else if (f.Modal && (close.Contains(f.Text) || All(f).Any(c => close.Contains(c.Text)))) f.DialogResult = DialogResult.OK;
+                else if (f.Modal && (close.Contains(f.Text) || All(f).Any(c => close.Contains(c.Text))
+                         || (!All(f).OfType<ComboBox>().Any() && All(f).OfType<Button>().Count() == 1)))   // a notice, e.g. the dialog's missing start folder
+                    f.DialogResult = DialogResult.OK;
             }
         };
         timer.Start();
