@@ -256,9 +256,7 @@ public class StatisticsDocumentationTests
                     name.Text = file;
                     All(f).OfType<Button>().First(b => b.Text.Replace("&", "") is "Open" or "Save").PerformClick();
                 }
-                else if (f.Modal && (close.Contains(f.Text) || All(f).Any(c => close.Contains(c.Text))
-                         || (!All(f).OfType<ComboBox>().Any() && All(f).OfType<Button>().Count() == 1)))   // a notice, e.g. the dialog's missing start folder
-                    f.DialogResult = DialogResult.OK;
+                else if (f.Modal && (close.Contains(f.Text) || All(f).Any(c => close.Contains(c.Text)))) f.DialogResult = DialogResult.OK;
             }
         };
         timer.Start();
