@@ -83,6 +83,8 @@ public partial class MainForm
         var eolCtx = new ContextMenuStrip();
         var miSendEmail = new ToolStripMenuItem("Email cert owner…");
         eolCtx.Items.Add(miSendEmail);
+        var miRevoke = new ToolStripMenuItem("Revoke Certificate…");
+        eolCtx.Items.Add(miRevoke);
         grid.ContextMenuStrip = eolCtx;
 
         // Color legend bar
@@ -121,6 +123,13 @@ public partial class MainForm
             // MultiSelect is off, so at most one row is selected and the first is the only one.
             if (grid.SelectedRows.Count == 0) return;
             await SendEolEmail();
+        };
+        // The revoke of the selected row goes through the Cert Finder's revoke (authenticator check,
+        // audit entry, status), the fuller twin of ShowRevokeCertDialog.
+        miRevoke.Click += (_, _) =>
+        {
+            if (grid.SelectedRows.Count > 0 && grid.SelectedRows[0].Tag is CertSearchResult cert)
+                _ = RevokeCertFromFinderAsync(cert);
         };
         grid.CellDoubleClick += async (_, e) =>
         {
