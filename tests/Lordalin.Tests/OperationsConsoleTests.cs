@@ -223,6 +223,37 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         Assert.DoesNotContain(AuditService.LoadRecent(50, "DeleteCertRow"), r => r.Target.Contains("LORDALIN-CA1"));
     }
 
+    // A certificate of the template, valid for the given days, issued by the stand-in CA.
+    static void Issue(string ca, string template, int days, string cn)
+    {
+        using (CaStore.Lock(ca))
+        {
+            var db = CaStore.Read(ca);
+            db.Templates.First(t => t.Name == template).ValidityDays = days;
+            using var key = System.Security.Cryptography.RSA.Create();
+            key.KeySize = 2048;
+            var csr = CaCrypto.CreateCsr(key, CaCrypto.EncodeName("CN=" + cn), new List<(string, bool, byte[])>());
+            CaAuthority.Submit(db, Convert.ToBase64String(csr), "CertificateTemplate:" + template, @"LORDALIN\WS01$");
+            CaStore.Save(db);
+        }
+    }
+
+    [Fact]
+    public void Fetch_expiring_certs_lists_each_CA_s_certificates_of_the_ticked_template_only()
+    {
+        Issue("LORDALIN-CA1", "Machine", 20, "eol-pc1.lordalin.test");
+        Issue("LORDALIN-CA2", "Machine", 20, "eol-pc2.lordalin.test");
+        Issue("LORDALIN-CA1", "User", 20, "eol-user1");
+        AuditService.SetAppKv("CertExpiryTemplates", "Computer");
+        _c.Run(() => { _c.Member("BtnFetchEol_Click", null!, EventArgs.Empty); });
+        _c.Until(() => ((Label)_c.Member("lblEolStatus")!).Text.Contains("expiring within 60 days"));
+        // The seeded Computer certificate (365 days) lies outside the window, the User one is not ticked.
+        var rows = _c.Run(() => ((DataGridView)_c.Member("grid")!).Rows.Cast<DataGridViewRow>()
+            .Select(r => $"{r.Cells["CA"].Value}|{r.Cells["Template"].Value}|{r.Cells["CommonName"].Value}")
+            .OrderBy(x => x).ToList());
+        Assert.Equal(new[] { "LORDALIN-CA1|Computer|eol-pc1.lordalin.test", "LORDALIN-CA2|Computer|eol-pc2.lordalin.test" }, rows);
+    }
+
     [Fact]
     public void Backup_page_shows_the_saved_task_name_and_registers_it_in_the_task_folder()
     {
