@@ -174,6 +174,9 @@ public class CommandLineModeTests : IDisposable
                 Finish(Start("xdotool", $"search --name \"{title}\" windowfocus key Return"));
                 Thread.Sleep(1000);
             }
+            // The window closes on the key press, and xdotool then fails before its key release: the
+            // key is released here, or the X server repeats Return into the forms of later tests.
+            Finish(Start("xdotool", "keyup Return"));
         }
         Finish(p);
         Assert.False(Directory.Exists(KeyDir));
