@@ -45,6 +45,19 @@ namespace Lordalin
                 return b;
             }
 
+            // The connection rows the live and the archive forms share, their boxes at x.
+            (Label, ComboBox, TextBox, TextBox, TextBox, TextBox, Label, TextBox, CheckBox) ConnectionRows(Control parent, int x)
+            {
+                TextBox Row(string caption, int y, int width) { Caption(parent, caption, 0, y); return Box(parent, x, y, width); }
+                var auth = Caption(parent, Lang.T("Authentication:"), 0, 0);
+                var mode = Combo(parent, x, 0, 300, Lang.T("SQL login"), Lang.T("Windows (current user)"), Lang.T("Windows service account / gMSA"));
+                TextBox server = Row(Lang.T("Server:"), 34, 300), port = Row(Lang.T("Port:"), 68, 80), name = Row(Lang.T("Database:"), 102, 300), user = Row(Lang.T("Username:"), 136, 300);
+                var gmsa = Add(parent, new Label { Text = Lang.T("gMSA — no password"), Location = new Point(x + 310, 139), AutoSize = true, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), Visible = false });
+                var pwd = Row(Lang.T("Password:"), 170, 300);
+                pwd.UseSystemPasswordChar = true;
+                return (auth, mode, server, port, name, user, gmsa, pwd, Check(parent, Lang.T("Show"), x + 310, 170));
+            }
+
             // ── Live database: the engine chooses which tile shows ──
             Heading(Lang.T("Live database"), 16);
             Caption(pnl, Lang.T("Engine:"), 20, 52);
@@ -55,21 +68,8 @@ namespace Lordalin
             // into the tile that is shown.
             app.pnlLiveDbRef = db.pnlLiveDb = new Panel { BackColor = ClrBackground };
             var live = app.pnlLiveDbRef;
-            app.lblLiveAuthMode = Caption(live, Lang.T("Authentication:"), 0, 0);
-            app.cmbLiveAuthMode = Combo(live, 130, 0, 300, Lang.T("SQL login"), Lang.T("Windows (current user)"), Lang.T("Windows service account / gMSA"));
-            Caption(live, Lang.T("Server:"), 0, 34);
-            txtLiveServer = app.txtLiveServer = Box(live, 130, 34, 300);
-            Caption(live, Lang.T("Port:"), 0, 68);
-            txtLivePort = app.txtLivePort = Box(live, 130, 68, 80);
-            Caption(live, Lang.T("Database:"), 0, 102);
-            txtLiveDb = app.txtLiveDb = Box(live, 130, 102, 300);
-            Caption(live, Lang.T("Username:"), 0, 136);
-            txtLiveUser = app.txtLiveUser = Box(live, 130, 136, 300);
-            app.lblLiveGmsa = Add(live, new Label { Text = Lang.T("gMSA — no password"), Location = new Point(440, 139), AutoSize = true, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), Visible = false });
-            Caption(live, Lang.T("Password:"), 0, 170);
-            txtLivePwd = app.txtLivePwd = Box(live, 130, 170, 300);
-            txtLivePwd.UseSystemPasswordChar = true;
-            app.chkLiveShowPwd = Check(live, Lang.T("Show"), 440, 170);
+            (app.lblLiveAuthMode, app.cmbLiveAuthMode, app.txtLiveServer, app.txtLivePort, app.txtLiveDb, app.txtLiveUser, app.lblLiveGmsa, app.txtLivePwd, app.chkLiveShowPwd) = ConnectionRows(live, 130);
+            (txtLiveServer, txtLivePort, txtLiveDb, txtLiveUser, txtLivePwd) = (app.txtLiveServer, app.txtLivePort, app.txtLiveDb, app.txtLiveUser, app.txtLivePwd);
             app.chkLiveRequireTls = Check(live, Lang.T("Require TLS"), 130, 204);
             chkLiveWinAuth = app.chkLiveWinAuth = Check(live, Lang.T("Windows authentication"), 260, 204);
             chkLiveWinAuth.Enabled = false;
@@ -208,21 +208,8 @@ namespace Lordalin
             y += 34;
             app.pnlArchiveDb = Add(pnl, new Panel { Location = new Point(20, y), Size = new Size(860, 250), BackColor = ClrBackground, Visible = false });
             var arc = app.pnlArchiveDb;
-            app.lblArcAuthMode = Caption(arc, Lang.T("Authentication:"), 0, 0);
-            app.cmbArcAuthMode = Combo(arc, 180, 0, 300, Lang.T("SQL login"), Lang.T("Windows (current user)"), Lang.T("Windows service account / gMSA"));
-            Caption(arc, Lang.T("Server:"), 0, 34);
-            txtArcServer = app.txtArcServer = Box(arc, 180, 34, 300);
-            Caption(arc, Lang.T("Port:"), 0, 68);
-            txtArcPort = app.txtArcPort = Box(arc, 180, 68, 80);
-            Caption(arc, Lang.T("Database:"), 0, 102);
-            txtArcDb = app.txtArcDb = Box(arc, 180, 102, 300);
-            Caption(arc, Lang.T("Username:"), 0, 136);
-            txtArcUser = app.txtArcUser = Box(arc, 180, 136, 300);
-            app.lblArcGmsa = Add(arc, new Label { Text = Lang.T("gMSA — no password"), Location = new Point(490, 139), AutoSize = true, Font = new Font("Segoe UI", 8.5f, FontStyle.Italic), Visible = false });
-            Caption(arc, Lang.T("Password:"), 0, 170);
-            txtArcPwd = app.txtArcPwd = Box(arc, 180, 170, 300);
-            txtArcPwd.UseSystemPasswordChar = true;
-            app.chkArcShowPwd = Check(arc, Lang.T("Show"), 490, 170);
+            (app.lblArcAuthMode, app.cmbArcAuthMode, app.txtArcServer, app.txtArcPort, app.txtArcDb, app.txtArcUser, app.lblArcGmsa, app.txtArcPwd, app.chkArcShowPwd) = ConnectionRows(arc, 180);
+            (txtArcServer, txtArcPort, txtArcDb, txtArcUser, txtArcPwd) = (app.txtArcServer, app.txtArcPort, app.txtArcDb, app.txtArcUser, app.txtArcPwd);
             chkArcWinAuth = app.chkArcWinAuth = Check(arc, Lang.T("Windows authentication"), 560, 170);
             chkArcWinAuth.Enabled = false;
             var btnArcTest = Btn(arc, Lang.T("Test Connection"), 180, 204, 150);
