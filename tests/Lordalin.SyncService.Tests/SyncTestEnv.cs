@@ -1,6 +1,8 @@
 using System.Data.Common;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using Lordalin.Services;
 using Lordalin.Stubs.Ca;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
@@ -73,7 +75,20 @@ internal sealed class SyncTestEnv : IDisposable
         k.Flush();
         if (withTables)
         {
-            foreach (var sql in ConsoleDdl.For(engine)) Exec(sql, ignoreErrors: sql.StartsWith("ALTER"));
+            // The console's own schema set-up (AuditService), as when its live database is configured. Its
+            // SQLite file is encrypted, which the service's SQLite branch does not open: on the test's plain
+            // file the console's migration runner runs directly.
+            AuditService.Configure(engine, _extConnStr);
+            if (engine == "SQLite")
+            {
+                using var c = Open();
+                typeof(AuditService).GetMethod("ApplyMigrations", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { c });
+            }
+            else
+            {
+                AuditService.EnsureInitialized();
+                if (!AuditService.IsInitialized) throw new InvalidOperationException(AuditService.InitError);
+            }
             // Rows of a previous run on the server databases.
             Exec("DELETE FROM CaCertSync WHERE SourceCa = @ca", "@ca", CaHost);
             Exec("DELETE FROM CaSyncState WHERE SourceCa = @ca", "@ca", CaHost);
