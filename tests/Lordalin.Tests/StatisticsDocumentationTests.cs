@@ -115,6 +115,25 @@ public class StatisticsDocumentationTests
     });
 
     [Fact]
+    public void A_guide_exported_to_PDF_holds_the_page_text()
+    {
+        var pdf = Path.Combine(Path.GetTempPath(), "lordalin-guide-" + Guid.NewGuid().ToString("N") + ".pdf");
+        try
+        {
+            OnForm(null, form =>
+            {
+                // The Save dialog is answered as a user does; where the desktop has no viewer, its error box is closed.
+                using var answer = AnswerDialogs("Save as PDF", pdf, "Export Error");
+                Call(form, "DocExportPdf", "pki_security");
+            });
+            var text = Run("pdftotext", "\"" + pdf + "\" -");
+            Assert.Contains("PKI Security Guide", text);
+            Assert.Contains("Section 1 — Current Security State and Rebuild Procedures", text);
+        }
+        finally { File.Delete(pdf); }
+    }
+
+    [Fact]
     public void Saving_and_clearing_a_repository_link_each_write_an_audit_row() => OnForm(null, form =>
     {
         var tabs = All(form).OfType<TabControl>().First();
@@ -298,6 +317,10 @@ public class StatisticsDocumentationTests
         using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
             saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
         Exception? failure = null;
+        // An earlier test's xdotool can leave Return held down in the X server, which then repeats Enter into the
+        // form and its dialogs (the Save dialog saved under its own name before the file name was typed). The key
+        // is let go first, as a user lifts it.
+        Run("xdotool", "keyup Return");
         try
         {
             OnUiThread(() =>
