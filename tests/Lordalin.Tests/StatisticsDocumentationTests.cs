@@ -317,10 +317,6 @@ public class StatisticsDocumentationTests
         using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
             saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
         Exception? failure = null;
-        // An earlier test's xdotool can leave Return held down in the X server, which then repeats Enter into the
-        // form and its dialogs (the Save dialog saved under its own name before the file name was typed). The key
-        // is let go first, as a user lifts it.
-        Run("xdotool", "keyup Return");
         try
         {
             OnUiThread(() =>
