@@ -25,6 +25,8 @@ public partial class MainForm : Form
         /// so the window moves and Aero Snap applies.</summary>
         internal static void StartDragAndSnap(IntPtr hwnd)
         {
+            // Off Windows there is no user32 to hand the drag to (Mono has no ReleaseCapture).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             ReleaseCapture();
             SendMessage(hwnd, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, IntPtr.Zero);
         }
