@@ -126,49 +126,13 @@ public class AssessmentPagesTests
 
     // ── The console form, started as Program does, on its own STA thread ─────────────────────
 
-    private static void WithForm(Action<MainForm> body)
+    private static void WithForm(Action<MainForm> body) => StatisticsDocumentationTests.OnForm(null, form =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "lordalin-i23-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Exception? failure = null;
-        var before = AppSettings.Load();
-        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
-        const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
-        Dictionary<string, object> saved;
-        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
-            saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-        var ui = new Thread(() =>
-        {
-            try
-            {
-                StatisticsDocumentationTests.TakeOverWinForms();
-                var s = AppSettings.Load();
-                s.AuditDbPath = dir;
-                s.SetPin("24681357");
-                s.Save();
-                Program.EnsureAuditDatabase();
-                using var form = new MainForm();
-                form.Show();
-                Pump(() => form.Text.Contains("lordalin.test"), 60);
-                // Leaving Operations stops Health View's auto-refresh, which counts Trial refreshes too.
-                All(form).OfType<TabControl>().First().SelectedIndex = 1;
-                Pump(() => false, 1);
-                body(form);
-                form.Close();
-            }
-            catch (Exception ex) { failure = ex; }
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ui.Join();
-        before.Save();
-        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
-            foreach (var v in saved) k.SetValue(v.Key, v.Value);
-        AuditService.CloseConnections();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(dir, true); } catch { }
-        if (failure is not null) throw new Exception("Console page failed", failure);
-    }
+        // Leaving Operations stops Health View's auto-refresh, which counts Trial refreshes too.
+        All(form).OfType<TabControl>().First().SelectedIndex = 1;
+        Pump(() => false, 1);
+        body(form);
+    });
 
     private static void Pump(Func<bool> done, int seconds)
     {

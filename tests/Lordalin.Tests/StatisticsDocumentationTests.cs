@@ -303,7 +303,7 @@ public class StatisticsDocumentationTests
     /// <paramref name="seed"/> run on the new database) on an STA thread, runs <paramref name="test"/> on it,
     /// then puts back the settings, the per-user settings file and the installation's registry values.
     /// </summary>
-    private static void OnForm(Action? seed, Action<MainForm> test)
+    internal static void OnForm(Action? seed, Action<MainForm> test)
     {
         var dir = Path.Combine(Path.GetTempPath(), "lordalin-form-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
