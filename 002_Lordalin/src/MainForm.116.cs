@@ -401,11 +401,13 @@ namespace Lordalin
                 menu.cms.Closing += (_, ce) =>
                 {
                     // Cancelling an item-click close keeps the menu open so several entries can be
-                    // toggled. The selection is read when the menu finally closes.
+                    // toggled. The selection is read when the menu finally closes. Mono's menu, once
+                    // cancelled, no longer closes and ticks the item only after Closed: there each click
+                    // closes the menu and the selection is read after the tick.
                     if (ce.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
-                        ce.Cancel = true;
+                        ce.Cancel = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 };
-                menu.cms.Closed += menu.hjv;
+                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.hjv : (s, ce) => owner.BeginInvoke(new Action(() => menu.hjv(s, ce)));
                 menu.cms.Show(owner._btnAddColumns, new Point(0, owner._btnAddColumns.Height));
             }
 
@@ -435,9 +437,9 @@ namespace Lordalin
                 menu.cms.Closing += (_, ce) =>
                 {
                     if (ce.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
-                        ce.Cancel = true;
+                        ce.Cancel = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 };
-                menu.cms.Closed += menu.hjy;
+                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.hjy : (s, ce) => owner.BeginInvoke(new Action(() => menu.hjy(s, ce)));
                 menu.cms.Show(owner._btnAddCAs, new Point(0, owner._btnAddCAs.Height));
             }
 

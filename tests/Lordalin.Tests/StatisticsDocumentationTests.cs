@@ -63,13 +63,10 @@ public class StatisticsDocumentationTests
     }));
 
     [Fact]
-    public void Two_metrics_get_their_group_headers_and_a_sort_keeps_TOTAL_first_and_the_legend_last() => WithCa(() => OnForm(null, form =>
+    public void Revoked_ticked_in_Columns_gets_the_two_metrics_group_headers_and_a_sort_keeps_TOTAL_first_and_the_legend_last() => WithCa(() => OnForm(null, form =>
     {
         var grid = ShowStatistics(form);
-        var menu = new ContextMenuStrip();
-        foreach (var m in new[] { "Active Issuance", "Revoked" })
-            menu.Items.Add(new ToolStripMenuItem(m) { Tag = m, Checked = true });
-        Call(form, "StatsMetricsMenu_Closed", menu);
+        Tick(form, "_btnAddColumns", "Revoked");
         var groups = Field<List<(string Label, int StartCol, int EndCol)>>(form, "_statsHeaderGroups");
         Wait(() => groups.Count > 0);
         Assert.Equal(new[] { "TOTAL", "LORDALIN-CA1", "LORDALIN-CA2" }, groups.Select(g => g.Label));
@@ -78,6 +75,15 @@ public class StatisticsDocumentationTests
         grid.Sort(grid.Columns["CA_" + Ca1 + "_Active Issuance"], System.ComponentModel.ListSortDirection.Descending);
         Assert.Equal("TOTAL", grid.Rows[0].Cells[0].Value);
         Assert.All(grid.Rows.Cast<DataGridViewRow>().Skip(grid.Rows.Count - 4), r => Assert.Equal("LEGEND", r.Tag));
+    }));
+
+    [Fact]
+    public void A_CA_unticked_in_CAs_leaves_the_grid() => WithCa(() => OnForm(null, form =>
+    {
+        var grid = ShowStatistics(form);
+        Tick(form, "_btnAddCAs", "LORDALIN-CA2");
+        Wait(() => grid.Columns["CA_LORDALIN-CA2_Active Issuance"] == null, 20);
+        Assert.NotNull(grid.Columns["CA_" + Ca1 + "_Active Issuance"]);
     }));
 
     [Fact]
@@ -177,6 +183,15 @@ public class StatisticsDocumentationTests
 
     private static DataGridViewCell Cell(DataGridView grid, string template, string ca) =>
         Row(grid, template)!.Cells["CA_" + ca + "_Active Issuance"];
+
+    /// <summary>Opens a Statistics menu with its button and clicks one item, as the mouse does.</summary>
+    private static void Tick(MainForm form, string button, string item)
+    {
+        Field<Button>(form, button).PerformClick();
+        // Mono hands the keyboard to the open menu.
+        var menu = (ToolStrip)typeof(Application).GetProperty("KeyboardCapture", Members)!.GetValue(null)!;
+        menu.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+    }
 
     private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Members)!.GetValue(o)!;
 
