@@ -292,15 +292,18 @@ public partial class MainForm : Form
                 AuditService.SetAppKv("OrgProvince", txtOrgProvince.Text.Trim());
                 AuditService.SetAppKv("OrgCity",     txtOrgCity.Text.Trim());
                 // A staged logo or template is stored only if the file still exists. A read
-                // failure skips that blob without aborting the rest of the save.
+                // failure skips that blob without aborting the rest of the save. A cleared one
+                // (empty) removes its blob.
                 if (!string.IsNullOrEmpty(orgLogoStaged) && File.Exists(orgLogoStaged))
                 {
                     try { byte[] b = File.ReadAllBytes(orgLogoStaged); AuditService.SetAppBlob("OrgLogo", b, Path.GetFileName(orgLogoStaged)); } catch { }
                 }
+                else if (string.IsNullOrEmpty(orgLogoStaged)) AuditService.DeleteAppBlob("OrgLogo");
                 if (!string.IsNullOrEmpty(docTemplateStaged) && File.Exists(docTemplateStaged))
                 {
                     try { byte[] b = File.ReadAllBytes(docTemplateStaged); AuditService.SetAppBlob("DocTemplate", b, Path.GetFileName(docTemplateStaged)); } catch { }
                 }
+                else if (string.IsNullOrEmpty(docTemplateStaged)) AuditService.DeleteAppBlob("DocTemplate");
 
                 // Blank lines and surrounding spaces are dropped from the domain list.
                 gjy.gcc.fzg._userSettings.AuthorizedDomains = gjy.gcc.fzg._txtDomains.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).ToList();

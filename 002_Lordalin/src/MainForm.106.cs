@@ -250,16 +250,7 @@ public partial class MainForm : Form
         txtOrgCity.Text      = AuditService.GetAppKv("OrgCity",     "");
         // Reload the staged logo from the persisted blob so a discard restores the
         // last-saved logo (or clears it if none had been saved).
-        var (orgLogoBytes, orgLogoHash) = AuditService.GetAppBlob("OrgLogo");
-        // The logo is written to a temp file because the staged logo is held as a path. The name
-        // carries the hash, so the same saved logo always maps to the same file. If the write
-        // fails, no logo is staged.
-        if (orgLogoBytes is { Length: > 0 })
-        {
-            var tmp = Path.Combine(Path.GetTempPath(), "lordalin_org_logo_" + orgLogoHash);
-            try { File.WriteAllBytes(tmp, orgLogoBytes); orgLogoStaged = tmp; } catch { orgLogoStaged = ""; }
-        }
-        else orgLogoStaged = "";
+        orgLogoStaged = GetOrgLogoTempPath();
         // Must run after orgLogoStaged is set, so the preview shows the restored logo or clears
         // it.
         refreshOrgLogo();

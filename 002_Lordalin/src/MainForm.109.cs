@@ -213,7 +213,7 @@ namespace Lordalin
 
             internal void RefreshDocTemplateInfo()
             {
-                string path = scope.gjy.gcc.fzg._settings.DocTemplatePath ?? "";
+                string path = scope.docTemplateStaged ?? "";
                 // A null path has already become "", so an unset path and a missing file both fall
                 // through to the default text.
                 bool exists = !string.IsNullOrEmpty(path) && File.Exists(path);
@@ -379,7 +379,7 @@ namespace Lordalin
 
             internal void OnAutoDetect(object sender, EventArgs e)
             {
-                string path = scope.gjy.gcc.fzg._settings.DocTemplatePath ?? "";
+                string path = scope.docTemplateStaged ?? "";
                 if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 {
                     lblTplStatus.Text = "No template selected on Organisation page.";

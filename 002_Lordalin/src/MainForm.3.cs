@@ -480,16 +480,18 @@ public partial class MainForm : Form
             FlatAppearance = { BorderSize = 0 }
         };
 
-    private static string GetOrgLogoTempPath()
+    private static string GetOrgLogoTempPath() => GetAppBlobTempPath("OrgLogo");
+
+    private static string GetAppBlobTempPath(string key)
     {
-        var (blob, ext) = AuditService.GetAppBlob("OrgLogo");
+        var (blob, fileName) = AuditService.GetAppBlob(key);
         // An absent or empty blob, or a failed write, both return an empty string rather than
         // throwing.
         if (blob == null || blob.Length == 0) return "";
-        // The file name is fixed apart from the extension, so each call overwrites the previous
-        // copy. ext is appended directly after the underscore.
-        string path = Path.Combine(Path.GetTempPath(), "lordalin_org_logo_" + ext);
-        try { File.WriteAllBytes(path, blob); return path; }
+        // The copy keeps the stored file's own name in a folder per key, so each call overwrites
+        // the previous copy and a save stores the same name again.
+        string path = Path.Combine(Path.GetTempPath(), "lordalin_" + key, fileName);
+        try { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllBytes(path, blob); return path; }
         catch { return ""; }
     }
 

@@ -100,7 +100,8 @@ namespace Lordalin
             app.pnlDtMock.Controls.AddRange(new Control[] { app.picMockLogo, app.lblMockCustomer, app.pnlMockBody });
             pnl.Controls.Add(app.pnlDtMock);
             pnl.Resize += app.OnScDocTemplateResize;
-            app.docTemplateStaged = "";
+            // The saved template is staged from its temporary copy, as the logo is.
+            app.docTemplateStaged = GetAppBlobTempPath("DocTemplate");
             app.RefreshDtPreview();
             return pnl;
         }

@@ -290,6 +290,11 @@ namespace Lordalin
             app.BuildHubCards(hubData, "Data");
             app.BuildHubCards(hubObjects, "Objects");
             app.BuildHubCards(hubConfigs, "Configs");
+            // Organisation is a page of its own that also hosts a child (Doc Template): its card
+            // sits below the logo, without a second header.
+            var orgChildren = new Panel { Location = new Point(0, 186), Size = new Size(500, 240) };
+            app.BuildHubCards(orgChildren, "Organisation", true);
+            app.scOrg.Controls.Add(orgChildren);
 
             // Save & Apply and Discard for the inputs of every page.
             var saveBar = new Panel { Dock = DockStyle.Bottom, Height = 44, BackColor = Color.FromArgb(235, 240, 250) };

@@ -240,6 +240,56 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
     }
 
     [Fact]
+    public void Saved_logo_comes_back_under_its_own_name_at_the_next_start_and_a_cleared_one_stays_cleared()
+    {
+        string logo = Path.Combine(Path.GetTempPath(), "lordalin-logo-" + Guid.NewGuid().ToString("N") + ".png");
+        using (var bmp = new Bitmap(8, 8)) bmp.Save(logo);
+        // The Organisation page built again, as the console's start builds it, after each save.
+        void SaveAndStart() { FillDatabasePageInputs(); ConsoleFixture.Call(_c.App, "BtnAppSave_Click", null, EventArgs.Empty); ConsoleFixture.Call(_c.Form, "BuildAppSettingsOrganisationPage", _c.App); }
+        string FileLabel() => ((Label)Get(_c.App, "lblOrgLogoFile")!).Text;
+        _c.Ui(() => { ConsoleFixture.Set(_c.App, "orgLogoStaged", logo); SaveAndStart(); SaveAndStart(); });
+        Assert.Equal(Path.GetFileName(logo), _c.Ui(FileLabel));
+        _c.Ui(() => { ConsoleFixture.Call(_c.App, "OnClearOrgLogoClick", null, EventArgs.Empty); SaveAndStart(); });
+        Assert.Equal("(no logo selected)", _c.Ui(FileLabel));
+        File.Delete(logo);
+    }
+
+    [Fact]
+    public void Saved_doc_template_is_shown_again_at_the_next_start_by_its_page_and_the_organisation_notice_and_clear_removes_it()
+    {
+        string docx = Path.Combine(Path.GetTempPath(), "lordalin-tpl-" + Guid.NewGuid().ToString("N") + ".docx");
+        using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("docProps/app.xml").Open()))
+            w.Write("<Properties xmlns=\"http://schemas.openxmlformats.org/officeDocument/2006/extended-properties\"><Company>Contoso PKI</Company></Properties>");
+        _c.Ui(() =>
+        {
+            ConsoleFixture.Set(_c.App, "docTemplateStaged", docx);
+            FillDatabasePageInputs();
+            ConsoleFixture.Call(_c.App, "BtnAppSave_Click", null, EventArgs.Empty);
+            ConsoleFixture.Set(_c.App, "docTemplateStaged", "");
+            ConsoleFixture.Call(_c.Form, "BuildAppSettingsDocTemplatePage", _c.App);
+        });
+        Assert.Equal(Path.GetFileName(docx), _c.Ui(() => ((Label)Get(_c.App, "lblDtFile")!).Text));
+        // The Organisation page as built at start, shown: its notice names the template.
+        var org = _c.Ui(() => (Panel)ConsoleFixture.Call(_c.Form, "BuildAppSettingsOrganisationPage", _c.App)!);
+        _c.Ui(() => org.Visible = true);
+        Assert.True(_c.Ui(() => ConsoleFixture.All(org).Any(c => c.Text == "✔  Template loaded: " + Path.GetFileName(docx))));
+        _c.Ui(() => { ConsoleFixture.Call(_c.App, "BtnDtClear_Click", null, EventArgs.Empty); ConsoleFixture.Call(_c.App, "BtnAppSave_Click", null, EventArgs.Empty); });
+        Assert.Null(_c.Ui(() => AuditService.GetAppBlob("DocTemplate").Data));
+        File.Delete(docx);
+    }
+
+    [Fact]
+    public void Organisation_page_has_a_card_that_opens_doc_template()
+    {
+        var sections = ((string, string, Panel)[])Get(_c.App, "innerSections")!;
+        var org = sections.First(s => s.Item1 == "Organisation").Item3;
+        _c.Ui(() => ConsoleFixture.Click(ConsoleFixture.All(org).OfType<Label>().First(l => l.Text == "Doc Template")));
+        var crumbs = (Panel)Get(_c.App, "pnlBreadcrumb")!;
+        Assert.Equal("Doc Template", _c.Ui(() => crumbs.Controls.Cast<Control>().Last().Text));
+    }
+
+    [Fact]
     public void Activation_row_shows_the_trial_days_as_the_licence_refresh_writes_them()
     {
         string text = _c.Ui(() => ((Label)Get(_c.Form, "_lblAppSettingsActStatus")!).Text);
