@@ -463,6 +463,28 @@ namespace Lordalin
             Caption(Lang.T("Reload"));
             app.btnReloadApp = btnReloadApp = ActionButton(Lang.T("  ↺  Reload Application"), 176, 200);
             btnReloadApp.Click += BtnReloadApp_Click;
+            y += 50;
+
+            // Health View's auto-refresh, App Settings' re-lock and the CA events' days, shown as
+            // read (MainForm.cs); a change saves all three (SaveTimings).
+            void Timing(string caption, NumericUpDown num, int value, string unit, EventHandler changed)
+            {
+                Caption(caption);
+                num.Location = new Point(176, y);
+                num.Width = 80;
+                num.Font = new Font("Segoe UI", 9f);
+                num.Value = value;
+                num.ValueChanged += changed;
+                pnl.Controls.Add(num);
+                pnl.Controls.Add(new Label { Text = unit, Location = new Point(262, y + 3), AutoSize = true, Font = new Font("Segoe UI", 9f) });
+                y += 34;
+            }
+            Timing(Lang.T("Health refresh"), numHealthRefresh, HealthAutoRefreshSeconds, Lang.T("seconds (0 = off)"), NumHealthRefresh_ValueChanged);
+            Timing(Lang.T("Settings re-lock"), numLockout, (int)SettingsGracePeriod.TotalMinutes, Lang.T("minutes"), NumLockout_ValueChanged);
+            Timing(Lang.T("CA events"), numEvtDays, HealthEventsDays, Lang.T("days"), NumEvtDays_ValueChanged);
+            lblTimStatus.Location = new Point(176, y);
+            lblTimStatus.Font = new Font("Segoe UI", 9f);
+            pnl.Controls.Add(lblTimStatus);
 
             pnl.VisibleChanged += ctx.OnVisibleChanged;
             _refreshAppLogFolder = ctx.RefreshLogFolder;

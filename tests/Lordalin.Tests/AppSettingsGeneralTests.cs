@@ -290,6 +290,15 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
     }
 
     [Fact]
+    public void Timing_spinners_sit_on_the_application_page_and_set_what_health_view_and_the_settings_lock_read()
+    {
+        NumericUpDown Num(string name) => (NumericUpDown)Get(_c.Form, name)!;
+        Assert.Same(Get(_c.App, "scApp"), _c.Ui(() => Num("numHealthRefresh").Parent));
+        _c.Ui(() => { Num("numHealthRefresh").Value = 45; Num("numLockout").Value = 12; Num("numEvtDays").Value = 30; });
+        Assert.Equal((45, 12d, 30), _c.Ui(() => ((int)Get(_c.Form, "HealthAutoRefreshSeconds")!, ((TimeSpan)Get(_c.Form, "SettingsGracePeriod")!).TotalMinutes, (int)Get(_c.Form, "HealthEventsDays")!)));
+    }
+
+    [Fact]
     public void Activation_row_shows_the_trial_days_as_the_licence_refresh_writes_them()
     {
         string text = _c.Ui(() => ((Label)Get(_c.Form, "_lblAppSettingsActStatus")!).Text);
