@@ -547,9 +547,9 @@ public partial class MainForm : Form
     /// Runs <paramref name="action"/> with Windows impersonation set to the credentials
     /// registered for <paramref name="forestRootDns"/> in AppSettings.
     ///
-    /// If no forest is given, no credentials are registered for it, <c>LogonUser</c> fails,
-    /// or the impersonated call throws, <paramref name="action"/> is run under the current
-    /// identity instead.
+    /// If no forest is given, no credentials are registered for it, <c>LogonUser</c> fails
+    /// (or is not there: off Windows), or the impersonated call throws, <paramref name="action"/>
+    /// is run under the current identity instead.
     /// </summary>
     private static T RunUnderForeignForestCredentials<T>(string forestRootDns, Func<T> action)
     {
@@ -578,6 +578,8 @@ public partial class MainForm : Form
 
         // Logon type 9 keeps the local identity and uses the supplied credentials only for
         // outbound network access; provider 3 is the one required for that logon type.
+        // advapi32 is Windows only.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return action();
         if (!LogonUserW(userPart, domainPart, creds.Password,
                 /* NEW_CREDENTIALS */ 9, /* WINNT50 */ 3, out nint rawToken))
         {

@@ -579,6 +579,8 @@ public partial class MainForm
             _txtOverviewSearch.Enabled = _overviewFindings.Count > 0;
             _btnOvSearch.Enabled = _overviewFindings.Count > 0;
             AuditService.Log("RunAssessment", $"Servers={servers.Count}", $"Findings={_overviewFindings.Count}", true);
+            // The stored run is shown as showing the section shows it, with its "Last assessed" status line.
+            await LoadAssessmentFromDbAsync();
         }
         catch (Exception ex)
         {

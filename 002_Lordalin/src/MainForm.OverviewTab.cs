@@ -237,16 +237,15 @@ namespace Lordalin
                 if (idx == 0) _overviewSeverityFilter = "";
                 else
                 {
-                    // Maps French labels back to their English keys. English labels fall through
-                    // every comparison to "", so choosing an English severity other than "All"
-                    // clears the filter instead of applying it.
+                    // Maps French labels back to their English keys; an English label is its
+                    // own key.
                     string val = _cboOverviewSeverity.Items[idx]?.ToString() ?? "All";
                     _overviewSeverityFilter =
                         val == "Critique"          ? "Critical" :
                         val == "Avertissement"     ? "Warning" :
                         val == "Informationnel"    ? "Informational" :
                         val == "Bon"               ? "Good" :
-                        val == "Non vérifiable"    ? "NA" : "";
+                        val == "Non vérifiable"    ? "NA" : val;
                 }
                 // Repaint the summary strip before reloading, so the clear-filter text reflects
                 // the new selection.
@@ -456,8 +455,8 @@ namespace Lordalin
             _cboOverviewServer.Items.Add("All");
             var allServers = _overviewFetchController.GetAvailableServers();
             _cboOverviewServer.Items.AddRange(allServers.ToArray());
-            // Setting SelectedIndex fires SelectedIndexChanged, which reloads the overview entries
-            // once.
+            // Setting SelectedIndex fires SelectedIndexChanged; LoadOverviewEntries, which calls
+            // this while the combo is empty, is already loading, so that reload returns at once.
             _cboOverviewServer.SelectedIndex = 0;
         }
 
@@ -466,12 +465,12 @@ namespace Lordalin
         // ------------------------------------------------------------------
         private void ClearOverviewFilters()
         {
-            // Each of these three assignments can fire its own SelectedIndexChanged reload, and
-            // the explicit call below adds one more, so a clear can reload up to four times.
+            // A Clear before any load first fills the server and check combos (index 0 needs an
+            // item). Each of the three assignments can fire its own SelectedIndexChanged reload,
+            // and the explicit call below adds one more.
+            LoadOverviewEntries();
             _cboOverviewServer.SelectedIndex = 0;
             _cboOverviewSeverity.SelectedIndex = 0;
-            // Index 0 assumes the check combo already holds at least one item; an empty combo
-            // would throw here.
             _cboOverviewCheck.SelectedIndex = 0;
             LoadOverviewEntries();
         }
@@ -855,6 +854,7 @@ namespace Lordalin
             try
             {
                 _overviewFetchController ??= new OverviewFetchController(this);
+                if (_cboOverviewServer.Items.Count == 0) PopulateFilters();
                 if (_cboOverviewCheck.Items.Count == 0)
                 {
                     _cboOverviewCheck.Items.Add("All");

@@ -7,13 +7,91 @@ using Xunit;
 
 namespace Lordalin.Tests;
 
-/// <summary>The Assessment Overview's Run Assessment, clicked as a user does, in a trial install.</summary>
+/// <summary>The Assessment Overview's Run Assessment, filter row and server cards, used as a user does, in a trial install.</summary>
 public class OverviewAssessmentTests
 {
     private const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
 
     [Fact]
-    public void Run_Assessment_finishes_each_run_and_the_trial_cap_refuses_the_sixth()
+    public void Run_Assessment_finishes_each_run_and_the_trial_cap_refuses_the_sixth() => OnOverview(null, form =>
+    {
+        int start = AppSettings.GetTrialScanCount();
+        Assert.True(start <= 2, "trial scans already used: " + start);
+        var run = Field<Button>(form, "_btnRunAssessment");
+        for (int n = start + 1; n <= 6; n++)
+        {
+            Run(form);
+            Assert.NotEmpty(Field<System.Collections.IList>(form, "_overviewFindings"));
+            // The status line reads the stored run, as showing the section sets it.
+            Assert.StartsWith("Last assessed:", Field<Label>(form, "_lblOvStatus").Text);
+            // Runs 1-4 leave Run enabled; the fifth uses the last trial scan and the sixth is refused.
+            Assert.Equal(Math.Min(n, 5), AppSettings.GetTrialScanCount());
+            Assert.Equal(n < 5, run.Enabled);
+        }
+    });
+
+    [Fact]
+    public void Clear_before_any_load_resets_the_filters_with_the_saved_servers_listed() => OnOverview(null, form =>
+    {
+        Field<Button>(form, "_btnClearOverview").PerformClick();
+        var server = Field<ComboBox>(form, "_cboOverviewServer");
+        Assert.Equal("All", server.Text);
+        Assert.Contains("ca1.lordalin.test", server.Items.Cast<object>().Select(o => o.ToString()));
+    });
+
+    [Fact]
+    public void A_card_severity_in_English_shows_only_the_cards_of_that_severity() => OnOverview(() =>
+        AuditService.SaveAssessmentRun(new[]
+        {
+            new AssessmentFindingRecord("Good", "Health", "ca1.lordalin.test", "Issuing CA", "CRL Validity", "CRL is current.", "", "CA Health", "", ""),
+            new AssessmentFindingRecord("Critical", "Health", "ca1.lordalin.test", "Issuing CA", "Certificate Chain", "Chain is invalid.", "", "CA Health", "", "")
+        }), form =>
+    {
+        var severity = Field<ComboBox>(form, "_cboOverviewSeverity");
+        severity.SelectedItem = "Good";
+        Pump(5);
+        var pills = All(Field<Panel>(form, "pnlOverviewCards")).OfType<Label>().Select(l => l.Text)
+            .Where(t => t is "🟢 Good" or "🔴 Critical").ToList();
+        Assert.Equal(new[] { "🟢 Good" }, pills);
+    });
+
+    [Fact]
+    public void A_run_with_Scan_Foreign_Forests_goes_on_under_the_current_identity() => OnOverview(null, form =>
+    {
+        AppSettings.SaveForeignForest("lordalin.test", @"LORDALIN\pkiadmin", "Lordalin-Test1");
+        // A failed run's message box is closed, so the assertions below report it.
+        var closer = StatisticsDocumentationTests.AnswerDialogs("-", "", "Assessment");
+        try
+        {
+            Field<CheckBox>(form, "_chkScanForeignForests").Checked = true;
+            Run(form);
+            var checks = Field<System.Collections.IList>(form, "_overviewFindings").Cast<object>()
+                .Select(f => (string)f.GetType().GetProperty("CheckName")!.GetValue(f)!);
+            Assert.Contains("Foreign Forest Server Scan Privilege", checks);
+        }
+        finally
+        {
+            closer.Dispose();
+            AppSettings.DeleteForeignForest("lordalin.test");
+        }
+    });
+
+    [Fact]
+    public void Built_in_templates_of_the_directory_read_as_default_and_the_Lordalin_ones_as_custom()
+    {
+        var templates = LdapService.GetTemplateList().ToDictionary(t => t.ShortName);
+        foreach (var name in new[] { "User", "Machine", "WebServer", "DomainController", "SubCA" })
+            Assert.False(templates[name].IsCustomTemplate, name);
+        Assert.True(templates["LordalinWebServer"].IsCustomTemplate);
+        Assert.True(templates["LordalinUserAuth"].IsCustomTemplate);
+    }
+
+    /// <summary>
+    /// Starts MainForm on an STA thread of its own (audit database in a temp folder, PIN set, the PKI server
+    /// ca1 saved, <paramref name="seed"/> run on the new database), opens the Assessment tab and runs
+    /// <paramref name="test"/>; then puts back the settings and the installation's values (trial scan count).
+    /// </summary>
+    private static void OnOverview(Action? seed, Action<MainForm> test)
     {
         var dir = Path.Combine(Path.GetTempPath(), "lordalin-assess-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -38,32 +116,15 @@ public class OverviewAssessmentTests
                 s.Save();
                 Program.EnsureAuditDatabase();
                 AppSettings.SavePkiServer("ca1.lordalin.test", "Issuing CA");
-                int start = AppSettings.GetTrialScanCount();
-                Assert.True(start <= 2, "trial scans already used: " + start);
+                seed?.Invoke();
 
                 using var form = new MainForm();
                 form.Show();
                 var until = DateTime.UtcNow.AddSeconds(60);
                 while (!form.Text.Contains("lordalin.test") && DateTime.UtcNow < until) Pump(1);
-                var tabs = All(form).OfType<TabControl>().First();
-                tabs.SelectedIndex = 1;
+                All(form).OfType<TabControl>().First().SelectedIndex = 1;
                 Pump(20);
-
-                var run = Field<Button>(form, "_btnRunAssessment");
-                var overlay = Field<Panel>(form, "_pnlAssessOverlay");
-                for (int n = start + 1; n <= 6; n++)
-                {
-                    run.PerformClick();
-                    until = DateTime.UtcNow.AddSeconds(40);
-                    while (Field<bool>(form, "_assessmentRunning") && DateTime.UtcNow < until) Pump(1);
-                    Pump(5);
-                    Assert.False(Field<bool>(form, "_assessmentRunning"), $"run {n} still running: {Field<Label>(form, "_lblOvStatus").Text} / {Field<Label>(form, "_statusLabel").Text}");
-                    Assert.False(overlay.Visible, $"overlay after run {n}");
-                    Assert.NotEmpty(Field<System.Collections.IList>(form, "_overviewFindings"));
-                    // Runs 1-4 leave Run enabled; the fifth uses the last trial scan and the sixth is refused.
-                    Assert.Equal(Math.Min(n, 5), AppSettings.GetTrialScanCount());
-                    Assert.Equal(n < 5, run.Enabled);
-                }
+                test(form);
                 form.Close();
             }
             catch (Exception ex) { failure = ex; }
@@ -80,17 +141,18 @@ public class OverviewAssessmentTests
         AuditService.CloseConnections();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(dir, true); } catch { }
-        if (failure is not null) throw new Exception("Run Assessment failed", failure);
+        if (failure is not null) throw new Exception("Overview test failed", failure);
     }
 
-    [Fact]
-    public void Built_in_templates_of_the_directory_read_as_default_and_the_Lordalin_ones_as_custom()
+    /// <summary>Clicks Run Assessment and waits for the run to end, with its overlay gone.</summary>
+    private static void Run(MainForm form)
     {
-        var templates = LdapService.GetTemplateList().ToDictionary(t => t.ShortName);
-        foreach (var name in new[] { "User", "Machine", "WebServer", "DomainController", "SubCA" })
-            Assert.False(templates[name].IsCustomTemplate, name);
-        Assert.True(templates["LordalinWebServer"].IsCustomTemplate);
-        Assert.True(templates["LordalinUserAuth"].IsCustomTemplate);
+        Field<Button>(form, "_btnRunAssessment").PerformClick();
+        var until = DateTime.UtcNow.AddSeconds(40);
+        while (Field<bool>(form, "_assessmentRunning") && DateTime.UtcNow < until) Pump(1);
+        Pump(5);
+        Assert.False(Field<bool>(form, "_assessmentRunning"), $"run still running: {Field<Label>(form, "_lblOvStatus").Text} / {Field<Label>(form, "_statusLabel").Text}");
+        Assert.False(Field<Panel>(form, "_pnlAssessOverlay").Visible, "overlay after the run");
     }
 
     private static T Field<T>(object o, string name) =>
