@@ -292,6 +292,14 @@ namespace Lordalin
                 // so a stale container's rows never stay on screen.
                 lsvObjects.Items.Clear();
                 pnlAddsDetail.Visible = false;
+                // The "Certificate Templates" container is not shown from the scan results (its
+                // templates are no orphans to delete): its view is the Certificate Templates page.
+                if (containerName.Equals("Certificate Templates", StringComparison.OrdinalIgnoreCase))
+                {
+                    lblAddsStatus.Text = "Certificate templates are shown on the Certificate Templates page.";
+                    lblAddsStatus.ForeColor = Color.FromArgb(100, 100, 120);
+                    return;
+                }
                 if (!addsScanDone)
                 {
                     lblAddsStatus.Text = "Run  🔍 Scan ADDS  first.";
@@ -344,7 +352,15 @@ namespace Lordalin
                 if (lsvContainers.SelectedItems.Count == 0) return;
                 string containerName = lsvContainers.SelectedItems[0].Tag?.ToString() ?? "";
                 AddsShowPanel(containerName);
+                // As iw.OnContainerSelectionChanged: the templates container switches to the templates view.
+                var templatesBtn = containerName.Equals("Certificate Templates", StringComparison.OrdinalIgnoreCase)
+                    ? _asmntAddsBtn?.Parent?.Controls.OfType<Panel>().FirstOrDefault(p => p.Tag as string == "Certificate Templates") : null;
+                if (templatesBtn != null) _asmntActivate?.Invoke(templatesBtn);
             };
+            // Selecting an object puts its DN in the status line (a click there copies it) and shows its detail.
+            lsvObjects.SelectedIndexChanged += new iw { lsvObjects = lsvObjects, lblAddsStatus = lblAddsStatus,
+                lblAddsDetailTitle = lblAddsDetailTitle, rtbAddsDetail = rtbAddsDetail, pnlAddsDetail = pnlAddsDetail,
+                pnlAddsContent = pnlAddsContent }.OnObjectSelectionChanged;
 
             addsTab.Controls.Add(pnlAdds);
 
