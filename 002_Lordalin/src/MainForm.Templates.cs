@@ -193,8 +193,9 @@ public partial class MainForm
         // Each filter checkbox reapplies the current text filter and saves the choices to user
         // settings, so both survive a restart.
         _chkTmplPublished.CheckedChanged  += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
-        _chkTmplCustomOnly.CheckedChanged += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
-        _chkTmplDefaultOnly.CheckedChanged += (_, _) => { ApplyTmplFilter(txtFilter.Text); SaveTemplateFilters(); };
+        // Custom Only and Default Only exclude each other: the page's handlers untick the other box.
+        _chkTmplCustomOnly.CheckedChanged  += _tmplPage.OnCustomOnlyChanged;
+        _chkTmplDefaultOnly.CheckedChanged += _tmplPage.OnDefaultOnlyChanged;
         _btnTmplExportPdf.Click       += _tmplPage.OnExportPdfClick;
         _btnTmplExportExcel.Click     += _tmplPage.OnExportExcelClick;
 
