@@ -262,6 +262,11 @@ namespace Lordalin
             tabCerts ??= new TabPage("Orphaned Keys") { BackColor = ClrBackground };
             BuildCertsTab();
             HostAssessmentTabPage(scope.detail, tabCerts);
+            // Mono leaves a page moved into a new host unmapped (blank) though it reads as visible.
+            tabCerts.Hide(); tabCerts.Show();
+            // The server list is read again each time the section is shown, so servers saved in
+            // Settings are listed without a restart.
+            scope.detail.VisibleChanged += (_, _) => { if (scope.detail.Visible) RefreshServerNavIcons(); };
         }
 
         // ── Overview: toolbar, filter bar, severity summary and the findings grid ──────────────
