@@ -69,9 +69,7 @@ public partial class MainForm
             Left = 720, Top = 9, Width = 130,
             DropDownStyle = ComboBoxStyle.DropDownList
         };
-        _evtCmbLevel.Items.AddRange([Lang.T("All"), Lang.T("Error + Critical"),
-                                      Lang.T("Warning+"), Lang.T("Info"),
-                                      Lang.T("Logon"), Lang.T("Logon Fail"), Lang.T("Logoff")]);
+        _evtCmbLevel.Items.AddRange(EvtLevelNames.Select(Lang.T).ToArray());
         _evtCmbLevel.SelectedIndex = 0;
 
         var lblId    = Lbl(Lang.T("Event ID:"),  862, 12, 58);
@@ -354,6 +352,7 @@ public partial class MainForm
         _evtBtnFetch.Click  += evtScope.OnFetchClick;
         evtBtnExport.Click += evtScope.OnExportClick;
         _evtCmbLevel.SelectedIndexChanged += evtScope.OnLevelChanged;
+        _evtTxtId.KeyDown += evtScope.OnIdKeyDown;
 
         eventLogTab.Controls.Add(panel);
     }
@@ -753,6 +752,8 @@ public partial class MainForm
 public partial class MainForm
 {
     private Label evtLblTo2;
+    /// <summary>The Event Logs level list's names (shown through Lang.T); the fetch and the finding link read the same names.</summary>
+    private static readonly string[] EvtLevelNames = { "All", "Error + Critical", "Warning+", "Info", "Logon", "Logon Fail", "Logoff" };
     private Panel evtHeaderPanel = new Panel { Dock = DockStyle.Top, Height = 4, BackColor = ClrGridHeader };
     private DataGridView evtDgv = NewEventGrid();
     private bool evtDark => _userSettings?.DarkMode == true;

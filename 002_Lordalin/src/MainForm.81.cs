@@ -21,7 +21,7 @@ public partial class MainForm : Form
             evtSpinPanel.Visible = true; evtSpinTimer.Start();
             string selServer   = evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
             string selTimeframe = evtCmbTimeframe.SelectedItem?.ToString() is string tf ? tf : "Last 5 days";
-            string selLevel    = evtCmbLevel.SelectedItem?.ToString() is string lv ? lv : "All Levels";
+            string selLevel    = EvtLevelNames[Math.Max(0, evtCmbLevel.SelectedIndex)];
             string idText      = evtTxtId.Text.Trim();
             // Text that is not an integer quietly means no ID filter.
             int? evtIdFilter = int.TryParse(idText, out int parsedId) ? parsedId : null;
@@ -49,7 +49,9 @@ public partial class MainForm : Form
             // The server-side filter takes milliseconds, e.g. 5 days = 5 * 24 * 3600 * 1000 =
             // 432,000,000. The long cast keeps a large custom range from overflowing int.
             long msWindow = (long)days * 24 * 3600 * 1000;
-            string lvlXPath = selLevel switch { "Errors only" => "(Level=1 or Level=2)", "Warnings only" => "Level=3", "Informational only" => "(Level=4 or Level=0)", _ => "(Level=1 or Level=2 or Level=3 or Level=4)" };
+            string lvlXPath = selLevel switch { "Error + Critical" => "(Level=1 or Level=2)", "Warning+" => "(Level=1 or Level=2 or Level=3)", "Info" => "(Level=4 or Level=0)", _ => "(Level=1 or Level=2 or Level=3 or Level=4)" };
+            // Logon / Logon Fail / Logoff are Security-Auditing events: only the Security log is read for them.
+            string? secIdLevel = selLevel switch { "Logon" => "EventID=4624", "Logon Fail" => "EventID=4625", "Logoff" => "(EventID=4634 or EventID=4647)", _ => null };
             string idXPath  = evtIdFilter.HasValue ? $" and EventID={evtIdFilter.Value}" : "";
             var allRows = new List<(DateTime, string, string, string, string, int, string, string, string, List<(string, string)>)>();
             var fetchErrors = new System.Collections.Concurrent.ConcurrentBag<string>();
@@ -61,7 +63,7 @@ public partial class MainForm : Form
                     // With a chosen log, only the chosen source is used. With "All Logs", logs and
                     // sources come from the server's role.
                     if (useCustomLog) { logsToQuery = [selLog]; sources = useCustomSource ? [selSource] : []; }
-                    else { var l = RoleEventLogSources(roleLabel); logsToQuery = l.Logs; sources = l.Services; }
+                    else { var l = RoleEventLogSources(roleLabel); logsToQuery = secIdLevel == null ? l.Logs : []; sources = l.Services; }
                     foreach (string logName in logsToQuery) {
                         try {
                             // Provider names are skipped when an event ID is given, so the ID
@@ -99,14 +101,14 @@ public partial class MainForm : Form
                         } catch (Exception ex) { fetchErrors.Add($"{serverAddr}/{logName}: {ex.Message}"); }
                     }
                     // Also query Security Auditing for logon/logoff events (skip if a specific Log is selected).
-                    bool showSecurity = !useCustomLog && (selLevel == "All Levels" || selLevel == "Informational only");
+                    bool showSecurity = !useCustomLog && (selLevel == "All" || selLevel == "Info" || secIdLevel != null);
                     // Security logon/logoff events are added only when no specific log is chosen
-                    // and the level filter could include informational entries.
+                    // and the level is All, Info or one of Logon / Logon Fail / Logoff.
                     if (showSecurity) {
                         try {
                             // A typed event ID replaces the fixed logon/logoff set, so any
                             // Security-Auditing ID can be searched.
-                            string secIdClause = evtIdFilter.HasValue ? $"EventID={evtIdFilter.Value}" : "(EventID=4624 or EventID=4625 or EventID=4634 or EventID=4647)";
+                            string secIdClause = evtIdFilter.HasValue ? $"EventID={evtIdFilter.Value}" : secIdLevel ?? "(EventID=4624 or EventID=4625 or EventID=4634 or EventID=4647)";
                             string secXpath = $"*[System[Provider[@Name='Microsoft-Windows-Security-Auditing'] and {secIdClause} and TimeCreated[timediff(@SystemTime) <= {msWindow}]]]";
                             using var session2 = new EventLogSession(serverAddr);
                             var eq2 = new EventLogQuery("Security", PathType.LogName, secXpath) { Session = session2, ReverseDirection = true };

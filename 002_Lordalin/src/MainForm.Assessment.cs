@@ -161,11 +161,11 @@ namespace Lordalin
                     // levels.
                     string lvlTarget = level switch
                     {
-                        "Error" or "Critical" or "Task Err" => "Errors only",
-                        "Warning" or "Task Warn"            => "Warnings only",
-                        _                                   => "All Levels",
+                        "Error" or "Critical" or "Task Err" => "Error + Critical",
+                        "Warning" or "Task Warn"            => "Warning+",
+                        _                                   => "All",
                     };
-                    int li = ffp._evtCmbLevel.FindStringExact(lvlTarget);
+                    int li = Array.IndexOf(EvtLevelNames, lvlTarget);
                     if (li >= 0) ffp._evtCmbLevel.SelectedIndex = li;
                 }
 
