@@ -11,7 +11,7 @@ using Xunit;
 namespace Lordalin.Tests;
 
 /// <summary>
-/// The Assessment pages' joins (issue 23): each test starts the console form as Program does, builds the
+/// The Assessment pages' joins (issues 23, 27): each test starts the console form as Program does, builds the
 /// page through its own builder and drives the handler the page wires.
 /// </summary>
 public class AssessmentPagesTests
@@ -124,6 +124,70 @@ public class AssessmentPagesTests
         Assert.Equal(before.Count, Certs().Count);
     }
 
+    [Fact]
+    public void Adds_certificate_templates_row_opens_the_templates_page_and_lists_no_template_to_delete() =>
+        WithForm(form =>
+        {
+            var (containers, objects) = ScannedAdds(form);
+            containers.Items.Cast<ListViewItem>().Single(i => i.Text == "Certificate Templates").Selected = true;
+            Pump(() => false, 1);
+            Assert.Empty(objects.Items);
+            Assert.True(Field<DataGridView>(form, "_gridTemplates").Visible);
+        });
+
+    [Fact]
+    public void Selecting_an_adds_object_puts_its_dn_in_the_status_line() =>
+        WithForm(form =>
+        {
+            var (containers, objects) = ScannedAdds(form);
+            containers.Items.Cast<ListViewItem>().Single(i => i.Text == "AIA").Selected = true;
+            objects.Items[0].Selected = true;
+            Assert.Contains(All(Field<TabPage>(form, "addsTab")).OfType<Label>(),
+                l => l.Text.StartsWith("DN: CN=", StringComparison.Ordinal) && l.Text.EndsWith(",CN=AIA,CN=Public Key Services,CN=Services,CN=Configuration,DC=lordalin,DC=test"));
+        });
+
+    [Fact]
+    public void Custom_only_then_default_only_leaves_one_ticked_and_the_grid_filled() =>
+        WithForm(form =>
+        {
+            Activate(form, "Certificate Templates");
+            var grid = Field<DataGridView>(form, "_gridTemplates");
+            Pump(() => grid.Rows.Count > 0, 30);
+            var custom = Field<CheckBox>(form, "_chkTmplCustomOnly");
+            custom.Checked = true;
+            Field<CheckBox>(form, "_chkTmplDefaultOnly").Checked = true;
+            Assert.False(custom.Checked);
+            Assert.NotEmpty(grid.Rows);
+            Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal("Default", r.Cells[4].Value));
+        });
+
+    [Fact]
+    public void Orphaned_keys_lists_a_server_saved_after_the_start_when_shown_again() =>
+        WithForm(form =>
+        {
+            Activate(form, "Orphaned Keys");
+            AppSettings.SavePkiServer("keys9.lordalin.test", "CDP");
+            Activate(form, "AD Groups");
+            Activate(form, "Orphaned Keys");
+            Assert.Contains("keys9.lordalin.test", Field<ComboBox>(form, "cmbServer").Items.Cast<object>());
+        });
+
+    [Fact]
+    public void A_finding_link_picks_its_level_by_the_level_list_names() =>
+        WithForm(form =>
+        {
+            Field<Action<string, string, string>>(form, "_navigateToEventLogs")("", "Warning", "");
+            Assert.Equal("Warning+", Field<ComboBox>(form, "_evtCmbLevel").SelectedItem);
+        });
+
+    [Fact]
+    public void Enter_in_the_event_id_box_applies_the_filter() =>
+        WithForm(form =>
+        {
+            typeof(Control).GetMethod("OnKeyDown", Any)!.Invoke(Field<TextBox>(form, "_evtTxtId"), new object[] { new KeyEventArgs(Keys.Enter) });
+            Assert.Equal("No matching events found.", Field<Label>(form, "evtLblStatus").Text);
+        });
+
     // ── The console form, started as Program does, on its own STA thread ─────────────────────
 
     private static void WithForm(Action<MainForm> body) => StatisticsDocumentationTests.OnForm(null, form =>
@@ -133,6 +197,24 @@ public class AssessmentPagesTests
         Pump(() => false, 1);
         body(form);
     });
+
+    private static void Activate(MainForm form, string section)
+    {
+        Field<Action<Panel>>(form, "_asmntActivate")(All(form).OfType<Panel>().Last(p => p.Tag as string == section));
+        Pump(() => false, 1);
+    }
+
+    /// <summary>The ADDS section after its Scan ADDS has run: the container list and the object list.</summary>
+    private static (ListView Containers, ListView Objects) ScannedAdds(MainForm form)
+    {
+        Activate(form, "ADDS");
+        var adds = Field<TabPage>(form, "addsTab");
+        var scan = All(adds).OfType<Button>().Single(b => b.Text.Contains("Scan ADDS"));
+        scan.PerformClick();
+        Pump(() => scan.Enabled, 60);
+        var lists = All(adds).OfType<ListView>().ToList();
+        return (lists.Single(l => l.Items.Cast<ListViewItem>().Any(i => i.Text == "AIA")), lists.Single(l => l.Columns[0].Text == "Status"));
+    }
 
     private static void Pump(Func<bool> done, int seconds)
     {
