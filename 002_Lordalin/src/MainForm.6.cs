@@ -408,15 +408,13 @@ public partial class MainForm
             const int targetH = 598;
             dlg.ClientSize = new Size(dlg.ClientSize.Width, targetH);
             int clientH = dlg.ClientSize.Height;           // actual available area
-            // Heights of the rows between the divider and the body label. Their sum is 169, so
-            // bodyTop = 16 + 169 + 20 + 16 = 221. At a client height of 598 the body gets 598 −
-            // 221 − 44 − 16 = 317 px.
-            const int sectionAbove = 1 + 12 + 26 + 26 + 28 + 28 + 28 + 20;
-            const int pad = 16, lblStripH = 20, panelH = 44;
+            // The body starts at its own top (260, under the Body label). At a client height of
+            // 598 the body gets 598 − 260 − 44 − 16 = 278 px.
+            const int pad = 16, panelH = 44;
             // At least 20 lines (164px) so the body textbox keeps a usable height
             // even when the dialog is small.
             const int minBodyH = 20 * 8 + 4;
-            int bodyTop = pad + sectionAbove + lblStripH + pad;
+            int bodyTop = txtBody.Top;
             int bodyH   = Math.Max(minBodyH, clientH - bodyTop - panelH - pad);
             // Width is the client width minus 16 px padding on each side. With no Anchor on the
             // body textbox, later width changes come only from here.
@@ -425,10 +423,9 @@ public partial class MainForm
         // Keep body resized proportionally when the user manually resizes the dialog.
         dlg.Resize += (_, _) =>
         {
-            const int sectionAbove = 1 + 12 + 26 + 26 + 28 + 28 + 28 + 20;
-            const int pad = 16, lblStripH = 20, panelH = 44;
+            const int pad = 16, panelH = 44;
             const int minBodyH = 20 * 8 + 4;
-            int bodyTop = pad + sectionAbove + lblStripH + pad;
+            int bodyTop = txtBody.Top;
             // These constants must stay equal to the ones in the Shown handler, or the body jumps
             // in height on the first resize. Below the 164 px floor the body runs under the button
             // panel instead of shrinking.

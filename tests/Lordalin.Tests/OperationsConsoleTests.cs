@@ -27,6 +27,7 @@ public sealed class OperationsConsole : IDisposable
     volatile bool _stop;
     public MainForm Form = null!;
     public readonly List<string> Dialogs = new();
+    public volatile bool HoldDialogs;   // a test looks at an open dialog before closing it itself
 
     public OperationsConsole()
     {
@@ -59,6 +60,7 @@ public sealed class OperationsConsole : IDisposable
                 var closer = new System.Windows.Forms.Timer { Interval = 200 };
                 closer.Tick += (_, _) =>
                 {
+                    if (HoldDialogs) return;
                     foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Modal).ToList())
                     {
                         // Mono's message box draws its text itself: it is read from the form's fields.
@@ -221,6 +223,38 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         });
         _c.Until(() => AuditService.LoadRecent(50, "DeleteFromCaDb").Any(r => r.Target == target && r.Success));
         Assert.DoesNotContain(AuditService.LoadRecent(50, "DeleteCertRow"), r => r.Target.Contains("LORDALIN-CA1"));
+    }
+
+    [Fact]
+    public void Revoke_dialog_with_the_email_part_open_leaves_its_buttons_clear_of_the_body()
+    {
+        var settings = (UserSettings)_c.Member("_userSettings")!;
+        (settings.SmtpMode, settings.SmtpServer, settings.SmtpFrom) = ("Relay", "127.0.0.1", "pki@lordalin.test");
+        SearchAllCertificates();
+        Form? Dialog() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Revoke Certificate");
+        TextBox Body() => OperationsConsole.All(Dialog()!).OfType<TextBox>().First(t => t.Multiline);
+        _c.HoldDialogs = true;
+        try
+        {
+            _c.Form.BeginInvoke((Action)(() =>
+            {
+                var list = Results();
+                list.Items.Cast<ListViewItem>().First(i => i.SubItems[i.SubItems.Count - 1].Text == "20").Selected = true;
+                typeof(ContextMenuStrip).GetMethod("OnOpening", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .Invoke(list.ContextMenuStrip, new object[] { new CancelEventArgs() });
+                list.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Revoke Certificate…").PerformClick();
+            }));
+            // The Shown handler has sized the body (at least 164 px) with the e-mail part open.
+            _c.Until(() => Dialog() != null && Body().Visible && Body().Height >= 164);
+            var (body, buttons) = _c.Run(() => (Body().Bounds,
+                OperationsConsole.All(Dialog()!).OfType<Panel>().First(p => p.Dock == DockStyle.Bottom).Bounds));
+            Assert.True(body.Bottom <= buttons.Top, $"body {body} runs over the buttons {buttons}");
+        }
+        finally
+        {
+            _c.Run(() => { if (Dialog() is { } d) d.DialogResult = DialogResult.Cancel; });
+            _c.HoldDialogs = false;
+        }
     }
 
     // A certificate of the template, valid for the given days, issued by the stand-in CA.
