@@ -297,7 +297,7 @@ namespace Lordalin
             {
                 if (CaSyncQueryService.IsDbSearchAvailable())
                 {
-                    var search = await CaSyncQueryService.SearchAsync(new List<SearchFilter>(), "Revoked", true, CancellationToken.None);
+                    var search = await CaSyncQueryService.SearchAsync(new List<SearchFilter>(), "Disposition=21", true, CancellationToken.None);
                     foreach (CertSearchResult result in search.Results)
                     {
                         if (!string.IsNullOrEmpty(item.CaName)

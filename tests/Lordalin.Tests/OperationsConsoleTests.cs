@@ -186,7 +186,7 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
 
     ListView Results() => OperationsConsole.All(_c.Form).OfType<ListView>().First(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "Serial Number"));
 
-    void SearchAllCertificates()
+    void SearchAllCertificates(string commonName = "*")
     {
         _c.OpenSection("Cert Finder");
         _c.Run(() =>
@@ -194,7 +194,7 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             var search = (Button)_c.Member("_btnCertSearch")!;
             var section = search.Parent!;
             while (section.Parent != null && !OperationsConsole.All(section).OfType<ListView>().Any()) section = section.Parent;
-            OperationsConsole.All(section).OfType<TextBox>().First(t => t.Parent!.Controls.OfType<ComboBox>().Any(c => c.Text == "Common Name")).Text = "*";
+            OperationsConsole.All(section).OfType<TextBox>().First(t => t.Parent!.Controls.OfType<ComboBox>().Any(c => c.Text == "Common Name")).Text = commonName;
             search.PerformClick();
         });
         _c.Until(() => Results().Items.Count > 0);
@@ -254,6 +254,33 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         {
             _c.Run(() => { if (Dialog() is { } d) d.DialogResult = DialogResult.Cancel; });
             _c.HoldDialogs = false;
+        }
+    }
+
+    [Fact]
+    public void Cert_finder_reads_the_synced_rows_of_the_status_choice()
+    {
+        void Sql(string text)
+        {
+            using var conn = AuditService.OpenLiveConnectionPublic();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = text;
+            cmd.ExecuteNonQuery();
+        }
+        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, CommonName, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
+            "('ca1.lordalin.test', 901, 'synced.lordalin.test', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, 'synced.lordalin.test', 21, 'Revoked', '', ''), " +
+            "('ca1.lordalin.test', 903, 'synced.lordalin.test', 9, 'Pending', '', '')");
+        AuditService.SetAppKv("CaDbSyncEnabled", "1");
+        try
+        {
+            // Active + Revoked, the status the page opens with: the issued and the revoked row, not the pending one.
+            SearchAllCertificates("synced.lordalin.test");
+            Assert.Equal(new[] { "901", "902" }, _c.Run(() => Results().Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).OrderBy(x => x).ToArray()));
+        }
+        finally
+        {
+            AuditService.SetAppKv("CaDbSyncEnabled", "0");
+            Sql("DELETE FROM CaCertSync WHERE CommonName = 'synced.lordalin.test'");
         }
     }
 

@@ -45,8 +45,9 @@ namespace Lordalin.Services
             string? Error);
 
         /// <summary>
-        /// dispositionClause is a list of statuses separated by commas or semicolons; null or empty
-        /// means no status filter. A failure is never thrown; it comes back in Error, and
+        /// dispositionClause is the certutil restriction the live search takes (for example
+        /// "Disposition>=20,Disposition<=21"), read against the synced code RequestDisposition;
+        /// null or empty means no status filter. A failure is never thrown; it comes back in Error, and
         /// DbRowsScanned is then 0. Cancellation stops reading rows but keeps the results gathered
         /// so far.
         /// </summary>
@@ -80,20 +81,12 @@ namespace Lordalin.Services
                     // through AddOrBucket gets a unique name, @p0, @p1 and so on.
                     int pi = 0;
 
-                    // Disposition filter: comma- or semicolon-separated statuses, OR-ed together.
+                    // Disposition filter: each "Disposition<op>N" part of the certutil clause,
+                    // AND-ed as certutil does, on the code column (RequestStatus holds its word).
                     if (!string.IsNullOrEmpty(dispositionClause))
                     {
-                        var tokens = dispositionClause.Split(new[] { ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries)
-                            .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-                        if (tokens.Count > 0)
-                        {
-                            var orGroup = new List<string>();
-                            foreach (var tok in tokens)
-                            {
-                                AddOrBucket(orGroup, "RequestStatus", "=", tok, cmd, ref pi);
-                            }
-                            if (orGroup.Count > 0) whereParts.Add("(" + string.Join(" OR ", orGroup) + ")");
-                        }
+                        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(dispositionClause, @"Disposition\s*([<>]?=|[<>])\s*(\d+)"))
+                            AddOrBucket(whereParts, "RequestDisposition", m.Groups[1].Value, int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), cmd, ref pi);
                     }
 
                     // Hide rows no longer present on the CA unless caller explicitly wants to see missing records.
@@ -187,7 +180,7 @@ namespace Lordalin.Services
                             whereParts.Add("(" + string.Join(" OR ", groupClauses) + ")");
                     }
 
-                    // The parts are ANDed: the status OR-group, the ExistsOnCa flag and the filter
+                    // The parts are ANDed: the status parts, the ExistsOnCa flag and the filter
                     // OR-groups. With no parts, the query returns every row.
                     string whereSql = whereParts.Count > 0 ? "WHERE " + string.Join(" AND ", whereParts) : "";
                     cmd.CommandText = $"SELECT SourceCa, RequestId, SerialNumber, CommonName, Subject,        Issuer, NotAfter, RequestStatus, Template, Requester,        DnsNames, Email, UPN, ExistsOnCa FROM CaCertSync {whereSql} ORDER BY SourceCa, RequestId";
