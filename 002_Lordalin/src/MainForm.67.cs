@@ -277,7 +277,7 @@ namespace Lordalin
         // ── CRL certificate detail ────────────────────────────────────────────────────
 
         private static (int, string[]) QueryCaForSerial(CrlListItem item, string serialHex) =>
-            ProcessHelper.RunProcess("certutil", new[] { "-config", item.CaConfig, "-view", "-restrict", "SerialNumber=" + serialHex, "csv" }, 120000, CancellationToken.None);
+            ProcessHelper.RunProcess("certutil", new[] { "-config", item.CaConfig, "-view", "-restrict", "SerialNumber=" + serialHex, "-out", "RequestID,RequesterName,CommonName,DistinguishedName,CertificateTemplate,SerialNumber,NotBefore,NotAfter,Disposition,RevokedWhen,RevokedReason,CertificateHash", "csv" }, 120000, CancellationToken.None);
 
         private static void PositionCrlDetailCloseButton(Button btnClose, Panel pnlBtn)
         {

@@ -284,6 +284,20 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         }
     }
 
+    [Fact]
+    public void Review_CRL_record_dialog_shows_the_record_s_fields()
+    {
+        _c.OpenSection("Review CRL");
+        var crls = (ListBox)_c.Member("_lstReviewCrls")!;
+        _c.Until(() => crls.Items.Count > 0);
+        _c.Run(() => crls.SelectedIndex = crls.Items.Cast<string>().ToList().FindIndex(l => l.StartsWith("LORDALIN-CA1")));
+        _c.Until(() => _c.Member("_reviewCrlItem") != null);
+        // The listed CRL is the shared directory's; the record shown is a revoked one of this console's CA.
+        var serial = CaStore.Read("LORDALIN-CA1").Requests.First(r => r.Disposition == CaAuthority.DB_DISP_REVOKED).SerialNumber;
+        _c.Run(() => { _c.Member("ShowCrlCertDetail", _c.Member("_reviewCrlItem")!, serial, null!); });
+        _c.Until(() => { lock (_c.Dialogs) return _c.Dialogs.Any(d => d.Contains(serial) && d.Contains("Requester Name") && d.Contains("Certificate Template")); });
+    }
+
     // A certificate of the template, valid for the given days, issued by the stand-in CA.
     static void Issue(string ca, string template, int days, string cn)
     {
