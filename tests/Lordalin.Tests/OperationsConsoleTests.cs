@@ -27,6 +27,7 @@ public sealed class OperationsConsole : IDisposable
     volatile bool _stop;
     public MainForm Form = null!;
     public readonly List<string> Dialogs = new();
+    public volatile bool HoldDialogs;   // a test looks at an open dialog before closing it itself
 
     public OperationsConsole()
     {
@@ -59,6 +60,7 @@ public sealed class OperationsConsole : IDisposable
                 var closer = new System.Windows.Forms.Timer { Interval = 200 };
                 closer.Tick += (_, _) =>
                 {
+                    if (HoldDialogs) return;
                     foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Modal).ToList())
                     {
                         // Mono's message box draws its text itself: it is read from the form's fields.
@@ -184,7 +186,7 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
 
     ListView Results() => OperationsConsole.All(_c.Form).OfType<ListView>().First(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "Serial Number"));
 
-    void SearchAllCertificates()
+    void SearchAllCertificates(string commonName = "*")
     {
         _c.OpenSection("Cert Finder");
         _c.Run(() =>
@@ -192,7 +194,7 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             var search = (Button)_c.Member("_btnCertSearch")!;
             var section = search.Parent!;
             while (section.Parent != null && !OperationsConsole.All(section).OfType<ListView>().Any()) section = section.Parent;
-            OperationsConsole.All(section).OfType<TextBox>().First(t => t.Parent!.Controls.OfType<ComboBox>().Any(c => c.Text == "Common Name")).Text = "*";
+            OperationsConsole.All(section).OfType<TextBox>().First(t => t.Parent!.Controls.OfType<ComboBox>().Any(c => c.Text == "Common Name")).Text = commonName;
             search.PerformClick();
         });
         _c.Until(() => Results().Items.Count > 0);
@@ -221,6 +223,79 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         });
         _c.Until(() => AuditService.LoadRecent(50, "DeleteFromCaDb").Any(r => r.Target == target && r.Success));
         Assert.DoesNotContain(AuditService.LoadRecent(50, "DeleteCertRow"), r => r.Target.Contains("LORDALIN-CA1"));
+    }
+
+    [Fact]
+    public void Revoke_dialog_with_the_email_part_open_leaves_its_buttons_clear_of_the_body()
+    {
+        var settings = (UserSettings)_c.Member("_userSettings")!;
+        (settings.SmtpMode, settings.SmtpServer, settings.SmtpFrom) = ("Relay", "127.0.0.1", "pki@lordalin.test");
+        SearchAllCertificates();
+        Form? Dialog() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Revoke Certificate");
+        TextBox Body() => OperationsConsole.All(Dialog()!).OfType<TextBox>().First(t => t.Multiline);
+        _c.HoldDialogs = true;
+        try
+        {
+            _c.Form.BeginInvoke((Action)(() =>
+            {
+                var list = Results();
+                list.Items.Cast<ListViewItem>().First(i => i.SubItems[i.SubItems.Count - 1].Text == "20").Selected = true;
+                typeof(ContextMenuStrip).GetMethod("OnOpening", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .Invoke(list.ContextMenuStrip, new object[] { new CancelEventArgs() });
+                list.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Revoke Certificate…").PerformClick();
+            }));
+            // The Shown handler has sized the body (at least 164 px) with the e-mail part open.
+            _c.Until(() => Dialog() != null && Body().Visible && Body().Height >= 164);
+            var (body, buttons) = _c.Run(() => (Body().Bounds,
+                OperationsConsole.All(Dialog()!).OfType<Panel>().First(p => p.Dock == DockStyle.Bottom).Bounds));
+            Assert.True(body.Bottom <= buttons.Top, $"body {body} runs over the buttons {buttons}");
+        }
+        finally
+        {
+            _c.Run(() => { if (Dialog() is { } d) d.DialogResult = DialogResult.Cancel; });
+            _c.HoldDialogs = false;
+        }
+    }
+
+    [Fact]
+    public void Cert_finder_reads_the_synced_rows_of_the_status_choice()
+    {
+        void Sql(string text)
+        {
+            using var conn = AuditService.OpenLiveConnectionPublic();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = text;
+            cmd.ExecuteNonQuery();
+        }
+        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, CommonName, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
+            "('ca1.lordalin.test', 901, 'synced.lordalin.test', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, 'synced.lordalin.test', 21, 'Revoked', '', ''), " +
+            "('ca1.lordalin.test', 903, 'synced.lordalin.test', 9, 'Pending', '', '')");
+        AuditService.SetAppKv("CaDbSyncEnabled", "1");
+        try
+        {
+            // Active + Revoked, the status the page opens with: the issued and the revoked row, not the pending one.
+            SearchAllCertificates("synced.lordalin.test");
+            Assert.Equal(new[] { "901", "902" }, _c.Run(() => Results().Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).OrderBy(x => x).ToArray()));
+        }
+        finally
+        {
+            AuditService.SetAppKv("CaDbSyncEnabled", "0");
+            Sql("DELETE FROM CaCertSync WHERE CommonName = 'synced.lordalin.test'");
+        }
+    }
+
+    [Fact]
+    public void Review_CRL_record_dialog_shows_the_record_s_fields()
+    {
+        _c.OpenSection("Review CRL");
+        var crls = (ListBox)_c.Member("_lstReviewCrls")!;
+        _c.Until(() => crls.Items.Count > 0);
+        _c.Run(() => crls.SelectedIndex = crls.Items.Cast<string>().ToList().FindIndex(l => l.StartsWith("LORDALIN-CA1")));
+        _c.Until(() => _c.Member("_reviewCrlItem") != null);
+        // The listed CRL is the shared directory's; the record shown is a revoked one of this console's CA.
+        var serial = CaStore.Read("LORDALIN-CA1").Requests.First(r => r.Disposition == CaAuthority.DB_DISP_REVOKED).SerialNumber;
+        _c.Run(() => { _c.Member("ShowCrlCertDetail", _c.Member("_reviewCrlItem")!, serial, null!); });
+        _c.Until(() => { lock (_c.Dialogs) return _c.Dialogs.Any(d => d.Contains(serial) && d.Contains("Requester Name") && d.Contains("Certificate Template")); });
     }
 
     // A certificate of the template, valid for the given days, issued by the stand-in CA.
