@@ -300,8 +300,10 @@ namespace Lordalin
                     var search = await CaSyncQueryService.SearchAsync(new List<SearchFilter>(), "Disposition=21", true, CancellationToken.None);
                     foreach (CertSearchResult result in search.Results)
                     {
+                        // The sync service keys a CA's rows by its server (PkiServers), as the live search reads them.
                         if (!string.IsNullOrEmpty(item.CaName)
                             && !string.Equals(result.CaName, item.CaName, StringComparison.OrdinalIgnoreCase)
+                            && !_caList.Any(c => string.Equals(c.CAName, item.CaName, StringComparison.OrdinalIgnoreCase) && string.Equals(c.ServerName, result.CaName, StringComparison.OrdinalIgnoreCase))
                             && _caList.Any(c => string.Equals(c.CAName, item.CaName, StringComparison.OrdinalIgnoreCase)))
                             continue;
 

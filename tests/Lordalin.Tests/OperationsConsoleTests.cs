@@ -258,7 +258,7 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
     }
 
     [Fact]
-    public void Cert_finder_reads_the_synced_rows_of_the_status_choice()
+    public void Cert_finder_and_Review_CRL_read_the_synced_rows_of_their_status()
     {
         void Sql(string text)
         {
@@ -267,15 +267,25 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             cmd.CommandText = text;
             cmd.ExecuteNonQuery();
         }
-        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, CommonName, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
-            "('ca1.lordalin.test', 901, 'synced.lordalin.test', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, 'synced.lordalin.test', 21, 'Revoked', '', ''), " +
-            "('ca1.lordalin.test', 903, 'synced.lordalin.test', 9, 'Pending', '', '')");
+        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
+            "('ca1.lordalin.test', 901, '0901', 'synced.lordalin.test', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, '0902', 'synced.lordalin.test', 21, 'Revoked', '', ''), " +
+            "('ca1.lordalin.test', 903, '0903', 'synced.lordalin.test', 9, 'Pending', '', '')");
         AuditService.SetAppKv("CaDbSyncEnabled", "1");
         try
         {
             // Active + Revoked, the status the page opens with: the issued and the revoked row, not the pending one.
             SearchAllCertificates("synced.lordalin.test");
             Assert.Equal(new[] { "901", "902" }, _c.Run(() => Results().Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).OrderBy(x => x).ToArray()));
+            // Review CRL's revoked map of LORDALIN-CA1 holds the revoked row the sync service keyed by its server.
+            _c.OpenSection("Review CRL");
+            var crls = (ListBox)_c.Member("_lstReviewCrls")!;
+            _c.Until(() => crls.Items.Count > 0);
+            _c.Run(() => crls.SelectedIndex = crls.Items.Cast<string>().ToList().FindIndex(l => l.StartsWith("LORDALIN-CA1")));
+            _c.Until(() => _c.Member("_reviewCrlItem") != null);
+            var load = _c.Run(() => (Task)_c.Member("LoadRevokedMapAsync", _c.Member("_reviewCrlItem")!)!);
+            load.Wait();
+            var map = (System.Collections.IDictionary)load.GetType().GetProperty("Result")!.GetValue(load)!;
+            Assert.Equal(new[] { CrlInspector.NormalizeSerial("0902") }, map.Keys.Cast<string>().ToArray());
         }
         finally
         {
