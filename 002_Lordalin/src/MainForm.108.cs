@@ -144,7 +144,7 @@ public partial class MainForm : Form
             ? _deltaBaselineRunId
             : (rows.Count > 1 ? rows[1].Item1 : -1);
 
-        foreach (var (idVal, timeStr, critVal, warnVal, dur) in rows)
+        foreach (var (idVal, timeStr, findingCount, issueCount, dur) in rows)
         {
             bool isLatest    = idVal == latestId;
             bool isBase      = idVal == baselineId;
@@ -167,8 +167,8 @@ public partial class MainForm : Form
 
             var item = new ListViewItem(dot) { Tag = idVal };
             item.SubItems.Add(timeStr);
-            item.SubItems.Add(critVal.ToString());
-            item.SubItems.Add(warnVal.ToString());
+            item.SubItems.Add(findingCount.ToString());
+            item.SubItems.Add(issueCount.ToString());
             item.SubItems.Add(durStr);
 
             if (isProtected)

@@ -325,7 +325,7 @@ namespace Lordalin
             lblLegendBaseline = PageLabel("🟠 " + Lang.T("Delta baseline"), 100, 106);
             lblLegendOlder = PageLabel("⚪ " + Lang.T("Older"), 220, 106);
             lblLegendProtected = PageLabel("🛡 " + Lang.T("Protected"), 300, 106);
-            lvRuns = Runs(130, 220, ("", 40), ("Time", 200), ("Critical", 90), ("Warnings", 90), ("Duration", 100));
+            lvRuns = Runs(130, 220, ("", 40), ("Time", 200), ("Findings", 90), ("Issues", 90), ("Duration", 100));
             pnl.Controls.AddRange(new Control[] { lblBaselineInfo, lblLegendLatest, lblLegendBaseline, lblLegendOlder, lblLegendProtected });
             // Fixed widths: Mono measures the coloured-circle emoji as nothing, which left AutoSize labels empty.
             foreach (var l in new[] { lblLegendLatest, lblLegendBaseline, lblLegendOlder, lblLegendProtected })

@@ -221,6 +221,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             _c.Field<Action<string>>("_navigateToAppInnerSection")("Assessments");
             return runs.Items.Count == 3;
         }, "runs listed");
+        Assert.Equal(new[] { "Findings", "Issues" }, _c.On(() => new[] { runs.Columns[2].Text, runs.Columns[3].Text }));
         // Each row is selected and its button clicked in one step, as a reload clears the selection.
         var (oldest, oldestTime) = _c.On(() =>
         {
