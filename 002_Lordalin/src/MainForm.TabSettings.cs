@@ -630,8 +630,6 @@ namespace Lordalin
             var btnSearch = new Button { Text = Lang.T("🔍  Search"), Location = new Point(646, 10), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat };
             var btnClear = new Button { Text = Lang.T("Clear"), Location = new Point(752, 10), Size = new Size(70, 28), FlatStyle = FlatStyle.Flat };
             arch.lblArchStatus = new Label { Location = new Point(834, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) };
-            btnSearch.Click += arch.SearchClick;
-            btnClear.Click += arch.ClearClick;
             bar.Controls.AddRange(new Control[] { arch.txtActor, arch.dtpFrom, arch.dtpTo, btnSearch, btnClear, arch.lblArchStatus });
 
             arch.lvArch = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, HideSelection = false, Font = new Font("Segoe UI", 9f) };
@@ -641,12 +639,13 @@ namespace Lordalin
             var menu = new ContextMenuStrip();
             arch.mnuArchCopy = new ToolStripMenuItem(Lang.T("Copy value"));
             arch.mnuArchCopyRow = new ToolStripMenuItem(Lang.T("Copy row"));
+            var mnuUndo = new ToolStripMenuItem(Lang.T("Undo archive deletion"));
             arch.mnuArchCopy.Click += arch.CopyCellClick;
-            arch.mnuArchCopyRow.Click += arch.CopyRowClick;
-            menu.Items.AddRange(new ToolStripItem[] { arch.mnuArchCopy, arch.mnuArchCopyRow });
+            menu.Items.AddRange(new ToolStripItem[] { arch.mnuArchCopy, arch.mnuArchCopyRow, mnuUndo });
             menu.Opening += arch.ArchiveMenuOpening;
             arch.lvArch.ContextMenuStrip = menu;
-            scope.detail.VisibleChanged += arch.DetailVisibleChanged;
+            // Search, Clear, the first search on showing, Copy row and Undo run through WireArchiveSearch.
+            WireArchiveSearch(arch.lvArch, arch.txtActor, arch.dtpFrom, arch.dtpTo, arch.lblArchStatus, scope.detail, btnSearch, btnClear, arch.mnuArchCopyRow, mnuUndo);
 
             scope.detail.Controls.Add(arch.lvArch);
             scope.detail.Controls.Add(bar);

@@ -242,6 +242,49 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
+    public void Archive_undo_asks_the_authenticator_code_and_writes_its_audit_row()
+    {
+        AuditService.LogRevokedCert("7", "LORDALIN-CA1", "undo.lordalin.test", @"LORDALIN\web01$", "WebServer", "6100000007aa", "", "", "Revoked", "Key Compromise");
+        string secret = Lordalin.Helpers.TotpHelper.GenerateSecret();
+        AuditService.SaveTotpUser("archive-tester", secret);
+        var settings = _c.Field<AppSettings>("_settings");
+        settings.BypassPinRequirement = false;
+        try
+        {
+            _c.On(() => _c.Field<Action<string>>("_navigateToSettingsSection")("Archive"));
+            var list = _c.On(() => (ListView)_c.Shown(c => c is ListView lv && lv.Columns.Count > 0 && lv.Columns[0].Text == "Archived At"));
+            _c.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[2].Text == "undo.lordalin.test"), "archive listed");
+            _c.On(() =>
+            {
+                // The code dialog gets the user and the current code; the summary that follows is closed.
+                var answer = new System.Windows.Forms.Timer { Interval = 200 };
+                answer.Tick += (_, _) =>
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _c.Form && f.Modal).ToList())
+                    {
+                        var boxes = AppSettingsConsoleHost.All(f).OfType<TextBox>().ToList();
+                        if (boxes.Count < 2) { f.DialogResult = DialogResult.OK; continue; }
+                        boxes[0].Text = "archive-tester";
+                        boxes[1].Text = Lordalin.Helpers.TotpHelper.ComputeCode(Lordalin.Helpers.TotpHelper.Base32Decode(secret), DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+                        AppSettingsConsoleHost.All(f).OfType<Button>().First(b => b.Text == "Verify").PerformClick();
+                    }
+                };
+                answer.Start();
+                list.Items.Cast<ListViewItem>().First(i => i.SubItems[2].Text == "undo.lordalin.test").Selected = true;
+                list.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Undo archive deletion").PerformClick();
+                answer.Stop();
+            });
+            Assert.Contains(AuditService.LoadRecent(50, "UndoArchiveDeletion"),
+                r => r.Details.Contains("Common Name=undo.lordalin.test") && r.Details.EndsWith("AuthUser=archive-tester"));
+        }
+        finally
+        {
+            settings.BypassPinRequirement = true;
+            AuditService.RemoveTotpUser("archive-tester");
+        }
+    }
+
+    [Fact]
     public void Foreign_forest_test_fails_with_a_wrong_password_passes_with_the_right_one_and_saves()
     {
         _c.Open("Foreign Forests");
