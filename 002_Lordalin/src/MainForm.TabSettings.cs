@@ -874,6 +874,7 @@ namespace Lordalin
             help.pnlEventIds.Controls.Add(evtNav);
             help.pnlEventIds.Controls.Add(help.lblEvtDesc);
             help.pnlEventIds.Controls.Add(help.lblEvtTitle);
+            help.AddWindowsEventIdTabs(evtNav, grid);
             help.ShowOperationsSubTab(0);
 
             help.pnlHelpCont.Controls.Add(help.rtfHelp);

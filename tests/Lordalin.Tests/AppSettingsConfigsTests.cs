@@ -285,6 +285,19 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
+    public void Help_event_ids_lists_the_windows_event_ids_of_the_catalog()
+    {
+        _c.On(() =>
+        {
+            _c.Field<Action<string>>("_navigateToSettingsSection")("Help");
+            _c.Field<Action<string>>("_navigateToHelpTopic")("Event IDs");
+            AppSettingsConsoleHost.Click(_c.Shown(c => c is Label && c.Tag as string == "Logon"));
+        });
+        var grid = _c.On(() => _c.Field<List<DataGridView>>("_eventIdGrids").Single(g => g.Visible));
+        Assert.Contains(_c.On(() => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + " " + r.Cells[1].Value).ToList()), r => r == "4624 Security");
+    }
+
+    [Fact]
     public void Foreign_forest_test_fails_with_a_wrong_password_passes_with_the_right_one_and_saves()
     {
         _c.Open("Foreign Forests");
