@@ -177,6 +177,7 @@ namespace Lordalin
             db.btnResetSync.Click += db.OnResetDbSyncClick;
             sync.SizeChanged += app.GrantLayout_SizeChanged;
             sync.VisibleChanged += app.GrantLayout_VisibleChanged;
+            sync.Enter += db.PnlAuditService_Enter_DbSy;
             pnl.Controls.Add(sync);
             y += 260;
 

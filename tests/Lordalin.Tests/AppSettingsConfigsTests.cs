@@ -298,6 +298,28 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
+    public void Entering_the_ca_db_sync_card_with_a_granted_right_checks_it_again()
+    {
+        _c.Open("Database");
+        object Get(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.GetValue(o)!;
+        var app = Get(_c.Field<Delegate>("_navigateToAppInnerSection").Target!, "app");
+        T F<T>(string name) => (T)Get(app, name);
+        var card = F<Panel>("scDbSync");
+        // With no service account the check ends at once and refreshes the service status line
+        // (in the same step, before the page's 5 s refresh can run).
+        string status = _c.On(() =>
+        {
+            var line = card.Controls.OfType<Label>().Last();
+            F<Label>("grantLbl").Text = "✔ Already granted.";
+            line.Text = "";
+            F<ComboBox>("cmbLiveDbType").Focus();
+            F<CheckBox>("chkCaDbSync").Focus();
+            return line.Text;
+        });
+        Assert.StartsWith("CA Sync Service requires an external database", status);
+    }
+
+    [Fact]
     public void Foreign_forest_test_fails_with_a_wrong_password_passes_with_the_right_one_and_saves()
     {
         _c.Open("Foreign Forests");
