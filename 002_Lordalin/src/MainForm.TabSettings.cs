@@ -657,8 +657,6 @@ namespace Lordalin
             var btnSearch = new Button { Text = Lang.T("🔍  Search"), Location = new Point(646, 10), Size = new Size(100, 28), FlatStyle = FlatStyle.Flat };
             var btnClear = new Button { Text = Lang.T("Clear"), Location = new Point(752, 10), Size = new Size(70, 28), FlatStyle = FlatStyle.Flat };
             arch.lblArchStatus = new Label { Location = new Point(834, 15), AutoSize = true, Font = new Font("Segoe UI", 9f) };
-            btnSearch.Click += arch.SearchClick;
-            btnClear.Click += arch.ClearClick;
             bar.Controls.AddRange(new Control[] { arch.txtActor, arch.dtpFrom, arch.dtpTo, btnSearch, btnClear, arch.lblArchStatus });
 
             arch.lvArch = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, HideSelection = false, Font = new Font("Segoe UI", 9f) };
@@ -668,12 +666,13 @@ namespace Lordalin
             var menu = new ContextMenuStrip();
             arch.mnuArchCopy = new ToolStripMenuItem(Lang.T("Copy value"));
             arch.mnuArchCopyRow = new ToolStripMenuItem(Lang.T("Copy row"));
+            var mnuUndo = new ToolStripMenuItem(Lang.T("Undo archive deletion"));
             arch.mnuArchCopy.Click += arch.CopyCellClick;
-            arch.mnuArchCopyRow.Click += arch.CopyRowClick;
-            menu.Items.AddRange(new ToolStripItem[] { arch.mnuArchCopy, arch.mnuArchCopyRow });
+            menu.Items.AddRange(new ToolStripItem[] { arch.mnuArchCopy, arch.mnuArchCopyRow, mnuUndo });
             menu.Opening += arch.ArchiveMenuOpening;
             arch.lvArch.ContextMenuStrip = menu;
-            scope.detail.VisibleChanged += arch.DetailVisibleChanged;
+            // Search, Clear, the first search on showing, Copy row and Undo run through WireArchiveSearch.
+            WireArchiveSearch(arch.lvArch, arch.txtActor, arch.dtpFrom, arch.dtpTo, arch.lblArchStatus, scope.detail, btnSearch, btnClear, arch.mnuArchCopyRow, mnuUndo);
 
             scope.detail.Controls.Add(arch.lvArch);
             scope.detail.Controls.Add(bar);
@@ -902,6 +901,7 @@ namespace Lordalin
             help.pnlEventIds.Controls.Add(evtNav);
             help.pnlEventIds.Controls.Add(help.lblEvtDesc);
             help.pnlEventIds.Controls.Add(help.lblEvtTitle);
+            help.AddWindowsEventIdTabs(evtNav, grid);
             help.ShowOperationsSubTab(0);
 
             help.pnlHelpCont.Controls.Add(help.rtfHelp);

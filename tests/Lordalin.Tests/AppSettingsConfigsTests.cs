@@ -221,6 +221,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             _c.Field<Action<string>>("_navigateToAppInnerSection")("Assessments");
             return runs.Items.Count == 3;
         }, "runs listed");
+        Assert.Equal(new[] { "Findings", "Issues" }, _c.On(() => new[] { runs.Columns[2].Text, runs.Columns[3].Text }));
         // Each row is selected and its button clicked in one step, as a reload clears the selection.
         var (oldest, oldestTime) = _c.On(() =>
         {
@@ -238,6 +239,84 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             return (long)runs.Items[0].Tag!;
         });
         _c.Until(() => AuditService.GetProtectedAssessmentRunIds().Contains(latest), "run protected");
+    }
+
+    [Fact]
+    public void Archive_undo_asks_the_authenticator_code_and_writes_its_audit_row()
+    {
+        AuditService.LogRevokedCert("7", "LORDALIN-CA1", "undo.lordalin.test", @"LORDALIN\web01$", "WebServer", "6100000007aa", "", "", "Revoked", "Key Compromise");
+        string secret = Lordalin.Helpers.TotpHelper.GenerateSecret();
+        AuditService.SaveTotpUser("archive-tester", secret);
+        var settings = _c.Field<AppSettings>("_settings");
+        settings.BypassPinRequirement = false;
+        try
+        {
+            _c.On(() => _c.Field<Action<string>>("_navigateToSettingsSection")("Archive"));
+            var list = _c.On(() => (ListView)_c.Shown(c => c is ListView lv && lv.Columns.Count > 0 && lv.Columns[0].Text == "Archived At"));
+            _c.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[2].Text == "undo.lordalin.test"), "archive listed");
+            _c.On(() =>
+            {
+                // The code dialog gets the user and the current code; the summary that follows is closed.
+                var answer = new System.Windows.Forms.Timer { Interval = 200 };
+                answer.Tick += (_, _) =>
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _c.Form && f.Modal).ToList())
+                    {
+                        var boxes = AppSettingsConsoleHost.All(f).OfType<TextBox>().ToList();
+                        if (boxes.Count < 2) { f.DialogResult = DialogResult.OK; continue; }
+                        boxes[0].Text = "archive-tester";
+                        boxes[1].Text = Lordalin.Helpers.TotpHelper.ComputeCode(Lordalin.Helpers.TotpHelper.Base32Decode(secret), DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+                        AppSettingsConsoleHost.All(f).OfType<Button>().First(b => b.Text == "Verify").PerformClick();
+                    }
+                };
+                answer.Start();
+                list.Items.Cast<ListViewItem>().First(i => i.SubItems[2].Text == "undo.lordalin.test").Selected = true;
+                list.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Undo archive deletion").PerformClick();
+                answer.Stop();
+            });
+            Assert.Contains(AuditService.LoadRecent(50, "UndoArchiveDeletion"),
+                r => r.Details.Contains("Common Name=undo.lordalin.test") && r.Details.EndsWith("AuthUser=archive-tester"));
+        }
+        finally
+        {
+            settings.BypassPinRequirement = true;
+            AuditService.RemoveTotpUser("archive-tester");
+        }
+    }
+
+    [Fact]
+    public void Help_event_ids_lists_the_windows_event_ids_of_the_catalog()
+    {
+        _c.On(() =>
+        {
+            _c.Field<Action<string>>("_navigateToSettingsSection")("Help");
+            _c.Field<Action<string>>("_navigateToHelpTopic")("Event IDs");
+            AppSettingsConsoleHost.Click(_c.Shown(c => c is Label && c.Tag as string == "Logon"));
+        });
+        var grid = _c.On(() => _c.Field<List<DataGridView>>("_eventIdGrids").Single(g => g.Visible));
+        Assert.Contains(_c.On(() => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + " " + r.Cells[1].Value).ToList()), r => r == "4624 Security");
+    }
+
+    [Fact]
+    public void Entering_the_ca_db_sync_card_with_a_granted_right_checks_it_again()
+    {
+        _c.Open("Database");
+        object Get(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.GetValue(o)!;
+        var app = Get(_c.Field<Delegate>("_navigateToAppInnerSection").Target!, "app");
+        T F<T>(string name) => (T)Get(app, name);
+        var card = F<Panel>("scDbSync");
+        // With no service account the check ends at once and refreshes the service status line
+        // (in the same step, before the page's 5 s refresh can run).
+        string status = _c.On(() =>
+        {
+            var line = card.Controls.OfType<Label>().Last();
+            F<Label>("grantLbl").Text = "✔ Already granted.";
+            line.Text = "";
+            F<ComboBox>("cmbLiveDbType").Focus();
+            F<CheckBox>("chkCaDbSync").Focus();
+            return line.Text;
+        });
+        Assert.StartsWith("CA Sync Service requires an external database", status);
     }
 
     [Fact]
