@@ -860,7 +860,7 @@ namespace Lordalin
             help.pnlControls.Controls.Add(help.pnlCtrlSubContent);
             help.pnlControls.Controls.Add(help.pnlCtrlSubHub);
 
-            // Event IDs: the event IDs Lordalin writes, from its catalog.
+            // Event IDs: the event IDs Lordalin writes, from its catalog, then the Windows event IDs (AddWindowsEventIdTabs).
             help.pnlEventIds = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
             help.lblEvtTitle = new Label { Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 13f, FontStyle.Bold), ForeColor = Color.FromArgb(25, 70, 155), Padding = new Padding(10, 6, 0, 0) };
             help.lblEvtDesc = new Label { Dock = DockStyle.Top, Height = 40, Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(60, 70, 100), Padding = new Padding(10, 4, 10, 0) };
