@@ -225,7 +225,8 @@ namespace Lordalin
                 string statusText = lblAddsStatus.Text;
                 // Only a status of the form "DN: …" is copyable. Substring(4) strips that prefix.
                 if (!statusText.StartsWith("DN: ", StringComparison.Ordinal)) return;
-                TryCopyToClipboard(statusText.Substring(4), false);
+                // A refused copy (evaluation mode) has already said so: no "Copied" line then.
+                if (!TryCopyToClipboard(statusText.Substring(4), false)) return;
                 // The restore values are captured after the copy and before the text changes. The
                 // timer restores them after 1.4 s and disposes itself on its first tick.
                 string prev = lblAddsStatus.Text;

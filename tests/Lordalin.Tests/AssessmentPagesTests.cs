@@ -142,8 +142,12 @@ public class AssessmentPagesTests
             var (containers, objects) = ScannedAdds(form);
             containers.Items.Cast<ListViewItem>().Single(i => i.Text == "AIA").Selected = true;
             objects.Items[0].Selected = true;
-            Assert.Contains(All(Field<TabPage>(form, "addsTab")).OfType<Label>(),
-                l => l.Text.StartsWith("DN: CN=", StringComparison.Ordinal) && l.Text.EndsWith(",CN=AIA,CN=Public Key Services,CN=Services,CN=Configuration,DC=lordalin,DC=test"));
+            var status = All(Field<TabPage>(form, "addsTab")).OfType<Label>().Single(l => l.Text.StartsWith("DN: CN=", StringComparison.Ordinal));
+            Assert.EndsWith(",CN=AIA,CN=Public Key Services,CN=Services,CN=Configuration,DC=lordalin,DC=test", status.Text);
+            // In Trial a click on it is refused as a copy (the evaluation hint is taken as already shown): no "Copied" line.
+            typeof(MainForm).GetField("_egressBlockHintShown", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, true);
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(status, new object[] { EventArgs.Empty });
+            Assert.StartsWith("DN: CN=", status.Text);
         });
 
     [Fact]
