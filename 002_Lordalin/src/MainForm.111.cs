@@ -295,49 +295,6 @@ namespace Lordalin
 
             internal void OnEventTab3Click(object a, EventArgs b) => ShowOperationsSubTab(3);
 
-            // Tabs 1-3 of Event IDs: the Windows event IDs of the Events to Track catalog (CA,
-            // Logon, Remote PowerShell), each in a grid laid out as the audit log's.
-            internal void AddWindowsEventIdTabs(Panel evtNav, DataGridView auditGrid)
-            {
-                EventHandler[] clicks = { OnEventTab1Click, OnEventTab2Click, OnEventTab3Click };
-                var tabs = new[] { ("CA", "CA"), ("Logon", "Logon"), ("RemotePS", "Remote PowerShell") };
-                for (int i = 0; i < tabs.Length; i++)
-                {
-                    var (category, title) = tabs[i];
-                    var navLbl = new Label
-                    {
-                        Text = "    " + Lang.T(title),
-                        Tag = title,
-                        Location = new Point(0, 8 + 30 * (i + 1)),
-                        Size = new Size(200, 30),
-                        TextAlign = ContentAlignment.MiddleLeft,
-                        Cursor = Cursors.Hand
-                    };
-                    navLbl.Click += clicks[i];
-                    evtNav.Controls.Add(navLbl);
-                    this.navLabels.Add(navLbl);
-                    this.gux.gcc.fzg._eventIdNavLabels.Add(navLbl);
-                    var grid = new DataGridView
-                    {
-                        Dock = DockStyle.Fill,
-                        ReadOnly = true,
-                        AllowUserToAddRows = false,
-                        AllowUserToDeleteRows = false,
-                        RowHeadersVisible = false,
-                        BackgroundColor = Color.White,
-                        SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                        AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
-                    };
-                    foreach (DataGridViewColumn col in auditGrid.Columns)
-                        grid.Columns.Add(col.Name, col.HeaderText);
-                    foreach (var e in Services.EventTrackingCatalog.All.Where(e => e.Category == category))
-                        grid.Rows.Add(e.EventId, e.LogName, e.Provider, e.Description, "");
-                    this.gux.gcc.fzg._eventIdGrids.Add(grid);
-                    this.pnlEventIds.Controls.Add(grid);
-                    grid.BringToFront();
-                }
-            }
-
             internal void ShowTopicContent(string topicName)
             {
                 // Kept in a one-element array so the print handler reads the topic shown at click

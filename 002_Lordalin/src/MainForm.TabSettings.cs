@@ -860,48 +860,64 @@ namespace Lordalin
             help.pnlControls.Controls.Add(help.pnlCtrlSubContent);
             help.pnlControls.Controls.Add(help.pnlCtrlSubHub);
 
-            // Event IDs: the event IDs Lordalin writes, from its catalog, then the Windows event IDs (AddWindowsEventIdTabs).
+            // Event IDs: the event IDs Lordalin writes, from its catalog, then the Windows event IDs.
             help.pnlEventIds = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Visible = false };
             help.lblEvtTitle = new Label { Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 13f, FontStyle.Bold), ForeColor = Color.FromArgb(25, 70, 155), Padding = new Padding(10, 6, 0, 0) };
             help.lblEvtDesc = new Label { Dock = DockStyle.Top, Height = 40, Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(60, 70, 100), Padding = new Padding(10, 4, 10, 0) };
             var evtNav = new Panel { Dock = DockStyle.Left, Width = 200, BackColor = Color.FromArgb(245, 248, 254) };
-            var navLbl = new Label
+            _eventIdGrids = new List<DataGridView>();
+            _eventIdNavLabels = new List<Label>();
+            // One nav label and grid per tab, in the order of OnEventTab0Click..OnEventTab3Click.
+            DataGridView EventTab(string title, EventHandler click)
             {
-                Text = "    " + Lang.T("Lordalin audit log"),
-                Tag = "Lordalin audit log",
-                Location = new Point(0, 8),
-                Size = new Size(200, 30),
-                TextAlign = ContentAlignment.MiddleLeft,
-                Cursor = Cursors.Hand
-            };
-            navLbl.Click += help.OnEventTab0Click;
-            evtNav.Controls.Add(navLbl);
-            help.navLabels.Add(navLbl);
-            var grid = new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                ReadOnly = true,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                RowHeadersVisible = false,
-                BackgroundColor = Color.White,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
-            };
-            grid.Columns.Add("EvtID", Lang.T("Event ID"));
-            grid.Columns.Add("Log", Lang.T("Log"));
-            grid.Columns.Add("Target", Lang.T("Target"));
-            grid.Columns.Add("ReportsOn", Lang.T("Reports On"));
-            grid.Columns.Add("Ref", Lang.T("Reference"));
+                var navLbl = new Label
+                {
+                    Text = "    " + Lang.T(title),
+                    Tag = title,
+                    Location = new Point(0, 8 + 30 * _eventIdNavLabels.Count),
+                    Size = new Size(200, 30),
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    Cursor = Cursors.Hand
+                };
+                navLbl.Click += click;
+                evtNav.Controls.Add(navLbl);
+                help.navLabels.Add(navLbl);
+                var grid = new DataGridView
+                {
+                    Dock = DockStyle.Fill,
+                    ReadOnly = true,
+                    AllowUserToAddRows = false,
+                    AllowUserToDeleteRows = false,
+                    RowHeadersVisible = false,
+                    BackgroundColor = Color.White,
+                    SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                    AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
+                };
+                grid.Columns.Add("EvtID", Lang.T("Event ID"));
+                grid.Columns.Add("Log", Lang.T("Log"));
+                grid.Columns.Add("Target", Lang.T("Target"));
+                grid.Columns.Add("ReportsOn", Lang.T("Reports On"));
+                grid.Columns.Add("Ref", Lang.T("Reference"));
+                _eventIdGrids.Add(grid);
+                _eventIdNavLabels.Add(navLbl);
+                help.pnlEventIds.Controls.Add(grid);
+                return grid;
+            }
+            var auditGrid = EventTab("Lordalin audit log", help.OnEventTab0Click);
             foreach (var e in LordalinEventIds.All)
-                grid.Rows.Add(e.Id, "Application (Lordalin)", e.Category, e.Description, e.Action);
-            _eventIdGrids = new List<DataGridView> { grid };
-            _eventIdNavLabels = new List<Label> { navLbl };
-            help.pnlEventIds.Controls.Add(grid);
+                auditGrid.Rows.Add(e.Id, "Application (Lordalin)", e.Category, e.Description, e.Action);
+            // The Windows event IDs of the Events to Track catalog; the catalog has no action name
+            // for Reference.
+            foreach (var (category, title, click) in new (string, string, EventHandler)[] {
+                ("CA", "CA", help.OnEventTab1Click), ("Logon", "Logon", help.OnEventTab2Click), ("RemotePS", "Remote PowerShell", help.OnEventTab3Click) })
+            {
+                var winGrid = EventTab(title, click);
+                foreach (var e in EventTrackingCatalog.All.Where(e => e.Category == category))
+                    winGrid.Rows.Add(e.EventId, e.LogName, e.Provider, e.Description, "");
+            }
             help.pnlEventIds.Controls.Add(evtNav);
             help.pnlEventIds.Controls.Add(help.lblEvtDesc);
             help.pnlEventIds.Controls.Add(help.lblEvtTitle);
-            help.AddWindowsEventIdTabs(evtNav, grid);
             help.ShowOperationsSubTab(0);
 
             help.pnlHelpCont.Controls.Add(help.rtfHelp);
