@@ -224,13 +224,20 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
         File.Delete(logo);
     }
 
-    [Fact]
-    public void Doc_template_preview_shows_the_template_company_and_clear_returns_to_the_default()
+    // A .docx whose app properties name the company "Contoso PKI".
+    static string NewDocTemplate()
     {
         string docx = Path.Combine(Path.GetTempPath(), "lordalin-tpl-" + Guid.NewGuid().ToString("N") + ".docx");
         using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
         using (var w = new StreamWriter(zip.CreateEntry("docProps/app.xml").Open()))
             w.Write("<Properties xmlns=\"http://schemas.openxmlformats.org/officeDocument/2006/extended-properties\"><Company>Contoso PKI</Company></Properties>");
+        return docx;
+    }
+
+    [Fact]
+    public void Doc_template_preview_shows_the_template_company_and_clear_returns_to_the_default()
+    {
+        string docx = NewDocTemplate();
         var customer = (Label)Get(_c.App, "lblMockCustomer")!;
         _c.Ui(() => { ConsoleFixture.Set(_c.App, "docTemplateStaged", docx); ConsoleFixture.Call(_c.App, "RefreshDtPreview"); });
         Assert.Equal("Contoso PKI", _c.Ui(() => customer.Text));
@@ -257,10 +264,7 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
     [Fact]
     public void Saved_doc_template_is_shown_again_at_the_next_start_by_its_page_and_the_organisation_notice_and_clear_removes_it()
     {
-        string docx = Path.Combine(Path.GetTempPath(), "lordalin-tpl-" + Guid.NewGuid().ToString("N") + ".docx");
-        using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
-        using (var w = new StreamWriter(zip.CreateEntry("docProps/app.xml").Open()))
-            w.Write("<Properties xmlns=\"http://schemas.openxmlformats.org/officeDocument/2006/extended-properties\"><Company>Contoso PKI</Company></Properties>");
+        string docx = NewDocTemplate();
         _c.Ui(() =>
         {
             ConsoleFixture.Set(_c.App, "docTemplateStaged", docx);

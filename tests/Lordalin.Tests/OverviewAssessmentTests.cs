@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
 using Xunit;
@@ -10,8 +9,6 @@ namespace Lordalin.Tests;
 /// <summary>The Assessment Overview's Run Assessment, filter row and server cards, used as a user does, in a trial install.</summary>
 public class OverviewAssessmentTests
 {
-    private const string Installation = @"SOFTWARE\Classes\CLSID\{B4F3A21C-8E9D-4C1A-A7E2-3D5F8C9B1E40}";
-
     [Fact]
     public void Run_Assessment_finishes_each_run_and_the_trial_cap_refuses_the_sixth() => OnOverview(null, form =>
     {
@@ -87,62 +84,19 @@ public class OverviewAssessmentTests
     }
 
     /// <summary>
-    /// Starts MainForm on an STA thread of its own (audit database in a temp folder, PIN set, the PKI server
-    /// ca1 saved, <paramref name="seed"/> run on the new database), opens the Assessment tab and runs
-    /// <paramref name="test"/>; then puts back the settings and the installation's values (trial scan count).
+    /// Starts MainForm as Program does (<see cref="StatisticsDocumentationTests.OnForm"/>) with the PKI server ca1
+    /// saved and <paramref name="seed"/> run on the new database, opens the Assessment tab and runs <paramref name="test"/>.
     /// </summary>
-    private static void OnOverview(Action? seed, Action<MainForm> test)
+    private static void OnOverview(Action? seed, Action<MainForm> test) => StatisticsDocumentationTests.OnForm(() =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "lordalin-assess-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Exception? failure = null;
-        var before = AppSettings.Load();
-        AppSettings.GetLicenseStatus(AppSettings.GetOrCreateInstallationId(), "");
-        // The trial scan count lives with the installation's values: they are put back afterwards.
-        Dictionary<string, object> saved;
-        using (var k = Registry.LocalMachine.OpenSubKey(Installation)!)
-            saved = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n)!);
-        var ui = new Thread(() =>
-        {
-            try
-            {
-                StatisticsDocumentationTests.TakeOverWinForms();
-                // Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the
-                // process; this thread's awaits resume here instead, drained by Pump.
-                SynchronizationContext.SetSynchronizationContext(Queue);
-                var s = AppSettings.Load();
-                s.AuditDbPath = dir;
-                s.SetPin("24681357");
-                s.Save();
-                Program.EnsureAuditDatabase();
-                AppSettings.SavePkiServer("ca1.lordalin.test", "Issuing CA");
-                seed?.Invoke();
-
-                using var form = new MainForm();
-                form.Show();
-                var until = DateTime.UtcNow.AddSeconds(60);
-                while (!form.Text.Contains("lordalin.test") && DateTime.UtcNow < until) Pump(1);
-                All(form).OfType<TabControl>().First().SelectedIndex = 1;
-                Pump(20);
-                test(form);
-                form.Close();
-            }
-            catch (Exception ex) { failure = ex; }
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ui.Join();
-        before.Save();
-        using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
-        {
-            foreach (var n in k.GetValueNames().Where(n => !saved.ContainsKey(n))) k.DeleteValue(n);
-            foreach (var v in saved) k.SetValue(v.Key, v.Value);
-        }
-        AuditService.CloseConnections();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(dir, true); } catch { }
-        if (failure is not null) throw new Exception("Overview test failed", failure);
-    }
+        AppSettings.SavePkiServer("ca1.lordalin.test", "Issuing CA");
+        seed?.Invoke();
+    }, form =>
+    {
+        All(form).OfType<TabControl>().First().SelectedIndex = 1;
+        Pump(20);
+        test(form);
+    });
 
     /// <summary>Clicks Run Assessment and waits for the run to end, with its overlay gone.</summary>
     private static void Run(MainForm form)

@@ -355,7 +355,11 @@ public class StatisticsDocumentationTests
         catch (Exception ex) { failure = ex; }
         before.Save();
         using (var k = Registry.LocalMachine.CreateSubKey(Installation)!)
+        {
+            // Values the test added (such as the trial scan count) go too.
+            foreach (var n in k.GetValueNames().Where(n => !saved.ContainsKey(n))) k.DeleteValue(n);
             foreach (var v in saved) k.SetValue(v.Key, v.Value);
+        }
         if (userBackup is not null) File.WriteAllBytes(userFile, userBackup);
         else if (File.Exists(userFile)) File.Delete(userFile);
         AuditService.CloseConnections();
