@@ -207,7 +207,8 @@ namespace Lordalin
                         lblStatus.Text = Lang.T("Searching Lordalin DB (synced CA records)…");
                     });
                     var dbResult = await CaSyncQueryService.SearchAsync(filters, minDisposition, includeNonStandard, ct);
-                    dbResults    = dbResult.Results;
+                    // The sync service keys a CA's rows by its server: each row gets that CA's config and name.
+                    dbResults    = dbResult.Results.Select(r => epu._caList.FirstOrDefault(c => string.Equals(c.ServerName, r.CaName, StringComparison.OrdinalIgnoreCase)) is { } ca ? r with { CaConfig = ca.CAConfig, CaName = ca.CAName } : r).ToList();
                     dbHwm        = dbResult.HwmPerCa;
                     dbRowsScanned = dbResult.DbRowsScanned;
                     if (!string.IsNullOrEmpty(dbResult.Error))

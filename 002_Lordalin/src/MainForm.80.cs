@@ -61,7 +61,7 @@ public partial class MainForm
         // changes which timeframe is the default.
         _evtCmbTimeframe.SelectedIndex = 4; // default: Last 8h
         _evtCmbTimeframe.SelectedIndexChanged += (_, _) =>
-            SetTimeframeCustomMode(_evtCmbTimeframe.SelectedItem?.ToString() == "Custom…");
+            SetTimeframeCustomMode(_evtCmbTimeframe.SelectedItem is { } tf && (int)((dynamic)tf).Hours == -1);
 
         var lblLevel  = Lbl(Lang.T("Level:"),    670, 12, 46);
         _evtCmbLevel = new ComboBox

@@ -20,7 +20,8 @@ public partial class MainForm : Form
             evtDgv.Rows.Clear();
             evtSpinPanel.Visible = true; evtSpinTimer.Start();
             string selServer   = evtCmbServer.SelectedItem?.ToString() ?? "All Servers";
-            string selTimeframe = evtCmbTimeframe.SelectedItem?.ToString() is string tf ? tf : "Last 5 days";
+            // The timeframe item's own Hours: 0 is no time limit, -1 the custom range.
+            int tfHours = evtCmbTimeframe.SelectedItem is { } tf ? (int)((dynamic)tf).Hours : 0;
             string selLevel    = EvtLevelNames[Math.Max(0, evtCmbLevel.SelectedIndex)];
             string idText      = evtTxtId.Text.Trim();
             // Text that is not an integer quietly means no ID filter.
@@ -29,8 +30,8 @@ public partial class MainForm : Form
             string selSource  = (evtCmbSource.Visible ? (evtCmbSource.SelectedItem?.ToString() ?? "— All Sources —") : "— All Sources —");
             bool useCustomLog    = selLog   != "— All Logs —";
             bool useCustomSource = selSource != "— All Sources —";
-            bool isCustomTime = selTimeframe == "Custom…";
-            int days = selTimeframe switch { "Last 7 days" => 7, "Last 10 days" => 10, "Last 30 days" => 30, "Custom…" => 0, _ => 5 };
+            bool isCustomTime = tfHours == -1;
+            int days = 0;
             DateTime? customFrom = null, customTo = null;
             if (isCustomTime) { customFrom = evtDtpFrom.Value; customTo = evtDtpTo.Value;
                 // A custom range is widened to whole days for the server query, plus one so the
@@ -46,9 +47,11 @@ public partial class MainForm : Form
             // try/finally that normally restores it.
             if (servers.Count == 0) { evtLblStatus.Text = Lang.T("No servers configured."); evtSpinTimer.Stop(); evtSpinPanel.Visible = false; evtBtnFetch.Enabled = true; evtBtnExport.Enabled = true; return; }
             evtLblStatus.Text = Lang.T("Fetching from {0} server(s)…", servers.Count);
-            // The server-side filter takes milliseconds, e.g. 5 days = 5 * 24 * 3600 * 1000 =
-            // 432,000,000. The long cast keeps a large custom range from overflowing int.
-            long msWindow = (long)days * 24 * 3600 * 1000;
+            // The server-side filter takes milliseconds, e.g. 8 hours = 8 * 3600 * 1000 =
+            // 28,800,000. The long cast keeps a large custom range from overflowing int. No time
+            // limit leaves the TimeCreated clause out.
+            long msWindow = (isCustomTime ? (long)days * 24 : tfHours) * 3600L * 1000;
+            string timeXPath = msWindow > 0 ? $"and TimeCreated[timediff(@SystemTime) <= {msWindow}]" : "";
             string lvlXPath = selLevel switch { "Error + Critical" => "(Level=1 or Level=2)", "Warning+" => "(Level=1 or Level=2 or Level=3)", "Info" => "(Level=4 or Level=0)", _ => "(Level=1 or Level=2 or Level=3 or Level=4)" };
             // Logon / Logon Fail / Logoff are Security-Auditing events: only the Security log is read for them.
             string? secIdLevel = selLevel switch { "Logon" => "EventID=4624", "Logon Fail" => "EventID=4625", "Logoff" => "(EventID=4634 or EventID=4647)", _ => null };
@@ -72,7 +75,7 @@ public partial class MainForm : Form
                             string providerXPath = sources.Length > 0 && !evtIdFilter.HasValue ? "(" + string.Join(" or ", sources.Select(p => $"Provider[@Name='{p.Replace("'", "&apos;")}']")) + ") and " : "";
                             string xpath = $"*[System[{providerXPath}{lvlXPath}{idXPath} " +
                                            $"and (EventID != 7036 or Level <= 3) " +
-                                           $"and TimeCreated[timediff(@SystemTime) <= {msWindow}]]]";
+                                           $"{timeXPath}]]";
                             // Each log yields at most 500 events per server. The query reads
                             // newest first (ReverseDirection), so the cap keeps the latest 500.
                             const int evtCap = 500; int evtN = 0;
@@ -109,7 +112,7 @@ public partial class MainForm : Form
                             // A typed event ID replaces the fixed logon/logoff set, so any
                             // Security-Auditing ID can be searched.
                             string secIdClause = evtIdFilter.HasValue ? $"EventID={evtIdFilter.Value}" : secIdLevel ?? "(EventID=4624 or EventID=4625 or EventID=4634 or EventID=4647)";
-                            string secXpath = $"*[System[Provider[@Name='Microsoft-Windows-Security-Auditing'] and {secIdClause} and TimeCreated[timediff(@SystemTime) <= {msWindow}]]]";
+                            string secXpath = $"*[System[Provider[@Name='Microsoft-Windows-Security-Auditing'] and {secIdClause} {timeXPath}]]";
                             using var session2 = new EventLogSession(serverAddr);
                             var eq2 = new EventLogQuery("Security", PathType.LogName, secXpath) { Session = session2, ReverseDirection = true };
                             using var er2 = new EventLogReader(eq2);
@@ -153,7 +156,7 @@ public partial class MainForm : Form
                 evtAllRows.Clear(); evtAllRows.AddRange(allRows);
                 evtApplyFilter();
                 string errNote = fetchErrors.IsEmpty ? "" : Lang.T("  ⚠ {0} log(s) inaccessible.", fetchErrors.Count);
-                string rangeNote = isCustomTime ? $"{customFrom:yyyy-MM-dd HH:mm} → {customTo:yyyy-MM-dd HH:mm}" : Lang.T("last {0} day(s)", days);
+                string rangeNote = isCustomTime ? $"{customFrom:yyyy-MM-dd HH:mm} → {customTo:yyyy-MM-dd HH:mm}" : evtCmbTimeframe.Text;
                 evtLblStatus.Text = evtAllRows.Count == 0 ? Lang.T("No matching events found.") + errNote : Lang.T("{0} event(s) — {1}, {2}.{3}  Double-click a row to copy the message.", evtAllRows.Count, selServer, rangeNote, errNote);
                 evtLblStatus.ForeColor = !fetchErrors.IsEmpty ? (evtDark ? Color.FromArgb(255,200,100) : Color.FromArgb(180,80,0)) : (evtDark ? DkFgMuted : Color.FromArgb(100,100,120));
             } catch (Exception ex) { evtLblStatus.Text = Lang.T("Fetch error: {0}", ex.Message); evtLblStatus.ForeColor = Color.FromArgb(180,40,40); }

@@ -174,7 +174,8 @@ namespace Lordalin
 
                 if (ffp._evtCmbTimeframe != null)
                 {
-                    int ti = ffp._evtCmbTimeframe.FindStringExact("Last 7 days");
+                    // The list's own "Last 7d" item (168 hours).
+                    int ti = ffp._evtCmbTimeframe.Items.Cast<dynamic>().ToList().FindIndex(i => (int)i.Hours == 168);
                     if (ti >= 0) ffp._evtCmbTimeframe.SelectedIndex = ti;
                 }
 

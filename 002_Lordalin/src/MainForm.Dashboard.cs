@@ -15,14 +15,10 @@ namespace Lordalin
 
         private void RefreshDashboard()
         {
-            // Server headers and cards are tagged "server-card" and are kept, while every other
-            // child is dropped. The saved controls are added back first, and then the new ones are
-            // built after them.
-            var cards = pnlOverviewCards.Controls.OfType<Panel>()
-                .Where(p => p.Tag is string && ((string)p.Tag == "server-card")).ToList();
+            // Every child is dropped, server headers ("server-card") included, so each rebuild
+            // shows only the headers and cards it builds.
             pnlOverviewCards.Controls.Clear();
-            foreach (var c in cards) pnlOverviewCards.Controls.Add(c);
-            // With no entries, only the preserved server-card panels are left.
+            // With no entries, the panel is left empty.
             if (_overviewEntries.Count == 0) return;
 
             // Servers are ordered by name, ignoring case, so cards appear in a stable order.

@@ -6,8 +6,8 @@ public partial class MainForm :Form
     {
         // Timing spinners of the settings page and their save-status label.
         private NumericUpDown numHealthRefresh = new() { Minimum = 0, Maximum = 3600 };
-        private NumericUpDown numLockout       = new() { Minimum = 0, Maximum = 1440 };
-        private NumericUpDown numEvtDays       = new() { Minimum = 1, Maximum = 365 };
+        private NumericUpDown numLockout       = new() { Minimum = 1, Maximum = 240 };
+        private NumericUpDown numEvtDays       = new() { Minimum = 1, Maximum = 90 };
         private Label         lblTimStatus     = new() { AutoSize = true };
 
         /// <summary>

@@ -229,7 +229,8 @@ namespace Lordalin.Services
                                 CommonName:              dr.IsDBNull(3) ? "" : dr.GetString(3),
                                 SubjectOU:               ou,
                                 SubjectAltName:          san,
-                                NotAfter:                dr.IsDBNull(6) ? "" : dr.GetString(6),
+                                // Stored as "yyyy-MM-dd HH:mm:ss UTC": read as UTC and handed on in local time, as certutil shows it.
+                                NotAfter:                dr.IsDBNull(6) ? "" : DateTime.TryParse(dr.GetString(6).Replace(" UTC", ""), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var notAfter) ? notAfter.ToString() : dr.GetString(6),
                                 Disposition:             dr.IsDBNull(7) ? "" : dr.GetString(7),
                                 SerialNumber:            dr.IsDBNull(2) ? "" : dr.GetString(2),
                                 Thumbprint:              "",
