@@ -11,7 +11,7 @@ using Xunit;
 namespace Lordalin.Tests;
 
 /// <summary>
-/// The Assessment pages' joins (issues 23, 27): each test starts the console form as Program does, builds the
+/// The Assessment pages' joins (issues 23, 27, 33): each test starts the console form as Program does, builds the
 /// page through its own builder and drives the handler the page wires.
 /// </summary>
 public class AssessmentPagesTests
@@ -182,6 +182,21 @@ public class AssessmentPagesTests
         {
             Field<Action<string, string, string>>(form, "_navigateToEventLogs")("", "Warning", "");
             Assert.Equal("Warning+", Field<ComboBox>(form, "_evtCmbLevel").SelectedItem);
+            Assert.Equal("Last 7d", Field<ComboBox>(form, "_evtCmbTimeframe").Text);   // the list's 168-hour item
+        });
+
+    [Fact]
+    public void Custom_timeframe_shows_the_from_to_fields_and_another_choice_hides_them() =>
+        WithForm(form =>
+        {
+            Activate(form, "Event Logs");
+            var timeframe = Field<ComboBox>(form, "_evtCmbTimeframe");
+            var from = Field<DateTimePicker>(form, "evtDtpFrom");
+            var to = Field<DateTimePicker>(form, "evtDtpTo");
+            timeframe.SelectedIndex = timeframe.FindStringExact("Custom…");
+            Assert.True(from.Visible && to.Visible);
+            timeframe.SelectedIndex = timeframe.FindStringExact("Last 1h");
+            Assert.False(from.Visible || to.Visible);
         });
 
     [Fact]
