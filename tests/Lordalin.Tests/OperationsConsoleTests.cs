@@ -267,16 +267,24 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             cmd.CommandText = text;
             cmd.ExecuteNonQuery();
         }
-        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
-            "('ca1.lordalin.test', 901, '0901', 'synced.lordalin.test', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, '0902', 'synced.lordalin.test', 21, 'Revoked', '', ''), " +
-            "('ca1.lordalin.test', 903, '0903', 'synced.lordalin.test', 9, 'Pending', '', '')");
+        // NotAfter as the sync service stores it ("yyyy-MM-dd HH:mm:ss UTC"); 904 has expired.
+        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, NotAfter, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
+            "('ca1.lordalin.test', 901, '0901', 'synced.lordalin.test', '2030-06-01 08:00:00 UTC', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, '0902', 'synced.lordalin.test', '2030-06-02 09:30:00 UTC', 21, 'Revoked', '', ''), " +
+            "('ca1.lordalin.test', 903, '0903', 'synced.lordalin.test', '', 9, 'Pending', '', ''), ('ca1.lordalin.test', 904, '0904', 'synced.lordalin.test', '2020-01-01 00:00:00 UTC', 20, 'Issued', '', '')");
         AuditService.SetAppKv("CaDbSyncEnabled", "1");
+        var status = (ComboBox)_c.Member("_cmbCertFinderStatus")!;
+        string[] Rows() => _c.Run(() => Results().Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text).OrderBy(x => x).ToArray());
         try
         {
-            // Active + Revoked, the status the page opens with: the issued and the revoked row, not the pending one.
+            // Active + Revoked, the status the page opens with: the issued and the revoked rows, not the pending one,
+            // each under the name of the CA whose server keyed it.
             SearchAllCertificates("synced.lordalin.test");
-            Assert.Equal(new[] { "901", "902" }, _c.Run(() => Results().Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).OrderBy(x => x).ToArray()));
-            // Review CRL's revoked map of LORDALIN-CA1 holds the revoked row the sync service keyed by its server.
+            Assert.Equal(new[] { "LORDALIN-CA1|901", "LORDALIN-CA1|902", "LORDALIN-CA1|904" }, Rows());
+            // Active Only drops the expired row.
+            _c.Run(() => status.SelectedIndex = 1);
+            SearchAllCertificates("synced.lordalin.test");
+            Assert.Equal(new[] { "LORDALIN-CA1|901" }, Rows());
+            // Review CRL's revoked map of LORDALIN-CA1 holds the revoked row the sync service keyed by its server, with its date.
             _c.OpenSection("Review CRL");
             var crls = (ListBox)_c.Member("_lstReviewCrls")!;
             _c.Until(() => crls.Items.Count > 0);
@@ -286,9 +294,11 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             load.Wait();
             var map = (System.Collections.IDictionary)load.GetType().GetProperty("Result")!.GetValue(load)!;
             Assert.Equal(new[] { CrlInspector.NormalizeSerial("0902") }, map.Keys.Cast<string>().ToArray());
+            Assert.Equal<DateTime?>(new DateTime(2030, 6, 2, 9, 30, 0, DateTimeKind.Utc).ToLocalTime(), (((DateTime? NotAfter, bool, bool))map[CrlInspector.NormalizeSerial("0902")]!).NotAfter);
         }
         finally
         {
+            _c.Run(() => status.SelectedIndex = 0);
             AuditService.SetAppKv("CaDbSyncEnabled", "0");
             Sql("DELETE FROM CaCertSync WHERE CommonName = 'synced.lordalin.test'");
         }
