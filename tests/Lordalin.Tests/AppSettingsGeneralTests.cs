@@ -300,6 +300,16 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
         Assert.Same(Get(_c.App, "scApp"), _c.Ui(() => Num("numHealthRefresh").Parent));
         _c.Ui(() => { Num("numHealthRefresh").Value = 45; Num("numLockout").Value = 12; Num("numEvtDays").Value = 30; });
         Assert.Equal((45, 12d, 30), _c.Ui(() => ((int)Get(_c.Form, "HealthAutoRefreshSeconds")!, ((TimeSpan)Get(_c.Form, "SettingsGracePeriod")!).TotalMinutes, (int)Get(_c.Form, "HealthEventsDays")!)));
+        // Typed past the ranges the settings accept (1-240 minutes, 1-90 days) and left, as a user does:
+        // the spinners stop at the edge, and what they show is what the settings lock and the CA events read.
+        (string, double, string, int) Typed(string lockout, string days) => _c.Ui(() =>
+        {
+            Num("numLockout").Text = lockout; ConsoleFixture.Call(Num("numLockout"), "ValidateEditText");
+            Num("numEvtDays").Text = days; ConsoleFixture.Call(Num("numEvtDays"), "ValidateEditText");
+            return (Num("numLockout").Text, ((TimeSpan)Get(_c.Form, "SettingsGracePeriod")!).TotalMinutes, Num("numEvtDays").Text, (int)Get(_c.Form, "HealthEventsDays")!);
+        });
+        Assert.Equal(("240", 240d, "90", 90), Typed("500", "120"));
+        Assert.Equal(("1", 1d, "1", 1), Typed("0", "0"));
     }
 
     [Fact]

@@ -47,9 +47,17 @@ public class OverviewAssessmentTests
         var severity = Field<ComboBox>(form, "_cboOverviewSeverity");
         severity.SelectedItem = "Good";
         Pump(5);
-        var pills = All(Field<Panel>(form, "pnlOverviewCards")).OfType<Label>().Select(l => l.Text)
+        var cards = Field<Panel>(form, "pnlOverviewCards");
+        var pills = All(cards).OfType<Label>().Select(l => l.Text)
             .Where(t => t is "🟢 Good" or "🔴 Critical").ToList();
         Assert.Equal(new[] { "🟢 Good" }, pills);
+        // After the severity choice and a resize, each rebuilt the cards: the server's header is shown
+        // once, and over no card.
+        form.Width -= 120;
+        Pump(5);
+        var headers = cards.Controls.OfType<Panel>().Where(p => p.Tag as string == "server-card").ToList();
+        Assert.Equal(new[] { "ca1.lordalin.test" }, headers.Select(h => h.Controls[0].Text));
+        Assert.DoesNotContain(cards.Controls.Cast<Control>(), c => c != headers[0] && c.Visible && c.Bounds.IntersectsWith(headers[0].Bounds));
     });
 
     [Fact]
