@@ -129,8 +129,9 @@ namespace Lordalin
                     // at once.
                     BeginInvoke(() => lblEolStatus.Text =
                         Lang.T("Searching Lordalin DB (synced CA records)…"));
+                    // The table holds the CA's own template value (short name or OID): every form in the map is searched.
                     var dbResult = await CaSyncQueryService.SearchAsync(
-                        eolFilters,
+                        eolTemplateMap.Keys.Select((k, i) => new SearchFilter(SearchField.TemplateName, k, i == 0 ? SearchConditional.None : SearchConditional.Or)).ToList(),
                         "Disposition=20",
                         includeMissingFromCa: false,
                         ct: ct);
@@ -141,18 +142,19 @@ namespace Lordalin
                     // The live CEP search below always runs as well; both result sets are merged.
                 }
 
-                // Map DB rows back to the configured CAConfig of their CA.
+                // Map DB rows back to the configured CAConfig and name of their CA, which the
+                // sync service keys by its server.
                 if (dbRows.Count > 0)
                 {
                     var configByCaName = activeCas
-                        .Where(c => !string.IsNullOrWhiteSpace(c.CAName))
-                        .GroupBy(c => c.CAName, System.StringComparer.OrdinalIgnoreCase)
-                        .ToDictionary(g => g.Key, g => g.First().CAConfig,
+                        .Where(c => !string.IsNullOrWhiteSpace(c.ServerName))
+                        .GroupBy(c => c.ServerName, System.StringComparer.OrdinalIgnoreCase)
+                        .ToDictionary(g => g.Key, g => g.First(),
                                       System.StringComparer.OrdinalIgnoreCase);
-                    // DB rows whose CaName matches no active CA keep their CaConfig unchanged.
+                    // DB rows whose server matches no active CA keep their CaConfig unchanged.
                     dbRows = dbRows.Select(r =>
                         configByCaName.TryGetValue(r.CaName, out var configured)
-                            ? r with { CaConfig = configured }
+                            ? r with { CaConfig = configured.CAConfig, CaName = configured.CAName }
                             : r).ToList();
                 }
 
