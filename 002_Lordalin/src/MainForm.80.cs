@@ -138,12 +138,6 @@ public partial class MainForm
             ScrollBars   = RichTextBoxScrollBars.Vertical
         };
 
-        // These positions replace the initial Left values, placing the date pickers where the
-        // custom layout expects them.
-        evtDtpFrom.Left = 360;
-        evtLblTo2.Left  = 556;
-        evtDtpTo.Left   = 586;
-
         // Main grid split: grid on top, detail below
         evtSplit = new SplitContainer
         {
@@ -358,20 +352,13 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Shows the custom date fields instead of the timeframe list and shifts the filter controls.
+    /// Shows or hides the custom date fields beside the timeframe list; the filter controls keep their places.
     /// </summary>
     private void SetTimeframeCustomMode(bool custom)
     {
         evtDtpFrom.Visible      = custom;
         evtLblTo2.Visible       = custom;
         evtDtpTo.Visible        = custom;
-        _evtCmbTimeframe.Visible = !custom;
-        // The custom layout shifts each filter control 173 px to the right to make room for the
-        // two date pickers.
-        _evtCmbLevel.Left  = custom ? 510 : 337;
-        _evtTxtId.Left     = custom ? 652 : 479;
-        _evtBtnFetch.Left  = custom ? 764 : 591;
-        evtBtnExport.Left = custom ? 876 : 703;
     }
 
     private void ShowEventDetail(DataGridViewRow row)

@@ -34,11 +34,11 @@ public partial class MainForm : Form
             int days = 0;
             DateTime? customFrom = null, customTo = null;
             if (isCustomTime) { customFrom = evtDtpFrom.Value; customTo = evtDtpTo.Value;
-                // A custom range is widened to whole days for the server query, plus one so the
-                // edge days are covered. For example, 2.3 days becomes ceil(2.3) + 1 = 4. The
-                // exact From/To cut is applied to the merged rows later. A reversed range still
-                // yields at least 1.
-                days = Math.Max(1, (int)Math.Ceiling((customTo.Value - customFrom.Value).TotalDays) + 1); }
+                // The server query counts back from now, so a custom range's window reaches back to
+                // From in whole days, plus one so the edge day is covered. For example, From 2.3 days
+                // ago becomes ceil(2.3) + 1 = 4. The exact From/To cut is applied to the merged rows
+                // later. A From in the future still yields at least 1.
+                days = Math.Max(1, (int)Math.Ceiling((DateTime.Now - customFrom.Value).TotalDays) + 1); }
             Dictionary<string,string> pkiServers = AppSettings.LoadPkiServers();
             Dictionary<string,string> servers = selServer == "All Servers"
                 ? pkiServers : pkiServers.Where(kv => kv.Key.Equals(selServer, StringComparison.OrdinalIgnoreCase))
