@@ -193,10 +193,19 @@ public class AssessmentPagesTests
             var timeframe = Field<ComboBox>(form, "_evtCmbTimeframe");
             var from = Field<DateTimePicker>(form, "evtDtpFrom");
             var to = Field<DateTimePicker>(form, "evtDtpTo");
+            // In both modes the list stays on screen and no two of the filter bar's controls overlap (past a pixel's edge).
+            void BarIsWhole()
+            {
+                Assert.True(timeframe.Visible);
+                var bar = timeframe.Parent.Controls.Cast<Control>().Where(c => c.Visible && c.Dock == DockStyle.None).ToList();
+                Assert.DoesNotContain(bar, a => bar.Any(b => a != b && Rectangle.Inflate(a.Bounds, -1, -1).IntersectsWith(b.Bounds)));
+            }
             timeframe.SelectedIndex = timeframe.FindStringExact("Custom…");
             Assert.True(from.Visible && to.Visible);
+            BarIsWhole();
             timeframe.SelectedIndex = timeframe.FindStringExact("Last 1h");
             Assert.False(from.Visible || to.Visible);
+            BarIsWhole();
         });
 
     [Fact]

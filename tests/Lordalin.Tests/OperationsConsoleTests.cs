@@ -350,6 +350,44 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
     }
 
     [Fact]
+    public void Fetch_expiring_certs_lists_synced_rows_under_their_CA_s_name_by_the_template_s_short_name()
+    {
+        void Sql(string text)
+        {
+            using var conn = AuditService.OpenLiveConnectionPublic();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = text;
+            if (text.Contains("@na"))
+            {
+                var p = cmd.CreateParameter();
+                p.ParameterName = "@na";
+                p.Value = DateTime.UtcNow.AddDays(10).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
+                cmd.Parameters.Add(p);
+            }
+            cmd.ExecuteNonQuery();
+        }
+        // The sync service keys rows by the CA's server and stores the CA's own template value (Computer's is Machine).
+        Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, NotAfter, Template, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
+            "('ca2.lordalin.test', 905, '0905', 'eol-synced-pc', @na, 'Machine', 20, 'Issued', '', ''), ('ca2.lordalin.test', 906, '0906', 'eol-synced-user', @na, 'User', 20, 'Issued', '', '')");
+        AuditService.SetAppKv("CaDbSyncEnabled", "1");
+        AuditService.SetAppKv("CertExpiryTemplates", "Computer;User");
+        try
+        {
+            _c.Run(() => { _c.Member("BtnFetchEol_Click", null!, EventArgs.Empty); });
+            _c.Until(() => ((Label)_c.Member("lblEolStatus")!).Text.Contains("expiring within 60 days"));
+            var rows = _c.Run(() => ((DataGridView)_c.Member("grid")!).Rows.Cast<DataGridViewRow>()
+                .Select(r => $"{r.Cells["CA"].Value}|{r.Cells["Template"].Value}|{r.Cells["CommonName"].Value}")
+                .Where(x => x.Contains("eol-synced")).OrderBy(x => x).ToList());
+            Assert.Equal(new[] { "LORDALIN-CA2|Computer|eol-synced-pc", "LORDALIN-CA2|User|eol-synced-user" }, rows);
+        }
+        finally
+        {
+            AuditService.SetAppKv("CaDbSyncEnabled", "0");
+            Sql("DELETE FROM CaCertSync WHERE CommonName LIKE 'eol-synced%'");
+        }
+    }
+
+    [Fact]
     public void Backup_page_shows_the_saved_task_name_and_registers_it_in_the_task_folder()
     {
         var panel = (Panel)_c.Member("_backupTabPanel")!;
