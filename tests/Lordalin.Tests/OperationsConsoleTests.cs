@@ -257,16 +257,25 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         }
     }
 
+    // Runs SQL on the console's database; notAfter, when given, is bound as @na.
+    static void Sql(string text, string? notAfter = null)
+    {
+        using var conn = AuditService.OpenLiveConnectionPublic();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = text;
+        if (notAfter != null)
+        {
+            var p = cmd.CreateParameter();
+            p.ParameterName = "@na";
+            p.Value = notAfter;
+            cmd.Parameters.Add(p);
+        }
+        cmd.ExecuteNonQuery();
+    }
+
     [Fact]
     public void Cert_finder_and_Review_CRL_read_the_synced_rows_of_their_status()
     {
-        void Sql(string text)
-        {
-            using var conn = AuditService.OpenLiveConnectionPublic();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = text;
-            cmd.ExecuteNonQuery();
-        }
         // NotAfter as the sync service stores it ("yyyy-MM-dd HH:mm:ss UTC"); 904 has expired.
         Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, NotAfter, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
             "('ca1.lordalin.test', 901, '0901', 'synced.lordalin.test', '2030-06-01 08:00:00 UTC', 20, 'Issued', '', ''), ('ca1.lordalin.test', 902, '0902', 'synced.lordalin.test', '2030-06-02 09:30:00 UTC', 21, 'Revoked', '', ''), " +
@@ -352,23 +361,10 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
     [Fact]
     public void Fetch_expiring_certs_lists_synced_rows_under_their_CA_s_name_by_the_template_s_short_name()
     {
-        void Sql(string text)
-        {
-            using var conn = AuditService.OpenLiveConnectionPublic();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = text;
-            if (text.Contains("@na"))
-            {
-                var p = cmd.CreateParameter();
-                p.ParameterName = "@na";
-                p.Value = DateTime.UtcNow.AddDays(10).ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
-                cmd.Parameters.Add(p);
-            }
-            cmd.ExecuteNonQuery();
-        }
         // The sync service keys rows by the CA's server and stores the CA's own template value (Computer's is Machine).
         Sql("INSERT INTO CaCertSync (SourceCa, RequestId, SerialNumber, CommonName, NotAfter, Template, RequestDisposition, RequestStatus, FirstSeenUtc, LastSyncedUtc) VALUES " +
-            "('ca2.lordalin.test', 905, '0905', 'eol-synced-pc', @na, 'Machine', 20, 'Issued', '', ''), ('ca2.lordalin.test', 906, '0906', 'eol-synced-user', @na, 'User', 20, 'Issued', '', '')");
+            "('ca2.lordalin.test', 905, '0905', 'eol-synced-pc', @na, 'Machine', 20, 'Issued', '', ''), ('ca2.lordalin.test', 906, '0906', 'eol-synced-user', @na, 'User', 20, 'Issued', '', '')",
+            DateTime.UtcNow.AddDays(10).ToString("yyyy-MM-dd HH:mm:ss") + " UTC");
         AuditService.SetAppKv("CaDbSyncEnabled", "1");
         AuditService.SetAppKv("CertExpiryTemplates", "Computer;User");
         try
