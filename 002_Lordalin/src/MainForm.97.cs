@@ -662,20 +662,8 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed partial class mt
+    private sealed partial class SmtpControls
     {
-        public TextBox txtSubject;
-
-        public CheckBox chkCustomSubject;
-
-        public Label lblNoEmailWarn;
-
-        public Button btnTestEmail;
-
-        public Label lblTestEmailStatus;
-
-        public Label lblSubject;
-
         public nx Parent;
 
         internal void CustomSubjectChanged(object a, EventArgs b)

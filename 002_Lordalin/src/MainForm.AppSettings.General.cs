@@ -157,8 +157,10 @@ namespace Lordalin
 
             smtp.lblNoEmailWarn = new Label { Text = Lang.T("⚠  Email is off: no approval, decline or alert mail is sent."), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(160, 90, 0) };
             smtp.lblSubject = Caption(Lang.T("Test subject:"));
-            smtp.txtSubject = new TextBox { Text = Lang.T("Lordalin test email"), Width = 280, Font = new Font("Segoe UI", 9f) };
+            smtp.txtSubject = new TextBox { Width = 280, Font = new Font("Segoe UI", 9f) };
             smtp.chkCustomSubject = new CheckBox { Text = Lang.T("Custom subject"), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            smtp.chkCustomSubject.CheckedChanged += smtp.CustomSubjectChanged;
+            smtp.CustomSubjectChanged(smtp.chkCustomSubject, EventArgs.Empty);
             smtp.btnTestEmail = MakeButton(Lang.T("Send Test"), 220, Color.FromArgb(25, 55, 130), 140);
             smtp.btnTestEmail.Height = 30;
             smtp.btnTestEmail.Click += smtp.BtnTestEmail_Click;

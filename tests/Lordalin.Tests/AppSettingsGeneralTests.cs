@@ -206,6 +206,20 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
     }
 
     [Fact]
+    public void Custom_subject_box_opens_the_test_subject_and_clearing_it_restores_the_default()
+    {
+        var sections = ((string, string, Panel)[])Get(_c.App, "innerSections")!;
+        var page = sections.First(s => s.Item1 == "Email / SMTP").Item3;
+        var box = _c.Ui(() => page.Controls.OfType<CheckBox>().First(b => b.Text == "Custom subject"));
+        var subject = _c.Ui(() => (TextBox)page.Controls[page.Controls.IndexOf(box) - 1]);
+        Assert.Equal((false, "Lordalin Test Email"), _c.Ui(() => (subject.Enabled, subject.Text)));
+        _c.Ui(() => box.Checked = true);
+        Assert.True(_c.Ui(() => subject.Enabled));
+        _c.Ui(() => { subject.Text = "Quarterly relay check"; box.Checked = false; });
+        Assert.Equal((false, "Lordalin Test Email"), _c.Ui(() => (subject.Enabled, subject.Text)));
+    }
+
+    [Fact]
     public void Organisation_name_and_logo_are_saved_to_the_database()
     {
         string logo = Path.Combine(Path.GetTempPath(), "lordalin-logo-" + Guid.NewGuid().ToString("N") + ".png");
