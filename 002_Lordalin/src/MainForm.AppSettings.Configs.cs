@@ -285,6 +285,8 @@ namespace Lordalin
             btnConfigure.Height = btnRemove.Height = 30;
             btnConfigure.Click += app.gjy.gcc.OnAcmeSettingsClick;
             btnRemove.Click += app.gjy.gcc.OnAcmeRemoveClick;
+            var removal = new AcmeRemovalScope { btnRemoveAcme = btnRemove, Parent = app };
+            pnl.VisibleChanged += (_, _) => { if (pnl.Visible) Task.Run(removal.RefreshRemoveButton); };
             var lnkHelp = new LinkLabel { Text = Lang.T("Help: Certificate Issuance & Governance"), Location = new Point(20, 128), AutoSize = true, UseMnemonic = false, Font = new Font("Segoe UI", 9f) };
             lnkHelp.LinkClicked += app.gjy.gcc.OnIssuanceHelpLinkClicked;
             pnl.Controls.AddRange(new Control[] { btnConfigure, btnRemove, lnkHelp });

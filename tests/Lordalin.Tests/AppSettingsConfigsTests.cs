@@ -180,6 +180,15 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
+    public void Acme_page_shows_remove_only_where_the_connector_is_on_this_host()
+    {
+        bool present = AcmeProvisioningService.IsAcmePresentOnHost();
+        _c.Open("ACME Connector");
+        var remove = _c.On(() => AppSettingsConsoleHost.All(_c.Form).First(c => c is Button && c.Text == "Remove ACME…"));
+        _c.Until(() => remove.Visible == present, "Remove ACME… shown as the host answers (" + present + ")");
+    }
+
+    [Fact]
     public void Events_to_track_saves_the_event_and_logon_type_selection()
     {
         _c.Open("Events to Track");
