@@ -87,6 +87,12 @@ namespace Lordalin
             app.lblDtFile.Location = new Point(20, 92);
             app.lblDtFile.Font = new Font("Segoe UI", 9f);
             pnl.Controls.AddRange(new Control[] { btnBrowse, btnClear, app.lblDtFile });
+            var link = new DocTemplateInfoPanel { scope = app, dtBrowse = btnBrowse, dtClear = btnClear, lnkTemplateSettings = new LinkLabel { Text = Lang.T("Template Settings…"), AutoSize = true, Font = new Font("Segoe UI", 9f) } };
+            link.lnkTemplateSettings.LinkClicked += app.OnTemplateSettingsLinkClicked;
+            btnClear.Resize += link.OnLinkAnchorResize;
+            btnClear.VisibleChanged += link.OnLinkAnchorVisibleChanged;
+            pnl.Controls.Add(link.lnkTemplateSettings);
+            link.OnLinkAnchorShown(btnClear, EventArgs.Empty);
 
             app.pnlDtMock.Size = new Size(400, 500);
             app.picMockLogo.Location = new Point(16, 16);

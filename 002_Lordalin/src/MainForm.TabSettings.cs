@@ -381,6 +381,9 @@ namespace Lordalin
             y += 28;
             _btnAppSettingsActivate = ActionButton(Lang.T("Activate"), 176, 130);
             _btnAppSettingsActivate.Click += ctx.OnActivate;
+            var lnkPurchase = new LinkLabel { Text = Lang.T("Purchase a licence"), Location = new Point(318, y + 7), AutoSize = true, Font = new Font("Segoe UI", 9f) };
+            lnkPurchase.LinkClicked += app.gjy.gcc.OnPurchaseLinkClicked;
+            pnl.Controls.Add(lnkPurchase);
             ctx.lblActStatus = _lblAppSettingsActStatus;
             ctx.btnActivate = _btnAppSettingsActivate;
             y += 50;

@@ -189,6 +189,31 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
+    public void Purchase_link_says_its_address_was_copied_and_template_settings_link_opens_its_page()
+    {
+        void Follow(string text) => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(_c.Shown(c => c is LinkLabel && c.Text == text), new object[] { new LinkLabelLinkClickedEventArgs(null) });
+        var seen = new List<string>();
+        _c.Open("Application");
+        _c.On(() =>
+        {
+            var answer = new System.Windows.Forms.Timer { Interval = 200 };
+            answer.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _c.Form && f.Modal).ToList())
+                { seen.AddRange(AppSettingsConsoleHost.All(f).Select(c => c.Text)); f.DialogResult = DialogResult.OK; }
+            };
+            answer.Start();
+            Follow("Purchase a licence");
+            answer.Stop();
+        });
+        Assert.Contains(seen, t => t.StartsWith("The Lordalin purchase page link has been copied to your clipboard."));
+        _c.Open("Doc Template");
+        _c.On(() => Follow("Template Settings…"));
+        Assert.True(_c.On(() => _c.Shown(c => c is Label && c.Text == "Body font").Visible));
+    }
+
+    [Fact]
     public void Events_to_track_saves_the_event_and_logon_type_selection()
     {
         _c.Open("Events to Track");
