@@ -84,7 +84,9 @@ public partial class MainForm
         // Pressing Enter in the message box runs the same fetch as the button.
         evtTxtMsg.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) _evtBtnFetch.PerformClick(); };
 
-        panel.Controls.AddRange([lblFrom, evtDtpFrom, evtLblTo2, evtDtpTo, lblTf, _evtCmbTimeframe,
+        // The bar's controls keep their places inside their own strip at the top of the dock stack.
+        var evtBar = new Panel { Dock = DockStyle.Top, Height = 42 };
+        evtBar.Controls.AddRange([lblFrom, evtDtpFrom, evtLblTo2, evtDtpTo, lblTf, _evtCmbTimeframe,
                                   lblLevel, _evtCmbLevel, lblId, _evtTxtId, lblMsg, evtTxtMsg,
                                   _evtBtnFetch, evtBtnExport]);
 
@@ -257,8 +259,7 @@ public partial class MainForm
         evtFilterRow = new Panel
         {
             Dock    = DockStyle.Top,
-            Height  = 72,
-            Visible = false
+            Height  = 72
         };
         evtFilterRow.Controls.Add(evtLblLog);
         evtFilterRow.Controls.Add(evtCmbLog);
@@ -270,10 +271,12 @@ public partial class MainForm
         panel.Controls.Add(evtFilterRow);
         panel.Controls.Add(evtLblServer);
         panel.Controls.Add(_evtCmbServer);
+        panel.Controls.Add(evtBar);
 
         // The handler is attached after the controls are built, so the initial layout does not
         // trigger a remote log lookup.
         _evtCmbServer.SelectedIndexChanged += EndpointFilterChanged;
+        eventLogTab.VisibleChanged += EndpointRefreshNoReselect;
 
         // Status bar with animated progress indicator (shown while fetching)
         evtLblStatus = new Label
@@ -770,11 +773,4 @@ public partial class MainForm
     /// <summary>The message filter: '+' separates alternatives, '&amp;' joins terms, * and ? are wildcards.</summary>
     internal static bool MatchesSearch(string text, string expr) =>
         expr.Split('+', StringSplitOptions.RemoveEmptyEntries).Any(alt => MessageMatchesTerm(text, alt));
-
-    /// <summary>Fetch Logs: runs the tab's fetch closure against this form's controls.</summary>
-    private Task RunEventLogQuery() =>
-        new EventsTabScope { flh = new hg { fin = new hf { ffp = this } } }.FetchEventsAsync();
-
-    /// <summary>Export: writes the grid as it is shown (the export helper asks for the file).</summary>
-    private void ExportEventLogs() => ExportEventLogGrid(evtDgv);
 }

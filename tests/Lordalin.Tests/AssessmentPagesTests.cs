@@ -60,6 +60,20 @@ public class AssessmentPagesTests
         });
 
     [Fact]
+    public void Event_logs_target_host_list_holds_the_saved_servers_and_a_jump_chooses_its_server() =>
+        WithForm(form =>
+        {
+            AppSettings.SavePkiServer("ca1.lordalin.test", "CA");
+            AppSettings.SavePkiServer("ca2.lordalin.test", "CA");
+            Field<Action<string, string, string>>(form, "_navigateToEventLogs")("ca2.lordalin.test", "", "");
+            var server = Field<ComboBox>(form, "_evtCmbServer");
+            Assert.Equal(new object[] { "All Servers", "ca1.lordalin.test", "ca2.lordalin.test" }, server.Items.Cast<object>());
+            Assert.Equal("ca2.lordalin.test", server.SelectedItem);
+            Assert.True(Field<ComboBox>(form, "evtCmbLog").Visible);                                       // the Log / Source row shows
+            Assert.False(Field<ComboBox>(form, "_evtCmbTimeframe").Parent.Bounds.IntersectsWith(server.Bounds)); // the bar lies on no host row
+        });
+
+    [Fact]
     public void Offline_collector_import_of_a_file_that_is_no_package_is_refused_on_the_collector_page() =>
         WithForm(form =>
         {
