@@ -34,7 +34,8 @@ public partial class MainForm : Form
             _ = ScanTemplateSecurityAsync();
         }
         catch (Exception ex) { _lblTmplStatus.Text = "Error: " + ex.Message; }
-        finally { btnRefresh.Enabled = true; }
+        // A Trial copy past its refresh limit keeps the button off.
+        finally { btnRefresh.Enabled = true; UpdateTrialRefreshButtons(); }
     }
 
     // ── Security ACL helpers ──────────────────────────────────────────────────

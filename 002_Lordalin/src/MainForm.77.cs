@@ -705,13 +705,8 @@ public partial class MainForm : Form
             // current inline registry role
             inlineRegRole = "";
 
-            dgvRegValues.CellClick += (_, e) =>
-            {
-                // The result of this expression is discarded, so a cell click does not change any
-                // state.
-                if (e.RowIndex >= 0 && dgvRegValues.SelectedRows.Count > 0)
-                    tvRegKeys.SelectedNode?.Tag?.ToString();
-            };
+            // A click on a value's name opens its explanation flyout (CA and NDES roles).
+            dgvRegValues.CellClick += fuc;
 
             // Server shown in the detail view, or null when none; the registry handlers match
             // profiles against it.

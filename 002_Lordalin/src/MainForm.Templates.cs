@@ -178,9 +178,10 @@ public partial class MainForm
         _pnlTmplToolbar.Controls.Add(_btnTmplExportPdf);
         _pnlTmplToolbar.Controls.Add(_btnTmplExportExcel);
 
-        // Capturing the panel lets later reloads, such as Refresh, rebuild this tab without
-        // rerunning the builder.
-        _loadTemplates = () => LoadTemplatesTab(panel);
+        // Later reloads, such as Refresh, run the catalog load with its security scan; the load
+        // holds this page's Refresh button off while it runs.
+        this.btnRefresh = btnRefresh;
+        _loadTemplates = RefreshTemplateCatalogAsync;
         // The list loads the first time the page is shown.
         panel.VisibleChanged += CreateLazySectionBuilder(panel, "Certificate Templates", (_, _) => _loadTemplates());
 
@@ -411,23 +412,6 @@ public partial class MainForm
         int width = _pnlTmplToolbar.ClientSize.Width;
         btnPdf.Location   = new Point(width - 128, 6);
         btnExcel.Location = new Point(width - 266, 6);
-    }
-
-    /// <summary>Reads the templates from AD and rebuilds the grid with the current filters.</summary>
-    private async void LoadTemplatesTab(Panel panel)
-    {
-        _lblTmplStatus.Text = "Loading templates…";
-        panel.UseWaitCursor = true;
-        try
-        {
-            _allTemplates = await Task.Run(() => LdapService.GetTemplateList());
-            _tmplPage.ApplyTemplateFilter();
-        }
-        catch (Exception ex)
-        {
-            _lblTmplStatus.Text = "Could not load templates: " + ex.Message;
-        }
-        finally { panel.UseWaitCursor = false; }
     }
 
     /// <summary>No template is pinned in the detail view: its actions go and the title clears.</summary>

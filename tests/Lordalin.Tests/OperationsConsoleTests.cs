@@ -158,6 +158,52 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
     }
 
     [Fact]
+    public void Templates_refresh_gives_a_published_template_its_security_findings()
+    {
+        // The page's own Refresh, clicked as a user does: the load ends with the security scan.
+        _c.Run(() =>
+        {
+            var refresh = OperationsConsole.All((Panel)_c.Member("_pnlTmplToolbar")!).OfType<Button>().First(b => b.Text.Contains("Refresh"));
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(refresh, new object[] { EventArgs.Empty });
+        });
+        _c.Until(() => ((Label)_c.Member("_lblTmplStatus")!).Text.Contains("with security warnings"));
+        // LordalinUserAuth (published on LORDALIN-CA1) takes its subject from the request without manager approval.
+        var status = _c.Run(() => ((DataGridView)_c.Member("_gridTemplates")!).Rows.Cast<DataGridViewRow>()
+            .Single(r => (string)r.Cells["ShortName"].Value == "LordalinUserAuth").Cells["Status"]);
+        Assert.Equal("🔴", _c.Run(() => status.Value));
+        Assert.StartsWith("🔴 Subject is supplied by the requester with no CA Manager Approval", _c.Run(() => status.ToolTipText));
+    }
+
+    [Fact]
+    public void A_CA_registry_value_click_opens_its_explanation_flyout()
+    {
+        AppSettings.SavePkiServer("reg9.lordalin.test", "Issuing CA");
+        try
+        {
+            _c.Run(() => { _c.Member("OpenServerDetail", "reg9.lordalin.test", null!, "registry"); });
+            object View() => ((System.Collections.IDictionary)_c.Member("_serverDetailViews")!)["CAs"]!;
+            T Of<T>(string name) => (T)View().GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(View())!;
+            _c.Until(() => ((System.Collections.IDictionary)_c.Member("_serverDetailViews")!).Contains("CAs") && Of<string>("inlineRegRole") == "CA"
+                && Of<RichTextBox>("rtbRegPath").Text.Contains("reg9.lordalin.test — "));
+            // Mono reads no remote registry (the page says so): the row is the one a read of the CertSvc key adds.
+            _c.Run(() =>
+            {
+                var grid = Of<DataGridView>("dgvRegValues");
+                grid.Rows.Add("CRLPeriod", "String", "Weeks");
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, grid.Rows.Count - 1) });
+            });
+            Assert.Equal("CRLPeriod", _c.Run(() => Of<Label>("lblRegFlyTitle").Text));
+            Assert.True(_c.Run(() => Of<Panel>("pnlRegFlyout").Visible));
+        }
+        finally
+        {
+            // Back on the Operations tab, where the other tests click.
+            _c.Run(() => ((TabControl)_c.Member("_tabs")!).SelectedIndex = 0);
+            AppSettings.DeletePkiServer("reg9.lordalin.test");
+        }
+    }
+
+    [Fact]
     public void Selecting_a_scheduled_task_enables_Manage_Task()
     {
         _c.OpenSection("Scheduled Tasks");
