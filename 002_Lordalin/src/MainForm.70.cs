@@ -274,6 +274,8 @@ public partial class MainForm : Form
                 string loadScript = def.Script;
                 var loadFields = fields;
                 var loadStatus = lblTabStatus;
+                // The form's fields take the deployed task's values (its XML, and the script for inline ones).
+                _ = RefreshSchedTaskDetailsAsync(loadCa.ServerName, loadName, loadKey, loadScript, loadStatus, loadFields);
                 // The last-run query is not awaited, so the tab is shown at once. Its result is
                 // applied to the label later, on the UI thread, through BeginInvoke.
                 _ = Task.Run(async () =>
@@ -332,7 +334,7 @@ public partial class MainForm : Form
                     TaskName = def.TaskName, ScriptFile = def.Script, NotifyType = def.AppKey,
                     IsEventTrigger = isEvtTrig, IsPendingEvent = isPendEvt, CaStatus = caStatus,
                     PnlTabStatus = tabStatus, LblTabStatus = lblTabStatus, LblStatus = lblTabStatus,
-                    RefreshStatus = RefreshTasks, RefreshView = GoBack,
+                    RefreshStatus = () => _ = _tasksTab.RefreshTasksAsync(), RefreshView = GoBack,
                     RemoveTaskOnServer = target => DeleteSchedTaskOn(target, def.TaskName)
                 };
                 if (!exists)
@@ -340,9 +342,7 @@ public partial class MainForm : Form
                     var btnAdd = MakeButton("  ✚  Add Task", bx, Color.FromArgb(50, 140, 70), 110);
                     btnAdd.Location = new Point(bx, 5); btnAdd.Height = 30;
                     pnlActions.Controls.Add(btnAdd); bx += 118;
-                    // Add always targets the first CA in caStatus, whichever tab the button sits
-                    // on.
-                    btnAdd.Click += async (_, _) => await caTask.RunTaskActionAsync("Add", caStatus.First().Ca, false);
+                    btnAdd.Click += caTask.OnAddClick;
                 }
                 else
                 {
@@ -354,12 +354,12 @@ public partial class MainForm : Form
                     var btnRem = MakeButton("  🗑  Remove", bx, Color.FromArgb(185, 55, 55), 100);
                     btnRem.Location = new Point(bx, 5); btnRem.Height = 30;
                     pnlActions.Controls.Add(btnRem); bx += 108;
-                    btnRem.Click += (_, _) => DeleteSelectedTask(def.Key);
+                    btnRem.Click += caTask.OnRemoveClick;
 
                     var btnRun2 = MakeButton("  ▶  Run", bx, Color.FromArgb(30, 120, 60), 90);
                     btnRun2.Location = new Point(bx, 5); btnRun2.Height = 30;
                     pnlActions.Controls.Add(btnRun2);
-                    btnRun2.Click += (_, _) => RunTask(def.Key);
+                    btnRun2.Click += (_, _) => RunSchedTaskAndWait(btnRun2, tabStatus, lblTabStatus, ca, def.TaskName, _tasksTab.ShowRunResultDialog);
                 }
             }
             else if (needsSmtp)

@@ -201,7 +201,7 @@ public partial class MainForm : Form
                         Height = 28,
                         BackColor = Color.FromArgb(210, 240, 210)
                     };
-                    statusBar.Controls.Add(new Label
+                    statusBar.Controls.Add(tab.lblStatus = new Label
                     {
                         Text = Lang.T("✔  Present on {0}", new object[] { ca.ServerName }),
                         Location = new Point(8, 6),
@@ -480,29 +480,13 @@ public partial class MainForm
         public DataGridView taskGrid;
         public Label lblStatus;
         public Button btnSelectTask;
-        /// <summary>The page that holds the task list; a detail view replaces it until Back.</summary>
-        public Panel pnlHost;
-        public Panel pnlList;
-        public Panel detailPage;
         public (string Key, string Name, Func<string> TaskName, string Script, string AppKey, string KV_Trigger, string Description)[] defs = MainForm.defs;
 
         /// <summary>Shows a detail view in place of the task list.</summary>
-        internal void ezp(Panel page)
-        {
-            if (detailPage != null) { pnlHost.Controls.Remove(detailPage); detailPage.Dispose(); }
-            detailPage = page;
-            page.Dock = DockStyle.Fill;
-            pnlList.Visible = false;
-            pnlHost.Controls.Add(page);
-            page.BringToFront();
-        }
+        internal void ezp(Panel page) => ezo.ShowDetailInPage(page);
 
         /// <summary>Back: drops the detail view and shows the task list again.</summary>
-        internal void ezq()
-        {
-            if (detailPage != null) { pnlHost.Controls.Remove(detailPage); detailPage.Dispose(); detailPage = null; }
-            pnlList.Visible = true;
-        }
+        internal void ezq() => ezo.GoBack();
     }
 
     /// <summary>One refresh pass over the CA servers: the scheduled tasks each server reports.</summary>
@@ -660,40 +644,34 @@ public partial class MainForm
         public Panel capturedPnlDet;
         public List<CaInfo> capturedPresentOn;
         public bool fetched;
+        public Label lblStatus;
 
-        /// <summary>Run Now: starts the task on this server (schtasks /Run) and shows the outcome.</summary>
-        internal async void fcl(object sender, EventArgs e)
+        /// <summary>Run Now: the external-task tab's run (scope, one-time code, schtasks /Run, status, details).</summary>
+        internal void fcl(object sender, EventArgs e) => new OtherTaskTab
         {
-            var ctx = fck.fcj;
-            if (MessageBox.Show(ctx.ezo, Lang.T("Run \"{0}\" now on {1}?", fck.displayName, capturedCa.ServerName), Lang.T("Run Task"),
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            btnRun.Enabled = false;
-            try
-            {
-                var (code, output) = await Task.Run(() => ProcessHelper.RunProcess("schtasks", ["/Run", "/S", capturedCa.ServerName, "/TN", fck.oTn], 20000));
-                AuditService.Log("RunExternalTask", capturedCa.ServerName + fck.oTn, code == 0 ? "Triggered" : "Failed", code == 0);
-                ctx.ShowRunResultDialog(capturedCa.ServerName, fck.displayName, code, code == 0 ? null : string.Join("\n", output.Where(l => !string.IsNullOrWhiteSpace(l))));
-            }
-            finally { btnRun.Enabled = canWrite; }
-        }
+            Owner = fck.fcj.ezo, DisplayName = fck.displayName, TaskName = fck.oTn, TabCtrl = fck.tabCtrlO, TabPage = tabPage,
+            LblStatus = lblStatus, PresentOn = capturedPresentOn, Ca = capturedCa, BtnRun = btnRun, CanWrite = canWrite, BtnDel = btnDel,
+            PnlDetails = pnlDetails, CapturedPnlDet = capturedPnlDet, Fetched = fetched,
+            RunOnTarget = target => RunRemoteTask(target, fck.oTn), FetchDetailsAsync = fcn
+        }.OnRunClick(sender, e);
 
         /// <summary>Delete: removes the task from this server or from every server that has it.</summary>
         internal void fcm(object sender, EventArgs e)
         {
             var ctx = fck.fcj;
-            ctx.ezo.DeleteExternalTask(capturedCa, capturedPresentOn, fck.oTn, fck.displayName, btnDel, canWrite, ctx.lblStatus,
+            ctx.ezo.DeleteExternalTask(capturedCa, capturedPresentOn, fck.oTn, fck.displayName, btnDel, canWrite, lblStatus,
                 () => ctx.ezq(), () => _ = ctx.RefreshTasksAsync());
         }
 
         /// <summary>Loads this server's details of the task into the tab.</summary>
-        internal void fcn() => _ = fck.fcj.ezo.LoadExternalTaskDetailsAsync(capturedCa, fck.oTn, pnlDetails, capturedPnlDet);
+        internal Task fcn() => fck.fcj.ezo.LoadExternalTaskDetailsAsync(capturedCa, fck.oTn, pnlDetails, capturedPnlDet);
 
         /// <summary>Tab switch: the first time this tab is selected its details are loaded.</summary>
         internal void fcp(object sender, EventArgs e)
         {
             if (fetched || fck.tabCtrlO.SelectedTab != tabPage) return;
             fetched = true;
-            fcn();
+            _ = fcn();
         }
     }
 }

@@ -25,7 +25,7 @@ public partial class MainForm
         header.Controls.AddRange(new Control[] { btnBack, titleLbl, descLbl });
         // Leaving the panel reloads the task grid so a task created or deleted here shows up. The
         // returned task is deliberately not awaited.
-        btnBack.Click += (_, _) => { BackToMenu(); _ = LoadTasksAsync(); };
+        btnBack.Click += (_, _) => { BackToMenu(); _ = _tasksTab.RefreshTasksAsync(); };
         #endregion
 
         #region ── Scrollable content ──────────────────────────────────────────
@@ -377,24 +377,12 @@ public partial class MainForm
     // ── Management window (Operations › Scheduled Tasks › Manage Task) ───────────
     // One window; its host shows the task list ("menu") or one task's panel at a time.
     private Form? _taskMgmtWindow;
-    private Panel _taskMgmtHost = null!;
-    private Panel _taskMgmtMenu = null!;
+    private TasksTabContext _tasksTab = null!;
     private Button btnBkCreate = null!;
     private Label lblBkResult = null!;
 
-    // The CA task definitions of the Scheduled Tasks tab: key → (task-name setting, script file).
-    private static readonly Dictionary<string, (string NameKey, string Script)> _schedTaskDefs = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["Backup"]       = ("TaskNameBackupCa",           "Backup-CA.ps1"),
-        ["Cleanup"]      = ("TaskNameCleanCa",            "Clean-CA.ps1"),
-        ["Defrag"]       = ("TaskNameDefragCa",           "Defrag-CA.ps1"),
-        ["AlertExpiry"]  = ("TaskNameCertExpiryAlert",    "SendMail-CertExpiry.ps1"),
-        ["AlertFailed"]  = ("TaskNameFailedRequestAlert", "SendMail-FailedDeniedRequests.ps1"),
-        ["AlertPending"] = ("TaskNamePendingAlert",       "SendMail-PendingRequests.ps1"),
-    };
-
     /// <summary>Opens the management window next to the chosen row, on one task.</summary>
-    private void OpenManagementWindow(bool isOther, string nameOrKey, Rectangle anchor)
+    private async void OpenManagementWindow(bool isOther, string nameOrKey, Rectangle anchor)
     {
         if (_taskMgmtWindow == null || _taskMgmtWindow.IsDisposed)
         {
@@ -404,9 +392,9 @@ public partial class MainForm
                 StartPosition = FormStartPosition.Manual, ShowInTaskbar = false, BackColor = ClrBackground,
                 Font = new Font("Segoe UI", 9f)
             };
-            _taskMgmtHost = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
-            _taskMgmtWindow.Controls.Add(_taskMgmtHost);
-            _taskMgmtMenu = BuildTaskMgmtMenu();
+            _taskPageHost = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
+            _taskMgmtWindow.Controls.Add(_taskPageHost);
+            _taskPageHost.Controls.Add(BuildTaskMgmtMenu());
             if (_userSettings.DarkMode) ApplyDarkModeWalk(_taskMgmtWindow);
         }
         var screen = Screen.FromRectangle(anchor).WorkingArea;
@@ -414,27 +402,23 @@ public partial class MainForm
             Math.Max(screen.Left, Math.Min(anchor.Left, screen.Right - _taskMgmtWindow.Width)),
             Math.Max(screen.Top, Math.Min(anchor.Bottom + 4, screen.Bottom - _taskMgmtWindow.Height)));
         if (isOther) OpenOtherTask(nameOrKey, new List<CaInfo>());
-        else ShowRunEditor(nameOrKey);
         if (!_taskMgmtWindow.Visible) _taskMgmtWindow.Show(this);
         _taskMgmtWindow.Activate();
+        // A CA task's view reads each CA's state from the list, so it opens once the list's scan is in.
+        await _tasksTab.RefreshTasksAsync();
+        if (!isOther) BeginInvoke(new Action(() => ShowRunEditor(nameOrKey)));
     }
 
-    // The task list: managed scan tasks and the other tasks of the \BrivaRia\ folder.
+    // The task list: the local backup, the CA tasks and the other tasks, one column per CA (RefreshTasksAsync).
     private Panel BuildTaskMgmtMenu()
     {
-        var menu = new Panel { BackColor = ClrBackground };
+        var menu = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
         taskGrid = MakeGrid();
         taskGrid.Dock = DockStyle.Fill;
         taskGrid.ReadOnly = true;
         taskGrid.MultiSelect = false;
-        AddCol(taskGrid, "Task",     "Task",      30);
+        AddCol(taskGrid, "TaskName", "Task Name", 30);
         AddCol(taskGrid, "Source",   "Source",    10);
-        AddCol(taskGrid, "Status",   "Status",    14);
-        AddCol(taskGrid, "LastRun",  "Last Run",  14);
-        AddCol(taskGrid, "NextRun",  "Next Run",  14);
-        AddCol(taskGrid, "Result",   "Result",    14);
-        AddCol(taskGrid, "TaskName", "Task Name",  1);
-        taskGrid.Columns["TaskName"].Visible = false;
         taskGrid.SelectionChanged += Grid_SelectionChanged;
         taskGrid.CellDoubleClick  += Grid_CellDoubleClick;
 
@@ -444,7 +428,8 @@ public partial class MainForm
         var btnBackup  = MakeButton("  💾  Backup Lordalin", 234, Color.FromArgb(50, 120, 70), 170);
         lblStatus = new Label { Location = new Point(414, 15), AutoSize = true, ForeColor = Color.FromArgb(80, 100, 130) };
         btnSelectTask.Enabled = false;
-        btnRefresh.Click    += Refresh_Click;
+        _tasksTab = new TasksTabContext { ezo = this, taskGrid = taskGrid, lblStatus = lblStatus, btnSelectTask = btnSelectTask, btnRefresh = btnRefresh };
+        btnRefresh.Click    += async (_, _) => await _tasksTab.RefreshTasksAsync();
         btnSelectTask.Click += SelectTask_Click;
         btnBackup.Click     += (_, _) => ShowBackupPanel();
         bar.Controls.AddRange(new Control[] { btnRefresh, btnSelectTask, btnBackup, lblStatus });
@@ -453,16 +438,9 @@ public partial class MainForm
         return menu;
     }
 
-    private void ShowPanel(Control panel)
-    {
-        _taskMgmtHost.SuspendLayout();
-        _taskMgmtHost.Controls.Clear();
-        panel.Dock = DockStyle.Fill;
-        _taskMgmtHost.Controls.Add(panel);
-        _taskMgmtHost.ResumeLayout();
-    }
+    private void ShowPanel(Panel panel) => ShowDetailInPage(panel);
 
-    private void BackToMenu() => ShowPanel(_taskMgmtMenu);
+    private void BackToMenu() => GoBack();
 
     // Positioned form parts of the task panels: section band, field label (x 10), text box (x 190).
     private static Label MakeSectionLabel(string text, int y) => new()
@@ -542,73 +520,27 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Editor of one task: the local backup ("LocalBackup"), a CA task of the Scheduled Tasks tab
-    /// ("category--key" or "key") through the shared create-task form, or else the task's status page.
+    /// View of one task: the local backup ("LocalBackup") or a CA task of the Scheduled Tasks tab
+    /// ("category--key" or "key"), one tab per CA.
     /// </summary>
     private void ShowRunEditor(string key)
     {
         if (key == "LocalBackup") { ShowBackupPanel(); return; }
-        string defKey = key.Contains("--") ? key.Substring(key.IndexOf("--", StringComparison.Ordinal) + 2) : key;
-        if (!_schedTaskDefs.TryGetValue(defKey, out var def))
-        {
-            string taskName = Enum.TryParse<ScheduledTasksService.ScanMode>(key, out var mode) ? ScheduledTasksService.GetTaskName(mode) : key;
-            OpenOtherTask(taskName, new List<CaInfo>());
-            return;
-        }
-
-        // The create form and the deploy step take the task's category ("Alert", "Backup", ...).
-        string category = key.Contains("--") ? key.Substring(0, key.IndexOf("--", StringComparison.Ordinal)) : defKey;
-        string name = TaskNameFromDef(defKey);
-        if (string.IsNullOrWhiteSpace(name)) name = "Lordalin_" + defKey;
-        var cas = _caList.Where(c => !string.IsNullOrWhiteSpace(c.ServerName)).ToList();
-        var editorStatus = new Label { Dock = DockStyle.Bottom, Height = 24, ForeColor = Color.FromArgb(80, 100, 130), Padding = new Padding(8, 4, 0, 0) };
-        Panel form = BuildSchedTaskCreateForm(name, def.Script, category, BackToMenu,
-            async (server, parameters) =>
-            {
-                bool ok = await SchedTaskDeployAndCreateAsync(server, name, def.Script, category, parameters, editorStatus);
-                if (ok)
-                {
-                    AuditService.SetAppKv(def.NameKey, name);
-                    editorStatus.ForeColor = Color.FromArgb(30, 110, 50);
-                    editorStatus.Text = $"✔ {name} created on {server}.";
-                    await _scanOtherTasks();
-                }
-                return ok;
-            },
-            isModify: ScheduledTasksService.TaskExists(name));
-
-        // The target CA picks the server the form deploys to.
-        var pick = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = Color.FromArgb(235, 240, 250) };
-        var cmbCa = new ComboBox { Location = new Point(110, 6), Width = 320, DropDownStyle = ComboBoxStyle.DropDownList };
-        pick.Controls.Add(new Label { Text = "Target CA:", Location = new Point(10, 9), AutoSize = true });
-        pick.Controls.Add(cmbCa);
-        foreach (var ca in cas) cmbCa.Items.Add($"{ca.CAName}  ({ca.ServerName})");
-        cmbCa.SelectedIndexChanged += (_, _) =>
-        {
-            if (cmbCa.SelectedIndex >= 0) SchedTaskFormSetTarget(form, cas[cmbCa.SelectedIndex].ServerName, cas[cmbCa.SelectedIndex].CAName);
-        };
-        if (cas.Count > 0) cmbCa.SelectedIndex = 0;
-        else editorStatus.Text = "No CA with a server name is configured; the task cannot be deployed.";
-
-        var host = new Panel();
-        form.Dock = DockStyle.Fill;
-        host.Controls.Add(form);
-        host.Controls.Add(editorStatus);
-        host.Controls.Add(pick);
-        ShowPanel(host);
+        ShowTaskDetail(taskGrid!, defs, key.Contains("--") ? key.Substring(key.IndexOf("--", StringComparison.Ordinal) + 2) : key);
     }
 
     /// <summary>
-    /// Status page of a task that is not one of the tab's definitions: its schtasks details on each
-    /// selected CA (this machine when none), with Run Now and Delete.
+    /// Page of a task that is not one of the tab's definitions: one tab per CA that holds it
+    /// (ShowExternalTask), or its schtasks details on this machine when none, with Run Now and Delete.
     /// </summary>
     private void OpenOtherTask(string taskName, List<CaInfo> selectedCas)
     {
+        if (selectedCas.Count > 0) { _tasksTab.ShowExternalTask(taskName, selectedCas); return; }
         var panel = new Panel { BackColor = ClrBackground };
         var header = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Color.FromArgb(220, 230, 248) };
         var btnBack = MakeButton("  ←  Back", 8, Color.FromArgb(100, 115, 140), 100);
         btnBack.Location = new Point(8, 10);
-        btnBack.Click += (_, _) => { BackToMenu(); _ = LoadTasksAsync(); };
+        btnBack.Click += (_, _) => { BackToMenu(); _ = _tasksTab.RefreshTasksAsync(); };
         header.Controls.Add(btnBack);
         header.Controls.Add(new Label { Text = taskName, Location = new Point(120, 15), AutoSize = true, Font = new Font("Segoe UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) });
 
@@ -625,43 +557,20 @@ public partial class MainForm
         panel.Controls.Add(header);
 
         string fullName = taskName.StartsWith("\\", StringComparison.Ordinal) ? taskName : ScheduledTasksService.TaskFolder + taskName;
-        if (selectedCas.Count == 0)
+        var txt = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 8.5f), Text = "Reading task…" };
+        details.Controls.Add(txt);
+        _ = Task.Run(() => ProcessHelper.RunProcess("schtasks", new[] { "/Query", "/TN", fullName, "/FO", "LIST", "/V" }, 15000))
+            .ContinueWith(t => { if (IsHandleCreated) BeginInvoke(new Action(() =>
+                txt.Text = t.IsFaulted ? "Could not query the task: " + t.Exception?.GetBaseException().Message
+                                       : string.Join(Environment.NewLine, t.Result.Item2))); });
+        btnRun.Click += (_, _) => RunLocalTask(fullName, result);
+        btnDel.Click += (_, _) =>
         {
-            var txt = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 8.5f), Text = "Reading task…" };
-            details.Controls.Add(txt);
-            _ = Task.Run(() => ProcessHelper.RunProcess("schtasks", new[] { "/Query", "/TN", fullName, "/FO", "LIST", "/V" }, 15000))
-                .ContinueWith(t => { if (IsHandleCreated) BeginInvoke(new Action(() =>
-                    txt.Text = t.IsFaulted ? "Could not query the task: " + t.Exception?.GetBaseException().Message
-                                           : string.Join(Environment.NewLine, t.Result.Item2))); });
-            btnRun.Click += (_, _) => RunLocalTask(fullName, result);
-            btnDel.Click += (_, _) =>
-            {
-                if (MessageBox.Show(this, $"Delete the scheduled task {fullName}?", "Delete Task", MessageBoxButtons.YesNo,
-                        MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                if (VerifyTotp("Delete local task " + fullName, taskName) == null) return;
-                DeleteLocalTask(fullName, result);
-            };
-        }
-        else
-        {
-            foreach (var ca in selectedCas)
-            {
-                var pnlDet = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White };
-                details.Controls.Add(pnlDet);
-                _ = LoadExternalTaskDetailsAsync(ca, taskName, details, pnlDet);
-            }
-            btnRun.Click += async (_, _) =>
-            {
-                foreach (var ca in selectedCas)
-                {
-                    var (code, _) = await Task.Run(() => RunRemoteTask(ca, taskName));
-                    AuditService.Log("RunRemoteTask", ca.ServerName + ":" + taskName, code == 0 ? "Started" : "Failed", code == 0);
-                    result.Text = (code == 0 ? "✔ Started on " : "✗ Run failed on ") + ca.CAName;
-                }
-            };
-            btnDel.Click += (_, _) => DeleteExternalTask(selectedCas[0], selectedCas, taskName, taskName, btnDel, canWrite, result,
-                () => { BackToMenu(); _ = LoadTasksAsync(); }, () => _ = LoadTasksAsync());
-        }
+            if (MessageBox.Show(this, $"Delete the scheduled task {fullName}?", "Delete Task", MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            if (VerifyTotp("Delete local task " + fullName, taskName) == null) return;
+            DeleteLocalTask(fullName, result);
+        };
         ShowPanel(panel);
     }
 }

@@ -286,7 +286,7 @@ public partial class MainForm
     private static string TaskNameFromDef(string defKey)
     {
         string key = defKey.Contains("--") ? defKey.Substring(defKey.IndexOf("--", StringComparison.Ordinal) + 2) : defKey;
-        return _schedTaskDefs.TryGetValue(key, out var d) ? AuditService.GetAppKv(d.NameKey, "") : "";
+        return defs.FirstOrDefault(d => d.Key == key).TaskName?.Invoke() ?? "";
     }
 
     // Next-run column of a disabled task: it has no next run, so its last run is shown.
