@@ -465,3 +465,52 @@ public class OperationsServicesTests
         }
     }
 }
+
+public class OperationsScheduledTaskWindowTests : IClassFixture<OperationsConsole>
+{
+    readonly OperationsConsole _c;
+    public OperationsScheduledTaskWindowTests(OperationsConsole c) => _c = c;
+
+    [Fact]
+    public void Manage_Task_on_a_CA_task_shows_one_tab_per_CA_with_its_state_and_buttons()
+    {
+        // A schtasks first on PATH that lists the CA backup task on ca1 only and fails every other call.
+        var bin = Path.Combine(Path.GetTempPath(), "lordalin-schtasks-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "schtasks"),
+            "#!/bin/sh\ncase \"$*\" in *\"/S ca1.lordalin.test /FO CSV\"*) echo '\"CA1\",\"Backup CA\",\"N/A\",\"Ready\"';; *) exit 1;; esac\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "schtasks"))!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        AuditService.SetAppKv("TaskNameBackupCa", "Backup CA");
+        Form? Window() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Scheduled Task Management"));
+        try
+        {
+            _c.OpenSection("Scheduled Tasks");
+            var grid = _c.Run(() => OperationsConsole.All(_c.Form).OfType<DataGridView>().First(g => g.Columns.Contains("Script")));
+            _c.Until(() => grid.Rows.Count == 6);
+            _c.Run(() =>
+            {
+                grid.ClearSelection();
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                OperationsConsole.All(_c.Form).OfType<Button>().First(b => b.Text.Contains("Manage Task")).PerformClick();
+            });
+            _c.Until(() => Window() != null && OperationsConsole.All(Window()!).OfType<TabControl>().Any());
+            var tabs = _c.Run(() => OperationsConsole.All(Window()!).OfType<TabControl>().Single().TabPages.Cast<TabPage>()
+                .Select(p => p.Text + "|" + OperationsConsole.All(p).OfType<Label>().Last().Text + "|"
+                    + string.Join(",", OperationsConsole.All(p).OfType<Button>().Select(b => b.Text.Trim()))).ToArray());
+            Assert.Equal(new[]
+            {
+                "LORDALIN-CA1|✔  Installed on ca1.lordalin.test|✎  Modify,🗑  Remove,▶  Run",
+                "LORDALIN-CA2|✗  Not installed on ca2.lordalin.test|✚  Add Task",
+            }, tabs);
+        }
+        finally
+        {
+            _c.Run(() => Window()?.Close());
+            AuditService.SetAppKv("TaskNameBackupCa", "");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { Directory.Delete(bin, true); } catch { }
+        }
+    }
+}
