@@ -113,10 +113,10 @@ public partial class MainForm : Form
         try
         {
             var (exitCode, lines) = await Task.Run(() =>
-                RunCertutilLines($"-config \"{ca.CAConfig}\" -view -restrict \"{CaHealthService.ParamOcsp}\" -out RequestedDate,RequestedTo"));
-            // A matching certificate is detected only by a "RequestId:" line in the view output. A
-            // non-zero exit code or an empty result adds no finding.
-            if (exitCode == 0 && lines.Any(l => l.TrimStart().StartsWith("RequestId:", StringComparison.OrdinalIgnoreCase)))
+                RunCertutilLines($"-config \"{ca.CAConfig}\" -view -restrict \"{CaHealthService.ParamOcsp}\" -out RequestID"));
+            // A matching certificate is detected only by an "Issued Request ID:" line (the RequestID
+            // column) in the view output. A non-zero exit code or an empty result adds no finding.
+            if (exitCode == 0 && lines.Any(l => l.TrimStart().StartsWith("Issued Request ID:", StringComparison.OrdinalIgnoreCase)))
                 AddFinding("Security", "Critical",
                     Lang.T("OCSP Cert — No HSM") + " — " + ca.CAName,
                     Lang.T("CA '{0}' has active OCSP Response Signing certificate(s) issued without HSM protection. OCSP signing operations rely on a CA key that is not hardware-protected.", ca.CAName),
@@ -128,8 +128,8 @@ public partial class MainForm : Form
         try
         {
             var (exitCode, lines) = await Task.Run(() =>
-                RunCertutilLines($"-config \"{ca.CAConfig}\" -view -restrict \"{CaHealthService.ParamEnrollmentAgent}\" -out RequestedDate,RequestedTo"));
-            if (exitCode == 0 && lines.Any(l => l.TrimStart().StartsWith("RequestId:", StringComparison.OrdinalIgnoreCase)))
+                RunCertutilLines($"-config \"{ca.CAConfig}\" -view -restrict \"{CaHealthService.ParamEnrollmentAgent}\" -out RequestID"));
+            if (exitCode == 0 && lines.Any(l => l.TrimStart().StartsWith("Issued Request ID:", StringComparison.OrdinalIgnoreCase)))
                 AddFinding("Security", "Critical",
                     Lang.T("Enrollment Agent — No HSM") + " — " + ca.CAName,
                     Lang.T("CA '{0}' has active Certificate Request Agent (Enrollment Agent) certificate(s) issued without HSM protection.", ca.CAName),

@@ -558,6 +558,7 @@ public partial class MainForm
             findings.AddRange(scope.GatherCertQualityFindings());
             findings.AddRange(scope.GatherCrossDomainFindings());
             findings.AddRange(scope.GatherCrlCertPublicationFindings());
+            findings.AddRange(await GatherHsmIssuedCertFindingsAsync(_caList));
             findings.AddRange(GatherHealthDataFindings());
             findings.AddRange(GatherSurveyFindings());
 

@@ -283,6 +283,7 @@ private async Task ScanGposAsync() {
                 } catch { }
             });
             _lastGpoRunTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm") + " UTC";
+            await Task.Run(() => SaveGpoRunToDb(allList));
         }
 
         lblGpoStatus.Text = gpos.Count == 0 ? "No GPOs with PKI-related settings found."

@@ -403,13 +403,11 @@ namespace Lordalin
                                 Cursor = Cursors.Hand
                             };
                             btnRemove.FlatAppearance.BorderSize = 0;
-                            var capturedRiskKeyGpoR = riskKey;
-                            btnRemove.Click += (_, __) =>
+                            btnRemove.Click += new RemoveRiskScope
                             {
-                                AppSettings.DeleteAcceptedRisk(capturedRiskKeyGpoR);
-                                ftc.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
-                                PopulateServerGpoTab(server);
-                            };
+                                capturedGpoName = gpo.Name, capturedRiskKey = riskKey,
+                                gpoScope = new AppliedGpoScope { serverScope = new GpoDetailBuilder { Owner = ftc.ffp, Server = server, RenderServer = PopulateServerGpoTab } }
+                            }.OnRemoveRiskClick;
                             card.Controls.Add(btnRemove);
                         }
                     }

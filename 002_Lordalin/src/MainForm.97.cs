@@ -124,6 +124,7 @@ public partial class MainForm : Form
                 // ApplyTo does not cover.
                 Lang.Set(text);
                 Lang.ApplyTo(fzg);
+                fzg.RefreshFilterBarText();
                 if (MessageBox.Show("Restart to fully apply the language change?", "Restart?", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     Application.Restart();

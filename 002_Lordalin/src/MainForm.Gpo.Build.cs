@@ -138,6 +138,9 @@ namespace Lordalin
                 Text = "PKI / ADCS Group Policy Objects", Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(80, 80, 120)
             });
+            // The last-scan time the scan and TryLoadGpoList write, at the right of the title row.
+            lblGpoScanTime = new Label { Dock = DockStyle.Right, AutoSize = true, Font = new Font("Segoe UI", 8.5f), ForeColor = Color.FromArgb(80, 80, 120) };
+            pnlGpoTitle.Controls.Add(lblGpoScanTime);
             var pnlGpoActions = new Panel { Dock = DockStyle.Bottom, Height = 32, BackColor = Color.FromArgb(243, 246, 255) };
             pnlGpoActions.Controls.Add(new Label { Dock = DockStyle.Left, Width = 8, BackColor = Color.FromArgb(243, 246, 255) });
             pnlGpoActions.Controls.Add(toolbar);

@@ -52,7 +52,7 @@ namespace Lordalin
                 ("Survey",                "📝", BuildSurveySection),
                 ("Certificate Templates", "📐", s => s.detail.Controls.Add(BuildTabTemplates())),
                 ("ADDS",                  "🗂", BuildAssessmentAddsSection),
-                ("GPO",                   "📜", s => { var tp = new TabPage("GPO"); BuildGpoTab(tp); HostAssessmentTabPage(s.detail, tp); }),
+                ("GPO",                   "📜", s => { var tp = new TabPage("GPO"); BuildGpoTab(tp); HostAssessmentTabPage(s.detail, tp); detail = s.detail; s.detail.VisibleChanged += (_, _) => TryLoadGpoList(); }),
                 ("CAs",                   "🏛", s => BuildAssessmentRoleSection(s, "CAs")),
                 ("OCSP",                  "📡", s => BuildAssessmentRoleSection(s, "OCSP")),
                 ("CDP",                   "🌐", s => BuildAssessmentRoleSection(s, "CDP")),
