@@ -45,6 +45,53 @@ public class AssessmentPagesTests
         });
 
     [Fact]
+    public void Gpo_scan_of_a_gpo_with_pki_settings_saves_its_run() =>
+        WithForm(form =>
+        {
+            // A GPO of the stand-in directory whose SYSVOL folder (a temp folder) sets the autoenrollment policy.
+            var guid = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+            var sysvol = Path.Combine(Path.GetTempPath(), "lordalin-sysvol-" + guid);
+            Directory.CreateDirectory(Path.Combine(sysvol, "Machine"));
+            var u = System.Text.Encoding.Unicode;
+            File.WriteAllBytes(Path.Combine(sysvol, "Machine", "Registry.pol"), System.Text.Encoding.ASCII.GetBytes("PReg").Concat(BitConverter.GetBytes(1))
+                .Concat(u.GetBytes("[Software\\Policies\\Microsoft\\Cryptography\\AutoEnrollment\0;AEPolicy\0;")).Concat(BitConverter.GetBytes(4)).Concat(u.GetBytes(";"))
+                .Concat(BitConverter.GetBytes(4)).Concat(u.GetBytes(";")).Concat(BitConverter.GetBytes(7)).Concat(u.GetBytes("]")).ToArray());
+            using var policies = new DirectoryEntry("LDAP://CN=Policies,CN=System,DC=lordalin,DC=test");
+            var gpo = policies.Children.Add("CN=" + guid, "groupPolicyContainer");
+            gpo.Properties["displayName"].Value = "Lordalin Test Autoenrollment";
+            gpo.Properties["gPCFileSysPath"].Value = sysvol;
+            gpo.CommitChanges();
+            try
+            {
+                var page = new TabPage("GPO");
+                Call(form, "BuildGpoTab", page);
+                form.Controls.Add(page);
+                Field<Button>(form, "btnScanGpos").PerformClick();
+                Pump(() => AuditService.LoadAllGpoRuns().Count > 0, 30);
+                Assert.Equal(1, Assert.Single(AuditService.LoadAllGpoRuns()).GpoCount);
+            }
+            finally
+            {
+                gpo.DeleteTree();
+                Directory.Delete(sysvol, true);
+            }
+        });
+
+    [Fact]
+    public void Gpo_section_shows_the_last_saved_scan_without_scanning() =>
+        WithForm(form =>
+        {
+            AuditService.SaveGpoRun(new[] { new GpoSettingRecord("PKI Test Policy", "lordalin.test", "Computer", "Autoenroll", "AEPolicy", "7", @"Software\Policies\Microsoft\Cryptography\AutoEnrollment") });
+            Activate(form, "GPO");
+            var list = Field<ListView>(form, "lsvGpoList");
+            Pump(() => list.Items.Count > 0, 10);
+            Assert.Equal("PKI Test Policy", Assert.Single(list.Items.Cast<ListViewItem>()).Text);
+            var time = Field<Label>(form, "lblGpoScanTime");
+            Assert.StartsWith("Scanned: ", time.Text);
+            Assert.Contains(time, All(form));
+        });
+
+    [Fact]
     public void Event_logs_fetch_counts_the_trial_refresh() =>
         WithForm(form =>
         {

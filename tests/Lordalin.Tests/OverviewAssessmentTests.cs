@@ -1,7 +1,9 @@
 using System.Reflection;
 using System.Windows.Forms;
+using Lordalin.Helpers;
 using Lordalin.Models;
 using Lordalin.Services;
+using Lordalin.Stubs.Ca;
 using Xunit;
 
 namespace Lordalin.Tests;
@@ -147,4 +149,82 @@ public class OverviewAssessmentTests
             foreach (var d in All(c)) yield return d;
         }
     }
+
+    [Fact]
+    public void Run_Assessment_lists_the_enrollment_agent_certificate_of_a_CA_without_HSM() => StatisticsDocumentationTests.WithCa(() =>
+        OnOverview(() => CaStore.Update("LORDALIN-CA1", db =>
+        {
+            // CA1 (a software key) publishes the Enrollment Agent template and issues one.
+            db.Templates.Add(new CaTemplate { Name = "EnrollmentAgent", DisplayName = "Enrollment Agent" });
+            using var key = System.Security.Cryptography.RSA.Create();
+            var csr = CaCrypto.CreateCsr(key, CaCrypto.EncodeName("CN=Enrollment Agent"), Array.Empty<(string, bool, byte[])>());
+            return CaAuthority.Submit(db, Convert.ToBase64String(csr), "CertificateTemplate:EnrollmentAgent", @"LORDALIN\alice");
+        }), form =>
+        {
+            Run(form);
+            var checks = Field<System.Collections.IList>(form, "_overviewFindings").Cast<object>()
+                .Select(f => (string)f.GetType().GetProperty("CheckName")!.GetValue(f)!);
+            Assert.Contains("Enrollment Agent — No HSM — LORDALIN-CA1", checks);
+        }));
+
+    [Fact]
+    public void Remove_Accepted_Risk_on_a_GPO_card_asks_for_a_code_and_a_wrong_one_keeps_the_risk()
+    {
+        const string Risk = "GPO:ca1.lordalin.test:{0F0F0F0F-1111-2222-3333-444455556666}";
+        OnOverview(() =>
+        {
+            AuditService.SaveTotpUser("alice", "JBSWY3DPEHPK3PXP");
+            AppSettings.SaveAcceptedRisk(Risk, @"LORDALIN\alice", "alice", "OneDrive policy kept on purpose");
+        }, form =>
+        {
+            // ca1's applied GPO sets a consumer-only component, so its card carries an issue (here accepted).
+            Field<Dictionary<string, ServerCollectionData>>(form, "_liveServerCollections")["ca1.lordalin.test"] = new ServerCollectionData
+            {
+                AppliedGpos = { new AppliedGpoEntry { Guid = "{0F0F0F0F-1111-2222-3333-444455556666}", Name = "PKI Test Policy", Order = 1,
+                    Settings = { new GpoRegistrySetting { Key = @"SOFTWARE\Policies\Microsoft\OneDrive", ValueName = "DisableFileSync", Data = "1", Type = 4 } } } }
+            };
+            Field<Action<Panel>>(form, "_asmntActivate")(All(form).OfType<Panel>().Last(p => p.Tag as string == "CAs"));
+            Pump(10);
+            All(form).OfType<Button>().First(b => b.Text.Trim() == "GPO").PerformClick();
+            // The code dialog gets a wrong code, then is closed; so is the refusal after it.
+            using var answer = new System.Windows.Forms.Timer { Interval = 300 };
+            answer.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    var boxes = All(f).OfType<TextBox>().ToList();
+                    if (All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Verify") is { } verify && boxes[1].Text == "")
+                    {
+                        boxes[0].Text = "alice";
+                        boxes[1].Text = "000000";
+                        verify.PerformClick();
+                    }
+                    else f.DialogResult = DialogResult.OK;
+                }
+            };
+            answer.Start();
+            All(form).OfType<Button>().Single(b => b.Text == "↩  Remove Accepted Risk").PerformClick();
+            Assert.True(AppSettings.LoadAcceptedRisks().ContainsKey(Risk));
+            Assert.Contains(AuditService.LoadRecent(50, "TOTPDenied"), r => r.Target == "RemoveAcceptedGpoRisk");
+        });
+    }
+
+    [Fact]
+    public void Switching_the_language_retitles_the_filter_bar() => OnOverview(null, form =>
+    {
+        // The sources hold no French UI table; one entry stands in for it.
+        var fr = (Dictionary<string, string>)typeof(Lang).GetField("_fr", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        fr["Critical"] = "Critique";
+        using var restart = StatisticsDocumentationTests.AnswerDialogs("-", "", "Restart?");
+        try
+        {
+            Field<ComboBox>(form, "_cmbLanguage").SelectedIndex = 1;
+            Assert.Equal("🔴\nCritique", Field<Button>(form, "_ovSevCrit").Text);
+        }
+        finally
+        {
+            fr.Remove("Critical");
+            Lang.Set("en");
+        }
+    });
 }

@@ -293,7 +293,7 @@ public class StatisticsDocumentationTests
     }
 
     /// <summary>Runs <paramref name="test"/> with a freshly seeded stand-in CA store and the stand-in certutil first on PATH.</summary>
-    private static void WithCa(Action test)
+    internal static void WithCa(Action test)
     {
         var store = Path.Combine(Path.GetTempPath(), "lordalin-ca-" + Guid.NewGuid().ToString("N"));
         var before = Environment.GetEnvironmentVariable(CaStore.EnvStore);
