@@ -527,11 +527,12 @@ public partial class MainForm : Form
         {
             try
             {
-                fzg.TryCopyToClipboard("https://www.product-site.example/purchase.html", false);
-                AppDialog.Show(fzg,
-                    "The Lordalin purchase page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
-                    "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    fzg._userSettings.DarkMode);
+                // The message shows only when the copy went through (evaluation mode refuses it).
+                if (fzg.TryCopyToClipboard("https://www.product-site.example/purchase.html", false))
+                    AppDialog.Show(fzg,
+                        "The Lordalin purchase page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
+                        "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
+                        fzg._userSettings.DarkMode);
             }
             catch { }
         }
@@ -540,11 +541,12 @@ public partial class MainForm : Form
         {
             try
             {
-                fzg.TryCopyToClipboard("https://www.product-site.example/migrate.html", false);
-                AppDialog.Show(fzg,
-                    "The Lordalin license migration page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
-                    "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    fzg._userSettings.DarkMode);
+                // The message shows only when the copy went through (evaluation mode refuses it).
+                if (fzg.TryCopyToClipboard("https://www.product-site.example/migrate.html", false))
+                    AppDialog.Show(fzg,
+                        "The Lordalin license migration page link has been copied to your clipboard.\n\nPaste it into your browser to continue.",
+                        "Link Copied", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
+                        fzg._userSettings.DarkMode);
             }
             catch { }
         }

@@ -185,11 +185,12 @@ public partial class MainForm
         // The list loads the first time the page is shown.
         panel.VisibleChanged += CreateLazySectionBuilder(panel, "Certificate Templates", (_, _) => _loadTemplates());
 
-        btnRefresh.Click   += (_, _) => { UpdateTrialRefreshButtons();
+        btnRefresh.Click   += (s, e) => {
             // Refresh drops the pinned template (Tag) and clears its text before reloading, so the
             // detail view never shows a template that the new load may have changed or removed.
             _rtfTemplateDetail.Tag = null; _rtfTemplateDetail.Clear(); SetTemplateUnpinnedState();
-            _loadTemplates(); };
+            // The page's handler counts the refresh against the Trial allowance, then reloads.
+            _tmplPage.OnRefreshClick(s, e); };
         txtFilter.TextChanged    += (_, _) => ApplyTmplFilter(txtFilter.Text);
         // Each filter checkbox reapplies the current text filter and saves the choices to user
         // settings, so both survive a restart.

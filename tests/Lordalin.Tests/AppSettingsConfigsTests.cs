@@ -189,7 +189,7 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
     }
 
     [Fact]
-    public void Purchase_link_says_its_address_was_copied_and_template_settings_link_opens_its_page()
+    public void Purchase_link_in_trial_shows_the_evaluation_notice_not_link_copied_and_template_settings_link_opens_its_page()
     {
         void Follow(string text) => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(_c.Shown(c => c is LinkLabel && c.Text == text), new object[] { new LinkLabelLinkClickedEventArgs(null) });
@@ -207,7 +207,9 @@ public class AppSettingsConfigsTests : IClassFixture<AppSettingsConsoleHost>
             Follow("Purchase a licence");
             answer.Stop();
         });
-        Assert.Contains(seen, t => t.StartsWith("The Lordalin purchase page link has been copied to your clipboard."));
+        // Trial refuses the copy: the evaluation notice shows, and no "Link Copied".
+        Assert.DoesNotContain(seen, t => t.Contains("copied to your clipboard"));
+        Assert.StartsWith("Copy is disabled in evaluation mode.", _c.On(() => _c.Field<Label>("_statusLabel").Text));
         _c.Open("Doc Template");
         _c.On(() => Follow("Template Settings…"));
         Assert.True(_c.On(() => _c.Shown(c => c is Label && c.Text == "Body font").Visible));

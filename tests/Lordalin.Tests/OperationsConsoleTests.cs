@@ -157,21 +157,42 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         _c.Until(() => TaskGrid().Rows.Count == 6);
     }
 
-    [Fact]
-    public void Templates_refresh_gives_a_published_template_its_security_findings()
+    // The page's own Refresh, clicked as a user does: the load ends with the security scan.
+    void RefreshTemplates()
     {
-        // The page's own Refresh, clicked as a user does: the load ends with the security scan.
         _c.Run(() =>
         {
             var refresh = OperationsConsole.All((Panel)_c.Member("_pnlTmplToolbar")!).OfType<Button>().First(b => b.Text.Contains("Refresh"));
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(refresh, new object[] { EventArgs.Empty });
         });
         _c.Until(() => ((Label)_c.Member("_lblTmplStatus")!).Text.Contains("with security warnings"));
+    }
+
+    [Fact]
+    public void Templates_refresh_gives_a_published_template_its_security_findings()
+    {
+        RefreshTemplates();
         // LordalinUserAuth (published on LORDALIN-CA1) takes its subject from the request without manager approval.
         var status = _c.Run(() => ((DataGridView)_c.Member("_gridTemplates")!).Rows.Cast<DataGridViewRow>()
             .Single(r => (string)r.Cells["ShortName"].Value == "LordalinUserAuth").Cells["Status"]);
         Assert.Equal("🔴", _c.Run(() => status.Value));
         Assert.StartsWith("🔴 Subject is supplied by the requester with no CA Manager Approval", _c.Run(() => status.ToolTipText));
+    }
+
+    [Fact]
+    public void Templates_refresh_counts_one_trial_refresh()
+    {
+        int used = AppSettings.GetTrialRefreshCount();
+        RefreshTemplates();
+        Assert.Equal(used + 1, AppSettings.GetTrialRefreshCount());
+    }
+
+    [Fact]
+    public void Templates_publish_unpublish_and_accept_risk_stay_disabled_in_trial_after_the_licence_state_is_applied()
+    {
+        _c.Run(() => { _c.Member("ApplyLicenseState"); });
+        foreach (var name in new[] { "_btnPublishTemplate", "_btnUnpublishTemplate", "_btnAcceptRisk" })
+            Assert.False(_c.Run(() => ((Button)_c.Member(name)!).Enabled), name);
     }
 
     [Fact]
