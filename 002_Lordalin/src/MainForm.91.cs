@@ -412,6 +412,7 @@ namespace Lordalin
                         }
                     }
 
+                    card.Location = new Point(14, y);
                     scrollGpo.Controls.Add(card);
                     y += card.Height + 8;
                 }

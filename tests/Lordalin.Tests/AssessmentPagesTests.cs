@@ -92,6 +92,22 @@ public class AssessmentPagesTests
         });
 
     [Fact]
+    public void Server_gpo_view_lists_the_gpos_linked_to_the_ca_one_card_below_the_other() =>
+        WithForm(form =>
+        {
+            AppSettings.SavePkiServer("ca1.lordalin.test", "CA");
+            Call(form, "OpenServerDetail", "ca1.lordalin.test", null!, "gpo");
+            var views = Field<System.Collections.IDictionary>(form, "_serverDetailViews");
+            Panel Gpo() => Field<Panel>(views["CAs"]!, "scrollGpo");
+            Pump(() => views.Contains("CAs") && Gpo().Controls.OfType<Panel>().Count() > 1, 30);
+            var cards = Gpo().Controls.OfType<Panel>().ToList();
+            Assert.Contains(cards, c => All(c).Any(l => l.Text.Contains("PKI Certificate Autoenrollment")));
+            Assert.Contains(cards, c => All(c).Any(l => l.Text.Contains("Default Domain Policy")));
+            var tops = Gpo().Controls.OfType<Label>().Take(2).Select(l => l.Bottom).Concat(cards.Select(c => c.Top)).ToList();
+            Assert.True(tops.Zip(tops.Skip(1), (a, b) => a < b).All(b => b), string.Join(",", tops));   // header, subtitle, then each card lower
+        });
+
+    [Fact]
     public void Event_logs_fetch_counts_the_trial_refresh() =>
         WithForm(form =>
         {

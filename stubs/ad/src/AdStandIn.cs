@@ -455,6 +455,9 @@ namespace Lordalin.Stubs.DirectoryServices
         /// </summary>
         public static string RewriteFilter(LdapConnection conn, string filter)
         {
+            // AD reads a class name (no DN) in an objectCategory filter as that class's default category.
+            filter = System.Text.RegularExpressions.Regex.Replace(filter, @"\(objectCategory=([^=()]+)\)", "(objectClass=$1)",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             int idx;
             while ((idx = filter.IndexOf(InChain, StringComparison.OrdinalIgnoreCase)) >= 0)
             {
