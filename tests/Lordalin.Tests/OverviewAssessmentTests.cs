@@ -30,6 +30,15 @@ public class OverviewAssessmentTests
     });
 
     [Fact]
+    public void Run_Assessment_saves_the_linked_GPOs_of_a_saved_server_with_the_runs_server_scan() => OnOverview(null, form =>
+    {
+        Run(form);
+        var scan = AuditService.LoadLatestServerScanDataAll();
+        Assert.True(scan.ContainsKey("ca1.lordalin.test"), "no saved scan for ca1");
+        Assert.Contains("PKI Certificate Autoenrollment", scan["ca1.lordalin.test"].AppliedGpos.Select(g => g.Name));
+    });
+
+    [Fact]
     public void Clear_before_any_load_resets_the_filters_with_the_saved_servers_listed() => OnOverview(null, form =>
     {
         Field<Button>(form, "_btnClearOverview").PerformClick();
