@@ -425,7 +425,6 @@ public partial class MainForm : Form
                     // Builds the naming context from the DNS domain: "corp.local" gives
                     // "DC=corp,DC=local".
                     string ouDc = string.Join(",", domain.Split('.').Select(p => "DC=" + p));
-                    // Links come nearest first; each GPO is numbered by its place there, as GetAppliedGposViaLdap does.
                     foreach (var (guid, _) in links)
                     {
                         try
@@ -433,9 +432,9 @@ public partial class MainForm : Form
                             using var de = new DirectoryEntry("LDAP://CN=" + guid + ",CN=Policies,CN=System," + ouDc);
                             de.RefreshCache(["displayName"]);
                             string name = de.Properties["displayName"]?[0]?.ToString() ?? guid;
-                            gpos.Add(new AppliedGpoEntry { Guid = guid, Name = name, Link = computerDn, Order = gpos.Count + 1 });
+                            gpos.Add(new AppliedGpoEntry { Guid = guid, Name = name, Link = computerDn });
                         }
-                        catch { gpos.Add(new AppliedGpoEntry { Guid = guid, Name = guid, Link = computerDn, Order = gpos.Count + 1 }); }
+                        catch { gpos.Add(new AppliedGpoEntry { Guid = guid, Name = guid, Link = computerDn }); }
                     }
                     // Servers with no resolvable GPOs are left out of the result; a failure for
                     // one server skips only that server.

@@ -551,15 +551,12 @@ public partial class MainForm
                         AppSettings.SavePkiServerForest(ca.ServerName, ff.ForestRootDns);
 
             var perServer = await Task.WhenAll(servers.Select(kv => scope.gym(kv)));
-            // Servers whose scan reported no applied GPOs get their linked GPOs from the directory (sa);
-            // the run's server scan snapshot (rw) is saved with them, where the server views read it.
+            // Servers whose scan reported no applied GPOs get those linked to their OU and domain (sa); each
+            // applied GPO not yet in the GPO navigator joins it (rc.gwm).
             foreach (var (srv, gpos) in await Task.Run(new sa { liveServersWithoutGpos = servers.Keys.Where(scope.IsMissingLiveGpos).ToList() }.gya))
                 scope.liveGposByServer[srv] = gpos;
-            var snap = new rw { gxw = scope, snapEntries = servers.Where(kv => scope.scanCollectionDict.ContainsKey(kv.Key) || scope.liveGposByServer.ContainsKey(kv.Key))
-                .Select(kv => (kv.Key, kv.Value, scope.scanCollectionDict.GetOrAdd(kv.Key, _ => new ServerCollectionData()))).ToList() };
-            foreach (var e in snap.snapEntries)
-                if (e.Col.AppliedGpos.Count == 0 && scope.liveGposByServer.TryGetValue(e.SrvName, out var live)) e.Col.AppliedGpos.AddRange(live);
-            await Task.Run(snap.gxx);
+            var listed = new sc { knownGuidsForList = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
+            foreach (var g in scope.liveGposByServer.Values.SelectMany(l => l)) run.gwm(g, "", ref listed);
             var findings = perServer.SelectMany(x => x).ToList();
             findings.AddRange(await Task.Run(scope.gyn));
             findings.AddRange(await Task.Run(scope.gyp));

@@ -216,7 +216,8 @@ namespace Lordalin
             // beside it in the left navigator.
             pnlGpoOverview = new Panel { Name = "pnlGpoOverview", Dock = DockStyle.Fill, BackColor = Color.White, Visible = true, AutoScroll = true };
             pnlGpoNav = new Panel { Dock = DockStyle.Left, Width = 260 };
-            lsvGpoList = new ListView
+            // The run's applied-GPO pass (rc.gwm) adds to _lsvGpoList, so the navigator's list is that field.
+            _lsvGpoList = lsvGpoList = new ListView
             {
                 Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,
                 BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 8.5f),

@@ -30,12 +30,12 @@ public class OverviewAssessmentTests
     });
 
     [Fact]
-    public void Run_Assessment_saves_the_linked_GPOs_of_a_saved_server_with_the_runs_server_scan() => OnOverview(null, form =>
+    public void Run_Assessment_lists_the_GPOs_linked_to_a_saved_server_in_the_GPO_navigator() => OnOverview(null, form =>
     {
         Run(form);
-        var scan = AuditService.LoadLatestServerScanDataAll();
-        Assert.True(scan.ContainsKey("ca1.lordalin.test"), "no saved scan for ca1");
-        Assert.Contains("PKI Certificate Autoenrollment", scan["ca1.lordalin.test"].AppliedGpos.Select(g => g.Name));
+        var listed = Field<ListView>(form, "lsvGpoList").Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
+        Assert.Contains("PKI Certificate Autoenrollment", listed);
+        Assert.Contains("Default Domain Policy", listed);
     });
 
     [Fact]
