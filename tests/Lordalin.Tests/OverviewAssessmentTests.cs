@@ -30,6 +30,15 @@ public class OverviewAssessmentTests
     });
 
     [Fact]
+    public void Run_Assessment_lists_the_GPOs_linked_to_a_saved_server_in_the_GPO_navigator() => OnOverview(null, form =>
+    {
+        Run(form);
+        var listed = Field<ListView>(form, "lsvGpoList").Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
+        Assert.Contains("PKI Certificate Autoenrollment", listed);
+        Assert.Contains("Default Domain Policy", listed);
+    });
+
+    [Fact]
     public void Clear_before_any_load_resets_the_filters_with_the_saved_servers_listed() => OnOverview(null, form =>
     {
         Field<Button>(form, "_btnClearOverview").PerformClick();
