@@ -30,8 +30,7 @@ public partial class MainForm : Form
         // The Certificate Templates page's own rule stays in force over that loop: Publish, Unpublish
         // and Accept Risk are disabled under Evaluation as well as Expired.
         if (_licenseStatus == LicenseStatus.Trial)
-            foreach (Control? c in new Control?[] { _btnPublishTemplate, _btnUnpublishTemplate, _btnAcceptRisk })
-                if (c != null) c.Enabled = false;
+            _btnPublishTemplate.Enabled = _btnUnpublishTemplate.Enabled = _btnAcceptRisk.Enabled = false;
         // Export guards follow IsEvaluationMode rather than readOnly, so exports can stay disabled
         // in states that are not Expired.
         foreach (Control c in _exportGuards) c.Enabled = !IsEvaluationMode;
