@@ -425,16 +425,16 @@ public partial class MainForm : Form
                     // Builds the naming context from the DNS domain: "corp.local" gives
                     // "DC=corp,DC=local".
                     string ouDc = string.Join(",", domain.Split('.').Select(p => "DC=" + p));
-                    foreach (var (guid, _) in links)
+                    foreach (var (guid, _, linkDn) in links)
                     {
                         try
                         {
                             using var de = new DirectoryEntry("LDAP://CN=" + guid + ",CN=Policies,CN=System," + ouDc);
                             de.RefreshCache(["displayName"]);
                             string name = de.Properties["displayName"]?[0]?.ToString() ?? guid;
-                            gpos.Add(new AppliedGpoEntry { Guid = guid, Name = name, Link = computerDn });
+                            gpos.Add(new AppliedGpoEntry { Guid = guid, Name = name, Link = linkDn });
                         }
-                        catch { gpos.Add(new AppliedGpoEntry { Guid = guid, Name = guid, Link = computerDn }); }
+                        catch { gpos.Add(new AppliedGpoEntry { Guid = guid, Name = guid, Link = linkDn }); }
                     }
                     // Servers with no resolvable GPOs are left out of the result; a failure for
                     // one server skips only that server.

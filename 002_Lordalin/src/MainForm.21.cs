@@ -808,7 +808,7 @@ public partial class MainForm : Form
             bool anyClassic = false;
             bool anyAdvanced = false;
 
-            foreach (var (gpoDisplayName, gpSysvolPath) in linkedGpos)
+            foreach (var (gpoDisplayName, gpSysvolPath, _) in linkedGpos)
             {
                 var (classic, advanced) = GpoService.CheckGpoAuditPolicyConflict(gpSysvolPath);
                 if (classic || advanced)

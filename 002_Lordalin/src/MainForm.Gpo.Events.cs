@@ -118,6 +118,7 @@ namespace Lordalin
 
         private async Task BuildAndShowGpoSettingsAsync(GpoService.GpoInfo info)
         {
+            info = GpoService.WithGptPki(info);
             // This covers a GPO with no GPT.ini data, with neither PKI section, or with a
             // machine-section status string marking an absence. The two sentinel strings must
             // match what produced them exactly.

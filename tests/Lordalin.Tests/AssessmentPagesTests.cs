@@ -45,7 +45,7 @@ public class AssessmentPagesTests
         });
 
     [Fact]
-    public void Gpo_scan_of_a_gpo_with_pki_settings_saves_its_run() =>
+    public void Gpo_scan_of_a_gpo_with_pki_settings_saves_its_run_and_the_open_settings_tab_lists_its_settings() =>
         WithForm(form =>
         {
             // A GPO of the stand-in directory whose SYSVOL folder (a temp folder) sets the autoenrollment policy.
@@ -69,6 +69,14 @@ public class AssessmentPagesTests
                 Field<Button>(form, "btnScanGpos").PerformClick();
                 Pump(() => AuditService.LoadAllGpoRuns().Count > 0, 30);
                 Assert.Equal(1, Assert.Single(AuditService.LoadAllGpoRuns()).GpoCount);
+                // With ⚙ Settings open, choosing the GPO lists the settings its SYSVOL folder holds.
+                Field<Button>(form, "btnGpoTabSettings").PerformClick();
+                var list = Field<ListView>(form, "lsvGpoList");
+                list.SelectedItems.Clear();
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "Lordalin Test Autoenrollment").Selected = true;
+                var rows = Field<ListView>(form, "lstSettings").Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text + "=" + i.SubItems[4].Text);
+                Assert.Contains("AEPolicy=7", rows);
+                Assert.StartsWith("2 PKI setting(s) from Lordalin Test Autoenrollment", Field<Label>(form, "lblGpoStatus").Text);
             }
             finally
             {
@@ -103,6 +111,7 @@ public class AssessmentPagesTests
             var cards = Gpo().Controls.OfType<Panel>().ToList();
             Assert.Contains(cards, c => All(c).Any(l => l.Text.Contains("PKI Certificate Autoenrollment")));
             Assert.Contains(cards, c => All(c).Any(l => l.Text.Contains("Default Domain Policy")));
+            Assert.Contains(cards, c => All(c).Any(l => l.Text.StartsWith("Linked to: DC=lordalin,DC=test ")));   // linked at the domain root
             var tops = Gpo().Controls.OfType<Label>().Take(2).Select(l => l.Bottom).Concat(cards.Select(c => c.Top)).ToList();
             Assert.True(tops.Zip(tops.Skip(1), (a, b) => a < b).All(b => b), string.Join(",", tops));   // header, subtitle, then each card lower
         });

@@ -36,6 +36,7 @@ public class OverviewAssessmentTests
         var listed = Field<ListView>(form, "lsvGpoList").Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
         Assert.Contains("PKI Certificate Autoenrollment", listed);
         Assert.Contains("Default Domain Policy", listed);
+        Assert.All(Field<ListView>(form, "lsvGpoList").Items.Cast<ListViewItem>(), i => Assert.Equal("DC=lordalin,DC=test", ((GpoService.GpoInfo)i.Tag).Domain));
     });
 
     [Fact]

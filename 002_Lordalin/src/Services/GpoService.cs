@@ -19,7 +19,7 @@ public static class GpoService
         public string Scope { get; init; } = "Computer";
         /// <summary>Number of registry settings found when the GPO was scanned (0 when not counted).</summary>
         public int SettingsCount { get; init; }
-        /// <summary>PKI markers read from the GPO's GPT.ini; null when not read.</summary>
+        /// <summary>PKI markers read from the GPO's SYSVOL folder (<see cref="WithGptPki"/>); null when not read.</summary>
         public GptIniInfo? GptIni { get; init; }
         /// <summary>First PKI key of the Machine / User Registry.pol; null when there is none.</summary>
         public string? GptPkiMachineKeyPath { get; init; }
@@ -168,6 +168,29 @@ public static class GpoService
         };
     }
 
+    /// <summary>
+    /// The GPO with its PKI markers read from its SYSVOL folder (found in the directory by name when
+    /// the GPO carries none): per half, the first PKI key of its Registry.pol and a status line.
+    /// GptIni stays null when the folder cannot be reached.
+    /// </summary>
+    public static GpoInfo WithGptPki(GpoInfo gpo)
+    {
+        if (string.IsNullOrEmpty(gpo.SysvolPath) && EnumerateGpos(null, new List<string>())
+                .FirstOrDefault(g => g.Name.Equals(gpo.Name, StringComparison.OrdinalIgnoreCase)) is { } found)
+            gpo = gpo with { Guid = found.Guid, SysvolPath = found.SysvolPath };
+        if (string.IsNullOrEmpty(gpo.SysvolPath) || !Directory.Exists(gpo.SysvolPath)) return gpo;
+        string? FirstPkiKey(string half) =>
+            ParseRegistryPolFull(Path.Combine(gpo.SysvolPath, half, "Registry.pol")).FirstOrDefault(s => IsPkiKey(s.Key))?.Key;
+        string Status(string? key, string half) => key != null ? "✓ ADCS settings found"
+            : File.Exists(Path.Combine(gpo.SysvolPath, half, "Registry.pol")) ? "✗ ADCS settings NOT found" : "✗ No PKI section in GPT.ini";
+        string? machine = FirstPkiKey("Machine"), user = FirstPkiKey("User");
+        return gpo with
+        {
+            GptIni = new GptIniInfo(Status(machine, "Machine"), Status(user, "User")),
+            GptPkiMachineKeyPath = machine, GptPkiUserKeyPath = user,
+        };
+    }
+
     /// <summary>Every registry setting of both halves of a GPO.</summary>
     public static List<GpoPkiSetting> GetAllRegistrySettings(GpoInfo gpo)
     {
@@ -304,11 +327,11 @@ public static class GpoService
 
     /// <summary>
     /// GPOs linked (and not disabled) on the object's container and every parent up to the
-    /// domain, nearest first: (GPO GUID, SYSVOL folder of the GPO).
+    /// domain, nearest first: (GPO GUID, SYSVOL folder of the GPO, DN of the container it is linked at).
     /// </summary>
-    public static List<(string Guid, string SysvolPath)> GetLinkedGpoSysvolPaths(string dn, string domain)
+    public static List<(string Guid, string SysvolPath, string LinkDn)> GetLinkedGpoSysvolPaths(string dn, string domain)
     {
-        var result = new List<(string, string)>();
+        var result = new List<(string, string, string)>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var parts = dn.Split(',');
         for (int i = 0; i < parts.Length; i++)
@@ -322,7 +345,7 @@ public static class GpoService
                 var gpLink = entry.Properties["gPLink"]?.Value?.ToString() ?? "";
                 foreach (var (guid, _, disabled) in ParseGpLink(gpLink))
                     if (!disabled && seen.Add(guid))
-                        result.Add((guid, $@"\\{domain}\SysVol\{domain}\Policies\{guid}"));
+                        result.Add((guid, $@"\\{domain}\SysVol\{domain}\Policies\{guid}", containerDn));
             }
             catch { }
             if (containerDn.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)) break;
@@ -359,7 +382,7 @@ public static class GpoService
         var (computerDn, domain) = GetComputerOuDn(server.Split('.')[0]);
         if (computerDn == null || domain == null) return list;
         int order = 1;
-        foreach (var (guid, sysvol) in GetLinkedGpoSysvolPaths(computerDn, domain))
+        foreach (var (guid, sysvol, linkDn) in GetLinkedGpoSysvolPaths(computerDn, domain))
         {
             string name = guid;
             try
@@ -369,7 +392,7 @@ public static class GpoService
                 name = de.Properties["displayName"]?.Value?.ToString() ?? guid;
             }
             catch { }
-            var e = new AppliedGpoEntry { Guid = guid, Name = name, Link = computerDn, Order = order++ };
+            var e = new AppliedGpoEntry { Guid = guid, Name = name, Link = linkDn, Order = order++ };
             e.Settings.AddRange(ParseRegistryPolFull(Path.Combine(sysvol, "Machine", "Registry.pol")));
             list.Add(e);
         }
