@@ -175,8 +175,7 @@ public static class GpoService
     /// </summary>
     public static GpoInfo WithGptPki(GpoInfo gpo)
     {
-        if (string.IsNullOrEmpty(gpo.SysvolPath) && EnumerateGpos(null, new List<string>())
-                .FirstOrDefault(g => g.Name.Equals(gpo.Name, StringComparison.OrdinalIgnoreCase)) is { } found)
+        if (string.IsNullOrEmpty(gpo.SysvolPath) && FindGpo(gpo.Name) is { } found)
             gpo = gpo with { Guid = found.Guid, SysvolPath = found.SysvolPath };
         if (string.IsNullOrEmpty(gpo.SysvolPath) || !Directory.Exists(gpo.SysvolPath)) return gpo;
         string? FirstPkiKey(string half) =>
@@ -218,10 +217,13 @@ public static class GpoService
     /// <summary>The PKI settings of the GPO with this display name in the current domain.</summary>
     public static List<GpoPkiSetting> GetSettings(string gpoName)
     {
-        var gpo = EnumerateGpos(null, new List<string>())
-            .FirstOrDefault(g => g.Name.Equals(gpoName, StringComparison.OrdinalIgnoreCase));
+        var gpo = FindGpo(gpoName);
         return gpo == null ? new() : GetPkiSettings(gpo);
     }
+
+    /// <summary>The GPO with this display name in the current domain; null when there is none.</summary>
+    private static GpoInfo? FindGpo(string gpoName) => EnumerateGpos(null, new List<string>())
+        .FirstOrDefault(g => g.Name.Equals(gpoName, StringComparison.OrdinalIgnoreCase));
 
     // ── Directory ────────────────────────────────────────────────────────────
 
