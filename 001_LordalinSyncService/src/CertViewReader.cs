@@ -522,8 +522,10 @@ public sealed class CertViewReader : IDisposable
                                 if (string.IsNullOrEmpty(emailAddr)) emailAddr = e;
                                 san.Add("rfc822:" + e);
                             }
-                            else if (t.StartsWith("Other Name:", StringComparison.OrdinalIgnoreCase)
-                                     && t.Contains("1.3.6.1.4.1.311.20.2.3", StringComparison.Ordinal))
+                            else if ((t.StartsWith("Other Name:", StringComparison.OrdinalIgnoreCase)
+                                      && t.Contains("1.3.6.1.4.1.311.20.2.3", StringComparison.Ordinal))
+                                     || t.StartsWith("Principal Name=", StringComparison.OrdinalIgnoreCase)
+                                     || t.StartsWith("1.3.6.1.4.1.311.20.2.3=", StringComparison.Ordinal))
                             {
                                 int x = t.IndexOf('=');
                                 if (x > 0) san.Add("upn:" + t[(x + 1)..].Trim());
