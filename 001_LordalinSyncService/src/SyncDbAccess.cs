@@ -108,27 +108,28 @@ public sealed class SyncDbAccess
             // defaults.
             if (dbType == "SqlServer")
                 sql = "MERGE CaSyncState AS t USING (SELECT @ca AS SourceCa) AS s ON t.SourceCa=s.SourceCa "
-                    + "WHEN MATCHED THEN UPDATE SET Phase=@p, LastRunUtc=@t, LastOkUtc=@t, LastError=@e "
+                    + "WHEN MATCHED THEN UPDATE SET Phase=@p, LastRunUtc=@t, LastOkUtc=COALESCE(@ok, t.LastOkUtc), LastError=@e "
                     + "WHEN NOT MATCHED THEN INSERT (SourceCa, Phase, CursorRequestId, HighWaterMark, LastRunUtc, LastOkUtc, LastError, RowsImported, RowsVerifiedGone) "
-                    + "VALUES (@ca, @p, 0, 0, @t, @t, @e, 0, 0);";
+                    + "VALUES (@ca, @p, 0, 0, @t, COALESCE(@ok, ''), @e, 0, 0);";
             else if (dbType == "MySQL")
                 sql = "INSERT INTO CaSyncState (SourceCa, Phase, LastRunUtc, LastOkUtc, LastError) "
-                    + "VALUES (@ca, @p, @t, @t, @e) "
-                    + "ON DUPLICATE KEY UPDATE Phase=VALUES(Phase), LastRunUtc=VALUES(LastRunUtc), LastOkUtc=VALUES(LastOkUtc), LastError=VALUES(LastError)";
+                    + "VALUES (@ca, @p, @t, COALESCE(@ok, ''), @e) "
+                    + "ON DUPLICATE KEY UPDATE Phase=VALUES(Phase), LastRunUtc=VALUES(LastRunUtc), LastOkUtc=COALESCE(@ok, LastOkUtc), LastError=VALUES(LastError)";
             else if (dbType == "PostgreSQL")
                 sql = "INSERT INTO CaSyncState (SourceCa, Phase, LastRunUtc, LastOkUtc, LastError) "
-                    + "VALUES (@ca, @p, @t, @t, @e) "
-                    + "ON CONFLICT (SourceCa) DO UPDATE SET Phase=EXCLUDED.Phase, LastRunUtc=EXCLUDED.LastRunUtc, LastOkUtc=EXCLUDED.LastOkUtc, LastError=EXCLUDED.LastError";
+                    + "VALUES (@ca, @p, @t, COALESCE(@ok, ''), @e) "
+                    + "ON CONFLICT (SourceCa) DO UPDATE SET Phase=EXCLUDED.Phase, LastRunUtc=EXCLUDED.LastRunUtc, LastOkUtc=COALESCE(@ok, CaSyncState.LastOkUtc), LastError=EXCLUDED.LastError";
             else
                 sql = "INSERT INTO CaSyncState (SourceCa, Phase, LastRunUtc, LastOkUtc, LastError) "
-                    + "VALUES (@ca, @p, @t, @t, @e) "
-                    + "ON CONFLICT (SourceCa) DO UPDATE SET Phase=excluded.Phase, LastRunUtc=excluded.LastRunUtc, LastOkUtc=excluded.LastOkUtc, LastError=excluded.LastError";
+                    + "VALUES (@ca, @p, @t, COALESCE(@ok, ''), @e) "
+                    + "ON CONFLICT (SourceCa) DO UPDATE SET Phase=excluded.Phase, LastRunUtc=excluded.LastRunUtc, LastOkUtc=COALESCE(@ok, CaSyncState.LastOkUtc), LastError=excluded.LastError";
 
             using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             AddParam(cmd, "@ca", sourceCa);
             AddParam(cmd, "@p", phase);
             AddParam(cmd, "@t", nowText);
+            AddParam(cmd, "@ok", string.IsNullOrEmpty(status) ? nowText : null);
             AddParam(cmd, "@e", status);
             cmd.ExecuteNonQuery();
         }
