@@ -331,8 +331,8 @@ namespace Lordalin.Helpers
 
             // The first copy wraps around the top-left finder, skipping the timing module at row
             // and column 6.
-            for (int i = 0; i <= 5; i++) { S(8, i,  B(i));  S(i, 8, B(i + 9)); }
-            S(8, 7, B(6)); S(8, 8, B(7)); S(7, 8, B(8));
+            for (int i = 0; i <= 5; i++) { S(i, 8,  B(i));  S(8, 5 - i, B(i + 9)); }
+            S(7, 8, B(6)); S(8, 8, B(7)); S(8, 7, B(8));
             for (int i = 0; i < 8; i++) S(8, sz - 1 - i,      B(i));
             for (int i = 8; i < 15; i++) S(sz - 15 + i, 8,    B(i));
             S(sz - 8, 8, true);
