@@ -81,19 +81,22 @@ public partial class MainForm : Form
                 }
                 const string key = "SeServiceLogonRight";
                 var existingLineStart = cfg.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+                var alreadyGranted = false;
                 if (existingLineStart >= 0)
                 {
                     var lineEnd = cfg.IndexOf('\n', existingLineStart);
                     if (lineEnd < 0) lineEnd = cfg.Length;
                     AppLogger.Verbose($"GrantLogonAsService: current line → {cfg[existingLineStart..lineEnd].TrimEnd()}");
+                    var currentLine = cfg[existingLineStart..lineEnd];
+                    alreadyGranted = currentLine[(currentLine.IndexOf('=') + 1)..].Split(',').Any(e => e.Trim().Equals($"*{sid}", StringComparison.OrdinalIgnoreCase));
                 }
                 else
                 {
                     AppLogger.Verbose("GrantLogonAsService: no existing SeServiceLogonRight line in export");
                 }
-                // Any "*SID" text anywhere in the export counts as already granted. In that case
+                // A "*SID" entry on the SeServiceLogonRight line counts as already granted. In that case
                 // nothing is written or configured, and only the exported cfg is deleted.
-                if (cfg.Contains($"*{sid}", StringComparison.OrdinalIgnoreCase))
+                if (alreadyGranted)
                 {
                     var presentMsg = $"GrantLogonAsService: SID {sid} already present — nothing to do";
                     AppLogger.Verbose(presentMsg);
