@@ -187,8 +187,9 @@ namespace Lordalin
                 // The count compares timestamps as text, which only orders correctly because they
                 // use the fixed "yyyy-MM-dd HH:mm:ss UTC" form. Only the 10000 newest entries are
                 // examined, so this count is for the prompt, while Archive selects records itself.
-                int count = AuditService.LoadRecent(10000).Count((AuditEntry entry) => string.Compare(entry.Timestamp, cutoff.ToString("yyyy-MM-dd HH:mm:ss") + " UTC", StringComparison.Ordinal) < 0);
-                if (count == 0)
+                var recent = AuditService.LoadRecent(10000).ToList();
+                int count = recent.Count((AuditEntry entry) => string.Compare(entry.Timestamp, cutoff.ToString("yyyy-MM-dd HH:mm:ss") + " UTC", StringComparison.Ordinal) < 0);
+                if (count == 0 && recent.Count < 10000)
                 {
                     MessageBox.Show(gjy.gcc.fzg, $"No records older than {days} days found. Nothing to archive.", "Nothing to Archive", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
@@ -196,7 +197,7 @@ namespace Lordalin
                 string destDesc = (isExternal ? $"{selDbType} database ({txtArcDb.Text.Trim()} on {txtArcServer.Text.Trim()})" : ("ZIP file in " + Path.GetDirectoryName(AuditService.DbPath)));
                 // The default button is No, so pressing Enter does not start an archive that
                 // cannot be undone.
-                if (MessageBox.Show(gjy.gcc.fzg, $"Archive {count:N0} record(s) older than {days} days?\n\n" + $"Destination:\n  {destDesc}\n\nThis cannot be undone.", "Confirm Archive", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                if (MessageBox.Show(gjy.gcc.fzg, $"Archive {(count == 0 ? "the" : count.ToString("N0"))} record(s) older than {days} days?\n\n" + $"Destination:\n  {destDesc}\n\nThis cannot be undone.", "Confirm Archive", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 {
                     return;
                 }
