@@ -68,7 +68,7 @@ namespace Lordalin
                 {
                     // On a tie, the offline data is kept. An import with zero GPOs replaces
                     // nothing unless no offline data was found.
-                    if (importedGpo.AppliedGpos.Count > (offlineData?.AppliedGpos.Count ?? 0))
+                    if (offlineData is null || importedGpo.AppliedGpos.Count > offlineData.AppliedGpos.Count)
                         offlineData = importedGpo;
                 }
             }
