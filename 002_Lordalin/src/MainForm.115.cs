@@ -175,7 +175,7 @@ public partial class MainForm : Form
                         // (d) member matching an approved group
                         if (hcd(member) || hcd(bare))
                         {
-                            if (!iisFindings.TryGetValue(group, out var ml)) iisFindings[group] = ml = [];
+                            if (!membersFindings.TryGetValue(group, out var ml)) membersFindings[group] = ml = [];
                             ml.Add(member);
                             continue;
                         }
@@ -477,7 +477,6 @@ public partial class MainForm : Form
         internal void her(string local, string pattern)
         {
             string unc = hep(local);
-            if (!Directory.Exists(unc)) return;
             try
             {
                 // Files are sorted by full path so the listing is stable between runs.
