@@ -402,11 +402,31 @@ namespace Lordalin
             /// <summary>Clicks the first nav button when nothing is selected yet.</summary>
             internal void OnNavFirstShow(object? sender, EventArgs e)
             {
-                // The click is fired only when nothing is active and the first nav control is a
-                // Button.
-                if (activeBtn == null && navFlow.Controls.Count > 0 && navFlow.Controls[0] is Button first)
+                // The click is fired only when nothing is active, on the first document button,
+                // skipping section headers and looking inside expanded sections.
+                if (activeBtn != null) return;
+                for (int i = 0; i < navFlow.Controls.Count; i++)
                 {
-                    first.PerformClick();
+                    Control ctl = navFlow.Controls[i];
+                    if (ctl is Button b)
+                    {
+                        bool isHeader = i + 1 < navFlow.Controls.Count
+                            && navFlow.Controls[i + 1] is Panel next && allSectionPanels.Contains(next);
+                        if (isHeader) continue;
+                        b.PerformClick();
+                        return;
+                    }
+                    if (ctl is Panel pane && pane.Visible && allSectionPanels.Contains(pane))
+                    {
+                        Button? first = pane.Controls.OfType<FlowLayoutPanel>()
+                            .SelectMany(f => f.Controls.OfType<Button>())
+                            .FirstOrDefault();
+                        if (first != null)
+                        {
+                            first.PerformClick();
+                            return;
+                        }
+                    }
                 }
             }
 
