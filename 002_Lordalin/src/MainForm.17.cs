@@ -234,10 +234,9 @@ namespace Lordalin
         // Buckets: Critical, High, Moderate, Low, Info, Good, N/A, Risk Accepted.
         private void UpdateOverviewSummary(List<PkiRiskFinding> findings)
         {
-            // This counts by the raw Severity. The Risk Accepted bucket therefore only counts
-            // findings whose stored severity is literally "Risk Accepted", not accepted ones found
-            // through _acceptedRisks.
-            int Cnt(string s) => findings.Count(f => f.Severity == s);
+            // This counts by the effective severity, so findings accepted through _acceptedRisks
+            // are counted in the Risk Accepted bucket instead of their original severity.
+            int Cnt(string s) => findings.Count(f => GetEffectiveSeverity(f) == s);
             _lblOvSumCritical.Text    = $"{Lang.T("Critical")}: {Cnt("Critical")}";
             _lblOvSumHigh.Text        = $"{Lang.T("High")}: {Cnt("High")}";
             _lblOvSumModerate.Text    = $"{Lang.T("Moderate")}: {Cnt("Moderate")}";
