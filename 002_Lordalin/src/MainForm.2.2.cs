@@ -38,7 +38,7 @@ namespace Lordalin
                 if (btnRect.Bottom + popupH <= workArea.Bottom + 2)
                     popup.Show(sb, new System.Drawing.Point(0, sb.Height), ToolStripDropDownDirection.BelowRight);
                 else
-                    popup.Show(sb, new System.Drawing.Point(0, -popupH), ToolStripDropDownDirection.AboveLeft);
+                    popup.Show(sb, new System.Drawing.Point(0, 0), ToolStripDropDownDirection.AboveRight);
             }
         }
 
