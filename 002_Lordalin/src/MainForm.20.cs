@@ -35,8 +35,8 @@ public partial class MainForm : Form
                     using var tcp = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters");
                     // Domain is tried first, then NV Domain; the value is trimmed so stray
                     // whitespace doesn't end up in the UNC path.
-                    domain = (tcp?.GetValue("Domain") as string
-                        ?? tcp?.GetValue("NV Domain") as string ?? "").Trim();
+                    domain = (tcp?.GetValue("Domain") as string ?? "").Trim();
+                    if (domain.Length == 0) domain = (tcp?.GetValue("NV Domain") as string ?? "").Trim();
                 }
                 catch { }
 
