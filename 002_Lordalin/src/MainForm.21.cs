@@ -209,9 +209,10 @@ public partial class MainForm : Form
                         using var caKey = configKey!.OpenSubKey(subName);
                         if (caKey is null) continue;
                         int iflags = caKey.GetValue("InterfaceFlags") is int v ? v : 0;
-                        // Same per-instance walk as ESC11, but testing a different InterfaceFlags
-                        // bit. As before, a missing value counts as 0 and is reported High.
-                        if ((iflags & 0x00040000) != 0)
+                        // Same per-instance walk and InterfaceFlags bit as ESC11
+                        // (IF_ENFORCEENCRYPTICERTREQUEST, 0x200). As before, a missing value counts
+                        // as 0 and is reported High.
+                        if ((iflags & 0x200) != 0)
                         {
                             list.Add(new PkiRiskFinding("Security", "Good",
                                 ca.ServerName, "Issuing CA",
@@ -224,10 +225,10 @@ public partial class MainForm : Form
                             list.Add(new PkiRiskFinding("Security", "High",
                                 ca.ServerName, "Issuing CA",
                                 Lang.T("CA RPC Encryption") + " — " + subName,
-                                "CA '{0}' does not require RPC encryption (InterfaceFlags is missing 0x00040000). " +
+                                "CA '{0}' does not require RPC encryption (InterfaceFlags is missing 0x200). " +
                                 "Management traffic to this CA — certutil, MMC snap-in, and DCOM enrollment requests — " +
                                 "is transmitted without encryption and is subject to network interception.",
-                                "Enable RPC encryption: certutil -setreg CA\\InterfaceFlags +0x00040000, then restart " +
+                                "Enable RPC encryption: certutil -setreg CA\\InterfaceFlags +0x200, then restart " +
                                 "CertSvc (net stop certsvc && net start certsvc). This forces all DCOM/RPC connections " +
                                 "to this CA to use packet-level encryption. Note: remote certutil and MMC management " +
                                 "require the same flag to be set before they will negotiate encrypted connections.",
@@ -354,6 +355,7 @@ public partial class MainForm : Form
         try
         {
             bool anyWeak = false;
+            bool anyWeakQueryFailed = false;
             // The two privileged groups are checked independently. An account in both groups can
             // be reported twice, once per group.
             foreach (var groupName in privSidNames)
@@ -410,11 +412,11 @@ public partial class MainForm : Form
                             Lang.T("Replace UPN and email-based mappings with strong explicit mappings (X509:<SKI> or X509:<SHA1-PUKEY>) for all privileged accounts. Weak mappings allow an attacker with a certificate containing the target UPN/email to authenticate as the privileged account (KB5014754)."), "LDAP / AD"));
                     }
                 }
-                catch { /* group or account query failed */ }
+                catch { anyWeakQueryFailed = true; /* group or account query failed */ }
             }
-            // The Good finding depends only on anyWeak. It is therefore also emitted when every
-            // group lookup failed inside the inner catch.
-            if (!anyWeak)
+            // The Good finding is emitted only when no weak mapping was found and no group or
+            // account query failed inside the inner catch.
+            if (!anyWeak && !anyWeakQueryFailed)
                 list.Add(new PkiRiskFinding("Security", "Good",
                     "Active Directory", "Privileged Accounts",
                     Lang.T("ESC14 — Certificate-to-Account Mapping on Privileged Accounts"),
@@ -434,6 +436,7 @@ public partial class MainForm : Form
         try
         {
             bool anyKeyCredLink = false;
+            bool anyKeyCredQueryFailed = false;
 
             foreach (var groupName in privSidNames)
             {
@@ -475,11 +478,10 @@ public partial class MainForm : Form
                             Lang.T("Investigate and remove unexpected msDS-KeyCredentialLink entries from privileged accounts. Legitimate entries exist only when Windows Hello for Business or Azure AD Kerberos is in use. Use WhiskerTool or DSInternals to audit and remove unauthorized key credentials."), "LDAP / AD"));
                     }
                 }
-                catch { /* group or account query failed */ }
+                catch { anyKeyCredQueryFailed = true; /* group or account query failed */ }
             }
-            // As with ESC14, failed group queries leave the flag false, which yields a Good
-            // result.
-            if (!anyKeyCredLink)
+            // As with ESC14, a failed group query suppresses the Good result.
+            if (!anyKeyCredLink && !anyKeyCredQueryFailed)
                 list.Add(new PkiRiskFinding("Security", "Good",
                     "Active Directory", "Privileged Accounts",
                     Lang.T("ESC15 — Shadow Credentials"),
@@ -615,10 +617,11 @@ public partial class MainForm : Form
                         // Membership is OK, but check whether the certificates published in
                         // CN=Enrollment Services under the same CN carry a different thumbprint.
                         var matchedEnrollmentCn = authorizedNamesForMembership.Count > 0
-                            ? authorizedNamesForMembership.FirstOrDefault(n =>
-                                certCn.Equals(n, StringComparison.OrdinalIgnoreCase) ||
-                                certCn.Contains(n, StringComparison.OrdinalIgnoreCase) ||
-                                n.Contains(certCn, StringComparison.OrdinalIgnoreCase))
+                            ? (authorizedNamesForMembership.Contains(certCn)
+                                ? certCn
+                                : authorizedNamesForMembership.FirstOrDefault(n =>
+                                    certCn.Contains(n, StringComparison.OrdinalIgnoreCase) ||
+                                    n.Contains(certCn, StringComparison.OrdinalIgnoreCase)))
                             : null;
                         // Defaults to true, so a certificate that passed only through the
                         // monitored list, or whose CA has no recorded thumbprints, is never
