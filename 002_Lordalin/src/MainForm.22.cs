@@ -220,10 +220,11 @@ namespace Lordalin
                         var expiredFound  = new List<string>();
                         var unknownOrgFound = new List<string>();
 
-                        // baseDomain is the last label of the domain name. For "corp.example.com"
-                        // it is "com", so any issuer containing "com" counts as recognized.
+                        // baseDomain is the second-to-last label of the domain name. For
+                        // "corp.example.com" it is "example", so any issuer containing "example"
+                        // counts as recognized.
                         string baseDomain = gpo.Domain.Contains('.')
-                            ? gpo.Domain.Split('.').Last()
+                            ? gpo.Domain.Split('.')[^2]
                             : gpo.Domain;
 
                         foreach (var cs in certSettings)
@@ -265,9 +266,10 @@ namespace Lordalin
 
                                 // Issuer doesn't match domain or recognized CA patterns
                                 bool recognizedIssuer =
+                                    (gpo.Domain.Length > 0 && (
                                     cert.Issuer.Contains(gpo.Domain, StringComparison.OrdinalIgnoreCase) ||
                                     cert.Subject.Contains(gpo.Domain, StringComparison.OrdinalIgnoreCase) ||
-                                    cert.Issuer.Contains(baseDomain, StringComparison.OrdinalIgnoreCase) ||
+                                    (baseDomain.Length > 0 && cert.Issuer.Contains(baseDomain, StringComparison.OrdinalIgnoreCase)))) ||
                                     cert.Issuer.Contains("DigiCert",    StringComparison.OrdinalIgnoreCase) ||
                                     cert.Issuer.Contains("GlobalSign",  StringComparison.OrdinalIgnoreCase) ||
                                     cert.Issuer.Contains("Comodo",      StringComparison.OrdinalIgnoreCase) ||
@@ -347,7 +349,7 @@ namespace Lordalin
                                 gpo.Domain.Length > 0 ? gpo.Domain : "Active Directory",
                                 "GPO",
                                 Lang.T("GPO Certificate Distribution Outside Default Domain Policy"),
-                                Lang.T("GPO \"{0}\" distributes {1} certificate trust object(s) outside the Default Domain Policy ({31B2F340-016D-11D2-945F-00C04FB984F9}):\r\n{2}\r\n\r\nCentralising certificate distribution in the Default Domain Policy ensures that every domain member receives the same trust anchors. Certificate distribution from other GPOs is scope-filtered — machines outside that GPO's scope will not receive those trust anchors, creating inconsistent trust states: some clients may trust a CA while others do not, depending solely on which GPOs apply.", gpo.Name, certSettings.Count, sample),
+                                Lang.T("GPO \"{0}\" distributes {1} certificate trust object(s) outside the Default Domain Policy ({{31B2F340-016D-11D2-945F-00C04FB984F9}}):\r\n{2}\r\n\r\nCentralising certificate distribution in the Default Domain Policy ensures that every domain member receives the same trust anchors. Certificate distribution from other GPOs is scope-filtered — machines outside that GPO's scope will not receive those trust anchors, creating inconsistent trust states: some clients may trust a CA while others do not, depending solely on which GPOs apply.", gpo.Name, certSettings.Count, sample),
                                 Lang.T("Move all certificate trust object distribution (Trusted Root CAs, Intermediate CAs, NTAuth, Trusted People) to the Default Domain Policy under Computer Configuration → Policies → Windows Settings → Security Settings → Public Key Policies. Remove certificate objects from non-DDP GPOs unless there is a specific, documented requirement for scoped trust anchor deployment."),
                                 "Group Policy"));
                             outsideDdpHandled = true;
@@ -582,7 +584,7 @@ namespace Lordalin
                 int tbsEnd = off + tbsLen;
                 // The optional version field is skipped in whichever form it appears: a 0xA0
                 // context tag, or an INTEGER (0x02) as in RFC 5280's TBSCertList.
-                if (off < tbsEnd && der[off] == 0xA0) { off++; int l = ReadDerLength(der, ref off); off += l; }
+                if (off < tbsEnd && (der[off] == 0xA0 || der[off] == 0x02)) { off++; int l = ReadDerLength(der, ref off); off += l; }
                 // Skips the signature AlgorithmIdentifier SEQUENCE so that off lands on the issuer
                 // Name.
                 if (off >= tbsEnd || der[off++] != 0x30) return null;
