@@ -265,10 +265,9 @@ public partial class MainForm
         AddFile("applicationHost.config", @"C:\Windows\System32\inetsrv\config\applicationHost.config");
         AddFile("administration.config", @"C:\Windows\System32\inetsrv\config\administration.config");
 
-        // RoleU is compared exactly, so only a role of exactly "CA" gets the CertLog files.
-        // "Issuing CA" or "Root CA" do not match here, although they do get a CA icon in the
-        // server list.
-        if (RoleU == "CA")
+        // Any CA role ("CA", "Issuing CA", "Root CA", "Policy CA", "Enterprise Root CA"), alone or
+        // in a role list, gets the CertLog files.
+        if (AppSettings.HasAnyRole(role, "Issuing CA", "Root CA", "Policy CA", "Enterprise Root CA"))
         {
             AddFiles(@"C:\Windows\System32\CertLog", "*.log");
             AddFiles(@"C:\Windows\System32\CertLog", "*.txt");
