@@ -321,6 +321,9 @@ public partial class MainForm : Form
                Has("CDP") || Has("CEPS") || Has("CEWS") || Has("HV") || Has("DB");
     }
 
+    // Incremented on every registry load; a load whose number is no longer current discards its results.
+    private int _regLoadGeneration;
+
     private async Task LoadRegistryForServerAsync(string server, string role)
     {
         // Same shorthand as in RoleHasRegistryPaths, bound to this call's role.
@@ -330,6 +333,7 @@ public partial class MainForm : Form
         // request even when loading fails or finds nothing.
         _currentRegRole   = role;
         _currentRegServer = server;
+        var loadGen = ++_regLoadGeneration;
         _pnlRegFlyout.Visible = false;
 
         // ── Offline Collector — serve from last scan data, no network contact ─
@@ -364,6 +368,7 @@ public partial class MainForm : Form
 
             SetRegistryPathLabel($"  \\\\{server}  —  Offline Collection ({offData.CollectedAt})");
             await Task.Run(() => { }); // flush UI
+            if (loadGen != _regLoadGeneration) return;
 
             // The offline tree replaces whatever the live or previous view showed.
             _tvRegistryKeys.Nodes.Clear();
@@ -613,6 +618,7 @@ public partial class MainForm : Form
 
             // First attempt with current credentials
             var (nodes, connMsg, authNeeded) = await Task.Run(() => TryConnectRegistry());
+            if (loadGen != _regLoadGeneration) return;
 
             // If access was denied, prompt for alternate credentials and retry once
             if (authNeeded)
@@ -625,6 +631,7 @@ public partial class MainForm : Form
                     return;
                 }
                 (nodes, connMsg, _) = await Task.Run(() => TryConnectRegistry());
+                if (loadGen != _regLoadGeneration) return;
             }
 
             // An empty result shows the connection message, which separates "no keys" from "access
