@@ -30,6 +30,8 @@ public partial class MainForm : Form
     // -----------------------------------------------------------------------
     // Load registry values for a tree node
     // -----------------------------------------------------------------------
+    private int _registryLoadGeneration;
+
     private async Task LoadRegistryValuesAsync(TreeNode node)
     {
         // Nodes tagged "offline:" stand for servers that are not loaded. They carry a string tag
@@ -58,6 +60,7 @@ public partial class MainForm : Form
 
         // The grid is cleared before the await, so a slow or failed remote read never leaves
         // values from the previously selected key on screen.
+        int generation = ++_registryLoadGeneration;
         _lvRegistryValues.Rows.Clear();
 
         try
@@ -90,6 +93,9 @@ public partial class MainForm : Form
                 return results;
             });
 
+            if (generation != _registryLoadGeneration)
+                return;
+
             foreach (var (name, type, val) in values)
             {
                 int rowIdx = _lvRegistryValues.Rows.Add(name, type, val);
@@ -107,7 +113,8 @@ public partial class MainForm : Form
         {
             // Any failure, whether unreachable host, access denied or missing key, ends up as one
             // row whose value column holds the exception message.
-            _lvRegistryValues.Rows.Add("(error)", "", ex.Message);
+            if (generation == _registryLoadGeneration)
+                _lvRegistryValues.Rows.Add("(error)", "", ex.Message);
         }
     }
 
