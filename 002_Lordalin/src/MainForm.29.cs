@@ -86,9 +86,10 @@ public partial class MainForm : Form
                     var dict = new ConcurrentDictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
                     // Each lookup is blocking, so they run in parallel. A concurrent dictionary is
                     // needed because several threads write results at once. A null value is stored
-                    // when the account has no host record.
+                    // when the account has no host record. The directory holds computer accounts
+                    // with their trailing '$', so it is added back for the lookup.
                     Parallel.ForEach(computerAccounts, name =>
-                        dict[name] = LdapService.GetComputerDnsName(name));
+                        dict[name] = LdapService.GetComputerDnsName(name + "$"));
                     return dict;
                 });
                 foreach (var kvp in resolved) adDnsCache[kvp.Key] = kvp.Value;
@@ -137,7 +138,7 @@ public partial class MainForm : Form
                 // Only for computer certs — service certs (DOMAIN\svc) use DNS Name
                 // SANs intentionally and must not be checked against their own AD record.
                 if (hasConfig && sam.EndsWith("$")
-                    && adDnsCache.TryGetValue(sam, out var adHost))
+                    && adDnsCache.TryGetValue(netbios, out var adHost))
                 {
                     // A null host means the directory returned nothing for the account. That is
                     // reported as a missing account, not as a mismatch.
@@ -174,11 +175,15 @@ public partial class MainForm : Form
                 // DNS and ping errors to the same object later.
                 _pendingDetails[req.RequestID] = detail;
 
-                // Status column: ⟳ if any network test will be performed (DNS Name present)
+                // Status column: ⟳ if any network test will be performed (non-wildcard DNS Name or IP Address present)
                 bool networkTestsScheduled =
                     req.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                           .Any(s => s.Trim().StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase))
-                    || dcEntries.Count > 0; // dcEntries = sanEntries when hasConfig, else []
+                           .Select(s => s.Trim())
+                           .Any(s => (s.StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase)
+                                      && s["DNS Name=".Length..].Trim() is { Length: > 0 } h && !h.Contains('*'))
+                                  || (s.StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase)
+                                      && s["IP Address=".Length..].Trim().Length > 0))
+                    || dcEntries.Any(d => d.Length > 0 && !d.Contains('*')); // dcEntries = sanEntries when hasConfig, else []
                 bool willHaveServiceOrComputerFiltering = networkTestsScheduled;
                 // Rows that will get network tests show ⟳ until those tests finish. Only rows
                 // without DNS names get their final ✓ or ✗ here.
@@ -368,6 +373,11 @@ public partial class MainForm : Form
         {
             if (!string.IsNullOrEmpty(tmpl.LdapPath))
                 acl = await Task.Run(() => LdapService.GetTemplateEnrollmentAcl(tmpl.LdapPath));
+        }
+        catch (Exception ex)
+        {
+            _statusLabel!.Text = "Template ACL load failed: " + ex.Message;
+            return;
         }
         finally { _gridTemplates!.Enabled = true; }
 
