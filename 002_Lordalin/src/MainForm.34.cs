@@ -121,6 +121,10 @@ public partial class MainForm : Form
             rtf.AppendText("    (none)\n");
         }
 
+        // Wildcard names are never tested, so they alone leave nothing to wait for.
+        bool hasDnsSans = detail.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Any(l => (l.TrimStart().StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase) && !l.Contains('*'))
+                   || l.TrimStart().StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase));
         if (detail.DnsResults.Count > 0)
         {
             AppendHeader("DNS Resolution");
@@ -130,9 +134,6 @@ public partial class MainForm : Form
         }
         else if (!detail.NetworkTestsDone)
         {
-            bool hasDnsSans = detail.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                .Any(l => l.TrimStart().StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase)
-                       || l.TrimStart().StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase));
             if (hasDnsSans)
             {
                 AppendHeader("Network Tests");
@@ -155,7 +156,7 @@ public partial class MainForm : Form
             foreach (var err in detail.Errors)
                 AppendResult("✗", ClrHighRedFg, err, warnColor);
         }
-        else if (detail.NetworkTestsDone || detail.DnsResults.Count == 0)
+        else if (detail.NetworkTestsDone || !hasDnsSans)
         {
             var okColor = dark ? Color.FromArgb(100, 220, 100) : Color.FromArgb(20, 100, 20);
             AppendResult("✓", ClrHighGreenFg, "All checks passed — request looks good.", okColor);
@@ -442,7 +443,7 @@ public partial class MainForm : Form
                     // so the result can have fewer names than the group has members.
                     if (info.lgrmi0_sid != IntPtr.Zero)
                     {
-                        string name = ResolveSidToName(info.lgrmi0_sid);
+                        string name = ResolveSidToName(info.lgrmi0_sid, server);
                         if (!string.IsNullOrEmpty(name)) names.Add(name);
                     }
                 }
@@ -453,16 +454,16 @@ public partial class MainForm : Form
     }
 
     /// <summary>Resolves a SID pointer to a human-readable "DOMAIN\Name" string.</summary>
-    private static string ResolveSidToName(nint pSid)
+    private static string ResolveSidToName(nint pSid, string? server)
     {
         var nameBuilder = new System.Text.StringBuilder(256);
         var domainBuilder = new System.Text.StringBuilder(256);
         int nameLen = nameBuilder.Capacity;
         int domainLen = domainBuilder.Capacity;
-        // A null system name looks the SID up on the local machine, not on the server the group
-        // came from. Any failure, including a name longer than the 256-character buffers, returns
+        // The SID is looked up on the given server, or on the local machine when it is null.
+        // Any failure, including a name longer than the 256-character buffers, returns
         // an empty string.
-        if (!LookupAccountSid(null, pSid, nameBuilder, ref nameLen,
+        if (!LookupAccountSid(server, pSid, nameBuilder, ref nameLen,
                 domainBuilder, ref domainLen, out _))
             return "";
         var name = nameBuilder.ToString();
