@@ -68,11 +68,11 @@ namespace Lordalin
                 // SplitterDistance on a container narrower than the two minimums together (150 +
                 // 300) throws. The width guard waits until the split can hold them, and the flag
                 // stops later layouts from resetting a splitter the user has dragged.
-                if (!splitInitialized && sp.Width > 300) {
+                if (!splitInitialized && sp.Width >= 150 + 300 + sp.SplitterWidth) {
                     sp.Panel1MinSize      = 150;
                     sp.Panel2MinSize      = 300;
                     // This clamps a quarter of the width into 150..220. For example, width 1000
-                    // gives 250, capped to 220, and width 400 gives 100, raised to 150.
+                    // gives 250, capped to 220, and width 500 gives 125, raised to 150.
                     sp.SplitterDistance   = Math.Max(150, Math.Min(220, sp.Width / 4));
                     splitInitialized      = true;
                 }
