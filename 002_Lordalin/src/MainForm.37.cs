@@ -280,8 +280,8 @@ namespace Lordalin
 
                 sb.AppendLine(hqp("#### Step 4 — Create IIS virtual directory", "#### Étape 4 — Créer le répertoire virtuel IIS"));
                 // The virtual directory name is the last path segment of the first matching
-                // web.config path, for example "Default Web Site\CertEnroll\web.config" gives
-                // "web.config" because the whole key is split. With no match the default
+                // web.config key (site name plus application path), for example
+                // "Default Web Site/CertEnroll" gives "CertEnroll". With no match the default
                 // "CertEnroll" is used.
                 string vdirName = virtualDirs.Count > 0
                     ? virtualDirs[0].Replace('\\', '/').Split('/').LastOrDefault() ?? "CertEnroll"
@@ -331,10 +331,10 @@ namespace Lordalin
                     sb.AppendLine($"  {ca.CAName}  ({ca.CAConfig})");
                     sb.AppendLine($"    certutil -config \"{ca.CAConfig}\" -getreg CA\\CRLPublicationURLs");
                     // The new publication URL always points at the first CDP server in sorted
-                    // order, or a placeholder when the filter left none. The 65 prefix and the
-                    // bracketed tokens are written out as the CA expects them in this registry
-                    // value.
-                    sb.AppendLine($"    certutil -config \"{ca.CAConfig}\" -setreg CA\\CRLPublicationURLs \"65:http://{(cdpServers.Count > 0 ? cdpServers[0] : "<CDP_Host>")}/CertEnroll/<CaName><CRLNameSuffix><DeltaCRLAllowed>.crl\"");
+                    // order, or a placeholder when the filter left none. The leading "+" appends
+                    // the entry to the existing ones; flag 2 puts it in the CDP extension of
+                    // issued certificates, and %3%8%9 are the CA's name variables.
+                    sb.AppendLine($"    certutil -config \"{ca.CAConfig}\" -setreg CA\\CRLPublicationURLs \"+2:http://{(cdpServers.Count > 0 ? cdpServers[0] : "<CDP_Host>")}/CertEnroll/%3%8%9.crl\"");
                     // The CA service must restart before a changed CRLPublicationURLs value takes
                     // effect.
                     sb.AppendLine($"    net stop certsvc && net start certsvc");
