@@ -591,7 +591,7 @@ namespace Lordalin
 					$"  ☐ certutil -restore C:\\CABackup\\" +
 					$"{ca.CAName.Replace(" ","_")}");
 				sb.AppendLine(
-					$"    certutil -importKFX <{ca.CAName.Replace(" ","_")}_key.pfx>");
+					$"    certutil -importPFX <{ca.CAName.Replace(" ","_")}_key.pfx>");
 				// This line is repeated once per non-root CA, immediately after that CA's restore
 				// and import commands.
 				sb.AppendLine(
