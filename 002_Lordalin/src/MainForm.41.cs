@@ -598,6 +598,7 @@ public partial class MainForm : Form
             // One entry per issued certificate row from every CA. Duplicates across CAs are
             // collapsed later, for each template separately.
             var inventoryCerts = new List<(string TemplateKey, string CN, string RITM)>();
+            bool inv6Queried = false;
             var casWithConfig = _caList
                 .Where(ca => !string.IsNullOrWhiteSpace(ca.CAConfig))
                 .ToList();
@@ -615,9 +616,10 @@ public partial class MainForm : Form
                                             "-restrict", "Disposition=20",
                                             "-out", viewCols, "csv" },
                         120000, CancellationToken.None);
-                    // Unlike sections 1 and 5.5, nothing here records whether a CA answered. A CA
-                    // that fails shows up in the output the same as one with no certificates.
+                    // As in sections 1 and 5.5, the flag records that at least one CA answered, so
+                    // failed queries are not shown as an absence of certificates.
                     if (ec != 0) continue;
+                    inv6Queried = true;
 
                     var dataLines = ln.Where(Lordalin.Services.CertSearchService.IsDataLine).ToArray();
                     if (dataLines.Length <= 1) continue;
@@ -686,11 +688,14 @@ public partial class MainForm : Form
 
                 sb.AppendLine($"{Tr("#### Template", "#### Modèle")}: {tmplName}");
                 // This message only covers the case where no CA has a config string. CAs that are
-                // configured but whose queries all failed fall through to the "no active
-                // certificates" message below.
+                // configured but whose queries all failed get the "not collected" message below.
                 if (casWithConfig.Count == 0)
                 {
                     sb.AppendLine(Tr("  ℹ No CAs configured — run a CA scan first.", "  ℹ Aucune AC configurée — lancez d'abord une analyse des AC."));
+                }
+                else if (!inv6Queried)
+                {
+                    sb.AppendLine(Tr("  ℹ Active certificates not collected — no CA query succeeded.", "  ℹ Certificats actifs non collectés — aucune requête AC n'a abouti."));
                 }
                 else if (rowsForTmpl.Count == 0)
                 {
