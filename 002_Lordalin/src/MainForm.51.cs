@@ -405,7 +405,7 @@ public partial class MainForm : Form
         // The numeric codes are compared exactly after trimming, while the words are matched as
         // case-insensitive substrings. That lets a raw numeric disposition and a textual one both
         // be excluded. "Revok" and "Pend" are stems, so "Revoked" and "Pending" both match.
-        return disp != "21" && disp != "9" && disp != "8" && disp != "30"
+        return disp != "21" && disp != "9" && disp != "8" && disp != "30" && disp != "31"
             && !disp.Contains("Revok",   StringComparison.OrdinalIgnoreCase)
             && !disp.Contains("Pend",    StringComparison.OrdinalIgnoreCase)
             && !disp.Contains("Denied",  StringComparison.OrdinalIgnoreCase)
