@@ -236,7 +236,7 @@ public partial class MainForm : Form
         string label = string.IsNullOrEmpty(ca?.ServerName) ? caName : caName + "  (" + ca.ServerName + ")";
         // This overwrites any earlier entry, because the freshness check above has already
         // approved it.
-        map[issuer] = new CrlListItem
+        map[key] = new CrlListItem
         {
             CaName    = caName,
             Server    = ca?.ServerName ?? "",
