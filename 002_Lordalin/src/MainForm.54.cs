@@ -67,7 +67,7 @@ namespace Lordalin
                 {
                     // An image format the decoder cannot read leaves logo null without abandoning
                     // the organisation name lookup.
-                    try { using var s = imgPart.GetStream(); logo = Image.FromStream(s); } catch { logo = null; }
+                    try { using var s = imgPart.GetStream(); var ms = new System.IO.MemoryStream(); s.CopyTo(ms); ms.Position = 0; logo = Image.FromStream(ms); } catch { logo = null; }
                 }
                 // org name = first substantial paragraph (likely title/org line)
                 var body = doc.MainDocumentPart?.Document?.Body;
@@ -390,8 +390,8 @@ namespace Lordalin
                 // The subcategory is accepted with or without braces, so both export formats
                 // match. Only the first matching line sets csAudit. If no line matches, csAudit
                 // keeps its prior value.
-                if (subcat.Equals("{0CCE921F-69AE-11D9-BED3-505054503030}", StringComparison.OrdinalIgnoreCase)
-                 || subcat.Equals("0CCE921F-69AE-11D9-BED3-505054503030",    StringComparison.OrdinalIgnoreCase))
+                if (subcat.Equals("{0CCE9221-69AE-11D9-BED3-505054503030}", StringComparison.OrdinalIgnoreCase)
+                 || subcat.Equals("0CCE9221-69AE-11D9-BED3-505054503030",    StringComparison.OrdinalIgnoreCase))
                 {
                     // A numeric value in the seventh column wins over the text setting. The text
                     // fallback below maps Success+Failure to 3, Success only to 1, Failure only to
