@@ -86,9 +86,9 @@ public partial class MainForm : Form
         // key storage type.
         try
         {
-            // No -config is passed here, so certutil reads the CA registry of the machine the tool
-            // runs on, not necessarily the CA named by ca.CAConfig.
-            var policyOut = await Task.Run(() => RunCertutilLines("-getreg CA\\ProviderName"));
+            // -config is passed here, so certutil reads the CA registry of the CA named by
+            // ca.CAConfig, local or remote.
+            var policyOut = await Task.Run(() => RunCertutilLines($"-config \"{ca.CAConfig}\" -getreg CA\\CSP\\Provider"));
             var policy = policyOut.Item2
                 .Select(l => Regex.Match(l, @"Provider\s+REG_SZ\s*=\s*(.+)", RegexOptions.IgnoreCase))
                 .Where(m => m.Success).Select(m => m.Groups[1].Value.Trim()).FirstOrDefault() ?? "";
