@@ -443,6 +443,7 @@ namespace Lordalin
                 // Clearing always leaves exactly one first-style row, so at least one filter row
                 // remains.
                 pnlRows.Controls.Clear();
+                rowY = 0;
                 pnlRows.Controls.Add(CreateFilterRow(true));
                 cmbStatus.SelectedIndex = 0;
                 lstResults.Items.Clear();
