@@ -386,9 +386,14 @@ namespace Lordalin
             // The reason code comes from the tuple, not the combo index, because the codes skip 7
             // and 8. For example, index 7 ("Privilege Withdrawn") sends code 9.
             var rCode  = reasons[cmbReason.SelectedIndex].Item1;
-            // The result of the revoke is not checked here. The refresh and the optional email
-            // still run even if certutil failed.
-            var (ok, _) = Helpers.ProcessHelper.RunCertutil(new[] { "-config", cert.CaConfig, "-revoke", serial, rCode.ToString() });
+            // The result of the revoke is checked here. The refresh and the optional email
+            // run only if certutil succeeded.
+            var (exitCode, output) = Helpers.ProcessHelper.RunCertutil(new[] { "-config", cert.CaConfig, "-revoke", serial, rCode.ToString() });
+            if (exitCode != 0)
+            {
+                MessageBox.Show("Revocation failed:\n" + string.Join(" ", output.Where(l => !string.IsNullOrWhiteSpace(l)).Take(4)), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             
             // The refresh is started without waiting for it, so the grid may update after this
             // method returns.
