@@ -155,6 +155,16 @@ namespace Lordalin
 
         #region Group Members
 
+        // Joins the DC= parts of a DN with dots, giving an empty string when there are none.
+        private static string DomainFromDn(string? dn)
+        {
+            if (string.IsNullOrEmpty(dn)) return "";
+            var parts = dn.Split(',').Select(p => p.Trim())
+                .Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase))
+                .Select(p => p.Substring(3));
+            return string.Join(".", parts);
+        }
+
         /// <summary>
         /// Builds the group members tab: a list of configured PKI groups on the left and the
         /// members of the selected group on the right, with add, remove and local search. Group and
@@ -295,8 +305,10 @@ namespace Lordalin
                 lstMembers.Items.Clear();
                 foreach (var m in visible)
                 {
+                    // By position the cached tuple holds GetGroupMembers' display name, account
+                    // name, object type and DN; the columns are Name, Domain, Type and Backend ID.
                     var item = new ListViewItem(m.Name);
-                    item.SubItems.Add(m.Type);
+                    item.SubItems.Add(DomainFromDn(m.Dn));
                     item.SubItems.Add(m.BackendId);
                     item.SubItems.Add(m.Dn);
                     // The row Tag holds the member DN. Remove reads it from here and skips rows
@@ -588,6 +600,8 @@ namespace Lordalin
 
                 btnRemoveMember.Enabled = false;
                 lblStatus.Text = "Removing…";
+                string removeGroupDn = currentGroupDn;
+                string? removeGroupName = currentGroupName;
 
                 List<string> errors = new List<string>();
                 // Members are removed one at a time. A failure is recorded and the loop continues
@@ -597,7 +611,7 @@ namespace Lordalin
                     bool removeOk = true;
                     try
                     {
-                        await Task.Run(() => LdapService.RemoveGroupMember(currentGroupDn!, dn));
+                        await Task.Run(() => LdapService.RemoveGroupMember(removeGroupDn, dn));
                     }
                     catch (System.Exception ex)
                     {
@@ -606,19 +620,19 @@ namespace Lordalin
                     }
                     // One audit entry per member, whether it succeeded or failed. The success flag
                     // is the member's own result.
-                    AuditService.Log("RemoveGroupMember", "Group=" + currentGroupName,
+                    AuditService.Log("RemoveGroupMember", "Group=" + removeGroupName,
                         "Member=" + name + "; DN=" + dn, removeOk);
                 }
 
+                // The list is always reloaded afterwards. Errors are shown after the reload so
+                // its status text does not replace them.
+                if (currentGroupDn != null && currentGroupName != null)
+                    await LoadMembersAsync(currentGroupDn, currentGroupName);
                 if (errors.Count > 0)
                 {
                     lblStatus.Text = "Errors: " + string.Join("  |  ", errors);
                     lblStatus.ForeColor = Color.FromArgb(160, 30, 30);
                 }
-                // The list is always reloaded afterwards. The reload clears the error colour, but
-                // it keeps the error text until loading finishes.
-                if (currentGroupDn != null && currentGroupName != null)
-                    await LoadMembersAsync(currentGroupDn, currentGroupName);
             };
 
             pnlMbrToolbar.Controls.AddRange(new Control[] { btnAddMember, btnRemoveMember, txtMemberSearch, btnMemberSearch });
