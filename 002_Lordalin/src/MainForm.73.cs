@@ -306,6 +306,7 @@ public partial class MainForm : Form
                 string removeFolder = (FieldControls.GetValueOrDefault("ScriptFolder") as TextBox)?.Text.Trim().TrimEnd('\\')
                     ?? @"C:\PKI\Scripts";
 
+                string failText = null;
                 foreach (var tgt in targets)
                 {
                     LblStatus.ForeColor = Color.FromArgb(80, 100, 130);
@@ -317,9 +318,18 @@ public partial class MainForm : Form
                     // zero exit code.
                     bool removed = !lines.Any(l => l.Contains("ERROR", StringComparison.OrdinalIgnoreCase))
                         && (exitCode == 0 || lines.Any(l => l.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase)));
-                    // A server that failed removal is skipped silently: no audit entry, no file
-                    // cleanup, and the final status still reads "Remove complete".
-                    if (!removed) continue;
+                    // A server that failed removal is audited as failed and gets no file cleanup;
+                    // the final status then reports the failure instead of "Remove complete".
+                    if (!removed)
+                    {
+                        string err = lines.FirstOrDefault(l => l.Contains("ERROR", StringComparison.OrdinalIgnoreCase))
+                            ?? lines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))
+                            ?? "Unknown error";
+                        AuditService.Log("RemoveTask", TaskName(), $"Server={tgt.ServerName}; Failed: {err}", false);
+                        failText = $"✗ Remove failed on {tgt.ServerName}: "
+                            + (err.Length > 80 ? err.Substring(0, 80) + "…" : err);
+                        continue;
+                    }
 
                     AuditService.Log("RemoveTask", TaskName(), "Server=" + tgt.ServerName, true);
                     LblStatus.Text = $"Cleaning script files on {tgt.ServerName}…";
@@ -328,6 +338,13 @@ public partial class MainForm : Form
                     int deleted = await SchedTaskCleanupArtifactsAsync(tgt.ServerName, removeFolder, ScriptFile);
                     AuditService.Log("RemoveTaskFiles", TaskName(),
                         $"Server={tgt.ServerName}; Folder={removeFolder}; Deleted={deleted}", true);
+                }
+
+                if (failText != null)
+                {
+                    LblStatus.ForeColor = Color.Red;
+                    LblStatus.Text      = failText;
+                    return;
                 }
 
                 LblStatus.ForeColor = Color.FromArgb(30, 130, 60);
