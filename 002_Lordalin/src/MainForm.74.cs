@@ -143,20 +143,20 @@ namespace Lordalin
                     await Task.Delay(2000);
                     waited += 2;
                     var (qExit, qOutput) = await Task.Run(() => ProcessHelper.RunProcess("schtasks",
-                        new[] { "/Query", "/S", ca.ServerName, "/TN", taskName(), "/FO", "LIST" }, 15000));
+                        new[] { "/Query", "/S", ca.ServerName, "/TN", taskName(), "/FO", "LIST", "/V" }, 15000));
                     // A failed query is skipped rather than ending the wait, so a transient
                     // schtasks error only costs one poll.
                     if (qExit != 0) continue;
 
                     var status = qOutput.FirstOrDefault(l => l.StartsWith("Status:", StringComparison.OrdinalIgnoreCase))
                                      ?.Split(':', 2).ElementAtOrDefault(1)?.Trim() ?? "";
-                    var result = qOutput.FirstOrDefault(l => l.StartsWith("Last Run Result:", StringComparison.OrdinalIgnoreCase))
+                    var result = qOutput.FirstOrDefault(l => l.StartsWith("Last Result:", StringComparison.OrdinalIgnoreCase))
                                      ?.Split(':', 2).ElementAtOrDefault(1)?.Trim() ?? "";
                     // Any state other than Running, including an empty or unreadable one, counts
                     // as finished.
                     if (!string.Equals(status, "Running", StringComparison.OrdinalIgnoreCase))
                     {
-                        // If Last Run Result does not parse as a decimal int, TryParse sets
+                        // If Last Result does not parse as a decimal int, TryParse sets
                         // lastResult to 0, which the audit below then records as success.
                         int.TryParse(result, out lastResult);
                         finished = true;
