@@ -116,10 +116,10 @@ namespace Lordalin
 
             // Surface the distributed certificate inventory before the certificate findings.
             string[] domainParts = gpoDomain.Split('.');
-            // This takes the last label of the domain, for example "local" from
+            // This takes the label before the top-level label, for example "contoso" from
             // "corp.contoso.local". A domain with no dot yields the whole name. Any issuer
             // containing this text counts as recognized.
-            string domainSuffix = domainParts[domainParts.Length - 1];
+            string domainSuffix = domainParts.Length > 1 ? domainParts[domainParts.Length - 2] : domainParts[0];
 
             var certDetails =
                 new List<(string Subject, string Issuer, DateTime Expiry, bool Expired, bool External, string Setting, string Scope)>();
@@ -141,9 +141,10 @@ namespace Lordalin
                         // subject contains the domain, or its issuer contains the domain suffix or
                         // one of these public CA names. Matching is by case-insensitive substring.
                         bool external =
+                            (gpoDomain.Length > 0 && (
                             c.Issuer.Contains(gpoDomain, StringComparison.OrdinalIgnoreCase)
                             || c.Subject.Contains(gpoDomain, StringComparison.OrdinalIgnoreCase)
-                            || c.Issuer.Contains(domainSuffix, StringComparison.OrdinalIgnoreCase)
+                            || (domainSuffix.Length > 0 && c.Issuer.Contains(domainSuffix, StringComparison.OrdinalIgnoreCase))))
                             || c.Issuer.Contains("DigiCert", StringComparison.OrdinalIgnoreCase)
                             || c.Issuer.Contains("GlobalSign", StringComparison.OrdinalIgnoreCase)
                             || c.Issuer.Contains("Comodo", StringComparison.OrdinalIgnoreCase)
