@@ -182,8 +182,8 @@ private async Task ScanGposAsync() {
 
         GpoService.GpoScanResult scanResult;
         try {
-            // The progress callback runs on a worker thread but writes to a UI label.
-            scanResult = await Task.Run(() => GpoService.ScanForPkiGpos(s => lblGpoStatus.Text = s));
+            // The progress callback runs on a worker thread; the label write is marshalled to the UI thread.
+            scanResult = await Task.Run(() => GpoService.ScanForPkiGpos(s => BeginInvoke(new Action(() => lblGpoStatus.Text = s))));
         } catch (Exception ex) {
             lblGpoStatus.Text = "Scan failed: " + ex.Message;
             lblGpoStatus.ForeColor = Color.FromArgb(160, 30, 30);
