@@ -35,7 +35,7 @@ public partial class MainForm : Form
             pnlRegFlyBody.SuspendLayout();
             // Old controls are disposed before the clear. Clearing the collection alone would not
             // dispose them.
-            foreach (Control ctrl in pnlRegFlyBody.Controls)
+            foreach (Control ctrl in pnlRegFlyBody.Controls.Cast<Control>().ToList())
             {
                 ctrl.Dispose();
             }
@@ -232,6 +232,8 @@ public partial class MainForm : Form
                 rtbRegPath.AppendText(boldKey);
             }
         }
+        private int fuiGen;
+
         /// <summary>
         /// Fills the value grid for a tree node. Offline nodes clear the grid and stop there. Only
         /// nodes whose Tag is a (server, key path) tuple are read. Registry access runs on a worker
@@ -239,6 +241,7 @@ public partial class MainForm : Form
         /// </summary>
         internal async Task fui(TreeNode node)
         {
+                    int gen = ++fuiGen;
                     if (node.Tag is string tag && (tag.StartsWith("offline:", StringComparison.Ordinal) || tag.StartsWith("offline-root:", StringComparison.Ordinal)))
                     {
                         dgvRegValues.Rows.Clear();
@@ -303,6 +306,11 @@ public partial class MainForm : Form
                             return list;
                         });
 
+                        if (gen != fuiGen)
+                        {
+                            return;
+                        }
+
                         foreach (var (name, rType, display) in rows)
                         {
                             int ri = dgvRegValues.Rows.Add(name, rType, display);
@@ -323,6 +331,11 @@ public partial class MainForm : Form
                     {
                         // An exception while opening or reading the key becomes a single "(error)"
                         // row holding the message, instead of leaving the grid half filled.
+                        if (gen != fuiGen)
+                        {
+                            return;
+                        }
+
                         dgvRegValues.Rows.Add("(error)", "", ex.Message);
                     }
         }
