@@ -125,7 +125,8 @@ namespace Lordalin
                                 if (fetched == null || fetched.Count == 0)
                                 {
                                     gpoFetchNoResult.Add(capturedServer);
-                                    PopulateServerGpoTab(capturedServer); // will take the gpoFetchNoResult branch
+                                    if (gpoLoadedFor == capturedServer)
+                                        PopulateServerGpoTab(capturedServer); // will take the gpoFetchNoResult branch
                                     return;
                                 }
 
@@ -140,7 +141,8 @@ namespace Lordalin
 
                                 // The cache now holds data, so this pass takes the card-rendering
                                 // path.
-                                PopulateServerGpoTab(capturedServer); // re-render with data
+                                if (gpoLoadedFor == capturedServer)
+                                    PopulateServerGpoTab(capturedServer); // re-render with data
                             });
                         });
                     }
@@ -295,9 +297,9 @@ namespace Lordalin
 
                     bool hasAnyIssue = thisGpoConflictLines.Count > 0 || thisGpoUnnecessary.Count > 0 || thisGpoNotOsAppropriate.Count > 0;
 
-                    // Risk acceptance: keyed by server:GUID. Accepts ALL issue types for a GPO regardless
+                    // Risk acceptance: keyed by server:GUID, or server:name when no GUID is recorded. Accepts ALL issue types for a GPO regardless
                     // of category so no second acceptance is ever needed.
-                    string riskKey = $"GPO:{server}:{gpo.Guid}";
+                    string riskKey = $"GPO:{server}:{(string.IsNullOrEmpty(gpo.Guid) ? gpo.Name : gpo.Guid)}";
                     // An acceptance only counts while the GPO still has an issue. Once it is
                     // clean, the card renders green as clean and no Remove button appears,
                     // although the stored entry is kept.
