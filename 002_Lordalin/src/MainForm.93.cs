@@ -480,7 +480,9 @@ namespace Lordalin
                 {
                     try
                     {
-                        if (!Directory.Exists(dir)) continue;
+                        // A missing key folder is skipped only while ProgramData itself can be
+                        // reached; a denied or unreachable admin share makes the listing throw.
+                        if (!Directory.Exists(dir) && Directory.Exists(programData)) continue;
                         foreach (var file in Directory.GetFiles(dir))
                         {
                             var fi = new FileInfo(file);
@@ -497,7 +499,10 @@ namespace Lordalin
                                 orphans.Add((file, keyType, fi));
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        loadError = $"Key folder read failed ({dir}): {ex.Message}";
+                    }
                 }
 
                 // Step 3: sort oldest-first and present
@@ -506,8 +511,8 @@ namespace Lordalin
 
             lvCerts.BeginUpdate();
             lvCerts.Items.Clear();
-            // The list is filled even when loadError is set. In that case the list is empty,
-            // because the task returned before any file was enumerated.
+            // The list is filled even when loadError is set. In that case the list is empty or
+            // holds only the keys that could be read.
             foreach (var (filePath, keyType, fi) in orphans)
             {
                 var ageDays = (int)(DateTime.UtcNow - fi.LastWriteTimeUtc).TotalDays;
