@@ -250,7 +250,7 @@ public partial class MainForm
         public void AddFolderFiles(string local, string pattern)
         {
             string folder = ToAccessPath(ExpandPath(local));
-            if (!Directory.Exists(folder)) return;
+            if (IsLocal && !Directory.Exists(folder)) return;
             try
             {
                 foreach (var file in Directory.GetFiles(folder, pattern).OrderBy(x => x))
