@@ -729,7 +729,7 @@ public partial class MainForm
                     Lang.T("No published templates specify a minimum key size of 1024 bits or less. All evaluated templates meet the 2048-bit minimum key size requirement."),
                     "", "LDAP / AD"));
 
-            if (!HasTplEsc("SHA-1 Signature"))
+            if (!HasTplEsc("SHA-1 Signature Algorithm"))
                 findings.Add(new PkiRiskFinding("Security", "Good",
                     "Certificate Templates", "Template Design",
                     Lang.T("SHA-1 Signature Algorithm — Not Detected"),
@@ -764,7 +764,7 @@ public partial class MainForm
                     Lang.T("No published code signing templates allow enrollment by low-privilege users without manager approval. The code signing bypass attack surface is not present."),
                     "", "LDAP / AD"));
 
-            if (!HasTplEsc("EFS Template"))
+            if (!HasTplEsc("EFS Template Published"))
                 findings.Add(new PkiRiskFinding("Security", "Good",
                     "Certificate Templates", "Template Design",
                     Lang.T("EFS Template Published — Not Detected"),
@@ -778,7 +778,7 @@ public partial class MainForm
                     Lang.T("No templates configure certificate validity periods exceeding 5 years. All evaluated templates comply with recommended maximum validity limits."),
                     "", "LDAP / AD"));
 
-            if (!HasTplEsc("Template Similarity"))
+            if (!HasTplEsc("Template Similarity (TPL-009)"))
                 findings.Add(new PkiRiskFinding("Security", "Good",
                     "Certificate Templates", "Template Design",
                     Lang.T("Template Similarity (TPL-009) — No Near-Identical Templates Detected"),
@@ -799,7 +799,7 @@ public partial class MainForm
                     Lang.T("No templates set CT_FLAG_ENROLLEE_SUPPLIES_SUBJECT_ALT_NAME (msPKI-Certificate-Name-Flag 0x10000). Enrollees cannot supply arbitrary Subject Alternative Names in certificate requests."),
                     "", "LDAP / AD"));
 
-            if (!HasTplEsc("Template Published on Single CA"))
+            if (!HasTplEsc("Template Published on Single CA (TPL-013)"))
                 findings.Add(new PkiRiskFinding("Security", "Good",
                     "Certificate Templates", "Default Template Hygiene",
                     Lang.T("Template Published on Single CA (TPL-013) — Not Detected"),
