@@ -110,6 +110,13 @@ public partial class MainForm
         {
             pnlProgressRows!.SuspendLayout();
             // Rows are rebuilt from scratch on every call, including every timer tick.
+            for (int i = pnlProgressRows!.Controls.Count - 1; i >= 0; i--)
+            {
+                var old = pnlProgressRows.Controls[i];
+                var oldFont = old is Label ? old.Font : null;
+                old.Dispose();
+                oldFont?.Dispose();
+            }
             pnlProgressRows!.Controls.Clear();
 
             var progress = Services.AuditService.GetCaSyncProgress();
