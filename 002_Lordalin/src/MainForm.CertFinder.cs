@@ -471,7 +471,8 @@ public partial class MainForm
                                 Font = new Font("Segoe UI", 9f, FontStyle.Bold),
                                 ForeColor = bannerColor,
                                 BackColor = Color.Transparent,
-                                AutoEllipsis = true
+                                AutoEllipsis = true,
+                                Visible = startExpanded
                             };
                             // The banner is paired with an empty label so it follows the same add
                             // and visibility path as other rows.
@@ -523,7 +524,7 @@ public partial class MainForm
                         valCtrl = new Label
                         {
                             Text = bareVal,
-                            Location = new Point(10, rowY + 10),
+                            Location = new Point(200, rowY + 3),
                             Size = new Size(508, 16),
                             Font = new Font("Segoe UI", 8.5f),
                             ForeColor = clrVal,
@@ -535,9 +536,9 @@ public partial class MainForm
                         };
                     }
 
-                    // Controls default to visible, so this only matters where the banner path hid
-                    // the label.
-                    if (startExpanded) { lblCtrl.Visible = true; valCtrl.Visible = true; }
+                    // Rows are visible only in expanded sections; collapsed sections keep them
+                    // hidden until the header is clicked.
+                    lblCtrl.Visible = startExpanded; valCtrl.Visible = startExpanded;
                     contentRows.Add((lblCtrl, valCtrl));
                     rowY += isRaw ? 64 : 32;
                 }
@@ -551,9 +552,8 @@ public partial class MainForm
                     secContainer.SuspendLayout();
                     foreach (var (lbl, val) in contentRows)
                     {
-                        // Rows with a hidden label are not added to the container, which includes
-                        // the label hidden under a banner.
-                        if (!lbl.Visible) continue;
+                        // Rows already in the container are not added again.
+                        if (lbl.Parent == secContainer) continue;
                         secContainer.Controls.Add(lbl);
                         secContainer.Controls.Add(val);
                     }
