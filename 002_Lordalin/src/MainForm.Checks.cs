@@ -215,7 +215,7 @@ public partial class MainForm
                     // Prefix match is case-insensitive and stops at the first matching entry, so a
                     // setting counts toward at most one component. Only GPO settings are scanned
                     // here; local policy settings are not checked for client-only keys.
-                    if (!s.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (s.Key is null || !s.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
                     if (!osInbyKey.TryGetValue(prefix, out var bucket))
                         osInbyKey[prefix] = bucket = (name, []);
                     if (!bucket.Gpos.Contains(gpoLbl, StringComparer.OrdinalIgnoreCase))
@@ -279,7 +279,7 @@ public partial class MainForm
                     // HasRole is checked per setting, not per GPO; any one of the allowed role
                     // names is enough. When the role is held, the break skips the remaining
                     // prefixes so that setting is never counted against another role.
-                    if (!s.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (s.Key is null || !s.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
                     bool roleOk = allowedRoles.Any(a => AppSettings.HasRole(role, a));
                     if (roleOk) break;
                     if (!roleMismatchByKey.TryGetValue(prefix, out var bucket))
