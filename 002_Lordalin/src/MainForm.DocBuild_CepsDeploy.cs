@@ -200,12 +200,10 @@ namespace Lordalin
                             // Try to match auth type to enrollment server URLs
                             if (endpointUri == _hw && snap != null && snap.EnrollmentServerUrls.Count > 0)
                             {
-                                // This is a loose match. Any enrollment URL containing the auth
-                                // type, or just "CEP", is taken, so with several endpoints they
-                                // may all receive the same URL.
+                                // Only a URL naming this auth type's CEP application is taken, so
+                                // each auth type keeps its own endpoint.
                                 var matched = snap.EnrollmentServerUrls.FirstOrDefault(u =>
-                                    u.IndexOf(authType, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                    u.IndexOf("CEP", StringComparison.OrdinalIgnoreCase) >= 0);
+                                    u.IndexOf("CEP_" + authType, StringComparison.OrdinalIgnoreCase) >= 0);
                                 if (!string.IsNullOrEmpty(matched)) endpointUri = matched;
                             }
 
@@ -239,8 +237,8 @@ namespace Lordalin
                 }
 
                 // A placeholder row keeps the snapshot section populated. Steps 3 and 5 skip it by
-                // testing for the "(run" prefix, so that text must keep starting with "(run" in
-                // both languages.
+                // its leading "(" (in both languages), which no auth type read from an app path
+                // starts with.
                 if (cepsEps.Count == 0)
                     cepsEps.Add((T(fr, "(run health scan or offline collector to detect installed auth types)", "(lancez un scan de santé ou le collecteur hors ligne pour détecter les types d'auth installés)"), _hw, _hw, _hw, _hw, ""));
 
@@ -446,7 +444,7 @@ namespace Lordalin
                 foreach (var (authType, _, friendlyName, _, _, _) in cepsEps)
                 {
                     // This skips the placeholder row added when no endpoints were detected.
-                    if (authType.StartsWith("(run", StringComparison.OrdinalIgnoreCase))
+                    if (authType.StartsWith("(", StringComparison.OrdinalIgnoreCase))
                         continue;
                     sb.AppendLine(T(fr, $"Configure {authType} endpoint:", $"Configurer le point de terminaison {authType} :"));
                     sb.AppendLine($"    Install-AdcsEnrollmentPolicyWebService \\");
@@ -481,7 +479,7 @@ namespace Lordalin
                 sb.AppendLine(T(fr, "### Step 5 — Validate", "### Étape 5 — Validation"));
                 foreach (var (authType, uri, _, _, _, _) in cepsEps)
                 {
-                    if (authType.StartsWith("(run", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (authType.StartsWith("(", StringComparison.OrdinalIgnoreCase)) continue;
                     // When no URI was collected, a default URL is built from the server name and
                     // the auth type's virtual directory.
                     var validateUri = uri != _hw ? uri : $"https://{cepsServer}/ADPolicyProvider_CEP_{authType}/service.svc/CEP";
