@@ -198,11 +198,10 @@ public partial class MainForm
                     var matchedUrl = nc;
                     if (snap.EnrollmentServerUrls.Count > 0)
                     {
-                        // The match also accepts any URL containing "CES_". With several auth
-                        // types, the first CES URL can be picked for the wrong type.
+                        // Only a URL naming this auth type's CES application is taken, so each
+                        // auth type keeps its own endpoint.
                         var urlMatch = snap.EnrollmentServerUrls
-                            .FirstOrDefault(u => u.IndexOf(authType, StringComparison.OrdinalIgnoreCase) >= 0
-                                              || u.IndexOf("CES_", StringComparison.OrdinalIgnoreCase) >= 0);
+                            .FirstOrDefault(u => u.IndexOf("CES_" + authType, StringComparison.OrdinalIgnoreCase) >= 0);
                         if (!string.IsNullOrEmpty(urlMatch)) matchedUrl = urlMatch;
                     }
 
@@ -277,8 +276,7 @@ public partial class MainForm
                         if (snap.EnrollmentServerUrls.Count > 0)
                         {
                             var urlMatch = snap.EnrollmentServerUrls
-                                .FirstOrDefault(u => u.IndexOf(authType, StringComparison.OrdinalIgnoreCase) >= 0
-                                                  || u.IndexOf("CES_", StringComparison.OrdinalIgnoreCase) >= 0);
+                                .FirstOrDefault(u => u.IndexOf("CES_" + authType, StringComparison.OrdinalIgnoreCase) >= 0);
                             if (!string.IsNullOrEmpty(urlMatch)) matchedUrl = urlMatch;
                         }
 
