@@ -171,7 +171,7 @@ public partial class MainForm
         foreach (var ca in _caList)
         {
             sb.AppendLine($"    certutil -config \"{ca.CAConfig}\" -setreg CA\\AuditFilter 127");
-            sb.AppendLine($"    net stop certsvc //{ca.ServerName} && net start certsvc //{ca.ServerName}");
+            sb.AppendLine($"    powershell -Command \"Get-Service certsvc -ComputerName {ca.ServerName} | Restart-Service\"");
         }
         // The placeholder command is written only when no CA is known. This way the option never
         // appears without an example command, but the placeholder is not given a restart line.
