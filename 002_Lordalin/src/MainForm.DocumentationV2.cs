@@ -302,7 +302,9 @@ public partial class MainForm
                         sb.AppendLine($"    Grant AutoEnroll  → {grp}");
                     sb.AppendLine();
                     sb.AppendLine(hra("  Or via PowerShell (dsacls or Set-Acl):", "  Ou via PowerShell (dsacls ou Set-Acl) :"));
-                    var dn = tmpl.LdapPath.Length > 0 ? tmpl.LdapPath : $"\"CN={templateBase},CN=Certificate Templates,...\"";
+                    var dn = tmpl.LdapPath.Length > 0
+                        ? (tmpl.LdapPath.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? tmpl.LdapPath.Substring(7) : tmpl.LdapPath)
+                        : $"\"CN={templateBase},CN=Certificate Templates,...\"";
                     foreach (var grp in enrollGroups)
                         sb.AppendLine($"    dsacls \"{dn}\" /G \"{grp}:CA;Enroll\"");
                     foreach (var grp in autoEnrollGroups)
