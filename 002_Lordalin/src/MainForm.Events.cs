@@ -494,7 +494,7 @@ public partial class MainForm
 
         internal void OnGridCellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex < 0)
+            if (e.RowIndex < 0 || e.ColumnIndex < 0)
                 return;
             if (form._gridTemplates.Columns[e.ColumnIndex].Name == "Sel")
             {
