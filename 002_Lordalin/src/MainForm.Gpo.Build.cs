@@ -244,7 +244,7 @@ namespace Lordalin
             txtGpoConflicts = new TextBox
             {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-                WordWrap = false, Font = new Font("Consolas", 9), BorderStyle = BorderStyle.None,
+                WordWrap = false, Font = new Font("Consolas", 9), BorderStyle = BorderStyle.None, Dock = DockStyle.Fill,
                 BackColor = Color.FromArgb(255, 200, 200), ForeColor = Color.FromArgb(100, 0, 0)
             };
             pnlConflictHeader.Controls.Add(lblConflictTitle);
@@ -371,7 +371,7 @@ namespace Lordalin
                 if (lstSettings.SelectedItems.Count > 0)
                     TryCopyToClipboard(lstSettings.SelectedItems[0].SubItems[5].Text, false);
             }));
-            // The separator is located as the second-to-last item, so this lookup breaks if menu
+            // The separator is located as the second item, so this lookup breaks if menu
             // items are added or reordered.
             ctxGpo.Opening += (s2, e) =>
             {
@@ -379,7 +379,7 @@ namespace Lordalin
                     lstSettings.SelectedItems[0].Tag is GpoService.GpoPkiSetting gs &&
                     (gs.RawData != null || IsPkiCategory(gs.Category));
                 mnuGpoViewCert.Visible = isCert;
-                ((ToolStripSeparator)ctxGpo.Items[ctxGpo.Items.Count - 2]).Visible = isCert;
+                ((ToolStripSeparator)ctxGpo.Items[1]).Visible = isCert;
             };
             lstSettings.ContextMenuStrip = ctxGpo;
 
