@@ -520,7 +520,7 @@ namespace Lordalin
                                    StringComparison.OrdinalIgnoreCase))
                     return;
                 e.PaintBackground(e.CellBounds, false);
-                e.PaintContent(e.CellBounds);
+                e.Paint(e.CellBounds, DataGridViewPaintParts.ContentBackground);
                 // The index of the first sorted column in the grid is found here, whichever column
                 // that is, and passed to GetSortGlyph.
                 var sortIdx = _grid3.Columns
