@@ -109,7 +109,7 @@ public partial class MainForm
         New-BackupDirectory; Backup-CADatabase; Backup-CAPolicyFile; Backup-CertEnroll; Backup-Registry
         if ($CAType -eq 'Sub') { Backup-PublishedTemplates }
         if ($CAType -eq 'Root') { Backup-LocalSecurityPolicy; Backup-EventLogs }
-        Remove-OldBackups
+        if (-not $Script:HasErrors) { Remove-OldBackups }
         if ($Script:HasErrors) { Write-Log 'Script completed WITH ERRORS.' -Severity Error -EventId 100; exit 1 }
         else { Write-Log "Script completed successfully. Backup: $Script:FullBackupPath" -EventId 100; exit 0 }
         """;
