@@ -55,7 +55,7 @@ public partial class MainForm
         {
             // ── 1. Run schtasks off the UI thread ──
             var (exitCode, output) = await Task.Run(() =>
-                Helpers.ProcessHelper.RunProcess("schtasks", new[] { "/Query", "/S", server, "/TN", taskName, "/FO", "XML", "/NH" }));
+                Helpers.ProcessHelper.RunProcess("schtasks", new[] { "/Query", "/S", server, "/TN", taskName, "/XML" }));
             // A failed query or empty output returns an empty dictionary; the caller gets no
             // distinction between "task missing" and "query failed".
             if (exitCode != 0 || !output.Any()) return result;
@@ -152,12 +152,12 @@ public partial class MainForm
                 else if (byMonth != null)
                 {
                     result["Frequency"] = "Monthly";
-                    // DaysOfMonth is nested: ScheduleByMonth > DaysOfMonth > Day1 (e.g.)
+                    // DaysOfMonth is nested: ScheduleByMonth > DaysOfMonth > Day (value e.g. 15)
                     var daysOfMonth = byMonth.Element(ns + "DaysOfMonth");
                     var dayEl       = daysOfMonth?.Elements().FirstOrDefault();
                     if (dayEl != null)
                         result["DayOfMonth"] = new string(
-                            System.Text.RegularExpressions.Regex.Replace(dayEl.Name.LocalName, @"[^0-9]", "")
+                            System.Text.RegularExpressions.Regex.Replace(dayEl.Value, @"[^0-9]", "")
                                .TrimStart('0')
                                .DefaultIfEmpty('1')
                                .ToArray());
