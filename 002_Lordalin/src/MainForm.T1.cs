@@ -33,9 +33,9 @@ namespace Lordalin
 
             // Grid
             _grid1 = MakeGrid();
-            // The grid is editable only so the tick boxes work. The other columns come from
+            // The grid is left editable; the tick boxes are set from code in CellClick. The other columns come from
             // AddColFixed, which is assumed to set them read-only.
-            _grid1.ReadOnly = false;  // must remain false so the Selected checkbox cell can be ticked
+            _grid1.ReadOnly = false;  // left false; the Selected column itself is read-only and ticked from CellClick
             _grid1.MultiSelect = true;
             _grid1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             _grid1.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
@@ -43,7 +43,7 @@ namespace Lordalin
 
             var colSel = new DataGridViewCheckBoxColumn
             {
-                Name = "Selected", HeaderText = "☐", Width = 36,
+                Name = "Selected", HeaderText = "☐", Width = 36, ReadOnly = true,
                 AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Resizable = DataGridViewTriState.False,
                 SortMode = DataGridViewColumnSortMode.NotSortable
             };
