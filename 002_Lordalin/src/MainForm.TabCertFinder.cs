@@ -580,9 +580,11 @@ public partial class MainForm
 
         lstResults.SelectedIndexChanged += (_, _) =>
         {
-            var nudgeSel = lstResults.SelectedItems.Count > 0
-                ? lstResults.SelectedItems[0].Text : null;
-            // Only the Text of the first selected item is compared. Reselecting, or a multi-select
+            var nudgeItem = lstResults.SelectedItems.Count > 0
+                ? lstResults.SelectedItems[0] : null;
+            var nudgeSel = nudgeItem is null ? null
+                : nudgeItem.Text + "|" + (nudgeItem.SubItems.Count > 1 ? nudgeItem.SubItems[1].Text : "");
+            // Only the CA and Request ID of the first selected item are compared. Reselecting, or a multi-select
             // change that keeps the same first item, returns early and leaves the detail panel as
             // it is.
             if (nudgeSel == this.lastNudgeKey) return;
@@ -597,7 +599,7 @@ public partial class MainForm
             // the early return above.
             this.lastNudgeKey = nudgeSel;
             // An empty or null Text hides the detail panel, even if a row is selected.
-            if (!string.IsNullOrEmpty(nudgeSel) && lstResults.SelectedItems[0] is { } selectedItem)
+            if (!string.IsNullOrEmpty(nudgeItem?.Text) && lstResults.SelectedItems[0] is { } selectedItem)
                 cf.PopulateDetailPanel(selectedItem);
             else
                 cf.HideDetailPanel();
@@ -620,7 +622,7 @@ public partial class MainForm
         return tab;
     }
 
-    // Key (first column text) of the result row the detail pane shows; a repeat selection of the
+    // Key (CA and Request ID) of the result row the detail pane shows; a repeat selection of the
     // same row leaves the pane as it is.
     private string? lastNudgeKey;
 
