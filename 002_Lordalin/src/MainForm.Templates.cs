@@ -323,10 +323,10 @@ public partial class MainForm
                            or AppSettings.LicenseStatus.Expired)
             _btnAcceptRisk.Enabled = false;
         _pnlRiskFooter.Controls.Add(_btnAcceptRisk);
-        // The docked footer is added before the Fill text box. WinForms docks the last-added
+        // The docked footer is added after the Fill text box. WinForms docks the last-added
         // control first, so the footer keeps its bottom strip and the text box fills the rest.
-        pnlDetailBg.Controls.Add(_pnlRiskFooter);
         pnlDetailBg.Controls.Add(_rtfTemplateDetail);
+        pnlDetailBg.Controls.Add(_pnlRiskFooter);
 
         _pnlTemplateDetail.Controls.Add(pnlDetailBg);
         _pnlTemplateDetail.Controls.Add(pnlTmplHeader);
