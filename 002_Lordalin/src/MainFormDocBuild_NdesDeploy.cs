@@ -525,7 +525,7 @@ public partial class MainForm
             doc.AppendLine($"    $svcAccount = \"{svcIdAccount}\"");
             doc.AppendLine($"    Import-Module PSPKI");
             doc.AppendLine($"    $ca = Connect-CertificationAuthority -ComputerName $caServer");
-            doc.AppendLine($"    Add-CertificationAuthorityAcl -InputObject $ca \\");
+            doc.AppendLine($"    Add-CertificationAuthorityAcl -InputObject $ca `");
             doc.AppendLine($"        -Identity $svcAccount -AccessType Allow -AccessMask RequestCertificates");
             doc.AppendLine();
             doc.AppendLine(hqs(
@@ -542,10 +542,9 @@ public partial class MainForm
 
             doc.AppendLine(hqs("#### Step 4 — Configure NDES with original settings", "#### Étape 4 — Configurer NDES avec les paramètres originaux"));
             doc.AppendLine($"    Install-AdcsNetworkDeviceEnrollmentService `");
-            // Keeps only the text after the last backslash, e.g. "CONTOSO\svc-ndes" becomes
-            // "svc-ndes". LastOrDefault never returns null here because Split always yields at
-            // least one element, so the ?? never applies.
-            doc.AppendLine($"        -ServiceAccountName \"{svcAccountPlain.Split('\\').LastOrDefault() ?? svcAccountPlain}\" `");
+            // Uses the full account name including any domain, e.g. "CONTOSO\svc-ndes", or the
+            // placeholder when the account was not collected.
+            doc.AppendLine($"        -ServiceAccountName \"{svcIdAccount}\" `");
             doc.AppendLine($"        -RACompany \"{raCompany ?? org}\" `");
             doc.AppendLine($"        -RADepartment \"{raDepartment ?? "IT"}\" `");
             doc.AppendLine($"        -RAEmail \"{raEmail ?? $"pki@{org.ToLower().Replace(" ", "")}.com"}\" `");
