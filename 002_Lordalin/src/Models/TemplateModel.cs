@@ -148,9 +148,8 @@ public sealed class TemplateModel
                 // Spec: WebServer defaults validity to 90 days. Renewal follows the
                 // 20% rule (max(1, round(validity*0.20))).
                 Validity = TimeSpan.FromDays(90);
-                // Derived after Validity is set, giving 18 days for 90. Other purposes that change
-                // Validity, such as CodeSigning's 730 days, leave RenewalPeriod at its previous
-                // value.
+                // Derived after Validity is set, giving 18 days for 90. CodeSigning derives it the
+                // same way for its 730 days.
                 RenewalPeriod = ComputeRenewalFor(Validity);
                 break;
 
@@ -165,6 +164,7 @@ public sealed class TemplateModel
                 // stays true after switching away.
                 PrivateKeyExportable = true;
                 Validity = TimeSpan.FromDays(730);
+                RenewalPeriod = ComputeRenewalFor(Validity);
                 break;
 
             case TemplatePurpose.SmartCardLogon:
@@ -404,8 +404,8 @@ public sealed class TemplateModel
 
     /// <summary>
     /// Matches names and well-known SIDs exactly and without regard to case, after trimming. A
-    /// domain-qualified name such as "CONTOSO\Domain Users" or a domain SID ending in -513 is not
-    /// treated as broad.
+    /// domain-qualified name such as "CONTOSO\Domain Users" or a domain SID ending in -513 is also
+    /// treated as broad by <see cref="IsBroadGroup"/>.
     /// </summary>
     private static readonly HashSet<string> _broadGroups = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -414,7 +414,14 @@ public sealed class TemplateModel
     };
 
     public static bool IsBroadGroup(string? identifier)
-        => _broadGroups.Contains(identifier?.Trim() ?? "");
+    {
+        var t = identifier?.Trim() ?? "";
+        if (_broadGroups.Contains(t)) return true;
+        if (t.EndsWith("\\Domain Users", StringComparison.OrdinalIgnoreCase)) return true;
+        // RID 513 of any domain SID: match prefix + trailing -513.
+        return t.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase)
+            && t.EndsWith("-513", StringComparison.OrdinalIgnoreCase);
+    }
 
     public static bool IsDomainComputers(string? identifier)
     {
