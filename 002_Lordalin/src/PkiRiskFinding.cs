@@ -153,7 +153,7 @@ namespace Lordalin
                 ("AIA/CDP", "CA-014"),
                 ("LDAP AIA/CDP Publication", "CA-023"),
                 ("LDAP AIA/CDP Accessibility", "CA-024"),
-                ("CDP Server Not Evaluated", "CA-032"),
+                ("CDP Server Not Evaluated", "CA-034"),
                 ("CA Event Log — ", "CA-025"),
                 ("Root CA Online", "CA-015"),
                 ("Single-Tier PKI", "CA-016"),
