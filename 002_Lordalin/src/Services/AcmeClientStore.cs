@@ -44,7 +44,7 @@ public static class AcmeClientStore
     public static List<AcmeClientCredential> Load()
     {
         // Any read or parse failure yields an empty list, so a corrupt value looks the same as no
-        // credentials; a later Save would overwrite it.
+        // credentials; Add reads through LoadForWrite, which throws instead.
         try
         {
             var json = AuditService.GetAppKv(KvKey, "");
@@ -59,6 +59,15 @@ public static class AcmeClientStore
             AppLogger.Verbose("AcmeClientStore.Load failed: " + ex.Message);
             return new List<AcmeClientCredential>();
         }
+    }
+
+    /// <summary>All credentials from app_kv for a write (rethrows on any read error).</summary>
+    private static List<AcmeClientCredential> LoadForWrite()
+    {
+        var json = AuditService.GetAppKv(KvKey, "", rethrow: true);
+        if (string.IsNullOrWhiteSpace(json))
+            return new List<AcmeClientCredential>();
+        return JsonSerializer.Deserialize<List<AcmeClientCredential>>(json) ?? new List<AcmeClientCredential>();
     }
 
     /// <summary>Persist the full credential list to app_kv (rethrows on failure).</summary>
@@ -82,7 +91,7 @@ public static class AcmeClientStore
     {
         // Load-modify-Save with no lock; two concurrent writers can each save a list missing the
         // other's change.
-        var all = Load();
+        var all = LoadForWrite();
         var rec = Generate(changeTicket, sourceIp, serverOwner);
         all.Add(rec);
         Save(all);

@@ -99,14 +99,14 @@ public static partial class AuditService
     //  AppKv — generic key-value settings store
     // ───────────────────────────────────────────────────────────────
 
-    /// <summary>Get a value from AppKv. Returns defaultValue if key not found.</summary>
-    public static string GetAppKv(string key, string defaultValue = "")
+    /// <summary>Get a value from AppKv. Returns defaultValue if key not found (and on a read error unless rethrow is set).</summary>
+    public static string GetAppKv(string key, string defaultValue = "", bool rethrow = false)
     {
         // Reads one AppKv value, falling back to defaultValue whenever no usable value comes back.
         try
         {
             EnsureInitialized();
-            if (!_initialized) return defaultValue;
+            if (!_initialized) return rethrow ? throw new InvalidOperationException(InitError ?? "audit database not initialized") : defaultValue;
             using var conn = OpenLiveConnection();
             using var cmd = conn.CreateCommand();
             // Key and Value are quoted for each dialect because both names clash with keywords in
@@ -118,12 +118,13 @@ public static partial class AuditService
             AddDbParam(cmd, "@key", key);
             var result = cmd.ExecuteScalar();
             // Both a NULL value and a missing key return defaultValue. The default is also
-            // returned when the query throws.
+            // returned when the query throws, unless rethrow is set.
             return result != null && result != DBNull.Value ? result.ToString() ?? defaultValue : defaultValue;
         }
         catch (Exception ex)
         {
             AppLogger.Verbose($"GetAppKv({key}) failed: {ex.Message}");
+            if (rethrow) throw;
             return defaultValue;
         }
     }
