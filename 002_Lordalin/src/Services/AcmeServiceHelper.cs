@@ -42,9 +42,18 @@ public static class AcmeServiceHelper
     {
         try
         {
-            // Install returns success without touching an existing service, so its account and
+            // An existing service is only started when it is not already running; its account and
             // binary path are left as they are.
-            if (IsInstalled()) return (true, $"Service '{ServiceName}' is already installed.");
+            if (IsInstalled())
+            {
+                var status = GetStatus();
+                if (status == ServiceControllerStatus.Running || status == ServiceControllerStatus.StartPending)
+                    return (true, $"Service '{ServiceName}' is already installed.");
+                var (xrc, xout) = ProcessHelper.RunProcess("sc", new[] { "start", ServiceName }, 30000);
+                string xtail = string.Join(" | ", xout.Where(l => !string.IsNullOrWhiteSpace(l)).Take(6));
+                if (xrc != 0) return (false, $"Service '{ServiceName}' is installed but failed to start (exit {xrc}): {xtail}");
+                return (true, $"Service '{ServiceName}' is already installed and was started.");
+            }
 
             string account = (gmsaAccount ?? "").Trim();
             if (string.IsNullOrEmpty(account)) return (false, "No gMSA account was provided for the service identity.");
@@ -78,8 +87,8 @@ public static class AcmeServiceHelper
 
             var (src, sout) = ProcessHelper.RunProcess("sc", new[] { "start", ServiceName }, 30000);
             string stail = string.Join(" | ", sout.Where(l => !string.IsNullOrWhiteSpace(l)).Take(6));
-            // The service stays installed when start fails, and the next install call returns
-            // early as already installed.
+            // The service stays installed when start fails, and the next install call tries to
+            // start the existing service.
             if (src != 0)
             {
                 AuditService.Log("InstallAcmeService", account, $"Service created but failed to start (exit {src}): {stail}", false);
