@@ -173,9 +173,9 @@ namespace Lordalin.Services
                 // cannot both move the same file or interleave partial lines.
                 lock (_lock)
                 {
-                    // Write never consults the registry path that EffectiveLogDir reports, so the
-                    // two can point to different directories when only the registry value is set.
-                    var dir = string.IsNullOrWhiteSpace(_logDir) ? DefaultLogDir : _logDir;
+                    // Write uses the same directory that EffectiveLogDir reports, including the
+                    // registry path when only the registry value is set.
+                    var dir = EffectiveLogDir;
                     // The date comes from local time at each write, so the first entry after
                     // midnight starts a new daily file without any restart.
                     var datePart = $"lordalin_{DateTime.Now:yyyy-MM-dd}";
