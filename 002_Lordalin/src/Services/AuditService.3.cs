@@ -132,7 +132,7 @@ public static partial class AuditService
             string tmpDb       = Path.Combine(archiveDir, "audit_archive_" + archiveBase + ".db");
             string zipPath     = Path.Combine(archiveDir, "audit_archive_" + archiveBase + ".zip");
 
-            using (var arcConn = new SqliteConnection("Data Source=" + tmpDb))
+            using (var arcConn = new SqliteConnection("Data Source=" + tmpDb + ";Pooling=False"))
             {
                 arcConn.Open();
                 ExecSqlite(arcConn, "CREATE TABLE AuditLog (Id INTEGER PRIMARY KEY, Timestamp TEXT NOT NULL, Actor TEXT NOT NULL, Machine TEXT NOT NULL, Action TEXT NOT NULL, Target TEXT NOT NULL, Details TEXT NOT NULL, Success INTEGER NOT NULL);");
