@@ -499,7 +499,9 @@ public static partial class AuditService
             if (!_initialized) return result;
             using var conn = OpenLiveConnection();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT Name FROM PkiGroups WHERE Marked = 1";
+            cmd.CommandText = _liveDbType == "PostgreSQL"
+                ? "SELECT Name FROM PkiGroups WHERE Marked = TRUE"
+                : "SELECT Name FROM PkiGroups WHERE Marked = 1";
             using var rdr = cmd.ExecuteReader();
             while (rdr.Read())
                 result.Add(rdr.GetString(0));
@@ -526,8 +528,8 @@ public static partial class AuditService
             AddDbParam(cmd, "@name", name);
             AddDbParam(cmd, "@dn", dn);
             AddDbParam(cmd, "@desc", description);
-            // The flag is bound as 1 or 0 (long) for every engine.
-            AddDbParam(cmd, "@marked", marked ? 1L : 0L);
+            // The flag is bound as a boolean for PostgreSQL and as 1 or 0 (long) for the other engines.
+            AddDbParam(cmd, "@marked", _liveDbType == "PostgreSQL" ? (object)marked : (marked ? 1L : 0L));
             cmd.ExecuteNonQuery();
         }
         catch (Exception ex) { AppLogger.Verbose($"Suppressed: {ex.Message}"); }
@@ -543,7 +545,7 @@ public static partial class AuditService
             using var cmd = conn.CreateCommand();
             // A name with no row changes nothing; this only updates and never inserts.
             cmd.CommandText = "UPDATE PkiGroups SET Marked=@marked WHERE Name=@name";
-            AddDbParam(cmd, "@marked", marked ? 1L : 0L);
+            AddDbParam(cmd, "@marked", _liveDbType == "PostgreSQL" ? (object)marked : (marked ? 1L : 0L));
             AddDbParam(cmd, "@name", name);
             cmd.ExecuteNonQuery();
         }
