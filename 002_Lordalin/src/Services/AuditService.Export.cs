@@ -288,19 +288,20 @@ CREATE INDEX IF NOT EXISTS IX_AuditLog_Ts ON AuditLog(Timestamp DESC);",
                     sql = Regex.Replace(sql, @"(\b" + Regex.Escape(col) + @"\b\s+)LONGTEXT", "$1VARCHAR(255)", RegexOptions.IgnoreCase);
             }
             sql = sql.Replace(" Key ", " `Key` ").Replace(" Value ", " `Value` ")
-                     .Replace("(Key ", "(`Key` ").Replace(",Key)", ",`Key`)").Replace("(Key,", "(`Key`,");
+                     .Replace("(Key ", "(`Key` ").Replace(",Key)", ",`Key`)").Replace("(Key,", "(`Key`,").Replace(" Key)", " `Key`)");
         }
         else if (targetDbType == "PostgreSQL")
         {
-            // TEXT, BLOB and REAL are left as they are here, because PostgreSQL accepts TEXT and
-            // REAL directly.
+            // TEXT and REAL are left as they are here, because PostgreSQL accepts them directly;
+            // BLOB becomes BYTEA.
+            sql = Regex.Replace(sql, @"\bBLOB\b", "BYTEA", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY\s+AUTOINCREMENT", "$1 BIGSERIAL PRIMARY KEY", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"(\w+)\s+INTEGER\s+PRIMARY\s+KEY(?!\s+AUTO)", "$1 BIGSERIAL PRIMARY KEY", RegexOptions.IgnoreCase);
             // Quote Key and Value with double quotes. Postgres identifiers
             // are case-folded to lowercase unless quoted, so this also makes
             // the column name match the source's exact case.
             sql = sql.Replace(" Key ", " \"Key\" ").Replace(" Value ", " \"Value\" ")
-                     .Replace("(Key ", "(\"Key\" ").Replace(",Key)", ",\"Key\")").Replace("(Key,", "(\"Key\",");
+                     .Replace("(Key ", "(\"Key\" ").Replace(",Key)", ",\"Key\")").Replace("(Key,", "(\"Key\",").Replace(" Key)", " \"Key\")");
         }
 
         return sql;
