@@ -1286,7 +1286,9 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                 foreach (var valKvp in valuesNode)
                 {
                     var name  = valKvp.Key;
-                    var strVal = valKvp.Value?.GetValue<string>() ?? "";
+                    var strVal = valKvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
+                        ? sv
+                        : valKvp.Value?.ToString() ?? "";
                     var compositeKey = hklmPath + "#" + name;
                     // A value that parses as an int goes to RegDWords and anything else to
                     // RegStrings; numbers beyond the int range, such as larger DWORDs written as
@@ -1321,7 +1323,9 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                     foreach (var valKvp in valsObj)
                     {
                         var compositeKey = currentPath + "#" + valKvp.Key;
-                        var strVal = valKvp.Value?.GetValue<string>() ?? "";
+                        var strVal = valKvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
+                            ? sv
+                            : valKvp.Value?.ToString() ?? "";
                         if (int.TryParse(strVal, out var intVal))
                             data.RegDWords[compositeKey] = intVal;
                         else
@@ -1342,7 +1346,9 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                 var compositeKey = currentPath + "#" + kvp.Key;
                 // Values that are not strings fall back to their JSON text, so a number or a bool
                 // still lands in one of the two dictionaries.
-                var strVal = kvp.Value?.GetValue<string>() ?? kvp.Value?.ToString() ?? "";
+                var strVal = kvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
+                    ? sv
+                    : kvp.Value?.ToString() ?? "";
                 if (int.TryParse(strVal, out var intVal))
                     data.RegDWords[compositeKey] = intVal;
                 else
