@@ -47,7 +47,7 @@ namespace Lordalin.Services
             if ((flags & 0x00000200)   != 0) parts.Add("UPN Alt Subject Name");
             if ((flags & 0x00000400)   != 0) parts.Add("DNS Alt Subject Name");
             if ((flags & 0x00000800)   != 0) parts.Add("Directory GUID Alt Subject Name");
-            if ((flags & 0x00001000)   != 0) parts.Add("Enrollee Supplies Subject Alt Name");
+            if ((flags & 0x00010000)   != 0) parts.Add("Enrollee Supplies Subject Alt Name");
             if ((flags & 0x00400000)   != 0) parts.Add("Subject Alt Require Domain DNS");
             if ((flags & 0x00800000)   != 0) parts.Add("Subject Alt Require SPN");
             if ((flags & 0x01000000)   != 0) parts.Add("Subject Alt Require Directory GUID");
