@@ -79,22 +79,32 @@ public static partial class ExportService
             sectPr = new SectionProperties();
             body2.AppendChild(sectPr);
         }
-        sectPr.AppendChild(new FooterReference
+        sectPr.PrependChild(new FooterReference
         {
             Type = HeaderFooterValues.Default,
             Id = footerRelId
         });
-        sectPr.AppendChild(new TitlePage());
+        InsertTitlePage(sectPr);
 
         var emptyFooter = mainPart.AddNewPart<FooterPart>();
         emptyFooter.Footer = new Footer();
         emptyFooter.Footer.AppendChild(new Paragraph());
         emptyFooter.Footer.Save();
-        sectPr.AppendChild(new FooterReference
+        sectPr.PrependChild(new FooterReference
         {
             Type = HeaderFooterValues.First,
             Id = mainPart.GetIdOfPart(emptyFooter)
         });
+    }
+
+    private static void InsertTitlePage(SectionProperties sectPr)
+    {
+        var next = sectPr.ChildElements.FirstOrDefault(e => e is TextDirection || e is BiDi || e is GutterOnRight
+            || e is DocGrid || e is PrinterSettingsReference || e is SectionPropertiesChange);
+        if (next != null)
+            sectPr.InsertBefore(new TitlePage(), next);
+        else
+            sectPr.AppendChild(new TitlePage());
     }
 
     /// <summary>
@@ -136,13 +146,13 @@ public static partial class ExportService
             h0.Header = new Header();
             h0.Header.AppendChild(mkWm());
             h0.Header.Save();
-            sectPr.AppendChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(h0) });
+            sectPr.PrependChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(h0) });
 
             var h1 = mainPart.AddNewPart<HeaderPart>();
             h1.Header = new Header();
             h1.Header.AppendChild(mkWm());
             h1.Header.Save();
-            sectPr.AppendChild(new HeaderReference { Type = HeaderFooterValues.First, Id = mainPart.GetIdOfPart(h1) });
+            sectPr.PrependChild(new HeaderReference { Type = HeaderFooterValues.First, Id = mainPart.GetIdOfPart(h1) });
         }
     }
 }
