@@ -33,18 +33,18 @@ public static partial class ExportService
             list.Add("Require Same Key On Renewal");
         if ((flags & 0x00000100) != 0)
             list.Add("Use Legacy Provider");
+        if ((flags & 0x00000200) != 0)
+            list.Add("EK Trust On Use");
+        if ((flags & 0x00000400) != 0)
+            list.Add("EK Validate Cert");
+        if ((flags & 0x00000800) != 0)
+            list.Add("EK Validate Key");
+        if ((flags & 0x00001000) != 0)
+            list.Add("Attestation Preferred");
         if ((flags & 0x00002000) != 0)
             list.Add("Attestation Required");
         if ((flags & 0x00004000) != 0)
-            list.Add("Attestation Preferred");
-        if ((flags & 0x00008000) != 0)
             list.Add("Attestation Without Policy");
-        if ((flags & 0x00010000) != 0)
-            list.Add("EK Trust On Use");
-        if ((flags & 0x00020000) != 0)
-            list.Add("EK Validate Cert");
-        if ((flags & 0x00040000) != 0)
-            list.Add("EK Validate Key");
         if ((flags & 0x00200000) != 0)
             list.Add("Windows Hello Logon Key");
         // Zero, or only unnamed bits, yields "(none)" rather than empty parentheses.
