@@ -33,11 +33,9 @@ public static partial class ExportService
         var csOutline = new DFOXmlsDrawing.Outline();
         csOutline.AppendChild(new DFOXmlsDrawing.NoFill());
         csShp.AppendChild(csOutline);
-        chartSpace.AppendChild(csShp);
 
         // Chart title
         var chart = new DFOChart.Chart();
-        chart.AppendChild(new DFOChart.AutoTitleDeleted { Val = false });
         var chartTitle = new DFOChart.Title();
         chartTitle.AppendChild(new DFOChart.ChartText(
             new DFOChart.RichText(
@@ -49,6 +47,7 @@ public static partial class ExportService
                         new DFOXmlsDrawing.Text(title))))));
         chartTitle.AppendChild(new DFOChart.Overlay { Val = false });
         chart.AppendChild(chartTitle);
+        chart.AppendChild(new DFOChart.AutoTitleDeleted { Val = false });
 
         // Plot area
         var plotArea = new DFOChart.PlotArea();
@@ -56,7 +55,6 @@ public static partial class ExportService
         var paOutline = new DFOXmlsDrawing.Outline();
         paOutline.AppendChild(new DFOXmlsDrawing.NoFill());
         paShp.AppendChild(paOutline);
-        plotArea.AppendChild(paShp);
 
         // Pie chart (the only type with real per-slice data-point colours)
         var pie = new DFOChart.PieChart();
@@ -108,7 +106,7 @@ public static partial class ExportService
             dpShp.AppendChild(new DFOXmlsDrawing.SolidFill(
                 new DFOXmlsDrawing.RgbColorModelHex { Val = hexColors[i] }));
             dp.AppendChild(dpShp);
-            ser.AppendChild(dp);
+            ser.InsertBefore(dp, ser.GetFirstChild<DFOChart.CategoryAxisData>());
         }
 
         pie.AppendChild(ser);
@@ -116,10 +114,12 @@ public static partial class ExportService
         pie.AppendChild(new DFOChart.FirstSliceAngle { Val = 0 });
 
         plotArea.AppendChild(pie);
+        plotArea.AppendChild(paShp);
         chart.AppendChild(plotArea);
         chart.AppendChild(new DFOChart.PlotVisibleOnly { Val = true });
 
         chartSpace.AppendChild(chart);
+        chartSpace.AppendChild(csShp);
         chartPart.ChartSpace = chartSpace;
         // Saving writes the chart XML into its part; changes made to chartSpace after this point
         // are not stored.
