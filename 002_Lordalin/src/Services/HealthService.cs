@@ -1094,9 +1094,10 @@ public static class HealthService
             issuerCert ??= PkiChainService.FindInWindowsStore(current.CACertIssuer);
             if (issuerCert == null) continue;
 
-            // The downloaded certificate's own subject is recorded, which may differ from the
-            // child's issuer string if a different certificate came back.
+            // The downloaded certificate's own subject and the child's issuer are both recorded,
+            // as they differ when a different certificate came back.
             seenSubjects.Add(NormalizeSubject(issuerCert.Subject));
+            seenSubjects.Add(issuerKey);
             var health = BuildDiscoveredCAHealth(issuerCert);
 
             // A root without CRL data of its own takes the CRL expiry from the
@@ -1169,9 +1170,10 @@ public static class HealthService
             .Where(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase)))
             data.CDPUrls.Add(TestUrl(url, "CDP", issuerForDiscoveredVerify));
 
-        // The first CDP URL whose CRL gave an expiry decides CRLExpiry for the discovered CA.
+        // The first CDP URL whose CRL gave an expiry decides CRLExpiry for a discovered root CA;
+        // a non-root's own CDP URLs point at its issuer's CRL.
         var cdpWithData = data.CDPUrls.FirstOrDefault(u => u.CRLExpiry.HasValue);
-        if (cdpWithData != null)
+        if (data.IsRootCA && cdpWithData != null)
         {
             data.CRLExpiry = cdpWithData.CRLExpiry;
             data.CRLDaysLeft = cdpWithData.CRLDaysLeft;
