@@ -50,6 +50,9 @@ public static partial class LdapService
 
             // Standard output is read to the end before waiting, so a large output cannot fill the
             // pipe and stall the child process while this thread waits on it.
+            // Standard error is drained in the background so a large error text cannot fill its
+            // pipe and block the child before standard output closes.
+            _ = proc.StandardError.ReadToEndAsync();
             var output = proc.StandardOutput.ReadToEnd();
             // If the wait times out, ExitCode throws because the process is still running; the
             // outer catch then reports the run as non-authoritative.
