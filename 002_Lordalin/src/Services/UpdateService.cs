@@ -304,7 +304,7 @@ public static class UpdateService
                     continue;
 
                 var destPath = Path.Combine(appDir, normalised);
-                var tempPath = Path.Combine(tempDir, safeName);
+                var tempPath = Path.Combine(tempDir, normalised);
 
                 // In force-refresh mode: always re-download. Otherwise: skip if hash matches.
                 if (!forceRefresh && !string.IsNullOrEmpty(entry.Sha256) &&
@@ -326,6 +326,7 @@ public static class UpdateService
                     return new UpdateResult(UpdateStatus.Failed,
                         "Hash mismatch for " + safeName + " — update aborted for safety.");
 
+                Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
                 await File.WriteAllBytesAsync(tempPath, fileBytes).ConfigureAwait(false);
                 toApply.Add((tempPath, destPath));
             }
