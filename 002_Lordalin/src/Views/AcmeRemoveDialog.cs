@@ -128,7 +128,7 @@ namespace Lordalin.Views
             var cancel = new Button { Text = "Cancel", Width = 96, Height = 30, DialogResult = DialogResult.Cancel };
             AcmeUi.StyleBtn(ok, Color.FromArgb(150, 40, 40));
             AcmeUi.StyleBtn(cancel, Color.FromArgb(120, 120, 120));
-            var bot = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Color.FromArgb(245, 247, 252) };
+            var bot = new Panel { Dock = DockStyle.Bottom, Width = dlg.ClientSize.Width, Height = 52, BackColor = Color.FromArgb(245, 247, 252) };
             // Buttons are placed from the right edge of the 560-wide client area: Cancel at 560 −
             // 96 − 16 = 448, Commit at 448 − 110 − 8 = 330.
             cancel.Location = new Point(dlg.ClientSize.Width - cancel.Width - 16, 11);
