@@ -422,12 +422,14 @@ internal sealed class CreateTemplateWizard : Form
         });
         y += 22;
 
-        // The User/Computer type is not stored in the model. It is re-derived from the purpose on
-        // every visit, so manual ticks made here are lost after leaving the step.
+        // The User/Computer type is not stored in the model. It is re-derived from the purpose (for
+        // Custom, from the DNS SAN flag) on every visit, so manual ticks made here are lost after
+        // leaving the step.
         var isComputerType = _model.Purpose is TemplateModel.TemplatePurpose.ComputerAuthentication
                                             or TemplateModel.TemplatePurpose.DomainController
                                             or TemplateModel.TemplatePurpose.NdesService
-                                            or TemplateModel.TemplatePurpose.ExternalDevice;
+                                            or TemplateModel.TemplatePurpose.ExternalDevice
+                             || (_model.Purpose == TemplateModel.TemplatePurpose.Custom && _model.SanIncludeDns);
         var chkUser = new CheckBox { Text = "User",     Location = new Point(0,   y), AutoSize = true, Checked = !isComputerType };
         var chkComputer = new CheckBox { Text = "Computer", Location = new Point(160, y), AutoSize = true, Checked =  isComputerType };
         p.Controls.AddRange(new Control[] { chkUser, chkComputer });
@@ -923,7 +925,7 @@ internal sealed class CreateTemplateWizard : Form
         var defaultIdx = _providers.FindIndex(p2 => string.Equals(p2.Name, _model.Provider, StringComparison.OrdinalIgnoreCase));
         // The selection is set before the change handler is attached. When no provider matches,
         // the first entry is shown but the model's Provider is not overwritten.
-        cmbProvider.SelectedIndex = defaultIdx >= 0 ? defaultIdx : 0;
+        cmbProvider.SelectedIndex = defaultIdx >= 0 ? defaultIdx : (_providers.Count > 0 ? 0 : -1);
         cmbProvider.SelectedIndexChanged += (_, _) =>
         {
             int idx = cmbProvider.SelectedIndex;
@@ -1038,7 +1040,7 @@ internal sealed class CreateTemplateWizard : Form
         var nudRenew = new NumericUpDown
         {
             Minimum = 1, Maximum = 365,
-            Value = Math.Max(1, (int)_model.RenewalPeriod.TotalDays),
+            Value = Math.Max(1, Math.Min(365, (int)_model.RenewalPeriod.TotalDays)),
             Location = new Point(270, y), Width = 90, Enabled = isCustom,
         };
         p.Controls.Add(nudRenew);
@@ -1643,7 +1645,7 @@ internal sealed class CreateTemplateWizard : Form
             // In edit mode the audit target is the CN the wizard opened with, even if the display
             // name and therefore the CN were changed.
             var target = _editMode ? _originalCn : _model.Name;
-            if (_editMode) LdapService.UpdateCertificateTemplate(_model);
+            if (_editMode) { _model.Name = _originalCn; LdapService.UpdateCertificateTemplate(_model); }
             else           LdapService.CreateCertificateTemplate(_model);
 
             AuditService.Log(action, target,
