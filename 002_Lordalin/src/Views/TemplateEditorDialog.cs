@@ -811,7 +811,7 @@ internal sealed class TemplateEditorDialog : Form
         (0x00000200, "UPN Alt Subject Name"),
         (0x00000400, "DNS Alt Subject Name"),
         (0x00000800, "Directory GUID Alt Subject Name"),
-        (0x00001000, "Enrollee Supplies Subject Alt Name"),
+        (0x00010000, "Enrollee Supplies Subject Alt Name"),
         (0x00400000, "SAN Require Domain DNS"),
         (0x00800000, "SAN Require SPN"),
         (0x01000000, "SAN Require Directory GUID"),
