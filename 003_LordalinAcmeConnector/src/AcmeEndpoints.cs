@@ -363,7 +363,7 @@ public static class AcmeEndpoints
                 if (acct is null) { await Problem(ctx, 400, "accountDoesNotExist", "unknown account"); return; }
                 if (!AcmeJws.Verify(jws, acct.JwkJson))
                 { await Problem(ctx, 401, "unauthorized", "JWS signature verification failed"); return; }
-                if (prov is not null && !string.Equals(prov.AccountId, acct.Id, StringComparison.Ordinal))
+                if (prov is null || !string.Equals(prov.AccountId, acct.Id, StringComparison.Ordinal))
                 { await Problem(ctx, 403, "unauthorized", "this account did not order the certificate"); return; }
             }
             else if (!string.IsNullOrEmpty(jws.JwkJson))
