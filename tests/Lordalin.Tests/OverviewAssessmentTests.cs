@@ -237,4 +237,18 @@ public class OverviewAssessmentTests
             Lang.Set("en");
         }
     });
+
+    [Fact]
+    public void A_finding_accepted_as_a_risk_is_counted_under_Risk_Accepted() => OnOverview(() =>
+    {
+        AuditService.SaveAssessmentRun(new[]
+        {
+            new AssessmentFindingRecord("Critical", "Health", "ca1.lordalin.test", "Issuing CA", "Certificate Chain", "Chain is invalid.", "", "CA Health", "", "")
+        });
+        AppSettings.SaveAcceptedRisk("OV|ca1.lordalin.test|certificate chain", @"LORDALIN\alice", "alice", "Lab chain kept on purpose");
+    }, form =>
+    {
+        Assert.Equal("Risk Accepted: 1", Field<Label>(form, "_lblOvSumRiskAccepted").Text);
+        Assert.Equal("Critical: 0", Field<Label>(form, "_lblOvSumCritical").Text);
+    });
 }
