@@ -251,4 +251,17 @@ public class OverviewAssessmentTests
         Assert.Equal("Risk Accepted: 1", Field<Label>(form, "_lblOvSumRiskAccepted").Text);
         Assert.Equal("Critical: 0", Field<Label>(form, "_lblOvSumCritical").Text);
     });
+
+    [Fact]
+    public void Run_Assessment_adds_no_Not_Detected_row_for_a_template_check_that_found_templates() => OnOverview(null, form =>
+    {
+        Run(form);
+        var checks = Field<System.Collections.IList>(form, "_overviewFindings").Cast<object>()
+            .Select(f => (string)f.GetType().GetProperty("CheckName")!.GetValue(f)!).ToList();
+        // The directory's templates sign with SHA-1, and Lordalin User Authentication is published on one of two CAs.
+        Assert.Contains("SHA-1 Signature Algorithm — Lordalin Web Server", checks);
+        Assert.DoesNotContain("SHA-1 Signature Algorithm — Not Detected", checks);
+        Assert.Contains("Template Published on Single CA (TPL-013) — Lordalin User Authentication", checks);
+        Assert.DoesNotContain("Template Published on Single CA (TPL-013) — Not Detected", checks);
+    });
 }
