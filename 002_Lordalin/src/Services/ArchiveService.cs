@@ -81,19 +81,20 @@ public static class CertificateLifecycleArchiveService
     public static void RecordPublishedCertificates(IEnumerable<(string CommonName, string CertificateSerialNumber)> certs) =>
         Record(KvPublishedCertificates, certs);
 
-    // The entries recorded under one of the keys above (empty when none or unreadable).
-    private static List<LifecycleEntry> Read(string key)
+    // The entries recorded under one of the keys above (empty when none, null when unreadable).
+    private static List<LifecycleEntry>? Read(string key)
     {
         try
         {
-            return JsonSerializer.Deserialize<List<LifecycleEntry>>(AuditService.GetAppKv(key, "[]")) ?? new List<LifecycleEntry>();
+            return JsonSerializer.Deserialize<List<LifecycleEntry>>(AuditService.GetAppKv(key, "[]", rethrow: true)) ?? new List<LifecycleEntry>();
         }
-        catch (JsonException) { return new List<LifecycleEntry>(); }
+        catch (Exception) { return null; }
     }
 
     private static void Record(string key, IEnumerable<(string CommonName, string CertificateSerialNumber)> items)
     {
         var entries = Read(key);
+        if (entries == null) return;
         var known = new HashSet<string>(entries.Select(e => e.SerialNumber + "|" + e.CommonName), StringComparer.OrdinalIgnoreCase);
         string today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         bool added = false;
