@@ -46,6 +46,14 @@ public class AuditServiceTests
         AuditService.SetAppKv(key, "one");
         AuditService.SetAppKv(key, "two");
         Assert.Equal("two", AuditService.GetAppKv(key, "dflt"));
+
+        // A PKI group saved as marked is listed as marked until it is unmarked.
+        string group = "G-" + Guid.NewGuid().ToString("N");
+        AuditService.SavePkiGroup(group, "CN=" + group + ",DC=lordalin,DC=test", marked: true);
+        Assert.Contains(group, AuditService.LoadMarkedPkiGroups());
+        AuditService.SetPkiGroupMarked(group, false);
+        Assert.DoesNotContain(group, AuditService.LoadMarkedPkiGroups());
+        AuditService.DeletePkiGroup(group);
     }
 
     [Fact]
