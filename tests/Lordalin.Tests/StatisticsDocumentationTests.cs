@@ -165,6 +165,26 @@ public class StatisticsDocumentationTests
         }
     });
 
+    [Fact]
+    public void The_findings_chart_of_a_Word_assessment_report_follows_the_chart_schema()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "lordalin-report-" + Guid.NewGuid().ToString("N") + ".docx");
+        var rows = new List<(string, string, string, string, string, string, string, string, string, string, string, string)>
+        {
+            ("Critical", "ESC", "ca1.lordalin.test", "Issuing CA", "Templates", "ESC1 template", "ESC1-001", "LDAP", "Enrollee supplies subject", "Remove the flag", "", ""),
+            ("Good", "OCS", "ocsp1.lordalin.test", "OCSP", "OCSP", "Responder reachable", "OCS-001", "HTTP", "", "", "", ""),
+        };
+        try
+        {
+            ExportService.ExportAssessmentOverviewToDocx(path, rows, null, null, "Lordalin Test", null, null, null,
+                "2026-12-13 10:00:00 UTC", "", null, true, null, null, "", "", "");
+            using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(path, false);
+            var chart = Assert.Single(doc.MainDocumentPart!.ChartParts);
+            Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(chart).Select(e => e.Path?.XPath + ": " + e.Description));
+        }
+        finally { File.Delete(path); }
+    }
+
     // ── helpers ─────────────────────────────────────────────────────────────
 
     private static DataGridView ShowStatistics(MainForm form)
