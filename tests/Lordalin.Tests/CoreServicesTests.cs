@@ -266,4 +266,16 @@ public class RulesAndHelpersTests
         }
         finally { Lang.Set("en"); }
     }
+
+    [Fact]
+    public void Qr_bitmap_carries_the_same_format_information_beside_the_top_left_finder_as_in_its_second_copy()
+    {
+        // One pixel per module, no quiet zone; the 15 format bits (bit 0 first) where ISO/IEC 18004 places each copy.
+        using var bmp = QrHelper.GenerateQrBitmap("otpauth://totp/Lordalin:alice?secret=JBSWY3DPEHPK3PXP", 1, 0);
+        int n = bmp.Width;
+        bool Dark((int Row, int Col) m) => bmp.GetPixel(m.Col, m.Row).ToArgb() == Color.Black.ToArgb();
+        var first = Enumerable.Range(0, 15).Select(i => i < 6 ? (i, 8) : i < 8 ? (i + 1, 8) : i == 8 ? (8, 7) : (8, 14 - i));
+        var second = Enumerable.Range(0, 15).Select(i => i < 8 ? (8, n - 1 - i) : (n - 15 + i, 8));
+        Assert.Equal(second.Select(Dark), first.Select(Dark));
+    }
 }
