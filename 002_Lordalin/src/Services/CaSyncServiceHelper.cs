@@ -127,8 +127,8 @@ public static class CaSyncServiceHelper
             if (idx < 0) return (false, "SeServiceLogonRight not present in local policy.");
             int lineEnd = raw.IndexOf('\n', idx); if (lineEnd < 0) lineEnd = raw.Length;
             // An exported line looks like "SeServiceLogonRight = *S-1-5-19,*S-1-5-20", so each
-            // entry is searched for as "*" plus the SID.
-            bool has = raw.Substring(idx, lineEnd - idx).Contains("*" + sid, StringComparison.OrdinalIgnoreCase);
+            // entry is compared with "*" plus the SID.
+            bool has = raw.Substring(idx, lineEnd - idx).Split('=', ',').Any(e => e.Trim().Equals("*" + sid, StringComparison.OrdinalIgnoreCase));
             return (has, has ? $"{account} ({sid}) is in SeServiceLogonRight." : $"{account} ({sid}) is NOT in SeServiceLogonRight.");
         }
         catch (Exception ex)
@@ -189,7 +189,7 @@ public static class CaSyncServiceHelper
             if (idx >= 0 && rightLineEnd < 0) rightLineEnd = content.Length;
 
             // Returning here avoids rewriting local policy when the SID is already listed.
-            if (idx >= 0 && content[idx..rightLineEnd].Contains("*" + sid, StringComparison.OrdinalIgnoreCase))
+            if (idx >= 0 && content[idx..rightLineEnd].Split('=', ',').Any(e => e.Trim().Equals("*" + sid, StringComparison.OrdinalIgnoreCase)))
             {
                 AppLogger.Verbose($"GrantLogonAsServiceRight: {sid} already present — no-op.");
                 return (true, $"{account} already has 'Log on as a service'.");
