@@ -580,4 +580,59 @@ public class OperationsScheduledTaskWindowTests : IClassFixture<OperationsConsol
             try { Directory.Delete(bin, true); } catch { }
         }
     }
+
+    // Manage Task on the CA backup task installed on ca1, with a schtasks first on PATH that lists it there,
+    // answers the given cases as the real tool does and fails every other call; the test gets ca1's tab.
+    void OnCa1BackupTask(string cases, Action<TabPage> test)
+    {
+        var bin = Path.Combine(Path.GetTempPath(), "lordalin-schtasks-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "schtasks"), "#!/bin/sh\ncase \"$*\" in *\"/S ca1.lordalin.test /FO CSV\"*) echo '\"CA1\",\"Backup CA\",\"N/A\",\"Ready\"';;\n"
+            + cases + "\n*) exit 1;; esac\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "schtasks"))!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        AuditService.SetAppKv("TaskNameBackupCa", "Backup CA");
+        Form? Window() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Scheduled Task Management"));
+        try
+        {
+            _c.OpenSection("Scheduled Tasks");
+            var grid = _c.Run(() => OperationsConsole.All(_c.Form).OfType<DataGridView>().First(g => g.Columns.Contains("Script")));
+            _c.Until(() => grid.Rows.Count == 6);
+            _c.Run(() =>
+            {
+                grid.ClearSelection();
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                OperationsConsole.All(_c.Form).OfType<Button>().First(b => b.Text.Contains("Manage Task")).PerformClick();
+            });
+            _c.Until(() => Window() != null && OperationsConsole.All(Window()!).OfType<TabControl>().Any());
+            test(_c.Run(() => OperationsConsole.All(Window()!).OfType<TabControl>().Single().TabPages[0]));
+        }
+        finally
+        {
+            _c.HoldDialogs = false;
+            _c.Run(() => Window()?.Close());
+            AuditService.SetAppKv("TaskNameBackupCa", "");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { Directory.Delete(bin, true); } catch { }
+        }
+    }
+
+    [Fact]
+    public void Manage_Task_fills_the_installed_task_s_form_from_its_monthly_schedule()
+    {
+        // schtasks /Query /XML prints the task's definition: monthly, on the 15th.
+        OnCa1BackupTask("*\"/TN Backup CA /XML\"*) echo '<Task xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\"><Triggers><CalendarTrigger>"
+            + "<StartBoundary>2025-01-15T03:30:00</StartBoundary><ScheduleByMonth><DaysOfMonth><Day>15</Day></DaysOfMonth></ScheduleByMonth>"
+            + "</CalendarTrigger></Triggers></Task>';;", page =>
+        {
+            string Schedule()
+            {
+                var dom = OperationsConsole.All(page).OfType<Label>().First(l => l.Text == "Day of Month:");
+                return OperationsConsole.All(page).OfType<ComboBox>().First(c => c.Items.Contains("Monthly")).Text + " "
+                    + dom.Parent!.Controls[dom.Parent.Controls.IndexOf(dom) + 1].Text;
+            }
+            _c.Until(() => Schedule() == "Monthly 15");
+        });
+    }
 }
