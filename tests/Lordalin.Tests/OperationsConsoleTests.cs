@@ -635,4 +635,19 @@ public class OperationsScheduledTaskWindowTests : IClassFixture<OperationsConsol
             _c.Until(() => Schedule() == "Monthly 15");
         });
     }
+
+    [Fact]
+    public void Run_on_a_CA_task_reports_the_failing_last_result_of_the_finished_run()
+    {
+        // schtasks lists Last Result only in its verbose (/V) list.
+        OnCa1BackupTask("*\"/Run /S ca1.lordalin.test /TN Backup CA\"*) echo 'SUCCESS: Attempted to run the scheduled task \"Backup CA\".';;\n"
+            + "*\"/TN Backup CA /FO LIST /V\"*) echo 'TaskName: \\Backup CA'; echo 'Status: Ready'; echo 'Last Result: 1';;\n"
+            + "*\"/TN Backup CA /FO LIST\"*) echo 'TaskName: \\Backup CA'; echo 'Status: Ready';;", page =>
+        {
+            _c.Run(() => OperationsConsole.All(page).OfType<Button>().First(b => b.Text.Contains("Run")).PerformClick());
+            AuditEntry? Ran() => AuditService.LoadRecent(50, "RunScheduledTask").FirstOrDefault(r => r.Target == "Backup CA");
+            _c.Until(() => Ran() != null);
+            Assert.Equal(("Server=ca1.lordalin.test; Result=1", false), (Ran()!.Details, Ran()!.Success));
+        });
+    }
 }
