@@ -650,4 +650,23 @@ public class OperationsScheduledTaskWindowTests : IClassFixture<OperationsConsol
             Assert.Equal(("Server=ca1.lordalin.test; Result=1", false), (Ran()!.Details, Ran()!.Success));
         });
     }
+
+    [Fact]
+    public void Remove_that_schtasks_refuses_on_a_CA_is_audited_and_shown_as_failed()
+    {
+        OnCa1BackupTask("*\"/Delete /S ca1.lordalin.test /TN Backup CA /F\"*) echo 'ERROR: Access is denied.'; exit 1;;", page =>
+        {
+            // The scope prompt is answered "This CA only" here; the confirmation is answered Yes by the console's closer.
+            _c.HoldDialogs = true;
+            _c.Form.BeginInvoke(new Action(() => OperationsConsole.All(page).OfType<Button>().First(b => b.Text.Contains("Remove")).PerformClick()));
+            Form? Scope() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Apply to…");
+            _c.Until(() => Scope() != null);
+            _c.Run(() => OperationsConsole.All(Scope()!).OfType<Button>().First(b => b.Text.StartsWith("This CA only")).PerformClick());
+            _c.HoldDialogs = false;
+            _c.Until(() => AuditService.LoadRecent(50, "RemoveTask").Any(r => r.Target == "Backup CA"));
+            var removed = AuditService.LoadRecent(50, "RemoveTask").Single(r => r.Target == "Backup CA");
+            Assert.Equal(("Server=ca1.lordalin.test; Failed: ERROR: Access is denied.", false), (removed.Details, removed.Success));
+            Assert.Equal("✗ Remove failed on ca1.lordalin.test: ERROR: Access is denied.", _c.Run(() => OperationsConsole.All(page).OfType<Label>().Last().Text));
+        });
+    }
 }
