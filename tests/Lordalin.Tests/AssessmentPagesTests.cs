@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Lordalin.Models;
 using Lordalin.Services;
+using Lordalin.Stubs.Ca;
 using Xunit;
 
 namespace Lordalin.Tests;
@@ -301,6 +302,36 @@ public class AssessmentPagesTests
             typeof(Control).GetMethod("OnKeyDown", Any)!.Invoke(Field<TextBox>(form, "_evtTxtId"), new object[] { new KeyEventArgs(Keys.Enter) });
             Assert.Equal("No matching events found.", Field<Label>(form, "evtLblStatus").Text);
         });
+
+    [Fact]
+    public void A_gpo_outside_the_default_domain_policy_with_a_partner_root_and_a_ca_crl_is_reported_not_good()
+    {
+        // A GPO of corp.contoso.com publishes Fabrikam's root and a (version 2) CRL of the assessed CA.
+        using var key = new System.Security.Cryptography.RSACryptoServiceProvider(2048);
+        var fabrikam = CaCrypto.EncodeName("CN=Fabrikam Root CA, DC=fabrikam, DC=com");
+        var root = CaCrypto.SignCertificate(new CaCrypto.CertSpec { Serial = new byte[] { 1 }, IssuerRaw = fabrikam, SubjectRaw = fabrikam,
+            SubjectPublicKeyInfo = CaCrypto.RsaSpki(key.ExportParameters(false)), NotBeforeUtc = DateTime.UtcNow.AddDays(-1), NotAfterUtc = DateTime.UtcNow.AddYears(5) }, key);
+        var crl = CaCrypto.SignCrl(CaCrypto.EncodeName("CN=LORDALIN-CA1, DC=lordalin, DC=test"), new byte[] { 0xAB }, 1,
+            DateTime.UtcNow, DateTime.UtcNow.AddDays(7), Array.Empty<(byte[], DateTime, int)>(), key);
+        var gpos = new Dictionary<GpoService.GpoInfo, List<GpoService.GpoPkiSetting>>
+        {
+            [new GpoService.GpoInfo("Partner Trust", "{5A1B2C3D-0000-4000-8000-00000000F00D}", "", "corp.contoso.com")] = new()
+            {
+                new("Computer", "Security", "Blob", "", @"Software\Policies\Microsoft\SystemCertificates\Root\Certificates\01", root),
+                new("Computer", "Security", "Blob", "", @"Software\Policies\Microsoft\SystemCertificates\CA\CRLs\02", crl),
+            },
+        };
+        var cas = new List<string> { "LORDALIN-CA1" };
+        List<string> Findings(string gather) => ((System.Collections.IEnumerable)typeof(MainForm).GetMethod(gather, BindingFlags.Static | BindingFlags.NonPublic)!
+                .Invoke(null, new object[] { gpos, cas })!).Cast<object>()
+            .Select(f => string.Join(" ", new[] { "Category", "Severity", "CheckName" }.Select(p => f.GetType().GetProperty(p)!.GetValue(f)))).ToList();
+        var quality = Findings("GatherGpoCertQualityFindings");
+        Assert.Contains("Health Low GPO Unknown-Origin Certificate in Trust Distribution", quality);
+        Assert.Contains("Security Moderate GPO Certificate Distribution Outside Default Domain Policy", quality);
+        // One finding for the CA's own CRL (its issuer read from the CRL), one for the partner's root.
+        Assert.Equal(new[] { "Health Moderate GPO CRL and Certificate Publication Outside Default Domain Policy", "Security Moderate GPO CRL and Certificate Publication Outside Default Domain Policy" },
+            Findings("GatherGpoCrlCertPublicationFindings"));
+    }
 
     // ── The console form, started as Program does, on its own STA thread ─────────────────────
 
