@@ -333,6 +333,21 @@ public class AssessmentPagesTests
             Findings("GatherGpoCrlCertPublicationFindings"));
     }
 
+    [Fact]
+    public void Right_click_on_a_gpo_policy_setting_opens_the_copy_menu_without_view_certificate() =>
+        WithForm(form =>
+        {
+            var page = new TabPage("GPO");
+            Call(form, "BuildGpoTab", page);
+            form.Controls.Add(page);
+            var list = Field<ListView>(form, "lstSettings");
+            list.Items.Add(new ListViewItem(new[] { "", "Computer", "Autoenroll", "AEPolicy", "7", @"Software\Policies\Microsoft\Cryptography\AutoEnrollment" })
+                { Tag = new GpoService.GpoPkiSetting("Computer", "Autoenroll", "AEPolicy", "7", @"Software\Policies\Microsoft\Cryptography\AutoEnrollment") }).Selected = true;
+            var menu = list.ContextMenuStrip!;
+            typeof(ToolStripDropDown).GetMethod("OnOpening", Any)!.Invoke(menu, new object[] { new System.ComponentModel.CancelEventArgs() });
+            Assert.Equal(new[] { false, false, true, true }, menu.Items.Cast<ToolStripItem>().Select(i => i.Available));
+        });
+
     // ── The console form, started as Program does, on its own STA thread ─────────────────────
 
     private static void WithForm(Action<MainForm> body) => StatisticsDocumentationTests.OnForm(null, form =>
