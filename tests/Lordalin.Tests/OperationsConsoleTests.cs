@@ -468,6 +468,47 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         _c.Until(() => AuditService.LoadRecent(50, "CreateLocalTask")
             .Any(r => r.Target == ScheduledTasksService.TaskFolder + OperationsConsole.BackupTaskName));
     }
+
+    [Fact]
+    public void Pending_request_of_a_computer_account_is_checked_against_its_directory_host()
+    {
+        // CA2$ is in the directory as ca2.lordalin.test; its pending request names another host.
+        string id;
+        using (CaStore.Lock("LORDALIN-CA1"))
+        {
+            var db = CaStore.Read("LORDALIN-CA1");
+            using var key = System.Security.Cryptography.RSA.Create();
+            key.KeySize = 2048;
+            var csr = CaCrypto.CreateCsr(key, CaCrypto.EncodeName("CN=web9.lordalin.test"),
+                new List<(string, bool, byte[])> { (CaCrypto.OidSan, false, CaCrypto.BuildSan(new[] { "dns:web9.lordalin.test" })) });
+            id = CaAuthority.Submit(db, Convert.ToBase64String(csr), "CertificateTemplate:DomainController", @"LORDALIN\CA2$").RequestId.ToString();
+            CaStore.Save(db);
+        }
+        var settings = (UserSettings)_c.Member("_userSettings")!;
+        var domains = settings.AuthorizedDomains;
+        settings.AuthorizedDomains = new List<string> { "lordalin.test" };
+        try
+        {
+            var load = _c.Run(() => (Task)_c.Member("LoadPendingAsync")!);
+            _c.Until(() => load.IsCompleted);
+            var errors = _c.Run(() =>
+            {
+                var detail = ((System.Collections.IDictionary)_c.Member("_pendingDetails")!)[id]!;
+                return ((List<string>)detail.GetType().GetProperty("Errors")!.GetValue(detail)!).ToList();
+            });
+            Assert.Contains(@"SAN doesn't match AD record for CA2$ (ca2.lordalin.test)", errors);
+        }
+        finally
+        {
+            settings.AuthorizedDomains = domains;
+            using (CaStore.Lock("LORDALIN-CA1"))
+            {
+                var db = CaStore.Read("LORDALIN-CA1");
+                CaAuthority.DenyPending(db, int.Parse(id));
+                CaStore.Save(db);
+            }
+        }
+    }
 }
 
 public class OperationsServicesTests
