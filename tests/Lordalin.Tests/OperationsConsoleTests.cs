@@ -509,6 +509,25 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             }
         }
     }
+
+    [Fact]
+    public void Cert_finder_detail_follows_the_selection_to_another_row_of_the_same_CA()
+    {
+        SearchAllCertificates();
+        // As Ctrl+clicks do: a second row of the same CA is added to the selection, then the first one is taken out.
+        string second = _c.Run(() =>
+        {
+            var rows = Results().Items.Cast<ListViewItem>().Where(i => i.Text == "LORDALIN-CA1").Take(2).ToArray();
+            rows[0].Selected = true;
+            rows[1].Selected = true;
+            rows[0].Selected = false;
+            return rows[1].SubItems[1].Text;
+        });
+        var shown = _c.Run(() => OperationsConsole.All(_c.Form).OfType<ListView>()
+            .First(l => l.Columns.Count == 2 && l.Columns[0].Text == "Field").Items.Cast<ListViewItem>()
+            .First(i => i.Text == "Request ID").SubItems[1].Text);
+        Assert.Equal(second, shown);
+    }
 }
 
 public class OperationsServicesTests
