@@ -528,6 +528,26 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
             .First(i => i.Text == "Request ID").SubItems[1].Text);
         Assert.Equal(second, shown);
     }
+
+    [Fact]
+    public void Cert_finder_full_detail_opens_a_collapsed_section_on_its_header_click()
+    {
+        SearchAllCertificates();
+        var cert = _c.Run(() => ((ValueTuple<CertSearchResult, string, string, string>)Results().Items.Cast<ListViewItem>().First(i => i.Text == "LORDALIN-CA1").Tag!).Item1);
+        var load = _c.Run(() => (Task)_c.Member("ShowCertDetailsAsync", cert)!);
+        _c.Until(() => load.IsCompleted);
+        var rows = _c.Run(() =>
+        {
+            var sections = (Panel)_c.Member("_pnlCertSections")!;
+            var issuer = sections.Controls.OfType<Panel>().Select(p => p.Tag).First(t => t?.GetType().Name == "CertDetailSection"
+                && ((Label)t.GetType().GetProperty("Header")!.GetValue(t)!).Text == "Issuer")!;
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(issuer.GetType().GetProperty("Header")!.GetValue(issuer), new object[] { EventArgs.Empty });
+            return ((List<(Control lbl, Control val)>)issuer.GetType().GetProperty("Rows")!.GetValue(issuer)!)
+                .Select(r => (r.lbl.Parent == sections && r.lbl.Visible) + " " + r.lbl.Text).ToList();
+        });
+        Assert.Equal(new[] { "True CA Name" }, rows);
+    }
 }
 
 public class OperationsServicesTests
