@@ -2130,7 +2130,7 @@ Lordalin opens the CA's `Configuration\<CAName>` registry hive over SMB admin sh
   • CA-029 — Lordalin Scheduled Tasks — Backup / Cleanup / Defrag registered on each CA host.
   • CA-030 — CA Database Drive — CA database colocated on the OS drive.
   • CA-031 — CA Transaction Log Volume — *.log file count > 200 by default (App Settings → PKI Servers).
-  • CA-032 — CA RPC Encryption — InterfaceFlags has IF_ENFORCEENCRYPTICERTREQUEST (0x00040000) set.
+  • CA-032 — CA RPC Encryption — InterfaceFlags has IF_ENFORCEENCRYPTICERTREQUEST (0x200) set.
   • CA-033 — CA Published Template Missing in AD — published template short name has no matching object in CN=Certificate Templates.
 """,
 
