@@ -969,7 +969,7 @@ Lordalin ouvre la ruche de registre `Configuration\<NomAC>` via les partages adm
   • CA-029 — Tâches planifiées Lordalin (Sauvegarde / Nettoyage / Défragmentation).
   • CA-030 — Lecteur de base de données AC — colocalisation sur le lecteur OS.
   • CA-031 — Volume de journal de transactions AC — nombre de fichiers *.log > 200 par défaut (Paramètres de l'application → Serveurs PKI).
-  • CA-032 — Chiffrement RPC de l'AC — InterfaceFlags a IF_ENFORCEENCRYPTICERTREQUEST (0x00040000) activé.
+  • CA-032 — Chiffrement RPC de l'AC — InterfaceFlags a IF_ENFORCEENCRYPTICERTREQUEST (0x200) activé.
   • CA-033 — Modèle publié manquant dans AD — un nom court de modèle publié n'a pas d'objet correspondant dans CN=Certificate Templates.",
 
 "Controls — OCSP" => @"# Contrôles — OCSP (Répondeur en ligne)
