@@ -337,7 +337,7 @@ public partial class MainForm
             "Bitmask controlling the CA DCOM/RPC interface.\n" +
             "  0x00000001 = Disable DCOM interface\n" +
             "  0x00000400 = Deny access to remote requestors\n" +
-            "  0x00040000 = Enforce encryption for connections\n\n" +
+            "  0x00000200 = Enforce encryption for connections\n\n" +
             "Default is 0 (all interfaces enabled). Restrict with care — breaks remote certutil and MMC management.",
             "certutil -setreg CA\\InterfaceFlags <value>\nnet stop certsvc && net start certsvc"),
 
