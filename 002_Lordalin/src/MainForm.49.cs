@@ -197,7 +197,7 @@ namespace Lordalin {
             ["InterfaceFlags"] = "Masque binaire contrôlant l'interface DCOM/RPC de la CA.\n" +
                                   "  0x00000001 = Désactiver l'interface DCOM\n" +
                                   "  0x00000400 = Refuser l'accès aux demandeurs distants\n" +
-                                  "  0x00040000 = Imposer le chiffrement des connexions\n\n" +
+                                  "  0x00000200 = Imposer le chiffrement des connexions\n\n" +
                                   "La valeur par défaut est 0 (toutes les interfaces activées). Restreignez avec prudence — cela casse la gestion à distance par certutil et MMC.",
             ["MaxIncomingMessageSize"] = "Taille maximale en octets d'un message RPC unique que la CA acceptera. " +
                                           "0 = illimité (par défaut). Définissez une valeur positive pour vous protéger contre les attaques par requêtes surdimensionnées. Limite typique : 65536.",
