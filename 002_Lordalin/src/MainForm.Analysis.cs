@@ -159,7 +159,7 @@ public partial class MainForm
         catch { return null; }
     }
 
-    // The account snapshot returned below is the GmsaInfo record declared in MainForm.57.cs.
+    // The account snapshot returned below is the GmsaInfo record declared in MainForm.NestedControls.cs.
 
     /// <summary>
     /// Escapes the characters that have meaning in an LDAP search filter, writing each as a

@@ -18,7 +18,7 @@ namespace Lordalin
 
         // PKI Groups: the group search (name filter or OU), the list whose ticks mark the groups the
         // assessment treats as authorised, and the selected group's member filter rules. Its
-        // handlers are GroupPermControls (MainForm.98.cs, MainForm.99.cs) and lz (MainForm.96.cs).
+        // handlers are GroupPermControls (MainForm.SmtpAndGroupsSettings.cs, MainForm.GroupPermHandlers.cs) and lz (MainForm.HandlerScopes.cs).
         private Panel BuildAppSettingsPkiGroupsPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -100,7 +100,7 @@ namespace Lordalin
 
         // Events to Track: the CA, logon and remote PowerShell events Health View's CA events show,
         // the logon types kept, and whether Lordalin's own actions are shown. EventTrackingPage
-        // (MainForm.109.cs) saves every change.
+        // (MainForm.SettingsPageTypes.cs) saves every change.
         private Panel BuildAppSettingsEventsToTrackPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -294,7 +294,7 @@ namespace Lordalin
         }
 
         // Assessments: the stored assessment runs (baseline, protection, delete), GPO scans and
-        // statistics fetches; handlers in MainForm.108.cs and MainForm.OverviewRuns.cs.
+        // statistics fetches; handlers in MainForm.BaselineRuns.cs and MainForm.OverviewRuns.cs.
         private Panel BuildAppSettingsAssessmentsPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };

@@ -8,8 +8,8 @@ namespace Lordalin
     {
         // App Settings › Database: the live database (one tile per engine, the connection form
         // shared by the server engines, "Use as primary"), the CA DB sync service, retention and
-        // the archive. Its handlers are in nx (MainForm.101–104), nl (MainForm_Settings.cs,
-        // MainForm.AuditSettings.Service.cs) and OnDbPrimaryCheckedChanged (MainForm.110.cs).
+        // the archive. Its handlers are in nx (MainForm.SettingsHandlers.cs, .SettingsPaths.cs, .SiemForm.cs, .LiveDbTiles.cs), nl (MainForm_Settings.cs,
+        // MainForm.AuditSettings.Service.cs) and OnDbPrimaryCheckedChanged (MainForm.LiveDbTileContext.cs).
         private Panel BuildAppSettingsDatabasePage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -263,7 +263,7 @@ namespace Lordalin
         }
 
         // App Settings › Data › Data Locations: where each store lives; the log folder and the
-        // GPO cache move through MoveLogDirectory / MoveGpoCacheDirectory (MainForm.102.cs).
+        // GPO cache move through MoveLogDirectory / MoveGpoCacheDirectory (MainForm.SettingsPaths.cs).
         private Panel BuildAppSettingsDataLocationsPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };

@@ -8,11 +8,11 @@ namespace Lordalin
     public partial class MainForm
     {
         // App Settings › Organisation, Doc Template, Email / SMTP and Pending Requests. Their
-        // inputs are saved by nx.BtnAppSave_Click (MainForm.104.cs) and restored by
-        // BtnSettingsDiscard_Click (MainForm.106.cs); an edit restarts the autosave timer.
+        // inputs are saved by nx.BtnAppSave_Click (MainForm.LiveDbTiles.cs) and restored by
+        // BtnSettingsDiscard_Click (MainForm.SettingsReloadAndUnlock.cs); an edit restarts the autosave timer.
 
         // Organisation: name and place (AppKv Org*), the logo (AppBlob OrgLogo) with its preview
-        // (nx, MainForm.102.cs), and on the right the document-template notice (DocTemplateInfoPanel).
+        // (nx, MainForm.SettingsPaths.cs), and on the right the document-template notice (DocTemplateInfoPanel).
         private Panel BuildAppSettingsOrganisationPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -113,7 +113,7 @@ namespace Lordalin
         }
 
         // Email / SMTP: MainForm's _cmbSmtpMode/_txtSmtp*/_chkSmtpTls/_txtPkiTeamEmail/_txtCcCertActions
-        // with the captions of PreferencesScope; SmtpControls (MainForm.98.cs) lays the rows out by
+        // with the captions of PreferencesScope; SmtpControls (MainForm.SmtpAndGroupsSettings.cs) lays the rows out by
         // mode and sends the test mail.
         private Panel BuildAppSettingsEmailPage(nx app)
         {

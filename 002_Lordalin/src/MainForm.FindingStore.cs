@@ -7,7 +7,7 @@ namespace Lordalin
         /// <summary>
         /// The Overview's findings store: a dirty mark against the state last loaded from the audit
         /// database. Findings just loaded from the database are the clean baseline
-        /// (<see cref="FindingStoreState.ResetDirty"/>, MainForm.89.cs).
+        /// (<see cref="FindingStoreState.ResetDirty"/>, MainForm.ServerOverview.cs).
         /// </summary>
         internal sealed class FindingStoreState
         {

@@ -5,7 +5,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        // The licence banner's activate button (MainForm.3.cs) renews through the activation form
+        // The licence banner's activate button (MainForm.Layout.cs) renews through the activation form
         // while a full licence is in force and otherwise asks for activation. Both go through
         // ShowActivationDialog, which checks the code entered and applies the state it gives.
 

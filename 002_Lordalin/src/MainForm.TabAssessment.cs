@@ -14,7 +14,7 @@ namespace Lordalin
         // The Assessment tab: a left nav of sections, a divider, and a content panel that holds one
         // detail panel per section. hf is the page's closure: it keeps the detail panels by name,
         // the active nav button and the collapsible "Other" group, and switches sections in
-        // ActivateNavButton. The tab is built again (MainForm.16.cs) when its data source changes.
+        // ActivateNavButton. The tab is built again (MainForm.TabChangeAndLists.cs) when its data source changes.
         private TabPage BuildTabAssessment()
         {
             var page = new TabPage("  🛡  Assessment  ")

@@ -99,7 +99,7 @@ namespace Lordalin
 
             _navigateToSettingsSection = nav.SelectSectionByName;
 
-            // The last section is restored after start-up (MainForm.13.cs). Until then Help shows:
+            // The last section is restored after start-up (MainForm.InitialLoad.cs). Until then Help shows:
             // selecting App Settings counts as a visit and starts its update check.
             nav.SelectSectionByName("Help");
 
@@ -337,7 +337,7 @@ namespace Lordalin
 
         // App Settings › System › Application: version, log folder, installation ID, activation,
         // and backup / restore / migration of this installation. Its handlers are in
-        // AppSettingsPageContext (MainForm.Am.cs).
+        // AppSettingsPageContext (MainForm.AppSettingsPage.cs).
         private Panel BuildAppSettingsApplicationPage(nx app, AppSettingsPageContext ctx)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -373,7 +373,7 @@ namespace Lordalin
             pnl.Controls.Add(btnCopyId);
             y += 34;
 
-            // The status text is written by the licence refresh (MainForm.14.cs) and after an
+            // The status text is written by the licence refresh (MainForm.LicenseState.cs) and after an
             // activation; the button opens the activation form, which checks the code.
             Caption(Lang.T("Activation"));
             _lblAppSettingsActStatus = new Label { Location = new Point(176, y + 3), Size = new Size(480, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
@@ -427,7 +427,7 @@ namespace Lordalin
             y += 50;
 
             // Update source (saved by Save & Apply), the versions it offers, logging and reload;
-            // the handlers are nx's (MainForm.101.cs) and BtnReloadApp_Click.
+            // the handlers are nx's (MainForm.SettingsHandlers.cs) and BtnReloadApp_Click.
             Caption(Lang.T("Updates"));
             app.chkAutoUpdate = chkAutoUpdate = new CheckBox { Text = Lang.T("Check for updates on startup"), Location = new Point(176, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.AutoUpdate };
             app.WireAutoSaveCheck(chkAutoUpdate);
@@ -496,7 +496,7 @@ namespace Lordalin
         }
 
         // App Settings › Security: the PIN bypass, the CA-restart switch and the authenticator
-        // (TOTP) users. Its handlers are in SecuritySettingsContext (MainForm.Ak.cs,
+        // (TOTP) users. Its handlers are in SecuritySettingsContext (MainForm.SecuritySettings.cs,
         // MainForm.TotpSettings.GenerateQr.cs).
         private Panel BuildAppSettingsSecurityPage(nx app, AppSettingsPageContext ctx)
         {
@@ -960,7 +960,7 @@ namespace Lordalin
             };
         }
 
-        // The App Settings › Backup page; BuildBackupTab (MainForm.72.cs) fills it.
+        // The App Settings › Backup page; BuildBackupTab (MainForm.BackupTab.cs) fills it.
         private Panel _backupTabPanel = null!;
 
         // ── About: the logo and the product line, centred ─────────────────────────────────────────

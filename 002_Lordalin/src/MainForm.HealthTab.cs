@@ -520,7 +520,7 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Health tab closure: the controls and refresh clock its handlers (MainForm.60.cs) use.
+    /// Health tab closure: the controls and refresh clock its handlers (MainForm.HealthTabHandlers.cs) use.
     /// </summary>
     private sealed partial class bj
     {
