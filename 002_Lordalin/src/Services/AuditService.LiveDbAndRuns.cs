@@ -88,7 +88,7 @@ public static partial class AuditService
                     // TryGetValue.
                     dbRows.TryGetValue(ca, out long dbCount);
                     // The argument order here is maxReqId, highWater, matching the record's
-                    // CaMaxRequestId, HighWaterMark parameter order (AuditService.11.cs).
+                    // CaMaxRequestId, HighWaterMark parameter order (AuditService.Records.cs).
                     rows.Add(new CaSyncProgressRow(ca, dbCount, maxReqId, highWater, phase, runUtc, lastErr, caActual));
                     dbTotal += dbCount;
                     // Prefer CA count for denominator; fall back to HighWaterMark
