@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Lordalin.Services;
 
-// Helpers the PKI container scans (LdapService.4/.5) call: certificate and CRL fields, CA-name
+// Helpers the PKI container scans (LdapService.OusAndPkiContainers.cs, LdapService.PkiContainerScan.cs) call: certificate and CRL fields, CA-name
 // matching, and the CDP container scan.
 public static partial class LdapService
 {
