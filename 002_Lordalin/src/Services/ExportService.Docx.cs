@@ -4,7 +4,7 @@ using w = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Lordalin.Services;
 
-// Word helpers ExportService.2 calls: the generic documentation export and marker replacement.
+// Word helpers ExportService.CpsDocx calls: the generic documentation export and marker replacement.
 public static partial class ExportService
 {
     /// <summary>

@@ -12,7 +12,7 @@ using SecRow = (string Id, string Sev, string Setting, string Role, string Curre
 
 namespace Lordalin.Services;
 
-// Members that ExportService.3, .4, .7, .8, .9 and .10 call and no file declares, written from their uses.
+// Members that ExportService.WordFooterAndTitle, .PkiDiagram, .PieChart, .WordBlocks, .DocxFindings and .DocxRoleSections call and no file declares, written from their uses.
 public static partial class ExportService
 {
     /// <summary>Page state of the PDF section writers (_newPage, _check, _line, _kv, _bullet,
