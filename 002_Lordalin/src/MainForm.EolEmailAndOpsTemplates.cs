@@ -205,7 +205,7 @@ public partial class MainForm : Form
             return g;
         }
 
-        var dq = new dq { eus = this };
+        var templateGrid = new TemplateGridScope { eus = this };
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
 
         var headerPanel = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = ClrBackground };
@@ -243,7 +243,7 @@ public partial class MainForm : Form
             new Label { Text="Certificate Templates", Location=new Point(20,14), AutoSize=true,
                         Font=new Font("Segoe UI",13f,FontStyle.Bold), ForeColor=Color.FromArgb(25,70,155) },
 
-            dq.chkPublishedOnly = new CheckBox
+            templateGrid.chkPublishedOnly = new CheckBox
             {
                 Text     = "Show only published",
                 Location = new Point(280, 16),
@@ -259,7 +259,7 @@ public partial class MainForm : Form
 
         // The dark-mode flag is captured before the tabs are created so the owner-drawn TabsDraw
         // handler paints with the current theme.
-        dq.tabsDark = _userSettings.DarkMode;
+        templateGrid.tabsDark = _userSettings.DarkMode;
         var tabs = new TabControl
         {
             Dock     = DockStyle.Fill,
@@ -270,19 +270,19 @@ public partial class MainForm : Form
             Padding  = new Point(14, 5),
             DrawMode = TabDrawMode.OwnerDrawFixed,
         };
-        tabs.DrawItem += dq.eut;
+        tabs.DrawItem += templateGrid.Tabs_DrawItem;
 
-        dq.tpAll = new TabPage("Templates") { BackColor = Color.White, UseVisualStyleBackColor = true };
-        tabs.TabPages.Add(dq.tpAll);
+        templateGrid.tpAll = new TabPage("Templates") { BackColor = Color.White, UseVisualStyleBackColor = true };
+        tabs.TabPages.Add(templateGrid.tpAll);
 
-        var grid = dq.grid = BuildTemplateGrid();
-        dq.tpAll.Controls.Add(grid);
+        var grid = templateGrid.grid = BuildTemplateGrid();
+        templateGrid.tpAll.Controls.Add(grid);
 
         // Tooltips are initialised after the grid is assigned, because they attach to the grid
         // field.
         InitTemplateGridTooltips();
 
-        var btnOpsOpen = dq.btnOpsOpen = new Button
+        var btnOpsOpen = templateGrid.btnOpsOpen = new Button
         {
             Text      = "  📂  Open",
             Width     = 130,
@@ -296,7 +296,7 @@ public partial class MainForm : Form
         };
         btnOpsOpen.FlatAppearance.BorderSize = 0;
 
-        var pnlActions = dq.pnlActions = new Panel
+        var pnlActions = templateGrid.pnlActions = new Panel
         {
             Dock      = DockStyle.Bottom,
             Height    = 46,
@@ -305,7 +305,7 @@ public partial class MainForm : Form
 
         btnOpsOpen.Location = new Point(20, 8);
 
-        var btnRecreate = dq.btnRecreate = new Button
+        var btnRecreate = templateGrid.btnRecreate = new Button
         {
             Text      = "  ⟲  Recreate Defaults",
             Width     = 190,
@@ -321,14 +321,14 @@ public partial class MainForm : Form
 
         // Buttons are placed once now and again on every resize, since the Recreate button is
         // anchored to the right edge of the action panel.
-        dq.evb();
-        pnlActions.Resize += dq.evc;
-        btnRecreate.Click += dq.evd;
+        templateGrid.PositionRecreateButton();
+        pnlActions.Resize += templateGrid.PnlActions_Resize;
+        btnRecreate.Click += templateGrid.BtnRecreate_Click;
 
         pnlActions.Controls.Add(btnOpsOpen);
         pnlActions.Controls.Add(btnRecreate);
-        grid.SelectionChanged += dq.evf;
-        btnOpsOpen.Click += dq.evg;
+        grid.SelectionChanged += templateGrid.Grid_SelectionChanged;
+        btnOpsOpen.Click += templateGrid.BtnOpsOpen_Click;
 
         // Docked controls are laid out in reverse order of addition, so the header and action bar
         // claim their edges first and the tab control fills the rest.
@@ -338,13 +338,13 @@ public partial class MainForm : Form
 
         // Templates are loaded only after the grid, tooltips and selection handler exist, so the
         // first load populates a fully wired grid.
-        dq.euu();
-        dq.evh(grid);
-        dq.evi(grid);
-        btnRefresh.Click += dq.evj;
+        templateGrid.ReloadTemplates();
+        templateGrid.WireOpenColumnClick(grid);
+        templateGrid.AttachTemplateContextMenu(grid);
+        btnRefresh.Click += templateGrid.BtnRefresh_Click;
         // Toggling the published-only box reloads the grid with the filter applied.
-        dq.chkPublishedOnly.CheckedChanged += dq.evk;
-        btnCreate.Click += dq.evl;
+        templateGrid.chkPublishedOnly.CheckedChanged += templateGrid.ChkPublishedOnly_CheckedChanged;
+        btnCreate.Click += templateGrid.BtnCreate_Click;
 
         // Header tooltips of the Templates grid: what each column shows.
         void InitTemplateGridTooltips()

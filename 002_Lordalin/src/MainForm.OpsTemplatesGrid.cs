@@ -19,13 +19,13 @@ namespace Lordalin
         }
 
         // The CAs a template is published on (comma-separated), as shown in prompts.
-        private static string acb(string? publishedOn)
+        private static string PublishedOnCas(string? publishedOn)
         {
             var cas = (publishedOn ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
             return cas.Count == 0 ? "no CAs" : string.Join(", ", cas);
         }
 
-        private sealed class dq
+        private sealed class TemplateGridScope
         {
             public bool tabsDark;
             public Lordalin.MainForm eus;
@@ -37,7 +37,7 @@ namespace Lordalin
             public System.Windows.Forms.Button btnOpsOpen;
 
             // Owner-draw a tab: fill, accent border and centered text (dark-aware).
-            internal void eut(object s, System.Windows.Forms.DrawItemEventArgs e)
+            internal void Tabs_DrawItem(object s, System.Windows.Forms.DrawItemEventArgs e)
             {
                 var tc = (System.Windows.Forms.TabControl)s;
                 // DrawItem can fire with an index outside the page range, and GetTabRect would
@@ -67,7 +67,7 @@ namespace Lordalin
                     System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.EndEllipsis);
             }
 
-            internal void euu()
+            internal void ReloadTemplates()
             {
                 try
                 {
@@ -95,7 +95,7 @@ namespace Lordalin
             // Degrades to null (no exception) when the grid has no
             // current/known template — callers just disable their buttons and
             // return early.
-            internal CertificateTemplate? euv(System.Windows.Forms.DataGridView g)
+            internal CertificateTemplate? GetSelectedTemplate(System.Windows.Forms.DataGridView g)
             {
                 if (g.CurrentRow == null) return null;
                 var cn = g.CurrentRow.Cells["Cn"].Value?.ToString();
@@ -105,11 +105,11 @@ namespace Lordalin
                 return eus._allTemplates.FirstOrDefault(t => string.Equals(t.ShortName, cn, System.StringComparison.OrdinalIgnoreCase));
             }
 
-            internal System.Windows.Forms.DataGridView euw() => grid;
+            internal System.Windows.Forms.DataGridView GetGrid() => grid;
 
             // Opens the Edit Template dialog (read-only when the license has
             // expired), then the grid refreshes if the template was updated.
-            internal void eux(CertificateTemplate t)
+            internal void EditTemplate(CertificateTemplate t)
             {
                 Lordalin.Models.TemplateRaw raw;
                 // When the read fails the dialog is never opened, so no edit can be attempted
@@ -130,7 +130,7 @@ namespace Lordalin
                     act => eus.VerifyTotp(act, "UpdateCertificateTemplate"),
                     expired, eus._userSettings.DarkMode);
                 editor.ShowDialog(eus);
-                if (editor.TemplateUpdated) euu();
+                if (editor.TemplateUpdated) ReloadTemplates();
             }
 
             // Delete template from AD (destructive), gated by the
@@ -139,7 +139,7 @@ namespace Lordalin
             // Recovery safety: every attribute we can read is dumped BEFORE
             // the delete and written to the audit log and the application log,
             // so the template can be re-created if needed.
-            internal void euz(CertificateTemplate t)
+            internal void DeleteTemplate(CertificateTemplate t)
             {
                 // A failed read must not block the delete. The recovery dump further down uses the
                 // grid's fields instead.
@@ -192,7 +192,7 @@ namespace Lordalin
                         System.Windows.Forms.MessageBoxButtons.OK,
                         System.Windows.Forms.MessageBoxIcon.Information);
                     // Refresh existing Templates-tab grid
-                    euu();
+                    ReloadTemplates();
                 }
                 catch (System.Exception dex)
                 {
@@ -222,7 +222,7 @@ namespace Lordalin
             // removed for hardening.
             // Destructive and forest-wide, so gated by its own confirm + TOTP.
             // Custom templates are never touched (only t.IsCustomTemplate == false).
-            internal void eva()
+            internal void RecreateDefaultTemplates()
             {
                 // Expired, unactivated trial and trial-key licences all stop here, before any prompt
                 // or change.
@@ -292,7 +292,7 @@ namespace Lordalin
                 global::Lordalin.Services.AuditService.Log(auditCh, auditLch,
                     $"Approver={approver}; certutil exit {Ec}; delete-errors={errs.Count}", Ec == 0 && errs.Count == 0);
 
-                euu(); // refresh grid
+                ReloadTemplates(); // refresh grid
 
                 if (errs.Count > 0 || Ec != 0)
                     System.Windows.Forms.MessageBox.Show(eus,
@@ -310,34 +310,34 @@ namespace Lordalin
             }
 
             // Position the button at the right edge whenever the panel resizes
-            internal void evb()
+            internal void PositionRecreateButton()
             {
                 // The 20px right margin and 8px top offset must be re-applied on every resize,
                 // because the location is absolute.
                 btnRecreate.Location = new System.Drawing.Point(pnlActions.Width - btnRecreate.Width - 20, 8);
             }
 
-            internal void evc(object? a, System.EventArgs b) => evb();
+            internal void PnlActions_Resize(object? a, System.EventArgs b) => PositionRecreateButton();
 
-            internal void evd(object? a, System.EventArgs b) => eva();
+            internal void BtnRecreate_Click(object? a, System.EventArgs b) => RecreateDefaultTemplates();
 
             // ── Operations tab ─────────────────────────────────────────────────
             // Open is enabled iff the grid's current row maps to a template.
-            internal void eve() => btnOpsOpen.Enabled = euv(euw()) != null;
+            internal void UpdateOpenButton() => btnOpsOpen.Enabled = GetSelectedTemplate(GetGrid()) != null;
 
-            internal void evf(object? a, System.EventArgs b) => eve();
+            internal void Grid_SelectionChanged(object? a, System.EventArgs b) => UpdateOpenButton();
 
-            internal void evg(object? a, System.EventArgs b)
+            internal void BtnOpsOpen_Click(object? a, System.EventArgs b)
             {
-                var t = euv(euw());
-                if (t != null) eux(t);
+                var t = GetSelectedTemplate(GetGrid());
+                if (t != null) EditTemplate(t);
             }
 
             /// <summary>
             /// The Open column's click handler resolves its row directly instead of through
             /// CurrentRow. Header clicks (row -1) and rows without a Cn are ignored.
             /// </summary>
-            internal void evh(System.Windows.Forms.DataGridView g)
+            internal void WireOpenColumnClick(System.Windows.Forms.DataGridView g)
             {
                 g.CellContentClick += (s, e) =>
                 {
@@ -346,11 +346,11 @@ namespace Lordalin
                     var cn = g.Rows[e.RowIndex].Cells["Cn"].Value?.ToString() ?? "";
                     if (string.IsNullOrEmpty(cn)) return;
                     var t = eus._allTemplates.FirstOrDefault(x => string.Equals(x.ShortName, cn, System.StringComparison.OrdinalIgnoreCase));
-                    if (t != null) eux(t);
+                    if (t != null) EditTemplate(t);
                 };
             }
 
-            internal void evi(System.Windows.Forms.DataGridView g)
+            internal void AttachTemplateContextMenu(System.Windows.Forms.DataGridView g)
             {
                 // Right-click context menu (Edit / Copy OID / Unpublish / Delete).
                 // Per-grid instance: CurrentRow/CurrentCell are grid-local, so
@@ -405,7 +405,7 @@ namespace Lordalin
                 miEdit.Click += (s, e) =>
                 {
                     var t = clicked(); if (t == null) return;
-                    eux(t);
+                    EditTemplate(t);
                 };
 
                 miCopyOid.Click += (s, e) =>
@@ -418,7 +418,7 @@ namespace Lordalin
                 {
                     var t = clicked(); if (t == null) return;
                     if (System.Windows.Forms.MessageBox.Show(eus,
-                        $"Unpublish template '{t.DisplayName}' from {(global::Lordalin.MainForm.acb(t.PublishedOn))}?\n\nUsers will no longer be able to enroll until it is republished.",
+                        $"Unpublish template '{t.DisplayName}' from {(global::Lordalin.MainForm.PublishedOnCas(t.PublishedOn))}?\n\nUsers will no longer be able to enroll until it is republished.",
                         "Unpublish Template", System.Windows.Forms.MessageBoxButtons.YesNo,
                         System.Windows.Forms.MessageBoxIcon.Warning,
                         System.Windows.Forms.MessageBoxDefaultButton.Button2) != System.Windows.Forms.DialogResult.Yes) return;
@@ -443,26 +443,26 @@ namespace Lordalin
                     }
                     // The grid refreshes even after partial failure, so the remaining publish
                     // state is shown.
-                    euu(); // refresh the grid
+                    ReloadTemplates(); // refresh the grid
                 };
 
                 miDelete.Click += (s, e) =>
                 {
                     var t = clicked(); if (t == null) return;
-                    euz(t);
+                    DeleteTemplate(t);
                 };
             }
 
-            internal void evj(object? a, System.EventArgs b) => euu();
+            internal void BtnRefresh_Click(object? a, System.EventArgs b) => ReloadTemplates();
 
-            internal void evk(object? a, System.EventArgs b) => euu();
+            internal void ChkPublishedOnly_CheckedChanged(object? a, System.EventArgs b) => ReloadTemplates();
 
-            internal void evl(object? a, System.EventArgs b)
+            internal void BtnCreate_Click(object? a, System.EventArgs b)
             {
                 // The grid reloads only when the wizard reports that a template was created.
                 using var dlg = new CreateTemplateWizard(null);
                 dlg.ShowDialog(eus);
-                if (dlg.TemplateCreated) euu();
+                if (dlg.TemplateCreated) ReloadTemplates();
             }
         }
     }
