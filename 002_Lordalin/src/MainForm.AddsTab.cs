@@ -115,7 +115,7 @@ namespace Lordalin
             mnuAddsDelete = new ToolStripMenuItem("🗑  Delete Object…");
             mnuAddsAcceptRisk.Click += MnuAddsAcceptRisk_Click;
             // The ADDS closure's delete removes one NTAuth certificate value instead of the object.
-            mnuAddsDelete.Click += (s2, e2) => new iw { fne = new hg { fin = new hf { ffp = this } },
+            mnuAddsDelete.Click += (s2, e2) => new AddsTabScope { assessmentSection = new hg { fin = new AssessmentPageScope { ffp = this } },
                 lsvObjects = lsvObjects, lsvContainers = lsvContainers, addsScanCache = addsScanCache }.OnDeleteObjectClick(s2!, e2);
             mnuAddsUndoAccept.Click += MnuAddsUndoAccept_Click;
             mnuAdds.Items.AddRange(new ToolStripItem[] { mnuAddsAcceptRisk, mnuAddsUndoAccept, mnuAddsDeleteSep, mnuAddsDelete });
@@ -353,13 +353,13 @@ namespace Lordalin
                 if (lsvContainers.SelectedItems.Count == 0) return;
                 string containerName = lsvContainers.SelectedItems[0].Tag?.ToString() ?? "";
                 AddsShowPanel(containerName);
-                // As iw.OnContainerSelectionChanged: the templates container switches to the templates view.
+                // As AddsTabScope.OnContainerSelectionChanged: the templates container switches to the templates view.
                 var templatesBtn = containerName.Equals("Certificate Templates", StringComparison.OrdinalIgnoreCase)
                     ? _asmntAddsBtn?.Parent?.Controls.OfType<Panel>().FirstOrDefault(p => p.Tag as string == "Certificate Templates") : null;
                 if (templatesBtn != null) _asmntActivate?.Invoke(templatesBtn);
             };
             // Selecting an object puts its DN in the status line (a click there copies it) and shows its detail.
-            lsvObjects.SelectedIndexChanged += new iw { lsvObjects = lsvObjects, lblAddsStatus = lblAddsStatus,
+            lsvObjects.SelectedIndexChanged += new AddsTabScope { lsvObjects = lsvObjects, lblAddsStatus = lblAddsStatus,
                 lblAddsDetailTitle = lblAddsDetailTitle, rtbAddsDetail = rtbAddsDetail, pnlAddsDetail = pnlAddsDetail,
                 pnlAddsContent = pnlAddsContent }.OnObjectSelectionChanged;
 
@@ -660,7 +660,7 @@ namespace Lordalin
                     // The containers are scanned by the ADDS page's own scan (LdapService.ScanPkiContainer
                     // for each container name), which marks each object's status and risk.
                     addsScanCache = await Task.Run(() =>
-                        new iw { pkiContainers = pkiContainers.Select(e => e.Split('|')[0]).ToArray() }.ScanAllContainers());
+                        new AddsTabScope { pkiContainers = pkiContainers.Select(e => e.Split('|')[0]).ToArray() }.ScanAllContainers());
 
                     // addsScanDone is only set once the background task returns a result.
                     addsScanDone = true;

@@ -22,7 +22,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class iw
+        private sealed partial class AddsTabScope
         {
             internal void OnObjectSelectionChanged(object sender, EventArgs e)
             {
@@ -193,12 +193,12 @@ namespace Lordalin
                     // container is selected so results appear without any user action.
                     if (lsvContainers.SelectedItems.Count > 0)
                     {
-                        fnr(lsvContainers.SelectedItems[0].Tag?.ToString() ?? "");
+                        ShowContainerObjects(lsvContainers.SelectedItems[0].Tag?.ToString() ?? "");
                     }
                     else if (lsvContainers.Items.Count > 0)
                     {
                         lsvContainers.Items[0].Selected = true;
-                        fnr(lsvContainers.Items[0].Tag?.ToString() ?? "");
+                        ShowContainerObjects(lsvContainers.Items[0].Tag?.ToString() ?? "");
                     }
 
                     lblAddsStatus.Text = "Scan complete — select a container.";
@@ -233,7 +233,7 @@ namespace Lordalin
                         btnScanAdds.PerformClick();
                         return;
                     }
-                    fnr(key);
+                    ShowContainerObjects(key);
                 }
             }
 
@@ -244,11 +244,11 @@ namespace Lordalin
                     // Switching tabs and activating the assessment button must come before the
                     // container is selected, so the templates view is active when the detail is
                     // shown. Errors here are logged verbosely only and never shown to the user.
-                    if (fne.fin.ffp._tabs.SelectedIndex != 1)
-                        fne.fin.ffp._tabs.SelectedIndex = 1;
+                    if (assessmentSection.fin.ffp._tabs.SelectedIndex != 1)
+                        assessmentSection.fin.ffp._tabs.SelectedIndex = 1;
 
-                    if (fne.fin.ffp._asmntActivate != null && fne.fin.ffp._asmntAddsBtn != null)
-                        fne.fin.ffp._asmntActivate.Invoke(fne.fin.ffp._asmntAddsBtn);
+                    if (assessmentSection.fin.ffp._asmntActivate != null && assessmentSection.fin.ffp._asmntAddsBtn != null)
+                        assessmentSection.fin.ffp._asmntActivate.Invoke(assessmentSection.fin.ffp._asmntAddsBtn);
 
                     foreach (ListViewItem containerItem in lsvContainers.Items)
                     {
@@ -263,10 +263,10 @@ namespace Lordalin
 
                     if (!string.IsNullOrEmpty(shortName))
                     {
-                        CertificateTemplate template = fne.fin.ffp._allTemplates
+                        CertificateTemplate template = assessmentSection.fin.ffp._allTemplates
                             .FirstOrDefault(t => string.Equals(t.ShortName, shortName, StringComparison.OrdinalIgnoreCase));
                         if (template != null)
-                            fne.fin.ffp.ShowTemplateDetail(template);
+                            assessmentSection.fin.ffp.ShowTemplateDetail(template);
                     }
                 }
                 catch (Exception ex)
@@ -315,7 +315,7 @@ namespace Lordalin
 
                 // A null result from VerifyTotp means the code was wrong or the dialog was
                 // cancelled. Nothing is sent to the directory in that case.
-                if (fne.fin.ffp.VerifyTotp("Delete AD object: " + obj.Name, "DeleteAdObject") == null)
+                if (assessmentSection.fin.ffp.VerifyTotp("Delete AD object: " + obj.Name, "DeleteAdObject") == null)
                 {
                     AuditService.Log(isNtAuthCert ? "DeleteNTAuthCert" : "DeleteAdObject", obj.DistinguishedName,
                         $"Name={obj.Name}; Class={obj.ObjectClass}; TOTP verification failed or cancelled", false);
@@ -386,7 +386,7 @@ namespace Lordalin
 
                         // A failed or cancelled code here returns without its own audit entry. The
                         // finally block still logs the attempt with success false.
-                        if (fne.fin.ffp.VerifyTotp("Delete entire NTAuthCertificates object: " + obj.DistinguishedName, "DeleteNTAuth") == null)
+                        if (assessmentSection.fin.ffp.VerifyTotp("Delete entire NTAuthCertificates object: " + obj.DistinguishedName, "DeleteNTAuth") == null)
                             return;
 
                         try
@@ -428,7 +428,7 @@ namespace Lordalin
             public System.Windows.Forms.Timer t2;
             public string prev;
             public Color prevColor;
-            public iw adds;
+            public AddsTabScope adds;
 
             internal void OnTimerTick(object sender, EventArgs e)
             {
@@ -459,7 +459,7 @@ namespace Lordalin
             }
         }
 
-        private sealed partial class jb
+        private sealed partial class OverviewSectionScope
         {
             public Panel toolbar;
             public Button btnReport;
@@ -589,21 +589,21 @@ namespace Lordalin
             internal void OnCategoryAllClick(object sender, EventArgs e)
             {
                 outer.fin.ffp._overviewFilterCat = "All";
-                MainForm.awm(catAll, catBtns);
+                MainForm.MarkCategoryChip(catAll, catBtns);
                 outer.fin.ffp.ApplyOverviewFilter();
             }
 
             internal void OnCategoryHealthClick(object sender, EventArgs e)
             {
                 outer.fin.ffp._overviewFilterCat = "Health";
-                MainForm.awm(catH, catBtns);
+                MainForm.MarkCategoryChip(catH, catBtns);
                 outer.fin.ffp.ApplyOverviewFilter();
             }
 
             internal void OnCategorySecurityClick(object sender, EventArgs e)
             {
                 outer.fin.ffp._overviewFilterCat = "Security";
-                MainForm.awm(catS, catBtns);
+                MainForm.MarkCategoryChip(catS, catBtns);
                 outer.fin.ffp.ApplyOverviewFilter();
             }
 
@@ -629,7 +629,7 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class iw
+        private sealed partial class AddsTabScope
         {
             public bool addsScanDone;
             public Button btnScanAdds;
@@ -646,9 +646,9 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class iw
+        private sealed partial class AddsTabScope
         {
-            public hg fne;
+            public hg assessmentSection;
             public string[] pkiContainers;
             public Dictionary<string, List<LdapService.PkiAddsObject>> addsScanCache = new(StringComparer.OrdinalIgnoreCase);
 
@@ -656,7 +656,7 @@ namespace Lordalin
             /// Lists the scanned objects of one container, coloured by risk, and sums up the risks
             /// in the status line; before a scan, or for a container without data, says so.
             /// </summary>
-            internal void fnr(string containerName)
+            internal void ShowContainerObjects(string containerName)
             {
                 lsvObjects.Items.Clear();
                 pnlAddsDetail.Visible = false;
@@ -698,7 +698,7 @@ namespace Lordalin
     public partial class MainForm
     {
         /// <summary>Marks the chosen category chip: dark blue with white text; the others go back to their idle colours.</summary>
-        private static void awm(Button active, Button[] buttons)
+        private static void MarkCategoryChip(Button active, Button[] buttons)
         {
             foreach (Button b in buttons)
             {

@@ -12,7 +12,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class hf
+        private sealed partial class AssessmentPageScope
         {
             public MainForm ffp = null!;
             public Panel? activeNavBtn;
@@ -20,7 +20,7 @@ namespace Lordalin
             public bool _otherExpanded;
             public List<Panel> _otherSubBtns = new();
             public Label btnOtherLbl = null!;
-            public Action? fgp;
+            public Action? deferredEventFetch;
 
             internal System.Windows.Forms.Button MakeToolbarButton(string label, int w)
             {
@@ -180,8 +180,8 @@ namespace Lordalin
                 }
 
                 // The fetch is deferred through BeginInvoke so it runs after the combo and text
-                // changes above are processed; the delegate is cached in fgp.
-                ffp.BeginInvoke(fgp ?? (fgp = RunEventFetch));
+                // changes above are processed; the delegate is cached in deferredEventFetch.
+                ffp.BeginInvoke(deferredEventFetch ?? (deferredEventFetch = RunEventFetch));
             }
 
             internal void RunEventFetch() => ffp._evtBtnFetch?.PerformClick();

@@ -16,12 +16,12 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class sj
+    private sealed partial class AssessmentRunScope
     {
         internal (List<Lordalin.Services.GpoService.GpoInfo> gpos, IReadOnlyDictionary<Lordalin.Services.GpoService.GpoInfo, List<Lordalin.Services.GpoService.GpoPkiSetting>> gpoSettings, List<string> unreachable, long q3ms, long q4ms) ScanGposForAssessment()
         {
-            var gm = new rh();
-            gm.gwu = this;
+            var gm = new GpoScanState();
+            gm.runScope = this;
             var sw = Stopwatch.StartNew();
 
             gm.gpos = new List<Services.GpoService.GpoInfo>();
@@ -29,7 +29,7 @@ public partial class MainForm : Form
             var gpoScanMs = 0L;
             var gpoSettingsMs = 0L;
             {
-                var pt = gyj.gvw;
+                var pt = progressState.gvw;
                 pt.BeginInvoke(new Action(() =>
                 {
                     pt._lblGpoStatus.Visible = true;
@@ -37,29 +37,29 @@ public partial class MainForm : Form
                     pt._pbGpoProgress.Visible = true;
                 }));
             }
-            if (gyj.gvw._gpoCacheSession?.Count > 0)
+            if (progressState.gvw._gpoCacheSession?.Count > 0)
             {
-                gm.gpos = gyj.gvw._gpoCacheSession!;
+                gm.gpos = progressState.gvw._gpoCacheSession!;
                 unreachable  = gpoUnreachableSnap ?? new List<string>();
                 // Session cache hit — bar goes direct to 100%
-                gyj.gvw.BeginInvoke(new Action(gm.gwv));
+                progressState.gvw.BeginInvoke(new Action(gm.ShowSessionCacheStatus));
             }
             else
             {
                 // The disk cache is only consulted when the session cache is empty; the 30 passed
                 // here limits which cached entries LoadGpoCache accepts.
-                var diskGpos = gyj.gvw.LoadGpoCache(out _, 30);
+                var diskGpos = progressState.gvw.LoadGpoCache(out _, 30);
                 if (diskGpos is { Count: > 0 })
                 {
                     gm.gpos = diskGpos;
                     unreachable  = gpoUnreachableSnap ?? new List<string>();
                     // Disk cache hit — bar goes direct to 100%
-                    gyj.gvw.BeginInvoke(new Action(gm.gww));
+                    progressState.gvw.BeginInvoke(new Action(gm.ShowDiskCacheStatus));
                 }
                 else
                 {
                     {
-                        var pt5 = gyj.gvw;
+                        var pt5 = progressState.gvw;
                         pt5.BeginInvoke(new Action(() => { pt5._lblGpoStatus.Text = "GPO scan: querying Active Directory…"; }));
                     }
                     // Query AD for PKI GPOs; give up after 90 seconds.
@@ -74,11 +74,11 @@ public partial class MainForm : Form
                             // An empty result is not saved, so a failed or empty query never
                             // overwrites a usable cache.
                             if (gm.gpos.Count > 0)
-                                gyj.gvw.SaveGpoCache(new GpoService.GpoScanResult(gm.gpos, unreachable));
+                                progressState.gvw.SaveGpoCache(new GpoService.GpoScanResult(gm.gpos, unreachable));
                         }
                         else
                             {
-                                var pt6 = gyj.gvw;
+                                var pt6 = progressState.gvw;
                                 pt6.BeginInvoke(new Action(() =>
                                 {
                                     pt6._lblGpoStatus.Text = "GPO scan: AD query timed out — no cache available, skipping.";
@@ -96,7 +96,7 @@ public partial class MainForm : Form
             gm.gposCount = gm.gpos.Count;
             Volatile.Write(ref gpoSysvolTotal, gm.gposCount);
 
-            gm.localCachePath = Path.Combine(gyj.gvw.GpoSysvolCacheDir, "Policies");
+            gm.localCachePath = Path.Combine(progressState.gvw.GpoSysvolCacheDir, "Policies");
             gm.useLocalCache  = false;
             // -99 marks "robocopy never ran"; it fails the 0–7 check, so the cache is left unused.
             var robocopyExitCode = -99;
@@ -111,7 +111,7 @@ public partial class MainForm : Form
             if (gm.gpos.Count > 0 && gm.remoteBase is not null)
             {
                 {
-                    var pt7 = gyj.gvw;
+                    var pt7 = progressState.gvw;
                     pt7.BeginInvoke(new Action(() =>
                     {
                         pt7._lblGpoStatus.Text = "GPO scan: syncing SYSVOL to local cache…";
@@ -192,31 +192,31 @@ public partial class MainForm : Form
             }
 
             if (gposToProcess.Count > 0)
-                Interlocked.Add(ref gyj.totalWork, gposToProcess.Count); // totalWork drives the assessment progress bar maximum
+                Interlocked.Add(ref progressState.totalWork, gposToProcess.Count); // totalWork drives the assessment progress bar maximum
             {
-                var pt8 = gyj.gvw;
+                var pt8 = progressState.gvw;
                 pt8.BeginInvoke(new Action(() =>
                 {
-                    pt8._assessmentProgressBar.Maximum = Volatile.Read(ref gyj.totalWork);
+                    pt8._assessmentProgressBar.Maximum = Volatile.Read(ref progressState.totalWork);
                 }));
             }
-            gyj.AdvanceProgress(2);  // SYSVOL × AD file version progress bar → phase 2
-            gyj.gvw.BeginInvoke(new Action(gm.gwy));
+            progressState.AdvanceProgress(2);  // SYSVOL × AD file version progress bar → phase 2
+            progressState.gvw.BeginInvoke(new Action(gm.ShowAnalysisStart));
 
             gm.freshBag = new ConcurrentBag<(Services.GpoService.GpoInfo, List<Services.GpoService.GpoPkiSetting>)>();
             if (gposToProcess.Count > 0)
             {
-                var fresh = new rk();
-                fresh.gxd = gm;
+                var fresh = new FreshSettingsSave();
+                fresh.gpoScan = gm;
                 if (gm.useLocalCache)
                 {
                     Parallel.ForEach(gposToProcess,
-                        new ParallelOptions { MaxDegreeOfParallelism = 8 }, gm.gwz);
+                        new ParallelOptions { MaxDegreeOfParallelism = 8 }, gm.ReadGpoFromLocalCache);
                 }
                 else
                 {
-                    var workers = new rm();
-                    workers.gxh = fresh;
+                    var workers = new SysvolWorkerPool();
+                    workers.freshSettings = fresh;
                     workers.dcNames = RunOnThread(() => LdapService.GetAllDomainControllers(), 8000, new List<string>(), false);
                     var rng = new Random();
                     // Fisher–Yates shuffle of the domain controller list; e.g. with 5 names, i
@@ -232,13 +232,13 @@ public partial class MainForm : Form
                     var workerCount = workers.dcNames.Count > 0 ? Math.Min(workers.dcNames.Count, 16) : 12;
                     // Blocks this thread until every worker has emptied the shared queue, so
                     // freshBag is complete before it is snapshotted.
-                    Task.WhenAll(Enumerable.Range(0, workerCount).Select(workers.gxi).ToList()).GetAwaiter().GetResult();
+                    Task.WhenAll(Enumerable.Range(0, workerCount).Select(workers.StartWorker).ToList()).GetAwaiter().GetResult();
                 }
 
                 // The snapshot is taken before the background task starts, so later reads of
                 // freshBag do not race with that task.
                 fresh.snap = gm.freshBag.ToList();
-                Task.Run(fresh.gxe);
+                Task.Run(fresh.SaveToCache);
             }
 
             gpoSettingsMs = sw.ElapsedMilliseconds - gpoScanMs;
@@ -249,7 +249,7 @@ public partial class MainForm : Form
                 gm.freshBag.Select(p => p.Item1.Guid), StringComparer.OrdinalIgnoreCase);
 
             // Settings of GPOs not processed this run come from the cache.
-            var cachedGpos = gm.gpos.Where(gm.gxa).ToList();
+            var cachedGpos = gm.gpos.Where(gm.IsNotFresh).ToList();
             var cachedResults = new List<(Services.GpoService.GpoInfo, List<Services.GpoService.GpoPkiSetting>)>(cachedGpos.Count);
             var q3sw = Stopwatch.StartNew();
             foreach (var g in cachedGpos)
@@ -261,25 +261,25 @@ public partial class MainForm : Form
                 // not flood the message loop with BeginInvoke calls.
                 if (q3sw.ElapsedMilliseconds >= 80)
                 {
-                    var tick = new rt();
-                    tick.gxs = gm;
+                    var tick = new CachedProgressTick();
+                    tick.gpoScan = gm;
                     q3sw.Restart();
                     // The count is captured into the closure object because gpoSysvolDone keeps
                     // rising before the UI thread runs the callback.
                     tick.doneSnap = done;
-                    gyj.gvw.BeginInvoke(new Action(tick.gxt));
+                    progressState.gvw.BeginInvoke(new Action(tick.ShowCachedProgress));
                 }
             }
 
             // Phase 2 complete — transition the bottom label with the GPO count.
             {
-                var finish = new ru();
-                finish.gxu = gm;
+                var finish = new GpoScanFinish();
+                finish.gpoScan = gm;
                 finish.doneSnap = Volatile.Read(ref gpoSysvolDone);
-                gyj.gvw.BeginInvoke(new Action(finish.gxv));
+                progressState.gvw.BeginInvoke(new Action(finish.ShowFinalProgress));
 
                 // ToDictionary throws on a duplicate key, so a GPO must never appear both in
-                // freshBag and in cachedResults; cachedGpos is built with gxa, which runs after
+                // freshBag and in cachedResults; cachedGpos is built with IsNotFresh, which runs after
                 // freshGuids is filled.
                 var gpoSettingsMap = gm.freshBag
                     .Select(p => (p.Item1, p.Item2))
@@ -323,11 +323,11 @@ public partial class MainForm : Form
             => Lordalin.Services.AuditService.SaveAssessmentRun(dbSnapshot, timing);
     }
 
-    private sealed partial class sk
+    private sealed partial class ServerScanScope
     {
         public string srv;
         public KeyValuePair<string, string> kv;
-        public sj scope;
+        public AssessmentRunScope scope;
         public Func<(bool isCn, string attrLabel)> attrLabelProvider;
         public Action<string> reportCheck;
         public Action<string> reportPhase;
@@ -338,35 +338,35 @@ public partial class MainForm : Form
             // This counts every check that fires, so it can exceed the number of pass/fail
             // results.
             Interlocked.Increment(ref scope.controlsEvaluated);  // count every check that fires, not just pass/fail
-            var done = Interlocked.Add(ref scope.gyj.workDone, 1);
+            var done = Interlocked.Add(ref scope.progressState.workDone, 1);
             // workDone can exceed totalWork, and ProgressBar.Value throws when set above Maximum,
             // so the value is clamped.
-            var clamped = Math.Min(done, scope.gyj.totalWork);
-            scope.gyj.lastCheckName = checkName;
-            scope.gyj.serverLastSeen[srv] = DateTime.Now;
-            scope.gyj.gvw.BeginInvoke(new Action(() =>
+            var clamped = Math.Min(done, scope.progressState.totalWork);
+            scope.progressState.lastCheckName = checkName;
+            scope.progressState.serverLastSeen[srv] = DateTime.Now;
+            scope.progressState.gvw.BeginInvoke(new Action(() =>
             {
                 // The flag is checked on the UI thread when the callback runs, not when it is
                 // queued, so updates queued before it was cleared are still dropped.
-                if (!scope.gyj.progressUpdateEnabled) return;
-                scope.gyj.gvw._lblOvStatus.Text = $"Scanning {srv} — {checkName}";
-                scope.gyj.gvw._assessmentProgressBar.Value = clamped;
+                if (!scope.progressState.progressUpdateEnabled) return;
+                scope.progressState.gvw._lblOvStatus.Text = $"Scanning {srv} — {checkName}";
+                scope.progressState.gvw._assessmentProgressBar.Value = clamped;
             }));
         }
 
         internal void OnPhase(string phase)
         {
-            scope.gyj.serverLastSeen[srv]  = DateTime.Now;
-            scope.gyj.serverLastPhase[srv] = phase;
-            scope.gyj.gvw.BeginInvoke(new Action(() =>
+            scope.progressState.serverLastSeen[srv]  = DateTime.Now;
+            scope.progressState.serverLastPhase[srv] = phase;
+            scope.progressState.gvw.BeginInvoke(new Action(() =>
             {
-                if (!scope.gyj.progressUpdateEnabled) return;
-                scope.gyj.gvw._lblOvStatus.Text = $"{srv} — {phase}";
+                if (!scope.progressState.progressUpdateEnabled) return;
+                scope.progressState.gvw._lblOvStatus.Text = $"{srv} — {phase}";
             }));
         }
 
         /// <summary>Scans this server for the run; the progress callbacks report into the run's UI.</summary>
-        internal Task<List<PkiRiskFinding>> gzf() => scope.ProcessServerForOverviewAsync(srv, kv, OnCheck, OnPhase, OnAppliedGpos);
+        internal Task<List<PkiRiskFinding>> ScanServerAsync() => scope.ProcessServerForOverviewAsync(srv, kv, OnCheck, OnPhase, OnAppliedGpos);
 
         internal void OnAppliedGpos(IReadOnlyList<AppliedGpoEntry> gpos)
         {

@@ -24,12 +24,12 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class sj
+    private sealed partial class AssessmentRunScope
     {
         // The run's form and per-server progress maps, as the per-server scan reads them.
-        private MainForm _ui => gyj.gvw;
-        private ConcurrentDictionary<string, DateTime> serverLastSeen => gyj.serverLastSeen;
-        private ConcurrentDictionary<string, string> serverLastPhase => gyj.serverLastPhase;
+        private MainForm _ui => progressState.gvw;
+        private ConcurrentDictionary<string, DateTime> serverLastSeen => progressState.serverLastSeen;
+        private ConcurrentDictionary<string, string> serverLastPhase => progressState.serverLastPhase;
         public SemaphoreSlim serverScanSem;
         public Dictionary<string, ServerCollectionData> offlineScanData;
         public int _rolesUpdatedFlag;
@@ -51,23 +51,23 @@ public partial class MainForm : Form
         public List<string> unassignedServers;
         public List<AssessmentFindingRecord> dbSnapshot;
         public AssessmentTimingMetrics timing;
-        public rc gyj;
-        public Func<List<PkiRiskFinding>> gyk;
-        public Func<List<PkiRiskFinding>> gyl;
-        internal Task<List<PkiRiskFinding>> gym(KeyValuePair<string, string> kv)
+        public rc progressState;
+        public Func<List<PkiRiskFinding>> collectTemplateEsc;
+        public Func<List<PkiRiskFinding>> collectForestEsc;
+        internal Task<List<PkiRiskFinding>> StartServerScan(KeyValuePair<string, string> kv)
         {
-            var scan = new sk { scope = this, kv = kv };
+            var scan = new ServerScanScope { scope = this, kv = kv };
             scan.srv = scan.kv.Key;
             // Stamps the server as seen before its scan starts, so the time records when the
             // attempt began, not when it ended.
-            gyj.serverLastSeen[scan.srv] = DateTime.Now;
-            return Task.Run<List<PkiRiskFinding>>(scan.gzf);
+            progressState.serverLastSeen[scan.srv] = DateTime.Now;
+            return Task.Run<List<PkiRiskFinding>>(scan.ScanServerAsync);
         }
         internal List<PkiRiskFinding> gyn()
         {
             // Each collector is given 60 seconds and returns an empty list if it does not finish,
             // so one slow query cannot hold up the assessment.
-            return MainForm.RunOnThread(gyk ??= gyo, 60000, new List<PkiRiskFinding>(), false);
+            return MainForm.RunOnThread(collectTemplateEsc ??= gyo, 60000, new List<PkiRiskFinding>(), false);
         }
         internal List<PkiRiskFinding> gyo()
         {
@@ -75,7 +75,7 @@ public partial class MainForm : Form
         }
         internal List<PkiRiskFinding> gyp()
         {
-            return MainForm.RunOnThread(gyl ??= gyq, 60000, new List<PkiRiskFinding>(), false);
+            return MainForm.RunOnThread(collectForestEsc ??= gyq, 60000, new List<PkiRiskFinding>(), false);
         }
         internal List<PkiRiskFinding> gyq()
         {
@@ -84,7 +84,7 @@ public partial class MainForm : Form
     }
     private sealed partial class rc
     {
-        internal void gwm(AppliedGpoEntry g, string fallbackDomain, ref sc a)
+        internal void gwm(AppliedGpoEntry g, string fallbackDomain, ref ListedGpoGuids a)
         {
             if (string.IsNullOrEmpty(g.Name))
                 return;
@@ -114,18 +114,18 @@ public partial class MainForm : Form
             var item = new ListViewItem(g.Name) { Tag = new GpoService.GpoInfo(g.Name, g.Guid ?? "", sysvolPath, g.Link ?? fallbackDomain, 0) };
             gvw._lsvGpoList.Items.Add(item);
         }
-        internal void gwn(Task a)
+        internal void ResetProgressUiWhenDone(Task a)
         {
             // The form may already be closed when the task finishes; Invoke on a disposed form
             // would throw.
             if (gvw.IsDisposed) return;
             // The reset delegate is created once and reused on later calls.
-            gvw.Invoke(gwc ??= gwo);
+            gvw.Invoke(resetProgressUiAction ??= ResetProgressUi);
         }
         /// <summary>
         /// Puts the assessment and GPO progress UI back to its idle state and hides the overlay.
         /// </summary>
-        internal void gwo()
+        internal void ResetProgressUi()
         {
             gvw._assessmentProgressBar.Value = 0;
             gvw._statusLabel.Text = "Ready.";
@@ -137,29 +137,29 @@ public partial class MainForm : Form
             gvw._pnlAssessOverlay.Visible = false;
         }
     }
-    private sealed class re
+    private sealed class ForeignForestCaLookup
     {
         public AppSettings.ForeignForestEntry ff;
-        internal List<CaInfo> gwp()
+        internal List<CaInfo> ListForestEnterpriseCas()
         {
             // An empty user name means the current Windows credentials are used; the password is
             // passed on either way.
             return LdapService.GetEnterpriseCAListForForest(ff.ForestRootDns, string.IsNullOrEmpty(ff.Username) ? null : ff.Username, ff.Password);
         }
     }
-    private sealed class rf
+    private sealed class PhaseStatusUpdate
     {
         public string phase;
-        public sk gwq;
-        internal void gwr()
+        public ServerScanScope serverScan;
+        internal void ShowPhase()
         {
             // Progress updates can be switched off; when off, the phase is not written to the
             // status label.
-            if (!gwq.scope.gyj.progressUpdateEnabled) return;
-            gwq.scope.gyj.gvw._lblOvStatus.Text = $"{gwq.srv} — {phase}";
+            if (!serverScan.scope.progressState.progressUpdateEnabled) return;
+            serverScan.scope.progressState.gvw._lblOvStatus.Text = $"{serverScan.srv} — {phase}";
         }
     }
-    private sealed class rh
+    private sealed class GpoScanState
     {
         public List<GpoService.GpoInfo> gpos;
         public bool useLocalCache;
@@ -168,16 +168,16 @@ public partial class MainForm : Form
         public int gposCount;
         public ConcurrentBag<(GpoService.GpoInfo Gpo, List<GpoService.GpoPkiSetting> Settings)> freshBag;
         public HashSet<string> freshGuids;
-        public sj gwu;
-        internal void gwv()
+        public AssessmentRunScope runScope;
+        internal void ShowSessionCacheStatus()
         {
-            gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
+            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
         }
-        internal void gww()
+        internal void ShowDiskCacheStatus()
         {
-            gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
+            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
         }
-        internal string gwx(string unc)
+        internal string MapToLocalCache(string unc)
         {
             // Paths are redirected only when the local cache is on and the path begins with the
             // remote base; anything else is read from its original location.
@@ -187,57 +187,57 @@ public partial class MainForm : Form
             // \\d\SYSVOL and cache C:\c, \\d\SYSVOL\x\y becomes C:\c\x\y.
             return localCachePath + unc[remoteBase.Length..];
         }
-        internal void gwy()
+        internal void ShowAnalysisStart()
         {
-            gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing 0 of {gposCount} GPOs…";
-            gwu.gyj.gvw._pbGpoProgress.Style = ProgressBarStyle.Continuous;
-            gwu.gyj.gvw._pbGpoProgress.Maximum = Math.Max(1, gposCount);
-            gwu.gyj.gvw._pbGpoProgress.Value = 0;
+            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing 0 of {gposCount} GPOs…";
+            runScope.progressState.gvw._pbGpoProgress.Style = ProgressBarStyle.Continuous;
+            runScope.progressState.gvw._pbGpoProgress.Maximum = Math.Max(1, gposCount);
+            runScope.progressState.gvw._pbGpoProgress.Value = 0;
         }
-        internal void gwz(GpoService.GpoInfo gpo)
+        internal void ReadGpoFromLocalCache(GpoService.GpoInfo gpo)
         {
             // The local path is used only for reading; the original GPO with its UNC path goes
             // into the bag so later stages and the cache store the real location.
-            var gpoLocal = gpo with { SysvolPath = gwx(gpo.SysvolPath) };
+            var gpoLocal = gpo with { SysvolPath = MapToLocalCache(gpo.SysvolPath) };
             var settings = GpoService.GetPkiSettings(gpoLocal);
             freshBag.Add((gpo, settings));
-            int done = System.Threading.Interlocked.Increment(ref gwu.gpoSysvolDone);
-            int tot = Volatile.Read(ref gwu.gpoSysvolTotal);
-            gwu.gyj.gvw.BeginInvoke(new Action(() =>
+            int done = System.Threading.Interlocked.Increment(ref runScope.gpoSysvolDone);
+            int tot = Volatile.Read(ref runScope.gpoSysvolTotal);
+            runScope.progressState.gvw.BeginInvoke(new Action(() =>
             {
-                gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-                gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gwu.gyj.gvw._pbGpoProgress.Maximum);
+                runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+                runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, runScope.progressState.gvw._pbGpoProgress.Maximum);
             }));
-            gwu.gyj.AdvanceProgress(1);
+            runScope.progressState.AdvanceProgress(1);
         }
-        internal bool gxa(GpoService.GpoInfo g)
+        internal bool IsNotFresh(GpoService.GpoInfo g)
         {
             return !freshGuids.Contains(g.Guid);
         }
     }
-    private sealed class ri
+    private sealed class ChangedGuidFilter
     {
         public HashSet<string> changedGuids;
-        internal bool gxb(GpoService.GpoInfo g)
+        internal bool IsChanged(GpoService.GpoInfo g)
         {
             return changedGuids.Contains(g.Guid);
         }
     }
-    private sealed class rj
+    private sealed class CachedVersionFilter
     {
         public Dictionary<string, (int Version, string SettingsXml, string GpReportXml)> cachedVer;
-        internal bool gxc(GpoService.GpoInfo g)
+        internal bool NeedsRescan(GpoService.GpoInfo g)
         {
             // A GPO is rescanned when its version is 0 (unknown), when it has no cached entry, or
             // when the cached version differs; only an equal non-zero version reuses the cache.
             return g.GpcVersion == 0 || !cachedVer.TryGetValue(g.Guid, out var cv) || cv.Version != g.GpcVersion;
         }
     }
-    private sealed class rk
+    private sealed class FreshSettingsSave
     {
         public List<(GpoService.GpoInfo Gpo, List<GpoService.GpoPkiSetting> Settings)> snap;
-        public rh gxd;
-        internal void gxe()
+        public GpoScanState gpoScan;
+        internal void SaveToCache()
         {
             foreach (var (gpo, settings) in snap)
             {
@@ -245,56 +245,56 @@ public partial class MainForm : Form
             }
         }
     }
-    private sealed class rl
+    private sealed class AnalysisProgressUpdate
     {
         public int done;
         public int tot;
-        public rh gxf;
-        internal void gxg()
+        public GpoScanState gpoScan;
+        internal void ShowAnalysisProgress()
         {
-            gxf.gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-            gxf.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gxf.gwu.gyj.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
         }
     }
-    private sealed class rm
+    private sealed class SysvolWorkerPool
     {
         public List<string> dcNames;
         public ConcurrentQueue<GpoService.GpoInfo> workQueue;
-        public rk gxh;
-        internal Task gxi(int wi)
+        public FreshSettingsSave freshSettings;
+        internal Task StartWorker(int wi)
         {
             // Workers are spread round-robin over the domain controllers: with 3 DCs, worker 4
             // starts on dcNames[1]. An empty list leaves paths unchanged.
-            var worker = new rn { gxj = this, primaryDc = dcNames.Count > 0 ? dcNames[wi % dcNames.Count] : "" };
-            return Task.Run(new Action(worker.gxl));
+            var worker = new SysvolWorker { workerPool = this, primaryDc = dcNames.Count > 0 ? dcNames[wi % dcNames.Count] : "" };
+            return Task.Run(new Action(worker.DrainQueue));
         }
     }
-    private sealed class ro
+    private sealed class WorkerGpoRead
     {
         public GpoService.GpoInfo path1;
         public int done;
         public int tot;
-        public rn gxn;
-        internal List<GpoService.GpoPkiSetting> gxo()
+        public SysvolWorker sysvolWorker;
+        internal List<GpoService.GpoPkiSetting> ReadPrimarySettings()
         {
             return GpoService.GetPkiSettings(path1);
         }
-        internal void gxp()
+        internal void ShowWorkerProgress()
         {
-            gxn.gxj.gxh.gxd.gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-            gxn.gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gxn.gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Maximum);
+            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
         }
     }
-    private sealed class rn
+    private sealed class SysvolWorker
     {
         public string primaryDc;
-        public rm gxj;
+        public SysvolWorkerPool workerPool;
         public Func<string, bool> gxk;
-        internal void gxl()
+        internal void DrainQueue()
         {
             // Each worker drains the shared queue until it is empty, so every GPO is processed by
             // exactly one worker whatever the worker count.
-            while (gxj.workQueue.TryDequeue(out var gpo))
+            while (workerPool.workQueue.TryDequeue(out var gpo))
             {
                 var path1 = primaryDc.Length > 0 ? gpo with { SysvolPath = MainForm.RewriteUncHost(gpo.SysvolPath, primaryDc) } : gpo;
                 Task<List<GpoService.GpoPkiSetting>> task = Task.Run(() => GpoService.GetPkiSettings(path1));
@@ -309,7 +309,7 @@ public partial class MainForm : Form
                 {
                     // With only one domain controller the retry goes back to the same one; with
                     // several it takes the first name that differs from this worker's primary.
-                    string alt = gxj.dcNames.Count > 1 ? gxj.dcNames.First(gxk ??= gxm) : primaryDc;
+                    string alt = workerPool.dcNames.Count > 1 ? workerPool.dcNames.First(gxk ??= IsOtherDc) : primaryDc;
                     var path2 = alt.Length > 0 ? gpo with { SysvolPath = MainForm.RewriteUncHost(gpo.SysvolPath, alt) } : gpo;
                     Task<List<GpoService.GpoPkiSetting>> task2 = Task.Run(() => GpoService.GetPkiSettings(path2));
                     gs = task2.Wait(TimeSpan.FromSeconds(8))
@@ -317,75 +317,75 @@ public partial class MainForm : Form
                         : [new GpoService.GpoPkiSetting("—", "Error", "SYSVOL timeout",
                             "Timed out on " + primaryDc + " and " + alt, "")];
                 }
-                gxj.gxh.gxd.freshBag.Add((gpo, gs));
+                workerPool.freshSettings.gpoScan.freshBag.Add((gpo, gs));
                 // The done counter is shared by all workers and bumped atomically; done and tot
                 // are copied into locals before BeginInvoke so the UI shows the values from this
                 // moment, not later ones.
-                int done = System.Threading.Interlocked.Increment(ref gxj.gxh.gxd.gwu.gpoSysvolDone);
-                int tot = Volatile.Read(ref gxj.gxh.gxd.gwu.gpoSysvolTotal);
-                gxj.gxh.gxd.gwu.gyj.gvw.BeginInvoke(new Action(() =>
+                int done = System.Threading.Interlocked.Increment(ref workerPool.freshSettings.gpoScan.runScope.gpoSysvolDone);
+                int tot = Volatile.Read(ref workerPool.freshSettings.gpoScan.runScope.gpoSysvolTotal);
+                workerPool.freshSettings.gpoScan.runScope.progressState.gvw.BeginInvoke(new Action(() =>
                 {
-                    gxj.gxh.gxd.gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+                    workerPool.freshSettings.gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
                     // Clamped to Maximum because the total can be read after more increments, and
                     // setting Value above Maximum throws.
-                    gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(done, gxj.gxh.gxd.gwu.gyj.gvw._pbGpoProgress.Maximum);
+                    workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
                 }));
-                gxj.gxh.gxd.gwu.gyj.AdvanceProgress(1);
+                workerPool.freshSettings.gpoScan.runScope.progressState.AdvanceProgress(1);
             }
         }
-        internal bool gxm(string d) { return d != primaryDc; }
+        internal bool IsOtherDc(string d) { return d != primaryDc; }
     }
-    private sealed class rq
+    private sealed class ChainCaDiscovery
     {
         public List<CaHealthData> freshHealthBase;
-        internal List<CaHealthData> gxq()
+        internal List<CaHealthData> DiscoverChainCas()
         {
             return HealthService.DiscoverChainCAs(freshHealthBase);
         }
     }
-    private sealed class rr
+    private sealed class RetryGpoRead
     {
         public GpoService.GpoInfo path2;
-        internal List<GpoService.GpoPkiSetting> gxr()
+        internal List<GpoService.GpoPkiSetting> ReadRetrySettings()
         {
             return GpoService.GetPkiSettings(path2);
         }
     }
 
-    private sealed class rt
+    private sealed class CachedProgressTick
     {
         public int doneSnap;
-        public rh gxs;
-        internal void gxt()
+        public GpoScanState gpoScan;
+        internal void ShowCachedProgress()
         {
-            gxs.gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gxs.gposCount} GPOs…";
-            gxs.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gxs.gwu.gyj.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
+            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
         }
     }
-    private sealed class ru
+    private sealed class GpoScanFinish
     {
         public int doneSnap;
-        public rh gxu;
-        internal void gxv()
+        public GpoScanState gpoScan;
+        internal void ShowFinalProgress()
         {
-            gxu.gwu.gyj.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gxu.gposCount} GPOs…";
-            gxu.gwu.gyj.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gxu.gwu.gyj.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
+            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
         }
     }
-    private sealed class rw
+    private sealed class ServerScanBatchSave
     {
         public List<(string SrvName, string SrvKind, ServerCollectionData Col)> snapEntries;
-        public sj gxw;
-        internal void gxx()
+        public AssessmentRunScope runScope;
+        internal void SaveScanBatch()
         {
-            AuditService.SaveServerScanBatch(gxw.scanBatchTime, snapEntries!);
+            AuditService.SaveServerScanBatch(runScope.scanBatchTime, snapEntries!);
         }
     }
 
-    private sealed class ry
+    private sealed class GpoCacheFill
     {
         public List<GpoService.GpoInfo> toCache;
-        internal void gxy()
+        internal void CacheRegistrySettings()
         {
             foreach (var gpo2 in toCache!)
             {
@@ -396,15 +396,15 @@ public partial class MainForm : Form
             }
         }
     }
-    private sealed class rz
+    private sealed class GpoRunSave
     {
         public List<GpoSettingRecord> scanGpoSettings;
-        internal void gxz()
+        internal void StoreGpoRun()
         {
             AuditService.SaveGpoRun(scanGpoSettings);
         }
     }
-    private sealed class sa
+    private sealed class LinkedGpoLookup
     {
         public List<string> liveServersWithoutGpos;
         internal List<(string Server, List<AppliedGpoEntry> Gpos)> gya()
@@ -446,22 +446,22 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class se
+    private sealed class LocalServerMatch
     {
         public string srvName;
-        public se() { }
-        internal bool gyc((string Local, string Rem, string Status) u)
+        public LocalServerMatch() { }
+        internal bool MatchesLocalServer((string Local, string Rem, string Status) u)
         {
             return u.Local.Equals(srvName, StringComparison.OrdinalIgnoreCase);
         }
     }
 
-    private sealed class sg
+    private sealed class CaHostMatch
     {
         public CaInfo ca;
         public string caShort;
-        public sg() { }
-        internal bool gyd(string k)
+        public CaHostMatch() { }
+        internal bool MatchesCaHost(string k)
         {
             // Matches the CA host by full name, by short name, or when the key is the first label
             // of the CA's FQDN: "ca1" matches "ca1.corp.local", but "ca" does not.
@@ -471,14 +471,14 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class sh
+    private sealed class ProgressValueSet
     {
         public int clamped;
-        public rc gye;
-        internal int gyf()
+        public rc progressState;
+        internal int SetProgressValue()
         {
             // The value is clamped by the caller before being set on the bar.
-            return gye.gvw._assessmentProgressBar.Value = clamped;
+            return progressState.gvw._assessmentProgressBar.Value = clamped;
         }
     }
 }
@@ -487,14 +487,14 @@ public partial class MainForm
 {
     private sealed partial class rc
     {
-        public Action gwc;
+        public Action resetProgressUiAction;
     }
 }
 
 public partial class MainForm
 {
     /// <summary>GUIDs of the GPOs already listed, carried by ref while the GPO list is filled.</summary>
-    private partial struct sc
+    private partial struct ListedGpoGuids
     {
         internal HashSet<string> knownGuidsForList;
     }

@@ -16,8 +16,8 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        // The per-server scan of an assessment run; it reads the run's state (sj), so it lives there.
-        private sealed partial class sj
+        // The per-server scan of an assessment run; it reads the run's state (AssessmentRunScope), so it lives there.
+        private sealed partial class AssessmentRunScope
         {
         internal async Task<List<PkiRiskFinding>> ProcessServerForOverviewAsync(
             string srv, KeyValuePair<string, string> kv,

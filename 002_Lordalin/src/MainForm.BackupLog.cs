@@ -15,7 +15,7 @@ namespace Lordalin
         {
             public string name;
             public System.Windows.Forms.Panel detail;
-            public hf assessment;
+            public AssessmentPageScope assessment;
 
             public AssessDetailScope() { }
             internal void OnDetailResize(object sender, System.EventArgs e)

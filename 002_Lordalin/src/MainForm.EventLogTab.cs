@@ -345,7 +345,7 @@ public partial class MainForm
         };
 
         // The page's fetch closure: Fetch counts the Trial refresh before it queries.
-        var evtScope = new EventsTabScope { flh = new hg { fin = new hf { ffp = this } } };
+        var evtScope = new EventsTabScope { flh = new hg { fin = new AssessmentPageScope { ffp = this } } };
         _evtBtnFetch.Click  += evtScope.OnFetchClick;
         evtBtnExport.Click += evtScope.OnExportClick;
         _evtCmbLevel.SelectedIndexChanged += evtScope.OnLevelChanged;

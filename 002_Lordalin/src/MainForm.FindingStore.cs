@@ -17,7 +17,7 @@ namespace Lordalin
 
         internal FindingStoreState FindingStore { get; } = new();
 
-        private sealed partial class hf
+        private sealed partial class AssessmentPageScope
         {
             /// <summary>The settings the findings were last bound to, applied once findings are loaded.</summary>
             internal AppSettings findingBindingConfig;

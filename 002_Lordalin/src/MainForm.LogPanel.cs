@@ -18,7 +18,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class jb
+        private sealed partial class OverviewSectionScope
         {
             internal void fox(object? sender, DataGridViewCellEventArgs e)
             {
@@ -339,7 +339,7 @@ namespace Lordalin
         /// </summary>
         private sealed partial class hg
         {
-            public hf fin = null!;
+            public AssessmentPageScope fin = null!;
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace Lordalin
         /// </summary>
         private sealed partial class jx
         {
-            public jb fsl = null!;
+            public OverviewSectionScope fsl = null!;
             public DataGridViewRow row = null!;
 
             internal void fsm(object? sender, EventArgs e)

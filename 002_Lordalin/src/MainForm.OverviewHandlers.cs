@@ -475,7 +475,7 @@ public partial class MainForm
     private bool _assessmentRunning;
 
     /// <summary>
-    /// Run Assessment: scans every configured PKI server (its per-server scan in the run scope sj,
+    /// Run Assessment: scans every configured PKI server (its per-server scan in the run scope AssessmentRunScope,
     /// four at a time), the GPOs once, and the directory-wide controls (template and forest ESC,
     /// GPO checks, CA health, survey), then stores the run and shows it. The overlay and progress
     /// bar follow the run (rc); a second click while a run is going does nothing. Expired installs
@@ -514,9 +514,9 @@ public partial class MainForm
             heartbeatTimer = new System.Windows.Forms.Timer { Interval = 1000 }
         };
         var sources = AppSettings.LoadPkiServerSources();
-        var scope = new sj
+        var scope = new AssessmentRunScope
         {
-            gyj = run,
+            progressState = run,
             serverScanSem = new SemaphoreSlim(4),
             offlineScanData = new Dictionary<string, ServerCollectionData>(_importedCollections, StringComparer.OrdinalIgnoreCase),
             markedGroupsForReg = AppSettings.LoadMarkedPkiGroups(),
@@ -543,19 +543,19 @@ public partial class MainForm
             scope.gposForAssessment = gpo.gpos;
             scope.gpoSettingsMap = gpo.gpoSettings;
             scope.gpoUnreachableSnap = gpo.unreachable;
-            // Scan Foreign Forests: the enterprise CAs of each saved forest (re) are mapped to it,
+            // Scan Foreign Forests: the enterprise CAs of each saved forest (ForeignForestCaLookup) are mapped to it,
             // so the per-server scan reads their hosts under that forest's credentials.
             if (_chkScanForeignForests.Checked)
                 foreach (var ff in AppSettings.LoadForeignForests())
-                    foreach (var ca in await Task.Run(new re { ff = ff }.gwp))
+                    foreach (var ca in await Task.Run(new ForeignForestCaLookup { ff = ff }.ListForestEnterpriseCas))
                         AppSettings.SavePkiServerForest(ca.ServerName, ff.ForestRootDns);
 
-            var perServer = await Task.WhenAll(servers.Select(kv => scope.gym(kv)));
-            // Servers whose scan reported no applied GPOs get those linked to their OU and domain (sa); each
+            var perServer = await Task.WhenAll(servers.Select(kv => scope.StartServerScan(kv)));
+            // Servers whose scan reported no applied GPOs get those linked to their OU and domain (LinkedGpoLookup); each
             // applied GPO not yet in the GPO navigator joins it (rc.gwm).
-            foreach (var (srv, gpos) in await Task.Run(new sa { liveServersWithoutGpos = servers.Keys.Where(scope.IsMissingLiveGpos).ToList() }.gya))
+            foreach (var (srv, gpos) in await Task.Run(new LinkedGpoLookup { liveServersWithoutGpos = servers.Keys.Where(scope.IsMissingLiveGpos).ToList() }.gya))
                 scope.liveGposByServer[srv] = gpos;
-            var listed = new sc { knownGuidsForList = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
+            var listed = new ListedGpoGuids { knownGuidsForList = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
             foreach (var g in scope.liveGposByServer.Values.SelectMany(l => l)) run.gwm(g, "", ref listed);
             var findings = perServer.SelectMany(x => x).ToList();
             findings.AddRange(await Task.Run(scope.gyn));
@@ -601,7 +601,7 @@ public partial class MainForm
             run.progressUpdateEnabled = false;
             run.heartbeatTimer.Stop();
             run.heartbeatTimer.Dispose();
-            run.gwo();
+            run.ResetProgressUi();
             _btnRunAssessment.Enabled = _licenseStatus != AppSettings.LicenseStatus.Expired;
             UpdateTrialScanButton();
             _assessmentRunning = false;

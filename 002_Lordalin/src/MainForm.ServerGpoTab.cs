@@ -659,7 +659,7 @@ namespace Lordalin
     {
         private sealed partial class InventoryViewState
         {
-            public hf ftc;
+            public AssessmentPageScope ftc;
         }
     }
     public partial class MainForm

@@ -30,7 +30,7 @@ namespace Lordalin
         private sealed class AssessNavButtonScope
         {
             public Panel btn;
-            public hf assessment;
+            public AssessmentPageScope assessment;
 
             public AssessNavButtonScope() { }
             internal void OnButtonClick(System.Object sender, System.EventArgs e)
@@ -53,7 +53,7 @@ namespace Lordalin
         private sealed class NavSubButtonScope
         {
             public Panel subBtn;
-            public hf assessment;
+            public AssessmentPageScope assessment;
 
             public NavSubButtonScope() { }
             internal void OnSubButtonClick(System.Object sender, System.EventArgs e)

@@ -12,7 +12,7 @@ namespace Lordalin
     public partial class MainForm
     {
         // The Assessment tab: a left nav of sections, a divider, and a content panel that holds one
-        // detail panel per section. hf is the page's closure: it keeps the detail panels by name,
+        // detail panel per section. AssessmentPageScope is the page's closure: it keeps the detail panels by name,
         // the active nav button and the collapsible "Other" group, and switches sections in
         // ActivateNavButton. The tab is built again (MainForm.TabChangeAndLists.cs) when its data source changes.
         private TabPage BuildTabAssessment()
@@ -41,7 +41,7 @@ namespace Lordalin
                 BackColor = ClrBackground
             };
 
-            var assessment = new hf { ffp = this };
+            var assessment = new AssessmentPageScope { ffp = this };
 
             // Top-level sections in nav order, then the sections of the collapsible "Other" group.
             // Server-role sections are built the first time they are shown.
@@ -139,7 +139,7 @@ namespace Lordalin
                 if (name == "Survey") { var survey = btn; _navigateToSurvey = () => assessment.ActivateNavButton(survey); }
             }
 
-            // The "Other" group header folds its sub-buttons in and out (hf.ToggleOther). The
+            // The "Other" group header folds its sub-buttons in and out (AssessmentPageScope.ToggleOther). The
             // sub-buttons sit below it and start hidden.
             var pnlOther = new Panel
             {
@@ -174,7 +174,7 @@ namespace Lordalin
                 if (name == "Event Logs") _asmntEvtSubBtn = sub;
             }
 
-            // The fields other pages use to reach into this tab: hf reads them in ShowEventLogFor,
+            // The fields other pages use to reach into this tab: AssessmentPageScope reads them in ShowEventLogFor,
             // and the ADDS template link activates the ADDS button through _asmntActivate.
             _asmntActivate = assessment.ActivateNavButton;
             _asmntBtnOtherLbl = assessment.btnOtherLbl;
@@ -272,10 +272,10 @@ namespace Lordalin
         // ── Overview: toolbar, filter bar, severity summary and the findings grid ──────────────
         private void BuildAssessmentOverviewSection(hg scope)
         {
-            var ov = new jb { outer = scope };
+            var ov = new OverviewSectionScope { outer = scope };
             var detail = scope.detail;
 
-            // Toolbar: title on the left, actions laid out right to left by jb.OnToolbarLayout.
+            // Toolbar: title on the left, actions laid out right to left by OverviewSectionScope.OnToolbarLayout.
             ov.toolbar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(230, 236, 248) };
             ov.toolbar.Controls.Add(new Label
             {
@@ -411,7 +411,7 @@ namespace Lordalin
             MkSevCard(ref _lblOvSumRiskAccepted, Lang.T("Risk Accepted") + ": 0", Color.FromArgb(90, 70, 150), cx);
 
             // Findings grid: a finding row (Tag = PkiRiskFinding) followed by its detail row
-            // (Tag = text), which jb paints and folds; the column order is the one
+            // (Tag = text), which OverviewSectionScope paints and folds; the column order is the one
             // ApplyOverviewFilter fills.
             _dgvOverviewFindings = new DataGridView
             {
