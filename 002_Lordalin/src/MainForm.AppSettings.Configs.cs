@@ -18,7 +18,7 @@ namespace Lordalin
 
         // PKI Groups: the group search (name filter or OU), the list whose ticks mark the groups the
         // assessment treats as authorised, and the selected group's member filter rules. Its
-        // handlers are GroupPermControls (MainForm.SmtpAndGroupsSettings.cs, MainForm.GroupPermHandlers.cs) and lz (MainForm.HandlerScopes.cs).
+        // handlers are GroupPermControls (MainForm.SmtpAndGroupsSettings.cs, MainForm.GroupPermHandlers.cs) and SettingsTabScope (MainForm.HandlerScopes.cs).
         private Panel BuildAppSettingsPkiGroupsPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
@@ -273,7 +273,7 @@ namespace Lordalin
             return pnl;
         }
 
-        // ACME Connector: its settings and removal dialogs, behind their full-licence gate (lz).
+        // ACME Connector: its settings and removal dialogs, behind their full-licence gate (SettingsTabScope).
         private Panel BuildAppSettingsAcmePage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };

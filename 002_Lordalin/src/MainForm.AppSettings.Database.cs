@@ -8,13 +8,13 @@ namespace Lordalin
     {
         // App Settings › Database: the live database (one tile per engine, the connection form
         // shared by the server engines, "Use as primary"), the CA DB sync service, retention and
-        // the archive. Its handlers are in nx (MainForm.SettingsHandlers.cs, .SettingsPaths.cs, .SiemForm.cs, .LiveDbTiles.cs), nl (MainForm_Settings.cs,
+        // the archive. Its handlers are in nx (MainForm.SettingsHandlers.cs, .SettingsPaths.cs, .SiemForm.cs, .LiveDbTiles.cs), AppSettingsDatabasePageScope (MainForm_Settings.cs,
         // MainForm.AuditSettings.Service.cs) and OnDbPrimaryCheckedChanged (MainForm.LiveDbTileContext.cs).
         private Panel BuildAppSettingsDatabasePage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scDatabase = pnl;
-            var db = new nl { ggx = app };
+            var db = new AppSettingsDatabasePageScope { appSettingsSection = app };
             Label Caption(Control parent, string text, int x, int y)
             {
                 var l = new Label { Text = text, Location = new Point(x, y + 3), AutoSize = true, Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) };

@@ -51,7 +51,7 @@ public partial class MainForm : Form
         public List<string> unassignedServers;
         public List<AssessmentFindingRecord> dbSnapshot;
         public AssessmentTimingMetrics timing;
-        public rc progressState;
+        public AssessmentProgressState progressState;
         public Func<List<PkiRiskFinding>> collectTemplateEsc;
         public Func<List<PkiRiskFinding>> collectForestEsc;
         internal Task<List<PkiRiskFinding>> StartServerScan(KeyValuePair<string, string> kv)
@@ -63,28 +63,28 @@ public partial class MainForm : Form
             progressState.serverLastSeen[scan.srv] = DateTime.Now;
             return Task.Run<List<PkiRiskFinding>>(scan.ScanServerAsync);
         }
-        internal List<PkiRiskFinding> gyn()
+        internal List<PkiRiskFinding> RunTemplateEscCollector()
         {
             // Each collector is given 60 seconds and returns an empty list if it does not finish,
             // so one slow query cannot hold up the assessment.
-            return MainForm.RunOnThread(collectTemplateEsc ??= gyo, 60000, new List<PkiRiskFinding>(), false);
+            return MainForm.RunOnThread(collectTemplateEsc ??= CollectTemplateEscFindings, 60000, new List<PkiRiskFinding>(), false);
         }
-        internal List<PkiRiskFinding> gyo()
+        internal List<PkiRiskFinding> CollectTemplateEscFindings()
         {
             return MainForm.GatherTemplateEscFindings(caCountSnap);
         }
-        internal List<PkiRiskFinding> gyp()
+        internal List<PkiRiskFinding> RunForestEscCollector()
         {
-            return MainForm.RunOnThread(collectForestEsc ??= gyq, 60000, new List<PkiRiskFinding>(), false);
+            return MainForm.RunOnThread(collectForestEsc ??= CollectForestEscFindings, 60000, new List<PkiRiskFinding>(), false);
         }
-        internal List<PkiRiskFinding> gyq()
+        internal List<PkiRiskFinding> CollectForestEscFindings()
         {
             return MainForm.GatherForestEscFindings(markedGroupsForReg, monitoredCaNames);
         }
     }
-    private sealed partial class rc
+    private sealed partial class AssessmentProgressState
     {
-        internal void gwm(AppliedGpoEntry g, string fallbackDomain, ref ListedGpoGuids a)
+        internal void AddAppliedGpoToList(AppliedGpoEntry g, string fallbackDomain, ref ListedGpoGuids a)
         {
             if (string.IsNullOrEmpty(g.Name))
                 return;
@@ -474,7 +474,7 @@ public partial class MainForm : Form
     private sealed class ProgressValueSet
     {
         public int clamped;
-        public rc progressState;
+        public AssessmentProgressState progressState;
         internal int SetProgressValue()
         {
             // The value is clamped by the caller before being set on the bar.
@@ -485,7 +485,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class rc
+    private sealed partial class AssessmentProgressState
     {
         public Action resetProgressUiAction;
     }

@@ -6,7 +6,7 @@ namespace Lordalin;
 
 public partial class MainForm
 {
-    private sealed partial class nl
+    private sealed partial class AppSettingsDatabasePageScope
     {
         /// <summary>
         /// Most of these fields are set by the designer or setup code and are assumed non-null by
@@ -38,9 +38,9 @@ public partial class MainForm
         public int archiveStartY;
         public int engineRowY;
         public int chkCaDbSyncY;
-        public nx ggx;
+        public nx appSettingsSection;
 
-        private MainForm HostForm => ggx.gjy.gcc.fzg;
+        private MainForm HostForm => appSettingsSection.gjy.gcc.fzg;
 
         // ── Helper: warn when DB TYPE is changed after migration (stored values use old type) ──
         internal void UpdateDbMigrateWarning()
@@ -48,7 +48,7 @@ public partial class MainForm
             // The current selection is compared with the index captured when the settings were
             // loaded. The warning shows whenever they differ, including after switching back and
             // forth.
-            lblDbMigrateWarn!.Visible = ggx.cmbLiveDbType!.SelectedIndex != _originalDbTypeIdx;
+            lblDbMigrateWarn!.Visible = appSettingsSection.cmbLiveDbType!.SelectedIndex != _originalDbTypeIdx;
         }
 
         internal void CmbLiveDbType_DbSy(object? sender, EventArgs e)
@@ -65,7 +65,7 @@ public partial class MainForm
             grant.gji = this;
             // With "same account" ticked, the live database user is the account that gets the
             // right; otherwise the separate sync account is used.
-            grant.acct = (chkSyncSameAcct!.Checked ? ggx.txtLiveUser!.Text : ggx.txtSyncAccount!.Text).Trim();
+            grant.acct = (chkSyncSameAcct!.Checked ? appSettingsSection.txtLiveUser!.Text : appSettingsSection.txtSyncAccount!.Text).Trim();
             if (string.IsNullOrEmpty(grant.acct))
             {
                 lblGrantResult!.Text      = "Enter an account name first.";
@@ -240,7 +240,7 @@ public partial class MainForm
         internal void ProgressTimer_Tick(object? sender, EventArgs e)
         {
             // Only update when Database tab is visible.
-            if (ggx.scDatabase!.Visible)
+            if (appSettingsSection.scDatabase!.Visible)
             {
                 try { UpdateProgressSection(); } catch { }
                 // Reconcile Remove/Enable Service against the actual SCM state — also picks up
@@ -269,13 +269,13 @@ public partial class MainForm
             try { UpdateCaSyncServiceStatus(); } catch { }
 
             // Start timer AFTER first populate so interval doesn't overlap
-            if (ggx.scDatabase!.Visible)
+            if (appSettingsSection.scDatabase!.Visible)
                 progressTimer!.Start();
         }
 
         internal void ScDatabase_VisibleChanged(object? sender, EventArgs e)
         {
-            if (ggx.scDatabase!.Visible)
+            if (appSettingsSection.scDatabase!.Visible)
             {
                 // Tab became visible — populate immediately so the user never sees blank stats
                 try { UpdateProgressSection(); }    catch { }
@@ -298,7 +298,7 @@ public partial class MainForm
             {
                 if (chkSyncSameAcct != null && chkSyncSameAcct.Checked)
                 {
-                    var fromField = ggx.txtLiveUser?.Text?.Trim() ?? "";
+                    var fromField = appSettingsSection.txtLiveUser?.Text?.Trim() ?? "";
                     if (!string.IsNullOrEmpty(fromField)) return fromField;
                     var dbType    = HostForm._settings.AuditLiveDbType ?? "SQLite";
                     var forType   = Services.AuditService.GetAppKv("Live_" + dbType + "_User", "").Trim();
@@ -307,7 +307,7 @@ public partial class MainForm
                     if (!string.IsNullOrEmpty(global))  return global;
                     return (HostForm._settings.AuditLiveDbUser ?? "").Trim();
                 }
-                var field = ggx.txtSyncAccount?.Text?.Trim() ?? "";
+                var field = appSettingsSection.txtSyncAccount?.Text?.Trim() ?? "";
                 if (!string.IsNullOrEmpty(field)) return field;
                 return Services.AuditService.GetAppKv("CaDbSyncAccount", "").Trim();
             }
@@ -451,7 +451,7 @@ public partial class MainForm
             }
             // A gMSA is assumed when the gMSA box is ticked in separate-account mode, or when the
             // name already ends in "$". A missing "$" is appended, so "svc" becomes "svc$".
-            bool usingGmsa = (!chkSyncSameAcct!.Checked && ggx.chkSyncGmsa!.Checked) || install.acct.EndsWith("$", StringComparison.Ordinal);
+            bool usingGmsa = (!chkSyncSameAcct!.Checked && appSettingsSection.chkSyncGmsa!.Checked) || install.acct.EndsWith("$", StringComparison.Ordinal);
             if (usingGmsa && !install.acct.EndsWith("$", StringComparison.Ordinal)) install.acct = install.acct + "$";
 
             // A gMSA installs with an empty password; other accounts must supply one from the
@@ -459,7 +459,7 @@ public partial class MainForm
             install.password = "";
             if (!usingGmsa)
             {
-                install.password = chkSyncSameAcct!.Checked ? ggx.txtLivePwd!.Text : ggx.txtSyncPassword!.Text;
+                install.password = chkSyncSameAcct!.Checked ? appSettingsSection.txtLivePwd!.Text : appSettingsSection.txtSyncPassword!.Text;
                 if (string.IsNullOrEmpty(install.password))
                 {
                     AppDialog.Show(HostForm,

@@ -6,30 +6,30 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class di
+        private sealed partial class CertDetailSectionsScope
         {
             /// <summary>
             /// Adds one collapsible section at secY and advances secY by its height plus a 2px gap.
             /// Fields whose value is null or whitespace are skipped both in the copy buffer and on
             /// screen, so the two always list the same keys.
             /// </summary>
-            internal void euf(string title, bool expanded, System.Collections.Generic.List<(string Key, string Val)> fields)
+            internal void AddSection(string title, bool expanded, System.Collections.Generic.List<(string Key, string Val)> fields)
             {
                 // Hide the whole section when it has no non-empty fields, so we
                 // don't show empty dropdowns.
                 if (!fields.Any(static f => !string.IsNullOrWhiteSpace(f.Val))) return;
 
                 // Buffer section for copy to clipboard
-                euc.etx._certCopyBuffer.AppendLine($"\n── {title} ──");
+                certDialog.owner._certCopyBuffer.AppendLine($"\n── {title} ──");
                 // The copy buffer gets the raw value, including any embedded newlines, while the
                 // on-screen rows below split it into trimmed lines.
                 foreach (var (k, v) in fields)
                     if (!string.IsNullOrWhiteSpace(v))
-                        euc.etx._certCopyBuffer.AppendLine($"  {k}: {v}");
+                        certDialog.owner._certCopyBuffer.AppendLine($"  {k}: {v}");
 
                 // One width is shared by the wrapper, header, content and separator, so all of
                 // them line up at the scroll container's usable width.
-                var pw = euc.etz();
+                var pw = certDialog.ContentWidth();
 
                 // Wrapper panel (positioned in scroll container)
                 var secPanel = new Panel { Location = new System.Drawing.Point(0, secY), Size = new System.Drawing.Size(pw, 0), BackColor = System.Drawing.Color.Transparent };
@@ -105,38 +105,38 @@ namespace Lordalin
                     // The sections below are shifted by their order in the container. This only
                     // holds if sections are added top to bottom, which the Add at the end of this
                     // method does.
-                    int idx = euc.secContainer.Controls.IndexOf(secPanel);
-                    for (int i = idx + 1; i < euc.secContainer.Controls.Count; i++)
+                    int idx = certDialog.secContainer.Controls.IndexOf(secPanel);
+                    for (int i = idx + 1; i < certDialog.secContainer.Controls.Count; i++)
                     {
-                        euc.secContainer.Controls[i].Top = reflowY;
-                        reflowY += euc.secContainer.Controls[i].Height + 2;
+                        certDialog.secContainer.Controls[i].Top = reflowY;
+                        reflowY += certDialog.secContainer.Controls[i].Height + 2;
                     }
                     // Without this the scroll range would keep the old total height after a
                     // section grows or shrinks.
-                    euc.secContainer.AutoScrollMinSize = new System.Drawing.Size(0, reflowY + 4);
-                    euc.secContainer.Refresh();
+                    certDialog.secContainer.AutoScrollMinSize = new System.Drawing.Size(0, reflowY + 4);
+                    certDialog.secContainer.Refresh();
                 }
                 // The arrow and title labels take the clicks over their own area, so they need the
                 // same handler as the header panel.
                 hdrPanel.Click += toggle; lblArr.Click += toggle; lblTitle.Click += toggle;
 
-                euc.secContainer.Controls.Add(secPanel);
+                certDialog.secContainer.Controls.Add(secPanel);
                 // The 2px gap here must match the gap the toggle reflow uses, or sections would
                 // jump when one is toggled.
                 secY += secPanel.Height + 2;
             }
 
             /// <summary>
-            /// A pair qualifies only when its key has not been shown yet, MainForm.aux rejects it,
+            /// A pair qualifies only when its key has not been shown yet, MainForm.IsNumberedVariantKey rejects it,
             /// and its value is not blank.
             /// </summary>
-            internal bool eug((string Key, string Val) p) => !shownSet.Contains(p.Key) && !MainForm.aux(p.Key) && !string.IsNullOrWhiteSpace(p.Val);
+            internal bool IsLeftoverField((string Key, string Val) p) => !shownSet.Contains(p.Key) && !MainForm.IsNumberedVariantKey(p.Key) && !string.IsNullOrWhiteSpace(p.Val);
         }
     }
 
     public partial class MainForm
     {
-        private sealed partial class di
+        private sealed partial class CertDetailSectionsScope
         {
             public Color clrArrow;
             public Color clrBg;
@@ -146,7 +146,7 @@ namespace Lordalin
             public Color clrSep;
             public Color clrVal;
             public int secY;
-            public CertDetailDialogScope euc;
+            public CertDetailDialogScope certDialog;
             public HashSet<string> shownSet = new(StringComparer.OrdinalIgnoreCase);
         }
 
@@ -156,11 +156,11 @@ namespace Lordalin
         /// </summary>
         private sealed partial class CertDetailDialogScope
         {
-            public MainForm etx;
+            public MainForm owner;
             public Panel secContainer;
 
             /// <summary>Usable section width: room is kept for the scroll bar and it never drops below 240.</summary>
-            internal int etz() => Math.Max(240, secContainer.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
+            internal int ContentWidth() => Math.Max(240, secContainer.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
         }
     }
     public partial class MainForm
@@ -169,7 +169,7 @@ namespace Lordalin
         /// Keys left out of the leftover fields because certutil emits them as numbered variants
         /// that are shown in their own section.
         /// </summary>
-        private static bool aux(string key) =>
+        private static bool IsNumberedVariantKey(string key) =>
             key.StartsWith("Issued Subject Alternative Name", StringComparison.OrdinalIgnoreCase) ||
             key.StartsWith("Issued RDN Value", StringComparison.OrdinalIgnoreCase);
     }

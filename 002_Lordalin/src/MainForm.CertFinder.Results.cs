@@ -13,7 +13,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class bs
+        private sealed partial class CertFinderTabScope
         {
             // ── Results ───────────────────────────────────────────────────────────────
 

@@ -20,9 +20,9 @@ namespace Lordalin
     public partial class MainForm : Form
     {
         #region Find Certificate tab
-        // The search handler is a member of the tab builder's closure bs, whose fields are the
+        // The search handler is a member of the tab builder's closure CertFinderTabScope, whose fields are the
         // controls the builder creates.
-        private sealed partial class bs
+        private sealed partial class CertFinderTabScope
         {
         internal async void BtnSearch_Click(object? sender, EventArgs e)
         {

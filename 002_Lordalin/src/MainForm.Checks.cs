@@ -20,7 +20,7 @@ public partial class MainForm
         IReadOnlyList<GpoRegistrySetting> localPolicySettings)
     {
         bool fr = Lang.IsFrench;
-        string hcp(string en, string f) => fr ? f : en;
+        string Tr(string en, string f) => fr ? f : en;
         string category = "Group Policy";
         var findings = new List<PkiRiskFinding>();
 
@@ -35,7 +35,7 @@ public partial class MainForm
                 allGroups.Add((label, gpo.Settings));
         }
         if (localPolicySettings.Count > 0)
-            allGroups.Add((hcp("Local Group Policy", "Stratégie de groupe locale"), localPolicySettings));
+            allGroups.Add((Tr("Local Group Policy", "Stratégie de groupe locale"), localPolicySettings));
 
         // With no settings from any source, no finding at all is returned, not even a "Good" one.
         if (allGroups.Count == 0) return findings;
@@ -69,12 +69,12 @@ public partial class MainForm
         // A key is a duplicate only when two or more distinct sources set the identical triple.
         var duplicateEntries = exactDupes.Where(kv => kv.Value.Count >= 2).OrderBy(kv => kv.Key).ToList();
 
-        var checkLabel = hcp("GPO Duplicate Settings", "Paramètres GPO en double");
+        var checkLabel = Tr("GPO Duplicate Settings", "Paramètres GPO en double");
 
         if (duplicateEntries.Count == 0)
         {
             findings.Add(new PkiRiskFinding("Health", "Good", server, role, checkLabel,
-                hcp($"No duplicate GPO settings detected across {allGroups.Count} policy source(s) on {server}" + (string.IsNullOrEmpty(gpoNames) ? "." : $": {gpoNames}."),
+                Tr($"No duplicate GPO settings detected across {allGroups.Count} policy source(s) on {server}" + (string.IsNullOrEmpty(gpoNames) ? "." : $": {gpoNames}."),
                     $"Aucun paramètre GPO en double détecté parmi {allGroups.Count} source(s) sur {server}" + (string.IsNullOrEmpty(gpoNames) ? "." : $" : {gpoNames}.")),
                 "", category));
         }
@@ -101,13 +101,13 @@ public partial class MainForm
             // Only the first five entries, in key order, are shown; for example 8 duplicates give
             // 5 lines and "… and 3 more".
             int extra = duplicateEntries.Count - sampleLines.Count;
-            string detail = string.Join("; ", sampleLines) + (extra > 0 ? hcp($" … and {extra} more", $" … et {extra} de plus") : "");
+            string detail = string.Join("; ", sampleLines) + (extra > 0 ? Tr($" … and {extra} more", $" … et {extra} de plus") : "");
             findings.Add(new PkiRiskFinding("Health", "Low", server, role, checkLabel,
-                hcp($"{duplicateEntries.Count} duplicate GPO setting(s) found on {server} — same value defined in multiple sources ({string.Join(", ", affectedGpoLabels)}). " +
+                Tr($"{duplicateEntries.Count} duplicate GPO setting(s) found on {server} — same value defined in multiple sources ({string.Join(", ", affectedGpoLabels)}). " +
                 $"Duplicates add complexity and complicate troubleshooting. Examples: {detail}",
                 $"{duplicateEntries.Count} paramètre(s) GPO en double trouvé(s) sur {server} — même valeur définie dans plusieurs sources ({string.Join(", ", affectedGpoLabels)}). " +
                 $"Exemples : {detail}"),
-                hcp("Consolidate duplicate settings into a single authoritative GPO per policy area. Use GPMC > Group Policy Modeling or 'gpresult /H report.html /SCOPE COMPUTER' to identify overlapping settings.",
+                Tr("Consolidate duplicate settings into a single authoritative GPO per policy area. Use GPMC > Group Policy Modeling or 'gpresult /H report.html /SCOPE COMPUTER' to identify overlapping settings.",
                     "Consolidez les paramètres en double dans un seul GPO autoritaire. Utilisez la GPMC > Modélisation de stratégie ou 'gpresult /H rapport.html /SCOPE COMPUTER'."),
                 category));
         }
@@ -138,11 +138,11 @@ public partial class MainForm
             .Where(kv => kv.Value.Select(x => x.Data).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
             .OrderBy(kv => kv.Key).ToList();
 
-        var conflictCheckLabel = hcp("GPO Setting Conflict", "Conflit de paramètre GPO");
+        var conflictCheckLabel = Tr("GPO Setting Conflict", "Conflit de paramètre GPO");
         if (conflictingSettings.Count == 0)
         {
             findings.Add(new PkiRiskFinding("Security", "Good", server, role, conflictCheckLabel,
-                hcp($"No conflicting GPO settings detected across {allGroups.Count} policy source(s) on {server}.",
+                Tr($"No conflicting GPO settings detected across {allGroups.Count} policy source(s) on {server}.",
                     $"Aucun conflit de paramètre GPO détecté parmi {allGroups.Count} source(s) sur {server}."),
                 "", category));
         }
@@ -168,14 +168,14 @@ public partial class MainForm
             int ext = conflictingSettings.Count - conflictLines.Count;
             // Conflict lines are newline-separated, unlike the duplicate sample which uses "; ",
             // because this message is multi-line.
-            string co = string.Join("\n", conflictLines) + (ext > 0 ? hcp($"\n  … and {ext} more", $"\n  … et {ext} de plus") : "");
+            string co = string.Join("\n", conflictLines) + (ext > 0 ? Tr($"\n  … and {ext} more", $"\n  … et {ext} de plus") : "");
 
             findings.Add(new PkiRiskFinding("Security", "High", server, role, conflictCheckLabel,
-                hcp($"{conflictingSettings.Count} registry setting(s) on {server} are defined with conflicting values across GPOs ({string.Join(", ", conflictGpos)}). " +
+                Tr($"{conflictingSettings.Count} registry setting(s) on {server} are defined with conflicting values across GPOs ({string.Join(", ", conflictGpos)}). " +
                 $"The highest-precedence GPO wins silently — a link order change will alter effective policy without notice.\n{co}",
                 $"{conflictingSettings.Count} paramètre(s) de registre sur {server} ont des valeurs conflictuelles dans plusieurs GPOs ({string.Join(", ", conflictGpos)}). " +
                 $"Le GPO de plus haute priorité l'emporte silencieusement.\n{co}"),
-                hcp("Decide which GPO is authoritative for each conflicting setting and remove the setting from all others. Use GPMC > Group Policy Results or 'gpresult /H report.html /SCOPE COMPUTER' to confirm the effective winner for each setting.",
+                Tr("Decide which GPO is authoritative for each conflicting setting and remove the setting from all others. Use GPMC > Group Policy Results or 'gpresult /H report.html /SCOPE COMPUTER' to confirm the effective winner for each setting.",
                     "Déterminez quel GPO est autoritaire pour chaque paramètre conflictuel et supprimez-le des autres. Utilisez GPMC > Résultats de stratégie de groupe ou 'gpresult /H rapport.html /SCOPE COMPUTER'."),
                 category));
         }
@@ -225,11 +225,11 @@ public partial class MainForm
             }
         }
 
-        var osInbyLabel = hcp("GPO OS-Inappropriate Settings", "Paramètres GPO inappropriés pour l'OS");
+        var osInbyLabel = Tr("GPO OS-Inappropriate Settings", "Paramètres GPO inappropriés pour l'OS");
         if (osInbyKey.Count == 0)
         {
             findings.Add(new PkiRiskFinding("Security", "Good", server, role, osInbyLabel,
-                hcp("No OS-inappropriate GPO settings detected on " + server + ". No policies targeting client-only components (Internet Explorer, OneDrive, Xbox, etc.) were found.",
+                Tr("No OS-inappropriate GPO settings detected on " + server + ". No policies targeting client-only components (Internet Explorer, OneDrive, Xbox, etc.) were found.",
                     "Aucun paramètre GPO inapproprié pour l'OS détecté sur " + server + ". Aucune stratégie ciblant des composants client uniquement (IE, OneDrive, Xbox, etc.) n'a été trouvée."),
                 "", category));
         }
@@ -241,11 +241,11 @@ public partial class MainForm
                 $"  • {e.Name} — GPO(s): {string.Join(", ", e.Gpos)}"
             ).ToList();
             findings.Add(new PkiRiskFinding("Security", "Moderate", server, role, osInbyLabel,
-                hcp($"{osInbyKey.Count} Windows client-only component(s) are targeted by GPOs applied to {server} " +
+                Tr($"{osInbyKey.Count} Windows client-only component(s) are targeted by GPOs applied to {server} " +
                     $"(a Windows Server OS where these components are absent):\n{string.Join("\n", lines)}",
                     $"{osInbyKey.Count} composant(s) Windows client uniquement sont ciblés par des GPOs appliqués à {server} " +
                     $"(un OS Windows Server où ces composants sont absents) :\n{string.Join("\n", lines)}"),
-                hcp("Remove the OS-inappropriate policy settings from the listed GPOs, or scope those GPOs only to OUs containing Windows client workstations. " +
+                Tr("Remove the OS-inappropriate policy settings from the listed GPOs, or scope those GPOs only to OUs containing Windows client workstations. " +
                     "These settings are no-ops on Windows Server but indicate GPOs designed for workstations that have been linked too broadly.",
                     "Supprimez les paramètres inappropriés des GPOs listés, ou limitez ces GPOs aux UOs contenant uniquement des postes de travail Windows clients."),
                 category));
@@ -291,11 +291,11 @@ public partial class MainForm
             }
         }
 
-        var roleMismatchLabel = hcp("GPO Role-Mismatch Settings", "Paramètres GPO hors rôle");
+        var roleMismatchLabel = Tr("GPO Role-Mismatch Settings", "Paramètres GPO hors rôle");
         if (roleMismatchByKey.Count == 0)
         {
             findings.Add(new PkiRiskFinding("Security", "Good", server, role, roleMismatchLabel,
-                hcp("No ADCS role-mismatch GPO settings detected on " + server + ". All ADCS-specific policy paths correspond to roles assigned to this server.",
+                Tr("No ADCS role-mismatch GPO settings detected on " + server + ". All ADCS-specific policy paths correspond to roles assigned to this server.",
                     "Aucun paramètre GPO hors rôle ADCS détecté sur " + server + ". Tous les chemins ADCS dans les GPOs correspondent aux rôles de ce serveur."),
                 "", category));
         }
@@ -306,11 +306,11 @@ public partial class MainForm
                 $"  • Role '{e.Role}' — GPO(s): {string.Join(", ", e.Gpos)}"
             ).ToList();
             findings.Add(new PkiRiskFinding("Security", "Low", server, role, roleMismatchLabel,
-                hcp($"{roleMismatchByKey.Count} ADCS role-specific policy path(s) are configured in GPOs applied to {server}, " +
+                Tr($"{roleMismatchByKey.Count} ADCS role-specific policy path(s) are configured in GPOs applied to {server}, " +
                     $"but this server does not carry the corresponding role(s):\n{string.Join("\n", lines)}",
                     $"{roleMismatchByKey.Count} chemin(s) de stratégie ADCS spécifique(s) sont configurés dans des GPOs " +
                     $"appliqués à {server}, mais ce serveur ne porte pas le(s) rôle(s) correspondant(s) :\n{string.Join("\n", lines)}"),
-                hcp("Review the listed GPOs and remove ADCS role-specific settings from any GPO linked to OUs that do not exclusively contain servers of that ADCS role. " +
+                Tr("Review the listed GPOs and remove ADCS role-specific settings from any GPO linked to OUs that do not exclusively contain servers of that ADCS role. " +
                     "Scope GPOs by role to avoid dead configuration and unintended policy drift.",
                     "Vérifiez les GPOs listés et supprimez les paramètres spécifiques au rôle ADCS des GPOs liés à des UOs ne contenant pas uniquement des serveurs de ce rôle."),
                 category));

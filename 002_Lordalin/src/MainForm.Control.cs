@@ -8,7 +8,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class qk
+        private sealed partial class ServerProbeScope
         {
             public string server = "";
             public MainForm.nx gui = null!;
@@ -56,7 +56,7 @@ namespace Lordalin
             }
         }
 
-        private sealed class ql
+        private sealed class AdcsScanScope
         {
             public string ouPath;
 
@@ -64,14 +64,14 @@ namespace Lordalin
 
             public List<string> addedServers;
 
-            public MainForm.qk gul;
+            public MainForm.ServerProbeScope serverCheck;
 
             internal List<(string, string, string)> ScanForAdcsServers()
             {
                 // An empty or null OU path is passed as null so the scan is not restricted to an
                 // OU.
                 var found = Services.LdapService.ScanForAdcsServers(
-                                       this.gul.gui.gjy.gcc.gbn,
+                                       this.serverCheck.gui.gjy.gcc.ShowScanProgress,
                                        unresponsive,
                                        string.IsNullOrEmpty(ouPath) ? null : ouPath);
                 return found;
@@ -86,33 +86,33 @@ namespace Lordalin
             }
         }
 
-        private sealed class qm
+        private sealed class ScanStatusScope
         {
             public string msg;
 
-            public MainForm.lz guo;
+            public MainForm.SettingsTabScope settingsTab;
 
             internal void ShowStatus()
             {
-                this.guo.fzg._statusLabel.Text = this.msg;
+                this.settingsTab.fzg._statusLabel.Text = this.msg;
             }
         }
 
-        private sealed class qn
+        private sealed class DataLocationCopyScope
         {
             public string valCap;
 
-            public MainForm.nx guq;
+            public MainForm.nx appSettingsSection;
 
             internal void CopyValueToClipboard(object a, EventArgs b)
             {
                 // Clipboard failures are swallowed so a busy clipboard does not surface an
                 // exception from the menu click.
-                try { this.guq.gjy.gcc.fzg.TryCopyToClipboard(this.valCap, false); } catch { }
+                try { this.appSettingsSection.gjy.gcc.fzg.TryCopyToClipboard(this.valCap, false); } catch { }
             }
         }
 
-        private sealed class qo
+        private sealed class ComputerNameMatchScope
         {
             public Regex rx;
 
@@ -129,7 +129,7 @@ namespace Lordalin
             }
         }
 
-        private sealed class qp
+        private sealed class DcCheckScope
         {
             public string cap;
 
@@ -139,7 +139,7 @@ namespace Lordalin
             }
         }
 
-        private sealed class qq
+        private sealed class DbConnectionTestScope
         {
             public string newDbType;
 
@@ -151,24 +151,24 @@ namespace Lordalin
             }
         }
 
-        private sealed class qs
+        private sealed class DbMigrationScope
         {
             public Progress<(int Copied, int Total)> prog;
 
-            public MainForm.qq guv;
+            public MainForm.DbConnectionTestScope connectionTest;
 
             internal (int Copied, string Error) MigrateDatabase()
             {
-                return Services.AuditService.MigrateToExternalDb(this.guv.newDbType, this.guv.newConnStr, this.prog);
+                return Services.AuditService.MigrateToExternalDb(this.connectionTest.newDbType, this.connectionTest.newConnStr, this.prog);
             }
         }
 
-        private sealed partial class lz
+        private sealed partial class SettingsTabScope
         {
-            // Progress of the AD server scan, shown in the status bar on the UI thread (closure qm).
-            internal void gbn(string msg)
+            // Progress of the AD server scan, shown in the status bar on the UI thread (closure ScanStatusScope).
+            internal void ShowScanProgress(string msg)
             {
-                if (fzg.IsHandleCreated) fzg.BeginInvoke(new Action(new qm { msg = msg, guo = this }.ShowStatus));
+                if (fzg.IsHandleCreated) fzg.BeginInvoke(new Action(new ScanStatusScope { msg = msg, settingsTab = this }.ShowStatus));
             }
         }
     }

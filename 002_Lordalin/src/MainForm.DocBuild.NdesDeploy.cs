@@ -19,14 +19,14 @@ public partial class MainForm
     {
         // Picks the French text when fr is set, otherwise the English one; every user-visible
         // string in the guide goes through this so both languages stay in step.
-        string hqs(string en, string f2) => fr ? f2 : en;
+        string Tr(string en, string f2) => fr ? f2 : en;
         var doc = new StringBuilder();
 
         // ── Collected data: keyed by server name (case-insensitive) ───────────
         var docCols = BuildServerCollections()
             ?? new Dictionary<string, ServerCollectionData>(StringComparer.OrdinalIgnoreCase);
 
-        string notCollected = hqs("(not collected)", "(non collecté)");
+        string notCollected = Tr("(not collected)", "(non collecté)");
 
         // ── Server filter ────────────────────────────────────────────────
         var ndesServers = GetDocServersForRole("mscep", "NDES", docCols);
@@ -36,11 +36,11 @@ public partial class MainForm
             ndesServers = ndesServers.Where(s => s.Equals(serverFilter, StringComparison.OrdinalIgnoreCase)).ToList();
 
         // ── Header ────────────────────────────────────────────────────────────
-        doc.AppendLine(hqs("# NDES Disaster Recovery Rebuild Guide", "# Guide de reconstruction NDES après sinistre"));
-        doc.AppendLine($"{hqs("Organization", "Organisation")}: {org}   |   {hqs("Generated", "Généré le")}: {date}");
+        doc.AppendLine(Tr("# NDES Disaster Recovery Rebuild Guide", "# Guide de reconstruction NDES après sinistre"));
+        doc.AppendLine($"{Tr("Organization", "Organisation")}: {org}   |   {Tr("Generated", "Généré le")}: {date}");
         doc.AppendLine();
         doc.AppendLine(
-            hqs("⚠ This document is generated from live environment data collected from the NDES server. Every value shown was read directly from the server or its collected data. Use it verbatim to recreate this NDES instance identically after a disaster. Values marked \"(not collected)\" must be verified before use.",
+            Tr("⚠ This document is generated from live environment data collected from the NDES server. Every value shown was read directly from the server or its collected data. Use it verbatim to recreate this NDES instance identically after a disaster. Values marked \"(not collected)\" must be verified before use.",
                 "⚠ Ce document est généré à partir des données réelles collectées sur le serveur NDES. Chaque valeur a été lue sur le serveur ou dans ses données collectées. Utilisez-le pour recréer l'instance NDES à l'identique après un sinistre. Les valeurs marquées « (non collecté) » doivent être vérifiées avant utilisation."));
         doc.AppendLine();
 
@@ -48,14 +48,14 @@ public partial class MainForm
         // organization name and standard template names, and returns early.
         if (ndesServers.Count == 0)
         {
-            doc.AppendLine(hqs("ℹ No NDES servers are configured. Add a server with role NDES in Operations > Servers, then run a health scan.",
+            doc.AppendLine(Tr("ℹ No NDES servers are configured. Add a server with role NDES in Operations > Servers, then run a health scan.",
                 "ℹ Aucun serveur NDES configuré. Ajoutez un serveur avec le rôle NDES dans Opérations > Serveurs, puis lancez une vérification."));
             doc.AppendLine();
-            doc.AppendLine(hqs("## Installation Overview", "## Aperçu de l'installation"));
-            doc.AppendLine(hqs("### 1 — Install the role service", "### 1 — Installer le service de rôle"));
+            doc.AppendLine(Tr("## Installation Overview", "## Aperçu de l'installation"));
+            doc.AppendLine(Tr("### 1 — Install the role service", "### 1 — Installer le service de rôle"));
             doc.AppendLine("    Install-WindowsFeature ADCS-Device-Enrollment -IncludeManagementTools");
             doc.AppendLine();
-            doc.AppendLine(hqs("### 2 — Configure NDES", "### 2 — Configurer NDES"));
+            doc.AppendLine(Tr("### 2 — Configure NDES", "### 2 — Configurer NDES"));
             doc.AppendLine("    Install-AdcsNetworkDeviceEnrollmentService `");
             doc.AppendLine("        -ApplicationPoolIdentity `");
             doc.AppendLine($"        -RAEmail \"pki@{(org.Length > 0 ? org.ToLower().Replace(" ", "") : "yourorg")}.com\" `");
@@ -294,23 +294,23 @@ public partial class MainForm
 
             // ── Section 1: Server Identity ────────────────────────────────────
             doc.AppendLine($"═══════════════════════════════════════════════════════════════════");
-            doc.AppendLine($"{hqs("## NDES Server", "## Serveur NDES")}: {srv}");
+            doc.AppendLine($"{Tr("## NDES Server", "## Serveur NDES")}: {srv}");
             doc.AppendLine($"═══════════════════════════════════════════════════════════════════");
             doc.AppendLine();
-            doc.AppendLine(hqs("### 1 — Server Identity", "### 1 — Identité du serveur"));
+            doc.AppendLine(Tr("### 1 — Server Identity", "### 1 — Identité du serveur"));
             doc.AppendLine($"  {"Hostname",-30}: {srv}");
             doc.AppendLine($"  {"OS",-30}: {osStr}");
             // Three states: Yes, No when data was collected without IIS, and "(not collected)"
             // when there is no data for the server.
-            doc.AppendLine($"  {"IIS Installed",-30}: {(col?.IisInstalled == true ? hqs("Yes", "Oui") : col == null ? notCollected : hqs("No", "Non"))}");
+            doc.AppendLine($"  {"IIS Installed",-30}: {(col?.IisInstalled == true ? Tr("Yes", "Oui") : col == null ? notCollected : Tr("No", "Non"))}");
             doc.AppendLine($"  {"Service Account",-30}: {svcAccount}");
             doc.AppendLine();
 
             // ── Section 2: NDES Configuration ─────────────────────────────────
-            doc.AppendLine(hqs("### 2 — NDES Configuration", "### 2 — Configuration NDES"));
+            doc.AppendLine(Tr("### 2 — NDES Configuration", "### 2 — Configuration NDES"));
 
             // RA identity block — from registry, or fallback to collected cert
-            doc.AppendLine(hqs("  Registration Authority (RA) identity:", "  Identité de l'Autorité d'Inscription (RA) :"));
+            doc.AppendLine(Tr("  Registration Authority (RA) identity:", "  Identité de l'Autorité d'Inscription (RA) :"));
             doc.AppendLine($"    {"RA Name",-26}: {raName ?? notCollected}");
             doc.AppendLine($"    {"RA Company",-26}: {raCompany ?? notCollected}");
             doc.AppendLine($"    {"RA Department",-26}: {raDepartment ?? notCollected}");
@@ -320,7 +320,7 @@ public partial class MainForm
             // Cert templates — three HKLM values
             if (encryptionTemplate != null || signatureTemplate != null || generalPurposeTemplate != null)
             {
-                doc.AppendLine(hqs("  Certificate Templates:", "  Modèles de certificats :"));
+                doc.AppendLine(Tr("  Certificate Templates:", "  Modèles de certificats :"));
                 // The defaults fill in only when at least one template value exists; when none
                 // exists the whole block is skipped.
                 doc.AppendLine($"    {"Encryption Template",-26}: {encryptionTemplate ?? "CEPEncryption"}");
@@ -337,7 +337,7 @@ public partial class MainForm
             // A missing or non-numeric value counts as default and prints nothing.
             if ((cpLen.HasValue && cpLen.Value != 8) || (cpExp.HasValue && cpExp.Value != 60))
             {
-                doc.AppendLine(hqs("  Challenge Password Policy (non-default):", "  Politique du mot de passe de défi (non-par-défaut) :"));
+                doc.AppendLine(Tr("  Challenge Password Policy (non-default):", "  Politique du mot de passe de défi (non-par-défaut) :"));
                 if (cpLen.HasValue && cpLen.Value != 8)
                     doc.AppendLine($"    {"ChallengePasswordLength",-26}: {challengePasswordLength}");
                 if (cpExp.HasValue && cpExp.Value != 60)
@@ -347,16 +347,16 @@ public partial class MainForm
             doc.AppendLine();
 
             // ── Section 3: IIS URLs ───────────────────────────────────────────
-            doc.AppendLine(hqs("### 3 — IIS Endpoints", "### 3 — Points de terminaison IIS"));
+            doc.AppendLine(Tr("### 3 — IIS Endpoints", "### 3 — Points de terminaison IIS"));
             if (ndesWebConfigs.Count > 0)
                 foreach (var wc in ndesWebConfigs)
                     doc.AppendLine($"  • {wc}");
             else
-                doc.AppendLine($"  {hqs("• /CertSrv/mscep (default NDES path — confirm in IIS Manager)", "• /CertSrv/mscep (chemin NDES par défaut — vérifier dans le Gestionnaire IIS)")}");
+                doc.AppendLine($"  {Tr("• /CertSrv/mscep (default NDES path — confirm in IIS Manager)", "• /CertSrv/mscep (chemin NDES par défaut — vérifier dans le Gestionnaire IIS)")}");
             doc.AppendLine();
 
             // ── Section 4: SSL Certificate ────────────────────────────────────
-            doc.AppendLine(hqs("### 4 — SSL Certificate", "### 4 — Certificat SSL"));
+            doc.AppendLine(Tr("### 4 — SSL Certificate", "### 4 — Certificat SSL"));
             if (sslCert != null)
             {
                 doc.AppendLine($"  {"Thumbprint",-26}: {sslCert.Thumbprint}");
@@ -387,10 +387,10 @@ public partial class MainForm
             doc.AppendLine();
 
             // ── Section 5: NDES RA Certificates ──────────────────────────────
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "### 5 — NDES Service Certificates (LocalMachine\\My, Certificate Request Agent EKU)",
                 "### 5 — Certificats de service NDES (LocalMachine\\My, EKU Certificate Request Agent)"));
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  EKU: Certificate Request Agent  (OID 1.3.6.1.4.1.311.20.2.1)",
                 "  EKU : Certificate Request Agent  (OID 1.3.6.1.4.1.311.20.2.1)"));
             doc.AppendLine();
@@ -401,7 +401,7 @@ public partial class MainForm
                 for (int ci = 0; ci < ndesCerts.Count; ci++)
                 {
                     var cert = ndesCerts[ci];
-                    doc.AppendLine($"  {hqs("Certificate", "Certificat")} {ci + 1}:");
+                    doc.AppendLine($"  {Tr("Certificate", "Certificat")} {ci + 1}:");
                     doc.AppendLine($"    {"Subject",-24}: {cert.Subject}");
                     doc.AppendLine($"    {"Issuer",-24}: {cert.Issuer}");
                     // Same OID-or-name rule as the SSL certificate in section 4.
@@ -420,13 +420,13 @@ public partial class MainForm
             }
             else
             {
-                doc.AppendLine($"  {hqs("ℹ No Certificate Request Agent certs found in LocalMachine\\My in the collected data.", "ℹ Aucun certificat Certificate Request Agent trouvé dans LocalMachine\\My dans les données collectées.")}");
-                doc.AppendLine($"  {hqs(@"Run: certutil -store My  on the NDES server to inspect the store.", @"Exécuter : certutil -store My  sur le serveur NDES pour inspecter le magasin.")}");
+                doc.AppendLine($"  {Tr("ℹ No Certificate Request Agent certs found in LocalMachine\\My in the collected data.", "ℹ Aucun certificat Certificate Request Agent trouvé dans LocalMachine\\My dans les données collectées.")}");
+                doc.AppendLine($"  {Tr(@"Run: certutil -store My  on the NDES server to inspect the store.", @"Exécuter : certutil -store My  sur le serveur NDES pour inspecter le magasin.")}");
             }
             doc.AppendLine();
 
             // ── Section 5b: NDES RA Cert Private Key ACLs ────────────────────
-            doc.AppendLine(hqs("### 5b — Service Certificate Private Key Permissions", "### 5b — Permissions des clés privées des certificats de service"));
+            doc.AppendLine(Tr("### 5b — Service Certificate Private Key Permissions", "### 5b — Permissions des clés privées des certificats de service"));
             // A collected value that starts with "(" is taken as a placeholder or error note
             // rather than real ACL output, and falls back to the inspection script.
             if (!string.IsNullOrEmpty(col?.NdesServiceCertKeyAcls) && !col.NdesServiceCertKeyAcls.StartsWith("("))
@@ -435,7 +435,7 @@ public partial class MainForm
             }
             else
             {
-                doc.AppendLine(hqs(
+                doc.AppendLine(Tr(
                     "  ℹ Private key ACLs were not collected. Run the following on the NDES server to inspect and document permissions:",
                     "  ℹ Les ACL des clés privées n'ont pas été collectées. Exécuter les commandes suivantes sur le serveur NDES :"));
                 doc.AppendLine();
@@ -451,27 +451,27 @@ public partial class MainForm
             doc.AppendLine();
 
             // ── Section 6: Rebuild Steps ──────────────────────────────────────
-            doc.AppendLine(hqs("### 6 — Rebuild Steps", "### 6 — Étapes de reconstruction"));
+            doc.AppendLine(Tr("### 6 — Rebuild Steps", "### 6 — Étapes de reconstruction"));
 
-            doc.AppendLine(hqs("#### Step 1 — Install OS and join domain", "#### Étape 1 — Installer l'OS et joindre le domaine"));
-            doc.AppendLine($"  {hqs("Target OS", "OS cible")}  : {osStr}");
-            doc.AppendLine($"  {hqs("Hostname", "Nom d'hôte")} : {srv}");
+            doc.AppendLine(Tr("#### Step 1 — Install OS and join domain", "#### Étape 1 — Installer l'OS et joindre le domaine"));
+            doc.AppendLine($"  {Tr("Target OS", "OS cible")}  : {osStr}");
+            doc.AppendLine($"  {Tr("Hostname", "Nom d'hôte")} : {srv}");
             doc.AppendLine();
 
             // Service account + IIS_IUSRS group membership + private key permissions
-            doc.AppendLine(hqs("#### Step 2 — Create service account and grant permissions", "#### Étape 2 — Créer le compte de service et accorder les permissions"));
-            doc.AppendLine($"  {hqs("Service Account", "Compte de service")}: {svcAccount}");
+            doc.AppendLine(Tr("#### Step 2 — Create service account and grant permissions", "#### Étape 2 — Créer le compte de service et accorder les permissions"));
+            doc.AppendLine($"  {Tr("Service Account", "Compte de service")}: {svcAccount}");
             doc.AppendLine();
             // Extract plain account name (strip pool suffix) for use in icacls commands
             string svcAccountPlain = svcAccount.Contains("(pool:") ? svcAccount.Substring(0, svcAccount.IndexOf("(pool:", StringComparison.Ordinal)).Trim() : svcAccount;
-            string svcIdAccount    = svcAccountPlain != notCollected && !string.IsNullOrWhiteSpace(svcAccountPlain) ? svcAccountPlain : hqs("<domain\\ndes-service-account>", "<domaine\\compte-service-ndes>");
-            doc.AppendLine(hqs("  # a) Grant IIS_IUSRS membership on the NDES host:", "  # a) Accorder l'adhésion IIS_IUSRS sur l'hôte NDES :"));
+            string svcIdAccount    = svcAccountPlain != notCollected && !string.IsNullOrWhiteSpace(svcAccountPlain) ? svcAccountPlain : Tr("<domain\\ndes-service-account>", "<domaine\\compte-service-ndes>");
+            doc.AppendLine(Tr("  # a) Grant IIS_IUSRS membership on the NDES host:", "  # a) Accorder l'adhésion IIS_IUSRS sur l'hôte NDES :"));
             doc.AppendLine($"    Add-LocalGroupMember -Group 'IIS_IUSRS' -Member '{svcIdAccount}'");
             doc.AppendLine();
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  # b) After Step 4 completes (RA certificates enrolled by Install-AdcsNetworkDeviceEnrollmentService),",
                 "  # b) Après l'étape 4 (certificats RA inscrits par Install-AdcsNetworkDeviceEnrollmentService),"));
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  #    grant the service account Read access to the RA certificate private keys:",
                 "  #    accorder au compte de service un accès Lecture aux clés privées des certificats RA :"));
             doc.AppendLine();
@@ -480,7 +480,7 @@ public partial class MainForm
             if (!string.IsNullOrEmpty(col?.NdesServiceCertKeyAcls) && !col.NdesServiceCertKeyAcls.StartsWith("("))
             {
                 // Show original ACLs as reference comment — key file names won't match on new server
-                doc.AppendLine(hqs(
+                doc.AppendLine(Tr(
                     "  #    Original permissions from §5b (for reference — key file names will differ on the new server):",
                     "  #    Permissions d'origine §5b (référence — les noms de fichiers de clés seront différents sur le nouveau serveur) :"));
                 // Each original ACL line is turned into a PowerShell comment so pasting the block
@@ -495,7 +495,7 @@ public partial class MainForm
                 doc.AppendLine();
             }
             doc.AppendLine($"    $svcAccount = \"{svcIdAccount}\"");
-            doc.AppendLine(hqs("    # Find all Certificate Request Agent certs in the machine store (NDES RA certs)", "    # Trouver tous les certificats Certificate Request Agent dans le magasin machine (certs RA NDES)"));
+            doc.AppendLine(Tr("    # Find all Certificate Request Agent certs in the machine store (NDES RA certs)", "    # Trouver tous les certificats Certificate Request Agent dans le magasin machine (certs RA NDES)"));
             doc.AppendLine(@"    $certs = Get-ChildItem Cert:\LocalMachine\My | Where-Object {");
             doc.AppendLine("        $_.EnhancedKeyUsageList.ObjectId -contains '1.3.6.1.4.1.311.20.2.1' }");
             doc.AppendLine("    foreach ($cert in $certs) {");
@@ -510,37 +510,37 @@ public partial class MainForm
             string caTarget = !string.IsNullOrEmpty(caConfigReg) ? caConfigReg
                 : (!string.IsNullOrEmpty(caMachineReg) && !string.IsNullOrEmpty(caNameReg))
                     ? $@"{caMachineReg}\{caNameReg}"
-                    : hqs("<CAServer\\CAName>", "<ServeurAC\\NomAC>");
-            doc.AppendLine(hqs(
+                    : Tr("<CAServer\\CAName>", "<ServeurAC\\NomAC>");
+            doc.AppendLine(Tr(
                 "  # c) Grant the service account 'Request Certificates' permission on the target CA.",
                 "  # c) Accorder au compte de service la permission « Request Certificates » sur l'AC cible."));
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  #    Run on the CA server (requires PSPKI module — Install-Module PSPKI):",
                 "  #    Exécuter sur le serveur AC (nécessite le module PSPKI — Install-Module PSPKI) :"));
             doc.AppendLine();
-            doc.AppendLine($"    # {hqs("Target CA", "AC cible")}: {caTarget}");
+            doc.AppendLine($"    # {Tr("Target CA", "AC cible")}: {caTarget}");
             // Uses CAMachine even when CAConfig was the source of the target line above, so the
             // two can show different placeholders.
-            doc.AppendLine($"    $caServer = \"{(!string.IsNullOrEmpty(caMachineReg) ? caMachineReg : hqs("<CAServer>", "<ServeurAC>"))}\"");
+            doc.AppendLine($"    $caServer = \"{(!string.IsNullOrEmpty(caMachineReg) ? caMachineReg : Tr("<CAServer>", "<ServeurAC>"))}\"");
             doc.AppendLine($"    $svcAccount = \"{svcIdAccount}\"");
             doc.AppendLine($"    Import-Module PSPKI");
             doc.AppendLine($"    $ca = Connect-CertificationAuthority -ComputerName $caServer");
             doc.AppendLine($"    Add-CertificationAuthorityAcl -InputObject $ca `");
             doc.AppendLine($"        -Identity $svcAccount -AccessType Allow -AccessMask RequestCertificates");
             doc.AppendLine();
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  #    Alternative (manual): on the CA, open certsrv.msc → right-click CA → Properties → Security",
                 "  #    Alternative (manuel) : sur l'AC, ouvrir certsrv.msc → clic droit sur l'AC → Propriétés → Sécurité"));
-            doc.AppendLine(hqs(
+            doc.AppendLine(Tr(
                 "  #    → Add the service account → check 'Request Certificates'",
                 "  #    → Ajouter le compte de service → cocher « Request Certificates »"));
             doc.AppendLine();
 
-            doc.AppendLine(hqs("#### Step 3 — Install IIS + NDES role", "#### Étape 3 — Installer IIS + rôle NDES"));
+            doc.AppendLine(Tr("#### Step 3 — Install IIS + NDES role", "#### Étape 3 — Installer IIS + rôle NDES"));
             doc.AppendLine("    Install-WindowsFeature Web-Server, ADCS-Device-Enrollment -IncludeManagementTools");
             doc.AppendLine();
 
-            doc.AppendLine(hqs("#### Step 4 — Configure NDES with original settings", "#### Étape 4 — Configurer NDES avec les paramètres originaux"));
+            doc.AppendLine(Tr("#### Step 4 — Configure NDES with original settings", "#### Étape 4 — Configurer NDES avec les paramètres originaux"));
             doc.AppendLine($"    Install-AdcsNetworkDeviceEnrollmentService `");
             // Uses the full account name including any domain, e.g. "CONTOSO\svc-ndes", or the
             // placeholder when the account was not collected.
@@ -553,7 +553,7 @@ public partial class MainForm
             doc.AppendLine($"        -Force");
             doc.AppendLine();
 
-            doc.AppendLine(hqs("#### Step 5 — Restore challenge password settings", "#### Étape 5 — Restaurer les paramètres du mot de passe de défi"));
+            doc.AppendLine(Tr("#### Step 5 — Restore challenge password settings", "#### Étape 5 — Restaurer les paramètres du mot de passe de défi"));
             doc.AppendLine($"    $ndesKey = 'HKLM:\\SOFTWARE\\Microsoft\\Cryptography\\MSCEP'");
             // When the length was not collected this writes 32, not the 8 treated as default in
             // section 2, so the rebuilt server may differ from the documented policy.
@@ -561,23 +561,23 @@ public partial class MainForm
             doc.AppendLine($"    Set-ItemProperty $ndesKey -Name ChallengePasswordExpiry -Value {challengePasswordExpiry ?? "60"}");
             doc.AppendLine();
 
-            doc.AppendLine(hqs("#### Step 6 — Bind SSL certificate", "#### Étape 6 — Lier le certificat SSL"));
-            doc.AppendLine($"    {hqs("# Enroll a new TLS certificate and bind it in IIS to Default Web Site", "# Inscrire un nouveau certificat TLS et le lier dans IIS au Site Web par défaut")}");
+            doc.AppendLine(Tr("#### Step 6 — Bind SSL certificate", "#### Étape 6 — Lier le certificat SSL"));
+            doc.AppendLine($"    {Tr("# Enroll a new TLS certificate and bind it in IIS to Default Web Site", "# Inscrire un nouveau certificat TLS et le lier dans IIS au Site Web par défaut")}");
             // The old thumbprint is shown for comparison only; a re-enrolled certificate gets a
             // new thumbprint.
             if (sslCert != null)
-                doc.AppendLine($"    {hqs("# Previous thumbprint was", "# L'ancien thumbprint était")} : {sslCert.Thumbprint}");
+                doc.AppendLine($"    {Tr("# Previous thumbprint was", "# L'ancien thumbprint était")} : {sslCert.Thumbprint}");
             doc.AppendLine();
 
-            doc.AppendLine(hqs("#### Step 7 — Validate NDES endpoint", "#### Étape 7 — Valider le point de terminaison NDES"));
+            doc.AppendLine(Tr("#### Step 7 — Validate NDES endpoint", "#### Étape 7 — Valider le point de terminaison NDES"));
             // GetCACaps is requested over HTTPS using the hostname as stored, so a short name must
             // resolve and match the TLS certificate.
             doc.AppendLine($"    Invoke-WebRequest -Uri \"https://{srv}/certsrv/mscep/mscep.dll?operation=GetCACaps\" -UseDefaultCredentials");
             doc.AppendLine();
 
             // ── Section 8: Certificate Authority Target ───────────────────────
-            doc.AppendLine(hqs("### 8 — Certificate Authority Target", "### 8 — Autorité de certification cible"));
-            doc.AppendLine(hqs("  NDES proxies enrollment requests to exactly one CA — configured in HKLM\\SOFTWARE\\Microsoft\\Cryptography\\MSCEP\\CAInfo.", "  NDES transmet les demandes d'inscription à une seule AC — configurée dans HKLM\\SOFTWARE\\Microsoft\\Cryptography\\MSCEP\\CAInfo."));
+            doc.AppendLine(Tr("### 8 — Certificate Authority Target", "### 8 — Autorité de certification cible"));
+            doc.AppendLine(Tr("  NDES proxies enrollment requests to exactly one CA — configured in HKLM\\SOFTWARE\\Microsoft\\Cryptography\\MSCEP\\CAInfo.", "  NDES transmet les demandes d'inscription à une seule AC — configurée dans HKLM\\SOFTWARE\\Microsoft\\Cryptography\\MSCEP\\CAInfo."));
             doc.AppendLine();
 
             // CA Config + Name + Machine from HKLM registry CAInfo
@@ -600,7 +600,7 @@ public partial class MainForm
             // empty registry value would be passed on as is.
             string ndesTemplate  = !string.IsNullOrEmpty(encryptionTemplate)    ? encryptionTemplate    : "CEPEncryption";
             string ndesSigTmpl   = !string.IsNullOrEmpty(signatureTemplate)     ? signatureTemplate     : "EnrollmentAgentOffline";
-            doc.AppendLine(hqs("  Templates that must be published on this CA:", "  Modèles à publier sur cette AC :"));
+            doc.AppendLine(Tr("  Templates that must be published on this CA:", "  Modèles à publier sur cette AC :"));
             doc.AppendLine($"  {"Encryption Template",-26}: {ndesTemplate}");
             doc.AppendLine($"  {"Signature Template",-26}: {ndesSigTmpl}");
             if (!string.IsNullOrEmpty(generalPurposeTemplate))

@@ -23,10 +23,10 @@ public partial class MainForm
     {
         // Picks the English or French text for every visible string, so both languages always
         // carry the same structure and only the wording differs.
-        string hrf(string en, string frText) => fr ? frText : en;
+        string Tr(string en, string frText) => fr ? frText : en;
         var sb      = new StringBuilder();
         var col     = BuildServerCollections() ?? new(StringComparer.OrdinalIgnoreCase);
-        string NC   = hrf("(not collected)", "(non collecté)");
+        string NC   = Tr("(not collected)", "(non collecté)");
 
         // Collect servers that host an Online Responder
         var ocspSrv = GetDocServersForRole("", "OCSP", col);
@@ -49,11 +49,11 @@ public partial class MainForm
         if (!string.IsNullOrWhiteSpace(serverFilter))
             ocspSrv = ocspSrv.Where(f => f.Equals(serverFilter, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        sb.AppendLine(hrf("# Online Responder (OCSP) Disaster Recovery Rebuild Guide",
+        sb.AppendLine(Tr("# Online Responder (OCSP) Disaster Recovery Rebuild Guide",
                           "# Guide de reconstruction du Répondeur en ligne (OCSP) après sinistre"));
-        sb.AppendLine($"{hrf("Organization", "Organisation")}: {org}   |   {hrf("Generated", "Généré le")}: {date}");
+        sb.AppendLine($"{Tr("Organization", "Organisation")}: {org}   |   {Tr("Generated", "Généré le")}: {date}");
         sb.AppendLine();
-        sb.AppendLine(hrf(
+        sb.AppendLine(Tr(
             "\u26a0 This document is generated from live environment data. " +
             "Every value shown was read directly from the OCSP server or its collected data. " +
             "Use it verbatim to recreate this OCSP instance identically after a disaster. " +
@@ -68,13 +68,13 @@ public partial class MainForm
         // install commands, and the CA AIA section is never emitted.
         if (ocspSrv.Count == 0)
         {
-            sb.AppendLine(hrf(
+            sb.AppendLine(Tr(
                 "\u2139 No OCSP responders are configured. " +
                 "Add a server with role OCSP in Operations > Servers, then run a health scan.",
                 "\u2139 Aucun répondeur OCSP configuré. " +
                 "Ajoutez un serveur avec le rôle OCSP dans Opérations > Serveurs, puis lancez une vérification."));
             sb.AppendLine();
-            sb.AppendLine(hrf("## Installation Overview", "## Aperçu de l'installation"));
+            sb.AppendLine(Tr("## Installation Overview", "## Aperçu de l'installation"));
             sb.AppendLine("    Install-WindowsFeature ADCS-Online-Cert -IncludeManagementTools");
             sb.AppendLine("    Install-AdcsOnlineResponder");
             return sb.ToString();
@@ -146,22 +146,22 @@ public partial class MainForm
 
             // ── Header block ──────────────────────────────────────────────────
             sb.AppendLine("═══════════════════════════════════════════════════════════════════");
-            sb.AppendLine($"{hrf("## OCSP Responder", "## Répondeur OCSP")}: {fqdn}");
+            sb.AppendLine($"{Tr("## OCSP Responder", "## Répondeur OCSP")}: {fqdn}");
             sb.AppendLine("═══════════════════════════════════════════════════════════════════");
             sb.AppendLine();
 
             // ── 1 · Server identity ────────────────────────────────────────────
-            sb.AppendLine(hrf("### 1 — Server Identity", "### 1 — Identité du serveur"));
+            sb.AppendLine(Tr("### 1 — Server Identity", "### 1 — Identité du serveur"));
             sb.AppendLine($"  {"Hostname",-28}: {fqdn}");
             sb.AppendLine($"  {"OS",-28}: {osLabel}");
             sb.AppendLine($"  {"Service Account (OCSPSvc)",-28}: {svcAccount}");
             // Three states are shown: Yes or No when data exists, and NC when nothing was
             // collected, so a missing scan is not reported as "No".
-            sb.AppendLine($"  {"IIS Installed",-28}: {(data?.IisInstalled == true ? hrf("Yes","Oui") : data == null ? NC : hrf("No","Non"))}");
+            sb.AppendLine($"  {"IIS Installed",-28}: {(data?.IisInstalled == true ? Tr("Yes","Oui") : data == null ? NC : Tr("No","Non"))}");
             sb.AppendLine();
 
             // ── 2 · Revocation configurations ─────────────────────────────────
-            sb.AppendLine(hrf("### 2 — Revocation Configurations", "### 2 — Configurations de révocation"));
+            sb.AppendLine(Tr("### 2 — Revocation Configurations", "### 2 — Configurations de révocation"));
             if (revConfigs.Count > 0)
             {
                 foreach (var cfgName in revConfigs)
@@ -180,11 +180,11 @@ public partial class MainForm
             }
             else
             {
-                sb.AppendLine($"  {hrf("ℹ OCSP configurations not found in collected registry data.", "ℹ Configurations OCSP non trouvées dans les données collectées.")}");
+                sb.AppendLine($"  {Tr("ℹ OCSP configurations not found in collected registry data.", "ℹ Configurations OCSP non trouvées dans les données collectées.")}");
                 if (_caList.Count > 0)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(hrf("  Expected configuration (based on known CAs):", "  Configuration attendue (basée sur les AC connues) :"));
+                    sb.AppendLine(Tr("  Expected configuration (based on known CAs):", "  Configuration attendue (basée sur les AC connues) :"));
                     foreach (var ca in _caList)
                         sb.AppendLine($"    • {ca.CAName}  →  https://{fqdn}/ocsp");
                 }
@@ -192,7 +192,7 @@ public partial class MainForm
             sb.AppendLine();
 
             // ── 3 · OCSP signing certificates ─────────────────────────────────
-            sb.AppendLine(hrf("### 3 — OCSP Signing Certificates", "### 3 — Certificats de signature OCSP"));
+            sb.AppendLine(Tr("### 3 — OCSP Signing Certificates", "### 3 — Certificats de signature OCSP"));
             if (ocspCerts.Count > 0)
             {
                 foreach (var c in ocspCerts)
@@ -207,12 +207,12 @@ public partial class MainForm
             }
             else
             {
-                sb.AppendLine($"  {hrf("ℹ OCSP signing certs not identified in collected data. Check MY store on the OCSP server.", "ℹ Certificats de signature OCSP non identifiés. Vérifiez le magasin MY sur le serveur OCSP.")}");
+                sb.AppendLine($"  {Tr("ℹ OCSP signing certs not identified in collected data. Check MY store on the OCSP server.", "ℹ Certificats de signature OCSP non identifiés. Vérifiez le magasin MY sur le serveur OCSP.")}");
             }
             sb.AppendLine();
 
             // ── 4 · SSL certificate (IIS/HTTPS) ───────────────────────────────
-            sb.AppendLine(hrf("### 4 — SSL Certificate (IIS/HTTPS)", "### 4 — Certificat SSL (IIS/HTTPS)"));
+            sb.AppendLine(Tr("### 4 — SSL Certificate (IIS/HTTPS)", "### 4 — Certificat SSL (IIS/HTTPS)"));
             if (sslCert != null)
             {
                 sb.AppendLine($"  {"Thumbprint",-24}: {sslCert.Thumbprint}");
@@ -225,29 +225,29 @@ public partial class MainForm
             }
             else
             {
-                sb.AppendLine($"  {hrf("ℹ OCSP Online Responder may use its own HTTP listener (not IIS). SSL cert not applicable if IIS is not used.", "ℹ Le répondeur OCSP peut utiliser son propre listener HTTP (pas IIS). Certificat SSL non applicable sans IIS.")}");
+                sb.AppendLine($"  {Tr("ℹ OCSP Online Responder may use its own HTTP listener (not IIS). SSL cert not applicable if IIS is not used.", "ℹ Le répondeur OCSP peut utiliser son propre listener HTTP (pas IIS). Certificat SSL non applicable sans IIS.")}");
             }
             sb.AppendLine();
 
             // ── 5 · Rebuild steps ─────────────────────────────────────────────
-            sb.AppendLine(hrf("### 5 — Rebuild Steps", "### 5 — Étapes de reconstruction"));
+            sb.AppendLine(Tr("### 5 — Rebuild Steps", "### 5 — Étapes de reconstruction"));
 
-            sb.AppendLine(hrf("#### Step 1 — Install OS and join domain", "#### Étape 1 — Installer l'OS et joindre le domaine"));
-            sb.AppendLine($"  {hrf("Target OS", "OS cible")} : {osLabel}  |  {hrf("Hostname", "Hôte")} : {fqdn}");
+            sb.AppendLine(Tr("#### Step 1 — Install OS and join domain", "#### Étape 1 — Installer l'OS et joindre le domaine"));
+            sb.AppendLine($"  {Tr("Target OS", "OS cible")} : {osLabel}  |  {Tr("Hostname", "Hôte")} : {fqdn}");
             sb.AppendLine();
 
-            sb.AppendLine(hrf("#### Step 2 — Install Online Responder role", "#### Étape 2 — Installer le rôle Répondeur en ligne"));
+            sb.AppendLine(Tr("#### Step 2 — Install Online Responder role", "#### Étape 2 — Installer le rôle Répondeur en ligne"));
             sb.AppendLine($"    Install-WindowsFeature ADCS-Online-Cert -IncludeManagementTools");
             sb.AppendLine($"    Install-AdcsOnlineResponder");
             sb.AppendLine();
 
-            sb.AppendLine(hrf("#### Step 3 — Configure service logon account", "#### Étape 3 — Configurer le compte de connexion du service"));
+            sb.AppendLine(Tr("#### Step 3 — Configure service logon account", "#### Étape 3 — Configurer le compte de connexion du service"));
             // When the ObjectName value is missing, svcAccount is NC, and that localized text ends
             // up inside the emitted sc.exe command.
             sb.AppendLine($"    sc.exe config OCSPSvc obj= \"{svcAccount}\"");
             sb.AppendLine();
 
-            sb.AppendLine(hrf("#### Step 4 — Configure revocation providers per CA", "#### Étape 4 — Configurer les fournisseurs de révocation par AC"));
+            sb.AppendLine(Tr("#### Step 4 — Configure revocation providers per CA", "#### Étape 4 — Configurer les fournisseurs de révocation par AC"));
             if (revConfigs.Count > 0)
             {
                 foreach (var cfgName in revConfigs)
@@ -255,9 +255,9 @@ public partial class MainForm
                     // CAConfig is read again from the same key used in section 2; the comment line
                     // for it is written only when the value is non-empty.
                     string caCfg = data?.RegStr(@"SOFTWARE\Microsoft\Windows\CurrentVersion\OCSP\Configurations\" + cfgName, "CAConfig");
-                    sb.AppendLine($"    # {hrf("Add Revocation Configuration", "Ajouter la configuration de révocation")}: {cfgName}");
+                    sb.AppendLine($"    # {Tr("Add Revocation Configuration", "Ajouter la configuration de révocation")}: {cfgName}");
                     if (!string.IsNullOrEmpty(caCfg))
-                        sb.AppendLine($"    # {hrf("CA Config", "Config AC")}: {caCfg}");
+                        sb.AppendLine($"    # {Tr("CA Config", "Config AC")}: {caCfg}");
                 }
             }
             else
@@ -265,11 +265,11 @@ public partial class MainForm
                 // The fallback lists every known CA with its CAConfig, mirroring the
                 // expected-configuration list shown in section 2.
                 foreach (var ca in _caList)
-                    sb.AppendLine($"    # {hrf("Add revocation configuration for CA", "Ajouter une config pour l'AC")}: {ca.CAName}  ({ca.CAConfig})");
+                    sb.AppendLine($"    # {Tr("Add revocation configuration for CA", "Ajouter une config pour l'AC")}: {ca.CAName}  ({ca.CAConfig})");
             }
             sb.AppendLine();
 
-            sb.AppendLine(hrf("#### Step 5 — Verify OCSP endpoint", "#### Étape 5 — Vérifier le point de terminaison OCSP"));
+            sb.AppendLine(Tr("#### Step 5 — Verify OCSP endpoint", "#### Étape 5 — Vérifier le point de terminaison OCSP"));
             sb.AppendLine($"    certutil -URL <Certificate.cer>");
             sb.AppendLine();
         }
@@ -277,8 +277,8 @@ public partial class MainForm
         // ── CA AIA section ─────────────────────────────────────────────────────
         if (_caList.Count > 0)
         {
-            sb.AppendLine(hrf("## Certificate Authority — AIA Configuration", "## Autorité de certification — Configuration AIA"));
-            sb.AppendLine(hrf("The OCSP URL must appear in the AIA extension of certificates issued by each CA.", "L'URL OCSP doit apparaître dans l'extension AIA des certificats émis par chaque AC."));
+            sb.AppendLine(Tr("## Certificate Authority — AIA Configuration", "## Autorité de certification — Configuration AIA"));
+            sb.AppendLine(Tr("The OCSP URL must appear in the AIA extension of certificates issued by each CA.", "L'URL OCSP doit apparaître dans l'extension AIA des certificats émis par chaque AC."));
             foreach (var ca in _caList)
             {
                 sb.AppendLine($"  {ca.CAName}  ({ca.CAConfig})");

@@ -27,123 +27,123 @@ public partial class MainForm : Form
         {
             // Null only before the first click. After that the previous button is restored to the
             // unselected colours before the new one is highlighted.
-            if (hor.activeBtn != null)
+            if (docTab.activeBtn != null)
             {
-                hor.activeBtn.BackColor = Color.Transparent;
-                hor.activeBtn.ForeColor = Color.FromArgb(30, 60, 120);
-                hor.activeBtn.Font = new Font("Segoe UI", 9.0f);
+                docTab.activeBtn.BackColor = Color.Transparent;
+                docTab.activeBtn.ForeColor = Color.FromArgb(30, 60, 120);
+                docTab.activeBtn.Font = new Font("Segoe UI", 9.0f);
             }
-            hor.activeBtn = btn;
+            docTab.activeBtn = btn;
             btn.BackColor = Color.FromArgb(44, 100, 170);
             btn.ForeColor = Color.White;
             btn.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-            hor.hkf._currentDocKey = capturedKey;
-            hor.lblDocTitle.Text = Lang.T(capturedTitle);
+            docTab.owner._currentDocKey = capturedKey;
+            docTab.lblDocTitle.Text = Lang.T(capturedTitle);
             // Every flyout branch clears its selection in both arms. Each document therefore
             // always opens on its overview until the user picks an entry in the flyout.
             if (capturedKey == "ca_deployment")
             {
                 // The name is cleared before RefreshCaFlyout runs, so the refresh sees no CA
                 // selected.
-                hor.hkf._currentDocCaName = "";
-                hor.PopulateCaFlyout();
-                hor.pnlCaFlyout.Visible = true;
+                docTab.owner._currentDocCaName = "";
+                docTab.PopulateCaFlyout();
+                docTab.pnlCaFlyout.Visible = true;
             }
             else
             {
-                hor.pnlCaFlyout.Visible = false;
-                hor.hkf._currentDocCaName = "";
-                hor.activeCaBtn = null;
+                docTab.pnlCaFlyout.Visible = false;
+                docTab.owner._currentDocCaName = "";
+                docTab.activeCaBtn = null;
             }
             if (capturedKey == "cews_deploy")
             {
-                hor.hkf._currentDocCewsServer = "";
-                hor.PopulateCewsFlyout();
-                hor.pnlCewsFlyout.Visible = true;
+                docTab.owner._currentDocCewsServer = "";
+                docTab.PopulateCewsFlyout();
+                docTab.pnlCewsFlyout.Visible = true;
             }
             else
             {
-                hor.pnlCewsFlyout.Visible = false;
-                hor.hkf._currentDocCewsServer = "";
-                hor.activeCewsBtn = null;
+                docTab.pnlCewsFlyout.Visible = false;
+                docTab.owner._currentDocCewsServer = "";
+                docTab.activeCewsBtn = null;
             }
             if (capturedKey == "ceps_deploy")
             {
-                hor.hkf._currentDocCepsServer = "";
-                hor.PopulateCepsFlyout();
-                hor.pnlCepsFlyout.Visible = true;
+                docTab.owner._currentDocCepsServer = "";
+                docTab.PopulateCepsFlyout();
+                docTab.pnlCepsFlyout.Visible = true;
             }
             else
             {
-                hor.pnlCepsFlyout.Visible = false;
-                hor.hkf._currentDocCepsServer = "";
-                hor.activeCepsBtn = null;
+                docTab.pnlCepsFlyout.Visible = false;
+                docTab.owner._currentDocCepsServer = "";
+                docTab.activeCepsBtn = null;
             }
             if (capturedKey == "ndes_deploy")
             {
-                hor.hkf._currentDocNdesServer = "";
-                hor.PopulateNdesFlyout();
-                hor.pnlNdesFlyout.Visible = true;
+                docTab.owner._currentDocNdesServer = "";
+                docTab.PopulateNdesFlyout();
+                docTab.pnlNdesFlyout.Visible = true;
             }
             else
             {
-                hor.pnlNdesFlyout.Visible = false;
-                hor.hkf._currentDocNdesServer = "";
-                hor.activeNdesBtn = null;
+                docTab.pnlNdesFlyout.Visible = false;
+                docTab.owner._currentDocNdesServer = "";
+                docTab.activeNdesBtn = null;
             }
             if (capturedKey == "ocsp_deploy")
             {
-                hor.hkf._currentDocOcspServer = "";
-                hor.PopulateOcspFlyout();
-                hor.pnlOcspFlyout.Visible = true;
+                docTab.owner._currentDocOcspServer = "";
+                docTab.PopulateOcspFlyout();
+                docTab.pnlOcspFlyout.Visible = true;
             }
             else
             {
-                hor.pnlOcspFlyout.Visible = false;
-                hor.hkf._currentDocOcspServer = "";
-                hor.activeOcspBtn = null;
+                docTab.pnlOcspFlyout.Visible = false;
+                docTab.owner._currentDocOcspServer = "";
+                docTab.activeOcspBtn = null;
             }
             if (capturedKey == "cdp_deploy")
             {
-                hor.hkf._currentDocCdpServer = "";
-                hor.PopulateCdpFlyout();
-                hor.pnlCdpFlyout.Visible = true;
+                docTab.owner._currentDocCdpServer = "";
+                docTab.PopulateCdpFlyout();
+                docTab.pnlCdpFlyout.Visible = true;
             }
             else
             {
-                hor.pnlCdpFlyout.Visible = false;
-                hor.hkf._currentDocCdpServer = "";
-                hor.activeCdpBtn = null;
+                docTab.pnlCdpFlyout.Visible = false;
+                docTab.owner._currentDocCdpServer = "";
+                docTab.activeCdpBtn = null;
             }
             if (capturedKey == "template_deploy")
             {
-                hor.hkf._currentDocTmplName = "";
-                hor.PopulateTmplFlyout();
-                hor.pnlTmplFlyout.Visible = true;
+                docTab.owner._currentDocTmplName = "";
+                docTab.PopulateTmplFlyout();
+                docTab.pnlTmplFlyout.Visible = true;
             }
             else
             {
-                hor.pnlTmplFlyout.Visible = false;
-                hor.hkf._currentDocTmplName = "";
-                hor.activeTmplBtn = null;
+                docTab.pnlTmplFlyout.Visible = false;
+                docTab.owner._currentDocTmplName = "";
+                docTab.activeTmplBtn = null;
             }
             if (capturedKey == "pki_maintenance")
             {
-                hor.hkf._currentDocMaintTask = "";
-                hor.PopulateMaintFlyout();
-                hor.pnlMaintFlyout.Visible = true;
+                docTab.owner._currentDocMaintTask = "";
+                docTab.PopulateMaintFlyout();
+                docTab.pnlMaintFlyout.Visible = true;
             }
             else
             {
-                hor.pnlMaintFlyout.Visible = false;
-                hor.hkf._currentDocMaintTask = "";
-                hor.activeMaintBtn = null;
+                docTab.pnlMaintFlyout.Visible = false;
+                docTab.owner._currentDocMaintTask = "";
+                docTab.activeMaintBtn = null;
             }
             // The repository URL is resolved in order: the saved per-document URL, then the
             // survey-map entry, then the document shipped in the docs folder, then "". A value that is blank or only
             // whitespace counts as missing at each step.
             string savedUrl = AppSettings.LoadDocRepoUrl(capturedKey);
-            if (string.IsNullOrWhiteSpace(savedUrl) && hor.docSurveyMap.TryGetValue(capturedKey, out string? surveyRoleKey))
+            if (string.IsNullOrWhiteSpace(savedUrl) && docTab.docSurveyMap.TryGetValue(capturedKey, out string? surveyRoleKey))
             {
                 savedUrl = surveyRoleKey;
             }
@@ -156,11 +156,11 @@ public partial class MainForm : Form
             // The text box and _currentDocRepoUrl are given the same value so the link and state
             // refreshes below read a consistent URL. ShowDocPage runs last so the page builds
             // after the flyouts and repo state are settled.
-            hor.txtRepo.Text = savedUrl;
-            hor.hkf._currentDocRepoUrl = savedUrl;
-            hor.RefreshRepoLink();
-            hor.RefreshRepoState();
-            hor.ShowDocPage(capturedKey, false);
+            docTab.txtRepo.Text = savedUrl;
+            docTab.owner._currentDocRepoUrl = savedUrl;
+            docTab.RefreshRepoLink();
+            docTab.RefreshRepoState();
+            docTab.ShowDocPage(capturedKey, false);
         }
     }
 
@@ -170,7 +170,7 @@ public partial class MainForm : Form
     /// </summary>
     private sealed class DocApplicability
     {
-        public Dictionary<string, string> _pkiServers; public yd page;
+        public Dictionary<string, string> _pkiServers; public DocumentationTabScope page;
         internal bool HasServerWithRole(string role)
         {
             // True when any server's role value satisfies AppSettings.HasRole for the given role.
@@ -183,7 +183,7 @@ public partial class MainForm : Form
             // server is tagged with a CA role.
             return t.Key switch
             {
-                "ca_deployment" => HasServerWithRole("Issuing CA") || HasServerWithRole("Root CA") || HasServerWithRole("Policy CA") || HasServerWithRole("Enterprise Root CA") || page.hkf._caList.Count > 0 || page.hkf._healthData.Count > 0,
+                "ca_deployment" => HasServerWithRole("Issuing CA") || HasServerWithRole("Root CA") || HasServerWithRole("Policy CA") || HasServerWithRole("Enterprise Root CA") || page.owner._caList.Count > 0 || page.owner._healthData.Count > 0,
                 "cdp_deploy" => HasServerWithRole("CDP"),
                 "cews_deploy" => HasServerWithRole("CEWS"),
                 "ceps_deploy" => HasServerWithRole("CEPS"),
@@ -204,43 +204,43 @@ public partial class MainForm : Form
     private sealed class CaDocJob
     {
         public string n; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_CaDeployment(entry.org, entry.date, entry.fr, n);
+        internal string Build() => entry.page.owner.DocBuild_CaDeployment(entry.org, entry.date, entry.fr, n);
     }
 
     private sealed class CdpDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_CdpDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.owner.DocBuild_CdpDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class CewsDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_CewsDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.owner.DocBuild_CewsDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class CepsDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_CepsDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.owner.DocBuild_CepsDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class NdesDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_NdesDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.owner.DocBuild_NdesDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class OcspDocJob
     {
         public string s; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_OcspDeploy(entry.org, entry.date, entry.fr, s);
+        internal string Build() => entry.page.owner.DocBuild_OcspDeploy(entry.org, entry.date, entry.fr, s);
     }
 
     private sealed class TemplateDocJob
     {
         public string n; public DocIdxEntry entry;
-        internal string Build() => entry.page.hkf.DocBuild_TemplateDeploy(entry.org, entry.date, entry.fr, n);
+        internal string Build() => entry.page.owner.DocBuild_TemplateDeploy(entry.org, entry.date, entry.fr, n);
     }
 
     // ── Loading overlay ────────────────────────────────────────────────────
@@ -709,7 +709,7 @@ public partial class MainForm
 {
     private sealed partial class DocButtonHandler
     {
-        public yd hor;
+        public DocumentationTabScope docTab;
         public string capturedKey;
         public string capturedTitle;
         public Button btn;

@@ -16,7 +16,7 @@ namespace Lordalin
         /// Shared state and handlers of the documentation page: nav sections, the
         /// OCSP / CDP / template / maintenance flyouts and the repository controls.
         /// </summary>
-        private sealed partial class yd
+        private sealed partial class DocumentationTabScope
         {
             // ---------------------------------------------------------
             #region Flyout buttons
@@ -80,7 +80,7 @@ namespace Lordalin
             internal void SelectOcspServer(string srvName, string label)
             {
                 activeOcspBtn = null;
-                hkf._currentDocOcspServer = srvName;
+                owner._currentDocOcspServer = srvName;
                 // HighlightFlyoutButton matches on the exact tag string, so srvName must be the
                 // same value that PopulateOcspFlyout used as the tag. If no button carries it,
                 // activeOcspBtn stays null and every button is drawn unselected.
@@ -97,7 +97,7 @@ namespace Lordalin
                 // is reset because the button it pointed to has been removed.
                 ocspBtnFlow.Controls.Clear();
                 activeOcspBtn = null;
-                foreach (string name in hkp("", "OCSP"))
+                foreach (string name in ListGuideServers("", "OCSP"))
                 {
                     AddOcspButton("  🔍  " + name, name);
                 }
@@ -108,16 +108,16 @@ namespace Lordalin
             {
                 // Each button gets its own handler object holding its tag, so a click knows which
                 // server it stands for.
-                var handler = new yt { hoi = this, capturedTag = tag };
+                var handler = new OcspButtonHandler { docTab = this, capturedTag = tag };
                 var b = NewFlyoutButton(label, tag);
-                b.Click += handler.hoj;
+                b.Click += handler.OcspButton_Click;
                 ocspBtnFlow.Controls.Add(b);
             }
 
             internal void SelectCdpServer(string srvName, string label)
             {
                 activeCdpBtn = null;
-                hkf._currentDocCdpServer = srvName;
+                owner._currentDocCdpServer = srvName;
                 activeCdpBtn = HighlightFlyoutButton(cdpBtnFlow, srvName);
                 lblDocTitle.Text = label;
                 RefreshRepoLink();
@@ -129,7 +129,7 @@ namespace Lordalin
             {
                 cdpBtnFlow.Controls.Clear();
                 activeCdpBtn = null;
-                foreach (string name in hkp("", "CDP"))
+                foreach (string name in ListGuideServers("", "CDP"))
                 {
                     AddCdpButton("  🔗  " + name, name);
                 }
@@ -138,16 +138,16 @@ namespace Lordalin
 
             internal void AddCdpButton(string label, string tag)
             {
-                var handler = new yu { hok = this, capturedTag = tag };
+                var handler = new CdpButtonHandler { docTab = this, capturedTag = tag };
                 var b = NewFlyoutButton(label, tag);
-                b.Click += handler.hol;
+                b.Click += handler.CdpButton_Click;
                 cdpBtnFlow.Controls.Add(b);
             }
 
             internal void SelectTemplate(string tmplName, string label)
             {
                 activeTmplBtn = null;
-                hkf._currentDocTmplName = tmplName;
+                owner._currentDocTmplName = tmplName;
                 activeTmplBtn = HighlightFlyoutButton(tmplBtnFlow, tmplName);
                 lblDocTitle.Text = label;
                 RefreshRepoLink();
@@ -159,7 +159,7 @@ namespace Lordalin
             {
                 tmplBtnFlow.Controls.Clear();
                 activeTmplBtn = null;
-                List<CertificateTemplate> custom = hkf._allTemplates
+                List<CertificateTemplate> custom = owner._allTemplates
                     .Where(t => t.IsCustomTemplate)
                     .OrderBy(t => t.DisplayName)
                     .ToList();
@@ -190,16 +190,16 @@ namespace Lordalin
 
             internal void AddTmplButton(string label, string tag)
             {
-                var handler = new yv { hom = this, capturedTag = tag };
+                var handler = new TmplButtonHandler { docTab = this, capturedTag = tag };
                 var b = NewFlyoutButton(label, tag);
-                b.Click += handler.hon;
+                b.Click += handler.TmplButton_Click;
                 tmplBtnFlow.Controls.Add(b);
             }
 
             internal void SelectMaintTask(string taskName, string label)
             {
                 activeMaintBtn = null;
-                hkf._currentDocMaintTask = taskName;
+                owner._currentDocMaintTask = taskName;
                 activeMaintBtn = HighlightFlyoutButton(maintBtnFlow, taskName);
                 lblDocTitle.Text = label;
                 RefreshRepoLink();
@@ -222,9 +222,9 @@ namespace Lordalin
                 {
                     // The untranslated tag, not the display text with its icon, is captured as the
                     // label.
-                    var handler = new yw { hoo = this, capturedTag = tag, capturedLabel = tag };
+                    var handler = new MaintButtonHandler { docTab = this, capturedTag = tag, capturedLabel = tag };
                     var b = NewFlyoutButton(display, handler.capturedTag);
-                    b.Click += handler.hop;
+                    b.Click += handler.MaintButton_Click;
                     maintBtnFlow.Controls.Add(b);
                 }
                 SizeFlyoutToContent(pnlMaintFlyout, maintBtnFlow);
@@ -312,7 +312,7 @@ namespace Lordalin
                 bool insertTmplFlyoutAfter = false,
                 bool insertMaintFlyoutAfter = false)
             {
-                var handler = new DocButtonHandler { hor = this, capturedKey = key, capturedTitle = title };
+                var handler = new DocButtonHandler { docTab = this, capturedKey = key, capturedTitle = title };
                 handler.btn = new Button
                 {
                     Text = icon + "  " + Lang.T(title),
@@ -439,22 +439,22 @@ namespace Lordalin
             /// <summary>Saves the repository field if it changed, then reloads the current document.</summary>
             internal void ApplyRepoUrl()
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
 
                 string url = txtRepo.Text.Trim();
-                string saved = bbc(hkf._currentDocKey) ?? "";
+                string saved = LoadSavedRepoUrl(owner._currentDocKey) ?? "";
                 // The comparison ignores case, so a change of case alone is not persisted. The
                 // trimmed text is still used in memory below.
                 if (!string.Equals(url, saved, StringComparison.OrdinalIgnoreCase))
                 {
-                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, url);
+                    AppSettings.SaveDocRepoUrl(owner._currentDocKey, url);
                 }
                 // The in-memory URL is updated even when it was not saved, so the reload always
                 // reflects the field.
-                hkf._currentDocRepoUrl = url;
+                owner._currentDocRepoUrl = url;
                 RefreshRepoLink();
                 RefreshRepoState();
-                ShowDocPage(hkf._currentDocKey, false);
+                ShowDocPage(owner._currentDocKey, false);
             }
 
             internal void OnApplyRepoClick(object? sender, EventArgs e)
@@ -475,7 +475,7 @@ namespace Lordalin
 
             internal void OnSaveRepoClick(object? sender, EventArgs e)
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
 
                 string url = txtRepo.Text.Trim();
                 bool ok = false;
@@ -484,30 +484,30 @@ namespace Lordalin
                 // use the new value, and the audit entry records the failure with ok set to false.
                 try
                 {
-                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, url);
+                    AppSettings.SaveDocRepoUrl(owner._currentDocKey, url);
                     ok = true;
                 }
                 catch (Exception ex)
                 {
                     error = ex.Message;
                 }
-                hkf._currentDocRepoUrl = url;
+                owner._currentDocRepoUrl = url;
                 RefreshRepoLink();
                 RefreshRepoState();
-                ShowDocPage(hkf._currentDocKey, false);
-                AuditService.Log("SaveDocRepoUrl", "DocKey=" + hkf._currentDocKey,
+                ShowDocPage(owner._currentDocKey, false);
+                AuditService.Log("SaveDocRepoUrl", "DocKey=" + owner._currentDocKey,
                     ok ? "Url=" + url : "Url=" + url + "; Failed=" + error, ok);
             }
 
             internal void OnClearRepoClick(object? sender, EventArgs e)
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
 
                 bool ok = false;
                 string error = "";
                 try
                 {
-                    AppSettings.SaveDocRepoUrl(hkf._currentDocKey, "");
+                    AppSettings.SaveDocRepoUrl(owner._currentDocKey, "");
                     ok = true;
                 }
                 catch (Exception ex)
@@ -517,69 +517,69 @@ namespace Lordalin
                 // The field and the in-memory URL are cleared even if clearing the stored value
                 // failed.
                 txtRepo.Text = "";
-                hkf._currentDocRepoUrl = "";
+                owner._currentDocRepoUrl = "";
                 RefreshRepoLink();
                 RefreshRepoState();
-                ShowDocPage(hkf._currentDocKey, false);
-                AuditService.Log("ClearDocRepoUrl", "DocKey=" + hkf._currentDocKey,
+                ShowDocPage(owner._currentDocKey, false);
+                AuditService.Log("ClearDocRepoUrl", "DocKey=" + owner._currentDocKey,
                     ok ? "Cleared" : "Failed=" + error, ok);
             }
 
             internal void OnRefreshClick(object? sender, EventArgs e)
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
                 // This is the only reload here that passes true, while every other reload passes
                 // false.
-                ShowDocPage(hkf._currentDocKey, true);
+                ShowDocPage(owner._currentDocKey, true);
             }
 
             internal void OnExportWordClick(object? sender, EventArgs e)
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
 
                 // With no repository URL set, a Word file is generated instead of exported. A
                 // value of only whitespace counts as empty.
-                if (string.IsNullOrEmpty(hkf._currentDocRepoUrl.Trim()))
+                if (string.IsNullOrEmpty(owner._currentDocRepoUrl.Trim()))
                 {
-                    hkf.DocGenerateDocx(hkf._currentDocKey);
+                    owner.DocGenerateDocx(owner._currentDocKey);
                     return;
                 }
-                hkf.DocExportWord(hkf._currentDocKey);
+                owner.DocExportWord(owner._currentDocKey);
             }
 
             internal void OnExportPdfClick(object? sender, EventArgs e)
             {
-                if (!string.IsNullOrEmpty(hkf._currentDocKey))
+                if (!string.IsNullOrEmpty(owner._currentDocKey))
                 {
-                    hkf.DocExportPdf(hkf._currentDocKey);
+                    owner.DocExportPdf(owner._currentDocKey);
                 }
             }
 
             /// <summary>Validates the .docx named in the repository field against RFC 3647.</summary>
             internal void OnValidateRfcClick(object? sender, EventArgs e)
             {
-                if (string.IsNullOrEmpty(hkf._currentDocKey)) return;
+                if (string.IsNullOrEmpty(owner._currentDocKey)) return;
 
                 string path = txtRepo.Text.Trim();
                 // The field must name an existing local file ending in .docx, compared without
                 // regard to case. Anything else only shows the hint dialog.
                 if (!File.Exists(path) || !path.EndsWith(".docx", StringComparison.OrdinalIgnoreCase))
                 {
-                    AppDialog.Show(hkf,
+                    AppDialog.Show(owner,
                         "Enter the local file path to a .docx document in the Repository field to validate it against RFC 3647.",
                         "Validate RFC 3647",
                         MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                        hkf._userSettings.DarkMode);
+                        owner._userSettings.DarkMode);
                     return;
                 }
 
                 // The second argument is true only for the "cps_statement" document.
-                string result = DocValidateRfc3647(path, hkf._currentDocKey == "cps_statement");
-                AppDialog.Show(hkf, result, "RFC 3647 Validation",
+                string result = DocValidateRfc3647(path, owner._currentDocKey == "cps_statement");
+                AppDialog.Show(owner, result, "RFC 3647 Validation",
                     MessageBoxButtons.OK,
                     result.StartsWith("✅") ? MessageBoxIcon.Information : MessageBoxIcon.Warning,
                     MessageBoxDefaultButton.Button1,
-                    hkf._userSettings.DarkMode);
+                    owner._userSettings.DarkMode);
             }
 
             #endregion
@@ -588,7 +588,7 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class yd
+        private sealed partial class DocumentationTabScope
         {
             public Button activeCdpBtn;
             public Button activeMaintBtn;
@@ -611,7 +611,7 @@ namespace Lordalin
     }
     public partial class MainForm
     {
-        private sealed partial class yd
+        private sealed partial class DocumentationTabScope
         {
             // ── Document page ───────────────────────────────────────────
 
@@ -622,8 +622,8 @@ namespace Lordalin
             /// </summary>
             internal void ShowDocPage(string key, bool forceRefresh)
             {
-                hkf._docTab = this;
-                hkf._currentDocKey = key;
+                owner._docTab = this;
+                owner._currentDocKey = key;
                 RefreshDocToolbar();
                 LayoutDocToolbar();
                 if (IsDocTargetMissing())
@@ -635,11 +635,11 @@ namespace Lordalin
                     rtfDoc.AppendText(Lang.T("Select an entry in the list on the left to open its guide."));
                     return;
                 }
-                hkf.LoadDocContent(key, forceRefresh);
+                owner.LoadDocContent(key, forceRefresh);
             }
 
             /// <summary>The repository box shows the link of the current document.</summary>
-            internal void RefreshRepoLink() => txtRepo.Text = hkf._currentDocRepoUrl ?? "";
+            internal void RefreshRepoLink() => txtRepo.Text = owner._currentDocRepoUrl ?? "";
 
             /// <summary>The toolbar buttons follow the current document and its link.</summary>
             internal void RefreshRepoState()
@@ -652,7 +652,7 @@ namespace Lordalin
             /// Servers a recovery guide covers: the registered servers with the role plus those
             /// found running it (the form's GetDeploymentDocServers).
             /// </summary>
-            internal List<string> hkp(string appPrefix, string role) => hkf.GetDeploymentDocServers(appPrefix, role);
+            internal List<string> ListGuideServers(string appPrefix, string role) => owner.GetDeploymentDocServers(appPrefix, role);
 
             // ── CA / CEWS / CEPS / NDES flyouts ──────────────────────────
 
@@ -669,9 +669,9 @@ namespace Lordalin
             {
                 caBtnFlow.Controls.Clear();
                 activeCaBtn = null;
-                var allCas = hkf._healthData.Where(h => !string.IsNullOrEmpty(h.CAName)).ToList();
+                var allCas = owner._healthData.Where(h => !string.IsNullOrEmpty(h.CAName)).ToList();
                 if (allCas.Count == 0)
-                    allCas = hkf._caList.Select(c => new CaHealthData
+                    allCas = owner._caList.Select(c => new CaHealthData
                     {
                         CAName = c.CAName, ServerName = c.ServerName, CAConfig = c.CAConfig,
                         IsRootCA = c.CAName.Contains("Root", StringComparison.OrdinalIgnoreCase)
@@ -690,11 +690,11 @@ namespace Lordalin
                 SizeFlyoutToContent(pnlCaFlyout, caBtnFlow);
             }
 
-            internal void PopulateCewsFlyout() => PopulateServerFlyout(cewsBtnFlow, pnlCewsFlyout, hkp("CES_", "CEWS"), "  🌐  ", "CEWS Deploy — ", "cews_deploy");
+            internal void PopulateCewsFlyout() => PopulateServerFlyout(cewsBtnFlow, pnlCewsFlyout, ListGuideServers("CES_", "CEWS"), "  🌐  ", "CEWS Deploy — ", "cews_deploy");
 
-            internal void PopulateCepsFlyout() => PopulateServerFlyout(cepsBtnFlow, pnlCepsFlyout, hkp("ADPolicyProvider_CEP_", "CEPS"), "  📋  ", "CEPS Deploy — ", "ceps_deploy");
+            internal void PopulateCepsFlyout() => PopulateServerFlyout(cepsBtnFlow, pnlCepsFlyout, ListGuideServers("ADPolicyProvider_CEP_", "CEPS"), "  📋  ", "CEPS Deploy — ", "ceps_deploy");
 
-            internal void PopulateNdesFlyout() => PopulateServerFlyout(ndesBtnFlow, pnlNdesFlyout, hkp("mscep", "NDES"), "  📱  ", "NDES Deploy — ", "ndes_deploy");
+            internal void PopulateNdesFlyout() => PopulateServerFlyout(ndesBtnFlow, pnlNdesFlyout, ListGuideServers("mscep", "NDES"), "  📱  ", "NDES Deploy — ", "ndes_deploy");
 
             private void PopulateServerFlyout(FlowLayoutPanel flow, Panel flyout, List<string> servers, string icon, string titlePrefix, string docKey)
             {
@@ -710,10 +710,10 @@ namespace Lordalin
                 var active = HighlightFlyoutButton(flow, target);
                 switch (docKey)
                 {
-                    case "ca_deployment": hkf._currentDocCaName = target; activeCaBtn = active; break;
-                    case "cews_deploy":   hkf._currentDocCewsServer = target; activeCewsBtn = active; break;
-                    case "ceps_deploy":   hkf._currentDocCepsServer = target; activeCepsBtn = active; break;
-                    case "ndes_deploy":   hkf._currentDocNdesServer = target; activeNdesBtn = active; break;
+                    case "ca_deployment": owner._currentDocCaName = target; activeCaBtn = active; break;
+                    case "cews_deploy":   owner._currentDocCewsServer = target; activeCewsBtn = active; break;
+                    case "ceps_deploy":   owner._currentDocCepsServer = target; activeCepsBtn = active; break;
+                    case "ndes_deploy":   owner._currentDocNdesServer = target; activeNdesBtn = active; break;
                 }
                 lblDocTitle.Text = label;
                 RefreshRepoLink();
@@ -723,39 +723,39 @@ namespace Lordalin
         }
 
         // Flyout button handlers: each keeps its entry's tag and opens that entry's guide.
-        private sealed partial class yt
+        private sealed partial class OcspButtonHandler
         {
-            public yd hoi;
+            public DocumentationTabScope docTab;
             public string capturedTag;
-            internal void hoj(object? sender, EventArgs e) =>
-                hoi.SelectOcspServer(capturedTag, capturedTag == "" ? "OCSP Deployment Guide" : "OCSP Deploy — " + capturedTag);
+            internal void OcspButton_Click(object? sender, EventArgs e) =>
+                docTab.SelectOcspServer(capturedTag, capturedTag == "" ? "OCSP Deployment Guide" : "OCSP Deploy — " + capturedTag);
         }
 
-        private sealed partial class yu
+        private sealed partial class CdpButtonHandler
         {
-            public yd hok;
+            public DocumentationTabScope docTab;
             public string capturedTag;
-            internal void hol(object? sender, EventArgs e) =>
-                hok.SelectCdpServer(capturedTag, capturedTag == "" ? "CDP Deployment Guide" : "CDP — " + capturedTag);
+            internal void CdpButton_Click(object? sender, EventArgs e) =>
+                docTab.SelectCdpServer(capturedTag, capturedTag == "" ? "CDP Deployment Guide" : "CDP — " + capturedTag);
         }
 
-        private sealed partial class yv
+        private sealed partial class TmplButtonHandler
         {
-            public yd hom;
+            public DocumentationTabScope docTab;
             public string capturedTag;
-            internal void hon(object? sender, EventArgs e) => hom.SelectTemplate(capturedTag, "Template — " + capturedTag);
+            internal void TmplButton_Click(object? sender, EventArgs e) => docTab.SelectTemplate(capturedTag, "Template — " + capturedTag);
         }
 
-        private sealed partial class yw
+        private sealed partial class MaintButtonHandler
         {
-            public yd hoo;
+            public DocumentationTabScope docTab;
             public string capturedTag;
             public string capturedLabel;
-            internal void hop(object? sender, EventArgs e) => hoo.SelectMaintTask(capturedTag, "Maintenance — " + capturedLabel);
+            internal void MaintButton_Click(object? sender, EventArgs e) => docTab.SelectMaintTask(capturedTag, "Maintenance — " + capturedLabel);
         }
 
         // The documentation tab whose viewer the content router fills.
-        private yd _docTab;
+        private DocumentationTabScope _docTab;
         private RichTextBox rtfDoc => _docTab?.rtfDoc;
         private WebBrowser wb => _docTab?.wb;
         private Panel pnlPdfView => _docTab?.pnlPdfView;
@@ -763,16 +763,16 @@ namespace Lordalin
         private System.Windows.Forms.Timer docSpinTimer => _docTab?.docSpinTimer;
 
         /// <summary>The saved repository link of a document ("" when none).</summary>
-        private static string bbc(string docKey) => AppSettings.LoadDocRepoUrl(docKey);
+        private static string LoadSavedRepoUrl(string docKey) => AppSettings.LoadDocRepoUrl(docKey);
 
         /// <summary>
         /// Whether a document can be regenerated from fresh data: the Post-Quantum Roadmap (cached)
         /// and any document read from a repository file.
         /// </summary>
-        private static bool bba(string docKey) => docKey == "pki_pqc" || !string.IsNullOrWhiteSpace(AppSettings.LoadDocRepoUrl(docKey));
+        private static bool CanRegenerateDoc(string docKey) => docKey == "pki_pqc" || !string.IsNullOrWhiteSpace(AppSettings.LoadDocRepoUrl(docKey));
 
         /// <summary>A generated document's file key: characters not allowed in a file name become '-'.</summary>
-        private static string baz(string name)
+        private static string SanitizeDocFileKey(string name)
         {
             var bad = Path.GetInvalidFileNameChars();
             return new string((name ?? "").Select(c => bad.Contains(c) || char.IsWhiteSpace(c) ? '-' : c).ToArray());

@@ -11,7 +11,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class yd
+    private sealed partial class DocumentationTabScope
     {
         internal async void GenerateAllDocs_Click(object? sender, EventArgs e)
         {
@@ -29,7 +29,7 @@ public partial class MainForm : Form
             d.pkiSrvMap = AppSettings.LoadPkiServers();
 
             // ── CA list: prefer health data, fall back to the scanned CA list ──
-            var cas = hkf._healthData
+            var cas = owner._healthData
                 .Where(h => !string.IsNullOrEmpty(h.CAName))
                 .OrderBy(h => h.IsRootCA ? 0 : 1)
                 .ThenBy(h => h.CAName)
@@ -38,7 +38,7 @@ public partial class MainForm : Form
             // "Root" in its name, ignoring case. It is still sorted roots first, then by name.
             if (cas.Count == 0)
             {
-                cas = hkf._caList
+                cas = owner._caList
                     .OrderBy(c => c.CAName.Contains("Root", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
                     .ThenBy(c => c.CAName)
                     .Select(c => new CaHealthData
@@ -57,87 +57,87 @@ public partial class MainForm : Form
                 // the last one in the loop.
                 var entry = new MainForm.CaDocJob { entry = d, n = ca.CAName };
                 docs.Add(("Recovery Guides", "CA Deployment — " + entry.n,
-                    MainForm.baz("CA-Rebuild-" + entry.n), new Func<string>(entry.Build)));
+                    MainForm.SanitizeDocFileKey("CA-Rebuild-" + entry.n), new Func<string>(entry.Build)));
             }
 
             // ── Role servers ───────────────────────────────────────────────────
-            if (d.hmd("CDP"))
+            if (d.AnyServerHasRole("CDP"))
             {
                 // Server names are sorted so each role's entries appear in a stable order in the
                 // checklist.
-                foreach (var server in hkp("", "CDP").OrderBy(s => s))
+                foreach (var server in ListGuideServers("", "CDP").OrderBy(s => s))
                 {
                     var entry = new MainForm.CdpDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CDP — " + entry.s,
-                        MainForm.baz("CDP-" + entry.s), new Func<string>(entry.Build)));
+                        MainForm.SanitizeDocFileKey("CDP-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
-            if (d.hmd("CEWS"))
+            if (d.AnyServerHasRole("CEWS"))
             {
-                foreach (var server in hkp("CES_", "CEWS").OrderBy(s => s))
+                foreach (var server in ListGuideServers("CES_", "CEWS").OrderBy(s => s))
                 {
                     var entry = new MainForm.CewsDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CEWS — " + entry.s,
-                        MainForm.baz("CEWS-" + entry.s), new Func<string>(entry.Build)));
+                        MainForm.SanitizeDocFileKey("CEWS-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
-            if (d.hmd("CEPS"))
+            if (d.AnyServerHasRole("CEPS"))
             {
-                foreach (var server in hkp("ADPolicyProvider_CEP_", "CEPS").OrderBy(s => s))
+                foreach (var server in ListGuideServers("ADPolicyProvider_CEP_", "CEPS").OrderBy(s => s))
                 {
                     var entry = new MainForm.CepsDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "CEPS — " + entry.s,
-                        MainForm.baz("CEPS-" + entry.s), new Func<string>(entry.Build)));
+                        MainForm.SanitizeDocFileKey("CEPS-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
-            if (d.hmd("NDES"))
+            if (d.AnyServerHasRole("NDES"))
             {
-                foreach (var server in hkp("mscep", "NDES").OrderBy(s => s))
+                foreach (var server in ListGuideServers("mscep", "NDES").OrderBy(s => s))
                 {
                     var entry = new MainForm.NdesDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "NDES — " + entry.s,
-                        MainForm.baz("NDES-" + entry.s), new Func<string>(entry.Build)));
+                        MainForm.SanitizeDocFileKey("NDES-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
-            if (d.hmd("OCSP"))
+            if (d.AnyServerHasRole("OCSP"))
             {
-                foreach (var server in hkp("", "OCSP").OrderBy(s => s))
+                foreach (var server in ListGuideServers("", "OCSP").OrderBy(s => s))
                 {
                     var entry = new MainForm.OcspDocJob { entry = d, s = server };
                     docs.Add(("Recovery Guides", "OCSP — " + entry.s,
-                        MainForm.baz("OCSP-" + entry.s), new Func<string>(entry.Build)));
+                        MainForm.SanitizeDocFileKey("OCSP-" + entry.s), new Func<string>(entry.Build)));
                 }
             }
 
             // ── Templates ──────────────────────────────────────────────────────
-            foreach (var tmpl in hkf._allTemplates
+            foreach (var tmpl in owner._allTemplates
                          .Where(x => x.IsCustomTemplate || !string.IsNullOrEmpty(x.PublishedOn))
                          .OrderBy(x => x.DisplayName))
             {
                 var entry = new MainForm.TemplateDocJob { entry = d, n = tmpl.DisplayName };
                 docs.Add(("Recovery Guides", "Template Deployment — " + entry.n,
-                    MainForm.baz("Template-" + entry.n), new Func<string>(entry.Build)));
+                    MainForm.SanitizeDocFileKey("Template-" + entry.n), new Func<string>(entry.Build)));
             }
 
             // ── Fixed guides ───────────────────────────────────────────────────
-            docs.Add(("PKI Guides", "Maintenance Guide", "PKI-Maintenance", new Func<string>(d.hme)));
-            docs.Add(("PKI Guides", "Security Guide", "PKI-Security", new Func<string>(d.hmf)));
-            docs.Add(("PKI Guides", "Technical Reference", "PKI-Technical", new Func<string>(d.hmg)));
-            docs.Add(("PKI Guides", "Usage Guide", "PKI-Usage", new Func<string>(d.hmh)));
-            docs.Add(("PKI Guides", "Post-Quantum Roadmap", "PKI-PostQuantum", new Func<string>(d.hmi)));
-            docs.Add(("PKI Guides", "Cert Request Process", "PKI-CertRequest", new Func<string>(d.hmj)));
-            docs.Add(("Disaster Recovery", "DR Overview", "DR-Overview", new Func<string>(d.hmk)));
-            docs.Add(("Disaster Recovery", "DR Checklist", "DR-Checklist", new Func<string>(d.hml)));
-            docs.Add(("Disaster Recovery", "Communication Plan", "DR-Comms", new Func<string>(d.hmm)));
-            docs.Add(("Reference", "Offline CA Access", "Offline-CA-Access", new Func<string>(d.hmn)));
-            docs.Add(("Reference", "Certificate Policy", "Cert-Policy", new Func<string>(d.hmo)));
-            docs.Add(("Reference", "CPS Statement", "CPS-Statement", new Func<string>(d.hmp)));
+            docs.Add(("PKI Guides", "Maintenance Guide", "PKI-Maintenance", new Func<string>(d.BuildPkiMaintenance)));
+            docs.Add(("PKI Guides", "Security Guide", "PKI-Security", new Func<string>(d.BuildPkiSecurity)));
+            docs.Add(("PKI Guides", "Technical Reference", "PKI-Technical", new Func<string>(d.BuildPkiTechnical)));
+            docs.Add(("PKI Guides", "Usage Guide", "PKI-Usage", new Func<string>(d.BuildPkiUsage)));
+            docs.Add(("PKI Guides", "Post-Quantum Roadmap", "PKI-PostQuantum", new Func<string>(d.BuildPqcRoadmap)));
+            docs.Add(("PKI Guides", "Cert Request Process", "PKI-CertRequest", new Func<string>(d.BuildCertRequest)));
+            docs.Add(("Disaster Recovery", "DR Overview", "DR-Overview", new Func<string>(d.BuildDrOverview)));
+            docs.Add(("Disaster Recovery", "DR Checklist", "DR-Checklist", new Func<string>(d.BuildDrChecklist)));
+            docs.Add(("Disaster Recovery", "Communication Plan", "DR-Comms", new Func<string>(d.BuildDrComms)));
+            docs.Add(("Reference", "Offline CA Access", "Offline-CA-Access", new Func<string>(d.BuildOfflineAccess)));
+            docs.Add(("Reference", "Certificate Policy", "Cert-Policy", new Func<string>(d.BuildCpPolicy)));
+            docs.Add(("Reference", "CPS Statement", "CPS-Statement", new Func<string>(d.BuildCpsStatement)));
 
             if (docs.Count == 0)
             {
-                AppDialog.Show(hkf, "No documents available. Run a CA scan first.", "No Documents",
+                AppDialog.Show(owner, "No documents available. Run a CA scan first.", "No Documents",
                     MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    hkf._userSettings.DarkMode);
+                    owner._userSettings.DarkMode);
                 return;
             }
 
@@ -184,8 +184,8 @@ public partial class MainForm : Form
                 }
                 // Header indexes are worked out once, after the list is complete. Items added
                 // later would not be treated as headers.
-                d.headerIdxs = new HashSet<int>(Enumerable.Range(0, d.clbMeta.Count).Where(d.hmq));
-                d.clb.ItemCheck += d.hmr;
+                d.headerIdxs = new HashSet<int>(Enumerable.Range(0, d.clbMeta.Count).Where(d.IsHeaderIndex));
+                d.clb.ItemCheck += d.BlockHeaderItemCheck;
 
                 // ── Top bar: caption + All / None ──────────────────────────────
                 d.pnlCTop = new Panel { Dock = DockStyle.Top, Height = 42 };
@@ -213,7 +213,7 @@ public partial class MainForm : Form
                 };
                 d.btnSelAll.FlatAppearance.BorderSize  = 0;
                 d.btnSelNone.FlatAppearance.BorderSize = 0;
-                d.pnlCTop.SizeChanged += d.hms;
+                d.pnlCTop.SizeChanged += d.PnlCTop_SizeChanged;
                 d.pnlCTop.Controls.AddRange(new Control[] { lblSelect, d.btnSelAll, d.btnSelNone });
 
                 // ── Output folder row ──────────────────────────────────────────
@@ -239,7 +239,7 @@ public partial class MainForm : Form
                     Cursor    = Cursors.Hand
                 };
                 d.btnBrowseF.FlatAppearance.BorderSize = 0;
-                d.pnlFolder.SizeChanged += d.hmt;
+                d.pnlFolder.SizeChanged += d.PnlFolder_SizeChanged;
                 d.pnlFolder.Controls.AddRange(new Control[] { lblFolder, d.txtFold, d.btnBrowseF });
 
                 // ── Bottom buttons ─────────────────────────────────────────────
@@ -270,7 +270,7 @@ public partial class MainForm : Form
                 };
                 d.btnGen.FlatAppearance.BorderSize = 0;
                 d.btnCnl.FlatAppearance.BorderSize = 0;
-                d.pnlCBtns.SizeChanged += d.hmu;
+                d.pnlCBtns.SizeChanged += d.PnlCBtns_SizeChanged;
                 d.pnlCBtns.Controls.AddRange(new Control[] { d.lblStatus, d.btnGen, d.btnCnl });
 
                 // The fill panel is added before the docked edge panels so it takes only the space
@@ -290,11 +290,11 @@ public partial class MainForm : Form
                 d.btnCnl.Click         += d.hnc;
                 // Escape triggers the Cancel button.
                 d.dlgForm.CancelButton = d.btnCnl;
-                d.hmv();
-                if (hkf._userSettings.DarkMode)
+                d.UpdateGenerateButton();
+                if (owner._userSettings.DarkMode)
                     MainForm.ApplyDarkModeWalk(d.dlgForm);
                 d.btnGen.Click += d.hnd;
-                d.dlgForm.ShowDialog(hkf);
+                d.dlgForm.ShowDialog(owner);
             }
             finally
             {
@@ -328,20 +328,20 @@ public partial class MainForm : Form
         // True while a deploy/maintenance doc is selected but its target is not chosen yet.
         internal bool IsDocTargetMissing()
         {
-            var key = hkf._currentDocKey;
-            return (key == "ca_deployment"   && string.IsNullOrEmpty(hkf._currentDocCaName))
-                || (key == "cews_deploy"     && string.IsNullOrEmpty(hkf._currentDocCewsServer))
-                || (key == "ceps_deploy"     && string.IsNullOrEmpty(hkf._currentDocCepsServer))
-                || (key == "ndes_deploy"     && string.IsNullOrEmpty(hkf._currentDocNdesServer))
-                || (key == "ocsp_deploy"     && string.IsNullOrEmpty(hkf._currentDocOcspServer))
-                || (key == "cdp_deploy"      && string.IsNullOrEmpty(hkf._currentDocCdpServer))
-                || (key == "template_deploy" && string.IsNullOrEmpty(hkf._currentDocTmplName))
-                || (key == "pki_maintenance" && string.IsNullOrEmpty(hkf._currentDocMaintTask));
+            var key = owner._currentDocKey;
+            return (key == "ca_deployment"   && string.IsNullOrEmpty(owner._currentDocCaName))
+                || (key == "cews_deploy"     && string.IsNullOrEmpty(owner._currentDocCewsServer))
+                || (key == "ceps_deploy"     && string.IsNullOrEmpty(owner._currentDocCepsServer))
+                || (key == "ndes_deploy"     && string.IsNullOrEmpty(owner._currentDocNdesServer))
+                || (key == "ocsp_deploy"     && string.IsNullOrEmpty(owner._currentDocOcspServer))
+                || (key == "cdp_deploy"      && string.IsNullOrEmpty(owner._currentDocCdpServer))
+                || (key == "template_deploy" && string.IsNullOrEmpty(owner._currentDocTmplName))
+                || (key == "pki_maintenance" && string.IsNullOrEmpty(owner._currentDocMaintTask));
         }
 
         internal void RefreshDocToolbar()
         {
-            bool hasDoc = !string.IsNullOrEmpty(hkf._currentDocKey);
+            bool hasDoc = !string.IsNullOrEmpty(owner._currentDocKey);
             // While a deploy or maintenance document still needs a target, every toolbar button is
             // hidden, including RFC validation.
             if (IsDocTargetMissing())
@@ -360,7 +360,7 @@ public partial class MainForm : Form
             btnWord.Visible = hasDoc;
             // A repository URL that is only whitespace counts as no repository, so the Word button
             // shows Generate.
-            bool hasRepo = !string.IsNullOrEmpty(hkf._currentDocRepoUrl.Trim());
+            bool hasRepo = !string.IsNullOrEmpty(owner._currentDocRepoUrl.Trim());
             if (hasRepo)
             {
                 btnWord.Text   = Lang.T("⬇  Word");
@@ -380,8 +380,8 @@ public partial class MainForm : Form
             btnSaveRepo.Visible    = hasDoc;
             // Clear is offered only when there is a repository URL to clear.
             btnClearRepo.Visible   = hasDoc && hasRepo;
-            btnDocRefresh.Visible  = hasDoc && MainForm.bba(hkf._currentDocKey);
-            btnValidateRfc.Visible = hkf._currentDocKey == "cp_policy" || hkf._currentDocKey == "cps_statement";
+            btnDocRefresh.Visible  = hasDoc && MainForm.CanRegenerateDoc(owner._currentDocKey);
+            btnValidateRfc.Visible = owner._currentDocKey == "cp_policy" || owner._currentDocKey == "cps_statement";
         }
 
         // Lays the toolbar out right to left; the title takes the remaining width.
@@ -470,11 +470,11 @@ public partial class MainForm : Form
                 bool isFrW = Lang.IsFrench;
                 string warnW = (isFrW
                     ? "Document du référentiel non accessible : "
-                    : "Repository document not accessible: ") + hkf._currentDocRepoUrl;
+                    : "Repository document not accessible: ") + owner._currentDocRepoUrl;
                 // The built-in content is picked in the current UI language, matching the warning
                 // text.
-                string embW = isFrW ? hkf.GetDocContentFr(hkf._currentDocKey)
-                                    : hkf.GetDocContent(hkf._currentDocKey);
+                string embW = isFrW ? owner.GetDocContentFr(owner._currentDocKey)
+                                    : owner.GetDocContent(owner._currentDocKey);
                 wb.DocumentText = MainForm.DocContentToHtml(embW, warnW);
                 // The browser is shown and the rich-text view hidden so only the fallback content
                 // is visible.
@@ -486,7 +486,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class yd
+    private sealed partial class DocumentationTabScope
     {
         public Button btnClearRepo;
         public Button btnDocRefresh;
@@ -505,9 +505,9 @@ public partial class MainForm
 
 public partial class MainForm
 {
-    private sealed partial class yd
+    private sealed partial class DocumentationTabScope
     {
-        public MainForm hkf;
+        public MainForm owner;
         public SplitContainer split;
         public WebBrowser wb;
         public Button activeBtn;
@@ -524,7 +524,7 @@ public partial class MainForm
     /// </summary>
     private sealed partial class DocIdxEntry
     {
-        public yd page;
+        public DocumentationTabScope page;
         public string org;
         public string date;
         public bool fr;
@@ -544,55 +544,55 @@ public partial class MainForm
         public Button btnGen;
         public Button btnCnl;
 
-        private MainForm Form => page.hkf;
+        private MainForm Form => page.owner;
 
         /// <summary>True when any configured server carries the role.</summary>
-        internal bool hmd(string role) => pkiSrvMap.Any(kv => AppSettings.HasRole(kv.Value, role));
+        internal bool AnyServerHasRole(string role) => pkiSrvMap.Any(kv => AppSettings.HasRole(kv.Value, role));
 
         // The fixed guides, built for this batch's organisation, date and language.
-        internal string hme() => Form.DocBuild_PkiMaintenance(org, date, fr);
-        internal string hmf() => Form.DocBuild_PkiSecurity(org, date, fr);
-        internal string hmg() => Form.DocBuild_PkiTechnical(org, date, fr);
-        internal string hmh() => Form.DocBuild_PkiUsage(org, date, fr);
-        internal string hmi() => Form.DocBuild_PqcRoadmap(org, date, fr);
-        internal string hmj() => Form.DocBuild_CertRequest(org, date, fr);
-        internal string hmk() => Form.DocBuild_DrOverview(org, date, fr);
-        internal string hml() => Form.DocBuild_DrChecklist(org, date, fr);
-        internal string hmm() => Form.DocBuild_DrComms(org, date, fr);
-        internal string hmn() => Form.DocBuild_OfflineAccess(org, date, fr);
-        internal string hmo() => Form.DocBuild_CpPolicy(org, date, fr);
-        internal string hmp() => Form.DocBuild_CpsStatement(org, date, fr);
+        internal string BuildPkiMaintenance() => Form.DocBuild_PkiMaintenance(org, date, fr);
+        internal string BuildPkiSecurity() => Form.DocBuild_PkiSecurity(org, date, fr);
+        internal string BuildPkiTechnical() => Form.DocBuild_PkiTechnical(org, date, fr);
+        internal string BuildPkiUsage() => Form.DocBuild_PkiUsage(org, date, fr);
+        internal string BuildPqcRoadmap() => Form.DocBuild_PqcRoadmap(org, date, fr);
+        internal string BuildCertRequest() => Form.DocBuild_CertRequest(org, date, fr);
+        internal string BuildDrOverview() => Form.DocBuild_DrOverview(org, date, fr);
+        internal string BuildDrChecklist() => Form.DocBuild_DrChecklist(org, date, fr);
+        internal string BuildDrComms() => Form.DocBuild_DrComms(org, date, fr);
+        internal string BuildOfflineAccess() => Form.DocBuild_OfflineAccess(org, date, fr);
+        internal string BuildCpPolicy() => Form.DocBuild_CpPolicy(org, date, fr);
+        internal string BuildCpsStatement() => Form.DocBuild_CpsStatement(org, date, fr);
 
         /// <summary>A list index is a group header when it has no document entry.</summary>
-        internal bool hmq(int i) => clbMeta[i] == null;
+        internal bool IsHeaderIndex(int i) => clbMeta[i] == null;
 
         /// <summary>Header rows cannot be ticked.</summary>
-        internal void hmr(object? sender, ItemCheckEventArgs e)
+        internal void BlockHeaderItemCheck(object? sender, ItemCheckEventArgs e)
         {
             if (headerIdxs.Contains(e.Index)) e.NewValue = e.CurrentValue;
         }
 
-        internal void hms(object? sender, EventArgs e)
+        internal void PnlCTop_SizeChanged(object? sender, EventArgs e)
         {
             btnSelNone.Location = new Point(pnlCTop.Width - btnSelNone.Width - 12, 8);
             btnSelAll.Location  = new Point(btnSelNone.Left - btnSelAll.Width - 4, 8);
         }
 
-        internal void hmt(object? sender, EventArgs e)
+        internal void PnlFolder_SizeChanged(object? sender, EventArgs e)
         {
             btnBrowseF.Location = new Point(pnlFolder.Width - btnBrowseF.Width - 12, 18);
             txtFold.Location    = new Point(12, 19);
             txtFold.Width       = Math.Max(60, btnBrowseF.Left - 12 - 6);
         }
 
-        internal void hmu(object? sender, EventArgs e)
+        internal void PnlCBtns_SizeChanged(object? sender, EventArgs e)
         {
             btnCnl.Location = new Point(pnlCBtns.Width - btnCnl.Width - 12, 8);
             btnGen.Location = new Point(btnCnl.Left - btnGen.Width - 8, 8);
         }
 
         /// <summary>The Generate button counts the ticked documents and needs an output folder.</summary>
-        internal void hmv()
+        internal void UpdateGenerateButton()
         {
             int n = Enumerable.Range(0, clbMeta.Count).Count(i => clbMeta[i] != null && clb.GetItemChecked(i));
             btnGen.Text    = n == 0 ? "Generate" : $"Generate ({n} selected)";
@@ -600,9 +600,9 @@ public partial class MainForm
         }
 
         /// <summary>ItemCheck fires before the tick changes, so the count is taken afterwards.</summary>
-        internal void hmx(object? sender, ItemCheckEventArgs e) => dlgForm.BeginInvoke(new Action(hmv));
+        internal void hmx(object? sender, ItemCheckEventArgs e) => dlgForm.BeginInvoke(new Action(UpdateGenerateButton));
 
-        internal void hmy(object? sender, EventArgs e) => hmv();
+        internal void hmy(object? sender, EventArgs e) => UpdateGenerateButton();
 
         internal void hmz(object? sender, EventArgs e) => SetAll(true);
 
@@ -619,7 +619,7 @@ public partial class MainForm
             using var fbd = new FolderBrowserDialog { Description = "Select output folder" };
             if (!string.IsNullOrEmpty(txtFold.Text) && Directory.Exists(txtFold.Text))
                 fbd.SelectedPath = txtFold.Text;
-            if (fbd.ShowDialog(dlgForm) == DialogResult.OK) { txtFold.Text = fbd.SelectedPath; hmv(); }
+            if (fbd.ShowDialog(dlgForm) == DialogResult.OK) { txtFold.Text = fbd.SelectedPath; UpdateGenerateButton(); }
         }
 
         internal void hnc(object? sender, EventArgs e) => dlgForm.Close();

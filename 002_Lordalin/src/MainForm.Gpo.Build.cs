@@ -216,7 +216,7 @@ namespace Lordalin
             // beside it in the left navigator.
             pnlGpoOverview = new Panel { Name = "pnlGpoOverview", Dock = DockStyle.Fill, BackColor = Color.White, Visible = true, AutoScroll = true };
             pnlGpoNav = new Panel { Dock = DockStyle.Left, Width = 260 };
-            // The run's applied-GPO pass (rc.gwm) adds to _lsvGpoList, so the navigator's list is that field.
+            // The run's applied-GPO pass (AssessmentProgressState.AddAppliedGpoToList) adds to _lsvGpoList, so the navigator's list is that field.
             _lsvGpoList = lsvGpoList = new ListView
             {
                 Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,

@@ -110,7 +110,7 @@ public partial class MainForm : Form
                     // This runs off the UI thread, so the "granted" result is posted to the form's
                     // thread with BeginInvoke. The already-present case reports the same outcome
                     // as a fresh grant.
-                    gji.ggx.gjy.gcc.fzg.BeginInvoke(new Action(ShowGranted));
+                    gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ShowGranted));
                     return;
                 }
                 var idx = cfg.IndexOf(key, StringComparison.OrdinalIgnoreCase);
@@ -223,7 +223,7 @@ public partial class MainForm : Form
                 AppLogger.Verbose(successMsg);
                 AuditService.Log("GrantLogonAsService", acct, $"Log on as a service right granted via secedit (SID={sid})", true);
                 // The delegate is created once and cached in gjj for later grants.
-                gji.ggx.gjy.gcc.fzg.BeginInvoke(gjj ??= new Action(ShowGranted));
+                gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(gjj ??= new Action(ShowGranted));
             }
             catch (Exception ex)
             {
@@ -232,7 +232,7 @@ public partial class MainForm : Form
                 var failure = new GrantFailureNotice { owner = this, ex = ex };
                 AppLogger.Error($"GrantLogonAsService failed for '{acct}': {failure.ex.GetType().Name}: {failure.ex.Message}");
                 AppLogger.Verbose("GrantLogonAsService stack: " + failure.ex.StackTrace);
-                gji.ggx.gjy.gcc.fzg.BeginInvoke(new Action(failure.Show));
+                gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(failure.Show));
             }
         }
         internal void ShowGranted()
@@ -254,20 +254,20 @@ public partial class MainForm : Form
     private sealed class ns
     {
         public string acct;
-        public nl gjo;
+        public AppSettingsDatabasePageScope gjo;
         internal void gjp()
         {
             var (ok, _) = CaSyncServiceHelper.HasLogonAsServiceRight(acct);
             // Without a window handle BeginInvoke cannot post, so the in-flight flag is cleared
             // here to allow a later recheck.
-            if (!gjo.ggx.gjy.gcc.fzg.IsHandleCreated)
+            if (!gjo.appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
             {
                 gjo._recheckInFlight = false;
                 return;
             }
             // Result fields and the flag are updated together on the UI thread before ghq reads
             // them.
-            gjo.ggx.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            gjo.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
                 gjo._logonAsServiceGranted = ok;
                 gjo._logonCheckedAccount = acct;
@@ -280,7 +280,7 @@ public partial class MainForm : Form
     {
         public string acct;
         public string password;
-        public nl gjs;
+        public AppSettingsDatabasePageScope gjs;
         internal void gjt()
         {
             var (ok, msg) = CaSyncServiceHelper.InstallService(acct, password);
@@ -289,8 +289,8 @@ public partial class MainForm : Form
             if (ok)
                 AuditService.SetAppKv("CaSyncServiceOwner", Environment.MachineName);
             // If the form has no handle, the status is dropped rather than posted.
-            if (!gjs.ggx.gjy.gcc.fzg.IsHandleCreated) return;
-            gjs.ggx.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            if (!gjs.appSettingsSection.gjy.gcc.fzg.IsHandleCreated) return;
+            gjs.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
                 gjs.lblSvcStatus.Text = $"{(ok ? "✔ " : "✘ ")}{msg}";
                 gjs.lblSvcStatus.ForeColor = ok

@@ -260,7 +260,7 @@ public partial class MainForm : Form
         internal void OpenRole() => rowScope.serverListScope.OpenRoleDetails(rowScope.capSrv, capRole2);
     }
 
-    private sealed partial class lz
+    private sealed partial class SettingsTabScope
     {
         public MainForm fzg;
         public Dictionary<string, Panel> detailPanels;
@@ -711,7 +711,7 @@ public partial class MainForm
     /// <summary>The list of PKI servers in Settings; rootScope is the Settings tab's scope.</summary>
     private sealed partial class ServerListScope
     {
-        public lz rootScope;
+        public SettingsTabScope rootScope;
 
         // The server navigation is the server detail view of the Assessment tab's role sections:
         // each opener selects the server there and shows one of its sub-pages.
@@ -732,6 +732,6 @@ public partial class MainForm
     private sealed partial class UrlListScope
     {
         public UrlListScope outerScope;
-        public lz rootScope;
+        public SettingsTabScope rootScope;
     }
 }

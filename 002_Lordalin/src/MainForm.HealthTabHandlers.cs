@@ -358,7 +358,7 @@ namespace Lordalin
             internal void epj() { hSpinTimer.Stop(); hPnlSpin.Visible = false; }
         }
 
-        private sealed partial class bs
+        private sealed partial class CertFinderTabScope
         {
             public CheckBox chkShowLordalinDb;
             public Panel pnlLeft;
@@ -411,7 +411,7 @@ namespace Lordalin
             public Action epw;
             public Action<string> epx;
 
-            public bs() { }
+            public CertFinderTabScope() { }
 
             internal void epy()
             {

@@ -478,7 +478,7 @@ public partial class MainForm
     /// Run Assessment: scans every configured PKI server (its per-server scan in the run scope AssessmentRunScope,
     /// four at a time), the GPOs once, and the directory-wide controls (template and forest ESC,
     /// GPO checks, CA health, survey), then stores the run and shows it. The overlay and progress
-    /// bar follow the run (rc); a second click while a run is going does nothing. Expired installs
+    /// bar follow the run (AssessmentProgressState); a second click while a run is going does nothing. Expired installs
     /// run nothing; in trial each run counts against the trial scan cap (5).
     /// </summary>
     private async Task RefreshAssessmentOverviewAsync()
@@ -501,7 +501,7 @@ public partial class MainForm
         _assessmentRunning = true;
         _btnRunAssessment.Enabled = false;
         if (_licenseStatus == AppSettings.LicenseStatus.Trial) AppSettings.IncrementTrialScanCount();
-        var run = new rc
+        var run = new AssessmentProgressState
         {
             gvw = this,
             surveyAnswersSnap = AppSettings.LoadAllSurveyAnswers(),
@@ -552,14 +552,14 @@ public partial class MainForm
 
             var perServer = await Task.WhenAll(servers.Select(kv => scope.StartServerScan(kv)));
             // Servers whose scan reported no applied GPOs get those linked to their OU and domain (LinkedGpoLookup); each
-            // applied GPO not yet in the GPO navigator joins it (rc.gwm).
+            // applied GPO not yet in the GPO navigator joins it (AssessmentProgressState.AddAppliedGpoToList).
             foreach (var (srv, gpos) in await Task.Run(new LinkedGpoLookup { liveServersWithoutGpos = servers.Keys.Where(scope.IsMissingLiveGpos).ToList() }.gya))
                 scope.liveGposByServer[srv] = gpos;
             var listed = new ListedGpoGuids { knownGuidsForList = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
-            foreach (var g in scope.liveGposByServer.Values.SelectMany(l => l)) run.gwm(g, "", ref listed);
+            foreach (var g in scope.liveGposByServer.Values.SelectMany(l => l)) run.AddAppliedGpoToList(g, "", ref listed);
             var findings = perServer.SelectMany(x => x).ToList();
-            findings.AddRange(await Task.Run(scope.gyn));
-            findings.AddRange(await Task.Run(scope.gyp));
+            findings.AddRange(await Task.Run(scope.RunTemplateEscCollector));
+            findings.AddRange(await Task.Run(scope.RunForestEscCollector));
             findings.AddRange(scope.GatherEfsFindings());
             findings.AddRange(scope.GatherAutoEnrollFindings());
             findings.AddRange(scope.GatherCertQualityFindings());

@@ -11,7 +11,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class rc
+        private sealed partial class AssessmentProgressState
         {
             public MainForm gvw;
 

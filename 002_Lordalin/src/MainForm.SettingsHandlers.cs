@@ -516,8 +516,8 @@ namespace Lordalin
 
             internal void AddDataLocRow(string desc, string value, bool isPath)
             {
-                var copyScope = new MainForm.qn();
-                copyScope.guq = this;
+                var copyScope = new MainForm.DataLocationCopyScope();
+                copyScope.appSettingsSection = this;
                 // Path rows are 30 px narrower so the extra open-folder button fits; the copy
                 // button sits at 122 + width + 4, 480 for a path row and 510 otherwise.
                 int valueWidth = isPath ? 354 : 384;

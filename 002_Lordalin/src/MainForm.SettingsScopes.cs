@@ -16,7 +16,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class lz
+    private sealed partial class SettingsTabScope
     {
         internal void ResetSettingsClick(object a, EventArgs b)
         {
@@ -388,7 +388,7 @@ public partial class MainForm : Form
     {
         public Panel detail;
 
-        public lz gcc;
+        public SettingsTabScope gcc;
     }
 
     private sealed class StationCaptionScope
@@ -603,7 +603,7 @@ public partial class MainForm : Form
     {
         public Panel btn;
 
-        public lz Nav;
+        public SettingsTabScope Nav;
 
         internal void ButtonClick(object a, EventArgs b)
         {
@@ -681,7 +681,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class lz
+    private sealed partial class SettingsTabScope
     {
         public MouseEventHandler gam;
         public MouseEventHandler gan;

@@ -582,6 +582,6 @@ public partial class MainForm
     /// <summary>A section of the Settings tab; formScope is the tab's own closure.</summary>
     private sealed partial class SettingsSectionScope
     {
-        public lz formScope;
+        public SettingsTabScope formScope;
     }
 }

@@ -12,9 +12,9 @@ public partial class MainForm
         // These fonts are shared by many controls on this tab, not created per control.
         var fontSub  = new System.Drawing.Font("Segoe UI", 8.5f);
         var fontSmBd = new System.Drawing.Font("Segoe UI", 8.5f, FontStyle.Bold);
-        // The tab's handlers are members of the closure bs; its fields are set below as the
+        // The tab's handlers are members of the closure CertFinderTabScope; its fields are set below as the
         // controls they refer to are created.
-        var cf = new bs { epu = this, tab = tab, fontSub = fontSub };
+        var cf = new CertFinderTabScope { epu = this, tab = tab, fontSub = fontSub };
 
         // ── Top filter ribbon ─────────────────────────────────────────────────
         var pnlTop = new Panel {
@@ -633,7 +633,7 @@ public partial class MainForm
     }
 
     // Cert Finder detail pane and footer members of the tab's closure.
-    private sealed partial class bs
+    private sealed partial class CertFinderTabScope
     {
         // The "Show Results from Lordalin DB" box sits centred above the filter buttons.
         internal void PositionLordalinChk()

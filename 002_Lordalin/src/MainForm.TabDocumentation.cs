@@ -9,10 +9,10 @@ namespace Lordalin
         // DOCUMENTATION TAB  — beautiful RichTextBox renderer
         // ══════════════════════════════════════════════════════════════
         #region Documentation tab
-        TabPage BuildTabDocumentation() => new yd { hkf = this }.BuildTabDocumentation();
+        TabPage BuildTabDocumentation() => new DocumentationTabScope { owner = this }.BuildTabDocumentation();
 
         // The Documentation tab's state: its controls, flyouts and handlers live in this closure.
-        private sealed partial class yd
+        private sealed partial class DocumentationTabScope
         {
         public Panel pnlHeader, pnlPdfView, docSpinPanel;
         public Button btnBulkGen;

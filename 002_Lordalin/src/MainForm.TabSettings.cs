@@ -14,7 +14,7 @@ namespace Lordalin
     public partial class MainForm
     {
         // The Settings tab: a left nav (App Settings, Help, About), a divider and a content panel
-        // holding one detail panel per section. lz is the page's closure: it keeps the detail
+        // holding one detail panel per section. SettingsTabScope is the page's closure: it keeps the detail
         // panels by name and switches them in SelectSection, which also applies the App Settings
         // PIN grace period and remembers the last section.
         private TabPage BuildTabSettings()
@@ -42,7 +42,7 @@ namespace Lordalin
                 BackColor = ClrBackground
             };
 
-            var nav = new lz
+            var nav = new SettingsTabScope
             {
                 fzg = this,
                 detailPanels = new Dictionary<string, Panel>(StringComparer.Ordinal),
@@ -570,7 +570,7 @@ namespace Lordalin
 
         // App Settings › Objects › PKI Servers: the servers the console works with and their roles.
         // Adding runs through btnAddServer_Click / BtnAddOuServers_Click (its OU picked with Browse…), role and source edits
-        // save at once (lz), Remove asks first.
+        // save at once (SettingsTabScope), Remove asks first.
         private Panel BuildAppSettingsServersPage(nx app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };

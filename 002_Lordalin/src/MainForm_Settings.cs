@@ -7,7 +7,7 @@ namespace Lordalin;
 
 public partial class MainForm
 {
-    private sealed partial class nl
+    private sealed partial class AppSettingsDatabasePageScope
     {
         // Cached delegates of the background remove and purge work.
         public Action? ghc;
@@ -21,12 +21,12 @@ public partial class MainForm
 
         internal void OnRemoveServiceClick(object? sender, EventArgs e)
         {
-            if (AppDialog.Show(ggx.gjy.gcc.fzg,
+            if (AppDialog.Show(appSettingsSection.gjy.gcc.fzg,
                 "Stop and uninstall the LordalinCaSync service?\n\n" +
                 "Synced certificate data in the Lordalin database will be retained. " +
                 "Use Reset DB Sync afterwards to purge it if desired.",
                 "Remove CA Sync Service", MessageBoxButtons.YesNo,
-                MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, ggx.gjy.gcc.fzg._userSettings.DarkMode)
+                MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, appSettingsSection.gjy.gcc.fzg._userSettings.DarkMode)
                 != DialogResult.Yes)
                 return;
 
@@ -45,8 +45,8 @@ public partial class MainForm
             if (ok) AuditService.SetAppKv("CaSyncServiceOwner", "");
             // The removal can finish after the form's handle is gone. BeginInvoke needs a handle,
             // so in that case the status is not updated.
-            if (!ggx.gjy.gcc.fzg.IsHandleCreated) return;
-            ggx.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            if (!appSettingsSection.gjy.gcc.fzg.IsHandleCreated) return;
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
                 lblSvcStatus.Text      = $"{(ok ? "✔ " : "✘ ")}{msg}";
                 lblSvcStatus.ForeColor = ok ? Color.FromArgb(20, 100, 20) : Color.FromArgb(160, 30, 30);
@@ -61,41 +61,41 @@ public partial class MainForm
             var (total, onCa, missing, bySource) = AuditService.GetCaSyncRowCounts();
             if (total == 0)
             {
-                AppDialog.Show(ggx.gjy.gcc.fzg, "There is no synced CA data to purge.", "Reset DB Sync",
+                AppDialog.Show(appSettingsSection.gjy.gcc.fzg, "There is no synced CA data to purge.", "Reset DB Sync",
                     MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
-                    ggx.gjy.gcc.fzg._userSettings.DarkMode);
+                    appSettingsSection.gjy.gcc.fzg._userSettings.DarkMode);
                 return;
             }
 
-            if (AppDialog.Show(ggx.gjy.gcc.fzg,
+            if (AppDialog.Show(appSettingsSection.gjy.gcc.fzg,
                     $"This will permanently delete {total:N0} synced certificate record(s) " +
                     $"({onCa:N0} present on CA, {missing:N0} marked missing) " +
                     $"from the Lordalin database and reset the per-CA sync cursor.\n\n" +
                     $"The CA databases themselves are not touched.\n\nProceed?",
                     "Reset CA DB Sync",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1,
-                    ggx.gjy.gcc.fzg._userSettings.DarkMode)
+                    appSettingsSection.gjy.gcc.fzg._userSettings.DarkMode)
                 != DialogResult.Yes)
                 return;
 
             // The PIN is required only when one is set and the bypass flag is off. A cancelled
             // dialog or a wrong PIN is audited and the purge is not started.
-            if (ggx.gjy.gcc.fzg._settings.HasPin && !ggx.gjy.gcc.fzg._settings.BypassPinRequirement)
+            if (appSettingsSection.gjy.gcc.fzg._settings.HasPin && !appSettingsSection.gjy.gcc.fzg._settings.BypassPinRequirement)
             {
-                using var pinDlg = new PinDialog(PinDialogMode.Verify, ggx.gjy.gcc.fzg._userSettings.DarkMode, false);
-                if (pinDlg.ShowDialog(ggx.gjy.gcc.fzg) != DialogResult.OK)
+                using var pinDlg = new PinDialog(PinDialogMode.Verify, appSettingsSection.gjy.gcc.fzg._userSettings.DarkMode, false);
+                if (pinDlg.ShowDialog(appSettingsSection.gjy.gcc.fzg) != DialogResult.OK)
                 {
                     AuditService.Log("CaSyncReset", "Lordalin", "PIN dialog cancelled — reset denied", false);
                     return;
                 }
                 // Either the entered PIN or a valid one-time code is accepted.
-                bool validPin = ggx.gjy.gcc.fzg._settings.VerifyPin(pinDlg.EnteredPin) || pinDlg.OtpValid;
+                bool validPin = appSettingsSection.gjy.gcc.fzg._settings.VerifyPin(pinDlg.EnteredPin) || pinDlg.OtpValid;
                 if (!validPin)
                 {
                     AuditService.Log("CaSyncReset", "Lordalin", "Incorrect PIN — reset denied", false);
-                    AppDialog.Show(ggx.gjy.gcc.fzg, Lang.T("Incorrect PIN. Reset cancelled."), Lang.T("Access Denied"),
+                    AppDialog.Show(appSettingsSection.gjy.gcc.fzg, Lang.T("Incorrect PIN. Reset cancelled."), Lang.T("Access Denied"),
                         MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1,
-                        ggx.gjy.gcc.fzg._userSettings.DarkMode);
+                        appSettingsSection.gjy.gcc.fzg._userSettings.DarkMode);
                     return;
                 }
             }
@@ -108,7 +108,7 @@ public partial class MainForm
             // A negative result means the purge failed, while zero or more is the number of rows
             // removed.
             long removed = AuditService.PurgeAllCaSyncData();
-            ggx.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
                 if (removed < 0)
                 {
@@ -128,69 +128,69 @@ public partial class MainForm
         {
             // Before the form has a handle, BeginInvoke cannot be used. The update is therefore
             // hooked to HandleCreated and runs once the handle exists.
-            if (ggx.gjy.gcc.fzg.IsHandleCreated)
-                ggx.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
+            if (appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
+                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
             else
-                ggx.gjy.gcc.fzg.HandleCreated += OnHandleCreatedDeferredUpdate;
+                appSettingsSection.gjy.gcc.fzg.HandleCreated += OnHandleCreatedDeferredUpdate;
         }
 
         internal void OnHandleCreatedDeferredUpdate(object? sender, EventArgs e) =>
-            ggx.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
 
         internal void QueueSyncPanelUpdate()
         {
-            if (ggx.gjy.gcc.fzg.IsHandleCreated)
-                ggx.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
+            if (appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
+                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
             else
-                ggx.gjy.gcc.fzg.HandleCreated += OnHandleCreatedSyncPanelUpdate;
+                appSettingsSection.gjy.gcc.fzg.HandleCreated += OnHandleCreatedSyncPanelUpdate;
         }
 
         internal void OnHandleCreatedSyncPanelUpdate(object? sender, EventArgs e) =>
-            ggx.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
 
         /// <summary>
         /// The refresh runs only when the section becomes visible. Any exception is swallowed so a
         /// visibility change never throws into the UI.
         /// </summary>
-        internal void OnDatabaseVisibilityChanged(object? sender, EventArgs e) { if (ggx.scDatabase.Visible) { try { ghq(); } catch { } } }
+        internal void OnDatabaseVisibilityChanged(object? sender, EventArgs e) { if (appSettingsSection.scDatabase.Visible) { try { ghq(); } catch { } } }
 
         internal void UpdateEngineControls()
         {
             // The index order of the engine combo must match this mapping. Any index outside 1 to
             // 3 falls back to SQLite.
-            var type = ggx.cmbLiveDbType.SelectedIndex switch { 1 => "SqlServer", 2 => "MySQL", 3 => "PostgreSQL", _ => "SQLite" };
+            var type = appSettingsSection.cmbLiveDbType.SelectedIndex switch { 1 => "SqlServer", 2 => "MySQL", 3 => "PostgreSQL", _ => "SQLite" };
             bool isSQLite = type == "SQLite", isSS = type == "SqlServer";
-            int authIdx = ggx.cmbLiveAuthMode.SelectedIndex;
+            int authIdx = appSettingsSection.cmbLiveAuthMode.SelectedIndex;
             // Mode index 2 with a user name ending in "$" counts as a gMSA. That account has no
             // password, so the password box and show-password toggle are disabled and the gMSA
             // label is shown.
-            bool winAuth = authIdx == 1, uidIsGmsa = authIdx == 2 && ggx.txtLiveUser.Text.TrimEnd().EndsWith("$");
+            bool winAuth = authIdx == 1, uidIsGmsa = authIdx == 2 && appSettingsSection.txtLiveUser.Text.TrimEnd().EndsWith("$");
 
-            lblSqlitePath.Enabled = isSQLite; ggx.gjy.gcc.fzg._txtAuditDbSettings.Enabled = isSQLite;
-            ggx.btnSqliteBrowse.Enabled = isSQLite; lblSqlitePathHint.Enabled = isSQLite;
+            lblSqlitePath.Enabled = isSQLite; appSettingsSection.gjy.gcc.fzg._txtAuditDbSettings.Enabled = isSQLite;
+            appSettingsSection.btnSqliteBrowse.Enabled = isSQLite; lblSqlitePathHint.Enabled = isSQLite;
             pnlLiveDb.Enabled = !isSQLite;
 
-            ggx.lblLiveAuthMode.Enabled = isSS; ggx.cmbLiveAuthMode.Enabled = isSS;
-            ggx.txtLiveUser.Enabled = !winAuth;
-            ggx.txtLiveUser.BackColor = winAuth ? Color.FromArgb(230,230,230) : SystemColors.Window;
-            ggx.txtLivePwd.Enabled = !winAuth && !uidIsGmsa;
-            ggx.txtLivePwd.BackColor = (winAuth || uidIsGmsa) ? Color.FromArgb(230,230,230) : SystemColors.Window;
-            ggx.chkLiveShowPwd.Enabled = !winAuth && !uidIsGmsa;
-            ggx.lblLiveGmsa.Visible = uidIsGmsa;
-            ggx.chkLiveWinAuth.Checked = winAuth;
+            appSettingsSection.lblLiveAuthMode.Enabled = isSS; appSettingsSection.cmbLiveAuthMode.Enabled = isSS;
+            appSettingsSection.txtLiveUser.Enabled = !winAuth;
+            appSettingsSection.txtLiveUser.BackColor = winAuth ? Color.FromArgb(230,230,230) : SystemColors.Window;
+            appSettingsSection.txtLivePwd.Enabled = !winAuth && !uidIsGmsa;
+            appSettingsSection.txtLivePwd.BackColor = (winAuth || uidIsGmsa) ? Color.FromArgb(230,230,230) : SystemColors.Window;
+            appSettingsSection.chkLiveShowPwd.Enabled = !winAuth && !uidIsGmsa;
+            appSettingsSection.lblLiveGmsa.Visible = uidIsGmsa;
+            appSettingsSection.chkLiveWinAuth.Checked = winAuth;
 
             // Any engine or auth change clears the last test result and hides Apply, so settings
             // are never applied based on a test of other values.
-            ggx.lblLiveTestResult.Text = ""; ggx.btnLiveApply.Visible = false;
+            appSettingsSection.lblLiveTestResult.Text = ""; appSettingsSection.btnLiveApply.Visible = false;
 
             // Archive controls are SQLite-only
             bool archiveEnabled = isSQLite;
             lblArchiveSep.Enabled = archiveEnabled;
-            ggx.lblArchiveDays.Enabled = archiveEnabled; ggx.numArchiveDays.Enabled = archiveEnabled;
-            ggx.lblArchiveDaysUnit.Enabled = archiveEnabled; ggx.btnArchiveNow.Enabled = archiveEnabled;
-            ggx.lblArchiveType.Enabled = archiveEnabled; ggx.cmbArchiveType.Enabled = archiveEnabled;
+            appSettingsSection.lblArchiveDays.Enabled = archiveEnabled; appSettingsSection.numArchiveDays.Enabled = archiveEnabled;
+            appSettingsSection.lblArchiveDaysUnit.Enabled = archiveEnabled; appSettingsSection.btnArchiveNow.Enabled = archiveEnabled;
+            appSettingsSection.lblArchiveType.Enabled = archiveEnabled; appSettingsSection.cmbArchiveType.Enabled = archiveEnabled;
             // The archive target panel is shown only for a non-zero archive type on SQLite.
-            ggx.pnlArchiveDb.Visible = archiveEnabled && ggx.cmbArchiveType.SelectedIndex != 0;
+            appSettingsSection.pnlArchiveDb.Visible = archiveEnabled && appSettingsSection.cmbArchiveType.SelectedIndex != 0;
         }
 
         internal void OnEngineSelectionChanged(object? sender, EventArgs e) => UpdateEngineControls();
@@ -207,14 +207,14 @@ public partial class MainForm
             if (delta == 0) return;
             prevSyncServiceHeight = pnlSyncService.Height;
             int liftAbove = archiveStartY; // only lift controls at/below archive start
-            foreach (Control c in ggx.scDatabase.Controls)
+            foreach (Control c in appSettingsSection.scDatabase.Controls)
                 if (c.Top >= liftAbove) c.Top += delta;
             archiveStartY += delta;
         }
 
         internal void LayoutRightColumn()
         {
-            int w = ggx.scDatabase.ClientSize.Width;
+            int w = appSettingsSection.scDatabase.ClientSize.Width;
             // Width is 0 before the section is laid out or while it is minimised. Placing controls
             // then would put them at the minimum positions.
             if (w <= 0) return;
@@ -237,7 +237,7 @@ public partial class MainForm
     {
         public string valCap = null!;
         public string? pc;
-        public MainForm.lz context = null!;
+        public MainForm.SettingsTabScope context = null!;
 
         internal void OnCopyValueClick(object? sender, EventArgs e)
         {
@@ -268,7 +268,7 @@ public partial class MainForm
         public System.Windows.Forms.Timer _grantSpinTimer = null!;
         public string _lastGrantCheckedAcct = "";
         public Panel pnlSyncSeparateCreds = null!;
-        public MainForm.nl database = null!;
+        public MainForm.AppSettingsDatabasePageScope database = null!;
 
         internal void OnGrantSpinTick(object? sender, EventArgs e)
         {
@@ -292,7 +292,7 @@ public partial class MainForm
         internal void CheckLogonAsServiceRight()
         {
             var    useDbCreds  = database.chkSyncSameAcct.Checked;
-            string acct = useDbCreds ? database.ggx.txtLiveUser.Text.Trim() : database.ggx.txtSyncAccount.Text.Trim();
+            string acct = useDbCreds ? database.appSettingsSection.txtLiveUser.Text.Trim() : database.appSettingsSection.txtSyncAccount.Text.Trim();
 
             if (string.IsNullOrEmpty(acct))
             {
@@ -344,8 +344,8 @@ public partial class MainForm
         /// </summary>
         internal void OnSyncAccountChanged(object? sender, EventArgs e) { if (!database.chkSyncSameAcct.Checked) CheckLogonAsServiceRight(); }
         internal void OnLiveUserChanged(object? sender, EventArgs e) { if (database.chkSyncSameAcct.Checked)  CheckLogonAsServiceRight(); }
-        internal void QueueGrantCheck() { if (database.ggx.gjy.gcc.fzg.IsHandleCreated) database.ggx.gjy.gcc.fzg.BeginInvoke(new Action(CheckLogonAsServiceRight)); else database.ggx.gjy.gcc.fzg.HandleCreated += OnHandleCreatedGrantCheck; }
-        internal void OnHandleCreatedGrantCheck(object? sender, EventArgs e) => database.ggx.gjy.gcc.fzg.BeginInvoke(new Action(CheckLogonAsServiceRight));
+        internal void QueueGrantCheck() { if (database.appSettingsSection.gjy.gcc.fzg.IsHandleCreated) database.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(CheckLogonAsServiceRight)); else database.appSettingsSection.gjy.gcc.fzg.HandleCreated += OnHandleCreatedGrantCheck; }
+        internal void OnHandleCreatedGrantCheck(object? sender, EventArgs e) => database.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(CheckLogonAsServiceRight));
     }
 
     private sealed class GrantCheck
@@ -358,9 +358,9 @@ public partial class MainForm
             // This runs on a pool thread. A form without a handle cannot take BeginInvoke, so the
             // result is dropped in that case.
             var (granted, _) = CaSyncServiceHelper.HasLogonAsServiceRight(acct);
-            if (!owner.database.ggx.gjy.gcc.fzg.IsHandleCreated) return;
+            if (!owner.database.appSettingsSection.gjy.gcc.fzg.IsHandleCreated) return;
             var result = new GrantCheckResult { granted = granted, check = this };
-            owner.database.ggx.gjy.gcc.fzg.BeginInvoke(new Action(result.Apply));
+            owner.database.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(result.Apply));
         }
     }
 
@@ -394,7 +394,7 @@ public partial class MainForm
     private sealed partial class nq
     {
         public string acct = null!;
-        public MainForm.nl gji = null!;
+        public MainForm.AppSettingsDatabasePageScope gji = null!;
         public Action? gjj;
     }
 }
