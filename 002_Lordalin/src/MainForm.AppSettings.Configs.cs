@@ -19,11 +19,11 @@ namespace Lordalin
         // PKI Groups: the group search (name filter or OU), the list whose ticks mark the groups the
         // assessment treats as authorised, and the selected group's member filter rules. Its
         // handlers are GroupPermControls (MainForm.SmtpAndGroupsSettings.cs, MainForm.GroupPermHandlers.cs) and SettingsTabScope (MainForm.HandlerScopes.cs).
-        private Panel BuildAppSettingsPkiGroupsPage(nx app)
+        private Panel BuildAppSettingsPkiGroupsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scGroups = pnl;
-            var g = new GroupPermControls { geh = app, ruleRows = new List<Panel>() };
+            var g = new GroupPermControls { appSection = app, ruleRows = new List<Panel>() };
             var (mode, value) = AppSettings.LoadPkiGroupSearch();
 
             g.radFilter = new RadioButton { Text = Lang.T("Name filter"), Location = new Point(20, 18), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = mode != "OU" };
@@ -43,8 +43,8 @@ namespace Lordalin
             g.radOu.CheckedChanged += g.GrpOuRadio_CheckedChanged;
             g.txtGrpFilter.TextChanged += g.GrpFilterText_Changed;
             g.txtGrpOu.TextChanged += g.GrpOuText_Changed;
-            g.btnFindGroups.Click += g.gfc;
-            g.btnBrowseGrpOu.Click += g.gfe;
+            g.btnFindGroups.Click += g.BtnFindGroups_Click;
+            g.btnBrowseGrpOu.Click += g.BtnBrowseGrpOu_Click;
             g.GrpHintVisibility_Changed();
 
             // The selected group's configuration: member type and filter rules.
@@ -65,8 +65,8 @@ namespace Lordalin
             g.lblConfigStatus = PageLabel("", 650, 143);
             g.pnlRules = new Panel { Location = new Point(20, 174), Size = new Size(860, 130), AutoScroll = true, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
             btnAddRule.Click += g.BuildRuleRow_Click;
-            btnSaveConfig.Click += g.gez;
-            btnClearConfig.Click += g.gfa;
+            btnSaveConfig.Click += g.BtnSaveConfig_Click;
+            btnClearConfig.Click += g.BtnClearConfig_Click;
             g.configControls = new Control[] { g.lblConfigFor, lblMember, g.cmbMemberType, btnAddRule, btnSaveConfig, btnClearConfig, g.lblConfigStatus, g.pnlRules };
             g.SetGroupConfigState(false);
 
@@ -101,7 +101,7 @@ namespace Lordalin
         // Events to Track: the CA, logon and remote PowerShell events Health View's CA events show,
         // the logon types kept, and whether Lordalin's own actions are shown. EventTrackingPage
         // (MainForm.SettingsPageTypes.cs) saves every change.
-        private Panel BuildAppSettingsEventsToTrackPage(nx app)
+        private Panel BuildAppSettingsEventsToTrackPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scEventsToTrack = pnl;
@@ -150,7 +150,7 @@ namespace Lordalin
 
         // Foreign Forests: the forests the assessment's "Scan Foreign Forests" includes; test,
         // save and remove run through the handlers of MainForm.Pages.PrivilegedAccess.cs.
-        private Panel BuildAppSettingsForeignForestsPage(nx app)
+        private Panel BuildAppSettingsForeignForestsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             pnl.Controls.Add(PageLabel(Lang.T("Forest Root DNS:"), 20, 23));
@@ -193,7 +193,7 @@ namespace Lordalin
 
         // Template Settings: the document styles (fonts, sizes, colours, margins) kept as TplSet_*
         // values; Auto-detect reads them from the Organisation page's Word template.
-        private Panel BuildAppSettingsTemplateSettingsPage(nx app)
+        private Panel BuildAppSettingsTemplateSettingsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scTemplateSettings = pnl;
@@ -225,7 +225,7 @@ namespace Lordalin
 
         // Cert Expiry: the templates whose certificates Operations › EoL Certs fetches; each tick
         // saves (MainForm.OverviewActions.cs).
-        private Panel BuildAppSettingsCertExpiryPage(nx app)
+        private Panel BuildAppSettingsCertExpiryPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             scCertExpiry = app.scCertExpiry = pnl;
@@ -250,7 +250,7 @@ namespace Lordalin
 
         // References: the domains whose links the documentation may cite; each tick and Add
         // saves (MainForm.Pages.ProtectedGroups.cs).
-        private Panel BuildAppSettingsReferencesPage(nx app)
+        private Panel BuildAppSettingsReferencesPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             scReferences = app.scReferences = pnl;
@@ -274,7 +274,7 @@ namespace Lordalin
         }
 
         // ACME Connector: its settings and removal dialogs, behind their full-licence gate (SettingsTabScope).
-        private Panel BuildAppSettingsAcmePage(nx app)
+        private Panel BuildAppSettingsAcmePage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             pnl.Controls.Add(PageLabel(Lang.T("ACME Connector"), 20, 20, true));
@@ -295,7 +295,7 @@ namespace Lordalin
 
         // Assessments: the stored assessment runs (baseline, protection, delete), GPO scans and
         // statistics fetches; handlers in MainForm.BaselineRuns.cs and MainForm.OverviewRuns.cs.
-        private Panel BuildAppSettingsAssessmentsPage(nx app)
+        private Panel BuildAppSettingsAssessmentsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scAssessments = pnl;

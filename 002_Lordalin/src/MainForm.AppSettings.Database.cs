@@ -8,9 +8,9 @@ namespace Lordalin
     {
         // App Settings › Database: the live database (one tile per engine, the connection form
         // shared by the server engines, "Use as primary"), the CA DB sync service, retention and
-        // the archive. Its handlers are in nx (MainForm.SettingsHandlers.cs, .SettingsPaths.cs, .SiemForm.cs, .LiveDbTiles.cs), AppSettingsDatabasePageScope (MainForm_Settings.cs,
+        // the archive. Its handlers are in AppSettingsSectionScope (MainForm.SettingsHandlers.cs, .SettingsPaths.cs, .SiemForm.cs, .LiveDbTiles.cs), AppSettingsDatabasePageScope (MainForm_Settings.cs,
         // MainForm.AuditSettings.Service.cs) and OnDbPrimaryCheckedChanged (MainForm.LiveDbTileContext.cs).
-        private Panel BuildAppSettingsDatabasePage(nx app)
+        private Panel BuildAppSettingsDatabasePage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scDatabase = pnl;
@@ -264,7 +264,7 @@ namespace Lordalin
 
         // App Settings › Data › Data Locations: where each store lives; the log folder and the
         // GPO cache move through MoveLogDirectory / MoveGpoCacheDirectory (MainForm.SettingsPaths.cs).
-        private Panel BuildAppSettingsDataLocationsPage(nx app)
+        private Panel BuildAppSettingsDataLocationsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.pnlDataLocInner = new Panel { Location = new Point(20, 20), Size = new Size(560, 420), BackColor = ClrBackground };

@@ -8,12 +8,12 @@ namespace Lordalin
     public partial class MainForm
     {
         // App Settings › Organisation, Doc Template, Email / SMTP and Pending Requests. Their
-        // inputs are saved by nx.BtnAppSave_Click (MainForm.LiveDbTiles.cs) and restored by
+        // inputs are saved by AppSettingsSectionScope.BtnAppSave_Click (MainForm.LiveDbTiles.cs) and restored by
         // BtnSettingsDiscard_Click (MainForm.SettingsReloadAndUnlock.cs); an edit restarts the autosave timer.
 
         // Organisation: name and place (AppKv Org*), the logo (AppBlob OrgLogo) with its preview
-        // (nx, MainForm.SettingsPaths.cs), and on the right the document-template notice (DocTemplateInfoPanel).
-        private Panel BuildAppSettingsOrganisationPage(nx app)
+        // (AppSettingsSectionScope, MainForm.SettingsPaths.cs), and on the right the document-template notice (DocTemplateInfoPanel).
+        private Panel BuildAppSettingsOrganisationPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scOrg = pnl;
@@ -71,7 +71,7 @@ namespace Lordalin
 
         // Doc Template: a .docx staged with Browse (saved as AppBlob DocTemplate by Save & Apply)
         // and a mock cover page with the template's logo and company name (MainForm.Lifecycle.cs).
-        private Panel BuildAppSettingsDocTemplatePage(nx app)
+        private Panel BuildAppSettingsDocTemplatePage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scDocTemplate = pnl;
@@ -115,7 +115,7 @@ namespace Lordalin
         // Email / SMTP: MainForm's _cmbSmtpMode/_txtSmtp*/_chkSmtpTls/_txtPkiTeamEmail/_txtCcCertActions
         // with the captions of PreferencesScope; SmtpControls (MainForm.SmtpAndGroupsSettings.cs) lays the rows out by
         // mode and sends the test mail.
-        private Panel BuildAppSettingsEmailPage(nx app)
+        private Panel BuildAppSettingsEmailPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             var prefs = new PreferencesScope { outerScope = new SettingsSectionScope { formScope = app.gjy.gcc } };
@@ -181,7 +181,7 @@ namespace Lordalin
 
         // Pending Requests: the authorized domains, the OU pattern and the subject field that
         // carries the ticket number (UserSettings).
-        private Panel BuildAppSettingsPendingRequestsPage(nx app)
+        private Panel BuildAppSettingsPendingRequestsPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             void Caption(string text, int top) =>

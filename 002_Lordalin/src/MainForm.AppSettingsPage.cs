@@ -20,7 +20,7 @@ namespace Lordalin
             public string? lastBackupPath; public Button btnMigRestore = null!;
             public TextBox txtLogFolderVal = null!;
             public string appVerBase = null!;
-            public MainForm.nx pageContext = null!;
+            public MainForm.AppSettingsSectionScope pageContext = null!;
             /// <summary>
             /// A clipboard failure is ignored so copying the ID can never break the settings page.
             /// </summary>

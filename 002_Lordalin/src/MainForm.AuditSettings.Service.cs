@@ -38,7 +38,7 @@ public partial class MainForm
         public int archiveStartY;
         public int engineRowY;
         public int chkCaDbSyncY;
-        public nx appSettingsSection;
+        public AppSettingsSectionScope appSettingsSection;
 
         private MainForm HostForm => appSettingsSection.gjy.gcc.fzg;
 
@@ -61,7 +61,7 @@ public partial class MainForm
         {
             // The account is read on the UI thread before Task.Run, because the background work
             // must not touch controls.
-            var grant = new nq();
+            var grant = new LogonRightGrantScope();
             grant.gji = this;
             // With "same account" ticked, the live database user is the account that gets the
             // right; otherwise the separate sync account is used.
@@ -74,7 +74,7 @@ public partial class MainForm
             }
             lblGrantResult!.Text      = "Granting...";
             lblGrantResult!.ForeColor = Color.Gray;
-            System.Threading.Tasks.Task.Run(grant.gjk);
+            System.Threading.Tasks.Task.Run(grant.GrantLogonRight);
         }
 
         internal void ShowLogonAlreadyGranted()
@@ -392,8 +392,8 @@ public partial class MainForm
 
         internal void StartLogonAsServiceCheck()
         {
-            var check = new ns();
-            check.gjo = this;
+            var check = new LogonRightCheckScope();
+            check.databasePage = this;
             check.acct = GetPreferredServiceAccount();
             // A blank account clears the cached result and refreshes. That refresh cannot loop
             // back here, because the empty account fails its check condition.
@@ -407,7 +407,7 @@ public partial class MainForm
             if (_recheckInFlight) return;
             _recheckInFlight = true;
 
-            System.Threading.Tasks.Task.Run(check.gjp);
+            System.Threading.Tasks.Task.Run(check.CheckLogonRight);
         }
 
         internal void ChkSyncSameAcct_DbSy(object? sender, EventArgs e)
@@ -440,8 +440,8 @@ public partial class MainForm
 
         internal void BtnEnableSvc_Click(object? sender, EventArgs e)
         {
-            var install = new nu();
-            install.gjs = this;
+            var install = new ServiceInstallScope();
+            install.databasePage = this;
             install.acct = GetPreferredServiceAccount();
             if (string.IsNullOrWhiteSpace(install.acct))
             {
@@ -493,7 +493,7 @@ public partial class MainForm
             // The button is disabled before the background install starts, so a second click
             // cannot start another install.
             btnEnableSvc!.Enabled   = false;
-            System.Threading.Tasks.Task.Run(install.gjt);
+            System.Threading.Tasks.Task.Run(install.InstallSyncService);
         }
 
         internal void BtnStopSvc_Click(object? sender, EventArgs e)

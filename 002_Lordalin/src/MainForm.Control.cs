@@ -11,7 +11,7 @@ namespace Lordalin
         private sealed partial class ServerProbeScope
         {
             public string server = "";
-            public MainForm.nx gui = null!;
+            public MainForm.AppSettingsSectionScope gui = null!;
 
             /// <summary>
             /// Probes reachability and directory presence independently; a failure in one never
@@ -102,7 +102,7 @@ namespace Lordalin
         {
             public string valCap;
 
-            public MainForm.nx appSettingsSection;
+            public MainForm.AppSettingsSectionScope appSettingsSection;
 
             internal void CopyValueToClipboard(object a, EventArgs b)
             {

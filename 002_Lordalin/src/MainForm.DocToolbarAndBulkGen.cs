@@ -282,18 +282,18 @@ public partial class MainForm : Form
                 d.dlgForm.Controls.Add(d.pnlFolder);
                 d.dlgForm.Controls.Add(d.pnlCTop);
 
-                d.clb.ItemCheck        += d.hmx;
-                d.txtFold.TextChanged  += d.hmy;
-                d.btnSelAll.Click      += d.hmz;
-                d.btnSelNone.Click     += d.hna;
-                d.btnBrowseF.Click     += d.hnb;
-                d.btnCnl.Click         += d.hnc;
+                d.clb.ItemCheck        += d.Clb_ItemCheck;
+                d.txtFold.TextChanged  += d.TxtFold_TextChanged;
+                d.btnSelAll.Click      += d.BtnSelAll_Click;
+                d.btnSelNone.Click     += d.BtnSelNone_Click;
+                d.btnBrowseF.Click     += d.BtnBrowseF_Click;
+                d.btnCnl.Click         += d.BtnCnl_Click;
                 // Escape triggers the Cancel button.
                 d.dlgForm.CancelButton = d.btnCnl;
                 d.UpdateGenerateButton();
                 if (owner._userSettings.DarkMode)
                     MainForm.ApplyDarkModeWalk(d.dlgForm);
-                d.btnGen.Click += d.hnd;
+                d.btnGen.Click += d.BtnGen_Click;
                 d.dlgForm.ShowDialog(owner);
             }
             finally
@@ -600,13 +600,13 @@ public partial class MainForm
         }
 
         /// <summary>ItemCheck fires before the tick changes, so the count is taken afterwards.</summary>
-        internal void hmx(object? sender, ItemCheckEventArgs e) => dlgForm.BeginInvoke(new Action(UpdateGenerateButton));
+        internal void Clb_ItemCheck(object? sender, ItemCheckEventArgs e) => dlgForm.BeginInvoke(new Action(UpdateGenerateButton));
 
-        internal void hmy(object? sender, EventArgs e) => UpdateGenerateButton();
+        internal void TxtFold_TextChanged(object? sender, EventArgs e) => UpdateGenerateButton();
 
-        internal void hmz(object? sender, EventArgs e) => SetAll(true);
+        internal void BtnSelAll_Click(object? sender, EventArgs e) => SetAll(true);
 
-        internal void hna(object? sender, EventArgs e) => SetAll(false);
+        internal void BtnSelNone_Click(object? sender, EventArgs e) => SetAll(false);
 
         private void SetAll(bool check)
         {
@@ -614,7 +614,7 @@ public partial class MainForm
                 if (!headerIdxs.Contains(i)) clb.SetItemChecked(i, check);
         }
 
-        internal void hnb(object? sender, EventArgs e)
+        internal void BtnBrowseF_Click(object? sender, EventArgs e)
         {
             using var fbd = new FolderBrowserDialog { Description = "Select output folder" };
             if (!string.IsNullOrEmpty(txtFold.Text) && Directory.Exists(txtFold.Text))
@@ -622,13 +622,13 @@ public partial class MainForm
             if (fbd.ShowDialog(dlgForm) == DialogResult.OK) { txtFold.Text = fbd.SelectedPath; UpdateGenerateButton(); }
         }
 
-        internal void hnc(object? sender, EventArgs e) => dlgForm.Close();
+        internal void BtnCnl_Click(object? sender, EventArgs e) => dlgForm.Close();
 
         /// <summary>
         /// Generate: each ticked document is built and written as a Word file (key + ".docx") into
         /// the output folder; one failure is reported and the rest go on.
         /// </summary>
-        internal async void hnd(object? sender, EventArgs e)
+        internal async void BtnGen_Click(object? sender, EventArgs e)
         {
             string folder = txtFold.Text.Trim();
             if (string.IsNullOrEmpty(folder)) return;

@@ -14,13 +14,13 @@ namespace Lordalin
         {
             if (grid.SelectedRows.Count == 0) return;
             
-            if (esl._userSettings.SmtpMode == "None" ||
-                string.IsNullOrWhiteSpace(esl._userSettings.SmtpServer) ||
-                string.IsNullOrWhiteSpace(esl._userSettings.SmtpFrom))
+            if (owner._userSettings.SmtpMode == "None" ||
+                string.IsNullOrWhiteSpace(owner._userSettings.SmtpServer) ||
+                string.IsNullOrWhiteSpace(owner._userSettings.SmtpFrom))
             {
                 MessageBox.Show(
-                    (esl._userSettings.SmtpMode == "None" ? "Email notifications are disabled." :
-                     string.IsNullOrWhiteSpace(esl._userSettings.SmtpServer) ? "SMTP server is not configured." :
+                    (owner._userSettings.SmtpMode == "None" ? "Email notifications are disabled." :
+                     string.IsNullOrWhiteSpace(owner._userSettings.SmtpServer) ? "SMTP server is not configured." :
                      "Sender (From) address is not configured.") +
                     "\n\nGo to Settings → App Settings → Email / SMTP to configure email before sending notifications.",
                     "Email Not Configured", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -108,7 +108,7 @@ namespace Lordalin
             string templateOid  = "";
             // The template name stored on the cert may be a short name, a display name or an OID,
             // so all three are compared without regard to case.
-            var tmplMatch = esl._allTemplates.FirstOrDefault(t =>
+            var tmplMatch = owner._allTemplates.FirstOrDefault(t =>
                 (!string.IsNullOrEmpty(t.ShortName)   && t.ShortName.Equals(cert.TemplateName,   StringComparison.OrdinalIgnoreCase)) ||
                 (!string.IsNullOrEmpty(t.DisplayName) && t.DisplayName.Equals(cert.TemplateName, StringComparison.OrdinalIgnoreCase)) ||
                 (!string.IsNullOrEmpty(t.OID)         && t.OID.Equals(cert.TemplateName,         StringComparison.OrdinalIgnoreCase)));
@@ -124,9 +124,9 @@ namespace Lordalin
             string ritmLine      = "";
             // Upper-casing the field name makes the lookup below use the same letter case as the
             // "E"/"EMAIL" calls.
-            string ritmFieldUP   = esl._userSettings.RitmSubjectField.ToUpperInvariant();
+            string ritmFieldUP   = owner._userSettings.RitmSubjectField.ToUpperInvariant();
             // Strip trailing * and spaces from PendingOuPattern so the prefix can be used as a StartsWith() check
-            string ritmPrefix    = esl._userSettings.PendingOuPattern.TrimEnd('*', ' ');
+            string ritmPrefix    = owner._userSettings.PendingOuPattern.TrimEnd('*', ' ');
             if (!string.IsNullOrEmpty(certSubjectDn) && !string.IsNullOrEmpty(ritmFieldUP))
             {
                 // An empty prefix accepts every value of the field. Otherwise only values starting
@@ -173,7 +173,7 @@ namespace Lordalin
             // mailed.
             var targetRow = grid.SelectedRows.Count > 0 ? grid.SelectedRows[0] : null;
             // The sent time and sender are recorded only when the dialog reports a send.
-            if (esl.ShowEolEmailDialog(requesterEmail, subject, body, cert, daysLeft) && targetRow != null)
+            if (owner.ShowEolEmailDialog(requesterEmail, subject, body, cert, daysLeft) && targetRow != null)
             {
                 // This timestamp is local time to the minute and is shown only in the grid. The
                 // audit call receives no time of its own.
@@ -397,7 +397,7 @@ namespace Lordalin
             
             // The refresh is started without waiting for it, so the grid may update after this
             // method returns.
-            _ = esl.RefreshCertExpiryStatus();
+            _ = owner.RefreshCertExpiryStatus();
 
             if (chkEmail.Checked)
             {
@@ -555,8 +555,8 @@ namespace Lordalin
     {
         private Label lblEolStatus;
         private DataGridView grid;
-        // The EOL sender was lifted from a closure over the form; esl is that form.
-        private MainForm esl => this;
+        // The EOL sender was lifted from a closure over the form; owner is that form.
+        private MainForm owner => this;
 
         /// <summary>
         /// Re-reads the expiring-certificate list after a change (for example a revocation); it is

@@ -77,15 +77,15 @@ public partial class MainForm
 
             if (taskKey == "Alert")
             {
-                parameters["From"]       = fdn._userSettings.SmtpFrom;
-                parameters["SmtpServer"] = fdn._userSettings.SmtpServer;
-                parameters["SmtpPort"]   = fdn._userSettings.SmtpPort.ToString();
+                parameters["From"]       = owner._userSettings.SmtpFrom;
+                parameters["SmtpServer"] = owner._userSettings.SmtpServer;
+                parameters["SmtpPort"]   = owner._userSettings.SmtpPort.ToString();
                 // ExtraTo, when given, is appended after the team address with one semicolon; a
                 // trailing semicolon on the team address is dropped first to avoid an empty entry.
                 string extraTo = parameters.GetValueOrDefault("ExtraTo", "").Trim();
                 parameters["FullTo"] = string.IsNullOrWhiteSpace(extraTo)
-                    ? fdn._userSettings.PkiTeamEmail
-                    : fdn._userSettings.PkiTeamEmail.TrimEnd(';') + ";" + extraTo;
+                    ? owner._userSettings.PkiTeamEmail
+                    : owner._userSettings.PkiTeamEmail.TrimEnd(';') + ";" + extraTo;
             }
 
             // The button is disabled while the call is pending to stop a second submission;
@@ -530,7 +530,7 @@ public partial class MainForm
     // Fields of the create/update form that BuildSchedTaskCreateForm builds.
     private sealed partial class ScriptTaskFormState
     {
-        public MainForm fdn = null!;
+        public MainForm owner = null!;
         public Panel pnlOuter = null!;
         public Label lblFrmStatus = null!;
         public Button btnCreate = null!;

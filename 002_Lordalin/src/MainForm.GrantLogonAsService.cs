@@ -5,9 +5,9 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class nq
+    private sealed partial class LogonRightGrantScope
     {
-        internal void gjk()
+        internal void GrantLogonRight()
         {
             var beginMsg = $"GrantLogonAsService: begin — account='{acct}', host={Environment.MachineName}, user={Environment.UserDomainName}\\{Environment.UserName}";
             AppLogger.Verbose(beginMsg);
@@ -244,44 +244,44 @@ public partial class MainForm : Form
     private sealed class GrantFailureNotice
     {
         public Exception ex;
-        public nq owner;
+        public LogonRightGrantScope owner;
         internal void Show()
         {
             owner.gji.lblGrantResult.Text = "✘ " + ex.Message;
             owner.gji.lblGrantResult.ForeColor = System.Drawing.Color.FromArgb(160, 30, 30);
         }
     }
-    private sealed class ns
+    private sealed class LogonRightCheckScope
     {
         public string acct;
-        public AppSettingsDatabasePageScope gjo;
-        internal void gjp()
+        public AppSettingsDatabasePageScope databasePage;
+        internal void CheckLogonRight()
         {
             var (ok, _) = CaSyncServiceHelper.HasLogonAsServiceRight(acct);
             // Without a window handle BeginInvoke cannot post, so the in-flight flag is cleared
             // here to allow a later recheck.
-            if (!gjo.appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
+            if (!databasePage.appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
             {
-                gjo._recheckInFlight = false;
+                databasePage._recheckInFlight = false;
                 return;
             }
             // Result fields and the flag are updated together on the UI thread before ghq reads
             // them.
-            gjo.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
-                gjo._logonAsServiceGranted = ok;
-                gjo._logonCheckedAccount = acct;
-                gjo._recheckInFlight = false;
-                gjo.ghq();
+                databasePage._logonAsServiceGranted = ok;
+                databasePage._logonCheckedAccount = acct;
+                databasePage._recheckInFlight = false;
+                databasePage.ghq();
             }));
         }
     }
-    private sealed class nu
+    private sealed class ServiceInstallScope
     {
         public string acct;
         public string password;
-        public AppSettingsDatabasePageScope gjs;
-        internal void gjt()
+        public AppSettingsDatabasePageScope databasePage;
+        internal void InstallSyncService()
         {
             var (ok, msg) = CaSyncServiceHelper.InstallService(acct, password);
             // The owner is recorded only after a successful install, and before the handle check,
@@ -289,14 +289,14 @@ public partial class MainForm : Form
             if (ok)
                 AuditService.SetAppKv("CaSyncServiceOwner", Environment.MachineName);
             // If the form has no handle, the status is dropped rather than posted.
-            if (!gjs.appSettingsSection.gjy.gcc.fzg.IsHandleCreated) return;
-            gjs.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
+            if (!databasePage.appSettingsSection.gjy.gcc.fzg.IsHandleCreated) return;
+            databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
-                gjs.lblSvcStatus.Text = $"{(ok ? "✔ " : "✘ ")}{msg}";
-                gjs.lblSvcStatus.ForeColor = ok
+                databasePage.lblSvcStatus.Text = $"{(ok ? "✔ " : "✘ ")}{msg}";
+                databasePage.lblSvcStatus.ForeColor = ok
                     ? System.Drawing.Color.FromArgb(20, 100, 20)
                     : System.Drawing.Color.FromArgb(160, 30, 30);
-                gjs.ghq();
+                databasePage.ghq();
             }));
         }
     }

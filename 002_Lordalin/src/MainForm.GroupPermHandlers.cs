@@ -12,12 +12,12 @@ namespace Lordalin
     {
         private sealed partial class GroupPermControls
         {
-            internal void gez(object sender, EventArgs e)
+            internal void BtnSaveConfig_Click(object sender, EventArgs e)
             {
-                if (geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0) return;
+                if (appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0) return;
                 // Sub-item 1 of the selected row is used as the group name key for the stored
                 // configuration.
-                string groupName = geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text;
+                string groupName = appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text;
 
                 // Build config from UI
                 var config = new Lordalin.Models.GroupConfig
@@ -79,13 +79,13 @@ namespace Lordalin
                 }
             }
 
-            internal void gfa(object sender, EventArgs e)
+            internal void BtnClearConfig_Click(object sender, EventArgs e)
             {
-                if (geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0) return;
-                string groupName = geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text;
+                if (appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0) return;
+                string groupName = appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text;
                 // Declining is still written to the audit log, as an unsuccessful clear, so
                 // refusals remain traceable.
-                if (MessageBox.Show(geh.gjy.gcc.fzg, "Clear the configuration for '" + groupName + "'?\n\nThis will remove the member type setting and all filter rules.", "Clear Configuration", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                if (MessageBox.Show(appSection.gjy.gcc.fzg, "Clear the configuration for '" + groupName + "'?\n\nThis will remove the member type setting and all filter rules.", "Clear Configuration", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 {
                     AuditService.Log("ClearPkiGroupConfig", "Group=" + groupName, "User declined confirmation prompt", false);
                     return;
@@ -109,13 +109,13 @@ namespace Lordalin
                 }
             }
 
-            internal async void gfc(object sender, EventArgs e)
+            internal async void BtnFindGroups_Click(object sender, EventArgs e)
             {
                 var state = new GroupSearchPicker();
                 state.isOuMode = radOu.Checked;
                 state.value = state.isOuMode ? txtGrpOu.Text.Trim() : txtGrpFilter.Text.Trim();
                 // An empty value stops here before anything is stored or any search starts.
-                if (string.IsNullOrEmpty(state.value)) { MessageBox.Show(geh.gjy.gcc.fzg, state.isOuMode ? "Enter an OU distinguished name." : "Enter a name filter (e.g. PKI*).", "Input Required", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                if (string.IsNullOrEmpty(state.value)) { MessageBox.Show(appSection.gjy.gcc.fzg, state.isOuMode ? "Enter an OU distinguished name." : "Enter a name filter (e.g. PKI*).", "Input Required", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 AppSettings.SavePkiGroupSearch(state.isOuMode ? "OU" : "Filter", state.value);
                 // The button stays disabled while the search runs off the UI thread, which
                 // prevents a second overlapping search; both the error path and the normal path
@@ -162,8 +162,8 @@ namespace Lordalin
                 // without any extra click handlers.
                 dlg.AcceptButton = state.btnSelAdd; dlg.CancelButton = state.btnSelCancel;
                 dlg.Controls.Add(state.pnlBottom); dlg.Controls.Add(state.lvSel); dlg.Controls.Add(lbl);
-                if (geh.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
-                var dlgResult = dlg.ShowDialog(geh.gjy.gcc.fzg);
+                if (appSection.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
+                var dlgResult = dlg.ShowDialog(appSection.gjy.gcc.fzg);
                 // The input box is cleared whether the dialog was accepted or cancelled; the
                 // search value was already stored by SavePkiGroupSearch before the search ran.
                 if (radOu.Checked) txtGrpOu.Clear(); else txtGrpFilter.Clear();
@@ -181,13 +181,13 @@ namespace Lordalin
                         catch (Exception ex) { AppLogger.Error($"SavePkiGroup [{n}] failed during OU browse add: {ex.Message}"); }
                         AuditService.Log("AddPkiGroup", "Group=" + n, "DN=" + dn + "; Description=" + desc, true);
                     }
-                geh.gjy.gcc.fzg.RefreshPkiGroupsList();
+                appSection.gjy.gcc.fzg.RefreshPkiGroupsList();
                 lblGrpStatus.Text = $"{added} group(s) added.";
                 lblGrpStatus.ForeColor = Color.FromArgb(20, 100, 20);
             }
 
             // ---------------- Group Search --------
-            internal async void gfe(object sender, EventArgs args)
+            internal async void BtnBrowseGrpOu_Click(object sender, EventArgs args)
             {
                 var picker = new OuBrowserPicker();
                 var dlg = new Form { Text = "Add Groups from OU", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, Width = 520, Height = 470, BackColor = Color.FromArgb(240, 244, 252), Font = new Font("Segoe UI", 9f) };
@@ -207,12 +207,12 @@ namespace Lordalin
                 picker.tvOu.BeforeExpand += (_, e) => { var n = e.Node; if (n.Nodes.Count == 1 && n.Nodes[0].Text == "__loading__") { n.Nodes.Clear(); var p = n.Tag as string ?? ""; try { foreach (var c in LdapService.GetOuChildren(p)) n.Nodes.Add(CreateOuTreeNode(c)); } catch (Exception ex) { n.Nodes.Add(new TreeNode("Error: " + ex.Message)); } } };
                 picker.tvOu.AfterSelect += picker.OnOuAfterSelect;
                 dlg.Load += picker.OnOuPickerLoad;
-                if (geh.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
+                if (appSection.gjy.gcc.fzg._userSettings.DarkMode) ApplyDarkModeWalk(dlg);
                 // The DN is read from the selected node's Tag as the dialog closes (Mono's TreeView
                 // has no selected node once it has closed). A node with no string Tag, such as an
                 // error node, gives an empty DN and the method returns without searching.
                 dlg.FormClosing += (_, _) => picker.selectedDn = picker.tvOu.SelectedNode?.Tag as string ?? "";
-                if (dlg.ShowDialog(geh.gjy.gcc.fzg) != DialogResult.OK) return;
+                if (dlg.ShowDialog(appSection.gjy.gcc.fzg) != DialogResult.OK) return;
                 if (string.IsNullOrEmpty(picker.selectedDn)) return;
                 btnBrowseGrpOu.Enabled = false; btnBrowseGrpOu.Text = "  Loading…";
                 lblGrpStatus.Text = "Searching groups in OU…"; lblGrpStatus.ForeColor = Color.Gray;
@@ -224,7 +224,7 @@ namespace Lordalin
                     // save is logged and does not stop the others, and the status count reports
                     // everything found, not only what was saved.
                     foreach (var (n, desc, dn) in found) { try { AppSettings.SavePkiGroup(n, dn, desc, false); } catch (Exception ex) { AppLogger.Error($"SavePkiGroup [{n}] failed: {ex.Message}"); } AuditService.Log("AddPkiGroup", "Group=" + n, "DN=" + dn + "; Source=BrowseOU", true); }
-                    geh.gjy.gcc.fzg.RefreshPkiGroupsList();
+                    appSection.gjy.gcc.fzg.RefreshPkiGroupsList();
                     lblGrpStatus.Text = $"{found.Count} group(s) added from OU.";
                     lblGrpStatus.ForeColor = Color.FromArgb(20, 100, 20);
                 }
@@ -233,7 +233,7 @@ namespace Lordalin
             }
         }
 
-        private sealed partial class mw
+        private sealed partial class GroupSearchPickerFields
         {
             public bool isOuMode;
             public string value;
@@ -249,11 +249,11 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        // The group editor's closure (decompiled mv) is the same class as GroupPermControls; geh is
+        // The group editor's closure (decompiled mv) is the same class as GroupPermControls; appSection is
         // its link to the App Settings closure.
         private sealed partial class GroupPermControls
         {
-            public nx geh;
+            public AppSettingsSectionScope appSection;
         }
     }
 }

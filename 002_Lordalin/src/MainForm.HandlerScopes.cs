@@ -266,7 +266,7 @@ public partial class MainForm : Form
         public Dictionary<string, Panel> detailPanels;
         public Panel pnlNav;
 
-        internal void AddUserLocationRow(string desc, string value, ref na layout)
+        internal void AddUserLocationRow(string desc, string value, ref UserLocationLayout layout)
         {
             var rowScope = new LogValueActions();
             rowScope.context = this;

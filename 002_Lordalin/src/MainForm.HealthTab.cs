@@ -70,7 +70,7 @@ public partial class MainForm
         var ttRestart = new ToolTip { AutoPopDelay = 12000, InitialDelay = 400, ReshowDelay = 300 };
 
         // The picker, confirmation, restart and audit live in the tab's closure handler.
-        var hv = new bj { enz = this, tab = tab, btnRefresh2 = btnRefresh2, btnRestartCa = btnRestartCa, lblHealthAutoRefresh = lblHealthAutoRefresh };
+        var hv = new HealthTabScope { enz = this, tab = tab, btnRefresh2 = btnRefresh2, btnRestartCa = btnRestartCa, lblHealthAutoRefresh = lblHealthAutoRefresh };
         btnRestartCa.Click += hv.RestartCaService;
 
         // Keeps the restart button 8 px from the right edge and places the label and warning band
@@ -472,7 +472,7 @@ public partial class MainForm
 
         // ── Button events ─────────────────────────────────
         btnRefresh2.Click += hv.RefreshHealth;
-        btnPublish.Click  += hv.eor;
+        btnPublish.Click  += hv.BtnPublish_Click;
 
         // Show/hide animated spinner over grid while health check is running
         (Panel hPnlSpin, System.Windows.Forms.Timer hSpinTimer) = MakeLockSpinner(Lang.T("Loading…"));
@@ -498,7 +498,7 @@ public partial class MainForm
         // open it hides both the grid and the spinner.
         split.Panel1.Controls.Add(_pnlUrlFlyout);
         hv.split = split;
-        split.Panel1.Resize += hv.eos;
+        split.Panel1.Resize += hv.Panel1_Resize;
         _pnlUrlFlyout.BringToFront();
 
         // ── Assemble ──────────────────────────────────────
@@ -510,19 +510,19 @@ public partial class MainForm
         hv._healthLastRefresh = DateTime.UtcNow;
         var healthAutoRefreshTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         hv.healthAutoRefreshTimer = healthAutoRefreshTimer;
-        healthAutoRefreshTimer.Tick += hv.eot;
+        healthAutoRefreshTimer.Tick += hv.HealthAutoRefreshTimer_Tick;
         // A manual refresh restarts the interval.
-        btnRefresh2.Click += hv.eou;
+        btnRefresh2.Click += hv.BtnRefresh2_Click;
 
         // Auto-refresh only while the Health tab is visible
-        tab.VisibleChanged += hv.eov;
+        tab.VisibleChanged += hv.Tab_VisibleChanged;
         return tab;
     }
 
     /// <summary>
     /// Health tab closure: the controls and refresh clock its handlers (MainForm.HealthTabHandlers.cs) use.
     /// </summary>
-    private sealed partial class bj
+    private sealed partial class HealthTabScope
     {
         public MainForm enz = null!;
         public Panel tab = null!;
@@ -535,13 +535,13 @@ public partial class MainForm
         public Action? restartEnabledRefresh;
 
         /// <summary>Gathers the health data of every configured CA (runs on a worker thread).</summary>
-        internal List<CaHealthData> eop() => HealthService.GetCAHealthData(enz._caList);
+        internal List<CaHealthData> LoadHealthData() => HealthService.GetCAHealthData(enz._caList);
 
         /// <summary>Verifies CRL and CA certificate signatures against the rebuilt chain.</summary>
-        internal void eoq() => HealthService.VerifyWithChain(enz._healthData);
+        internal void VerifyHealthSignatures() => HealthService.VerifyWithChain(enz._healthData);
 
         /// <summary>The configured CA of the selected health row, if any, to preselect in the picker.</summary>
-        internal CaInfo? eoc()
+        internal CaInfo? GetSelectedRowCa()
         {
             var grid = enz._grid2;
             if (grid.SelectedRows.Count == 0 || grid.SelectedRows[0].Tag is not int idx
@@ -551,7 +551,7 @@ public partial class MainForm
         }
 
         /// <summary>Re-evaluates whether the restart button may be used after a restart.</summary>
-        internal void eod() => restartEnabledRefresh?.Invoke();
+        internal void UpdateRestartEnabled() => restartEnabledRefresh?.Invoke();
     }
 
     /// <summary>

@@ -18,9 +18,9 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class bj
+        private sealed partial class HealthTabScope
         {
-            internal async void eor(object a, EventArgs b)
+            internal async void BtnPublish_Click(object a, EventArgs b)
             {
                 // CAs with an empty config string are skipped, since certutil needs a -config
                 // target.
@@ -79,7 +79,7 @@ namespace Lordalin
                 }
             }
 
-            internal void eos(object a, EventArgs b)
+            internal void Panel1_Resize(object a, EventArgs b)
             {
                 if (!enz._pnlUrlFlyout.Visible) return;
                 // The flyout has a fixed width of 840 and is anchored to the right edge. If Panel1
@@ -90,7 +90,7 @@ namespace Lordalin
                     newW, split.Panel1.ClientSize.Height);
             }
 
-            internal void eot(object a, EventArgs b)
+            internal void HealthAutoRefreshTimer_Tick(object a, EventArgs b)
             {
                 if (!tab.Visible) return;
 
@@ -120,9 +120,9 @@ namespace Lordalin
             /// <summary>
             /// Resets the auto-refresh interval so it counts from now.
             /// </summary>
-            internal void eou(object a, EventArgs b) => _healthLastRefresh = DateTime.UtcNow;
+            internal void BtnRefresh2_Click(object a, EventArgs b) => _healthLastRefresh = DateTime.UtcNow;
 
-            internal void eov(object a, EventArgs b)
+            internal void Tab_VisibleChanged(object a, EventArgs b)
             {
                 // The clock is reset when the tab becomes visible, so showing it does not trigger
                 // an immediate refresh from a stale timestamp. The timer only runs while the tab
@@ -144,7 +144,7 @@ namespace Lordalin
 
                 try
                 {
-                    var data = await Task.Run(eop);
+                    var data = await Task.Run(LoadHealthData);
 
                     // Discover chain CAs referenced in AIA extensions
                     enz._statusLabel.Text = "Discovering chain CAs via AIA...";
@@ -160,7 +160,7 @@ namespace Lordalin
                     enz._statusLabel.Text = "Verifying CRL and certificate signatures against trust chain…";
                     // Signature verification runs after _healthData is rebuilt, because it works
                     // on the combined list, including chain CAs.
-                    await Task.Run(eoq);
+                    await Task.Run(VerifyHealthSignatures);
 
                     // Cross-reference CRL expiry onto root CA rows
                     foreach (var root in enz._healthData.Where(h => h.IsRootCA))
@@ -201,7 +201,7 @@ namespace Lordalin
 
             internal async void RestartCaService(object a, EventArgs b)
             {
-                var preselected = eoc();
+                var preselected = GetSelectedRowCa();
 
                 // ── Pick which CA to restart ────────────────────────────────────────
                 var cas = enz._caList
@@ -320,33 +320,33 @@ namespace Lordalin
                 // The task is not awaited. The try only catches exceptions thrown synchronously
                 // while starting it, not failures inside the task.
                 try { _ = enz.LoadDiskDataAsync(); } catch { /* best-effort */ }
-                eod();
+                UpdateRestartEnabled();
             }
         }
 
-        private sealed class bq
+        private sealed class HealthSpinnerScope
         {
             public Panel hPnlSpin;
             public System.Windows.Forms.Timer hSpinTimer;
-            public bj epf;
+            public HealthTabScope healthTab;
 
-            public bq() { }
+            public HealthSpinnerScope() { }
 
-            internal void epg()
+            internal void PositionSpinner()
             {
-                int pw = epf.split.Panel1.ClientSize.Width;
-                int ph = epf.split.Panel1.ClientSize.Height;
+                int pw = healthTab.split.Panel1.ClientSize.Width;
+                int ph = healthTab.split.Panel1.ClientSize.Height;
                 // Centres a 120-wide spinner horizontally and places it 170 above the bottom,
                 // clamped to 0. For example, with an 800 × 600 panel, the spinner sits at (340,
                 // 430).
                 hPnlSpin.Location = new Point((pw - 120) / 2, Math.Max(0, ph - 110 - 60));
             }
 
-            internal void eph(object a, EventArgs b) => epg();
+            internal void PositionSpinnerHandler(object a, EventArgs b) => PositionSpinner();
 
-            internal void epi()
+            internal void ShowSpinner()
             {
-                epg();
+                PositionSpinner();
                 hPnlSpin.Visible = true;
                 // The spinner's own children are also brought to the front so they stay drawn
                 // above the panel's background.
@@ -355,7 +355,7 @@ namespace Lordalin
                 hSpinTimer.Start();
             }
 
-            internal void epj() { hSpinTimer.Stop(); hPnlSpin.Visible = false; }
+            internal void HideSpinner() { hSpinTimer.Stop(); hPnlSpin.Visible = false; }
         }
 
         private sealed partial class CertFinderTabScope
@@ -413,7 +413,7 @@ namespace Lordalin
 
             public CertFinderTabScope() { }
 
-            internal void epy()
+            internal void UpdateDbCheckboxVisibility()
             {
                 // If the availability check throws, the database checkbox is hidden rather than
                 // letting the error escape.
@@ -421,11 +421,11 @@ namespace Lordalin
                 catch { chkShowLordalinDb.Visible = false; }
             }
 
-            internal void epz(object a, EventArgs b) => epy();
+            internal void CertFinderTab_VisibleChanged(object a, EventArgs b) => UpdateDbCheckboxVisibility();
 
-            internal void eqa(object a, EventArgs b) => epy();
+            internal void UpdateDbCheckboxHandler(object a, EventArgs b) => UpdateDbCheckboxVisibility();
 
-            internal void eqb()
+            internal void PositionCfSpinner()
             {
                 // Places the spinner 30 above the bottom panel. The value is clamped to 0 when
                 // pnlLeft is too short to fit it.
@@ -435,9 +435,9 @@ namespace Lordalin
                 cfSpinPanel.Width    = pnlLeft.Width;
             }
 
-            internal void eqc(object a, EventArgs b) => eqb();
+            internal void PositionCfSpinnerHandler(object a, EventArgs b) => PositionCfSpinner();
 
-            internal void eqd(object a, LayoutEventArgs b) => eqb();
+            internal void PositionCfSpinnerOnLayout(object a, LayoutEventArgs b) => PositionCfSpinner();
         }
     }
 }

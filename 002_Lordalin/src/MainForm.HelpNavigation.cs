@@ -9,7 +9,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed class qt
+        private sealed class HelpSectionScope
         {
             public string[] activeTopic;
 
@@ -67,11 +67,11 @@ namespace Lordalin
 
             public TextBox txtHelpSearch;
 
-            public MainForm.SettingsDetailScope gux;
+            public MainForm.SettingsDetailScope settingsSection;
 
             internal void PrintActiveTopic(object a, EventArgs b)
             {
-                this.gux.gcc.fzg.PrintHelpTopic(this.activeTopic[0]);
+                this.settingsSection.gcc.fzg.PrintHelpTopic(this.activeTopic[0]);
             }
 
             internal void UpdateBreadcrumb(string currentCategory, string currentTopic, string currentSubTopic = null)
@@ -271,8 +271,8 @@ namespace Lordalin
             {
                 // Index selects one grid; an index outside the list hides every grid and
                 // highlights no label.
-                for (int i = 0; i < this.gux.gcc.fzg._eventIdGrids.Count; i++)
-                    this.gux.gcc.fzg._eventIdGrids[i].Visible = (i == idx);
+                for (int i = 0; i < this.settingsSection.gcc.fzg._eventIdGrids.Count; i++)
+                    this.settingsSection.gcc.fzg._eventIdGrids[i].Visible = (i == idx);
                 for (int i = 0; i < this.navLabels.Count; i++)
                 {
                     bool sel = (i == idx);
@@ -339,9 +339,9 @@ namespace Lordalin
                     this.lblEvtTitle.Text = Lang.T("Event IDs");
                     this.lblEvtDesc.Text  = Lang.T("Windows event IDs relevant to ADCS administration, certificate enrollment, and PKI infrastructure monitoring, plus the Lordalin audit-log catalog.");
                     // Translate sub-tab headers/nav and grid column headers
-                    if (this.gux.gcc.fzg._eventIdGrids != null)
+                    if (this.settingsSection.gcc.fzg._eventIdGrids != null)
                     {
-                        foreach (var g in this.gux.gcc.fzg._eventIdGrids)
+                        foreach (var g in this.settingsSection.gcc.fzg._eventIdGrids)
                         {
                             // Headers are re-translated on every visit so a language change since
                             // the grids were built is reflected.
@@ -352,9 +352,9 @@ namespace Lordalin
                             g.Columns["Ref"].HeaderText        = Lang.T("Reference");
                         }
                     }
-                    if (this.gux.gcc.fzg._eventIdNavLabels != null)
+                    if (this.settingsSection.gcc.fzg._eventIdNavLabels != null)
                     {
-                        foreach (var lbl in this.gux.gcc.fzg._eventIdNavLabels)
+                        foreach (var lbl in this.settingsSection.gcc.fzg._eventIdNavLabels)
                         {
                             // Labels carry their untranslated name in Tag; untagged labels keep
                             // their text, and tagged ones get a four-space indent.
@@ -499,7 +499,7 @@ namespace Lordalin
             }
         }
 
-        private sealed class qy
+        private sealed class TileCardScope
         {
             public Action onClick;
 

@@ -25,13 +25,13 @@ namespace Lordalin
     public partial class MainForm : Form
     {
         // Shared-state structs the helpers below take by ref: each caller fills one and passes it on.
-        private partial struct na { internal Panel pnlUserLocInner; internal int ulY; }
-        private partial struct qw { internal Graphics g; internal Font boxFont, boxFontB, diamFont; }
-        internal partial struct pn { internal string[] orGroups; }
-        private partial struct ss { internal IDictionary<string, string> servers; }
-        private partial struct uj { internal int csAudit; }
+        private partial struct UserLocationLayout { internal Panel pnlUserLocInner; internal int ulY; }
+        private partial struct DiagramDrawContext { internal Graphics g; internal Font boxFont, boxFontB, diamFont; }
+        internal partial struct OrGroupsMatcher { internal string[] orGroups; }
+        private partial struct ServerRoleMap { internal IDictionary<string, string> servers; }
+        private partial struct CertSvcAuditState { internal int csAudit; }
 
-        private static void AddUserLocationNote(string text, ref na a)
+        private static void AddUserLocationNote(string text, ref UserLocationLayout a)
         {
             a.pnlUserLocInner.Controls.Add(new Label { Text = text, Location = new Point(0, a.ulY + 2), AutoSize = true, Font = new Font("Segoe UI", 8f, FontStyle.Bold | FontStyle.Italic), ForeColor = Color.FromArgb(80, 80, 140) });
             // Each note takes 22 pixels of vertical space, so the following controls must read ulY
@@ -142,7 +142,7 @@ namespace Lordalin
         /// <summary>
         /// Same OR-then-AND grammar as MatchesTopicExpression, applied to a single text.
         /// </summary>
-        private static bool MatchesOrGroups(string text, ref pn a) => a.orGroups.Any(grp => grp.Split('&', StringSplitOptions.RemoveEmptyEntries).All(term => WildcardContains(text, term.Trim())));
+        private static bool MatchesOrGroups(string text, ref OrGroupsMatcher a) => a.orGroups.Any(grp => grp.Split('&', StringSplitOptions.RemoveEmptyEntries).All(term => WildcardContains(text, term.Trim())));
         internal static bool AreMigrationsCompleted() => AuditService.GetAppKv("DatabaseMigrationsCompleted", "0") == "1";
 
         internal static void AttachPanelRefresh(System.Windows.Forms.Panel panel, Func<Task> refreshFn)
@@ -161,7 +161,7 @@ namespace Lordalin
             return node;
         }
 
-        private static void DrawBox(int x, int y, int w, int h, string text, Color bg, [Optional, DefaultParameterValue(false)] bool bold, ref qw a)
+        private static void DrawBox(int x, int y, int w, int h, string text, Color bg, [Optional, DefaultParameterValue(false)] bool bold, ref DiagramDrawContext a)
         {
             using var br = new SolidBrush(bg);
             var r = new Rectangle(x, y, w, h);
@@ -171,7 +171,7 @@ namespace Lordalin
             a.g.DrawString(text, bold ? a.boxFontB : a.boxFont, Brushes.Black, r, sf);
         }
 
-        private static void DrawDiamond(int cx, int cy2, int sz, string text, ref qw a)
+        private static void DrawDiamond(int cx, int cy2, int sz, string text, ref DiagramDrawContext a)
         {
             Point[] pts = { new(cx, cy2 - sz/2), new(cx + sz/2, cy2), new(cx, cy2 + sz/2), new(cx - sz/2, cy2) };
             a.g.FillPolygon(new SolidBrush(Color.FromArgb(255, 255, 220)), pts);
@@ -180,7 +180,7 @@ namespace Lordalin
             a.g.DrawString(text, a.diamFont, Brushes.Black, new RectangleF(cx - sz/2, cy2 - 12, sz, 24), sf);
         }
 
-        private static void DrawArrow(int x1, int y1, int x2, int y2, ref qw a)
+        private static void DrawArrow(int x1, int y1, int x2, int y2, ref DiagramDrawContext a)
         {
             using var p = new Pen(Color.FromArgb(100, 110, 130), 1.5f);
             p.CustomEndCap = new AdjustableArrowCap(4, 4);
@@ -189,7 +189,7 @@ namespace Lordalin
 
         internal static Panel CreateTileCard(string name, string icon, string? hintOverride, Action onClick)
         {
-            var card = new qy { onClick = onClick };
+            var card = new TileCardScope { onClick = onClick };
             var panel = new Panel { Width = 220, Height = 140, Margin = new Padding(10), BackColor = Color.FromArgb(245, 248, 254), BorderStyle = BorderStyle.FixedSingle, Cursor = Cursors.Hand };
             card.card = panel;
 
@@ -338,7 +338,7 @@ namespace Lordalin
         /// idx selects the n-th server with that role in dictionary enumeration order. Out of range
         /// gives "".
         /// </summary>
-        private static string GetServerByRole(string role, [Optional, DefaultParameterValue(0)] int idx, ref ss a)
+        private static string GetServerByRole(string role, [Optional, DefaultParameterValue(0)] int idx, ref ServerRoleMap a)
             => a.servers.Where(kv => kv.Value.Equals(role, StringComparison.OrdinalIgnoreCase))
                         .Select(kv => kv.Key).ElementAtOrDefault(idx) ?? "";
 
@@ -379,7 +379,7 @@ namespace Lordalin
                 || v.EndsWith("-512") || v.EndsWith("-519") || v.EndsWith("-516"); // Domain Admins, Enterprise Admins, Domain Controllers
         }
 
-        private static void ParseCertServicesAudit(IEnumerable<string> lines, ref uj a)
+        private static void ParseCertServicesAudit(IEnumerable<string> lines, ref CertSvcAuditState a)
         {
             foreach (var line in lines)
             {

@@ -2,8 +2,8 @@ namespace Lordalin;
 
 public partial class MainForm :Form
     {
-    // Document-template page of the settings (closure nx holds scDocTemplate and docTemplateStaged).
-    private sealed partial class nx
+    // Document-template page of the settings (closure AppSettingsSectionScope holds scDocTemplate and docTemplateStaged).
+    private sealed partial class AppSettingsSectionScope
     {
         // Mock cover page beside the template picker: logo, customer name, sample sections.
         public PictureBox picMockLogo   = new PictureBox { Size = new Size(140, 60), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };

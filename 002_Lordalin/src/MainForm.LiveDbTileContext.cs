@@ -18,7 +18,7 @@ public partial class MainForm : Form
     private sealed class LiveDbTileContext
     {
         // The flag is the page's own, which RefreshPrimaryDbSelection sets while it ticks the tiles.
-        public nx scope;
+        public AppSettingsSectionScope scope;
         public bool _suppressDbPrimaryChanged => scope._suppressDbPrimaryChanged;
         public ComboBox cmbLiveDbType;
         public ComboBox cmbLiveAuthMode;

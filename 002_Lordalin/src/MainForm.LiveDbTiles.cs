@@ -13,7 +13,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class nx
+    private sealed partial class AppSettingsSectionScope
     {
         // -- Live Database form: one tile per engine --
         // Each engine tile: a description line, a "use as primary" checkbox, a per-tile status box

@@ -20,7 +20,7 @@ namespace Lordalin
     {
         private sealed partial class OverviewSectionScope
         {
-            internal void fox(object? sender, DataGridViewCellEventArgs e)
+            internal void _dgvOverviewFindings_CellClick(object? sender, DataGridViewCellEventArgs e)
             {
                 // Header-row and row-header clicks report negative indices and are ignored.
                 if (e.ColumnIndex < 0 || e.RowIndex < 0) return;
@@ -109,7 +109,7 @@ namespace Lordalin
                 }
             }
 
-            internal void foy(object? sender, MouseEventArgs e)
+            internal void _dgvOverviewFindings_MouseDown(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Right) return;
                 var hit = outer.fin.ffp._dgvOverviewFindings.HitTest(e.X, e.Y);
@@ -123,10 +123,10 @@ namespace Lordalin
                 }
             }
 
-            internal void foz(object? sender, CancelEventArgs e)
+            internal void CtxOv_Opening(object? sender, CancelEventArgs e)
             {
-                var rt = new MainForm.jx();
-                rt.fsl = this;
+                var rt = new MainForm.FindingRowMenuScope();
+                rt.overview = this;
                 ctxOv.Items.Clear();
                 if (ctxOvRow < 0 || ctxOvRow >= outer.fin.ffp._dgvOverviewFindings.Rows.Count)
                 {
@@ -149,29 +149,29 @@ namespace Lordalin
                 {
                     var col  = outer.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol];
                     bool isRef = col.Name == "OvRef";
-                    var ki = new MainForm.ki();
-                    ki.fwf = rt;
-                    ki.cellRaw = ki.fwf.row.Cells[ctxOvCol].Value?.ToString() ?? "";
+                    var ki = new MainForm.CellCopyScope();
+                    ki.rowMenu = rt;
+                    ki.cellRaw = ki.rowMenu.row.Cells[ctxOvCol].Value?.ToString() ?? "";
                     // The reference column copies its raw text; other columns use the formatted
                     // display value, falling back to the raw value.
                     var disp = isRef ? ki.cellRaw
-                        : (ki.fwf.row.Cells[ctxOvCol].FormattedValue?.ToString() ?? ki.cellRaw);
+                        : (ki.rowMenu.row.Cells[ctxOvCol].FormattedValue?.ToString() ?? ki.cellRaw);
                     // The menu caption is cut to 60 characters plus an ellipsis; the full value is
                     // still what gets copied.
                     var mi   = new ToolStripMenuItem($"Copy \"{col.HeaderText}\": {(disp.Length > 60 ? disp[..60] + "…" : disp)}");
-                    mi.Click += ki.fwg;
+                    mi.Click += ki.MiCopyCell_Click;
                     ctxOv.Items.Add(mi);
                 }
 
                 var miRow = new ToolStripMenuItem("Copy row (tab-separated)");
-                miRow.Click += rt.fsm;
+                miRow.Click += rt.MiRow_Click;
                 ctxOv.Items.Add(miRow);
 
                 if (ctxOvCol >= 0 && outer.fin.ffp._dgvOverviewFindings.Columns[ctxOvCol].Name == "OvRef")
                 {
-                    var step = new MainForm.kt();
-                    step.fxk = rt;
-                    string refText = step.fxk.row.Cells["OvRef"].Value?.ToString() ?? "";
+                    var step = new MainForm.RefLinksScope();
+                    step.rowMenu = rt;
+                    string refText = step.rowMenu.row.Cells["OvRef"].Value?.ToString() ?? "";
                     step.refUrls = refText.Split('\n', StringSplitOptions.RemoveEmptyEntries);
                     if (step.refUrls.Length > 0)
                     {
@@ -231,7 +231,7 @@ namespace Lordalin
                 }
             }
 
-            internal void fpa(object? sender, DataGridViewCellPaintingEventArgs e)
+            internal void _dgvOverviewFindings_CellPainting(object? sender, DataGridViewCellPaintingEventArgs e)
             {
                 if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
                 var row = outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
@@ -243,7 +243,7 @@ namespace Lordalin
                 e.Handled = true;
             }
 
-            internal void fpb(object? sender, DataGridViewRowPostPaintEventArgs e)
+            internal void _dgvOverviewFindings_RowPostPaint(object? sender, DataGridViewRowPostPaintEventArgs e)
             {
                 if (e.RowIndex < 0) return;
                 var row = outer.fin.ffp._dgvOverviewFindings.Rows[e.RowIndex];
@@ -317,7 +317,7 @@ namespace Lordalin
                 }
             }
 
-            internal void fpc(object? sender, EventArgs eventArgs)
+            internal void LayoutAssessOverlay(object? sender, EventArgs eventArgs)
             {
                 // Skipped while the overlay has no size, for example while minimized, to avoid
                 // placing controls at negative offsets.
@@ -345,46 +345,46 @@ namespace Lordalin
         /// <summary>
         /// Row captured when the findings-grid context menu opens.
         /// </summary>
-        private sealed partial class jx
+        private sealed partial class FindingRowMenuScope
         {
-            public OverviewSectionScope fsl = null!;
+            public OverviewSectionScope overview = null!;
             public DataGridViewRow row = null!;
 
-            internal void fsm(object? sender, EventArgs e)
+            internal void MiRow_Click(object? sender, EventArgs e)
             {
                 // Copies every visible cell of the row, tab-separated, as displayed.
                 var cells = row.Cells.Cast<DataGridViewCell>()
                     .Where(c => c.Visible)
                     .Select(c => c.FormattedValue?.ToString() ?? c.Value?.ToString() ?? "");
-                fsl.outer.fin.ffp.TryCopyToClipboard(string.Join("\t", cells), false);
+                overview.outer.fin.ffp.TryCopyToClipboard(string.Join("\t", cells), false);
             }
         }
 
         /// <summary>
         /// One cell's raw value offered by the "Copy column" menu item.
         /// </summary>
-        private sealed partial class ki
+        private sealed partial class CellCopyScope
         {
-            public jx fwf = null!;
+            public FindingRowMenuScope rowMenu = null!;
             public string cellRaw = "";
 
-            internal void fwg(object? sender, EventArgs e)
+            internal void MiCopyCell_Click(object? sender, EventArgs e)
             {
-                fwf.fsl.outer.fin.ffp.TryCopyToClipboard(cellRaw, false);
+                rowMenu.overview.outer.fin.ffp.TryCopyToClipboard(cellRaw, false);
             }
         }
 
         /// <summary>
         /// The reference links of the row the menu opened on.
         /// </summary>
-        private sealed partial class kt
+        private sealed partial class RefLinksScope
         {
-            public jx fxk = null!;
+            public FindingRowMenuScope rowMenu = null!;
             public string[] refUrls = Array.Empty<string>();
 
             internal void fxl(object? sender, EventArgs e)
             {
-                fxk.fsl.outer.fin.ffp.TryCopyToClipboard(string.Join(Environment.NewLine, refUrls), false);
+                rowMenu.overview.outer.fin.ffp.TryCopyToClipboard(string.Join(Environment.NewLine, refUrls), false);
             }
         }
 

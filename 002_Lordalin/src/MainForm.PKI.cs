@@ -12,7 +12,7 @@ namespace Lordalin
         private sealed class CopyValueScope
         {
             public string text;
-            public kt owner;
+            public RefLinksScope owner;
 
             public CopyValueScope() { }
             /// <summary>
@@ -20,7 +20,7 @@ namespace Lordalin
             /// </summary>
             internal void OnCopyClick(System.Object sender, System.EventArgs e)
             {
-                try { owner.fxk.fsl.outer.fin.ffp.TryCopyToClipboard(text, false); } catch { }
+                try { owner.rowMenu.overview.outer.fin.ffp.TryCopyToClipboard(text, false); } catch { }
             }
         }
     }

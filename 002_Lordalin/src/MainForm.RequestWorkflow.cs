@@ -25,7 +25,7 @@ namespace Lordalin
                 // The paint handler builds one drawing context and passes it by ref to every shape
                 // helper, so the Graphics and the three box fonts set here are shared by all
                 // boxes, arrows and diamonds.
-                qw b = default;
+                DiagramDrawContext b = default;
                 b.g = e.Graphics;
                 b.g.SmoothingMode = SmoothingMode.AntiAlias;
                 b.g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;

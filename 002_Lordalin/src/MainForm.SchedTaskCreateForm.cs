@@ -349,7 +349,7 @@ namespace Lordalin
             // Tag) first, then the fields, as onCreate takes them.
             btnCreate.Click += new ScriptTaskFormState
             {
-                fdn = this, pnlOuter = pnlOuter, lblFrmStatus = lblFrmStatus, btnCreate = btnCreate,
+                owner = this, pnlOuter = pnlOuter, lblFrmStatus = lblFrmStatus, btnCreate = btnCreate,
                 txtScriptPath = txtScriptPath, isModify = isModify, scriptFile = scriptFile, taskKey = taskKey,
                 isEventTriggered = isEventTriggered, isPendingEvt = cbIsPendingEvt,
                 cmbFreq = cmbFreq, cmbDay = cmbDay, txtDayOfMonth = txtDayOfMonth, txtTime = txtTime,

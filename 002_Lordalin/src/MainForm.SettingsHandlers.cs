@@ -19,7 +19,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class nx
+        private sealed partial class AppSettingsSectionScope
         {
             public Label lblLocked;
             public Panel pnlLocked;

@@ -173,7 +173,7 @@ namespace Lordalin
         private sealed class ParentHubLink
         {
             public string parentHub;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void Navigate()
             {
@@ -189,7 +189,7 @@ namespace Lordalin
             public Control dtClear;
             public Control dtBrowse;
             public LinkLabel lnkTemplateSettings;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void LayoutDocInfoPanel()
             {
@@ -321,7 +321,7 @@ namespace Lordalin
         {
             public List<(string, string, TextBox)> fields;
             public Label lblTplStatus;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             /// <summary>
             /// The label goes at x 20 and a 180-wide text box at x 220 on the same row. The box
@@ -418,7 +418,7 @@ namespace Lordalin
             public Control totpHdr;
             public Control totpList;
             public Control totpBtn;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void Arrange()
             {
@@ -442,7 +442,7 @@ namespace Lordalin
         private sealed class SectionLink
         {
             public string snCaptured;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void OnClick(object sender, EventArgs e)
             {
@@ -461,7 +461,7 @@ namespace Lordalin
             public Panel card;
             public Color hoverBg;
             public Color baseBg;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void OnClick(object sender, EventArgs e)
             {
@@ -483,7 +483,7 @@ namespace Lordalin
         {
             public string selType;
             public string connStr;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void Run()
             {
@@ -507,7 +507,7 @@ namespace Lordalin
             public Panel card;
             public Color hoverBg2;
             public Color baseBg2;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void OnClick(object sender, EventArgs e)
             {
@@ -529,7 +529,7 @@ namespace Lordalin
         {
             public FlowLayoutPanel hubFlow;
             public Panel hubPanel;
-            public nx scope;
+            public AppSettingsSectionScope scope;
 
             internal void OnHubPanelResize(object sender, EventArgs e)
             {
@@ -603,7 +603,7 @@ namespace Lordalin
             public string engineKey;
             public string displayName;
             public TextBox lblMigrateStatus;
-            public nx scope;
+            public AppSettingsSectionScope scope;
             public Action<(int, int)> progressCallback;
         }
     }
@@ -624,7 +624,7 @@ namespace Lordalin
     {
         private sealed partial class EventTrackingPage
         {
-            public nx gqo;
+            public AppSettingsSectionScope gqo;
             public int ey;
             public HashSet<string> selected = EventTrackingCatalog.LoadSelection();
             public List<(EventTrackingCatalog.EventDef, CheckBox)> checkboxes = new();

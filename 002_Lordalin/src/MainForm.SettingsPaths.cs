@@ -20,7 +20,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class nx
+        private sealed partial class AppSettingsSectionScope
         {
             internal void MoveLogDirectory(string newDir, TextBox tVal)
             {
@@ -543,7 +543,7 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class nx
+        private sealed partial class AppSettingsSectionScope
         {
             public SettingsDetailScope gjy;
         }
@@ -563,7 +563,7 @@ namespace Lordalin
         /// <summary>Test of the live (primary) database connection typed into App Settings.</summary>
         private sealed partial class ob
         {
-            public nx goa;
+            public AppSettingsSectionScope goa;
             public string selType;
             public string cs;
 

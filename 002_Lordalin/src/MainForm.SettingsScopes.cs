@@ -395,7 +395,7 @@ public partial class MainForm : Form
     {
         public string stnCapt;
 
-        public qt Owner;
+        public HelpSectionScope Owner;
 
         internal void Apply()
         {
@@ -407,7 +407,7 @@ public partial class MainForm : Form
     {
         public string ctnCapt;
 
-        public qt Owner;
+        public HelpSectionScope Owner;
 
         internal void Apply()
         {
@@ -423,7 +423,7 @@ public partial class MainForm : Form
 
         public Action<string, TextBox> onMove;
 
-        public nx Parent;
+        public AppSettingsSectionScope Parent;
 
         internal void CopyPathClick(object a, EventArgs b)
         {
@@ -620,7 +620,7 @@ public partial class MainForm : Form
     {
         public Button btnRemoveAcme;
 
-        public nx Parent;
+        public AppSettingsSectionScope Parent;
 
         internal void RefreshRemoveButton()
         {
@@ -665,7 +665,7 @@ public partial class MainForm : Form
 
     private sealed partial class SmtpControls
     {
-        public nx Parent;
+        public AppSettingsSectionScope Parent;
 
         internal void CustomSubjectChanged(object a, EventArgs b)
         {

@@ -10,7 +10,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-    private sealed partial class nx
+    private sealed partial class AppSettingsSectionScope
     {
         /// <summary>
         /// Rebuilds the provider-specific SIEM fields. All field references are nulled first so
@@ -281,12 +281,12 @@ namespace Lordalin
 
         /// <summary>
         /// Filters the settings tiles by the search box. The box text is split on '+' into
-        /// alternative groups held in the pn matcher, which MainForm.MatchesOrGroups tests against. An empty or
+        /// alternative groups held in the OrGroupsMatcher matcher, which MainForm.MatchesOrGroups tests against. An empty or
         /// whitespace-only query clears all search tiles and shows every top-level card again.
         /// </summary>
         internal void OnBetaSearchChanged(object sender, EventArgs e)
         {
-            MainForm.pn matcher = default;
+            MainForm.OrGroupsMatcher matcher = default;
             string text = this.txtBetaSearch.Text.Trim();
             // Walks backwards because RemoveAt shifts later indices; a forward loop would skip the
             // control that slides into a removed slot. This drops the child tiles built by the

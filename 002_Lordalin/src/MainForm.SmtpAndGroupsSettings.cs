@@ -355,8 +355,8 @@ public partial class MainForm : Form
 
         internal void ScGroupsLayout()
         {
-            int panelH = geh.scGroups.ClientSize.Height;
-            int panelW = geh.scGroups.ClientSize.Width;
+            int panelH = appSection.scGroups.ClientSize.Height;
+            int panelW = appSection.scGroups.ClientSize.Width;
             // Layout is skipped until the container has a real size, e.g. before the handle exists
             // or while minimized.
             if (panelH <= 0 || panelW <= 0) return;
@@ -372,7 +372,7 @@ public partial class MainForm : Form
             // The list keeps at least 120px high and 400px wide even if that overlaps the hint and
             // buttons on a small panel.
             int maxLh = Math.Max(120, available - listTop);
-            geh.gjy.gcc.fzg._lstPkiGroups.Size = new System.Drawing.Size(
+            appSection.gjy.gcc.fzg._lstPkiGroups.Size = new System.Drawing.Size(
                 Math.Max(400, panelW - 40), maxLh);
 
             lblGroupsHint.Location = new System.Drawing.Point(20, grpHintY);
@@ -535,7 +535,7 @@ public partial class MainForm : Form
 
         internal void GroupsList_SelectedIndexChanged(object? sender, EventArgs e)
         {
-            if (geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0)
+            if (appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems.Count == 0)
             {
                 SetGroupConfigState(false);
                 return;
@@ -544,7 +544,7 @@ public partial class MainForm : Form
             SetGroupConfigState(true);
             // The group name is read from the second column of the first selected item; with
             // multiple selections only that one is edited.
-            LoadGroupConfig(geh.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text);
+            LoadGroupConfig(appSection.gjy.gcc.fzg._lstPkiGroups.SelectedItems[0].SubItems[1].Text);
         }
     }
 }

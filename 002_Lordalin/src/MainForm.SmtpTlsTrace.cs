@@ -11,7 +11,7 @@ namespace Lordalin
         private sealed class hq
         {
             public PkiRiskFinding capturedFinding;
-            public jx owner;
+            public FindingRowMenuScope owner;
 
             public hq() { }
             /// <summary>
@@ -19,7 +19,7 @@ namespace Lordalin
             /// </summary>
             internal void OnAcceptClick(System.Object sender, System.EventArgs e)
             {
-                owner.fsl.outer.fin.ffp.AcceptOverviewRisk(capturedFinding);
+                owner.overview.outer.fin.ffp.AcceptOverviewRisk(capturedFinding);
             }
         }
     }

@@ -474,12 +474,12 @@ namespace Lordalin
             ov.ctxOvRow = -1;
             ov.ctxOvCol = -1;
             ov.ctxOv = new ContextMenuStrip();
-            ov.ctxOv.Opening += ov.foz;
+            ov.ctxOv.Opening += ov.CtxOv_Opening;
             _dgvOverviewFindings.ContextMenuStrip = ov.ctxOv;
-            _dgvOverviewFindings.CellClick += ov.fox;
-            _dgvOverviewFindings.MouseDown += ov.foy;
-            _dgvOverviewFindings.CellPainting += ov.fpa;
-            _dgvOverviewFindings.RowPostPaint += ov.fpb;
+            _dgvOverviewFindings.CellClick += ov._dgvOverviewFindings_CellClick;
+            _dgvOverviewFindings.MouseDown += ov._dgvOverviewFindings_MouseDown;
+            _dgvOverviewFindings.CellPainting += ov._dgvOverviewFindings_CellPainting;
+            _dgvOverviewFindings.RowPostPaint += ov._dgvOverviewFindings_RowPostPaint;
             _dgvOverviewFindings.SelectionChanged += ov.OnOverviewSelectionChanged;
             _dgvOverviewFindings.MouseWheel += DgvFindings_MouseWheel;
             _dgvOverviewFindings.CellFormatting += DgvFindings_OvRefCellFormatting;
@@ -508,8 +508,8 @@ namespace Lordalin
             };
             _pnlAssessOverlay.Controls.Add(ov.ovLockLbl);
             _pnlAssessOverlay.Controls.Add(_lblAssessSpinner);
-            _pnlAssessOverlay.Resize += ov.fpc;
-            _pnlAssessOverlay.VisibleChanged += ov.fpc;
+            _pnlAssessOverlay.Resize += ov.LayoutAssessOverlay;
+            _pnlAssessOverlay.VisibleChanged += ov.LayoutAssessOverlay;
             _spinTimer?.Stop();
             _spinTimer = new System.Windows.Forms.Timer { Interval = 120 };
             WireAssessmentSpinner();

@@ -617,7 +617,7 @@ public partial class MainForm
 
         // The handler reacts to this tab being shown or hidden, while a search keeps running
         // either way.
-        tab.VisibleChanged += cf.epz;
+        tab.VisibleChanged += cf.CertFinderTab_VisibleChanged;
 
         return tab;
     }

@@ -113,7 +113,7 @@ namespace Lordalin
         private void BuildAppSettingsSection(SettingsDetailScope scope)
         {
             var detail = scope.detail;
-            var app = new nx { gjy = scope, parentScope = scope };
+            var app = new AppSettingsSectionScope { gjy = scope, parentScope = scope };
 
             // Locked view: the PIN (or TOTP) prompt opens from the Unlock button.
             pnlLocked = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground };
@@ -338,7 +338,7 @@ namespace Lordalin
         // App Settings › System › Application: version, log folder, installation ID, activation,
         // and backup / restore / migration of this installation. Its handlers are in
         // AppSettingsPageContext (MainForm.AppSettingsPage.cs).
-        private Panel BuildAppSettingsApplicationPage(nx app, AppSettingsPageContext ctx)
+        private Panel BuildAppSettingsApplicationPage(AppSettingsSectionScope app, AppSettingsPageContext ctx)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scApp = pnl;
@@ -427,7 +427,7 @@ namespace Lordalin
             y += 50;
 
             // Update source (saved by Save & Apply), the versions it offers, logging and reload;
-            // the handlers are nx's (MainForm.SettingsHandlers.cs) and BtnReloadApp_Click.
+            // the handlers are AppSettingsSectionScope's (MainForm.SettingsHandlers.cs) and BtnReloadApp_Click.
             Caption(Lang.T("Updates"));
             app.chkAutoUpdate = chkAutoUpdate = new CheckBox { Text = Lang.T("Check for updates on startup"), Location = new Point(176, y + 2), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = _settings.AutoUpdate };
             app.WireAutoSaveCheck(chkAutoUpdate);
@@ -498,7 +498,7 @@ namespace Lordalin
         // App Settings › Security: the PIN bypass, the CA-restart switch and the authenticator
         // (TOTP) users. Its handlers are in SecuritySettingsContext (MainForm.SecuritySettings.cs,
         // MainForm.TotpSettings.GenerateQr.cs).
-        private Panel BuildAppSettingsSecurityPage(nx app, AppSettingsPageContext ctx)
+        private Panel BuildAppSettingsSecurityPage(AppSettingsSectionScope app, AppSettingsPageContext ctx)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scSecurity = pnl;
@@ -571,7 +571,7 @@ namespace Lordalin
         // App Settings › Objects › PKI Servers: the servers the console works with and their roles.
         // Adding runs through btnAddServer_Click / BtnAddOuServers_Click (its OU picked with Browse…), role and source edits
         // save at once (SettingsTabScope), Remove asks first.
-        private Panel BuildAppSettingsServersPage(nx app)
+        private Panel BuildAppSettingsServersPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, Visible = false };
             app.scServers = pnl;
@@ -682,7 +682,7 @@ namespace Lordalin
         }
 
         // App Settings › System › Event Logging: Windows event log and SIEM forwarding.
-        private Panel BuildAppSettingsEventLoggingPage(nx app)
+        private Panel BuildAppSettingsEventLoggingPage(AppSettingsSectionScope app)
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.chkWinEvtLog = new CheckBox
@@ -781,9 +781,9 @@ namespace Lordalin
 
         private void BuildHelpSection(SettingsDetailScope scope)
         {
-            var help = new qt
+            var help = new HelpSectionScope
             {
-                gux = scope,
+                settingsSection = scope,
                 activeTopic = new string[1],
                 helpGroups = HelpGroups,
                 navLabels = new List<Label>()

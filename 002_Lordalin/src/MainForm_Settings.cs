@@ -391,7 +391,7 @@ public partial class MainForm
         }
     }
 
-    private sealed partial class nq
+    private sealed partial class LogonRightGrantScope
     {
         public string acct = null!;
         public MainForm.AppSettingsDatabasePageScope gji = null!;
