@@ -334,8 +334,8 @@ namespace Lordalin
             var tab3 = new TabPage("  📊  Statistics  ");
             tab3.BackColor = ClrBackground;
             tab3.Padding = new Padding(0);
-            // Menu, screenshot and grid handlers of the tab are members of its closure xy.
-            var st = new xy { owner = this, tab = tab3 };
+            // Menu, screenshot and grid handlers of the tab are members of its closure StatisticsTabScope.
+            var st = new StatisticsTabScope { owner = this, tab = tab3 };
 
             // Toolbar
             var pnl3 = new Panel

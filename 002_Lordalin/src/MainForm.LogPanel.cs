@@ -200,7 +200,7 @@ namespace Lordalin
                             }
                             ctxOv.Items.Add(new ToolStripSeparator());
                             var miAll = new ToolStripMenuItem("Copy all reference links");
-                            miAll.Click += step.fxl;
+                            miAll.Click += step.MiAll_Click;
                             ctxOv.Items.Add(miAll);
                         }
                     }
@@ -382,13 +382,13 @@ namespace Lordalin
             public FindingRowMenuScope rowMenu = null!;
             public string[] refUrls = Array.Empty<string>();
 
-            internal void fxl(object? sender, EventArgs e)
+            internal void MiAll_Click(object? sender, EventArgs e)
             {
                 rowMenu.overview.outer.fin.ffp.TryCopyToClipboard(string.Join(Environment.NewLine, refUrls), false);
             }
         }
 
-        private sealed partial class jc
+        private sealed partial class GpoPageScope
         {
             public ListView lstSettings = null!;
             public Label lblGpoStatus = null!;
@@ -424,22 +424,22 @@ namespace Lordalin
             public Button btnGpoExcel = null!;
             public FlowLayoutPanel pnlGpoSubNav = null!;
             public Button btnReloadGpo = null!;
-            public MainForm.hg fpd = null!;
+            public MainForm.hg assessmentSection = null!;
             public Func<GpoSettingRecord, bool> fpe = null!;
             public Action<string> fpf = null!;
-            public Func<GpoService.GpoScanResult> fpg = null!;
+            public Func<GpoService.GpoScanResult> scanPkiGpos = null!;
 
-            internal void fph(object? sender, EventArgs e)
+            internal void OnCopySettingsClick(object? sender, EventArgs e)
             {
                 // Copies the selected items, or every item when nothing is selected.
                 var items = lstSettings.SelectedItems.Count > 0
                     ? lstSettings.SelectedItems.Cast<ListViewItem>()
                     : lstSettings.Items.Cast<ListViewItem>();
                 if (lstSettings.Items.Count > 0)
-                    fpd.fin.ffp.TryCopyToClipboard(MainForm.BuildTsv(items), false);
+                    assessmentSection.fin.ffp.TryCopyToClipboard(MainForm.BuildTsv(items), false);
             }
 
-            internal void fpi(object? sender, EventArgs e)
+            internal void OnExportSettingsCsvClick(object? sender, EventArgs e)
             {
                 if (lstSettings.Items.Count == 0) return;
                 using var dlg = new SaveFileDialog
@@ -449,7 +449,7 @@ namespace Lordalin
                     DefaultExt = "csv",
                     FileName = "gpo-pki-settings.csv"
                 };
-                if (dlg.ShowDialog(fpd.fin.ffp) != DialogResult.OK) return;
+                if (dlg.ShowDialog(assessmentSection.fin.ffp) != DialogResult.OK) return;
                 try
                 {
                     var sb = new System.Text.StringBuilder();
@@ -460,21 +460,21 @@ namespace Lordalin
                     File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                     lblGpoStatus.Text = $"Exported {lstSettings.Items.Count} row(s) → {Path.GetFileName(dlg.FileName)}";
                 }
-                catch (Exception ex) { MessageBox.Show(fpd.fin.ffp, "Export failed: " + ex.Message, "Export Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                catch (Exception ex) { MessageBox.Show(assessmentSection.fin.ffp, "Export failed: " + ex.Message, "Export Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
 
             /// <summary>
             /// Records where a drag starts: the cursor X in screen coordinates and the panel width
             /// at that moment.
             /// </summary>
-            internal void fpj(object? sender, MouseEventArgs e)
+            internal void CertGrip_MouseDown(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Left) return;
                 _certGripX0 = Cursor.Position.X;
                 _certGripW0 = pnlCertDetail.Width;
             }
 
-            internal void fpk(object? sender, MouseEventArgs e)
+            internal void CertGrip_MouseMove(object? sender, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Left) return;
                 if (pnlCertDetail.Parent == null) return;
@@ -487,9 +487,9 @@ namespace Lordalin
                 pnlCertDetail.Left  = pnlCertDetail.Parent.ClientSize.Width - newW;
             }
 
-            internal void fpl(object? sender, EventArgs e) { pnlCertDetail.Visible = false; }
+            internal void OnCertDetailCloseClick(object? sender, EventArgs e) { pnlCertDetail.Visible = false; }
 
-            internal void fpm(object? sender, CancelEventArgs e)
+            internal void CertFieldsMenu_Opening(object? sender, CancelEventArgs e)
             {
                 // Copy items are enabled only when the selected row has a value column, since both
                 // handlers read SubItems[1].
@@ -498,18 +498,18 @@ namespace Lordalin
                 mnuCertCopyRow.Enabled = hasItem;
             }
 
-            internal void fpn(object? sender, EventArgs e)
+            internal void MnuCertCopyVal_Click(object? sender, EventArgs e)
             {
                 if (lstCertFields.SelectedItems.Count > 0)
-                    fpd.fin.ffp.TryCopyToClipboard(lstCertFields.SelectedItems[0].SubItems[1].Text, false);
+                    assessmentSection.fin.ffp.TryCopyToClipboard(lstCertFields.SelectedItems[0].SubItems[1].Text, false);
             }
 
-            internal void fpo(object? sender, EventArgs e)
+            internal void MnuCertCopyRow_Click(object? sender, EventArgs e)
             {
                 if (lstCertFields.SelectedItems.Count > 0)
                 {
                     var li = lstCertFields.SelectedItems[0];
-                    fpd.fin.ffp.TryCopyToClipboard($"{li.Text}\t{li.SubItems[1].Text}", false);
+                    assessmentSection.fin.ffp.TryCopyToClipboard($"{li.Text}\t{li.SubItems[1].Text}", false);
                 }
             }
         }

@@ -20,7 +20,7 @@ namespace Lordalin
     public partial class MainForm : Form
     {
         // Applies an inline registry edit to its grid row once the new value is known.
-        private sealed partial class vz
+        private sealed partial class RegistryRowUpdate
         {
             internal void ApplyRowUpdate()
             {
@@ -375,7 +375,7 @@ namespace Lordalin
         }
 
         // Statistics tab handlers.
-        private sealed partial class xy
+        private sealed partial class StatisticsTabScope
         {
             public MainForm owner;
             public Button btnFetch3;
@@ -383,8 +383,8 @@ namespace Lordalin
 
             internal void OnAddColumnsClick(object sender, EventArgs e)
             {
-                var menu = new xz();
-                menu.hju = this;
+                var menu = new AddColumnsMenuScope();
+                menu.statisticsTab = this;
                 menu.cms = new ContextMenuStrip { ShowCheckMargin = true, ShowImageMargin = false };
                 // The Tag keeps the untranslated metric key, because selections are stored by key
                 // while the caption is localized.
@@ -407,14 +407,14 @@ namespace Lordalin
                     if (ce.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
                         ce.Cancel = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 };
-                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.hjv : (s, ce) => owner.BeginInvoke(new Action(() => menu.hjv(s, ce)));
+                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.Cms_Closed : (s, ce) => owner.BeginInvoke(new Action(() => menu.Cms_Closed(s, ce)));
                 menu.cms.Show(owner._btnAddColumns, new Point(0, owner._btnAddColumns.Height));
             }
 
             internal void OnAddCAsClick(object sender, EventArgs e)
             {
-                var menu = new ya();
-                menu.hjw = this;
+                var menu = new AddCAsMenuScope();
+                menu.statisticsTab = this;
                 menu.cms = new ContextMenuStrip { ShowCheckMargin = true, ShowImageMargin = false };
                 // An empty selection set means all CAs, so every item starts checked in that case.
                 bool allSelected = owner._statsSelectedCAs.Count == 0;
@@ -433,13 +433,13 @@ namespace Lordalin
                     };
                     menu.cms.Items.Add(item);
                 }
-                menu.allItem.Click += menu.hjx;
+                menu.allItem.Click += menu.AllItem_Click;
                 menu.cms.Closing += (_, ce) =>
                 {
                     if (ce.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
                         ce.Cancel = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 };
-                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.hjy : (s, ce) => owner.BeginInvoke(new Action(() => menu.hjy(s, ce)));
+                menu.cms.Closed += Environment.OSVersion.Platform == PlatformID.Win32NT ? menu.Cms_Closed : (s, ce) => owner.BeginInvoke(new Action(() => menu.Cms_Closed(s, ce)));
                 menu.cms.Show(owner._btnAddCAs, new Point(0, owner._btnAddCAs.Height));
             }
 
@@ -697,24 +697,24 @@ namespace Lordalin
     public partial class MainForm
     {
         /// <summary>Closes the Add Columns menu: the checked metrics become the statistics selection.</summary>
-        private sealed partial class xz
+        private sealed partial class AddColumnsMenuScope
         {
-            public xy hju;
+            public StatisticsTabScope statisticsTab;
             public ContextMenuStrip cms;
 
-            internal void hjv(object sender, ToolStripDropDownClosedEventArgs e) => hju.owner.StatsMetricsMenu_Closed(cms);
+            internal void Cms_Closed(object sender, ToolStripDropDownClosedEventArgs e) => statisticsTab.owner.StatsMetricsMenu_Closed(cms);
         }
 
         /// <summary>The Add CAs menu: "All CAs" toggles every CA; closing it stores the checked CAs.</summary>
-        private sealed partial class ya
+        private sealed partial class AddCAsMenuScope
         {
-            public xy hjw;
+            public StatisticsTabScope statisticsTab;
             public ContextMenuStrip cms;
             public ToolStripMenuItem allItem;
 
-            internal void hjx(object sender, EventArgs e) => StatsCaMenuAll_Click(cms, allItem);
+            internal void AllItem_Click(object sender, EventArgs e) => StatsCaMenuAll_Click(cms, allItem);
 
-            internal void hjy(object sender, ToolStripDropDownClosedEventArgs e) => hjw.owner.StatsCaMenu_Closed(cms);
+            internal void Cms_Closed(object sender, ToolStripDropDownClosedEventArgs e) => statisticsTab.owner.StatsCaMenu_Closed(cms);
         }
 
         /// <summary>The TOTAL row of the statistics grid: bold on a light blue band.</summary>

@@ -12,7 +12,7 @@ public partial class MainForm : Form
         /// reference and link tables. A missing entry falls back to a stock description and no
         /// command or link sections.
         /// </summary>
-        internal void fub(string valueName)
+        internal void ShowRegValueFlyout(string valueName)
         {
             var role = inlineRegRole == "NDES";
             var refs = role ? NdesRegistryReference() : CaRegistryReference();
@@ -147,14 +147,14 @@ public partial class MainForm : Form
 
             pnlRegFlyBody.ResumeLayout();
             // Dark mode is applied after layout resumes, so it reaches the newly created controls.
-            if (ftc.ffp._userSettings.DarkMode)
+            if (assessmentPage.ffp._userSettings.DarkMode)
             {
                 ApplyDarkModeWalk(pnlRegFlyBody);
             }
             pnlRegFlyout.Visible = true;
             pnlRegFlySep.Visible = true;
         }
-        internal void fuc(object a, DataGridViewCellEventArgs e)
+        internal void DgvRegValues_CellClick(object a, DataGridViewCellEventArgs e)
         {
             // Only clicks on a data row in the first column open the panel. Header clicks give
             // RowIndex -1.
@@ -164,7 +164,7 @@ public partial class MainForm : Form
             }
 
             // The panel opens only for the CA-type roles and NDES. This matches the roles for
-            // which fug shows the edit item.
+            // which RegValueContextMenu_Opening shows the edit item.
             if (inlineRegRole != "CA" && inlineRegRole != "NDES" && inlineRegRole != "Issuing CA" && inlineRegRole != "Root CA" && inlineRegRole != "Policy CA" && inlineRegRole != "Enterprise Root CA")
             {
                 return;
@@ -173,37 +173,37 @@ public partial class MainForm : Form
             string valueName = dgvRegValues.Rows[e.RowIndex].Cells["Name"].Value?.ToString() ?? "";
             if (!string.IsNullOrEmpty(valueName))
             {
-                fub(valueName);
+                ShowRegValueFlyout(valueName);
             }
         }
-        internal void fud(object a, EventArgs b)
+        internal void OnRegCopyNameClick(object a, EventArgs b)
         {
             DataGridViewRow row = dgvRegValues.CurrentRow;
             if (row != null)
             {
-                ftc.ffp.TryCopyToClipboard(row.Cells["Name"].Value?.ToString() ?? "");
+                assessmentPage.ffp.TryCopyToClipboard(row.Cells["Name"].Value?.ToString() ?? "");
             }
         }
-        internal void fue(object a, EventArgs b)
+        internal void OnRegCopyValueClick(object a, EventArgs b)
         {
             DataGridViewRow row = dgvRegValues.CurrentRow;
             if (row != null)
             {
-                ftc.ffp.TryCopyToClipboard(row.Cells["Value"].Value?.ToString() ?? "");
+                assessmentPage.ffp.TryCopyToClipboard(row.Cells["Value"].Value?.ToString() ?? "");
             }
         }
-        internal void fuf(object a, EventArgs b)
+        internal void OnRegEditClick(object a, EventArgs b)
         {
             DataGridViewRow row = dgvRegValues.CurrentRow;
             if (row != null)
             {
-                ftc.ffp.ShowInlineRegistryEditDialog(row, tvRegKeys, inlineRegRole);
+                assessmentPage.ffp.ShowInlineRegistryEditDialog(row, tvRegKeys, inlineRegRole);
             }
         }
         /// <summary>
         /// Runs before the context menu opens. The copy items need a current row.
         /// </summary>
-        internal void fug(object a, System.ComponentModel.CancelEventArgs b)
+        internal void RegValueContextMenu_Opening(object a, System.ComponentModel.CancelEventArgs b)
         {
             bool valSel = dgvRegValues.CurrentRow != null;
             miRegCopyName.Enabled = valSel;
@@ -219,7 +219,7 @@ public partial class MainForm : Form
         /// Writes the path in two styles. Styles set before each AppendText apply to the text it
         /// appends.
         /// </summary>
-        internal void fuh(string prefix, string boldKey = null)
+        internal void ShowRegistryPath(string prefix, string boldKey = null)
         {
             rtbRegPath.Clear();
             rtbRegPath.SelectionFont = new SD.Font("Segoe UI", 8.5f, SD.FontStyle.Italic);
@@ -239,7 +239,7 @@ public partial class MainForm : Form
         /// nodes whose Tag is a (server, key path) tuple are read. Registry access runs on a worker
         /// thread, and grid rows are added after the await.
         /// </summary>
-        internal async Task fui(TreeNode node)
+        internal async Task LoadRegValuesAsync(TreeNode node)
         {
                     int gen = ++fuiGen;
                     if (node.Tag is string tag && (tag.StartsWith("offline:", StringComparison.Ordinal) || tag.StartsWith("offline-root:", StringComparison.Ordinal)))
@@ -259,11 +259,11 @@ public partial class MainForm : Form
                     int last = keyPath.LastIndexOf('\\');
                     if (last >= 0)
                     {
-                        fuh($"  \\\\{srv}\\HKLM\\{keyPath[..last]}\\", keyPath[(last + 1)..]);
+                        ShowRegistryPath($"  \\\\{srv}\\HKLM\\{keyPath[..last]}\\", keyPath[(last + 1)..]);
                     }
                     else
                     {
-                        fuh("  \\\\" + srv + "\\HKLM\\", keyPath);
+                        ShowRegistryPath("  \\\\" + srv + "\\HKLM\\", keyPath);
                     }
 
                     dgvRegValues.Rows.Clear();
@@ -291,7 +291,7 @@ public partial class MainForm : Form
                                         var kind = rk.GetValueKind(vn);
                                         var val = rk.GetValue(vn);
                                         var (rType, display) = FormatRegValue(kind, val);
-                                        // The unnamed default value is shown as "(Default)". fub
+                                        // The unnamed default value is shown as "(Default)". ShowRegValueFlyout
                                         // strips the parentheses again before the reference
                                         // lookup.
                                         list.Add((string.IsNullOrEmpty(vn) ? "(Default)" : vn, rType, display));
@@ -340,20 +340,20 @@ public partial class MainForm : Form
                     }
         }
         /// <summary>
-        /// An async void event handler. Exceptions not caught inside fui go to the UI thread.
+        /// An async void event handler. Exceptions not caught inside LoadRegValuesAsync go to the UI thread.
         /// </summary>
-        internal async void fuj(object a, TreeViewEventArgs e)
+        internal async void TvRegKeys_AfterSelect(object a, TreeViewEventArgs e)
         {
             if (e.Node != null)
             {
-                await fui(e.Node);
+                await LoadRegValuesAsync(e.Node);
             }
         }
         /// <summary>
         /// Sets the splitter only once, the first time the container is at least 360 pixels wide.
         /// Before that, the minimum sizes could not both fit.
         /// </summary>
-        internal void ful(object a, LayoutEventArgs b)
+        internal void CfgSplit_Layout(object a, LayoutEventArgs b)
         {
             if (cfgSplitReady || cfgSplit.Width < 360)
             {

@@ -18,7 +18,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class aw
+        private sealed partial class StatelessLambdas
         {
             internal void DrawRequestWorkflow(object? a, PaintEventArgs e)
             {

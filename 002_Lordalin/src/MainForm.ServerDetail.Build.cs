@@ -706,7 +706,7 @@ public partial class MainForm : Form
             inlineRegRole = "";
 
             // A click on a value's name opens its explanation flyout (CA and NDES roles).
-            dgvRegValues.CellClick += fuc;
+            dgvRegValues.CellClick += DgvRegValues_CellClick;
 
             // Server shown in the detail view, or null when none; the registry handlers match
             // profiles against it.

@@ -218,8 +218,8 @@ namespace Lordalin
             {
                 lblRsatStatus.Text = "Scanning " + server + " for RSAT tools…";
                 lblRsatStatus.ForeColor = Color.FromArgb(100, 100, 120);
-                await ftc.ffp.LoadRsatToolsAsync(server);
-                var src = ftc.ffp._lvRsat;
+                await assessmentPage.ffp.LoadRsatToolsAsync(server);
+                var src = assessmentPage.ffp._lvRsat;
                 lvRsat.BeginUpdate();
                 lvRsat.Items.Clear();
                 lvRsat.Groups.Clear();
@@ -237,8 +237,8 @@ namespace Lordalin
                     lvRsat.Items.Add(copy);
                 }
                 lvRsat.EndUpdate();
-                lblRsatStatus.Text = ftc.ffp._lblRsatStatus.Text;
-                lblRsatStatus.ForeColor = ftc.ffp._lblRsatStatus.ForeColor;
+                lblRsatStatus.Text = assessmentPage.ffp._lblRsatStatus.Text;
+                lblRsatStatus.ForeColor = assessmentPage.ffp._lblRsatStatus.ForeColor;
             }
 
             /// <summary>
@@ -313,7 +313,7 @@ namespace Lordalin
                     foreach (var (name, type, value) in kept) dgvRegValues.Rows.Add(name, type, value);
                     return;
                 }
-                await fui(new TreeNode { Tag = (ctx.Server, ctx.KeyPath) });
+                await LoadRegValuesAsync(new TreeNode { Tag = (ctx.Server, ctx.KeyPath) });
             }
 
             /// <summary>
@@ -326,7 +326,7 @@ namespace Lordalin
                     .FirstOrDefault(r => (r.Cells["Name"].Value?.ToString() ?? "") == value.Name);
                 if (row == null) return;
                 AppLogger.Info($"Registry edit opened: Server={profile.Server}; Parent={parentPath}; Value={value.Name}; Type={value.Type}");
-                ftc.ffp.ShowInlineRegistryEditDialog(row, tvRegKeys, regRole);
+                assessmentPage.ffp.ShowInlineRegistryEditDialog(row, tvRegKeys, regRole);
             }
 
             // ── IIS configuration tree ────────────────────────────────────────

@@ -26,7 +26,7 @@ namespace Lordalin
                 // ResumeLayout first.
                 scrollGpo.SuspendLayout();
                 scrollGpo.Controls.Clear();
-                if (ftc.ffp._userSettings.DarkMode)
+                if (assessmentPage.ffp._userSettings.DarkMode)
                     scrollGpo.BackColor = DkBg;
 
                 var fntNote = new Font("Segoe UI", 8.5f, FontStyle.Italic);
@@ -42,7 +42,7 @@ namespace Lordalin
                 // Collect applied GPOs: offline collection first, then live collections.
                 var gpos = new List<AppliedGpoEntry>();
                 string collectedAt = null;
-                var offlineData = ftc.ffp.GetOfflineCollectionData(server);
+                var offlineData = assessmentPage.ffp.GetOfflineCollectionData(server);
                 if (offlineData != null)
                 {
                     gpos = offlineData.AppliedGpos;
@@ -52,11 +52,11 @@ namespace Lordalin
                 {
                     // Freshly built collections are used first. The cached _liveServerCollections
                     // are the fallback and may hold data backfilled by an earlier AD fetch.
-                    var liveCollections = ftc.ffp.BuildServerCollections();
+                    var liveCollections = assessmentPage.ffp.BuildServerCollections();
                     if (liveCollections != null && liveCollections.TryGetValue(server, out var ld)
                         && ld.AppliedGpos.Count > 0)
                         gpos = ld.AppliedGpos;
-                    else if (ftc.ffp._liveServerCollections.TryGetValue(server, out var cached)
+                    else if (assessmentPage.ffp._liveServerCollections.TryGetValue(server, out var cached)
                         && cached.AppliedGpos.Count > 0)
                         gpos = cached.AppliedGpos;
                 }
@@ -113,7 +113,7 @@ namespace Lordalin
                             // This runs off the UI thread. Only the fetch happens here; every
                             // collection and control is touched inside BeginInvoke.
                             var fetched = Services.GpoService.GetAppliedGposViaLdap(capturedServer);
-                            ftc.ffp.BeginInvoke(() =>
+                            assessmentPage.ffp.BeginInvoke(() =>
                             {
                                 // The server is cleared from pending before the re-render, so the
                                 // re-render finds the data in the cache or takes the no-result
@@ -131,13 +131,13 @@ namespace Lordalin
                                 }
 
                                 // Backfill the live cache for any other consumer that reads AppliedGpos.
-                                if (ftc.ffp._liveServerCollections.TryGetValue(capturedServer, out var lc))
+                                if (assessmentPage.ffp._liveServerCollections.TryGetValue(capturedServer, out var lc))
                                     lc.AppliedGpos = fetched;
                                 else
                                     lc = new ServerCollectionData { AppliedGpos = fetched };
                                 // The entry is written back unconditionally so that a newly
                                 // created entry is stored too.
-                                ftc.ffp._liveServerCollections[capturedServer] = lc;
+                                assessmentPage.ffp._liveServerCollections[capturedServer] = lc;
 
                                 // The cache now holds data, so this pass takes the card-rendering
                                 // path.
@@ -303,7 +303,7 @@ namespace Lordalin
                     // An acceptance only counts while the GPO still has an issue. Once it is
                     // clean, the card renders green as clean and no Remove button appears,
                     // although the stored entry is kept.
-                    bool isAccepted = hasAnyIssue && ftc.ffp._acceptedRisks.ContainsKey(riskKey);
+                    bool isAccepted = hasAnyIssue && assessmentPage.ffp._acceptedRisks.ContainsKey(riskKey);
 
                     Color borderColor, headerBg;
                     // Colour precedence is accepted, then conflict (red), then OS or role issues
@@ -320,7 +320,7 @@ namespace Lordalin
                         string issueBlock;
                         if (isAccepted)
                         {
-                            if (ftc.ffp._acceptedRisks.TryGetValue(riskKey, out var ar))
+                            if (assessmentPage.ffp._acceptedRisks.TryGetValue(riskKey, out var ar))
                                 issueBlock = $"Risk accepted by {ar.Item1} on {ar.Item4}\r\nReason: {ar.Item3}";
                             else
                                 issueBlock = "";
@@ -386,7 +386,7 @@ namespace Lordalin
                                 // The GPO page's own acceptance flow: approver, reason and the PIN/TOTP check,
                                 // then the stored entry and the audit line; the tab is rebuilt afterwards so the
                                 // card switches to its accepted colour and button.
-                                new GpoDetailBuilder { Owner = ftc.ffp, Server = server, RenderServer = PopulateServerGpoTab }
+                                new GpoDetailBuilder { Owner = assessmentPage.ffp, Server = server, RenderServer = PopulateServerGpoTab }
                                     .AcceptGpoRisk(capturedRiskKeyGpo, capturedGpoName);
                             };
                             card.Controls.Add(btnAccept);
@@ -408,7 +408,7 @@ namespace Lordalin
                             btnRemove.Click += new RemoveRiskScope
                             {
                                 capturedGpoName = gpo.Name, capturedRiskKey = riskKey,
-                                gpoScope = new AppliedGpoScope { serverScope = new GpoDetailBuilder { Owner = ftc.ffp, Server = server, RenderServer = PopulateServerGpoTab } }
+                                gpoScope = new AppliedGpoScope { serverScope = new GpoDetailBuilder { Owner = assessmentPage.ffp, Server = server, RenderServer = PopulateServerGpoTab } }
                             }.OnRemoveRiskClick;
                             card.Controls.Add(btnRemove);
                         }
@@ -433,7 +433,7 @@ namespace Lordalin
                 }
 
                 scrollGpo.ResumeLayout();
-                if (ftc.ffp._userSettings.DarkMode) ApplyDarkModeWalk(scrollGpo);
+                if (assessmentPage.ffp._userSettings.DarkMode) ApplyDarkModeWalk(scrollGpo);
             }
 
             /// <summary>Highlights the chosen sub-nav button and shows only its content panel.</summary>
@@ -443,10 +443,10 @@ namespace Lordalin
                 // one button appears active.
                 foreach (var btn in new[] { btnSubOverview, btnSubConfig, btnSubCerts, btnSubRsat, btnSubReg, btnSubCfg, btnSubGpo })
                 {
-                    btn.BackColor = ftc.ffp._userSettings.DarkMode ? DkNav : Color.FromArgb(205, 215, 240);
-                    btn.ForeColor = ftc.ffp._userSettings.DarkMode ? DkFgMuted : Color.FromArgb(40, 60, 120);
+                    btn.BackColor = assessmentPage.ffp._userSettings.DarkMode ? DkNav : Color.FromArgb(205, 215, 240);
+                    btn.ForeColor = assessmentPage.ffp._userSettings.DarkMode ? DkFgMuted : Color.FromArgb(40, 60, 120);
                 }
-                subBtn.BackColor = ftc.ffp._userSettings.DarkMode ? DkNavAct : Color.FromArgb(30, 80, 140);
+                subBtn.BackColor = assessmentPage.ffp._userSettings.DarkMode ? DkNavAct : Color.FromArgb(30, 80, 140);
                 subBtn.ForeColor = Color.White;
                 activeSubNavBtn = subBtn;
 
@@ -471,9 +471,9 @@ namespace Lordalin
                     // The refresh hook captures the server now, so a later refresh reloads this
                     // server even if activeServer changes. Overview always reloads, unlike the
                     // other views.
-                    ftc.ffp._refreshActiveServerDetail = () => ftt(cap, true);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => RenderServerOverview(cap, true);
                     overviewLoadedFor = cap;
-                    ftt(cap, true);
+                    RenderServerOverview(cap, true);
                 }
             }
 
@@ -483,7 +483,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadIisAsync(cap);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => _ = LoadIisAsync(cap);
                     // Each view reloads only when the server has changed. The loaded-for marker is
                     // set before the await so that a second click during the load does not start a
                     // duplicate.
@@ -501,7 +501,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadCertsAsync(cap);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => _ = LoadCertsAsync(cap);
                     if (certsLoadedFor != cap)
                     {
                         certsLoadedFor = cap;
@@ -516,7 +516,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadRsatAsync(cap);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => _ = LoadRsatAsync(cap);
                     if (rsatLoadedFor != cap)
                     {
                         rsatLoadedFor = cap;
@@ -534,7 +534,7 @@ namespace Lordalin
                     // The role is captured alongside the server so that a later refresh uses the
                     // role that was current when the view opened.
                     var capRole = role;
-                    ftc.ffp._refreshActiveServerDetail = () => _ = LoadRegistryAsync(cap, capRole);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => _ = LoadRegistryAsync(cap, capRole);
                     if (regLoadedFor != cap)
                     {
                         regLoadedFor = cap;
@@ -549,7 +549,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.ffp._refreshActiveServerDetail = () => LoadConfig(cap);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => LoadConfig(cap);
                     if (cfgLoadedFor != cap)
                     {
                         cfgLoadedFor = cap;
@@ -564,7 +564,7 @@ namespace Lordalin
                 if (activeServer != null)
                 {
                     var cap = activeServer;
-                    ftc.ffp._refreshActiveServerDetail = () => PopulateServerGpoTab(cap);
+                    assessmentPage.ffp._refreshActiveServerDetail = () => PopulateServerGpoTab(cap);
                     if (gpoLoadedFor != cap)
                     {
                         gpoLoadedFor = cap;
@@ -659,7 +659,7 @@ namespace Lordalin
     {
         private sealed partial class InventoryViewState
         {
-            public AssessmentPageScope ftc;
+            public AssessmentPageScope assessmentPage;
         }
     }
     public partial class MainForm

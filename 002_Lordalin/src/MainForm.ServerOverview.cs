@@ -15,9 +15,9 @@ public partial class MainForm : Form
 		/// is set. The labels and the card panel are always cached together, so both lookups must
 		/// hit for a cache restore.
 		/// </summary>
-		internal void ftt(string server, bool force = false, bool dbLoaded = false)
+		internal void RenderServerOverview(string server, bool force = false, bool dbLoaded = false)
 		{
-			if (ftc.ffp._overviewFindings.Count == 0 && Services.AuditService.IsInitialized && !dbLoaded)
+			if (assessmentPage.ffp._overviewFindings.Count == 0 && Services.AuditService.IsInitialized && !dbLoaded)
 		{
     // Cold start with startup disabled: findings aren't in memory yet.
     // Show a neutral placeholder rather than an empty score + blank cards.
@@ -26,18 +26,18 @@ public partial class MainForm : Form
     lblOverviewCounts.Text     = "Loading last assessment from database…";
     pnlOverviewCards.Controls.Clear();
     // Kick off a DB load; the continuation renders the overview again
-    ftc.ffp.LoadAssessmentFromDbAsync()
+    assessmentPage.ffp.LoadAssessmentFromDbAsync()
         .ContinueWith(_ =>
         {
             // Findings just loaded from the database count as the clean baseline, so the dirty
             // flag is reset before anything else reads it.
-            ftc.ffp.FindingStore?.ResetDirty();
+            assessmentPage.ffp.FindingStore?.ResetDirty();
             // Apply the binding GC config now that findings are loaded
-            try { ftc.SetFindingBindingConfig(Models.AppSettings.Load()); } catch { }
+            try { assessmentPage.SetFindingBindingConfig(Models.AppSettings.Load()); } catch { }
             // BeginInvoke marshals the re-render back to the UI thread, since the continuation may
             // run on a pool thread. The re-render skips this branch, so with no stored run it
             // shows the no-findings state below instead of loading again.
-            return ftc.ffp.BeginInvoke(() => ftt(server, force, true));
+            return assessmentPage.ffp.BeginInvoke(() => RenderServerOverview(server, force, true));
         });
     return;
 }
@@ -158,7 +158,7 @@ if (Models.AppSettings.LoadPkiServerSource(server) == "OfflineCollector")
 			//
 			// In-memory `_overviewFindings` after LoadAssessment(dbHost) are
 			// all from a single host, so no cross-host filter is needed here.
-			var serverFindings = ftc.ffp._overviewFindings
+			var serverFindings = assessmentPage.ffp._overviewFindings
 				.OrderBy(f => f.CheckName.Equals("CAWE Deprecation Advisory", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
 				.ThenBy(f => f.SeverityOrder)
 				.ThenBy(f => f.CheckName)
@@ -166,10 +166,10 @@ if (Models.AppSettings.LoadPkiServerSource(server) == "OfflineCollector")
 // Findings with severity "NA" are left out of the score but still count as findings for the
 // allGood check and the loading test below.
 var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
-			int ifp = scoredFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Good");
+			int ifp = scoredFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Good");
 			int irr = scoredFindings.Count(f =>
 			{
-			    var dv = ftc.GetEffectiveSeverity(f);
+			    var dv = assessmentPage.GetEffectiveSeverity(f);
 			    return dv == "Good" || dv == "Informational";
 			});
 			// The score is the share of scored findings that show as Good or Informational. For
@@ -205,12 +205,12 @@ var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
 				                           : iqr >= 50 ? Color.FromArgb(160, 100, 0)
 				                           : Color.FromArgb(160, 20, 20);
 			}
-			int mex = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Critical");
-			int miy = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "High");
-			int mqy = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Moderate");
-			int ica = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Low");
-			int icv = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Informational");
-			var mct = serverFindings.Count(f => ftc.GetEffectiveSeverity(f) == "Risk Accepted");
+			int mex = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Critical");
+			int miy = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "High");
+			int mqy = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Moderate");
+			int ica = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Low");
+			int icv = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Informational");
+			var mct = serverFindings.Count(f => assessmentPage.GetEffectiveSeverity(f) == "Risk Accepted");
 			var msl = new List<string>();
 			if (mex > 0) msl.Add($"🔴 {Helpers.Lang.T("Critical")}: {mex}");
 			if (miy > 0) msl.Add($"🟠 {Helpers.Lang.T("High")}: {miy}");
@@ -298,7 +298,7 @@ var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
 			pnlOverviewCards.ResumeLayout();
 			// The dark-mode walk runs before the cards are moved into the cache panel, so the
 			// restored cards keep their dark styling.
-			if (ftc.ffp._userSettings.DarkMode)
+			if (assessmentPage.ffp._userSettings.DarkMode)
 				MainForm.ApplyDarkModeWalk(pnlOverviewCards);
 				// Cache everything for this specific server
 			{
@@ -338,26 +338,26 @@ var scoredFindings = serverFindings.Where(f => f.Severity != "NA").ToList();
 			}
 		}
 
-		internal bool ftu(PkiRiskFinding f) {
+		internal bool IsFindingForRole(PkiRiskFinding f) {
 // The aggregate "CAs" role matches a finding tagged with any CA role rather than with "CAs"
 // itself.
 if (role == "CAs") return Models.AppSettings.HasAnyRole(f.Role, "Issuing CA", "Root CA", "Policy CA", "Enterprise Root CA", "CA");
 			return Models.AppSettings.HasAnyRole(role, f.Role);
 		}
 
-		internal bool ftv(string r) {
+		internal bool IsCurrentRole(string r) {
 return r.Equals(role, StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal bool ftw(string r) {
+		internal bool IsOtherRole(string r) {
 return !r.Equals(role, StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal bool ftx(string r) {
+		internal bool IsOtherRoleName(string r) {
 return !r.Equals(role, StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal void fty(object a, LayoutEventArgs b) {
+		internal void RegSplit_Layout(object a, LayoutEventArgs b) {
 // The splitter is set up only once, on the first layout pass after regSplit is at least 300px
 // wide.
 if (regSplitReady || regSplit.Width < 300) return;   // not laid out yet or too small
@@ -370,11 +370,11 @@ if (regSplitReady || regSplit.Width < 300) return;   // not laid out yet or too 
 			regSplit.Panel2MinSize    = 180;
 		}
 
-		internal void ftz(object a, EventArgs b) {
+		internal void LblRegFlyTitle_SizeChanged(object a, EventArgs b) {
 btnRegFlyClose.Location = new Point(lblRegFlyTitle.Width - 28, 3);
 		}
 
-		internal void fua(object a, EventArgs b) {
+		internal void BtnRegFlyClose_Click(object a, EventArgs b) {
 pnlRegFlyout.Visible = false;
 			pnlRegFlySep.Visible = false;
 		}
@@ -395,7 +395,7 @@ public partial class MainForm
         internal void RenderFindingCard(PkiRiskFinding f, int cardW, ref int y, Font fntName, Font fntSev, Font fntBody,
             Font fntRec, Font fntExcused, Font fntExecHdr, Font fntExec)
         {
-            string sev = ftc.GetEffectiveSeverity(f);
+            string sev = assessmentPage.GetEffectiveSeverity(f);
             bool accepted = sev == "Risk Accepted";
             int textW = cardW - 24;
             string finding = ResolveFindingText(f.Finding, f.FindingArgs);

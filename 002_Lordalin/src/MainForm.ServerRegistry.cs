@@ -23,12 +23,12 @@ namespace Lordalin
                 tvRegKeys.Nodes.Clear();
                 dgvRegValues.Rows.Clear();
 
-                var offlineData = ftc.ffp.GetOfflineCollectionData(server);
+                var offlineData = assessmentPage.ffp.GetOfflineCollectionData(server);
                 if (offlineData != null)
                 {
                     string ts = string.IsNullOrEmpty(offlineData.CollectedAt)
                         ? "unknown" : offlineData.CollectedAt;
-                    fuh(
+                    ShowRegistryPath(
                         $"  \\\\{server} — Offline Collection (last collected: {ts})", null);
 
                     // Load from offline collection file
@@ -233,11 +233,11 @@ namespace Lordalin
                     string roleMsg = role == "DB"
                         ? $"  \\\\{server}  —  DB engine not set. Edit the server in App Settings → PKI Servers."
                         : $"  \\\\{server}  —  No registry paths defined for role '{role}'.";
-                    fuh(roleMsg, null);
+                    ShowRegistryPath(roleMsg, null);
                     return;
                 }
 
-                fuh($"  Connecting to \\\\{server}…", null);
+                ShowRegistryPath($"  Connecting to \\\\{server}…", null);
 
                 try
                 {
@@ -260,9 +260,9 @@ namespace Lordalin
                         // The prompt runs on the UI thread. Cancelling stops loading with a status
                         // message; a successful prompt is followed by exactly one retry, so a
                         // second authentication failure is reported as an ordinary error.
-                        if (!ftc.ffp.PromptServerCredentials(server, role))
+                        if (!assessmentPage.ffp.PromptServerCredentials(server, role))
                         {
-                            fuh($"  \\\\{server} — Authentication cancelled.", null);
+                            ShowRegistryPath($"  \\\\{server} — Authentication cancelled.", null);
                             return;
                         }
                         (nodes, error) = await Task.Run(() =>
@@ -273,7 +273,7 @@ namespace Lordalin
                     // "not found" message.
                     if (nodes.Count == 0)
                     {
-                        fuh(string.IsNullOrEmpty(error)
+                        ShowRegistryPath(string.IsNullOrEmpty(error)
                             ? $"  \\\\{server} — No matching registry keys found."
                             : $"  \\\\{server} — {error}", null);
                         return;
@@ -286,13 +286,13 @@ namespace Lordalin
                     // Only the first top-level node is expanded, so large multi-path results stay
                     // collapsed.
                     if (tvRegKeys.Nodes.Count > 0) tvRegKeys.Nodes[0].Expand();
-                    fuh($"  \\\\{server}\\HKLM  —  select a key to view values", null);
+                    ShowRegistryPath($"  \\\\{server}\\HKLM  —  select a key to view values", null);
                 }
                 catch (Exception ex)
                 {
                     // Exceptions from the remote read, the prompt or tree population end up in the
                     // status line instead of propagating out of this async method.
-                    fuh($"  \\\\{server} — Error: {ex.Message}", null);
+                    ShowRegistryPath($"  \\\\{server} — Error: {ex.Message}", null);
                 }
             }
         }

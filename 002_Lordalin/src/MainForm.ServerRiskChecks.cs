@@ -8,7 +8,7 @@ namespace Lordalin;
 
 public partial class MainForm : Form
 {
-    private sealed partial class tj
+    private sealed partial class IisPoolMemberScope
     {
         internal List<(string Member, string AppPool, bool IsComputerAccount)> hbr()
         {
@@ -29,18 +29,18 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class tk
+    private sealed class AccountNameMatch
     {
         public KeyValuePair<string, string> kv;
 
-        internal bool hbs(string m)
+        internal bool MatchesAccount(string m)
         {
             var shortM = m.Contains('\\') ? m[(m.LastIndexOf('\\') + 1)..] : m;
             return shortM.Equals(kv.Key, StringComparison.OrdinalIgnoreCase);
         }
     }
 
-    private sealed class tm
+    private sealed class CompliantSetFilter
     {
         public HashSet<string> compliant;
 
@@ -102,23 +102,23 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class ua
+    private sealed class LocalGroupAuditScope
     {
         public string renamedGuest;
         public HashSet<string> approvedGroups;
         public HashSet<string> approvedMembers;
         public HashSet<string> alwaysOk;
-        public te hcb;
+        public te checkTarget;
 
-        internal bool hcc()
+        internal bool IsRenamedGuestEnabled()
         {
-            using var de = new DirectoryEntry($"WinNT://{hcb.server}/{renamedGuest},user");
+            using var de = new DirectoryEntry($"WinNT://{checkTarget.server}/{renamedGuest},user");
             // Bit 2 of UserFlags is the account-disabled flag, so the result is true only when the
             // renamed guest account is enabled; a non-int value gives false.
             return de.Properties["UserFlags"].Value is int f && (f & 2) == 0;
         }
 
-        internal bool hcd(string name)
+        internal bool IsApprovedGroup(string name)
         {
             // Direct match
             if (approvedGroups.Contains(name)) return true;
@@ -128,7 +128,7 @@ public partial class MainForm : Form
                 g.EndsWith("\\" + name, StringComparison.OrdinalIgnoreCase));
         }
 
-        internal bool hce(string name)
+        internal bool IsApprovedMember(string name)
         {
             if (approvedMembers.Contains(name)) return true;
             if (name.Contains('\\'))
@@ -145,7 +145,7 @@ public partial class MainForm : Form
 
             // A null server means the local machine, which avoids calling the local host by name
             // over the network.
-            var targetServer = hcb.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : hcb.server;
+            var targetServer = checkTarget.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : checkTarget.server;
             foreach (var group in NetEnumLocalGroups(targetServer))
             {
                 try
@@ -165,7 +165,7 @@ public partial class MainForm : Form
                         }
 
                         // (c) computer accounts ($) in IIS_IUSRS not covered by an approved group
-                        if (group.Equals("IIS_IUSRS", StringComparison.OrdinalIgnoreCase) && bare.EndsWith("$") && !hcd(member) && !hcd(bare))
+                        if (group.Equals("IIS_IUSRS", StringComparison.OrdinalIgnoreCase) && bare.EndsWith("$") && !IsApprovedGroup(member) && !IsApprovedGroup(bare))
                         {
                             if (!iisFindings.TryGetValue(group, out var il)) iisFindings[group] = il = [];
                             il.Add(member);
@@ -173,7 +173,7 @@ public partial class MainForm : Form
                         }
 
                         // (d) member matching an approved group
-                        if (hcd(member) || hcd(bare))
+                        if (IsApprovedGroup(member) || IsApprovedGroup(bare))
                         {
                             if (!membersFindings.TryGetValue(group, out var ml)) membersFindings[group] = ml = [];
                             ml.Add(member);
@@ -181,7 +181,7 @@ public partial class MainForm : Form
                         }
 
                         // (e) individually approved account
-                        if (hce(member) || hce(bare))
+                        if (IsApprovedMember(member) || IsApprovedMember(bare))
                         {
                             if (!membersFindings.TryGetValue(group, out var el)) membersFindings[group] = el = [];
                             el.Add(member);
@@ -199,11 +199,11 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class uc
+    private sealed class PoolAccountMatch
     {
         public HashSet<string> poolAccounts;
 
-        internal bool hch(string m)
+        internal bool IsPoolAccount(string m)
         {
             var lastSep = m.LastIndexOf('\\');
             var bare = lastSep >= 0 ? m[(lastSep + 1)..] : m;
@@ -213,28 +213,28 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class ud
+    private sealed class AdShortNameFilter
     {
         public HashSet<string> adShortNames;
 
-        internal bool hci(string n)
+        internal bool IsMissingFromAd(string n)
         {
             // An empty name is never reported as missing from the directory.
             return n.Length > 0 && !adShortNames.Contains(n);
         }
     }
 
-    private sealed class ui
+    private sealed class CertSrvPathCheck
     {
         public string capturedCertSrv;
 
-        internal bool hcn()
+        internal bool CertSrvDirectoryExists()
         {
             return System.IO.Directory.Exists(capturedCertSrv);
         }
     }
 
-    private sealed class uk
+    private sealed class IisPoolCheckScope
     {
         public bool fr;
         public string role;
@@ -245,7 +245,7 @@ public partial class MainForm : Form
             return fr ? fr2 : en;
         }
 
-        internal string hcq(KeyValuePair<string, List<string>> kv)
+        internal string FormatAppPoolEntry(KeyValuePair<string, List<string>> kv)
         {
             // The key is split on '|': field 1 is the app name and field 2 the pool name; with no
             // '|' the whole key is the app name and the pool is empty.
@@ -257,18 +257,18 @@ public partial class MainForm : Form
                 $"'{appName}' = '{poolName}' (dans : {string.Join(", ", kv.Value)})");
         }
 
-        internal bool hcr(string r)
+        internal bool MatchesRole(string r)
         {
             return AppSettings.HasRole(role, r);
         }
     }
 
-    private sealed class um
+    private sealed class CaCertutilCheckScope
     {
         public List<PkiRiskFinding> local;
         public CaInfo ca;
 
-        internal void hcu(string cat, string sev, string chk, string find, string rec)
+        internal void AddCertutilFinding(string cat, string sev, string chk, string find, string rec)
         {
             local.Add(new PkiRiskFinding(cat, sev, ca.ServerName, "Issuing CA", chk, find, rec, "certutil"));
         }
@@ -293,7 +293,7 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class un
+    private sealed class TemplateEscCheckScope
     {
         public HashSet<string> lowPrivSet;
         public HashSet<string> authEkuOids;
@@ -302,7 +302,7 @@ public partial class MainForm : Form
         public Func<(string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln), bool> hcz;
         public Func<(string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln), bool> hda;
 
-        internal bool hdb(string p)
+        internal bool IsLowPrivilege(string p)
         {
             // Suffix matching lets "Domain Users" also match a prefixed form such as
             // "CONTOSO\Domain Users", but it also matches any name that merely ends with the same
@@ -310,35 +310,35 @@ public partial class MainForm : Form
             return lowPrivSet.Contains(p) || lowPrivSet.Any(lp => p.EndsWith(lp, StringComparison.OrdinalIgnoreCase));
         }
 
-        internal bool hdc(string o)
+        internal bool IsAuthEku(string o)
         {
             return authEkuOids.Contains(o);
         }
 
-        internal bool hdd((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
+        internal bool IsLowPrivNameRisk((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
         {
             // A low-privilege enrollee is flagged when any of the name flag, the enrollment flag
             // or client authentication applies.
-            return (a.NameF || a.EnrollVuln || a.Auth) && hdb(a.E);
+            return (a.NameF || a.EnrollVuln || a.Auth) && IsLowPrivilege(a.E);
         }
 
-        internal bool hde((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
+        internal bool IsLowPrivSanRisk((string E, bool Auth, bool Agent, bool SanF, bool NameF, bool EnrollVuln) a)
         {
             // The SAN flag or client authentication combined with a low-privilege enrollee.
-            return (a.SanF || a.Auth) && hdb(a.E);
+            return (a.SanF || a.Auth) && IsLowPrivilege(a.E);
         }
 
-        internal bool hdf(string prefix)
+        internal bool HasFindingWithPrefix(string prefix)
         {
             return findings.Any(f => f.CheckName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
         }
     }
 
-    private sealed class us
+    private sealed class TemplateUnionFind
     {
         public int[] parent;
 
-        internal int hdk(int x)
+        internal int FindRoot(int x)
         {
             // Path halving: each step points x at its grandparent, flattening the chain so later
             // lookups on the same set get shorter.
@@ -346,37 +346,37 @@ public partial class MainForm : Form
             return x;
         }
 
-        internal void hdl(int x, int y)
+        internal void UnionSets(int x, int y)
         {
             // Links the root of x under the root of y; calling it with x and y already in one set
             // is a harmless self-assignment.
-            parent[hdk(x)] = hdk(y);
+            parent[FindRoot(x)] = FindRoot(y);
         }
 
         internal (CertificateTemplate Template, int Rep) hdm(CertificateTemplate t, int idx)
         {
             // Pairs a template with its set representative so templates sharing a root can be
             // grouped together.
-            return (t, hdk(idx));
+            return (t, FindRoot(idx));
         }
     }
 
-    private sealed class vh
+    private sealed class RegistryServerNav
     {
         public Panel activeRegBtn;
-        public MainForm hec;
+        public MainForm owner;
 
-        internal void hed(Panel btn)
+        internal void SelectRegistryServer(Panel btn)
         {
             // The previously active button is restored to its normal colour before the new one is
             // highlighted, so only one button stays highlighted.
             if (activeRegBtn != null)
             {
-                activeRegBtn.BackColor = hec._userSettings.DarkMode ? DkNav : ClrBtnBlue;
+                activeRegBtn.BackColor = owner._userSettings.DarkMode ? DkNav : ClrBtnBlue;
                 foreach (Control child in activeRegBtn.Controls)
                     child.BackColor = Color.Transparent;
             }
-            btn.BackColor = hec._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
+            btn.BackColor = owner._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
             foreach (Control child in btn.Controls)
                 child.BackColor = Color.Transparent;
             activeRegBtn = btn;
@@ -384,70 +384,70 @@ public partial class MainForm : Form
             // throw.
             var (role, server2) = ((string, string))btn.Tag;
             // Not awaited: the registry load runs on while the UI stays responsive.
-            hec.LoadRegistryForServerAsync(role, server2);
+            owner.LoadRegistryForServerAsync(role, server2);
         }
     }
 
-    private sealed class vi
+    private sealed class RegistryServerButtonScope
     {
         public Panel btn;
-        public vh hee;
+        public RegistryServerNav registryServerNav;
 
-        internal void hef(object? s, EventArgs e)
+        internal void Btn_Click(object? s, EventArgs e)
         {
-            hee.hed(btn);
+            registryServerNav.SelectRegistryServer(btn);
         }
 
-        internal void heg(object? s, EventArgs e)
+        internal void Lbl_Click(object? s, EventArgs e)
         {
-            hee.hed(btn);
+            registryServerNav.SelectRegistryServer(btn);
         }
 
-        internal void heh(object? s, EventArgs e)
+        internal void LblRole_Click(object? s, EventArgs e)
         {
-            hee.hed(btn);
+            registryServerNav.SelectRegistryServer(btn);
         }
     }
 
-    private sealed class vj
+    private sealed class ConfigServerNav
     {
         public Panel activeCfgBtn;
-        public MainForm hei;
+        public MainForm owner;
 
-        internal void hej(Panel btn)
+        internal void SelectConfigServer(Panel btn)
         {
             if (activeCfgBtn != null)
             {
-                activeCfgBtn.BackColor = hei._userSettings.DarkMode ? DkNav : ClrBtnBlue;
+                activeCfgBtn.BackColor = owner._userSettings.DarkMode ? DkNav : ClrBtnBlue;
                 foreach (Control child in activeCfgBtn.Controls) child.BackColor = Color.Transparent;
             }
-            btn.BackColor = hei._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
+            btn.BackColor = owner._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110);
             foreach (Control child in btn.Controls) child.BackColor = Color.Transparent;
             activeCfgBtn = btn;
             // The Tag must be a (role, server) tuple, as in the registry navigation.
             var (role, server2) = ((string, string))btn.Tag!;
-            hei.ShowServerConfigFiles(role, server2);
+            owner.ShowServerConfigFiles(role, server2);
         }
     }
 
-    private sealed class vk
+    private sealed class ConfigServerButtonScope
     {
         public Panel btn;
-        public vj hek;
+        public ConfigServerNav configServerNav;
 
         internal void hel(object? s, EventArgs e)
         {
-            hek.hej(btn);
+            configServerNav.SelectConfigServer(btn);
         }
 
         internal void hem(object? s, EventArgs e)
         {
-            hek.hej(btn);
+            configServerNav.SelectConfigServer(btn);
         }
 
         internal void hen(object? s, EventArgs e)
         {
-            hek.hej(btn);
+            configServerNav.SelectConfigServer(btn);
         }
     }
 
@@ -700,7 +700,7 @@ public partial class MainForm : Form
 
         internal void hfq(string newType, string newFormatted)
         {
-            var apply = new vz { hfr = this, newType = newType, newFormatted = newFormatted };
+            var apply = new RegistryRowUpdate { hfr = this, newType = newType, newFormatted = newFormatted };
             // Falls back to the grid captured when the dialog opened, for when the row has since
             // been removed from it.
             apply.grid = row.DataGridView ?? capturedGrid;
@@ -714,7 +714,7 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed partial class vz
+    private sealed partial class RegistryRowUpdate
     {
         public DataGridView grid;
         public string newType;
@@ -725,7 +725,7 @@ public partial class MainForm : Form
 
 public partial class MainForm
 {
-    private sealed partial class tj
+    private sealed partial class IisPoolMemberScope
     {
         public te hbq;
         /// <summary>App pool identity (bare or DOMAIN\name) to its pool name.</summary>

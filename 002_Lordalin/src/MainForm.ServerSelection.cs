@@ -43,13 +43,13 @@ namespace Lordalin
                     // Restores the previous button to its idle colour; children are set
                     // transparent so the labels show the panel colour instead of keeping their
                     // own.
-                    activeServerBtn.BackColor = (ftc.ffp._userSettings.DarkMode ? DkNav : ClrBtnBlue);
+                    activeServerBtn.BackColor = (assessmentPage.ffp._userSettings.DarkMode ? DkNav : ClrBtnBlue);
                     foreach (Control child in activeServerBtn.Controls)
                     {
                         child.BackColor = Color.Transparent;
                     }
                 }
-                btn.BackColor = (ftc.ffp._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110));
+                btn.BackColor = (assessmentPage.ffp._userSettings.DarkMode ? DkNavAct : Color.FromArgb(21, 60, 110));
                 foreach (Control child in btn.Controls)
                 {
                     child.BackColor = Color.Transparent;
@@ -78,22 +78,22 @@ namespace Lordalin
                 // empty and the RSAT tab is shown.
                 var os = "";
                 ServerCollectionData? rsatData;
-                if (ftc.ffp._importedCollections.TryGetValue(serverName, out rsatData))
+                if (assessmentPage.ffp._importedCollections.TryGetValue(serverName, out rsatData))
                     os = rsatData.OsInstallationType;
-                else if (ftc.ffp._liveServerCollections.TryGetValue(serverName, out var liveData)) os = liveData.OsInstallationType;
+                else if (assessmentPage.ffp._liveServerCollections.TryGetValue(serverName, out var liveData)) os = liveData.OsInstallationType;
                 bool isServerCore = os.Equals("Server Core", StringComparison.OrdinalIgnoreCase);
                 btnSubRsat.Visible = !isServerCore;
                 Button capRsatBtn = btnSubRsat;
                 string capRsatSrv = serverName;
                 // Captures the button and server name in locals so a later refresh re-evaluates
                 // RSAT visibility for this server, even after the collection data changes.
-                ftc.ffp._updateRsatTabVisibility = delegate
+                assessmentPage.ffp._updateRsatTabVisibility = delegate
                 {
                     string os2 = "";
                     ServerCollectionData? rsatData2;
-                    if (ftc.ffp._importedCollections.TryGetValue(capRsatSrv, out rsatData2))
+                    if (assessmentPage.ffp._importedCollections.TryGetValue(capRsatSrv, out rsatData2))
                         os2 = rsatData2.OsInstallationType;
-                    else if (ftc.ffp._liveServerCollections.TryGetValue(capRsatSrv, out var liveData2)) os2 = liveData2.OsInstallationType;
+                    else if (assessmentPage.ffp._liveServerCollections.TryGetValue(capRsatSrv, out var liveData2)) os2 = liveData2.OsInstallationType;
                     capRsatBtn.Visible = !os2.Equals("Server Core", StringComparison.OrdinalIgnoreCase);
                 };
 
@@ -119,9 +119,9 @@ namespace Lordalin
                     // Each branch replaces the refresh delegate, so a refresh always reloads the
                     // page currently shown for capSrv. Overview refreshes with reloadData, while
                     // the first show uses cached data.
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
-                        ftt(capSrv, true);
+                        RenderServerOverview(capSrv, true);
                     };
                     // The *LoadedFor fields stop a page from reloading when the user goes back to
                     // the same server; the delegate above still allows a forced reload.
@@ -131,16 +131,16 @@ namespace Lordalin
                         // Overview is loaded through BeginInvoke, so it runs after the current
                         // click handler returns and the panel is visible. Other pages load at
                         // once.
-                        ftc.ffp.BeginInvoke(new Action(delegate
+                        assessmentPage.ffp.BeginInvoke(new Action(delegate
                         {
-                            ftt(capSrv);
+                            RenderServerOverview(capSrv);
                         }));
                     }
                 }
                 else if (targetBtn == btnSubConfig)
                 {
                     ShowSubNav(btnSubConfig, treeIis);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         LoadIisAsync(capSrv);
                     };
@@ -153,7 +153,7 @@ namespace Lordalin
                 else if (targetBtn == btnSubCerts)
                 {
                     ShowSubNav(btnSubCerts, pnlCertContent);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         LoadCertsAsync(capSrv);
                     };
@@ -166,7 +166,7 @@ namespace Lordalin
                 else if (targetBtn == btnSubRsat)
                 {
                     ShowSubNav(btnSubRsat, pnlRsatContent);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         LoadRsatAsync(capSrv);
                     };
@@ -182,7 +182,7 @@ namespace Lordalin
                     // Captures the role now so that a later role change does not alter what a
                     // refresh of this registry page loads.
                     string capRole2 = role;
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         LoadRegistryAsync(capSrv, capRole2);
                     };
@@ -195,7 +195,7 @@ namespace Lordalin
                 else if (targetBtn == btnSubCfg)
                 {
                     ShowSubNav(btnSubCfg, pnlInlineCfg);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         LoadConfig(capSrv);
                     };
@@ -208,7 +208,7 @@ namespace Lordalin
                 else if (targetBtn == btnSubGpo)
                 {
                     ShowSubNav(btnSubGpo, pnlServerGpo);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
                         PopulateServerGpoTab(capSrv);
                     };
@@ -221,16 +221,16 @@ namespace Lordalin
                 else
                 {
                     ShowSubNav(btnSubOverview, pnlServerOverview);
-                    ftc.ffp._refreshActiveServerDetail = delegate
+                    assessmentPage.ffp._refreshActiveServerDetail = delegate
                     {
-                        ftt(capSrv, true);
+                        RenderServerOverview(capSrv, true);
                     };
                     if (overviewLoadedFor != serverName)
                     {
                         overviewLoadedFor = serverName;
-                        ftc.ffp.BeginInvoke(new Action(delegate
+                        assessmentPage.ffp.BeginInvoke(new Action(delegate
                         {
-                            ftt(capSrv);
+                            RenderServerOverview(capSrv);
                         }));
                     }
                 }
@@ -377,7 +377,7 @@ namespace Lordalin
                 }
                 // Dark mode is applied after all buttons exist, so the walk reaches every new
                 // control; fuz then sets the dark selection colour on the first one.
-                if (ftc.ffp._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlServerNav);
+                if (assessmentPage.ffp._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlServerNav);
                 // Auto-select first server so left nav is highlighted
                 Panel? firstBtn = pnlServerNav.Controls.OfType<Panel>().FirstOrDefault();
                 // The header and empty-hint are Labels, so the first Panel is always the first

@@ -220,7 +220,7 @@ namespace Lordalin
             };
             UpdateRolePlaceholder(placeholder, role);
             scope.detail.VisibleChanged += CreateRolePlaceholderRefresher(scope.detail, placeholder, role);
-            var view = new InventoryViewState { ftc = scope.fin, owner = this };
+            var view = new InventoryViewState { assessmentPage = scope.fin, owner = this };
             scope.detail.VisibleChanged += CreateLazySectionBuilder(scope.detail, role, (detail, name) =>
             {
                 detail.Controls.Remove(placeholder);
