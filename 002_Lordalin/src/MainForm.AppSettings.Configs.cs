@@ -105,7 +105,7 @@ namespace Lordalin
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             app.scEventsToTrack = pnl;
-            var ev = new EventTrackingPage { gqo = app, ey = 60 };
+            var ev = new EventTrackingPage { appSettingsSection = app, ey = 60 };
             ev.chkShowLordalinEvents = new CheckBox { Text = Lang.T("Show events caused by Lordalin's own actions"), Location = new Point(20, 20), AutoSize = true, Font = new Font("Segoe UI", 9f), Checked = AuditService.GetAppKv("ShowLordalinEvents", "0") == "1" };
             ev.chkShowLordalinEvents.CheckedChanged += ev.OnShowLordalinEventsChanged;
             var btnSave = MakeButton(Lang.T("💾  Save"), 420, Color.FromArgb(25, 55, 130), 100);

@@ -119,7 +119,7 @@ namespace Lordalin
         {
             var pnl = new Panel { Dock = DockStyle.Fill, BackColor = ClrBackground, AutoScroll = true, Visible = false };
             var prefs = new PreferencesScope { outerScope = new SettingsSectionScope { formScope = app.gjy.gcc } };
-            var smtp = new SmtpControls { gdy = prefs };
+            var smtp = new SmtpControls { preferences = prefs };
             Label Caption(string text)
             {
                 var l = new Label { Text = text, Size = new Size(190, 20), Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(30, 60, 120) };

@@ -29,7 +29,7 @@ public partial class MainForm : Form
             var gpoScanMs = 0L;
             var gpoSettingsMs = 0L;
             {
-                var pt = progressState.gvw;
+                var pt = progressState.owner;
                 pt.BeginInvoke(new Action(() =>
                 {
                     pt._lblGpoStatus.Visible = true;
@@ -37,29 +37,29 @@ public partial class MainForm : Form
                     pt._pbGpoProgress.Visible = true;
                 }));
             }
-            if (progressState.gvw._gpoCacheSession?.Count > 0)
+            if (progressState.owner._gpoCacheSession?.Count > 0)
             {
-                gm.gpos = progressState.gvw._gpoCacheSession!;
+                gm.gpos = progressState.owner._gpoCacheSession!;
                 unreachable  = gpoUnreachableSnap ?? new List<string>();
                 // Session cache hit — bar goes direct to 100%
-                progressState.gvw.BeginInvoke(new Action(gm.ShowSessionCacheStatus));
+                progressState.owner.BeginInvoke(new Action(gm.ShowSessionCacheStatus));
             }
             else
             {
                 // The disk cache is only consulted when the session cache is empty; the 30 passed
                 // here limits which cached entries LoadGpoCache accepts.
-                var diskGpos = progressState.gvw.LoadGpoCache(out _, 30);
+                var diskGpos = progressState.owner.LoadGpoCache(out _, 30);
                 if (diskGpos is { Count: > 0 })
                 {
                     gm.gpos = diskGpos;
                     unreachable  = gpoUnreachableSnap ?? new List<string>();
                     // Disk cache hit — bar goes direct to 100%
-                    progressState.gvw.BeginInvoke(new Action(gm.ShowDiskCacheStatus));
+                    progressState.owner.BeginInvoke(new Action(gm.ShowDiskCacheStatus));
                 }
                 else
                 {
                     {
-                        var pt5 = progressState.gvw;
+                        var pt5 = progressState.owner;
                         pt5.BeginInvoke(new Action(() => { pt5._lblGpoStatus.Text = "GPO scan: querying Active Directory…"; }));
                     }
                     // Query AD for PKI GPOs; give up after 90 seconds.
@@ -74,11 +74,11 @@ public partial class MainForm : Form
                             // An empty result is not saved, so a failed or empty query never
                             // overwrites a usable cache.
                             if (gm.gpos.Count > 0)
-                                progressState.gvw.SaveGpoCache(new GpoService.GpoScanResult(gm.gpos, unreachable));
+                                progressState.owner.SaveGpoCache(new GpoService.GpoScanResult(gm.gpos, unreachable));
                         }
                         else
                             {
-                                var pt6 = progressState.gvw;
+                                var pt6 = progressState.owner;
                                 pt6.BeginInvoke(new Action(() =>
                                 {
                                     pt6._lblGpoStatus.Text = "GPO scan: AD query timed out — no cache available, skipping.";
@@ -96,7 +96,7 @@ public partial class MainForm : Form
             gm.gposCount = gm.gpos.Count;
             Volatile.Write(ref gpoSysvolTotal, gm.gposCount);
 
-            gm.localCachePath = Path.Combine(progressState.gvw.GpoSysvolCacheDir, "Policies");
+            gm.localCachePath = Path.Combine(progressState.owner.GpoSysvolCacheDir, "Policies");
             gm.useLocalCache  = false;
             // -99 marks "robocopy never ran"; it fails the 0–7 check, so the cache is left unused.
             var robocopyExitCode = -99;
@@ -111,7 +111,7 @@ public partial class MainForm : Form
             if (gm.gpos.Count > 0 && gm.remoteBase is not null)
             {
                 {
-                    var pt7 = progressState.gvw;
+                    var pt7 = progressState.owner;
                     pt7.BeginInvoke(new Action(() =>
                     {
                         pt7._lblGpoStatus.Text = "GPO scan: syncing SYSVOL to local cache…";
@@ -194,14 +194,14 @@ public partial class MainForm : Form
             if (gposToProcess.Count > 0)
                 Interlocked.Add(ref progressState.totalWork, gposToProcess.Count); // totalWork drives the assessment progress bar maximum
             {
-                var pt8 = progressState.gvw;
+                var pt8 = progressState.owner;
                 pt8.BeginInvoke(new Action(() =>
                 {
                     pt8._assessmentProgressBar.Maximum = Volatile.Read(ref progressState.totalWork);
                 }));
             }
             progressState.AdvanceProgress(2);  // SYSVOL × AD file version progress bar → phase 2
-            progressState.gvw.BeginInvoke(new Action(gm.ShowAnalysisStart));
+            progressState.owner.BeginInvoke(new Action(gm.ShowAnalysisStart));
 
             gm.freshBag = new ConcurrentBag<(Services.GpoService.GpoInfo, List<Services.GpoService.GpoPkiSetting>)>();
             if (gposToProcess.Count > 0)
@@ -267,7 +267,7 @@ public partial class MainForm : Form
                     // The count is captured into the closure object because gpoSysvolDone keeps
                     // rising before the UI thread runs the callback.
                     tick.doneSnap = done;
-                    progressState.gvw.BeginInvoke(new Action(tick.ShowCachedProgress));
+                    progressState.owner.BeginInvoke(new Action(tick.ShowCachedProgress));
                 }
             }
 
@@ -276,7 +276,7 @@ public partial class MainForm : Form
                 var finish = new GpoScanFinish();
                 finish.gpoScan = gm;
                 finish.doneSnap = Volatile.Read(ref gpoSysvolDone);
-                progressState.gvw.BeginInvoke(new Action(finish.ShowFinalProgress));
+                progressState.owner.BeginInvoke(new Action(finish.ShowFinalProgress));
 
                 // ToDictionary throws on a duplicate key, so a GPO must never appear both in
                 // freshBag and in cachedResults; cachedGpos is built with IsNotFresh, which runs after
@@ -344,13 +344,13 @@ public partial class MainForm : Form
             var clamped = Math.Min(done, scope.progressState.totalWork);
             scope.progressState.lastCheckName = checkName;
             scope.progressState.serverLastSeen[srv] = DateTime.Now;
-            scope.progressState.gvw.BeginInvoke(new Action(() =>
+            scope.progressState.owner.BeginInvoke(new Action(() =>
             {
                 // The flag is checked on the UI thread when the callback runs, not when it is
                 // queued, so updates queued before it was cleared are still dropped.
                 if (!scope.progressState.progressUpdateEnabled) return;
-                scope.progressState.gvw._lblOvStatus.Text = $"Scanning {srv} — {checkName}";
-                scope.progressState.gvw._assessmentProgressBar.Value = clamped;
+                scope.progressState.owner._lblOvStatus.Text = $"Scanning {srv} — {checkName}";
+                scope.progressState.owner._assessmentProgressBar.Value = clamped;
             }));
         }
 
@@ -358,10 +358,10 @@ public partial class MainForm : Form
         {
             scope.progressState.serverLastSeen[srv]  = DateTime.Now;
             scope.progressState.serverLastPhase[srv] = phase;
-            scope.progressState.gvw.BeginInvoke(new Action(() =>
+            scope.progressState.owner.BeginInvoke(new Action(() =>
             {
                 if (!scope.progressState.progressUpdateEnabled) return;
-                scope.progressState.gvw._lblOvStatus.Text = $"{srv} — {phase}";
+                scope.progressState.owner._lblOvStatus.Text = $"{srv} — {phase}";
             }));
         }
 

@@ -27,7 +27,7 @@ public partial class MainForm : Form
     private sealed partial class AssessmentRunScope
     {
         // The run's form and per-server progress maps, as the per-server scan reads them.
-        private MainForm _ui => progressState.gvw;
+        private MainForm _ui => progressState.owner;
         private ConcurrentDictionary<string, DateTime> serverLastSeen => progressState.serverLastSeen;
         private ConcurrentDictionary<string, string> serverLastPhase => progressState.serverLastPhase;
         public SemaphoreSlim serverScanSem;
@@ -92,7 +92,7 @@ public partial class MainForm : Form
             // because entries with an empty GUID can only be told apart by name.
             if (!string.IsNullOrEmpty(g.Guid) && a.knownGuidsForList.Contains(g.Guid))
                 return;
-            if (gvw._lsvGpoList.Items.Cast<ListViewItem>().Any(li => li.Text.Equals(g.Name, StringComparison.OrdinalIgnoreCase)))
+            if (owner._lsvGpoList.Items.Cast<ListViewItem>().Any(li => li.Text.Equals(g.Name, StringComparison.OrdinalIgnoreCase)))
                 return;
             // An empty GUID is recorded as "", so once one GPO without a GUID is added, later
             // GUID-less entries are caught only by the name check.
@@ -112,29 +112,29 @@ public partial class MainForm : Form
                     sysvolPath = $@"\\{adDomain}\SYSVOL\{adDomain}\Policies\{g.Guid}";
             }
             var item = new ListViewItem(g.Name) { Tag = new GpoService.GpoInfo(g.Name, g.Guid ?? "", sysvolPath, g.Link ?? fallbackDomain, 0) };
-            gvw._lsvGpoList.Items.Add(item);
+            owner._lsvGpoList.Items.Add(item);
         }
         internal void ResetProgressUiWhenDone(Task a)
         {
             // The form may already be closed when the task finishes; Invoke on a disposed form
             // would throw.
-            if (gvw.IsDisposed) return;
+            if (owner.IsDisposed) return;
             // The reset delegate is created once and reused on later calls.
-            gvw.Invoke(resetProgressUiAction ??= ResetProgressUi);
+            owner.Invoke(resetProgressUiAction ??= ResetProgressUi);
         }
         /// <summary>
         /// Puts the assessment and GPO progress UI back to its idle state and hides the overlay.
         /// </summary>
         internal void ResetProgressUi()
         {
-            gvw._assessmentProgressBar.Value = 0;
-            gvw._statusLabel.Text = "Ready.";
-            gvw._lblGpoStatus.Visible = false;
-            gvw._lblGpoStatus.Text = "";
-            gvw._lblGpoStatus.ForeColor = Color.FromArgb(60, 100, 160);
-            gvw._pbGpoProgress.Value = 0;
-            gvw._spinTimer.Stop();
-            gvw._pnlAssessOverlay.Visible = false;
+            owner._assessmentProgressBar.Value = 0;
+            owner._statusLabel.Text = "Ready.";
+            owner._lblGpoStatus.Visible = false;
+            owner._lblGpoStatus.Text = "";
+            owner._lblGpoStatus.ForeColor = Color.FromArgb(60, 100, 160);
+            owner._pbGpoProgress.Value = 0;
+            owner._spinTimer.Stop();
+            owner._pnlAssessOverlay.Visible = false;
         }
     }
     private sealed class ForeignForestCaLookup
@@ -156,7 +156,7 @@ public partial class MainForm : Form
             // Progress updates can be switched off; when off, the phase is not written to the
             // status label.
             if (!serverScan.scope.progressState.progressUpdateEnabled) return;
-            serverScan.scope.progressState.gvw._lblOvStatus.Text = $"{serverScan.srv} — {phase}";
+            serverScan.scope.progressState.owner._lblOvStatus.Text = $"{serverScan.srv} — {phase}";
         }
     }
     private sealed class GpoScanState
@@ -171,11 +171,11 @@ public partial class MainForm : Form
         public AssessmentRunScope runScope;
         internal void ShowSessionCacheStatus()
         {
-            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
+            runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
         }
         internal void ShowDiskCacheStatus()
         {
-            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
+            runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: using cached list ({gpos.Count} GPOs)…";
         }
         internal string MapToLocalCache(string unc)
         {
@@ -189,10 +189,10 @@ public partial class MainForm : Form
         }
         internal void ShowAnalysisStart()
         {
-            runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing 0 of {gposCount} GPOs…";
-            runScope.progressState.gvw._pbGpoProgress.Style = ProgressBarStyle.Continuous;
-            runScope.progressState.gvw._pbGpoProgress.Maximum = Math.Max(1, gposCount);
-            runScope.progressState.gvw._pbGpoProgress.Value = 0;
+            runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing 0 of {gposCount} GPOs…";
+            runScope.progressState.owner._pbGpoProgress.Style = ProgressBarStyle.Continuous;
+            runScope.progressState.owner._pbGpoProgress.Maximum = Math.Max(1, gposCount);
+            runScope.progressState.owner._pbGpoProgress.Value = 0;
         }
         internal void ReadGpoFromLocalCache(GpoService.GpoInfo gpo)
         {
@@ -203,10 +203,10 @@ public partial class MainForm : Form
             freshBag.Add((gpo, settings));
             int done = System.Threading.Interlocked.Increment(ref runScope.gpoSysvolDone);
             int tot = Volatile.Read(ref runScope.gpoSysvolTotal);
-            runScope.progressState.gvw.BeginInvoke(new Action(() =>
+            runScope.progressState.owner.BeginInvoke(new Action(() =>
             {
-                runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-                runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, runScope.progressState.gvw._pbGpoProgress.Maximum);
+                runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+                runScope.progressState.owner._pbGpoProgress.Value = Math.Min(done, runScope.progressState.owner._pbGpoProgress.Maximum);
             }));
             runScope.progressState.AdvanceProgress(1);
         }
@@ -252,8 +252,8 @@ public partial class MainForm : Form
         public GpoScanState gpoScan;
         internal void ShowAnalysisProgress()
         {
-            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+            gpoScan.runScope.progressState.owner._pbGpoProgress.Value = Math.Min(done, gpoScan.runScope.progressState.owner._pbGpoProgress.Maximum);
         }
     }
     private sealed class SysvolWorkerPool
@@ -281,8 +281,8 @@ public partial class MainForm : Form
         }
         internal void ShowWorkerProgress()
         {
-            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
-            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
+            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+            sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.owner._pbGpoProgress.Value = Math.Min(done, sysvolWorker.workerPool.freshSettings.gpoScan.runScope.progressState.owner._pbGpoProgress.Maximum);
         }
     }
     private sealed class SysvolWorker
@@ -323,12 +323,12 @@ public partial class MainForm : Form
                 // moment, not later ones.
                 int done = System.Threading.Interlocked.Increment(ref workerPool.freshSettings.gpoScan.runScope.gpoSysvolDone);
                 int tot = Volatile.Read(ref workerPool.freshSettings.gpoScan.runScope.gpoSysvolTotal);
-                workerPool.freshSettings.gpoScan.runScope.progressState.gvw.BeginInvoke(new Action(() =>
+                workerPool.freshSettings.gpoScan.runScope.progressState.owner.BeginInvoke(new Action(() =>
                 {
-                    workerPool.freshSettings.gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
+                    workerPool.freshSettings.gpoScan.runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {done} of {tot} GPOs…";
                     // Clamped to Maximum because the total can be read after more increments, and
                     // setting Value above Maximum throws.
-                    workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(done, workerPool.freshSettings.gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
+                    workerPool.freshSettings.gpoScan.runScope.progressState.owner._pbGpoProgress.Value = Math.Min(done, workerPool.freshSettings.gpoScan.runScope.progressState.owner._pbGpoProgress.Maximum);
                 }));
                 workerPool.freshSettings.gpoScan.runScope.progressState.AdvanceProgress(1);
             }
@@ -358,8 +358,8 @@ public partial class MainForm : Form
         public GpoScanState gpoScan;
         internal void ShowCachedProgress()
         {
-            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
-            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
+            gpoScan.runScope.progressState.owner._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.owner._pbGpoProgress.Maximum);
         }
     }
     private sealed class GpoScanFinish
@@ -368,8 +368,8 @@ public partial class MainForm : Form
         public GpoScanState gpoScan;
         internal void ShowFinalProgress()
         {
-            gpoScan.runScope.progressState.gvw._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
-            gpoScan.runScope.progressState.gvw._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.gvw._pbGpoProgress.Maximum);
+            gpoScan.runScope.progressState.owner._lblGpoStatus.Text = $"GPO scan: analysing {doneSnap} of {gpoScan.gposCount} GPOs…";
+            gpoScan.runScope.progressState.owner._pbGpoProgress.Value = Math.Min(doneSnap, gpoScan.runScope.progressState.owner._pbGpoProgress.Maximum);
         }
     }
     private sealed class ServerScanBatchSave
@@ -478,7 +478,7 @@ public partial class MainForm : Form
         internal int SetProgressValue()
         {
             // The value is clamped by the caller before being set on the bar.
-            return progressState.gvw._assessmentProgressBar.Value = clamped;
+            return progressState.owner._assessmentProgressBar.Value = clamped;
         }
     }
 }

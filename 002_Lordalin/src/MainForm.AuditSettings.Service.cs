@@ -62,7 +62,7 @@ public partial class MainForm
             // The account is read on the UI thread before Task.Run, because the background work
             // must not touch controls.
             var grant = new LogonRightGrantScope();
-            grant.gji = this;
+            grant.databasePage = this;
             // With "same account" ticked, the live database user is the account that gets the
             // right; otherwise the separate sync account is used.
             grant.acct = (chkSyncSameAcct!.Checked ? appSettingsSection.txtLiveUser!.Text : appSettingsSection.txtSyncAccount!.Text).Trim();

@@ -110,7 +110,7 @@ public partial class MainForm : Form
                     // This runs off the UI thread, so the "granted" result is posted to the form's
                     // thread with BeginInvoke. The already-present case reports the same outcome
                     // as a fresh grant.
-                    gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ShowGranted));
+                    databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ShowGranted));
                     return;
                 }
                 var idx = cfg.IndexOf(key, StringComparison.OrdinalIgnoreCase);
@@ -222,8 +222,8 @@ public partial class MainForm : Form
                 var successMsg = $"GrantLogonAsService: success for '{acct}' (SID={sid})";
                 AppLogger.Verbose(successMsg);
                 AuditService.Log("GrantLogonAsService", acct, $"Log on as a service right granted via secedit (SID={sid})", true);
-                // The delegate is created once and cached in gjj for later grants.
-                gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(gjj ??= new Action(ShowGranted));
+                // The delegate is created once and cached in showGrantedAction for later grants.
+                databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(showGrantedAction ??= new Action(ShowGranted));
             }
             catch (Exception ex)
             {
@@ -232,13 +232,13 @@ public partial class MainForm : Form
                 var failure = new GrantFailureNotice { owner = this, ex = ex };
                 AppLogger.Error($"GrantLogonAsService failed for '{acct}': {failure.ex.GetType().Name}: {failure.ex.Message}");
                 AppLogger.Verbose("GrantLogonAsService stack: " + failure.ex.StackTrace);
-                gji.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(failure.Show));
+                databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(failure.Show));
             }
         }
         internal void ShowGranted()
         {
-            gji.lblGrantResult.Text = "✔ Granted to " + acct;
-            gji.lblGrantResult.ForeColor = System.Drawing.Color.FromArgb(20, 100, 20);
+            databasePage.lblGrantResult.Text = "✔ Granted to " + acct;
+            databasePage.lblGrantResult.ForeColor = System.Drawing.Color.FromArgb(20, 100, 20);
         }
     }
     private sealed class GrantFailureNotice
@@ -247,8 +247,8 @@ public partial class MainForm : Form
         public LogonRightGrantScope owner;
         internal void Show()
         {
-            owner.gji.lblGrantResult.Text = "✘ " + ex.Message;
-            owner.gji.lblGrantResult.ForeColor = System.Drawing.Color.FromArgb(160, 30, 30);
+            owner.databasePage.lblGrantResult.Text = "✘ " + ex.Message;
+            owner.databasePage.lblGrantResult.ForeColor = System.Drawing.Color.FromArgb(160, 30, 30);
         }
     }
     private sealed class LogonRightCheckScope
@@ -265,14 +265,14 @@ public partial class MainForm : Form
                 databasePage._recheckInFlight = false;
                 return;
             }
-            // Result fields and the flag are updated together on the UI thread before ghq reads
+            // Result fields and the flag are updated together on the UI thread before RefreshCaSyncServiceStatus reads
             // them.
             databasePage.appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(() =>
             {
                 databasePage._logonAsServiceGranted = ok;
                 databasePage._logonCheckedAccount = acct;
                 databasePage._recheckInFlight = false;
-                databasePage.ghq();
+                databasePage.RefreshCaSyncServiceStatus();
             }));
         }
     }
@@ -296,7 +296,7 @@ public partial class MainForm : Form
                 databasePage.lblSvcStatus.ForeColor = ok
                     ? System.Drawing.Color.FromArgb(20, 100, 20)
                     : System.Drawing.Color.FromArgb(160, 30, 30);
-                databasePage.ghq();
+                databasePage.RefreshCaSyncServiceStatus();
             }));
         }
     }

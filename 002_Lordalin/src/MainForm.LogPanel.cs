@@ -214,7 +214,7 @@ namespace Lordalin
                      finding.Severity == "Moderate" || finding.Severity == "Low" ||
                      finding.Severity == "Informational"))
                 {
-                    var stn = new MainForm.hq();
+                    var stn = new MainForm.AcceptRiskMenuScope();
                     stn.owner = rt;
                     // The key is lower-cased so acceptance matches regardless of the casing of
                     // server or check names.

@@ -503,7 +503,7 @@ public partial class MainForm
         if (_licenseStatus == AppSettings.LicenseStatus.Trial) AppSettings.IncrementTrialScanCount();
         var run = new AssessmentProgressState
         {
-            gvw = this,
+            owner = this,
             surveyAnswersSnap = AppSettings.LoadAllSurveyAnswers(),
             totalWork = servers.Count,
             progressUpdateEnabled = true,

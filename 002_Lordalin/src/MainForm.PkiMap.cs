@@ -18,7 +18,7 @@ namespace Lordalin
             /// </summary>
             internal void OnTileClick(System.Object sender, System.EventArgs e)
             {
-                map.fuz(tile, srv);
+                map.SelectServer(tile, srv);
             }
         }
     }

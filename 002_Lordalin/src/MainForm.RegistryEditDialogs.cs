@@ -29,14 +29,14 @@ namespace Lordalin
                     // A row that has been removed from the grid has a null DataGridView, so the
                     // cached row is dropped and the current row is looked up again by its raw
                     // value name.
-                    DataGridViewRow row = hfr.row.DataGridView == null ? null : hfr.row;
+                    DataGridViewRow row = inlineRegistryEdit.row.DataGridView == null ? null : inlineRegistryEdit.row;
                     if (row == null)
                     {
                         foreach (DataGridViewRow candidate in grid.Rows)
                         {
                             // The match is ordinal and case-sensitive, so the first row whose Name
                             // equals the raw name exactly is taken.
-                            if (string.Equals(candidate.Cells["Name"].Value?.ToString(), hfr.rawName, StringComparison.Ordinal))
+                            if (string.Equals(candidate.Cells["Name"].Value?.ToString(), inlineRegistryEdit.rawName, StringComparison.Ordinal))
                             {
                                 row = candidate;
                                 break;

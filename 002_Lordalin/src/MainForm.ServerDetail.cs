@@ -183,7 +183,7 @@ namespace Lordalin
             internal void BuildServerNav()
             {
                 navBuilt = true;
-                fva();
+                FillServerNav();
             }
 
             /// <summary>Builds the server nav the first time the section is shown.</summary>
@@ -202,7 +202,7 @@ namespace Lordalin
                 var btn = pnlServerNav.Controls.OfType<Panel>()
                     .FirstOrDefault(p => string.Equals(p.Tag as string, server, StringComparison.OrdinalIgnoreCase));
                 if (btn == null) return;
-                fuz(btn, (string)btn.Tag);
+                SelectServer(btn, (string)btn.Tag);
                 if (subTab != null) SelectServerSubTab(subTab);
             }
 

@@ -16,7 +16,7 @@ public partial class MainForm : Form
             // Passing null for the local machine targets the local computer rather than naming it
             // as a remote server.
             foreach (string member in NetEnumGroupMembers(
-                hbq.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : hbq.server,
+                serverCheck.server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? null : serverCheck.server,
                 "IIS_IUSRS"))
             {
                 var shortName = member.Contains('\\') ? member[(member.LastIndexOf('\\') + 1)..] : member;
@@ -44,32 +44,32 @@ public partial class MainForm : Form
     {
         public HashSet<string> compliant;
 
-        internal bool hbt(string p)
+        internal bool IsNotCompliant(string p)
         {
             return !compliant.Contains(p);
         }
     }
 
-    private sealed class tq
+    private sealed class GpoFirewallRuleScope
     {
         public List<string> gpoRules;
 
-        internal bool hbu((int Port, string Service) rp)
+        internal bool PortNotAllowedByGpo((int Port, string Service) rp)
         {
             return !gpoRules.Any(r => FirewallRuleAllowsPort(r, rp.Port));
         }
 
-        internal bool hbv((int Port, string Service) rp)
+        internal bool PortAllowedByGpo((int Port, string Service) rp)
         {
             return gpoRules.Any(r => FirewallRuleAllowsPort(r, rp.Port));
         }
     }
 
-    private sealed class tu
+    private sealed class DomainAdminLookup
     {
         public string accountName;
 
-        internal bool hby()
+        internal bool IsDomainAdmin()
         {
             using var root = new DirectoryEntry("LDAP://RootDSE");
             var naming = root.Properties["defaultNamingContext"].Value?.ToString() ?? "";
@@ -91,14 +91,14 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class ty
+    private sealed class ScheduledTaskQuery
     {
         public string tn;
-        public te hbz;
+        public ServerCheckScope serverCheck;
 
         internal (int Code, string[] Output) hca()
         {
-            return ProcessHelper.RunProcess("schtasks", ["/Query", "/S", hbz.server, "/TN", tn, "/FO", "CSV", "/NH"], 8000);
+            return ProcessHelper.RunProcess("schtasks", ["/Query", "/S", serverCheck.server, "/TN", tn, "/FO", "CSV", "/NH"], 8000);
         }
     }
 
@@ -108,7 +108,7 @@ public partial class MainForm : Form
         public HashSet<string> approvedGroups;
         public HashSet<string> approvedMembers;
         public HashSet<string> alwaysOk;
-        public te checkTarget;
+        public ServerCheckScope checkTarget;
 
         internal bool IsRenamedGuestEnabled()
         {
@@ -435,32 +435,32 @@ public partial class MainForm : Form
         public Panel btn;
         public ConfigServerNav configServerNav;
 
-        internal void hel(object? s, EventArgs e)
+        internal void Btn_Click(object? s, EventArgs e)
         {
             configServerNav.SelectConfigServer(btn);
         }
 
-        internal void hem(object? s, EventArgs e)
+        internal void Lbl_Click(object? s, EventArgs e)
         {
             configServerNav.SelectConfigServer(btn);
         }
 
-        internal void hen(object? s, EventArgs e)
+        internal void LblRole_Click(object? s, EventArgs e)
         {
             configServerNav.SelectConfigServer(btn);
         }
     }
 
-    private sealed class vm
+    private sealed class ServerConfigFilesScope
     {
         public string server;
         public List<(string Desc, string Path)> files;
-        public MainForm heo;
+        public MainForm owner;
         public string role;
         public Panel activeRow;
         public Label activeLbl;
 
-        internal string hep(string localPath)
+        internal string ToAdminShare(string localPath)
         {
             // Maps a local path such as C:\inetpub\x to the admin share \\server\C$\inetpub\x;
             // assumes a drive-letter path of at least three characters, so a shorter or UNC input
@@ -468,15 +468,15 @@ public partial class MainForm : Form
             return $@"\\{server}\{localPath[0]}${localPath[2..]}";
         }
 
-        internal void heq(string desc, string local)
+        internal void AddFile(string desc, string local)
         {
-            string unc = hep(local);
+            string unc = ToAdminShare(local);
             if (File.Exists(unc)) files.Add((desc, unc));
         }
 
-        internal void her(string local, string pattern)
+        internal void AddFiles(string local, string pattern)
         {
-            string unc = hep(local);
+            string unc = ToAdminShare(local);
             try
             {
                 // Files are sorted by full path so the listing is stable between runs.
@@ -487,7 +487,7 @@ public partial class MainForm : Form
             {
                 // Authentication failures prompt for credentials once; a second failure is
                 // silently ignored.
-                if (heo.PromptServerCredentials(server, role))
+                if (owner.PromptServerCredentials(server, role))
                 {
                     // Retry with session-established credentials
                     try { foreach (string f in Directory.GetFiles(unc, pattern).OrderBy(f => f)) files.Add((Path.GetFileName(f), f)); }
@@ -503,42 +503,42 @@ public partial class MainForm : Form
         public string path;
         public Panel row;
         public Label lblDesc;
-        public vm hes;
+        public ServerConfigFilesScope serverConfigFiles;
 
-        internal void het()
+        internal void SelectFile()
         {
-            if (hes.activeRow != null)
+            if (serverConfigFiles.activeRow != null)
             {
-                hes.activeRow.BackColor = Color.Transparent;
-                hes.activeLbl.Font = new Font("Segoe UI", 9f);
+                serverConfigFiles.activeRow.BackColor = Color.Transparent;
+                serverConfigFiles.activeLbl.Font = new Font("Segoe UI", 9f);
             }
-            row.BackColor = hes.heo._userSettings.DarkMode ? DkNavAct : Color.FromArgb(210, 225, 250);
+            row.BackColor = serverConfigFiles.owner._userSettings.DarkMode ? DkNavAct : Color.FromArgb(210, 225, 250);
             lblDesc.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-            hes.activeRow = row;
-            hes.activeLbl = lblDesc;
-            hes.heo.ShowConfigFileContent(path);
+            serverConfigFiles.activeRow = row;
+            serverConfigFiles.activeLbl = lblDesc;
+            serverConfigFiles.owner.ShowConfigFileContent(path);
         }
 
-        internal void heu(object? s, EventArgs e) => het();
+        internal void Row_Click(object? s, EventArgs e) => SelectFile();
 
-        internal void hev(object? s, EventArgs e)
+        internal void LblDesc_Click(object? s, EventArgs e)
         {
-            het();
+            SelectFile();
         }
 
-        internal void hew(object? s, EventArgs e)
+        internal void LblPath_Click(object? s, EventArgs e)
         {
-            het();
+            SelectFile();
         }
     }
 
-    private sealed class vs
+    private sealed class RegistryTreeLoadScope
     {
         public string role;
         public string server;
         public string[] basePaths;
 
-        internal bool hez(string r)
+        internal bool Has(string r)
         {
             return AppSettings.HasRole(role, r);
         }
@@ -575,7 +575,7 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class vv
+    private sealed class RegistryKeyValuesRead
     {
         public string server;
         public string keyPath;
@@ -599,63 +599,63 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class vw
+    private sealed class RegistryValueEditScope
     {
         public Form dlg;
         public int cy;
         public DataGridViewRow row;
-        public MainForm hfg;
+        public MainForm owner;
         public string rawName;
 
-        internal void hfh(string lbl, string val, bool bold = false)
+        internal void AddInfoRow(string lbl, string val, bool bold = false)
         {
             dlg.Controls.Add(new Label { Text = lbl, Location = new Point(16, cy), AutoSize = true, ForeColor = Color.FromArgb(90, 90, 120) });
             dlg.Controls.Add(new Label { Text = val, Location = new Point(130, cy), Size = new Size(390, 18), Font = new Font("Segoe UI", 9f, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = Color.FromArgb(20, 20, 40) });
             cy += 22;
         }
 
-        internal void hfi(object? s, EventArgs e)
+        internal void BtnCancel_Click(object? s, EventArgs e)
         {
             dlg.DialogResult = DialogResult.Cancel;
         }
 
-        internal void hfj(object? s, EventArgs e)
+        internal void BtnCommit_Click(object? s, EventArgs e)
         {
             dlg.DialogResult = DialogResult.OK;
         }
 
-        internal void hfk(string newType, string newFormatted)
+        internal void UpdateRowAfterCommit(string newType, string newFormatted)
         {
-            var apply = new vx { hfl = this, newType = newType, newFormatted = newFormatted };
+            var apply = new RegistryValueRowUpdate { registryValueEdit = this, newType = newType, newFormatted = newFormatted };
             // If the row has been detached from its grid, for example after a refresh, the form's
             // registry grid is used instead.
-            apply.grid = row.DataGridView ?? hfg._lvRegistryValues;
+            apply.grid = row.DataGridView ?? owner._lvRegistryValues;
             if (apply.grid == null || apply.grid.IsDisposed) return;
             // Grid updates must run on the UI thread, so calls from other threads are marshalled
             // through BeginInvoke.
             if (apply.grid.InvokeRequired)
             {
-                apply.grid.BeginInvoke(new Action(apply.hfm));
+                apply.grid.BeginInvoke(new Action(apply.ApplyRowUpdate));
                 return;
             }
-            apply.hfm();
+            apply.ApplyRowUpdate();
         }
     }
 
-    private sealed class vx
+    private sealed class RegistryValueRowUpdate
     {
         public DataGridView grid;
         public string newType;
         public string newFormatted;
-        public vw hfl;
+        public RegistryValueEditScope registryValueEdit;
 
-        internal void hfm()
+        internal void ApplyRowUpdate()
         {
             try
             {
                 // A detached row is found again by its exact, case-sensitive value name in the
                 // current grid.
-                var r = hfl.row.DataGridView == null ? grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(x => string.Equals(x.Cells["RegName"].Value?.ToString(), hfl.rawName, StringComparison.Ordinal)) : hfl.row;
+                var r = registryValueEdit.row.DataGridView == null ? grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(x => string.Equals(x.Cells["RegName"].Value?.ToString(), registryValueEdit.rawName, StringComparison.Ordinal)) : registryValueEdit.row;
                 if (r == null) return;
                 r.Cells["RegType"].Value = newType;
                 r.Cells["RegValue"].Value = newFormatted;
@@ -673,7 +673,7 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class vy
+    private sealed class InlineRegistryEditScope
     {
         public Form dlg;
         public int cy;
@@ -681,26 +681,26 @@ public partial class MainForm : Form
         public DataGridView capturedGrid;
         public string rawName;
 
-        internal void hfn(string lbl, string val, bool bold = false)
+        internal void AddInfoRow(string lbl, string val, bool bold = false)
         {
             dlg.Controls.Add(new Label { Text = lbl, Location = new Point(16, cy), AutoSize = true, ForeColor = Color.FromArgb(90, 90, 120) });
             dlg.Controls.Add(new Label { Text = val, Location = new Point(130, cy), Size = new Size(390, 18), Font = new Font("Segoe UI", 9f, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = Color.FromArgb(20, 20, 40) });
             cy += 22;
         }
 
-        internal void hfo(object? s, EventArgs e)
+        internal void BtnCancel_Click(object? s, EventArgs e)
         {
             dlg.DialogResult = DialogResult.Cancel;
         }
 
-        internal void hfp(object? s, EventArgs e)
+        internal void BtnCommit_Click(object? s, EventArgs e)
         {
             dlg.DialogResult = DialogResult.OK;
         }
 
-        internal void hfq(string newType, string newFormatted)
+        internal void UpdateRowAfterCommit(string newType, string newFormatted)
         {
-            var apply = new RegistryRowUpdate { hfr = this, newType = newType, newFormatted = newFormatted };
+            var apply = new RegistryRowUpdate { inlineRegistryEdit = this, newType = newType, newFormatted = newFormatted };
             // Falls back to the grid captured when the dialog opened, for when the row has since
             // been removed from it.
             apply.grid = row.DataGridView ?? capturedGrid;
@@ -719,7 +719,7 @@ public partial class MainForm : Form
         public DataGridView grid;
         public string newType;
         public string newFormatted;
-        public vy hfr;
+        public InlineRegistryEditScope inlineRegistryEdit;
     }
 }
 
@@ -727,13 +727,13 @@ public partial class MainForm
 {
     private sealed partial class IisPoolMemberScope
     {
-        public te hbq;
+        public ServerCheckScope serverCheck;
         /// <summary>App pool identity (bare or DOMAIN\name) to its pool name.</summary>
         public Dictionary<string, string> poolUserMap = new(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>The server a group of security checks runs against.</summary>
-    private sealed partial class te
+    private sealed partial class ServerCheckScope
     {
         public string server;
     }

@@ -12,7 +12,7 @@ namespace Lordalin
     {
         private sealed partial class InventoryViewState
         {
-            internal void fuy(object sender, TreeViewEventArgs e)
+            internal void ShowNodeFileFlyout(object sender, TreeViewEventArgs e)
             {
                 string nodePath = e.Node?.Tag as string;
                 if (nodePath != null && !string.IsNullOrEmpty(nodePath))
@@ -29,7 +29,7 @@ namespace Lordalin
             /// visible, otherwise falls back to Overview, then loads the page only if it has not
             /// already been loaded for this server.
             /// </summary>
-            internal void fuz(Panel btn, string serverName)
+            internal void SelectServer(Panel btn, string serverName)
             {
                 // The outgoing server's current sub-page must be saved before activeServer is
                 // overwritten below, or switching back would always land on Overview.
@@ -242,11 +242,11 @@ namespace Lordalin
             /// sorted by name, sizes the menu to the widest name, adds one button per server, then
             /// selects the first.
             /// </summary>
-            internal void fva()
+            internal void FillServerNav()
             {
                 pnlServerNav.Controls.Clear();
                 // The old button panels were just removed, so the stale reference is dropped
-                // before fuz tries to restore its colour.
+                // before SelectServer tries to restore its colour.
                 activeServerBtn = null;
                 // The "CAs" role matches any of the CA role names; every other role must match
                 // exactly.
@@ -368,21 +368,21 @@ namespace Lordalin
                         panel.Controls.Add(typeLabel);
                         // Clicks on child labels are wired to the same handler because they cover
                         // the panel and would otherwise absorb the click.
-                        typeLabel.Click += (s, e) => fuz(panel, srv);
+                        typeLabel.Click += (s, e) => SelectServer(panel, srv);
                     }
-                    panel.Click += (s, e) => fuz(panel, srv);
-                    nameLabel.Click += (s, e) => fuz(panel, srv);
+                    panel.Click += (s, e) => SelectServer(panel, srv);
+                    nameLabel.Click += (s, e) => SelectServer(panel, srv);
                     pnlServerNav.Controls.Add(panel);
                     y += btnH;
                 }
                 // Dark mode is applied after all buttons exist, so the walk reaches every new
-                // control; fuz then sets the dark selection colour on the first one.
+                // control; SelectServer then sets the dark selection colour on the first one.
                 if (assessmentPage.ffp._userSettings.DarkMode) MainForm.ApplyDarkModeWalk(pnlServerNav);
                 // Auto-select first server so left nav is highlighted
                 Panel? firstBtn = pnlServerNav.Controls.OfType<Panel>().FirstOrDefault();
                 // The header and empty-hint are Labels, so the first Panel is always the first
                 // server button.
-                if (firstBtn != null && firstBtn.Tag is string firstSrv) fuz(firstBtn, firstSrv);
+                if (firstBtn != null && firstBtn.Tag is string firstSrv) SelectServer(firstBtn, firstSrv);
             }
 
         }

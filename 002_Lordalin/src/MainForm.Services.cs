@@ -13,7 +13,7 @@ namespace Lordalin
     {
         private sealed partial class AssessmentProgressState
         {
-            public MainForm gvw;
+            public MainForm owner;
 
             public Dictionary<string, string> surveyAnswersSnap;
 
@@ -41,7 +41,7 @@ namespace Lordalin
 
             internal List<CaHealthData> LoadCaHealth()
             {
-                return HealthService.GetCAHealthData(this.gvw._caList);
+                return HealthService.GetCAHealthData(this.owner._caList);
             }
 
             internal bool IsAnswered((string PropertyName, string Checked, string QuestionText, string Section, string Tag, string Details, string Management, (bool IsCompliance, bool IsRule, string LinkLabel, string[] CaControlMaturity)) q)
@@ -59,10 +59,10 @@ namespace Lordalin
                 int num = Math.Min(count1, this.totalWork);
                 // The progress bar may only be set on the UI thread, so calls from workers are
                 // marshalled with a blocking Invoke.
-                if (this.gvw.InvokeRequired)
-                    this.gvw.Invoke(() => this.gvw._assessmentProgressBar.Value = num);
+                if (this.owner.InvokeRequired)
+                    this.owner.Invoke(() => this.owner._assessmentProgressBar.Value = num);
                 else
-                    this.gvw._assessmentProgressBar.Value = num;
+                    this.owner._assessmentProgressBar.Value = num;
             }
 
             internal void OnHeartbeatTick(object a, EventArgs b)
@@ -72,9 +72,9 @@ namespace Lordalin
                 if (!this.progressUpdateEnabled)
                 {
                     this.heartbeatTimer.Stop();
-                    this.gvw._assessmentProgressBar.Value = this.gvw._assessmentProgressBar.Maximum;
-                    this.gvw._statusLabel.Text = "Assessment complete.";
-                    this.gvw._lblAssessSpinner.Text = "Complete ✔";
+                    this.owner._assessmentProgressBar.Value = this.owner._assessmentProgressBar.Maximum;
+                    this.owner._statusLabel.Text = "Assessment complete.";
+                    this.owner._lblAssessSpinner.Text = "Complete ✔";
                     return;
                 }
                 int count = Volatile.Read(ref this.workDone);
@@ -89,7 +89,7 @@ namespace Lordalin
                     this._hbLastAdvance = DateTime.Now;
                 }
                 bool stalled = count < this.totalWork && (DateTime.Now - this._hbLastAdvance).TotalSeconds > 3.0;
-                this.gvw._assessmentProgressBar.Value = num;
+                this.owner._assessmentProgressBar.Value = num;
                 if (stalled)
                 {
                     var now2 = DateTime.Now;
@@ -105,49 +105,49 @@ namespace Lordalin
                     string who = waiting.Count > 0
                         ? string.Join(", ", waiting)
                         : (this.currentAnalysisPhase.Length > 0 ? this.currentAnalysisPhase : "unknown");
-                    this.gvw._statusLabel.Text =
+                    this.owner._statusLabel.Text =
                         $"Assessment running — {count} / {this.totalWork} — waiting on: {who} ({now}s elapsed)";
                     // The overview label is overwritten only when no specific server is to blame.
                     if (waiting.Count == 0)
-                        this.gvw._lblOvStatus.Text = $"Waiting on: {who} ({now}s)…";
+                        this.owner._lblOvStatus.Text = $"Waiting on: {who} ({now}s)…";
                 }
                 else
                 {
-                    this.gvw._statusLabel.Text = string.IsNullOrEmpty(label)
+                    this.owner._statusLabel.Text = string.IsNullOrEmpty(label)
                         ? $"Assessment running — {count} / {this.totalWork} checks… ({now}s)"
                         : $"Assessment running — {count} / {this.totalWork} — last: {label} ({now}s)";
                     // The overview label is left alone during the server-scan phase.
                     if (this.currentAnalysisPhase != "server scans" && !string.IsNullOrEmpty(this.currentAnalysisPhase))
-                        this.gvw._lblOvStatus.Text = this.currentAnalysisPhase + "…";
+                        this.owner._lblOvStatus.Text = this.currentAnalysisPhase + "…";
                 }
             }
 
             internal void ShowGpoProgress()
             {
-                this.gvw._lblGpoStatus.Visible = true;
-                this.gvw._pbGpoProgress.Style = ProgressBarStyle.Marquee;
-                this.gvw._pbGpoProgress.Visible = true;
+                this.owner._lblGpoStatus.Visible = true;
+                this.owner._pbGpoProgress.Style = ProgressBarStyle.Marquee;
+                this.owner._pbGpoProgress.Visible = true;
             }
 
             internal void SetGpoQueryingStatus()
             {
-                this.gvw._lblGpoStatus.Text = "GPO scan: querying Active Directory…";
+                this.owner._lblGpoStatus.Text = "GPO scan: querying Active Directory…";
             }
 
             internal void SetGpoTimedOutStatus()
             {
-                this.gvw._lblGpoStatus.Text = "GPO scan: AD query timed out — no cache available, skipping.";
+                this.owner._lblGpoStatus.Text = "GPO scan: AD query timed out — no cache available, skipping.";
             }
 
             internal void SetGpoSyncingStatus()
             {
-                this.gvw._lblGpoStatus.Text = "GPO scan: syncing SYSVOL to local cache…";
+                this.owner._lblGpoStatus.Text = "GPO scan: syncing SYSVOL to local cache…";
             }
 
             internal void UpdateProgressMaximum()
             {
                 // Volatile read because totalWork is updated from other threads.
-                this.gvw._assessmentProgressBar.Maximum = Volatile.Read(ref this.totalWork);
+                this.owner._assessmentProgressBar.Maximum = Volatile.Read(ref this.totalWork);
             }
         }
     }

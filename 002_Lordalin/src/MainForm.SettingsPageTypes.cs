@@ -22,7 +22,7 @@ namespace Lordalin
                 {
                     // Any exception from refreshing the grid is discarded here, so it never
                     // reaches the checkbox handler.
-                    gqo.gjy.gcc.fzg.PopulateCaEventsGrid();
+                    appSettingsSection.gjy.gcc.fzg.PopulateCaEventsGrid();
                 }
                 catch
                 {
@@ -80,8 +80,8 @@ namespace Lordalin
 
             internal void LayoutEventTabs()
             {
-                int width = gqo.scEventsToTrack.ClientSize.Width;
-                int height = gqo.scEventsToTrack.ClientSize.Height;
+                int width = appSettingsSection.scEventsToTrack.ClientSize.Width;
+                int height = appSettingsSection.scEventsToTrack.ClientSize.Height;
                 // The client size can be zero before the first layout or while minimised. Skipping
                 // then avoids sizing from zero.
                 if (width <= 0 || height <= 0)
@@ -105,8 +105,8 @@ namespace Lordalin
 
             internal void LayoutLogonTypesPanel()
             {
-                int width = gqo.scEventsToTrack.ClientSize.Width;
-                int height = gqo.scEventsToTrack.ClientSize.Height;
+                int width = appSettingsSection.scEventsToTrack.ClientSize.Width;
+                int height = appSettingsSection.scEventsToTrack.ClientSize.Height;
                 if (width <= 0 || height <= 0)
                 {
                     return;
@@ -624,7 +624,7 @@ namespace Lordalin
     {
         private sealed partial class EventTrackingPage
         {
-            public AppSettingsSectionScope gqo;
+            public AppSettingsSectionScope appSettingsSection;
             public int ey;
             public HashSet<string> selected = EventTrackingCatalog.LoadSelection();
             public List<(EventTrackingCatalog.EventDef, CheckBox)> checkboxes = new();

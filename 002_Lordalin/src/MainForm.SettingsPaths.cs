@@ -266,8 +266,8 @@ namespace Lordalin
 
             internal void OnLiveTestClick(object sender, EventArgs e)
             {
-                ob c = new ob();
-                c.goa = this;
+                LiveDbTestScope c = new LiveDbTestScope();
+                c.appSettingsSection = this;
                 c.selType = ((cmbLiveDbType.SelectedIndex == 1) ? "SqlServer" : ((cmbLiveDbType.SelectedIndex == 2) ? "MySQL" : ((cmbLiveDbType.SelectedIndex == 3) ? "PostgreSQL" : "SQLite")));
                 int result;
                 int port = (int.TryParse(txtLivePort.Text.Trim(), out result) ? result : 0);
@@ -279,7 +279,7 @@ namespace Lordalin
                 lblLiveTestResult.ForeColor = Color.Gray;
                 btnLiveApply.Visible = false;
                 // The test runs off the UI thread and its result is not awaited here.
-                _ = Task.Run(c.gob);
+                _ = Task.Run(c.TestConnection);
             }
 
             internal void PositionMigrateSpinner()
@@ -448,7 +448,7 @@ namespace Lordalin
                 // instead of once per label.
                 pnlBreadcrumb.SuspendLayout();
                 pnlBreadcrumb.Controls.Clear();
-                pa layout;
+                CrumbLayout layout;
                 layout.linkColor = Color.FromArgb(30, 90, 180);
                 layout.activeColor = Color.FromArgb(40, 60, 100);
                 layout.sepColor = Color.FromArgb(140, 150, 170);
@@ -473,7 +473,7 @@ namespace Lordalin
                 pnlBreadcrumb.BringToFront();
             }
 
-            internal void AddCrumb(string text, bool isActive, Action onClick, ref pa layout)
+            internal void AddCrumb(string text, bool isActive, Action onClick, ref CrumbLayout layout)
             {
                 if (isActive)
                 {
@@ -509,7 +509,7 @@ namespace Lordalin
                 layout.x += linkLabel.PreferredWidth + 6;
             }
 
-            internal void AddCrumbSeparator(ref pa layout)
+            internal void AddCrumbSeparator(ref CrumbLayout layout)
             {
                 Label label = new Label
                 {
@@ -551,7 +551,7 @@ namespace Lordalin
     public partial class MainForm
     {
         /// <summary>Breadcrumb layout state passed by ref from crumb to crumb.</summary>
-        private partial struct pa
+        private partial struct CrumbLayout
         {
             internal Color linkColor;
             internal Color activeColor;
@@ -561,9 +561,9 @@ namespace Lordalin
         }
 
         /// <summary>Test of the live (primary) database connection typed into App Settings.</summary>
-        private sealed partial class ob
+        private sealed partial class LiveDbTestScope
         {
-            public AppSettingsSectionScope goa;
+            public AppSettingsSectionScope appSettingsSection;
             public string selType;
             public string cs;
 
@@ -571,15 +571,15 @@ namespace Lordalin
             /// Runs the test off the UI thread; on success the Apply button is offered, otherwise the
             /// error is shown.
             /// </summary>
-            internal void gob()
+            internal void TestConnection()
             {
                 string err = AuditService.TestExternalConnection(selType, cs);
-                goa.gjy.gcc.fzg.Invoke(new Action(() =>
+                appSettingsSection.gjy.gcc.fzg.Invoke(new Action(() =>
                 {
                     bool ok = string.IsNullOrEmpty(err);
-                    goa.lblLiveTestResult.Text = ok ? "✔ Connected successfully" : "✘ " + err;
-                    goa.lblLiveTestResult.ForeColor = ok ? Color.FromArgb(20, 100, 20) : Color.FromArgb(160, 30, 30);
-                    goa.btnLiveApply.Visible = ok;
+                    appSettingsSection.lblLiveTestResult.Text = ok ? "✔ Connected successfully" : "✘ " + err;
+                    appSettingsSection.lblLiveTestResult.ForeColor = ok ? Color.FromArgb(20, 100, 20) : Color.FromArgb(160, 30, 30);
+                    appSettingsSection.btnLiveApply.Visible = ok;
                 }));
             }
         }

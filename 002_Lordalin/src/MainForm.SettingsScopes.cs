@@ -286,14 +286,14 @@ public partial class MainForm : Form
         {
             // Cached delegates mean each control is subscribed with the same handler instances
             // across recursive calls.
-            parent.MouseClick += gam ?? (gam = OnActivityMouseClick);
-            parent.MouseMove += gan ?? (gan = OnActivityMouseMove);
+            parent.MouseClick += activityMouseClickHandler ?? (activityMouseClickHandler = OnActivityMouseClick);
+            parent.MouseMove += activityMouseMoveHandler ?? (activityMouseMoveHandler = OnActivityMouseMove);
             foreach (Control item in parent.Controls)
             {
                 HookActivity(item);
             }
             // Controls added later are hooked when they arrive, including their child controls.
-            parent.ControlAdded += gao ?? (gao = OnActivityControlAdded);
+            parent.ControlAdded += activityControlAddedHandler ?? (activityControlAddedHandler = OnActivityControlAdded);
         }
 
         internal void OnActivityMouseClick(object s, MouseEventArgs e)
@@ -683,8 +683,8 @@ public partial class MainForm
 {
     private sealed partial class SettingsTabScope
     {
-        public MouseEventHandler gam;
-        public MouseEventHandler gan;
-        public ControlEventHandler gao;
+        public MouseEventHandler activityMouseClickHandler;
+        public MouseEventHandler activityMouseMoveHandler;
+        public ControlEventHandler activityControlAddedHandler;
     }
 }

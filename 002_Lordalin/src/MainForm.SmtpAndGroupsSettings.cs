@@ -17,12 +17,12 @@ public partial class MainForm : Form
             // than their inputs to align text baselines.
             int y = 50;
 
-            gdy.lblMode.Location = new System.Drawing.Point(20, y + 3);
-            gdy.outerScope.formScope.fzg._cmbSmtpMode.Location = new System.Drawing.Point(220, y);
+            preferences.lblMode.Location = new System.Drawing.Point(20, y + 3);
+            preferences.outerScope.formScope.fzg._cmbSmtpMode.Location = new System.Drawing.Point(220, y);
             y += 36;
 
             // Same index mapping as BtnTestEmail_Click; both must change together.
-            string mode = gdy.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex switch
+            string mode = preferences.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex switch
             {
                 1 => "Relay",
                 2 => "Authenticated",
@@ -39,15 +39,15 @@ public partial class MainForm : Form
             // Everything is hidden first for None mode; the branch below then refines visibility
             // per mode, so this block must run before it.
             bool showServer = !noEmail;
-            gdy.lblFrom.Visible = gdy.outerScope.formScope.fzg._txtSmtpFrom.Visible = showServer;
-            gdy.lblServer.Visible = gdy.outerScope.formScope.fzg._txtSmtpServer.Visible = showServer;
-            gdy.lblPort.Visible = gdy.outerScope.formScope.fzg._txtSmtpPort.Visible = showServer;
-            gdy.outerScope.formScope.fzg._lblSmtpM365Info.Visible = false;
-            gdy.lblUser.Visible = gdy.outerScope.formScope.fzg._txtSmtpUser.Visible = showServer;
-            gdy.outerScope.formScope.fzg._lblSmtpPass.Visible = gdy.outerScope.formScope.fzg._txtSmtpPassword.Visible = showServer;
-            gdy.outerScope.formScope.fzg._chkSmtpTls.Visible = showServer;
-            gdy.lblPkiTeam.Visible = gdy.outerScope.formScope.fzg._txtPkiTeamEmail.Visible = showServer;
-            gdy.lblCcCert.Visible = gdy.outerScope.formScope.fzg._txtCcCertActions.Visible = showServer;
+            preferences.lblFrom.Visible = preferences.outerScope.formScope.fzg._txtSmtpFrom.Visible = showServer;
+            preferences.lblServer.Visible = preferences.outerScope.formScope.fzg._txtSmtpServer.Visible = showServer;
+            preferences.lblPort.Visible = preferences.outerScope.formScope.fzg._txtSmtpPort.Visible = showServer;
+            preferences.outerScope.formScope.fzg._lblSmtpM365Info.Visible = false;
+            preferences.lblUser.Visible = preferences.outerScope.formScope.fzg._txtSmtpUser.Visible = showServer;
+            preferences.outerScope.formScope.fzg._lblSmtpPass.Visible = preferences.outerScope.formScope.fzg._txtSmtpPassword.Visible = showServer;
+            preferences.outerScope.formScope.fzg._chkSmtpTls.Visible = showServer;
+            preferences.lblPkiTeam.Visible = preferences.outerScope.formScope.fzg._txtPkiTeamEmail.Visible = showServer;
+            preferences.lblCcCert.Visible = preferences.outerScope.formScope.fzg._txtCcCertActions.Visible = showServer;
 
             btnTestEmail.Visible = showServer;
             lblTestEmailStatus.Visible = showServer;
@@ -56,69 +56,69 @@ public partial class MainForm : Form
             if (!noEmail)
             {
                 // From
-                gdy.lblFrom.Location = new System.Drawing.Point(20, y + 3);
-                gdy.outerScope.formScope.fzg._txtSmtpFrom.Location = new System.Drawing.Point(220, y);
+                preferences.lblFrom.Location = new System.Drawing.Point(20, y + 3);
+                preferences.outerScope.formScope.fzg._txtSmtpFrom.Location = new System.Drawing.Point(220, y);
                 y += 36;
 
                 bool isM365 = mode == "AppPassword";
 
                 // Server + Port (hidden for M365 — show fixed info label instead)
-                gdy.lblServer.Visible = gdy.outerScope.formScope.fzg._txtSmtpServer.Visible = !isM365;
-                gdy.lblPort.Visible = gdy.outerScope.formScope.fzg._txtSmtpPort.Visible = !isM365;
-                gdy.outerScope.formScope.fzg._lblSmtpM365Info.Visible = isM365;
+                preferences.lblServer.Visible = preferences.outerScope.formScope.fzg._txtSmtpServer.Visible = !isM365;
+                preferences.lblPort.Visible = preferences.outerScope.formScope.fzg._txtSmtpPort.Visible = !isM365;
+                preferences.outerScope.formScope.fzg._lblSmtpM365Info.Visible = isM365;
 
                 if (!isM365)
                 {
-                    gdy.lblServer.Location = new System.Drawing.Point(20, y + 3);
-                    gdy.outerScope.formScope.fzg._txtSmtpServer.Location = new System.Drawing.Point(220, y);
+                    preferences.lblServer.Location = new System.Drawing.Point(20, y + 3);
+                    preferences.outerScope.formScope.fzg._txtSmtpServer.Location = new System.Drawing.Point(220, y);
                     y += 36;
-                    gdy.lblPort.Location = new System.Drawing.Point(20, y + 3);
-                    gdy.outerScope.formScope.fzg._txtSmtpPort.Location = new System.Drawing.Point(220, y);
+                    preferences.lblPort.Location = new System.Drawing.Point(20, y + 3);
+                    preferences.outerScope.formScope.fzg._txtSmtpPort.Location = new System.Drawing.Point(220, y);
                     y += 36;
                 }
                 else
                 {
                     // Info banner occupies one row height
-                    gdy.outerScope.formScope.fzg._lblSmtpM365Info.Location = new System.Drawing.Point(220, y + 5);
+                    preferences.outerScope.formScope.fzg._lblSmtpM365Info.Location = new System.Drawing.Point(220, y + 5);
                     // The fixed values are written into the hidden boxes so saved settings reflect
                     // what the test and sending will use.
-                    gdy.outerScope.formScope.fzg._txtSmtpServer.Text = "smtp.office365.com";
-                    gdy.outerScope.formScope.fzg._txtSmtpPort.Text = "587";
+                    preferences.outerScope.formScope.fzg._txtSmtpServer.Text = "smtp.office365.com";
+                    preferences.outerScope.formScope.fzg._txtSmtpPort.Text = "587";
                     y += 36;
                 }
 
                 // Credentials
                 bool showCreds = mode != "Relay";
-                gdy.lblUser.Visible = gdy.outerScope.formScope.fzg._txtSmtpUser.Visible = showCreds;
-                gdy.outerScope.formScope.fzg._lblSmtpPass.Visible = gdy.outerScope.formScope.fzg._txtSmtpPassword.Visible = showCreds;
+                preferences.lblUser.Visible = preferences.outerScope.formScope.fzg._txtSmtpUser.Visible = showCreds;
+                preferences.outerScope.formScope.fzg._lblSmtpPass.Visible = preferences.outerScope.formScope.fzg._txtSmtpPassword.Visible = showCreds;
                 if (showCreds)
                 {
-                    gdy.outerScope.formScope.fzg._lblSmtpPass.Text = mode == "AppPassword" ? "App Password:" : "Password:";
-                    gdy.lblUser.Location = new System.Drawing.Point(20, y + 3);
-                    gdy.outerScope.formScope.fzg._txtSmtpUser.Location = new System.Drawing.Point(220, y);
+                    preferences.outerScope.formScope.fzg._lblSmtpPass.Text = mode == "AppPassword" ? "App Password:" : "Password:";
+                    preferences.lblUser.Location = new System.Drawing.Point(20, y + 3);
+                    preferences.outerScope.formScope.fzg._txtSmtpUser.Location = new System.Drawing.Point(220, y);
                     y += 36;
-                    gdy.outerScope.formScope.fzg._lblSmtpPass.Location = new System.Drawing.Point(20, y + 3);
-                    gdy.outerScope.formScope.fzg._txtSmtpPassword.Location = new System.Drawing.Point(220, y);
+                    preferences.outerScope.formScope.fzg._lblSmtpPass.Location = new System.Drawing.Point(20, y + 3);
+                    preferences.outerScope.formScope.fzg._txtSmtpPassword.Location = new System.Drawing.Point(220, y);
                     y += 36;
                 }
 
                 // TLS (only shown for Authenticated)
                 bool showTls = mode == "Authenticated";
-                gdy.outerScope.formScope.fzg._chkSmtpTls.Visible = showTls;
+                preferences.outerScope.formScope.fzg._chkSmtpTls.Visible = showTls;
                 if (showTls)
                 {
-                    gdy.outerScope.formScope.fzg._chkSmtpTls.Location = new System.Drawing.Point(220, y + 2);
+                    preferences.outerScope.formScope.fzg._chkSmtpTls.Location = new System.Drawing.Point(220, y + 2);
                     y += 36;
                 }
 
                 // PKI Team Email
-                gdy.lblPkiTeam.Location = new System.Drawing.Point(20, y + 3);
-                gdy.outerScope.formScope.fzg._txtPkiTeamEmail.Location = new System.Drawing.Point(220, y);
+                preferences.lblPkiTeam.Location = new System.Drawing.Point(20, y + 3);
+                preferences.outerScope.formScope.fzg._txtPkiTeamEmail.Location = new System.Drawing.Point(220, y);
                 y += 36;
 
                 // CC
-                gdy.lblCcCert.Location = new System.Drawing.Point(20, y + 3);
-                gdy.outerScope.formScope.fzg._txtCcCertActions.Location = new System.Drawing.Point(220, y);
+                preferences.lblCcCert.Location = new System.Drawing.Point(20, y + 3);
+                preferences.outerScope.formScope.fzg._txtCcCertActions.Location = new System.Drawing.Point(220, y);
                 y += 36;
 
                 // Subject + checkbox
@@ -139,7 +139,7 @@ public partial class MainForm : Form
         {
             // This index-to-mode mapping must match the one in LayoutSmtpControls and the combo's
             // item order; any index outside 1..3 means no email.
-            string smtpMode = gdy.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex switch
+            string smtpMode = preferences.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex switch
             {
                 1 => "Relay",
                 2 => "Authenticated",
@@ -150,17 +150,17 @@ public partial class MainForm : Form
             // anyway.
             if (smtpMode == "None") return;
 
-            string toAddr = gdy.outerScope.formScope.fzg._txtPkiTeamEmail.Text.Trim();
-            string fromAddr = gdy.outerScope.formScope.fzg._txtSmtpFrom.Text.Trim();
+            string toAddr = preferences.outerScope.formScope.fzg._txtPkiTeamEmail.Text.Trim();
+            string fromAddr = preferences.outerScope.formScope.fzg._txtSmtpFrom.Text.Trim();
             // AppPassword mode ignores the server and port boxes and always uses the fixed host on
             // port 587 with TLS.
-            string server = smtpMode == "AppPassword" ? "smtp.office365.com" : gdy.outerScope.formScope.fzg._txtSmtpServer.Text.Trim();
+            string server = smtpMode == "AppPassword" ? "smtp.office365.com" : preferences.outerScope.formScope.fzg._txtSmtpServer.Text.Trim();
             int port = smtpMode == "AppPassword" ? 587
-                : int.TryParse(gdy.outerScope.formScope.fzg._txtSmtpPort.Text, out int parsedPort) ? parsedPort : 25;
-            bool useTls = smtpMode == "AppPassword" || (smtpMode == "Authenticated" && gdy.outerScope.formScope.fzg._chkSmtpTls.Checked);
-            string user = gdy.outerScope.formScope.fzg._txtSmtpUser.Text.Trim();
-            string pwd = gdy.outerScope.formScope.fzg._txtSmtpPassword.Text;
-            string ccList = gdy.outerScope.formScope.fzg._txtCcCertActions.Text.Trim();
+                : int.TryParse(preferences.outerScope.formScope.fzg._txtSmtpPort.Text, out int parsedPort) ? parsedPort : 25;
+            bool useTls = smtpMode == "AppPassword" || (smtpMode == "Authenticated" && preferences.outerScope.formScope.fzg._chkSmtpTls.Checked);
+            string user = preferences.outerScope.formScope.fzg._txtSmtpUser.Text.Trim();
+            string pwd = preferences.outerScope.formScope.fzg._txtSmtpPassword.Text;
+            string ccList = preferences.outerScope.formScope.fzg._txtCcCertActions.Text.Trim();
 
             if (string.IsNullOrWhiteSpace(toAddr))
             {
@@ -303,9 +303,9 @@ public partial class MainForm : Form
         {
             // Index 0 is None; the warning appears every time that mode is picked, including when
             // set programmatically.
-            if (gdy.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex == 0)
+            if (preferences.outerScope.formScope.fzg._cmbSmtpMode.SelectedIndex == 0)
             {
-                MessageBox.Show(gdy.outerScope.formScope.fzg,
+                MessageBox.Show(preferences.outerScope.formScope.fzg,
                     "No Email mode will disable all email notifications in this application.\n\nCertificate request approvals, declines, and PKI alerts will not be sent.\n\nYou can re-enable email at any time by selecting a different mode.",
                     "Email Disabled", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
@@ -559,7 +559,7 @@ public partial class MainForm
         public Label lblSubject;
         public Label lblTestEmailStatus;
         public TextBox txtSubject;
-        public PreferencesScope gdy;
+        public PreferencesScope preferences;
     }
 
     /// <summary>

@@ -8,12 +8,12 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed class hq
+        private sealed class AcceptRiskMenuScope
         {
             public PkiRiskFinding capturedFinding;
             public FindingRowMenuScope owner;
 
-            public hq() { }
+            public AcceptRiskMenuScope() { }
             /// <summary>
             /// Accepts the finding captured when the button was made, not the current selection.
             /// </summary>

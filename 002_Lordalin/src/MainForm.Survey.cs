@@ -12,7 +12,7 @@ namespace Lordalin
 {
     public partial class MainForm
     {
-        private sealed partial class ht
+        private sealed partial class SurveySectionScope
         {
             public System.Windows.Forms.Label lblSurveyProgress;
             public System.Windows.Forms.Panel surveyHeader;
@@ -28,7 +28,7 @@ namespace Lordalin
             public List<Action> surveyResetActions;
             public AssessDetailScope detailScope;
 
-            public ht() { }
+            public SurveySectionScope() { }
             internal void OnHeaderResize(object sender, System.EventArgs e)
             {
                 lblSurveyProgress.Location = new System.Drawing.Point(surveyHeader.Width - lblSurveyProgress.Width - 14, 21);

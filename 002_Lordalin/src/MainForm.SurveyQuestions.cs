@@ -12,7 +12,7 @@ namespace Lordalin
 {
     public partial class MainForm : Form
     {
-        private sealed partial class ht
+        private sealed partial class SurveySectionScope
         {
             /// <summary>
             /// Each item pairs a control with its vertical offset inside the row. The row takes
@@ -60,8 +60,8 @@ namespace Lordalin
             internal void LockSurvey()
             {
                 // Locking is idempotent, so an already locked survey is left alone.
-                if (!fjl.fin.ffp._surveyUnlocked) return;
-                fjl.fin.ffp._surveyUnlocked = false;
+                if (!assessmentSection.fin.ffp._surveyUnlocked) return;
+                assessmentSection.fin.ffp._surveyUnlocked = false;
                 foreach (var c in surveyInteractive) { c.Enabled = false; if (c is TextBox tb) tb.ReadOnly = true; }
                 lblSurveySub.Text = Lang.T("Survey is read-only. Click Conduct Survey to make changes.");
                 btnCommitSurvey.Visible   = false;
@@ -73,7 +73,7 @@ namespace Lordalin
                 // The pending flag is cleared only after the commit call returns. If the commit
                 // throws, unsaved changes stay marked.
                 long commitNum   = AppSettings.CommitSurveyAnswers(surveyAnswers);
-                fjl.fin.ffp._surveyHasPending = false;
+                assessmentSection.fin.ffp._surveyHasPending = false;
                 string summary      = string.Join("; ", surveyAnswers.Select(kvp => $"{kvp.Key}={kvp.Value}"));
                 AuditService.Log("CommitSurvey", "SecuritySurvey",
                     $"Committed {surveyAnswers.Count} answer(s) as commit #{commitNum}: {summary}", true);
@@ -83,9 +83,9 @@ namespace Lordalin
             {
                 // Verification happens before the confirmation prompt, so an unverified user never
                 // reaches the destructive choice. The confirmation defaults to No.
-                if (!fjl.fin.ffp._settings.BypassPinRequirement)
+                if (!assessmentSection.fin.ffp._settings.BypassPinRequirement)
                 {
-                    if (fjl.fin.ffp.VerifyTotp("Clear survey and all accepted risks", "ClearSurvey") == null)
+                    if (assessmentSection.fin.ffp.VerifyTotp("Clear survey and all accepted risks", "ClearSurvey") == null)
                     { MessageBox.Show(Lang.T("Verification failed — survey not cleared."), Lang.T("Access Denied"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 }
                 else AuditService.Log("PINBypassed", "ClearSurvey", "PIN bypass — clear survey authorized", true);
@@ -101,22 +101,22 @@ namespace Lordalin
                 // The in-memory answers are cleared after the resets, which also drops keys the
                 // resets did not remove.
                 surveyAnswers.Clear();
-                fjl.fin.ffp._surveyHasPending = false;
+                assessmentSection.fin.ffp._surveyHasPending = false;
                 RelayoutSurvey();
                 UpdateSurveyProgress();
                 // The scroll is set to the top after relayout, because RelayoutSurvey restores the
                 // previous scroll offset.
                 surveyScroll.AutoScrollPosition = Point.Empty;
                 // The survey is relocked after a clear, so editing again requires a new unlock.
-                fjl.fin.ffp._surveyLock?.Invoke();
+                assessmentSection.fin.ffp._surveyLock?.Invoke();
                 AuditService.Log("ClearSurvey", "SecuritySurvey", "All survey answers and accepted risks cleared", true);
             }
 
             internal void OnConductSurveyClick(object sender, EventArgs e)
             {
-                if (!fjl.fin.ffp._settings.BypassPinRequirement)
+                if (!assessmentSection.fin.ffp._settings.BypassPinRequirement)
                 {
-                    string unlockUser = fjl.fin.ffp.VerifyTotp("Unlock survey for editing", "ConductSurvey");
+                    string unlockUser = assessmentSection.fin.ffp.VerifyTotp("Unlock survey for editing", "ConductSurvey");
                     // A null result means verification failed. An empty user still unlocks, but
                     // the audit entry is written without AuthUser.
                     if (unlockUser == null)
@@ -129,14 +129,14 @@ namespace Lordalin
                 btnConductSurvey.Visible  = false;
                 btnCommitSurvey.Visible   = true;
                 // The unlocked flag is set last, after the controls are enabled.
-                fjl.fin.ffp._surveyUnlocked = true;
+                assessmentSection.fin.ffp._surveyUnlocked = true;
             }
         }
 
         private sealed class SurveyQuestionScope
         {
             public ValueTuple<string, string, string, string, string, string, string, ValueTuple<bool, bool, string, string[]>> q;
-            public ht owner;
+            public SurveySectionScope owner;
 
             /// <summary>
             /// A question is a child of p when p's id (Item1) equals this question's parent id
@@ -188,7 +188,7 @@ namespace Lordalin
             internal void OnMitigationChanged(object sender, EventArgs e)
             {
                 scope.owner.surveyAnswers[commentKey] = txtMit.Text.Trim();
-                scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
             }
 
             internal bool IsPoorVisible1() { return qVisible[0] && qPoor[0]; }
@@ -222,16 +222,16 @@ namespace Lordalin
                         dlg.Controls.AddRange(new Control[] { lblQ, lblNote, lblName, txtName, btnOk, btnCancel });
                         dlg.AcceptButton = btnOk; dlg.CancelButton = btnCancel;
                         Lordalin.Helpers.Lang.ApplyTo(dlg);
-                        if (scope.owner.fjl.fin.ffp._userSettings.DarkMode) Lordalin.MainForm.ApplyDarkModeWalk(dlg);
+                        if (scope.owner.assessmentSection.fin.ffp._userSettings.DarkMode) Lordalin.MainForm.ApplyDarkModeWalk(dlg);
                         // Cancelling the dialog un-ticks the box, so the box never shows an
                         // acceptance that was not stored.
-                        if (dlg.ShowDialog(scope.owner.fjl.fin.ffp) != DialogResult.OK) { suppressAcceptChange = true; chkAccept.Checked = false; suppressAcceptChange = false; return; }
+                        if (dlg.ShowDialog(scope.owner.assessmentSection.fin.ffp) != DialogResult.OK) { suppressAcceptChange = true; chkAccept.Checked = false; suppressAcceptChange = false; return; }
                         var approver = txtName.Text.Trim();
                         if (string.IsNullOrWhiteSpace(approver))
                         { MessageBox.Show(Lang.T("Approver name is required."), Lang.T("Accept Risk"), MessageBoxButtons.OK, MessageBoxIcon.Warning); suppressAcceptChange = true; chkAccept.Checked = false; suppressAcceptChange = false; return; }
 
                         // Verify TOTP — requires administrator to enter a valid code
-                        string otpApprover = scope.owner.fjl.fin.ffp.VerifyTotp($"Accept risk for {capturedId}; Approver={approver}", "AcceptRisk");
+                        string otpApprover = scope.owner.assessmentSection.fin.ffp.VerifyTotp($"Accept risk for {capturedId}; Approver={approver}", "AcceptRisk");
                         // A null result means verification failed. Any other value, even an empty
                         // one, counts as verified and is recorded as the OTP approver.
                         if (otpApprover == null)
@@ -259,8 +259,8 @@ namespace Lordalin
                         // The accepted-risk cache is reloaded from storage after each change, so
                         // the list and the prior-approver lookup reflect what was actually
                         // persisted.
-                        scope.owner.fjl.fin.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
-                        scope.owner.fjl.fin.ffp.RefreshAcceptedRisksList();
+                        scope.owner.assessmentSection.fin.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
+                        scope.owner.assessmentSection.fin.ffp.RefreshAcceptedRisksList();
                     }
                 }
                 else
@@ -268,17 +268,17 @@ namespace Lordalin
                     // ── Remove acceptance — requires authenticator unless PIN bypass is on ─────
                     bool removeOk;
                     string removeUser = null;
-                    if (scope.owner.fjl.fin.ffp._settings.BypassPinRequirement)
+                    if (scope.owner.assessmentSection.fin.ffp._settings.BypassPinRequirement)
                     { removeOk = true; AuditService.Log("PINBypassed", "RemoveAcceptedRisk", $"PIN bypass — remove accepted risk authorized for {capturedId}", true); }
                     else
-                    { removeUser = scope.owner.fjl.fin.ffp.VerifyTotp($"Remove accepted risk for {capturedId}", "RemoveAcceptedRisk"); removeOk = removeUser != null; }
+                    { removeUser = scope.owner.assessmentSection.fin.ffp.VerifyTotp($"Remove accepted risk for {capturedId}", "RemoveAcceptedRisk"); removeOk = removeUser != null; }
                     if (removeOk)
                     {
                         // Capture prior acceptance details before deleting for audit trail
                         string prior = "";
                         // The prior details are read from the cache before the delete, because the
                         // entry is gone once DeleteAcceptedRisk succeeds.
-                        if (scope.owner.fjl.fin.ffp._acceptedRisks.TryGetValue(capturedId, out var priors))
+                        if (scope.owner.assessmentSection.fin.ffp._acceptedRisks.TryGetValue(capturedId, out var priors))
                             prior = $"PriorApprover={priors.Item1}; PriorReason={priors.Item3}; AcceptedOn={priors.Item4}";
                         string auditNote = string.IsNullOrEmpty(prior) ? "Risk acceptance removed" : prior;
                         if (!string.IsNullOrEmpty(removeUser)) auditNote += "; AuthUser=" + removeUser;
@@ -299,8 +299,8 @@ namespace Lordalin
                         AuditService.Log("RemoveAcceptedRisk", $"Question={capturedId}", auditNote, true);
                         chkAccept.Text = Lang.T("Accept Risk (PIN required)");
                         chkAccept.ForeColor = Color.FromArgb(100, 40, 140);
-                        scope.owner.fjl.fin.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
-                        scope.owner.fjl.fin.ffp.RefreshAcceptedRisksList();
+                        scope.owner.assessmentSection.fin.ffp._acceptedRisks = AppSettings.LoadAcceptedRisks();
+                        scope.owner.assessmentSection.fin.ffp.RefreshAcceptedRisksList();
                     }
                     else
                     {
@@ -318,7 +318,7 @@ namespace Lordalin
                 // No radio button selected gives "". That counts as neither good nor poor.
                 string ans = rbYes.Checked ? "Yes" : rbNo.Checked ? "No" : rbUnknown.Checked ? "Unknown" : "";
                 scope.owner.surveyAnswers[capturedId] = ans;
-                scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
                 // badOnYes inverts which answer is good. With badOnYes true, "No" is good and
                 // "Yes" is poor. "Unknown" is always poor.
                 qGood[0] = !string.IsNullOrEmpty(ans) && (badOnYes ? ans == "No" : ans == "Yes");
@@ -347,7 +347,7 @@ namespace Lordalin
             {
                 if (question.scope.owner.surveyClearing[0]) return;
                 question.scope.owner.surveyAnswers[customTxtKey] = customTxt.Text.Trim();
-                question.scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                question.scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
             }
         }
 
@@ -380,7 +380,7 @@ namespace Lordalin
                 // The custom text box shows only while its "custom" checkbox is ticked. Its stored
                 // text is kept when it is hidden.
                 if (custom.customTxt != null && custom.customCb != null) { custom.customTxt.Visible = custom.customCb.Checked; }
-                custom.question.scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                custom.question.scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
                 custom.question.scope.owner.UpdateSurveyProgress();
             }
         }
@@ -490,7 +490,7 @@ namespace Lordalin
                 // that has documentation.
                 question.qHasDoc[0] = question.chkHasDoc.Checked;
                 question.scope.owner.surveyAnswers[hasDocKey] = question.chkHasDoc.Checked ? "true" : "false";
-                question.scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                question.scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
                 question.scope.owner.RelayoutSurvey();
                 // Scroll down to reveal the newly visible txtLink
                 if (question.chkHasDoc.Checked && question.txtLink != null) question.scope.owner.surveyScroll.ScrollControlIntoView(question.txtLink);
@@ -499,7 +499,7 @@ namespace Lordalin
             internal void OnLinkChanged(object sender, EventArgs e)
             {
                 question.scope.owner.surveyAnswers[linkKey] = question.txtLink.Text.Trim();
-                question.scope.owner.fjl.fin.ffp._surveyHasPending = true;
+                question.scope.owner.assessmentSection.fin.ffp._surveyHasPending = true;
             }
         }
 
@@ -552,9 +552,9 @@ namespace Lordalin
 
     public partial class MainForm
     {
-        private sealed partial class ht
+        private sealed partial class SurveySectionScope
         {
-            public hg fjl;
+            public hg assessmentSection;
         }
     }
 }

@@ -663,9 +663,9 @@ namespace Lordalin
         // ── Survey: the operational readiness questions, read-only until Conduct Survey ─────────
         private void BuildSurveySection(hg scope)
         {
-            var sv = new ht
+            var sv = new SurveySectionScope
             {
-                fjl = scope,
+                assessmentSection = scope,
                 surveyAnswers = AppSettings.LoadAllSurveyAnswers(),
                 surveyRows = new List<(Control[] Controls, int[] BaseHeights, int BRow, Func<bool> Visible)>(),
                 surveyClearing = new bool[1],

@@ -117,7 +117,7 @@ public partial class MainForm : Form
         }
         internal void OnBackClick(object sender, EventArgs e)
         {
-            ezq();
+            ShowTaskList();
         }
         /// <summary>
         /// Builds one tab per server that reported the task. Only the first tab fetches its details
@@ -125,8 +125,8 @@ public partial class MainForm : Form
         /// </summary>
         internal void ShowExternalTask(string taskName, List<CaInfo> presentOn)
         {
-            fz view = new fz();
-            view.fcj = this;
+            ExternalTaskScope view = new ExternalTaskScope();
+            view.tasksTab = this;
             // The display name drops the leading backslashes, while the path used for queries
             // always starts with exactly one.
             view.displayName = taskName.TrimStart('\\');
@@ -145,7 +145,7 @@ public partial class MainForm : Form
             btnBack.Location = new Point(8, 15);
             btnBack.Click += delegate
             {
-                ezq();
+                ShowTaskList();
             };
             Label lblTitle = new Label
             {
@@ -188,8 +188,8 @@ public partial class MainForm : Form
                 };
                 foreach (CaInfo ca in presentOn)
                 {
-                    ga tab = new ga();
-                    tab.fck = view;
+                    ExternalTaskTabScope tab = new ExternalTaskTabScope();
+                    tab.externalTask = view;
                     tab.tabPage = new TabPage(ca.CAName)
                     {
                         BackColor = MainForm.ClrBackground,
@@ -257,8 +257,8 @@ public partial class MainForm : Form
                     tab.capturedCa = ca;
                     tab.capturedPnlDet = tab.pnlDetails;
                     tab.capturedPresentOn = presentOn;
-                    tab.btnRun.Click += tab.fcl;
-                    tab.btnDel.Click += tab.fcm;
+                    tab.btnRun.Click += tab.BtnRun_Click;
+                    tab.btnDel.Click += tab.BtnDel_Click;
                     actions.Controls.Add(tab.btnRun);
                     actions.Controls.Add(tab.btnDel);
                     // The fill-docked scroll host is added before the bottom and top docked
@@ -268,17 +268,17 @@ public partial class MainForm : Form
                     tab.tabPage.Controls.Add(scrollHost);
                     tab.tabPage.Controls.Add(actions);
                     tab.tabPage.Controls.Add(statusBar);
-                    tab.fck.tabCtrlO.TabPages.Add(tab.tabPage);
+                    tab.externalTask.tabCtrlO.TabPages.Add(tab.tabPage);
                     tab.fetched = false;
                     // Every tab subscribes to the same SelectedIndexChanged event, so each handler
                     // runs on every tab switch and needs its fetched flag to avoid loading twice.
-                    tab.fck.tabCtrlO.SelectedIndexChanged += tab.fcp;
+                    tab.externalTask.tabCtrlO.SelectedIndexChanged += tab.TabCtrlO_SelectedIndexChanged;
                     // IndexOf finds the first matching entry. If the same CaInfo appeared twice,
                     // only its first position would trigger the eager load.
                     if (presentOn.IndexOf(ca) == 0)
                     {
                         tab.fetched = true;
-                        tab.fcn();
+                        tab.LoadDetailsAsync();
                     }
                 }
                 page.Controls.Add(view.tabCtrlO);
@@ -286,11 +286,11 @@ public partial class MainForm : Form
             // The header is added after the tab control or the empty-state label so that it docks
             // to the top and the fill control takes the remaining space.
             page.Controls.Add(header);
-            ezp(page);
+            ShowDetail(page);
         }
         internal void OnReturnClick(object sender, EventArgs e)
         {
-            ezq();
+            ShowTaskList();
         }
         /// <summary>
         /// Rebuilds the grid with one column per CA that has a server name, then a backup row, then
@@ -299,8 +299,8 @@ public partial class MainForm : Form
         /// </summary>
         internal async Task RefreshTasksAsync()
         {
-            fe scan = new fe();
-            scan.fan = this;
+            CaTaskScanScope scan = new CaTaskScanScope();
+            scan.tasksTab = this;
             if (refreshRunning)
             {
                 return;
@@ -349,8 +349,8 @@ public partial class MainForm : Form
                     });
                 }
             }
-            fg backup = new fg();
-            backup.fas = scan;
+            BackupTaskRowScope backup = new BackupTaskRowScope();
+            backup.caTaskScan = scan;
             backup.tn = AuditService.GetAppKv("TaskNameLordalinBackup", "");
             // The backup row is always added, and its per-server cells read N/A. Its name cell is
             // filled in later by a background lookup when a task name is configured.
@@ -370,7 +370,7 @@ public partial class MainForm : Form
             // configured.
             if (!string.IsNullOrWhiteSpace(backup.tn))
             {
-                Task.Run<(int, string[])>(backup.fau).ContinueWith(backup.fav);
+                Task.Run<(int, string[])>(backup.fau).ContinueWith(backup.ShowBackupTaskState);
             }
             else
             {
@@ -390,10 +390,10 @@ public partial class MainForm : Form
             // case, so they match scanned tasks whether or not those have a root prefix.
             scan.knownNames = new HashSet<string>(defs.Select(d => d.Item3().TrimStart('\\').ToLowerInvariant()), StringComparer.OrdinalIgnoreCase);
             scan.bag = new ConcurrentBag<(string, string, string, bool, string, string)>();
-            await Task.Run(scan.fap);
+            await Task.Run(scan.QueryCaServers);
             // The results are applied through BeginInvoke so the grid is updated on the UI thread
             // after the background scan has finished.
-            ezo.BeginInvoke(new Action(scan.far));
+            ezo.BeginInvoke(new Action(scan.FillTaskGrid));
         }
     }
     private sealed partial class BackupTaskContext
@@ -483,22 +483,22 @@ public partial class MainForm
         public (string Key, string Name, Func<string> TaskName, string Script, string AppKey, string KV_Trigger, string Description)[] defs = MainForm.defs;
 
         /// <summary>Shows a detail view in place of the task list.</summary>
-        internal void ezp(Panel page) => ezo.ShowDetailInPage(page);
+        internal void ShowDetail(Panel page) => ezo.ShowDetailInPage(page);
 
         /// <summary>Back: drops the detail view and shows the task list again.</summary>
-        internal void ezq() => ezo.GoBack();
+        internal void ShowTaskList() => ezo.GoBack();
     }
 
     /// <summary>One refresh pass over the CA servers: the scheduled tasks each server reports.</summary>
-    private sealed partial class fe
+    private sealed partial class CaTaskScanScope
     {
-        public TasksTabContext fan;
+        public TasksTabContext tasksTab;
         public List<CaInfo> cas;
         public HashSet<string> knownNames;
         public ConcurrentBag<(string DefKey, string CAName, string Server, bool Exists, string ExtraTasks, string TaskTime)> bag;
 
         /// <summary>Queries every CA server in parallel (schtasks /Query /V) and fills the bag.</summary>
-        internal void fap()
+        internal void QueryCaServers()
         {
             Parallel.ForEach(cas, ca =>
             {
@@ -517,7 +517,7 @@ public partial class MainForm
                         if (taskName.StartsWith(@"\Microsoft\", StringComparison.OrdinalIgnoreCase)) continue;
                         string baseName = taskName.TrimStart('\\').ToLowerInvariant();
                         bool found = false;
-                        foreach (var def in fan.defs)
+                        foreach (var def in tasksTab.defs)
                         {
                             string expected = def.TaskName().TrimStart('\\').ToLowerInvariant();
                             if (baseName == expected || baseName.EndsWith("\\" + expected, StringComparison.OrdinalIgnoreCase))
@@ -530,7 +530,7 @@ public partial class MainForm
                         if (!found && !knownNames.Any(k => baseName == k || baseName.EndsWith("\\" + k, StringComparison.OrdinalIgnoreCase)))
                             bag.Add((null, ca.CAName, ca.ServerName, true, taskName.TrimStart('\\'), time));
                     }
-                    foreach (var def in fan.defs)
+                    foreach (var def in tasksTab.defs)
                         if (!onThisCa.Contains(def.Key)) bag.Add((def.Key, ca.CAName, ca.ServerName, false, "", ""));
                 }
                 catch { }
@@ -538,10 +538,10 @@ public partial class MainForm
         }
 
         /// <summary>Writes the scan into the grid (runs on the UI thread) and ends the refresh.</summary>
-        internal void far()
+        internal void FillTaskGrid()
         {
-            var grid = fan.taskGrid;
-            foreach (var def in fan.defs)
+            var grid = tasksTab.taskGrid;
+            foreach (var def in tasksTab.defs)
             {
                 DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r.Tag?.ToString() == def.Key);
                 if (row == null) continue;
@@ -577,18 +577,18 @@ public partial class MainForm
             }
             int missing = bag.Count(x => x.DefKey != null && !x.Exists);
             int existing = bag.Count(x => x.DefKey != null && x.Exists);
-            fan.lblStatus.ForeColor = Color.FromArgb(60, 80, 120);
-            fan.lblStatus.Text = Lang.T("{0} Lordalin task(s) present · {1} missing · {2} other task(s) discovered", existing, missing, extras.Count);
-            fan.btnRefresh.Enabled = true;
-            fan.btnSelectTask.Enabled = true;
-            fan.refreshRunning = false;
+            tasksTab.lblStatus.ForeColor = Color.FromArgb(60, 80, 120);
+            tasksTab.lblStatus.Text = Lang.T("{0} Lordalin task(s) present · {1} missing · {2} other task(s) discovered", existing, missing, extras.Count);
+            tasksTab.btnRefresh.Enabled = true;
+            tasksTab.btnSelectTask.Enabled = true;
+            tasksTab.refreshRunning = false;
         }
     }
 
     /// <summary>The local backup task's row: looked up on this machine after the CA scan starts.</summary>
-    private sealed partial class fg
+    private sealed partial class BackupTaskRowScope
     {
-        public fe fas;
+        public CaTaskScanScope caTaskScan;
         public string tn;
         public int bkIdx;
 
@@ -596,9 +596,9 @@ public partial class MainForm
             ProcessHelper.RunProcess("schtasks", ["/Query", "/TN", ScheduledTasksService.TaskFolder + tn, "/FO", "CSV", "/NH", "/V"], 8000);
 
         /// <summary>Marks the backup row present (with its times) or missing, on the UI thread.</summary>
-        internal void fav(Task<(int, string[])> t)
+        internal void ShowBackupTaskState(Task<(int, string[])> t)
         {
-            var ctx = fas.fan;
+            var ctx = caTaskScan.tasksTab;
             if (t.IsFaulted || ctx.taskGrid.IsDisposed) return;
             var (c, lines) = t.Result;
             bool exists = c == 0 && lines.Any(l => l.IndexOf(tn, StringComparison.OrdinalIgnoreCase) >= 0);
@@ -623,18 +623,18 @@ public partial class MainForm
     }
 
     /// <summary>The view of a task Lordalin does not manage: one tab per server that has it.</summary>
-    private sealed partial class fz
+    private sealed partial class ExternalTaskScope
     {
-        public TasksTabContext fcj;
+        public TasksTabContext tasksTab;
         public string displayName;
         public string oTn;
         public TabControl tabCtrlO;
     }
 
     /// <summary>One server's tab of an external task: its details and Run / Delete buttons.</summary>
-    private sealed partial class ga
+    private sealed partial class ExternalTaskTabScope
     {
-        public fz fck;
+        public ExternalTaskScope externalTask;
         public TabPage tabPage;
         public Panel pnlDetails;
         public bool canWrite;
@@ -647,31 +647,31 @@ public partial class MainForm
         public Label lblStatus;
 
         /// <summary>Run Now: the external-task tab's run (scope, one-time code, schtasks /Run, status, details).</summary>
-        internal void fcl(object sender, EventArgs e) => new OtherTaskTab
+        internal void BtnRun_Click(object sender, EventArgs e) => new OtherTaskTab
         {
-            Owner = fck.fcj.ezo, DisplayName = fck.displayName, TaskName = fck.oTn, TabCtrl = fck.tabCtrlO, TabPage = tabPage,
+            Owner = externalTask.tasksTab.ezo, DisplayName = externalTask.displayName, TaskName = externalTask.oTn, TabCtrl = externalTask.tabCtrlO, TabPage = tabPage,
             LblStatus = lblStatus, PresentOn = capturedPresentOn, Ca = capturedCa, BtnRun = btnRun, CanWrite = canWrite, BtnDel = btnDel,
             PnlDetails = pnlDetails, CapturedPnlDet = capturedPnlDet, Fetched = fetched,
-            RunOnTarget = target => RunRemoteTask(target, fck.oTn), FetchDetailsAsync = fcn
+            RunOnTarget = target => RunRemoteTask(target, externalTask.oTn), FetchDetailsAsync = LoadDetailsAsync
         }.OnRunClick(sender, e);
 
         /// <summary>Delete: removes the task from this server or from every server that has it.</summary>
-        internal void fcm(object sender, EventArgs e)
+        internal void BtnDel_Click(object sender, EventArgs e)
         {
-            var ctx = fck.fcj;
-            ctx.ezo.DeleteExternalTask(capturedCa, capturedPresentOn, fck.oTn, fck.displayName, btnDel, canWrite, lblStatus,
-                () => ctx.ezq(), () => _ = ctx.RefreshTasksAsync());
+            var ctx = externalTask.tasksTab;
+            ctx.ezo.DeleteExternalTask(capturedCa, capturedPresentOn, externalTask.oTn, externalTask.displayName, btnDel, canWrite, lblStatus,
+                () => ctx.ShowTaskList(), () => _ = ctx.RefreshTasksAsync());
         }
 
         /// <summary>Loads this server's details of the task into the tab.</summary>
-        internal Task fcn() => fck.fcj.ezo.LoadExternalTaskDetailsAsync(capturedCa, fck.oTn, pnlDetails, capturedPnlDet);
+        internal Task LoadDetailsAsync() => externalTask.tasksTab.ezo.LoadExternalTaskDetailsAsync(capturedCa, externalTask.oTn, pnlDetails, capturedPnlDet);
 
         /// <summary>Tab switch: the first time this tab is selected its details are loaded.</summary>
-        internal void fcp(object sender, EventArgs e)
+        internal void TabCtrlO_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (fetched || fck.tabCtrlO.SelectedTab != tabPage) return;
+            if (fetched || externalTask.tabCtrlO.SelectedTab != tabPage) return;
             fetched = true;
-            _ = fcn();
+            _ = LoadDetailsAsync();
         }
     }
 }

@@ -10,14 +10,14 @@ public partial class MainForm
     private sealed partial class AppSettingsDatabasePageScope
     {
         // Cached delegates of the background remove and purge work.
-        public Action? ghc;
-        public Action? ghd;
+        public Action? removeServiceAction;
+        public Action? purgeSyncDataAction;
 
         // Refreshes the CA sync service panel (status, account, logon right).
-        internal void ghq() => UpdateCaSyncServiceStatus();
+        internal void RefreshCaSyncServiceStatus() => UpdateCaSyncServiceStatus();
 
         // Refreshes the sync progress section once the form can take UI work.
-        internal void ghr() => UpdateProgressSection();
+        internal void RefreshProgressSection() => UpdateProgressSection();
 
         internal void OnRemoveServiceClick(object? sender, EventArgs e)
         {
@@ -34,7 +34,7 @@ public partial class MainForm
             lblSvcStatus.ForeColor = Color.Gray;
             btnRemoveSvc.Enabled   = false;
 
-            Task.Run(ghc ?? (ghc = RemoveServiceInBackground));
+            Task.Run(removeServiceAction ?? (removeServiceAction = RemoveServiceInBackground));
         }
 
         internal void RemoveServiceInBackground()
@@ -50,7 +50,7 @@ public partial class MainForm
             {
                 lblSvcStatus.Text      = $"{(ok ? "✔ " : "✘ ")}{msg}";
                 lblSvcStatus.ForeColor = ok ? Color.FromArgb(20, 100, 20) : Color.FromArgb(160, 30, 30);
-                ghq();
+                RefreshCaSyncServiceStatus();
             }));
         }
 
@@ -100,7 +100,7 @@ public partial class MainForm
                 }
             }
 
-            Task.Run(ghd ?? (ghd = PurgeSyncDataInBackground));
+            Task.Run(purgeSyncDataAction ?? (purgeSyncDataAction = PurgeSyncDataInBackground));
         }
 
         internal void PurgeSyncDataInBackground()
@@ -120,7 +120,7 @@ public partial class MainForm
                     lblSvcStatus.Text      = $"✔ Purged {removed:N0} synced record(s).";
                     lblSvcStatus.ForeColor = Color.FromArgb(20, 100, 20);
                 }
-                ghq();
+                RefreshCaSyncServiceStatus();
             }));
         }
 
@@ -129,30 +129,30 @@ public partial class MainForm
             // Before the form has a handle, BeginInvoke cannot be used. The update is therefore
             // hooked to HandleCreated and runs once the handle exists.
             if (appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
-                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
+                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(RefreshProgressSection));
             else
                 appSettingsSection.gjy.gcc.fzg.HandleCreated += OnHandleCreatedDeferredUpdate;
         }
 
         internal void OnHandleCreatedDeferredUpdate(object? sender, EventArgs e) =>
-            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghr));
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(RefreshProgressSection));
 
         internal void QueueSyncPanelUpdate()
         {
             if (appSettingsSection.gjy.gcc.fzg.IsHandleCreated)
-                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
+                appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(RefreshCaSyncServiceStatus));
             else
                 appSettingsSection.gjy.gcc.fzg.HandleCreated += OnHandleCreatedSyncPanelUpdate;
         }
 
         internal void OnHandleCreatedSyncPanelUpdate(object? sender, EventArgs e) =>
-            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(ghq));
+            appSettingsSection.gjy.gcc.fzg.BeginInvoke(new Action(RefreshCaSyncServiceStatus));
 
         /// <summary>
         /// The refresh runs only when the section becomes visible. Any exception is swallowed so a
         /// visibility change never throws into the UI.
         /// </summary>
-        internal void OnDatabaseVisibilityChanged(object? sender, EventArgs e) { if (appSettingsSection.scDatabase.Visible) { try { ghq(); } catch { } } }
+        internal void OnDatabaseVisibilityChanged(object? sender, EventArgs e) { if (appSettingsSection.scDatabase.Visible) { try { RefreshCaSyncServiceStatus(); } catch { } } }
 
         internal void UpdateEngineControls()
         {
@@ -394,7 +394,7 @@ public partial class MainForm
     private sealed partial class LogonRightGrantScope
     {
         public string acct = null!;
-        public MainForm.AppSettingsDatabasePageScope gji = null!;
-        public Action? gjj;
+        public MainForm.AppSettingsDatabasePageScope databasePage = null!;
+        public Action? showGrantedAction;
     }
 }
