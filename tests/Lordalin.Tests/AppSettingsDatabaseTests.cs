@@ -33,7 +33,7 @@ public class AppSettingsDatabaseTests : IClassFixture<AppSettingsDatabaseTests.C
     /// <summary>
     /// One console for the class: MainForm started after Program's startup steps (PIN set
     /// beforehand, audit database and log folder in a temp folder) on its own UI thread, which
-    /// runs each test's job with the App Settings scope (nx) the section builder made. The
+    /// runs each test's job with the App Settings scope (AppSettingsSectionScope) the section builder made. The
     /// installation's registry values are put back at the end.
     /// </summary>
     public sealed class ConsoleFixture : IDisposable

@@ -15,7 +15,7 @@ namespace Lordalin.Tests;
 
 /// <summary>
 /// The console started as Program does (audit database in a temp folder, PIN set beforehand), its
-/// message loop on its own STA thread; the tests reach the App Settings closure (nx) through the
+/// message loop on its own STA thread; the tests reach the App Settings closure (AppSettingsSectionScope) through the
 /// Application page's context and run the pages' handlers on the UI thread.
 /// </summary>
 public sealed class ConsoleFixture : IDisposable
