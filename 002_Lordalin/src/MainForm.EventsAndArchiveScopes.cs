@@ -128,7 +128,7 @@ public partial class MainForm : Form
                     }
                     return batch;
                 })).ToList();
-                // #17: hard overall timeout so a single unreachable server can't hang the whole fetch.
+                // Hard overall timeout so a single unreachable server can't hang the whole fetch.
                 const int fetchTimeoutMs = 45000;
                 var whenAll = Task.WhenAll(tasks);
                 // Races the combined fetch against a 45 s delay. Worker tasks are not cancelled on

@@ -359,7 +359,7 @@ public class AppSettingsGeneralTests : IClassFixture<ConsoleFixture>
         return null;
     }
 
-    // BtnAppSave_Click reads the Database page's inputs too (issue 18's page); they are given here
+    // BtnAppSave_Click reads the Database page's inputs too; they are given here
     // as plain controls where that page has not made them.
     private void FillDatabasePageInputs()
     {
