@@ -122,9 +122,8 @@ public partial class MainForm : Form
         }
 
         // Wildcard names are never tested, so they alone leave nothing to wait for.
-        bool hasDnsSans = detail.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-            .Any(l => (l.TrimStart().StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase) && !l.Contains('*'))
-                   || l.TrimStart().StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase));
+        var (testedDnsNames, testedIpAddresses) = TestableSanHosts(detail.SAN);
+        bool hasDnsSans = testedDnsNames.Count > 0 || testedIpAddresses.Count > 0;
         if (detail.DnsResults.Count > 0)
         {
             AppendHeader("DNS Resolution");

@@ -176,14 +176,8 @@ public partial class MainForm : Form
                 _pendingDetails[req.RequestID] = detail;
 
                 // Status column: ⟳ if any network test will be performed (non-wildcard DNS Name or IP Address present)
-                bool networkTestsScheduled =
-                    req.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                           .Select(s => s.Trim())
-                           .Any(s => (s.StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase)
-                                      && s["DNS Name=".Length..].Trim() is { Length: > 0 } h && !h.Contains('*'))
-                                  || (s.StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase)
-                                      && s["IP Address=".Length..].Trim().Length > 0))
-                    || dcEntries.Any(d => d.Length > 0 && !d.Contains('*')); // dcEntries = sanEntries when hasConfig, else []
+                var (testedDnsNames, testedIpAddresses) = TestableSanHosts(req.SAN);
+                bool networkTestsScheduled = testedDnsNames.Count > 0 || testedIpAddresses.Count > 0;
                 bool willHaveServiceOrComputerFiltering = networkTestsScheduled;
                 // Rows that will get network tests show ⟳ until those tests finish. Only rows
                 // without DNS names get their final ✓ or ✗ here.
@@ -235,6 +229,20 @@ public partial class MainForm : Form
         }
     }
 
+    // The SAN hosts the pending network tests check: DNS names without a wildcard, and IP addresses.
+    private static (List<string> DnsNames, List<string> IpAddresses) TestableSanHosts(string san)
+    {
+        var sanRaw     = san.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(s => s.Trim()).ToList();
+        var dnsNames   = sanRaw.Where(s => s.StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase))
+                               .Select(s => s["DNS Name=".Length..].Trim())
+                               .Where(h => h.Length > 0 && !h.Contains('*')).ToList();
+        var ipAddresses = sanRaw.Where(s => s.StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase))
+                               .Select(s => s["IP Address=".Length..].Trim())
+                               .Where(h => h.Length > 0).ToList();
+        return (dnsNames, ipAddresses);
+    }
+
     private async Task RunPendingNetworkTestsAsync()
     {
         // Capture UI state on the calling thread before going async
@@ -246,14 +254,7 @@ public partial class MainForm : Form
             var reqId = _gridPending.Rows[i].Cells["ReqId"].Value?.ToString() ?? "";
             if (!_pendingDetails.TryGetValue(reqId, out var detail)) continue;
 
-            var sanRaw     = detail.SAN.Split('\n', StringSplitOptions.RemoveEmptyEntries)
-                                       .Select(s => s.Trim()).ToList();
-            var dnsNames   = sanRaw.Where(s => s.StartsWith("DNS Name=", StringComparison.OrdinalIgnoreCase))
-                                   .Select(s => s["DNS Name=".Length..].Trim())
-                                   .Where(h => h.Length > 0 && !h.Contains('*')).ToList();
-            var ipAddresses = sanRaw.Where(s => s.StartsWith("IP Address=", StringComparison.OrdinalIgnoreCase))
-                                   .Select(s => s["IP Address=".Length..].Trim())
-                                   .Where(h => h.Length > 0).ToList();
+            var (dnsNames, ipAddresses) = TestableSanHosts(detail.SAN);
             if (dnsNames.Count == 0 && ipAddresses.Count == 0) continue;
 
             // Copied per iteration so each task closure keeps its own row index and detail object.
