@@ -1264,6 +1264,10 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
         catch { }
     }
 
+    // A registry value as text: a JSON string as it is, a number or a bool as its JSON text.
+    private static string RegistryValueText(JsonNode? value) =>
+        value is JsonValue jv && jv.TryGetValue<string>(out var text) ? text : value?.ToString() ?? "";
+
     /// <summary>
     /// Parses a flat registry JSON dict: { "HKLM\SOFTWARE\PATH": { "Name": value, ... } }
     /// into RegStrings / RegDWords using key format "SOFTWARE\PATH#Name".
@@ -1286,9 +1290,7 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                 foreach (var valKvp in valuesNode)
                 {
                     var name  = valKvp.Key;
-                    var strVal = valKvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
-                        ? sv
-                        : valKvp.Value?.ToString() ?? "";
+                    var strVal = RegistryValueText(valKvp.Value);
                     var compositeKey = hklmPath + "#" + name;
                     // A value that parses as an int goes to RegDWords and anything else to
                     // RegStrings; numbers beyond the int range, such as larger DWORDs written as
@@ -1323,9 +1325,7 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                     foreach (var valKvp in valsObj)
                     {
                         var compositeKey = currentPath + "#" + valKvp.Key;
-                        var strVal = valKvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
-                            ? sv
-                            : valKvp.Value?.ToString() ?? "";
+                        var strVal = RegistryValueText(valKvp.Value);
                         if (int.TryParse(strVal, out var intVal))
                             data.RegDWords[compositeKey] = intVal;
                         else
@@ -1346,9 +1346,7 @@ private static void ParseEnrollmentServerUrls(string text, ServerCollectionData 
                 var compositeKey = currentPath + "#" + kvp.Key;
                 // Values that are not strings fall back to their JSON text, so a number or a bool
                 // still lands in one of the two dictionaries.
-                var strVal = kvp.Value is JsonValue jv && jv.TryGetValue<string>(out var sv)
-                    ? sv
-                    : kvp.Value?.ToString() ?? "";
+                var strVal = RegistryValueText(kvp.Value);
                 if (int.TryParse(strVal, out var intVal))
                     data.RegDWords[compositeKey] = intVal;
                 else
