@@ -87,8 +87,7 @@ public partial class MainForm : Form
                     var lineEnd = cfg.IndexOf('\n', existingLineStart);
                     if (lineEnd < 0) lineEnd = cfg.Length;
                     AppLogger.Verbose($"GrantLogonAsService: current line → {cfg[existingLineStart..lineEnd].TrimEnd()}");
-                    var currentLine = cfg[existingLineStart..lineEnd];
-                    alreadyGranted = currentLine[(currentLine.IndexOf('=') + 1)..].Split(',').Any(e => e.Trim().Equals($"*{sid}", StringComparison.OrdinalIgnoreCase));
+                    alreadyGranted = CaSyncServiceHelper.RightLineListsSid(cfg[existingLineStart..lineEnd], sid);
                 }
                 else
                 {

@@ -97,6 +97,11 @@ public static class CaSyncServiceHelper
         }
     }
 
+    // True when an exported user-right line such as "SeServiceLogonRight = *S-1-5-19,*S-1-5-20"
+    // lists the SID as one of its "*SID" entries (a SID that only starts another one does not count).
+    internal static bool RightLineListsSid(string rightLine, string sid) =>
+        rightLine.Split('=', ',').Any(e => e.Trim().Equals("*" + sid, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>
     /// True if <paramref name="account"/> already holds the SE_SERVICE_LOGON_RIGHT
     /// (the "Log on as a service" user right) in local security policy.
@@ -126,9 +131,7 @@ public static class CaSyncServiceHelper
             int idx = raw.IndexOf("SeServiceLogonRight", StringComparison.OrdinalIgnoreCase);
             if (idx < 0) return (false, "SeServiceLogonRight not present in local policy.");
             int lineEnd = raw.IndexOf('\n', idx); if (lineEnd < 0) lineEnd = raw.Length;
-            // An exported line looks like "SeServiceLogonRight = *S-1-5-19,*S-1-5-20", so each
-            // entry is compared with "*" plus the SID.
-            bool has = raw.Substring(idx, lineEnd - idx).Split('=', ',').Any(e => e.Trim().Equals("*" + sid, StringComparison.OrdinalIgnoreCase));
+            bool has = RightLineListsSid(raw.Substring(idx, lineEnd - idx), sid);
             return (has, has ? $"{account} ({sid}) is in SeServiceLogonRight." : $"{account} ({sid}) is NOT in SeServiceLogonRight.");
         }
         catch (Exception ex)
@@ -189,7 +192,7 @@ public static class CaSyncServiceHelper
             if (idx >= 0 && rightLineEnd < 0) rightLineEnd = content.Length;
 
             // Returning here avoids rewriting local policy when the SID is already listed.
-            if (idx >= 0 && content[idx..rightLineEnd].Split('=', ',').Any(e => e.Trim().Equals("*" + sid, StringComparison.OrdinalIgnoreCase)))
+            if (idx >= 0 && RightLineListsSid(content[idx..rightLineEnd], sid))
             {
                 AppLogger.Verbose($"GrantLogonAsServiceRight: {sid} already present — no-op.");
                 return (true, $"{account} already has 'Log on as a service'.");
