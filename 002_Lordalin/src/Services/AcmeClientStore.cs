@@ -47,12 +47,7 @@ public static class AcmeClientStore
         // credentials; Add reads through LoadForWrite, which throws instead.
         try
         {
-            var json = AuditService.GetAppKv(KvKey, "");
-            // A missing key is read as the empty-string default, which is treated as no
-            // credentials.
-            if (string.IsNullOrWhiteSpace(json))
-                return new List<AcmeClientCredential>();
-            return JsonSerializer.Deserialize<List<AcmeClientCredential>>(json) ?? new List<AcmeClientCredential>();
+            return LoadForWrite();
         }
         catch (Exception ex)
         {
@@ -65,6 +60,7 @@ public static class AcmeClientStore
     private static List<AcmeClientCredential> LoadForWrite()
     {
         var json = AuditService.GetAppKv(KvKey, "", rethrow: true);
+        // A missing key is read as the empty-string default, which is treated as no credentials.
         if (string.IsNullOrWhiteSpace(json))
             return new List<AcmeClientCredential>();
         return JsonSerializer.Deserialize<List<AcmeClientCredential>>(json) ?? new List<AcmeClientCredential>();

@@ -528,8 +528,9 @@ public static partial class AuditService
             AddDbParam(cmd, "@name", name);
             AddDbParam(cmd, "@dn", dn);
             AddDbParam(cmd, "@desc", description);
-            // The flag is bound as a boolean for PostgreSQL and as 1 or 0 (long) for the other engines.
-            AddDbParam(cmd, "@marked", _liveDbType == "PostgreSQL" ? (object)marked : (marked ? 1L : 0L));
+            // The flag is bound as a bool, as AuditLog's Success is; each engine's driver stores it in
+            // the column's own form (BOOLEAN on PostgreSQL, 1 or 0 elsewhere).
+            AddDbParam(cmd, "@marked", marked);
             cmd.ExecuteNonQuery();
         }
         catch (Exception ex) { AppLogger.Verbose($"Suppressed: {ex.Message}"); }
@@ -545,7 +546,7 @@ public static partial class AuditService
             using var cmd = conn.CreateCommand();
             // A name with no row changes nothing; this only updates and never inserts.
             cmd.CommandText = "UPDATE PkiGroups SET Marked=@marked WHERE Name=@name";
-            AddDbParam(cmd, "@marked", _liveDbType == "PostgreSQL" ? (object)marked : (marked ? 1L : 0L));
+            AddDbParam(cmd, "@marked", marked);
             AddDbParam(cmd, "@name", name);
             cmd.ExecuteNonQuery();
         }
