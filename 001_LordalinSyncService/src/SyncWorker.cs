@@ -77,7 +77,7 @@ public sealed class SyncWorker : BackgroundService
     private readonly Dictionary<string, int> _emptyTickCount = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// These dictionaries are written from concurrent CA tasks through UpdateBackoff, and
-    /// Dictionary is not thread-safe; that holds only while MaxConcurrentCas allows overlap.
+    /// Dictionary is not thread-safe, so the tasks call UpdateBackoff under a lock on this one.
     /// </summary>
     private readonly Dictionary<string, DateTime> _nextEligibleUtc = new(StringComparer.OrdinalIgnoreCase);
 
@@ -267,7 +267,7 @@ public sealed class SyncWorker : BackgroundService
                 var hadActivity = await Task.Run(() => ProcessCa(ca, ct), ct);
                 // The back-off is not updated when ProcessCa throws, so that CA stays eligible on
                 // the next tick.
-                UpdateBackoff(ca, hadActivity);
+                lock (_nextEligibleUtc) UpdateBackoff(ca, hadActivity);
             }
             finally { _caGate.Release(); }
         });
