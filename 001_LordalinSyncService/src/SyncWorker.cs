@@ -389,9 +389,10 @@ public sealed class SyncWorker : BackgroundService
             // UpsertRow reports success — count real successes and failures separately.
             var ok = repo.UpsertRow(sourceCa, row);
             // The cursor advances even when the upsert fails, so a failed row is not retried until
-            // the next Initial pass.
+            // the next Initial pass. The high-water mark follows the cursor only while no row has
+            // failed since the last rewind, so it stays below a failed row and Verify rewinds to it.
+            if (ok && hwm == cursor && row.RequestId > hwm) hwm = row.RequestId;
             if (row.RequestId > cursor) cursor   = row.RequestId;
-            if (row.RequestId > hwm)    hwm      = row.RequestId;
             if (ok) imported++; else rowsFailedThisTick++;
             rowsPulledThisTick++;
         }

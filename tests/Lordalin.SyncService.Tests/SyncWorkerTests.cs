@@ -74,6 +74,27 @@ public class SyncWorkerTests
         Assert.Equal(1, State(host).RowsVerifiedGone);
     }
 
+    [Fact]
+    public void A_row_whose_upsert_failed_in_Initial_is_imported_after_the_Verify_rewind()
+    {
+        using var env = new SyncTestEnv();
+        env.CreateCa();
+        var ids = Enumerable.Range(0, 3).Select(i => env.Submit($"host{i}.lordalin.test")).ToArray();
+        using var host = env.BuildHost();
+
+        // The database refuses the middle row once (as during a brief outage).
+        env.Exec($"CREATE TRIGGER fail_once BEFORE INSERT ON CaCertSync WHEN NEW.RequestId = {ids[1]} BEGIN SELECT RAISE(ABORT, 'refused'); END");
+        Assert.True(ProcessCa(host, SyncTestEnv.CaHost));
+        Assert.False(env.Rows().ContainsKey(ids[1]));
+        env.Exec("DROP TRIGGER fail_once");
+
+        ProcessCa(host, SyncTestEnv.CaHost);                       // caught up: switches to Verify
+        ProcessCa(host, SyncTestEnv.CaHost);                       // verifies the two imported rows
+        ProcessCa(host, SyncTestEnv.CaHost);                       // pass complete: rewinds to Initial
+        ProcessCa(host, SyncTestEnv.CaHost);
+        Assert.True(env.Rows().ContainsKey(ids[1]), $"row {ids[1]} never imported; hwm={State(host).HighWaterMark}");
+    }
+
     [Theory]
     [InlineData(14.9f, 100f)]
     [InlineData(100f, 14.9f)]
