@@ -243,8 +243,9 @@ public partial class MainForm
                     _ => manStatus
                 };
                 var row = taskGrid!.Rows[taskGrid.Rows.Add($"  {label}")];
-                // An empty tag marks a row with no task behind it in Task Scheduler.
-                row.Tag = manExists ? taskName : "";
+                // OTHER rows keep an empty tag, so the selection handlers open them as other tasks
+                // rather than as a definition key.
+                row.Tag = "";
                 row.Cells["Task"].Tag = manExists ? $"OTHER:{taskName}" : "";
                 row.Cells["Source"].Value = "OTHER";
                 row.Cells["Status"].Value = statusText;
