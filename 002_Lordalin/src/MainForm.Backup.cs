@@ -248,6 +248,7 @@ public partial class MainForm
                 row.Tag = "";
                 row.Cells["Task"].Tag = manExists ? $"OTHER:{taskName}" : "";
                 row.Cells["Source"].Value = "OTHER";
+                row.Cells["TaskName"].Value = taskName;
                 row.Cells["Status"].Value = statusText;
                 row.Cells["LastRun"].Value = "—";
                 row.Cells["NextRun"].Value = "—";
