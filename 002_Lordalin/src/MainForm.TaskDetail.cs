@@ -303,7 +303,7 @@ public partial class MainForm : Form
                             match = System.Text.RegularExpressions.Regex.Match(
                                          Output, @"\d{4}-\d{2}-\d{2}\s+\d{2}:\d{2}(:\d{2})?");
                         if (!match.Success) return;
-                        var td  = DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy"), out var dd) ? dd : DateTime.Now.Date;
+                        var td  = DateTime.Now.Date;
                         var ld2 = DateTime.TryParse(match.Value, out var ldt) ? ldt : DateTime.MinValue;
                         string hm = ld2.ToString("HH:mm");
                         // The last-run time is compared with today's date at midnight. Any time
