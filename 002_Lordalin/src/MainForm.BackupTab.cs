@@ -401,7 +401,12 @@ public partial class MainForm : Form
                     ColorTaskCell(cell, txt);
                 }
             }
-            // Extra tasks
+            // Extra tasks: the OTHER rows of an earlier refresh are removed first, so each one is
+            // listed once.
+            for (var r = taskGrid.Rows.Count - 1; r >= 0; r--)
+            {
+                if (taskGrid.Rows[r].Cells["Source"].Value?.ToString() == "OTHER") { taskGrid.Rows.RemoveAt(r); }
+            }
             var extras = allFoundTasks
                 .Where(x => x.DefKey == null && !string.IsNullOrEmpty(x.ExtraTasks))
                 .GroupBy(x => x.ExtraTasks, StringComparer.OrdinalIgnoreCase)
