@@ -452,25 +452,31 @@ public partial class MainForm : Form
         // The one-time code prompt lists every target server. Nothing is deleted if it is
         // cancelled.
         if (VerifyTotp($@"Bulk-delete scheduled task {taskPath} from: {string.Join(", ", cas.Select(c => c.ServerName))}", taskPath) == null) { return; }
-        var deleted = 0;
-        var firstError = "";
-        // Servers are handled one after another. A failure on one server does not stop the rest,
-        // and only the first error is kept for display.
-        foreach (var ca in cas)
+        Task.Run(() =>
         {
-            var (c, _) = ProcessHelper.RunProcess("schtasks", ["/Delete", "/S", ca.ServerName, "/TN", taskPath, "/F"], 15000);
-            if (c == 0) { deleted++; }
-            else if (string.IsNullOrEmpty(firstError)) { firstError = Lang.T("delete returned exit code %1 on %2", c, ca.ServerName); }
-        }
-        AuditService.Log("BulkDeleteDup", taskPath, $"Deleted from {deleted}/{cas.Count}", true);
-        if (!string.IsNullOrEmpty(firstError))
-        {
-            // The result window appears only when at least one server failed. Full success shows
-            // nothing beyond the refresh.
-            XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager Delete Result"),
-                Lang.T("Deleted from %1/%2 CA server(s)", deleted, cas.Count) + Environment.NewLine + firstError, UpdateXtraBadge);
-        }
-        RefreshTasks();
+            var deleted = 0;
+            var firstError = "";
+            // Servers are handled one after another, off the UI thread. A failure on one server
+            // does not stop the rest, and only the first error is kept for display.
+            foreach (var ca in cas)
+            {
+                var (c, _) = ProcessHelper.RunProcess("schtasks", ["/Delete", "/S", ca.ServerName, "/TN", taskPath, "/F"], 15000);
+                if (c == 0) { deleted++; }
+                else if (string.IsNullOrEmpty(firstError)) { firstError = Lang.T("delete returned exit code %1 on %2", c, ca.ServerName); }
+            }
+            BeginInvoke(() =>
+            {
+                AuditService.Log("BulkDeleteDup", taskPath, $"Deleted from {deleted}/{cas.Count}", true);
+                if (!string.IsNullOrEmpty(firstError))
+                {
+                    // The result window appears only when at least one server failed. Full success shows
+                    // nothing beyond the refresh.
+                    XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager Delete Result"),
+                        Lang.T("Deleted from %1/%2 CA server(s)", deleted, cas.Count) + Environment.NewLine + firstError, UpdateXtraBadge);
+                }
+                RefreshTasks();
+            });
+        });
     }
     private void RunTask(string defKey)
     {
