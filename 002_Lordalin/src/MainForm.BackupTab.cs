@@ -462,7 +462,7 @@ public partial class MainForm : Form
             {
                 var (c, _) = ProcessHelper.RunProcess("schtasks", ["/Delete", "/S", ca.ServerName, "/TN", taskPath, "/F"], 15000);
                 if (c == 0) { deleted++; }
-                else if (string.IsNullOrEmpty(firstError)) { firstError = Lang.T("delete returned exit code %1 on %2", c, ca.ServerName); }
+                else if (string.IsNullOrEmpty(firstError)) { firstError = Lang.T("delete returned exit code {0} on {1}", c, ca.ServerName); }
             }
             BeginInvoke(() =>
             {
@@ -472,7 +472,7 @@ public partial class MainForm : Form
                     // The result window appears only when at least one server failed. Full success shows
                     // nothing beyond the refresh.
                     XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager Delete Result"),
-                        Lang.T("Deleted from %1/%2 CA server(s)", deleted, cas.Count) + Environment.NewLine + firstError, UpdateXtraBadge);
+                        Lang.T("Deleted from {0}/{1} CA server(s)", deleted, cas.Count) + Environment.NewLine + firstError, UpdateXtraBadge);
                 }
                 RefreshTasks();
             });
@@ -494,7 +494,7 @@ public partial class MainForm : Form
                 var (c, l) = ProcessHelper.RunProcess("schtasks", ["/Run", "/S", ca.ServerName, "/TN", def.TaskName()], 15000);
                 if (c != 0) { allOk = false; }
                 var output = string.Join(" ", l).Trim();
-                results.Add($"{ca.CAName}: {(c == 0 ? Lang.T("Triggered") : Lang.T("Failed: %1", output))}");
+                results.Add($"{ca.CAName}: {(c == 0 ? Lang.T("Triggered") : Lang.T("Failed: {0}", output))}");
             }
             BeginInvoke(() =>
             {
@@ -519,7 +519,7 @@ public partial class MainForm : Form
                // means it did not.
                return $"{(c == 0 ? "●" : "○")} {ca.CAName} ({ca.ServerName}):{Environment.NewLine}{string.Join(Environment.NewLine, l)}";
            });
-            BeginInvoke(() => XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager — Status: %1", def.TaskName()), string.Join(sep, blocks), UpdateXtraBadge));
+            BeginInvoke(() => XtraOutputForm.ShowText(this, _userSettings.DarkMode, Lang.T("Task Manager — Status: {0}", def.TaskName()), string.Join(sep, blocks), UpdateXtraBadge));
         });
     }
 }
