@@ -255,7 +255,7 @@ namespace Lordalin
                     _ = detailH;
 
                     // Cards are sized to the header only, because the detail panel starts hidden.
-                    // Expanding a card shows the detail panel without making the card taller.
+                    // Expanding a card makes it detailH taller and moves everything below it down.
                     int cardH = headerH + 4;
 
                     // ── Card panel ────────────────────────────────────────
@@ -530,6 +530,10 @@ namespace Lordalin
                     {
                         expanded = !expanded;
                         pnlDetail.Visible = expanded;
+                        int delta = expanded ? detailH : -detailH;
+                        foreach (Control c in pnlOverviewCards.Controls)
+                            if (c.Top > card.Top) c.Top += delta;
+                        card.Height += delta;
                     }
 
                     // Click anywhere on the header to toggle

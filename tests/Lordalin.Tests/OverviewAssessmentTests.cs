@@ -73,6 +73,25 @@ public class OverviewAssessmentTests
     });
 
     [Fact]
+    public void Clicking_a_finding_card_shows_its_finding_text_inside_the_card() => OnOverview(() =>
+        AuditService.SaveAssessmentRun(new[]
+        {
+            new AssessmentFindingRecord("Critical", "Health", "ca1.lordalin.test", "Issuing CA", "Certificate Chain", "Chain is invalid.", "", "CA Health", "", "")
+        }), form =>
+    {
+        All(Field<Panel>(form, "_overviewFilterPanel")).OfType<Button>().Single(b => b.Text == "Load").PerformClick();
+        Pump(5);
+        var cards = Field<Panel>(form, "pnlOverviewCards");
+        var card = All(cards).OfType<Label>().Single(l => l.Text == "Certificate Chain").Parent!;
+        var detail = All(card).OfType<Label>().Single(l => l.Text == "Chain is invalid.");
+        Assert.False(detail.Visible);
+        AppSettingsConsoleHost.Click(card);
+        Pump(2);
+        Assert.True(detail.Visible);
+        Assert.True(card.ClientRectangle.Contains(detail.Parent!.Bounds), $"detail {detail.Parent.Bounds} outside card {card.ClientRectangle}");
+    });
+
+    [Fact]
     public void A_run_with_Scan_Foreign_Forests_goes_on_under_the_current_identity() => OnOverview(null, form =>
     {
         AppSettings.SaveForeignForest("lordalin.test", @"LORDALIN\pkiadmin", "Lordalin-Test1");
