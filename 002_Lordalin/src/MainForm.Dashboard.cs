@@ -175,12 +175,19 @@ namespace Lordalin
                     try
                     {
                         // Only panels whose tag is a Tuple<string> equal to "server|detail" are
-                        // toggled. Cards and sections use other tags, so they are not affected by
-                        // a header click.
+                        // toggled: the server's NA and Good section headers. Cards use other tags,
+                        // so they are not affected by a header click.
                         var toToggle = pnlOverviewCards.Controls.OfType<Panel>()
                             .Where(p => p.Tag is Tuple<string> t
                                      && t.Item1 == server + "|detail").ToList();
-                        foreach (var c in toToggle) c.Visible = serverExpanded;
+                        foreach (var c in toToggle)
+                        {
+                            c.Visible = serverExpanded;
+                            // A shown section header takes its own row above its first card, so
+                            // everything at or below it moves down by its height plus 6px.
+                            foreach (Control o in pnlOverviewCards.Controls)
+                                if (o != c && o.Top >= c.Top) o.Top += serverExpanded ? c.Height + 6 : -(c.Height + 6);
+                        }
                     }
                     finally { pnlOverviewCards.ResumeLayout(); }
                 }
@@ -622,7 +629,7 @@ namespace Lordalin
                 var naContainer = new Panel
                 {
                     Width = cw, Height = 24, BackColor = Color.FromArgb(240, 240, 240),
-                    Location = new Point(0, y), Visible = false, Tag = new Tuple<string>(server + "|naheader")
+                    Location = new Point(0, y), Visible = false, Tag = new Tuple<string>(server + "|detail")
                 };
                 System.Windows.Forms.Label naLabel = null!;
                 naLabel = new Label
@@ -679,7 +686,7 @@ namespace Lordalin
                 var goodContainer = new Panel
                 {
                     Width = cw, Height = 24, BackColor = Color.FromArgb(245, 255, 245),
-                    Location = new Point(0, y), Visible = false, Tag = new Tuple<string>(server + "|ghdr")
+                    Location = new Point(0, y), Visible = false, Tag = new Tuple<string>(server + "|detail")
                 };
                 var goodLabel = new Label
                 {

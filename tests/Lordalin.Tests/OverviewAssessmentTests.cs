@@ -92,6 +92,28 @@ public class OverviewAssessmentTests
     });
 
     [Fact]
+    public void Clicking_a_server_header_shows_its_Not_assessable_and_Controls_in_place_headers_over_no_card() => OnOverview(() =>
+        AuditService.SaveAssessmentRun(new[]
+        {
+            new AssessmentFindingRecord("Good", "Health", "ca1.lordalin.test", "Issuing CA", "CRL Validity", "CRL is current.", "", "CA Health", "", ""),
+            new AssessmentFindingRecord("NA", "Health", "ca1.lordalin.test", "Issuing CA", "OCSP Responder", "No responder.", "", "CA Health", "", "")
+        }), form =>
+    {
+        All(Field<Panel>(form, "_overviewFilterPanel")).OfType<Button>().Single(b => b.Text == "Load").PerformClick();
+        Pump(5);
+        var cards = Field<Panel>(form, "pnlOverviewCards");
+        AppSettingsConsoleHost.Click(cards.Controls.OfType<Panel>().Single(p => p.Tag as string == "server-card").Controls[0]);
+        Pump(2);
+        foreach (var text in new[] { "Not assessable", "Controls in place" })
+        {
+            var section = All(cards).OfType<Label>().Single(l => l.Text.Contains(text)).Parent!;
+            Assert.True(section.Visible, text + " hidden");
+            Assert.True(cards.ClientRectangle.Contains(section.Bounds), $"{text} {section.Bounds} outside {cards.ClientRectangle}");
+            Assert.DoesNotContain(cards.Controls.Cast<Control>(), c => c != section && c.Visible && c.Bounds.IntersectsWith(section.Bounds));
+        }
+    });
+
+    [Fact]
     public void A_run_with_Scan_Foreign_Forests_goes_on_under_the_current_identity() => OnOverview(null, form =>
     {
         AppSettings.SaveForeignForest("lordalin.test", @"LORDALIN\pkiadmin", "Lordalin-Test1");
