@@ -314,11 +314,11 @@ namespace Lordalin
                 docSurveyMap = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["pki_maintenance"]  = answers.GetValueOrDefault("issuing_ca_db_backup_link", ""),
-                    ["pki_operations"]   = answers.GetValueOrDefault("lifecycle_link",            ""),
-                    ["pki_security"]     = answers.GetValueOrDefault("ir_plan_link",              ""),
-                    ["offline_access"]   = answers.GetValueOrDefault("offline_access_doc_link",   ""),
-                    ["cp_policy"]        = answers.GetValueOrDefault("cp_link",                   ""),
-                    ["cps_statement"]    = answers.GetValueOrDefault("cps_link",                  ""),
+                    ["pki_operations"]   = answers.GetValueOrDefault("lifecycle_doc_link",        ""),
+                    ["pki_security"]     = answers.GetValueOrDefault("ir_plan_doc_link",          ""),
+                    ["offline_access"]   = answers.GetValueOrDefault("offline_access_doc_doc_link", ""),
+                    ["cp_policy"]        = answers.GetValueOrDefault("cp_doc_link",               ""),
+                    ["cps_statement"]    = answers.GetValueOrDefault("cps_doc_link",              ""),
                 };
             }
 

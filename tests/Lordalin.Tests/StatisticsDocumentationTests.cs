@@ -166,6 +166,21 @@ public class StatisticsDocumentationTests
     });
 
     [Fact]
+    public void A_guide_with_no_saved_link_shows_the_procedure_link_given_in_the_survey() =>
+        OnForm(() => AuditService.CommitSurveyAnswers(new() { ["ir_plan_has_doc"] = "true", ["ir_plan_doc_link"] = "https://docs.lordalin.test/ir-plan.pdf" }), form =>
+    {
+        var tabs = All(form).OfType<TabControl>().First();
+        tabs.SelectedIndex = 3;
+        var page = tabs.SelectedTab!;
+        Button? guide = null;
+        Wait(() => (guide = All(page).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Security Guide"))) != null);
+        guide!.PerformClick();
+        TextBox? repo = null;
+        Wait(() => (repo = All(page).OfType<TextBox>().FirstOrDefault(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"))) != null);
+        Assert.Equal("https://docs.lordalin.test/ir-plan.pdf", repo!.Text);
+    });
+
+    [Fact]
     public void The_findings_chart_of_a_Word_assessment_report_follows_the_chart_schema()
     {
         var path = Path.Combine(Path.GetTempPath(), "lordalin-report-" + Guid.NewGuid().ToString("N") + ".docx");
