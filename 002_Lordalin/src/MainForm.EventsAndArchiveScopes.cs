@@ -31,14 +31,16 @@ public partial class MainForm : Form
             bool useCustomLog    = selLog   != "— All Logs —";
             bool useCustomSource = selSource != "— All Sources —";
             bool isCustomTime = tfHours == -1;
-            int days = 0;
+            int days = 0, toDays = 0;
             DateTime? customFrom = null, customTo = null;
             if (isCustomTime) { customFrom = evtDtpFrom.Value; customTo = evtDtpTo.Value;
                 // The server query counts back from now, so a custom range's window reaches back to
                 // From in whole days, plus one so the edge day is covered. For example, From 2.3 days
                 // ago becomes ceil(2.3) + 1 = 4. The exact From/To cut is applied to the merged rows
-                // later. A From in the future still yields at least 1.
-                days = Math.Max(1, (int)Math.Ceiling((DateTime.Now - customFrom.Value).TotalDays) + 1); }
+                // later. A From in the future still yields at least 1. The window ends at To in
+                // whole days, less one, so the newest-first cap below is not spent on later events.
+                days = Math.Max(1, (int)Math.Ceiling((DateTime.Now - customFrom.Value).TotalDays) + 1);
+                toDays = Math.Max(0, (int)Math.Floor((DateTime.Now - customTo.Value).TotalDays) - 1); }
             Dictionary<string,string> pkiServers = AppSettings.LoadPkiServers();
             Dictionary<string,string> servers = selServer == "All Servers"
                 ? pkiServers : pkiServers.Where(kv => kv.Key.Equals(selServer, StringComparison.OrdinalIgnoreCase))
@@ -51,7 +53,7 @@ public partial class MainForm : Form
             // 28,800,000. The long cast keeps a large custom range from overflowing int. No time
             // limit leaves the TimeCreated clause out.
             long msWindow = (isCustomTime ? (long)days * 24 : tfHours) * 3600L * 1000;
-            string timeXPath = msWindow > 0 ? $"and TimeCreated[timediff(@SystemTime) <= {msWindow}]" : "";
+            string timeXPath = msWindow > 0 ? $"and TimeCreated[timediff(@SystemTime) <= {msWindow}{(toDays > 0 ? $" and timediff(@SystemTime) >= {toDays * 24 * 3600L * 1000}" : "")}]" : "";
             string lvlXPath = selLevel switch { "Error + Critical" => "(Level=1 or Level=2)", "Warning+" => "(Level=1 or Level=2 or Level=3)", "Info" => "(Level=4 or Level=0)", _ => "(Level=1 or Level=2 or Level=3 or Level=4)" };
             // Logon / Logon Fail / Logoff are Security-Auditing events: only the Security log is read for them.
             string? secIdLevel = selLevel switch { "Logon" => "EventID=4624", "Logon Fail" => "EventID=4625", "Logoff" => "(EventID=4634 or EventID=4647)", _ => null };
