@@ -614,14 +614,14 @@ This action cannot be undone without rejoining the nodes.",
             var lblEmailFrom = new Label { Text = Lang.T("From address:"), Location = new Point(15, 50), Size = new Size(160, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
             var cmbEmailFrom = new ComboBox { Location = new Point(15, 66), Size = new Size(430, 22), Font = new Font("Segoe UI", 8.5F) };
             cmbEmailFrom.Items.AddRange(_userSettings.RecentNotificationList.Cast<string>().ToArray());
-            // From and To are both filled from the same recent list and both preselect its first
-            // entry. Neither starts from the saved SmtpFrom or PkiTeamEmail values.
-            if (cmbEmailFrom.Items.Count > 0) cmbEmailFrom.SelectedIndex = 0;
+            // From and To are both filled from the same recent list and start from the saved
+            // SmtpFrom and PkiTeamEmail values.
+            cmbEmailFrom.Text = _userSettings.SmtpFrom;
 
             var lblEmailTo = new Label { Text = Lang.T("To address(es):"), Location = new Point(15, 96), Size = new Size(160, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
             var cmbEmailTo = new ComboBox { Location = new Point(15, 112), Size = new Size(430, 22), Font = new Font("Segoe UI", 8.5F) };
             cmbEmailTo.Items.AddRange(_userSettings.RecentNotificationList.Cast<string>().ToArray());
-            if (cmbEmailTo.Items.Count > 0) cmbEmailTo.SelectedIndex = 0;
+            cmbEmailTo.Text = _userSettings.PkiTeamEmail;
 
             var lblEmailGateway = new Label { Text = Lang.T("Mail gateway:"), Location = new Point(15, 142), Size = new Size(180, 16), Font = new Font("Segoe UI", 8.5F), ForeColor = Color.FromArgb(50, 50, 80) };
             var txtEmailGateway = new TextBox { Location = new Point(15, 158), Size = new Size(250, 22), Font = new Font("Segoe UI", 8.5F), Text = _userSettings.SmtpServer };
