@@ -217,6 +217,17 @@ public class CollectorServiceTests
             try { Directory.Delete(dir, true); } catch { }
         }
     }
+
+    [Fact]
+    public void Collected_sql_server_instance_values_give_the_db_role()
+    {
+        // The collector stores the key's values (instance name -> instance id), as the live path reads them.
+        var data = CollectorService.BuildServerCollectionData("db1.lordalin.test", "", new Dictionary<string, string>
+        {
+            ["registry/security.json"] = "{\"SOFTWARE\\\\Microsoft\\\\Microsoft SQL Server\\\\Instance Names\\\\SQL\":{\"MSSQLSERVER\":\"MSSQL16.MSSQLSERVER\"}}",
+        });
+        Assert.Contains("DB", LdapService.DetectAllRolesFromCollection(data).roles);
+    }
 }
 
 public class RulesAndHelpersTests

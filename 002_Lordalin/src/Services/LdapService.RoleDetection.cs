@@ -691,9 +691,11 @@ public static partial class LdapService
                 roles.Add("MGMT");
         }
 
-        // DB — mirrors DetectDbEngineFromHklm path list.
-        bool dbSql      = data.RegSubKeyNames(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL").Count > 0
-                       || data.RegSubKeyNames(@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\Instance Names\SQL").Count > 0;
+        // DB — mirrors DetectDbEngineFromHklm path list. SQL Server instances are values
+        // ("path#name" entries), not subkeys.
+        bool dbSql      = data.RegStrings.Keys.Concat(data.RegDWords.Keys).Any(k =>
+                             k.StartsWith(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL#", StringComparison.OrdinalIgnoreCase)
+                          || k.StartsWith(@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\Instance Names\SQL#", StringComparison.OrdinalIgnoreCase));
         bool dbMysql    = data.RegSubKeyNames(@"SOFTWARE\MySQL AB").Count > 0
                        || data.RegSubKeyNames(@"SOFTWARE\WOW6432Node\MySQL AB").Count > 0
                        || data.RegSubKeyNames(@"SOFTWARE\MariaDB").Count > 0
