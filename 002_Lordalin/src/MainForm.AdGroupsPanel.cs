@@ -70,6 +70,10 @@ public partial class MainForm : Form
             // Layout is suspended while the detail view is rebuilt so clearing and re-adding
             // controls triggers one layout pass instead of one per control.
             pnlRight.SuspendLayout();
+            // The old detail is disposed, not just removed, so its grids and labels release their
+            // handles; the list is copied because disposing removes each from the collection.
+            foreach (Control c in pnlRight.Controls.Cast<Control>().ToList())
+                c.Dispose();
             pnlRight.Controls.Clear();
 
             // Snapshot

@@ -184,6 +184,20 @@ public class AssessmentPagesTests
         });
 
     [Fact]
+    public void Ad_group_tile_clicked_again_disposes_the_detail_it_replaces() =>
+        WithForm(form =>
+        {
+            AppSettings.SavePkiGroup("PKI Admins", "CN=PKI Admins,CN=Users,DC=lordalin,DC=test");
+            var panels = ((Panel)Call(form, "BuildAdGroupsPanel")!).Controls.OfType<Panel>().ToList();
+            var tile = panels[0].Controls.OfType<Panel>().First(t => t.Tag as string == "PKI Admins");
+            Call(tile, "OnClick", EventArgs.Empty);
+            var shown = panels[1].Controls.Cast<Control>().ToList();
+            Call(tile, "OnClick", EventArgs.Empty);
+            Assert.NotEmpty(shown);
+            Assert.All(shown, c => Assert.True(c.IsDisposed, c.Text));
+        });
+
+    [Fact]
     public void Removing_one_ntauth_certificate_keeps_the_object_and_its_other_certificates()
     {
         const string Dn = "CN=NTAuthCertificates,CN=Public Key Services,CN=Services,CN=Configuration,DC=lordalin,DC=test";
