@@ -74,13 +74,14 @@ public partial class MainForm
         btnRestartCa.Click += hv.RestartCaService;
 
         // Keeps the restart button 8 px from the right edge and places the label and warning band
-        // after the Publish button. The warning band's width is never below 50 px.
+        // after the Publish button. The warning band fills the gap up to 10 px before the restart
+        // button, and its width is never below 50 px.
         toolbar.Resize += (_, _) =>
         {
             btnRestartCa.Location = new Point(Math.Max(0, toolbar.ClientSize.Width - btnRestartCa.Width - 8), 8);
             lblHealthAutoRefresh.Location = new Point(btnPublish.Right + 10, 14);
             _lblHealthWarn.Location = new Point(lblHealthAutoRefresh.Right + 18, 8);
-            int warnRight = lblHealthAutoRefresh.Right + 18 + _lblHealthWarn.Width + 10;
+            int warnRight = lblHealthAutoRefresh.Right + 18;
             _lblHealthWarn.Size = new Size(
                 Math.Max(50, btnRestartCa.Left - warnRight - 10),
                 32);

@@ -251,6 +251,28 @@ public class OperationsConsoleTests : IClassFixture<OperationsConsole>
         Assert.False(_c.Run(() => ButtonNamed("Restart CA Service").Enabled));
     }
 
+    [Fact]
+    public void Health_warning_band_fills_the_toolbar_up_to_the_restart_button_after_each_resize()
+    {
+        _c.OpenSection("Health View");
+        var gaps = _c.Run(() =>
+        {
+            var restart = ButtonNamed("Restart CA Service");
+            var warn = (Label)_c.Member("_lblHealthWarn")!;
+            int width = _c.Form.Width;
+            var seen = new List<int>();
+            foreach (var w in new[] { width + 120, width + 60 })
+            {
+                _c.Form.Width = w;
+                Application.DoEvents();
+                seen.Add(restart.Left - warn.Right);
+            }
+            _c.Form.Width = width;
+            return seen;
+        });
+        Assert.Equal(new[] { 10, 10 }, gaps);
+    }
+
     ListView Results() => OperationsConsole.All(_c.Form).OfType<ListView>().First(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "Serial Number"));
 
     void SearchAllCertificates(string commonName = "*")
