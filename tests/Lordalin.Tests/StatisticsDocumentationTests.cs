@@ -142,15 +142,8 @@ public class StatisticsDocumentationTests
     [Fact]
     public void Saving_and_clearing_a_repository_link_each_write_an_audit_row() => OnForm(null, form =>
     {
-        var tabs = All(form).OfType<TabControl>().First();
-        tabs.SelectedIndex = 3;
-        var page = tabs.SelectedTab!;
-        Button? guide = null;
-        Wait(() => (guide = All(page).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Security Guide"))) != null);
-        guide!.PerformClick();
-        TextBox? repo = null;
-        Wait(() => (repo = All(page).OfType<TextBox>().FirstOrDefault(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"))) != null);
-        repo!.Text = "https://docs.lordalin.test/security-guide.pdf";
+        var (page, repo) = OpenSecurityGuide(form);
+        repo.Text = "https://docs.lordalin.test/security-guide.pdf";
         All(page).OfType<Button>().First(b => b.Text == "💾").PerformClick();
         Wait(() => Actions().Contains("SaveDocRepoUrl"));
         All(page).OfType<Button>().First(b => b.Text == "✕" && b.Visible).PerformClick();
@@ -169,6 +162,12 @@ public class StatisticsDocumentationTests
     public void A_guide_with_no_saved_link_shows_the_procedure_link_given_in_the_survey() =>
         OnForm(() => AuditService.CommitSurveyAnswers(new() { ["ir_plan_has_doc"] = "true", ["ir_plan_doc_link"] = "https://docs.lordalin.test/ir-plan.pdf" }), form =>
     {
+        Assert.Equal("https://docs.lordalin.test/ir-plan.pdf", OpenSecurityGuide(form).repo.Text);
+    });
+
+    // Opens Documentation › Security Guide and returns the page with the guide's Repository box.
+    static (TabPage page, TextBox repo) OpenSecurityGuide(Form form)
+    {
         var tabs = All(form).OfType<TabControl>().First();
         tabs.SelectedIndex = 3;
         var page = tabs.SelectedTab!;
@@ -177,8 +176,8 @@ public class StatisticsDocumentationTests
         guide!.PerformClick();
         TextBox? repo = null;
         Wait(() => (repo = All(page).OfType<TextBox>().FirstOrDefault(t => t.Visible && t.Parent!.Controls.OfType<Label>().Any(l => l.Text == "Repository:"))) != null);
-        Assert.Equal("https://docs.lordalin.test/ir-plan.pdf", repo!.Text);
-    });
+        return (page, repo!);
+    }
 
     [Fact]
     public void The_findings_chart_of_a_Word_assessment_report_follows_the_chart_schema()
